@@ -1,0 +1,415 @@
+using System;
+using System.Collections.Generic;
+using System.Windows;
+using Microsoft.FSharp.Core;
+using Microsoft.FSharp.Collections;
+using Microsoft.FSharp.Control;
+using Controls;
+
+namespace Da {
+  public static partial class DatasetManagement
+  {
+    // DatasetManagement: ShowUnalignedActivitiesDialog.
+    internal static Tuple<DatasetManagement.OpenProjectModel, FSharpList<FSharpFunc<FSharpFunc<DatasetManagement.Msg, Unit>, Unit>>> showUnalignedActivitiesDialog(DatasetManagement.Msg msg, DatasetManagement.OpenProjectModel model, Unit unitVar) {
+      var dialogMsg = (DatasetManagement.Msg.ShowUnalignedActivitiesDialog)msg;
+      var unalignedActivities = dialogMsg._unalignedActivities;
+      var storedDataset = dialogMsg._storedDataset;
+      var dataset = dialogMsg._dataset;
+      var datasetName = dialogMsg._datasetName;
+      var items = new List<SuperListBoxItem>();
+      foreach (KeyValuePair<int, int[]> kvp in unalignedActivities) {
+        var num = kvp.Value.Length;
+
+        // A project with an empty index array gets no header row, so every header has at least one
+        // activity row under it.
+        if (num == 0) continue;
+
+        var projH = default(Types.ProjectInfoSDA);
+        { var array = dataset.projectInfos; projH = array.rawArrayUnsafe[kvp.Key]; }
+        // The third-from-last-nine argument is the row kind: 0 is the project header, 1 an
+        // activity row, 2 the "more not shown" count; the other rows in this file follow the same
+        // scheme.
+        items.Add(new SuperListBoxItem(items.Count, new {L=num,P=projH.projectCode,N=projH.projectName}, null, 0, false, false, false, false, false));
+
+        var proj = dataset.schedules.rawArrayUnsafe[kvp.Key];
+        var item = default(Drarotro.Activity);
+        var i = 0;
+        var num2 = 0;
+        var stringBuilder = new System.Text.StringBuilder();
+        // At most 10 activities are listed per project. For a project with 25 unaligned
+        // activities, 10 rows are shown and a type-2 row carries the remaining 15.
+        while (i < kvp.Value.Length && num2 < 10) {
+          var index = kvp.Value[i];
+          item = proj.Activities.rawArrayUnsafe[index];
+          // The builder is cleared for each activity, and each ", " separator is added only when
+          // earlier text exists, so a row never begins with a comma.
+          var actStrAppend = stringBuilder.Clear();
+          {var matchValue = item.ActualStart;
+           if (matchValue.IsSome) {
+            var startDateTime = matchValue.Value;
+            {var matchValue_1 = startDateTime.Minute;
+             // A date counts as off the hour only when its minute is nonzero; seconds are not
+             // checked, so a time like 08:00:30 is treated as aligned.
+             if (matchValue_1 != 0) {
+              var _startDateTime = item.ActualStart.Value;
+              actStrAppend = stringBuilder.Append("act. start = ").Append(_startDateTime.ToString());
+             }
+            }
+           }
+          }
+
+          {var matchValue_2 = item.ActualFinish;
+           if (matchValue_2.IsSome) {
+            var finishDateTime = matchValue_2.Value;
+            {var matchValue_3 = finishDateTime.Minute;
+             if (matchValue_3 != 0) {
+              var _finishDateTime = item.ActualFinish.Value;
+              if (stringBuilder.Length > 0) actStrAppend = stringBuilder.Append(", ");
+              actStrAppend = stringBuilder.Append("act. finish = ").Append(_finishDateTime.ToString());
+             }
+            }
+           }
+          }
+
+          // RemainingDuration is treated as minutes: 90 is not a multiple of 60, so it is shown as
+          // "1.50 hrs", while 120 is not listed.
+          if (item.RemainingDuration % 60 != 0) {
+            if (stringBuilder.Length > 0) actStrAppend = stringBuilder.Append(", ");
+            actStrAppend = stringBuilder.Append("rem. dur. = ").Append((item.RemainingDuration / 60.0).ToString("N2")).Append(" hrs");
+          }
+
+          items.Add(new SuperListBoxItem(items.Count, new {C=item.Code,N=item.Name,AD=stringBuilder.ToString()}, null, 1, false, false, false, false, false));
+
+          i = i + 1;
+          num2 = num2 + 1;
+        } // while
+
+        if (num2 < num) {
+          items.Add(new SuperListBoxItem(items.Count, num - num2, null, 2, false, false, false, false, false));
+        }
+      } // for each unaligned activity collection
+
+      // Loading stops and the progress message is cleared, and the dataset is parked in
+      // pendingDataset until the user confirms the dialog.
+      return new Tuple<DatasetManagement.OpenProjectModel, FSharpList<FSharpFunc<FSharpFunc<DatasetManagement.Msg, Unit>, Unit>>>(
+          new DatasetManagement.OpenProjectModel(
+              model.datasetSize,
+              model.peakMemoryUsage,
+              model.writingExcelReport,
+              model.datasetPath,
+              model.nameFilter,
+              model.includedProjectIds,
+              model.excludeLOEsForm,
+              model.excludeRsrcLOEs,
+              model.excludeNoIntxVarCostLOEs,
+              false,
+              model.loadDatasetWithAlignmentCheck,
+              null,
+              model.includeProjectAsEpsRow,
+              model.validationResult,
+              model.unalignedActivities,
+              model.tryOpenProject,
+              model.tryAddUnalignedActivitiesDisplayWarning,
+              FSharpValueOption<Tuple<DatasetManagement.StoredDataset, string, ScheduleCaching.LoadedDataset>>.NewValueSome(new Tuple<DatasetManagement.StoredDataset, string, ScheduleCaching.LoadedDataset>(storedDataset, datasetName, dataset)),
+              FSharpValueOption<SuperListBoxItem[]>.NewValueSome(items.ToArray()),
+              model.showRdaConversionDataGridSource,
+              model.networkAddActivityErrors,
+              model.headerString,
+              model.storedDatasets,
+              model.selectedDataset,
+              model.datasetFilter,
+              model.excelReportPath),
+          FSharpList<FSharpFunc<FSharpFunc<DatasetManagement.Msg, Unit>, Unit>>.Empty);
+    }
+
+    // DatasetManagement: ShowUnalignedActivitiesDialog.
+    internal static Tuple<DatasetManagement.OpenProjectModel, FSharpList<FSharpFunc<FSharpFunc<DatasetManagement.Msg, Unit>, Unit>>> confirmUnalignedActivities(DatasetManagement.OpenProjectModel model, FSharpValueOption<Tuple<DatasetManagement.StoredDataset, string, ScheduleCaching.LoadedDataset>> matchValue, Unit unitVar) {
+      // The caller must pass a ValueSome; reading Value on ValueNone throws.
+      var storedDataset = matchValue.Value.Item1;
+      var dataset = matchValue.Value.Item3;
+      // Projects with dedicated level-of-effort activities go to the conversion dialog first;
+      // otherwise the dataset is reported as loaded straight away. The dataset and name are taken
+      // from the pending tuple.
+      var msg = (dataset.dedicatedLoeCounts.Length > 0) ? DatasetManagement.Msg.NewShowRdaConversionDialog(storedDataset, matchValue.Value.Item2, dataset) : DatasetManagement.Msg.NewExternal(DatasetManagement.ExternalMsg.NewDatasetLoaded(storedDataset, matchValue.Value.Item2, dataset));
+      return new Tuple<DatasetManagement.OpenProjectModel, FSharpList<FSharpFunc<FSharpFunc<DatasetManagement.Msg, Unit>, Unit>>>(
+          new DatasetManagement.OpenProjectModel(
+              model.datasetSize,
+              model.peakMemoryUsage,
+              model.writingExcelReport,
+              model.datasetPath,
+              model.nameFilter,
+              model.includedProjectIds,
+              model.excludeLOEsForm,
+              model.excludeRsrcLOEs,
+              model.excludeNoIntxVarCostLOEs,
+              model.isLoading,
+              model.loadDatasetWithAlignmentCheck,
+              model.progressMessage,
+              model.includeProjectAsEpsRow,
+              model.validationResult,
+              model.unalignedActivities,
+              model.tryOpenProject,
+              model.tryAddUnalignedActivitiesDisplayWarning,
+              model.pendingDataset,
+              FSharpValueOption<SuperListBoxItem[]>.ValueNone,
+              model.showRdaConversionDataGridSource,
+              model.networkAddActivityErrors,
+              model.headerString,
+              model.storedDatasets,
+              model.selectedDataset,
+              model.datasetFilter,
+              model.excelReportPath),
+          Elmish.Cmd.OfFunc.result<DatasetManagement.Msg>(msg));
+    }
+
+    // DatasetManagement: ShowRdaConversionDialog.
+    internal static Tuple<DatasetManagement.OpenProjectModel, FSharpList<FSharpFunc<FSharpFunc<DatasetManagement.Msg, Unit>, Unit>>> showRdaConversionDialog(DatasetManagement.Msg msg, DatasetManagement.OpenProjectModel model, Unit unitVar){
+      var dialogMsg = (DatasetManagement.Msg.ShowRdaConversionDialog)msg;
+      var storedDataset = dialogMsg._storedDataset;
+      var dataset = dialogMsg.item3;
+      var datasetName = dialogMsg._datasetName;
+      var items = new List<SuperListBoxItem>();
+      foreach (var item in dataset.dedicatedLoeCounts) {
+        var projId = item.Item1;
+        var affectedCount = item.Item2;
+        var projH = default(Types.ProjectInfoSDA);
+        { var array = dataset.projectInfos; projH = array.rawArrayUnsafe[projId]; }
+        items.Add(new SuperListBoxItem(items.Count, new {L=affectedCount,P=projH.projectCode,N=projH.projectName}, null, 0, false, false, false, false, false));
+
+        var proj = dataset.schedules.rawArrayUnsafe[projId];
+        var i = 0;
+        var activitiesShown = 0;
+        // All activities are scanned in array order, and the loop stops once 10 dedicated
+        // level-of-effort activities have been found, so only the first 10 in that order are
+        // shown.
+        while (i < proj.Activities.rawArrayUnsafe.Length && activitiesShown < 10) {
+          var item_1 = proj.Activities.rawArrayUnsafe[i];
+          var it = item_1.ActivityType;
+          if (it == Drarotro.ActivityType.ProjectDedicatedLoe) {
+            items.Add(new SuperListBoxItem(items.Count, new {C=item_1.Code,N=item_1.Name}, null, 1, false, false, false, false, false));
+            activitiesShown = activitiesShown + 1;
+          }
+
+          i = i + 1;
+        } // while
+
+        // affectedCount comes from dedicatedLoeCounts; the overflow row is only correct while that
+        // count agrees with the number of ProjectDedicatedLoe activities in the schedule.
+        if (activitiesShown < affectedCount) {
+          items.Add(new SuperListBoxItem(items.Count, affectedCount - activitiesShown, null, 2, false, false, false, false, false));
+        }
+      } // for each affected project
+
+      // The unaligned-activity rows are carried over unchanged, and only the conversion rows are
+      // set here.
+      return new Tuple<DatasetManagement.OpenProjectModel, FSharpList<FSharpFunc<FSharpFunc<DatasetManagement.Msg, Unit>, Unit>>>(
+          new DatasetManagement.OpenProjectModel(
+              model.datasetSize,
+              model.peakMemoryUsage,
+              model.writingExcelReport,
+              model.datasetPath,
+              model.nameFilter,
+              model.includedProjectIds,
+              model.excludeLOEsForm,
+              model.excludeRsrcLOEs,
+              model.excludeNoIntxVarCostLOEs,
+              false,
+              model.loadDatasetWithAlignmentCheck,
+              null,
+              model.includeProjectAsEpsRow,
+              model.validationResult,
+              model.unalignedActivities,
+              model.tryOpenProject,
+              model.tryAddUnalignedActivitiesDisplayWarning,
+              FSharpValueOption<Tuple<DatasetManagement.StoredDataset, string, ScheduleCaching.LoadedDataset>>.NewValueSome(new Tuple<DatasetManagement.StoredDataset, string, ScheduleCaching.LoadedDataset>(storedDataset, datasetName, dataset)),
+              model.unalignedActivitiesDataGridSource,
+              FSharpValueOption<SuperListBoxItem[]>.NewValueSome(items.ToArray()),
+              model.networkAddActivityErrors,
+              model.headerString,
+              model.storedDatasets,
+              model.selectedDataset,
+              model.datasetFilter,
+              model.excelReportPath),
+          FSharpList<FSharpFunc<FSharpFunc<DatasetManagement.Msg, Unit>, Unit>>.Empty);
+    }
+
+    // DatasetManagement.
+    internal static System.Threading.Tasks.Task<Tuple<string, int>> runObfuscation(string[] files, string outputDir, Unit unitVar0){
+      // The work runs on a thread-pool thread so the UI thread stays free; the result is the
+      // output folder and the count of files that failed.
+      return System.Threading.Tasks.Task.Run(() => Da.DatasetObfuscation.obfuscate(files, outputDir));
+    }
+
+    internal static Tuple<Da.DatasetManagement.OpenProjectModel, Microsoft.FSharp.Collections.FSharpList<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpFunc<Da.DatasetManagement.Msg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>> obfuscateDataset(Da.DatasetManagement.OpenProjectModel model, string[] files, Microsoft.FSharp.Core.Unit unitVar){
+  Tuple<Da.DatasetManagement.OpenProjectModel, Microsoft.FSharp.Collections.FSharpList<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpFunc<Da.DatasetManagement.Msg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>> result;
+  try
+    {
+      // files[0] must exist. The output folder goes next to the first file, so files from other
+      // folders are still written there.
+      var outputDir_parent = System.IO.Path.GetDirectoryName(files[0]);
+      var outputDir_name = "SDA Obfuscated Files";
+      var outputDir = System.IO.Path.Combine(outputDir_parent, outputDir_name);
+      // CreateDirectory does nothing if the folder already exists, and it throws if the path
+      // cannot be created; any exception in this block is handled by the catch below.
+      System.IO.DirectoryInfo directory = System.IO.Directory.CreateDirectory(outputDir);
+      var task = Elmish.Cmd.OfAsync.either<Unit, Tuple<string, int>, DatasetManagement.Msg>(
+        FSharpFunc<Unit, FSharpAsync<Tuple<string, int>>>.FromConverter(_ => FSharpAsync.AwaitTask(DatasetManagement.runObfuscation(files, outputDir, null))),
+        null,
+        FSharpFunc<Tuple<string, int>, DatasetManagement.Msg>.FromConverter(r => DatasetManagement.Msg.NewObfuscateDatasetCompleted(r.Item1, r.Item2)),
+        FSharpFunc<Exception, DatasetManagement.Msg>.FromConverter(ex => DatasetManagement.Msg.NewObfuscateDatasetFailed(ex)));
+      var obfuscatingMsg = $"Obfuscating {files.Length} file(s) to folder \"{outputDir}\"...";
+      result = new Tuple<DatasetManagement.OpenProjectModel, Microsoft.FSharp.Collections.FSharpList<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpFunc<DatasetManagement.Msg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>>(
+          new DatasetManagement.OpenProjectModel(
+              model.datasetSize,
+              model.peakMemoryUsage,
+              model.writingExcelReport,
+              model.datasetPath,
+              model.nameFilter,
+              model.includedProjectIds,
+              model.excludeLOEsForm,
+              model.excludeRsrcLOEs,
+              model.excludeNoIntxVarCostLOEs,
+              model.isLoading,
+              model.loadDatasetWithAlignmentCheck,
+              Microsoft.FSharp.Core.FSharpOption<string>.Some(obfuscatingMsg),
+              model.includeProjectAsEpsRow,
+              model.validationResult,
+              model.unalignedActivities,
+              model.tryOpenProject,
+              model.tryAddUnalignedActivitiesDisplayWarning,
+              model.pendingDataset,
+              model.unalignedActivitiesDataGridSource,
+              model.showRdaConversionDataGridSource,
+              model.networkAddActivityErrors,
+              model.headerString,
+              model.storedDatasets,
+              model.selectedDataset,
+              model.datasetFilter,
+              model.excelReportPath),
+          task);
+    }
+  catch (Exception)
+    {
+      // On failure the model is returned unchanged with no command, so no progress message is
+      // shown.
+      var messageBoxResult = System.Windows.MessageBox.Show("Could not access or create the obfuscation output folder in the parent folder of .xer file \"" + files[0] + "\".");
+      result = new Tuple<DatasetManagement.OpenProjectModel, Microsoft.FSharp.Collections.FSharpList<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpFunc<DatasetManagement.Msg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>>(model, Microsoft.FSharp.Collections.FSharpList<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpFunc<DatasetManagement.Msg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>.Empty);
+    }
+
+  return result;
+}
+
+    // DatasetManagement.
+    internal static Tuple<Da.DatasetManagement.OpenProjectModel, Microsoft.FSharp.Collections.FSharpList<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpFunc<Da.DatasetManagement.Msg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>> obfuscateDatasetCompleted(DatasetManagement.Msg msg, DatasetManagement.OpenProjectModel model, Microsoft.FSharp.Core.Unit unitVar){
+  var completedMsg = (DatasetManagement.Msg.ObfuscateDatasetCompleted)msg;
+  var outputDir = completedMsg._outputDir;
+  var filesWithError = completedMsg._filesWithError;
+
+  // A nonzero count is reported, but the folder is still opened and the busy state is still
+  // cleared.
+  if (filesWithError > 0) {
+    var messageBoxResult = MessageBox.Show($"{filesWithError} of the files could not be obfuscated; see obfuscation-log.txt in the output folder for details");
+  }
+
+  try
+    {
+      var startInfo = new System.Diagnostics.ProcessStartInfo("explorer.exe", "\"" + outputDir + "\"");
+      startInfo.UseShellExecute = true;
+      System.Diagnostics.Process process = System.Diagnostics.Process.Start(startInfo);
+      if (process != null) {
+        process.Dispose();
+      }
+    }
+  catch (Exception)
+    {
+    }
+
+  return new Tuple<Da.DatasetManagement.OpenProjectModel, Microsoft.FSharp.Collections.FSharpList<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpFunc<Da.DatasetManagement.Msg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>>(
+      new DatasetManagement.OpenProjectModel(
+          model.datasetSize,
+          model.peakMemoryUsage,
+          model.writingExcelReport,
+          model.datasetPath,
+          model.nameFilter,
+          model.includedProjectIds,
+          model.excludeLOEsForm,
+          model.excludeRsrcLOEs,
+          model.excludeNoIntxVarCostLOEs,
+          false,
+          model.loadDatasetWithAlignmentCheck,
+          null,
+          model.includeProjectAsEpsRow,
+          model.validationResult,
+          model.unalignedActivities,
+          model.tryOpenProject,
+          model.tryAddUnalignedActivitiesDisplayWarning,
+          model.pendingDataset,
+          model.unalignedActivitiesDataGridSource,
+          model.showRdaConversionDataGridSource,
+          model.networkAddActivityErrors,
+          model.headerString,
+          model.storedDatasets,
+          model.selectedDataset,
+          model.datasetFilter,
+          model.excelReportPath),
+      Microsoft.FSharp.Collections.FSharpList<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpFunc<Da.DatasetManagement.Msg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>.Empty);
+}
+
+    // DatasetManagement.
+    internal static Tuple<DatasetManagement.OpenProjectModel, Microsoft.FSharp.Collections.FSharpList<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpFunc<DatasetManagement.Msg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>> operationCompletedOrCanceled(DatasetManagement.Msg msg, DatasetManagement.OpenProjectModel model, Microsoft.FSharp.Core.Unit unitVar){
+      var openProjectQuery = ((DatasetManagement.Msg.OperationCompletedOrCanceled)msg).item;
+      switch (openProjectQuery) {
+        case Microsoft.FSharp.Core.FSharpOption<DatasetManagement.OpenProjectModel> openProjectModelSome:
+          var openProjectModel = openProjectModelSome.Value;
+          // A missing progress message means no operation was shown as running, so the model
+          // passes through unchanged with no command.
+          if (openProjectModel.progressMessage is not null) {
+            // The replacement model clears isLoading and the progress message, and also resets
+            // loadDatasetWithAlignmentCheck to false; that reset is what stops the LoadDataset
+            // message sent below from being queued again when the next operation completes.
+            var modelWithoutProgress = new DatasetManagement.OpenProjectModel(
+                openProjectModel.datasetSize,
+                openProjectModel.peakMemoryUsage,
+                openProjectModel.writingExcelReport,
+                openProjectModel.datasetPath,
+                openProjectModel.nameFilter,
+                openProjectModel.includedProjectIds,
+                openProjectModel.excludeLOEsForm,
+                openProjectModel.excludeRsrcLOEs,
+                openProjectModel.excludeNoIntxVarCostLOEs,
+                false,
+                false,
+                null,
+                openProjectModel.includeProjectAsEpsRow,
+                openProjectModel.validationResult,
+                openProjectModel.unalignedActivities,
+                openProjectModel.tryOpenProject,
+                openProjectModel.tryAddUnalignedActivitiesDisplayWarning,
+                openProjectModel.pendingDataset,
+                openProjectModel.unalignedActivitiesDataGridSource,
+                openProjectModel.showRdaConversionDataGridSource,
+                openProjectModel.networkAddActivityErrors,
+                openProjectModel.headerString,
+                openProjectModel.storedDatasets,
+                openProjectModel.selectedDataset,
+                openProjectModel.datasetFilter,
+                openProjectModel.excelReportPath);
+            // The flag is read from the incoming model, not from the reset copy, so a load that
+            // was waiting on an alignment check is started exactly once, after the busy state is
+            // cleared.
+            if (openProjectModel.loadDatasetWithAlignmentCheck) {
+              return new Tuple<DatasetManagement.OpenProjectModel, Microsoft.FSharp.Collections.FSharpList<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpFunc<DatasetManagement.Msg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>>(modelWithoutProgress, Elmish.Cmd.OfFunc.result<DatasetManagement.Msg>(DatasetManagement.Msg.LoadDataset));
+            } else {
+              return new Tuple<DatasetManagement.OpenProjectModel, Microsoft.FSharp.Collections.FSharpList<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpFunc<DatasetManagement.Msg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>>(modelWithoutProgress, FSharpList<FSharpFunc<FSharpFunc<DatasetManagement.Msg, Unit>, Unit>>.Empty);
+            };
+          } else {
+            return new Tuple<DatasetManagement.OpenProjectModel, Microsoft.FSharp.Collections.FSharpList<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpFunc<DatasetManagement.Msg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>>(openProjectModel, FSharpList<FSharpFunc<FSharpFunc<DatasetManagement.Msg, Unit>, Unit>>.Empty);
+          };
+        // When the message carries no model, the current model is kept and nothing is dispatched.
+        default:
+          return new Tuple<DatasetManagement.OpenProjectModel, Microsoft.FSharp.Collections.FSharpList<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpFunc<DatasetManagement.Msg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>>(model, FSharpList<FSharpFunc<FSharpFunc<DatasetManagement.Msg, Unit>, Unit>>.Empty);
+      };
+    }
+
+  } // class
+} // namespace

@@ -1,0 +1,67 @@
+using System;
+using System.Linq;
+using System.Collections.Generic;
+
+using Da.Shared;
+
+namespace Da;
+
+public static partial class DatasetManagement
+{
+    /// <summary>
+    /// Returns a mapper that yields the pruned node, or null when the node itself is dropped; every
+    /// dropped id is added to removedIds.
+    /// </summary>
+    static Func<IOpenedDatasetNode, IOpenedDatasetNode?> removeOpenedDataset(int id, HashSet<int> removedIds)
+    {
+        IOpenedDatasetNode? Go(IOpenedDatasetNode node)
+        {
+            if (node is OpenedFolder f)
+            {
+                if (f.dsi == id)
+                {
+                    dqp(removedIds, node);
+                    return null;
+                }
+                else
+                {
+                    // Nulls from dropped children are filtered out, so a folder whose children
+                    // were all dropped ends up with zero and is removed as well.
+                    var dsl = f.dsl.Select(Go).OfType<IOpenedDatasetNode>().ToArray();
+                    if (dsl.Length == 0)
+                    {
+                        removedIds.Add(f.dsi); // remove the folder itself if there are no leafs left
+                        return null;
+                    }
+                    else
+                        return new OpenedFolder(f.dsi, f.dsj, f.dsk, dsl);
+                }
+            }
+            else if (node is OpenedXerFile x)
+            {
+                if (x.dse == id)
+                {
+                    dqp(removedIds, node);
+                    return null;
+                }
+                else
+                {
+                    // Only the first snapshot matching id is cut out of the file's dsh array.
+                    var i = Array.FindIndex(x.dsh, y => y.dsx == id);
+                    if (i >= 0)
+                    {
+                        removedIds.Add(id);
+                        return new OpenedXerFile(x.dse, x.dsf, x.dsg, removeAt(i, x.dsh));
+                    }
+                    else
+                        return node;
+                }
+            }
+
+            // Reached only for node kinds other than OpenedFolder and OpenedXerFile.
+            throw new Exception("impossible");
+        }
+
+        return Go;
+    }
+}

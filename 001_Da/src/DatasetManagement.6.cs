@@ -1,0 +1,477 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using Da.Cs.Shared;
+using Elmish.WPF;
+using Elmish;
+using UtilFs;
+using Microsoft.FSharp.Collections;
+using Microsoft.FSharp.Core;
+
+namespace Da;
+
+public static partial class DatasetManagement
+{
+    public partial class Msg : IEquatable<DatasetManagement.Msg>, IStructuralEquatable
+    {
+        /// <summary>
+        /// Hashes a message from its kind and its contents so that messages that are Equals also
+        /// hash alike. Each field is mixed in with a = -1640531527 + (fieldHash + ((a &lt;&lt; 6) +
+        /// (a &gt;&gt; 2))), starting from a = tag. For RemoveNode with item 3: a = 8, 8 &lt;&lt; 6
+        /// = 512, 8 &gt;&gt; 2 = 2, 512 + 2 + 3 = 517, and -1640531527 + 517 gives -1640531010.
+        /// </summary>
+        public int GetHashCode(IEqualityComparer comp)
+        {
+            // A null message hashes to 0.
+            if (this != null)
+            {
+                int a = 0;
+                // Any field that Equals compares for a kind must also be mixed in here, or equal
+                // messages could hash apart. Changing the order in which fields are mixed changes
+                // the hash values but not which messages are equal.
+                switch (Tag)
+                {
+                    case 1:
+                    {
+                        DatasetManagement.Msg.LoadDialogCompletedOrCanceled loadDialogCompletedOrCanceled = (DatasetManagement.Msg.LoadDialogCompletedOrCanceled) this;
+                        a = 1;
+                        // The option is hashed through comp, so the comparer passed in decides how
+                        // the wrapped model is hashed. This agrees with the equality test for the
+                        // same kind.
+                        a = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<FSharpOption<OpenProjectModel>>(comp, loadDialogCompletedOrCanceled.item) + ((a << 6) + (a >> 2)));
+                        return a;
+                    }
+                    case 5:
+                    {
+                        DatasetManagement.Msg.BrowseForFilesCompleted browseForFilesCompleted = (DatasetManagement.Msg.BrowseForFilesCompleted) this;
+                        a = 5;
+                        a = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<FSharpOption<string[]>>(comp, browseForFilesCompleted.item) + ((a << 6) + (a >> 2)));
+                        return a;
+                    }
+                    case 6:
+                    {
+                        DatasetManagement.Msg.BrowseForFolderCompleted browseForFolderCompleted = (DatasetManagement.Msg.BrowseForFolderCompleted) this;
+                        a = 6;
+                        a = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<FSharpOption<string>>(comp, browseForFolderCompleted.item) + ((a << 6) + (a >> 2)));
+                        return a;
+                    }
+                    case 7:
+                    {
+                        DatasetManagement.Msg.DropFiles dropFiles = (DatasetManagement.Msg.DropFiles) this;
+                        a = 7;
+                        // F# generic hashing treats the array by its elements rather than by
+                        // reference, matching the element-wise equality test for DropFiles.
+                        a = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<string[]>(comp, dropFiles.item) + ((a << 6) + (a >> 2)));
+                        return a;
+                    }
+                    case 8:
+                    {
+                        DatasetManagement.Msg.RemoveNode removeNode = (DatasetManagement.Msg.RemoveNode) this;
+                        a = 8;
+                        // An int field is added in as its own value, with no further hashing.
+                        a = -1640531527 + (removeNode.item + ((a << 6) + (a >> 2)));
+                        return a;
+                    }
+                    case 9:
+                    {
+                        DatasetManagement.Msg.SetNodeIsActive setNodeIsActive = (DatasetManagement.Msg.SetNodeIsActive) this;
+                        a = 9;
+                        // Booleans count as 1 or 0. The second field is mixed before the first,
+                        // and Equals compares them in the other order; only the hash value depends
+                        // on this order.
+                        a = -1640531527 + ((setNodeIsActive.item2 ? 1 : 0) + ((a << 6) + (a >> 2)));
+                        a = -1640531527 + (setNodeIsActive.item1 + ((a << 6) + (a >> 2)));
+                        return a;
+                    }
+                    case 10:
+                    {
+                        DatasetManagement.Msg.SetSnapshotIsActive setSnapshotIsActive = (DatasetManagement.Msg.SetSnapshotIsActive) this;
+                        a = 10;
+                        // Same field order as SetNodeIsActive: the flag first, then item1.
+                        a = -1640531527 + ((setSnapshotIsActive.item2 ? 1 : 0) + ((a << 6) + (a >> 2)));
+                        a = -1640531527 + (setSnapshotIsActive.item1 + ((a << 6) + (a >> 2)));
+                        return a;
+                    }
+                    case 11:
+                    {
+                        DatasetManagement.Msg.SetAllSnapshotsAreActive allSnapshotsAreActive = (DatasetManagement.Msg.SetAllSnapshotsAreActive) this;
+                        a = 11;
+                        a = -1640531527 + ((allSnapshotsAreActive.item ? 1 : 0) + ((a << 6) + (a >> 2)));
+                        return a;
+                    }
+                    case 13:
+                    {
+                        DatasetManagement.Msg.OpenStoredDataset openStoredDataset = (DatasetManagement.Msg.OpenStoredDataset) this;
+                        a = 13;
+                        // Only _id takes part, matching the equality test for OpenStoredDataset.
+                        a = -1640531527 + (openStoredDataset._id + ((a << 6) + (a >> 2)));
+                        return a;
+                    }
+                    case 15:
+                    {
+                        DatasetManagement.Msg.RemoveStoredDataset removeStoredDataset = (DatasetManagement.Msg.RemoveStoredDataset) this;
+                        a = 15;
+                        a = -1640531527 + (removeStoredDataset.item + ((a << 6) + (a >> 2)));
+                        return a;
+                    }
+                    case 16:
+                    {
+                        DatasetManagement.Msg.RemoveStoredDatasetCompleted storedDatasetCompleted = (DatasetManagement.Msg.RemoveStoredDatasetCompleted) this;
+                        a = 16;
+                        a = -1640531527 + (storedDatasetCompleted.item + ((a << 6) + (a >> 2)));
+                        return a;
+                    }
+                    case 17:
+                    {
+                        DatasetManagement.Msg.UpdateAnalysisSetName analysisSetName = (DatasetManagement.Msg.UpdateAnalysisSetName) this;
+                        a = 17;
+                        string item = analysisSetName.item;
+                        // A null name hashes to 0, matching string.Equals, which treats two nulls
+                        // as equal. String hashes in .NET 6 differ from one process to the next,
+                        // so these values must never be stored or compared across runs.
+                        int num = -1640531527 + ((item == null ? 0 : item.GetHashCode()) + ((a << 6) + (a >> 2)));
+                        a = num;
+                        return a;
+                    }
+                    case 18:
+                    {
+                        DatasetManagement.Msg.UpdateAnalysisSetEncodingIdx setEncodingIdx = (DatasetManagement.Msg.UpdateAnalysisSetEncodingIdx) this;
+                        a = 18;
+                        a = -1640531527 + (setEncodingIdx.item + ((a << 6) + (a >> 2)));
+                        return a;
+                    }
+                    case 21:
+                    {
+                        DatasetManagement.Msg.LoadDatasetSucceeded datasetSucceeded = (DatasetManagement.Msg.LoadDatasetSucceeded) this;
+                        a = 21;
+                        // The loaded dataset is dereferenced without a null test, so this field
+                        // must never be null here.
+                        a = -1640531527 + (datasetSucceeded.item.GetHashCode(comp) + ((a << 6) + (a >> 2)));
+                        return a;
+                    }
+                    case 22:
+                    {
+                        DatasetManagement.Msg.LoadDatasetFailed datasetFailed = (DatasetManagement.Msg.LoadDatasetFailed) this;
+                        a = 22;
+                        // The failure info is dereferenced without a null test, so it must never
+                        // be null.
+                        a = -1640531527 + (datasetFailed.item.GetHashCode(comp) + ((a << 6) + (a >> 2)));
+                        return a;
+                    }
+                    case 23:
+                    {
+                        DatasetManagement.Msg.ShowUnalignedActivitiesDialog alignedActivitiesDialog = (DatasetManagement.Msg.ShowUnalignedActivitiesDialog) this;
+                        a = 23;
+                        // All four fields are mixed, in the reverse of the order Equals checks
+                        // them. _dataset and _storedDataset are dereferenced directly and must be
+                        // non-null; only the name has a null branch.
+                        a = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<Dictionary<int, int[]>>(comp, alignedActivitiesDialog._unalignedActivities) + ((a << 6) + (a >> 2)));
+                        a = -1640531527 + (alignedActivitiesDialog._dataset.GetHashCode(comp) + ((a << 6) + (a >> 2)));
+                        // The name gets the same null-to-0 rule as the other string fields.
+                        int num1 = -1640531527;
+                        string str1 = alignedActivitiesDialog._datasetName;
+                        int hashCode1;
+                        if (str1 == null)
+                        {
+                            hashCode1 = 0;
+                        }
+                        else
+                        {
+                            hashCode1 = str1.GetHashCode();
+                        }
+                        a = num1 + (hashCode1 + ((a << 6) + (a >> 2)));
+                        a = -1640531527 + (alignedActivitiesDialog._storedDataset.GetHashCode(comp) + ((a << 6) + (a >> 2)));
+                        return a;
+                    }
+                    case 24:
+                    {
+                        DatasetManagement.Msg.SetShouldAlignActivities shouldAlignActivities = (DatasetManagement.Msg.SetShouldAlignActivities) this;
+                        a = 24;
+                        a = -1640531527 + ((shouldAlignActivities._shouldAlign ? 1 : 0) + ((a << 6) + (a >> 2)));
+                        return a;
+                    }
+                    case 27:
+                    {
+                        DatasetManagement.Msg.ShowRdaConversionDialog conversionDialog = (DatasetManagement.Msg.ShowRdaConversionDialog) this;
+                        a = 27;
+                        // Mixes item3, then the name, then the stored dataset; the two datasets
+                        // must be non-null.
+                        a = -1640531527 + (conversionDialog.item3.GetHashCode(comp) + ((a << 6) + (a >> 2)));
+                        int num2 = -1640531527;
+                        string str2 = conversionDialog._datasetName;
+                        int hashCode2;
+                        if (str2 == null)
+                        {
+                            hashCode2 = 0;
+                        }
+                        else
+                        {
+                            hashCode2 = str2.GetHashCode();
+                        }
+                        a = num2 + (hashCode2 + ((a << 6) + (a >> 2)));
+                        a = -1640531527 + (conversionDialog._storedDataset.GetHashCode(comp) + ((a << 6) + (a >> 2)));
+                        return a;
+                    }
+                    case 35:
+                    {
+                        DatasetManagement.Msg.ObfuscateDatasetCompleted datasetCompleted = (DatasetManagement.Msg.ObfuscateDatasetCompleted) this;
+                        a = 35;
+                        // The error count goes in first and the output folder second. A null
+                        // folder counts as 0.
+                        a = -1640531527 + (datasetCompleted._filesWithError + ((a << 6) + (a >> 2)));
+                        int num3 = -1640531527;
+                        string str3 = datasetCompleted._outputDir;
+                        int hashCode3;
+                        if (str3 == null)
+                        {
+                            hashCode3 = 0;
+                        }
+                        else
+                        {
+                            hashCode3 = str3.GetHashCode();
+                        }
+                        a = num3 + (hashCode3 + ((a << 6) + (a >> 2)));
+                        return a;
+                    }
+                    case 36:
+                    {
+                        DatasetManagement.Msg.OperationCompleted operationCompleted = (DatasetManagement.Msg.OperationCompleted) this;
+                        a = 36;
+                        // The save flag is mixed before the project model, and the model must be
+                        // non-null.
+                        a = -1640531527 + ((operationCompleted._saveDatasetFiles ? 1 : 0) + ((a << 6) + (a >> 2)));
+                        a = -1640531527 + (operationCompleted.item1.GetHashCode(comp) + ((a << 6) + (a >> 2)));
+                        return a;
+                    }
+                    case 37:
+                    {
+                        DatasetManagement.Msg.OperationCompletedOrCanceled operationCompletedOrCanceled = (DatasetManagement.Msg.OperationCompletedOrCanceled) this;
+                        a = 37;
+                        // Same option hashing as case 1; the two kinds still hash apart because
+                        // the tags differ.
+                        a = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<FSharpOption<OpenProjectModel>>(comp, operationCompletedOrCanceled.item) + ((a << 6) + (a >> 2)));
+                        return a;
+                    }
+                    case 38:
+                    {
+                        DatasetManagement.Msg.External external = (DatasetManagement.Msg.External) this;
+                        a = 38;
+                        // The wrapped external message is hashed with the same comparer and must
+                        // be non-null.
+                        a = -1640531527 + (external.item.GetHashCode(comp) + ((a << 6) + (a >> 2)));
+                        return a;
+                    }
+                }
+                // Kinds without a case above hash to their tag alone. If one of them gains a
+                // field, it needs a case here and in Equals, or it will keep hashing and comparing
+                // by tag only.
+                return this._tag;
+            }
+            else
+                return 0;
+        }
+
+        /// <summary>
+        /// With no comparer given, F# generic equality rules apply, so options, arrays and records
+        /// are hashed by their contents.
+        /// </summary>
+        public sealed override int GetHashCode() => this.GetHashCode(LanguagePrimitives.GenericEqualityComparer);
+
+        /// <summary>
+        /// Compares kind first, then the contents of that kind. A null this is equal only to a null
+        /// obj, and a non-null this is never equal to null.
+        /// </summary>
+        public bool Equals(DatasetManagement.Msg obj, IEqualityComparer comp)
+        {
+            if (this != null)
+            {
+                if (obj != null)
+                {
+                    // Different kinds are never equal, whatever their fields hold, so fields are
+                    // only read after the tags match.
+                    int tag1 = this._tag;
+                    int tag2 = obj._tag;
+                    if (tag1 == tag2)
+                    {
+                        switch (this.Tag)
+                        {
+                            case 1:
+                                DatasetManagement.Msg.LoadDialogCompletedOrCanceled completedOrCanceled1 = (DatasetManagement.Msg.LoadDialogCompletedOrCanceled) this;
+                                DatasetManagement.Msg.LoadDialogCompletedOrCanceled completedOrCanceled2 = (DatasetManagement.Msg.LoadDialogCompletedOrCanceled) obj;
+                                // Two None values are equal. A Some is equal only to a Some whose
+                                // model is equal under comp.
+                                return LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<FSharpOption<OpenProjectModel>>(comp, completedOrCanceled1.item, completedOrCanceled2.item);
+                            case 5:
+                                DatasetManagement.Msg.BrowseForFilesCompleted filesCompleted1 = (DatasetManagement.Msg.BrowseForFilesCompleted) this;
+                                DatasetManagement.Msg.BrowseForFilesCompleted filesCompleted2 = (DatasetManagement.Msg.BrowseForFilesCompleted) obj;
+                                return LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<FSharpOption<string[]>>(comp, filesCompleted1.item, filesCompleted2.item);
+                            case 6:
+                                DatasetManagement.Msg.BrowseForFolderCompleted folderCompleted1 = (DatasetManagement.Msg.BrowseForFolderCompleted) this;
+                                DatasetManagement.Msg.BrowseForFolderCompleted folderCompleted2 = (DatasetManagement.Msg.BrowseForFolderCompleted) obj;
+                                return LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<FSharpOption<string>>(comp, folderCompleted1.item, folderCompleted2.item);
+                            case 7:
+                                DatasetManagement.Msg.DropFiles dropFiles1 = (DatasetManagement.Msg.DropFiles) this;
+                                DatasetManagement.Msg.DropFiles dropFiles2 = (DatasetManagement.Msg.DropFiles) obj;
+                                // Arrays are equal when they have the same length and equal
+                                // elements in the same order.
+                                return LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<string[]>(comp, dropFiles1.item, dropFiles2.item);
+                            case 8:
+                                DatasetManagement.Msg.RemoveNode removeNode1 = (DatasetManagement.Msg.RemoveNode) this;
+                                DatasetManagement.Msg.RemoveNode removeNode2 = (DatasetManagement.Msg.RemoveNode) obj;
+                                return removeNode1.item == removeNode2.item;
+                            case 9:
+                                DatasetManagement.Msg.SetNodeIsActive setNodeIsActive1 = (DatasetManagement.Msg.SetNodeIsActive) this;
+                                DatasetManagement.Msg.SetNodeIsActive setNodeIsActive2 = (DatasetManagement.Msg.SetNodeIsActive) obj;
+                                // Both the id and the flag must match; a different flag alone
+                                // makes two messages differ.
+                                return setNodeIsActive1.item1 == setNodeIsActive2.item1 && setNodeIsActive1.item2 == setNodeIsActive2.item2;
+                            case 10:
+                                DatasetManagement.Msg.SetSnapshotIsActive snapshotIsActive1 = (DatasetManagement.Msg.SetSnapshotIsActive) this;
+                                DatasetManagement.Msg.SetSnapshotIsActive snapshotIsActive2 = (DatasetManagement.Msg.SetSnapshotIsActive) obj;
+                                return snapshotIsActive1.item1 == snapshotIsActive2.item1 && snapshotIsActive1.item2 == snapshotIsActive2.item2;
+                            case 11:
+                                DatasetManagement.Msg.SetAllSnapshotsAreActive snapshotsAreActive1 = (DatasetManagement.Msg.SetAllSnapshotsAreActive) this;
+                                DatasetManagement.Msg.SetAllSnapshotsAreActive snapshotsAreActive2 = (DatasetManagement.Msg.SetAllSnapshotsAreActive) obj;
+                                return snapshotsAreActive1.item == snapshotsAreActive2.item;
+                            case 13:
+                                DatasetManagement.Msg.OpenStoredDataset storedDataset1 = (DatasetManagement.Msg.OpenStoredDataset) this;
+                                DatasetManagement.Msg.OpenStoredDataset openStoredDataset = (DatasetManagement.Msg.OpenStoredDataset) obj;
+                                return storedDataset1._id == openStoredDataset._id;
+                            case 15:
+                                DatasetManagement.Msg.RemoveStoredDataset removeStoredDataset1 = (DatasetManagement.Msg.RemoveStoredDataset) this;
+                                DatasetManagement.Msg.RemoveStoredDataset removeStoredDataset2 = (DatasetManagement.Msg.RemoveStoredDataset) obj;
+                                return removeStoredDataset1.item == removeStoredDataset2.item;
+                            case 16:
+                                DatasetManagement.Msg.RemoveStoredDatasetCompleted completed1 = (DatasetManagement.Msg.RemoveStoredDatasetCompleted) this;
+                                DatasetManagement.Msg.RemoveStoredDatasetCompleted completed2 = (DatasetManagement.Msg.RemoveStoredDatasetCompleted) obj;
+                                return completed1.item == completed2.item;
+                            case 17:
+                                DatasetManagement.Msg.UpdateAnalysisSetName analysisSetName1 = (DatasetManagement.Msg.UpdateAnalysisSetName) this;
+                                DatasetManagement.Msg.UpdateAnalysisSetName analysisSetName2 = (DatasetManagement.Msg.UpdateAnalysisSetName) obj;
+                                // This is the static string.Equals. It is ordinal and
+                                // case-sensitive, and it accepts nulls on either side.
+                                return string.Equals(analysisSetName1.item, analysisSetName2.item);
+                            case 18:
+                                DatasetManagement.Msg.UpdateAnalysisSetEncodingIdx encodingIdx1 = (DatasetManagement.Msg.UpdateAnalysisSetEncodingIdx) this;
+                                DatasetManagement.Msg.UpdateAnalysisSetEncodingIdx encodingIdx2 = (DatasetManagement.Msg.UpdateAnalysisSetEncodingIdx) obj;
+                                return encodingIdx1.item == encodingIdx2.item;
+                            case 21:
+                                DatasetManagement.Msg.LoadDatasetSucceeded datasetSucceeded1 = (DatasetManagement.Msg.LoadDatasetSucceeded) this;
+                                DatasetManagement.Msg.LoadDatasetSucceeded datasetSucceeded2 = (DatasetManagement.Msg.LoadDatasetSucceeded) obj;
+                                ScheduleCaching.LoadedDataset loadedDataset1 = datasetSucceeded1.item;
+                                ScheduleCaching.LoadedDataset loadedDataset2 = datasetSucceeded2.item;
+                                // The record's own Equals(other, comp) is called on the left
+                                // value, so it must be non-null.
+                                return loadedDataset1.Equals(loadedDataset2, comp);
+                            case 22:
+                                DatasetManagement.Msg.LoadDatasetFailed datasetFailed1 = (DatasetManagement.Msg.LoadDatasetFailed) this;
+                                DatasetManagement.Msg.LoadDatasetFailed datasetFailed2 = (DatasetManagement.Msg.LoadDatasetFailed) obj;
+                                ScheduleCaching.LoadFailureInfo loadFailureInfo1 = datasetFailed1.item;
+                                ScheduleCaching.LoadFailureInfo loadFailureInfo2 = datasetFailed2.item;
+                                return loadFailureInfo1.Equals(loadFailureInfo2, comp);
+                            case 23:
+                                DatasetManagement.Msg.ShowUnalignedActivitiesDialog alignedActivitiesDialog1 = (DatasetManagement.Msg.ShowUnalignedActivitiesDialog) this;
+                                DatasetManagement.Msg.ShowUnalignedActivitiesDialog alignedActivitiesDialog2 = (DatasetManagement.Msg.ShowUnalignedActivitiesDialog) obj;
+                                DatasetManagement.StoredDataset storedDataset2 = alignedActivitiesDialog1._storedDataset;
+                                DatasetManagement.StoredDataset storedDataset3 = alignedActivitiesDialog2._storedDataset;
+                                // The stored dataset, name, loaded dataset and
+                                // unaligned-activities map must all match. The test stops at the
+                                // first field that differs.
+                                if (storedDataset2.Equals(storedDataset3, comp))
+                                {
+                                    if (string.Equals(alignedActivitiesDialog1._datasetName, alignedActivitiesDialog2._datasetName))
+                                    {
+                                        ScheduleCaching.LoadedDataset loadedDataset3 = alignedActivitiesDialog1._dataset;
+                                        ScheduleCaching.LoadedDataset loadedDataset4 = alignedActivitiesDialog2._dataset;
+                                        if (loadedDataset3.Equals(loadedDataset4, comp))
+                                            return LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<Dictionary<int, int[]>>(comp, alignedActivitiesDialog1._unalignedActivities, alignedActivitiesDialog2._unalignedActivities);
+                                        else
+                                            return false;
+                                    }
+                                    else
+                                    {
+                                        return false;
+                                    }
+                                }
+                                else
+                                {
+                                    return false;
+                                }
+                            case 24:
+                                DatasetManagement.Msg.SetShouldAlignActivities alignActivities1 = (DatasetManagement.Msg.SetShouldAlignActivities) this;
+                                DatasetManagement.Msg.SetShouldAlignActivities alignActivities2 = (DatasetManagement.Msg.SetShouldAlignActivities) obj;
+                                return alignActivities1._shouldAlign == alignActivities2._shouldAlign;
+                            case 27:
+                                DatasetManagement.Msg.ShowRdaConversionDialog conversionDialog1 = (DatasetManagement.Msg.ShowRdaConversionDialog) this;
+                                DatasetManagement.Msg.ShowRdaConversionDialog conversionDialog2 = (DatasetManagement.Msg.ShowRdaConversionDialog) obj;
+                                DatasetManagement.StoredDataset storedDataset4 = conversionDialog1._storedDataset;
+                                DatasetManagement.StoredDataset storedDataset5 = conversionDialog2._storedDataset;
+                                // The stored dataset, name and item3 must all match, checked in
+                                // that order.
+                                if (storedDataset4.Equals(storedDataset5, comp))
+                                {
+                                    if (string.Equals(conversionDialog1._datasetName, conversionDialog2._datasetName))
+                                    {
+                                        ScheduleCaching.LoadedDataset loadedDataset5 = conversionDialog1.item3;
+                                        ScheduleCaching.LoadedDataset loadedDataset6 = conversionDialog2.item3;
+                                        return loadedDataset5.Equals(loadedDataset6, comp);
+                                    }
+                                    else
+                                        return false;
+                                }
+                                else
+                                {
+                                    return false;
+                                }
+                            case 35:
+                                DatasetManagement.Msg.ObfuscateDatasetCompleted datasetCompleted1 = (DatasetManagement.Msg.ObfuscateDatasetCompleted) this;
+                                DatasetManagement.Msg.ObfuscateDatasetCompleted datasetCompleted2 = (DatasetManagement.Msg.ObfuscateDatasetCompleted) obj;
+                                // The folder is tested before the error count; both must match.
+                                if (string.Equals(datasetCompleted1._outputDir, datasetCompleted2._outputDir))
+                                    return datasetCompleted1._filesWithError == datasetCompleted2._filesWithError;
+                                else
+                                    return false;
+                            case 36:
+                                DatasetManagement.Msg.OperationCompleted operationCompleted1 = (DatasetManagement.Msg.OperationCompleted) this;
+                                DatasetManagement.Msg.OperationCompleted operationCompleted2 = (DatasetManagement.Msg.OperationCompleted) obj;
+                                DatasetManagement.OpenProjectModel item1_1 = operationCompleted1.item1;
+                                DatasetManagement.OpenProjectModel item1_2 = operationCompleted2.item1;
+                                // The project model must be equal under comp and the save flag
+                                // must match.
+                                if (item1_1.Equals(item1_2, comp))
+                                    return operationCompleted1._saveDatasetFiles == operationCompleted2._saveDatasetFiles;
+                                else
+                                    return false;
+                            case 37:
+                                DatasetManagement.Msg.OperationCompletedOrCanceled canceled1 = (DatasetManagement.Msg.OperationCompletedOrCanceled) this;
+                                DatasetManagement.Msg.OperationCompletedOrCanceled canceled2 = (DatasetManagement.Msg.OperationCompletedOrCanceled) obj;
+                                return LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<FSharpOption<OpenProjectModel>>(comp, canceled1.item, canceled2.item);
+                            case 38:
+                                DatasetManagement.Msg.External external1 = (DatasetManagement.Msg.External) this;
+                                DatasetManagement.Msg.External external2 = (DatasetManagement.Msg.External) obj;
+                                DatasetManagement.ExternalMsg externalMsg1 = external1.item;
+                                DatasetManagement.ExternalMsg externalMsg2 = external2.item;
+                                return externalMsg1.Equals(externalMsg2, comp);
+                            // Kinds not listed are equal as soon as their tags match.
+                            default:
+                                return true;
+                        }
+                    }
+                    else
+                        return false;
+                }
+                else
+                    return false;
+            }
+            else
+                return obj is null;
+        }
+
+        public bool Equals(object obj, IEqualityComparer comp)
+        {
+            // Anything that is not a Msg, including null, is unequal. Otherwise this defers to the
+            // typed overload with the same comparer.
+            return obj is DatasetManagement.Msg msg && this.Equals(msg, comp);
+        }
+    }
+}

@@ -1,0 +1,523 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Threading;
+using System.Threading.Tasks;
+using Da.Shared;
+using Microsoft.FSharp.Collections;
+using Microsoft.FSharp.Control;
+using Microsoft.FSharp.Core;
+using UtilFs.Collections;
+
+namespace Da
+{
+    public static partial class DatasetManagement
+    {
+        internal sealed partial class LoadDatasetClosure
+        {
+            internal FSharpResult<ScheduleCaching.LoadedDataset, ScheduleCaching.LoadFailureInfo> Invoke()
+            {
+                // CancellationToken.None means a load, once started, runs to completion; nothing
+                // passed in here can stop it.
+                return DelayCalculation.loadDataset(appCtx, CancellationToken.None, snapshotsToLoad);
+            }
+        }
+
+        /// <summary>
+        /// The closure types below are stateless singletons or carry only their captured fields, so
+        /// one instance can be shared across every dispatch.
+        /// </summary>
+        [Serializable]
+        internal sealed class LoadDatasetTask : FSharpFunc<Unit, Task<FSharpResult<ScheduleCaching.LoadedDataset, ScheduleCaching.LoadFailureInfo>>>
+        {
+            [DebuggerNonUserCode]
+            internal LoadDatasetTask(Types.ApplicationContext appCtx, ScheduleCaching.SnapshotToLoad[] snapshotsToLoad)
+            {
+                this.appCtx = appCtx;
+                this.snapshotsToLoad = snapshotsToLoad;
+            }
+
+            public override Task<FSharpResult<ScheduleCaching.LoadedDataset, ScheduleCaching.LoadFailureInfo>> Invoke(Unit x)
+            {
+                // Task.Run moves the whole load onto a thread-pool thread so the caller returns at
+                // once. Each invocation builds a fresh closure, so running this function twice
+                // starts two independent loads over the same snapshot array.
+                return Task.Run(
+                    new Func<FSharpResult<ScheduleCaching.LoadedDataset, ScheduleCaching.LoadFailureInfo>>(
+                        new LoadDatasetClosure(appCtx, snapshotsToLoad).Invoke));
+            }
+
+            public Types.ApplicationContext appCtx;
+
+            public ScheduleCaching.SnapshotToLoad[] snapshotsToLoad;
+        }
+
+        [Serializable]
+        internal sealed class SnapshotIdOf : FSharpFunc<OpenedSnapshot, int>
+        {
+            public override int Invoke(OpenedSnapshot snapshot)
+            {
+                return snapshot.dsa;
+            }
+
+            internal static readonly SnapshotIdOf Instance = new SnapshotIdOf();
+        }
+
+        [Serializable]
+        internal sealed class HasParents : FSharpFunc<KeyValuePair<int, int[]>, bool>
+        {
+            public override bool Invoke(KeyValuePair<int, int[]> kvp)
+            {
+                // A snapshot whose parent array is empty does not count; only a non-empty array
+                // sends the load to the unaligned activities dialog.
+                return kvp.Value.Length > 0;
+            }
+
+            internal static readonly HasParents Instance = new HasParents();
+        }
+
+        [Serializable]
+        internal sealed class LoadSucceededToMsg : FSharpFunc<ScheduleCaching.LoadedDataset, Msg>
+        {
+            public override Msg Invoke(ScheduleCaching.LoadedDataset Item)
+            {
+                return Msg.NewLoadDatasetSucceeded(Item);
+            }
+
+            internal static readonly LoadSucceededToMsg Instance = new LoadSucceededToMsg();
+        }
+
+        [Serializable]
+        internal sealed class LoadFailedToMsg : FSharpFunc<ScheduleCaching.LoadFailureInfo, Msg>
+        {
+            public override Msg Invoke(ScheduleCaching.LoadFailureInfo Item)
+            {
+                return Msg.NewLoadDatasetFailed(Item);
+            }
+
+            internal static readonly LoadFailedToMsg Instance = new LoadFailedToMsg();
+        }
+
+        [Serializable]
+        internal sealed class LoadErrorToMsg : FSharpFunc<Exception, Msg>
+        {
+            public override Msg Invoke(Exception exn)
+            {
+                // A load that throws, rather than returning a failure result, is reported as a
+                // general error instead of LoadDatasetFailed.
+                return Msg.NewExternal(ExternalMsg.NewErrorOccurred(exn));
+            }
+
+            internal static readonly LoadErrorToMsg Instance = new LoadErrorToMsg();
+        }
+
+        [Serializable]
+        internal sealed class StoreResultToMsg : FSharpFunc<Tuple<StoredDataset, string, ScheduleCaching.LoadedDataset, Dictionary<int, int[]>>, Msg>
+        {
+            public override Msg Invoke(Tuple<StoredDataset, string, ScheduleCaching.LoadedDataset, Dictionary<int, int[]>> tupledArg)
+            {
+                StoredDataset storedDataset = tupledArg.Item1;
+                string item = tupledArg.Item2;
+                ScheduleCaching.LoadedDataset loadedDataset = tupledArg.Item3;
+                Dictionary<int, int[]> alignedSnapshotToParents = tupledArg.Item4;
+
+                // Unaligned activities are checked first: if any aligned snapshot has parents,
+                // that dialog wins even when the dataset also has entries in ftr. The conversion
+                // dialog is offered only when nothing needs aligning, and the dataset is reported
+                // as loaded only when both checks come back empty.
+                return SeqModule.Exists(HasParents.Instance, alignedSnapshotToParents)
+                    ? Msg.NewShowUnalignedActivitiesDialog(storedDataset, item, loadedDataset, alignedSnapshotToParents)
+                    : loadedDataset.ftr.Length > 0
+                        ? Msg.NewShowRdaConversionDialog(storedDataset, item, loadedDataset)
+                        : Msg.NewExternal(ExternalMsg.NewDatasetLoaded(storedDataset, item, loadedDataset));
+            }
+
+            internal static readonly StoreResultToMsg Instance = new StoreResultToMsg();
+        }
+
+        [Serializable]
+        internal sealed class StoreDatasetAsync : FSharpFunc<Unit, FSharpAsync<Tuple<StoredDataset, string, ScheduleCaching.LoadedDataset, Dictionary<int, int[]>>>>
+        {
+            [DebuggerNonUserCode]
+            internal StoreDatasetAsync(Types.ApplicationContext appCtx, OpenProjectModel model, ScheduleCaching.LoadedDataset loadedDataset)
+            {
+                this.appCtx = appCtx;
+                this.model = model;
+                this.loadedDataset = loadedDataset;
+            }
+
+            public override FSharpAsync<Tuple<StoredDataset, string, ScheduleCaching.LoadedDataset, Dictionary<int, int[]>>> Invoke(Unit x)
+            {
+                // drn builds the async work from the context, model and loaded dataset, and dro
+                // wraps it; the unit argument is passed through unchanged.
+                return DatasetManagement.dro(
+                    DatasetManagement.drn(appCtx, model, loadedDataset, x));
+            }
+
+            public Types.ApplicationContext appCtx;
+
+            public OpenProjectModel model;
+
+            public ScheduleCaching.LoadedDataset loadedDataset;
+        }
+
+        [Serializable]
+        internal sealed class StoreErrorToMsg : FSharpFunc<Exception, Msg>
+        {
+            public override Msg Invoke(Exception exn)
+            {
+                return Msg.NewExternal(ExternalMsg.NewErrorOccurred(exn));
+            }
+
+            internal static readonly StoreErrorToMsg Instance = new StoreErrorToMsg();
+        }
+
+        [Serializable]
+        internal sealed class MergeErrorsAsync : FSharpFunc<Unit, FSharpAsync<OpenProjectModel>>
+        {
+            [DebuggerNonUserCode]
+            internal MergeErrorsAsync(OpenProjectModel model, ScheduleCaching.LoadFailureInfo loadFailureInfo)
+            {
+                this.model = model;
+                this.loadFailureInfo = loadFailureInfo;
+            }
+
+            public override FSharpAsync<OpenProjectModel> Invoke(Unit x)
+            {
+                // Only ftl from the failure info is merged into the model; the merged model is
+                // then completed through OperationCompletedToMsg.
+                return DatasetManagement.drp(
+                    DatasetManagement.mergeDataErrors(loadFailureInfo.ftl, model));
+            }
+
+            public OpenProjectModel model;
+
+            public ScheduleCaching.LoadFailureInfo loadFailureInfo;
+        }
+
+        [Serializable]
+        internal sealed class OperationCompletedToMsg : FSharpFunc<OpenProjectModel, Msg>
+        {
+            public override Msg Invoke(OpenProjectModel m)
+            {
+                // True is passed with every completed merge.
+                return Msg.NewOperationCompleted(m, true);
+            }
+
+            internal static readonly OperationCompletedToMsg Instance = new OperationCompletedToMsg();
+        }
+
+        [Serializable]
+        internal sealed class MergeErrorToMsg : FSharpFunc<Exception, Msg>
+        {
+            public override Msg Invoke(Exception exn)
+            {
+                return Msg.NewExternal(ExternalMsg.NewErrorOccurred(exn));
+            }
+
+            internal static readonly MergeErrorToMsg Instance = new MergeErrorToMsg();
+        }
+
+        [Serializable]
+        internal sealed class SnapshotSourceIndexOf : FSharpFunc<ValueTuple<int, int>, int>
+        {
+            [DebuggerNonUserCode]
+            internal SnapshotSourceIndexOf(ScheduleCaching.LoadedDataset loadedDataset)
+            {
+                this.loadedDataset = loadedDataset;
+            }
+
+            public override int Invoke(ValueTuple<int, int> indexPair)
+            {
+                int item = indexPair.Item1;
+                TypedIndexArray<ScheduleCaching.SnapshotToLoad> ftm = loadedDataset.ftm;
+                // Only the first index of the pair is used. It indexes the raw array of snapshots
+                // that were asked to load, so it must lie inside ftm or this throws; the second
+                // index has no effect on the result.
+                return ftm.rawArrayUnsafe[item].fti;
+            }
+
+            public ScheduleCaching.LoadedDataset loadedDataset;
+        }
+
+        [Serializable]
+        internal sealed class ExportXerCatalogDialogCloser
+        {
+            public ExportXerCatalogDialogCloser(FSharpFunc<Msg, Unit> dispatch)
+            {
+                this.dispatch = dispatch;
+            }
+
+            internal void Invoke(bool closeEntireDialog)
+            {
+                FSharpFunc<Msg, Unit> dispatch = this.dispatch;
+                // False closes only the export catalog dialog; true cancels the whole dialog
+                // stack.
+                Msg tag = !closeEntireDialog ? Msg.CloseExportXerCatalogDialog : Msg.CancelDialog;
+                dispatch.Invoke(tag);
+            }
+
+            public FSharpFunc<Msg, Unit> dispatch;
+        }
+
+        [Serializable]
+        internal sealed class ScheduleMergeDialogCloser
+        {
+            public ScheduleMergeDialogCloser(FSharpFunc<Msg, Unit> dispatch)
+            {
+                this.dispatch = dispatch;
+            }
+
+            internal void Invoke(bool closeEntireDialog)
+            {
+                FSharpFunc<Msg, Unit> dispatch = this.dispatch;
+                // False closes only the schedule merge dialog; true cancels the whole dialog
+                // stack.
+                Msg tag = !closeEntireDialog ? Msg.CloseScheduleMergeDialog : Msg.CancelDialog;
+                dispatch.Invoke(tag);
+            }
+
+            public FSharpFunc<Msg, Unit> dispatch;
+        }
+
+        [Serializable]
+        internal sealed class ObfuscateFilesWork
+        {
+            public ObfuscateFilesWork(string[] files, string outputDir)
+            {
+                this.files = files;
+                this.outputDir = outputDir;
+            }
+
+            internal Tuple<string, int> Invoke()
+            {
+                // The output directory is returned with the count so the completion message can
+                // show both without keeping any other state.
+                return new Tuple<string, int>(outputDir, obfuscateFiles(outputDir, files));
+            }
+
+            public string[] files;
+
+            public string outputDir;
+        }
+
+        [Serializable]
+        internal sealed class ObfuscateFilesAsync : FSharpFunc<Unit, FSharpAsync<Tuple<string, int>>>
+        {
+            [DebuggerNonUserCode]
+            internal ObfuscateFilesAsync(string[] files, string outputDir)
+            {
+                this.files = files;
+                this.outputDir = outputDir;
+            }
+
+            public override FSharpAsync<Tuple<string, int>> Invoke(Unit x)
+            {
+                // drt builds the work for these files and this output directory, and dru wraps it,
+                // in that order.
+                return DatasetManagement.dru(
+                    DatasetManagement.drt(files, outputDir, x));
+            }
+
+            public string[] files;
+
+            public string outputDir;
+        }
+
+        [Serializable]
+        internal sealed class ObfuscateCompletedToMsg : FSharpFunc<Tuple<string, int>, Msg>
+        {
+            public override Msg Invoke(Tuple<string, int> tupledArg)
+            {
+                return Msg.NewObfuscateDatasetCompleted(tupledArg.Item1, tupledArg.Item2);
+            }
+
+            internal static readonly ObfuscateCompletedToMsg Instance = new ObfuscateCompletedToMsg();
+        }
+
+        [Serializable]
+        internal sealed class ObfuscateErrorToMsg : FSharpFunc<Exception, Msg>
+        {
+            public override Msg Invoke(Exception exn)
+            {
+                return Msg.NewExternal(ExternalMsg.NewErrorOccurred(exn));
+            }
+
+            internal static readonly ObfuscateErrorToMsg Instance = new ObfuscateErrorToMsg();
+        }
+
+        [Serializable]
+        internal sealed class SnapshotRowId<T> : FSharpFunc<Tuple<Tuple<T, OpenProjectModel>, OpenedSnapshot>, int>
+        {
+            public override int Invoke(Tuple<Tuple<T, OpenProjectModel>, OpenedSnapshot> tupledArg)
+            {
+                return tupledArg.Item2.dsa;
+            }
+
+            internal static readonly SnapshotRowId<T> Instance = new SnapshotRowId<T>();
+        }
+
+        [Serializable]
+        internal sealed class SnapshotRowIsListed<T> : FSharpFunc<Tuple<Tuple<T, OpenProjectModel>, OpenedSnapshot>, bool>
+        {
+            public override bool Invoke(Tuple<Tuple<T, OpenProjectModel>, OpenedSnapshot> tupledArg)
+            {
+                // A row counts as listed when its snapshot id appears in dsq of the model's dtp.
+                return tupledArg.Item1.Item2.dtp.dsq.Contains(tupledArg.Item2.dsa);
+            }
+
+            internal static readonly SnapshotRowIsListed<T> Instance = new SnapshotRowIsListed<T>();
+        }
+
+        [Serializable]
+        internal sealed class SnapshotRowIsNotSelected<T> : FSharpFunc<Tuple<Tuple<T, OpenProjectModel>, OpenedSnapshot>, bool>
+        {
+            public override bool Invoke(Tuple<Tuple<T, OpenProjectModel>, OpenedSnapshot> tupledArg)
+            {
+                // A row is not selected when its id is absent from dtf. An empty dtf therefore
+                // makes every row count as not selected.
+                return !tupledArg.Item1.Item2.dtf.Contains(tupledArg.Item2.dsa);
+            }
+
+            internal static readonly SnapshotRowIsNotSelected<T> Instance = new SnapshotRowIsNotSelected<T>();
+        }
+
+        [Serializable]
+        internal sealed class SnapshotRowToActiveMsg<T> :
+            OptimizedClosures.FSharpFunc<bool, Tuple<Tuple<T, OpenProjectModel>, OpenedSnapshot>, Msg>
+        {
+            public override Msg Invoke(bool isIncluded, Tuple<Tuple<T, OpenProjectModel>, OpenedSnapshot> tupledArg)
+            {
+                // The bool is the included state sent for this snapshot id; the row model itself
+                // is left unchanged here.
+                return Msg.NewSetSnapshotIsActive(tupledArg.Item2.dsa, isIncluded);
+            }
+
+            internal static readonly SnapshotRowToActiveMsg<T> Instance = new SnapshotRowToActiveMsg<T>();
+        }
+
+        [Serializable]
+        internal sealed class SnapshotRowIsMarked<T> : FSharpFunc<Tuple<Tuple<T, OpenProjectModel>, OpenedSnapshot>, bool>
+        {
+            public override bool Invoke(Tuple<Tuple<T, OpenProjectModel>, OpenedSnapshot> tupledArg)
+            {
+                var tuple = tupledArg.Item1;
+                var openedSnapshot = tupledArg.Item2;
+
+                // A row counts as marked when its snapshot id appears in dsp of the model's dtp.
+                return tuple.Item2.dtp.dsp.Contains(openedSnapshot.dsa);
+            }
+
+            internal static readonly SnapshotRowIsMarked<T> Instance = new SnapshotRowIsMarked<T>();
+        }
+
+        [Serializable]
+        internal sealed class SnapshotRowProjectInfo<T> : FSharpFunc<Tuple<Tuple<T, OpenProjectModel>, OpenedSnapshot>, Types.ProjectInfoSDA>
+        {
+            public override Types.ProjectInfoSDA Invoke(Tuple<Tuple<T, OpenProjectModel>, OpenedSnapshot> tupledArg)
+            {
+                return tupledArg.Item2.dsb;
+            }
+
+            internal static readonly SnapshotRowProjectInfo<T> Instance = new SnapshotRowProjectInfo<T>();
+        }
+
+        [Serializable]
+        internal sealed class SnapshotRowFirstLabel<T> :
+            FSharpFunc<Tuple<Tuple<T, OpenProjectModel>, OpenedSnapshot>, FSharpOption<string>>
+        {
+            public override FSharpOption<string> Invoke(Tuple<Tuple<T, OpenProjectModel>, OpenedSnapshot> tupledArg)
+            {
+                Tuple<T, OpenProjectModel> tuple = tupledArg.Item1;
+                OpenedSnapshot openedSnapshot = tupledArg.Item2;
+                OpenProjectModel item = tuple.Item2;
+                FSharpOption<Tuple<string, string>> fsharpOption;
+                // The entry from dtj is preferred and the one from dti is the fallback; with
+                // neither present the row has no label and None (null) is returned.
+                FSharpOption<Tuple<string, string>> option = item.dti.TryFind(openedSnapshot.dsa);
+                fsharpOption = UtilFs.Option.orElse(item.dtj.TryFind(openedSnapshot.dsa), option);
+                if (fsharpOption != null)
+                {
+                    option = fsharpOption;
+                    Tuple<string, string> value = option.Value;
+                    return FSharpOption<string>.Some(value.Item1);
+                }
+                return null;
+            }
+
+            internal static readonly SnapshotRowFirstLabel<T> Instance = new SnapshotRowFirstLabel<T>();
+        }
+
+        [Serializable]
+        internal sealed class SnapshotRowSecondLabel<T> :
+            FSharpFunc<Tuple<Tuple<T, OpenProjectModel>, OpenedSnapshot>, FSharpOption<string>>
+        {
+            public override FSharpOption<string> Invoke(Tuple<Tuple<T, OpenProjectModel>, OpenedSnapshot> tupledArg)
+            {
+                Tuple<T, OpenProjectModel> tuple = tupledArg.Item1;
+                OpenedSnapshot openedSnapshot = tupledArg.Item2;
+                OpenProjectModel item = tuple.Item2;
+                FSharpOption<Tuple<string, string>> fsharpOption;
+                // Same lookup order as the first label: dtj first, then dti. Only the second
+                // string of the pair is returned, so the two label columns always come from the
+                // same entry.
+                FSharpOption<Tuple<string, string>> option = item.dti.TryFind(openedSnapshot.dsa);
+                fsharpOption = UtilFs.Option.orElse(item.dtj.TryFind(openedSnapshot.dsa), option);
+                if (fsharpOption != null)
+                {
+                    option = fsharpOption;
+                    var value = option.Value;
+                    return FSharpOption<string>.Some(value.Item2);
+                }
+                return null;
+            }
+
+            internal static readonly SnapshotRowSecondLabel<T> Instance = new SnapshotRowSecondLabel<T>();
+        }
+
+        [Serializable]
+        internal sealed class NodeRowId<T> : FSharpFunc<Tuple<Tuple<T, OpenProjectModel>, IOpenedDatasetNode>, int>
+        {
+            public override int Invoke(Tuple<Tuple<T, OpenProjectModel>, IOpenedDatasetNode> tupledArg)
+            {
+                return tupledArg.Item2.Id;
+            }
+
+            internal static readonly NodeRowId<T> Instance = new NodeRowId<T>();
+        }
+
+        [Serializable]
+        internal sealed class NodeRowIsFolder<T> : FSharpFunc<Tuple<Tuple<T, OpenProjectModel>, IOpenedDatasetNode>, bool>
+        {
+            public override bool Invoke(Tuple<Tuple<T, OpenProjectModel>, IOpenedDatasetNode> tupledArg)
+            {
+                // Any node that is not an OpenedFolder, snapshots included, yields false.
+                return tupledArg.Item2 is OpenedFolder;
+            }
+
+            internal static readonly NodeRowIsFolder<T> Instance = new NodeRowIsFolder<T>();
+        }
+
+        [Serializable]
+        internal sealed class NodeRowIsListed<T> : FSharpFunc<Tuple<Tuple<T, OpenProjectModel>, IOpenedDatasetNode>, bool>
+        {
+            public override bool Invoke(Tuple<Tuple<T, OpenProjectModel>, IOpenedDatasetNode> tupledArg)
+            {
+                // Folders and snapshots are checked against the same dsq set by Id, so their ids
+                // must not collide for this test to mean one node.
+                return tupledArg.Item1.Item2.dtp.dsq.Contains(tupledArg.Item2.Id);
+            }
+
+            internal static readonly NodeRowIsListed<T> Instance = new NodeRowIsListed<T>();
+        }
+
+        [Serializable]
+        internal sealed partial class NodeRowIsNotSelected<T> : FSharpFunc<Tuple<Tuple<T, OpenProjectModel>, IOpenedDatasetNode>, bool>
+        {
+            [DebuggerNonUserCode]
+            internal NodeRowIsNotSelected()
+            {
+            }
+        }
+    }
+}

@@ -1,0 +1,630 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using Microsoft.FSharp.Core;
+using Microsoft.FSharp.Collections;
+using Microsoft.Collections.Extensions;
+using Controls;
+using Da.Shared;
+
+namespace Da
+{
+    public static partial class DatasetManagement
+    {
+        /// <summary>
+        /// Comparison function over NodeStats type
+        /// </summary>
+        internal static int dpj(DatasetManagement.NodeStats @this, DatasetManagement.NodeStats obj, Unit unitVar)
+        {
+            int left = @this.dsn;
+            int right = obj.dsn;
+            int order = (left > right) ? 1 : ((left < right) ? (-1) : 0);
+            if (order < 0) return order;
+            if (order > 0) return order;
+            left = @this.dso;
+            right = obj.dso;
+            order = (left > right) ? 1 : ((left < right) ? (-1) : 0);
+            if (order < 0) return order;
+            if (order > 0) return order;
+            // The sets are compared with the default generic comparer. dpk uses the comparer
+            // passed in, and otherwise the two orders match field for field.
+            order = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<FSharpSet<int>>(LanguagePrimitives.GenericComparer, @this.dsp, obj.dsp);
+            if (order < 0) return order;
+            if (order > 0) return order;
+            order = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<FSharpSet<int>>(LanguagePrimitives.GenericComparer, @this.dsq, obj.dsq);
+            if (order < 0) return order;
+            if (order > 0) return order;
+            // This comparison is ordinal, so the order ignores culture and is case-sensitive.
+            return string.CompareOrdinal(@this.dsr, obj.dsr);
+        }
+
+
+        internal static int dpk(IComparer comp, DatasetManagement.NodeStats @this, DatasetManagement.NodeStats objTemp, Unit unitVar)
+        {
+            int left = @this.dsn;
+            int right = objTemp.dsn;
+            int order = (left > right) ? 1 : ((left < right) ? (-1) : 0);
+            if (order < 0) return order;
+            if (order > 0) return order;
+            left = @this.dso;
+            right = objTemp.dso;
+            order = (left > right) ? 1 : ((left < right) ? (-1) : 0);
+            if (order < 0) return order;
+            if (order > 0) return order;
+            order = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<FSharpSet<int>>(comp, @this.dsp, objTemp.dsp);
+            if (order < 0) return order;
+            if (order > 0) return order;
+            order = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<FSharpSet<int>>(comp, @this.dsq, objTemp.dsq);
+            if (order < 0) return order;
+            if (order > 0) return order;
+            return string.CompareOrdinal(@this.dsr, objTemp.dsr);
+        }
+
+        /// <summary>
+        /// Comparison function over StoredDataset type
+        /// </summary>
+        internal static int dpm(DatasetManagement.StoredDataset @this, DatasetManagement.StoredDataset obj, Unit unitVar)
+        {
+            int left = @this.dsv;
+            int right = obj.dsv;
+            int order = (left > right) ? 1 : ((left < right) ? (-1) : 0);
+            if (order < 0) return order;
+            if (order > 0) return order;
+
+            order = string.CompareOrdinal(@this.dsw, obj.dsw);
+            if (order < 0) return order;
+            if (order > 0) return order;
+
+            order = DateTime.Compare(@this.dsx, obj.dsx);
+            if (order < 0) return order;
+            if (order > 0) return order;
+
+            order = DateTime.Compare(@this.dsy, obj.dsy);
+            if (order < 0) return order;
+            if (order > 0) return order;
+
+            // Records that tie on all four fields above are ordered by dpl.
+            return dpl(@this, obj, null);
+        }
+
+        internal static int dpo(DatasetManagement.StoredDataset @this, DatasetManagement.StoredDataset objTemp, int n, Unit unitVar)
+        {
+            // A positive n is returned as is. Zero or a negative n does not stop the
+            // field-by-field comparison below.
+            if (n > 0) return n;
+            int left = @this.dsv;
+            int right = objTemp.dsv;
+            int order = (left > right) ? 1 : ((left < right) ? (-1) : 0);
+            if (order < 0) return order;
+            if (order > 0) return order;
+
+            order = string.CompareOrdinal(@this.dsw, objTemp.dsw);
+            if (order < 0) return order;
+            if (order > 0) return order;
+
+            order = DateTime.Compare(@this.dsx, objTemp.dsx);
+            if (order < 0) return order;
+            if (order > 0) return order;
+            order = DateTime.Compare(@this.dsy, objTemp.dsy);
+            if (order < 0) return order;
+            if (order > 0) return order;
+            return dpn(@this, objTemp, null);
+        }
+
+
+        internal static int dpp(IEqualityComparer comp, DatasetManagement.StoredDataset @this, Unit unitVar)
+        {
+            // Hashes exactly the fields dpr compares, from dta back to dss, so records dpr calls
+            // equal get equal hashes. A field added to one method must be added to the other. The
+            // arithmetic must wrap on overflow, because in a checked context these lines would
+            // throw.
+            int hash = 0;
+            Tuple<int, int, int> triple = @this.dta;
+            int mixed = (triple.Item1 << 5) + triple.Item1 ^ triple.Item2;
+            hash = -1640531527 + ((((mixed << 5) + mixed) ^ triple.Item3) + ((hash << 6) + (hash >> 2)));
+            triple = @this.dsz;
+            mixed = (triple.Item1 << 5) + triple.Item1 ^ triple.Item2;
+            hash = -1640531527 + ((((mixed << 5) + mixed) ^ triple.Item3) + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<DateTime>(comp, @this.dsy) + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<DateTime>(comp, @this.dsx) + ((hash << 6) + (hash >> 2)));
+            string text = @this.dsw;
+            // string.GetHashCode is randomized per process on .NET, so this hash must not be
+            // stored or compared across runs. A null string counts as 0.
+            hash = -1640531527 + (((text == null) ? 0 : text.GetHashCode()) + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + (@this.dsv + ((hash << 6) + (hash >> 2)));
+            text = @this.dsu;
+            hash = -1640531527 + (((text == null) ? 0 : text.GetHashCode()) + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + (@this.dst + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<Guid>(comp, @this.dss) + ((hash << 6) + (hash >> 2)));
+            return hash;
+        }
+        internal static bool dpr(DatasetManagement.StoredDataset @this, DatasetManagement.StoredDataset obj, Unit unitVar)
+        {
+            // A null other record is never equal. The strings below use ordinal equality, and two
+            // null strings count as equal.
+            if (obj != null)
+            {
+                if (LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<Guid>(@this.dss, obj.dss))
+                {
+                    if (@this.dst == obj.dst)
+                    {
+                        if (string.Equals(@this.dsu, obj.dsu))
+                        {
+                            if (@this.dsv == obj.dsv)
+                            {
+                                if (string.Equals(@this.dsw, obj.dsw))
+                                {
+                                    if (DateTime.Equals(@this.dsx, obj.dsx))
+                                    {
+                                        if (DateTime.Equals(@this.dsy, obj.dsy))
+                                        {
+                                            if (LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<Tuple<int, int, int>>(@this.dsz, obj.dsz))
+                                            {
+                                                return LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<Tuple<int, int, int>>(@this.dta, obj.dta);
+                                            }
+                                            return false;
+                                        }
+                                        return false;
+                                    }
+                                    return false;
+                                }
+                                return false;
+                            }
+                            return false;
+                        }
+                        return false;
+                    }
+                    return false;
+                }
+                return false;
+            }
+            return false;
+        }
+
+        internal static bool dps(DatasetManagement.OpenProjectModel @this, DatasetManagement.OpenProjectModel obj, IEqualityComparer comp, Unit unitVar)
+        {
+            FSharpValueOption<SuperListBoxItem[]> thisItems = @this.dtv;
+            FSharpValueOption<SuperListBoxItem[]> otherItems = obj.dtv;
+            // The optional arrays and view models are compared with comp. The remaining fields are
+            // compared with ==.
+            if (thisItems.Equals(otherItems, comp))
+            {
+                thisItems = @this.dtw;
+                otherItems = obj.dtw;
+                if (thisItems.Equals(otherItems, comp))
+                {
+                    FSharpValueOption<Da.XerCatalog.ExportXerCatalogVM> thisCatalog = @this.dtx;
+                    FSharpValueOption<Da.XerCatalog.ExportXerCatalogVM> otherCatalog = obj.dtx;
+                    if (thisCatalog.Equals(otherCatalog, comp))
+                    {
+                        if (@this.dty == obj.dty)
+                        {
+                            FSharpValueOption<DatasetManagement.ScheduleMergeVM> thisMerge = @this.dtz;
+                            FSharpValueOption<DatasetManagement.ScheduleMergeVM> otherMerge = obj.dtz;
+                            if (thisMerge.Equals(otherMerge, comp))
+                            {
+                                if (@this.dua == obj.dua)
+                                {
+                                    if (@this.dub == obj.dub)
+                                    {
+                                        return @this.duc == obj.duc;
+                                    }
+                                    return false;
+                                }
+                                return false;
+                            }
+                            return false;
+                        }
+                        return false;
+                    }
+                    return false;
+                }
+                return false;
+            }
+            return false;
+        }
+        public const string UserDefaultEncodingCodePageSetting = "user default encoding code page";
+        public const string XerCatalogEncodingCodePageSetting = "xer catalog encoding code page";
+        public const string ScheduleMergeEncodingCodePageSetting = "schedule merge encoding code page";
+        public static System.Windows.Data.ListCollectionView encodingsWithGrouping
+        {
+            get
+            {
+                return h.w.DatasetManagement.ebg;
+            }
+        }
+        internal static System.Windows.Data.ListCollectionView hfb
+        {
+            get
+            {
+                return h.w.DatasetManagement.ebh;
+            }
+        }
+        public static int appDefaultEncodingIdx
+        {
+            get
+            {
+                return h.w.DatasetManagement.ebi;
+            }
+        }
+        /// <summary>
+        /// Appends a value to the end of an array and returns the result.
+        /// </summary>
+        internal static a[] appendToArray<a>(a element, a[] array)
+        {
+            // Always returns a new array one element longer, and the input array is left
+            // unchanged.
+            a[] result = ArrayModule.ZeroCreate<a>(ArrayModule.Length<a>(array) + 1);
+            Array.Copy(array, result, array.Length);
+            result[result.Length - 1] = element;
+            return result;
+        }
+        public static DatasetManagement.NodeStats emptySnapshotInfo
+        {
+            get
+            {
+                return h.w.DatasetManagement.ebj;
+            }
+        }
+        /// <summary>
+        /// Inserts a value into an array at the given index, returning the result. Elements starting at the index are pushed to the right by one slot.
+        /// </summary>
+        internal static a[] insertAt<a>(int idx, a element, a[] array)
+        {
+            // idx may range from 0 to array.Length inclusive, and idx equal to the length appends.
+            // Outside that range Array.Copy throws. Example: inserting x at 1 into [a, b] gives
+            // [a, x, b].
+            a[] result = ArrayModule.ZeroCreate<a>(ArrayModule.Length<a>(array) + 1);
+            Array.Copy(array, 0, result, 0, idx);
+            result[idx] = element;
+            Array.Copy(array, idx, result, idx + 1, array.Length - idx);
+            return result;
+        }
+        public static int nextDatasetId
+        {
+            get
+            {
+                return h.w.DatasetManagement.ebk;
+            }
+            set
+            {
+                h.w.DatasetManagement.ebk = value;
+            }
+        }
+        internal static a[] insertIntoOrderedArray<a>(FSharpFunc<a, FSharpFunc<a, int>> comparer, a element, a[] array)
+        {
+            a[] result = ArrayModule.ZeroCreate<a>(ArrayModule.Length<a>(array) + 1);
+            int position = 0;
+            // The array must already be sorted by comparer. The scan stops at the first element
+            // not less than the new one, so the new element goes before any equal elements.
+            // Inserting 3 into [1, 3, 5] puts it at index 1, giving [1, 3, 3, 5] with the new 3
+            // first.
+            while (position < array.Length && FSharpFunc<a, a>.InvokeFast<int>(comparer, array[position], element) < 0)
+            {
+                result[position] = array[position];
+                position++;
+            }
+            result[position] = element;
+            for (int i = position; i < array.Length; i++)
+            {
+                result[i + 1] = array[i];
+            }
+            return result;
+        }
+        internal static a[] replaceArrayElement<a>(int idx, a element, a[] array)
+        {
+            // The copy leaves the caller's array unchanged. An idx outside the array throws
+            // IndexOutOfRangeException.
+            a[] result = ArrayModule.Copy<a>(array);
+            result[idx] = element;
+            return result;
+        }
+        internal static FSharpOption<int> tryFindIndexOfFolderWithDisplayPath(ReadOnlySpan<char> displayPath, IOpenedDatasetNode[] nodes)
+        {
+            int i = 0;
+            int foundIndex = -1;
+            // Only the given nodes are searched, not the children of folders, and only folders can
+            // match. The first match wins, and the comparison is ordinal.
+            while (foundIndex == -1 && i < nodes.Length)
+            {
+                IOpenedDatasetNode node = nodes[i];
+                if (node is DatasetManagement.OpenedFolder)
+                {
+                    DatasetManagement.OpenedFolder openedFolder = (DatasetManagement.OpenedFolder)node;
+                    if (MemoryExtensions.Equals(MemoryExtensions.AsSpan(openedFolder.dsk), displayPath, StringComparison.Ordinal))
+                    {
+                        foundIndex = i;
+                    }
+                }
+                i++;
+            }
+            FSharpOption<int> result;
+            if (foundIndex == -1)
+            {
+                // null here is the F# None.
+                result = null;
+            }
+            else
+            {
+                result = FSharpOption<int>.Some(foundIndex);
+            }
+            return result;
+        }
+        internal static FSharpOption<DatasetManagement.OpenedFolder> tryPickFolderWithDisplayPath(ReadOnlySpan<char> displayPath, IOpenedDatasetNode[] nodes)
+        {
+            int i = 0;
+            FSharpOption<DatasetManagement.OpenedFolder> found = null;
+            // The loop stops at the first folder whose display path matches ordinally, and
+            // children are not searched.
+            while (found == null && i < nodes.Length)
+            {
+                IOpenedDatasetNode node = nodes[i];
+                if (node is DatasetManagement.OpenedFolder)
+                {
+                    DatasetManagement.OpenedFolder openedFolder = (DatasetManagement.OpenedFolder)node;
+                    if (MemoryExtensions.Equals(MemoryExtensions.AsSpan(openedFolder.dsk), displayPath, StringComparison.Ordinal))
+                    {
+                        found = FSharpOption<DatasetManagement.OpenedFolder>.Some(openedFolder);
+                    }
+                }
+                i++;
+            }
+            return found;
+        }
+        internal static FSharpOption<DatasetManagement.OpenedXerFile> tryPickXerFileWithDisplayPath(ReadOnlySpan<char> displayPath, IOpenedDatasetNode[] nodes)
+        {
+            int i = 0;
+            FSharpOption<DatasetManagement.OpenedXerFile> found = null;
+            // This is the same search as for folders, applied to schedule files and their display
+            // path.
+            while (found == null && i < nodes.Length)
+            {
+                IOpenedDatasetNode node = nodes[i];
+                if (node is DatasetManagement.OpenedXerFile)
+                {
+                    DatasetManagement.OpenedXerFile openedXerFile = (DatasetManagement.OpenedXerFile)node;
+                    if (MemoryExtensions.Equals(MemoryExtensions.AsSpan(openedXerFile.dsg), displayPath, StringComparison.Ordinal))
+                    {
+                        found = FSharpOption<DatasetManagement.OpenedXerFile>.Some(openedXerFile);
+                    }
+                }
+                i++;
+            }
+            return found;
+        }
+        /// <summary>
+        /// Schedule files sort before folders. Within one kind, names are compared with
+        /// string.CompareTo, which is culture-sensitive, unlike the ordinal matching in the
+        /// lookups. Any other pair of node types compares as equal.
+        /// </summary>
+        internal static int compareOpenedDatasetNodes(IOpenedDatasetNode node1, IOpenedDatasetNode node2)
+        {
+            if (node1 is DatasetManagement.OpenedFolder)
+            {
+                if (node2 is DatasetManagement.OpenedFolder)
+                {
+                    DatasetManagement.OpenedFolder otherFolder = (DatasetManagement.OpenedFolder)node2;
+                    DatasetManagement.OpenedFolder folder = (DatasetManagement.OpenedFolder)node1;
+                    return folder.dsk.CompareTo(otherFolder.dsk);
+                }
+                if (node2 is DatasetManagement.OpenedXerFile)
+                {
+                    return 1;
+                }
+            }
+            else if (node1 is DatasetManagement.OpenedXerFile)
+            {
+                if (node2 is DatasetManagement.OpenedXerFile)
+                {
+                    DatasetManagement.OpenedXerFile otherXerFile = (DatasetManagement.OpenedXerFile)node2;
+                    DatasetManagement.OpenedXerFile xerFile = (DatasetManagement.OpenedXerFile)node1;
+                    return xerFile.dsg.CompareTo(otherXerFile.dsg);
+                }
+                if (node2 is DatasetManagement.OpenedFolder)
+                {
+                    return -1;
+                }
+            }
+            return 0;
+        }
+        internal static FSharpValueOption<DatasetManagement.OpenedSnapshot> tryGetSnapshot(int id, IOpenedDatasetNode[] rootNodes)
+        {
+            FSharpFunc<IOpenedDatasetNode, FSharpValueOption<DatasetManagement.OpenedSnapshot>> findSnapshot = new DatasetManagement.ajn(id);
+            return UtilFs.Collections.Seq.tryPickv<FSharpValueOption<DatasetManagement.OpenedSnapshot>, DatasetManagement.OpenedSnapshot>(DatasetManagement.ajo.duh, SeqModule.Map<IOpenedDatasetNode, FSharpValueOption<DatasetManagement.OpenedSnapshot>>(findSnapshot, rootNodes));
+        }
+
+        /// <summary>
+        /// strs must hold at least one string, or strs[0] throws. The first loop finds the shortest
+        /// length, which keeps the indexing below in range.
+        /// </summary>
+        internal static string dpu(IReadOnlyList<string> strs, Unit unitVar)
+        {
+            int minLength = strs[0].Length;
+            int index = 1;
+            int lastIndex = strs.Count - 1;
+            if (lastIndex >= index)
+            {
+                do
+                {
+                    int current = minLength;
+                    int length = strs[index].Length;
+                    int shorter = (current < length) ? current : length;
+                    minLength = shorter;
+                    index++;
+                }
+                while (index != lastIndex + 1);
+            }
+
+
+            int limit = minLength;
+            string first = strs[0];
+            int position = -1;
+            bool allMatch = true;
+            // position ends at the last index checked. Example: for "abcd" and "abxe" the shortest
+            // length is 4; positions 0 and 1 match and 2 does not, so the result is "ab".
+            while (allMatch && position < limit - 1)
+            {
+                position++;
+                char c = first[position];
+                int other = 1;
+                lastIndex = strs.Count - 1;
+                if (lastIndex >= other)
+                {
+                    do
+                    {
+                        bool same;
+                        if (allMatch)
+                        {
+                            same = (strs[other][position] == c);
+                        }
+                        else
+                        {
+                            // Once a mismatch is found, the remaining strings are not indexed, but
+                            // the loop still runs to its end.
+                            same = false;
+                        }
+                        allMatch = same;
+                        other++;
+                    }
+                    while (other != lastIndex + 1);
+                }
+
+            }
+
+            // Every position up to the shortest length matched. A single string is returned whole,
+            // and if any string is empty, position stays -1 and the result is "".
+            if (allMatch)
+            {
+                return first.Substring(0, position + 1);
+            }
+            string text = first;
+            int startIndex = 0;
+
+            int mismatch = position;
+            int prefixLength;
+            if (mismatch < 0)
+            {
+                prefixLength = 0;
+            }
+            else
+            {
+                prefixLength = mismatch;
+            }
+            return text.Substring(startIndex, prefixLength);
+        }
+
+        /// <summary>
+        /// Classifies one node and fills the shared lists and counters. It returns whether the node
+        /// itself was added to removableNodes. Inactive nodes and nodes with storage errors are not
+        /// looked into, so their snapshots are never counted.
+        /// </summary>
+        internal static bool dpv<a, b>(FSharpSet<int> inactiveIds, FSharpMap<int, a> storageErrors, FSharpMap<int, b> dataErrors, MultiValueDictionary<DateTime, int> activeIdsByDataDate, List<string> snapshotNames, List<int> removableNodes, FSharpRef<int> numActiveSnapshots, FSharpRef<int> numActiveNodesWithStorageErrors, FSharpRef<int> numActiveSnapshotsWithDataErrors, bool isRoot, IOpenedDatasetNode node)
+        {
+            FSharpFunc<bool, FSharpFunc<IOpenedDatasetNode, bool>> findBrokenNodes = new DatasetManagement.ajp<a, b>(inactiveIds, storageErrors, dataErrors, activeIdsByDataDate, snapshotNames, removableNodes, numActiveSnapshots, numActiveNodesWithStorageErrors, numActiveSnapshotsWithDataErrors);
+            bool removable;
+            if (node is DatasetManagement.OpenedFolder)
+            {
+                DatasetManagement.OpenedFolder openedFolder = (DatasetManagement.OpenedFolder)node;
+                bool isInactive = SetModule.Contains<int>(openedFolder.dsi, inactiveIds);
+                if (isInactive)
+                {
+                    // An inactive node is removable only at the root level.
+                    removable = isRoot;
+                }
+                else if (storageErrors.ContainsKey(openedFolder.dsi))
+                {
+                    // A storage error makes an active node removable at any depth.
+                    numActiveNodesWithStorageErrors.contents++;
+                    removable = true;
+                }
+                else
+                {
+                    DatasetManagement.ajq onlyActiveElements = DatasetManagement.ajq.dui;
+                    IOpenedDatasetNode[] children = openedFolder.dsl;
+                    // Children are evaluated with isRoot false. SeqModule.Length enumerates the
+                    // whole lazy Map, so the closure runs for every child and updates the shared
+                    // lists and counters each time.
+                    int brokenChildren = SeqModule.Length<bool>(SeqModule.Filter<bool>(onlyActiveElements, SeqModule.Map<IOpenedDatasetNode, bool>(findBrokenNodes.Invoke(false), children)));
+                    // Root folders and empty folders are always removable. A folder with more than
+                    // one child is removable only when every child counts as broken, and a folder
+                    // with exactly one child never is.
+                    if (isRoot || openedFolder.dsl.Length == 0)
+                    {
+                        removable = true;
+                    }
+                    else if (openedFolder.dsl.Length > 1)
+                    {
+                        removable = (brokenChildren == openedFolder.dsl.Length);
+                    }
+                    else
+                    {
+                        removable = false;
+                    }
+                }
+            }
+            else if (node is DatasetManagement.OpenedXerFile)
+            {
+                DatasetManagement.OpenedXerFile openedXerFile = (DatasetManagement.OpenedXerFile)node;
+                bool isInactive = SetModule.Contains<int>(openedXerFile.dse, inactiveIds);
+                if (isInactive)
+                {
+                    removable = isRoot;
+                }
+                else if (storageErrors.ContainsKey(openedXerFile.dse))
+                {
+                    numActiveNodesWithStorageErrors.contents++;
+                    removable = true;
+                }
+                else
+                {
+                    DatasetManagement.OpenedSnapshot[] snapshots = openedXerFile.dsh;
+                    int i = 0;
+                    while (i < snapshots.Length)
+                    {
+                        DatasetManagement.OpenedSnapshot openedSnapshot = snapshots[i];
+                        // Inactive snapshots are skipped entirely: they are not named, not indexed
+                        // by date and not counted.
+                        bool snapshotInactive = SetModule.Contains<int>(openedSnapshot.dsa, inactiveIds);
+                        if (!snapshotInactive)
+                        {
+                            snapshotNames.Add(openedSnapshot.dsb.gyr);
+                            // MultiValueDictionary keeps several ids under one key, so all
+                            // snapshots that share a date are kept.
+                            activeIdsByDataDate.Add(openedSnapshot.dsb.gyt, openedSnapshot.dsa);
+                            numActiveSnapshots.contents++;
+                            // Storage errors are checked first, so a snapshot with both kinds of
+                            // error counts only toward storage errors. Snapshots with data errors
+                            // are counted but not made removable.
+                            if (storageErrors.ContainsKey(openedSnapshot.dsa))
+                            {
+                                removableNodes.Add(openedSnapshot.dsa);
+                                numActiveNodesWithStorageErrors.contents++;
+                            }
+                            else if (dataErrors.ContainsKey(openedSnapshot.dsa))
+                            {
+                                numActiveSnapshotsWithDataErrors.contents++;
+                            }
+                        }
+                        i++;
+                    }
+                    // A schedule file with no storage error is removable only at the root,
+                    // whatever its snapshots hold.
+                    removable = isRoot;
+                }
+            }
+            else
+            {
+                // Only folders and schedule files are expected here, and any other node type
+                // throws.
+                throw new Exception("impossible");
+            }
+            if (removable)
+            {
+                // For a folder this runs after its children were visited, so removable children
+                // come before their parent in removableNodes.
+                removableNodes.Add(node.Id);
+            }
+            return removable;
+        }
+    }
+}

@@ -1,0 +1,174 @@
+using System;
+using System.Collections.Generic;
+using OfficeOpenXml;
+using OfficeOpenXml.Style;
+using UtilFs;
+using Microsoft.FSharp.Core;
+
+namespace Da;
+
+public static partial class ExternalsProject{
+
+  /// <summary>
+  /// The header goes in row 1 from column 2, and each item goes on its own row below it in the same
+  /// four columns. With an empty array, only the header is written and sized.
+  /// </summary>
+  public static void exportMissingExternals(MissingExternal<DateTime, int, string, string>[] missingExternals, ExcelWorksheet ws){
+    int currCol = 2;
+    int currRow = 1;
+    var colDataHeaderOriginal = currCol;
+
+    ws.Cells[currRow, currCol].Value = "Proj ID"; 
+    currCol = currCol + 1;
+
+    ws.Cells[currRow, currCol].Value = "Data Date"; 
+    currCol = currCol + 1;
+
+    ws.Cells[currRow, currCol].Value = "Proj Name"; 
+    currCol = currCol + 1;
+
+    ws.Cells[currRow, currCol].Value = "#References"; 
+    currCol = currCol + 1;
+
+    var rHeader = ws.Cells[currRow, colDataHeaderOriginal, currRow, currCol - 1];
+
+    rHeader.Style.Fill.PatternType = ExcelFillStyle.Solid;
+    rHeader.Style.Fill.BackgroundColor.SetColor(System.Drawing.Color.FromArgb(217, 217, 217));
+    rHeader.Style.HorizontalAlignment = ExcelHorizontalAlignment.Center;
+    rHeader.Style.VerticalAlignment = ExcelVerticalAlignment.Center;
+    rHeader.Style.Border.Top.Style = ExcelBorderStyle.Thin;
+    rHeader.Style.Border.Top.Color.SetColor(System.Drawing.Color.White);
+    rHeader.Style.Border.Bottom.Style = ExcelBorderStyle.Thin;
+    rHeader.Style.Border.Bottom.Color.SetColor(System.Drawing.Color.White);
+    rHeader.Style.Border.Right.Style = ExcelBorderStyle.Thin;
+    rHeader.Style.Border.Right.Color.SetColor(System.Drawing.Color.White);
+    rHeader.Style.Border.Left.Style = ExcelBorderStyle.Thin;
+    rHeader.Style.Border.Left.Color.SetColor(System.Drawing.Color.White);
+    // This sizes only the header row. Data rows keep their default height.
+    ws.Row(1).Height = 20;
+    currRow = currRow + 1;
+    currCol = colDataHeaderOriginal;
+    var firstDataRow = currRow;
+
+    var red = System.Drawing.Color.FromArgb(192, 0, 0);
+    var darkGray = System.Drawing.Color.FromArgb(136, 136, 136);
+    
+    foreach(var item in missingExternals) {
+
+      ws.SetValue(currRow, currCol, item.projId); 
+      currCol = currCol + 1;
+
+      setDateCell(item.dataDate).Invoke(ws.Cells[currRow, currCol]);
+      currCol = currCol + 1;
+
+      ws.SetValue(currRow, currCol, item.projName); 
+      currCol = currCol + 1;
+
+      ws.SetValue(currRow, currCol, item.numRefs); 
+      currCol = currCol + 1;
+
+      currRow = currRow + 1;
+      currCol = colDataHeaderOriginal;
+    }
+
+    // After the loop currCol is back at 2. This narrows column 1, which stays empty to the left of
+    // the table.
+    ws.Column(currCol - 1).Width = 4;
+
+    var colProjId = currCol;
+    var wsProjId = ws.Column(colProjId);
+    currCol = currCol + 1;
+    wsProjId.AutoFit();
+    // Autofit widths get about 10% of padding, capped at 30 for ids and 90 for names. For example,
+    // an autofit width of 20 becomes 22.
+    wsProjId.Width = Math.Min(30.0, wsProjId.Width * 1.1);
+
+    var colDataDate = currCol;
+    currCol = currCol + 1;
+    ws.Column(colDataDate).Width = 13;
+    // The range ends at currRow, which is one row past the last data row.
+    ws.Cells[firstDataRow, colDataDate, currRow, colDataDate].Style.HorizontalAlignment = ExcelHorizontalAlignment.Center;
+
+    var colProjName = currCol;
+    var wsProjName = ws.Column(colProjName);
+    currCol = currCol + 1;
+    wsProjName.AutoFit();
+    wsProjName.Width = Math.Min(90.0, wsProjName.Width * 1.1);
+
+    var colNumRefs = currCol;
+    ws.Column(colNumRefs).Width = 14;
+
+    // This keeps the header row visible while scrolling. No columns are frozen.
+    ws.View.FreezePanes(2, 1);
+  }
+
+
+
+  internal static FSharpFunc<ExcelRange, Unit> dateCellWriter(DateTime date) => new ExternalsProject.DateCellWriterClosure(date);
+
+
+
+  internal static FSharpFunc<Dictionary<TRow, int>, Unit> rowCounter<TRow>(TRow row) => new ExternalsProject.RowCounterClosure<TRow>(row);
+
+
+
+  /// <summary>
+  /// Equal counts plus every key of rows1 found in rows2 with an equal value means both tables hold
+  /// the same pairs, so the reverse check is not needed.
+  /// </summary>
+  internal static bool sameDictionaries<TKey, TValue>(Dictionary<TKey, TValue> rows1, Dictionary<TKey, TValue> rows2) {
+    var count1 = rows1.Count;
+    var count2 = rows2.Count;
+
+    if (count1 != count2) { return false; }
+
+    var enumerator = rows1.GetEnumerator();
+    var res = true;
+
+    try  {
+
+      while (enumerator.MoveNext()) {
+        var kv = enumerator.Current;
+        var optionalValue = UtilFs.General.get_dict<TKey, TValue>(rows2, kv.Key);
+
+        // Tag 1 is the Some case of the F# option. A missing key falls through to the mismatch
+        // below.
+        if (optionalValue.Tag == 1) {
+          var v2 = optionalValue.Item;
+          var v1 = kv.Value;
+          // This uses F# structural equality, so values such as tuples, records and arrays compare
+          // by content.
+          if (LanguagePrimitives.HashCompare.GenericEqualityIntrinsic<TValue>(v2, v1)) {
+            continue;
+          }
+        }
+        res = false;
+      }      
+    }
+    finally { enumerator.Dispose(); }
+
+    return res;
+  }
+
+
+
+  /// <summary>
+  /// The range is taken before col is advanced. This leaves the caller's column on the next free
+  /// cell while row stays the same, so repeated calls fill one row left to right.
+  /// </summary>
+  internal static void writeLabelCell<TLabel>(ExcelWorksheet ws, FSharpRef<int> row, FSharpRef<int> col, TLabel label, System.Drawing.Color labelColor, System.Drawing.Color fillColor)    {
+    var range = ws.Cells[row.contents, col.contents];
+    col.contents = (col.contents + 1);
+    range.Value = label;
+    range.Style.Fill.PatternType = ExcelFillStyle.Solid;
+    range.Style.Fill.BackgroundColor.SetColor(fillColor);
+    range.Style.HorizontalAlignment = ExcelHorizontalAlignment.Center;
+    range.Style.VerticalAlignment = ExcelVerticalAlignment.Center;
+    range.Style.Font.Size = 10.0f;
+    range.Style.Font.Color.SetColor(labelColor);
+    range.Style.Border.Top.Style = ExcelBorderStyle.Thin;
+    range.Style.Border.Top.Color.SetColor(System.Drawing.Color.White);
+    range.Style.Border.Bottom.Style = ExcelBorderStyle.Thin;
+    range.Style.Border.Bottom.Color.SetColor(System.Drawing.Color.White);
+  }
+}

@@ -1,0 +1,330 @@
+using System;
+using System.Collections.Generic;
+using Microsoft.FSharp.Core;
+using Microsoft.FSharp.Collections;
+using Controls;
+using Da.Shared;
+using Da.Arrows.Core;
+using Annotations;
+using Trees;
+using Customization;
+
+namespace Da
+{
+    public static partial class TimelineDetails
+    {
+        /// <summary>
+        /// Builds the calendar-reassignment detail tree. matchValue must be the
+        /// AnnotatedCalendarReassigned case, or the cast throws. It reuses the shared lists
+        /// calendarDiffBuf and the exception-index lists, so calls must not overlap.
+        /// </summary>
+        internal static ITimelineNodeDetails edf(ScheduleElementViews views, PartitionedDataset partitioned, Guid annotationSetId, NetworkRenderInputs rendering, CustomizedDiff diff, double calloutBarScalar, FSharpValueOption<Dictionary<int, ActivityGeometry>> activityGeometryLookup, int calloutId, AnnotatedSyntheticEvent matchValue, Unit unitVar)
+        {
+            var ev = ((AnnotatedSyntheticEvent.AnnotatedCalendarReassigned)matchValue).item.@event;
+            Types.UnifiedCalendarVersion calVersion = diff.grj.hck.rawArrayUnsafe[ev.bxj];
+            Types.UnifiedCalendarVersion newCalVersion = diff.grk.hck.rawArrayUnsafe[ev.bxk];
+
+            Drarotro.Calendar cal = partitioned.fst.ftw.hbo.gzs.rawArrayUnsafe[calVersion.gzf].SourceCalendar;
+            Drarotro.Calendar newCal = partitioned.fst.ftw.hbo.gzs.rawArrayUnsafe[newCalVersion.gzf].SourceCalendar;
+
+            var here = new List<SuperListBoxItem>();
+            int wdExceptionsAddedCount = 0;
+            int wdExceptionsRemovedCount = 0;
+            int wdExceptionsRevisedCount = 0;
+
+            var rootActivity = new NetworkRevisionDetailActivityDataContext(views.egj.GetActivityView(FSharpValueOption<int>.NewValueSome(ev.bxi)), IconMode.DefaultIcons, Drarotro.RelationshipType.FS);
+            var data = new CalendarAssigmentRevisedRootNodeDataContext(rootActivity, calVersion.gzg, newCalVersion.gzg);
+            // Each item's level is its own index in the list, so parents refer to children by
+            // position; read here.Count before every Add.
+            int rootLevel = here.Count; // i.e. == n for index zero, etc
+            here.Add(new SuperListBoxItem(rootLevel, data, null, 0, false, false, false, false, false));
+            int calRootLevel = here.Count;
+            // Placeholder so the week-day rows created below point at this index; it is
+            // overwritten once the edit count is known.
+            here.Add(new SuperListBoxItem(calRootLevel, null, null, 0, false, false, false, false, false));
+
+            for (int dayOfWeek = 0; dayOfWeek < 7; dayOfWeek++)
+            {
+                Drarotro.WorkShift[] shifts = cal.StandardShifts[dayOfWeek];
+                Drarotro.WorkShift[] newShifts = newCal.StandardShifts[dayOfWeek];
+                string dayName = System.Globalization.CultureInfo.CurrentCulture.DateTimeFormat.AbbreviatedDayNames[dayOfWeek];
+                createItemsForCalendarDay(true, shifts, FSharpValueOption<string>.ValueNone, newShifts, FSharpValueOption<string>.ValueNone, dayName, 20d, calRootLevel, 40d, here);
+                // Relies on createItemsForCalendarDay leaving the shift differences for this day
+                // in calendarDiffBuf; a non-empty buffer marks the week day as edited.
+                if (calendarDiffBuf.Count > 0)
+                {
+                    // A day whose new standard week has no shifts counts as removed, one with no
+                    // old shifts counts as added, and anything else counts as revised.
+                    if (newShifts.Length == 0)
+                        wdExceptionsRemovedCount = wdExceptionsRemovedCount + 1;
+                    else if (shifts.Length == 0)
+                        wdExceptionsAddedCount = wdExceptionsAddedCount + 1;
+                    else
+                        wdExceptionsRevisedCount = wdExceptionsRevisedCount + 1;
+                }
+            }
+
+            // Example: two days added and one revised gives 3 and "3 week days edited".
+            int wdDiffsCount = wdExceptionsAddedCount + wdExceptionsRemovedCount + wdExceptionsRevisedCount;
+            string text =
+                wdDiffsCount == 0 ? "no changes"
+                : wdDiffsCount == 1 ? "one week day edited"
+                : $"{wdDiffsCount} week days edited";
+
+            var datacontext = new CalendarDiffLabeledShiftsDataContext("Standard Week", false, 89d, wdDiffsCount > 0, SeqModule.Singleton(new CalendarDiffShiftLabel(CalendarDiffShiftLabelType.None, text)), false, 20d, true);
+            // Replaces the placeholder in place, keeping its index so the children already linked
+            // to calRootLevel stay attached.
+            here[calRootLevel] = new SuperListBoxItem(calRootLevel, datacontext, rootLevel, 3, false, false, false, wdDiffsCount == 0, false);
+
+            // handle exceptions
+
+            removedExceptionIdxs.Clear();
+            addedExceptionIdxs.Clear();
+            retainedExceptionIdxPairs.Clear();
+            unchangedExceptionAfterIdxs.Clear();
+
+            Drarotro.CalendarException[] exceptions = cal.Exceptions;
+            Drarotro.CalendarException[] newExceptions = newCal.Exceptions;
+
+            int i = 0;
+            int j = 0;
+            while (i < exceptions.Length || j < newExceptions.Length)
+            {
+                DateTime a = i < exceptions.Length ? exceptions[i].Date : DateTime.MaxValue;
+                DateTime b = j < newExceptions.Length ? newExceptions[j].Date : DateTime.MaxValue;
+
+                // Two-pointer merge over both exception lists; it assumes each array is sorted by
+                // Date, otherwise matching dates are missed and show as one removal plus one
+                // addition. An exhausted side reads as DateTime.MaxValue, so the other side
+                // drains. Equal dates pair up; a date repeated on only one side pairs once and the
+                // extra copy counts as removed or added.
+                if (DateTime.Compare(a, b) < 0)
+                {
+                    removedExceptionIdxs.Add(i);
+                    i = i + 1;
+                }
+                else if (DateTime.Compare(b, a) < 0)
+                {
+                    addedExceptionIdxs.Add(j);
+                    j = j + 1;
+                }
+                else
+                {
+                    retainedExceptionIdxPairs.Add((i, j));
+                    i = i + 1;
+                    j = j + 1;
+                }
+            }
+
+            int datacontainerlevel = here.Count;
+            // Exceptions container placeholder; its summary needs the removed, added and updated
+            // counts, so it is filled in near the end.
+            here.Add(new SuperListBoxItem(datacontainerlevel, null, null, 0, false, false, false, false, false));
+
+            CalendarDiffShiftLabel removedDayLabel =
+                removedExceptionIdxs.Count == 0
+                    ? new CalendarDiffShiftLabel(CalendarDiffShiftLabelType.None, "none")
+                    : new CalendarDiffShiftLabel(CalendarDiffShiftLabelType.None, $"{removedExceptionIdxs.Count} exceptions removed");
+
+            var removedDatacontext = new CalendarDiffLabeledShiftsDataContext("Removed", false, 62d, removedExceptionIdxs.Count > 0, SeqModule.Singleton(removedDayLabel), false, 40d, removedExceptionIdxs.Count > 0);
+            int removedParentIdx = here.Count;
+            here.Add(new SuperListBoxItem(removedParentIdx, removedDatacontext, datacontainerlevel, 3, false, false, false, removedExceptionIdxs.Count == 0, false));
+
+            foreach (int removedIdx in removedExceptionIdxs)
+            {
+                Drarotro.CalendarException ebe = exceptions[removedIdx];
+                string dateString = ebe.Date.ToString("ddd, d-MMM-yy");
+                // A removed exception is shown against the new calendar's standard shifts for that
+                // weekday, labelled "(std.)", since that is what the day falls back to.
+                createItemsForCalendarDay(true, ebe.Shifts, FSharpValueOption<string>.ValueNone, newCal.StandardShifts[(int)ebe.Date.DayOfWeek], FSharpValueOption<string>.NewValueSome("(std.)"), dateString, 88d, removedParentIdx, 60d, here);
+            }
+
+            CalendarDiffShiftLabel addedDayLabel =
+                addedExceptionIdxs.Count == 0
+                    ? new CalendarDiffShiftLabel(CalendarDiffShiftLabelType.None, "none")
+                    : new CalendarDiffShiftLabel(CalendarDiffShiftLabelType.None, $"{addedExceptionIdxs.Count} exceptions added");
+
+            var addedDaysDisplayData = new CalendarDiffLabeledShiftsDataContext("Added", false, 62d, addedExceptionIdxs.Count > 0, SeqModule.Singleton(addedDayLabel), false, 40d, addedExceptionIdxs.Count > 0);
+            int addedParentIdx = here.Count;
+            here.Add(new SuperListBoxItem(addedParentIdx, addedDaysDisplayData, datacontainerlevel, 3, false, false, false, addedExceptionIdxs.Count == 0, false));
+
+            foreach (int addedIdx in addedExceptionIdxs)
+            {
+                Drarotro.CalendarException ebe = newExceptions[addedIdx];
+                string dateString = ebe.Date.ToString("ddd, d-MMM-yy");
+                // An added exception is compared with the old calendar's standard shifts for the
+                // same weekday.
+                createItemsForCalendarDay(true, cal.StandardShifts[(int)ebe.Date.DayOfWeek], FSharpValueOption<string>.NewValueSome("(std.)"), ebe.Shifts, FSharpValueOption<string>.ValueNone, dateString, 88d, addedParentIdx, 60d, here);
+            }
+
+            int updatedCount = 0;
+            int unchangedCount = 0;
+            int retainedExceptionsUpdatedParentIdx = here.Count;
+            // Placeholder for the "Updated" group; its count is only known after every retained
+            // pair is diffed.
+            here.Add(new SuperListBoxItem(retainedExceptionsUpdatedParentIdx, null, null, 0, false, false, false, false, false));
+
+            foreach (var (oldIdx, newIdx) in retainedExceptionIdxPairs)
+            {
+                // Cleared for each pair so the result of diffShifts covers only this exception.
+                calendarDiffBuf.Clear();
+                Drarotro.WorkShift[] old = exceptions[oldIdx].Shifts;
+                Drarotro.WorkShift[] new_ = newExceptions[newIdx].Shifts;
+
+                diffShifts(old, new_, calendarDiffBuf);
+
+                // An empty diff means the date and shifts match, so the exception is listed under
+                // "Unchanged" instead.
+                if (calendarDiffBuf.Count == 0)
+                {
+                    unchangedCount = unchangedCount + 1;
+                    unchangedExceptionAfterIdxs.Add(newIdx);
+                }
+                else
+                {
+                    updatedCount = updatedCount + 1;
+                    createItemsForCalendarDay(false, old, FSharpValueOption<string>.ValueNone, new_, FSharpValueOption<string>.ValueNone, exceptions[oldIdx].Date.ToString("ddd, d-MMM-yy"), 88d, retainedExceptionsUpdatedParentIdx, 60d, here);
+                }
+            }
+
+            CalendarDiffShiftLabel updatedText =
+                updatedCount == 0
+                    ? new CalendarDiffShiftLabel(CalendarDiffShiftLabelType.None, "none")
+                    : new CalendarDiffShiftLabel(CalendarDiffShiftLabelType.None, $"{updatedCount} exceptions updated");
+
+            var updatedDatacontext = new CalendarDiffLabeledShiftsDataContext("Updated", false, 62d, updatedCount > 0, SeqModule.Singleton(updatedText), false, 40d, updatedCount > 0);
+            here[retainedExceptionsUpdatedParentIdx] = new SuperListBoxItem(retainedExceptionsUpdatedParentIdx, updatedDatacontext, datacontainerlevel, 3, false, false, false, updatedCount == 0, false);
+
+            CalendarDiffShiftLabel unchangedText =
+                unchangedCount == 0
+                    ? new CalendarDiffShiftLabel(CalendarDiffShiftLabelType.None, "none")
+                    : new CalendarDiffShiftLabel(CalendarDiffShiftLabelType.None, $"{unchangedCount} exceptions unchanged");
+
+            var unchangedDatacontext = new CalendarDiffLabeledShiftsDataContext("Unchanged", false, 62d, false, SeqModule.Singleton(unchangedText), false, 40d, unchangedCount > 0);
+            int unchangedParentIdx = here.Count;
+            // The "Unchanged" group is always passed true in the flag where the other groups pass
+            // a count == 0 test.
+            here.Add(new SuperListBoxItem(unchangedParentIdx, unchangedDatacontext, datacontainerlevel, 3, false, false, false, true, false));
+
+            // Cleared so that shift differences left from the last updated exception do not carry
+            // into the unchanged rows.
+            calendarDiffBuf.Clear();
+            foreach (int newIdx in unchangedExceptionAfterIdxs)
+            {
+                Drarotro.CalendarException new_ = newExceptions[newIdx];
+                // Old and new shifts are the same array, so each row shows one exception as it is.
+                createItemsForCalendarDay(false, new_.Shifts, FSharpValueOption<string>.ValueNone, new_.Shifts, FSharpValueOption<string>.ValueNone, new_.Date.ToString("ddd, d-MMM-yy"), 88d, unchangedParentIdx, 60d, here);
+            }
+
+            // Unchanged exceptions are not counted as edits.
+            int count = removedExceptionIdxs.Count + addedExceptionIdxs.Count + updatedCount;
+            string exceptionsChangedSummary =
+                count == 0 ? "no changes"
+                : count == 1 ? "one exception edited"
+                : $"{count} exceptions edited";
+            var exceptionsDatacontext = new CalendarDiffLabeledShiftsDataContext("Exceptions", false, 89d, count > 0, SeqModule.Singleton(new CalendarDiffShiftLabel(CalendarDiffShiftLabelType.None, exceptionsChangedSummary)), false, 20d, count > 0);
+            here[datacontainerlevel] = new SuperListBoxItem(datacontainerlevel, exceptionsDatacontext, rootLevel, 3, false, false, false, count == 0, false);
+
+            string callId = string.Concat("Assigned Calendar: ", data.eei, " → ", data.eej);
+
+            // Without activity geometry no callout can be anchored, so an empty callout is
+            // returned.
+            GeometryCalloutData callout =
+                activityGeometryLookup.IsSome
+                    ? getSimpleActivityCalloutData(rendering, annotationSetId, calloutId, activityGeometryLookup.Item[ev.bxi].gvv, calloutBarScalar, rootActivity.edu, callId)
+                    : GeometryCalloutDataModule.empty;
+
+            return new CalendarAssignmentRevisedDetails(data.eeh, data.eei, data.eej, wdExceptionsAddedCount, wdExceptionsRemovedCount, wdExceptionsRevisedCount, addedExceptionIdxs.Count, removedExceptionIdxs.Count, updatedCount, here, callout);
+        }
+
+        /// <summary>
+        /// Details for a changed actual finish. matchValue must be the
+        /// AnnotatedActualFinishImproperlyChanged case.
+        /// </summary>
+        internal static ITimelineNodeDetails edh(ScheduleElementViews views, Guid annotationSetId, NetworkRenderInputs rendering, DateTime baseDate, DateTime beforeDate, DateTime afterDate, double calloutBarScalar, FSharpValueOption<Dictionary<int, ActivityGeometry>> activityGeometryLookup, int calloutId, AnnotatedSyntheticEvent matchValue, Unit unitVar)
+        {
+            var ev = ((AnnotatedSyntheticEvent.AnnotatedActualFinishImproperlyChanged)matchValue).item.@event;
+            var activityData = new NetworkRevisionDetailActivityDataContext(views.egj.GetActivityView(FSharpValueOption<int>.NewValueSome(ev.bxy)), IconMode.DefaultIcons, Drarotro.RelationshipType.FS);
+
+            // The event holds day offsets from baseDate; an absent offset becomes null and is
+            // shown as "N/A".
+            DateTime? beforeValue = ev.bxz.IsSome ? baseDate.AddDays(ev.bxz.Value) : (DateTime?)null;
+            DateTime? afterValue = ev.bya.IsSome ? baseDate.AddDays(ev.bya.Value) : (DateTime?)null;
+            var description = new ActualDateImproperlyChangedDescription(false, beforeValue, afterValue, beforeDate, afterDate);
+
+            string before = description.beforeDate.HasValue ? description.beforeDate.Value.ToString() : "N/A";
+            string after = description.afterDate.HasValue ? description.afterDate.Value.ToString() : "N/A";
+            string callId = string.Concat("Actual Finish: ", before, " → ", after);
+
+            GeometryCalloutData callout =
+                activityGeometryLookup.IsSome
+                    ? getSimpleActivityCalloutData(rendering, annotationSetId, calloutId, activityGeometryLookup.Item[ev.bxy].gvv, calloutBarScalar, activityData.edu, callId)
+                    : GeometryCalloutDataModule.empty;
+
+            return new ActualFinishRevisedDetails(activityData, description.beforeDate, description.afterDate, description, callout);
+        }
+
+        /// <summary>
+        /// Details for a changed remaining duration. matchValue must be the
+        /// AnnotatedForecastDurationChanged case. Values go out in both hours and working days.
+        /// </summary>
+        internal static ITimelineNodeDetails edi(ScheduleElementViews views, Guid annotationSetId, NetworkRenderInputs rendering, Drarotro.Scheduling.ScheduleInputs<Types.UnifiedCalendarVersion> inputs, int periodNum, CustomizedDiff diff, DateTime beforeDate, DateTime afterDate, double calloutBarScalar, FSharpValueOption<Dictionary<int, ActivityGeometry>> activityGeometryLookup, int calloutId, AnnotatedSyntheticEvent matchValue, Unit unitVar)
+        {
+            var ev = ((AnnotatedSyntheticEvent.AnnotatedForecastDurationChanged)matchValue).item.@event;
+            int activityId = ev.byb;
+
+            Drarotro.TimeConversionFactors conversionf = inputs.calendars.rawArrayUnsafe[inputs.activities.rawArrayUnsafe[activityId].calendarId].SourceCalendar.ConversionFactors;
+            // Durations are in minutes; working days follow the activity's calendar. Example: 8
+            // hours per day gives 480 minutes, so 1200 minutes reads "2.5 wd (20 h)".
+            double minutesPerDay = conversionf.HoursPerDay * 60d;
+
+            int baseCap = diff.grj.hcr.rawArrayUnsafe[activityId];
+            // The revised value is the base value less the event's old duration. Example: base
+            // 2400 and old 960 give 1440 minutes, 3 wd at 8 hours per day.
+            int revisedValue = baseCap - ev.byd;
+
+            var model = new NetworkRevisionDetailActivityDataContext(views.egj.GetActivityView(FSharpValueOption<int>.NewValueSome(activityId)), IconMode.DefaultIcons, Drarotro.RelationshipType.FS);
+
+            double oldHours = ev.byd / 60d;
+            double oldDays = ev.byd / minutesPerDay;
+            double newHours = ev.bye / 60d;
+            double newDays = ev.bye / minutesPerDay;
+
+            string callId = $"Rem. Duration: {oldDays.ToString("0.#")} wd ({oldHours.ToString("0.#")} h) → {newDays.ToString("0.#")} wd ({newHours.ToString("0.#")} h)";
+
+            HashSet<int> customized = diff.gru;
+            var beforeCaps = diff.grj.hct;
+            var afterCaps = diff.grk.hct;
+            // int.MaxValue marks an activity with no cap. A customized activity is judged by its
+            // before cap, any other by its after cap.
+            bool wasAffectedByCustomization =
+                customized.Contains(activityId)
+                    ? beforeCaps.rawArrayUnsafe[activityId] < int.MaxValue
+                    : afterCaps.rawArrayUnsafe[activityId] < int.MaxValue;
+            // True only when the after cap is set and the before/after test above did not already
+            // attribute the cap to customization.
+            bool totalFloatWasCapped = !wasAffectedByCustomization && afterCaps.rawArrayUnsafe[activityId] < int.MaxValue;
+
+            GeometryCalloutData callout =
+                activityGeometryLookup.IsSome
+                    ? getSimpleActivityCalloutData(rendering, annotationSetId, calloutId, activityGeometryLookup.Item[activityId].gvv, calloutBarScalar, model.edu, callId)
+                    : GeometryCalloutDataModule.empty;
+
+            return new RemainingDurationRevisedDetails(wasAffectedByCustomization, totalFloatWasCapped, periodNum,
+                beforeDate,
+                afterDate,
+                baseCap / 60d,
+                baseCap / minutesPerDay,
+                oldHours,
+                oldDays,
+                newHours,
+                newDays,
+                ev.byc / 60d,
+                ev.byc / minutesPerDay,
+                revisedValue / 60d,
+                revisedValue / minutesPerDay,
+                model,
+                callout);
+        }
+    }
+}

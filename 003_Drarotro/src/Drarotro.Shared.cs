@@ -1,0 +1,98 @@
+using System;
+
+namespace Drarotro
+{
+    /// <summary>
+    /// Values are implicit ordinals counted from the explicit zero, so inserting or reordering
+    /// members shifts every later number and breaks anything stored or serialized as an integer.
+    /// </summary>
+    [Serializable]
+    public enum ActivityType
+    {
+        TaskDependent = 0,
+        StartMilestone,
+        FinishMilestone,
+        LevelOfEffort,
+        WBSSummary,
+        ResourceDependent
+    }
+    [Serializable]
+    public enum CalendarType
+    {
+        Base = 0,
+        Project,
+        Resource
+    }
+    [Serializable]
+    public enum LagCalendarMode
+    {
+        PredActivity = 0,
+        SuccActivity,
+        TwentyFourHour,
+        ProjectDefault
+        
+    }
+    [Serializable]
+    public enum PercentCompleteType
+    {
+        Duration = 0,
+        Physical,
+        Units
+    }
+    [Serializable]
+    public enum ProgressedSchedulingMode
+    {
+        RetainedLogic = 0,
+        ProgressOverride,
+        ActualDates
+    }
+    [Serializable]
+    public enum RelationshipType
+    {
+        /// <summary>
+        /// FS is zero, so a default-initialized link is finish-to-start.
+        /// </summary>
+        FS = 0,
+        SS,
+        FF,
+        SF
+    }
+
+    [Serializable]
+    public enum ResourceType
+    {
+        Labor = 0,
+        NonLabor,
+        Material
+    }
+    [Serializable]
+    public enum StartToStartLagMode
+    {
+        EarlyStart = 0,
+        ActualStart
+    }
+}
+
+namespace Drarotro.Scheduling
+{
+    [Serializable]
+    public enum ActivityConstraintType 
+    {
+        /// <summary>
+        /// ASAP is zero, so an unset constraint means as soon as possible.
+        /// </summary>
+        ASAP = 0,
+        MS,
+        MF,
+        SOOA,
+        FOOA,
+        ALAP
+    }
+    [Serializable]
+    public enum ActivityStatus : byte
+    {
+        Unstarted = 0,
+        InProgress,
+        Complete
+    }
+}

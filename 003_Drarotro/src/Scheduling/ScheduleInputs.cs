@@ -1,0 +1,422 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Diagnostics.CodeAnalysis;
+using Microsoft.FSharp.Core;
+using Calendars;
+using UtilFs.Collections;
+
+namespace Drarotro.Scheduling
+{
+    /// <summary>
+    /// This is an F# record holding all inputs for one schedule calculation. Most collections can
+    /// only be read through their properties but can still be changed in place, which is what
+    /// CopyTo relies on. The scalar options and the topological order array can be set, so they can
+    /// be changed between runs without rebuilding the record.
+    /// </summary>
+    [Serializable]
+    [CompilationMapping(SourceConstructFlags.RecordType)]
+    public sealed class ScheduleInputs<TCalendarVersion> : IEquatable<ScheduleInputs<TCalendarVersion>>, System.Collections.IStructuralEquatable
+    {
+        /// <summary>
+        /// Stores every argument as given, without copying, so the caller and this record share the
+        /// same collections.
+        /// </summary>
+        [DebuggerNonUserCode]
+        public ScheduleInputs(int dataDate, TypedIndexArray<ActivityInputs> activities, TypedIndexArray<double> activityPhysicalPercentCompletes, TypedIndexArray<int> activityNames, TypedIndexArray<int> activityWbsNodes, TypedIndexArray<ActivityConstraint> activityConstraints, System.Collections.Generic.Dictionary<int, System.ValueTuple<int, int>> activitySuspendResumeDates, System.Collections.Generic.Dictionary<int, ExternalEarlyStartDate> activityExternalEarlyStarts, TypedIndexArray<ProcessedCalendar> calendars, TypedIndexArray<TCalendarVersion> calendarVersions, TypedIndexArray<RelationshipInputs> predecessorRelationships, RelationshipInputs[] successorRelationships, TypedIndexArray<int> lags, TypedIndexArray<int> remLags, TypedIndexArray<Boolean> wbsNodeExists, TypedIndexArray<int> wbsNodeNames, int periodStartDataDate, Boolean areExternalRelationshipsActive, Boolean useExpectedFinishes, Boolean ignoreRetainedLogicForStartToStart, Boolean useProgressOverride, int structure, int[] topoSortedActivityIds, System.Collections.Generic.List<int> topoSortedAlapActivityIds, int activeActivityOffset, ForwardPassMode currentForwardPassMode) 
+        {
+            this.dataDate = dataDate;
+            this.activities = activities;
+            this.activityPhysicalPercentCompletes = activityPhysicalPercentCompletes;
+            this.activityNames = activityNames;
+            this.activityWbsNodes = activityWbsNodes;
+            this.activityConstraints = activityConstraints;
+            this.activitySuspendResumeDates = activitySuspendResumeDates;
+            this.activityExternalEarlyStarts = activityExternalEarlyStarts;
+            this.calendars = calendars;
+            this.calendarVersions = calendarVersions;
+            this.predecessorRelationships = predecessorRelationships;
+            this.successorRelationships = successorRelationships;
+            this.lags = lags;
+            this.remLags = remLags;
+            this.wbsNodeExists = wbsNodeExists;
+            this.wbsNodeNames = wbsNodeNames;
+            this.periodStartDataDate = periodStartDataDate;
+            this.areExternalRelationshipsActive = areExternalRelationshipsActive;
+            this.useExpectedFinishes = useExpectedFinishes;
+            this.ignoreRetainedLogicForStartToStart = ignoreRetainedLogicForStartToStart;
+            this.useProgressOverride = useProgressOverride;
+            this.structure = structure;
+            this.topoSortedActivityIds = topoSortedActivityIds;
+            this.topoSortedAlapActivityIds = topoSortedAlapActivityIds;
+            this.activeActivityOffset = activeActivityOffset;
+            this.currentForwardPassMode = currentForwardPassMode;
+        }
+
+        /// <summary>
+        /// The data date is kept as an integer date value, the same form used by the other date
+        /// fields.
+        /// </summary>
+        [CompilationMapping(SourceConstructFlags.Field, 0)]
+        public int dataDate { [DebuggerNonUserCode] get; [DebuggerNonUserCode] set; }
+
+        [CompilationMapping(SourceConstructFlags.Field, 1)]
+        public TypedIndexArray<ActivityInputs> activities { [DebuggerNonUserCode] get; }
+
+        [CompilationMapping(SourceConstructFlags.Field, 2)]
+        public TypedIndexArray<double> activityPhysicalPercentCompletes { [DebuggerNonUserCode] get; }
+
+        [CompilationMapping(SourceConstructFlags.Field, 3)]
+        public TypedIndexArray<int> activityNames { [DebuggerNonUserCode] get; }
+
+        [CompilationMapping(SourceConstructFlags.Field, 4)]
+        public TypedIndexArray<int> activityWbsNodes { [DebuggerNonUserCode] get; }
+
+        [CompilationMapping(SourceConstructFlags.Field, 5)]
+        public TypedIndexArray<ActivityConstraint> activityConstraints { [DebuggerNonUserCode] get; }
+
+        /// <summary>
+        /// Maps an activity id to its pair of suspend and resume dates. Activities without a
+        /// suspension have no entry.
+        /// </summary>
+        [CompilationMapping(SourceConstructFlags.Field, 6)]
+        public System.Collections.Generic.Dictionary<int, System.ValueTuple<int, int>> activitySuspendResumeDates { [DebuggerNonUserCode] get; }
+
+        [CompilationMapping(SourceConstructFlags.Field, 7)]
+        public System.Collections.Generic.Dictionary<int, ExternalEarlyStartDate> activityExternalEarlyStarts { [DebuggerNonUserCode] get; }
+
+        [CompilationMapping(SourceConstructFlags.Field, 8)]
+        public TypedIndexArray<ProcessedCalendar> calendars { [DebuggerNonUserCode] get; }
+
+        [CompilationMapping(SourceConstructFlags.Field, 9)]
+        public TypedIndexArray<TCalendarVersion> calendarVersions { [DebuggerNonUserCode] get; }
+
+        [CompilationMapping(SourceConstructFlags.Field, 10)]
+        public TypedIndexArray<RelationshipInputs> predecessorRelationships { [DebuggerNonUserCode] get; }
+
+        /// <summary>
+        /// This is a plain array, unlike the predecessor relationships, so its length is not
+        /// checked by CopyTo.
+        /// </summary>
+        [CompilationMapping(SourceConstructFlags.Field, 11)]
+        public RelationshipInputs[] successorRelationships { [DebuggerNonUserCode] get; }
+
+        [CompilationMapping(SourceConstructFlags.Field, 12)]
+        public TypedIndexArray<int> lags { [DebuggerNonUserCode] get; }
+
+        [CompilationMapping(SourceConstructFlags.Field, 13)]
+        public TypedIndexArray<int> remLags { [DebuggerNonUserCode] get; }
+
+        [CompilationMapping(SourceConstructFlags.Field, 14)]
+        public TypedIndexArray<Boolean> wbsNodeExists { [DebuggerNonUserCode] get; }
+
+        [CompilationMapping(SourceConstructFlags.Field, 15)]
+        public TypedIndexArray<int> wbsNodeNames { [DebuggerNonUserCode] get; }
+
+        [CompilationMapping(SourceConstructFlags.Field, 16)]
+        public int periodStartDataDate { [DebuggerNonUserCode] get; [DebuggerNonUserCode] set; }
+
+        [CompilationMapping(SourceConstructFlags.Field, 17)]
+        public Boolean areExternalRelationshipsActive { [DebuggerNonUserCode] get; [DebuggerNonUserCode] set; }
+
+        [CompilationMapping(SourceConstructFlags.Field, 18)]
+        public Boolean useExpectedFinishes { [DebuggerNonUserCode] get; [DebuggerNonUserCode] set; }
+
+        [CompilationMapping(SourceConstructFlags.Field, 19)]
+        public Boolean ignoreRetainedLogicForStartToStart { [DebuggerNonUserCode] get; [DebuggerNonUserCode] set; }
+
+        [CompilationMapping(SourceConstructFlags.Field, 20)]
+        public Boolean useProgressOverride { [DebuggerNonUserCode] get; [DebuggerNonUserCode] set; }
+
+        [CompilationMapping(SourceConstructFlags.Field, 21)]
+        public int structure { [DebuggerNonUserCode] get; [DebuggerNonUserCode] set; }
+
+        /// <summary>
+        /// This can be set so a new order can be swapped in. CopyTo shares this array between
+        /// instances rather than copying it.
+        /// </summary>
+        [CompilationMapping(SourceConstructFlags.Field, 22)]
+        public int[] topoSortedActivityIds { [DebuggerNonUserCode] get; [DebuggerNonUserCode] set; }
+
+        [CompilationMapping(SourceConstructFlags.Field, 23)]
+        public System.Collections.Generic.List<int> topoSortedAlapActivityIds { [DebuggerNonUserCode] get; }
+
+        [CompilationMapping(SourceConstructFlags.Field, 24)]
+        public int activeActivityOffset { [DebuggerNonUserCode] get; [DebuggerNonUserCode] set; }
+
+        [CompilationMapping(SourceConstructFlags.Field, 25)]
+        public ForwardPassMode currentForwardPassMode { [DebuggerNonUserCode] get; [DebuggerNonUserCode] set; }
+
+        /// <summary>
+        /// Formats with F#'s %+A structured printer. On large schedules this walks every collection
+        /// and can produce very long text.
+        /// </summary>
+        [DebuggerNonUserCode]
+        public override String ToString()
+        {
+            return ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<ScheduleInputs<TCalendarVersion>, String>>(new PrintfFormat<FSharpFunc<ScheduleInputs<TCalendarVersion>, String>, Unit, String, String, ScheduleInputs<TCalendarVersion>>("%+A")).Invoke(this);
+        }
+
+        /// <summary>
+        /// Combines the hash of every field, working from the last field back to the first. Each
+        /// step shifts and adds the running value, so the same values placed in different fields
+        /// give different results. Reordering fields or adding one changes every hash produced, so
+        /// stored hashes must not be compared across such changes. The arithmetic is unchecked, so
+        /// overflow wraps instead of throwing.
+        /// </summary>
+        [DebuggerNonUserCode]
+        public Int32 GetHashCode(System.Collections.IEqualityComparer comp)
+        {
+            ScheduleInputs<TCalendarVersion> Instance = this;
+            if (Instance != null)
+            {
+                Int32 num = 0;
+                // The forward pass mode goes in first and the data date last. The order of these
+                // lines decides the result.
+                num = -1640531527 + (unchecked(currentForwardPassMode.GetHashCode(comp) + ((num << 6) + (num >> 2))));
+                num = -1640531527 + (unchecked(activeActivityOffset + ((num << 6) + (num >> 2))));
+                num = -1640531527 + (unchecked(LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<System.Collections.Generic.List<int>>(comp, topoSortedAlapActivityIds) + ((num << 6) + (num >> 2))));
+                num = -1640531527 + (unchecked(LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<int[]>(comp, topoSortedActivityIds) + ((num << 6) + (num >> 2))));
+                num = -1640531527 + (unchecked(structure + ((num << 6) + (num >> 2))));
+                num = -1640531527 + (unchecked((useProgressOverride ? 1 : 0) + ((num << 6) + (num >> 2))));
+                num = -1640531527 + (unchecked((ignoreRetainedLogicForStartToStart ? 1 : 0) + ((num << 6) + (num >> 2))));
+                num = -1640531527 + (unchecked((useExpectedFinishes ? 1 : 0) + ((num << 6) + (num >> 2))));
+                num = -1640531527 + (unchecked((areExternalRelationshipsActive ? 1 : 0) + ((num << 6) + (num >> 2))));
+                num = -1640531527 + (unchecked(periodStartDataDate + ((num << 6) + (num >> 2))));
+                num = -1640531527 + (unchecked(LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<TypedIndexArray<int>>(comp, wbsNodeNames) + ((num << 6) + (num >> 2))));
+                num = -1640531527 + (unchecked(LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<TypedIndexArray<bool>>(comp, wbsNodeExists) + ((num << 6) + (num >> 2))));
+                num = -1640531527 + (unchecked(LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<TypedIndexArray<int>>(comp, remLags) + ((num << 6) + (num >> 2))));
+                num = -1640531527 + (unchecked(LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<TypedIndexArray<int>>(comp, lags) + ((num << 6) + (num >> 2))));
+                num = -1640531527 + (unchecked(LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<RelationshipInputs[]>(comp, successorRelationships) + ((num << 6) + (num >> 2))));
+                num = -1640531527 + (unchecked(LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<TypedIndexArray<RelationshipInputs>>(comp, predecessorRelationships) + ((num << 6) + (num >> 2))));
+                num = -1640531527 + (unchecked(LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<TypedIndexArray<TCalendarVersion>>(comp, calendarVersions) + ((num << 6) + (num >> 2))));
+                num = -1640531527 + (unchecked(LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<TypedIndexArray<ProcessedCalendar>>(comp, calendars) + ((num << 6) + (num >> 2))));
+                num = -1640531527 + (unchecked(LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<System.Collections.Generic.Dictionary<int, ExternalEarlyStartDate>>(comp, activityExternalEarlyStarts) + ((num << 6) + (num >> 2))));
+                num = -1640531527 + (unchecked(LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<System.Collections.Generic.Dictionary<int, ValueTuple<int, int>>>(comp, activitySuspendResumeDates) + ((num << 6) + (num >> 2))));
+                num = -1640531527 + (unchecked(LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<TypedIndexArray<ActivityConstraint>>(comp, activityConstraints) + ((num << 6) + (num >> 2))));
+                num = -1640531527 + (unchecked(LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<TypedIndexArray<int>>(comp, activityWbsNodes) + ((num << 6) + (num >> 2))));
+                num = -1640531527 + (unchecked(LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<TypedIndexArray<int>>(comp, activityNames) + ((num << 6) + (num >> 2))));
+                num = -1640531527 + (unchecked(LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<TypedIndexArray<double>>(comp, activityPhysicalPercentCompletes) + ((num << 6) + (num >> 2))));
+                num = -1640531527 + (unchecked(LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<TypedIndexArray<ActivityInputs>>(comp, activities) + ((num << 6) + (num >> 2))));
+                return -1640531527 + (unchecked(dataDate + ((num << 6) + (num >> 2))));
+            }
+            else
+            {
+                // This branch is only reached through a null receiver, and it gives 0 so that a
+                // null record has a fixed hash.
+                return 0;
+            }
+        }
+
+        /// <summary>
+        /// Uses F#'s generic equality comparer, so collections and arrays hash by their contents
+        /// rather than by reference. This stays consistent with Equals(object).
+        /// </summary>
+        [DebuggerNonUserCode]
+        public sealed override Int32 GetHashCode()
+        {
+            return GetHashCode(LanguagePrimitives.GenericEqualityComparer);
+        }
+
+        /// <summary>
+        /// Compares field by field with the comparer passed in, stopping at the first difference.
+        /// With a partial-equivalence comparer, a NaN percent complete makes two otherwise equal
+        /// records unequal.
+        /// </summary>
+        [DebuggerNonUserCode]
+        public Boolean Equals(ScheduleInputs<TCalendarVersion> obj, System.Collections.IEqualityComparer comp)
+        {
+            ScheduleInputs<TCalendarVersion> Instance = this;
+            if (Instance != null)
+            {
+                ScheduleInputs<TCalendarVersion> Item = obj;
+                if (Item != null)
+                {
+                    // The cheap integer comparisons and the bulky collections are mixed in field
+                    // order. Any field added to the record must be added here, in the hash, and in
+                    // the other Equals as well.
+                    if (dataDate == Item.dataDate && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<TypedIndexArray<ActivityInputs>>(comp, activities, Item.activities) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<TypedIndexArray<double>>(comp, activityPhysicalPercentCompletes, Item.activityPhysicalPercentCompletes) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<TypedIndexArray<int>>(comp, activityNames, Item.activityNames) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<TypedIndexArray<int>>(comp, activityWbsNodes, Item.activityWbsNodes) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<TypedIndexArray<ActivityConstraint>>(comp, activityConstraints, Item.activityConstraints) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<System.Collections.Generic.Dictionary<int, ValueTuple<int, int>>>(comp, activitySuspendResumeDates, Item.activitySuspendResumeDates) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<System.Collections.Generic.Dictionary<int, ExternalEarlyStartDate>>(comp, activityExternalEarlyStarts, Item.activityExternalEarlyStarts) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<TypedIndexArray<ProcessedCalendar>>(comp, calendars, Item.calendars) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<TypedIndexArray<TCalendarVersion>>(comp, calendarVersions, Item.calendarVersions) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<TypedIndexArray<RelationshipInputs>>(comp, predecessorRelationships, Item.predecessorRelationships) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<RelationshipInputs[]>(comp, successorRelationships, Item.successorRelationships) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<TypedIndexArray<int>>(comp, lags, Item.lags) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<TypedIndexArray<int>>(comp, remLags, Item.remLags) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<TypedIndexArray<bool>>(comp, wbsNodeExists, Item.wbsNodeExists) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<TypedIndexArray<int>>(comp, wbsNodeNames, Item.wbsNodeNames) && periodStartDataDate == Item.periodStartDataDate && areExternalRelationshipsActive == Item.areExternalRelationshipsActive && useExpectedFinishes == Item.useExpectedFinishes && ignoreRetainedLogicForStartToStart == Item.ignoreRetainedLogicForStartToStart && useProgressOverride == Item.useProgressOverride && structure == Item.structure && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<int[]>(comp, topoSortedActivityIds, Item.topoSortedActivityIds) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<System.Collections.Generic.List<int>>(comp, topoSortedAlapActivityIds, Item.topoSortedAlapActivityIds) && activeActivityOffset == Item.activeActivityOffset)
+                    {
+                        ForwardPassMode currentForwardPassMode = this.currentForwardPassMode;
+                        ForwardPassMode obj2 = Item.currentForwardPassMode;
+                        // The forward pass mode is compared last, using the same comparer, so the
+                        // comparison takes any structure inside it into account.
+                        return currentForwardPassMode.Equals(obj2, comp);
+                    }
+                    else
+                    {
+                        return false;
+                    }
+                }
+                else
+                {
+                    return false;
+                }
+            }
+            else
+            {
+                // A null receiver equals only a null argument.
+                return obj == null;
+            }
+        }
+
+        /// <summary>
+        /// Part of IStructuralEquatable. An object of any other type is never equal, even if its
+        /// fields match.
+        /// </summary>
+        [DebuggerNonUserCode]
+        public Boolean Equals(object obj, System.Collections.IEqualityComparer comp)
+        {
+            ScheduleInputs<TCalendarVersion> Instance = this;
+            if (obj is ScheduleInputs<TCalendarVersion>)
+            {
+                return Instance.Equals((ScheduleInputs<TCalendarVersion>)obj, comp);
+            }
+            else
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Copies every input into an existing instance instead of building a new one, so the
+        /// destination's arrays, dictionaries and list keep their identity and are overwritten in
+        /// place. Only the activity, relationship and WBS node counts are checked first. Every
+        /// other array is assumed to follow one of those three counts.
+        /// </summary>
+        [DebuggerNonUserCode]
+        public void CopyTo(ScheduleInputs<TCalendarVersion> destination)
+        {
+            // The counts come from the raw backing arrays. If they differ, the copy is refused
+            // before anything is written, so a failed call leaves the destination untouched.
+            Int32 size1 = activities.rawArrayUnsafe.Length;
+            Int32 size2 = destination.activities.rawArrayUnsafe.Length;
+            if (size1 != size2)
+            {
+                throw new Exception("different number of activities");
+            }
+            // The relationship count comes from the predecessor array. The successor array is not
+            // checked here, but the span copy below throws if the destination's successor array is
+            // shorter.
+            Int32 size3 = predecessorRelationships.rawArrayUnsafe.Length;
+            Int32 size4 = destination.predecessorRelationships.rawArrayUnsafe.Length;
+            if (size3 != size4)
+            {
+                throw new Exception("different number of relationships");
+            }
+            Int32 size5 = wbsNodeExists.rawArrayUnsafe.Length;
+            Int32 size6 = destination.wbsNodeExists.rawArrayUnsafe.Length;
+            if (size5 != size6)
+            {
+                throw new Exception("different number of wbs nodes");
+            }
+            destination.dataDate = dataDate;
+            Temporary.copyTo(activities, destination.activities);
+            Temporary.copyTo(activityNames, destination.activityNames);
+            Temporary.copyTo(activityWbsNodes, destination.activityWbsNodes);
+            Temporary.copyTo(activityConstraints, destination.activityConstraints);
+            // The dictionaries are cleared and then refilled rather than replaced, because the
+            // properties have no setter. The source keys are already unique, so Add cannot hit a
+            // duplicate.
+            destination.activitySuspendResumeDates.Clear();
+            foreach (KeyValuePair<int, ValueTuple<int, int>> kv in activitySuspendResumeDates)
+            {
+                destination.activitySuspendResumeDates.Add(kv.Key, kv.Value);
+            }
+
+            destination.activityExternalEarlyStarts.Clear();
+            foreach (KeyValuePair<int, ExternalEarlyStartDate> kv in activityExternalEarlyStarts)
+            {
+                destination.activityExternalEarlyStarts.Add(kv.Key, kv.Value);
+            }
+
+            Temporary.copyTo(calendars, destination.calendars);
+            Temporary.copyTo(calendarVersions, destination.calendarVersions);
+            Temporary.copyTo(predecessorRelationships, destination.predecessorRelationships);
+            // This is a plain array copy. It throws if the destination is shorter, and if the
+            // destination is longer, its extra trailing elements keep their old values.
+            successorRelationships.AsSpan().CopyTo(destination.successorRelationships);
+            Temporary.copyTo(lags, destination.lags);
+            Temporary.copyTo(remLags, destination.remLags);
+            Temporary.copyTo(wbsNodeExists, destination.wbsNodeExists);
+            Temporary.copyTo(wbsNodeNames, destination.wbsNodeNames);
+            destination.periodStartDataDate = periodStartDataDate;
+            destination.areExternalRelationshipsActive = areExternalRelationshipsActive;
+            destination.useExpectedFinishes = useExpectedFinishes;
+            destination.ignoreRetainedLogicForStartToStart = ignoreRetainedLogicForStartToStart;
+            destination.useProgressOverride = useProgressOverride;
+            destination.structure = structure;
+            // This assigns the reference, so both instances share one topological order array
+            // afterwards. A later write into that array is seen through both.
+            destination.topoSortedActivityIds = topoSortedActivityIds;
+            // The list is refilled in place because the property is read-only. Clearing first
+            // stops old entries from being appended to.
+            destination.topoSortedAlapActivityIds.Clear();
+            destination.topoSortedAlapActivityIds.AddRange(topoSortedAlapActivityIds);
+            destination.activeActivityOffset = activeActivityOffset;
+            destination.currentForwardPassMode = currentForwardPassMode;
+        }
+
+        /// <summary>
+        /// Gives a rough memory estimate in bytes that grows linearly with activities and
+        /// relationships. For example, 1000 activities and 3000 relationships give 440 + 88000 +
+        /// 72000 = 160440.
+        /// </summary>
+        [DebuggerNonUserCode]
+        public static int EstimateSize(int numActivities, int numRelationships)
+        {
+            return 440 + numActivities * 88 + numRelationships * 24;
+        }
+
+        /// <summary>
+        /// This is the IEquatable form. It uses equivalence-relation semantics, so NaN percent
+        /// completes compare equal to each other, which keeps it usable for dictionary keys
+        /// together with GetHashCode.
+        /// </summary>
+        [DebuggerNonUserCode]
+        public bool Equals(ScheduleInputs<TCalendarVersion> obj)
+        {
+            ScheduleInputs<TCalendarVersion> Instance = this;
+            if (Instance != null)
+            {
+                ScheduleInputs<TCalendarVersion> Item = obj;
+                if (Item != null)
+                {
+                    // This covers the same fields in the same order as the comparer overload. The
+                    // only difference is in how floating-point NaN is treated.
+                    if (dataDate == Item.dataDate && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<TypedIndexArray<ActivityInputs>>(activities, Item.activities) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<TypedIndexArray<double>>(activityPhysicalPercentCompletes, Item.activityPhysicalPercentCompletes) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<TypedIndexArray<int>>(activityNames, Item.activityNames) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<TypedIndexArray<int>>(activityWbsNodes, Item.activityWbsNodes) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<TypedIndexArray<ActivityConstraint>>(activityConstraints, Item.activityConstraints) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<System.Collections.Generic.Dictionary<int, ValueTuple<int, int>>>(activitySuspendResumeDates, Item.activitySuspendResumeDates) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<System.Collections.Generic.Dictionary<int, ExternalEarlyStartDate>>(activityExternalEarlyStarts, Item.activityExternalEarlyStarts) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<TypedIndexArray<ProcessedCalendar>>(calendars, Item.calendars) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<TypedIndexArray<TCalendarVersion>>(calendarVersions, Item.calendarVersions) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<TypedIndexArray<RelationshipInputs>>(predecessorRelationships, Item.predecessorRelationships) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<RelationshipInputs[]>(successorRelationships, Item.successorRelationships) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<TypedIndexArray<int>>(lags, Item.lags) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<TypedIndexArray<int>>(remLags, Item.remLags) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<TypedIndexArray<bool>>(wbsNodeExists, Item.wbsNodeExists) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<TypedIndexArray<int>>(wbsNodeNames, Item.wbsNodeNames) && periodStartDataDate == Item.periodStartDataDate && areExternalRelationshipsActive == Item.areExternalRelationshipsActive && useExpectedFinishes == Item.useExpectedFinishes && ignoreRetainedLogicForStartToStart == Item.ignoreRetainedLogicForStartToStart && useProgressOverride == Item.useProgressOverride && structure == Item.structure && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<int[]>(topoSortedActivityIds, Item.topoSortedActivityIds) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<System.Collections.Generic.List<int>>(topoSortedAlapActivityIds, Item.topoSortedAlapActivityIds) && activeActivityOffset == Item.activeActivityOffset)
+                    {
+                        ForwardPassMode currentForwardPassMode = this.currentForwardPassMode;
+                        ForwardPassMode forwardPassMode = Item.currentForwardPassMode;
+                        return currentForwardPassMode.Equals(forwardPassMode);
+                    }
+                    else
+                    {
+                        return false;
+                    }
+                }
+                else
+                {
+                    return false;
+                }
+            }
+            else
+            {
+                return obj == null;
+            }
+        }
+
+        /// <summary>
+        /// A type check comes before the cast, so an argument of another type returns false instead
+        /// of throwing.
+        /// </summary>
+        [DebuggerNonUserCode]
+        public sealed override bool Equals(object obj)
+        {
+            ScheduleInputs<TCalendarVersion> Instance = this;
+            return obj is ScheduleInputs<TCalendarVersion> && Instance.Equals((ScheduleInputs<TCalendarVersion>)obj);
+        }
+    }
+
+
+}
