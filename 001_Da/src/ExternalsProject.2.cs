@@ -129,7 +129,7 @@ public static partial class ExternalsProject{
 
       while (enumerator.MoveNext()) {
         var kv = enumerator.Current;
-        var optionalValue = UtilFs.General.get_dict<TKey, TValue>(rows2, kv.Key);
+        var optionalValue = UtilFs.General.tryFindValue<TKey, TValue>(rows2, kv.Key);
 
         // Tag 1 is the Some case of the F# option. A missing key falls through to the mismatch
         // below.

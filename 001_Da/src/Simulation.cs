@@ -364,7 +364,7 @@ namespace Da
 
                         // The daily total counts all working minutes in the span, not the capped
                         // decrement.
-                        var lookupRes = UtilFs.General.__neced109b72586d28fcac4bd5<int, int>(actDailyTotalWorkingMin, actInd);
+                        var lookupRes = UtilFs.General.tryFindValue<int, int>(actDailyTotalWorkingMin, actInd);
                         if (lookupRes.IsSome)
                         {
                             actDailyTotalWorkingMin[actInd] = lookupRes.Item + nWorkMinProgrSpan;
@@ -385,7 +385,7 @@ namespace Da
                         var decrement = (nWorkMinProgrSpan < actMinRemainingBeforeStallAct) ? nWorkMinProgrSpan : actMinRemainingBeforeStallAct;
                         actMinRemainingBeforeStall[actInd] = actMinRemainingBeforeStallAct - decrement;
 
-                        var lookupRes = UtilFs.General.__neced109b72586d28fcac4bd5<int, int>(actDailyTotalWorkingMin, actInd);
+                        var lookupRes = UtilFs.General.tryFindValue<int, int>(actDailyTotalWorkingMin, actInd);
                         if (lookupRes.IsSome)
                         {
                             actDailyTotalWorkingMin[actInd] = lookupRes.Item + nWorkMinProgrSpan;
@@ -395,7 +395,7 @@ namespace Da
                             actDailyTotalWorkingMin.Add(actInd, nWorkMinProgrSpan);
                         }
 
-                        var progressRes = UtilFs.General.__neced109b72586d28fcac4bd5<int, int>(actDailyOutOfSequenceProgress, actInd);
+                        var progressRes = UtilFs.General.tryFindValue<int, int>(actDailyOutOfSequenceProgress, actInd);
                         if (progressRes.IsSome)
                         {
                             actDailyOutOfSequenceProgress[actInd] = progressRes.Item + decrement;

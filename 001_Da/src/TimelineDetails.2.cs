@@ -32,7 +32,7 @@ namespace Da
             int wdExceptionsRemovedCount = 0;
             int wdExceptionsRevisedCount = 0;
 
-            var rootActivity = new NetworkRevisionDetailActivityDataContext(views.egj.GetActivityView(FSharpValueOption<int>.NewValueSome(ev.bxi)), IconMode.DefaultIcons, Drarotro.RelationshipType.FS);
+            var rootActivity = new NetworkRevisionDetailActivityDataContext(views.egj.GetActivityView(FSharpValueOption<int>.NewValueSome(ev.bxi)), IconMode.DefaultIcons, Drarotro.RelationshipType.FinishToStart);
             var data = new CalendarAssigmentRevisedRootNodeDataContext(rootActivity, calVersion.gzg, newCalVersion.gzg);
             // Each item's level is its own index in the list, so parents refer to children by
             // position; read here.Count before every Add.
@@ -244,7 +244,7 @@ namespace Da
         internal static ITimelineNodeDetails edh(ScheduleElementViews views, Guid annotationSetId, NetworkRenderInputs rendering, DateTime baseDate, DateTime beforeDate, DateTime afterDate, double calloutBarScalar, FSharpValueOption<Dictionary<int, ActivityGeometry>> activityGeometryLookup, int calloutId, AnnotatedSyntheticEvent matchValue, Unit unitVar)
         {
             var ev = ((AnnotatedSyntheticEvent.AnnotatedActualFinishImproperlyChanged)matchValue).item.@event;
-            var activityData = new NetworkRevisionDetailActivityDataContext(views.egj.GetActivityView(FSharpValueOption<int>.NewValueSome(ev.bxy)), IconMode.DefaultIcons, Drarotro.RelationshipType.FS);
+            var activityData = new NetworkRevisionDetailActivityDataContext(views.egj.GetActivityView(FSharpValueOption<int>.NewValueSome(ev.bxy)), IconMode.DefaultIcons, Drarotro.RelationshipType.FinishToStart);
 
             // The event holds day offsets from baseDate; an absent offset becomes null and is
             // shown as "N/A".
@@ -283,7 +283,7 @@ namespace Da
             // 2400 and old 960 give 1440 minutes, 3 wd at 8 hours per day.
             int revisedValue = baseCap - ev.byd;
 
-            var model = new NetworkRevisionDetailActivityDataContext(views.egj.GetActivityView(FSharpValueOption<int>.NewValueSome(activityId)), IconMode.DefaultIcons, Drarotro.RelationshipType.FS);
+            var model = new NetworkRevisionDetailActivityDataContext(views.egj.GetActivityView(FSharpValueOption<int>.NewValueSome(activityId)), IconMode.DefaultIcons, Drarotro.RelationshipType.FinishToStart);
 
             double oldHours = ev.byd / 60d;
             double oldDays = ev.byd / minutesPerDay;

@@ -14,7 +14,8 @@ namespace Drarotro
         FinishMilestone,
         LevelOfEffort,
         WBSSummary,
-        ResourceDependent
+        ResourceDependent,
+        ProjectDedicatedLoe
     }
     [Serializable]
     public enum CalendarType
@@ -26,10 +27,10 @@ namespace Drarotro
     [Serializable]
     public enum LagCalendarMode
     {
-        PredActivity = 0,
-        SuccActivity,
-        TwentyFourHour,
-        ProjectDefault
+        PredecessorCalendar = 0,
+        SuccessorCalendar,
+        Calendar24Hour,
+        ProjectDefaultCalendar
         
     }
     [Serializable]
@@ -50,12 +51,12 @@ namespace Drarotro
     public enum RelationshipType
     {
         /// <summary>
-        /// FS is zero, so a default-initialized link is finish-to-start.
+        /// FinishToStart is zero, so a default-initialized link is finish-to-start.
         /// </summary>
-        FS = 0,
-        SS,
-        FF,
-        SF
+        FinishToStart = 0,
+        StartStart,
+        FinishFinish,
+        StartFinish
     }
 
     [Serializable]
@@ -91,8 +92,8 @@ namespace Drarotro.Scheduling
     [Serializable]
     public enum ActivityStatus : byte
     {
-        Unstarted = 0,
+        NotStarted = 0,
         InProgress,
-        Complete
+        Completed
     }
 }

@@ -9,6 +9,7 @@ namespace Drarotro
     /// A relationship between a predecessor and a successor
     /// </summary>
     [Serializable, Struct]
+    [CompilationMapping(SourceConstructFlags.RecordType)]
     public readonly struct FlatRelationship :
         IEquatable<FlatRelationship>,
         IStructuralEquatable,
@@ -22,15 +23,19 @@ namespace Drarotro
         internal readonly int _lag;
 
         /// <summary>The predecessor task id</summary>
+        [CompilationMapping(SourceConstructFlags.Field, 0)]
         public int pred => _pred;
 
         /// <summary>The successor task id</summary>
+        [CompilationMapping(SourceConstructFlags.Field, 1)]
         public int succ => _succ;
 
         /// <summary>The type of relationship</summary>
+        [CompilationMapping(SourceConstructFlags.Field, 2)]
         public RelationshipType relType => _relType;
 
         /// <summary>The lag the successor should have after the predecessor</summary>
+        [CompilationMapping(SourceConstructFlags.Field, 3)]
         public int lag => _lag;
 
         /// <param name="pred">The predecessor task id</param>

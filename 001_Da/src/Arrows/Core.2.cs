@@ -6,7 +6,7 @@ using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Core;
 using Drarotro;
 using Drarotro.Scheduling;
-using Drarotro.Scheduling.Calendars;
+using static Drarotro.Scheduling.Calendars;
 using UtilFs;
 using UtilFs.Collections;
 
@@ -495,7 +495,7 @@ public static partial class Core
                 case 3:
                 {
                     var activityIndex = (virtActIndex.hal & 16777215) * (1);
-                    var option = UtilFs.General.__neced109b72586d28fcac4bd5<int, ExternalEarlyStartDate>(inputs.activityExternalEarlyStarts, activityIndex);
+                    var option = UtilFs.General.tryFindValue<int, ExternalEarlyStartDate>(inputs.activityExternalEarlyStarts, activityIndex);
                     int date;
 
                     // With no external early start recorded, date 0 is used.
@@ -514,7 +514,7 @@ public static partial class Core
                 case 4:
                 {
                     var activityIndex = (virtActIndex.hal & 16777215) * (1);
-                    var option = UtilFs.General.__neced109b72586d28fcac4bd5<int, ValueTuple<int, int>>(inputs.activitySuspendResumeDates, activityIndex);
+                    var option = UtilFs.General.tryFindValue<int, ValueTuple<int, int>>(inputs.activitySuspendResumeDates, activityIndex);
                     int date;
 
                     // int.MinValue in the resume slot means no resume date, so 0 is used as with a
@@ -603,7 +603,7 @@ public static partial class Core
                     }
                     case 1:
                     {
-                        var option = UtilFs.General.__neced109b72586d28fcac4bd5<int, ExternalEarlyStartDate>(inputs.activityExternalEarlyStarts, sourceIndex);
+                        var option = UtilFs.General.tryFindValue<int, ExternalEarlyStartDate>(inputs.activityExternalEarlyStarts, sourceIndex);
                         var date = option.Tag == 0 ? 0 : option.Item.Date;
 
                         if (activity.actualStartR < int.MaxValue)
@@ -618,7 +618,7 @@ public static partial class Core
                     }
                     case 2:
                     {
-                        var option = UtilFs.General.__neced109b72586d28fcac4bd5<int, ValueTuple<int, int>>(inputs.activitySuspendResumeDates, sourceIndex);
+                        var option = UtilFs.General.tryFindValue<int, ValueTuple<int, int>>(inputs.activitySuspendResumeDates, sourceIndex);
                         var date = option.Tag == 1 && option.Item.Item2 != int.MinValue ? option.Item.Item2 : 0;
 
                         if (activity.actualStartR < int.MaxValue)

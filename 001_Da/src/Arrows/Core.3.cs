@@ -1,7 +1,7 @@
 using Da.Shared;
 
 using Drarotro.Scheduling;
-using Drarotro.Scheduling.Calendars;
+using static Drarotro.Scheduling.Calendars;
 
 namespace Da.Arrows
 {

@@ -12,7 +12,7 @@ using UtilFs;
 using UtilFs.Collections;
 using Da.Views;
 using Drarotro.Scheduling;
-using Drarotro.Scheduling.Calendars;
+using static Drarotro.Scheduling.Calendars;
 
 namespace Da.Report
 {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using Microsoft.FSharp.Core;
-using Calendars;
+using static Drarotro.Scheduling.Calendars;
 using UtilFs.Collections;
 
 namespace Drarotro.Scheduling
@@ -23,7 +23,7 @@ namespace Drarotro.Scheduling
         /// same collections.
         /// </summary>
         [DebuggerNonUserCode]
-        public ScheduleInputs(int dataDate, TypedIndexArray<ActivityInputs> activities, TypedIndexArray<double> activityPhysicalPercentCompletes, TypedIndexArray<int> activityNames, TypedIndexArray<int> activityWbsNodes, TypedIndexArray<ActivityConstraint> activityConstraints, System.Collections.Generic.Dictionary<int, System.ValueTuple<int, int>> activitySuspendResumeDates, System.Collections.Generic.Dictionary<int, ExternalEarlyStartDate> activityExternalEarlyStarts, TypedIndexArray<ProcessedCalendar> calendars, TypedIndexArray<TCalendarVersion> calendarVersions, TypedIndexArray<RelationshipInputs> predecessorRelationships, RelationshipInputs[] successorRelationships, TypedIndexArray<int> lags, TypedIndexArray<int> remLags, TypedIndexArray<Boolean> wbsNodeExists, TypedIndexArray<int> wbsNodeNames, int periodStartDataDate, Boolean areExternalRelationshipsActive, Boolean useExpectedFinishes, Boolean ignoreRetainedLogicForStartToStart, Boolean useProgressOverride, int structure, int[] topoSortedActivityIds, System.Collections.Generic.List<int> topoSortedAlapActivityIds, int activeActivityOffset, ForwardPassMode currentForwardPassMode) 
+        public ScheduleInputs(int dataDate, TypedIndexArray<ActivityInputs> activities, TypedIndexArray<double> activityPhysicalPercentCompletes, TypedIndexArray<int> activityNames, TypedIndexArray<int> activityWbsNodes, TypedIndexArray<ActivityConstraint> activityConstraints, System.Collections.Generic.Dictionary<int, System.ValueTuple<int, int>> activitySuspendResumeDates, System.Collections.Generic.Dictionary<int, ExternalEarlyStartDate> activityExternalEarlyStarts, TypedIndexArray<ProcessedCalendar> calendars, TypedIndexArray<TCalendarVersion> calendarVersions, TypedIndexArray<RelationshipInputs> predecessorRelationships, RelationshipInputs[] successorRelationships, TypedIndexArray<int> lags, TypedIndexArray<int> remLags, TypedIndexArray<Boolean> wbsNodeExists, TypedIndexArray<int> wbsNodeNames, int periodStartDataDate, Boolean areExternalRelationshipsActive, Boolean useExpectedFinishes, Boolean ignoreRetainedLogicForStartToStart, Boolean useProgressOverride, int structure, int[] topoSortedActivityIds, System.Collections.Generic.List<int> topoSortedAlapActivityIds, int activeActivityOffset, ForwardPassMode currentForwardPassMode, LagCalendarMode lagCalendarMode, ProcessedCalendar calendar24hr, FSharpValueOption<int> __n01bb3ed62643b4c29c97791f) 
         {
             this.dataDate = dataDate;
             this.activities = activities;
@@ -51,6 +51,9 @@ namespace Drarotro.Scheduling
             this.topoSortedAlapActivityIds = topoSortedAlapActivityIds;
             this.activeActivityOffset = activeActivityOffset;
             this.currentForwardPassMode = currentForwardPassMode;
+            this.lagCalendarMode = lagCalendarMode;
+            this.calendar24hr = calendar24hr;
+            this.__n01bb3ed62643b4c29c97791f = __n01bb3ed62643b4c29c97791f;
         }
 
         /// <summary>
@@ -148,6 +151,21 @@ namespace Drarotro.Scheduling
         public ForwardPassMode currentForwardPassMode { [DebuggerNonUserCode] get; [DebuggerNonUserCode] set; }
 
         /// <summary>
+        /// Which calendar measures relationship lags.
+        /// </summary>
+        [CompilationMapping(SourceConstructFlags.Field, 26)]
+        public LagCalendarMode lagCalendarMode { [DebuggerNonUserCode] get; [DebuggerNonUserCode] set; }
+
+        [CompilationMapping(SourceConstructFlags.Field, 27)]
+        public ProcessedCalendar calendar24hr { [DebuggerNonUserCode] get; [DebuggerNonUserCode] set; }
+
+        /// <summary>
+        /// The project's default calendar: an index into calendars, if the project names one.
+        /// </summary>
+        [CompilationMapping(SourceConstructFlags.Field, 28)]
+        public FSharpValueOption<int> __n01bb3ed62643b4c29c97791f { [DebuggerNonUserCode] get; [DebuggerNonUserCode] set; }
+
+        /// <summary>
         /// Formats with F#'s %+A structured printer. On large schedules this walks every collection
         /// and can produce very long text.
         /// </summary>
@@ -171,8 +189,11 @@ namespace Drarotro.Scheduling
             if (Instance != null)
             {
                 Int32 num = 0;
-                // The forward pass mode goes in first and the data date last. The order of these
+                // The default calendar id goes in first and the data date last. The order of these
                 // lines decides the result.
+                num = -1640531527 + (unchecked(LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<FSharpValueOption<int>>(comp, __n01bb3ed62643b4c29c97791f) + ((num << 6) + (num >> 2))));
+                num = -1640531527 + (unchecked(LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<ProcessedCalendar>(comp, calendar24hr) + ((num << 6) + (num >> 2))));
+                num = -1640531527 + (unchecked((int)lagCalendarMode + ((num << 6) + (num >> 2))));
                 num = -1640531527 + (unchecked(currentForwardPassMode.GetHashCode(comp) + ((num << 6) + (num >> 2))));
                 num = -1640531527 + (unchecked(activeActivityOffset + ((num << 6) + (num >> 2))));
                 num = -1640531527 + (unchecked(LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<System.Collections.Generic.List<int>>(comp, topoSortedAlapActivityIds) + ((num << 6) + (num >> 2))));
@@ -239,9 +260,9 @@ namespace Drarotro.Scheduling
                     {
                         ForwardPassMode currentForwardPassMode = this.currentForwardPassMode;
                         ForwardPassMode obj2 = Item.currentForwardPassMode;
-                        // The forward pass mode is compared last, using the same comparer, so the
+                        // The forward pass mode is compared next, using the same comparer, so the
                         // comparison takes any structure inside it into account.
-                        return currentForwardPassMode.Equals(obj2, comp);
+                        return currentForwardPassMode.Equals(obj2, comp) && lagCalendarMode == Item.lagCalendarMode && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<ProcessedCalendar>(comp, calendar24hr, Item.calendar24hr) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<FSharpValueOption<int>>(comp, __n01bb3ed62643b4c29c97791f, Item.__n01bb3ed62643b4c29c97791f);
                     }
                     else
                     {
@@ -312,6 +333,7 @@ namespace Drarotro.Scheduling
             }
             destination.dataDate = dataDate;
             Temporary.copyTo(activities, destination.activities);
+            Temporary.copyTo(activityPhysicalPercentCompletes, destination.activityPhysicalPercentCompletes);
             Temporary.copyTo(activityNames, destination.activityNames);
             Temporary.copyTo(activityWbsNodes, destination.activityWbsNodes);
             Temporary.copyTo(activityConstraints, destination.activityConstraints);
@@ -355,17 +377,20 @@ namespace Drarotro.Scheduling
             destination.topoSortedAlapActivityIds.AddRange(topoSortedAlapActivityIds);
             destination.activeActivityOffset = activeActivityOffset;
             destination.currentForwardPassMode = currentForwardPassMode;
+            destination.lagCalendarMode = lagCalendarMode;
+            destination.calendar24hr = calendar24hr;
+            destination.__n01bb3ed62643b4c29c97791f = __n01bb3ed62643b4c29c97791f;
         }
 
         /// <summary>
         /// Gives a rough memory estimate in bytes that grows linearly with activities and
-        /// relationships. For example, 1000 activities and 3000 relationships give 440 + 88000 +
-        /// 72000 = 160440.
+        /// relationships. For example, 1000 activities and 3000 relationships give 460 + 88000 +
+        /// 72000 = 160460.
         /// </summary>
         [DebuggerNonUserCode]
         public static int EstimateSize(int numActivities, int numRelationships)
         {
-            return 440 + numActivities * 88 + numRelationships * 24;
+            return 460 + numActivities * 88 + numRelationships * 24;
         }
 
         /// <summary>
@@ -388,7 +413,7 @@ namespace Drarotro.Scheduling
                     {
                         ForwardPassMode currentForwardPassMode = this.currentForwardPassMode;
                         ForwardPassMode forwardPassMode = Item.currentForwardPassMode;
-                        return currentForwardPassMode.Equals(forwardPassMode);
+                        return currentForwardPassMode.Equals(forwardPassMode) && lagCalendarMode == Item.lagCalendarMode && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<ProcessedCalendar>(calendar24hr, Item.calendar24hr) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<FSharpValueOption<int>>(__n01bb3ed62643b4c29c97791f, Item.__n01bb3ed62643b4c29c97791f);
                     }
                     else
                     {

@@ -27,21 +27,21 @@ namespace Drarotro.Scheduling.Internal
             // The lane count depends on the hardware, so the buffer length is only known at run
             // time.
             CalendarVectors.AscendingBuffer = ArrayModule.ZeroCreate<int>(Vector<int>.Count);
-            for (n = 0; n < Drarotro.Scheduling.Calendars.me.Length; n++)
+            for (n = 0; n < CalendarVectors.AscendingBuffer.Length; n++)
             {
-                Drarotro.Scheduling.Calendars.me[n] = n;
+                CalendarVectors.AscendingBuffer[n] = n;
             }
             // The Vector<int> array constructor reads the first Vector<int>.Count elements and
             // throws if the array is shorter. With 8 lanes this vector holds 0 through 7.
-            CalendarVectors.AscendingIndices = new Vector<int>(Drarotro.Scheduling.Calendars.me);
+            CalendarVectors.AscendingIndices = new Vector<int>(CalendarVectors.AscendingBuffer);
             CalendarVectors.DescendingBuffer = ArrayModule.ZeroCreate<int>(Vector<int>.Count);
-            for (n = 0; n < Drarotro.Scheduling.Calendars.mf.Length; n++)
+            for (n = 0; n < CalendarVectors.DescendingBuffer.Length; n++)
             {
                 // Lane n holds -n, so with 4 lanes this yields 0, -1, -2, -3. It counts down from
                 // zero, not from Count - 1.
-                Drarotro.Scheduling.Calendars.mf[n] = -n;
+                CalendarVectors.DescendingBuffer[n] = -n;
             }
-            CalendarVectors.DescendingIndices = new Vector<int>(Drarotro.Scheduling.Calendars.mf);
+            CalendarVectors.DescendingIndices = new Vector<int>(CalendarVectors.DescendingBuffer);
             return;
         }
     }
