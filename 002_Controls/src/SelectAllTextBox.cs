@@ -34,6 +34,7 @@ namespace Controls
 
         protected override void OnGotFocus(RoutedEventArgs e)
         {
+            base.OnGotFocus(e);
             // Focus that arrives while Tab is held counts as a tab-in; focus from a click or from
             // code selects nothing.
             if (Keyboard.PrimaryDevice.IsKeyDown(Key.Tab) && this.SelectAllOnTabIn)

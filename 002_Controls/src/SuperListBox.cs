@@ -455,6 +455,10 @@ namespace Controls
 
 		public int Count => ids.Count;
 		public int NumVisible => visibilityTableIndices.Count;
+		/// <summary>
+		/// The ids of the highlighted rows, kept until the highlights change.
+		/// </summary>
+		public IReadOnlyList<int> HighlightedIds => cachedHighlightedIds ??= highlightedIndicesSet.Select(i => ids[i]).ToImmutableArray();
 
 		/// <summary>
 		/// Inserts the given IDs at the appropriate order index.
@@ -560,7 +564,7 @@ namespace Controls
 				// The stack holds the ancestors still open at the insertion point, with -1 for the
 				// root. A row whose parent is not on it would break the depth-first order, so
 				// popping to empty throws.
-				while (scratchIntStack.Peek() != parentIdx)
+				while (scratchIntStack.Count > 0 && scratchIntStack.Peek() != parentIdx)
 				{
 					scratchIntStack.Pop();
 				}
@@ -612,7 +616,7 @@ namespace Controls
 				var pathIdxOfFirstChild = parentIndices[orderedIndices[orderIndex + numInserted]];
 				if (pathIdxOfFirstChild >= 0)
 				{
-					while (scratchIntStack.Peek() != pathIdxOfFirstChild)
+					while (scratchIntStack.Count > 0 && scratchIntStack.Peek() != pathIdxOfFirstChild)
 					{
 						scratchIntStack.Pop();
 					}
@@ -697,7 +701,7 @@ namespace Controls
 				{
 					throw new InvalidOperationException($"error when adding item {item.Id}: invalid ParentId - there is no item with id {item.ParentId} present");
 				}
-				while (scratchIntStack.Peek() != parentIdx)
+				while (scratchIntStack.Count > 0 && scratchIntStack.Peek() != parentIdx)
 				{
 					scratchIntStack.Pop();
 				}
@@ -777,7 +781,7 @@ namespace Controls
 			// id is unknown.
 			for (var i = 0; i < segments.segments.Count; i++)
 			{
-				var pid = segments.segments[i].parentId;
+				var pid = segments.segments[i].idToFollow;
 				scratchIntDict.Add(pid.HasValue ? indexById[pid.Value] : -1, i);
 			}
 
@@ -1257,13 +1261,13 @@ namespace Controls
 			foreach (var instruction in encoding)
 			{
 				// A negative entry is the bitwise complement of a value. When that complement
-				// matches currentIdx, the entry closes the open parent and restores the one below
+				// matches the id of the open parent, the entry closes it and restores the one below
 				// it from the stack. Any other negative entry places a row and makes it the parent
 				// of every following entry until the parent is closed.
 				if (instruction < 0)
 				{
 					var id = ~instruction;
-					if (id == currentIdx) // we found it, we're skipping it because it was just occurring to close the parent
+					if (currentIdx >= 0 && id == ids[currentIdx]) // we found it, we're skipping it because it was just occurring to close the parent
 					{
 						if (currentIdx == mostRecentCollapsedAncestorIndex)
 						{

@@ -362,10 +362,10 @@ namespace Controls
         {
             this.FilterIn(this.emptyIntArray, filterOutOtherIds: true);
         }
-        public void FilterIn(int id, bool filterInOtherIds)
+        public void FilterIn(int id, bool filterOutOtherIds)
         {
             this.singletonIntArray[0] = id;
-            this.FilterIn(this.singletonIntArray, filterInOtherIds);
+            this.FilterIn(this.singletonIntArray, filterOutOtherIds);
         }
         public void FilterIn(IEnumerable<int> ids, bool filterOutOtherIds)
         {
