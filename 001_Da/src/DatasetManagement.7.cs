@@ -127,7 +127,7 @@ namespace Da
                 // as loaded only when both checks come back empty.
                 return SeqModule.Exists(HasParents.Instance, alignedSnapshotToParents)
                     ? Msg.NewShowUnalignedActivitiesDialog(storedDataset, item, loadedDataset, alignedSnapshotToParents)
-                    : loadedDataset.ftr.Length > 0
+                    : loadedDataset.dedicatedLoeCounts.Length > 0
                         ? Msg.NewShowRdaConversionDialog(storedDataset, item, loadedDataset)
                         : Msg.NewExternal(ExternalMsg.NewDatasetLoaded(storedDataset, item, loadedDataset));
             }

@@ -5,7 +5,7 @@ using Da.Shared;
 using Da.Views;
 using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Core;
-using ScheduleCaching;
+using static ScheduleCaching;
 
 namespace Da {
 

@@ -13,7 +13,7 @@ namespace Da
     using Annotations;
     using Gantt;
     using WbsTrees;
-    using Types;
+    using static Types;
 
     public static partial class Program
     {

@@ -7,7 +7,7 @@ using Da.Shared;
 using Microsoft.FSharp.Core;
 using Drarotro;
 using Drarotro.Scheduling;
-using Types;
+using static Types;
 using UtilFs.Collections;
 
 namespace Da
@@ -164,8 +164,8 @@ namespace Da
             // selects the calendar that holds the shifts.
             UnifiedCalendarVersion oldVersion = partitioned.fst.ftw.hbo.gzr.rawArrayUnsafe[calendarEdit.@event.bxe];
             UnifiedCalendarVersion newVersion = partitioned.fst.ftw.hbo.gzr.rawArrayUnsafe[calendarEdit.@event.bxg];
-            Drarotro.Calendar oldCalendar = partitioned.fst.ftw.hbo.gzs.rawArrayUnsafe[oldVersion.gzf].SourceCalendar;
-            Drarotro.Calendar newCalendar = partitioned.fst.ftw.hbo.gzs.rawArrayUnsafe[newVersion.gzf].SourceCalendar;
+            Drarotro.Calendar oldCalendar = partitioned.fst.ftw.hbo.gzs.rawArrayUnsafe[oldVersion.calendarIdx].SourceCalendar;
+            Drarotro.Calendar newCalendar = partitioned.fst.ftw.hbo.gzs.rawArrayUnsafe[newVersion.calendarIdx].SourceCalendar;
             var calendarItems = new List<SuperListBoxItem>();
             int workWeekAddedCount = 0;
             int workWeekRemovedCount = 0;

@@ -1,0 +1,80 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Drarotro.Xer;
+using Microsoft.FSharp.Core;
+using Xunit;
+
+namespace Da.Tests.Da
+{
+    public sealed class DatabaseTests : IDisposable
+    {
+        private readonly string folder = Path.Combine(Path.GetTempPath(), "da-tests-" + Guid.NewGuid().ToString("N"));
+        private readonly Types.Configuration configuration;
+
+        public DatabaseTests()
+        {
+            // The store's folder is made on its first open.
+            configuration = new Types.Configuration(Path.Combine(folder, "store", "da.sqlite"));
+        }
+
+        public void Dispose()
+        {
+            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+            if (Directory.Exists(folder))
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
+        public void GlobalSetting_IsReadBackAsLastWritten()
+        {
+            Assert.True(Database.tryWriteGlobalSetting(configuration, "gantt columns", "a;b"));
+            Assert.True(Database.tryWriteGlobalSetting(configuration, "gantt columns", "c"));
+
+            Assert.Equal(FSharpOption<string>.Some("c"), Database.tryReadGlobalSetting(configuration, "gantt columns"));
+            Assert.Equal(FSharpOption<string>.None, Database.tryReadGlobalSetting(configuration, "user default encoding code page"));
+        }
+
+        [Fact]
+        public void AnalysisSet_IsStoredUnderItsKeyAndRemovedWithItsFilesAndSnapshots()
+        {
+            var key = Guid.NewGuid();
+            var created = new DateTime(2024, 1, 22, 9, 30, 0, DateTimeKind.Utc);
+            int id = Database.saveAnalysisSet(configuration, new Database.AnalysisSet(0, key, "Demo", 1252, created, FSharpValueOption<DateTime>.ValueNone));
+            Database.saveAnalysisSetFiles(configuration, id, new[] { new Database.AnalysisSetFile("/x/demo.xer", true) });
+            Database.saveAnalysisSetSnapshots(configuration, id, new[] { new Database.AnalysisSetSnapshot("/x/demo.xer", "101", false, FSharpValueOption<DateTime>.NewValueSome(created)) });
+            // Saving again under the same key renames it and keeps its id.
+            Assert.Equal(id, Database.saveAnalysisSet(configuration, new Database.AnalysisSet(0, key, "Demo 2", 1252, created, FSharpValueOption<DateTime>.NewValueSome(created))));
+
+            Database.AnalysisSet stored = Assert.Single(Database.readAnalysisSets(configuration));
+            Assert.Equal((id, key, "Demo 2", created, created), (stored.Id, stored.Key, stored.Name, stored.Created, stored.LastLoad.Value));
+            Database.AnalysisSetSnapshot snapshot = Assert.Single(Database.readAnalysisSetSnapshots(configuration, id));
+            Assert.Equal(("101", false, created), (snapshot.ProjectId, snapshot.IsActive, snapshot.RdaConversionTime.Value));
+
+            Database.removeAnalysisSet(configuration, id);
+            Assert.Empty(Database.readAnalysisSets(configuration));
+            Assert.Empty(Database.readAnalysisSetFiles(configuration, id));
+            Assert.Empty(Database.readAnalysisSetSnapshots(configuration, id));
+        }
+
+        [Fact]
+        public void CachingSave_StoresTheTablesReadForTheNextRun()
+        {
+            string path = LoadDatasetTests.dataFile("demo-2024-01-15.xer");
+            Encoding encoding = Types.encodings.First(e => e.Encoding.CodePage == 1252).Encoding;
+            var caching = new Types.Caching(configuration);
+            XerFile read = caching.getScheduleTables(path, encoding);
+
+            Microsoft.FSharp.Control.FSharpAsync.RunSynchronously(caching.Save(), null, null);
+
+            var info = new FileInfo(path);
+            Assert.NotNull(Database.tryReadScheduleCache(configuration, Path.GetFullPath(path), 1252, info.Length, info.LastWriteTimeUtc.Ticks));
+            XerFile again = new Types.Caching(configuration).getScheduleTables(path, encoding);
+            Assert.Equal(read.Tables.Keys, again.Tables.Keys);
+            Assert.Equal(read.Tables["TASK"].Rows, again.Tables["TASK"].Rows);
+        }
+    }
+}
