@@ -352,8 +352,8 @@ namespace Da
                         // remaining count never goes below zero.
                         var decrement = (nWorkMinProgrSpan < actMinRemainingBeforeStallAct) ? nWorkMinProgrSpan : actMinRemainingBeforeStallAct;
                         actMinRemainingBeforeStall[actInd] = actMinRemainingBeforeStallAct - decrement;
-                        var remWork = act.rd - decrement;
-                        act.rd = remWork;
+                        var remWork = act.remainingDuration - decrement;
+                        act.remainingDuration = remWork;
                         // When remaining duration reaches zero and no working time follows at the
                         // interval end, this pass triggers a finish jump.
                         if (remWork == 0 && scheduleInputs.calendars.rawArrayUnsafe[act.calendarId].GetRealTimeDistanceToNextNonworkingPeriodUnsafe(proposedIntervalEnd) <= 0)
@@ -377,7 +377,7 @@ namespace Da
 
                     foreach (var actInd in outOfSequenceExecutingActivities)
                     {
-                        // Out-of-sequence activities use up stall minutes but leave rd as it is.
+                        // Out-of-sequence activities use up stall minutes but leave remainingDuration as it is.
                         // Their progress is tracked on its own in actDailyOutOfSequenceProgress.
                         var act = scheduleInputs.activities.rawArrayUnsafe[actInd];
                         var nWorkMinProgrSpan = workingMinInIntervalByCalId.rawArrayUnsafe[act.calendarId];
@@ -542,7 +542,7 @@ namespace Da
                 }
 
                 // A finish jump settles its activities: actual finish set to the interval end, an
-                // actual start filled in when missing, rd set to zero, and bit 32 cleared. It then
+                // actual start filled in when missing, remainingDuration set to zero, and bit 32 cleared. It then
                 // reschedules so that any start jump it causes can be measured.
                 if (proposedIntervalEnd == jumpEnd)
                 {
@@ -560,7 +560,7 @@ namespace Da
                                 act.actualStartR = proposedIntervalEnd;
                             }
                             act.actualFinishR = proposedIntervalEnd;
-                            act.rd = 0;
+                            act.remainingDuration = 0;
                             act.hasSuspension_hasExternalEarlyStart_isConstrained_wasStartedInFuture_wasFinishedInFuture_stableOnFinishMinutes_isDissolved_isExempt = (byte)(act.hasSuspension_hasExternalEarlyStart_isConstrained_wasStartedInFuture_wasFinishedInFuture_stableOnFinishMinutes_isDissolved_isExempt & 223);
                         }
                     }
@@ -643,7 +643,7 @@ namespace Da
                         foreach (var actInd in executingActivitiesWithFinishJump)
                         {
                             var act = scheduleInputs.activities.rawArrayUnsafe[actInd];
-                            if (act.rd == 0 && backwardPassOutputA.contents.actFinishTotalFloats.rawArrayUnsafe[actInd] <= 0 && !activitiesIgnoringStartJump.Contains(actInd))
+                            if (act.remainingDuration == 0 && backwardPassOutputA.contents.actFinishTotalFloats.rawArrayUnsafe[actInd] <= 0 && !activitiesIgnoringStartJump.Contains(actInd))
                             {
                                 var weakCrit = backwardPassOutputB.contents.actWeakCriticality.rawArrayUnsafe[actInd];
                                 bool isCritFuture = (weakCrit.data & 2) == 2;

@@ -65,7 +65,7 @@ public static partial class Core
                     // A real activity is copied field by field and keeps its own logical early
                     // start, remaining early start and remaining early finish as its issue, i0 and
                     // i1 dates.
-                    result1 = new Tuple<ActivityInputs, int, int, int>(new ActivityInputs(actInp.id, actInp.calendarId, actInp.predsOffset_activityType, actInp.succsOffset, actInp.exists_activityConstraint, actInp.rd, actInp.actualStartR, actInp.actualFinishR, actInp.hasSuspension_hasExternalEarlyStart_isConstrained_wasStartedInFuture_wasFinishedInFuture_stableOnFinishMinutes_isDissolved_isExempt), logEStarts.rawArrayUnsafe[activityIndex], remEStarts.rawArrayUnsafe[activityIndex], remEFinishes.rawArrayUnsafe[activityIndex]);
+                    result1 = new Tuple<ActivityInputs, int, int, int>(new ActivityInputs(actInp.id, actInp.calendarId, actInp.predsOffset_activityType, actInp.succsOffset, actInp.exists_activityConstraint, actInp.remainingDuration, actInp.actualStartR, actInp.actualFinishR, actInp.hasSuspension_hasExternalEarlyStart_isConstrained_wasStartedInFuture_wasFinishedInFuture_stableOnFinishMinutes_isDissolved_isExempt), logEStarts.rawArrayUnsafe[activityIndex], remEStarts.rawArrayUnsafe[activityIndex], remEFinishes.rawArrayUnsafe[activityIndex]);
                     break;
                 }
                 case 1:

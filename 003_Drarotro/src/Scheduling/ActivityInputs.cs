@@ -24,25 +24,23 @@ namespace Drarotro.Scheduling
         public int succsOffset;
         public int exists_activityConstraint;
         /// <summary>Remaining duration in working minutes.</summary>
-        public int rd;
+        public int remainingDuration;
         public int actualStartR;
         public int actualFinishR;
         public byte hasSuspension_hasExternalEarlyStart_isConstrained_wasStartedInFuture_wasFinishedInFuture_stableOnFinishMinutes_isDissolved_isExempt;
 
-        public ActivityInputs(int id, int calendarId, int predsOffset_activityType, int succsOffset, int exists_activityConstraint, int rd, int actualStartR, int actualFinishR, byte hasSuspension_hasExternalEarlyStart_isConstrained_wasStartedInFuture_wasFinishedInFuture_stableOnFinishMinutes_isDissolved_isExempt)
+        public ActivityInputs(int id, int calendarId, int predsOffset_activityType, int succsOffset, int exists_activityConstraint, int remainingDuration, int actualStartR, int actualFinishR, byte hasSuspension_hasExternalEarlyStart_isConstrained_wasStartedInFuture_wasFinishedInFuture_stableOnFinishMinutes_isDissolved_isExempt)
         {
             this.id = id;
             this.calendarId = calendarId;
             this.predsOffset_activityType = predsOffset_activityType;
             this.succsOffset = succsOffset;
             this.exists_activityConstraint = exists_activityConstraint;
-            this.rd = rd;
+            this.remainingDuration = remainingDuration;
             this.actualStartR = actualStartR;
             this.actualFinishR = actualFinishR;
             this.hasSuspension_hasExternalEarlyStart_isConstrained_wasStartedInFuture_wasFinishedInFuture_stableOnFinishMinutes_isDissolved_isExempt = hasSuspension_hasExternalEarlyStart_isConstrained_wasStartedInFuture_wasFinishedInFuture_stableOnFinishMinutes_isDissolved_isExempt;
         }
-
-        public int remainingDuration => rd;
 
         public bool Equals(ActivityInputs obj)
         {
@@ -52,7 +50,7 @@ namespace Drarotro.Scheduling
                 && predsOffset_activityType == obj.predsOffset_activityType
                 && succsOffset == obj.succsOffset
                 && exists_activityConstraint == obj.exists_activityConstraint
-                && rd == obj.rd
+                && remainingDuration == obj.remainingDuration
                 && actualStartR == obj.actualStartR
                 && actualFinishR == obj.actualFinishR
                 && hasSuspension_hasExternalEarlyStart_isConstrained_wasStartedInFuture_wasFinishedInFuture_stableOnFinishMinutes_isDissolved_isExempt == obj.hasSuspension_hasExternalEarlyStart_isConstrained_wasStartedInFuture_wasFinishedInFuture_stableOnFinishMinutes_isDissolved_isExempt;
@@ -65,7 +63,7 @@ namespace Drarotro.Scheduling
 
         public override int GetHashCode()
         {
-            return HashCode.Combine(HashCode.Combine(id, calendarId, predsOffset_activityType, succsOffset), exists_activityConstraint, rd, actualStartR, actualFinishR, hasSuspension_hasExternalEarlyStart_isConstrained_wasStartedInFuture_wasFinishedInFuture_stableOnFinishMinutes_isDissolved_isExempt);
+            return HashCode.Combine(HashCode.Combine(id, calendarId, predsOffset_activityType, succsOffset), exists_activityConstraint, remainingDuration, actualStartR, actualFinishR, hasSuspension_hasExternalEarlyStart_isConstrained_wasStartedInFuture_wasFinishedInFuture_stableOnFinishMinutes_isDissolved_isExempt);
         }
     }
 }

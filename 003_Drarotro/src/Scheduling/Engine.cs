@@ -205,11 +205,11 @@ namespace Drarotro.Scheduling
                     }
                     else if (constraint.type == ActivityConstraintType.MS && status == ActivityStatus.NotStarted)
                     {
-                        lf = Moment.Min(lf, toWorking(cal, new Moment(constraint.date, 0)).Add(act.rd));
+                        lf = Moment.Min(lf, toWorking(cal, new Moment(constraint.date, 0)).Add(act.remainingDuration));
                     }
                 }
                 buffers.lateFinishes[s] = lf;
-                Moment ls = lf.Add(-act.rd);
+                Moment ls = lf.Add(-act.remainingDuration);
                 Moment es = buffers.earlyStarts[s];
                 Moment ef = buffers.earlyFinishes[s];
                 Moment lfReal = finishToReal(cal, lf);
@@ -367,25 +367,25 @@ namespace Drarotro.Scheduling
                 }
 
                 Moment es = startMax;
-                Moment ef = es.Add(act.rd);
+                Moment ef = es.Add(act.remainingDuration);
                 bool finishDriven = false;
                 if (constraint.type == ActivityConstraintType.MS && status == ActivityStatus.NotStarted)
                 {
                     // Mandatory: the date wins over logic, not over the data date.
                     es = Moment.Max(floor, toWorking(cal, new Moment(constraint.date, 0)));
-                    ef = es.Add(act.rd);
+                    ef = es.Add(act.remainingDuration);
                 }
                 else if (constraint.type == ActivityConstraintType.MF)
                 {
-                    ef = Moment.Max(floor.Add(act.rd), toWorking(cal, new Moment(constraint.date, 0)));
-                    es = ef.Add(-act.rd);
+                    ef = Moment.Max(floor.Add(act.remainingDuration), toWorking(cal, new Moment(constraint.date, 0)));
+                    es = ef.Add(-act.remainingDuration);
                     finishDriven = true;
                 }
                 else if (finishMax.CompareTo(ef) > 0)
                 {
                     // A finish held later by FF, SF or FOOA pulls the start along.
                     ef = finishMax;
-                    es = ef.Add(-act.rd);
+                    es = ef.Add(-act.remainingDuration);
                     finishDriven = true;
                 }
                 setEarlyDates(a, act, cal, es, ef, dataDate, b, o);
@@ -549,7 +549,7 @@ namespace Drarotro.Scheduling
                     Moment limit = Moment.Min(b.alapLimits[s], toWorking(cal, b.projectFinish));
                     if (limit.CompareTo(b.earlyFinishes[s]) > 0)
                     {
-                        setEarlyDates(s, act, cal, limit.Add(-act.rd), limit, inputs.dataDate, b, o);
+                        setEarlyDates(s, act, cal, limit.Add(-act.remainingDuration), limit, inputs.dataDate, b, o);
                         b.moved[s] = true;
                     }
                 }
@@ -596,7 +596,7 @@ namespace Drarotro.Scheduling
         {
             Moment esReal;
             Moment efReal;
-            if (act.rd == 0)
+            if (act.remainingDuration == 0)
             {
                 bool isFinishMilestone = (ActivityType)(act.predsOffset_activityType & 7) == ActivityType.FinishMilestone;
                 esReal = efReal = isFinishMilestone ? finishToReal(cal, ef) : startToReal(cal, es);
@@ -670,7 +670,7 @@ namespace Drarotro.Scheduling
                 requirement = isFromFinish ? finishToReal(lagCalendar, shifted) : startToReal(lagCalendar, shifted);
             }
             Moment inPredecessorTime = toWorking(inputs.calendars.rawArrayUnsafe[pred.calendarId], requirement);
-            return isFromFinish ? inPredecessorTime : inPredecessorTime.Add(pred.rd);
+            return isFromFinish ? inPredecessorTime : inPredecessorTime.Add(pred.remainingDuration);
         }
 
         private static ProcessedCalendar lagCalendarOf<T>(ScheduleInputs<T> inputs, int p, int s)

@@ -83,7 +83,7 @@ namespace UtilFs.Collections
                 }
                 else if (dst[i] == null || ReferenceEquals(dst[i], from))
                 {
-                    dst[i] = new ActivityInputs(from.id, from.calendarId, from.predsOffset_activityType, from.succsOffset, from.exists_activityConstraint, from.rd, from.actualStartR, from.actualFinishR, from.hasSuspension_hasExternalEarlyStart_isConstrained_wasStartedInFuture_wasFinishedInFuture_stableOnFinishMinutes_isDissolved_isExempt);
+                    dst[i] = new ActivityInputs(from.id, from.calendarId, from.predsOffset_activityType, from.succsOffset, from.exists_activityConstraint, from.remainingDuration, from.actualStartR, from.actualFinishR, from.hasSuspension_hasExternalEarlyStart_isConstrained_wasStartedInFuture_wasFinishedInFuture_stableOnFinishMinutes_isDissolved_isExempt);
                 }
                 else
                 {
@@ -93,7 +93,7 @@ namespace UtilFs.Collections
                     to.predsOffset_activityType = from.predsOffset_activityType;
                     to.succsOffset = from.succsOffset;
                     to.exists_activityConstraint = from.exists_activityConstraint;
-                    to.rd = from.rd;
+                    to.remainingDuration = from.remainingDuration;
                     to.actualStartR = from.actualStartR;
                     to.actualFinishR = from.actualFinishR;
                     to.hasSuspension_hasExternalEarlyStart_isConstrained_wasStartedInFuture_wasFinishedInFuture_stableOnFinishMinutes_isDissolved_isExempt = from.hasSuspension_hasExternalEarlyStart_isConstrained_wasStartedInFuture_wasFinishedInFuture_stableOnFinishMinutes_isDissolved_isExempt;

@@ -49,8 +49,8 @@ namespace Da.Tests
             Assert.NotSame(source.activities.rawArrayUnsafe[1], destination.activities.rawArrayUnsafe[1]);
 
             // A simulation progresses the copy; the source must not change.
-            destination.activities.rawArrayUnsafe[1].rd = 99;
-            Assert.Equal(3, source.activities.rawArrayUnsafe[1].rd);
+            destination.activities.rawArrayUnsafe[1].remainingDuration = 99;
+            Assert.Equal(3, source.activities.rawArrayUnsafe[1].remainingDuration);
         }
     }
 }
