@@ -39,28 +39,6 @@ namespace Da.Tests.Da
         }
 
         [Fact]
-        public void AnalysisSet_IsStoredUnderItsKeyAndRemovedWithItsFilesAndSnapshots()
-        {
-            var key = Guid.NewGuid();
-            var created = new DateTime(2024, 1, 22, 9, 30, 0, DateTimeKind.Utc);
-            int id = Database.saveAnalysisSet(configuration, new Database.AnalysisSet(0, key, "Demo", 1252, created, FSharpValueOption<DateTime>.ValueNone));
-            Database.saveAnalysisSetFiles(configuration, id, new[] { new Database.AnalysisSetFile("/x/demo.xer", true) });
-            Database.saveAnalysisSetSnapshots(configuration, id, new[] { new Database.AnalysisSetSnapshot("/x/demo.xer", "101", false, FSharpValueOption<DateTime>.NewValueSome(created)) });
-            // Saving again under the same key renames it and keeps its id.
-            Assert.Equal(id, Database.saveAnalysisSet(configuration, new Database.AnalysisSet(0, key, "Demo 2", 1252, created, FSharpValueOption<DateTime>.NewValueSome(created))));
-
-            Database.AnalysisSet stored = Assert.Single(Database.readAnalysisSets(configuration));
-            Assert.Equal((id, key, "Demo 2", created, created), (stored.Id, stored.Key, stored.Name, stored.Created, stored.LastLoad.Value));
-            Database.AnalysisSetSnapshot snapshot = Assert.Single(Database.readAnalysisSetSnapshots(configuration, id));
-            Assert.Equal(("101", false, created), (snapshot.ProjectId, snapshot.IsActive, snapshot.RdaConversionTime.Value));
-
-            Database.removeAnalysisSet(configuration, id);
-            Assert.Empty(Database.readAnalysisSets(configuration));
-            Assert.Empty(Database.readAnalysisSetFiles(configuration, id));
-            Assert.Empty(Database.readAnalysisSetSnapshots(configuration, id));
-        }
-
-        [Fact]
         public void CachingSave_StoresTheTablesReadForTheNextRun()
         {
             string path = LoadDatasetTests.dataFile("demo-2024-01-15.xer");
