@@ -15,11 +15,8 @@ namespace Drarotro.Xer
         public XerFormatException(string filePath, string message)
             : base($"{filePath}: {message}")
         {
-            this.FilePath = filePath;
             this.Detail = message;
         }
-
-        public string FilePath { get; }
 
         /// <summary>The message without the file name.</summary>
         public string Detail { get; }
