@@ -13,7 +13,7 @@ public static partial class ExternalsProject{
   /// The header goes in row 1 from column 2, and each item goes on its own row below it in the same
   /// four columns. With an empty array, only the header is written and sized.
   /// </summary>
-  public static void exportMissingExternals(MissingExternal<DateTime, int, string, string>[] missingExternals, ExcelWorksheet ws){
+  public static void exportMissingExternals(bool useAutoFit, MissingExternal<DateTime, int, string, string>[] missingExternals, ExcelWorksheet ws){
     int currCol = 2;
     int currRow = 1;
     var colDataHeaderOriginal = currCol;
@@ -58,7 +58,7 @@ public static partial class ExternalsProject{
       ws.SetValue(currRow, currCol, item.projId); 
       currCol = currCol + 1;
 
-      setDateCell(item.dataDate).Invoke(ws.Cells[currRow, currCol]);
+      dateCellWriter(item.dataDate).Invoke(ws.Cells[currRow, currCol]);
       currCol = currCol + 1;
 
       ws.SetValue(currRow, currCol, item.projName); 
@@ -78,10 +78,11 @@ public static partial class ExternalsProject{
     var colProjId = currCol;
     var wsProjId = ws.Column(colProjId);
     currCol = currCol + 1;
-    wsProjId.AutoFit();
+    if (useAutoFit) { wsProjId.AutoFit(); }
     // Autofit widths get about 10% of padding, capped at 30 for ids and 90 for names. For example,
-    // an autofit width of 20 becomes 22.
-    wsProjId.Width = Math.Min(30.0, wsProjId.Width * 1.1);
+    // an autofit width of 20 becomes 22. Without AutoFit the cap is the width, as in the lineage
+    // sheets.
+    wsProjId.Width = useAutoFit ? Math.Min(30.0, wsProjId.Width * 1.1) : 30.0;
 
     var colDataDate = currCol;
     currCol = currCol + 1;
@@ -92,8 +93,8 @@ public static partial class ExternalsProject{
     var colProjName = currCol;
     var wsProjName = ws.Column(colProjName);
     currCol = currCol + 1;
-    wsProjName.AutoFit();
-    wsProjName.Width = Math.Min(90.0, wsProjName.Width * 1.1);
+    if (useAutoFit) { wsProjName.AutoFit(); }
+    wsProjName.Width = useAutoFit ? Math.Min(90.0, wsProjName.Width * 1.1) : 90.0;
 
     var colNumRefs = currCol;
     ws.Column(colNumRefs).Width = 14;

@@ -232,18 +232,16 @@ namespace Da
                                         ws.Cells[i, j++].Value = predCode;
                                         ws.Cells[i, j++].Value = predName;
 
-                                        // The pred-side result is not used here, but the call
-                                        // still records the activity's date for later snapshots.
-                                        // The succ-side tracked date is compared against both lag
-                                        // columns.
-                                        trackActDates(pp, relKey.dhg, isPredFinishDriven(relKey.dhi), relValue.dhr);
+                                        // Each lag column is compared with the date its own
+                                        // activity had earlier, as in the succ pass below.
+                                        var predTracked = trackActDates(pp, relKey.dhg, isPredFinishDriven(relKey.dhi), relValue.dhr);
                                         var succTracked = trackActDates(pp, relKey.dhh, isSuccFinishDriven(relKey.dhi), relValue.dhs);
                                         var (trackedRelStart, trackedRelFinish) = trackRelDates(pp, relKey, relValue);
 
                                         // Order of the cells: pred lag date, rel start, type, rel
                                         // finish, succ lag date. Each date takes three cells,
                                         // which matches the 3.3/11/3.3 column widths below.
-                                        writeComparedDate(lagDate(pp, relValue.dhr), succTracked);
+                                        writeComparedDate(lagDate(pp, relValue.dhr), predTracked);
                                         writeComparedDate(relValue.dht, trackedRelStart);
                                         ws.Cells[i, j++].Value = Helpers.printRelTypeAbbrev(relKey.dhi);
                                         writeComparedDate(relValue.dhu, trackedRelFinish);
@@ -320,8 +318,8 @@ namespace Da
                                                 actStrings.dhf[
                                                     relValue.dhp]]);
 
-                                    // In this pass the pred-side tracked date is compared against
-                                    // the pred lag column, unlike the pred pass above.
+                                    // The pred-side tracked date is compared against the pred
+                                    // lag column.
                                     var predTracked = trackActDates(pp, relKey.dhg, isPredFinishDriven(relKey.dhi), relValue.dhr);
                                     var succTracked = trackActDates(pp, relKey.dhh, isSuccFinishDriven(relKey.dhi), relValue.dhs);
                                     var (trackedRelStart, trackedRelFinish) = trackRelDates(pp, relKey, relValue);
@@ -439,13 +437,13 @@ namespace Da
             if (useAutoFit) { ws.Column(j).AutoFit(); } else { ws.Column(j).Width = 60; } j++;
             if (useAutoFit) { ws.Column(j).AutoFit(); } else { ws.Column(j).Width = 60; } j++;
 
-            // dgg takes row and column by reference and may advance them, so i and j are passed
+            // writeLabelCell takes row and column by reference and may advance them, so i and j are passed
             // through FSharpRefs and copied back afterwards to keep the local cursors in step.
             void AddExcelStringCell(string text, Color fontColor, Color fillColor)
             {
                 var row = new FSharpRef<int>(i);
                 var col = new FSharpRef<int>(j);
-                dgg<string>(ws, row, col, text, fontColor, fillColor);
+                writeLabelCell<string>(ws, row, col, text, fontColor, fillColor);
                 i = row.Value;
                 j = col.Value;
             }
@@ -475,7 +473,7 @@ namespace Da
             {
                 if (miscActTracking.TryGetValue(actId, out var tracked))
                 {
-                    var previous = finishSide ? tracked.diu : tracked.dit;
+                    var previous = finishSide ? tracked.remFinish : tracked.remStart;
                     if (!project.dik)
                     {
                         var date = lagDate(project, lag);
@@ -500,15 +498,15 @@ namespace Da
             (FSharpValueOption<DateTime>, FSharpValueOption<DateTime>) trackRelDates(PoolProject project, RelationshipIdentity relKey, ExternalRelationshipInfo relValue)
             {
                 // Same scheme as trackActDates but keyed by the whole relationship. It returns the
-                // earlier (div, diw) pair before any update, and only non-snapshot projects with
+                // earlier (relStart, relFinish) pair before any update, and only non-snapshot projects with
                 // at least one date create or change an entry.
                 if (miscRelTracking.TryGetValue(relKey, out var relDates))
                 {
-                    var previous = (relDates.div, relDates.diw);
+                    var previous = (relDates.relStart, relDates.relFinish);
                     if (!project.dik)
                     {
-                        if (relValue.dht.IsSome) { relDates.aref = relValue.dht; }
-                        if (relValue.dhu.IsSome) { relDates.arls = relValue.dhu; }
+                        if (relValue.dht.IsSome) { relDates.relStart = relValue.dht; }
+                        if (relValue.dhu.IsSome) { relDates.relFinish = relValue.dhu; }
                     }
                     return previous;
                 }

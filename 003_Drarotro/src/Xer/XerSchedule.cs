@@ -158,6 +158,22 @@ namespace Drarotro.Xer
 
         private static readonly string[] dateFormats = { "yyyy-MM-dd HH:mm", "yyyy-MM-dd HH:mm:ss", "yyyy-MM-dd" };
 
+        /// <summary>Reads a date in the forms that XER files write.</summary>
+        public static bool tryParseDate(string text, out DateTime date)
+        {
+            return DateTime.TryParseExact(text, dateFormats, CultureInfo.InvariantCulture, DateTimeStyles.None, out date);
+        }
+
+        /// <summary>
+        /// Whether the row of the PROJECT table is a project the file exports: export_flag "N"
+        /// marks a project that is there only because exported activities relate to it.
+        /// </summary>
+        public static bool isExported(XerTable projects, string[] row)
+        {
+            int field = projects.IndexOf("export_flag");
+            return field < 0 || row[field] != "N";
+        }
+
         /// <summary>The projects of the file, in the order of the PROJECT table.</summary>
         public static XerProject[] readProjects(XerFile file)
         {
@@ -547,7 +563,7 @@ namespace Drarotro.Xer
                 {
                     return FSharpValueOption<DateTime>.ValueNone;
                 }
-                if (!DateTime.TryParseExact(text, dateFormats, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime date))
+                if (!tryParseDate(text, out DateTime date))
                 {
                     throw Error(Table.Fields[field], $"'{text}' is not a date");
                 }

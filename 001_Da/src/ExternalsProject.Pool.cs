@@ -1,0 +1,791 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using Drarotro;
+using Drarotro.Xer;
+using Microsoft.FSharp.Core;
+using OfficeOpenXml;
+using OfficeOpenXml.Style;
+using UtilFs.Collections;
+
+namespace Da
+{
+    /// <summary>
+    /// The pool of the XER catalog: every project that the chosen XER files export, its activities,
+    /// and the external projects it relates to, resolved against the other projects of the pool.
+    /// A lineage is the series of snapshots of one project.
+    /// </summary>
+    public static partial class ExternalsProject
+    {
+        /// <summary>A date field of an XER row: a date, a value that is not a date (HasError), or empty.</summary>
+        public sealed class XerDate
+        {
+            private readonly FSharpValueOption<DateTime> value;
+
+            public XerDate(FSharpValueOption<DateTime> value, bool hasError)
+            {
+                this.value = value;
+                this.HasError = hasError;
+            }
+
+            public bool HasValidDateTime => value.IsSome;
+            public bool HasError { get; }
+            /// <summary>The date; meaningful only when HasValidDateTime.</summary>
+            public DateTime DateTime => value.IsSome ? value.Value : default;
+
+            public static XerDate parse(string text)
+            {
+                if (text.Length == 0)
+                {
+                    return new XerDate(FSharpValueOption<DateTime>.None, false);
+                }
+                return XerSchedules.tryParseDate(text, out DateTime date)
+                    ? new XerDate(FSharpValueOption<DateTime>.Some(date), false)
+                    : new XerDate(FSharpValueOption<DateTime>.None, true);
+            }
+        }
+
+        /// <summary>
+        /// A row of the PROJECT table as a file records it. ProjectId is proj_short_name (P6's
+        /// "Project ID"), or proj_id for a project the file names without its row; ProjectName is
+        /// the name of its root WBS node. BaseDate is the origin of the minute offsets of its
+        /// external relationships.
+        /// </summary>
+        public sealed class ProjectHeader
+        {
+            public ProjectHeader(string containingFile, string projectId, FSharpValueOption<string> projectName, XerDate plannedStart, XerDate dataDate, DateTime baseDate)
+            {
+                this.ContainingFile = containingFile;
+                this.ProjectId = projectId;
+                this.ProjectName = projectName;
+                this.PlannedStart = plannedStart;
+                this.DataDate = dataDate;
+                this.BaseDate = baseDate;
+            }
+
+            public string ContainingFile { get; }
+            public string ProjectId { get; }
+            public FSharpValueOption<string> ProjectName { get; }
+            public XerDate PlannedStart { get; }
+            public XerDate DataDate { get; }
+            public DateTime BaseDate { get; }
+        }
+
+        /// <summary>An activity of a pool project: nameIdx is its name in ActivityStringLookup.</summary>
+        public sealed class ActivityRec
+        {
+            public ActivityRec(int nameIdx)
+            {
+                this.nameIdx = nameIdx;
+            }
+
+            public int nameIdx { get; }
+        }
+
+        /// <summary>The other pool project most similar to one (similarity 0 to 1).</summary>
+        public sealed class ClosestMatch
+        {
+            public ClosestMatch(PoolProject project, double similarity)
+            {
+                this.project = project;
+                this.similarity = similarity;
+            }
+
+            public PoolProject project { get; }
+            public double similarity { get; }
+        }
+
+        /// <summary>
+        /// A project of the pool: dia its index, dib its header, dic its data date, dif its
+        /// activities by activity id, dig the external projects it relates to, dii its closest
+        /// match and dik whether it is accounted for by an earlier copy of itself (same data date,
+        /// strongly similar).
+        /// </summary>
+        public sealed class PoolProject
+        {
+            public PoolProject(int dia, ProjectHeader dib, DateTime dic, Dictionary<int, ActivityRec> dif, ExternalProjectRelationships[] dig, FSharpValueOption<ClosestMatch> dii, bool dik)
+            {
+                this.dia = dia;
+                this.dib = dib;
+                this.dic = dic;
+                this.dif = dif;
+                this.dig = dig;
+                this.dii = dii;
+                this.dik = dik;
+            }
+
+            public int dia { get; }
+            public ProjectHeader dib { get; }
+            public DateTime dic { get; }
+            public Dictionary<int, ActivityRec> dif { get; }
+            public ExternalProjectRelationships[] dig { get; }
+            /// <summary>Set once the whole pool is read, as it refers to other pool projects.</summary>
+            public FSharpValueOption<ClosestMatch> dii { get; internal set; }
+            public bool dik { get; }
+        }
+
+        /// <summary>
+        /// One external project that a pool project relates to: dhv its relationships, dhx its
+        /// header as the referencing file records it, dhy the pool project of the same project and
+        /// data date, dhz the other snapshots of that project in the pool (pool index, closeness),
+        /// nearest first. Each of them holds every activity that the relationships reach.
+        /// </summary>
+        public sealed class ExternalProjectRelationships
+        {
+            public ExternalProjectRelationships(Dictionary<RelationshipIdentity, ExternalRelationshipInfo> dhv, ProjectHeader dhx, FSharpValueOption<int> dhy, List<ValueTuple<int, double>> dhz)
+            {
+                this.dhv = dhv;
+                this.dhx = dhx;
+                this.dhy = dhy;
+                this.dhz = dhz;
+            }
+
+            public Dictionary<RelationshipIdentity, ExternalRelationshipInfo> dhv { get; }
+            public ProjectHeader dhx { get; }
+            public FSharpValueOption<int> dhy { get; }
+            public List<ValueTuple<int, double>> dhz { get; }
+        }
+
+        /// <summary>
+        /// An external relationship: dhg and dhh the activity ids of predecessor and successor,
+        /// dhi its type, dhj whether the external project holds the predecessor.
+        /// </summary>
+        public sealed class RelationshipIdentity : IEquatable<RelationshipIdentity>
+        {
+            public RelationshipIdentity(int dhg, int dhh, RelationshipType dhi, bool dhj)
+            {
+                this.dhg = dhg;
+                this.dhh = dhh;
+                this.dhi = dhi;
+                this.dhj = dhj;
+            }
+
+            public int dhg { get; }
+            public int dhh { get; }
+            public RelationshipType dhi { get; }
+            public bool dhj { get; }
+
+            public bool Equals(RelationshipIdentity obj)
+            {
+                return obj != null && dhg == obj.dhg && dhh == obj.dhh && dhi == obj.dhi && dhj == obj.dhj;
+            }
+
+            public override bool Equals(object obj)
+            {
+                return Equals(obj as RelationshipIdentity);
+            }
+
+            public override int GetHashCode()
+            {
+                int hash = 0;
+                hash = -1640531527 + ((dhj ? 1 : 0) + ((hash << 6) + (hash >> 2)));
+                hash = -1640531527 + ((int)dhi + ((hash << 6) + (hash >> 2)));
+                hash = -1640531527 + (dhh + ((hash << 6) + (hash >> 2)));
+                hash = -1640531527 + (dhg + ((hash << 6) + (hash >> 2)));
+                return hash;
+            }
+        }
+
+        /// <summary>
+        /// What the referencing file records of an external relationship: dhp and dhq the names of
+        /// predecessor and successor, dhr the predecessor's driving date and dhs the successor's
+        /// driven date (minutes from the referencing project's BaseDate, int.MinValue when
+        /// unknown), dht and dhu the relationship's dates (TASKPRED aref and arls).
+        /// </summary>
+        public sealed class ExternalRelationshipInfo
+        {
+            public ExternalRelationshipInfo(int dhp, int dhq, int dhr, int dhs, FSharpValueOption<DateTime> dht, FSharpValueOption<DateTime> dhu)
+            {
+                this.dhp = dhp;
+                this.dhq = dhq;
+                this.dhr = dhr;
+                this.dhs = dhs;
+                this.dht = dht;
+                this.dhu = dhu;
+            }
+
+            public int dhp { get; }
+            public int dhq { get; }
+            public int dhr { get; }
+            public int dhs { get; }
+            public FSharpValueOption<DateTime> dht { get; }
+            public FSharpValueOption<DateTime> dhu { get; }
+        }
+
+        /// <summary>The distinct activity codes (dha) and names (dhb) of the pool, in the files' encoding.</summary>
+        public sealed class ActivityStrings
+        {
+            public ActivityStrings(byte[][] dha, byte[][] dhb)
+            {
+                this.dha = dha;
+                this.dhb = dhb;
+            }
+
+            public byte[][] dha { get; }
+            public byte[][] dhb { get; }
+        }
+
+        /// <summary>dhe gives an activity id's code in dhd.dha, dhf a name index's name in dhd.dhb.</summary>
+        public sealed class ActivityStringLookup
+        {
+            public ActivityStringLookup(ActivityStrings dhd, int[] dhe, int[] dhf)
+            {
+                this.dhd = dhd;
+                this.dhe = dhe;
+                this.dhf = dhf;
+            }
+
+            public ActivityStrings dhd { get; }
+            public int[] dhe { get; }
+            public int[] dhf { get; }
+        }
+
+        /// <summary>A cell of the sheet of one lineage.</summary>
+        public sealed class LineageWorksheetRef
+        {
+            public LineageWorksheetRef(int lineageIdx, int row, int col)
+            {
+                this.lineageIdx = lineageIdx;
+                this.row = row;
+                this.col = col;
+            }
+
+            public int lineageIdx { get; }
+            public int row { get; }
+            public int col { get; }
+        }
+
+        /// <summary>Where a pool project's id is written in the lineage sheets (destination) and the cells that refer to it (dho).</summary>
+        public sealed class LinkedPoolProjectTrackingInfo
+        {
+            public LinkedPoolProjectTrackingInfo(FSharpValueOption<LineageWorksheetRef> destination, List<LineageWorksheetRef> dho)
+            {
+                this.destination = destination;
+                this.dho = dho;
+            }
+
+            public FSharpValueOption<LineageWorksheetRef> destination { get; set; }
+            public List<LineageWorksheetRef> dho { get; }
+        }
+
+        /// <summary>The remaining start and finish an activity had in an earlier project of a lineage.</summary>
+        public sealed class ActXerDates
+        {
+            public ActXerDates(FSharpValueOption<DateTime> remStart, FSharpValueOption<DateTime> remFinish)
+            {
+                this.remStart = remStart;
+                this.remFinish = remFinish;
+            }
+
+            public FSharpValueOption<DateTime> remStart { get; set; }
+            public FSharpValueOption<DateTime> remFinish { get; set; }
+        }
+
+        /// <summary>The dates a relationship had in an earlier project of a lineage.</summary>
+        public sealed class RelXerDates
+        {
+            public RelXerDates(FSharpValueOption<DateTime> relStart, FSharpValueOption<DateTime> relFinish)
+            {
+                this.relStart = relStart;
+                this.relFinish = relFinish;
+            }
+
+            public FSharpValueOption<DateTime> relStart { get; set; }
+            public FSharpValueOption<DateTime> relFinish { get; set; }
+        }
+
+        /// <summary>A project that externals refer to and the pool lacks (an F# anonymous record).</summary>
+        public sealed class MissingExternal<TDataDate, TNumRefs, TProjId, TProjName>
+        {
+            public MissingExternal(TDataDate dataDate, TNumRefs numRefs, TProjId projId, TProjName projName)
+            {
+                this.dataDate = dataDate;
+                this.numRefs = numRefs;
+                this.projId = projId;
+                this.projName = projName;
+            }
+
+            public TDataDate dataDate { get; }
+            public TNumRefs numRefs { get; }
+            public TProjId projId { get; }
+            public TProjName projName { get; }
+        }
+
+#pragma warning disable CS8981 // the given code names these closures in lower case
+        /// <summary>Whether a pool project relates to external projects.</summary>
+        internal static class afl
+        {
+            internal static readonly FSharpFunc<PoolProject, bool> dio = FSharpFunc<PoolProject, bool>.FromConverter(pp => pp.dig.Length > 0);
+        }
+
+        /// <summary>Whether a pool project relates to an external project that the pool cannot resolve.</summary>
+        internal static class afm
+        {
+            internal static readonly FSharpFunc<PoolProject, bool> dip = FSharpFunc<PoolProject, bool>.FromConverter(pp => pp.dig.Any(afo.dis.Invoke));
+        }
+
+        /// <summary>Whether a pool project relates to external projects (the #Ext and #Unr columns).</summary>
+        internal static class afn
+        {
+            internal static readonly FSharpFunc<PoolProject, bool> diq = FSharpFunc<PoolProject, bool>.FromConverter(pp => pp.dig.Length > 0);
+        }
+
+        /// <summary>Whether an external project is unresolved: no pool project of its data date and no other snapshot.</summary>
+        internal static class afo
+        {
+            internal static readonly FSharpFunc<ExternalProjectRelationships, bool> dis = FSharpFunc<ExternalProjectRelationships, bool>.FromConverter(e => e.dhy.IsNone && e.dhz.Count == 0);
+        }
+
+#pragma warning restore CS8981
+
+        /// <summary>Writes a date with the date format of the catalog.</summary>
+        internal sealed class DateCellWriterClosure : FSharpFunc<ExcelRange, Unit>
+        {
+            public DateCellWriterClosure(DateTime date)
+            {
+                this.date = date;
+            }
+
+            public readonly DateTime date;
+
+            public override Unit Invoke(ExcelRange cell)
+            {
+                cell.Value = date;
+                cell.Style.Numberformat.Format = "dd-MMM-yy";
+                return null;
+            }
+        }
+
+        /// <summary>Counts one more of row in a multiset of rows.</summary>
+        internal sealed class RowCounterClosure<TRow> : FSharpFunc<Dictionary<TRow, int>, Unit>
+        {
+            public RowCounterClosure(TRow row)
+            {
+                this.row = row;
+            }
+
+            public readonly TRow row;
+
+            public override Unit Invoke(Dictionary<TRow, int> counts)
+            {
+                counts[row] = (counts.TryGetValue(row, out int n) ? n : 0) + 1;
+                return null;
+            }
+        }
+
+        /// <summary>Marks a date that moved: ◄ left of it when earlier, ► right of it when later.</summary>
+        internal static void dgh(bool isEarlier, ExcelRange cell)
+        {
+            cell.Value = isEarlier ? "◄" : "►";
+            cell.Style.Font.Color.SetColor(isEarlier ? System.Drawing.Color.FromArgb(0, 112, 192) : System.Drawing.Color.FromArgb(192, 0, 0));
+            cell.Style.HorizontalAlignment = isEarlier ? ExcelHorizontalAlignment.Right : ExcelHorizontalAlignment.Left;
+        }
+
+        /// <summary>
+        /// The pool read from a set of XER files, with its lineages, the projects that externals
+        /// refer to and the pool lacks, and the files that could not be read (path, error).
+        /// </summary>
+        public sealed class Pool
+        {
+            public Pool(TypedIndexArray<PoolProject> projects, ActivityStringLookup strings, List<List<PoolProject>> lineages, MissingExternal<DateTime, int, string, string>[] missingExternals, Tuple<string, string>[] failures)
+            {
+                this.Projects = projects;
+                this.Strings = strings;
+                this.Lineages = lineages;
+                this.MissingExternals = missingExternals;
+                this.Failures = failures;
+            }
+
+            public TypedIndexArray<PoolProject> Projects { get; }
+            public ActivityStringLookup Strings { get; }
+            public List<List<PoolProject>> Lineages { get; }
+            public MissingExternal<DateTime, int, string, string>[] MissingExternals { get; }
+            public Tuple<string, string>[] Failures { get; }
+        }
+
+        /// <summary>The tables the pool reads.</summary>
+        private static readonly string[] poolTables = { "PROJECT", "PROJWBS", "TASK", "TASKPRED" };
+
+        /// <summary>
+        /// Reads the projects that the files export (in the order of the files, then of their
+        /// PROJECT tables) and their external relationships. A relationship is external when its
+        /// two activities belong to different projects; the file may hold the other project's row
+        /// and activities (export_flag N) or only its proj_id. Then groups the pool into lineages,
+        /// finds each project's closest match and resolves the externals.
+        /// </summary>
+        public static Pool readPool(string[] files, Encoding encoding)
+        {
+            var strings = new StringsBuilder(encoding);
+            var read = new List<ReadProject>();
+            var failures = new List<Tuple<string, string>>();
+            foreach (string path in files)
+            {
+                try
+                {
+                    read.AddRange(readFile(path, encoding, strings));
+                }
+                catch (XerFormatException e)
+                {
+                    failures.Add(Tuple.Create(path, e.Detail));
+                }
+            }
+            ActivityStringLookup lookup = strings.build();
+            int n = read.Count;
+            int[][] codes = read.Select(p => p.Activities.Keys.Select(a => lookup.dhe[a]).Distinct().OrderBy(c => c).ToArray()).ToArray();
+            var similarity = new double[n, n];
+            for (int i = 0; i < n; i++)
+            {
+                for (int j = i + 1; j < n; j++)
+                {
+                    similarity[i, j] = similarity[j, i] = jaccard(codes[i], codes[j]);
+                }
+            }
+            var projects = new PoolProject[n];
+            for (int i = 0; i < n; i++)
+            {
+                ReadProject p = read[i];
+                bool accountedFor = Enumerable.Range(0, i).Any(j => read[j].DataDate == p.DataDate && similarity[i, j] >= StrongSimilarityThreshold);
+                ExternalProjectRelationships[] externals = p.Externals.Values.Select(e => resolve(i, e, read)).ToArray();
+                projects[i] = new PoolProject(i, p.Header, p.DataDate, p.Activities, externals, FSharpValueOption<ClosestMatch>.None, accountedFor);
+            }
+            var lineageOf = Enumerable.Range(0, n).ToArray();
+            int root(int i) => lineageOf[i] == i ? i : (lineageOf[i] = root(lineageOf[i]));
+            for (int i = 0; i < n; i++)
+            {
+                int best = -1;
+                for (int j = 0; j < n; j++)
+                {
+                    if (j == i || similarity[i, j] <= 0.0)
+                    {
+                        continue;
+                    }
+                    if (best < 0 || similarity[i, j] > similarity[i, best]
+                        || (similarity[i, j] == similarity[i, best] && Math.Abs((read[j].DataDate - read[i].DataDate).Ticks) < Math.Abs((read[best].DataDate - read[i].DataDate).Ticks)))
+                    {
+                        best = j;
+                    }
+                    if (similarity[i, j] >= BasicSimilarityThreshold
+                        || (similarity[i, j] >= BasicSimilarityThresholdSamePlannedStart && samePlannedStart(read[i].Header, read[j].Header)))
+                    {
+                        lineageOf[root(j)] = root(i);
+                    }
+                }
+                if (best >= 0)
+                {
+                    projects[i].dii = FSharpValueOption<ClosestMatch>.Some(new ClosestMatch(projects[best], similarity[i, best]));
+                }
+            }
+            // Lineages in the order of their first project, each from its earliest data date.
+            List<List<PoolProject>> lineages = Enumerable.Range(0, n)
+                .GroupBy(root)
+                .Select(g => g.Select(i => projects[i]).OrderBy(p => p.dic).ThenBy(p => p.dia).ToList())
+                .ToList();
+            MissingExternal<DateTime, int, string, string>[] missing = projects
+                .SelectMany(p => p.dig)
+                .Where(afo.dis.Invoke)
+                .GroupBy(e => e.dhx.ProjectId, StringComparer.Ordinal)
+                .OrderBy(g => g.Key, StringComparer.Ordinal)
+                .Select(g => new MissingExternal<DateTime, int, string, string>(
+                    g.Where(e => e.dhx.DataDate.HasValidDateTime).Select(e => e.dhx.DataDate.DateTime).DefaultIfEmpty().Max(),
+                    g.Count(),
+                    g.Key,
+                    g.Select(e => ValueOption.DefaultValue("", e.dhx.ProjectName)).FirstOrDefault(name => name.Length > 0) ?? ""))
+                .ToArray();
+            return new Pool(new TypedIndexArray<PoolProject>(projects), lookup, lineages, missing, failures.ToArray());
+        }
+
+        private static bool samePlannedStart(ProjectHeader a, ProjectHeader b)
+        {
+            return a.PlannedStart.HasValidDateTime && b.PlannedStart.HasValidDateTime && a.PlannedStart.DateTime == b.PlannedStart.DateTime;
+        }
+
+        /// <summary>Shared codes over all codes of two sorted sets of code indexes.</summary>
+        private static double jaccard(int[] a, int[] b)
+        {
+            int shared = 0;
+            for (int i = 0, j = 0; i < a.Length && j < b.Length;)
+            {
+                if (a[i] == b[j]) { shared++; i++; j++; }
+                else if (a[i] < b[j]) { i++; }
+                else { j++; }
+            }
+            int all = a.Length + b.Length - shared;
+            return all == 0 ? 0.0 : (double)shared / all;
+        }
+
+        /// <summary>
+        /// The pool projects of the external's project id that hold every activity its
+        /// relationships reach: the one of its recorded data date is the match, the others are
+        /// candidates, nearest data date first, valued 1 / (1 + days apart).
+        /// </summary>
+        private static ExternalProjectRelationships resolve(int self, ReadExternal external, List<ReadProject> read)
+        {
+            var match = FSharpValueOption<int>.None;
+            var candidates = new List<ValueTuple<int, double>>();
+            XerDate recorded = external.Header.DataDate;
+            for (int j = 0; j < read.Count; j++)
+            {
+                ReadProject q = read[j];
+                if (j == self || q.Header.ProjectId != external.Header.ProjectId || !external.Activities.All(q.Activities.ContainsKey))
+                {
+                    continue;
+                }
+                if (match.IsNone && recorded.HasValidDateTime && q.DataDate == recorded.DateTime)
+                {
+                    match = FSharpValueOption<int>.Some(j);
+                }
+                else
+                {
+                    candidates.Add(new ValueTuple<int, double>(j, recorded.HasValidDateTime ? 1.0 / (1.0 + Math.Abs((q.DataDate - recorded.DateTime).TotalDays)) : 0.0));
+                }
+            }
+            return new ExternalProjectRelationships(external.Relationships, external.Header, match, candidates.OrderByDescending(c => c.Item2).ThenBy(c => c.Item1).ToList());
+        }
+
+        /// <summary>A project of a file as read, before the pool is resolved.</summary>
+        private sealed class ReadProject
+        {
+            public ProjectHeader Header;
+            public DateTime DataDate;
+            public Dictionary<int, ActivityRec> Activities = new Dictionary<int, ActivityRec>();
+            /// <summary>By the external project's id.</summary>
+            public Dictionary<string, ReadExternal> Externals = new Dictionary<string, ReadExternal>(StringComparer.Ordinal);
+        }
+
+        private sealed class ReadExternal
+        {
+            public ProjectHeader Header;
+            public Dictionary<RelationshipIdentity, ExternalRelationshipInfo> Relationships = new Dictionary<RelationshipIdentity, ExternalRelationshipInfo>();
+            /// <summary>The activities of the external project that the relationships reach.</summary>
+            public HashSet<int> Activities = new HashSet<int>();
+        }
+
+        /// <summary>A row of the TASK table as the pool needs it.</summary>
+        private sealed class TaskRow
+        {
+            public string ProjId;
+            public int ActivityId;
+            public int NameIdx;
+            public XerDate Start;
+            public XerDate Finish;
+        }
+
+        /// <summary>Interns activity codes and names; an activity is its project's id and its code.</summary>
+        private sealed class StringsBuilder
+        {
+            private readonly Encoding encoding;
+            private readonly Dictionary<string, int> codes = new Dictionary<string, int>(StringComparer.Ordinal);
+            private readonly Dictionary<string, int> names = new Dictionary<string, int>(StringComparer.Ordinal);
+            private readonly Dictionary<Tuple<string, string>, int> activities = new Dictionary<Tuple<string, string>, int>();
+            private readonly List<int> activityCodes = new List<int>();
+
+            public StringsBuilder(Encoding encoding)
+            {
+                this.encoding = encoding;
+            }
+
+            public int activity(string projectId, string code)
+            {
+                var key = Tuple.Create(projectId, code);
+                if (!activities.TryGetValue(key, out int id))
+                {
+                    id = activities.Count;
+                    activities.Add(key, id);
+                    activityCodes.Add(intern(codes, code));
+                }
+                return id;
+            }
+
+            public int name(string name)
+            {
+                return intern(names, name);
+            }
+
+            private static int intern(Dictionary<string, int> table, string text)
+            {
+                if (!table.TryGetValue(text, out int idx))
+                {
+                    idx = table.Count;
+                    table.Add(text, idx);
+                }
+                return idx;
+            }
+
+            public ActivityStringLookup build()
+            {
+                byte[][] bytes(Dictionary<string, int> table) => table.OrderBy(kv => kv.Value).Select(kv => encoding.GetBytes(kv.Key)).ToArray();
+                return new ActivityStringLookup(new ActivityStrings(bytes(codes), bytes(names)), activityCodes.ToArray(), Enumerable.Range(0, names.Count).ToArray());
+            }
+        }
+
+        private static List<ReadProject> readFile(string path, Encoding encoding, StringsBuilder strings)
+        {
+            XerFile file = XerReader.readTables(path, encoding, poolTables);
+            XerTable projectTable = file.TryGetTable("PROJECT");
+            if (projectTable == null)
+            {
+                throw new XerFormatException(path, "no PROJECT table");
+            }
+            var rootNames = new Dictionary<string, string>(StringComparer.Ordinal);
+            XerTable wbs = file.TryGetTable("PROJWBS");
+            if (wbs != null)
+            {
+                int wbsProject = field(file, wbs, "proj_id"), wbsName = field(file, wbs, "wbs_name"), wbsRoot = field(file, wbs, "proj_node_flag");
+                foreach (string[] row in wbs.Rows.Where(r => r[wbsRoot] == "Y"))
+                {
+                    rootNames[row[wbsProject]] = row[wbsName];
+                }
+            }
+            var headers = new Dictionary<string, ProjectHeader>(StringComparer.Ordinal);
+            var exported = new Dictionary<string, ReadProject>(StringComparer.Ordinal);
+            var result = new List<ReadProject>();
+            int projId = field(file, projectTable, "proj_id"), shortName = field(file, projectTable, "proj_short_name");
+            foreach (string[] row in projectTable.Rows)
+            {
+                XerDate planStart = XerDate.parse(text(projectTable, row, "plan_start_date"));
+                XerDate dataDate = XerDate.parse(text(projectTable, row, "last_recalc_date"));
+                DateTime date = dataDate.HasValidDateTime ? dataDate.DateTime : planStart.DateTime;
+                var header = new ProjectHeader(path, row[shortName],
+                    rootNames.TryGetValue(row[projId], out string name) ? FSharpValueOption<string>.Some(name) : FSharpValueOption<string>.None,
+                    planStart, dataDate, date.Date);
+                headers[row[projId]] = header;
+                if (XerSchedules.isExported(projectTable, row))
+                {
+                    if (!dataDate.HasValidDateTime && !planStart.HasValidDateTime)
+                    {
+                        throw new XerFormatException(path, $"table PROJECT, project {row[shortName]}: no data date");
+                    }
+                    var project = new ReadProject { Header = header, DataDate = date };
+                    exported[row[projId]] = project;
+                    result.Add(project);
+                }
+            }
+            ProjectHeader headerOf(string id) => headers.TryGetValue(id, out ProjectHeader h) ? h
+                : headers[id] = new ProjectHeader(path, id, FSharpValueOption<string>.None, XerDate.parse(""), XerDate.parse(""), new DateTime(2000, 1, 1));
+            var tasks = new Dictionary<string, TaskRow>(StringComparer.Ordinal);
+            XerTable taskTable = file.TryGetTable("TASK");
+            if (taskTable != null)
+            {
+                int taskId = field(file, taskTable, "task_id"), taskProject = field(file, taskTable, "proj_id");
+                int code = field(file, taskTable, "task_code"), taskName = field(file, taskTable, "task_name");
+                foreach (string[] row in taskTable.Rows)
+                {
+                    var task = new TaskRow
+                    {
+                        ProjId = row[taskProject],
+                        ActivityId = strings.activity(headerOf(row[taskProject]).ProjectId, row[code]),
+                        NameIdx = strings.name(row[taskName]),
+                        Start = firstDate(taskTable, row, "act_start_date", "restart_date", "early_start_date"),
+                        Finish = firstDate(taskTable, row, "act_end_date", "reend_date", "early_end_date"),
+                    };
+                    tasks[row[taskId]] = task;
+                    if (exported.TryGetValue(task.ProjId, out ReadProject owner))
+                    {
+                        owner.Activities[task.ActivityId] = new ActivityRec(task.NameIdx);
+                    }
+                }
+            }
+            XerTable preds = file.TryGetTable("TASKPRED");
+            if (preds == null)
+            {
+                return result;
+            }
+            int succField = field(file, preds, "task_id"), predField = field(file, preds, "pred_task_id"), typeField = field(file, preds, "pred_type");
+            foreach (string[] row in preds.Rows)
+            {
+                tasks.TryGetValue(row[predField], out TaskRow pred);
+                tasks.TryGetValue(row[succField], out TaskRow succ);
+                string predProject = pred?.ProjId ?? text(preds, row, "pred_proj_id");
+                string succProject = succ?.ProjId ?? text(preds, row, "proj_id");
+                if (predProject == succProject)
+                {
+                    continue;
+                }
+                RelationshipType type = relationshipType(path, row[typeField]);
+                int predActivity = pred?.ActivityId ?? strings.activity(headerOf(predProject).ProjectId, "#" + row[predField]);
+                int succActivity = succ?.ActivityId ?? strings.activity(headerOf(succProject).ProjectId, "#" + row[succField]);
+                FSharpValueOption<DateTime> relStart = XerDate.parse(text(preds, row, "aref")).toOption();
+                FSharpValueOption<DateTime> relFinish = XerDate.parse(text(preds, row, "arls")).toOption();
+                // The relationship is external to each of its two projects that the file exports.
+                foreach (bool externalIsPred in new[] { true, false })
+                {
+                    if (!exported.TryGetValue(externalIsPred ? succProject : predProject, out ReadProject owner))
+                    {
+                        continue;
+                    }
+                    string externalProject = externalIsPred ? predProject : succProject;
+                    if (!owner.Externals.TryGetValue(externalProject, out ReadExternal external))
+                    {
+                        external = new ReadExternal { Header = headerOf(externalProject) };
+                        owner.Externals.Add(externalProject, external);
+                    }
+                    DateTime baseDate = owner.Header.BaseDate;
+                    bool predFinish = type == RelationshipType.FinishToStart || type == RelationshipType.FinishFinish;
+                    bool succFinish = type == RelationshipType.FinishFinish || type == RelationshipType.StartFinish;
+                    external.Relationships[new RelationshipIdentity(predActivity, succActivity, type, externalIsPred)] = new ExternalRelationshipInfo(
+                        pred == null ? strings.name("") : pred.NameIdx,
+                        succ == null ? strings.name("") : succ.NameIdx,
+                        minutesFrom(baseDate, pred == null ? null : predFinish ? pred.Finish : pred.Start),
+                        minutesFrom(baseDate, succ == null ? null : succFinish ? succ.Finish : succ.Start),
+                        relStart,
+                        relFinish);
+                    external.Activities.Add(externalIsPred ? predActivity : succActivity);
+                }
+            }
+            return result;
+        }
+
+        private static FSharpValueOption<DateTime> toOption(this XerDate date)
+        {
+            return date.HasValidDateTime ? FSharpValueOption<DateTime>.Some(date.DateTime) : FSharpValueOption<DateTime>.None;
+        }
+
+        private static int minutesFrom(DateTime baseDate, XerDate date)
+        {
+            return date != null && date.HasValidDateTime ? (int)Math.Round((date.DateTime - baseDate).TotalMinutes) : int.MinValue;
+        }
+
+        private static XerDate firstDate(XerTable table, string[] row, params string[] fields)
+        {
+            foreach (string name in fields)
+            {
+                XerDate date = XerDate.parse(text(table, row, name));
+                if (date.HasValidDateTime)
+                {
+                    return date;
+                }
+            }
+            return XerDate.parse("");
+        }
+
+        private static int field(XerFile file, XerTable table, string name)
+        {
+            int index = table.IndexOf(name);
+            if (index < 0)
+            {
+                throw new XerFormatException(file.Path, $"table {table.Name}: no field {name}");
+            }
+            return index;
+        }
+
+        /// <summary>The value of an optional field, "" when the table lacks it.</summary>
+        private static string text(XerTable table, string[] row, string name)
+        {
+            int index = table.IndexOf(name);
+            return index < 0 ? "" : row[index];
+        }
+
+        private static RelationshipType relationshipType(string path, string text)
+        {
+            switch (text)
+            {
+                case "PR_FS": return RelationshipType.FinishToStart;
+                case "PR_SS": return RelationshipType.StartStart;
+                case "PR_FF": return RelationshipType.FinishFinish;
+                case "PR_SF": return RelationshipType.StartFinish;
+                default: throw new XerFormatException(path, $"table TASKPRED: unknown relationship type '{text}'");
+            }
+        }
+    }
+}

@@ -1,0 +1,149 @@
+using System;
+using System.IO;
+using System.Linq;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Spreadsheet;
+using Drarotro.Xer;
+using OfficeOpenXml;
+using Xunit;
+
+namespace Da.Tests.Da
+{
+    /// <summary>
+    /// The XER tools of the dataset screen, run from their view models on the demo snapshots and
+    /// other-2024-01-15.xer: project OTHER, whose Handover follows DEMO's Finish (held in the file
+    /// as a project it does not export) and whose Survey follows an activity of GONE, a project
+    /// no file exports.
+    /// </summary>
+    public sealed class XerToolsTests : IDisposable
+    {
+        private readonly string folder = Path.Combine(Path.GetTempPath(), "da-tools-" + Guid.NewGuid().ToString("N"));
+        private readonly int encodingIdx = Array.FindIndex(Types.encodings, e => e.Encoding.CodePage == 1252);
+
+        public XerToolsTests()
+        {
+            Directory.CreateDirectory(folder);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(folder, true);
+        }
+
+        private static string data(string name) => LoadDatasetTests.dataFile(name);
+
+        private ExcelPackage exportCatalog(params string[] files)
+        {
+            string output = Path.Combine(folder, "catalog.xlsx");
+            var vm = new XerCatalog.ExportXerCatalogVM(encodingIdx) { InputPaths = files, OutputPath = output };
+            vm.Export();
+            return new ExcelPackage(new FileInfo(output));
+        }
+
+        [Fact]
+        public void CatalogWritesLineagesMatchesAndMissingExternals()
+        {
+            using ExcelPackage package = exportCatalog(
+                data("other-2024-01-15.xer"), data("demo-2024-01-08.xer"), data("demo-2024-01-22.xer"), data("demo-2024-01-15.xer"));
+            ExcelWorksheet lineages = package.Workbook.Worksheets[XerCatalog.LineagesSheet];
+            // DEMO's three snapshots in one lineage, each with its closest match; OTHER alone, with
+            // two externals of which one (GONE) is unresolved.
+            Assert.Equal(new[] { "0", "1", "2" }, new[] { "B7", "B8", "B9" }.Select(c => lineages.Cells[c].Text));
+            Assert.Equal(new[] { "1 (0.80)", "2 (1.00)", "1 (1.00)" }, new[] { "I7", "I8", "I9" }.Select(c => lineages.Cells[c].Text));
+            Assert.Equal(new[] { "3", "OTHER", "2", "1" }, new[] { "K7", "O7", "S7", "T7" }.Select(c => lineages.Cells[c].Text));
+            Assert.Equal("", lineages.Cells["R7"].Text);
+
+            // OTHER's lineage sheet: DEMO's Finish resolves to the DEMO snapshot of the data date
+            // that OTHER's file records, linked to its row in DEMO's sheet; GONE matches nothing.
+            ExcelWorksheet other = package.Workbook.Worksheets[XerCatalog.lineageSheet(1)];
+            ExcelRangeBase match = other.Cells["D:D"].First(c => c.Text == "match");
+            Assert.Equal("1", other.Cells[match.Start.Row, 5].Text);
+            Assert.Equal("'Lineage 1'!E" + lineageRowOf(package, 1), ((ExcelHyperLink)other.Cells[match.Start.Row, 5].Hyperlink).ReferenceAddress);
+            Assert.Single(other.Cells["D:D"], c => c.Text == "no match");
+            Assert.Equal("'Lineage 1'!E" + lineageRowOf(package, 1), ((ExcelHyperLink)lineages.Cells["B8"].Hyperlink).ReferenceAddress);
+
+            ExcelWorksheet missing = package.Workbook.Worksheets[XerCatalog.MissingExternalsSheet];
+            Assert.Equal(new[] { "GONE", "10-Jan-24", "Gone Project", "1" }, new[] { "B2", "C2", "D2", "E2" }.Select(c => missing.Cells[c].Text));
+            Assert.Null(missing.Cells["B3"].Value);
+        }
+
+        /// <summary>The row of a pool project's id in the sheet of the first lineage.</summary>
+        private static int lineageRowOf(ExcelPackage package, int dia)
+        {
+            return package.Workbook.Worksheets[XerCatalog.lineageSheet(0)].Cells["E:E"].First(c => c.Text == dia.ToString() && c.Style.Font.UnderLine).Start.Row;
+        }
+
+        [Fact]
+        public void CatalogComparesEachLagDateWithItsOwnActivity()
+        {
+            // A later snapshot of OTHER in which DEMO's Finish, its external predecessor, moved a
+            // day later, still before Handover's earlier start.
+            string later = Path.Combine(folder, "other-2024-01-22.xer");
+            File.WriteAllText(later, File.ReadAllText(data("other-2024-01-15.xer"))
+                .Replace("2024-01-15 08:00\tY", "2024-01-22 08:00\tY")
+                .Replace("2024-02-09 17:00", "2024-02-10 17:00"));
+            using ExcelPackage package = exportCatalog(data("demo-2024-01-15.xer"), data("other-2024-01-15.xer"), later);
+            ExcelWorksheet sheet = package.Workbook.Worksheets.Single(ws => ws.Cells["F:F"].Any(c => c.Text == "pred stub"));
+            int[] predStubs = sheet.Cells["F:F"].Where(c => c.Text == "pred stub").Select(c => c.Start.Row).ToArray();
+            Assert.Equal(2, predStubs.Length);
+            // The later marker right of the predecessor's date; no marker left of it.
+            Assert.Equal("10-Feb-24", sheet.Cells[predStubs[1], 10].Text);
+            Assert.Equal(new[] { "", "►" }, new[] { 9, 11 }.Select(col => sheet.Cells[predStubs[1], col].Text));
+        }
+
+        [Fact]
+        public void MergeWritesOneXerPerDataDateHoldingBothSubProjects()
+        {
+            var vm = new DatasetManagement.ScheduleMergeVM(encodingIdx)
+            {
+                InputPaths = new[] { data("demo-2024-01-15.xer"), data("demo-2024-01-22.xer"), data("other-2024-01-15.xer") },
+                OutputFolder = folder,
+                MergedProjectId = "BIG",
+                MergedProjectName = "Big Programme",
+                IsXerPerDataDate = true,
+            };
+            ScheduleMerge.MergeExcelReport report = vm.Merge();
+
+            Assert.Equal(2, report.OutputXers.Length);
+            foreach (var (output, dataDate) in report.OutputXers.Zip(new[] { new DateTime(2024, 1, 15, 8, 0, 0), new DateTime(2024, 1, 22, 8, 0, 0) }))
+            {
+                XerSchedule schedule = Assert.Single(XerSchedules.readSchedules(XerReader.read(output.XerPath, Types.encodings[encodingIdx].Encoding)));
+                Assert.Equal(("BIG", "Big Programme", dataDate), (schedule.Project.ProjectCode, schedule.Project.ProjectName, schedule.Project.DataDate));
+                Assert.Equal(new[] { "A1000", "A1010", "A1015", "A1020", "A1030", "B100", "B110" }, schedule.Activities.Select(a => a.Activity.Code).OrderBy(c => c));
+                // DEMO's Finish → OTHER's Handover is now a relationship within the project; GONE's stays outside it.
+                string taskOf(string code) => schedule.Activities.Single(a => a.Activity.Code == code).TaskId;
+                Assert.Contains(schedule.Relationships, r => r.PredecessorTaskId == taskOf("A1030") && r.SuccessorTaskId == taskOf("B110"));
+                Assert.Equal(7, schedule.Relationships.Length);
+            }
+
+            using SpreadsheetDocument document = SpreadsheetDocument.Open(report.ReportPath, false);
+            WorkbookPart workbook = document.WorkbookPart;
+            Worksheet sheet = workbook.WorksheetParts.Single().Worksheet;
+            string cell(string reference) => sheet.Descendants<Cell>().SingleOrDefault(c => c.CellReference == reference)?.InnerText;
+            Assert.Equal("Merge Results", cell("B2"));
+            Assert.StartsWith("There were 2 distinct data dates among the 3 input sub-project snapshots.", cell("B4"));
+            Assert.Equal(new[] { report.OutputXers[0].XerPath, "BIG", "DEMO", "OTHER", report.OutputXers[1].XerPath, "BIG", "DEMO", "OTHER" },
+                new[] { "B7", "C8", "F9", "F10", "B11", "C12", "F13", "F14" }.Select(cell));
+            Assert.Equal(data("other-2024-01-15.xer"), cell("H14"));
+        }
+
+        [Fact]
+        public void ObfuscationReplacesNamesAndLogsUnreadableFiles()
+        {
+            string output = Path.Combine(folder, "out");
+            Directory.CreateDirectory(output);
+            var result = DatasetObfuscation.obfuscate(new[] { data("demo-2024-01-15.xer"), data("demo-broken-task.xer") }, output);
+
+            Assert.Equal(System.Tuple.Create(output, 1), result);
+            string text = File.ReadAllText(Path.Combine(output, "demo-2024-01-15.xer"));
+            foreach (string original in new[] { "DEMO", "Demo Bridge", "Standard 5 Day", "6 Day", "A1010", "Design", "Review", "Build", "Finish" })
+            {
+                Assert.DoesNotContain(original, text);
+            }
+            XerSchedule schedule = Assert.Single(XerSchedules.readSchedules(XerReader.read(Path.Combine(output, "demo-2024-01-15.xer"), Types.encodings[encodingIdx].Encoding)));
+            Assert.Equal(5, schedule.Relationships.Length);
+            Assert.False(File.Exists(Path.Combine(output, "demo-broken-task.xer")));
+            Assert.Contains("demo-broken-task.xer", File.ReadAllText(Path.Combine(output, DatasetObfuscation.LogFileName)));
+        }
+    }
+}
