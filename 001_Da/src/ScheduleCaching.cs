@@ -19,7 +19,7 @@ using static Drarotro.Scheduling.Calendars;
 /// ids of one unified schedule, with the inputs of the scheduling engine for each (an F# module:
 /// callers import it with using static).
 /// </summary>
-public static class ScheduleCaching
+public static partial class ScheduleCaching
 {
     /// <summary>A snapshot chosen on the dataset screen: fti is its id there.</summary>
     [Serializable]
@@ -571,6 +571,7 @@ public static class ScheduleCaching
         var unifiedSchedule = new Types.UnifiedSchedule<ProcessedCalendar>(
             new Types.UnifiedCounts(activityCount, relationshipCount),
             new Types.UnifiedNetwork(new TypedIndexArray<Types.UnifiedRelationship>(unifiedRelationships)),
+            Da.Arrows.Core.createVirtualNetwork(activityCount, unifiedRelationships, inputs),
             new Types.UnifiedCalendars<ProcessedCalendar>(
                 0,
                 new TypedIndexArray<Types.UnifiedCalendar>(unifiedCalendars.ToArray()),

@@ -24,8 +24,8 @@ namespace Da
             Types.UnifiedCalendarVersion calVersion = diff.grj.hck.rawArrayUnsafe[ev.bxj];
             Types.UnifiedCalendarVersion newCalVersion = diff.grk.hck.rawArrayUnsafe[ev.bxk];
 
-            Drarotro.Calendar cal = partitioned.fst.ftw.hbo.gzs.rawArrayUnsafe[calVersion.calendarIdx].SourceCalendar;
-            Drarotro.Calendar newCal = partitioned.fst.ftw.hbo.gzs.rawArrayUnsafe[newCalVersion.calendarIdx].SourceCalendar;
+            Drarotro.Calendar cal = partitioned.scheduleData.unifiedSchedule.hbo.gzs.rawArrayUnsafe[calVersion.calendarIdx].SourceCalendar;
+            Drarotro.Calendar newCal = partitioned.scheduleData.unifiedSchedule.hbo.gzs.rawArrayUnsafe[newCalVersion.calendarIdx].SourceCalendar;
 
             var here = new List<SuperListBoxItem>();
             int wdExceptionsAddedCount = 0;

@@ -159,13 +159,13 @@ namespace Da
 
                 activityItems = buf;
             }
-            UnifiedCalendar unifiedCalendar = partitioned.fst.ftw.hbo.gzq.rawArrayUnsafe[pi];
+            UnifiedCalendar unifiedCalendar = partitioned.scheduleData.unifiedSchedule.hbo.gzq.rawArrayUnsafe[pi];
             // bxe and bxg select the old and new calendar versions. Each version's gzf then
             // selects the calendar that holds the shifts.
-            UnifiedCalendarVersion oldVersion = partitioned.fst.ftw.hbo.gzr.rawArrayUnsafe[calendarEdit.@event.bxe];
-            UnifiedCalendarVersion newVersion = partitioned.fst.ftw.hbo.gzr.rawArrayUnsafe[calendarEdit.@event.bxg];
-            Drarotro.Calendar oldCalendar = partitioned.fst.ftw.hbo.gzs.rawArrayUnsafe[oldVersion.calendarIdx].SourceCalendar;
-            Drarotro.Calendar newCalendar = partitioned.fst.ftw.hbo.gzs.rawArrayUnsafe[newVersion.calendarIdx].SourceCalendar;
+            UnifiedCalendarVersion oldVersion = partitioned.scheduleData.unifiedSchedule.hbo.gzr.rawArrayUnsafe[calendarEdit.@event.bxe];
+            UnifiedCalendarVersion newVersion = partitioned.scheduleData.unifiedSchedule.hbo.gzr.rawArrayUnsafe[calendarEdit.@event.bxg];
+            Drarotro.Calendar oldCalendar = partitioned.scheduleData.unifiedSchedule.hbo.gzs.rawArrayUnsafe[oldVersion.calendarIdx].SourceCalendar;
+            Drarotro.Calendar newCalendar = partitioned.scheduleData.unifiedSchedule.hbo.gzs.rawArrayUnsafe[newVersion.calendarIdx].SourceCalendar;
             var calendarItems = new List<SuperListBoxItem>();
             int workWeekAddedCount = 0;
             int workWeekRemovedCount = 0;
@@ -397,7 +397,7 @@ namespace Da
             // The exceptions header is written last because its label needs the removed, added and
             // updated totals.
             calendarItems[standardExceptionHeaderItemIdx] = updatedLabelItem;
-            UnifiedCalendar calendar = partitioned.fst.ftw.hbo.gzq.rawArrayUnsafe[pi];
+            UnifiedCalendar calendar = partitioned.scheduleData.unifiedSchedule.hbo.gzq.rawArrayUnsafe[pi];
             return new CalendarDefinitionRevisedDetails(calendar.gzm, workWeekAddedCount, workWeekRemovedCount, workWeekModifiedCount, addedExceptionIdxs.Count, removedExceptionIdxs.Count, calendarExceptionModifiedCount, calendarItems, activityItems.Count, activityItems);
         }
     }

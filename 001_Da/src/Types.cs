@@ -13,7 +13,7 @@ using UtilFs.Collections;
 /// <summary>
 /// The program's shared types (an F# module: callers import it with using static).
 /// </summary>
-public static class Types
+public static partial class Types
 {
     /// <summary>Where the program keeps its store.</summary>
     [Serializable]
@@ -335,15 +335,18 @@ public static class Types
     [Serializable]
     public sealed class UnifiedSchedule<TCal> : IEquatable<UnifiedSchedule<TCal>>
     {
-        public UnifiedSchedule(UnifiedCounts counts, UnifiedNetwork hbm, UnifiedCalendars<TCal> hbo)
+        public UnifiedSchedule(UnifiedCounts counts, UnifiedNetwork hbm, VirtualNetworkSnapshot hbn, UnifiedCalendars<TCal> hbo)
         {
             this.counts = counts;
             this.hbm = hbm;
+            this.hbn = hbn;
             this.hbo = hbo;
         }
 
         public UnifiedCounts counts { get; }
         public UnifiedNetwork hbm { get; }
+        /// <summary>The virtual network of the arrows analysis, over every snapshot.</summary>
+        public VirtualNetworkSnapshot hbn { get; }
         public UnifiedCalendars<TCal> hbo { get; }
 
         public bool Equals(UnifiedSchedule<TCal> obj, IEqualityComparer comp)
@@ -351,6 +354,7 @@ public static class Types
             return obj != null
                 && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic(comp, counts, obj.counts)
                 && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic(comp, hbm, obj.hbm)
+                && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic(comp, hbn, obj.hbn)
                 && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic(comp, hbo, obj.hbo);
         }
 
@@ -369,6 +373,7 @@ public static class Types
             return HashCode.Combine(
                 LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic(comp, counts),
                 LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic(comp, hbm),
+                LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic(comp, hbn),
                 LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic(comp, hbo));
         }
 

@@ -1,6 +1,4 @@
 using System;
-using Da.Shared;
-using Da.Views;
 using Elmish;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Core;

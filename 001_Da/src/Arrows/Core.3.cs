@@ -1,5 +1,3 @@
-using Da.Shared;
-
 using Drarotro.Scheduling;
 using static Drarotro.Scheduling.Calendars;
 
@@ -24,6 +22,11 @@ namespace Da.Arrows
 
         public class VirtualBackwardPassOutputs
         {
+            public VirtualBackwardPassOutputs(UtilFs.Collections.TypedIndexArray<bool> relIsDriving)
+            {
+                this.relIsDriving = relIsDriving;
+            }
+
             /// <summary>
             /// One flag per relationship, indexed by the typed relationship index. It is filled by
             /// the backward pass.
@@ -33,6 +36,18 @@ namespace Da.Arrows
 
         public class VirtualForwardPassOutputs
         {
+            /// <summary>
+            /// The callers pass the issue, i0 and i1 dates of the virtual activities, which are
+            /// their logical early starts, remaining early starts and remaining early finishes.
+            /// </summary>
+            public VirtualForwardPassOutputs(int projectFinish, UtilFs.Collections.TypedIndexArray<int> actLogicalEarlyStarts, UtilFs.Collections.TypedIndexArray<int> actRemEarlyStarts, UtilFs.Collections.TypedIndexArray<int> actRemEarlyFinishes)
+            {
+                this.projectFinish = projectFinish;
+                this.actLogicalEarlyStarts = actLogicalEarlyStarts;
+                this.actRemEarlyStarts = actRemEarlyStarts;
+                this.actRemEarlyFinishes = actRemEarlyFinishes;
+            }
+
             internal int projectFinish;
             internal UtilFs.Collections.TypedIndexArray<int> actRemEarlyStarts;
             internal UtilFs.Collections.TypedIndexArray<int> actRemEarlyFinishes;
@@ -41,6 +56,18 @@ namespace Da.Arrows
 
         public class VirtualScheduleInputsOutputs
         {
+            public VirtualScheduleInputsOutputs(int dataDate, Types.VirtualNetworkSnapshot network, VirtualActivities activities, UtilFs.Collections.TypedIndexArray<ProcessedCalendar> calendars, UtilFs.Collections.TypedIndexArray<int> lags, VirtualForwardPassOutputs forwardPassOutputs, VirtualBackwardPassOutputs backwardPassOutputs, bool ignoreRetainedLogicForStartToStart)
+            {
+                this.dataDate = dataDate;
+                this.network = network;
+                this.activities = activities;
+                this.calendars = calendars;
+                this.lags = lags;
+                this.forwardPassOutputs = forwardPassOutputs;
+                this.backwardPassOutputs = backwardPassOutputs;
+                this.ignoreRetainedLogicForStartToStart = ignoreRetainedLogicForStartToStart;
+            }
+
             internal Types.VirtualNetworkSnapshot network;
             internal UtilFs.Collections.TypedIndexArray<int> lags;
             internal bool ignoreRetainedLogicForStartToStart;

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using Microsoft.FSharp.Core;
 using Microsoft.FSharp.Collections;
 using Drarotro.Scheduling;
-using Drarotro.Cs.Scheduling;
 
 namespace Da.Arrows
 {
