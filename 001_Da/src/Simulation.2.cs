@@ -163,6 +163,7 @@ namespace Da
                 actDailyTotalWorkingMin.Clear();
             }
 
+            markInProgressShifting(activities, actMinRemainingBeforeStall, engineBuffers.actIsShifting);
             if (started.Count == 0 && finished.Count == 0 && progressed.Count == 0)
             {
                 return;
@@ -196,6 +197,24 @@ namespace Da
             backwardPassOutputA.contents = backwardPassOutputB.contents;
             backwardPassOutputB.contents = temp;
             currTargetFinish.contents = targetFinish;
+        }
+
+        /// <summary>
+        /// The engine keeps the shifting flags of activities in progress as the simulation sets
+        /// them: one that has no progress left to make in the period (stalling) moves with the data
+        /// date, start and finish; one still making progress does not.
+        /// </summary>
+        private static void markInProgressShifting(ActivityInputs[] activities, Dictionary<int, int> actMinRemainingBeforeStall, TypedIndexArray<Engine.ActShiftingStatus> actIsShifting)
+        {
+            for (int a = 0; a < activities.Length; a++)
+            {
+                ActivityInputs act = activities[a];
+                if ((act.exists_activityConstraint & int.MinValue) != 0 && act.actualStartR != int.MaxValue && act.actualFinishR == int.MaxValue)
+                {
+                    bool isStalling = actMinRemainingBeforeStall[a] == 0;
+                    actIsShifting.rawArrayUnsafe[a] = new Engine.ActShiftingStatus(isStalling, isStalling, false);
+                }
+            }
         }
 
         /// <summary>The target finish the simulation follows: the project finish.</summary>

@@ -465,17 +465,17 @@ namespace Da
                     var startFloat = backwardPassOutputA.contents.actStartTotalFloats.rawArrayUnsafe[actInd];
                     var finishFloat = backwardPassOutputA.contents.actFinishTotalFloats.rawArrayUnsafe[actInd];
                     var forStatus = (startFloat < finishFloat) ? startFloat : finishFloat;
-                    // Zero float is Critical, float up to gpd is NearCritical, and anything above
+                    // Zero or negative float is Critical, float up to gpd is NearCritical, and anything above
                     // is NonCritical. These are read from A, the schedule in force during the
                     // interval.
-                    var status = (forStatus == 0) ? Criticality.Critical : ((forStatus <= parameters.gpd) ? Criticality.NearCritical : Criticality.NonCritical);
+                    var status = (forStatus <= 0) ? Criticality.Critical : ((forStatus <= parameters.gpd) ? Criticality.NearCritical : Criticality.NonCritical);
                     activityIntervals.Add(new ActivityInterval(actInd, IntervalStatus.Postponing, status));
                 }
 
                 foreach (var actInd in stallingActivities)
                 {
                     var floatStall = backwardPassOutputA.contents.actFinishTotalFloats.rawArrayUnsafe[actInd];
-                    var status = (floatStall == 0) ? Criticality.Critical : ((floatStall <= parameters.gpd) ? Criticality.NearCritical : Criticality.NonCritical);
+                    var status = (floatStall <= 0) ? Criticality.Critical : ((floatStall <= parameters.gpd) ? Criticality.NearCritical : Criticality.NonCritical);
                     activityIntervals.Add(new ActivityInterval(actInd, IntervalStatus.Stalling, status));
                 }
 
@@ -484,7 +484,7 @@ namespace Da
                     var startFloat = backwardPassOutputA.contents.actStartTotalFloats.rawArrayUnsafe[actInd];
                     var finishFloat = backwardPassOutputA.contents.actFinishTotalFloats.rawArrayUnsafe[actInd];
                     var forStatus = (startFloat < finishFloat) ? startFloat : finishFloat;
-                    var status = (forStatus == 0) ? Criticality.Critical : ((forStatus <= parameters.gpd) ? Criticality.NearCritical : Criticality.NonCritical);
+                    var status = (forStatus <= 0) ? Criticality.Critical : ((forStatus <= parameters.gpd) ? Criticality.NearCritical : Criticality.NonCritical);
                     activityIntervals.Add(new ActivityInterval(actInd, IntervalStatus.Executing, status));
                 }
 

@@ -1,0 +1,140 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using Microsoft.FSharp.Core;
+using Xunit;
+using static Da.Arrows.Core;
+
+namespace Da.Tests.Da
+{
+    /// <summary>
+    /// Three weekly snapshots (tests/Da.Tests/Data/slip-*.xer) on a 5-day 8-hour calendar: Start is
+    /// done on Mon 8 Jan 08:00, then Design (40 h), Build (40 h) and the Finish milestone, FS each.
+    /// On 15 Jan Design has 16 h left (it did 24 h of its 40), on 22 Jan it finished on 16 Jan 17:00
+    /// and Build, started 17 Jan 08:00, has 24 h left (it did 16 h of the 24 it could). Minutes
+    /// count from 8 Jan 00:00.
+    /// </summary>
+    public sealed class DelayCalculationTests : IDisposable
+    {
+        private readonly string folder = Path.Combine(Path.GetTempPath(), "da-tests-" + Guid.NewGuid().ToString("N"));
+        private readonly Types.ApplicationContext appCtx;
+
+        public DelayCalculationTests()
+        {
+            Directory.CreateDirectory(folder);
+            var configuration = new Types.Configuration(Path.Combine(folder, "store.sqlite"));
+            appCtx = new Types.ApplicationContext(configuration, new Types.Caching(configuration));
+        }
+
+        public void Dispose()
+        {
+            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+            Directory.Delete(folder, true);
+        }
+
+        private static int at(int day, int hour) => (day - 8) * 1440 + hour * 60;
+
+        private ScheduleCaching.LoadedDataset loadSlip()
+        {
+            Encoding encoding = Types.encodings.First(e => e.Encoding.CodePage == 1252).Encoding;
+            var snapshots = new[] { "slip-2024-01-08.xer", "slip-2024-01-15.xer", "slip-2024-01-22.xer" }
+                .Select((f, i) => new ScheduleCaching.SnapshotToLoad(i, LoadDatasetTests.dataFile(f), "101", encoding)).ToArray();
+            FSharpResult<ScheduleCaching.LoadedDataset, ScheduleCaching.LoadFailureInfo> result = DelayCalculation.loadDataset(appCtx, CancellationToken.None, snapshots);
+            Assert.True(result.IsOk);
+            return result.ResultValue;
+        }
+
+        private sealed class RecordedProgress : IProgress<DelayCalculation.CalculationProgress>
+        {
+            internal readonly List<DelayCalculation.CalculationProgress> reports = new List<DelayCalculation.CalculationProgress>();
+            internal Action onReport = () => { };
+
+            public void Report(DelayCalculation.CalculationProgress value)
+            {
+                reports.Add(value);
+                onReport();
+            }
+        }
+
+        [Fact]
+        public void SlippingProgressMovesTheTargetFinishByTheHandCalculatedAmounts()
+        {
+            var progress = new RecordedProgress();
+            Types.Cancellable<Tuple<PartitionedDataset, ScheduleCaching.ScheduleInputsOutputsCache, global::Da.Arrows.View.ArrowsAnalysisResults>> result =
+                Microsoft.FSharp.Control.FSharpAsync.RunSynchronously(DelayCalculation.calculateSchedule(new Types.CancellableSession(), PartitionScheme.EverySnapshot, loadSlip(), progress), FSharpOption<int>.None, FSharpOption<CancellationToken>.None);
+
+            Assert.True(result.IsCompleted);
+            Simulation.DiffSimulation[] periods = ((Types.Cancellable<Tuple<PartitionedDataset, ScheduleCaching.ScheduleInputsOutputsCache, global::Da.Arrows.View.ArrowsAnalysisResults>>.Completed)result).item.Item1.simulatedDataset.fsk.rawArrayUnsafe;
+            // Period 1: Fri 19 Jan 17:00 as scheduled on 8 Jan; Design stalls from Wed 10 Jan 17:00
+            // with 16 h left, two working days that end up as Tue 23 Jan 17:00.
+            Assert.Equal(at(19, 17), periods[0].initialTargetFinish);
+            Assert.Equal(at(23, 17), periods[0].finalTargetFinish);
+            Assert.Equal(at(23, 17) - at(19, 17), periods[0].events.Sum(e => e.targetFinishDelta));
+            Assert.All(periods[0].events.Where(e => e.start < at(10, 17)), e => Assert.Equal(0, e.targetFinishDelta));
+            // The first four hours of stalling (Thu 08:00-12:00) move Build's finish from Fri 19 Jan
+            // 17:00 to Mon 22 Jan 12:00.
+            Simulation.SimulationEvent firstStall = periods[0].events.First(e => e.targetFinishDelta != 0);
+            Assert.Equal((at(11, 8), at(22, 12) - at(19, 17)), (firstStall.start, firstStall.targetFinishDelta));
+            Assert.Contains(new Simulation.ActivityInterval(1, Simulation.IntervalStatus.Stalling, Simulation.Criticality.Critical), ((Simulation.SimulationEventDetail.Interval)firstStall.detail).item);
+            // Period 2: Build does 16 h of the 24 it could from Wed 17 Jan: one day later.
+            Assert.Equal(at(24, 17) - at(23, 17), periods[1].events.Sum(e => e.targetFinishDelta));
+            Assert.Equal(at(24, 17), periods[1].finalTargetFinish);
+            DelayCalculation.CalculationProgress last = progress.reports.Last();
+            Assert.Equal((2, 2, "Simulate", 100), (last.Stage, last.NumStages, last.StageName, last.Percent));
+        }
+
+        [Fact]
+        public void DrivingPathsAndDrivingVirtualRelationshipsNameTheDrivingChain()
+        {
+            ScheduleCaching.LoadedDataset dataset = loadSlip();
+            Tuple<PartitionedDataset, ScheduleCaching.ScheduleInputsOutputsCache, global::Da.Arrows.View.ArrowsAnalysisResults> result = DelayCalculation.calculate(CancellationToken.None, PartitionScheme.EverySnapshot, Simulation.defaultParameters, dataset, new RecordedProgress());
+
+            // Activities by unified id: Start 0, Design 1, Build 2, Finish 3.
+            Simulation.DiffSimulation period = result.Item1.simulatedDataset.fsk.rawArrayUnsafe[0];
+            Assert.Equal(new[] { 1, 2, 3 }, period.drivingPaths[period.drivingPathsSequence[0].pathsId]);
+            Types.VirtualNetworkSnapshot network = dataset.unifiedSchedule.hbn;
+            var drivingLinks = result.Item3.drivingVirtualRelationships.rawArrayUnsafe[0].Select(v => (network.haw.rawArrayUnsafe[v].hao, network.haw.rawArrayUnsafe[v].hap));
+            Assert.Equal(new[] { (0, 1), (1, 2), (2, 3) }, drivingLinks);
+            // On 22 Jan Start and Design are done: only Build still drives Finish.
+            Assert.Equal(new[] { (2, 3) }, result.Item3.drivingVirtualRelationships.rawArrayUnsafe[2].Select(v => (network.haw.rawArrayUnsafe[v].hao, network.haw.rawArrayUnsafe[v].hap)));
+        }
+
+        [Fact]
+        public void NegativeFloatIsCritical()
+        {
+            ScheduleCaching.LoadedDataset dataset = loadSlip();
+            // Late dates a day before the project finish: the chain has -1 day of float.
+            var parameters = new Simulation.SimulationParameters(FSharpValueOption<int>.NewValueSome(at(18, 17)), 5 * 8 * 60);
+            Tuple<PartitionedDataset, ScheduleCaching.ScheduleInputsOutputsCache, global::Da.Arrows.View.ArrowsAnalysisResults> result = DelayCalculation.calculate(CancellationToken.None, PartitionScheme.EverySnapshot, parameters, dataset, new RecordedProgress());
+
+            var intervals = result.Item1.simulatedDataset.fsk.rawArrayUnsafe[0].events.Select(e => e.detail).OfType<Simulation.SimulationEventDetail.Interval>().SelectMany(i => i.item).Where(i => i.act == 1);
+            Assert.All(intervals.Where(i => i.status != Simulation.IntervalStatus.ExecutingOutOfSequence), i => Assert.Equal(Simulation.Criticality.Critical, i.criticality));
+        }
+
+        [Fact]
+        public void CancellingTheSessionEndsTheCalculationAsCancelled()
+        {
+            var session = new Types.CancellableSession();
+            var progress = new RecordedProgress();
+            progress.onReport = () => session.TryCancelCurrentSession();
+            Types.Cancellable<Tuple<PartitionedDataset, ScheduleCaching.ScheduleInputsOutputsCache, global::Da.Arrows.View.ArrowsAnalysisResults>> result =
+                Microsoft.FSharp.Control.FSharpAsync.RunSynchronously(DelayCalculation.calculateSchedule(session, PartitionScheme.EverySnapshot, loadSlip(), progress), FSharpOption<int>.None, FSharpOption<CancellationToken>.None);
+
+            Assert.True(result.IsCancelled);
+            Assert.False(session.TryCancelCurrentSession());
+        }
+
+        [Fact]
+        public void APeriodThatCannotAdvanceThrowsHungSimulation()
+        {
+            ScheduleCaching.CustomizedDataset dataset = ScheduleCaching.withoutCustomizations(loadSlip());
+            Customization.CustomizedSnapshot snapshot = dataset.snapshots.rawArrayUnsafe[1];
+            Customization.CustomizedDiff sameDate = diffSnapshots(snapshot, snapshot, new HashSet<int>());
+
+            Assert.Throws<Simulation.HungSimulation>(() => Simulation.simulatePeriod(CancellationToken.None, FuncConvert.FromAction<double>(_ => { }), Simulation.defaultParameters, sameDate, 0));
+        }
+    }
+}
