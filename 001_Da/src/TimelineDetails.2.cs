@@ -4,7 +4,7 @@ using Microsoft.FSharp.Core;
 using Microsoft.FSharp.Collections;
 using Controls;
 using Da.Shared;
-using Da.Arrows.Core;
+using static Da.Arrows.Core;
 using Annotations;
 using Trees;
 using Customization;
@@ -71,7 +71,7 @@ namespace Da
                 : wdDiffsCount == 1 ? "one week day edited"
                 : $"{wdDiffsCount} week days edited";
 
-            var datacontext = new CalendarDiffLabeledShiftsDataContext("Standard Week", false, 89d, wdDiffsCount > 0, SeqModule.Singleton(new CalendarDiffShiftLabel(CalendarDiffShiftLabelType.None, text)), false, 20d, true);
+            var datacontext = new CalendarDiffLabeledShiftsDataContext("Standard Week", false, 89d, wdDiffsCount > 0, SeqModule.Singleton(new CalendarDiffShiftLabel(CalendarDiffShiftLabelType.NoChange, text)), false, 20d, true);
             // Replaces the placeholder in place, keeping its index so the children already linked
             // to calRootLevel stay attached.
             here[calRootLevel] = new SuperListBoxItem(calRootLevel, datacontext, rootLevel, 3, false, false, false, wdDiffsCount == 0, false);
@@ -123,8 +123,8 @@ namespace Da
 
             CalendarDiffShiftLabel removedDayLabel =
                 removedExceptionIdxs.Count == 0
-                    ? new CalendarDiffShiftLabel(CalendarDiffShiftLabelType.None, "none")
-                    : new CalendarDiffShiftLabel(CalendarDiffShiftLabelType.None, $"{removedExceptionIdxs.Count} exceptions removed");
+                    ? new CalendarDiffShiftLabel(CalendarDiffShiftLabelType.NoChange, "none")
+                    : new CalendarDiffShiftLabel(CalendarDiffShiftLabelType.NoChange, $"{removedExceptionIdxs.Count} exceptions removed");
 
             var removedDatacontext = new CalendarDiffLabeledShiftsDataContext("Removed", false, 62d, removedExceptionIdxs.Count > 0, SeqModule.Singleton(removedDayLabel), false, 40d, removedExceptionIdxs.Count > 0);
             int removedParentIdx = here.Count;
@@ -141,8 +141,8 @@ namespace Da
 
             CalendarDiffShiftLabel addedDayLabel =
                 addedExceptionIdxs.Count == 0
-                    ? new CalendarDiffShiftLabel(CalendarDiffShiftLabelType.None, "none")
-                    : new CalendarDiffShiftLabel(CalendarDiffShiftLabelType.None, $"{addedExceptionIdxs.Count} exceptions added");
+                    ? new CalendarDiffShiftLabel(CalendarDiffShiftLabelType.NoChange, "none")
+                    : new CalendarDiffShiftLabel(CalendarDiffShiftLabelType.NoChange, $"{addedExceptionIdxs.Count} exceptions added");
 
             var addedDaysDisplayData = new CalendarDiffLabeledShiftsDataContext("Added", false, 62d, addedExceptionIdxs.Count > 0, SeqModule.Singleton(addedDayLabel), false, 40d, addedExceptionIdxs.Count > 0);
             int addedParentIdx = here.Count;
@@ -189,16 +189,16 @@ namespace Da
 
             CalendarDiffShiftLabel updatedText =
                 updatedCount == 0
-                    ? new CalendarDiffShiftLabel(CalendarDiffShiftLabelType.None, "none")
-                    : new CalendarDiffShiftLabel(CalendarDiffShiftLabelType.None, $"{updatedCount} exceptions updated");
+                    ? new CalendarDiffShiftLabel(CalendarDiffShiftLabelType.NoChange, "none")
+                    : new CalendarDiffShiftLabel(CalendarDiffShiftLabelType.NoChange, $"{updatedCount} exceptions updated");
 
             var updatedDatacontext = new CalendarDiffLabeledShiftsDataContext("Updated", false, 62d, updatedCount > 0, SeqModule.Singleton(updatedText), false, 40d, updatedCount > 0);
             here[retainedExceptionsUpdatedParentIdx] = new SuperListBoxItem(retainedExceptionsUpdatedParentIdx, updatedDatacontext, datacontainerlevel, 3, false, false, false, updatedCount == 0, false);
 
             CalendarDiffShiftLabel unchangedText =
                 unchangedCount == 0
-                    ? new CalendarDiffShiftLabel(CalendarDiffShiftLabelType.None, "none")
-                    : new CalendarDiffShiftLabel(CalendarDiffShiftLabelType.None, $"{unchangedCount} exceptions unchanged");
+                    ? new CalendarDiffShiftLabel(CalendarDiffShiftLabelType.NoChange, "none")
+                    : new CalendarDiffShiftLabel(CalendarDiffShiftLabelType.NoChange, $"{unchangedCount} exceptions unchanged");
 
             var unchangedDatacontext = new CalendarDiffLabeledShiftsDataContext("Unchanged", false, 62d, false, SeqModule.Singleton(unchangedText), false, 40d, unchangedCount > 0);
             int unchangedParentIdx = here.Count;
@@ -222,7 +222,7 @@ namespace Da
                 count == 0 ? "no changes"
                 : count == 1 ? "one exception edited"
                 : $"{count} exceptions edited";
-            var exceptionsDatacontext = new CalendarDiffLabeledShiftsDataContext("Exceptions", false, 89d, count > 0, SeqModule.Singleton(new CalendarDiffShiftLabel(CalendarDiffShiftLabelType.None, exceptionsChangedSummary)), false, 20d, count > 0);
+            var exceptionsDatacontext = new CalendarDiffLabeledShiftsDataContext("Exceptions", false, 89d, count > 0, SeqModule.Singleton(new CalendarDiffShiftLabel(CalendarDiffShiftLabelType.NoChange, exceptionsChangedSummary)), false, 20d, count > 0);
             here[datacontainerlevel] = new SuperListBoxItem(datacontainerlevel, exceptionsDatacontext, rootLevel, 3, false, false, false, count == 0, false);
 
             string callId = string.Concat("Assigned Calendar: ", data.eei, " → ", data.eej);
@@ -246,10 +246,10 @@ namespace Da
             var ev = ((AnnotatedSyntheticEvent.AnnotatedActualFinishImproperlyChanged)matchValue).item.@event;
             var activityData = new NetworkRevisionDetailActivityDataContext(views.egj.GetActivityView(FSharpValueOption<int>.NewValueSome(ev.bxy)), IconMode.DefaultIcons, Drarotro.RelationshipType.FinishToStart);
 
-            // The event holds day offsets from baseDate; an absent offset becomes null and is
+            // The event holds minute offsets from baseDate; an absent offset becomes null and is
             // shown as "N/A".
-            DateTime? beforeValue = ev.bxz.IsSome ? baseDate.AddDays(ev.bxz.Value) : (DateTime?)null;
-            DateTime? afterValue = ev.bya.IsSome ? baseDate.AddDays(ev.bya.Value) : (DateTime?)null;
+            DateTime? beforeValue = ev.bxz.IsSome ? baseDate.AddMinutes(ev.bxz.Value) : (DateTime?)null;
+            DateTime? afterValue = ev.bya.IsSome ? baseDate.AddMinutes(ev.bya.Value) : (DateTime?)null;
             var description = new ActualDateImproperlyChangedDescription(false, beforeValue, afterValue, beforeDate, afterDate);
 
             string before = description.beforeDate.HasValue ? description.beforeDate.Value.ToString() : "N/A";

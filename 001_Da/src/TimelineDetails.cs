@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using Controls;
-using Da.Arrows.Core;
+using static Da.Arrows.Core;
 using Da.Shared;
 using Microsoft.FSharp.Core;
 using Drarotro;

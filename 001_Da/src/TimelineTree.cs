@@ -1,0 +1,188 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using Annotations;
+using Customization;
+using Drarotro.Scheduling;
+using Microsoft.FSharp.Core;
+using static Da.Arrows.Core;
+using static Drarotro.Scheduling.Calendars;
+
+namespace Da
+{
+    /// <summary>The timeline of a calculated dataset: its periods, each with the revisions its snapshots differ by.</summary>
+    public static class TimelineTree
+    {
+        /// <summary>
+        /// One node per period of the partitioned dataset. A period's children are the groups of
+        /// its revisions, one per kind in tag order, and a group's children are its revisions.
+        /// </summary>
+        public static TimelineNode[] create(PartitionedDataset partitioned, ScheduleElementViews views)
+        {
+            DiffedSnapshots[] periods = partitioned.snapshotData.diffedSnapshotsArray.rawArrayUnsafe;
+            var nodes = new TimelineNode[periods.Length];
+            for (int p = 0; p < periods.Length; p++)
+            {
+                nodes[p] = createPeriod(partitioned, views, p, periods[p]);
+            }
+            return nodes;
+        }
+
+        private static TimelineNode createPeriod(PartitionedDataset partitioned, ScheduleElementViews views, int periodIdx, DiffedSnapshots period)
+        {
+            CustomizedDiff diff = period.diff;
+            var unifiedSchedule = partitioned.scheduleData.unifiedSchedule;
+            var calendarName = new TimelineDetails.CalendarNameLookup<ProcessedCalendar>(unifiedSchedule);
+            var revisions = new List<TimelineNode>[18];
+            for (int k = 0; k < revisions.Length; k++)
+            {
+                revisions[k] = new List<TimelineNode>();
+            }
+            void add(ScheduleRevisionKind kind, RevisionTargetProps target, FSharpValueOption<AnnotatedSyntheticEvent> ev, string label)
+            {
+                revisions[kind.Tag].Add(new TimelineNode(TimelineNodeType.NewScheduleRevision(new ScheduleRevisionProps(kind, target, ev)), periodIdx, label, Array.Empty<TimelineNode>()));
+            }
+            string activityLabel(int act)
+            {
+                ActivityView view = views.egj.GetActivityView(FSharpValueOption<int>.NewValueSome(act));
+                return view.code + " " + view.name;
+            }
+            FSharpValueOption<int> actual(int minutes) => minutes == int.MaxValue ? FSharpValueOption<int>.ValueNone : FSharpValueOption<int>.NewValueSome(minutes);
+
+            ScheduleInputs<Types.UnifiedCalendarVersion> before = diff.grj.scheduleInputs;
+            ScheduleInputs<Types.UnifiedCalendarVersion> after = diff.grk.scheduleInputs;
+
+            // The structure: activities and relationships that exist on one side only. A
+            // relationship added against the direction of a removed one inverts it.
+            RelationshipInputs[] relsBefore = before.predecessorRelationships.rawArrayUnsafe;
+            RelationshipInputs[] relsAfter = after.predecessorRelationships.rawArrayUnsafe;
+            Types.UnifiedRelationship[] unifiedRels = unifiedSchedule.hbm.hbc.rawArrayUnsafe;
+            var removedLinks = new HashSet<(int, int)>();
+            var addedLinks = new List<(int, int)>();
+            int numAddedRels = 0;
+            int numRemovedRels = 0;
+            for (int r = 0; r < relsBefore.Length; r++)
+            {
+                bool existsBefore = (relsBefore[r].exists_ignored_hasLag_unused_isFinal_relType_id & int.MinValue) != 0;
+                bool existsAfter = (relsAfter[r].exists_ignored_hasLag_unused_isFinal_relType_id & int.MinValue) != 0;
+                if (existsBefore && !existsAfter)
+                {
+                    numRemovedRels++;
+                    removedLinks.Add((unifiedRels[r].predecessor, unifiedRels[r].haj));
+                }
+                else if (existsAfter && !existsBefore)
+                {
+                    numAddedRels++;
+                    addedLinks.Add((unifiedRels[r].predecessor, unifiedRels[r].haj));
+                }
+                else if (existsBefore && before.lags.rawArrayUnsafe[r] != after.lags.rawArrayUnsafe[r])
+                {
+                    add(ScheduleRevisionKind.LagRevised, RevisionTargetProps.NewRelationship(r), FSharpValueOption<AnnotatedSyntheticEvent>.ValueNone,
+                        activityLabel(unifiedRels[r].predecessor) + " → " + activityLabel(unifiedRels[r].haj));
+                }
+            }
+            int numAddedActs = diff.addedActivities.Length;
+            int numRemovedActs = diff.removedActivities.Length;
+            if (numAddedActs + numRemovedActs + numAddedRels + numRemovedRels > 0)
+            {
+                bool inverts = addedLinks.Exists(link => removedLinks.Contains((link.Item2, link.Item1)));
+                var counts = new btj<int, int, int, int>(numAddedActs, numAddedRels, numRemovedActs, numRemovedRels);
+                add(inverts ? ScheduleRevisionKind.NetworkRevisedWithInversion : ScheduleRevisionKind.NetworkRevised, RevisionTargetProps.NewStructureChange(counts), FSharpValueOption<AnnotatedSyntheticEvent>.ValueNone,
+                    $"+{numAddedActs} / -{numRemovedActs} activities, +{numAddedRels} / -{numRemovedRels} relationships");
+            }
+
+            // Calendar definitions: a unified calendar whose version differs. Id gzp is the
+            // 24-hour calendar, which never changes.
+            Types.UnifiedCalendarVersion[] versions = unifiedSchedule.hbo.gzr.rawArrayUnsafe;
+            int versionIdx(Types.UnifiedCalendarVersion version) => Array.FindIndex(versions, v => v.calendarIdx == version.calendarIdx);
+            for (int c = 0; c < diff.grj.hck.rawArrayUnsafe.Length; c++)
+            {
+                Types.UnifiedCalendarVersion oldVersion = diff.grj.hck.rawArrayUnsafe[c];
+                Types.UnifiedCalendarVersion newVersion = diff.grk.hck.rawArrayUnsafe[c];
+                if (c != unifiedSchedule.hbo.gzp && oldVersion.calendarIdx != newVersion.calendarIdx)
+                {
+                    var ev = AnnotatedSyntheticEvent.NewAnnotatedCalendarEdited(new AnnotatedEvent<CalendarEdited>(periodIdx, new CalendarEdited(c, versionIdx(oldVersion), versionIdx(newVersion))));
+                    add(ScheduleRevisionKind.CalendarDefinitionRevised, RevisionTargetProps.NewCalendar(c), FSharpValueOption<AnnotatedSyntheticEvent>.NewValueSome(ev), calendarName.Invoke(c));
+                }
+            }
+
+            // The activities on both sides.
+            ActivityInputs[] actsBefore = before.activities.rawArrayUnsafe;
+            ActivityInputs[] actsAfter = after.activities.rawArrayUnsafe;
+            ActivityInputs[] simulated = partitioned.simulatedDataset.fsn.rawArrayUnsafe[periodIdx]
+                ? partitioned.simulatedDataset.fsk.rawArrayUnsafe[periodIdx].finalInputs.activities.rawArrayUnsafe
+                : actsBefore;
+            for (int a = 0; a < actsBefore.Length; a++)
+            {
+                ActivityInputs old = actsBefore[a];
+                ActivityInputs @new = actsAfter[a];
+                if ((old.exists_activityConstraint & int.MinValue) == 0 || (@new.exists_activityConstraint & int.MinValue) == 0)
+                {
+                    continue;
+                }
+                RevisionTargetProps target = RevisionTargetProps.NewActivity(a);
+                string label = activityLabel(a);
+                if (old.calendarId != @new.calendarId)
+                {
+                    var ev = AnnotatedSyntheticEvent.NewAnnotatedCalendarReassigned(new AnnotatedEvent<CalendarReassigned>(periodIdx, new CalendarReassigned(a, old.calendarId, @new.calendarId)));
+                    add(ScheduleRevisionKind.CalendarAssignmentRevised, target, FSharpValueOption<AnnotatedSyntheticEvent>.NewValueSome(ev), label);
+                }
+                if ((old.predsOffset_activityType & 7) != (@new.predsOffset_activityType & 7))
+                {
+                    add(ScheduleRevisionKind.ActivityTypeRevised, target, FSharpValueOption<AnnotatedSyntheticEvent>.ValueNone, label);
+                }
+                if ((old.exists_activityConstraint & int.MaxValue) != (@new.exists_activityConstraint & int.MaxValue))
+                {
+                    add(ScheduleRevisionKind.ConstraintRevised, target, FSharpValueOption<AnnotatedSyntheticEvent>.ValueNone, label);
+                }
+                // A reported actual date is revised when a later snapshot moves or clears it.
+                if (old.actualStartR != int.MaxValue && @new.actualStartR != old.actualStartR)
+                {
+                    var ev = AnnotatedSyntheticEvent.NewAnnotatedActualStartImproperlyChanged(new AnnotatedEvent<ActualStartImproperlyChanged>(periodIdx, new ActualStartImproperlyChanged(a, actual(old.actualStartR), actual(@new.actualStartR))));
+                    add(ScheduleRevisionKind.ActualStartRevised, target, FSharpValueOption<AnnotatedSyntheticEvent>.NewValueSome(ev), label);
+                }
+                if (old.actualFinishR != int.MaxValue && @new.actualFinishR != old.actualFinishR)
+                {
+                    var ev = AnnotatedSyntheticEvent.NewAnnotatedActualFinishImproperlyChanged(new AnnotatedEvent<ActualFinishImproperlyChanged>(periodIdx, new ActualFinishImproperlyChanged(a, actual(old.actualFinishR), actual(@new.actualFinishR))));
+                    add(ScheduleRevisionKind.ActualFinishRevised, target, FSharpValueOption<AnnotatedSyntheticEvent>.NewValueSome(ev), label);
+                }
+                // The remaining duration of an unfinished activity is revised when it differs from
+                // what the period's simulation left it at (the snapshot before, when the data date
+                // did not move).
+                if (@new.actualFinishR == int.MaxValue && simulated[a].remainingDuration != diff.grk.hcr.rawArrayUnsafe[a])
+                {
+                    int expected = simulated[a].remainingDuration;
+                    int reported = diff.grk.hcr.rawArrayUnsafe[a];
+                    var ev = AnnotatedSyntheticEvent.NewAnnotatedForecastDurationChanged(new AnnotatedEvent<ForecastDurationChanged>(periodIdx, new ForecastDurationChanged(a, reported - expected, expected, reported)));
+                    add(ScheduleRevisionKind.RemainingDurationRevised, target, FSharpValueOption<AnnotatedSyntheticEvent>.NewValueSome(ev), label);
+                }
+                before.activitySuspendResumeDates.TryGetValue(a, out ValueTuple<int, int> oldSuspension);
+                after.activitySuspendResumeDates.TryGetValue(a, out ValueTuple<int, int> newSuspension);
+                if (before.activitySuspendResumeDates.ContainsKey(a) != after.activitySuspendResumeDates.ContainsKey(a) || !oldSuspension.Equals(newSuspension))
+                {
+                    add(ScheduleRevisionKind.SuspendResumeRevised, target, FSharpValueOption<AnnotatedSyntheticEvent>.ValueNone, label);
+                }
+                FSharpValueOption<int> oldEes = diff.grj.hdg.TryGetValue(a, out ExternalEarlyStartDate oldDate) ? FSharpValueOption<int>.NewValueSome(oldDate.Date) : FSharpValueOption<int>.ValueNone;
+                FSharpValueOption<int> newEes = diff.grk.hdg.TryGetValue(a, out ExternalEarlyStartDate newDate) ? FSharpValueOption<int>.NewValueSome(newDate.Date) : FSharpValueOption<int>.ValueNone;
+                if (!oldEes.Equals(newEes))
+                {
+                    var ev = AnnotatedSyntheticEvent.NewAnnotatedExternalEarlyStartChanged(new AnnotatedEvent<ExternalEarlyStartChanged>(periodIdx, new ExternalEarlyStartChanged(a, oldEes, newEes)));
+                    add(ScheduleRevisionKind.ExternalEarlyStartRevised, target, FSharpValueOption<AnnotatedSyntheticEvent>.NewValueSome(ev), label);
+                }
+            }
+
+            var groups = new List<TimelineNode>();
+            for (int tag = 0; tag < revisions.Length; tag++)
+            {
+                if (revisions[tag].Count > 0)
+                {
+                    ScheduleRevisionKind kind = ((TimelineNodeType.ScheduleRevision)revisions[tag][0].cfb).item.kind;
+                    groups.Add(new TimelineNode(TimelineNodeType.NewScheduleRevisionGroup(new ScheduleRevisionGroupProps(kind, revisions[tag].Count)), periodIdx, $"{kind.label} ({revisions[tag].Count})", revisions[tag].ToArray()));
+                }
+            }
+            DateTime baseDate = partitioned.scheduleData.baseDate;
+            string periodLabel = $"Period {periodIdx + 1}: {baseDate.AddMinutes(diff.grj.dataDate).ToString("d-MMM-yy", CultureInfo.CurrentCulture)} → {baseDate.AddMinutes(diff.grk.dataDate).ToString("d-MMM-yy", CultureInfo.CurrentCulture)}";
+            return new TimelineNode(TimelineNodeType.NewPeriod(period), periodIdx, periodLabel, groups.ToArray());
+        }
+    }
+}
