@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Controls;
-using Customization;
 using Drarotro.Scheduling;
 
 namespace Da.Shared

@@ -83,7 +83,10 @@ namespace Da.Tests.Da
             Assert.Equal(new[] { "Standard 5 Day", "A1020 Build", "A1000 Start", "A1010 Design", "A1020 Build" }, rev.Single().cfe.Select(g => g.cfe.Single().label));
             // Progress as reported revises nothing: slip-*.xer only progress, demo-*.xer add
             // Review in the first period and a holiday in the second.
-            Assert.All(calculate("slip-2024-01-08.xer", "slip-2024-01-15.xer", "slip-2024-01-22.xer").Item1, period => Assert.Empty(period.cfe));
+            (TimelineNode[] slip, TimelineDetailsInputs slipInputs) = calculate("slip-2024-01-08.xer", "slip-2024-01-15.xer", "slip-2024-01-22.xer");
+            Assert.All(slip, period => Assert.Empty(period.cfe));
+            // The slip periods move the finish by 4 days and by 1 (real time), the larger first.
+            Assert.Equal(new[] { (0, 4 * 1440, 0), (1, 1440, 0) }, TimelineAggregation.TimelineAggregationModule.periodImpacts(slipInputs.partitioned, slip).Select(p => (p.Item1, p.Item2.gca, p.Item2.numRevisions)));
             TimelineNode[] demo = calculate("demo-2024-01-08.xer", "demo-2024-01-15.xer", "demo-2024-01-22.xer").Item1;
             Assert.Equal(new[] { new[] { 0 }, new[] { 2 } }, demo.Select(p => p.cfe.Select(g => ((TimelineNodeType.ScheduleRevisionGroup)g.cfb).item.cev.Tag).ToArray()));
         }
