@@ -465,9 +465,9 @@ namespace Da
                     var startFloat = backwardPassOutputA.contents.actStartTotalFloats.rawArrayUnsafe[actInd];
                     var finishFloat = backwardPassOutputA.contents.actFinishTotalFloats.rawArrayUnsafe[actInd];
                     var forStatus = (startFloat < finishFloat) ? startFloat : finishFloat;
-                    // Zero or negative float is Critical, float up to gpd is NearCritical, and anything above
-                    // is NonCritical. These are read from A, the schedule in force during the
-                    // interval.
+                    // Zero or negative float is Critical, float up to gpd is NearCritical, and
+                    // anything above is NonCritical. These are read from A, the schedule in force
+                    // during the interval.
                     var status = (forStatus <= 0) ? Criticality.Critical : ((forStatus <= parameters.gpd) ? Criticality.NearCritical : Criticality.NonCritical);
                     activityIntervals.Add(new ActivityInterval(actInd, IntervalStatus.Postponing, status));
                 }
