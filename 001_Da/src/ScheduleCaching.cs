@@ -595,12 +595,16 @@ public static partial class ScheduleCaching
 
     /// <summary>
     /// The packed constraint of ActivityInputs: the date in bits 3-30 and the kind + 1 in bits 0-2;
-    /// 0 for none.
+    /// 0 for none. The kinds put the start constraints first (0 MS, 1 SOOA, 2 MF, 3 FOOA, 4 ALAP), as
+    /// the arrows' virtual network reads them.
     /// </summary>
     private static int constraintBits(ActivityConstraintType constraintType, int date)
     {
-        return constraintType == ActivityConstraintType.ASAP ? 0 : (date << 3) | ((int)constraintType + 1);
+        return constraintType == ActivityConstraintType.ASAP ? 0 : (date << 3) | (Array.IndexOf(packedConstraintKinds, constraintType) + 1);
     }
+
+    private static readonly ActivityConstraintType[] packedConstraintKinds =
+        { ActivityConstraintType.MS, ActivityConstraintType.SOOA, ActivityConstraintType.MF, ActivityConstraintType.FOOA, ActivityConstraintType.ALAP };
 
     /// <summary>
     /// The existing activities ordered so that each comes after its existing predecessors (ties by
