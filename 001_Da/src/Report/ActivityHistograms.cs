@@ -2,7 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using UtilFsCandidates;
+using Da.UtilFsCandidates;
 using Da.Report;
 using Microsoft.FSharp.Core;
 using Microsoft.FSharp.Collections;
