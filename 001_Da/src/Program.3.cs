@@ -471,7 +471,7 @@ namespace Da
                 DatasetModel<GanttViewState> dataset = tupledArg.Item2;
                 // Cumulative accelerated totals per period, taken as already computed on the
                 // dataset.
-                return dataset.Histograms.CumAccelPeriodTotals;
+                return dataset.Histograms.cumAccelDetailPeriodTotals;
             }
 
             internal static readonly CumAccelPeriodTotalsSelector Instance = new CumAccelPeriodTotalsSelector();
@@ -490,7 +490,7 @@ namespace Da
                 Model model = tupledArg.Item1;
                 DatasetModel<GanttViewState> dataset = tupledArg.Item2;
                 // Number of histogram periods, as stored on the dataset.
-                return dataset.Histograms.PeriodCount;
+                return dataset.Histograms.numPeriods;
             }
 
             internal static readonly PeriodCountSelector Instance = new PeriodCountSelector();
