@@ -23,7 +23,7 @@ namespace Da {
             if (model.IsBusy && !isBusyMsg(msg)) {
                 return Tuple.Create(model, ListModule.Empty<FSharpFunc<FSharpFunc<Msg, Unit>, Unit>>());
             }
-            else if (msg.IsBlank) {
+            else if (msg.IsLoadDialog) {
                 // The id counter and both save debouncers are reset synchronously, before the load
                 // command is even issued.
                 nextDatasetId = 0;
@@ -34,18 +34,18 @@ namespace Da {
                 // above does not hold back other messages while the stored analysis sets load.
                 var model_ = new OpenProjectModel(
                     model.DatabaseMetadata,
-                    model.ValidationResults,
-                    model.IsSetUpAdmin,
-                    model.IsAssignAdmin,
+                    model.RootNodes,
+                    model.InactiveIds,
+                    model.RdaConversionTimes,
                     model.ShouldAlignActivities,
-                    model.ShouldAlignRelationships,
-                    model.AnySelectedFiles,
+                    model.StorageErrors,
+                    model.DataErrors,
                     model.IsNameEdited,
                     model.AnalysisSetName,
                     model.IsBusy,
                     model.IsLoadPending,
                     FSharpOption<string>.Some("Loading analysis sets..."),
-                    model.RootNodes,
+                    model.ValidationResults,
                     model.StoredDatasets,
                     model.SelectedStoredDatasetIdx,
                     model.RecentDatasetsView,
@@ -61,28 +61,28 @@ namespace Da {
                     model.DefaultEncodingIdx
                 );
                 // tryLoadStoredDatasets receives the model from before the busy message was set. A
-                // thrown exception is turned into LoadDatasets with None, so success, an empty
+                // thrown exception is turned into LoadDialogCompletedOrCanceled with None, so success, an empty
                 // result and a failure all reach the same handler.
                 return Tuple.Create(
                     model_,
                     Elmish.Cmd.OfAsync.either(
                         FuncConvert.FromFunc<Unit, FSharpAsync<FSharpOption<OpenProjectModel>>>(_ => tryLoadStoredDatasets(appCtx, model)),
                         null,
-                        FuncConvert.FromFunc<FSharpOption<OpenProjectModel>, Msg>(Msg.NewLoadDatasets),
-                        FuncConvert.FromFunc<Exception, Msg>(e => Msg.NewLoadDatasets(FSharpOption<OpenProjectModel>.None))
+                        FuncConvert.FromFunc<FSharpOption<OpenProjectModel>, Msg>(Msg.NewLoadDialogCompletedOrCanceled),
+                        FuncConvert.FromFunc<Exception, Msg>(e => Msg.NewLoadDialogCompletedOrCanceled(FSharpOption<OpenProjectModel>.None))
                     )
                 );
             }
             else {
                 switch (msg.Tag) {
-                    case Msg.Tags.LoadDatasets:
+                    case Msg.Tags.LoadDialogCompletedOrCanceled:
                         return handleLoadDatasets(msg, model, null);
 
                     // Order matters here. Each open dialog is asked to close first, and if either
                     // refuses, the message ends with the model unchanged and nothing cancelled.
                     // Only when both dialogs are gone are the load and open debouncers cancelled
                     // and the pending saves awaited.
-                    case Msg.Tags.CancelBusy: {
+                    case Msg.Tags.CancelDialog: {
                         var xerCatalogVMOpt = model.XerCatalogVMOpt;
                         var xerCatalogVMOptReady = xerCatalogVMOpt.IsNone ? true : xerCatalogVMOpt.Item.TryClose();
                         if (xerCatalogVMOptReady) {
@@ -125,18 +125,18 @@ namespace Da {
                             // drops every message isBusyMsg rejects.
                             var model_ = new OpenProjectModel(
                                 model.DatabaseMetadata,
-                                model.ValidationResults,
-                                model.IsSetUpAdmin,
-                                model.IsAssignAdmin,
+                                model.RootNodes,
+                                model.InactiveIds,
+                                model.RdaConversionTimes,
                                 model.ShouldAlignActivities,
-                                model.ShouldAlignRelationships,
-                                model.AnySelectedFiles,
+                                model.StorageErrors,
+                                model.DataErrors,
                                 model.IsNameEdited,
                                 model.AnalysisSetName,
                                 true,
                                 model.IsLoadPending,
                                 FSharpOption<string>.Some("Saving analysis sets..."),
-                                model.RootNodes,
+                                model.ValidationResults,
                                 model.StoredDatasets,
                                 model.SelectedStoredDatasetIdx,
                                 model.RecentDatasetsView,
@@ -151,7 +151,7 @@ namespace Da {
                                 model.LastEncodingIdx,
                                 model.DefaultEncodingIdx
                             );
-                            // A failed save leads to LoadDatasets with None instead of
+                            // A failed save leads to LoadDialogCompletedOrCanceled with None instead of
                             // CloseDialog, so the dialog stays open.
                             return Tuple.Create(
                                 model_,
@@ -159,7 +159,7 @@ namespace Da {
                                     FuncConvert.FromFunc<Unit, FSharpAsync<Unit>>(_ => FSharpAsync.AwaitTask(awaitProcessing())),
                                     null,
                                     FuncConvert.FromFunc<Unit, Msg>(_ => Msg.NewExternal(ExternalMsg.CloseDialog)),
-                                    FuncConvert.FromFunc<Exception, Msg>(e => Msg.NewLoadDatasets(FSharpOption<OpenProjectModel>.None))
+                                    FuncConvert.FromFunc<Exception, Msg>(e => Msg.NewLoadDialogCompletedOrCanceled(FSharpOption<OpenProjectModel>.None))
                                 )
                             );
                         }
@@ -195,7 +195,7 @@ namespace Da {
                     // FSharpOption None is represented as null, so a null result means the folder
                     // dialog was cancelled and nothing changes.
                     case Msg.Tags.BrowseForFolderCompleted: {
-                        var retPath = ((Msg.BrowseForFolderCompleted)msg).Item;
+                        var retPath = ((Msg.BrowseForFolderCompleted)msg).item;
                         if (retPath != null) {
                             var item = retPath.Value;
                             // The folder goes through the same addPaths path as dropped items, as
@@ -206,18 +206,18 @@ namespace Da {
                             // OperationCompleted.
                             return Tuple.Create(new OpenProjectModel(
                                 model.DatabaseMetadata,
-                                model.ValidationResults,
-                                model.IsSetUpAdmin,
-                                model.IsAssignAdmin,
+                                model.RootNodes,
+                                model.InactiveIds,
+                                model.RdaConversionTimes,
                                 model.ShouldAlignActivities,
-                                model.ShouldAlignRelationships,
-                                model.AnySelectedFiles,
+                                model.StorageErrors,
+                                model.DataErrors,
                                 model.IsNameEdited,
                                 model.AnalysisSetName,
                                 model.IsBusy,
                                 model.IsLoadPending,
                                 FSharpOption<string>.Some("Processing folder..."),
-                                model.RootNodes,
+                                model.ValidationResults,
                                 model.StoredDatasets,
                                 model.SelectedStoredDatasetIdx,
                                 model.RecentDatasetsView,
@@ -248,7 +248,7 @@ namespace Da {
                     // and shows "Processing 0 file(s)/folder(s)..."; dropping 3 items shows
                     // "Processing 3 file(s)/folder(s)...".
                     case Msg.Tags.DropFiles: {
-                        var array = ((Msg.DropFiles)msg).Item;
+                        var array = ((Msg.DropFiles)msg).item;
                         if (array is null) {
                             throw new ArgumentNullException(nameof(array));
                         }
@@ -267,18 +267,18 @@ namespace Da {
                         var fromDropFiles_ = $"Processing {paths.Length} file(s)/folder(s)...";
                         return Tuple.Create(new OpenProjectModel(
                             model.DatabaseMetadata,
-                            model.ValidationResults,
-                            model.IsSetUpAdmin,
-                            model.IsAssignAdmin,
+                            model.RootNodes,
+                            model.InactiveIds,
+                            model.RdaConversionTimes,
                             model.ShouldAlignActivities,
-                            model.ShouldAlignRelationships,
-                            model.AnySelectedFiles,
+                            model.StorageErrors,
+                            model.DataErrors,
                             model.IsNameEdited,
                             model.AnalysisSetName,
                             model.IsBusy,
                             model.IsLoadPending,
                             FSharpOption<string>.Some(fromDropFiles_),
-                            model.RootNodes,
+                            model.ValidationResults,
                             model.StoredDatasets,
                             model.SelectedStoredDatasetIdx,
                             model.RecentDatasetsView,
@@ -301,7 +301,7 @@ namespace Da {
                     // before that model is returned, and no command is issued. The three cases
                     // below follow the same rule.
                     case Msg.Tags.RemoveNode: {
-                        var removeNode_model = removeNode(((Msg.RemoveNode)msg).Item, model);
+                        var removeNode_model = removeNode(((Msg.RemoveNode)msg).item, model);
                         saveDatasetIfNeeded(removeNode_model);
                         return Tuple.Create(
                             removeNode_model,
@@ -310,8 +310,8 @@ namespace Da {
                     }
                     case Msg.Tags.SetNodeIsActive: {
                         var setNodeIsActive_tup = (Msg.SetNodeIsActive)msg;
-                        var setNodeIsActive_isActive = setNodeIsActive_tup.Item2;
-                        var setNodeIsActive_path = setNodeIsActive_tup.Item1;
+                        var setNodeIsActive_isActive = setNodeIsActive_tup.item2;
+                        var setNodeIsActive_path = setNodeIsActive_tup.item1;
                         var setNodeIsActive_root = setNodeIsActive(setNodeIsActive_path, setNodeIsActive_isActive, model);
                         saveDatasetIfNeeded(setNodeIsActive_root);
                         return Tuple.Create(
@@ -321,7 +321,7 @@ namespace Da {
                     }
                     case Msg.Tags.SetSnapshotIsActive: {
                         var setSnapshotIsActive_tup = (Msg.SetSnapshotIsActive)msg;
-                        var setSnapshotIsActive_model = setSnapshotIsActive(setSnapshotIsActive_tup.Item1, setSnapshotIsActive_tup.Item2, model);
+                        var setSnapshotIsActive_model = setSnapshotIsActive(setSnapshotIsActive_tup.item1, setSnapshotIsActive_tup.item2, model);
                         saveDatasetIfNeeded(setSnapshotIsActive_model);
                         return Tuple.Create(
                             setSnapshotIsActive_model,
@@ -329,7 +329,7 @@ namespace Da {
                         );
                     }
                     case Msg.Tags.SetAllSnapshotsAreActive: {
-                        var snapshotsAreActive = ((Msg.SetAllSnapshotsAreActive)msg).Item;
+                        var snapshotsAreActive = ((Msg.SetAllSnapshotsAreActive)msg).item;
                         var setAllSnapshotsAreActive_model = setAllSnapshotsAreActive(snapshotsAreActive, model);
                         saveDatasetIfNeeded(setAllSnapshotsAreActive_model);
                         return Tuple.Create(
@@ -345,18 +345,18 @@ namespace Da {
                         return Tuple.Create(
                             clearDataset(new OpenProjectModel(
                                 model.DatabaseMetadata,
-                                model.ValidationResults,
-                                model.IsSetUpAdmin,
-                                model.IsAssignAdmin,
+                                model.RootNodes,
+                                model.InactiveIds,
+                                model.RdaConversionTimes,
                                 model.ShouldAlignActivities,
-                                model.ShouldAlignRelationships,
-                                model.AnySelectedFiles,
+                                model.StorageErrors,
+                                model.DataErrors,
                                 false,
                                 "",
                                 model.IsBusy,
                                 model.IsLoadPending,
                                 null,
-                                model.RootNodes,
+                                model.ValidationResults,
                                 model.StoredDatasets,
                                 model.SelectedStoredDatasetIdx,
                                 model.RecentDatasetsView,
@@ -375,32 +375,32 @@ namespace Da {
                         );
                     // FindIndex throws when no stored set has this id. The name and selected index
                     // are set now, before the open finishes, and IsLoadPending is reset. An
-                    // exception from the open arrives as LoadDatasets with None.
+                    // exception from the open arrives as LoadDialogCompletedOrCanceled with None.
                     case Msg.Tags.OpenStoredDataset: {
-                        var id = ((Msg.OpenStoredDataset)msg).id;
+                        var id = ((Msg.OpenStoredDataset)msg)._id;
                         var index = ArrayModule.FindIndex(FuncConvert.FromFunc<StoredDataset, bool>(sd => sd.Id == id), model.StoredDatasets);
                         var fromOpenStoredDataset = Elmish.Cmd.OfAsync.either(
                             FuncConvert.FromFunc<Unit, FSharpAsync<FSharpOption<OpenProjectModel>>>(_ => tryOpenStoredDataset(model, index)),
                             null,
-                            FuncConvert.FromFunc<FSharpOption<OpenProjectModel>, Msg>(Msg.NewLoadDatasets),
-                            FuncConvert.FromFunc<Exception, Msg>(e => Msg.NewLoadDatasets(FSharpOption<OpenProjectModel>.None))
+                            FuncConvert.FromFunc<FSharpOption<OpenProjectModel>, Msg>(Msg.NewLoadDialogCompletedOrCanceled),
+                            FuncConvert.FromFunc<Exception, Msg>(e => Msg.NewLoadDialogCompletedOrCanceled(FSharpOption<OpenProjectModel>.None))
                         );
                         var fromOpenStoredDataset_ = FSharpOption<string>.Some("Opening dataset...");
                         var fromOpenStoredDataset_Index = FSharpOption<int>.Some(index);
                         var model_ = new OpenProjectModel(
                             model.DatabaseMetadata,
-                            model.ValidationResults,
-                            model.IsSetUpAdmin,
-                            model.IsAssignAdmin,
+                            model.RootNodes,
+                            model.InactiveIds,
+                            model.RdaConversionTimes,
                             model.ShouldAlignActivities,
-                            model.ShouldAlignRelationships,
-                            model.AnySelectedFiles,
+                            model.StorageErrors,
+                            model.DataErrors,
                             model.IsNameEdited,
                             model.StoredDatasets[index].Name,
                             model.IsBusy,
                             false,
                             fromOpenStoredDataset_,
-                            model.RootNodes,
+                            model.ValidationResults,
                             model.StoredDatasets,
                             fromOpenStoredDataset_Index,
                             model.RecentDatasetsView,
@@ -429,18 +429,18 @@ namespace Da {
                                 return Tuple.Create(
                                     new OpenProjectModel(
                                         model.DatabaseMetadata,
-                                        model.ValidationResults,
-                                        model.IsSetUpAdmin,
-                                        model.IsAssignAdmin,
+                                        model.RootNodes,
+                                        model.InactiveIds,
+                                        model.RdaConversionTimes,
                                         model.ShouldAlignActivities,
-                                        model.ShouldAlignRelationships,
-                                        model.AnySelectedFiles,
+                                        model.StorageErrors,
+                                        model.DataErrors,
                                         model.IsNameEdited,
                                         model.AnalysisSetName,
                                         model.IsBusy,
                                         true,
                                         model.BusyMessage,
-                                        model.RootNodes,
+                                        model.ValidationResults,
                                         model.StoredDatasets,
                                         model.SelectedStoredDatasetIdx,
                                         model.RecentDatasetsView,
@@ -476,7 +476,7 @@ namespace Da {
                     // until the user answers. Cancel returns the model unchanged; OK sets IsBusy
                     // and starts the removal in the background.
                     case Msg.Tags.RemoveStoredDataset: {
-                        var index = ((Msg.RemoveStoredDataset)msg).Item;
+                        var index = ((Msg.RemoveStoredDataset)msg).item;
                         var storedDataset = model.StoredDatasets[index];
                         var question = $"Are you sure you want to remove the '{storedDataset.Name}' analysis set, including all settings and customizations?";
                         var answer = MessageBox.Show(question, "Remove Analysis Set", MessageBoxButton.OKCancel, MessageBoxImage.Warning);
@@ -484,18 +484,18 @@ namespace Da {
                             return Tuple.Create(
                                 new OpenProjectModel(
                                     model.DatabaseMetadata,
-                                    model.ValidationResults,
-                                    model.IsSetUpAdmin,
-                                    model.IsAssignAdmin,
+                                    model.RootNodes,
+                                    model.InactiveIds,
+                                    model.RdaConversionTimes,
                                     model.ShouldAlignActivities,
-                                    model.ShouldAlignRelationships,
-                                    model.AnySelectedFiles,
+                                    model.StorageErrors,
+                                    model.DataErrors,
                                     model.IsNameEdited,
                                     model.AnalysisSetName,
                                     true,
                                     model.IsLoadPending,
                                     FSharpOption<string>.Some("Removing dataset..."),
-                                    model.RootNodes,
+                                    model.ValidationResults,
                                     model.StoredDatasets,
                                     model.SelectedStoredDatasetIdx,
                                     model.RecentDatasetsView,
@@ -532,7 +532,7 @@ namespace Da {
                     // is returned. The selection is cleared, since every index after the removed
                     // one shifts down by one.
                     case Msg.Tags.RemoveStoredDatasetCompleted: {
-                        var index = ((Msg.RemoveStoredDatasetCompleted)msg).Item;
+                        var index = ((Msg.RemoveStoredDatasetCompleted)msg).item;
                         var storedDataset = model.StoredDatasets[index];
                         var storedDatasets = removeAt(index, model.StoredDatasets);
                         model.StoredDatasetsView.UpdateStoredDatasets(storedDatasets);
@@ -540,18 +540,18 @@ namespace Da {
                         return Tuple.Create(
                             new OpenProjectModel(
                                 model.DatabaseMetadata,
-                                model.ValidationResults,
-                                model.IsSetUpAdmin,
-                                model.IsAssignAdmin,
+                                model.RootNodes,
+                                model.InactiveIds,
+                                model.RdaConversionTimes,
                                 model.ShouldAlignActivities,
-                                model.ShouldAlignRelationships,
-                                model.AnySelectedFiles,
+                                model.StorageErrors,
+                                model.DataErrors,
                                 model.IsNameEdited,
                                 model.AnalysisSetName,
                                 false,
                                 model.IsLoadPending,
                                 null,
-                                model.RootNodes,
+                                model.ValidationResults,
                                 storedDatasets,
                                 null,
                                 model.RecentDatasetsView,
@@ -575,7 +575,7 @@ namespace Da {
                     // previous model is left unchanged, and both views are updated in place with
                     // the renamed set.
                     case Msg.Tags.UpdateAnalysisSetName: {
-                        var name = ((Msg.UpdateAnalysisSetName)msg).Item;
+                        var name = ((Msg.UpdateAnalysisSetName)msg).item;
                         var selectedIdxOpt = model.SelectedStoredDatasetIdx;
                         if (selectedIdxOpt != null) {
                             var selectedIdx = selectedIdxOpt.Value;
@@ -589,18 +589,18 @@ namespace Da {
                             return Tuple.Create(
                                 new OpenProjectModel(
                                     model.DatabaseMetadata,
-                                    model.ValidationResults,
-                                    model.IsSetUpAdmin,
-                                    model.IsAssignAdmin,
+                                    model.RootNodes,
+                                    model.InactiveIds,
+                                    model.RdaConversionTimes,
                                     model.ShouldAlignActivities,
-                                    model.ShouldAlignRelationships,
-                                    model.AnySelectedFiles,
+                                    model.StorageErrors,
+                                    model.DataErrors,
                                     model.IsNameEdited,
                                     name,
                                     model.IsBusy,
                                     model.IsLoadPending,
                                     model.BusyMessage,
-                                    model.RootNodes,
+                                    model.ValidationResults,
                                     storedDatasets,
                                     model.SelectedStoredDatasetIdx,
                                     model.RecentDatasetsView,
@@ -624,18 +624,18 @@ namespace Da {
                             return Tuple.Create(
                                 new OpenProjectModel(
                                     model.DatabaseMetadata,
-                                    model.ValidationResults,
-                                    model.IsSetUpAdmin,
-                                    model.IsAssignAdmin,
+                                    model.RootNodes,
+                                    model.InactiveIds,
+                                    model.RdaConversionTimes,
                                     model.ShouldAlignActivities,
-                                    model.ShouldAlignRelationships,
-                                    model.AnySelectedFiles,
+                                    model.StorageErrors,
+                                    model.DataErrors,
                                     true,
                                     name,
                                     model.IsBusy,
                                     model.IsLoadPending,
                                     model.BusyMessage,
-                                    model.RootNodes,
+                                    model.ValidationResults,
                                     model.StoredDatasets,
                                     model.SelectedStoredDatasetIdx,
                                     model.RecentDatasetsView,
@@ -660,7 +660,7 @@ namespace Da {
                     // analysis set. Having both open at once throws. encodingIdx must be a valid
                     // index into Types.encodings, or the lookup throws before any model change.
                     case Msg.Tags.UpdateAnalysisSetEncodingIdx: {
-                        var encodingIdx = ((Msg.UpdateAnalysisSetEncodingIdx)msg).Item;
+                        var encodingIdx = ((Msg.UpdateAnalysisSetEncodingIdx)msg).item;
                         var xerCatalogVMOpt = model.XerCatalogVMOpt;
                         var scheduleMergeVMOpt = model.ScheduleMergeVMOpt;
                         if (xerCatalogVMOpt.IsSome) {
@@ -676,18 +676,18 @@ namespace Da {
                             return Tuple.Create(
                                 new OpenProjectModel(
                                     model.DatabaseMetadata,
-                                    model.ValidationResults,
-                                    model.IsSetUpAdmin,
-                                    model.IsAssignAdmin,
+                                    model.RootNodes,
+                                    model.InactiveIds,
+                                    model.RdaConversionTimes,
                                     model.ShouldAlignActivities,
-                                    model.ShouldAlignRelationships,
-                                    model.AnySelectedFiles,
+                                    model.StorageErrors,
+                                    model.DataErrors,
                                     model.IsNameEdited,
                                     model.AnalysisSetName,
                                     model.IsBusy,
                                     model.IsLoadPending,
                                     model.BusyMessage,
-                                    model.RootNodes,
+                                    model.ValidationResults,
                                     model.StoredDatasets,
                                     model.SelectedStoredDatasetIdx,
                                     model.RecentDatasetsView,
@@ -712,18 +712,18 @@ namespace Da {
                             return Tuple.Create(
                                 new OpenProjectModel(
                                     model.DatabaseMetadata,
-                                    model.ValidationResults,
-                                    model.IsSetUpAdmin,
-                                    model.IsAssignAdmin,
+                                    model.RootNodes,
+                                    model.InactiveIds,
+                                    model.RdaConversionTimes,
                                     model.ShouldAlignActivities,
-                                    model.ShouldAlignRelationships,
-                                    model.AnySelectedFiles,
+                                    model.StorageErrors,
+                                    model.DataErrors,
                                     model.IsNameEdited,
                                     model.AnalysisSetName,
                                     model.IsBusy,
                                     model.IsLoadPending,
                                     model.BusyMessage,
-                                    model.RootNodes,
+                                    model.ValidationResults,
                                     model.StoredDatasets,
                                     model.SelectedStoredDatasetIdx,
                                     model.RecentDatasetsView,
@@ -758,18 +758,18 @@ namespace Da {
                                 model.RecentDatasetsView.UpdateDataContext(reencoded.Key, reencoded);
                                 updatedModel = new OpenProjectModel(
                                     model.DatabaseMetadata,
-                                    model.ValidationResults,
-                                    model.IsSetUpAdmin,
-                                    model.IsAssignAdmin,
+                                    model.RootNodes,
+                                    model.InactiveIds,
+                                    model.RdaConversionTimes,
                                     model.ShouldAlignActivities,
-                                    model.ShouldAlignRelationships,
-                                    model.AnySelectedFiles,
+                                    model.StorageErrors,
+                                    model.DataErrors,
                                     model.IsNameEdited,
                                     model.AnalysisSetName,
                                     model.IsBusy,
                                     model.IsLoadPending,
                                     model.BusyMessage,
-                                    model.RootNodes,
+                                    model.ValidationResults,
                                     storedDatasets,
                                     model.SelectedStoredDatasetIdx,
                                     model.RecentDatasetsView,
@@ -793,18 +793,18 @@ namespace Da {
                             // encoding, and refreshAllFiles receives it through this model.
                             var refreshingModel = new OpenProjectModel(
                                 updatedModel.DatabaseMetadata,
-                                updatedModel.ValidationResults,
-                                updatedModel.IsSetUpAdmin,
-                                updatedModel.IsAssignAdmin,
+                                updatedModel.RootNodes,
+                                updatedModel.InactiveIds,
+                                updatedModel.RdaConversionTimes,
                                 updatedModel.ShouldAlignActivities,
-                                updatedModel.ShouldAlignRelationships,
-                                updatedModel.AnySelectedFiles,
+                                updatedModel.StorageErrors,
+                                updatedModel.DataErrors,
                                 updatedModel.IsNameEdited,
                                 updatedModel.AnalysisSetName,
                                 updatedModel.IsBusy,
                                 updatedModel.IsLoadPending,
                                 FSharpOption<string>.Some("Refreshing file(s)..."),
-                                updatedModel.RootNodes,
+                                updatedModel.ValidationResults,
                                 updatedModel.StoredDatasets,
                                 updatedModel.SelectedStoredDatasetIdx,
                                 updatedModel.RecentDatasetsView,
@@ -852,18 +852,18 @@ namespace Da {
                         var snapshotsToLoadLength_ = $"Loading {snapshotsToLoad.Length} snapshot(s)...";
                         return Tuple.Create(new OpenProjectModel(
                             model.DatabaseMetadata,
-                            model.ValidationResults,
-                            model.IsSetUpAdmin,
-                            model.IsAssignAdmin,
+                            model.RootNodes,
+                            model.InactiveIds,
+                            model.RdaConversionTimes,
                             model.ShouldAlignActivities,
-                            model.ShouldAlignRelationships,
-                            model.AnySelectedFiles,
+                            model.StorageErrors,
+                            model.DataErrors,
                             model.IsNameEdited,
                             model.AnalysisSetName,
                             true,
                             model.IsLoadPending,
                             FSharpOption<string>.Some(snapshotsToLoadLength_),
-                            model.RootNodes,
+                            model.ValidationResults,
                             model.StoredDatasets,
                             model.SelectedStoredDatasetIdx,
                             model.RecentDatasetsView,
@@ -886,7 +886,7 @@ namespace Da {
                     // loads. Any exception becomes LoadDatasetFrozenDataFailed, which carries no
                     // details.
                     case Msg.Tags.LoadDatasetSucceeded: {
-                        var loadedDataset = ((Msg.LoadDatasetSucceeded)msg).Item;
+                        var loadedDataset = ((Msg.LoadDatasetSucceeded)msg).item;
                         var loadFrozenData = FuncConvert.FromFunc<Tuple<StoredDataset, string, ScheduleCaching.LoadedDataset, Dictionary<int, int[]>>, Msg>(Msg.NewLoadDatasetFrozenDataSucceeded);
                         return Tuple.Create(
                             model,
@@ -903,21 +903,21 @@ namespace Da {
                     // OperationCompleted without saving dataset files. If the recovery throws, a
                     // fixed error text is shown instead of the exception.
                     case Msg.Tags.LoadDatasetFailed: {
-                        var info = ((Msg.LoadDatasetFailed)msg).Item;
+                        var info = ((Msg.LoadDatasetFailed)msg).item;
                         var loadDatasetFailed_model = new OpenProjectModel(
                             model.DatabaseMetadata,
-                            model.ValidationResults,
-                            model.IsSetUpAdmin,
-                            model.IsAssignAdmin,
+                            model.RootNodes,
+                            model.InactiveIds,
+                            model.RdaConversionTimes,
                             model.ShouldAlignActivities,
-                            model.ShouldAlignRelationships,
-                            model.AnySelectedFiles,
+                            model.StorageErrors,
+                            model.DataErrors,
                             model.IsNameEdited,
                             model.AnalysisSetName,
                             false,
                             model.IsLoadPending,
                             model.BusyMessage,
-                            model.RootNodes,
+                            model.ValidationResults,
                             model.StoredDatasets,
                             model.SelectedStoredDatasetIdx,
                             model.RecentDatasetsView,
@@ -944,21 +944,21 @@ namespace Da {
                         return handleLoadDatasetFrozenDataSucceeded(msg, model, null);
 
                     case Msg.Tags.SetShouldAlignActivities: {
-                        var shouldAlignActivities_ = ((Msg.SetShouldAlignActivities)msg).shouldAlign;
+                        var shouldAlignActivities_ = ((Msg.SetShouldAlignActivities)msg)._shouldAlign;
                         return Tuple.Create(new OpenProjectModel(
                             model.DatabaseMetadata,
-                            model.ValidationResults,
-                            model.IsSetUpAdmin,
-                            model.IsAssignAdmin,
+                            model.RootNodes,
+                            model.InactiveIds,
+                            model.RdaConversionTimes,
                             shouldAlignActivities_,
-                            model.ShouldAlignRelationships,
-                            model.AnySelectedFiles,
+                            model.StorageErrors,
+                            model.DataErrors,
                             model.IsNameEdited,
                             model.AnalysisSetName,
                             model.IsBusy,
                             model.IsLoadPending,
                             model.BusyMessage,
-                            model.RootNodes,
+                            model.ValidationResults,
                             model.StoredDatasets,
                             model.SelectedStoredDatasetIdx,
                             model.RecentDatasetsView,
@@ -982,18 +982,18 @@ namespace Da {
                     case Msg.Tags.LoadDatasetFrozenDataFailed:
                         return Tuple.Create(new OpenProjectModel(
                             model.DatabaseMetadata,
-                            model.ValidationResults,
-                            model.IsSetUpAdmin,
-                            model.IsAssignAdmin,
+                            model.RootNodes,
+                            model.InactiveIds,
+                            model.RdaConversionTimes,
                             model.ShouldAlignActivities,
-                            model.ShouldAlignRelationships,
-                            model.AnySelectedFiles,
+                            model.StorageErrors,
+                            model.DataErrors,
                             model.IsNameEdited,
                             model.AnalysisSetName,
                             model.IsBusy,
                             model.IsLoadPending,
                             model.BusyMessage,
-                            model.RootNodes,
+                            model.ValidationResults,
                             model.StoredDatasets,
                             model.SelectedStoredDatasetIdx,
                             model.RecentDatasetsView,
@@ -1028,18 +1028,18 @@ namespace Da {
                     case Msg.Tags.ConvertRdaCancelled:
                         return Tuple.Create(new OpenProjectModel(
                             model.DatabaseMetadata,
-                            model.ValidationResults,
-                            model.IsSetUpAdmin,
-                            model.IsAssignAdmin,
+                            model.RootNodes,
+                            model.InactiveIds,
+                            model.RdaConversionTimes,
                             model.ShouldAlignActivities,
-                            model.ShouldAlignRelationships,
-                            model.AnySelectedFiles,
+                            model.StorageErrors,
+                            model.DataErrors,
                             model.IsNameEdited,
                             model.AnalysisSetName,
                             model.IsBusy,
                             model.IsLoadPending,
                             model.BusyMessage,
-                            model.RootNodes,
+                            model.ValidationResults,
                             model.StoredDatasets,
                             model.SelectedStoredDatasetIdx,
                             model.RecentDatasetsView,
@@ -1084,18 +1084,18 @@ namespace Da {
                         return Tuple.Create(
                             new OpenProjectModel(
                                 model.DatabaseMetadata,
-                                model.ValidationResults,
-                                model.IsSetUpAdmin,
-                                model.IsAssignAdmin,
+                                model.RootNodes,
+                                model.InactiveIds,
+                                model.RdaConversionTimes,
                                 model.ShouldAlignActivities,
-                                model.ShouldAlignRelationships,
-                                model.AnySelectedFiles,
+                                model.StorageErrors,
+                                model.DataErrors,
                                 model.IsNameEdited,
                                 model.AnalysisSetName,
                                 model.IsBusy,
                                 model.IsLoadPending,
                                 model.BusyMessage,
-                                model.RootNodes,
+                                model.ValidationResults,
                                 model.StoredDatasets,
                                 model.SelectedStoredDatasetIdx,
                                 model.RecentDatasetsView,
@@ -1122,18 +1122,18 @@ namespace Da {
                         if (xerCatalogVMOptReady_) {
                             var closeSetUpXerCatalogExportDialog_model = new OpenProjectModel(
                                 model.DatabaseMetadata,
-                                model.ValidationResults,
-                                model.IsSetUpAdmin,
-                                model.IsAssignAdmin,
+                                model.RootNodes,
+                                model.InactiveIds,
+                                model.RdaConversionTimes,
                                 model.ShouldAlignActivities,
-                                model.ShouldAlignRelationships,
-                                model.AnySelectedFiles,
+                                model.StorageErrors,
+                                model.DataErrors,
                                 model.IsNameEdited,
                                 model.AnalysisSetName,
                                 model.IsBusy,
                                 model.IsLoadPending,
                                 model.BusyMessage,
-                                model.RootNodes,
+                                model.ValidationResults,
                                 model.StoredDatasets,
                                 model.SelectedStoredDatasetIdx,
                                 model.RecentDatasetsView,
@@ -1169,18 +1169,18 @@ namespace Da {
                         return Tuple.Create(
                             new OpenProjectModel(
                               model.DatabaseMetadata,
-                              model.ValidationResults,
-                              model.IsSetUpAdmin,
-                              model.IsAssignAdmin,
+                              model.RootNodes,
+                              model.InactiveIds,
+                              model.RdaConversionTimes,
                               model.ShouldAlignActivities,
-                              model.ShouldAlignRelationships,
-                              model.AnySelectedFiles,
+                              model.StorageErrors,
+                              model.DataErrors,
                               model.IsNameEdited,
                               model.AnalysisSetName,
                               model.IsBusy,
                               model.IsLoadPending,
                               model.BusyMessage,
-                              model.RootNodes,
+                              model.ValidationResults,
                               model.StoredDatasets,
                               model.SelectedStoredDatasetIdx,
                               model.RecentDatasetsView,
@@ -1207,18 +1207,18 @@ namespace Da {
                             return Tuple.Create(
                                 new OpenProjectModel(
                                     model.DatabaseMetadata,
-                                    model.ValidationResults,
-                                    model.IsSetUpAdmin,
-                                    model.IsAssignAdmin,
+                                    model.RootNodes,
+                                    model.InactiveIds,
+                                    model.RdaConversionTimes,
                                     model.ShouldAlignActivities,
-                                    model.ShouldAlignRelationships,
-                                    model.AnySelectedFiles,
+                                    model.StorageErrors,
+                                    model.DataErrors,
                                     model.IsNameEdited,
                                     model.AnalysisSetName,
                                     model.IsBusy,
                                     model.IsLoadPending,
                                     model.BusyMessage,
-                                    model.RootNodes,
+                                    model.ValidationResults,
                                     model.StoredDatasets,
                                     model.SelectedStoredDatasetIdx,
                                     model.RecentDatasetsView,
@@ -1267,8 +1267,8 @@ namespace Da {
                     // and load-failure handling, and it decides whether a dataset save is queued.
                     case Msg.Tags.OperationCompleted: {
                         var operationCompleted = (Msg.OperationCompleted)msg;
-                        var operationCompleted_model = operationCompleted.Item1;
-                        var operationCompleted_saveDatasetFiles = operationCompleted.saveDatasetFiles;
+                        var operationCompleted_model = operationCompleted.item1;
+                        var operationCompleted_saveDatasetFiles = operationCompleted._saveDatasetFiles;
                         if (operationCompleted_saveDatasetFiles) {
                             saveDatasetIfNeeded(operationCompleted_model);
                         }
@@ -1286,18 +1286,18 @@ namespace Da {
                             return Tuple.Create(
                                 new OpenProjectModel(
                                     operationCompleted_model.DatabaseMetadata,
-                                    operationCompleted_model.ValidationResults,
-                                    operationCompleted_model.IsSetUpAdmin,
-                                    operationCompleted_model.IsAssignAdmin,
+                                    operationCompleted_model.RootNodes,
+                                    operationCompleted_model.InactiveIds,
+                                    operationCompleted_model.RdaConversionTimes,
                                     operationCompleted_model.ShouldAlignActivities,
-                                    operationCompleted_model.ShouldAlignRelationships,
-                                    operationCompleted_model.AnySelectedFiles,
+                                    operationCompleted_model.StorageErrors,
+                                    operationCompleted_model.DataErrors,
                                     operationCompleted_model.IsNameEdited,
                                     operationCompleted_model.AnalysisSetName,
                                     false,
                                     operationCompleted_model.IsLoadPending,
                                     null,
-                                    operationCompleted_model.RootNodes,
+                                    operationCompleted_model.ValidationResults,
                                     operationCompleted_model.StoredDatasets,
                                     operationCompleted_model.SelectedStoredDatasetIdx,
                                     operationCompleted_model.RecentDatasetsView,

@@ -23,35 +23,35 @@ namespace Da
         /// <summary>
         /// Bindings for one snapshot row. The model keeps the parent and project in Item1 so the
         /// shape matches the node bindings that create it, but only the snapshot in Item2 is read.
-        /// IsIncluded is the only binding that sends a message, SetSnapshotIncluded with the new
-        /// value and the snapshot. Error and ErrorDetail are options, so None reaches the view as
+        /// IsIncluded is the only binding that sends a message, SetSnapshotIsActive with the
+        /// snapshot's id and the new value. Error and ErrorDetail are options, so None reaches the view as
         /// null. The strings passed to Invoke are the property names the XAML binds to and must
         /// match them exactly.
         /// </summary>
         public static FSharpList<Binding<Tuple<Tuple<TParent, OpenProjectModel>, OpenedSnapshot>, Msg>> snapshotBindings<TParent>() =>
             FSharpList<Binding<Tuple<Tuple<TParent, OpenProjectModel>, OpenedSnapshot>, Msg>>.Cons(
                 Binding.oneWay<Tuple<Tuple<TParent, OpenProjectModel>, OpenedSnapshot>, int, Msg>(
-                    Fn((Tuple<Tuple<TParent, OpenProjectModel>, OpenedSnapshot> it) => it.Item2.Id)).Invoke("Id"),
+                    SnapshotRowId<TParent>.Instance).Invoke("Id"),
             FSharpList<Binding<Tuple<Tuple<TParent, OpenProjectModel>, OpenedSnapshot>, Msg>>.Cons(
                 Binding.oneWay<Tuple<Tuple<TParent, OpenProjectModel>, OpenedSnapshot>, bool, Msg>(
-                    Fn((Tuple<Tuple<TParent, OpenProjectModel>, OpenedSnapshot> it) => it.Item2.IsRemovable)).Invoke("IsRemovable"),
+                    SnapshotRowIsListed<TParent>.Instance).Invoke("IsRemovable"),
             FSharpList<Binding<Tuple<Tuple<TParent, OpenProjectModel>, OpenedSnapshot>, Msg>>.Cons(
                 Binding.twoWay<Tuple<Tuple<TParent, OpenProjectModel>, OpenedSnapshot>, bool, Msg>(
-                    Fn((Tuple<Tuple<TParent, OpenProjectModel>, OpenedSnapshot> it) => it.Item2.IsIncluded),
-                    Fn((bool x, Tuple<Tuple<TParent, OpenProjectModel>, OpenedSnapshot> it) => Msg.NewSetSnapshotIncluded(x, it.Item2)),
+                    SnapshotRowIsNotSelected<TParent>.Instance,
+                    SnapshotRowToActiveMsg<TParent>.Instance,
                     FSharpOption<FSharpFunc<FSharpFunc<Msg, Unit>, FSharpFunc<Msg, Unit>>>.None).Invoke("IsIncluded"),
             FSharpList<Binding<Tuple<Tuple<TParent, OpenProjectModel>, OpenedSnapshot>, Msg>>.Cons(
                 Binding.oneWay<Tuple<Tuple<TParent, OpenProjectModel>, OpenedSnapshot>, bool, Msg>(
-                    Fn((Tuple<Tuple<TParent, OpenProjectModel>, OpenedSnapshot> it) => it.Item2.IsDuplicate)).Invoke("IsDuplicate"),
+                    SnapshotRowIsMarked<TParent>.Instance).Invoke("IsDuplicate"),
             FSharpList<Binding<Tuple<Tuple<TParent, OpenProjectModel>, OpenedSnapshot>, Msg>>.Cons(
                 Binding.oneWay<Tuple<Tuple<TParent, OpenProjectModel>, OpenedSnapshot>, global::Types.ProjectInfoSDA, Msg>(
-                    Fn((Tuple<Tuple<TParent, OpenProjectModel>, OpenedSnapshot> it) => it.Item2.ProjectInfo)).Invoke("ProjectInfo"),
+                    SnapshotRowProjectInfo<TParent>.Instance).Invoke("ProjectInfo"),
             FSharpList<Binding<Tuple<Tuple<TParent, OpenProjectModel>, OpenedSnapshot>, Msg>>.Cons(
                 Binding.oneWayOpt<Tuple<Tuple<TParent, OpenProjectModel>, OpenedSnapshot>, string, Msg>(
-                    Fn((Tuple<Tuple<TParent, OpenProjectModel>, OpenedSnapshot> it) => it.Item2.Error)).Invoke("Error"),
+                    SnapshotRowFirstLabel<TParent>.Instance).Invoke("Error"),
             FSharpList<Binding<Tuple<Tuple<TParent, OpenProjectModel>, OpenedSnapshot>, Msg>>.Cons(
                 Binding.oneWayOpt<Tuple<Tuple<TParent, OpenProjectModel>, OpenedSnapshot>, string, Msg>(
-                    Fn((Tuple<Tuple<TParent, OpenProjectModel>, OpenedSnapshot> it) => it.Item2.ErrorDetail)).Invoke("ErrorDetail"),
+                    SnapshotRowSecondLabel<TParent>.Instance).Invoke("ErrorDetail"),
             FSharpList<Binding<Tuple<Tuple<TParent, OpenProjectModel>, OpenedSnapshot>, Msg>>.Empty)))))));
 
         /// <summary>
@@ -60,56 +60,58 @@ namespace Da
         /// is bound, and trees of any depth work. Each child model is rebuilt as (outer
         /// parent/project pair, child). This drops the current node, so the model shape is the same
         /// at every depth. Children and Snapshots are both keyed by Id, which must be unique among
-        /// the items of each array. A message from either one is wrapped in UpdatePath with that
-        /// item's Id, so a message from deep in the tree arrives carrying the Ids of the nodes it
-        /// passed through. IsExpanded writes back as SetDatasetNodeExpanded with the node as it was
-        /// when bound.
+        /// the items of each array. A message from either one reaches update unchanged, since it
+        /// already carries the id it is about. IsIncluded writes back as SetNodeIsActive with the
+        /// node's id; an excluded node shows collapsed.
         /// </summary>
         public static FSharpList<Binding<Tuple<Tuple<TParent, OpenProjectModel>, IOpenedDatasetNode>, Msg>> openedDatasetNodeBindings<TParent>() =>
             FSharpList<Binding<Tuple<Tuple<TParent, OpenProjectModel>, IOpenedDatasetNode>, Msg>>.Cons(
                 Binding.oneWay<Tuple<Tuple<TParent, OpenProjectModel>, IOpenedDatasetNode>, int, Msg>(
-                    Fn((Tuple<Tuple<TParent, OpenProjectModel>, IOpenedDatasetNode> it) => it.Item2.Id)).Invoke("Id"),
+                    NodeRowId<TParent>.Instance).Invoke("Id"),
             FSharpList<Binding<Tuple<Tuple<TParent, OpenProjectModel>, IOpenedDatasetNode>, Msg>>.Cons(
                 Binding.oneWay<Tuple<Tuple<TParent, OpenProjectModel>, IOpenedDatasetNode>, bool, Msg>(
-                    Fn((Tuple<Tuple<TParent, OpenProjectModel>, IOpenedDatasetNode> it) => it.Item2.IsFolder)).Invoke("IsFolder"),
+                    NodeRowIsFolder<TParent>.Instance).Invoke("IsFolder"),
             FSharpList<Binding<Tuple<Tuple<TParent, OpenProjectModel>, IOpenedDatasetNode>, Msg>>.Cons(
                 Binding.oneWay<Tuple<Tuple<TParent, OpenProjectModel>, IOpenedDatasetNode>, bool, Msg>(
-                    Fn((Tuple<Tuple<TParent, OpenProjectModel>, IOpenedDatasetNode> it) => it.Item2.IsRemovable)).Invoke("IsRemovable"),
+                    NodeRowIsListed<TParent>.Instance).Invoke("IsRemovable"),
             FSharpList<Binding<Tuple<Tuple<TParent, OpenProjectModel>, IOpenedDatasetNode>, Msg>>.Cons(
                 Binding.oneWay<Tuple<Tuple<TParent, OpenProjectModel>, IOpenedDatasetNode>, bool, Msg>(
-                    Fn((Tuple<Tuple<TParent, OpenProjectModel>, IOpenedDatasetNode> it) => it.Item2.IsRoot)).Invoke("IsRoot"),
+                    NodeIsTopLevel<TParent>.Instance).Invoke("IsRoot"),
             FSharpList<Binding<Tuple<Tuple<TParent, OpenProjectModel>, IOpenedDatasetNode>, Msg>>.Cons(
                 Binding.oneWayOpt<Tuple<Tuple<TParent, OpenProjectModel>, IOpenedDatasetNode>, string, Msg>(
-                    Fn((Tuple<Tuple<TParent, OpenProjectModel>, IOpenedDatasetNode> it) => it.Item2.Error)).Invoke("Error"),
+                    NodeEntryFirst<TParent>.Instance).Invoke("Error"),
             FSharpList<Binding<Tuple<Tuple<TParent, OpenProjectModel>, IOpenedDatasetNode>, Msg>>.Cons(
                 Binding.oneWayOpt<Tuple<Tuple<TParent, OpenProjectModel>, IOpenedDatasetNode>, string, Msg>(
-                    Fn((Tuple<Tuple<TParent, OpenProjectModel>, IOpenedDatasetNode> it) => it.Item2.ErrorDetail)).Invoke("ErrorDetail"),
+                    NodeEntrySecond<TParent>.Instance).Invoke("ErrorDetail"),
             FSharpList<Binding<Tuple<Tuple<TParent, OpenProjectModel>, IOpenedDatasetNode>, Msg>>.Cons(
                 Binding.twoWay<Tuple<Tuple<TParent, OpenProjectModel>, IOpenedDatasetNode>, bool, Msg>(
-                    Fn((Tuple<Tuple<TParent, OpenProjectModel>, IOpenedDatasetNode> it) => it.Item2.IsExpanded),
-                    Fn((bool x, Tuple<Tuple<TParent, OpenProjectModel>, IOpenedDatasetNode> it) => Msg.NewSetDatasetNodeExpanded(x, it.Item2)),
-                    FSharpOption<FSharpFunc<FSharpFunc<Msg, Unit>, FSharpFunc<Msg, Unit>>>.None).Invoke("IsExpanded"),
-            FSharpList<Binding<Tuple<Tuple<TParent, OpenProjectModel>, IOpenedDatasetNode>, Msg>>.Cons(
-                Binding.oneWay<Tuple<Tuple<TParent, OpenProjectModel>, IOpenedDatasetNode>, string, Msg>(
-                    Fn((Tuple<Tuple<TParent, OpenProjectModel>, IOpenedDatasetNode> it) => it.Item2.Label)).Invoke("Label"),
+                    NodeRowIsNotSelected<TParent>.Instance,
+                    SetNodeIsActiveMsg<TParent>.Instance,
+                    FSharpOption<FSharpFunc<FSharpFunc<Msg, Unit>, FSharpFunc<Msg, Unit>>>.None).Invoke("IsIncluded"),
             FSharpList<Binding<Tuple<Tuple<TParent, OpenProjectModel>, IOpenedDatasetNode>, Msg>>.Cons(
                 Binding.oneWay<Tuple<Tuple<TParent, OpenProjectModel>, IOpenedDatasetNode>, bool, Msg>(
-                    Fn((Tuple<Tuple<TParent, OpenProjectModel>, IOpenedDatasetNode> it) => it.Item2.IsEmpty)).Invoke("IsEmpty"),
+                    NodeCanBe<TParent>.Instance).Invoke("IsExpanded"),
+            FSharpList<Binding<Tuple<Tuple<TParent, OpenProjectModel>, IOpenedDatasetNode>, Msg>>.Cons(
+                Binding.oneWay<Tuple<Tuple<TParent, OpenProjectModel>, IOpenedDatasetNode>, string, Msg>(
+                    NodeName<TParent>.Instance).Invoke("Label"),
+            FSharpList<Binding<Tuple<Tuple<TParent, OpenProjectModel>, IOpenedDatasetNode>, Msg>>.Cons(
+                Binding.oneWay<Tuple<Tuple<TParent, OpenProjectModel>, IOpenedDatasetNode>, bool, Msg>(
+                    NodeIsEmptyAndUnlisted<TParent>.Instance).Invoke("IsEmpty"),
             FSharpList<Binding<Tuple<Tuple<TParent, OpenProjectModel>, IOpenedDatasetNode>, Msg>>.Cons(
                 Binding.subModelSeq<Tuple<Tuple<TParent, OpenProjectModel>, IOpenedDatasetNode>, IOpenedDatasetNode[], IOpenedDatasetNode, Tuple<Tuple<TParent, OpenProjectModel>, IOpenedDatasetNode>, int, Msg, Msg>(
-                    Fn((Tuple<Tuple<TParent, OpenProjectModel>, IOpenedDatasetNode> it) => it.Item2.Children),
-                    Fn((Tuple<Tuple<Tuple<TParent, OpenProjectModel>, IOpenedDatasetNode>, IOpenedDatasetNode> tupled_arg) => Tuple.Create(tupled_arg.Item1.Item1, tupled_arg.Item2)),
-                    Fn((Tuple<Tuple<TParent, OpenProjectModel>, IOpenedDatasetNode> it) => it.Item2.Id),
-                    Fn((Tuple<int, Msg> idAndMsg) => Msg.NewUpdatePath(idAndMsg.Item1, idAndMsg.Item2)),
-                    Fn((Unit _) => openedDatasetNodeBindings<TParent>())).Invoke("Children"),
+                    FolderChildren<TParent>.Instance,
+                    ChildNodeModel<TParent>.Instance,
+                    NodeId<TParent>.Instance,
+                    NodeMsgOfPair.Instance,
+                    NodeBindingsFactory<TParent>.Instance).Invoke("Children"),
             FSharpList<Binding<Tuple<Tuple<TParent, OpenProjectModel>, IOpenedDatasetNode>, Msg>>.Cons(
                 Binding.subModelSeq<Tuple<Tuple<TParent, OpenProjectModel>, IOpenedDatasetNode>, OpenedSnapshot[], OpenedSnapshot, Tuple<Tuple<TParent, OpenProjectModel>, OpenedSnapshot>, int, Msg, Msg>(
-                    Fn((Tuple<Tuple<TParent, OpenProjectModel>, IOpenedDatasetNode> it) => it.Item2.Snapshots),
-                    Fn((Tuple<Tuple<Tuple<TParent, OpenProjectModel>, IOpenedDatasetNode>, OpenedSnapshot> tupled_arg) => Tuple.Create(tupled_arg.Item1.Item1, tupled_arg.Item2)),
-                    Fn((Tuple<Tuple<TParent, OpenProjectModel>, OpenedSnapshot> it) => it.Item2.Id),
-                    Fn((Tuple<int, Msg> idAndMsg) => Msg.NewUpdatePath(idAndMsg.Item1, idAndMsg.Item2)),
-                    Fn((Unit _) => snapshotBindings<TParent>())).Invoke("Snapshots"),
-            FSharpList<Binding<Tuple<Tuple<TParent, OpenProjectModel>, IOpenedDatasetNode>, Msg>>.Empty)))))))))));
+                    XerFileSnapshots<TParent>.Instance,
+                    ChildSnapshotModel<TParent>.Instance,
+                    SnapshotKey<TParent>.Instance,
+                    SnapshotMsgOfPair.Instance,
+                    SnapshotBindingsFactory<TParent>.Instance).Invoke("Snapshots"),
+            FSharpList<Binding<Tuple<Tuple<TParent, OpenProjectModel>, IOpenedDatasetNode>, Msg>>.Empty))))))))))));
 
         /// <summary>
         /// Generic over the message type because both bindings are one-way and never send a
@@ -118,10 +120,10 @@ namespace Da
         public static FSharpList<Binding<Tuple<TParent, StoredDataset>, TMsg>> storedDatasetBindings<TParent, TMsg>() =>
             FSharpList<Binding<Tuple<TParent, StoredDataset>, TMsg>>.Cons(
                 Binding.oneWay<Tuple<TParent, StoredDataset>, string, TMsg>(
-                    Fn((Tuple<TParent, StoredDataset> it) => it.Item2.Name)).Invoke("Name"),
+                    StoredDatasetName<TParent>.Instance).Invoke("Name"),
             FSharpList<Binding<Tuple<TParent, StoredDataset>, TMsg>>.Cons(
                 Binding.oneWay<Tuple<TParent, StoredDataset>, DateTime, TMsg>(
-                    Fn((Tuple<TParent, StoredDataset> it) => it.Item2.LastLoad)).Invoke("LastLoad"),
+                    StoredDatasetDate<TParent>.Instance).Invoke("LastLoad"),
             FSharpList<Binding<Tuple<TParent, StoredDataset>, TMsg>>.Empty));
     }
 }

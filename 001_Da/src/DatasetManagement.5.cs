@@ -47,7 +47,7 @@ public static partial class DatasetManagement
                 else
                 {
                     // Only the first snapshot matching id is cut out of the file's dsh array.
-                    var i = Array.FindIndex(x.dsh, y => y.dsx == id);
+                    var i = Array.FindIndex(x.dsh, y => y.dsa == id);
                     if (i >= 0)
                     {
                         removedIds.Add(id);

@@ -148,10 +148,8 @@ namespace Da
 
             public override FSharpAsync<Tuple<StoredDataset, string, ScheduleCaching.LoadedDataset, Dictionary<int, int[]>>> Invoke(Unit x)
             {
-                // drn builds the async work from the context, model and loaded dataset, and dro
-                // wraps it; the unit argument is passed through unchanged.
-                return DatasetManagement.dro(
-                    DatasetManagement.drn(appCtx, model, loadedDataset, x));
+                // The async work is built from the context, model and loaded dataset.
+                return DatasetManagement.loadDatasetFrozenData(appCtx, model, loadedDataset);
             }
 
             public Types.ApplicationContext appCtx;
@@ -186,7 +184,7 @@ namespace Da
             {
                 // Only ftl from the failure info is merged into the model; the merged model is
                 // then completed through OperationCompletedToMsg.
-                return DatasetManagement.drp(
+                return ExtraTopLevelOperators.DefaultAsyncBuilder.Return(
                     DatasetManagement.mergeDataErrors(loadFailureInfo.ftl, model));
             }
 
@@ -253,7 +251,7 @@ namespace Da
                 FSharpFunc<Msg, Unit> dispatch = this.dispatch;
                 // False closes only the export catalog dialog; true cancels the whole dialog
                 // stack.
-                Msg tag = !closeEntireDialog ? Msg.CloseExportXerCatalogDialog : Msg.CancelDialog;
+                Msg tag = !closeEntireDialog ? Msg.CloseSetUpXerCatalogExportDialog : Msg.CancelDialog;
                 dispatch.Invoke(tag);
             }
 
@@ -293,7 +291,7 @@ namespace Da
             {
                 // The output directory is returned with the count so the completion message can
                 // show both without keeping any other state.
-                return new Tuple<string, int>(outputDir, obfuscateFiles(outputDir, files));
+                return new Tuple<string, int>(outputDir, DatasetObfuscation.obfuscate(files, outputDir).Item2);
             }
 
             public string[] files;
@@ -313,10 +311,8 @@ namespace Da
 
             public override FSharpAsync<Tuple<string, int>> Invoke(Unit x)
             {
-                // drt builds the work for these files and this output directory, and dru wraps it,
-                // in that order.
-                return DatasetManagement.dru(
-                    DatasetManagement.drt(files, outputDir, x));
+                // The work for these files and this output directory runs on a thread-pool thread.
+                return FSharpAsync.AwaitTask(DatasetManagement.runObfuscation(files, outputDir, x));
             }
 
             public string[] files;
@@ -362,8 +358,8 @@ namespace Da
         {
             public override bool Invoke(Tuple<Tuple<T, OpenProjectModel>, OpenedSnapshot> tupledArg)
             {
-                // A row counts as listed when its snapshot id appears in dsq of the model's dtp.
-                return tupledArg.Item1.Item2.dtp.dsq.Contains(tupledArg.Item2.dsa);
+                // A row counts as listed when its snapshot id appears in dsq of the model's ValidationResults.
+                return tupledArg.Item1.Item2.ValidationResults.dsq.Contains(tupledArg.Item2.dsa);
             }
 
             internal static readonly SnapshotRowIsListed<T> Instance = new SnapshotRowIsListed<T>();
@@ -374,9 +370,9 @@ namespace Da
         {
             public override bool Invoke(Tuple<Tuple<T, OpenProjectModel>, OpenedSnapshot> tupledArg)
             {
-                // A row is not selected when its id is absent from dtf. An empty dtf therefore
+                // A row is not selected when its id is absent from InactiveIds. An empty InactiveIds therefore
                 // makes every row count as not selected.
-                return !tupledArg.Item1.Item2.dtf.Contains(tupledArg.Item2.dsa);
+                return !tupledArg.Item1.Item2.InactiveIds.Contains(tupledArg.Item2.dsa);
             }
 
             internal static readonly SnapshotRowIsNotSelected<T> Instance = new SnapshotRowIsNotSelected<T>();
@@ -404,8 +400,8 @@ namespace Da
                 var tuple = tupledArg.Item1;
                 var openedSnapshot = tupledArg.Item2;
 
-                // A row counts as marked when its snapshot id appears in dsp of the model's dtp.
-                return tuple.Item2.dtp.dsp.Contains(openedSnapshot.dsa);
+                // A row counts as marked when its snapshot id appears in dsp of the model's ValidationResults.
+                return tuple.Item2.ValidationResults.dsp.Contains(openedSnapshot.dsa);
             }
 
             internal static readonly SnapshotRowIsMarked<T> Instance = new SnapshotRowIsMarked<T>();
@@ -432,10 +428,11 @@ namespace Da
                 OpenedSnapshot openedSnapshot = tupledArg.Item2;
                 OpenProjectModel item = tuple.Item2;
                 FSharpOption<Tuple<string, string>> fsharpOption;
-                // The entry from dtj is preferred and the one from dti is the fallback; with
+                // The entry from StorageErrors is preferred (orElse keeps its second argument when that
+                // is Some) and the one from DataErrors is the fallback, as dpv also ranks them; with
                 // neither present the row has no label and None (null) is returned.
-                FSharpOption<Tuple<string, string>> option = item.dti.TryFind(openedSnapshot.dsa);
-                fsharpOption = UtilFs.Option.orElse(item.dtj.TryFind(openedSnapshot.dsa), option);
+                FSharpOption<Tuple<string, string>> option = item.StorageErrors.TryFind(openedSnapshot.dsa);
+                fsharpOption = UtilFs.Option.orElse(item.DataErrors.TryFind(openedSnapshot.dsa), option);
                 if (fsharpOption != null)
                 {
                     option = fsharpOption;
@@ -458,11 +455,11 @@ namespace Da
                 OpenedSnapshot openedSnapshot = tupledArg.Item2;
                 OpenProjectModel item = tuple.Item2;
                 FSharpOption<Tuple<string, string>> fsharpOption;
-                // Same lookup order as the first label: dtj first, then dti. Only the second
+                // Same lookup order as the first label: StorageErrors first, then DataErrors. Only the second
                 // string of the pair is returned, so the two label columns always come from the
                 // same entry.
-                FSharpOption<Tuple<string, string>> option = item.dti.TryFind(openedSnapshot.dsa);
-                fsharpOption = UtilFs.Option.orElse(item.dtj.TryFind(openedSnapshot.dsa), option);
+                FSharpOption<Tuple<string, string>> option = item.StorageErrors.TryFind(openedSnapshot.dsa);
+                fsharpOption = UtilFs.Option.orElse(item.DataErrors.TryFind(openedSnapshot.dsa), option);
                 if (fsharpOption != null)
                 {
                     option = fsharpOption;
@@ -505,7 +502,7 @@ namespace Da
             {
                 // Folders and snapshots are checked against the same dsq set by Id, so their ids
                 // must not collide for this test to mean one node.
-                return tupledArg.Item1.Item2.dtp.dsq.Contains(tupledArg.Item2.Id);
+                return tupledArg.Item1.Item2.ValidationResults.dsq.Contains(tupledArg.Item2.Id);
             }
 
             internal static readonly NodeRowIsListed<T> Instance = new NodeRowIsListed<T>();

@@ -15,8 +15,8 @@ namespace Da
             {
                 var model = node.Item1.Item2;
                 // This is a linear scan matching by Id against the top-level array only. Nested
-                // nodes, and every node when dte is empty, give false.
-                return Array.Exists(model.dte, topNode => topNode.Id == node.Item2.Id);
+                // nodes, and every node when RootNodes is empty, give false.
+                return Array.Exists(model.RootNodes, topNode => topNode.Id == node.Item2.Id);
             }
 
             /// <summary>
@@ -40,11 +40,11 @@ namespace Da
             public override FSharpOption<string> Invoke(Tuple<Tuple<A, OpenProjectModel>, IOpenedDatasetNode> node)
             {
                 var model = node.Item1.Item2;
-                var fromDti = model.dti.TryFind(node.Item2.Id);
-                // Whichever of dtj or dti holds an entry for this id supplies the pair. The result
+                var fromDti = model.StorageErrors.TryFind(node.Item2.Id);
+                // The StorageErrors entry for this id supplies the pair, else the DataErrors one. The result
                 // is None only when neither map has one, and F# represents None as null, so the
                 // null check is that case.
-                var entry = UtilFs.Option.orElse<Tuple<string, string>>(model.dtj.TryFind(node.Item2.Id), fromDti);
+                var entry = UtilFs.Option.orElse<Tuple<string, string>>(model.DataErrors.TryFind(node.Item2.Id), fromDti);
                 return entry == null ? null : FSharpOption<string>.Some(entry.Value.Item1);
             }
 
@@ -61,10 +61,10 @@ namespace Da
             public override FSharpOption<string> Invoke(Tuple<Tuple<A, OpenProjectModel>, IOpenedDatasetNode> node)
             {
                 var model = node.Item1.Item2;
-                var fromDti = model.dti.TryFind(node.Item2.Id);
+                var fromDti = model.StorageErrors.TryFind(node.Item2.Id);
                 // Same lookup as NodeEntryFirst, but this returns the second string of the pair.
                 // Any change to the lookup order should be made in both places.
-                var entry = UtilFs.Option.orElse<Tuple<string, string>>(model.dtj.TryFind(node.Item2.Id), fromDti);
+                var entry = UtilFs.Option.orElse<Tuple<string, string>>(model.DataErrors.TryFind(node.Item2.Id), fromDti);
                 return entry == null ? null : FSharpOption<string>.Some(entry.Value.Item2);
             }
 
@@ -79,10 +79,10 @@ namespace Da
             }
 
             /// <summary>
-            /// A node can be toggled only while its id is absent from dtf.
+            /// A node can be toggled only while its id is absent from InactiveIds.
             /// </summary>
             public override bool Invoke(Tuple<Tuple<A, OpenProjectModel>, IOpenedDatasetNode> node) =>
-                !node.Item1.Item2.dtf.Contains(node.Item2.Id);
+                !node.Item1.Item2.InactiveIds.Contains(node.Item2.Id);
 
             internal static readonly NodeCanBe<A> Instance = new NodeCanBe<A>();
         }
@@ -132,17 +132,17 @@ namespace Da
             public override bool Invoke(Tuple<Tuple<A, OpenProjectModel>, IOpenedDatasetNode> node)
             {
                 var model = node.Item1.Item2;
-                // Folders are keyed in dti by dsi, and XER files by dse. Any other node type never
+                // Folders are keyed in StorageErrors by dsi, and XER files by dse. Any other node type never
                 // counts as empty and unlisted.
                 switch (node.Item2)
                 {
                     case OpenedFolder folder:
-                        // The folder must have no children and no dti entry. A folder with
+                        // The folder must have no children and no StorageErrors entry. A folder with
                         // children is never treated as empty, even if it has no entry.
-                        return folder.dsl.Length == 0 && !model.dti.ContainsKey(folder.dsi);
+                        return folder.dsl.Length == 0 && !model.StorageErrors.ContainsKey(folder.dsi);
                     case OpenedXerFile xerFile:
-                        // An XER file qualifies only when it has no snapshots and no dti entry.
-                        return xerFile.dsh.Length == 0 && !model.dti.ContainsKey(xerFile.dse);
+                        // An XER file qualifies only when it has no snapshots and no StorageErrors entry.
+                        return xerFile.dsh.Length == 0 && !model.StorageErrors.ContainsKey(xerFile.dse);
                     default:
                         return false;
                 }
@@ -317,7 +317,7 @@ namespace Da
             {
             }
 
-            public override string Invoke(Tuple<A, StoredDataset> dataset) => dataset.Item2.dsw;
+            public override string Invoke(Tuple<A, StoredDataset> dataset) => dataset.Item2.Name;
 
             internal static readonly StoredDatasetName<A> Instance = new StoredDatasetName<A>();
         }
@@ -329,7 +329,7 @@ namespace Da
             {
             }
 
-            public override DateTime Invoke(Tuple<A, StoredDataset> dataset) => dataset.Item2.dsy;
+            public override DateTime Invoke(Tuple<A, StoredDataset> dataset) => dataset.Item2.LastLoad;
 
             internal static readonly StoredDatasetDate<A> Instance = new StoredDatasetDate<A>();
         }
@@ -344,7 +344,7 @@ namespace Da
             /// <summary>
             /// This is the exact negation of the DtoIsNone checks below.
             /// </summary>
-            public override bool Invoke(Tuple<A, OpenProjectModel> model) => model.Item2.dto != null;
+            public override bool Invoke(Tuple<A, OpenProjectModel> model) => model.Item2.BusyMessage != null;
 
             internal static readonly DtoIsSet<A> Instance = new DtoIsSet<A>();
         }
@@ -356,7 +356,7 @@ namespace Da
             {
             }
 
-            public override bool Invoke(Tuple<A, OpenProjectModel> model) => model.Item2.dtm;
+            public override bool Invoke(Tuple<A, OpenProjectModel> model) => model.Item2.IsBusy;
 
             internal static readonly ModelDtm<A> Instance = new ModelDtm<A>();
         }
@@ -372,7 +372,7 @@ namespace Da
             /// DtoIsNoneFirst, DtoIsNoneSecond and DtoIsNoneThird apply the same test, so each can
             /// be bound to its own property.
             /// </summary>
-            public override bool Invoke(Tuple<A, OpenProjectModel> model) => model.Item2.dto == null;
+            public override bool Invoke(Tuple<A, OpenProjectModel> model) => model.Item2.BusyMessage == null;
 
             internal static readonly DtoIsNoneFirst<A> Instance = new DtoIsNoneFirst<A>();
         }
@@ -384,7 +384,7 @@ namespace Da
             {
             }
 
-            public override bool Invoke(Tuple<A, OpenProjectModel> model) => model.Item2.dto == null;
+            public override bool Invoke(Tuple<A, OpenProjectModel> model) => model.Item2.BusyMessage == null;
 
             internal static readonly DtoIsNoneSecond<A> Instance = new DtoIsNoneSecond<A>();
         }
@@ -396,7 +396,7 @@ namespace Da
             {
             }
 
-            public override bool Invoke(Tuple<A, OpenProjectModel> model) => model.Item2.dto == null;
+            public override bool Invoke(Tuple<A, OpenProjectModel> model) => model.Item2.BusyMessage == null;
 
             internal static readonly DtoIsNoneThird<A> Instance = new DtoIsNoneThird<A>();
         }
@@ -410,9 +410,9 @@ namespace Da
 
             public override FSharpValueOption<Msg> Invoke(object param, Tuple<A, OpenProjectModel> model)
             {
-                // Files only produce a message while dto is None. Any other parameter type, or a
-                // set dto, gives ValueNone and no message is sent.
-                if (param is string[] files && model.Item2.dto == null)
+                // Files only produce a message while BusyMessage is None. Any other parameter type, or a
+                // set BusyMessage, gives ValueNone and no message is sent.
+                if (param is string[] files && model.Item2.BusyMessage == null)
                     return FSharpValueOption<Msg>.NewValueSome(Msg.NewDropFiles(files));
                 return FSharpValueOption<Msg>.ValueNone;
             }
@@ -427,7 +427,7 @@ namespace Da
             {
             }
 
-            public override IOpenedDatasetNode[] Invoke(Tuple<A, OpenProjectModel> model) => model.Item2.dte;
+            public override IOpenedDatasetNode[] Invoke(Tuple<A, OpenProjectModel> model) => model.Item2.RootNodes;
 
             internal static readonly TopLevelNodes<A> Instance = new TopLevelNodes<A>();
         }
@@ -469,9 +469,9 @@ namespace Da
             }
 
             /// <summary>
-            /// An empty dte gives false.
+            /// An empty RootNodes gives false.
             /// </summary>
-            public override bool Invoke(Tuple<A, OpenProjectModel> model) => model.Item2.dte.Length > 0;
+            public override bool Invoke(Tuple<A, OpenProjectModel> model) => model.Item2.RootNodes.Length > 0;
 
             internal static readonly HasNodes<A> Instance = new HasNodes<A>();
         }
@@ -486,8 +486,8 @@ namespace Da
             public override FSharpValueOption<Msg> Invoke(object param, Tuple<A, OpenProjectModel> model)
             {
                 // The parameter must be a boxed int. Other numeric types do not match and give
-                // ValueNone, as does a set dto.
-                if (param is int id && model.Item2.dto == null)
+                // ValueNone, as does a set BusyMessage.
+                if (param is int id && model.Item2.BusyMessage == null)
                     return FSharpValueOption<Msg>.NewValueSome(Msg.NewRemoveNode(id));
                 return FSharpValueOption<Msg>.ValueNone;
             }

@@ -65,21 +65,21 @@ namespace Da
         /// </summary>
         internal static int dpm(DatasetManagement.StoredDataset @this, DatasetManagement.StoredDataset obj, Unit unitVar)
         {
-            int left = @this.dsv;
-            int right = obj.dsv;
+            int left = @this.EncodingIdx;
+            int right = obj.EncodingIdx;
             int order = (left > right) ? 1 : ((left < right) ? (-1) : 0);
             if (order < 0) return order;
             if (order > 0) return order;
 
-            order = string.CompareOrdinal(@this.dsw, obj.dsw);
+            order = string.CompareOrdinal(@this.Name, obj.Name);
             if (order < 0) return order;
             if (order > 0) return order;
 
-            order = DateTime.Compare(@this.dsx, obj.dsx);
+            order = DateTime.Compare(@this.Created, obj.Created);
             if (order < 0) return order;
             if (order > 0) return order;
 
-            order = DateTime.Compare(@this.dsy, obj.dsy);
+            order = DateTime.Compare(@this.LastLoad, obj.LastLoad);
             if (order < 0) return order;
             if (order > 0) return order;
 
@@ -92,20 +92,20 @@ namespace Da
             // A positive n is returned as is. Zero or a negative n does not stop the
             // field-by-field comparison below.
             if (n > 0) return n;
-            int left = @this.dsv;
-            int right = objTemp.dsv;
+            int left = @this.EncodingIdx;
+            int right = objTemp.EncodingIdx;
             int order = (left > right) ? 1 : ((left < right) ? (-1) : 0);
             if (order < 0) return order;
             if (order > 0) return order;
 
-            order = string.CompareOrdinal(@this.dsw, objTemp.dsw);
+            order = string.CompareOrdinal(@this.Name, objTemp.Name);
             if (order < 0) return order;
             if (order > 0) return order;
 
-            order = DateTime.Compare(@this.dsx, objTemp.dsx);
+            order = DateTime.Compare(@this.Created, objTemp.Created);
             if (order < 0) return order;
             if (order > 0) return order;
-            order = DateTime.Compare(@this.dsy, objTemp.dsy);
+            order = DateTime.Compare(@this.LastLoad, objTemp.LastLoad);
             if (order < 0) return order;
             if (order > 0) return order;
             return dpn(@this, objTemp, null);
@@ -114,28 +114,28 @@ namespace Da
 
         internal static int dpp(IEqualityComparer comp, DatasetManagement.StoredDataset @this, Unit unitVar)
         {
-            // Hashes exactly the fields dpr compares, from dta back to dss, so records dpr calls
+            // Hashes exactly the fields dpr compares, from Files back to Key, so records dpr calls
             // equal get equal hashes. A field added to one method must be added to the other. The
             // arithmetic must wrap on overflow, because in a checked context these lines would
             // throw.
             int hash = 0;
-            Tuple<int, int, int> triple = @this.dta;
+            Tuple<int, int, int> triple = @this.Files;
             int mixed = (triple.Item1 << 5) + triple.Item1 ^ triple.Item2;
             hash = -1640531527 + ((((mixed << 5) + mixed) ^ triple.Item3) + ((hash << 6) + (hash >> 2)));
-            triple = @this.dsz;
+            triple = @this.Snapshots;
             mixed = (triple.Item1 << 5) + triple.Item1 ^ triple.Item2;
             hash = -1640531527 + ((((mixed << 5) + mixed) ^ triple.Item3) + ((hash << 6) + (hash >> 2)));
-            hash = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<DateTime>(comp, @this.dsy) + ((hash << 6) + (hash >> 2)));
-            hash = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<DateTime>(comp, @this.dsx) + ((hash << 6) + (hash >> 2)));
-            string text = @this.dsw;
+            hash = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<DateTime>(comp, @this.LastLoad) + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<DateTime>(comp, @this.Created) + ((hash << 6) + (hash >> 2)));
+            string text = @this.Name;
             // string.GetHashCode is randomized per process on .NET, so this hash must not be
             // stored or compared across runs. A null string counts as 0.
             hash = -1640531527 + (((text == null) ? 0 : text.GetHashCode()) + ((hash << 6) + (hash >> 2)));
-            hash = -1640531527 + (@this.dsv + ((hash << 6) + (hash >> 2)));
-            text = @this.dsu;
+            hash = -1640531527 + (@this.EncodingIdx + ((hash << 6) + (hash >> 2)));
+            text = @this.Settings;
             hash = -1640531527 + (((text == null) ? 0 : text.GetHashCode()) + ((hash << 6) + (hash >> 2)));
-            hash = -1640531527 + (@this.dst + ((hash << 6) + (hash >> 2)));
-            hash = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<Guid>(comp, @this.dss) + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + (@this.Id + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<Guid>(comp, @this.Key) + ((hash << 6) + (hash >> 2)));
             return hash;
         }
         internal static bool dpr(DatasetManagement.StoredDataset @this, DatasetManagement.StoredDataset obj, Unit unitVar)
@@ -144,23 +144,23 @@ namespace Da
             // null strings count as equal.
             if (obj != null)
             {
-                if (LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<Guid>(@this.dss, obj.dss))
+                if (LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<Guid>(@this.Key, obj.Key))
                 {
-                    if (@this.dst == obj.dst)
+                    if (@this.Id == obj.Id)
                     {
-                        if (string.Equals(@this.dsu, obj.dsu))
+                        if (string.Equals(@this.Settings, obj.Settings))
                         {
-                            if (@this.dsv == obj.dsv)
+                            if (@this.EncodingIdx == obj.EncodingIdx)
                             {
-                                if (string.Equals(@this.dsw, obj.dsw))
+                                if (string.Equals(@this.Name, obj.Name))
                                 {
-                                    if (DateTime.Equals(@this.dsx, obj.dsx))
+                                    if (DateTime.Equals(@this.Created, obj.Created))
                                     {
-                                        if (DateTime.Equals(@this.dsy, obj.dsy))
+                                        if (DateTime.Equals(@this.LastLoad, obj.LastLoad))
                                         {
-                                            if (LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<Tuple<int, int, int>>(@this.dsz, obj.dsz))
+                                            if (LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<Tuple<int, int, int>>(@this.Snapshots, obj.Snapshots))
                                             {
-                                                return LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<Tuple<int, int, int>>(@this.dta, obj.dta);
+                                                return LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<Tuple<int, int, int>>(@this.Files, obj.Files);
                                             }
                                             return false;
                                         }
@@ -183,31 +183,31 @@ namespace Da
 
         internal static bool dps(DatasetManagement.OpenProjectModel @this, DatasetManagement.OpenProjectModel obj, IEqualityComparer comp, Unit unitVar)
         {
-            FSharpValueOption<SuperListBoxItem[]> thisItems = @this.dtv;
-            FSharpValueOption<SuperListBoxItem[]> otherItems = obj.dtv;
+            FSharpValueOption<SuperListBoxItem[]> thisItems = @this.SnapshotItems;
+            FSharpValueOption<SuperListBoxItem[]> otherItems = obj.SnapshotItems;
             // The optional arrays and view models are compared with comp. The remaining fields are
             // compared with ==.
             if (thisItems.Equals(otherItems, comp))
             {
-                thisItems = @this.dtw;
-                otherItems = obj.dtw;
+                thisItems = @this.ConversionItems;
+                otherItems = obj.ConversionItems;
                 if (thisItems.Equals(otherItems, comp))
                 {
-                    FSharpValueOption<Da.XerCatalog.ExportXerCatalogVM> thisCatalog = @this.dtx;
-                    FSharpValueOption<Da.XerCatalog.ExportXerCatalogVM> otherCatalog = obj.dtx;
+                    FSharpValueOption<Da.XerCatalog.ExportXerCatalogVM> thisCatalog = @this.XerCatalogVMOpt;
+                    FSharpValueOption<Da.XerCatalog.ExportXerCatalogVM> otherCatalog = obj.XerCatalogVMOpt;
                     if (thisCatalog.Equals(otherCatalog, comp))
                     {
-                        if (@this.dty == obj.dty)
+                        if (@this.XerCatalogEncodingIdx == obj.XerCatalogEncodingIdx)
                         {
-                            FSharpValueOption<DatasetManagement.ScheduleMergeVM> thisMerge = @this.dtz;
-                            FSharpValueOption<DatasetManagement.ScheduleMergeVM> otherMerge = obj.dtz;
+                            FSharpValueOption<DatasetManagement.ScheduleMergeVM> thisMerge = @this.ScheduleMergeVMOpt;
+                            FSharpValueOption<DatasetManagement.ScheduleMergeVM> otherMerge = obj.ScheduleMergeVMOpt;
                             if (thisMerge.Equals(otherMerge, comp))
                             {
-                                if (@this.dua == obj.dua)
+                                if (@this.ScheduleMergeEncodingIdx == obj.ScheduleMergeEncodingIdx)
                                 {
-                                    if (@this.dub == obj.dub)
+                                    if (@this.LastEncodingIdx == obj.LastEncodingIdx)
                                     {
-                                        return @this.duc == obj.duc;
+                                        return @this.DefaultEncodingIdx == obj.DefaultEncodingIdx;
                                     }
                                     return false;
                                 }
