@@ -580,7 +580,7 @@ namespace Da {
                         if (selectedIdxOpt != null) {
                             var selectedIdx = selectedIdxOpt.Value;
                             var current = model.StoredDatasets[selectedIdx];
-                            var renamed = new StoredDataset(current.Id, current.Key, current.Created, current.EncodingIdx, name, current.LastOpened, current.Settings, current.Snapshots, current.Files);
+                            var renamed = new StoredDataset(current.Key, current.Id, current.Settings, current.EncodingIdx, name, current.Created, current.LastLoad, current.Snapshots, current.Files);
                             saveStoredDatasetDebouncer.TryExecute(new Func<CancellationToken, Task<Unit>>(ct => saveStoredDataset(renamed, ct)), renamed.Id);
                             var storedDatasets = ArrayModule.Copy(model.StoredDatasets);
                             storedDatasets[selectedIdx] = renamed;
@@ -750,7 +750,7 @@ namespace Da {
                             if (selectedIdxOpt != null) {
                                 var selectedIdx = selectedIdxOpt.Value;
                                 var current = model.StoredDatasets[selectedIdx];
-                                var reencoded = new StoredDataset(current.Id, current.Key, current.Created, encodingIdx, current.Name, current.LastOpened, current.Settings, current.Snapshots, current.Files);
+                                var reencoded = new StoredDataset(current.Key, current.Id, current.Settings, encodingIdx, current.Name, current.Created, current.LastLoad, current.Snapshots, current.Files);
                                 saveStoredDatasetDebouncer.TryExecute(new Func<CancellationToken, Task<Unit>>(ct => saveStoredDataset(reencoded, ct)), reencoded.Id);
                                 var storedDatasets = ArrayModule.Copy(model.StoredDatasets);
                                 storedDatasets[selectedIdx] = reencoded;
@@ -977,8 +977,8 @@ namespace Da {
                         );
                     }
 
-                    // This clears the loaded dataset and its snapshot items. Conversion items,
-                    // IsBusy and the busy message are left as they were.
+                    // This clears the loaded dataset and its snapshot items, and IsBusy and the busy
+                    // message. Conversion items are left as they were. The user is told.
                     case Msg.Tags.LoadDatasetFrozenDataFailed:
                         return Tuple.Create(new OpenProjectModel(
                             model.DatabaseMetadata,
@@ -990,9 +990,9 @@ namespace Da {
                             model.DataErrors,
                             model.IsNameEdited,
                             model.AnalysisSetName,
-                            model.IsBusy,
+                            false,
                             model.IsLoadPending,
-                            model.BusyMessage,
+                            null,
                             model.ValidationResults,
                             model.StoredDatasets,
                             model.SelectedStoredDatasetIdx,
@@ -1008,7 +1008,7 @@ namespace Da {
                             model.LastEncodingIdx,
                             model.DefaultEncodingIdx
                         ),
-                        ListModule.Empty<FSharpFunc<FSharpFunc<Msg, Unit>, Unit>>()
+                        Elmish.Cmd.OfFunc.result(Msg.NewNotice(new Notice("Unable to store the loaded analysis set.", NoticeType.Error)))
                         );
 
                     // ConvertRda is valid only with a dataset loaded; without one it throws.
@@ -1075,12 +1075,11 @@ namespace Da {
                         throw new Exception("impossible");
                     }
 
-                    // The handler dispatches CancelBusy whatever the bool argument, so a close
-                    // request from the dialog takes the same path as cancelling. The dialog starts
-                    // from the remembered catalog encoding index.
+                    // A close request closes this dialog only (false) or the whole screen (true).
+                    // The dialog starts from the remembered catalog encoding index.
                     case Msg.Tags.OpenSetUpXerCatalogExportDialog: {
                         var xerCatalog_vm = new XerCatalog.ExportXerCatalogVM(model.XerCatalogEncodingIdx);
-                        xerCatalog_vm.CloseRequested += new Action<bool>(a_ => dispatch.Invoke(Msg.CancelBusy));
+                        xerCatalog_vm.CloseRequested += new Action<bool>(new ExportXerCatalogDialogCloser(dispatch).Invoke);
                         return Tuple.Create(
                             new OpenProjectModel(
                                 model.DatabaseMetadata,
@@ -1161,11 +1160,11 @@ namespace Da {
                         }
                     }
 
-                    // This uses the same wiring as the catalog dialog: any close request becomes
-                    // CancelBusy, and the dialog starts from the remembered merge encoding index.
+                    // This uses the same wiring as the catalog dialog, and the dialog starts from
+                    // the remembered merge encoding index.
                     case Msg.Tags.OpenScheduleMergeDialog: {
                         var scheduleMerge_VM = new ScheduleMergeVM(model.ScheduleMergeEncodingIdx);
-                        scheduleMerge_VM.CloseRequested += new Action<bool>(a_ => dispatch.Invoke(Msg.CancelBusy));
+                        scheduleMerge_VM.CloseRequested += new Action<bool>(new ScheduleMergeDialogCloser(dispatch).Invoke);
                         return Tuple.Create(
                             new OpenProjectModel(
                               model.DatabaseMetadata,
@@ -1275,7 +1274,8 @@ namespace Da {
 
                         // A null busy message means nothing was shown, so the returned model is
                         // kept as it is, including its IsBusy value. Otherwise the busy flag and
-                        // the message are cleared together.
+                        // the message are cleared together, and a load asked for meanwhile (set on
+                        // the current model, not on the one the operation built) starts now.
                         if (operationCompleted_model.BusyMessage is null) {
                             return Tuple.Create(
                                 operationCompleted_model,
@@ -1295,7 +1295,7 @@ namespace Da {
                                     operationCompleted_model.IsNameEdited,
                                     operationCompleted_model.AnalysisSetName,
                                     false,
-                                    operationCompleted_model.IsLoadPending,
+                                    false,
                                     null,
                                     operationCompleted_model.ValidationResults,
                                     operationCompleted_model.StoredDatasets,
@@ -1312,7 +1312,9 @@ namespace Da {
                                     operationCompleted_model.LastEncodingIdx,
                                     operationCompleted_model.DefaultEncodingIdx
                                 ),
-                                ListModule.Empty<FSharpFunc<FSharpFunc<Msg, Unit>, Unit>>()
+                                model.IsLoadPending || operationCompleted_model.IsLoadPending
+                                    ? Elmish.Cmd.OfFunc.result(Msg.LoadDataset)
+                                    : ListModule.Empty<FSharpFunc<FSharpFunc<Msg, Unit>, Unit>>()
                             );
                         }
                     }
@@ -1325,8 +1327,46 @@ namespace Da {
                     case Msg.Tags.External:
                         throw new Exception("should never handled by this update function");
 
-                    // Notices and any unhandled tags leave the model unchanged here.
-                    case Msg.Tags.Notice:
+                    // The dialogs about the loaded set: its unaligned activities, then its
+                    // project-dedicated LOE activities.
+                    case Msg.Tags.ShowUnalignedActivitiesDialog:
+                        return showUnalignedActivitiesDialog(msg, model, null);
+
+                    case Msg.Tags.ConfirmUnalignedActivities:
+                        return confirmUnalignedActivities(model, model.LoadedDataset, null);
+
+                    case Msg.Tags.CancelUnalignedActivities:
+                        return Tuple.Create(closeLoadedDatasetDialogs(model), ListModule.Empty<FSharpFunc<FSharpFunc<Msg, Unit>, Unit>>());
+
+                    case Msg.Tags.ShowRdaConversionDialog:
+                        return showRdaConversionDialog(msg, model, null);
+
+                    // With no included files, the message is ignored.
+                    case Msg.Tags.ObfuscateDataset: {
+                        var obfuscateDataset_files = getActiveFilePaths(model);
+                        if (obfuscateDataset_files.Length > 0) {
+                            return obfuscateDataset(model, obfuscateDataset_files, null);
+                        }
+                        return Tuple.Create(model, ListModule.Empty<FSharpFunc<FSharpFunc<Msg, Unit>, Unit>>());
+                    }
+
+                    case Msg.Tags.ObfuscateDatasetCompleted:
+                        return obfuscateDatasetCompleted(msg, model, null);
+
+                    case Msg.Tags.ObfuscateDatasetFailed:
+                        return handleOperationFailed(msg, model, null);
+
+                    case Msg.Tags.OperationCompletedOrCanceled:
+                        return operationCompletedOrCanceled(msg, model, null);
+
+                    // A notice is shown, and whatever showed as running has ended.
+                    case Msg.Tags.Notice: {
+                        var notice = ((Msg.Notice)msg).item;
+                        MessageBox.Show(notice.Message, "Analysis Sets", MessageBoxButton.OK, notice.NoticeType == NoticeType.Error ? MessageBoxImage.Error : MessageBoxImage.Warning);
+                        return Tuple.Create(clearBusy(model), ListModule.Empty<FSharpFunc<FSharpFunc<Msg, Unit>, Unit>>());
+                    }
+
+                    // Any unhandled tags leave the model unchanged here.
                     default:
                         return Tuple.Create(
                             model,

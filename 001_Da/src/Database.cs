@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using Microsoft.Data.Sqlite;
 using Microsoft.FSharp.Core;
@@ -19,6 +20,7 @@ CREATE TABLE IF NOT EXISTS analysis_sets (
     id INTEGER PRIMARY KEY,
     key TEXT NOT NULL UNIQUE,
     name TEXT NOT NULL,
+    settings TEXT NOT NULL,
     encoding_code_page INTEGER NOT NULL,
     created TEXT NOT NULL,
     last_load TEXT);
@@ -46,6 +48,59 @@ CREATE TABLE IF NOT EXISTS schedule_cache (
     modified INTEGER NOT NULL,
     data BLOB NOT NULL,
     PRIMARY KEY (path, code_page));";
+
+    /// <summary>A stored analysis set. Id is 0 for one not stored yet.</summary>
+    public sealed class AnalysisSet
+    {
+        public AnalysisSet(int id, Guid key, string name, string settings, int encodingCodePage, DateTime created, DateTime lastLoad)
+        {
+            this.Id = id;
+            this.Key = key;
+            this.Name = name;
+            this.Settings = settings;
+            this.EncodingCodePage = encodingCodePage;
+            this.Created = created;
+            this.LastLoad = lastLoad;
+        }
+
+        public int Id { get; }
+        public Guid Key { get; }
+        public string Name { get; }
+        public string Settings { get; }
+        public int EncodingCodePage { get; }
+        public DateTime Created { get; }
+        public DateTime LastLoad { get; }
+    }
+
+    /// <summary>A file or folder of an analysis set, and whether it is included.</summary>
+    public sealed class AnalysisSetFile
+    {
+        public AnalysisSetFile(string path, bool isActive)
+        {
+            this.Path = path;
+            this.IsActive = isActive;
+        }
+
+        public string Path { get; }
+        public bool IsActive { get; }
+    }
+
+    /// <summary>The choices made for one snapshot (a project of a file) of an analysis set.</summary>
+    public sealed class AnalysisSetSnapshot
+    {
+        public AnalysisSetSnapshot(string path, string projectId, bool isActive, FSharpValueOption<DateTime> rdaConversionTime)
+        {
+            this.Path = path;
+            this.ProjectId = projectId;
+            this.IsActive = isActive;
+            this.RdaConversionTime = rdaConversionTime;
+        }
+
+        public string Path { get; }
+        public string ProjectId { get; }
+        public bool IsActive { get; }
+        public FSharpValueOption<DateTime> RdaConversionTime { get; }
+    }
 
     /// <summary>Opens the store, making its folder and tables when they do not exist yet.</summary>
     public static SqliteConnection open(Types.Configuration configuration)
@@ -110,6 +165,114 @@ CREATE TABLE IF NOT EXISTS schedule_cache (
         }
     }
 
+    /// <summary>The stored analysis sets, most recently loaded first.</summary>
+    public static AnalysisSet[] readAnalysisSets(Types.Configuration configuration)
+    {
+        var result = new List<AnalysisSet>();
+        using (SqliteConnection connection = open(configuration))
+        using (SqliteCommand command = createCommand(connection, "SELECT id, key, name, settings, encoding_code_page, created, COALESCE(last_load, created) FROM analysis_sets ORDER BY COALESCE(last_load, created) DESC, id DESC;"))
+        using (SqliteDataReader reader = command.ExecuteReader())
+        {
+            while (reader.Read())
+            {
+                result.Add(new AnalysisSet(
+                    reader.GetInt32(0),
+                    Guid.Parse(reader.GetString(1)),
+                    reader.GetString(2),
+                    reader.GetString(3),
+                    reader.GetInt32(4),
+                    readDate(reader.GetString(5)),
+                    readDate(reader.GetString(6))));
+            }
+        }
+        return result.ToArray();
+    }
+
+    /// <summary>Stores an analysis set under its key (replacing what was stored under it) and gives its id.</summary>
+    public static int saveAnalysisSet(Types.Configuration configuration, AnalysisSet analysisSet)
+    {
+        using (SqliteConnection connection = open(configuration))
+        using (SqliteCommand command = createCommand(connection,
+            "INSERT INTO analysis_sets (key, name, settings, encoding_code_page, created, last_load) VALUES ($key, $name, $settings, $codePage, $created, $lastLoad) " +
+            "ON CONFLICT (key) DO UPDATE SET name = excluded.name, settings = excluded.settings, encoding_code_page = excluded.encoding_code_page, created = excluded.created, last_load = excluded.last_load " +
+            "RETURNING id;",
+            ("$key", analysisSet.Key.ToString()),
+            ("$name", analysisSet.Name),
+            ("$settings", analysisSet.Settings),
+            ("$codePage", analysisSet.EncodingCodePage),
+            ("$created", writeDate(analysisSet.Created)),
+            ("$lastLoad", writeDate(analysisSet.LastLoad))))
+        {
+            return Convert.ToInt32(command.ExecuteScalar(), CultureInfo.InvariantCulture);
+        }
+    }
+
+    /// <summary>Removes an analysis set with its files, snapshot choices and customizations.</summary>
+    public static void removeAnalysisSet(Types.Configuration configuration, int id)
+    {
+        using (SqliteConnection connection = open(configuration))
+        {
+            execute(connection, "DELETE FROM analysis_sets WHERE id = $id;", ("$id", id));
+        }
+    }
+
+    public static AnalysisSetFile[] readAnalysisSetFiles(Types.Configuration configuration, int setId)
+    {
+        var result = new List<AnalysisSetFile>();
+        using (SqliteConnection connection = open(configuration))
+        using (SqliteCommand command = createCommand(connection, "SELECT path, is_active FROM analysis_set_files WHERE set_id = $id ORDER BY path;", ("$id", setId)))
+        using (SqliteDataReader reader = command.ExecuteReader())
+        {
+            while (reader.Read())
+            {
+                result.Add(new AnalysisSetFile(reader.GetString(0), reader.GetInt32(1) != 0));
+            }
+        }
+        return result.ToArray();
+    }
+
+    public static AnalysisSetSnapshot[] readAnalysisSetSnapshots(Types.Configuration configuration, int setId)
+    {
+        var result = new List<AnalysisSetSnapshot>();
+        using (SqliteConnection connection = open(configuration))
+        using (SqliteCommand command = createCommand(connection, "SELECT path, project_id, is_active, rda_conversion_time FROM analysis_set_snapshots WHERE set_id = $id ORDER BY path, project_id;", ("$id", setId)))
+        using (SqliteDataReader reader = command.ExecuteReader())
+        {
+            while (reader.Read())
+            {
+                result.Add(new AnalysisSetSnapshot(
+                    reader.GetString(0),
+                    reader.GetString(1),
+                    reader.GetInt32(2) != 0,
+                    reader.IsDBNull(3) ? FSharpValueOption<DateTime>.ValueNone : FSharpValueOption<DateTime>.NewValueSome(readDate(reader.GetString(3)))));
+            }
+        }
+        return result.ToArray();
+    }
+
+    /// <summary>Replaces the files and the snapshot choices of an analysis set.</summary>
+    public static void saveAnalysisSetContents(Types.Configuration configuration, int setId, AnalysisSetFile[] files, AnalysisSetSnapshot[] snapshots)
+    {
+        using (SqliteConnection connection = open(configuration))
+        using (SqliteTransaction transaction = connection.BeginTransaction())
+        {
+            execute(connection, "DELETE FROM analysis_set_files WHERE set_id = $id;", ("$id", setId));
+            foreach (AnalysisSetFile file in files)
+            {
+                execute(connection, "INSERT INTO analysis_set_files (set_id, path, is_active) VALUES ($id, $path, $active);",
+                    ("$id", setId), ("$path", file.Path), ("$active", file.IsActive ? 1 : 0));
+            }
+            execute(connection, "DELETE FROM analysis_set_snapshots WHERE set_id = $id;", ("$id", setId));
+            foreach (AnalysisSetSnapshot snapshot in snapshots)
+            {
+                execute(connection, "INSERT INTO analysis_set_snapshots (set_id, path, project_id, is_active, rda_conversion_time) VALUES ($id, $path, $project, $active, $converted);",
+                    ("$id", setId), ("$path", snapshot.Path), ("$project", snapshot.ProjectId), ("$active", snapshot.IsActive ? 1 : 0),
+                    ("$converted", snapshot.RdaConversionTime.IsSome ? writeDate(snapshot.RdaConversionTime.Value) : null));
+            }
+            transaction.Commit();
+        }
+    }
+
     /// <summary>
     /// The cached data of a file read in a code page, or null when none is stored for that size
     /// and modification time.
@@ -158,5 +321,15 @@ CREATE TABLE IF NOT EXISTS schedule_cache (
         {
             c.ExecuteNonQuery();
         }
+    }
+
+    private static string writeDate(DateTime date)
+    {
+        return date.ToString("o", CultureInfo.InvariantCulture);
+    }
+
+    private static DateTime readDate(string text)
+    {
+        return DateTime.Parse(text, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
     }
 }

@@ -108,7 +108,7 @@ namespace Da
             order = DateTime.Compare(@this.LastLoad, objTemp.LastLoad);
             if (order < 0) return order;
             if (order > 0) return order;
-            return dpn(@this, objTemp, null);
+            return dpl(@this, objTemp, null);
         }
 
 
