@@ -1,0 +1,237 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Da.Shared;
+using Microsoft.FSharp.Collections;
+using Microsoft.FSharp.Control;
+using Microsoft.FSharp.Core;
+using Xunit;
+using static Da.DatasetManagement;
+
+namespace Da.Tests.Da
+{
+    /// <summary>
+    /// The dataset screen through the functions its update hands the work to, on copies of the
+    /// demo XER files: a folder "set" with the 8 and 15 Jan snapshots and a folder "sub" below it
+    /// with the 22 Jan snapshot and a file that cannot be read.
+    /// </summary>
+    public sealed class DatasetManagementTests : IDisposable
+    {
+        private readonly string folder = Path.Combine(Path.GetTempPath(), "da-tests-" + Guid.NewGuid().ToString("N"));
+        private readonly string set;
+        private readonly Types.ApplicationContext appCtx;
+
+        public DatasetManagementTests()
+        {
+            set = Path.Combine(folder, "set");
+            Directory.CreateDirectory(Path.Combine(set, "sub"));
+            copy("demo-2024-01-08.xer", "demo-2024-01-08.xer");
+            copy("demo-2024-01-15.xer", "demo-2024-01-15.xer");
+            copy("demo-2024-01-22.xer", Path.Combine("sub", "demo-2024-01-22.xer"));
+            copy("demo-broken-task.xer", Path.Combine("sub", "demo-broken-task.xer"));
+            File.WriteAllText(Path.Combine(set, "sub", "notes.txt"), "not a schedule");
+            var configuration = new Types.Configuration(Path.Combine(folder, "store.sqlite"));
+            appCtx = new Types.ApplicationContext(configuration, new Types.Caching(configuration));
+        }
+
+        public void Dispose()
+        {
+            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+            Directory.Delete(folder, true);
+        }
+
+        private void copy(string dataName, string name)
+        {
+            File.Copy(LoadDatasetTests.dataFile(dataName), Path.Combine(set, name));
+        }
+
+        private static T run<T>(FSharpAsync<T> work) => FSharpAsync.RunSynchronously(work, null, null);
+
+        /// <summary>The messages that the commands dispatch.</summary>
+        private static List<Msg> dispatched(FSharpList<FSharpFunc<FSharpFunc<Msg, Unit>, Unit>> cmd)
+        {
+            var messages = new List<Msg>();
+            foreach (FSharpFunc<FSharpFunc<Msg, Unit>, Unit> sub in cmd)
+            {
+                sub.Invoke(FuncConvert.FromAction<Msg>(messages.Add));
+            }
+            return messages;
+        }
+
+        private OpenProjectModel addSet()
+        {
+            return run(addPaths(emptyOpenProjectModel(appCtx.Configuration), new[] { (set, PathType.Unknown) }));
+        }
+
+        private static OpenedXerFile file(IOpenedDatasetNode[] nodes, string label) =>
+            nodes.OfType<OpenedXerFile>().Single(f => f.dsg == label);
+
+        /// <summary>Loads the included snapshots and stores the set, as LoadDataset and its answers do.</summary>
+        private Tuple<OpenProjectModel, Msg> loadAndStore(OpenProjectModel model)
+        {
+            FSharpResult<ScheduleCaching.LoadedDataset, ScheduleCaching.LoadFailureInfo> loaded = ScheduleCaching.loadDataset(appCtx, getSnapshotsToLoad(model)).Result;
+            Assert.True(loaded.IsOk);
+            var frozen = run(loadDatasetFrozenData(appCtx, model, loaded.ResultValue));
+            var handled = handleLoadDatasetFrozenDataSucceeded(Msg.NewLoadDatasetFrozenDataSucceeded(frozen), model, null);
+            return Tuple.Create(handled.Item1, Assert.Single(dispatched(handled.Item2)));
+        }
+
+        [Fact]
+        public void AddingAFolder_BuildsTheTreeOfItsXerFilesWithTheirStatistics()
+        {
+            OpenProjectModel model = addSet();
+
+            var root = Assert.IsType<OpenedFolder>(Assert.Single(model.RootNodes));
+            Assert.Equal(set, root.dsk);
+            // Files before folders; the text file is left out.
+            Assert.Equal(new[] { "demo-2024-01-08.xer", "demo-2024-01-15.xer", "sub" },
+                root.dsl.Select(n => n is OpenedFolder f ? f.dsk : ((OpenedXerFile)n).dsg));
+            var sub = (OpenedFolder)root.dsl[2];
+            OpenedSnapshot first = Assert.Single(file(root.dsl, "demo-2024-01-08.xer").dsh);
+            Assert.Equal(("101", "DEMO", "Demo Bridge", new DateTime(2024, 1, 8, 8, 0, 0)),
+                (first.dsb.projectId, first.dsb.projectCode, first.dsb.projectName, first.dsb.gyt));
+            OpenedXerFile broken = file(sub.dsl, "demo-broken-task.xer");
+            Assert.Empty(broken.dsh);
+            Assert.Equal("Cannot read demo-broken-task.xer", model.StorageErrors[broken.dse].Item1);
+
+            NodeStats stats = model.ValidationResults;
+            Assert.Equal((3, 1, "demo-2024-01"), (stats.dsn, stats.dso, stats.dsr));
+            Assert.Empty(stats.dsp);
+            Assert.Equal(new[] { root.dsi, broken.dse }.OrderBy(id => id), stats.dsq);
+            Assert.False(dry(model));
+            // Without the file that cannot be read the set can be loaded.
+            Assert.True(dry(setNodeIsActive(broken.dse, false, model)));
+        }
+
+        [Fact]
+        public void AddingAFileOfTheSetAgain_KeepsTheTreeAndItsIds()
+        {
+            OpenProjectModel model = addSet();
+            var ids = new HashSet<int>();
+            dqp(ids, model.RootNodes[0]);
+
+            OpenProjectModel again = run(addPaths(model, new[] { (Path.Combine(set, "demo-2024-01-15.xer"), PathType.Unknown) }));
+
+            var idsAgain = new HashSet<int>();
+            dqp(idsAgain, Assert.Single(again.RootNodes));
+            Assert.Equal(ids, idsAgain);
+        }
+
+        [Fact]
+        public void SnapshotsSharingADataDate_AreMarkedAsDuplicates()
+        {
+            File.Copy(Path.Combine(set, "demo-2024-01-15.xer"), Path.Combine(set, "sub", "copy-2024-01-15.xer"));
+            OpenProjectModel model = addSet();
+            var root = (OpenedFolder)model.RootNodes[0];
+            var sub = (OpenedFolder)root.dsl[2];
+
+            int original = file(root.dsl, "demo-2024-01-15.xer").dsh[0].dsa;
+            int copied = file(sub.dsl, "copy-2024-01-15.xer").dsh[0].dsa;
+            Assert.Equal(new[] { original, copied }.OrderBy(id => id), model.ValidationResults.dsp);
+            Assert.Empty(setSnapshotIsActive(copied, false, model).ValidationResults.dsp);
+        }
+
+        [Fact]
+        public void ExcludingASnapshot_ChangesTheStatisticsAndIsStoredWithTheOpenSet()
+        {
+            OpenProjectModel model = addSet();
+            var root = (OpenedFolder)model.RootNodes[0];
+            model = setNodeIsActive(file(((OpenedFolder)root.dsl[2]).dsl, "demo-broken-task.xer").dse, false, model);
+            model = loadAndStore(model).Item1;
+            int id = model.StoredDatasets[model.SelectedStoredDatasetIdx.Value].Id;
+            int snapshot = file(root.dsl, "demo-2024-01-15.xer").dsh[0].dsa;
+
+            OpenProjectModel excluded = setSnapshotIsActive(snapshot, false, model);
+            saveDatasetIfNeeded(excluded);
+            saveDatasetDebouncer.Processing.Wait();
+
+            Assert.Equal((3, 2), (model.ValidationResults.dsn, excluded.ValidationResults.dsn));
+            Assert.Equal("demo-2024-01", excluded.ValidationResults.dsr);
+            Assert.False(Database.readAnalysisSetSnapshots(appCtx.Configuration, id)
+                .Single(s => s.Path == Path.Combine(set, "demo-2024-01-15.xer")).IsActive);
+        }
+
+        [Fact]
+        public void AnAnalysisSet_IsSavedRenamedReopenedAndRemoved()
+        {
+            OpenProjectModel model = addSet();
+            var sub = (OpenedFolder)((OpenedFolder)model.RootNodes[0]).dsl[2];
+            model = setNodeIsActive(file(sub.dsl, "demo-broken-task.xer").dse, false, model);
+            model = loadAndStore(model).Item1;
+            StoredDataset saved = Assert.Single(model.StoredDatasets);
+            Assert.Equal("demo-2024-01", saved.Name);
+            Assert.Equal(Tuple.Create(3, 3, 0), saved.Snapshots);
+
+            var renamed = new StoredDataset(saved.Key, saved.Id, saved.Settings, saved.EncodingIdx, "Bridge", saved.Created, saved.LastLoad, saved.Snapshots, saved.Files);
+            saveStoredDataset(renamed, System.Threading.CancellationToken.None).Wait();
+
+            OpenProjectModel listed = run(tryLoadStoredDatasets(appCtx, emptyOpenProjectModel(appCtx.Configuration))).Value;
+            Assert.Equal("Bridge", Assert.Single(listed.StoredDatasets).Name);
+            OpenProjectModel reopened = run(tryOpenStoredDataset(listed, 0)).Value;
+            Assert.Equal(("Bridge", 0), (reopened.AnalysisSetName, reopened.SelectedStoredDatasetIdx.Value));
+            var root = Assert.IsType<OpenedFolder>(Assert.Single(reopened.RootNodes));
+            Assert.Equal(set, root.dsj);
+            // The file left out stays left out, so the set can be loaded as it was.
+            Assert.Contains(file(((OpenedFolder)root.dsl[2]).dsl, "demo-broken-task.xer").dse, reopened.InactiveIds);
+            Assert.Equal(getSnapshotsToLoad(model).Select(s => s.filePath), getSnapshotsToLoad(reopened).Select(s => s.filePath));
+
+            Assert.Equal(0, run(removeStoredDataset(appCtx, reopened, 0)));
+            Assert.Empty(run(tryLoadStoredDatasets(appCtx, listed)).Value.StoredDatasets);
+        }
+
+        [Fact]
+        public void LoadingWithAnUnalignedActivity_RaisesTheDialog_AndConfirmingItEndsInDatasetLoaded()
+        {
+            // Design has 40.5 h to go: not whole hours.
+            string path = Path.Combine(set, "demo-2024-01-08.xer");
+            File.WriteAllText(path, File.ReadAllText(path).Replace("A1010\tDesign\t40\t40", "A1010\tDesign\t40.5\t40"));
+            OpenProjectModel model = run(addPaths(emptyOpenProjectModel(appCtx.Configuration), new[] { (path, PathType.File) }));
+
+            Tuple<OpenProjectModel, Msg> stored = loadAndStore(model);
+            var show = Assert.IsType<Msg.ShowUnalignedActivitiesDialog>(stored.Item2);
+            Assert.Equal(new[] { 1 }, show._unalignedActivities[0]);
+
+            OpenProjectModel dialog = showUnalignedActivitiesDialog(show, stored.Item1, null).Item1;
+            Assert.Equal(new[] { 0, 1 }, dialog.SnapshotItems.Value.Select(row => row.TemplateId));
+            Assert.False(dialog.IsBusy);
+
+            var confirmed = confirmUnalignedActivities(dialog, dialog.LoadedDataset, null);
+            var external = Assert.IsType<Msg.External>(Assert.Single(dispatched(confirmed.Item2)));
+            var loaded = Assert.IsType<ExternalMsg.DatasetLoaded>(external.item);
+            Assert.Equal(("demo-2024-01-08", show._storedDataset.Key), (loaded._datasetName, loaded._storedDataset.Key));
+            Assert.Same(show._dataset, loaded.item3);
+        }
+
+        [Fact]
+        public void AStoredSetOpened_StartsTheLoadAskedForWhileItOpened()
+        {
+            OpenProjectModel model = addSet();
+            var pending = new OpenProjectModel(model.DatabaseMetadata, model.RootNodes, model.InactiveIds, model.RdaConversionTimes, model.ShouldAlignActivities,
+                model.StorageErrors, model.DataErrors, model.IsNameEdited, model.AnalysisSetName, false, true, FSharpOption<string>.Some("Opening dataset..."),
+                model.ValidationResults, model.StoredDatasets, model.SelectedStoredDatasetIdx, model.RecentDatasetsView, model.StoredDatasetsView,
+                model.LoadedDataset, model.SnapshotItems, model.ConversionItems, model.XerCatalogVMOpt, model.XerCatalogEncodingIdx,
+                model.ScheduleMergeVMOpt, model.ScheduleMergeEncodingIdx, model.LastEncodingIdx, model.DefaultEncodingIdx);
+
+            var opened = handleLoadDatasets(Msg.NewLoadDialogCompletedOrCanceled(FSharpOption<OpenProjectModel>.Some(model)), pending, null);
+
+            Assert.Null(opened.Item1.BusyMessage);
+            Assert.False(opened.Item1.IsLoadPending);
+            Assert.True(Assert.Single(dispatched(opened.Item2)).IsLoadDataset);
+        }
+
+        [Fact]
+        public void RemovingASnapshot_DropsItFromItsFile()
+        {
+            OpenProjectModel model = addSet();
+            var root = (OpenedFolder)model.RootNodes[0];
+            int snapshot = file(root.dsl, "demo-2024-01-08.xer").dsh[0].dsa;
+
+            OpenProjectModel removed = removeNode(snapshot, setSnapshotIsActive(snapshot, false, model));
+
+            Assert.Empty(file(((OpenedFolder)removed.RootNodes[0]).dsl, "demo-2024-01-08.xer").dsh);
+            Assert.Equal(2, removed.ValidationResults.dsn);
+            Assert.Empty(removed.InactiveIds);
+        }
+    }
+}
