@@ -327,7 +327,7 @@ namespace Da
                 OfAsync.either(
                     FuncConvert.FromFunc<Unit, FSharpAsync<OpenProjectModel>>(_ => addPaths(model, paths)),
                     null,
-                    FuncConvert.FromFunc<OpenProjectModel, Msg>(m => Msg.NewOperationCompleted(m, true)),
+                    OperationCompletedToMsg.Instance,
                     FuncConvert.FromFunc<Exception, Msg>(e => Msg.NewNotice(new Notice(e, NoticeType.Error)))));
         }
 

@@ -204,6 +204,26 @@ namespace Da.Tests.Da
         }
 
         [Fact]
+        public void AFileChangedOnDisk_IsReadAgainKeepingItsIds()
+        {
+            OpenProjectModel model = addSet();
+            string path = Path.Combine(set, "demo-2024-01-15.xer");
+            OpenedSnapshot before = file(((OpenedFolder)model.RootNodes[0]).dsl, "demo-2024-01-15.xer").dsh[0];
+            File.WriteAllText(path, File.ReadAllText(path).Replace("2024-01-08 08:00\t2024-01-15 08:00", "2024-01-08 08:00\t2024-01-16 08:00"));
+
+            var arrived = new System.Collections.Concurrent.BlockingCollection<Msg>();
+            foreach (FSharpFunc<FSharpFunc<Msg, Unit>, Unit> sub in handleFileChanged(Msg.NewFileChanged(path), model, null).Item2)
+            {
+                sub.Invoke(FuncConvert.FromAction<Msg>(arrived.Add));
+            }
+            Assert.True(arrived.TryTake(out Msg msg, TimeSpan.FromSeconds(10)));
+
+            OpenProjectModel refreshed = Assert.IsType<Msg.OperationCompletedOrCanceled>(msg).item.Value;
+            OpenedSnapshot after = file(((OpenedFolder)refreshed.RootNodes[0]).dsl, "demo-2024-01-15.xer").dsh[0];
+            Assert.Equal((before.dsa, new DateTime(2024, 1, 16, 8, 0, 0)), (after.dsa, after.dsb.gyt));
+        }
+
+        [Fact]
         public void AStoredSetOpened_StartsTheLoadAskedForWhileItOpened()
         {
             OpenProjectModel model = addSet();
