@@ -191,7 +191,10 @@ namespace Da
                 XerProject[] projects;
                 try
                 {
-                    projects = XerSchedules.readProjects(XerReader.readTables(path, encoding, XerSchedules.projectTables));
+                    XerFile file = XerReader.readTables(path, encoding, XerSchedules.projectTables);
+                    XerTable projectTable = file.TryGetTable("PROJECT");
+                    // A project that is there only for external relationships (export_flag N) is no snapshot.
+                    projects = XerSchedules.readProjects(file).Where((p, i) => XerSchedules.isExported(projectTable, projectTable.Rows[i])).ToArray();
                 }
                 catch (XerFormatException e)
                 {

@@ -197,7 +197,8 @@ public static partial class ScheduleMerge
                 }
             }
         }
-        DateTime[] dataDates = snapshots.Select(s => s.DataDate).Distinct().OrderBy(d => d).ToArray();
+        // Sub-projects' data dates on one day (06:00 and 07:00) are one data date: the day's latest.
+        DateTime[] dataDates = snapshots.GroupBy(s => s.DataDate.Date).Select(g => g.Max(s => s.DataDate)).OrderBy(d => d).ToArray();
         var numbering = new Numbering(files.Values);
         Directory.CreateDirectory(outputFolder);
         var outputs = new List<OutputXer>();

@@ -105,6 +105,15 @@ namespace Da.Tests.Da
         }
 
         [Fact]
+        public void AFileListsOnlyTheProjectsItExports()
+        {
+            // other-2024-01-15.xer holds DEMO and GONE only for its external relationships.
+            OpenProjectModel model = run(addPaths(emptyOpenProjectModel(appCtx.Configuration), new[] { (LoadDatasetTests.dataFile("other-2024-01-15.xer"), PathType.File) }));
+
+            Assert.Equal("OTHER", Assert.Single(Assert.IsType<OpenedXerFile>(Assert.Single(model.RootNodes)).dsh).dsb.projectCode);
+        }
+
+        [Fact]
         public void AddingAFileOfTheSetAgain_KeepsTheTreeAndItsIds()
         {
             OpenProjectModel model = addSet();

@@ -128,6 +128,18 @@ namespace Da.Tests.Da
         }
 
         [Fact]
+        public void MergeTakesTheDataDatesOfOneDayAsOne()
+        {
+            // OTHER's data date is an hour later than DEMO's, on the same day.
+            string other = Path.Combine(folder, "other-0900.xer");
+            File.WriteAllText(other, File.ReadAllText(data("other-2024-01-15.xer")).Replace("2024-01-15 08:00\tY", "2024-01-15 09:00\tY"));
+            var vm = new DatasetManagement.ScheduleMergeVM(encodingIdx) { InputPaths = new[] { data("demo-2024-01-15.xer"), other }, OutputFolder = folder, IsXerPerDataDate = true };
+
+            ScheduleMerge.OutputXer output = Assert.Single(vm.Merge().OutputXers);
+            Assert.Equal(2, Assert.Single(output.MergedProjects).Constituents.Length);
+        }
+
+        [Fact]
         public void ObfuscationReplacesNamesAndLogsUnreadableFiles()
         {
             string output = Path.Combine(folder, "out");
