@@ -1,6 +1,6 @@
 using System;
 using System.Windows.Input;
-using Da.Arrows.Core;
+using static Da.Arrows.Core;
 using Da.Shared;
 using Da.Views;
 using Microsoft.FSharp.Control;
@@ -31,7 +31,7 @@ namespace Da {
         /// controller and F# value options.
         /// </summary>
         [Serializable]
-        public class ScheduleDetailsManager {
+        public partial class ScheduleDetailsManager {
             internal ScheduleInputsOutputsCache inputsOutputsCache;
 
             internal ScheduleDetailsController controller;
@@ -57,7 +57,7 @@ namespace Da {
         /// activity.
         /// </summary>
         [Serializable]
-        public class SelectedActivityDetailsManager {
+        public partial class SelectedActivityDetailsManager {
             internal ScheduleInputsOutputsCache inputsOutputsCache;
 
             internal SelectedActivityDetailsController controller;
@@ -75,7 +75,7 @@ namespace Da {
         /// Unlike the other managers, this one keeps no trends, only current info values.
         /// </summary>
         [Serializable]
-        public class SelectedWbsNodeDetailsManager {
+        public partial class SelectedWbsNodeDetailsManager {
             internal ScheduleInputsOutputsCache inputsOutputsCache;
             internal SelectedWbsNodeDetailsController controller;
             internal SelectedWbsNodeInfoValues currentInfo;

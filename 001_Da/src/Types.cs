@@ -148,15 +148,28 @@ public static partial class Types
         }
     }
 
-    /// <summary>What the program's parts share while it runs.</summary>
+    /// <summary>
+    /// What the program's parts share while it runs: the start's services (SetUp), the dialogs
+    /// that ask the user, the store and the XER cache.
+    /// </summary>
     public sealed class ApplicationContext
     {
-        public ApplicationContext(Configuration configuration, Caching caching)
+        public ApplicationContext(SetUp setUp, Dialogs dialogs, Configuration configuration, Caching caching)
         {
+            this.SetUp = setUp;
+            this.Dialogs = dialogs;
             this.Configuration = configuration;
             this.Caching = caching;
         }
 
+        /// <summary>For the parts that never ask the user nor reach the maker's services.</summary>
+        public ApplicationContext(Configuration configuration, Caching caching)
+            : this(null, null, configuration, caching)
+        {
+        }
+
+        public SetUp SetUp { get; }
+        public Dialogs Dialogs { get; }
         public Configuration Configuration { get; }
         public Caching Caching { get; }
     }

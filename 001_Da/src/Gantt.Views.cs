@@ -1,0 +1,273 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Linq;
+using Da.Shared;
+using Drarotro;
+using Drarotro.Scheduling;
+using Microsoft.FSharp.Core;
+using static Da.Arrows.Core;
+using static ScheduleCaching;
+
+namespace Da.Views
+{
+    /// <summary>A controller that the views bind to: it raises PropertyChanged when it shows something new.</summary>
+    public abstract class ViewController : INotifyPropertyChanged
+    {
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        protected void Changed(string name) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+    }
+
+    /// <summary>The schedule as of a snapshot: its data date, project finish and activity counts.</summary>
+    [Serializable]
+    public sealed class ScheduleInfoValues
+    {
+        public ScheduleInfoValues(DateTime dataDate, DateTime projectFinish, int activitiesCount, int criticalCount)
+        {
+            this.dataDate = dataDate;
+            this.projectFinish = projectFinish;
+            this.activitiesCount = activitiesCount;
+            this.criticalCount = criticalCount;
+        }
+
+        public DateTime dataDate { get; }
+        public DateTime projectFinish { get; }
+        public int activitiesCount { get; }
+        public int criticalCount { get; }
+    }
+
+    /// <summary>The project finish of each snapshot, in order.</summary>
+    [Serializable]
+    public sealed class ScheduleInfoTrends
+    {
+        public ScheduleInfoTrends(DateTime[] projectFinishes)
+        {
+            this.projectFinishes = projectFinishes;
+        }
+
+        public DateTime[] projectFinishes { get; }
+    }
+
+    /// <summary>The selected activity: its ID, name, dates, total float (8-hour days) and status.</summary>
+    [Serializable]
+    public sealed class SelectedActivityInfoValues
+    {
+        public SelectedActivityInfoValues(string code, string name, DateTime start, DateTime finish, double totalFloatDays, ActivityStatus status)
+        {
+            this.code = code;
+            this.name = name;
+            this.start = start;
+            this.finish = finish;
+            this.totalFloatDays = totalFloatDays;
+            this.status = status;
+        }
+
+        public string code { get; }
+        public string name { get; }
+        public DateTime start { get; }
+        public DateTime finish { get; }
+        public double totalFloatDays { get; }
+        public ActivityStatus status { get; }
+    }
+
+    /// <summary>The selected activity's finish in each snapshot that has it (ValueNone where it is missing).</summary>
+    [Serializable]
+    public sealed class SelectedActivityInfoTrends
+    {
+        public SelectedActivityInfoTrends(FSharpValueOption<DateTime>[] finishes)
+        {
+            this.finishes = finishes;
+        }
+
+        public FSharpValueOption<DateTime>[] finishes { get; }
+    }
+
+    /// <summary>The selected WBS node: its name, how many activities it holds and their span.</summary>
+    [Serializable]
+    public sealed class SelectedWbsNodeInfoValues
+    {
+        public SelectedWbsNodeInfoValues(string name, int activitiesCount, DateTime start, DateTime finish)
+        {
+            this.name = name;
+            this.activitiesCount = activitiesCount;
+            this.start = start;
+            this.finish = finish;
+        }
+
+        public string name { get; }
+        public int activitiesCount { get; }
+        public DateTime start { get; }
+        public DateTime finish { get; }
+    }
+
+    /// <summary>The Gantt table: the rows shown, the selected one and the options the control draws with.</summary>
+    public sealed class GanttController : ViewController
+    {
+        public IReadOnlyList<Gantt.GanttActivity> Rows { get; private set; } = new Gantt.GanttActivity[0];
+        public int SelectedIndex { get; private set; } = -1;
+        public bool ShowExceptionLines { get; private set; }
+        public bool IsLocked { get; private set; }
+        /// <summary>The row the control scrolls (or zooms, ZoomToBar) to; -1 for none.</summary>
+        public int FocusedIndex { get; private set; } = -1;
+        public ActivityFocusBehavior FocusBehavior { get; private set; } = ActivityFocusBehavior.ScrollToRow;
+
+        public void Show(Gantt.GanttViewState state)
+        {
+            Rows = state.rows.Select(i => state.activities[i]).ToArray();
+            SelectedIndex = state.selectedRow.IsSome ? state.selectedRow.Value : -1;
+            ShowExceptionLines = state.showExceptionLines;
+            IsLocked = state.isLocked;
+            FocusedIndex = state.focusedActivity.IsSome ? Array.FindIndex(state.rows, i => state.activities[i].id == state.focusedActivity.Value) : -1;
+            FocusBehavior = state.focusBehavior;
+            Changed(null);
+        }
+    }
+
+    public sealed class ScheduleDetailsController : ViewController
+    {
+        public ScheduleInfoValues Info { get; private set; }
+        public ScheduleInfoTrends Trends { get; private set; }
+
+        public void Show(ScheduleInfoValues info, ScheduleInfoTrends trends)
+        {
+            Info = info;
+            Trends = trends;
+            Changed(null);
+        }
+    }
+
+    public sealed class SelectedActivityDetailsController : ViewController
+    {
+        public SelectedActivityInfoValues Info { get; private set; }
+        public SelectedActivityInfoTrends Trends { get; private set; }
+        public GanttSubView SubView { get; private set; } = GanttSubView.Details;
+
+        public void Show(SelectedActivityInfoValues info, SelectedActivityInfoTrends trends, GanttSubView subView)
+        {
+            Info = info;
+            Trends = trends;
+            SubView = subView;
+            Changed(null);
+        }
+    }
+
+    public sealed class SelectedWbsNodeDetailsController : ViewController
+    {
+        public SelectedWbsNodeInfoValues Info { get; private set; }
+
+        public void Show(SelectedWbsNodeInfoValues info)
+        {
+            Info = info;
+            Changed(null);
+        }
+    }
+}
+
+namespace Da
+{
+    using Da.Views;
+
+    public static partial class Gantt
+    {
+        private static DateTime dateOf(DateTime baseDate, int minutes) => baseDate.AddMinutes(minutes);
+
+        public partial class ScheduleDetailsManager
+        {
+            public ScheduleDetailsManager(ScheduleInputsOutputsCache inputsOutputsCache, ScheduleDetailsController controller)
+            {
+                this.inputsOutputsCache = inputsOutputsCache;
+                this.controller = controller;
+            }
+
+            /// <summary>
+            /// Shows the schedule of the snapshot the simulation pointer is in (the last snapshot
+            /// without one), and the project finish of every snapshot.
+            /// </summary>
+            public void Update(PartitionedDataset dataset, FSharpValueOption<Simulation.SimulationPtr> simulation)
+            {
+                partitionedDataset = FSharpValueOption<PartitionedDataset>.NewValueSome(dataset);
+                simEventPtr = simulation;
+                Customization.CustomizedSnapshot[] snapshots = dataset.scheduleData.snapshots.rawArrayUnsafe;
+                DateTime baseDate = dataset.scheduleData.baseDate;
+                int shown = simulation.IsSome ? Math.Min(simulation.Value.periodIdx, snapshots.Length - 1) : snapshots.Length - 1;
+                var finishes = new DateTime[snapshots.Length];
+                for (int s = 0; s < snapshots.Length; s++)
+                {
+                    finishes[s] = dateOf(baseDate, inputsOutputsCache.getOutputs(snapshots[s].snapshotIdx).forwardPass.projectFinish);
+                }
+                var outputs = inputsOutputsCache.getOutputs(snapshots[shown].snapshotIdx);
+                int[] floats = outputs.backwardPass.actFinishTotalFloats.rawArrayUnsafe;
+                ActivityStatus[] statuses = outputs.forwardPass.actStatuses.rawArrayUnsafe;
+                int[] starts = outputs.forwardPass.actRemEarlyStarts.rawArrayUnsafe;
+                int count = 0;
+                int critical = 0;
+                for (int a = 0; a < starts.Length; a++)
+                {
+                    if (starts[a] == int.MaxValue)
+                    {
+                        continue;
+                    }
+                    count++;
+                    if (statuses[a] != ActivityStatus.Completed && floats[a] <= 0)
+                    {
+                        critical++;
+                    }
+                }
+                currentInfo = new ScheduleInfoValues(dateOf(baseDate, snapshots[shown].scheduleInputs.dataDate), finishes[shown], count, critical);
+                currentTrends = new ScheduleInfoTrends(finishes);
+                controller.Show(currentInfo, currentTrends);
+            }
+        }
+
+        public partial class SelectedActivityDetailsManager
+        {
+            public SelectedActivityDetailsManager(ScheduleInputsOutputsCache inputsOutputsCache, SelectedActivityDetailsController controller)
+            {
+                this.inputsOutputsCache = inputsOutputsCache;
+                this.controller = controller;
+            }
+
+            /// <summary>Shows the activity as of the last snapshot, and its finish in each snapshot.</summary>
+            public void Update(PartitionedDataset dataset, FSharpValueOption<Simulation.SimulationPtr> simulation, GanttActivity activity, GanttSubView subView)
+            {
+                partitionedDataset = FSharpValueOption<PartitionedDataset>.NewValueSome(dataset);
+                simEventPtr = simulation;
+                DateTime baseDate = dataset.scheduleData.baseDate;
+                Customization.CustomizedSnapshot[] snapshots = dataset.scheduleData.snapshots.rawArrayUnsafe;
+                var finishes = new FSharpValueOption<DateTime>[snapshots.Length];
+                for (int s = 0; s < snapshots.Length; s++)
+                {
+                    int finish = inputsOutputsCache.getOutputs(snapshots[s].snapshotIdx).forwardPass.actRemEarlyFinishes.rawArrayUnsafe[activity.id];
+                    finishes[s] = finish == int.MaxValue ? FSharpValueOption<DateTime>.ValueNone : FSharpValueOption<DateTime>.NewValueSome(dateOf(baseDate, finish));
+                }
+                currentInfo = new SelectedActivityInfoValues(activity.code, activity.name, dateOf(baseDate, activity.remainingEarlyStart), dateOf(baseDate, activity.remainingEarlyFinish), activity.totalFloat / 480.0, activity.status);
+                currentTrends = new SelectedActivityInfoTrends(finishes);
+                controller.Show(currentInfo, currentTrends, subView);
+            }
+        }
+
+        public partial class SelectedWbsNodeDetailsManager
+        {
+            public SelectedWbsNodeDetailsManager(ScheduleInputsOutputsCache inputsOutputsCache, SelectedWbsNodeDetailsController controller)
+            {
+                this.inputsOutputsCache = inputsOutputsCache;
+                this.controller = controller;
+            }
+
+            /// <summary>Shows the node's activity count and the span of their remaining dates.</summary>
+            public void Update(PartitionedDataset dataset, FSharpValueOption<Simulation.SimulationPtr> simulation, WbsTrees.WbsNodeView node, GanttActivity[] activities)
+            {
+                partitionedDataset = FSharpValueOption<PartitionedDataset>.NewValueSome(dataset);
+                simEventPtr = simulation;
+                DateTime baseDate = dataset.scheduleData.baseDate;
+                var ids = new HashSet<int>(node.ActivityIds);
+                GanttActivity[] held = activities.Where(a => ids.Contains(a.id)).ToArray();
+                currentInfo = held.Length == 0
+                    ? new SelectedWbsNodeInfoValues(node.Name, 0, baseDate, baseDate)
+                    : new SelectedWbsNodeInfoValues(node.Name, held.Length, dateOf(baseDate, held.Min(a => a.remainingEarlyStart)), dateOf(baseDate, held.Max(a => a.remainingEarlyFinish)));
+                controller.Show(currentInfo);
+            }
+        }
+    }
+}
