@@ -55,7 +55,7 @@ namespace Da
                 DatasetModel<Gantt.GanttViewState> state = tupledArg.Item2;
                 // A click is turned into a selection only when no modal is showing; otherwise
                 // ValueNone is returned and the click is dropped.
-                if (param is NodeClickParameters nodeClickParameters && model.modalDisplay.Equals(ModalDisplay.NoModal))
+                if (param is NodeClickParameters nodeClickParameters && model.ModalDisplay.Equals(ModalDisplay.NoModal))
                 {
                     return FSharpValueOption<Msg>.NewValueSome(Msg.NewSelectNetworkNode(nodeClickParameters.clickType, nodeClickParameters.nodeId));
                 }
@@ -95,12 +95,12 @@ namespace Da
 
                 // The parameter must be a boxed FSharpValueOption<int>; any other type, or an open
                 // modal, gives a null result, which is the F# None.
-                if (param is FSharpValueOption<int> && model.modalDisplay.Equals(ModalDisplay.NoModal))
+                if (param is FSharpValueOption<int> && model.ModalDisplay.Equals(ModalDisplay.NoModal))
                 {
                     var action = (FSharpValueOption<int>)param;
                     // The activity id goes through MapActivityIdFunc, which returns it unchanged
                     // (for example 42 stays 42); ValueNone passes through as ValueNone.
-                    return FSharpOption<Msg>.Some(Msg.NewGoToGanttActivity(ValueOptionModule.Map<int, int>(MapActivityIdFunc.Instance, action), ActivityFocusBehavior.ZoomToBar));
+                    return FSharpOption<Msg>.Some(Msg.NewGoToGanttActivity(ValueOption.Map<int, int>(MapActivityIdFunc.Instance, action), ActivityFocusBehavior.ZoomToBar));
                 }
                 return null;
             }
@@ -196,11 +196,11 @@ namespace Da
                 DatasetModel<Gantt.GanttViewState> state = tupledArg.Item2;
                 // Network and Gantt screens keep separate delay-note flags: Network reads the flag
                 // inside its annotation state and Gantt reads its own view flag.
-                if (model.screen.Equals(Da.Shared.Screen.Network))
+                if (model.Screen.Equals(Da.Shared.Screen.Network))
                 {
                     return state.networkView.annotations.showDelayAnnotations;
                 }
-                if (model.screen.Equals(Da.Shared.Screen.Gantt))
+                if (model.Screen.Equals(Da.Shared.Screen.Gantt))
                 {
                     return state.ganttView.showDelayAnnotations;
                 }
@@ -224,7 +224,7 @@ namespace Da
                 DatasetModel<Gantt.GanttViewState> state = tupledArg.Item2;
                 // Outside the Network and Gantt screens the request becomes NoOp, so no other
                 // screen gets a flag changed.
-                if (!model.screen.Equals(Da.Shared.Screen.Network) && !model.screen.Equals(Da.Shared.Screen.Gantt))
+                if (!model.Screen.Equals(Da.Shared.Screen.Network) && !model.Screen.Equals(Da.Shared.Screen.Gantt))
                 {
                     return Msg.NoOp;
                 }
@@ -249,7 +249,7 @@ namespace Da
                 // Tags 2 and 3 are taken to match the Network and Gantt screens read in
                 // ShowDelayAnnotationsFunc; each branch sends the opposite of that screen's
                 // current flag.
-                switch (model.screen.Tag)
+                switch (model.Screen.Tag)
                 {
                     case 2:
                         // Hidden becomes shown and shown becomes hidden.
@@ -287,7 +287,7 @@ namespace Da
                 DatasetModel<Gantt.GanttViewState> state = tupledArg.Item2;
                 // Arrow toggles are passed on only when the screen tag is 1 and the report is on
                 // its ForwardArrows section; everywhere else they become NoOp.
-                if (model.screen.Tag == 1 && state.reportView.section == ReportSection.ForwardArrows)
+                if (model.Screen.Tag == 1 && state.reportView.section == ReportSection.ForwardArrows)
                 {
                     return Msg.NewForwardArrowsAnalysisMessage(Arrows.View.ExternalMessage.ToggleAllArrows);
                 }
@@ -310,7 +310,7 @@ namespace Da
                 Model model = tupledArg.Item1;
                 DatasetModel<Gantt.GanttViewState> state = tupledArg.Item2;
                 // This uses the same screen and section check as the toggle for all arrows.
-                if (model.screen.Tag == 1 && state.reportView.section == ReportSection.ForwardArrows)
+                if (model.Screen.Tag == 1 && state.reportView.section == ReportSection.ForwardArrows)
                 {
                     return Msg.NewForwardArrowsAnalysisMessage(Arrows.View.ExternalMessage.ToggleRightArrows);
                 }
@@ -334,7 +334,7 @@ namespace Da
                 DatasetModel<Gantt.GanttViewState> state = tupledArg.Item2;
                 // A new scenario is started only from the ForwardArrows report section, using the
                 // same check as the arrow toggles.
-                if (model.screen.Tag == 1 && state.reportView.section == ReportSection.ForwardArrows)
+                if (model.Screen.Tag == 1 && state.reportView.section == ReportSection.ForwardArrows)
                 {
                     return Msg.NewForwardArrowsAnalysisMessage(Arrows.View.ExternalMessage.NewScenario);
                 }

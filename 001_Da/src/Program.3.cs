@@ -2,7 +2,7 @@ using System;
 using System.Diagnostics;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Core;
-using Microsoft.FSharp.Core.OptimizedClosures;
+using static Microsoft.FSharp.Core.OptimizedClosures;
 using Elmish.WPF;
 
 namespace Da
@@ -11,7 +11,7 @@ namespace Da
     using Views;
     using Controls;
     using Annotations;
-    using Gantt;
+    using static Gantt;
     using WbsTrees;
     using static Types;
 
@@ -162,14 +162,14 @@ namespace Da
         }
 
         [Serializable]
-        internal sealed class ActivitiesSelector : FSharpFunc<Tuple<Model, DatasetModel<GanttViewState>>, GlobalActivityViews>
+        internal sealed class ActivitiesSelector : FSharpFunc<Tuple<Model, DatasetModel<GanttViewState>>, ActivityViews>
         {
             [DebuggerNonUserCode]
             internal ActivitiesSelector()
             {
             }
 
-            public override GlobalActivityViews Invoke(Tuple<Model, DatasetModel<GanttViewState>> tupledArg)
+            public override ActivityViews Invoke(Tuple<Model, DatasetModel<GanttViewState>> tupledArg)
             {
                 Model model = tupledArg.Item1;
                 DatasetModel<GanttViewState> dataset = tupledArg.Item2;
@@ -276,7 +276,7 @@ namespace Da
                 DatasetModel<GanttViewState> dataset = tupledArg.Item2;
                 // Find is toggled only when no modal is showing, so the shortcut cannot change the
                 // find state behind an open dialog.
-                ModalDisplay modal = model.Modal;
+                ModalDisplay modal = model.ModalDisplay;
                 ModalDisplay noModal = Program.ModalDisplay.NoModal;
                 // ModalDisplay is compared with F# structural equality, so a NoModal value built
                 // elsewhere still matches.
@@ -364,7 +364,7 @@ namespace Da
                 // missing gives NoOp, so the message never carries ValueNone.
                 FSharpValueOption<ActivityToFind> activityToFind = dataset.Find.ActivityToFind;
                 if (activityToFind.Tag == 1) {
-                    ModalDisplay modal = model.Modal;
+                    ModalDisplay modal = model.ModalDisplay;
                     ModalDisplay noModal = Program.ModalDisplay.NoModal;
                     if (modal.Equals(noModal, LanguagePrimitives.GenericEqualityComparer)) {
                         ActivityToFind v = activityToFind.Item;
@@ -471,7 +471,7 @@ namespace Da
                 DatasetModel<GanttViewState> dataset = tupledArg.Item2;
                 // Cumulative accelerated totals per period, taken as already computed on the
                 // dataset.
-                return dataset.Histograms.CumAccelPeriodTotals;
+                return dataset.Histograms.cumAccelDetailPeriodTotals;
             }
 
             internal static readonly CumAccelPeriodTotalsSelector Instance = new CumAccelPeriodTotalsSelector();
@@ -490,7 +490,7 @@ namespace Da
                 Model model = tupledArg.Item1;
                 DatasetModel<GanttViewState> dataset = tupledArg.Item2;
                 // Number of histogram periods, as stored on the dataset.
-                return dataset.Histograms.PeriodCount;
+                return dataset.Histograms.numPeriods;
             }
 
             internal static readonly PeriodCountSelector Instance = new PeriodCountSelector();
@@ -564,7 +564,7 @@ namespace Da
 
             public override bool Invoke(Model m)
             {
-                FSharpValueOption<string> download = m.NewDownloadUrl;
+                FSharpValueOption<string> download = m.NewVersion;
                 // True only when a new download URL is present (ValueSome).
                 return download.Tag == 1;
             }
@@ -582,7 +582,7 @@ namespace Da
 
             public override string Invoke(Model m)
             {
-                FSharpValueOption<string> download = m.NewDownloadUrl;
+                FSharpValueOption<string> download = m.NewVersion;
                 // With no URL the binding gets an empty string, never null, so the view does not
                 // have to handle null.
                 if (download.Tag == 1) {
@@ -646,7 +646,7 @@ namespace Da
 
             public override ScreenPaneState Invoke(Model m)
             {
-                return m.Panes.ArrowsBottomPane;
+                return m.PaneStates.ArrowsBottomPane;
             }
 
             internal static readonly ArrowsBottomPaneSelector Instance = new ArrowsBottomPaneSelector();
@@ -662,7 +662,7 @@ namespace Da
 
             public override Msg Invoke(ScreenPaneState state, Model m)
             {
-                PaneStates panes = m.Panes;
+                PaneStates panes = m.PaneStates;
                 // PaneStates is rebuilt with every other pane copied unchanged; the constructor
                 // order is arrows bottom, gantt, side, timeline, timeline details, bottom, and
                 // this setter fills the first slot.
@@ -682,7 +682,7 @@ namespace Da
 
             public override ScreenPaneState Invoke(Model m)
             {
-                return m.Panes.TimelinePane;
+                return m.PaneStates.TimelinePane;
             }
 
             internal static readonly TimelinePaneSelector Instance = new TimelinePaneSelector();
@@ -698,7 +698,7 @@ namespace Da
 
             public override Msg Invoke(ScreenPaneState state, Model m)
             {
-                PaneStates panes = m.Panes;
+                PaneStates panes = m.PaneStates;
                 // Timeline is the fourth constructor argument; putting it anywhere else would
                 // overwrite a different pane.
                 return Msg.NewUpdatePanes(new PaneStates(panes.ArrowsBottomPane, panes.GanttPane, panes.SidePane, state, panes.TimelineDetailsPane, panes.BottomPane), "timeline pane state", state);
@@ -717,7 +717,7 @@ namespace Da
 
             public override ScreenPaneState Invoke(Model m)
             {
-                return m.Panes.TimelineDetailsPane;
+                return m.PaneStates.TimelineDetailsPane;
             }
 
             internal static readonly TimelineDetailsPaneSelector Instance = new TimelineDetailsPaneSelector();
@@ -733,7 +733,7 @@ namespace Da
 
             public override Msg Invoke(ScreenPaneState state, Model m)
             {
-                PaneStates panes = m.Panes;
+                PaneStates panes = m.PaneStates;
                 // Timeline details is the fifth constructor argument.
                 return Msg.NewUpdatePanes(new PaneStates(panes.ArrowsBottomPane, panes.GanttPane, panes.SidePane, panes.TimelinePane, state, panes.BottomPane), "timeline details pane state", state);
             }
@@ -751,7 +751,7 @@ namespace Da
 
             public override ScreenPaneState Invoke(Model m)
             {
-                return m.Panes.BottomPane;
+                return m.PaneStates.BottomPane;
             }
 
             internal static readonly BottomPaneSelector Instance = new BottomPaneSelector();
@@ -767,7 +767,7 @@ namespace Da
 
             public override Msg Invoke(ScreenPaneState state, Model m)
             {
-                PaneStates panes = m.Panes;
+                PaneStates panes = m.PaneStates;
                 // Bottom pane is the last constructor argument.
                 return Msg.NewUpdatePanes(new PaneStates(panes.ArrowsBottomPane, panes.GanttPane, panes.SidePane, panes.TimelinePane, panes.TimelineDetailsPane, state), "bottom pane state", state);
             }
@@ -785,7 +785,7 @@ namespace Da
 
             public override ScreenPaneState Invoke(Model m)
             {
-                return m.Panes.GanttPane;
+                return m.PaneStates.GanttPane;
             }
 
             internal static readonly GanttPaneSelector Instance = new GanttPaneSelector();
@@ -801,7 +801,7 @@ namespace Da
 
             public override Msg Invoke(ScreenPaneState state, Model m)
             {
-                PaneStates panes = m.Panes;
+                PaneStates panes = m.PaneStates;
                 // Gantt is the second constructor argument.
                 return Msg.NewUpdatePanes(new PaneStates(panes.ArrowsBottomPane, state, panes.SidePane, panes.TimelinePane, panes.TimelineDetailsPane, panes.BottomPane), "gantt pane state", state);
             }

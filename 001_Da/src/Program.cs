@@ -16,11 +16,12 @@ public static partial class Program
 {
     public static Tuple<Model, FSharpList<FSharpFunc<FSharpFunc<Msg, Unit>, Unit>>> update(Types.ApplicationContext appCtx, Services services, Msg msg, Model model)
     {
-        // Only ShutDown passes this guard while shutting down. Every other message, including late
-        // results from async commands, returns the model unchanged with no commands. ShutDown
-        // itself is let through, so it can be handled more than once.
+        // Only ShutDown and CloseApp (which ShutDown sends once the cache is saved) pass this guard
+        // while shutting down. Every other message, including late results from async commands,
+        // returns the model unchanged with no commands. ShutDown itself is let through, so it can
+        // be handled more than once.
         if (model.IsShuttingDown &&
-            !msg.Equals(Msg.ShutDown))
+            !(msg.Equals(Msg.ShutDown) || msg.Equals(Msg.CloseApp)))
         {
             // Ignore all messages while shutting down.
             return Tuple.Create(model, FSharpList<FSharpFunc<FSharpFunc<Msg, Unit>, Unit>>.Empty);
@@ -74,6 +75,12 @@ public static partial class Program
                 }
 
                 return Tuple.Create(model, FSharpList<FSharpFunc<FSharpFunc<Msg, Unit>, Unit>>.Empty);
+            case Msg.GoToVersionsWebpage m:
+                // The download page when a new version is to be fetched, else the versions page;
+                // both open as GoToUrl does.
+                return Tuple.Create(model, Cmd.OfFunc.result(Msg.NewGoToUrl(m.item
+                    ? "https://updates.example/download.php?prod=sda"
+                    : "https://updates.example/versions.php?prod=sda")));
             case Msg.GoToUrl m:
 
                 string url = m._url;
@@ -508,6 +515,25 @@ public static partial class Program
                 var nearCriticalThreshold = m.item;
                 return ifDatasetExists<Msg>(
                     () => handleEditNearCritical(model, nearCriticalThreshold), model);
+            case Msg _ when msg.IsStartNearCriticalEdit:
+                return ifDatasetExists<Msg>(
+                    () => handleSetNearCriticalEditing(model, true), model);
+            // EditNearCritical has already applied the value, so Submit only ends the edit.
+            case Msg _ when msg.IsCancelNearCriticalEdit:
+            case Msg _ when msg.IsSubmitNearCriticalEdit:
+                return ifDatasetExists<Msg>(
+                    () => handleSetNearCriticalEditing(model, false), model);
+            case Msg _ when msg.IsClearNearCritical:
+                return ifDatasetExists<Msg>(
+                    () => handleClearNearCritical(model), model);
+            case Msg _ when msg.IsOpenAnalysisSettings:
+                return ifDatasetExists<Msg>(
+                    () => handleOpenAnalysisSettings(model), model);
+            case Msg _ when msg.IsUpdateAnalysisSettings:
+                return ifDatasetExists<Msg>(
+                    () => handleUpdateAnalysisSettings(model), model);
+            case Msg _ when msg.IsCloseAnalysisSettings:
+                return Tuple.Create(model.With(modalDisplay: ModalDisplay.NoModal), FSharpList<FSharpFunc<FSharpFunc<Msg, Unit>, Unit>>.Empty);
             case Msg _ when msg.IsClearReportLookAhead:
 
                 return ifDatasetExists<Msg>(
@@ -582,6 +608,12 @@ public static partial class Program
                     () => handleReanalysisCompletedAfterAnalysisSettingsUpdated(appCtx, model, settingsDataset, settingsResults), model);
 
             // (Network view):
+            case Msg _ when msg.IsPrevAnnotationPage:
+                return ifDatasetExists<Msg>(
+                    () => handleMoveAnnotationPage(model, -1), model);
+            case Msg _ when msg.IsNextAnnotationPage:
+                return ifDatasetExists<Msg>(
+                    () => handleMoveAnnotationPage(model, 1), model);
             case Msg.SelectNetworkNode m:
 
                 var networkNodeIdx = m.item2;
@@ -640,7 +672,9 @@ public static partial class Program
                                 FuncConvert.FromFunc<Unit, FSharpAsync<Unit>>(_ => appCtx.Caching.Save()),
                                 null,
                                 FuncConvert.FromFunc<Unit, Msg>(_ => Msg.CloseApp)));
+            case Msg _ when msg.IsExit:
             case Msg _ when msg.IsCloseApp:
+                // Exit (the licence check failed) closes the program as CloseApp does.
                 // Application.Shutdown must be called on the UI thread. update runs on the
                 // dispatcher, so this call is made there.
                 System.Windows.Application.Current.Shutdown();
