@@ -1,0 +1,209 @@
+using System;
+using Annotations;
+using Controls;
+using Da.Shared;
+using Da.Views;
+using Elmish.WPF;
+using Microsoft.FSharp.Collections;
+using Microsoft.FSharp.Core;
+using WbsTrees;
+using DatasetModelG = Da.Program.DatasetModel<Da.Gantt.GanttViewState>;
+using MD = System.Tuple<Da.Program.Model, Da.Program.DatasetModel<Da.Gantt.GanttViewState>>;
+
+namespace Da
+{
+    /// <summary>
+    /// The main window's bindings: the window's own (layout, dialogs, about, controllers), the
+    /// dataset screen's while it is open, and the loaded dataset's (the closures of Program.2.cs
+    /// and Program.3.cs) once there is one. The names are those MainWindow.xaml binds to.
+    /// </summary>
+    public static partial class Program
+    {
+        /// <summary>The network view's colour modes, in the order of its picker.</summary>
+        public static readonly ColorsMode[] colorModes = ColorsMode.All;
+
+        /// <summary>The callout page shown when there is none.</summary>
+        public static readonly AnnotationPage emptyAnnotationPage = new AnnotationPage("", new string[0]);
+
+        internal sealed partial class SetMastersFinishReasonsFunc
+        {
+            /// <summary>
+            /// No message of this version sets the masters' finish reasons, so the command sends
+            /// NoOp.
+            /// </summary>
+            public override Msg Invoke(Tuple<Model, DatasetModel<Gantt.GanttViewState>> tupledArg)
+            {
+                return Msg.NoOp;
+            }
+
+            internal static readonly SetMastersFinishReasonsFunc Instance = new SetMastersFinishReasonsFunc();
+        }
+
+        internal sealed partial class SuperGridBoxSelector
+        {
+            /// <summary>The main grid box, as GridBoxSelector gives it.</summary>
+            public override SuperGridBoxController Invoke(Model m)
+            {
+                return m.GridBox;
+            }
+
+            internal static readonly SuperGridBoxSelector Instance = new SuperGridBoxSelector();
+        }
+
+        private static FSharpFunc<T, TResult> Fn<T, TResult>(Func<T, TResult> f) => FuncConvert.FromFunc(f);
+
+        private static FSharpFunc<T1, FSharpFunc<T2, TResult>> Fn<T1, T2, TResult>(Func<T1, T2, TResult> f) => FuncConvert.FromFunc(f);
+
+        /// <summary>
+        /// The bindings of a node of the WBS tree (and, through Children, of every node below it):
+        /// opening or closing a node sends SetNodeExpansion.
+        /// </summary>
+        public static FSharpList<Binding<Tuple<T, WbsNodeView>, Msg>> wbsNodeBindings<T>() =>
+            ListModule.OfArray(new[]
+            {
+                Binding.oneWay<Tuple<T, WbsNodeView>, int, Msg>(Fn((Tuple<T, WbsNodeView> x) => x.Item2.Id)).Invoke("Id"),
+                Binding.oneWay<Tuple<T, WbsNodeView>, string, Msg>(Fn((Tuple<T, WbsNodeView> x) => x.Item2.Name)).Invoke("Name"),
+                Binding.oneWay<Tuple<T, WbsNodeView>, int, Msg>(Fn((Tuple<T, WbsNodeView> x) => x.Item2.ActivityIds.Length)).Invoke("ActivityCount"),
+                Binding.twoWay<Tuple<T, WbsNodeView>, bool, Msg>(
+                    Fn((Tuple<T, WbsNodeView> x) => x.Item2.IsExpanded),
+                    Fn((bool isExpanded, Tuple<T, WbsNodeView> x) => Msg.NewSetNodeExpansion(x.Item2.Id, isExpanded))).Invoke("IsExpanded"),
+                Binding.subModelSeq<Tuple<T, WbsNodeView>, WbsNodeView[], WbsNodeView, int, Msg>(
+                    Fn((Tuple<T, WbsNodeView> x) => x.Item2.Children),
+                    WbsNodeId.Instance,
+                    Fn((Unit _) => wbsNodeBindings<Tuple<T, WbsNodeView>>())).Invoke("Children"),
+            });
+
+        private static FSharpFunc<string, Binding<MD, Msg>> datasetCmd(FSharpFunc<MD, Msg> exec) => Binding.cmd<MD, Msg>(exec);
+
+        /// <summary>The bindings of the loaded dataset, over (model, dataset).</summary>
+        public static FSharpList<Binding<MD, Msg>> datasetBindings() =>
+            ListModule.OfArray(new[]
+            {
+                Binding.oneWay<MD, DatasetModelG, Msg>(SelectDatasetFunc.Instance).Invoke("Dataset"),
+                Binding.oneWay<MD, Screen, Msg>(ScreenSelector.Instance).Invoke("Screen"),
+                // Network view
+                Binding.twoWay<MD, int, Msg>(Fn((MD x) => Array.IndexOf(colorModes, x.Item2.networkView.colorsMode)), SetColorsModeFunc.Instance).Invoke("ColorsModeIndex"),
+                Binding.oneWay<MD, bool, Msg>(IsWbsColorsFunc.Instance).Invoke("IsWbsColors"),
+                Binding.oneWay<MD, bool, Msg>(IsCalendarColorsFunc.Instance).Invoke("IsCalendarColors"),
+                Binding.oneWay<MD, bool, Msg>(IsConstraintColorsFunc.Instance).Invoke("IsConstraintColors"),
+                Binding.oneWay<MD, bool, Msg>(IsDateColorsFunc.Instance).Invoke("IsDateColors"),
+                Binding.cmdParamIf<MD, Msg>(NetworkNodeClickedFunc.Instance).Invoke("NetworkNodeClicked"),
+                Binding.cmdParamIf<MD, Msg>(GanttActivityRequestedFunc.Instance).Invoke("GanttActivityRequested"),
+                Binding.twoWay<MD, bool, Msg>(ShowDelayAnnotationsFunc.Instance, SetShowDelayAnnotationsFunc.Instance).Invoke("ShowDelayAnnotations"),
+                datasetCmd(ToggleDelayAnnotationsFunc.Instance).Invoke("ToggleDelayAnnotations"),
+                Binding.twoWayOpt<MD, AnnotationPage[], Msg>(GetAnnotationPagesFunc.Instance, SetAnnotationPagesFunc.Instance).Invoke("AnnotationPages"),
+                Binding.oneWay<MD, int, Msg>(GetAnnotationPageIndexFunc.Instance).Invoke("AnnotationPageIndex"),
+                Binding.oneWay<MD, int, Msg>(GetAnnotationPageNumberFunc.Instance).Invoke("AnnotationPageNumber"),
+                Binding.oneWay<MD, AnnotationPage, Msg>(GetCurrentAnnotationPageFunc.Instance).Invoke("CurrentAnnotationPage"),
+                datasetCmd(PrevAnnotationPageFunc.Instance).Invoke("PrevAnnotationPage"),
+                datasetCmd(NextAnnotationPageFunc.Instance).Invoke("NextAnnotationPage"),
+                // Report and forward arrows
+                datasetCmd(ToggleAllArrowsFunc.Instance).Invoke("ToggleAllArrows"),
+                datasetCmd(ToggleRightArrowsFunc.Instance).Invoke("ToggleRightArrows"),
+                datasetCmd(NewScenarioArrowsFunc.Instance).Invoke("NewScenarioArrows"),
+                Binding.oneWay<MD, Da.Report.ActivityHistograms.CumAccelPeriodTotals, Msg>(CumAccelPeriodTotalsSelector.Instance).Invoke("CumAccelPeriodTotals"),
+                Binding.oneWay<MD, int, Msg>(PeriodCountSelector.Instance).Invoke("PeriodCount"),
+                datasetCmd(SetMastersFinishReasonsFunc.Instance).Invoke("SetMastersFinishReasons"),
+                // Analysis
+                Binding.twoWay<MD, ElementHandle, Msg>(GetTargetActivityViewFunc.Instance, SetTargetActivityViewFunc.Instance).Invoke("TargetActivityView"),
+                Binding.oneWay<MD, bool, Msg>(GetNearCriticalEditingFunc.Instance).Invoke("IsEditingNearCritical"),
+                Binding.twoWay<MD, double, Msg>(GetNearCriticalFunc.Instance, EditNearCriticalFunc.Instance).Invoke("NearCritical"),
+                datasetCmd(StartNearCriticalEditFunc.Instance).Invoke("StartNearCriticalEdit"),
+                datasetCmd(CancelNearCriticalEditFunc.Instance).Invoke("CancelNearCriticalEdit"),
+                datasetCmd(SubmitNearCriticalEditFunc.Instance).Invoke("SubmitNearCriticalEdit"),
+                datasetCmd(ClearNearCriticalFunc.Instance).Invoke("ClearNearCritical"),
+                Binding.oneWay<MD, SimulationSettingsVM, Msg>(GetSimulationSettingsFunc.Instance).Invoke("SimulationSettings"),
+                datasetCmd(OpenAnalysisSettingsFunc.Instance).Invoke("OpenAnalysisSettings"),
+                datasetCmd(UpdateAnalysisSettingsFunc.Instance).Invoke("UpdateAnalysisSettings"),
+                datasetCmd(CloseAnalysisSettingsMsg.Instance).Invoke("CloseAnalysisSettings"),
+                // Reference lists
+                Binding.subModelSeq<MD, WbsNodeView[], WbsNodeView, int, Msg>(WbsRootNodes.Instance, WbsNodeId.Instance, WbsNodeBindingsFactory.Instance).Invoke("WbsRootNodes"),
+                Binding.oneWay<MD, ActivityConstraintView[], Msg>(ActivityConstraintsSelector.Instance).Invoke("ActivityConstraints"),
+                Binding.oneWay<MD, CalendarView[], Msg>(CalendarsSelector.Instance).Invoke("Calendars"),
+                Binding.oneWay<MD, TimeRangeView[], Msg>(YearViewsSelector.Instance).Invoke("YearViews"),
+                Binding.oneWay<MD, ActivityViews, Msg>(ActivitiesSelector.Instance).Invoke("Activities"),
+                // Find
+                Binding.oneWay<MD, bool, Msg>(IsFindEnabledSelector.Instance).Invoke("IsFindEnabled"),
+                Binding.twoWay<MD, bool, Msg>(IsFindActiveSelector.Instance, SetIsFindActiveMsg.Instance).Invoke("IsFindActive"),
+                Binding.oneWay<MD, bool, Msg>(HasActivityToFindSelector.Instance).Invoke("HasActivityToFind"),
+                datasetCmd(ToggleFindMsg.Instance).Invoke("ToggleFind"),
+                Binding.twoWayOpt<MD, ElementHandle, Msg>(ActivityToFindHandleSelector.Instance, SetActivityToFindMsg.Instance).Invoke("ActivityToFind"),
+                datasetCmd(GoToActivityToFindMsg.Instance).Invoke("GoToActivityToFind"),
+                Binding.twoWay<MD, string, Msg>(Fn((MD x) => x.Item2.Find.Text), Fn((string text, MD x) => Msg.NewFindActivity(text ?? ""))).Invoke("FindText"),
+                // Links and clipboard
+                Binding.cmdParam<MD, Msg>(CopyToClipboardMsg.Instance).Invoke("CopyToClipboard"),
+                Binding.cmdParam<MD, Msg>(GoToUrlMsg.Instance).Invoke("GoToUrl"),
+                // Timeline
+                Binding.oneWay<MD, TimelineNode[], Msg>(Fn((MD x) => x.Item2.timeline.nodes)).Invoke("TimelineNodes"),
+                Binding.cmdParam<MD, Msg>(Fn((object node, MD x) => Msg.NewSelectTimelineNode(node is TimelineNode n ? FSharpValueOption<TimelineNode>.NewValueSome(n) : FSharpValueOption<TimelineNode>.ValueNone))).Invoke("SelectTimelineNode"),
+                Binding.oneWay<MD, object, Msg>(Fn((MD x) => x.Item2.timeline.details.IsSome ? (object)x.Item2.timeline.details.Value : null)).Invoke("TimelineNodeDetails"),
+            });
+
+        private static FSharpFunc<string, Binding<Model, Msg>> modelCmd(Msg msg) => Binding.cmd<Model, Msg>(Fn((Model _) => msg));
+
+        /// <summary>The main window's bindings.</summary>
+        public static FSharpList<Binding<Model, Msg>> bindings() =>
+            ListModule.OfArray(new[]
+            {
+                Binding.oneWay<Model, string, Msg>(Fn((Model m) => m.Caption)).Invoke("Caption"),
+                Binding.cmdParam<Model, Msg>(Fn((object name, Model m) =>
+                    Array.Find(new[] { Screen.Timeline, Screen.Report, Screen.Network, Screen.Gantt }, s => s.ToString() == name as string) is Screen s ? Msg.NewSelectScreen(s) : Msg.NoOp)).Invoke("SelectScreen"),
+                modelCmd(Msg.OpenDataset).Invoke("OpenDataset"),
+                modelCmd(Msg.SendLogsAndSave).Invoke("SendLogsAndSave"),
+                modelCmd(Msg.ShutDown).Invoke("SaveAndClose"),
+                modelCmd(Msg.ClickContinue).Invoke("ClickContinue"),
+                modelCmd(Msg.AskTelemetryPermission).Invoke("AskTelemetryPermission"),
+                modelCmd(Msg.AcceptNewVersionUpdate).Invoke("AcceptNewVersionUpdate"),
+                // About and new version
+                Binding.oneWay<Model, string, Msg>(VersionText.Instance).Invoke("VersionText"),
+                Binding.cmdParam<Model, Msg>(AboutGoToUrlMsg.Instance).Invoke("AboutGoToUrl"),
+                Binding.cmd<Model, Msg>(DownloadNewVersionMsg.Instance).Invoke("DownloadNewVersion"),
+                Binding.oneWay<Model, bool, Msg>(HasNewDownloadSelector.Instance).Invoke("HasNewDownload"),
+                Binding.oneWay<Model, string, Msg>(NewDownloadUrlSelector.Instance).Invoke("NewDownloadUrl"),
+                Binding.cmd<Model, Msg>(ShowVersionsWebpageMsg.Instance).Invoke("ShowVersionsWebpage"),
+                Binding.cmdParam<Model, Msg>(AboutCopyToClipboardMsg.Instance).Invoke("AboutCopyToClipboard"),
+                // Layout
+                Binding.twoWay<Model, ScreenPaneState, Msg>(ArrowsBottomPaneSelector.Instance, SetArrowsBottomPaneMsg.Instance).Invoke("ArrowsBottomPane"),
+                Binding.twoWay<Model, ScreenPaneState, Msg>(TimelinePaneSelector.Instance, SetTimelinePaneMsg.Instance).Invoke("TimelinePane"),
+                Binding.twoWay<Model, ScreenPaneState, Msg>(TimelineDetailsPaneSelector.Instance, SetTimelineDetailsPaneMsg.Instance).Invoke("TimelineDetailsPane"),
+                Binding.twoWay<Model, ScreenPaneState, Msg>(BottomPaneSelector.Instance, SetBottomPaneMsg.Instance).Invoke("BottomPane"),
+                Binding.twoWay<Model, ScreenPaneState, Msg>(GanttPaneSelector.Instance, SetGanttPaneMsg.Instance).Invoke("GanttPane"),
+                // Controllers
+                Binding.oneWay<Model, SuperGridBoxController, Msg>(GridBoxSelector.Instance).Invoke("GridBox"),
+                Binding.oneWay<Model, ActivityHistogramsTableController, Msg>(ActivityHistogramsTableSelector.Instance).Invoke("ActivityHistogramsTable"),
+                Binding.oneWay<Model, SuperGridBoxController, Msg>(HistogramsGridBoxSelector.Instance).Invoke("HistogramsGridBox"),
+                Binding.oneWay<Model, GanttController, Msg>(GanttSelector.Instance).Invoke("Gantt"),
+                Binding.oneWay<Model, SelectedActivityDetailsController, Msg>(SelectedActivityDetailsSelector.Instance).Invoke("SelectedActivityDetails"),
+                Binding.oneWay<Model, SelectedWbsNodeDetailsController, Msg>(SelectedWbsNodeDetailsSelector.Instance).Invoke("SelectedWbsNodeDetails"),
+                Binding.oneWay<Model, SuperGridBoxController, Msg>(SuperGridBoxSelector.Instance).Invoke("SuperGridBox"),
+                Binding.oneWay<Model, ScheduleDetailsController, Msg>(Fn((Model _) => controllers.ScheduleDetails)).Invoke("ScheduleDetails"),
+                // Dialogs
+                Binding.oneWay<Model, bool, Msg>(Fn((Model m) => m.ModalDisplay.IsCalculationProgress)).Invoke("IsCalculating"),
+                Binding.oneWay<Model, CalculationProgressVM, Msg>(Fn((Model _) => calculationProgress)).Invoke("CalculationProgress"),
+                Binding.oneWay<Model, string, Msg>(Fn((Model m) => m.ModalDisplay is ModalDisplay.SimpleMessage s ? s.item : m.ModalDisplay is ModalDisplay.Exporting e ? "Exporting " + e.item : "")).Invoke("ModalMessage"),
+                Binding.oneWay<Model, bool, Msg>(Fn((Model m) => m.ModalDisplay.IsSimpleMessage || m.ModalDisplay.IsExporting)).Invoke("HasModalMessage"),
+                Binding.oneWay<Model, bool, Msg>(Fn((Model m) => m.ModalDisplay.IsExporting)).Invoke("IsExporting"),
+                Binding.oneWay<Model, bool, Msg>(Fn((Model m) => m.ModalDisplay.IsExportReportDialog)).Invoke("IsExportReportDialogOpen"),
+                Binding.oneWay<Model, Gantt.ExportVM, Msg>(Fn((Model m) => m.ModalDisplay is ModalDisplay.ExportReportDialog d ? d.item : null)).Invoke("ExportReportDialog"),
+                Binding.oneWay<Model, bool, Msg>(Fn((Model m) => m.ModalDisplay.IsAnalysisSettings)).Invoke("IsAnalysisSettingsOpen"),
+                modelCmd(Msg.CloseDialog).Invoke("CloseDialog"),
+                modelCmd(Msg.OpenExportReportDialog).Invoke("OpenExportReportDialog"),
+                modelCmd(Msg.ExportReport).Invoke("ExportReport"),
+                modelCmd(Msg.CancelReportExport).Invoke("CancelReportExport"),
+                modelCmd(Msg.ExportGantt).Invoke("ExportGantt"),
+                modelCmd(Msg.CancelGanttExport).Invoke("CancelGanttExport"),
+                modelCmd(Msg.ExportTimelineExceptions).Invoke("ExportTimelineExceptions"),
+                modelCmd(Msg.CancelExportTimelineExceptions).Invoke("CancelExportTimelineExceptions"),
+                // Screens
+                Binding.oneWay<Model, bool, Msg>(Fn((Model m) => m.DatasetManagement.IsSome)).Invoke("IsDatasetScreenOpen"),
+                Binding.oneWay<Model, bool, Msg>(Fn((Model m) => m.ReferenceDatasetAnalysis.IsSome)).Invoke("HasDataset"),
+                Binding.subModelOpt<Model, DatasetManagement.OpenProjectModel, DatasetManagement.Msg, Msg>(
+                    Fn((Model m) => m.DatasetManagement),
+                    Fn<DatasetManagement.Msg, Msg>(Msg.NewDatasetManagement),
+                    Fn((Unit _) => DatasetManagement.bindings<Model>())).Invoke("DatasetManagement"),
+                Binding.subModelOpt<Model, DatasetModelG, Msg>(
+                    Fn((Model m) => m.ReferenceDatasetAnalysis),
+                    Fn((Unit _) => datasetBindings())).Invoke("DatasetAnalysis"),
+            });
+    }
+}
