@@ -81,6 +81,13 @@ namespace Da
             {
                 Binding.oneWay<MD, DatasetModelG, Msg>(SelectDatasetFunc.Instance).Invoke("Dataset"),
                 Binding.oneWay<MD, Screen, Msg>(ScreenSelector.Instance).Invoke("Screen"),
+                Binding.oneWay<MD, string, Msg>(Fn((MD x) => x.Item1.Screen.ToString())).Invoke("ScreenName"),
+                // Gantt
+                Binding.twoWay<MD, int, Msg>(
+                    Fn((MD x) => x.Item2.ganttView.selectedRow.IsSome ? x.Item2.ganttView.selectedRow.Value : -1),
+                    Fn((int row, MD x) => Msg.NewGanttSelectRow(row < 0 ? FSharpValueOption<int>.ValueNone : FSharpValueOption<int>.NewValueSome(row)))).Invoke("GanttSelectedRow"),
+                Binding.twoWay<MD, bool, Msg>(Fn((MD x) => x.Item2.ganttView.isLocked), Fn((bool locked, MD x) => Msg.NewSetGanttLock(locked))).Invoke("IsGanttLocked"),
+                Binding.twoWay<MD, bool, Msg>(Fn((MD x) => x.Item2.ganttView.showExceptionLines), Fn((bool show, MD x) => Msg.NewSetGanttShowExceptionLines(show))).Invoke("ShowExceptionLines"),
                 // Network view
                 Binding.twoWay<MD, int, Msg>(Fn((MD x) => Array.IndexOf(colorModes, x.Item2.networkView.colorsMode)), SetColorsModeFunc.Instance).Invoke("ColorsModeIndex"),
                 Binding.oneWay<MD, bool, Msg>(IsWbsColorsFunc.Instance).Invoke("IsWbsColors"),
@@ -194,6 +201,19 @@ namespace Da
                 modelCmd(Msg.CancelGanttExport).Invoke("CancelGanttExport"),
                 modelCmd(Msg.ExportTimelineExceptions).Invoke("ExportTimelineExceptions"),
                 modelCmd(Msg.CancelExportTimelineExceptions).Invoke("CancelExportTimelineExceptions"),
+                // Commands of the dataset's views
+                modelCmd(Msg.GanttFindNext).Invoke("GanttFindNext"),
+                modelCmd(Msg.GanttFindPrevious).Invoke("GanttFindPrevious"),
+                modelCmd(Msg.GanttCycleNextSubView).Invoke("GanttCycleNextSubView"),
+                modelCmd(Msg.ExpandAll).Invoke("ExpandAll"),
+                modelCmd(Msg.CollapseAll).Invoke("CollapseAll"),
+                modelCmd(Msg.ClearFind).Invoke("ClearFind"),
+                modelCmd(Msg.ClearTargetActivityView).Invoke("ClearTargetActivityView"),
+                modelCmd(Msg.EditReportLookAhead).Invoke("EditReportLookAhead"),
+                modelCmd(Msg.ClearReportLookAhead).Invoke("ClearReportLookAhead"),
+                modelCmd(Msg.ClearTimelineReportOptions).Invoke("ClearTimelineReportOptions"),
+                modelCmd(Msg.ClickCurCumText).Invoke("ClickCurCumText"),
+                modelCmd(Msg.GoToXAxisExtremeToFit).Invoke("GoToXAxisExtremeToFit"),
                 // Screens
                 Binding.oneWay<Model, bool, Msg>(Fn((Model m) => m.DatasetManagement.IsSome)).Invoke("IsDatasetScreenOpen"),
                 Binding.oneWay<Model, bool, Msg>(Fn((Model m) => m.ReferenceDatasetAnalysis.IsSome)).Invoke("HasDataset"),
