@@ -1,0 +1,286 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using Da.Shared;
+using Microsoft.FSharp.Collections;
+using Microsoft.FSharp.Core;
+using OfficeOpenXml;
+using Xunit;
+using static Da.Arrows.Core;
+using Msg = Da.Program.Msg;
+using Model = Da.Program.Model;
+using MsgCmd = Microsoft.FSharp.Collections.FSharpList<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpFunc<Da.Program.Msg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>;
+using Calculated = System.Tuple<Da.Arrows.Core.PartitionedDataset, ScheduleCaching.ScheduleInputsOutputsCache, Da.Arrows.View.ArrowsAnalysisResults>;
+
+namespace Da.Tests.Da
+{
+    /// <summary>
+    /// The handlers of the main window on the slip-*.xer dataset (see DelayCalculationTests):
+    /// A1000 Start (done), A1010 Design, A1020 Build, A1030 Finish, FS each; calculated and
+    /// installed as finishedCalculatingSchedule installs it.
+    /// </summary>
+    public sealed class ProgramTests : IDisposable
+    {
+        private readonly string folder = Path.Combine(Path.GetTempPath(), "da-program-" + Guid.NewGuid().ToString("N"));
+        private readonly Types.ApplicationContext appCtx;
+        private string answer = "";
+        private readonly Model model;
+
+        public ProgramTests()
+        {
+            Directory.CreateDirectory(folder);
+            var configuration = new Types.Configuration(Path.Combine(folder, "store.sqlite"));
+            var dialogs = new Types.Dialogs(_ => { }, _ => true,
+                (title, path) => FSharpValueOption<string>.NewValueSome(Path.Combine(folder, Path.GetFileName(path))),
+                (prompt, text) => FSharpValueOption<string>.NewValueSome(answer));
+            appCtx = new Types.ApplicationContext(Types.SetUp.create(configuration, folder), dialogs, configuration, new Types.Caching(configuration));
+            model = install("slip");
+        }
+
+        /// <summary>The model once the dataset of the three snapshots prefix-2024-01-08/15/22.xer is calculated.</summary>
+        private Model install(string prefix)
+        {
+            ScheduleCaching.LoadedDataset loaded = load(prefix);
+            Calculated calculated = DelayCalculation.calculate(CancellationToken.None, PartitionScheme.EverySnapshot, Simulation.defaultParameters, loaded, new Progress<DelayCalculation.CalculationProgress>());
+            var stored = new DatasetManagement.StoredDataset(Guid.NewGuid(), 1, "", 0, prefix, DateTime.Now, DateTime.Now, Tuple.Create(3, 3, 0), Tuple.Create(3, 3, 0));
+            Msg finished = Msg.NewFinishedCalculatingSchedule(stored, loaded, prefix, Types.Cancellable<Calculated>.NewCompleted(calculated));
+            return Program.finishedCalculatingSchedule(appCtx, finished, Program.init(appCtx).Item1.With(modalDisplay: Program.ModalDisplay.CalculationProgress), null).Item1;
+        }
+
+        public void Dispose()
+        {
+            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+            Directory.Delete(folder, true);
+        }
+
+        private ScheduleCaching.LoadedDataset load(string prefix)
+        {
+            Encoding encoding = Types.encodings.First(e => e.Encoding.CodePage == 1252).Encoding;
+            var snapshots = new[] { "-2024-01-08.xer", "-2024-01-15.xer", "-2024-01-22.xer" }
+                .Select((f, i) => new ScheduleCaching.SnapshotToLoad(i, LoadDatasetTests.dataFile(prefix + f), "101", encoding)).ToArray();
+            return DelayCalculation.loadDataset(appCtx, CancellationToken.None, snapshots).ResultValue;
+        }
+
+        /// <summary>The messages the commands dispatch, waiting for count of them.</summary>
+        private static List<Msg> run(MsgCmd cmd, int count = 1)
+        {
+            var msgs = new List<Msg>();
+            var done = new ManualResetEventSlim();
+            var dispatch = FuncConvert.FromAction<Msg>(m => { lock (msgs) { msgs.Add(m); if (msgs.Count >= count) done.Set(); } });
+            foreach (FSharpFunc<FSharpFunc<Msg, Unit>, Unit> sub in cmd)
+            {
+                sub.Invoke(dispatch);
+            }
+            Assert.True(done.Wait(TimeSpan.FromMinutes(1)));
+            return msgs;
+        }
+
+        private static Program.DatasetModel<Gantt.GanttViewState> dataset(Model m) => m.ReferenceDatasetAnalysis.Value;
+
+        private static string[] ganttCodes(Model m) => dataset(m).ganttView.rows.Select(i => dataset(m).ganttView.activities[i].code).ToArray();
+
+        private static int idOf(Model m, string code) => dataset(m).ganttView.activities.First(a => a.code == code).id;
+
+        [Fact]
+        public void InitReadsTheSavedLayoutAndSendsAppLoaded()
+        {
+            Database.tryWriteGlobalSetting(appCtx.Configuration, "gantt pane state", "0;321.5");
+            Tuple<Model, MsgCmd> start = Program.init(appCtx);
+            Assert.Equal(new ScreenPaneState(false, 321.5), start.Item1.PaneStates.GanttPane);
+            Assert.Equal(ScreenPaneState.Default, start.Item1.PaneStates.BottomPane);
+            Assert.Contains(Msg.AppLoaded, run(start.Item2, 2));
+        }
+
+        [Fact]
+        public void FinishedCalculationInstallsTheDatasetAndACancelledOneReopensTheDatasetScreen()
+        {
+            Assert.True(model.ModalDisplay.IsNoModal);
+            Assert.Equal(new[] { "A1000", "A1010", "A1020", "A1030" }, ganttCodes(model));
+            Assert.Equal(ganttCodes(model), Program.controllers.Gantt.Rows.Select(a => a.code));
+            // Period 1 moved the target finish 4 calendar days (19 to 23 Jan).
+            Assert.StartsWith("Period 1: +4.0 days", model.AnnotationPages[0].title);
+            Assert.Equal(2, dataset(model).Histograms.numPeriods);
+
+            Msg cancelled = Msg.NewFinishedCalculatingSchedule(dataset(model).storedDataset, dataset(model).loadedDataset, "slip", Types.Cancellable<Calculated>.Cancelled);
+            Tuple<Model, MsgCmd> result = Program.finishedCalculatingSchedule(appCtx, cancelled, Program.init(appCtx).Item1, null);
+            Assert.True(result.Item1.ReferenceDatasetAnalysis.IsNone);
+            Assert.Equal(new[] { Msg.OpenDataset }, run(result.Item2));
+        }
+
+        [Fact]
+        public void FindSelectsTheActivityInEveryViewAndTheGanttFindsTheNextMatch()
+        {
+            Model found = Program.handleFindActivity(model, "build").Item1;
+            ElementHandle handle = found.ActivityToFind.Value.Handle;
+            Assert.Equal("A1020 - Build", handle.Text);
+            Model selected = Program.handleSetActivityToFind(found, FSharpValueOption<ElementHandle>.NewValueSome(handle), true).Item1;
+            Assert.Equal(idOf(model, "A1020"), selected.SelectedActivity.Value);
+            Assert.Equal(2, dataset(selected).ganttView.selectedRow.Value);
+            Assert.Equal("Build", Program.controllers.SelectedActivityDetails.Info.name);
+
+            // "n" is in Design and Finish: from Build on to Finish, then round to Design.
+            Model finish = Program.handleGanttFindNext(Program.handleFindActivity(selected, "n").Item1).Item1;
+            Assert.Equal("A1030", dataset(finish).ganttView.selectedActivity.Value.code);
+            Assert.Equal("A1010", dataset(Program.handleGanttFindNext(finish).Item1).ganttView.selectedActivity.Value.code);
+            Assert.Equal("A1010", dataset(Program.handleGanttFindPrevious(finish).Item1).ganttView.selectedActivity.Value.code);
+        }
+
+        [Fact]
+        public void ReportNavigationAndChartModesAreKept()
+        {
+            Model report = Program.handleGoToReportSectionIdx(model, 4).Item1;
+            Assert.True(report.Screen.IsReport);
+            Assert.Same(ReportSection.ForwardArrows, dataset(report).reportView.section);
+            Model mode = Program.handleSetCumAccelChartSeriesMode(appCtx, report, ChartSeriesMode.PerPeriod).Item1;
+            Assert.Same(ChartSeriesMode.PerPeriod, dataset(mode).reportView.cumAccelSeriesMode);
+            Assert.Equal("PerPeriod", Database.tryReadGlobalSetting(appCtx.Configuration, "cum accel chart series mode").Value);
+            Assert.Equal(1, dataset(Program.handleGoToPeriodOverview(mode, 1).Item1).reportView.overviewPeriodIdx);
+        }
+
+        [Fact]
+        public void ArrowsMessagesReachTheArrowsView()
+        {
+            Program.handleForwardArrowsAnalysisMessage(model, global::Da.Arrows.View.ExternalMessage.ToggleAllArrows);
+            Program.handleForwardArrowsAsyncMessage(model, Lookahead.FourWeeks);
+            Assert.False(dataset(model).arrows.ShowAllArrows);
+            Assert.Same(Lookahead.FourWeeks, dataset(model).arrows.Lookahead);
+        }
+
+        [Fact]
+        public void GanttSortsFiltersAndLocks()
+        {
+            Model sorted = Program.handleSetGanttSortFieldIsAscending(appCtx, Program.handleSetGanttSortField(appCtx, model, ActivitySortField.RemainingEarlyFinish).Item1, false).Item1;
+            // Build and the Finish milestone finish together: ties go by activity ID.
+            Assert.Equal(new[] { "A1020", "A1030", "A1010", "A1000" }, ganttCodes(sorted));
+            Model filtered = Program.handleSetGanttFilterIsActive(appCtx, Program.handleSetGanttIsFilteringEnabled(appCtx, sorted, true).Item1, true, GanttFilter.Completed).Item1;
+            Assert.Equal(new[] { "A1010", "A1000" }, ganttCodes(filtered));
+            // The settings give the next dataset the same Gantt.
+            Gantt.GanttViewState again = Program.createGanttViewState(appCtx, dataset(model).loadedDataset, dataset(model).cache, true, Simulation.defaultParameters);
+            Assert.Equal(new[] { GanttFilter.Completed }, again.activeFilters);
+            Assert.Same(ActivitySortField.RemainingEarlyFinish, again.sortField);
+
+            Model locked = Program.handleSetGanttLock(Program.handleGanttSelectRow(sorted, FSharpValueOption<int>.NewValueSome(0)).Item1, true).Item1;
+            Model other = Program.handleSelectActivity(locked, FSharpValueOption<int>.NewValueSome(idOf(model, "A1010"))).Item1;
+            Assert.Equal("A1020", dataset(other).ganttView.selectedActivity.Value.code);
+            Assert.Equal(idOf(model, "A1010"), other.SelectedActivity.Value);
+            Assert.Same(GanttSubView.Trends, dataset(Program.handleGanttCycleNextSubView(other).Item1).ganttView.subView);
+        }
+
+        [Fact]
+        public void DisplayOptionsAndTreesFollowTheScreenShown()
+        {
+            Model gantt = Program.handleSetShowDelayAnnotations(appCtx, model.With(screen: Screen.Gantt), false).Item1;
+            Assert.False(dataset(gantt).ganttView.showDelayAnnotations);
+            Assert.True(dataset(gantt).networkView.annotations.showDelayAnnotations);
+            Model colors = Program.handleSetColorsMode(model, ColorsMode.CalendarColors).Item1;
+            Assert.Same(ColorsMode.CalendarColors, dataset(colors).networkView.colorsMode);
+            Assert.Equal(colors.AnnotationPages.Length - 1, dataset(Program.handleMoveAnnotationPage(colors, 5).Item1).networkView.annotations.pageIndex);
+
+            Model wbs = Program.handleSetNodeExpansion(model.With(screen: Screen.Network), true, 0).Item1;
+            Assert.True(dataset(wbs).Views.WbsRoot.IsExpanded);
+            Model timeline = Program.handleExpandAll(model.With(screen: Screen.Timeline)).Item1;
+            Assert.Equal(new[] { 0, 1 }, timeline.TimelineOpenNodes);
+            Assert.Empty(Program.handleCollapseAll(timeline).Item1.TimelineOpenNodes);
+        }
+
+        [Fact]
+        public void TimelineSelectionShowsTheNodesDetails()
+        {
+            Model demo = install("demo");
+            TimelineNode group = dataset(demo).timeline.nodes[0].cfe[0];
+            Model selected = Program.handleSelectTimelineNode(demo, FSharpValueOption<TimelineNode>.NewValueSome(group)).Item1;
+            Assert.Same(group, dataset(selected).timeline.selectedNode.Value);
+            Assert.True(dataset(selected).timeline.details.IsSome);
+        }
+
+        [Fact]
+        public void NearCriticalTargetAndSchemeChangesAnalyseAgain()
+        {
+            Tuple<Model, MsgCmd> edit = Program.handleEditNearCritical(model, 2.0);
+            Assert.True(edit.Item1.ModalDisplay.IsCalculationProgress);
+            var done = (Msg.ReanalysisCompletedAfterNearCriticalEdit)run(edit.Item2).Single();
+            Model edited = Program.handleReanalysisCompletedAfterNearCriticalEdit(appCtx, edit.Item1, done.item1, done.item2).Item1;
+            Assert.True(edited.ModalDisplay.IsNoModal);
+            Assert.Equal(960, dataset(edited).analysis.parameters.gpd);
+            Assert.Equal(960, dataset(edited).ganttView.nearCriticalFloat);
+
+            int build = idOf(model, "A1020");
+            Tuple<Model, MsgCmd> target = Program.handleSetTargetActivityView(appCtx, Services.create(), edited, new ElementHandle(build, "Build"));
+            Assert.Equal(dataset(model).ganttView.activities.First(a => a.id == build).remainingEarlyFinish, dataset(target.Item1).analysis.parameters.gpc.Value);
+            Assert.IsType<Msg.ReanalysisCompletedAfterTargetChanged>(run(target.Item2).Single());
+
+            Tuple<Model, MsgCmd> scheme = Program.handleSetPartitionScheme(model, PartitionScheme.Monthly);
+            Model monthly = Program.finishedReAnalyzingSchedule(appCtx, run(scheme.Item2).Single(), scheme.Item1, null).Item1;
+            Assert.Same(PartitionScheme.Monthly, monthly.PartitionScheme);
+            Assert.Same(PartitionScheme.Monthly, dataset(monthly).partitionedDataset.scheme);
+        }
+
+        [Fact]
+        public void ReportOptionsAndRevisionSortKeys()
+        {
+            answer = "14";
+            Model ahead = Program.handleEditLookAheadPeriod(appCtx, Services.create(), model).Item1;
+            Assert.Equal(14, dataset(ahead).reportView.lookAheadDays.Value);
+            answer = "two";
+            Assert.Same(ahead, Program.handleEditLookAheadPeriod(appCtx, Services.create(), ahead).Item1);
+            Model cumulative = Program.handleClickCurCumText(appCtx, Services.create(), ahead).Item1;
+            Assert.True(dataset(cumulative).reportView.isCumulativeText);
+            Model cleared = Program.handleClearTimelineReportOptions(cumulative).Item1;
+            Assert.True(dataset(cleared).reportView.lookAheadDays.IsNone);
+            Assert.False(dataset(cleared).reportView.isCumulativeText);
+
+            Model sorted = Program.handleChangeRevisionSortKey(model, RevisionEventKind.CalendarRevisions, 1, RevisionSortKey.ActivityName).Item1;
+            RevisionSortSlot slot = sorted.RevisionHistory.Slot(RevisionEventKind.CalendarRevisions, 1);
+            Assert.Equal((RevisionSortKey.ActivityName, SortDirection.Descending), (slot.Key, slot.Direction));
+            Assert.Same(RevisionSortKey.Period, sorted.RevisionHistory.Slot(RevisionEventKind.ActivityRevisions, 0).Key);
+        }
+
+        [Fact]
+        public void TheThreeExportsWriteTheDatasetsValues()
+        {
+            Model opened = Program.handleOpenExportReportDialog(model).Item1;
+            var dialog = (Program.ModalDisplay.ExportReportDialog)opened.ModalDisplay;
+            dialog.item.Path = Path.Combine(folder, "report.xlsx");
+            Tuple<Model, MsgCmd> report = Program.handleExportReport(appCtx, opened);
+            var reported = (Msg.OnReportExportComplete)run(report.Item2).Single();
+            Assert.True(Program.handleOnReportExportComplete(report.Item1, reported.item).Item1.ModalDisplay.IsNoModal);
+            Tuple<Model, MsgCmd> gantt = Program.handleExportGantt(appCtx, model);
+            Assert.IsType<Msg.OnGanttExportComplete>(run(gantt.Item2).Single());
+            Model demo = install("demo");
+            Assert.Same(Msg.CloseDialog, run(Program.handleExportTimelineExceptions(appCtx, demo).Item2).Single());
+
+            using (var package = new ExcelPackage(new FileInfo(Path.Combine(folder, "report.xlsx"))))
+            {
+                ExcelWorksheet periods = package.Workbook.Worksheets["Periods"];
+                Assert.Equal(new DateTime(2024, 1, 19, 17, 0, 0), periods.Cells[2, 4].GetValue<DateTime>());
+                Assert.Equal(new DateTime(2024, 1, 23, 17, 0, 0), periods.Cells[2, 5].GetValue<DateTime>());
+                Assert.Equal(4.0, periods.Cells[2, 6].GetValue<double>());
+                Assert.Equal(new DateTime(2024, 1, 22, 8, 0, 0), package.Workbook.Worksheets["Project Finish"].Cells[4, 2].GetValue<DateTime>());
+            }
+            using (var package = new ExcelPackage(new FileInfo(Path.Combine(folder, "slip gantt.xlsx"))))
+            {
+                ExcelWorksheet sheet = package.Workbook.Worksheets["Gantt"];
+                Assert.Equal(ganttCodes(model), Enumerable.Range(2, 4).Select(r => sheet.Cells[r, 1].GetValue<string>()));
+                Assert.Equal("Build", sheet.Cells[4, 2].GetValue<string>());
+            }
+            using (var package = new ExcelPackage(new FileInfo(Path.Combine(folder, "demo timeline exceptions.xlsx"))))
+            {
+                ExcelWorksheet sheet = package.Workbook.Worksheets["Timeline Exceptions"];
+                TimelineNode[] periods = dataset(demo).timeline.nodes;
+                Assert.Equal(periods.Sum(p => p.cfe.Sum(g => g.cfe.Length)) + 1, sheet.Dimension.End.Row);
+                Assert.Equal((periods[0].label, periods[0].cfe[0].label, periods[0].cfe[0].cfe[0].label),
+                    (sheet.Cells[2, 1].GetValue<string>(), sheet.Cells[2, 2].GetValue<string>(), sheet.Cells[2, 3].GetValue<string>()));
+            }
+        }
+
+        [Fact]
+        public void TheHangIsFoundInsideOtherExceptions()
+        {
+            Assert.True(Program.exceptionChainContainsHangException(new AggregateException(new InvalidOperationException("x", new Simulation.HungSimulation()))));
+            Assert.False(Program.exceptionChainContainsHangException(new AggregateException(new InvalidOperationException("x"))));
+        }
+    }
+}
