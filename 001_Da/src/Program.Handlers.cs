@@ -569,7 +569,10 @@ namespace Da
             return handleSelectActivity(model.With(screen: Screen.Network), FSharpValueOption<int>.NewValueSome(activityIdx));
         }
 
-        /// <summary>Shows the Gantt screen at the activity (selected, and focused as asked).</summary>
+        /// <summary>
+        /// Shows the Gantt screen at the activity (selected, and focused as asked); the request
+        /// unlocks the Gantt, which would otherwise keep its selection.
+        /// </summary>
         public static Tuple<Model, MsgCmd> handleGoToGanttActivity(Model model, ActivityFocusBehavior focusBehavior, FSharpValueOption<int> activityIdx)
         {
             DatasetModelG dataset = datasetOf(model);
