@@ -139,6 +139,13 @@ namespace Da
             return Tuple.Create(model.With(modalDisplay: ModalDisplay.NewExporting(path)), cmd);
         }
 
+        /// <summary>Asks where to write the export, suggesting a workbook named after the dataset; then writes it there.</summary>
+        private static Tuple<Model, MsgCmd> askAndRunExport(Types.ApplicationContext appCtx, Model model, string title, string what, Func<string, Action<CancellationToken>> write, Func<Types.Cancellable<string>, Msg> toMsg)
+        {
+            FSharpValueOption<string> path = appCtx.Dialogs.askSaveFile(title, defaultExportPath(datasetOf(model), what));
+            return path.IsNone ? noCmd(model) : runExport(model, path.Value, write(path.Value), toMsg);
+        }
+
         private static string defaultExportPath(DatasetModelG dataset, string what) =>
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), dataset.storedDataset.Name + " " + what + ".xlsx");
 
@@ -168,14 +175,8 @@ namespace Da
         public static Tuple<Model, MsgCmd> handleExportGantt(Types.ApplicationContext appCtx, Model model)
         {
             DatasetModelG dataset = datasetOf(model);
-            FSharpValueOption<string> path = appCtx.Dialogs.askSaveFile("Export Gantt", defaultExportPath(dataset, "gantt"));
-            if (path.IsNone)
-            {
-                return noCmd(model);
-            }
-            Gantt.GanttViewState gantt = dataset.ganttView;
-            DateTime baseDate = dataset.partitionedDataset.scheduleData.baseDate;
-            return runExport(model, path.Value, token => writeGanttWorkbook(token, path.Value, gantt, baseDate), Msg.NewOnGanttExportComplete);
+            return askAndRunExport(appCtx, model, "Export Gantt", "gantt",
+                path => token => writeGanttWorkbook(token, path, dataset.ganttView, dataset.partitionedDataset.scheduleData.baseDate), Msg.NewOnGanttExportComplete);
         }
 
         public static Tuple<Model, MsgCmd> handleOnGanttExportComplete(Model model, Types.Cancellable<string> result) =>
@@ -184,14 +185,9 @@ namespace Da
         /// <summary>Asks where to write the timeline's exceptions, then writes them; the dialog closes when they are written.</summary>
         public static Tuple<Model, MsgCmd> handleExportTimelineExceptions(Types.ApplicationContext appCtx, Model model)
         {
-            DatasetModelG dataset = datasetOf(model);
-            FSharpValueOption<string> path = appCtx.Dialogs.askSaveFile("Export timeline exceptions", defaultExportPath(dataset, "timeline exceptions"));
-            if (path.IsNone)
-            {
-                return noCmd(model);
-            }
-            TimelineNode[] periods = dataset.timeline.nodes;
-            return runExport(model, path.Value, token => writeTimelineExceptionsWorkbook(token, path.Value, periods), _ => Msg.CloseDialog);
+            TimelineNode[] periods = datasetOf(model).timeline.nodes;
+            return askAndRunExport(appCtx, model, "Export timeline exceptions", "timeline exceptions",
+                path => token => writeTimelineExceptionsWorkbook(token, path, periods), _ => Msg.CloseDialog);
         }
     }
 }

@@ -45,6 +45,12 @@ namespace Da
         private static Model withDataset(Model model, DatasetModelG dataset) =>
             model.With(referenceDatasetAnalysis: FSharpValueOption<DatasetModelG>.NewValueSome(dataset));
 
+        private static Model withReport(Model model, Func<ReportViewState, ReportViewState> change)
+        {
+            DatasetModelG dataset = datasetOf(model);
+            return withDataset(model, dataset.With(reportView: change(dataset.reportView)));
+        }
+
         /// <summary>Whether the exception, or any exception inside it, is the simulation's hang.</summary>
         public static bool exceptionChainContainsHangException(Exception exception)
         {
@@ -353,20 +359,17 @@ namespace Da
         /// <summary>Shows the report screen at the section.</summary>
         public static Tuple<Model, MsgCmd> handleGoToReportSection(Model model, ReportSection section)
         {
-            DatasetModelG dataset = datasetOf(model);
-            return noCmd(withDataset(model, dataset.With(reportView: dataset.reportView.With(section: section))).With(screen: Screen.Report));
+            return noCmd(withReport(model, report => report.With(section: section)).With(screen: Screen.Report));
         }
 
         public static Tuple<Model, MsgCmd> handleGoToPeriodDetail(Model model, int periodIdx)
         {
-            DatasetModelG dataset = datasetOf(model);
-            return noCmd(withDataset(model, dataset.With(reportView: dataset.reportView.With(detailPeriodIdx: periodIdx))));
+            return noCmd(withReport(model, report => report.With(detailPeriodIdx: periodIdx)));
         }
 
         public static Tuple<Model, MsgCmd> handleGoToPeriodOverview(Model model, int periodIdx)
         {
-            DatasetModelG dataset = datasetOf(model);
-            return noCmd(withDataset(model, dataset.With(reportView: dataset.reportView.With(overviewPeriodIdx: periodIdx))));
+            return noCmd(withReport(model, report => report.With(overviewPeriodIdx: periodIdx)));
         }
 
         /// <summary>Shows the cumulative-acceleration details of a period.</summary>
@@ -380,50 +383,43 @@ namespace Da
         /// <summary>Fits the charts' x axes to the data's extremes.</summary>
         public static Tuple<Model, MsgCmd> handleGoToExtremeToFit(Model model)
         {
-            DatasetModelG dataset = datasetOf(model);
-            return noCmd(withDataset(model, dataset.With(reportView: dataset.reportView.With(xAxisFitsExtremes: true))));
+            return noCmd(withReport(model, report => report.With(xAxisFitsExtremes: true)));
         }
 
         public static Tuple<Model, MsgCmd> handleSetProjectFinishChartSeriesMode(Types.ApplicationContext appCtx, Model model, ChartSeriesMode mode)
         {
             writeCase(appCtx, "project finish chart series mode", mode);
-            DatasetModelG dataset = datasetOf(model);
-            return noCmd(withDataset(model, dataset.With(reportView: dataset.reportView.With(projectFinishSeriesMode: mode))).With(projectFinishChartSeriesMode: mode));
+            return noCmd(withReport(model, report => report.With(projectFinishSeriesMode: mode)).With(projectFinishChartSeriesMode: mode));
         }
 
         public static Tuple<Model, MsgCmd> handleSetProjectFinishChartXAxisMode(Types.ApplicationContext appCtx, Model model, ChartXAxisMode mode)
         {
             writeCase(appCtx, "project finish chart x axis mode", mode);
-            DatasetModelG dataset = datasetOf(model);
-            return noCmd(withDataset(model, dataset.With(reportView: dataset.reportView.With(projectFinishXAxisMode: mode, xAxisFitsExtremes: false))).With(projectFinishChartXAxisMode: mode));
+            return noCmd(withReport(model, report => report.With(projectFinishXAxisMode: mode, xAxisFitsExtremes: false)).With(projectFinishChartXAxisMode: mode));
         }
 
         public static Tuple<Model, MsgCmd> handleSetCumAccelChartSeriesMode(Types.ApplicationContext appCtx, Model model, ChartSeriesMode mode)
         {
             writeCase(appCtx, "cum accel chart series mode", mode);
-            DatasetModelG dataset = datasetOf(model);
-            return noCmd(withDataset(model, dataset.With(reportView: dataset.reportView.With(cumAccelSeriesMode: mode))));
+            return noCmd(withReport(model, report => report.With(cumAccelSeriesMode: mode)));
         }
 
         public static Tuple<Model, MsgCmd> handleSetCumAccelChartXAxisMode(Types.ApplicationContext appCtx, Model model, ChartXAxisMode mode)
         {
             writeCase(appCtx, "cum accel chart x axis mode", mode);
-            DatasetModelG dataset = datasetOf(model);
-            return noCmd(withDataset(model, dataset.With(reportView: dataset.reportView.With(cumAccelXAxisMode: mode, xAxisFitsExtremes: false))));
+            return noCmd(withReport(model, report => report.With(cumAccelXAxisMode: mode, xAxisFitsExtremes: false)));
         }
 
         public static Tuple<Model, MsgCmd> handleSetProjectRemDurChartSeriesMode(Types.ApplicationContext appCtx, Model model, ChartSeriesMode mode)
         {
             writeCase(appCtx, "project rem dur chart series mode", mode);
-            DatasetModelG dataset = datasetOf(model);
-            return noCmd(withDataset(model, dataset.With(reportView: dataset.reportView.With(remDurSeriesMode: mode))));
+            return noCmd(withReport(model, report => report.With(remDurSeriesMode: mode)));
         }
 
         public static Tuple<Model, MsgCmd> handleSetProjectRemDurChartXAxisMode(Types.ApplicationContext appCtx, Model model, ChartXAxisMode mode)
         {
             writeCase(appCtx, "project rem dur chart x axis mode", mode);
-            DatasetModelG dataset = datasetOf(model);
-            return noCmd(withDataset(model, dataset.With(reportView: dataset.reportView.With(remDurXAxisMode: mode, xAxisFitsExtremes: false))));
+            return noCmd(withReport(model, report => report.With(remDurXAxisMode: mode, xAxisFitsExtremes: false)));
         }
 
         public static Tuple<Model, MsgCmd> handleActivityTimeSeriesReordered(Model model, ActivityTimeSeriesReorderedEventArgs args)
@@ -447,8 +443,7 @@ namespace Da
         /// <summary>Clears the timeline report's look-ahead.</summary>
         public static Tuple<Model, MsgCmd> handleClearLookAheadPeriod(Model model)
         {
-            DatasetModelG dataset = datasetOf(model);
-            return noCmd(withDataset(model, dataset.With(reportView: dataset.reportView.With(lookAheadDays: FSharpValueOption<int>.ValueNone))));
+            return noCmd(withReport(model, report => report.With(lookAheadDays: FSharpValueOption<int>.ValueNone)));
         }
 
         /// <summary>Asks for the timeline report's look-ahead in days; an answer that is not a positive whole number changes nothing.</summary>
@@ -461,14 +456,13 @@ namespace Da
             {
                 return noCmd(model);
             }
-            return noCmd(withDataset(model, dataset.With(reportView: dataset.reportView.With(lookAheadDays: FSharpValueOption<int>.NewValueSome(days)))));
+            return noCmd(withReport(model, report => report.With(lookAheadDays: FSharpValueOption<int>.NewValueSome(days))));
         }
 
         /// <summary>The timeline report's options back to their defaults: no look-ahead, current texts.</summary>
         public static Tuple<Model, MsgCmd> handleClearTimelineReportOptions(Model model)
         {
-            DatasetModelG dataset = datasetOf(model);
-            return noCmd(withDataset(model, dataset.With(reportView: dataset.reportView.With(lookAheadDays: FSharpValueOption<int>.ValueNone, isCumulativeText: false))));
+            return noCmd(withReport(model, report => report.With(lookAheadDays: FSharpValueOption<int>.ValueNone, isCumulativeText: false)));
         }
 
         /// <summary>Switches the timeline report's texts between current and cumulative, and keeps the choice.</summary>
@@ -477,7 +471,7 @@ namespace Da
             DatasetModelG dataset = datasetOf(model);
             bool cumulative = !dataset.reportView.isCumulativeText;
             writeFlag(appCtx, "report cumulative text", cumulative);
-            return noCmd(withDataset(model, dataset.With(reportView: dataset.reportView.With(isCumulativeText: cumulative))));
+            return noCmd(withReport(model, report => report.With(isCumulativeText: cumulative)));
         }
 
         // ---------------------------------------------------------------------------------------
@@ -581,31 +575,22 @@ namespace Da
             return handleSelectActivity(focused, activityIdx);
         }
 
-        /// <summary>Opens or closes a node of the tree of the screen shown: the timeline's periods, else the WBS tree.</summary>
+        /// <summary>
+        /// Opens or closes a node of the WBS tree. Its pane, with Expand all and Collapse all, shows on every
+        /// screen and is the only tree that sends these; the timeline's open nodes stay as they are.
+        /// </summary>
         public static Tuple<Model, MsgCmd> handleSetNodeExpansion(Model model, bool isExpanded, int nodeId)
         {
-            FSharpSet<int> open = model.Screen.IsTimeline ? model.TimelineOpenNodes : model.NetworkOpenNodes;
-            return setOpenNodes(model, isExpanded ? open.Add(nodeId) : open.Remove(nodeId));
+            return setOpenNodes(model, isExpanded ? model.NetworkOpenNodes.Add(nodeId) : model.NetworkOpenNodes.Remove(nodeId));
         }
 
-        public static Tuple<Model, MsgCmd> handleExpandAll(Model model)
-        {
-            DatasetModelG dataset = datasetOf(model);
-            IEnumerable<int> all = model.Screen.IsTimeline ? Enumerable.Range(0, dataset.timeline.nodes.Length) : dataset.Views.WbsRoot.AllIds();
-            return setOpenNodes(model, SetModule.OfSeq(all));
-        }
+        public static Tuple<Model, MsgCmd> handleExpandAll(Model model) => setOpenNodes(model, SetModule.OfSeq(datasetOf(model).Views.WbsRoot.AllIds()));
 
         public static Tuple<Model, MsgCmd> handleCollapseAll(Model model) => setOpenNodes(model, SetModule.Empty<int>());
 
         private static Tuple<Model, MsgCmd> setOpenNodes(Model model, FSharpSet<int> open)
         {
             DatasetModelG dataset = datasetOf(model);
-            if (model.Screen.IsTimeline)
-            {
-                TimelineState timeline = dataset.timeline;
-                var opened = new TimelineState(timeline.nodes, open, timeline.selectedNode, timeline.details);
-                return noCmd(withDataset(model, dataset.With(timeline: opened)).With(timelineOpenNodes: open));
-            }
             DatasetViews views = dataset.Views;
             var expanded = new DatasetViews(views.WbsRoot.WithExpansion(open.Contains), views.ActivityConstraints, views.Calendars, views.Timeline, views.Activities);
             return noCmd(withDataset(model, dataset.With(views: expanded)).With(networkOpenNodes: open));

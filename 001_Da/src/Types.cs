@@ -162,12 +162,6 @@ public static partial class Types
             this.Caching = caching;
         }
 
-        /// <summary>For the parts that never ask the user nor reach the maker's services.</summary>
-        public ApplicationContext(Configuration configuration, Caching caching)
-            : this(null, null, configuration, caching)
-        {
-        }
-
         public SetUp SetUp { get; }
         public Dialogs Dialogs { get; }
         public Configuration Configuration { get; }

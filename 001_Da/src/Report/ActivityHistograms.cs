@@ -2286,7 +2286,7 @@ namespace Da.Report
 
         /// <summary>
         /// The period detail count and totals are read at the repository's current PeriodId. That
-        /// id must be a valid period index, which means the report needs at least one period.
+        /// id is a period index; a dataset of one snapshot has no period, so no detail rows and no totals.
         /// </summary>
         public static ActivityHistograms.ActivityHistogramsView createView(Da.Views.ActivityHistogramsTableController activityHistogramsController, SuperGridBoxController cumAccelDetailTableController, Da.Arrows.Core.PartitionedDataset dataset, ScheduleCaching.ScheduleInputsOutputsCache scheduleCache)
         {
@@ -2303,8 +2303,9 @@ namespace Da.Report
             ActivityHistograms.DataRepository repository = activityHistogramsDataRepo;
             Da.Views.ActivityHistogramsTableController activityHistogramsController2 = activityHistogramsController;
             SuperGridBoxController cumAccelDetailTableController2 = cumAccelDetailTableController;
-            int cumAccelDetailPeriodNumRows = reportDataACD.actsWithCumAccelChanges.rawArrayUnsafe[activityHistogramsDataRepo.PeriodId].Count + reportDataACD.actsWithUnchangedPendingCumAccel.rawArrayUnsafe[activityHistogramsDataRepo.PeriodId].Count;
-            ActivityHistograms.CumAccelPeriodTotals periodTotals = reportDataACD.periodTotals.rawArrayUnsafe[activityHistogramsDataRepo.PeriodId];
+            bool noPeriod = reportDataACD.periodTotals.rawArrayUnsafe.Length == 0;
+            int cumAccelDetailPeriodNumRows = noPeriod ? 0 : reportDataACD.actsWithCumAccelChanges.rawArrayUnsafe[activityHistogramsDataRepo.PeriodId].Count + reportDataACD.actsWithUnchangedPendingCumAccel.rawArrayUnsafe[activityHistogramsDataRepo.PeriodId].Count;
+            ActivityHistograms.CumAccelPeriodTotals periodTotals = noPeriod ? null : reportDataACD.periodTotals.rawArrayUnsafe[activityHistogramsDataRepo.PeriodId];
             ObservableCollection<ActivityTimeSeries> activeTimeSeries = observableCollection;
             Types.UnifiedSchedule<ProcessedCalendar> unifiedSchedule = dataset.scheduleData.unifiedSchedule;
             int numPeriods = dataset.snapshotData.diffedSnapshotsArray.rawArrayUnsafe.Length;

@@ -31,8 +31,7 @@ namespace Da.Tests.Da
         public ActivityHistogramsTests()
         {
             Directory.CreateDirectory(folder);
-            var configuration = new Types.Configuration(Path.Combine(folder, "store.sqlite"));
-            var appCtx = new Types.ApplicationContext(configuration, new Types.Caching(configuration));
+            var appCtx = LoadDatasetTests.context(folder);
             Encoding encoding = Types.encodings.First(e => e.Encoding.CodePage == 1252).Encoding;
             var snapshots = new[] { "accel-2024-01-08.xer", "accel-2024-01-15.xer", "accel-2024-01-22.xer" }
                 .Select((f, i) => new ScheduleCaching.SnapshotToLoad(i, LoadDatasetTests.dataFile(f), "101", encoding)).ToArray();

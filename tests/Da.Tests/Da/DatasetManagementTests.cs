@@ -31,8 +31,7 @@ namespace Da.Tests.Da
             copy("demo-2024-01-22.xer", Path.Combine("sub", "demo-2024-01-22.xer"));
             copy("demo-broken-task.xer", Path.Combine("sub", "demo-broken-task.xer"));
             File.WriteAllText(Path.Combine(set, "sub", "notes.txt"), "not a schedule");
-            var configuration = new Types.Configuration(Path.Combine(folder, "store.sqlite"));
-            appCtx = new Types.ApplicationContext(configuration, new Types.Caching(configuration));
+            appCtx = LoadDatasetTests.context(folder);
         }
 
         public void Dispose()

@@ -25,8 +25,7 @@ namespace Da.Tests.Da
         public DelayCalculationTests()
         {
             Directory.CreateDirectory(folder);
-            var configuration = new Types.Configuration(Path.Combine(folder, "store.sqlite"));
-            appCtx = new Types.ApplicationContext(configuration, new Types.Caching(configuration));
+            appCtx = LoadDatasetTests.context(folder);
         }
 
         public void Dispose()

@@ -25,8 +25,7 @@ namespace Da.Tests.Da
         public LoadDatasetTests()
         {
             Directory.CreateDirectory(folder);
-            var configuration = new Types.Configuration(Path.Combine(folder, "store.sqlite"));
-            appCtx = new Types.ApplicationContext(configuration, new Types.Caching(configuration));
+            appCtx = context(folder);
             encoding = Types.encodings.First(e => e.Encoding.CodePage == 1252).Encoding;
         }
 
@@ -34,6 +33,14 @@ namespace Da.Tests.Da
         {
             Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
             Directory.Delete(folder, true);
+        }
+
+        /// <summary>The context as the program makes it, over folder; unless given, its dialogs show nothing and answer no.</summary>
+        internal static Types.ApplicationContext context(string folder, Types.Dialogs dialogs = null)
+        {
+            var configuration = new Types.Configuration(Path.Combine(folder, "store.sqlite"));
+            dialogs ??= new Types.Dialogs(_ => { }, _ => false, (title, path) => FSharpValueOption<string>.ValueNone, (prompt, text) => FSharpValueOption<string>.ValueNone);
+            return new Types.ApplicationContext(Types.SetUp.create(configuration, folder), dialogs, configuration, new Types.Caching(configuration));
         }
 
         internal static string dataFile(string name, [CallerFilePath] string here = "")

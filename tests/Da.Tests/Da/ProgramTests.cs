@@ -32,18 +32,16 @@ namespace Da.Tests.Da
         public ProgramTests()
         {
             Directory.CreateDirectory(folder);
-            var configuration = new Types.Configuration(Path.Combine(folder, "store.sqlite"));
-            var dialogs = new Types.Dialogs(_ => { }, _ => true,
+            appCtx = LoadDatasetTests.context(folder, new Types.Dialogs(_ => { }, _ => true,
                 (title, path) => FSharpValueOption<string>.NewValueSome(Path.Combine(folder, Path.GetFileName(path))),
-                (prompt, text) => FSharpValueOption<string>.NewValueSome(answer));
-            appCtx = new Types.ApplicationContext(Types.SetUp.create(configuration, folder), dialogs, configuration, new Types.Caching(configuration));
+                (prompt, text) => FSharpValueOption<string>.NewValueSome(answer)));
             model = install("slip");
         }
 
-        /// <summary>The model once the dataset of the three snapshots prefix-2024-01-08/15/22.xer is calculated.</summary>
-        private Model install(string prefix)
+        /// <summary>The model once the dataset of the first count snapshots of prefix-2024-01-08/15/22.xer is calculated.</summary>
+        private Model install(string prefix, int count = 3)
         {
-            ScheduleCaching.LoadedDataset loaded = load(prefix);
+            ScheduleCaching.LoadedDataset loaded = load(prefix, count);
             Calculated calculated = DelayCalculation.calculate(CancellationToken.None, PartitionScheme.EverySnapshot, Simulation.defaultParameters, loaded, new Progress<DelayCalculation.CalculationProgress>());
             var stored = new DatasetManagement.StoredDataset(Guid.NewGuid(), 1, "", 0, prefix, DateTime.Now, DateTime.Now, Tuple.Create(3, 3, 0), Tuple.Create(3, 3, 0));
             Msg finished = Msg.NewFinishedCalculatingSchedule(stored, loaded, prefix, Types.Cancellable<Calculated>.NewCompleted(calculated));
@@ -56,10 +54,10 @@ namespace Da.Tests.Da
             Directory.Delete(folder, true);
         }
 
-        private ScheduleCaching.LoadedDataset load(string prefix)
+        private ScheduleCaching.LoadedDataset load(string prefix, int count = 3)
         {
             Encoding encoding = Types.encodings.First(e => e.Encoding.CodePage == 1252).Encoding;
-            var snapshots = new[] { "-2024-01-08.xer", "-2024-01-15.xer", "-2024-01-22.xer" }
+            var snapshots = new[] { "-2024-01-08.xer", "-2024-01-15.xer", "-2024-01-22.xer" }.Take(count)
                 .Select((f, i) => new ScheduleCaching.SnapshotToLoad(i, LoadDatasetTests.dataFile(prefix + f), "101", encoding)).ToArray();
             return DelayCalculation.loadDataset(appCtx, CancellationToken.None, snapshots).ResultValue;
         }
@@ -170,7 +168,7 @@ namespace Da.Tests.Da
         }
 
         [Fact]
-        public void DisplayOptionsAndTreesFollowTheScreenShown()
+        public void DisplayOptionsFollowTheScreenShownAndExpansionTheWbsTree()
         {
             Model gantt = Program.handleSetShowDelayAnnotations(appCtx, model.With(screen: Screen.Gantt), false).Item1;
             Assert.False(dataset(gantt).ganttView.showDelayAnnotations);
@@ -179,11 +177,19 @@ namespace Da.Tests.Da
             Assert.Same(ColorsMode.CalendarColors, dataset(colors).networkView.colorsMode);
             Assert.Equal(colors.AnnotationPages.Length - 1, dataset(Program.handleMoveAnnotationPage(colors, 5).Item1).networkView.annotations.pageIndex);
 
-            Model wbs = Program.handleSetNodeExpansion(model.With(screen: Screen.Network), true, 0).Item1;
+            // the WBS pane shows on every screen: its expansion reaches the WBS tree, not the timeline
+            Model wbs = Program.handleSetNodeExpansion(model.With(screen: Screen.Timeline), true, 0).Item1;
             Assert.True(dataset(wbs).Views.WbsRoot.IsExpanded);
-            Model timeline = Program.handleExpandAll(model.With(screen: Screen.Timeline)).Item1;
-            Assert.Equal(new[] { 0, 1 }, timeline.TimelineOpenNodes);
-            Assert.Empty(Program.handleCollapseAll(timeline).Item1.TimelineOpenNodes);
+            Assert.Empty(wbs.TimelineOpenNodes);
+            Assert.False(dataset(Program.handleCollapseAll(wbs).Item1).Views.WbsRoot.IsExpanded);
+        }
+
+        [Fact]
+        public void ADatasetOfOneSnapshotInstallsWithNoPeriod()
+        {
+            Model one = install("slip", 1);
+            Assert.Equal(0, dataset(one).Histograms.numPeriods);
+            Assert.Null(dataset(one).Histograms.cumAccelDetailPeriodTotals);
         }
 
         [Fact]

@@ -30,8 +30,7 @@ namespace Da.Tests.Da
         public TimelineTests()
         {
             Directory.CreateDirectory(folder);
-            var configuration = new Types.Configuration(Path.Combine(folder, "store.sqlite"));
-            appCtx = new Types.ApplicationContext(configuration, new Types.Caching(configuration));
+            appCtx = LoadDatasetTests.context(folder);
             CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
         }
 
