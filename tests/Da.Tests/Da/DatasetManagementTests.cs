@@ -233,6 +233,41 @@ namespace Da.Tests.Da
         }
 
         [Fact]
+        public void TheTreesFilesWrittenOnDisk_AreSentAsFileChanged_UntilTheyLeaveTheTree()
+        {
+            OpenProjectModel model = addSet();
+            string kept = Path.Combine(set, "demo-2024-01-15.xer");
+            string dropped = Path.Combine(set, "sub", "demo-2024-01-22.xer");
+            var arrived = new System.Collections.Concurrent.BlockingCollection<Msg>();
+            var watch = new FileWatch(FuncConvert.FromAction<Msg>(arrived.Add), TimeSpan.FromMilliseconds(200));
+            try
+            {
+                watch.follow(FSharpValueOption<OpenProjectModel>.NewValueSome(model));
+                File.AppendAllText(dropped, "\r\n");
+                Assert.True(arrived.TryTake(out Msg msg, TimeSpan.FromSeconds(10)));
+                Assert.Equal(dropped, Assert.IsType<Msg.FileChanged>(msg).item);
+
+                IOpenedDatasetNode sub = ((OpenedFolder)model.RootNodes[0]).dsl.OfType<OpenedFolder>().Single();
+                watch.follow(FSharpValueOption<OpenProjectModel>.NewValueSome(removeNode(sub.Id, model)));
+                while (arrived.TryTake(out msg, TimeSpan.FromSeconds(1)))
+                {
+                }
+                File.AppendAllText(dropped, "\r\n");
+                File.AppendAllText(kept, "\r\n");
+                var changed = new List<string>();
+                for (TimeSpan wait = TimeSpan.FromSeconds(10); arrived.TryTake(out msg, wait); wait = TimeSpan.FromSeconds(1))
+                {
+                    changed.Add(((Msg.FileChanged)msg).item);
+                }
+                Assert.Equal(new[] { kept }, changed);
+            }
+            finally
+            {
+                watch.follow(FSharpValueOption<OpenProjectModel>.ValueNone);
+            }
+        }
+
+        [Fact]
         public void AStoredSetOpened_StartsTheLoadAskedForWhileItOpened()
         {
             OpenProjectModel model = addSet();
