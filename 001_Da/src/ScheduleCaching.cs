@@ -65,12 +65,13 @@ public static partial class ScheduleCaching
     /// <summary>
     /// One snapshot as its file holds it. Relationships join activities by their index in
     /// Activities (lags in minutes); ActivityCalendars gives each activity's index in Calendars and
-    /// ActivityIds its unified id.
+    /// ActivityIds its unified id; ActivityWbsNodes gives each activity's index in WbsNodes (-1: none)
+    /// and ActivityExternalPredecessors its relationships from activities of other projects.
     /// </summary>
     [Serializable]
     public sealed class Schedule
     {
-        public Schedule(XerProject project, TypedIndexArray<Activity> activities, TypedIndexArray<FlatRelationship> relationships, TypedIndexArray<XerCalendar> calendars, TypedIndexArray<int> activityCalendars, TypedIndexArray<int> activityIds)
+        public Schedule(XerProject project, TypedIndexArray<Activity> activities, TypedIndexArray<FlatRelationship> relationships, TypedIndexArray<XerCalendar> calendars, TypedIndexArray<int> activityCalendars, TypedIndexArray<int> activityIds, TypedIndexArray<XerWbsNode> wbsNodes, TypedIndexArray<int> activityWbsNodes, TypedIndexArray<XerExternalRelationship[]> activityExternalPredecessors)
         {
             this.Project = project;
             this.Activities = activities;
@@ -78,6 +79,9 @@ public static partial class ScheduleCaching
             this.Calendars = calendars;
             this.ActivityCalendars = activityCalendars;
             this.ActivityIds = activityIds;
+            this.WbsNodes = wbsNodes;
+            this.ActivityWbsNodes = activityWbsNodes;
+            this.ActivityExternalPredecessors = activityExternalPredecessors;
         }
 
         public XerProject Project { get; }
@@ -86,6 +90,9 @@ public static partial class ScheduleCaching
         public TypedIndexArray<XerCalendar> Calendars { get; }
         public TypedIndexArray<int> ActivityCalendars { get; }
         public TypedIndexArray<int> ActivityIds { get; }
+        public TypedIndexArray<XerWbsNode> WbsNodes { get; }
+        public TypedIndexArray<int> ActivityWbsNodes { get; }
+        public TypedIndexArray<XerExternalRelationship[]> ActivityExternalPredecessors { get; }
     }
 
     /// <summary>
@@ -555,13 +562,29 @@ public static partial class ScheduleCaching
             {
                 dedicatedLoeCounts.Add(Tuple.Create(s, dedicatedLoeCount));
             }
+            var activityWbsNodes = new int[xerActivities.Length];
+            var activityExternalPredecessors = new XerExternalRelationship[xerActivities.Length][];
+            var wbsIndexes = new Dictionary<string, int>(StringComparer.Ordinal);
+            for (int w = 0; w < schedule.WbsNodes.Length; w++)
+            {
+                wbsIndexes[schedule.WbsNodes[w].WbsId] = w;
+            }
+            ILookup<string, XerExternalRelationship> externalPredecessors = schedule.ExternalPredecessors.ToLookup(r => r.SuccessorTaskId, StringComparer.Ordinal);
+            for (int a = 0; a < xerActivities.Length; a++)
+            {
+                activityWbsNodes[a] = wbsIndexes.TryGetValue(xerActivities[a].WbsId, out int w) ? w : -1;
+                activityExternalPredecessors[a] = externalPredecessors[xerActivities[a].TaskId].ToArray();
+            }
             schedules[s] = new Schedule(
                 schedule.Project,
                 new TypedIndexArray<Activity>(activities),
                 new TypedIndexArray<FlatRelationship>(snapshotRelationships[s]),
                 new TypedIndexArray<XerCalendar>(schedule.Calendars),
                 new TypedIndexArray<int>(snapshotActivityCalendars[s]),
-                new TypedIndexArray<int>(snapshotActivityIds[s]));
+                new TypedIndexArray<int>(snapshotActivityIds[s]),
+                new TypedIndexArray<XerWbsNode>(schedule.WbsNodes),
+                new TypedIndexArray<int>(activityWbsNodes),
+                new TypedIndexArray<XerExternalRelationship[]>(activityExternalPredecessors));
             infos[s] = new Types.ProjectInfoSDA(schedule.Project.ProjectId, schedule.Project.ProjectCode, schedule.Project.ProjectName, Path.GetFileNameWithoutExtension(snapshots[s].filePath), schedule.Project.DataDate);
         }
         if (!failures.IsEmpty)

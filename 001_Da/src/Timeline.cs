@@ -112,7 +112,11 @@ namespace Da
         public TNumRemovedRels numRemovedRels { get; }
     }
 
-    /// <summary>What a schedule revision changed: the network's structure, an activity, a relationship or a calendar (unified ids).</summary>
+    /// <summary>
+    /// What a schedule revision changed: the network's structure, an activity, a relationship or a
+    /// calendar (unified ids), a WBS node (its code: the short names from the root down, joined by
+    /// dots) or a scheduling option (its name).
+    /// </summary>
     [Serializable]
     public abstract class RevisionTargetProps
     {
@@ -122,6 +126,8 @@ namespace Da
             public const int Activity = 1;
             public const int Relationship = 2;
             public const int Calendar = 3;
+            public const int WbsNode = 4;
+            public const int SchedulingOption = 5;
         }
 
         private RevisionTargetProps()
@@ -134,11 +140,15 @@ namespace Da
         public bool IsActivity => Tag == Tags.Activity;
         public bool IsRelationship => Tag == Tags.Relationship;
         public bool IsCalendar => Tag == Tags.Calendar;
+        public bool IsWbsNode => Tag == Tags.WbsNode;
+        public bool IsSchedulingOption => Tag == Tags.SchedulingOption;
 
         public static RevisionTargetProps NewStructureChange(btj<int, int, int, int> item) => new StructureChange(item);
         public static RevisionTargetProps NewActivity(int item) => new Activity(item);
         public static RevisionTargetProps NewRelationship(int item) => new Relationship(item);
         public static RevisionTargetProps NewCalendar(int item) => new Calendar(item);
+        public static RevisionTargetProps NewWbsNode(string item) => new WbsNode(item);
+        public static RevisionTargetProps NewSchedulingOption(string item) => new SchedulingOption(item);
 
         [Serializable]
         public sealed class StructureChange : RevisionTargetProps
@@ -170,6 +180,22 @@ namespace Da
             internal Calendar(int item) { this.item = item; }
             public int item { get; }
             public override int Tag => Tags.Calendar;
+        }
+
+        [Serializable]
+        public sealed class WbsNode : RevisionTargetProps
+        {
+            internal WbsNode(string item) { this.item = item; }
+            public string item { get; }
+            public override int Tag => Tags.WbsNode;
+        }
+
+        [Serializable]
+        public sealed class SchedulingOption : RevisionTargetProps
+        {
+            internal SchedulingOption(string item) { this.item = item; }
+            public string item { get; }
+            public override int Tag => Tags.SchedulingOption;
         }
     }
 

@@ -4,6 +4,7 @@ using System.Globalization;
 using Annotations;
 using Customization;
 using Drarotro.Scheduling;
+using Drarotro.Xer;
 using Microsoft.FSharp.Core;
 using static Da.Arrows.Core;
 using static Drarotro.Scheduling.Calendars;
@@ -106,6 +107,48 @@ namespace Da
                 }
             }
 
+            // The schedules as loaded: WBS nodes (matched by code), activity names, WBS
+            // assignments, external predecessors and the project's scheduling options.
+            ScheduleCaching.Schedule scheduleBefore = partitioned.simulatedDataset.fsf.dataset.schedules.rawArrayUnsafe[diff.grj.snapshotIdx];
+            ScheduleCaching.Schedule scheduleAfter = partitioned.simulatedDataset.fsf.dataset.schedules.rawArrayUnsafe[diff.grk.snapshotIdx];
+            string[] wbsCodesBefore = wbsCodes(scheduleBefore);
+            string[] wbsCodesAfter = wbsCodes(scheduleAfter);
+            Dictionary<string, string> wbsNamesBefore = wbsNames(scheduleBefore, wbsCodesBefore);
+            Dictionary<string, string> wbsNamesAfter = wbsNames(scheduleAfter, wbsCodesAfter);
+            foreach (KeyValuePair<string, string> node in wbsNamesBefore)
+            {
+                if (!wbsNamesAfter.TryGetValue(node.Key, out string newName))
+                {
+                    add(ScheduleRevisionKind.WbsNodeAddedOrRemoved, RevisionTargetProps.NewWbsNode(node.Key), FSharpValueOption<AnnotatedSyntheticEvent>.ValueNone, $"{node.Key} {node.Value} (removed)");
+                }
+                else if (newName != node.Value)
+                {
+                    add(ScheduleRevisionKind.WbsNodeNameRevised, RevisionTargetProps.NewWbsNode(node.Key), FSharpValueOption<AnnotatedSyntheticEvent>.ValueNone, $"{node.Key}: {node.Value} → {newName}");
+                }
+            }
+            foreach (KeyValuePair<string, string> node in wbsNamesAfter)
+            {
+                if (!wbsNamesBefore.ContainsKey(node.Key))
+                {
+                    add(ScheduleRevisionKind.WbsNodeAddedOrRemoved, RevisionTargetProps.NewWbsNode(node.Key), FSharpValueOption<AnnotatedSyntheticEvent>.ValueNone, $"{node.Key} {node.Value} (added)");
+                }
+            }
+            XerProject projectBefore = scheduleBefore.Project;
+            XerProject projectAfter = scheduleAfter.Project;
+            void option(string name, object oldValue, object newValue)
+            {
+                if (!oldValue.Equals(newValue))
+                {
+                    add(ScheduleRevisionKind.SchedulingOptionChanged, RevisionTargetProps.NewSchedulingOption(name), FSharpValueOption<AnnotatedSyntheticEvent>.ValueNone, $"{name}: {oldValue} → {newValue}");
+                }
+            }
+            option("Lag calendar", projectBefore.LagCalendarMode, projectAfter.LagCalendarMode);
+            option("Progressed activities", projectBefore.ProgressedSchedulingMode, projectAfter.ProgressedSchedulingMode);
+            option("Use expected finish dates", projectBefore.UseExpectedFinishes, projectAfter.UseExpectedFinishes);
+            option("Start-to-start lag from", projectBefore.StartToStartLagMode, projectAfter.StartToStartLagMode);
+            int[] indexesBefore = activityIndexes(scheduleBefore, unifiedSchedule.counts.activitiesCount);
+            int[] indexesAfter = activityIndexes(scheduleAfter, unifiedSchedule.counts.activitiesCount);
+
             // The activities on both sides.
             ActivityInputs[] actsBefore = before.activities.rawArrayUnsafe;
             ActivityInputs[] actsAfter = after.activities.rawArrayUnsafe;
@@ -122,6 +165,22 @@ namespace Da
                 }
                 RevisionTargetProps target = RevisionTargetProps.NewActivity(a);
                 string label = activityLabel(a);
+                int ib = indexesBefore[a];
+                int ia = indexesAfter[a];
+                int wbsBefore = scheduleBefore.ActivityWbsNodes.rawArrayUnsafe[ib];
+                int wbsAfter = scheduleAfter.ActivityWbsNodes.rawArrayUnsafe[ia];
+                if ((wbsBefore < 0 ? "" : wbsCodesBefore[wbsBefore]) != (wbsAfter < 0 ? "" : wbsCodesAfter[wbsAfter]))
+                {
+                    add(ScheduleRevisionKind.WbsAssignmentRevised, target, FSharpValueOption<AnnotatedSyntheticEvent>.ValueNone, label);
+                }
+                if (scheduleBefore.Activities.rawArrayUnsafe[ib].Name != scheduleAfter.Activities.rawArrayUnsafe[ia].Name)
+                {
+                    add(ScheduleRevisionKind.ActivityNameRevised, target, FSharpValueOption<AnnotatedSyntheticEvent>.ValueNone, label);
+                }
+                if (externalPredecessors(scheduleBefore, ib) != externalPredecessors(scheduleAfter, ia))
+                {
+                    add(ScheduleRevisionKind.ExternalPredecessorModified, target, FSharpValueOption<AnnotatedSyntheticEvent>.ValueNone, label);
+                }
                 if (old.calendarId != @new.calendarId)
                 {
                     var ev = AnnotatedSyntheticEvent.NewAnnotatedCalendarReassigned(new AnnotatedEvent<CalendarReassigned>(periodIdx, new CalendarReassigned(a, old.calendarId, @new.calendarId)));
@@ -183,6 +242,65 @@ namespace Da
             DateTime baseDate = partitioned.scheduleData.baseDate;
             string periodLabel = $"Period {periodIdx + 1}: {baseDate.AddMinutes(diff.grj.dataDate).ToString("d-MMM-yy", CultureInfo.CurrentCulture)} → {baseDate.AddMinutes(diff.grk.dataDate).ToString("d-MMM-yy", CultureInfo.CurrentCulture)}";
             return new TimelineNode(TimelineNodeType.NewPeriod(period), periodIdx, periodLabel, groups.ToArray());
+        }
+
+        /// <summary>Each unified activity's index in the schedule's activities (-1: not in it).</summary>
+        private static int[] activityIndexes(ScheduleCaching.Schedule schedule, int activityCount)
+        {
+            var indexes = new int[activityCount];
+            Array.Fill(indexes, -1);
+            int[] ids = schedule.ActivityIds.rawArrayUnsafe;
+            for (int a = 0; a < ids.Length; a++)
+            {
+                indexes[ids[a]] = a;
+            }
+            return indexes;
+        }
+
+        /// <summary>The code of each WBS node: the short names from its root down, joined by dots.</summary>
+        private static string[] wbsCodes(ScheduleCaching.Schedule schedule)
+        {
+            XerWbsNode[] nodes = schedule.WbsNodes.rawArrayUnsafe;
+            var indexes = new Dictionary<string, int>(StringComparer.Ordinal);
+            for (int w = 0; w < nodes.Length; w++)
+            {
+                indexes[nodes[w].WbsId] = w;
+            }
+            var codes = new string[nodes.Length];
+            for (int w = 0; w < nodes.Length; w++)
+            {
+                var path = new List<string>();
+                // At most one step per node, should the parents run in a circle.
+                for (int n = w; n >= 0 && path.Count <= nodes.Length; n = indexes.TryGetValue(nodes[n].ParentWbsId, out int parent) ? parent : -1)
+                {
+                    path.Insert(0, nodes[n].ShortName);
+                }
+                codes[w] = string.Join(".", path);
+            }
+            return codes;
+        }
+
+        /// <summary>The name of each WBS node by its code.</summary>
+        private static Dictionary<string, string> wbsNames(ScheduleCaching.Schedule schedule, string[] codes)
+        {
+            var names = new Dictionary<string, string>(StringComparer.Ordinal);
+            for (int w = 0; w < codes.Length; w++)
+            {
+                names[codes[w]] = schedule.WbsNodes.rawArrayUnsafe[w].Name;
+            }
+            return names;
+        }
+
+        /// <summary>An activity's external predecessors (project, activity, type and lag), in one text that two equal sets share.</summary>
+        private static string externalPredecessors(ScheduleCaching.Schedule schedule, int activityIdx)
+        {
+            var keys = new List<string>();
+            foreach (XerExternalRelationship relationship in schedule.ActivityExternalPredecessors.rawArrayUnsafe[activityIdx])
+            {
+                keys.Add($"{relationship.PredecessorProjectCode}\t{relationship.PredecessorCode}\t{(int)relationship.RelationshipType}\t{relationship.Lag}");
+            }
+            keys.Sort(StringComparer.Ordinal);
+            return string.Join("\n", keys);
         }
     }
 }

@@ -120,19 +120,62 @@ namespace Drarotro.Xer
         public int Lag { get; }
     }
 
+    /// <summary>A row of the PROJWBS table: ParentWbsId is empty for a node the file names no parent of.</summary>
+    public sealed class XerWbsNode
+    {
+        public XerWbsNode(string wbsId, string parentWbsId, string shortName, string name)
+        {
+            this.WbsId = wbsId;
+            this.ParentWbsId = parentWbsId;
+            this.ShortName = shortName;
+            this.Name = name;
+        }
+
+        public string WbsId { get; }
+        public string ParentWbsId { get; }
+        /// <summary>wbs_short_name.</summary>
+        public string ShortName { get; }
+        public string Name { get; }
+    }
+
+    /// <summary>
+    /// A row of the TASKPRED table whose predecessor is not in the successor's project: the
+    /// predecessor named by its project's proj_short_name and its task_code, or by pred_proj_id and
+    /// "#" + pred_task_id where the file lacks them. The lag is in minutes.
+    /// </summary>
+    public sealed class XerExternalRelationship
+    {
+        public XerExternalRelationship(string predecessorProjectCode, string predecessorCode, string successorTaskId, RelationshipType relationshipType, int lag)
+        {
+            this.PredecessorProjectCode = predecessorProjectCode;
+            this.PredecessorCode = predecessorCode;
+            this.SuccessorTaskId = successorTaskId;
+            this.RelationshipType = relationshipType;
+            this.Lag = lag;
+        }
+
+        public string PredecessorProjectCode { get; }
+        public string PredecessorCode { get; }
+        public string SuccessorTaskId { get; }
+        public RelationshipType RelationshipType { get; }
+        public int Lag { get; }
+    }
+
     /// <summary>
     /// One project of an XER file: its activities, the relationships between them and the
     /// calendars that the project and its activities use.
     /// </summary>
     public sealed class XerSchedule
     {
-        public XerSchedule(string path, XerProject project, XerCalendar[] calendars, XerActivity[] activities, XerRelationship[] relationships)
+        public XerSchedule(string path, XerProject project, XerCalendar[] calendars, XerActivity[] activities, XerRelationship[] relationships, XerWbsNode[] wbsNodes, XerExternalRelationship[] externalPredecessors)
         {
             this.Path = path;
             this.Project = project;
             this.Calendars = calendars;
             this.Activities = activities;
             this.Relationships = relationships;
+            this.WbsNodes = wbsNodes;
+            this.ExternalPredecessors = externalPredecessors;
         }
 
         public string Path { get; }
@@ -141,6 +184,10 @@ namespace Drarotro.Xer
         public XerActivity[] Activities { get; }
         /// <summary>The relationships whose two activities are both in this project.</summary>
         public XerRelationship[] Relationships { get; }
+        /// <summary>The project's WBS nodes, in the order of the PROJWBS table.</summary>
+        public XerWbsNode[] WbsNodes { get; }
+        /// <summary>The relationships from activities of other projects (or of none in the file) to this project's activities.</summary>
+        public XerExternalRelationship[] ExternalPredecessors { get; }
     }
 
     /// <summary>
@@ -247,9 +294,35 @@ namespace Drarotro.Xer
             Dictionary<string, XerCalendar> calendars = readCalendars(file);
             var activitiesByProject = new Dictionary<string, List<XerActivity>>(StringComparer.Ordinal);
             var projectOfTask = new Dictionary<string, string>(StringComparer.Ordinal);
+            var codeOfTask = new Dictionary<string, string>(StringComparer.Ordinal);
+            var projectCodes = new Dictionary<string, string>(StringComparer.Ordinal);
+            var wbsByProject = new Dictionary<string, List<XerWbsNode>>(StringComparer.Ordinal);
+            var externalsByProject = new Dictionary<string, List<XerExternalRelationship>>(StringComparer.Ordinal);
             foreach (XerProject project in projects)
             {
                 activitiesByProject[project.ProjectId] = new List<XerActivity>();
+                projectCodes[project.ProjectId] = project.ProjectCode;
+                wbsByProject[project.ProjectId] = new List<XerWbsNode>();
+                externalsByProject[project.ProjectId] = new List<XerExternalRelationship>();
+            }
+            XerTable wbs = file.TryGetTable("PROJWBS");
+            if (wbs != null)
+            {
+                var r = new RowReader(file.Path, wbs);
+                int wbsId = r.Field("wbs_id");
+                int projectId = r.Field("proj_id");
+                int parent = r.OptionalField("parent_wbs_id");
+                int shortName = r.OptionalField("wbs_short_name");
+                int name = r.Field("wbs_name");
+                for (int i = 0; i < wbs.Rows.Count; i++)
+                {
+                    r.Row = i;
+                    string[] row = wbs.Rows[i];
+                    if (wbsByProject.TryGetValue(row[projectId], out List<XerWbsNode> nodes))
+                    {
+                        nodes.Add(new XerWbsNode(row[wbsId], r.Text(parent), r.Text(shortName), row[name]));
+                    }
+                }
             }
             XerTable tasks = file.TryGetTable("TASK");
             if (tasks != null)
@@ -274,6 +347,7 @@ namespace Drarotro.Xer
                         throw r.Error("task_id", $"task {activity.TaskId} appears twice");
                     }
                     projectOfTask.Add(activity.TaskId, project);
+                    codeOfTask.Add(activity.TaskId, activity.Activity.Code);
                     list.Add(activity);
                 }
             }
@@ -291,6 +365,7 @@ namespace Drarotro.Xer
                 int predecessor = r.Field("pred_task_id");
                 int type = r.Field("pred_type");
                 int lag = r.Field("lag_hr_cnt");
+                int predecessorProjectId = r.OptionalField("pred_proj_id");
                 for (int i = 0; i < preds.Rows.Count; i++)
                 {
                     r.Row = i;
@@ -298,11 +373,18 @@ namespace Drarotro.Xer
                     var relationship = new XerRelationship(row[id], row[predecessor], row[successor], relationshipType(r, type), r.Minutes(lag));
                     // A relationship with an activity of another project (or of none in the file)
                     // is external to both schedules.
-                    if (projectOfTask.TryGetValue(relationship.SuccessorTaskId, out string project)
-                        && projectOfTask.TryGetValue(relationship.PredecessorTaskId, out string predecessorProject)
-                        && project == predecessorProject)
+                    bool hasSuccessor = projectOfTask.TryGetValue(relationship.SuccessorTaskId, out string project);
+                    bool hasPredecessor = projectOfTask.TryGetValue(relationship.PredecessorTaskId, out string predecessorProject);
+                    if (hasSuccessor && hasPredecessor && project == predecessorProject)
                     {
                         relationshipsByProject[project].Add(relationship);
+                    }
+                    else if (hasSuccessor)
+                    {
+                        string predecessorCode = codeOfTask.TryGetValue(relationship.PredecessorTaskId, out string code) ? code : "#" + relationship.PredecessorTaskId;
+                        string otherProject = predecessorProject ?? r.Text(predecessorProjectId);
+                        externalsByProject[project].Add(new XerExternalRelationship(projectCodes.TryGetValue(otherProject, out string projectCode) ? projectCode : otherProject,
+                            predecessorCode, relationship.SuccessorTaskId, relationship.RelationshipType, relationship.Lag));
                     }
                 }
             }
@@ -331,7 +413,8 @@ namespace Drarotro.Xer
                         used.Add(calendars[activity.CalendarId]);
                     }
                 }
-                result[i] = new XerSchedule(file.Path, project, used.ToArray(), activities.ToArray(), relationshipsByProject[project.ProjectId].ToArray());
+                result[i] = new XerSchedule(file.Path, project, used.ToArray(), activities.ToArray(), relationshipsByProject[project.ProjectId].ToArray(),
+                    wbsByProject[project.ProjectId].ToArray(), externalsByProject[project.ProjectId].ToArray());
             }
             return result;
         }

@@ -91,6 +91,17 @@ namespace Da.Tests.Da
         }
 
         [Fact]
+        public void TheTimelineHoldsTheWbsNameExternalAndOptionRevisions()
+        {
+            // wbs-*.xer: Start renamed Kick-off, Design moved from DES to BLD and its lag from
+            // activity 31 of project 301 raised to 8 h, DES renamed, TST added, the lag calendar
+            // changed from the predecessor's to the successor's.
+            TimelineNode period = calculate("wbs-2024-01-08.xer", "wbs-2024-01-15.xer").Item1.Single();
+            Assert.Equal(new[] { "WBS assignment revised (1)", "Activity name revised (1)", "External predecessor modified (1)", "WBS node added or removed (1)", "WBS node name revised (1)", "Scheduling option changed (1)" }, period.cfe.Select(g => g.label));
+            Assert.Equal(new[] { "A1010 Design", "A1000 Kick-off", "A1010 Design", "WBS.TST Testing (added)", "WBS.DES: Design → Design phase", "Lag calendar: PredecessorCalendar → SuccessorCalendar" }, period.cfe.Select(g => g.cfe.Single().label));
+        }
+
+        [Fact]
         public void ARevisionGroupSumsItsStructureChanges()
         {
             (TimelineNode[] demo, TimelineDetailsInputs inputs) = calculate("demo-2024-01-08.xer", "demo-2024-01-15.xer", "demo-2024-01-22.xer");
