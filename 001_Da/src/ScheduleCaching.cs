@@ -530,7 +530,7 @@ public static partial class ScheduleCaching
                 0,
                 false,
                 schedule.Project.UseExpectedFinishes,
-                false,
+                schedule.Project.StartToStartLagMode == StartToStartLagMode.ActualStart,
                 schedule.Project.ProgressedSchedulingMode == ProgressedSchedulingMode.ProgressOverride,
                 0,
                 order,

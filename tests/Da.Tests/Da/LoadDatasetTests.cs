@@ -150,6 +150,25 @@ namespace Da.Tests.Da
         }
 
         [Fact]
+        public void AStartToStartLagFromAStartedActivity_RunsFromItsActualStartUnlessTheProjectSaysEarlyStart()
+        {
+            // Second snapshot: Design started 8 Jan 08:00, so Review (SS + 16 h) may start at the
+            // data date, 15 Jan 08:00; lags from early starts put it 16 h after the data date.
+            string text = File.ReadAllText(dataFile("demo-2024-01-15.xer"), encoding);
+            string early = Path.Combine(folder, "early.xer");
+            File.WriteAllText(early, text.Replace("sched_retained_logic", "sched_retained_logic\tsched_lag_early_start_flag").Replace("rcal_Predecessor\tY", "rcal_Predecessor\tY\tY"), encoding);
+            DateTime reviewStart(string path)
+            {
+                ScheduleCaching.LoadedDataset dataset = load(snapshot(1, path)).ResultValue;
+                int review = dataset.schedules.rawArrayUnsafe[0].ActivityIds.rawArrayUnsafe[2];
+                return dataset.baseDate.AddMinutes(new ScheduleCaching.ScheduleInputsOutputsCache(dataset.scheduleInputs).getOutputs(0).forwardPass.actRemEarlyStarts.rawArrayUnsafe[review]);
+            }
+
+            Assert.Equal(new DateTime(2024, 1, 15, 8, 0, 0), reviewStart(dataFile("demo-2024-01-15.xer")));
+            Assert.Equal(new DateTime(2024, 1, 17, 8, 0, 0), reviewStart(early));
+        }
+
+        [Fact]
         public void LoadDataset_NamesTheFileOfEachSnapshotThatCannotBeLoaded()
         {
             string broken = dataFile("demo-broken-task.xer");
