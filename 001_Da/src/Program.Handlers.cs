@@ -8,6 +8,7 @@ using Da.Report;
 using Da.Shared;
 using Da.Views;
 using Drarotro.Scheduling;
+using Drarotro.Xer;
 using Elmish;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Control;
@@ -117,8 +118,8 @@ namespace Da
         private static double nearCriticalDays(Simulation.SimulationParameters parameters) => parameters.gpd / 480.0;
 
         /// <summary>
-        /// The reference views: one WBS node (the project) over every activity, the constraints
-        /// and calendars of the last snapshot, the years of the data dates and the activities.
+        /// The reference views: the WBS tree, the constraints and calendars of the last snapshot,
+        /// the years of the data dates and the activities.
         /// </summary>
         public static DatasetViews createDatasetViews(ScheduleCaching.LoadedDataset dataset, FSharpSet<int> openNodes)
         {
@@ -126,7 +127,25 @@ namespace Da
             int last = dataset.schedules.rawArrayUnsafe.Length - 1;
             ScheduleCaching.Schedule lastSchedule = dataset.schedules.rawArrayUnsafe[last];
             ScheduleInputs<Types.UnifiedCalendarVersion> inputs = dataset.scheduleInputs.rawArrayUnsafe[last];
-            var root = new WbsNodeView(0, lastSchedule.Project.ProjectName, activities.views.Where(v => v != null).Select(v => v.id).ToArray(), new WbsNodeView[0], openNodes.Contains(0));
+            // The WBS tree of the last snapshot: each node (by its unified id, as the Gantt groups
+            // them) under its parent, each activity under its node. The root is the project: its
+            // node in the file, or one (id -1) over the nodes and activities that have no parent.
+            XerWbsNode[] nodes = lastSchedule.WbsNodes.rawArrayUnsafe;
+            var wbsIndexes = new Dictionary<string, int>(StringComparer.Ordinal);
+            for (int w = 0; w < nodes.Length; w++)
+            {
+                wbsIndexes[nodes[w].WbsId] = w;
+            }
+            ILookup<int, int> childrenOf = Enumerable.Range(0, nodes.Length).ToLookup(w => wbsIndexes.TryGetValue(nodes[w].ParentWbsId, out int parent) ? parent : -1);
+            ILookup<int, int> activitiesOf = Enumerable.Range(0, lastSchedule.ActivityIds.rawArrayUnsafe.Length).ToLookup(a => lastSchedule.ActivityWbsNodes.rawArrayUnsafe[a], a => lastSchedule.ActivityIds.rawArrayUnsafe[a]);
+            WbsNodeView node(int w, string name)
+            {
+                int id = w < 0 ? -1 : lastSchedule.WbsNodeIds.rawArrayUnsafe[w];
+                return new WbsNodeView(id, name, activitiesOf[w].ToArray(), childrenOf[w].Select(c => node(c, nodes[c].Name)).ToArray(), openNodes.Contains(id));
+            }
+            WbsNodeView root = childrenOf[-1].Count() == 1 && !activitiesOf.Contains(-1)
+                ? node(childrenOf[-1].Single(), lastSchedule.Project.ProjectName)
+                : node(-1, lastSchedule.Project.ProjectName);
             var constraints = new List<ActivityConstraintView>();
             foreach (int id in lastSchedule.ActivityIds.rawArrayUnsafe)
             {

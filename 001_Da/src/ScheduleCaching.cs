@@ -65,13 +65,14 @@ public static partial class ScheduleCaching
     /// <summary>
     /// One snapshot as its file holds it. Relationships join activities by their index in
     /// Activities (lags in minutes); ActivityCalendars gives each activity's index in Calendars and
-    /// ActivityIds its unified id; ActivityWbsNodes gives each activity's index in WbsNodes (-1: none)
+    /// ActivityIds its unified id; WbsNodeIds gives each WBS node's unified id and ActivityWbsNodes each
+    /// activity's index in WbsNodes (-1: none)
     /// and ActivityExternalPredecessors its relationships from activities of other projects.
     /// </summary>
     [Serializable]
     public sealed class Schedule
     {
-        public Schedule(XerProject project, TypedIndexArray<Activity> activities, TypedIndexArray<FlatRelationship> relationships, TypedIndexArray<XerCalendar> calendars, TypedIndexArray<int> activityCalendars, TypedIndexArray<int> activityIds, TypedIndexArray<XerWbsNode> wbsNodes, TypedIndexArray<int> activityWbsNodes, TypedIndexArray<XerExternalRelationship[]> activityExternalPredecessors)
+        public Schedule(XerProject project, TypedIndexArray<Activity> activities, TypedIndexArray<FlatRelationship> relationships, TypedIndexArray<XerCalendar> calendars, TypedIndexArray<int> activityCalendars, TypedIndexArray<int> activityIds, TypedIndexArray<XerWbsNode> wbsNodes, TypedIndexArray<int> wbsNodeIds, TypedIndexArray<int> activityWbsNodes, TypedIndexArray<XerExternalRelationship[]> activityExternalPredecessors)
         {
             this.Project = project;
             this.Activities = activities;
@@ -80,6 +81,7 @@ public static partial class ScheduleCaching
             this.ActivityCalendars = activityCalendars;
             this.ActivityIds = activityIds;
             this.WbsNodes = wbsNodes;
+            this.WbsNodeIds = wbsNodeIds;
             this.ActivityWbsNodes = activityWbsNodes;
             this.ActivityExternalPredecessors = activityExternalPredecessors;
         }
@@ -91,6 +93,7 @@ public static partial class ScheduleCaching
         public TypedIndexArray<int> ActivityCalendars { get; }
         public TypedIndexArray<int> ActivityIds { get; }
         public TypedIndexArray<XerWbsNode> WbsNodes { get; }
+        public TypedIndexArray<int> WbsNodeIds { get; }
         public TypedIndexArray<int> ActivityWbsNodes { get; }
         public TypedIndexArray<XerExternalRelationship[]> ActivityExternalPredecessors { get; }
     }
@@ -314,6 +317,36 @@ public static partial class ScheduleCaching
         }
         int activityCount = activityIds.Count;
 
+        // WBS nodes: one unified id per project code and node code (as the timeline matches them).
+        var wbsNodeIds = new Dictionary<string, int>(StringComparer.Ordinal);
+        var snapshotWbsNodeIds = new int[count][];
+        for (int s = 0; s < count; s++)
+        {
+            string[] codes = Da.TimelineTree.wbsCodes(xer[s].WbsNodes);
+            snapshotWbsNodeIds[s] = new int[codes.Length];
+            for (int w = 0; w < codes.Length; w++)
+            {
+                string key = xer[s].Project.ProjectCode + "\t" + codes[w];
+                if (!wbsNodeIds.TryGetValue(key, out int id))
+                {
+                    id = wbsNodeIds.Count;
+                    wbsNodeIds.Add(key, id);
+                }
+                snapshotWbsNodeIds[s][w] = id;
+            }
+        }
+        // Activity and WBS node names: one id per text.
+        var nameIds = new Dictionary<string, int>(StringComparer.Ordinal);
+        int nameId(string name)
+        {
+            if (!nameIds.TryGetValue(name, out int id))
+            {
+                id = nameIds.Count;
+                nameIds.Add(name, id);
+            }
+            return id;
+        }
+
         // Relationships: one unified id per predecessor, successor and type, numbered in the order
         // of the predecessor lists (by successor, then predecessor and type).
         var snapshotRelationships = new FlatRelationship[count][];
@@ -511,17 +544,43 @@ public static partial class ScheduleCaching
                     defaultCalendar = calendarUnifiedIds[s][c];
                 }
             }
-            var activityNames = new int[activityCount];
-            for (int u = 0; u < activityCount; u++)
+            var activityWbsNodes = new int[xerActivities.Length];
+            var activityExternalPredecessors = new XerExternalRelationship[xerActivities.Length][];
+            var wbsIndexes = new Dictionary<string, int>(StringComparer.Ordinal);
+            for (int w = 0; w < schedule.WbsNodes.Length; w++)
             {
-                activityNames[u] = u;
+                wbsIndexes[schedule.WbsNodes[w].WbsId] = w;
             }
-                        inputs[s] = new ScheduleInputs<Types.UnifiedCalendarVersion>(
+            ILookup<string, XerExternalRelationship> externalPredecessors = schedule.ExternalPredecessors.ToLookup(r => r.SuccessorTaskId, StringComparer.Ordinal);
+            for (int a = 0; a < xerActivities.Length; a++)
+            {
+                activityWbsNodes[a] = wbsIndexes.TryGetValue(xerActivities[a].WbsId, out int w) ? w : -1;
+                activityExternalPredecessors[a] = externalPredecessors[xerActivities[a].TaskId].ToArray();
+            }
+            // Names and WBS nodes by unified id (-1: not in this snapshot).
+            var activityNames = new int[activityCount];
+            var unifiedActivityWbsNodes = new int[activityCount];
+            Array.Fill(activityNames, -1);
+            Array.Fill(unifiedActivityWbsNodes, -1);
+            for (int a = 0; a < xerActivities.Length; a++)
+            {
+                activityNames[snapshotActivityIds[s][a]] = nameId(xerActivities[a].Activity.Name);
+                unifiedActivityWbsNodes[snapshotActivityIds[s][a]] = activityWbsNodes[a] < 0 ? -1 : snapshotWbsNodeIds[s][activityWbsNodes[a]];
+            }
+            var wbsNodeExists = new bool[wbsNodeIds.Count];
+            var wbsNodeNames = new int[wbsNodeIds.Count];
+            Array.Fill(wbsNodeNames, -1);
+            for (int w = 0; w < schedule.WbsNodes.Length; w++)
+            {
+                wbsNodeExists[snapshotWbsNodeIds[s][w]] = true;
+                wbsNodeNames[snapshotWbsNodeIds[s][w]] = nameId(schedule.WbsNodes[w].Name);
+            }
+            inputs[s] = new ScheduleInputs<Types.UnifiedCalendarVersion>(
                 dataDate,
                 new TypedIndexArray<ActivityInputs>(activityInputs),
                 new TypedIndexArray<double>(percentCompletes),
                 new TypedIndexArray<int>(activityNames),
-                new TypedIndexArray<int>(new int[activityCount]),
+                new TypedIndexArray<int>(unifiedActivityWbsNodes),
                 new TypedIndexArray<ActivityConstraint>(constraints),
                 suspendResumeDates,
                 externalEarlyStarts,
@@ -531,8 +590,8 @@ public static partial class ScheduleCaching
                 successorRelationships,
                 new TypedIndexArray<int>(lags),
                 new TypedIndexArray<int>((int[])lags.Clone()),
-                new TypedIndexArray<bool>(new[] { true }),
-                new TypedIndexArray<int>(new[] { 0 }),
+                new TypedIndexArray<bool>(wbsNodeExists),
+                new TypedIndexArray<int>(wbsNodeNames),
                 // No period has started: lags run from the actual dates they follow.
                 0,
                 false,
@@ -562,19 +621,6 @@ public static partial class ScheduleCaching
             {
                 dedicatedLoeCounts.Add(Tuple.Create(s, dedicatedLoeCount));
             }
-            var activityWbsNodes = new int[xerActivities.Length];
-            var activityExternalPredecessors = new XerExternalRelationship[xerActivities.Length][];
-            var wbsIndexes = new Dictionary<string, int>(StringComparer.Ordinal);
-            for (int w = 0; w < schedule.WbsNodes.Length; w++)
-            {
-                wbsIndexes[schedule.WbsNodes[w].WbsId] = w;
-            }
-            ILookup<string, XerExternalRelationship> externalPredecessors = schedule.ExternalPredecessors.ToLookup(r => r.SuccessorTaskId, StringComparer.Ordinal);
-            for (int a = 0; a < xerActivities.Length; a++)
-            {
-                activityWbsNodes[a] = wbsIndexes.TryGetValue(xerActivities[a].WbsId, out int w) ? w : -1;
-                activityExternalPredecessors[a] = externalPredecessors[xerActivities[a].TaskId].ToArray();
-            }
             schedules[s] = new Schedule(
                 schedule.Project,
                 new TypedIndexArray<Activity>(activities),
@@ -583,6 +629,7 @@ public static partial class ScheduleCaching
                 new TypedIndexArray<int>(snapshotActivityCalendars[s]),
                 new TypedIndexArray<int>(snapshotActivityIds[s]),
                 new TypedIndexArray<XerWbsNode>(schedule.WbsNodes),
+                new TypedIndexArray<int>(snapshotWbsNodeIds[s]),
                 new TypedIndexArray<int>(activityWbsNodes),
                 new TypedIndexArray<XerExternalRelationship[]>(activityExternalPredecessors));
             infos[s] = new Types.ProjectInfoSDA(schedule.Project.ProjectId, schedule.Project.ProjectCode, schedule.Project.ProjectName, Path.GetFileNameWithoutExtension(snapshots[s].filePath), schedule.Project.DataDate);

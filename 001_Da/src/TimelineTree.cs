@@ -111,8 +111,8 @@ namespace Da
             // assignments, external predecessors and the project's scheduling options.
             ScheduleCaching.Schedule scheduleBefore = partitioned.simulatedDataset.fsf.dataset.schedules.rawArrayUnsafe[diff.grj.snapshotIdx];
             ScheduleCaching.Schedule scheduleAfter = partitioned.simulatedDataset.fsf.dataset.schedules.rawArrayUnsafe[diff.grk.snapshotIdx];
-            string[] wbsCodesBefore = wbsCodes(scheduleBefore);
-            string[] wbsCodesAfter = wbsCodes(scheduleAfter);
+            string[] wbsCodesBefore = wbsCodes(scheduleBefore.WbsNodes.rawArrayUnsafe);
+            string[] wbsCodesAfter = wbsCodes(scheduleAfter.WbsNodes.rawArrayUnsafe);
             Dictionary<string, string> wbsNamesBefore = wbsNames(scheduleBefore, wbsCodesBefore);
             Dictionary<string, string> wbsNamesAfter = wbsNames(scheduleAfter, wbsCodesAfter);
             foreach (KeyValuePair<string, string> node in wbsNamesBefore)
@@ -258,9 +258,8 @@ namespace Da
         }
 
         /// <summary>The code of each WBS node: the short names from its root down, joined by dots.</summary>
-        private static string[] wbsCodes(ScheduleCaching.Schedule schedule)
+        internal static string[] wbsCodes(XerWbsNode[] nodes)
         {
-            XerWbsNode[] nodes = schedule.WbsNodes.rawArrayUnsafe;
             var indexes = new Dictionary<string, int>(StringComparer.Ordinal);
             for (int w = 0; w < nodes.Length; w++)
             {

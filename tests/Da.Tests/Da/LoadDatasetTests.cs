@@ -131,6 +131,26 @@ namespace Da.Tests.Da
         }
 
         [Fact]
+        public void LoadDataset_GivesEachActivityItsWbsNodeWithOneIdAcrossTheSnapshots()
+        {
+            // wbs-*.xer: the second snapshot renames Start and DES, adds TST and moves Design from DES to BLD.
+            ScheduleCaching.LoadedDataset dataset = load(snapshot(1, dataFile("wbs-2024-01-08.xer")), snapshot(2, dataFile("wbs-2024-01-15.xer"))).ResultValue;
+            ScheduleInputs<Types.UnifiedCalendarVersion>[] inputs = dataset.scheduleInputs.rawArrayUnsafe;
+            // Activities 0 Start, 1 Design; nodes 0 WBS, 1 DES, 2 BLD, 3 TST.
+            Assert.Equal(new[] { 1, 1 }, inputs[0].activityWbsNodes.rawArrayUnsafe);
+            Assert.Equal(new[] { 1, 2 }, inputs[1].activityWbsNodes.rawArrayUnsafe);
+            Assert.Equal(new[] { true, true, true, false }, inputs[0].wbsNodeExists.rawArrayUnsafe);
+            Assert.Equal(4, inputs[1].wbsNodeExists.rawArrayUnsafe.Count(e => e));
+            bool sameName(Func<ScheduleInputs<Types.UnifiedCalendarVersion>, UtilFs.Collections.TypedIndexArray<int>> names, int id) => names(inputs[0]).rawArrayUnsafe[id] == names(inputs[1]).rawArrayUnsafe[id];
+            Assert.Equal((false, true, false, true), (sameName(i => i.activityNames, 0), sameName(i => i.activityNames, 1), sameName(i => i.wbsNodeNames, 1), sameName(i => i.wbsNodeNames, 2)));
+
+            // Grouped by WBS, Kick-off (DES) comes before Design (BLD) even sorted by ID descending.
+            Gantt.GanttActivity[] activities = Gantt.createActivities(dataset, new ScheduleCaching.ScheduleInputsOutputsCache(dataset.scheduleInputs));
+            Gantt.GanttViewState grouped = Gantt.createViewState(activities, Shared.ActivitySortField.ActivityId, false, true, false, false, new Shared.GanttFilter[0], false, false, 0);
+            Assert.Equal(new[] { "A1000", "A1010" }, grouped.rows.Select(i => activities[i].code));
+        }
+
+        [Fact]
         public void LoadedSnapshots_AreScheduledByTheEngine()
         {
             ScheduleCaching.LoadedDataset dataset = loadDemo();

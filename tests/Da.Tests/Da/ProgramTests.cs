@@ -185,6 +185,16 @@ namespace Da.Tests.Da
         }
 
         [Fact]
+        public void TheWbsTreeHoldsTheLastSnapshotsWbsUnderTheGanttsNodeIds()
+        {
+            Model wbs = install("wbs", 2);
+            WbsTrees.WbsNodeView root = dataset(wbs).Views.WbsRoot;
+            Assert.Equal(new[] { "Design phase", "Build", "Testing" }, root.Children.Select(c => c.Name));
+            Assert.Empty(root.Children[2].ActivityIds);
+            Assert.All(dataset(wbs).ganttView.activities, a => Assert.Equal(new[] { a.id }, root.Children.Single(c => c.Id == a.wbsNode).ActivityIds));
+        }
+
+        [Fact]
         public void ADatasetOfOneSnapshotInstallsWithNoPeriod()
         {
             Model one = install("slip", 1);
