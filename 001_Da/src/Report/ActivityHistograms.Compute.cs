@@ -76,6 +76,9 @@ namespace Da.Report
 
         public partial class DataRepository
         {
+            /// <summary>The code and name of each activity, by unified id (set by createView).</summary>
+            internal Annotations.ActivityViews activityViews;
+
             public DataRepository(Types.UnifiedSchedule<ProcessedCalendar> unifiedSchedule, ReportDataACD reportDataACD, CompressedHistograms histogramsActStatus, ObservableCollection<ActivityTimeSeries> timeSeries)
             {
                 this.unifiedSchedule = unifiedSchedule;
@@ -149,8 +152,8 @@ namespace Da.Report
                         object content;
                         switch (colId)
                         {
-                            case 0: content = actId.ToString(); break;
-                            case 1: content = ""; break;
+                            case 0: content = this.activityViews.views[actId].code; break;
+                            case 1: content = this.activityViews.views[actId].name; break;
                             case 2: content = detailValue(pending[c0]); break;
                             case 5: content = detailValue(acd[c1] - acd[c0]); break;
                             case 15: content = detailValue(newAccel[c1]); break;
@@ -195,10 +198,10 @@ namespace Da.Report
                         switch (column.Kind)
                         {
                             case ActivityHistogramsTableColumnKind.Id:
-                                this.tableCellBuffer.Add(new ActivityHistogramsTableCell(row, column, false, false, currentStatus, actId.ToString(), null));
+                                this.tableCellBuffer.Add(new ActivityHistogramsTableCell(row, column, false, false, currentStatus, this.activityViews.views[actId].code, null));
                                 break;
                             case ActivityHistogramsTableColumnKind.Name:
-                                this.tableCellBuffer.Add(new ActivityHistogramsTableCell(row, column, false, false, currentStatus, "", null));
+                                this.tableCellBuffer.Add(new ActivityHistogramsTableCell(row, column, false, false, currentStatus, this.activityViews.views[actId].name, null));
                                 break;
                             case ActivityHistogramsTableColumnKind.Series:
                                 this.tableCellBuffer.Add(new ActivityHistogramsTableCell(row, column, false, false, currentStatus, this.getTimeSeriesColumnName(series), null));

@@ -64,11 +64,11 @@ namespace Da.Tests.Da
             Assert.Equal("Period 2 Finish", table.Columns[7].Header);
             Assert.Equal(10, table.RowCount);
             // Days of 1440 minutes.
-            Assert.Equal(new[] { "0", "", "ACD", "1.7", "1.3", "1.3", "1.5", "1.5" }, seriesTexts(0));
-            Assert.Equal(new[] { "0", "", "Pending Accel.", "0.0", "0.3", "0.3", "0.0", "0.0" }, seriesTexts(1));
-            Assert.Equal(new[] { "0", "", "New Accel.", "0.0", "0.3", "0.0", "0.0", "0.0" }, seriesTexts(2));
-            Assert.Equal(new[] { "0", "", "Realized Accel.", "0.0", "0.0", "0.0", "0.2", "0.0" }, seriesTexts(3));
-            Assert.Equal(new[] { "0", "", "Failed Accel.", "0.0", "0.0", "0.0", "0.2", "0.0" }, seriesTexts(4));
+            Assert.Equal(new[] { "A1010", "Dig", "ACD", "1.7", "1.3", "1.3", "1.5", "1.5" }, seriesTexts(0));
+            Assert.Equal(new[] { "A1010", "Dig", "Pending Accel.", "0.0", "0.3", "0.3", "0.0", "0.0" }, seriesTexts(1));
+            Assert.Equal(new[] { "A1010", "Dig", "New Accel.", "0.0", "0.3", "0.0", "0.0", "0.0" }, seriesTexts(2));
+            Assert.Equal(new[] { "A1010", "Dig", "Realized Accel.", "0.0", "0.0", "0.0", "0.2", "0.0" }, seriesTexts(3));
+            Assert.Equal(new[] { "A1010", "Dig", "Failed Accel.", "0.0", "0.0", "0.0", "0.2", "0.0" }, seriesTexts(4));
             Assert.Equal(new[] { 2400, 2400, 1920, 3360, 3360 }, table.GetCells(5, 1).Last().ChartValues);
             Assert.Equal(new[] { 0, 0, 480, 0, 0 }, table.GetCells(6, 1).Last().ChartValues);
             Assert.Equal(new[] { 0, 0, 0, 480, 0 }, table.GetCells(9, 1).Last().ChartValues);
@@ -95,8 +95,8 @@ namespace Da.Tests.Da
             var cols = new[] { 0, 2, 5, 15, 6, 7, 8, 11, 16, 12, 13, 14 };
             IReadOnlyCollection<SuperGridBoxCell> cells = view.repository.GetGridCells(view.reportDataACD.actsWithCumAccelChanges.rawArrayUnsafe[1], cols);
 
-            Assert.Equal(new object[] { "0", 480L, 240L, 0L, 240L, 240L, 0L, 0L, 0L, 0L, 0L, 0L }, cells.Where(c => c.rowId == 0).Select(c => c.content is ActivityHistograms.PeriodTotalsValue v ? (object)v.value : c.content));
-            Assert.Equal(new object[] { "1", 480L, 1440L, 0L, 0L, 480L, 0L, 0L, 0L, 0L, 0L, 0L }, cells.Where(c => c.rowId == 1).Select(c => c.content is ActivityHistograms.PeriodTotalsValue v ? (object)v.value : c.content));
+            Assert.Equal(new object[] { "A1010", 480L, 240L, 0L, 240L, 240L, 0L, 0L, 0L, 0L, 0L, 0L }, cells.Where(c => c.rowId == 0).Select(c => c.content is ActivityHistograms.PeriodTotalsValue v ? (object)v.value : c.content));
+            Assert.Equal(new object[] { "A1020", 480L, 1440L, 0L, 0L, 480L, 0L, 0L, 0L, 0L, 0L, 0L }, cells.Where(c => c.rowId == 1).Select(c => c.content is ActivityHistograms.PeriodTotalsValue v ? (object)v.value : c.content));
             ActivityHistograms.CumAccelPeriodTotals second = view.reportDataACD.periodTotals.rawArrayUnsafe[1];
             Assert.Equal((960L, 240L, 720L, 0L), (second.periodStartTotalAccel.value, second.realizedAccelProgress.value, second.failedAccelProgress.value, second.periodFinishTotalAccel.value));
             Assert.Empty(view.reportDataACD.actsWithUnchangedPendingCumAccel.rawArrayUnsafe[1]);
@@ -142,7 +142,7 @@ namespace Da.Tests.Da
             ActivityHistograms.addTimeSeries(view, ActivityTimeSeries.NewAccel);
             ActivityHistograms.addTimeSeries(view, ActivityTimeSeries.ACD);
             Assert.Equal(10, table.RowCount);
-            Assert.Equal(new[] { "1", "", "New Accel.", "0.0", "0.0", "0.3", "0.0", "0.0" }, seriesTexts(9));
+            Assert.Equal(new[] { "A1020", "Pour", "New Accel.", "0.0", "0.0", "0.3", "0.0", "0.0" }, seriesTexts(9));
         }
     }
 }
