@@ -57,7 +57,7 @@ namespace Da
                 simulated[p] = diff.grk.dataDate > diff.grj.dataDate;
                 simulations[p] = simulated[p]
                     ? Simulation.simulatePeriod(token, new PeriodProgress(simulate, p, periods.Length), parameters, diff, baseDateDayOffset)
-                    : Simulation.notSimulated(diff, cache.getOutputs(diff.grj.snapshotIdx).forwardPass.projectFinish);
+                    : Simulation.notSimulated(diff, Simulation.targetFinishOf(parameters).Invoke(cache.getOutputs(diff.grj.snapshotIdx).forwardPass));
                 periodVirtualInputsOutputs[p] = new PeriodVirtualScheduleInputsOutputs(p, virtualInputsOutputs[p]);
                 simulate.Invoke((p + 1) * 100 / periods.Length);
             }

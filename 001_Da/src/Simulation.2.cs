@@ -217,7 +217,7 @@ namespace Da
             }
         }
 
-        /// <summary>The target finish the simulation follows: the project finish.</summary>
+        /// <summary>The target finish the simulation follows without a target activity: the project finish.</summary>
         [Serializable]
         internal sealed class ProjectFinishOf : FSharpFunc<ForwardPassOutput, int>
         {
@@ -233,5 +233,27 @@ namespace Da
 
             internal static readonly ProjectFinishOf Instance = new ProjectFinishOf();
         }
+
+        /// <summary>The target finish the simulation follows for a target activity: its remaining early finish, or its actual finish once finished.</summary>
+        [Serializable]
+        internal sealed class ActivityFinishOf : FSharpFunc<ForwardPassOutput, int>
+        {
+            [DebuggerNonUserCode]
+            internal ActivityFinishOf(int activity)
+            {
+                this.activity = activity;
+            }
+
+            public override int Invoke(ForwardPassOutput forwardPassOutput)
+            {
+                return forwardPassOutput.actRemEarlyFinishes.rawArrayUnsafe[activity];
+            }
+
+            internal readonly int activity;
+        }
+
+        /// <summary>The target finish of the parameters: their target activity's finish, else the project finish.</summary>
+        internal static FSharpFunc<ForwardPassOutput, int> targetFinishOf(SimulationParameters parameters) =>
+            parameters.targetActivity.IsSome ? new ActivityFinishOf(parameters.targetActivity.Item) : ProjectFinishOf.Instance;
     }
 }

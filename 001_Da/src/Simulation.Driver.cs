@@ -40,7 +40,7 @@ namespace Da
             var forwardPassOutput = new ForwardPassOutput(0, newArray<int>(activityCount), newArray<int>(activityCount), newArray<int>(activityCount), newArray<int>(relationshipCount), newArray<ActivityStatus>(activityCount));
             var backwardPassOutputA = new FSharpRef<BackwardPassOutput>(newBackwardPassOutput(activityCount, relationshipCount));
             var backwardPassOutputB = new FSharpRef<BackwardPassOutput>(newBackwardPassOutput(activityCount, relationshipCount));
-            FSharpFunc<ForwardPassOutput, int> getTargetFinish = ProjectFinishOf.Instance;
+            FSharpFunc<ForwardPassOutput, int> getTargetFinish = targetFinishOf(parameters);
 
             // What each activity may do in the period, and the actual dates due in it.
             var actMinRemainingBeforeStall = new Dictionary<int, int>();

@@ -13,28 +13,31 @@ namespace Da
     {
         /// <summary>
         /// gpc: the date the late dates end at (ValueNone: the project finish); gpd: the total float
-        /// (working minutes) up to which an activity counts as near-critical.
+        /// (working minutes) up to which an activity counts as near-critical; targetActivity: the
+        /// activity whose finish the simulation follows as target finish (ValueNone: the project finish).
         /// </summary>
         [Serializable]
         public sealed class SimulationParameters
         {
-            public SimulationParameters(FSharpValueOption<int> gpc, int gpd)
+            public SimulationParameters(FSharpValueOption<int> gpc, int gpd, FSharpValueOption<int> targetActivity)
             {
                 this.gpc = gpc;
                 this.gpd = gpd;
+                this.targetActivity = targetActivity;
             }
 
             public FSharpValueOption<int> gpc { get; }
             public int gpd { get; }
+            public FSharpValueOption<int> targetActivity { get; }
 
             public int GetHashCode(IEqualityComparer comp)
             {
-                return HashCode.Combine(gpc.IsSome ? gpc.Item : int.MinValue, gpd);
+                return HashCode.Combine(gpc.IsSome ? gpc.Item : int.MinValue, gpd, targetActivity.IsSome ? targetActivity.Item : int.MinValue);
             }
         }
 
-        /// <summary>Late dates at the project finish; near-critical up to five 8-hour days of float.</summary>
-        public static readonly SimulationParameters defaultParameters = new SimulationParameters(FSharpValueOption<int>.ValueNone, 5 * 8 * 60);
+        /// <summary>Late dates at the project finish; near-critical up to five 8-hour days of float; the project finish as target.</summary>
+        public static readonly SimulationParameters defaultParameters = new SimulationParameters(FSharpValueOption<int>.ValueNone, 5 * 8 * 60, FSharpValueOption<int>.ValueNone);
 
         public enum IntervalStatus
         {

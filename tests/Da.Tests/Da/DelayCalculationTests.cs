@@ -106,7 +106,7 @@ namespace Da.Tests.Da
         {
             ScheduleCaching.LoadedDataset dataset = loadSlip();
             // Late dates a day before the project finish: the chain has -1 day of float.
-            var parameters = new Simulation.SimulationParameters(FSharpValueOption<int>.NewValueSome(at(18, 17)), 5 * 8 * 60);
+            var parameters = new Simulation.SimulationParameters(FSharpValueOption<int>.NewValueSome(at(18, 17)), 5 * 8 * 60, FSharpValueOption<int>.ValueNone);
             Tuple<PartitionedDataset, ScheduleCaching.ScheduleInputsOutputsCache, global::Da.Arrows.View.ArrowsAnalysisResults> result = DelayCalculation.calculate(CancellationToken.None, PartitionScheme.EverySnapshot, parameters, dataset, new RecordedProgress());
 
             var intervals = result.Item1.simulatedDataset.fsk.rawArrayUnsafe[0].events.Select(e => e.detail).OfType<Simulation.SimulationEventDetail.Interval>().SelectMany(i => i.item).Where(i => i.act == 1);

@@ -213,10 +213,16 @@ namespace Da.Tests.Da
             Assert.Equal(960, dataset(edited).analysis.parameters.gpd);
             Assert.Equal(960, dataset(edited).ganttView.nearCriticalFloat);
 
-            int build = idOf(model, "A1020");
-            Tuple<Model, MsgCmd> target = Program.handleSetTargetActivityView(appCtx, Services.create(), edited, new ElementHandle(build, "Build"));
-            Assert.Equal(dataset(model).ganttView.activities.First(a => a.id == build).remainingEarlyFinish, dataset(target.Item1).analysis.parameters.gpc.Value);
-            Assert.IsType<Msg.ReanalysisCompletedAfterTargetChanged>(run(target.Item2).Single());
+            // Design as target: its finish (Fri 12 Jan 17:00 as scheduled) slips 4 days to Tue 16 Jan
+            // 17:00 in the first week and holds in the second, when the project slips a day more.
+            int design = idOf(model, "A1010");
+            Tuple<Model, MsgCmd> target = Program.handleSetTargetActivityView(appCtx, Services.create(), edited, new ElementHandle(design, "Design"));
+            Assert.Equal(dataset(model).ganttView.activities.First(a => a.id == design).remainingEarlyFinish, dataset(target.Item1).analysis.parameters.gpc.Value);
+            PartitionedDataset retargeted = ((Msg.ReanalysisCompletedAfterTargetChanged)run(target.Item2).Single()).item1;
+            Func<PartitionedDataset, int[]> deltas = d => d.simulatedDataset.fsk.rawArrayUnsafe.Select(p => p.events.Sum(e => e.targetFinishDelta)).ToArray();
+            Assert.Equal(4 * 1440 + 17 * 60, retargeted.simulatedDataset.fsk.rawArrayUnsafe[0].initialTargetFinish);
+            Assert.Equal(new[] { 4 * 1440, 0 }, deltas(retargeted));
+            Assert.Equal(new[] { 4 * 1440, 1440 }, deltas(dataset(model).partitionedDataset));
 
             Tuple<Model, MsgCmd> scheme = Program.handleSetPartitionScheme(model, PartitionScheme.Monthly);
             Model monthly = Program.finishedReAnalyzingSchedule(appCtx, run(scheme.Item2).Single(), scheme.Item1, null).Item1;
