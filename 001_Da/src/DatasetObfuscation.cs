@@ -47,7 +47,8 @@ namespace Da
         };
 
         /// <summary>
-        /// Writes an obfuscated copy of each file, under its own name, into outputDir and lists
+        /// Writes an obfuscated copy of each file, under its own name (numbered when another file of
+        /// the run has that name), into outputDir and lists
         /// the files that failed in obfuscation-log.txt there; returns outputDir and the number
         /// of files that failed. Bytes are read as they are (Latin-1, unless a byte order mark
         /// says otherwise), so the files' own encoding is kept.
@@ -56,6 +57,7 @@ namespace Da
         {
             var replacements = new Dictionary<string, Dictionary<string, string>>(StringComparer.Ordinal);
             var failures = new List<string>();
+            var written = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (string path in files)
             {
                 try
@@ -90,7 +92,13 @@ namespace Da
                             row[index] = replacement;
                         }
                     }
-                    using (var writer = new StreamWriter(Path.Combine(outputDir, Path.GetFileName(path)), false, encoding))
+                    // Files of the same name (from different folders) get " (2)", " (3)", ... rather than overwrite each other.
+                    string name = Path.GetFileName(path);
+                    for (int n = 2; !written.Add(name); n++)
+                    {
+                        name = $"{Path.GetFileNameWithoutExtension(path)} ({n}){Path.GetExtension(path)}";
+                    }
+                    using (var writer = new StreamWriter(Path.Combine(outputDir, name), false, encoding))
                     {
                         XerWriter.write(writer, file);
                     }

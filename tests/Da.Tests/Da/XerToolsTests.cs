@@ -157,5 +157,22 @@ namespace Da.Tests.Da
             Assert.False(File.Exists(Path.Combine(output, "demo-broken-task.xer")));
             Assert.Contains("demo-broken-task.xer", File.ReadAllText(Path.Combine(output, DatasetObfuscation.LogFileName)));
         }
+
+        [Fact]
+        public void ObfuscationKeepsEachOfTwoFilesOfTheSameName()
+        {
+            // Weekly exports often share a name in dated folders.
+            string output = Path.Combine(folder, "out");
+            Directory.CreateDirectory(output);
+            string[] files = { Path.Combine(folder, "a", "export.xer"), Path.Combine(folder, "b", "export.xer") };
+            Directory.CreateDirectory(Path.Combine(folder, "a"));
+            Directory.CreateDirectory(Path.Combine(folder, "b"));
+            File.Copy(data("demo-2024-01-08.xer"), files[0]);
+            File.Copy(data("demo-2024-01-15.xer"), files[1]);
+
+            Assert.Equal(System.Tuple.Create(output, 0), DatasetObfuscation.obfuscate(files, output));
+            var dataDates = Directory.GetFiles(output, "*.xer").Select(f => Assert.Single(XerSchedules.readProjects(XerReader.read(f, Types.encodings[encodingIdx].Encoding))).DataDate.Day);
+            Assert.Equal(new[] { 8, 15 }, dataDates.OrderBy(d => d));
+        }
     }
 }
