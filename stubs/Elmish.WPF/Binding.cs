@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Dynamic;
+using System.Globalization;
 using System.Windows.Input;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Core;
@@ -52,7 +53,9 @@ namespace Elmish.WPF
             Named<TModel, TMsg>((vm, m) =>
             {
                 var dispatch = Dispatch(vm, wrapDispatch);
-                return new ValueSlot<TModel>(x => get.Invoke(x), (v, x) => dispatch.Invoke(FSharpFunc<TA, TModel>.InvokeFast(set, (TA)v, x)), m);
+                // A TextBox sets its text even where the binding holds a number: it is converted to TA.
+                return new ValueSlot<TModel>(x => get.Invoke(x), (v, x) => dispatch.Invoke(FSharpFunc<TA, TModel>.InvokeFast(set,
+                    v is TA || v == null ? (TA)v : (TA)Convert.ChangeType(v, typeof(TA), CultureInfo.InvariantCulture), x)), m);
             });
 
         /// <summary>ValueNone reaches the view as null, and null from the view is set as ValueNone.</summary>

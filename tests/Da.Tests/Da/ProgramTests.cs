@@ -241,6 +241,16 @@ namespace Da.Tests.Da
         }
 
         [Fact]
+        public void TheNearCriticalBoxOfTheWindowSendsItsTextAsDays()
+        {
+            // WPF sets a TextBox's text on the dataset's view model as a string, as MainWindow.xaml binds it.
+            var sent = new List<Msg>();
+            dynamic window = new Elmish.WPF.ViewModel<Model, Msg>(model, FuncConvert.FromAction<Msg>(sent.Add), Program.bindings());
+            window.DatasetAnalysis.NearCritical = "2.5";
+            Assert.Equal(2.5, ((Msg.EditNearCritical)sent.Single()).item);
+        }
+
+        [Fact]
         public void ReportOptionsAndRevisionSortKeys()
         {
             answer = "14";
