@@ -1,5 +1,3 @@
-using System;
-using System.ComponentModel;
 using System.Threading.Tasks;
 using System.Windows.Input;
 
@@ -12,43 +10,17 @@ namespace Da
         /// encoding, the merged project's id and name, the output kind and folder, and the commands
         /// that choose them and run the merge.
         /// </summary>
-        public sealed class ScheduleMergeVM : INotifyPropertyChanged
+        public sealed class ScheduleMergeVM : XerToolVM
         {
-            private int encodingIdx;
-            private string[] inputPaths = new string[0];
             private string outputFolder = "";
             private string mergedProjectId = "MERGED";
             private string mergedProjectName = "Merged Project";
             private ScheduleMerge.OutputKind outputKind = ScheduleMerge.OutputKind.XerPerDataDate;
-            private bool isBusy;
-            private string statusMessage = "";
 
-            public ScheduleMergeVM(int encodingIdx)
+            public ScheduleMergeVM(int encodingIdx) : base(encodingIdx)
             {
-                this.encodingIdx = encodingIdx;
-                MergeCommand = new ToolCommand(() => { _ = MergeAsync(); }, () => !IsBusy && InputPaths.Length > 0 && OutputFolder.Length > 0 && MergedProjectId.Length > 0);
-                BrowseFilesCommand = new ToolCommand(BrowseInputFiles, () => !IsBusy);
-                BrowseOutputCommand = new ToolCommand(BrowseOutputFolder, () => !IsBusy);
-                CloseCommand = new ToolCommand(() => { if (TryExit()) { CloseRequested?.Invoke(false); } }, () => !IsBusy);
-            }
-
-            public event PropertyChangedEventHandler PropertyChanged;
-
-            /// <summary>Raised with true to close the whole dataset screen, false for this dialog only.</summary>
-            public event Action<bool> CloseRequested;
-
-            /// <summary>The index into Types.encodings of the code page the files are read and written in.</summary>
-            public int EncodingIdx
-            {
-                get { return encodingIdx; }
-                set { encodingIdx = value; changed(nameof(EncodingIdx)); }
-            }
-
-            /// <summary>The XER files of the sub-projects' snapshots.</summary>
-            public string[] InputPaths
-            {
-                get { return inputPaths; }
-                set { inputPaths = value ?? new string[0]; changed(nameof(InputPaths)); }
+                MergeCommand = command(() => { _ = MergeAsync(); }, () => !IsBusy && InputPaths.Length > 0 && OutputFolder.Length > 0 && MergedProjectId.Length > 0);
+                BrowseOutputCommand = command(BrowseOutputFolder, () => !IsBusy);
             }
 
             /// <summary>The folder the merged files and the summary workbook go to.</summary>
@@ -84,22 +56,8 @@ namespace Da
                 set { OutputKind = value ? ScheduleMerge.OutputKind.XerPerDataDate : ScheduleMerge.OutputKind.SingleXer; }
             }
 
-            public bool IsBusy
-            {
-                get { return isBusy; }
-                private set { isBusy = value; changed(nameof(IsBusy)); }
-            }
-
-            public string StatusMessage
-            {
-                get { return statusMessage; }
-                private set { statusMessage = value; changed(nameof(StatusMessage)); }
-            }
-
             public ICommand MergeCommand { get; }
-            public ICommand BrowseFilesCommand { get; }
             public ICommand BrowseOutputCommand { get; }
-            public ICommand CloseCommand { get; }
 
             /// <summary>Runs the merge on the chosen files.</summary>
             public ScheduleMerge.MergeExcelReport Merge()
@@ -108,48 +66,11 @@ namespace Da
             }
 
             /// <summary>Runs Merge off the calling thread while IsBusy holds the dialog open, and reports it in StatusMessage.</summary>
-            public async Task MergeAsync()
+            public Task MergeAsync()
             {
-                if (IsBusy)
-                {
-                    return;
-                }
-                IsBusy = true;
-                StatusMessage = "Merging...";
-                try
-                {
-                    ScheduleMerge.MergeExcelReport report = await Task.Run(Merge);
-                    StatusMessage = $"{report.OutputXers.Length} .xer file(s) and the summary {report.ReportPath} written.";
-                }
-                catch (Exception e)
-                {
-                    StatusMessage = "The merge failed: " + e.Message;
-                }
-                finally
-                {
-                    IsBusy = false;
-                }
-            }
-
-            /// <summary>Whether the dialog may close with the dataset screen: not while a merge runs.</summary>
-            public bool TryClose()
-            {
-                return !IsBusy;
-            }
-
-            /// <summary>Whether the dialog may close on its own: not while a merge runs.</summary>
-            public bool TryExit()
-            {
-                return !IsBusy;
-            }
-
-            public void BrowseInputFiles()
-            {
-                var dialog = new Microsoft.Win32.OpenFileDialog { Multiselect = true, Filter = "XER files (*.xer)|*.xer|All files (*.*)|*.*" };
-                if (dialog.ShowDialog() == true)
-                {
-                    InputPaths = dialog.FileNames;
-                }
+                return run("Merging...", Merge,
+                    report => $"{report.OutputXers.Length} .xer file(s) and the summary {report.ReportPath} written.",
+                    "The merge failed: ");
             }
 
             public void BrowseOutputFolder()
@@ -158,15 +79,6 @@ namespace Da
                 if (dialog.ShowDialog() == true)
                 {
                     OutputFolder = dialog.FolderName;
-                }
-            }
-
-            private void changed(string name)
-            {
-                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
-                foreach (ICommand command in new[] { MergeCommand, BrowseFilesCommand, BrowseOutputCommand, CloseCommand })
-                {
-                    (command as ToolCommand)?.raiseCanExecuteChanged();
                 }
             }
         }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -121,42 +120,16 @@ namespace Da
         /// The view model of the catalog export dialog: the XER files or folders to read, their
         /// encoding, the workbook to write, and the commands that choose them and run the export.
         /// </summary>
-        public sealed class ExportXerCatalogVM : INotifyPropertyChanged
+        public sealed class ExportXerCatalogVM : XerToolVM
         {
-            private int encodingIdx;
-            private string[] inputPaths = new string[0];
             private string outputPath = "";
             private bool showRelTables = true;
-            private bool isBusy;
-            private string statusMessage = "";
 
-            public ExportXerCatalogVM(int encodingIdx)
+            public ExportXerCatalogVM(int encodingIdx) : base(encodingIdx)
             {
-                this.encodingIdx = encodingIdx;
-                ExportCommand = new ToolCommand(() => { _ = ExportAsync(); }, () => !IsBusy && InputPaths.Length > 0 && OutputPath.Length > 0);
-                BrowseFilesCommand = new ToolCommand(BrowseInputFiles, () => !IsBusy);
-                BrowseFolderCommand = new ToolCommand(BrowseInputFolder, () => !IsBusy);
-                BrowseOutputCommand = new ToolCommand(BrowseOutputPath, () => !IsBusy);
-                CloseCommand = new ToolCommand(() => { if (TryExit()) { CloseRequested?.Invoke(false); } }, () => !IsBusy);
-            }
-
-            public event PropertyChangedEventHandler PropertyChanged;
-
-            /// <summary>Raised with true to close the whole dataset screen, false for this dialog only.</summary>
-            public event Action<bool> CloseRequested;
-
-            /// <summary>The index into Types.encodings of the XER files' code page.</summary>
-            public int EncodingIdx
-            {
-                get { return encodingIdx; }
-                set { encodingIdx = value; changed(nameof(EncodingIdx)); }
-            }
-
-            /// <summary>XER files and folders to read.</summary>
-            public string[] InputPaths
-            {
-                get { return inputPaths; }
-                set { inputPaths = value ?? new string[0]; changed(nameof(InputPaths)); }
+                ExportCommand = command(() => { _ = ExportAsync(); }, () => !IsBusy && InputPaths.Length > 0 && OutputPath.Length > 0);
+                BrowseFolderCommand = command(BrowseInputFolder, () => !IsBusy);
+                BrowseOutputCommand = command(BrowseOutputPath, () => !IsBusy);
             }
 
             /// <summary>The workbook to write.</summary>
@@ -176,23 +149,9 @@ namespace Da
             /// <summary>Whether columns are fitted to their text; that measures text with GDI+, which only Windows has.</summary>
             public bool UseAutoFit { get; set; } = OperatingSystem.IsWindows();
 
-            public bool IsBusy
-            {
-                get { return isBusy; }
-                private set { isBusy = value; changed(nameof(IsBusy)); }
-            }
-
-            public string StatusMessage
-            {
-                get { return statusMessage; }
-                private set { statusMessage = value; changed(nameof(StatusMessage)); }
-            }
-
             public ICommand ExportCommand { get; }
-            public ICommand BrowseFilesCommand { get; }
             public ICommand BrowseFolderCommand { get; }
             public ICommand BrowseOutputCommand { get; }
-            public ICommand CloseCommand { get; }
 
             /// <summary>Runs the export on the chosen paths.</summary>
             public ExternalsProject.Pool Export()
@@ -201,49 +160,12 @@ namespace Da
             }
 
             /// <summary>Runs Export off the calling thread while IsBusy holds the dialog open, and reports it in StatusMessage.</summary>
-            public async Task ExportAsync()
+            public Task ExportAsync()
             {
-                if (IsBusy)
-                {
-                    return;
-                }
-                IsBusy = true;
-                StatusMessage = "Exporting...";
-                try
-                {
-                    ExternalsProject.Pool pool = await Task.Run(Export);
-                    StatusMessage = $"{pool.Projects.rawArrayUnsafe.Length} schedule(s) in {pool.Lineages.Count} lineage(s) written to {OutputPath}."
-                        + string.Concat(pool.Failures.Select(f => $"\nCould not read {f.Item1}: {f.Item2}"));
-                }
-                catch (Exception e)
-                {
-                    StatusMessage = "The export failed: " + e.Message;
-                }
-                finally
-                {
-                    IsBusy = false;
-                }
-            }
-
-            /// <summary>Whether the dialog may close with the dataset screen: not while an export runs.</summary>
-            public bool TryClose()
-            {
-                return !IsBusy;
-            }
-
-            /// <summary>Whether the dialog may close on its own: not while an export runs.</summary>
-            public bool TryExit()
-            {
-                return !IsBusy;
-            }
-
-            public void BrowseInputFiles()
-            {
-                var dialog = new Microsoft.Win32.OpenFileDialog { Multiselect = true, Filter = "XER files (*.xer)|*.xer|All files (*.*)|*.*" };
-                if (dialog.ShowDialog() == true)
-                {
-                    InputPaths = dialog.FileNames;
-                }
+                return run("Exporting...", Export,
+                    pool => $"{pool.Projects.rawArrayUnsafe.Length} schedule(s) in {pool.Lineages.Count} lineage(s) written to {OutputPath}."
+                        + string.Concat(pool.Failures.Select(f => $"\nCould not read {f.Item1}: {f.Item2}")),
+                    "The export failed: ");
             }
 
             public void BrowseInputFolder()
@@ -261,15 +183,6 @@ namespace Da
                 if (dialog.ShowDialog() == true)
                 {
                     OutputPath = dialog.FileName;
-                }
-            }
-
-            private void changed(string name)
-            {
-                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
-                foreach (ICommand command in new[] { ExportCommand, BrowseFilesCommand, BrowseFolderCommand, BrowseOutputCommand, CloseCommand })
-                {
-                    (command as ToolCommand)?.raiseCanExecuteChanged();
                 }
             }
         }
