@@ -551,9 +551,15 @@ public static partial class ScheduleMerge
         return new Column { Min = (uint)min, Max = (uint)max, Width = width, CustomWidth = true };
     }
 
+    /// <summary>Sets a row's height; a row not written yet (a blank one) is inserted in row order.</summary>
     internal static void setRowHeight(SheetData sheetData, int row, double height)
     {
-        Row r = sheetData.Elements<Row>().First(x => x.RowIndex.Value == (uint)row);
+        Row r = sheetData.Elements<Row>().FirstOrDefault(x => x.RowIndex.Value == (uint)row);
+        if (r == null)
+        {
+            r = new Row { RowIndex = (uint)row };
+            sheetData.InsertBefore(r, sheetData.Elements<Row>().FirstOrDefault(x => x.RowIndex.Value > (uint)row));
+        }
         r.Height = height;
         r.CustomHeight = true;
     }

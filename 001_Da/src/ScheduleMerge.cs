@@ -159,7 +159,8 @@ ws.AppendChild(mergeCells);
 
 setRowHeight(sheetData, 2, 23.25);
 setRowHeight(sheetData, msgRow, 34.5);
-// Row 6 is the column header row; row 5 is blank and never created, so it keeps the default height.
+// Fixed rows 5 and 6 match the layout above: row 5 is blank and row 6 is the column header row.
+setRowHeight(sheetData, 5, 15.75);
 setRowHeight(sheetData, 6, 34.5);
 
 wsPart.Worksheet = ws;

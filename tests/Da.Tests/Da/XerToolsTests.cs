@@ -125,6 +125,9 @@ namespace Da.Tests.Da
             Assert.Equal(new[] { report.OutputXers[0].XerPath, "BIG", "DEMO", "OTHER", report.OutputXers[1].XerPath, "BIG", "DEMO", "OTHER" },
                 new[] { "B7", "C8", "F9", "F10", "B11", "C12", "F13", "F14" }.Select(cell));
             Assert.Equal(data("other-2024-01-15.xer"), cell("H14"));
+            // The blank row 5 is sized as the layout says, and the rows stay in order.
+            Assert.Equal(15.75, sheet.Descendants<Row>().Single(r => r.RowIndex.Value == 5).Height.Value);
+            Assert.Equal(sheet.Descendants<Row>().Select(r => r.RowIndex.Value).OrderBy(i => i), sheet.Descendants<Row>().Select(r => r.RowIndex.Value));
         }
 
         [Fact]
