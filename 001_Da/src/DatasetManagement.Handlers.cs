@@ -291,9 +291,7 @@ namespace Da
         internal static Tuple<OpenProjectModel, FSharpList<FSharpFunc<FSharpFunc<Msg, Unit>, Unit>>> handleFileChanged(Msg msg, OpenProjectModel model, Unit unitVar)
         {
             string path = fullPath(((Msg.FileChanged)msg).item);
-            var paths = new List<string>();
-            mapFiles(model.RootNodes, file => { paths.Add(file.dsf); return file; });
-            if (!paths.Contains(path))
+            if (!getFilePaths(model.RootNodes, SetModule.Empty<int>()).Contains(path))
             {
                 return Tuple.Create(model, noCmd);
             }

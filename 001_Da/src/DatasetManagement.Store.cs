@@ -269,26 +269,17 @@ namespace Da
             opened = addPathsNow(opened, roots.ToArray());
             var nodeIds = new Dictionary<string, int>(StringComparer.Ordinal);
             var snapshotIds = new Dictionary<Tuple<string, string>, int>();
-            void collect(IOpenedDatasetNode[] nodes)
+            forEachNode(opened.RootNodes, node =>
             {
-                foreach (IOpenedDatasetNode node in nodes)
+                nodeIds[nodePath(node)] = node.Id;
+                if (node is OpenedXerFile xerFile)
                 {
-                    nodeIds[nodePath(node)] = node.Id;
-                    if (node is OpenedFolder folder)
+                    foreach (OpenedSnapshot snapshot in xerFile.dsh)
                     {
-                        collect(folder.dsl);
-                    }
-                    else
-                    {
-                        var xerFile = (OpenedXerFile)node;
-                        foreach (OpenedSnapshot snapshot in xerFile.dsh)
-                        {
-                            snapshotIds[Tuple.Create(xerFile.dsf, snapshot.dsb.projectId)] = snapshot.dsa;
-                        }
+                        snapshotIds[Tuple.Create(xerFile.dsf, snapshot.dsb.projectId)] = snapshot.dsa;
                     }
                 }
-            }
-            collect(opened.RootNodes);
+            });
             FSharpSet<int> inactiveIds = opened.InactiveIds;
             FSharpMap<int, DateTime> rdaConversionTimes = opened.RdaConversionTimes;
             foreach (Database.AnalysisSetFile file in files)
@@ -342,28 +333,19 @@ namespace Da
         {
             var files = new List<Database.AnalysisSetFile>();
             var snapshots = new List<Database.AnalysisSetSnapshot>();
-            void add(IOpenedDatasetNode[] nodes)
+            forEachNode(model.RootNodes, node =>
             {
-                foreach (IOpenedDatasetNode node in nodes)
+                files.Add(new Database.AnalysisSetFile(nodePath(node), !model.InactiveIds.Contains(node.Id)));
+                if (node is OpenedXerFile xerFile)
                 {
-                    files.Add(new Database.AnalysisSetFile(nodePath(node), !model.InactiveIds.Contains(node.Id)));
-                    if (node is OpenedFolder folder)
+                    foreach (OpenedSnapshot snapshot in xerFile.dsh)
                     {
-                        add(folder.dsl);
-                    }
-                    else
-                    {
-                        var xerFile = (OpenedXerFile)node;
-                        foreach (OpenedSnapshot snapshot in xerFile.dsh)
-                        {
-                            FSharpOption<DateTime> converted = model.RdaConversionTimes.TryFind(snapshot.dsa);
-                            snapshots.Add(new Database.AnalysisSetSnapshot(xerFile.dsf, snapshot.dsb.projectId, !model.InactiveIds.Contains(snapshot.dsa),
-                                converted == null ? FSharpValueOption<DateTime>.ValueNone : FSharpValueOption<DateTime>.NewValueSome(converted.Value)));
-                        }
+                        FSharpOption<DateTime> converted = model.RdaConversionTimes.TryFind(snapshot.dsa);
+                        snapshots.Add(new Database.AnalysisSetSnapshot(xerFile.dsf, snapshot.dsb.projectId, !model.InactiveIds.Contains(snapshot.dsa),
+                            converted == null ? FSharpValueOption<DateTime>.ValueNone : FSharpValueOption<DateTime>.NewValueSome(converted.Value)));
                     }
                 }
-            }
-            add(model.RootNodes);
+            });
             return Tuple.Create(files.ToArray(), snapshots.ToArray());
         }
 

@@ -28,22 +28,57 @@ namespace Da
         /// <summary>Adds the ids of the node, of the nodes below it and of their snapshots.</summary>
         internal static void dqp(HashSet<int> ids, IOpenedDatasetNode node)
         {
-            ids.Add(node.Id);
-            switch (node)
+            forEachNode(new[] { node }, below =>
             {
-                case OpenedFolder folder:
-                    foreach (IOpenedDatasetNode child in folder.dsl)
-                    {
-                        dqp(ids, child);
-                    }
-                    break;
-                case OpenedXerFile file:
+                ids.Add(below.Id);
+                if (below is OpenedXerFile file)
+                {
                     foreach (OpenedSnapshot snapshot in file.dsh)
                     {
                         ids.Add(snapshot.dsa);
                     }
-                    break;
+                }
+            });
+        }
+
+        /// <summary>
+        /// Calls the action for each node of the tree, a folder before what it holds; a node whose
+        /// id is in skippedIds is passed over with all that is below it.
+        /// </summary>
+        private static void forEachNode(IOpenedDatasetNode[] nodes, FSharpSet<int> skippedIds, Action<IOpenedDatasetNode> action)
+        {
+            foreach (IOpenedDatasetNode node in nodes)
+            {
+                if (skippedIds.Contains(node.Id))
+                {
+                    continue;
+                }
+                action(node);
+                if (node is OpenedFolder folder)
+                {
+                    forEachNode(folder.dsl, skippedIds, action);
+                }
             }
+        }
+
+        /// <summary>Calls the action for each node of the tree, a folder before what it holds.</summary>
+        private static void forEachNode(IOpenedDatasetNode[] nodes, Action<IOpenedDatasetNode> action)
+        {
+            forEachNode(nodes, SetModule.Empty<int>(), action);
+        }
+
+        /// <summary>The paths of the XER files of the tree, but those of the skipped nodes and below them.</summary>
+        private static List<string> getFilePaths(IOpenedDatasetNode[] nodes, FSharpSet<int> skippedIds)
+        {
+            var paths = new List<string>();
+            forEachNode(nodes, skippedIds, node =>
+            {
+                if (node is OpenedXerFile file)
+                {
+                    paths.Add(file.dsf);
+                }
+            });
+            return paths;
         }
 
         private static int newNodeId()
@@ -143,33 +178,13 @@ namespace Da
             internal FSharpMap<int, Tuple<string, string>> storageErrors;
             internal FSharpMap<int, Tuple<string, string>> dataErrors;
 
-            internal TreeReader(Encoding encoding, IEnumerable<IOpenedDatasetNode> existingNodes, FSharpMap<int, Tuple<string, string>> storageErrors, FSharpMap<int, Tuple<string, string>> dataErrors)
+            internal TreeReader(Encoding encoding, IOpenedDatasetNode[] existingNodes, FSharpMap<int, Tuple<string, string>> storageErrors, FSharpMap<int, Tuple<string, string>> dataErrors)
             {
                 this.encoding = encoding;
                 this.storageErrors = storageErrors;
                 this.dataErrors = dataErrors;
                 existing = new Dictionary<string, IOpenedDatasetNode>(StringComparer.Ordinal);
-                foreach (IOpenedDatasetNode node in existingNodes)
-                {
-                    addExisting(node);
-                }
-            }
-
-            private void addExisting(IOpenedDatasetNode node)
-            {
-                switch (node)
-                {
-                    case OpenedFolder folder:
-                        existing[folder.dsj] = folder;
-                        foreach (IOpenedDatasetNode child in folder.dsl)
-                        {
-                            addExisting(child);
-                        }
-                        break;
-                    case OpenedXerFile file:
-                        existing[file.dsf] = file;
-                        break;
-                }
+                forEachNode(existingNodes, node => existing[nodePath(node)] = node);
             }
 
             /// <summary>The file as it was read before, or read now.</summary>
@@ -346,9 +361,8 @@ namespace Da
         /// <summary>Reads every XER file of the tree again, in the model's code page (after it changed).</summary>
         internal static FSharpAsync<OpenProjectModel> refreshAllFiles(OpenProjectModel model)
         {
-            var paths = new List<string>();
-            mapFiles(model.RootNodes, file => { paths.Add(file.dsf); return file; });
-            return FSharpAsync.AwaitTask(Task.Run(() => refreshFilesNow(model, paths.ToArray())));
+            string[] paths = getFilePaths(model.RootNodes, SetModule.Empty<int>()).ToArray();
+            return FSharpAsync.AwaitTask(Task.Run(() => refreshFilesNow(model, paths)));
         }
 
         /// <summary>Removes the node or snapshot with the id and what is below it; folders left empty go too.</summary>
@@ -375,13 +389,15 @@ namespace Da
         internal static OpenProjectModel setAllSnapshotsAreActive(bool isActive, OpenProjectModel model)
         {
             FSharpSet<int> inactiveIds = model.InactiveIds;
-            mapFiles(model.RootNodes, file =>
+            forEachNode(model.RootNodes, node =>
             {
-                foreach (OpenedSnapshot snapshot in file.dsh)
+                if (node is OpenedXerFile file)
                 {
-                    inactiveIds = isActive ? inactiveIds.Remove(snapshot.dsa) : inactiveIds.Add(snapshot.dsa);
+                    foreach (OpenedSnapshot snapshot in file.dsh)
+                    {
+                        inactiveIds = isActive ? inactiveIds.Remove(snapshot.dsa) : inactiveIds.Add(snapshot.dsa);
+                    }
                 }
-                return file;
             });
             return updateTree(model, model.RootNodes, inactiveIds, model.RdaConversionTimes, model.StorageErrors, model.DataErrors);
         }
@@ -429,32 +445,10 @@ namespace Da
             return updateTree(model, model.RootNodes, model.InactiveIds, model.RdaConversionTimes, model.StorageErrors, merged);
         }
 
-        /// <summary>Calls the action for each XER file whose node and folders are included.</summary>
-        private static void forEachIncludedFile(OpenProjectModel model, IOpenedDatasetNode[] nodes, Action<OpenedXerFile> action)
-        {
-            foreach (IOpenedDatasetNode node in nodes)
-            {
-                if (model.InactiveIds.Contains(node.Id))
-                {
-                    continue;
-                }
-                if (node is OpenedFolder folder)
-                {
-                    forEachIncludedFile(model, folder.dsl, action);
-                }
-                else
-                {
-                    action((OpenedXerFile)node);
-                }
-            }
-        }
-
         /// <summary>The paths of the included XER files.</summary>
         internal static string[] getActiveFilePaths(OpenProjectModel model)
         {
-            var paths = new List<string>();
-            forEachIncludedFile(model, model.RootNodes, file => paths.Add(file.dsf));
-            return paths.ToArray();
+            return getFilePaths(model.RootNodes, model.InactiveIds).ToArray();
         }
 
         /// <summary>The included snapshots that can be read, in the model's code page.</summary>
@@ -462,9 +456,9 @@ namespace Da
         {
             Encoding encoding = Types.encodings[model.LastEncodingIdx].Encoding;
             var snapshots = new List<ScheduleCaching.SnapshotToLoad>();
-            forEachIncludedFile(model, model.RootNodes, file =>
+            forEachNode(model.RootNodes, model.InactiveIds, node =>
             {
-                if (model.StorageErrors.ContainsKey(file.dse))
+                if (!(node is OpenedXerFile file) || model.StorageErrors.ContainsKey(file.dse))
                 {
                     return;
                 }

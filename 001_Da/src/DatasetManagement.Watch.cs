@@ -4,6 +4,7 @@ using System.IO;
 using System.Threading.Tasks;
 using Da.Cs.Shared;
 using Da.Shared;
+using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Core;
 
 namespace Da
@@ -40,8 +41,7 @@ namespace Da
                     return;
                 }
                 watchedRoots = roots;
-                var paths = new HashSet<string>(StringComparer.Ordinal);
-                mapFiles(roots, file => { paths.Add(file.dsf); return file; });
+                var paths = new HashSet<string>(getFilePaths(roots, SetModule.Empty<int>()), StringComparer.Ordinal);
                 var folders = new HashSet<string>(StringComparer.Ordinal);
                 foreach (string path in paths)
                 {
