@@ -19,10 +19,7 @@ namespace Da
         /// <summary>A copy of the array without the element at the index.</summary>
         internal static T[] removeAt<T>(int idx, T[] array)
         {
-            var result = new T[array.Length - 1];
-            Array.Copy(array, 0, result, 0, idx);
-            Array.Copy(array, idx + 1, result, idx, array.Length - idx - 1);
-            return result;
+            return ArrayModule.RemoveAt(idx, array);
         }
 
         /// <summary>Adds the ids of the node, of the nodes below it and of their snapshots.</summary>
