@@ -40,21 +40,18 @@ namespace Customization
     /// <summary>
     /// What changed between two consecutive snapshots of a partition: grj the one before, grk the
     /// one after, gru the activities whose values a customization set. The activity lists name
-    /// unified activity ids: added exist only after, removed only before; started and finished
-    /// got their actual start or finish in between (their dates are grk's).
+    /// unified activity ids: added exist only after, removed only before.
     /// </summary>
     [Serializable]
     public sealed class CustomizedDiff
     {
-        public CustomizedDiff(CustomizedSnapshot grj, CustomizedSnapshot grk, HashSet<int> gru, int[] addedActivities, int[] removedActivities, int[] startedActivities, int[] finishedActivities)
+        public CustomizedDiff(CustomizedSnapshot grj, CustomizedSnapshot grk, HashSet<int> gru, int[] addedActivities, int[] removedActivities)
         {
             this.grj = grj;
             this.grk = grk;
             this.gru = gru;
             this.addedActivities = addedActivities;
             this.removedActivities = removedActivities;
-            this.startedActivities = startedActivities;
-            this.finishedActivities = finishedActivities;
         }
 
         public CustomizedSnapshot grj { get; }
@@ -62,7 +59,5 @@ namespace Customization
         public HashSet<int> gru { get; }
         public int[] addedActivities { get; }
         public int[] removedActivities { get; }
-        public int[] startedActivities { get; }
-        public int[] finishedActivities { get; }
     }
 }

@@ -52,15 +52,13 @@ namespace Da.Arrows
             return date.Year * 12 + date.Month;
         }
 
-        /// <summary>What changed between two snapshots: the activities added, removed, started and finished.</summary>
+        /// <summary>What changed between two snapshots: the activities added and removed.</summary>
         public static Customization.CustomizedDiff diffSnapshots(Customization.CustomizedSnapshot before, Customization.CustomizedSnapshot after, HashSet<int> customized)
         {
             ActivityInputs[] activitiesBefore = before.scheduleInputs.activities.rawArrayUnsafe;
             ActivityInputs[] activitiesAfter = after.scheduleInputs.activities.rawArrayUnsafe;
             var added = new List<int>();
             var removed = new List<int>();
-            var started = new List<int>();
-            var finished = new List<int>();
             for (int a = 0; a < activitiesBefore.Length; a++)
             {
                 bool existsBefore = (activitiesBefore[a].exists_activityConstraint & int.MinValue) != 0;
@@ -73,19 +71,8 @@ namespace Da.Arrows
                 {
                     added.Add(a);
                 }
-                else if (existsBefore)
-                {
-                    if (activitiesBefore[a].actualStartR == int.MaxValue && activitiesAfter[a].actualStartR != int.MaxValue)
-                    {
-                        started.Add(a);
-                    }
-                    if (activitiesBefore[a].actualFinishR == int.MaxValue && activitiesAfter[a].actualFinishR != int.MaxValue)
-                    {
-                        finished.Add(a);
-                    }
-                }
             }
-            return new Customization.CustomizedDiff(before, after, customized, added.ToArray(), removed.ToArray(), started.ToArray(), finished.ToArray());
+            return new Customization.CustomizedDiff(before, after, customized, added.ToArray(), removed.ToArray());
         }
 
         /// <summary>
