@@ -96,8 +96,6 @@ namespace Da
             var started = new List<int>();
             var finished = new List<int>();
             var progressed = new List<int>();
-            // (activity, minute, isFinish) of each actual applied now.
-            actOutOfBandProgressRecoveryBuffer.Clear();
 
             foreach (int actInd in startingActivities)
             {
@@ -110,11 +108,9 @@ namespace Da
                 if (scheduled > intervalEnd)
                 {
                     earlyActuals.Add(new EarlyActual(actInd, intervalEnd, false, scheduled));
-                    startingEarlyActivities.Add(new ValueTuple<int, int>(actInd, intervalEnd));
                 }
                 act.actualStartR = intervalEnd;
                 started.Add(actInd);
-                actOutOfBandProgressRecoveryBuffer.Add(new ValueTuple<int, int, bool>(actInd, intervalEnd, false));
             }
 
             foreach (int actInd in finishingActivities)
@@ -128,7 +124,6 @@ namespace Da
                 if (scheduled > intervalEnd)
                 {
                     earlyActuals.Add(new EarlyActual(actInd, intervalEnd, true, scheduled));
-                    finishingEarlyActivities.Add(new ValueTuple<int, int>(actInd, intervalEnd));
                 }
                 if (act.remainingDuration > 0)
                 {
@@ -143,7 +138,6 @@ namespace Da
                 act.hasSuspension_hasExternalEarlyStart_isConstrained_wasStartedInFuture_wasFinishedInFuture_stableOnFinishMinutes_isDissolved_isExempt = (byte)(act.hasSuspension_hasExternalEarlyStart_isConstrained_wasStartedInFuture_wasFinishedInFuture_stableOnFinishMinutes_isDissolved_isExempt & 223);
                 actMinRemainingBeforeStall[actInd] = 0;
                 finished.Add(actInd);
-                actOutOfBandProgressRecoveryBuffer.Add(new ValueTuple<int, int, bool>(actInd, intervalEnd, true));
             }
 
             if (isReportingBoundary)

@@ -73,7 +73,6 @@ namespace Da
                 int remainingAfter = actAfter.actualFinishR != int.MaxValue ? 0 : actAfter.remainingDuration;
                 int workDone = Math.Max(0, act.remainingDuration - remainingAfter);
                 actMinRemainingBeforeStall[a] = workDone;
-                actProgressInfos.Add(a, new ActProgressInfo(act.remainingDuration, remainingAfter, workDone));
                 if (act.actualStartR == int.MaxValue)
                 {
                     actualStarts.Add(new ActivityStartedEvent(a, clamp(actAfter.actualStartR, periodStart, periodFinish), actAfter.actualStartR < periodStart || actAfter.actualStartR > periodFinish));

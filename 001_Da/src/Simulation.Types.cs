@@ -310,22 +310,12 @@ namespace Da
         }
 
         /// <summary>
-        /// How an activity progresses over a period, from the two snapshots: its remaining duration
-        /// before and after, and the working minutes it did in between.
+        /// The values of the activity-progress table that gmn and gmm take (actProgressInfos); no
+        /// step reads or writes one.
         /// </summary>
         [Serializable]
         public readonly struct ActProgressInfo
         {
-            public ActProgressInfo(int remainingBefore, int remainingAfter, int workDone)
-            {
-                this.remainingBefore = remainingBefore;
-                this.remainingAfter = remainingAfter;
-                this.workDone = workDone;
-            }
-
-            public int remainingBefore { get; }
-            public int remainingAfter { get; }
-            public int workDone { get; }
         }
 
         /// <summary>
