@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Threading;
 using Da.Arrows.View;
 using Drarotro.Scheduling;
-using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Core;
 using UtilFs.Collections;
 using static Da.Arrows.Core;
@@ -13,15 +12,6 @@ namespace Da
 {
     public static partial class DelayCalculation
     {
-        /// <summary>
-        /// The delay calculation of a loaded dataset, run as a new session of the given one (which
-        /// TryCancelCurrentSession cancels): see calculate.
-        /// </summary>
-        public static FSharpAsync<Types.Cancellable<Tuple<PartitionedDataset, ScheduleCaching.ScheduleInputsOutputsCache, ArrowsAnalysisResults>>> calculateSchedule(Types.CancellableSession session, PartitionScheme scheme, ScheduleCaching.LoadedDataset dataset, IProgress<CalculationProgress> progress)
-        {
-            return Types.runCancellable(session, token => calculate(token, scheme, Simulation.defaultParameters, dataset, progress));
-        }
-
         /// <summary>
         /// Partitions the dataset by the scheme and calculates it in two stages: Analyze Network
         /// (each snapshot scheduled, and its virtual network built on the one before) and Simulate

@@ -63,7 +63,7 @@ namespace Da.Tests.Da
         {
             var progress = new RecordedProgress();
             Types.Cancellable<Tuple<PartitionedDataset, ScheduleCaching.ScheduleInputsOutputsCache, global::Da.Arrows.View.ArrowsAnalysisResults>> result =
-                Microsoft.FSharp.Control.FSharpAsync.RunSynchronously(DelayCalculation.calculateSchedule(new Types.CancellableSession(), PartitionScheme.EverySnapshot, loadSlip(), progress), FSharpOption<int>.None, FSharpOption<CancellationToken>.None);
+                Microsoft.FSharp.Control.FSharpAsync.RunSynchronously(Services.create().calculate(new Types.CancellableSession(), PartitionScheme.EverySnapshot, Simulation.defaultParameters, loadSlip(), progress), FSharpOption<int>.None, FSharpOption<CancellationToken>.None);
 
             Assert.True(result.IsCompleted);
             Simulation.DiffSimulation[] periods = ((Types.Cancellable<Tuple<PartitionedDataset, ScheduleCaching.ScheduleInputsOutputsCache, global::Da.Arrows.View.ArrowsAnalysisResults>>.Completed)result).item.Item1.simulatedDataset.fsk.rawArrayUnsafe;
@@ -120,7 +120,7 @@ namespace Da.Tests.Da
             var progress = new RecordedProgress();
             progress.onReport = () => session.TryCancelCurrentSession();
             Types.Cancellable<Tuple<PartitionedDataset, ScheduleCaching.ScheduleInputsOutputsCache, global::Da.Arrows.View.ArrowsAnalysisResults>> result =
-                Microsoft.FSharp.Control.FSharpAsync.RunSynchronously(DelayCalculation.calculateSchedule(session, PartitionScheme.EverySnapshot, loadSlip(), progress), FSharpOption<int>.None, FSharpOption<CancellationToken>.None);
+                Microsoft.FSharp.Control.FSharpAsync.RunSynchronously(Services.create().calculate(session, PartitionScheme.EverySnapshot, Simulation.defaultParameters, loadSlip(), progress), FSharpOption<int>.None, FSharpOption<CancellationToken>.None);
 
             Assert.True(result.IsCancelled);
             Assert.False(session.TryCancelCurrentSession());
