@@ -107,8 +107,8 @@ namespace Da
                 }
             }
 
-            // The schedules as loaded: WBS nodes (matched by code), activity names, WBS
-            // assignments, external predecessors and the project's scheduling options.
+            // The schedules as loaded: WBS nodes (matched by code), external predecessors and the
+            // project's scheduling options.
             ScheduleCaching.Schedule scheduleBefore = partitioned.simulatedDataset.fsf.dataset.schedules.rawArrayUnsafe[diff.grj.snapshotIdx];
             ScheduleCaching.Schedule scheduleAfter = partitioned.simulatedDataset.fsf.dataset.schedules.rawArrayUnsafe[diff.grk.snapshotIdx];
             string[] wbsCodesBefore = wbsCodes(scheduleBefore.WbsNodes.rawArrayUnsafe);
@@ -167,13 +167,12 @@ namespace Da
                 string label = activityLabel(a);
                 int ib = indexesBefore[a];
                 int ia = indexesAfter[a];
-                int wbsBefore = scheduleBefore.ActivityWbsNodes.rawArrayUnsafe[ib];
-                int wbsAfter = scheduleAfter.ActivityWbsNodes.rawArrayUnsafe[ia];
-                if ((wbsBefore < 0 ? "" : wbsCodesBefore[wbsBefore]) != (wbsAfter < 0 ? "" : wbsCodesAfter[wbsAfter]))
+                // The loader gives WBS nodes (by code) and names unified ids in the engine's inputs.
+                if (before.activityWbsNodes.rawArrayUnsafe[a] != after.activityWbsNodes.rawArrayUnsafe[a])
                 {
                     add(ScheduleRevisionKind.WbsAssignmentRevised, target, FSharpValueOption<AnnotatedSyntheticEvent>.ValueNone, label);
                 }
-                if (scheduleBefore.Activities.rawArrayUnsafe[ib].Name != scheduleAfter.Activities.rawArrayUnsafe[ia].Name)
+                if (before.activityNames.rawArrayUnsafe[a] != after.activityNames.rawArrayUnsafe[a])
                 {
                     add(ScheduleRevisionKind.ActivityNameRevised, target, FSharpValueOption<AnnotatedSyntheticEvent>.ValueNone, label);
                 }
