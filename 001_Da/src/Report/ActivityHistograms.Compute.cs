@@ -141,12 +141,7 @@ namespace Da.Report
                 int c2 = c0 + 2;
                 foreach (int actId in rows)
                 {
-                    List<int> status = this.getHistogram(this.histogramsActStatus, this.loadedHistogramActStatusCache, actId);
-                    List<int> acd = this.getHistogram(this.reportDataACD.histogramsACD, this.loadedHistogramACDCache, actId);
-                    List<int> pending = this.getHistogram(this.reportDataACD.histogramsCumAccel, this.loadedHistogramCumAccelCache, actId);
-                    List<int> realized = this.getHistogram(this.reportDataACD.histogramsRealizedAccel, this.loadedHistogramRealizedAccelCache, actId);
-                    List<int> failed = this.getHistogram(this.reportDataACD.histogramsFailedAccel, this.loadedHistogramFailedAccelCache, actId);
-                    List<int> newAccel = this.getNewAccelHistogram(actId, status, acd);
+                    (List<int> status, List<int> acd, List<int> pending, List<int> realized, List<int> failed, List<int> newAccel) = this.loadHistograms(actId);
                     foreach (int colId in cols)
                     {
                         object content;
@@ -185,12 +180,7 @@ namespace Da.Report
                 {
                     int actId = row.ActId;
                     ActivityTimeSeries series = this.timeSeries[row.SeriesIndex];
-                    List<int> status = this.getHistogram(this.histogramsActStatus, this.loadedHistogramActStatusCache, actId);
-                    List<int> acd = this.getHistogram(this.reportDataACD.histogramsACD, this.loadedHistogramACDCache, actId);
-                    List<int> pending = this.getHistogram(this.reportDataACD.histogramsCumAccel, this.loadedHistogramCumAccelCache, actId);
-                    List<int> realized = this.getHistogram(this.reportDataACD.histogramsRealizedAccel, this.loadedHistogramRealizedAccelCache, actId);
-                    List<int> failed = this.getHistogram(this.reportDataACD.histogramsFailedAccel, this.loadedHistogramFailedAccelCache, actId);
-                    List<int> newAccel = this.getNewAccelHistogram(actId, status, acd);
+                    (List<int> status, List<int> acd, List<int> pending, List<int> realized, List<int> failed, List<int> newAccel) = this.loadHistograms(actId);
                     List<int> histogram = selectHistogram(this, acd, pending, realized, failed, newAccel, series);
                     ActivityStatus currentStatus = (ActivityStatus)status[status.Count - 1];
                     foreach (ActivityHistogramsTableColumn column in columns)
@@ -217,6 +207,20 @@ namespace Da.Report
                     }
                 }
                 return this.tableCellBuffer;
+            }
+
+            /// <summary>
+            /// The activity's status, ACD, pending, realized, failed and new acceleration
+            /// histograms, decoded on first use and then served from the caches.
+            /// </summary>
+            private (List<int>, List<int>, List<int>, List<int>, List<int>, List<int>) loadHistograms(int actId)
+            {
+                List<int> status = this.getHistogram(this.histogramsActStatus, this.loadedHistogramActStatusCache, actId);
+                List<int> acd = this.getHistogram(this.reportDataACD.histogramsACD, this.loadedHistogramACDCache, actId);
+                List<int> pending = this.getHistogram(this.reportDataACD.histogramsCumAccel, this.loadedHistogramCumAccelCache, actId);
+                List<int> realized = this.getHistogram(this.reportDataACD.histogramsRealizedAccel, this.loadedHistogramRealizedAccelCache, actId);
+                List<int> failed = this.getHistogram(this.reportDataACD.histogramsFailedAccel, this.loadedHistogramFailedAccelCache, actId);
+                return (status, acd, pending, realized, failed, this.getNewAccelHistogram(actId, status, acd));
             }
 
             /// <summary>Sends every histogram loaded for the activity back to the pool.</summary>
