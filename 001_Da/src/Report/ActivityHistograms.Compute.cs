@@ -149,17 +149,17 @@ namespace Da.Report
                         {
                             case 0: content = this.activityViews.views[actId].code; break;
                             case 1: content = this.activityViews.views[actId].name; break;
-                            case 2: content = detailValue(pending[c0]); break;
-                            case 5: content = detailValue(acd[c1] - acd[c0]); break;
-                            case 15: content = detailValue(newAccel[c1]); break;
-                            case 6: content = detailValue(realized[c1]); break;
-                            case 7: content = detailValue(failed[c1]); break;
-                            case 8: content = detailValue(pending[c1]); break;
-                            case 11: content = detailValue(acd[c2] - acd[c1]); break;
-                            case 16: content = detailValue(newAccel[c2]); break;
-                            case 12: content = detailValue(realized[c2]); break;
-                            case 13: content = detailValue(failed[c2]); break;
-                            case 14: content = detailValue(pending[c2]); break;
+                            case 2: content = totalValue(pending[c0]); break;
+                            case 5: content = totalValue(acd[c1] - acd[c0]); break;
+                            case 15: content = totalValue(newAccel[c1]); break;
+                            case 6: content = totalValue(realized[c1]); break;
+                            case 7: content = totalValue(failed[c1]); break;
+                            case 8: content = totalValue(pending[c1]); break;
+                            case 11: content = totalValue(acd[c2] - acd[c1]); break;
+                            case 16: content = totalValue(newAccel[c2]); break;
+                            case 12: content = totalValue(realized[c2]); break;
+                            case 13: content = totalValue(failed[c2]); break;
+                            case 14: content = totalValue(pending[c2]); break;
                             default: continue;
                         }
                         this.tableCellBuffer2.Add(new SuperGridBoxCell(actId, colId, content));
@@ -232,11 +232,6 @@ namespace Da.Report
                 this.returnHistogram(this.loadedHistogramRealizedAccelCache, actId);
                 this.returnHistogram(this.loadedHistogramFailedAccelCache, actId);
                 this.returnHistogram(this.loadedHistogramNewAccelCache, actId);
-            }
-
-            private static PeriodTotalsValue detailValue(int minutes)
-            {
-                return new PeriodTotalsValue(minutes, minutes != 0);
             }
         }
 
@@ -597,7 +592,7 @@ namespace Da.Report
                 new TypedIndexArray<CumAccelPeriodTotals>(periodTotals));
         }
 
-        /// <summary>A period total, emphasized when it is not zero.</summary>
+        /// <summary>A period total or detail grid value, emphasized when it is not zero.</summary>
         private static PeriodTotalsValue totalValue(long minutes)
         {
             return new PeriodTotalsValue(minutes, minutes != 0);
