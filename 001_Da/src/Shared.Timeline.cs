@@ -61,7 +61,6 @@ namespace Da.Shared
         public double boxY { get; }
         public string title { get; }
         public string text { get; }
-        public bool IsEmpty => calloutId < 0;
     }
 
     public static class GeometryCalloutDataModule
