@@ -141,12 +141,7 @@ namespace Da.Report
                 int c2 = c0 + 2;
                 foreach (int actId in rows)
                 {
-                    List<int> status = this.getHistogram(this.histogramsActStatus, this.loadedHistogramActStatusCache, actId);
-                    List<int> acd = this.getHistogram(this.reportDataACD.histogramsACD, this.loadedHistogramACDCache, actId);
-                    List<int> pending = this.getHistogram(this.reportDataACD.histogramsCumAccel, this.loadedHistogramCumAccelCache, actId);
-                    List<int> realized = this.getHistogram(this.reportDataACD.histogramsRealizedAccel, this.loadedHistogramRealizedAccelCache, actId);
-                    List<int> failed = this.getHistogram(this.reportDataACD.histogramsFailedAccel, this.loadedHistogramFailedAccelCache, actId);
-                    List<int> newAccel = this.getNewAccelHistogram(actId, status, acd);
+                    (List<int> status, List<int> acd, List<int> pending, List<int> realized, List<int> failed, List<int> newAccel) = this.loadHistograms(actId);
                     foreach (int colId in cols)
                     {
                         object content;
@@ -154,17 +149,17 @@ namespace Da.Report
                         {
                             case 0: content = this.activityViews.views[actId].code; break;
                             case 1: content = this.activityViews.views[actId].name; break;
-                            case 2: content = detailValue(pending[c0]); break;
-                            case 5: content = detailValue(acd[c1] - acd[c0]); break;
-                            case 15: content = detailValue(newAccel[c1]); break;
-                            case 6: content = detailValue(realized[c1]); break;
-                            case 7: content = detailValue(failed[c1]); break;
-                            case 8: content = detailValue(pending[c1]); break;
-                            case 11: content = detailValue(acd[c2] - acd[c1]); break;
-                            case 16: content = detailValue(newAccel[c2]); break;
-                            case 12: content = detailValue(realized[c2]); break;
-                            case 13: content = detailValue(failed[c2]); break;
-                            case 14: content = detailValue(pending[c2]); break;
+                            case 2: content = totalValue(pending[c0]); break;
+                            case 5: content = totalValue(acd[c1] - acd[c0]); break;
+                            case 15: content = totalValue(newAccel[c1]); break;
+                            case 6: content = totalValue(realized[c1]); break;
+                            case 7: content = totalValue(failed[c1]); break;
+                            case 8: content = totalValue(pending[c1]); break;
+                            case 11: content = totalValue(acd[c2] - acd[c1]); break;
+                            case 16: content = totalValue(newAccel[c2]); break;
+                            case 12: content = totalValue(realized[c2]); break;
+                            case 13: content = totalValue(failed[c2]); break;
+                            case 14: content = totalValue(pending[c2]); break;
                             default: continue;
                         }
                         this.tableCellBuffer2.Add(new SuperGridBoxCell(actId, colId, content));
@@ -185,12 +180,7 @@ namespace Da.Report
                 {
                     int actId = row.ActId;
                     ActivityTimeSeries series = this.timeSeries[row.SeriesIndex];
-                    List<int> status = this.getHistogram(this.histogramsActStatus, this.loadedHistogramActStatusCache, actId);
-                    List<int> acd = this.getHistogram(this.reportDataACD.histogramsACD, this.loadedHistogramACDCache, actId);
-                    List<int> pending = this.getHistogram(this.reportDataACD.histogramsCumAccel, this.loadedHistogramCumAccelCache, actId);
-                    List<int> realized = this.getHistogram(this.reportDataACD.histogramsRealizedAccel, this.loadedHistogramRealizedAccelCache, actId);
-                    List<int> failed = this.getHistogram(this.reportDataACD.histogramsFailedAccel, this.loadedHistogramFailedAccelCache, actId);
-                    List<int> newAccel = this.getNewAccelHistogram(actId, status, acd);
+                    (List<int> status, List<int> acd, List<int> pending, List<int> realized, List<int> failed, List<int> newAccel) = this.loadHistograms(actId);
                     List<int> histogram = selectHistogram(this, acd, pending, realized, failed, newAccel, series);
                     ActivityStatus currentStatus = (ActivityStatus)status[status.Count - 1];
                     foreach (ActivityHistogramsTableColumn column in columns)
@@ -219,6 +209,20 @@ namespace Da.Report
                 return this.tableCellBuffer;
             }
 
+            /// <summary>
+            /// The activity's status, ACD, pending, realized, failed and new acceleration
+            /// histograms, decoded on first use and then served from the caches.
+            /// </summary>
+            private (List<int>, List<int>, List<int>, List<int>, List<int>, List<int>) loadHistograms(int actId)
+            {
+                List<int> status = this.getHistogram(this.histogramsActStatus, this.loadedHistogramActStatusCache, actId);
+                List<int> acd = this.getHistogram(this.reportDataACD.histogramsACD, this.loadedHistogramACDCache, actId);
+                List<int> pending = this.getHistogram(this.reportDataACD.histogramsCumAccel, this.loadedHistogramCumAccelCache, actId);
+                List<int> realized = this.getHistogram(this.reportDataACD.histogramsRealizedAccel, this.loadedHistogramRealizedAccelCache, actId);
+                List<int> failed = this.getHistogram(this.reportDataACD.histogramsFailedAccel, this.loadedHistogramFailedAccelCache, actId);
+                return (status, acd, pending, realized, failed, this.getNewAccelHistogram(actId, status, acd));
+            }
+
             /// <summary>Sends every histogram loaded for the activity back to the pool.</summary>
             internal void returnHistograms(int actId)
             {
@@ -228,11 +232,6 @@ namespace Da.Report
                 this.returnHistogram(this.loadedHistogramRealizedAccelCache, actId);
                 this.returnHistogram(this.loadedHistogramFailedAccelCache, actId);
                 this.returnHistogram(this.loadedHistogramNewAccelCache, actId);
-            }
-
-            private static PeriodTotalsValue detailValue(int minutes)
-            {
-                return new PeriodTotalsValue(minutes, minutes != 0);
             }
         }
 
@@ -593,7 +592,7 @@ namespace Da.Report
                 new TypedIndexArray<CumAccelPeriodTotals>(periodTotals));
         }
 
-        /// <summary>A period total, emphasized when it is not zero.</summary>
+        /// <summary>A period total or detail grid value, emphasized when it is not zero.</summary>
         private static PeriodTotalsValue totalValue(long minutes)
         {
             return new PeriodTotalsValue(minutes, minutes != 0);
