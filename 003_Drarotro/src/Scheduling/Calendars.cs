@@ -81,19 +81,19 @@ namespace Drarotro.Scheduling
             }
 
             /// <summary>The real time at which working minute workingTime begins.</summary>
-            public int ToRealTimeStart(int workingTime) => this.RealTimeStart(workingTime);
+            public int ToRealTimeStart(int workingTime) => this.RealTime(workingTime, false);
 
             /// <summary>
             /// The real time at which work up to workingTime ends: at a break this is the end of the
             /// last working period before it, not the start of the next.
             /// </summary>
-            public int ToRealTimeFinish(int workingTime) => this.RealTimeFinish(workingTime);
+            public int ToRealTimeFinish(int workingTime) => this.RealTime(workingTime, true);
 
             /// <summary>As ToRealTimeStart, for working times that may lie before the base date.</summary>
-            public int ToRealTimeStartForPotentialNegative(int workingTime) => this.RealTimeStart(workingTime);
+            public int ToRealTimeStartForPotentialNegative(int workingTime) => this.RealTime(workingTime, false);
 
             /// <summary>As ToRealTimeFinish, for working times that may lie before the base date.</summary>
-            public int ToRealTimeFinishForPotentialNegative(int workingTime) => this.RealTimeFinish(workingTime);
+            public int ToRealTimeFinishForPotentialNegative(int workingTime) => this.RealTime(workingTime, true);
 
             /// <summary>Working minutes from one real time to another; negative when to is before from.</summary>
             public int GetWorkingMinutesBetween(int from, int to)
@@ -121,29 +121,21 @@ namespace Drarotro.Scheduling
                 }
             }
 
-            private int RealTimeStart(int workingTime)
+            /// <summary>
+            /// The real time at working time workingTime: as a start, where working minute
+            /// workingTime begins; as a finish, where working minute workingTime - 1 ends.
+            /// </summary>
+            private int RealTime(int workingTime, bool asFinish)
             {
                 if (workingTime == int.MaxValue || workingTime == int.MinValue) return workingTime;
+                int minute = asFinish ? workingTime - 1 : workingTime;
                 Table t = this.table;
-                while (workingTime < t.workAtRangeStart && t.firstDay > this.minDay) t = this.Extend(t, false);
-                while (workingTime >= t.workAtRangeEnd && t.endDay < this.maxDay) t = this.Extend(t, true);
-                if (workingTime < t.workAtRangeStart) return DayStart(t.firstDay);
-                if (workingTime >= t.workAtRangeEnd) return DayStart(t.endDay);
-                // The first period that ends after working minute workingTime holds it.
-                int i = FirstPeriodEndingAfter(t, workingTime, false);
-                return t.starts[i] + (workingTime - t.cumStarts[i]);
-            }
-
-            private int RealTimeFinish(int workingTime)
-            {
-                if (workingTime == int.MaxValue || workingTime == int.MinValue) return workingTime;
-                Table t = this.table;
-                while (workingTime <= t.workAtRangeStart && t.firstDay > this.minDay) t = this.Extend(t, false);
-                while (workingTime > t.workAtRangeEnd && t.endDay < this.maxDay) t = this.Extend(t, true);
-                if (workingTime <= t.workAtRangeStart) return DayStart(t.firstDay);
-                if (workingTime > t.workAtRangeEnd) return DayStart(t.endDay);
-                // The first period that reaches working time workingTime by its end.
-                int i = FirstPeriodEndingAfter(t, workingTime, true);
+                while (minute < t.workAtRangeStart && t.firstDay > this.minDay) t = this.Extend(t, false);
+                while (minute >= t.workAtRangeEnd && t.endDay < this.maxDay) t = this.Extend(t, true);
+                if (minute < t.workAtRangeStart) return DayStart(t.firstDay);
+                if (minute >= t.workAtRangeEnd) return DayStart(t.endDay);
+                // The first period that ends after that working minute holds it.
+                int i = FirstPeriodEndingAfter(t, minute);
                 return t.starts[i] + (workingTime - t.cumStarts[i]);
             }
 
@@ -176,17 +168,17 @@ namespace Drarotro.Scheduling
             }
 
             /// <summary>
-            /// The first period whose working time at its end is greater than workingTime (or, with
-            /// orEqual, at least workingTime). The caller has made sure that one exists.
+            /// The first period whose working time at its end is greater than workingTime. The
+            /// caller has made sure that one exists.
             /// </summary>
-            private static int FirstPeriodEndingAfter(Table t, int workingTime, bool orEqual)
+            private static int FirstPeriodEndingAfter(Table t, int workingTime)
             {
                 int lo = 0, hi = t.starts.Length - 1;
                 while (lo < hi)
                 {
                     int mid = (lo + hi) >> 1;
                     int workAtEnd = t.cumStarts[mid] + (t.finishes[mid] - t.starts[mid]);
-                    if (workAtEnd > workingTime || (orEqual && workAtEnd == workingTime)) hi = mid; else lo = mid + 1;
+                    if (workAtEnd > workingTime) hi = mid; else lo = mid + 1;
                 }
                 return lo;
             }
