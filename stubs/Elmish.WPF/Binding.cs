@@ -75,11 +75,7 @@ namespace Elmish.WPF
         public static FSharpFunc<string, Binding<TModel, TMsg>> cmd<TModel, TMsg>(
             FSharpFunc<TModel, TMsg> exec,
             FSharpOption<FSharpFunc<FSharpFunc<TMsg, Unit>, FSharpFunc<TMsg, Unit>>> wrapDispatch = null) =>
-            Named<TModel, TMsg>((vm, m) =>
-            {
-                var dispatch = Dispatch(vm, wrapDispatch);
-                return new CommandSlot<TModel>(new Command(p => dispatch.Invoke(exec.Invoke(vm.CurrentModel)), null, false));
-            });
+            cmdParam(FuncConvert.FromFunc((object p, TModel x) => exec.Invoke(x)), wrapDispatch);
 
         public static FSharpFunc<string, Binding<TModel, TMsg>> cmdParam<TModel, TMsg>(
             FSharpFunc<object, FSharpFunc<TModel, TMsg>> exec,
