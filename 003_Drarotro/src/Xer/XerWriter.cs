@@ -10,13 +10,7 @@ namespace Drarotro.Xer
     {
         public static void write(TextWriter writer, XerFile file)
         {
-            writer.Write("ERMHDR");
-            foreach (string value in file.Header)
-            {
-                writer.Write('\t');
-                writer.Write(value);
-            }
-            writer.Write("\r\n");
+            writeLine(writer, "ERMHDR", file.Header);
             foreach (XerTable table in file.Tables.Values)
             {
                 writer.Write("%T\t");
