@@ -299,12 +299,7 @@ public static partial class ScheduleCaching
             var seen = new HashSet<int>();
             for (int a = 0; a < activities.Length; a++)
             {
-                string key = xer[s].Project.ProjectCode + "\t" + activities[a].Activity.Code;
-                if (!activityIds.TryGetValue(key, out int id))
-                {
-                    id = activityIds.Count;
-                    activityIds.Add(key, id);
-                }
+                int id = idOf(activityIds, xer[s].Project.ProjectCode + "\t" + activities[a].Activity.Code);
                 if (!seen.Add(id))
                 {
                     failures = failures.Add(snapshots[s].fti, fileFailure(snapshots[s], $"activity code {activities[a].Activity.Code} appears twice"));
@@ -326,26 +321,11 @@ public static partial class ScheduleCaching
             snapshotWbsNodeIds[s] = new int[codes.Length];
             for (int w = 0; w < codes.Length; w++)
             {
-                string key = xer[s].Project.ProjectCode + "\t" + codes[w];
-                if (!wbsNodeIds.TryGetValue(key, out int id))
-                {
-                    id = wbsNodeIds.Count;
-                    wbsNodeIds.Add(key, id);
-                }
-                snapshotWbsNodeIds[s][w] = id;
+                snapshotWbsNodeIds[s][w] = idOf(wbsNodeIds, xer[s].Project.ProjectCode + "\t" + codes[w]);
             }
         }
         // Activity and WBS node names: one id per text.
         var nameIds = new Dictionary<string, int>(StringComparer.Ordinal);
-        int nameId(string name)
-        {
-            if (!nameIds.TryGetValue(name, out int id))
-            {
-                id = nameIds.Count;
-                nameIds.Add(name, id);
-            }
-            return id;
-        }
 
         // Relationships: one unified id per predecessor, successor and type, numbered in the order
         // of the predecessor lists (by successor, then predecessor and type).
@@ -564,7 +544,7 @@ public static partial class ScheduleCaching
             Array.Fill(unifiedActivityWbsNodes, -1);
             for (int a = 0; a < xerActivities.Length; a++)
             {
-                activityNames[snapshotActivityIds[s][a]] = nameId(xerActivities[a].Activity.Name);
+                activityNames[snapshotActivityIds[s][a]] = idOf(nameIds, xerActivities[a].Activity.Name);
                 unifiedActivityWbsNodes[snapshotActivityIds[s][a]] = activityWbsNodes[a] < 0 ? -1 : snapshotWbsNodeIds[s][activityWbsNodes[a]];
             }
             var wbsNodeExists = new bool[wbsNodeIds.Count];
@@ -573,7 +553,7 @@ public static partial class ScheduleCaching
             for (int w = 0; w < schedule.WbsNodes.Length; w++)
             {
                 wbsNodeExists[snapshotWbsNodeIds[s][w]] = true;
-                wbsNodeNames[snapshotWbsNodeIds[s][w]] = nameId(schedule.WbsNodes[w].Name);
+                wbsNodeNames[snapshotWbsNodeIds[s][w]] = idOf(nameIds, schedule.WbsNodes[w].Name);
             }
             inputs[s] = new ScheduleInputs<Types.UnifiedCalendarVersion>(
                 dataDate,
@@ -655,6 +635,17 @@ public static partial class ScheduleCaching
             unifiedSchedule,
             new TypedIndexArray<ScheduleInputs<Types.UnifiedCalendarVersion>>(inputs),
             dedicatedLoeCounts.ToArray()));
+    }
+
+    /// <summary>The id of key in ids, the next free one (the count) for a key not there yet.</summary>
+    private static int idOf(Dictionary<string, int> ids, string key)
+    {
+        if (!ids.TryGetValue(key, out int id))
+        {
+            id = ids.Count;
+            ids.Add(key, id);
+        }
+        return id;
     }
 
     /// <summary>The (error, detail) that a snapshot fails with, naming its file.</summary>
