@@ -44,7 +44,6 @@ namespace Controls
         private double frozenWidth;
         private double totalWidth;
         private CoordinateInterval viewportX;
-        private double rowHeight;
 
         public SuperGridBox()
         {
@@ -58,27 +57,14 @@ namespace Controls
             this.listBox.InternalRowsDeactivated += onRowsDeactivated;
             this.horizontalScrollBar = new ScrollBar { Orientation = Orientation.Horizontal, Visibility = Visibility.Collapsed, SmallChange = 20 };
             this.horizontalScrollBar.ValueChanged += (_, _) => InvalidateMeasure();
-            this.RowHeight = 22;
+            // The rows of the default row template are 22 high.
+            var rowFactory = new FrameworkElementFactory(typeof(SuperGridBoxRow));
+            rowFactory.SetValue(HeightProperty, 22.0);
+            this.listBox.Resources["ItemTemplate0"] = new DataTemplate { VisualTree = rowFactory };
             Children.Add(this.header);
             Children.Add(this.listBox);
             Children.Add(this.horizontalScrollBar);
             ClipToBounds = true;
-        }
-
-        /// <summary>
-        /// The height of the rows made with the default row template. The list keeps the height
-        /// it measured first, so set this before rows are added.
-        /// </summary>
-        public double RowHeight
-        {
-            get => this.rowHeight;
-            set
-            {
-                this.rowHeight = value;
-                var rowFactory = new FrameworkElementFactory(typeof(SuperGridBoxRow));
-                rowFactory.SetValue(HeightProperty, value);
-                this.listBox.Resources["ItemTemplate0"] = new DataTemplate { VisualTree = rowFactory };
-            }
         }
 
         private void onControllerChanged(SuperGridBoxController oldController)
