@@ -694,16 +694,18 @@ namespace Drarotro.Scheduling
         /// </summary>
         private static Moment toWorking(ProcessedCalendar cal, Moment real)
         {
+            int working = cal.ToWorkingTime(real.t);
             sbyte e = 0;
-            if (real.e > 0 && cal.GetWorkingMinutesBetween(real.t, real.t + 1) == 1)
+            // The minute after (before) the instant is working when it adds one working minute.
+            if (real.e > 0 && (long)cal.ToWorkingTime(real.t + 1) - working == 1)
             {
                 e = 1;
             }
-            else if (real.e < 0 && cal.GetWorkingMinutesBetween(real.t - 1, real.t) == 1)
+            else if (real.e < 0 && working - (long)cal.ToWorkingTime(real.t - 1) == 1)
             {
                 e = -1;
             }
-            return new Moment(cal.ToWorkingTime(real.t), e);
+            return new Moment(working, e);
         }
 
         /// <summary>A start: the working minute's beginning, or the end of the one before for an instant before it.</summary>
