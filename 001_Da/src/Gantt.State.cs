@@ -109,7 +109,7 @@ namespace Da
                     ? FSharpValueOption<GanttActivity>.NewValueSome(activities[rows[selectedRow.Value]])
                     : FSharpValueOption<GanttActivity>.ValueNone;
 
-            /// <summary>A copy with the rows computed again from the options.</summary>
+            /// <summary>A copy; the rows are computed again when an option they follow is given.</summary>
             public GanttViewState With(
                 FSharpValueOption<int>? selectedRow = null, GanttSubView subView = null, bool? isLocked = null, ActivitySortField sortField = null,
                 bool? sortIsAscending = null, bool? isGroupedByWbs = null, bool? isFilteringEnabled = null, bool? mustAllFiltersMatch = null,
@@ -122,7 +122,9 @@ namespace Da
                     showExceptionLines ?? this.showExceptionLines, showDelayAnnotations ?? this.showDelayAnnotations,
                     isActiveFilterSelected ?? this.isActiveFilterSelected, isNoneActiveFilterSelected ?? this.isNoneActiveFilterSelected,
                     nearCriticalFloat ?? this.nearCriticalFloat, focusedActivity ?? this.focusedActivity, focusBehavior ?? this.focusBehavior);
-                return state.WithRows(computeRows(state));
+                bool rowsChange = sortField != null || sortIsAscending != null || isGroupedByWbs != null || isFilteringEnabled != null
+                    || mustAllFiltersMatch != null || activeFilters != null || nearCriticalFloat != null;
+                return state.WithRows(rowsChange ? computeRows(state) : rows);
             }
 
             /// <summary>
