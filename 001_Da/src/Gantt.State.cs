@@ -114,16 +114,16 @@ namespace Da
                 FSharpValueOption<int>? selectedRow = null, GanttSubView subView = null, bool? isLocked = null, ActivitySortField sortField = null,
                 bool? sortIsAscending = null, bool? isGroupedByWbs = null, bool? isFilteringEnabled = null, bool? mustAllFiltersMatch = null,
                 GanttFilter[] activeFilters = null, bool? showExceptionLines = null, bool? showDelayAnnotations = null, bool? isActiveFilterSelected = null,
-                bool? isNoneActiveFilterSelected = null, int? nearCriticalFloat = null, FSharpValueOption<int>? focusedActivity = null, ActivityFocusBehavior focusBehavior = null)
+                bool? isNoneActiveFilterSelected = null, FSharpValueOption<int>? focusedActivity = null, ActivityFocusBehavior focusBehavior = null)
             {
                 var state = new GanttViewState(activities, rows, selectedRow ?? this.selectedRow, subView ?? this.subView, isLocked ?? this.isLocked,
                     sortField ?? this.sortField, sortIsAscending ?? this.sortIsAscending, isGroupedByWbs ?? this.isGroupedByWbs,
                     isFilteringEnabled ?? this.isFilteringEnabled, mustAllFiltersMatch ?? this.mustAllFiltersMatch, activeFilters ?? this.activeFilters,
                     showExceptionLines ?? this.showExceptionLines, showDelayAnnotations ?? this.showDelayAnnotations,
                     isActiveFilterSelected ?? this.isActiveFilterSelected, isNoneActiveFilterSelected ?? this.isNoneActiveFilterSelected,
-                    nearCriticalFloat ?? this.nearCriticalFloat, focusedActivity ?? this.focusedActivity, focusBehavior ?? this.focusBehavior);
+                    nearCriticalFloat, focusedActivity ?? this.focusedActivity, focusBehavior ?? this.focusBehavior);
                 bool rowsChange = sortField != null || sortIsAscending != null || isGroupedByWbs != null || isFilteringEnabled != null
-                    || mustAllFiltersMatch != null || activeFilters != null || nearCriticalFloat != null;
+                    || mustAllFiltersMatch != null || activeFilters != null;
                 return state.WithRows(rowsChange ? computeRows(state) : rows);
             }
 
