@@ -81,7 +81,7 @@ public static partial class Types
         public bool ShowTelemetryPrompt(Dialogs dialogs)
         {
             bool allowed = dialogs.askYesNo("May the program send its logs to help find faults?");
-            Database.tryWriteGlobalSetting(configuration, "telemetry permission", allowed ? "true" : "false");
+            Database.tryWriteGlobalSetting(configuration, "telemetry permission", Serialization.Flag.serialize(allowed));
             return allowed;
         }
 
