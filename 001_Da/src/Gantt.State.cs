@@ -315,17 +315,10 @@ namespace Da
             /// <summary>Asks where to write the workbook, starting from the path the dialog holds.</summary>
             public void Execute(object parameter)
             {
-                var dialog = new Microsoft.Win32.SaveFileDialog
+                FSharpValueOption<string> path = WpfDialogs.askSaveFile(vm.Title, vm.Path);
+                if (path.IsSome)
                 {
-                    Title = vm.Title,
-                    FileName = System.IO.Path.GetFileName(vm.Path),
-                    InitialDirectory = System.IO.Path.GetDirectoryName(vm.Path),
-                    Filter = "Excel workbook (*.xlsx)|*.xlsx",
-                    DefaultExt = ".xlsx",
-                };
-                if (dialog.ShowDialog() == true)
-                {
-                    vm.Path = dialog.FileName;
+                    vm.Path = path.Value;
                 }
             }
         }
