@@ -427,9 +427,6 @@ namespace Da.Shared
         public bool IsRemainingEarlyStart => Tag == Tags.RemainingEarlyStart;
         public bool IsRemainingEarlyFinish => Tag == Tags.RemainingEarlyFinish;
 
-        /// <summary>Every case, in tag order.</summary>
-        public static ActivitySortField[] All { get; } = new[] { ActivityId, TopoOrdinal, RemainingEarlyStart, RemainingEarlyFinish };
-
         public bool Equals(ActivitySortField obj) => obj != null && Tag == obj.Tag;
 
         public override bool Equals(object obj) => obj is ActivitySortField other && Equals(other);
