@@ -540,9 +540,7 @@ namespace Da
             writeFlag(appCtx, "show delay annotations", show);
             if (model.Screen.IsGantt)
             {
-                Gantt.GanttViewState gantt = dataset.ganttView.With(showDelayAnnotations: show);
-                controllers.Gantt.Show(gantt);
-                return noCmd(withDataset(model, dataset.With(ganttView: FSharpValueOption<Gantt.GanttViewState>.NewValueSome(gantt))).With(showDelayAnnotations: show));
+                return noCmd(withGantt(model, dataset.ganttView.With(showDelayAnnotations: show)).With(showDelayAnnotations: show));
             }
             AnnotationState annotations = dataset.networkView.annotations;
             var shown = new AnnotationState(show, annotations.pages, annotations.pageIndex);
