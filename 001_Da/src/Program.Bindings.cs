@@ -154,7 +154,7 @@ namespace Da
             {
                 Binding.oneWay<Model, string, Msg>(Fn((Model m) => m.Caption)).Invoke("Caption"),
                 Binding.cmdParam<Model, Msg>(Fn((object name, Model m) =>
-                    Array.Find(new[] { Screen.Timeline, Screen.Report, Screen.Network, Screen.Gantt }, s => s.ToString() == name as string) is Screen s ? Msg.NewSelectScreen(s) : Msg.NoOp)).Invoke("SelectScreen"),
+                    Array.Find(Screen.All, s => s.ToString() == name as string) is Screen s ? Msg.NewSelectScreen(s) : Msg.NoOp)).Invoke("SelectScreen"),
                 modelCmd(Msg.OpenDataset).Invoke("OpenDataset"),
                 modelCmd(Msg.SendLogsAndSave).Invoke("SendLogsAndSave"),
                 modelCmd(Msg.ShutDown).Invoke("SaveAndClose"),
