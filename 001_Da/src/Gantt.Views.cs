@@ -154,13 +154,6 @@ namespace Da.Views
 
     public sealed class SelectedWbsNodeDetailsController : ViewController
     {
-        public SelectedWbsNodeInfoValues Info { get; private set; }
-
-        public void Show(SelectedWbsNodeInfoValues info)
-        {
-            Info = info;
-            Changed(null);
-        }
     }
 }
 
@@ -244,29 +237,6 @@ namespace Da
                 currentInfo = new SelectedActivityInfoValues(activity.code, activity.name, dateOf(baseDate, activity.remainingEarlyStart), dateOf(baseDate, activity.remainingEarlyFinish), activity.totalFloat / 480.0, activity.status);
                 currentTrends = new SelectedActivityInfoTrends(finishes);
                 controller.Show(currentInfo, currentTrends, subView);
-            }
-        }
-
-        public partial class SelectedWbsNodeDetailsManager
-        {
-            public SelectedWbsNodeDetailsManager(ScheduleInputsOutputsCache inputsOutputsCache, SelectedWbsNodeDetailsController controller)
-            {
-                this.inputsOutputsCache = inputsOutputsCache;
-                this.controller = controller;
-            }
-
-            /// <summary>Shows the node's activity count and the span of their remaining dates.</summary>
-            public void Update(PartitionedDataset dataset, FSharpValueOption<Simulation.SimulationPtr> simulation, WbsTrees.WbsNodeView node, GanttActivity[] activities)
-            {
-                partitionedDataset = FSharpValueOption<PartitionedDataset>.NewValueSome(dataset);
-                simEventPtr = simulation;
-                DateTime baseDate = dataset.scheduleData.baseDate;
-                var ids = new HashSet<int>(node.ActivityIds);
-                GanttActivity[] held = activities.Where(a => ids.Contains(a.id)).ToArray();
-                currentInfo = held.Length == 0
-                    ? new SelectedWbsNodeInfoValues(node.Name, 0, baseDate, baseDate)
-                    : new SelectedWbsNodeInfoValues(node.Name, held.Length, dateOf(baseDate, held.Min(a => a.remainingEarlyStart)), dateOf(baseDate, held.Max(a => a.remainingEarlyFinish)));
-                controller.Show(currentInfo);
             }
         }
     }
