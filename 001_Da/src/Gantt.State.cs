@@ -109,20 +109,22 @@ namespace Da
                     ? FSharpValueOption<GanttActivity>.NewValueSome(activities[rows[selectedRow.Value]])
                     : FSharpValueOption<GanttActivity>.ValueNone;
 
-            /// <summary>A copy with the rows computed again from the options.</summary>
+            /// <summary>A copy; the rows are computed again when an option they follow is given.</summary>
             public GanttViewState With(
                 FSharpValueOption<int>? selectedRow = null, GanttSubView subView = null, bool? isLocked = null, ActivitySortField sortField = null,
                 bool? sortIsAscending = null, bool? isGroupedByWbs = null, bool? isFilteringEnabled = null, bool? mustAllFiltersMatch = null,
                 GanttFilter[] activeFilters = null, bool? showExceptionLines = null, bool? showDelayAnnotations = null, bool? isActiveFilterSelected = null,
-                bool? isNoneActiveFilterSelected = null, int? nearCriticalFloat = null, FSharpValueOption<int>? focusedActivity = null, ActivityFocusBehavior focusBehavior = null)
+                bool? isNoneActiveFilterSelected = null, FSharpValueOption<int>? focusedActivity = null, ActivityFocusBehavior focusBehavior = null)
             {
                 var state = new GanttViewState(activities, rows, selectedRow ?? this.selectedRow, subView ?? this.subView, isLocked ?? this.isLocked,
                     sortField ?? this.sortField, sortIsAscending ?? this.sortIsAscending, isGroupedByWbs ?? this.isGroupedByWbs,
                     isFilteringEnabled ?? this.isFilteringEnabled, mustAllFiltersMatch ?? this.mustAllFiltersMatch, activeFilters ?? this.activeFilters,
                     showExceptionLines ?? this.showExceptionLines, showDelayAnnotations ?? this.showDelayAnnotations,
                     isActiveFilterSelected ?? this.isActiveFilterSelected, isNoneActiveFilterSelected ?? this.isNoneActiveFilterSelected,
-                    nearCriticalFloat ?? this.nearCriticalFloat, focusedActivity ?? this.focusedActivity, focusBehavior ?? this.focusBehavior);
-                return state.WithRows(computeRows(state));
+                    nearCriticalFloat, focusedActivity ?? this.focusedActivity, focusBehavior ?? this.focusBehavior);
+                bool rowsChange = sortField != null || sortIsAscending != null || isGroupedByWbs != null || isFilteringEnabled != null
+                    || mustAllFiltersMatch != null || activeFilters != null;
+                return state.WithRows(rowsChange ? computeRows(state) : rows);
             }
 
             /// <summary>
@@ -313,17 +315,10 @@ namespace Da
             /// <summary>Asks where to write the workbook, starting from the path the dialog holds.</summary>
             public void Execute(object parameter)
             {
-                var dialog = new Microsoft.Win32.SaveFileDialog
+                FSharpValueOption<string> path = WpfDialogs.askSaveFile(vm.Title, vm.Path);
+                if (path.IsSome)
                 {
-                    Title = vm.Title,
-                    FileName = System.IO.Path.GetFileName(vm.Path),
-                    InitialDirectory = System.IO.Path.GetDirectoryName(vm.Path),
-                    Filter = "Excel workbook (*.xlsx)|*.xlsx",
-                    DefaultExt = ".xlsx",
-                };
-                if (dialog.ShowDialog() == true)
-                {
-                    vm.Path = dialog.FileName;
+                    vm.Path = path.Value;
                 }
             }
         }

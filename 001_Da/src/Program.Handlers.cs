@@ -194,7 +194,7 @@ namespace Da
         {
             return Gantt.createViewState(
                 Gantt.createActivities(dataset, cache),
-                readCase(appCtx, "gantt sort field", ActivitySortField.All, ActivitySortField.RemainingEarlyStart),
+                readCase(appCtx, "gantt sort field", h.w.Gantt.ActivitySortFieldTable, ActivitySortField.RemainingEarlyStart),
                 readFlag(appCtx, "gantt sort ascending", true),
                 readFlag(appCtx, "gantt grouped by wbs", false),
                 readFlag(appCtx, "gantt filtering enabled", false),
@@ -540,9 +540,7 @@ namespace Da
             writeFlag(appCtx, "show delay annotations", show);
             if (model.Screen.IsGantt)
             {
-                Gantt.GanttViewState gantt = dataset.ganttView.With(showDelayAnnotations: show);
-                controllers.Gantt.Show(gantt);
-                return noCmd(withDataset(model, dataset.With(ganttView: FSharpValueOption<Gantt.GanttViewState>.NewValueSome(gantt))).With(showDelayAnnotations: show));
+                return noCmd(withGantt(model, dataset.ganttView.With(showDelayAnnotations: show)).With(showDelayAnnotations: show));
             }
             AnnotationState annotations = dataset.networkView.annotations;
             var shown = new AnnotationState(show, annotations.pages, annotations.pageIndex);
