@@ -204,9 +204,8 @@ namespace Da
                 try
                 {
                     XerFile file = XerReader.readTables(path, encoding, XerSchedules.projectTables);
-                    XerTable projectTable = file.TryGetTable("PROJECT");
                     // A project that is there only for external relationships (export_flag N) is no snapshot.
-                    projects = XerSchedules.readProjects(file).Where((p, i) => XerSchedules.isExported(projectTable, projectTable.Rows[i])).ToArray();
+                    projects = XerSchedules.readExportedProjects(file);
                 }
                 catch (XerFormatException e)
                 {

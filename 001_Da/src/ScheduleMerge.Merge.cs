@@ -173,14 +173,9 @@ public static partial class ScheduleMerge
         {
             XerFile file = XerReader.read(path, encoding);
             files[path] = file;
-            XerTable projectTable = file.TryGetTable("PROJECT");
-            XerProject[] projects = XerSchedules.readProjects(file);
-            for (int i = 0; i < projects.Length; i++)
+            foreach (XerProject project in XerSchedules.readExportedProjects(file))
             {
-                if (XerSchedules.isExported(projectTable, projectTable.Rows[i]))
-                {
-                    snapshots.Add(new SubProjectSnapshot(path, projects[i].ProjectId, projects[i].ProjectCode, projects[i].ProjectName, projects[i].DataDate));
-                }
+                snapshots.Add(new SubProjectSnapshot(path, project.ProjectId, project.ProjectCode, project.ProjectName, project.DataDate));
             }
         }
         SubProject[] subProjects = snapshots

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using Drarotro.Scheduling;
 using Microsoft.FSharp.Core;
 
@@ -219,6 +220,16 @@ namespace Drarotro.Xer
         {
             int field = projects.IndexOf("export_flag");
             return field < 0 || row[field] != "N";
+        }
+
+        /// <summary>
+        /// The projects the file exports (not those there only for external relationships, export_flag
+        /// N), in the order of the PROJECT table.
+        /// </summary>
+        public static XerProject[] readExportedProjects(XerFile file)
+        {
+            XerTable projectTable = file.TryGetTable("PROJECT");
+            return readProjects(file).Where((p, i) => isExported(projectTable, projectTable.Rows[i])).ToArray();
         }
 
         /// <summary>The projects of the file, in the order of the PROJECT table.</summary>
