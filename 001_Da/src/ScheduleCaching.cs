@@ -204,19 +204,8 @@ public static partial class ScheduleCaching
         int activityCount = inputs.activities.rawArrayUnsafe.Length;
         int relationshipCount = inputs.predecessorRelationships.rawArrayUnsafe.Length;
         var buffers = new ScheduleCalculationBuffers(activityCount, relationshipCount);
-        var forward = new ForwardPassOutput(0,
-            new TypedIndexArray<int>(new int[activityCount]),
-            new TypedIndexArray<int>(new int[activityCount]),
-            new TypedIndexArray<int>(new int[activityCount]),
-            new TypedIndexArray<int>(new int[relationshipCount]),
-            new TypedIndexArray<ActivityStatus>(new ActivityStatus[activityCount]));
-        var backward = new BackwardPassOutput(
-            new TypedIndexArray<int>(new int[activityCount]),
-            new TypedIndexArray<InstantWithStability>(new InstantWithStability[activityCount]),
-            new TypedIndexArray<int>(new int[activityCount]),
-            new TypedIndexArray<int>(new int[activityCount]),
-            new TypedIndexArray<WeakCriticality>(new WeakCriticality[activityCount]),
-            new TypedIndexArray<bool>(new bool[relationshipCount]));
+        var forward = new ForwardPassOutput(activityCount, relationshipCount);
+        var backward = new BackwardPassOutput(activityCount, relationshipCount);
         Engine.forwardPass(inputs, buffers, forward, false);
         Engine.backwardPass(FSharpValueOption<int>.ValueNone, inputs, buffers, Engine.Impulse.NotImpulse, Engine.ImpulseDataModule.empty, forward, backward);
         return new ScheduleCalculationOutputs(forward, backward);

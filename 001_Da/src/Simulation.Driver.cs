@@ -37,9 +37,9 @@ namespace Da
             int calendarCount = inputs.calendars.rawArrayUnsafe.Length;
 
             var engineBuffers = new ScheduleCalculationBuffers(activityCount, relationshipCount);
-            var forwardPassOutput = new ForwardPassOutput(0, newArray<int>(activityCount), newArray<int>(activityCount), newArray<int>(activityCount), newArray<int>(relationshipCount), newArray<ActivityStatus>(activityCount));
-            var backwardPassOutputA = new FSharpRef<BackwardPassOutput>(newBackwardPassOutput(activityCount, relationshipCount));
-            var backwardPassOutputB = new FSharpRef<BackwardPassOutput>(newBackwardPassOutput(activityCount, relationshipCount));
+            var forwardPassOutput = new ForwardPassOutput(activityCount, relationshipCount);
+            var backwardPassOutputA = new FSharpRef<BackwardPassOutput>(new BackwardPassOutput(activityCount, relationshipCount));
+            var backwardPassOutputB = new FSharpRef<BackwardPassOutput>(new BackwardPassOutput(activityCount, relationshipCount));
             FSharpFunc<ForwardPassOutput, int> getTargetFinish = targetFinishOf(parameters);
 
             // What each activity may do in the period, and the actual dates due in it.
@@ -194,10 +194,5 @@ namespace Da
         private static int clamp(int minute, int min, int max) => minute < min ? min : minute > max ? max : minute;
 
         private static TypedIndexArray<T> newArray<T>(int length) => new TypedIndexArray<T>(new T[length]);
-
-        private static BackwardPassOutput newBackwardPassOutput(int activityCount, int relationshipCount)
-        {
-            return new BackwardPassOutput(newArray<int>(activityCount), newArray<InstantWithStability>(activityCount), newArray<int>(activityCount), newArray<int>(activityCount), newArray<WeakCriticality>(activityCount), newArray<bool>(relationshipCount));
-        }
     }
 }

@@ -65,6 +65,13 @@ namespace Drarotro.Scheduling
             this.actStatuses = actStatuses;
         }
 
+        /// <summary>Empty outputs for a schedule of these counts, for the forward pass to fill.</summary>
+        public ForwardPassOutput(int numActivities, int numRelationships)
+            : this(0, new TypedIndexArray<int>(new int[numActivities]), new TypedIndexArray<int>(new int[numActivities]), new TypedIndexArray<int>(new int[numActivities]),
+                new TypedIndexArray<int>(new int[numRelationships]), new TypedIndexArray<ActivityStatus>(new ActivityStatus[numActivities]))
+        {
+        }
+
         /// <summary>The latest remaining early finish (actual finish for completed activities).</summary>
         public int projectFinish { get; set; }
 
@@ -100,6 +107,13 @@ namespace Drarotro.Scheduling
             this.actFinishTotalFloats = actFinishTotalFloats;
             this.actWeakCriticality = actWeakCriticality;
             this.relIsDriving = relIsDriving;
+        }
+
+        /// <summary>Empty outputs for a schedule of these counts, for the backward pass to fill.</summary>
+        public BackwardPassOutput(int numActivities, int numRelationships)
+            : this(new TypedIndexArray<int>(new int[numActivities]), new TypedIndexArray<InstantWithStability>(new InstantWithStability[numActivities]), new TypedIndexArray<int>(new int[numActivities]),
+                new TypedIndexArray<int>(new int[numActivities]), new TypedIndexArray<WeakCriticality>(new WeakCriticality[numActivities]), new TypedIndexArray<bool>(new bool[numRelationships]))
+        {
         }
 
         public TypedIndexArray<int> actRemLateStarts { get; }

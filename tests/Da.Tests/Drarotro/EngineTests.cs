@@ -55,11 +55,9 @@ namespace Da.Tests
                 LagCalendarMode.PredecessorCalendar, AllHours, FSharpValueOption<int>.None);
         }
 
-        private static ForwardPassOutput NewForward(int n, int m) =>
-            new ForwardPassOutput(0, new TypedIndexArray<int>(new int[n]), new TypedIndexArray<int>(new int[n]), new TypedIndexArray<int>(new int[n]), new TypedIndexArray<int>(new int[m]), new TypedIndexArray<ActivityStatus>(new ActivityStatus[n]));
+        private static ForwardPassOutput NewForward(int n, int m) => new ForwardPassOutput(n, m);
 
-        private static BackwardPassOutput NewBackward(int n, int m) =>
-            new BackwardPassOutput(new TypedIndexArray<int>(new int[n]), new TypedIndexArray<InstantWithStability>(new InstantWithStability[n]), new TypedIndexArray<int>(new int[n]), new TypedIndexArray<int>(new int[n]), new TypedIndexArray<WeakCriticality>(new WeakCriticality[n]), new TypedIndexArray<bool>(new bool[m]));
+        private static BackwardPassOutput NewBackward(int n, int m) => new BackwardPassOutput(n, m);
 
         private static (ScheduleCalculationBuffers, ForwardPassOutput, BackwardPassOutput) Schedule(ScheduleInputs<int> inputs)
         {
