@@ -14,8 +14,6 @@ namespace Da
     /// <summary>The start: the program's context, the first model and the Elmish loop on the main window.</summary>
     public static partial class Program
     {
-        public const string ProductName = "Belrovel Delay Analyzer";
-
         private static ScreenPaneState readPane(Types.ApplicationContext appCtx, string key) =>
             readSetting(appCtx, key, Serialization.ScreenPaneState.deserialize, ScreenPaneState.Default);
 
@@ -33,7 +31,7 @@ namespace Da
                 readPane(appCtx, "timeline details pane state"),
                 readPane(appCtx, "bottom pane state"));
             var model = new Model(
-                ProductName + " " + Types.SetUp.Version,
+                Types.SetUp.Version,
                 panes,
                 readSetting(appCtx, "gantt columns", Serialization.GanttColumns.deserialize, GanttColumns.Default),
                 ModalDisplay.NoModal,
