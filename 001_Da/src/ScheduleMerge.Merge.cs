@@ -356,15 +356,24 @@ public static partial class ScheduleMerge
     {
         string mergedProjId = numbering.next("proj_id");
         string rootWbsId = numbering.next("wbs_id");
-        var maps = new Dictionary<string, Dictionary<string, string>>(StringComparer.Ordinal);
-        Dictionary<string, string> map(string key)
+        // New ids by file and key name: files exported from other databases repeat each other's ids.
+        var maps = new Dictionary<(string File, string Key), Dictionary<string, string>>();
+        Dictionary<string, string> map(string file, string key)
         {
-            if (!maps.TryGetValue(key, out Dictionary<string, string> m))
+            if (!maps.TryGetValue((file, key), out Dictionary<string, string> m))
             {
                 m = new Dictionary<string, string>(StringComparer.Ordinal);
-                maps.Add(key, m);
+                maps.Add((file, key), m);
             }
             return m;
+        }
+        // The file whose map resolves a row's ids of the project in projField: that of the constituent
+        // of that project, one in the row's own file first; the row's own file if no constituent is.
+        string fileOf(XerTable table, string[] row, string projField, SubProjectSnapshot s)
+        {
+            int index = table.IndexOf(projField);
+            string projId = index >= 0 ? row[index] : null;
+            return constituents.Any(c => c.XerPath == s.XerPath && c.ProjId == projId) ? s.XerPath : (constituents.FirstOrDefault(c => c.ProjId == projId) ?? s).XerPath;
         }
         bool owned(XerTable table, string[] row, SubProjectSnapshot owner)
         {
@@ -376,22 +385,29 @@ public static partial class ScheduleMerge
         }
         foreach (SubProjectSnapshot s in constituents)
         {
-            map("proj_id")[s.ProjId] = mergedProjId;
+            map(s.XerPath, "proj_id")[s.ProjId] = mergedProjId;
             foreach (XerTable table in files[s.XerPath].Tables.Values.Where(t => keyedProjectTables.Contains(t.Name) && t.IndexOf("proj_id") >= 0))
             {
-                Dictionary<string, string> keys = map(canonicalKey(table.Fields[0]));
-                foreach (string[] row in table.Rows.Where(r => owned(table, r, s) && !keys.ContainsKey(r[0])))
+                foreach (string[] row in table.Rows.Where(r => owned(table, r, s)))
                 {
-                    keys.Add(row[0], numbering.next(canonicalKey(table.Fields[0])));
+                    // A relationship that two files hold keeps one key: its successor's constituent's.
+                    Dictionary<string, string> keys = map(fileOf(table, row, "proj_id", s), canonicalKey(table.Fields[0]));
+                    if (!keys.ContainsKey(row[0]))
+                    {
+                        keys.Add(row[0], numbering.next(canonicalKey(table.Fields[0])));
+                    }
                 }
             }
         }
-        string[] renumbered(XerTable table, string[] row)
+        // A predecessor's ids resolve through its constituent's map, the row's other ids through the row's project's.
+        string[] renumbered(XerTable table, string[] row, SubProjectSnapshot s)
         {
+            string file = fileOf(table, row, "proj_id", s), predFile = fileOf(table, row, "pred_proj_id", s);
             var values = (string[])row.Clone();
             for (int i = 0; i < values.Length; i++)
             {
-                if (maps.TryGetValue(canonicalKey(table.Fields[i]), out Dictionary<string, string> m) && m.TryGetValue(values[i], out string id))
+                string field = table.Fields[i];
+                if (maps.TryGetValue((field.StartsWith("pred_", StringComparison.Ordinal) ? predFile : file, canonicalKey(field)), out Dictionary<string, string> m) && m.TryGetValue(values[i], out string id))
                 {
                     values[i] = id;
                 }
@@ -416,7 +432,7 @@ public static partial class ScheduleMerge
                 {
                     if (s == first)
                     {
-                        string[] values = renumbered(table, table.Rows.First(r => r[table.IndexOf("proj_id")] == s.ProjId));
+                        string[] values = renumbered(table, table.Rows.First(r => r[table.IndexOf("proj_id")] == s.ProjId), s);
                         set(table, values, "proj_short_name", mergedProjectId);
                         set(table, values, "last_recalc_date", dataDate.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture));
                         set(table, values, "export_flag", "Y");
@@ -431,7 +447,7 @@ public static partial class ScheduleMerge
                     {
                         continue;
                     }
-                    string[] values = renumbered(table, row);
+                    string[] values = renumbered(table, row, s);
                     int rootFlag = table.IndexOf("proj_node_flag");
                     if (table.Name == "PROJWBS" && rootFlag >= 0 && row[rootFlag] == "Y")
                     {

@@ -143,6 +143,31 @@ namespace Da.Tests.Da
         }
 
         [Fact]
+        public void MergeKeepsTheRowsOfAFileWhoseIdsRepeatAnothers()
+        {
+            // GAMMA, from another database, repeats OTHER's project id and DEMO's task, relationship, WBS and calendar ids.
+            var vm = new DatasetManagement.ScheduleMergeVM(encodingIdx)
+            {
+                InputPaths = new[] { data("demo-2024-01-15.xer"), data("other-2024-01-15.xer"), data("gamma-2024-01-15.xer") },
+                OutputFolder = folder,
+                MergedProjectId = "BIG",
+                MergedProjectName = "Big Programme",
+                IsXerPerDataDate = false,
+            };
+            ScheduleMerge.OutputXer output = Assert.Single(vm.Merge().OutputXers);
+
+            XerSchedule schedule = Assert.Single(XerSchedules.readSchedules(XerReader.read(output.XerPath, Types.encodings[encodingIdx].Encoding)));
+            XerActivity activity(string code) => schedule.Activities.Single(a => a.Activity.Code == code);
+            Assert.Equal(new[] { "A1000", "A1010", "A1015", "A1020", "A1030", "B100", "B110", "C100", "C110" }, schedule.Activities.Select(a => a.Activity.Code).OrderBy(c => c));
+            Assert.Contains(schedule.Relationships, r => r.PredecessorTaskId == activity("A1030").TaskId && r.SuccessorTaskId == activity("B110").TaskId);
+            Assert.Contains(schedule.Relationships, r => r.PredecessorTaskId == activity("C100").TaskId && r.SuccessorTaskId == activity("C110").TaskId);
+            Assert.Equal(8, schedule.Relationships.Length);
+            Assert.Equal(("6 Day", "Gamma Shifts"), (schedule.Calendars.Single(c => c.CalendarId == activity("A1020").CalendarId).Name, schedule.Calendars.Single(c => c.CalendarId == activity("C100").CalendarId).Name));
+            XerWbsNode civils = schedule.WbsNodes.Single(w => w.WbsId == activity("C100").WbsId);
+            Assert.Equal(("CIV", "GAMMA"), (civils.ShortName, schedule.WbsNodes.Single(w => w.WbsId == civils.ParentWbsId).ShortName));
+        }
+
+        [Fact]
         public void ObfuscationReplacesNamesAndLogsUnreadableFiles()
         {
             string output = Path.Combine(folder, "out");
