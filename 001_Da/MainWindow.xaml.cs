@@ -1,4 +1,5 @@
 using System.Windows;
+using System.Windows.Input;
 
 namespace Da
 {
@@ -8,6 +9,17 @@ namespace Da
         public MainWindow()
         {
             InitializeComponent();
+        }
+
+        /// <summary>The paths dropped on an element go to the command bound to its Tag (the dataset screen's DropFiles).</summary>
+        private void DropFilesOnTag(object sender, DragEventArgs e)
+        {
+            var command = (ICommand)((FrameworkElement)sender).Tag;
+            object paths = e.Data.GetData(DataFormats.FileDrop);
+            if (command.CanExecute(paths))
+            {
+                command.Execute(paths);
+            }
         }
     }
 }
