@@ -113,6 +113,71 @@ namespace Da.Tests.Da
         }
 
         [Fact]
+        public void ANewSet_IsLoadedThroughTheCheck_OnceTheFileThatCannotBeReadIsLeftOut()
+        {
+            OpenProjectModel model = addSet();
+            Assert.IsType<Msg.Notice>(Assert.Single(dispatched(handleCheckDataset(model, null).Item2)));
+
+            var sub = (OpenedFolder)((OpenedFolder)model.RootNodes[0]).dsl[2];
+            model = setNodeIsActive(file(sub.dsl, "demo-broken-task.xer").dse, false, model);
+            Assert.True(Assert.Single(dispatched(handleCheckDataset(model, null).Item2)).IsLoadDataset);
+
+            var loaded = Assert.IsType<ExternalMsg.DatasetLoaded>(Assert.IsType<Msg.External>(loadAndStore(model).Item2).item);
+            Assert.Equal("demo-2024-01", loaded._datasetName);
+        }
+
+        [Fact]
+        public void IncludingAllSnapshots_TakesBackASnapshotLeftOut_ButNotAFile()
+        {
+            OpenProjectModel model = addSet();
+            var root = (OpenedFolder)model.RootNodes[0];
+            int broken = file(((OpenedFolder)root.dsl[2]).dsl, "demo-broken-task.xer").dse;
+            model = setSnapshotIsActive(file(root.dsl, "demo-2024-01-08.xer").dsh[0].dsa, false, setNodeIsActive(broken, false, model));
+
+            OpenProjectModel all = setAllSnapshotsAreActive(true, model);
+
+            Assert.Equal((2, 3), (model.ValidationResults.dsn, all.ValidationResults.dsn));
+            Assert.Equal(new[] { broken }, all.InactiveIds);
+        }
+
+        /// <summary>Runs a tool's button command and waits for the tool to end.</summary>
+        private static void click(XerToolVM vm, System.Windows.Input.ICommand command)
+        {
+            Assert.True(command.CanExecute(null));
+            command.Execute(null);
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => !vm.IsBusy, TimeSpan.FromSeconds(30)));
+        }
+
+        [Fact]
+        public void TheCatalogsExportButton_WritesTheWorkbookAndSaysWhatItRead()
+        {
+            string output = Path.Combine(folder, "catalog.xlsx");
+            var vm = new XerCatalog.ExportXerCatalogVM(emptyOpenProjectModel(appCtx.Configuration).XerCatalogEncodingIdx) { InputPaths = new[] { set } };
+            Assert.False(vm.ExportCommand.CanExecute(null));
+            vm.OutputPath = output;
+
+            click(vm, vm.ExportCommand);
+
+            Assert.True(File.Exists(output));
+            Assert.StartsWith($"3 schedule(s) in 1 lineage(s) written to {output}.\nCould not read {Path.Combine(set, "sub", "demo-broken-task.xer")}: ", vm.StatusMessage);
+        }
+
+        [Fact]
+        public void TheMergesButton_WritesTheMergedXerAndSaysSo()
+        {
+            var vm = new ScheduleMergeVM(emptyOpenProjectModel(appCtx.Configuration).ScheduleMergeEncodingIdx)
+            {
+                InputPaths = new[] { Path.Combine(set, "demo-2024-01-15.xer"), LoadDatasetTests.dataFile("other-2024-01-15.xer") },
+                OutputFolder = folder,
+            };
+
+            click(vm, vm.MergeCommand);
+
+            Assert.StartsWith("1 .xer file(s) and the summary ", vm.StatusMessage);
+            Assert.Single(Directory.GetFiles(folder, "*.xer"));
+        }
+
+        [Fact]
         public void AddingAFileOfTheSetAgain_KeepsTheTreeAndItsIds()
         {
             OpenProjectModel model = addSet();
