@@ -73,6 +73,20 @@ namespace Da
                     Fn((Unit _) => wbsNodeBindings<Tuple<T, WbsNodeView>>())).Invoke("Children"),
             });
 
+        /// <summary>
+        /// The bindings of a column of the Gantt table: a new width sends the table's columns with
+        /// that one's width changed.
+        /// </summary>
+        public static FSharpList<Binding<Tuple<Model, GanttColumn>, Msg>> ganttColumnBindings() =>
+            ListModule.OfArray(new[]
+            {
+                Binding.oneWay<Tuple<Model, GanttColumn>, string, Msg>(Fn((Tuple<Model, GanttColumn> x) => x.Item2.Name)).Invoke("Name"),
+                Binding.twoWay<Tuple<Model, GanttColumn>, double, Msg>(
+                    Fn((Tuple<Model, GanttColumn> x) => x.Item2.Width),
+                    Fn((double width, Tuple<Model, GanttColumn> x) => Msg.NewUpdateGanttColumns(new GanttColumns(Array.ConvertAll(x.Item1.GanttColumns.Columns,
+                        c => c.Name == x.Item2.Name ? new GanttColumn(c.Name, width) : c))))).Invoke("Width"),
+            });
+
         private static FSharpFunc<string, Binding<MD, Msg>> datasetCmd(FSharpFunc<MD, Msg> exec) => Binding.cmd<MD, Msg>(exec);
 
         /// <summary>The bindings of the loaded dataset, over (model, dataset).</summary>
@@ -88,6 +102,35 @@ namespace Da
                     Fn((int row, MD x) => Msg.NewGanttSelectRow(row < 0 ? FSharpValueOption<int>.ValueNone : FSharpValueOption<int>.NewValueSome(row)))).Invoke("GanttSelectedRow"),
                 Binding.twoWay<MD, bool, Msg>(Fn((MD x) => x.Item2.ganttView.isLocked), Fn((bool locked, MD x) => Msg.NewSetGanttLock(locked))).Invoke("IsGanttLocked"),
                 Binding.twoWay<MD, bool, Msg>(Fn((MD x) => x.Item2.ganttView.showExceptionLines), Fn((bool show, MD x) => Msg.NewSetGanttShowExceptionLines(show))).Invoke("ShowExceptionLines"),
+                Binding.twoWay<MD, int, Msg>(
+                    Fn((MD x) => Array.IndexOf(h.w.Gantt.ActivitySortFieldTable, x.Item2.ganttView.sortField)),
+                    Fn((int idx, MD x) => idx < 0 ? Msg.NoOp : Msg.NewSetGanttSortField(h.w.Gantt.ActivitySortFieldTable[idx]))).Invoke("GanttSortFieldIndex"),
+                Binding.twoWay<MD, bool, Msg>(Fn((MD x) => x.Item2.ganttView.sortIsAscending), Fn((bool ascending, MD x) => Msg.NewSetGanttSortFieldIsAscending(ascending))).Invoke("GanttSortIsAscending"),
+                Binding.twoWay<MD, bool, Msg>(Fn((MD x) => x.Item2.ganttView.isGroupedByWbs), Fn((bool grouped, MD x) => Msg.NewSetGanttIsGroupedByWbs(grouped))).Invoke("IsGanttGroupedByWbs"),
+                Binding.twoWay<MD, bool, Msg>(Fn((MD x) => x.Item2.ganttView.isFilteringEnabled), Fn((bool enabled, MD x) => Msg.NewSetGanttIsFilteringEnabled(enabled))).Invoke("IsGanttFilteringEnabled"),
+                Binding.twoWay<MD, bool, Msg>(Fn((MD x) => x.Item2.ganttView.mustAllFiltersMatch), Fn((bool all, MD x) => Msg.NewSetGanttMustAllFiltersMatch(all))).Invoke("GanttMustAllFiltersMatch"),
+                // The filter lists: the active filters and the others (none active). Each list keeps
+                // which filter is picked and sets it one-way to source; the model keeps only whether
+                // one is, which enables the list's Remove or Add button.
+                Binding.oneWay<MD, GanttFilter[], Msg>(Fn((MD x) => x.Item2.ganttView.activeFilters)).Invoke("GanttActiveFilters"),
+                Binding.oneWay<MD, GanttFilter[], Msg>(Fn((MD x) => Array.FindAll(GanttFilter.All, f => Array.IndexOf(x.Item2.ganttView.activeFilters, f) < 0))).Invoke("GanttNoneActiveFilters"),
+                Binding.twoWayOpt<MD, GanttFilter, Msg>(
+                    Fn((MD x) => FSharpValueOption<GanttFilter>.ValueNone),
+                    Fn((FSharpValueOption<GanttFilter> picked, MD x) => picked.IsSome ? Msg.GanttActiveFilterSelected : Msg.GanttActiveFilterUnselected)).Invoke("SelectedGanttActiveFilter"),
+                Binding.twoWayOpt<MD, GanttFilter, Msg>(
+                    Fn((MD x) => FSharpValueOption<GanttFilter>.ValueNone),
+                    Fn((FSharpValueOption<GanttFilter> picked, MD x) => picked.IsSome ? Msg.GanttNoneActiveFilterSelected : Msg.GanttNoneActiveFilterUnselected)).Invoke("SelectedGanttNoneActiveFilter"),
+                Binding.oneWay<MD, bool, Msg>(Fn((MD x) => x.Item2.ganttView.isActiveFilterSelected)).Invoke("IsGanttActiveFilterSelected"),
+                Binding.oneWay<MD, bool, Msg>(Fn((MD x) => x.Item2.ganttView.isNoneActiveFilterSelected)).Invoke("IsGanttNoneActiveFilterSelected"),
+                Binding.cmdParam<MD, Msg>(Fn((object filter, MD x) => filter is GanttFilter f ? Msg.NewSetGanttFilterIsActive(f, true) : Msg.NoOp)).Invoke("AddGanttFilter"),
+                Binding.cmdParam<MD, Msg>(Fn((object filter, MD x) => filter is GanttFilter f ? Msg.NewSetGanttFilterIsActive(f, false) : Msg.NoOp)).Invoke("RemoveGanttFilter"),
+                // The selected activity's pane shown, and the selection of a row's activity in every view.
+                Binding.twoWay<MD, int, Msg>(
+                    Fn((MD x) => Array.IndexOf(GanttSubView.All, x.Item2.ganttView.subView)),
+                    Fn((int idx, MD x) => idx < 0 ? Msg.NoOp : Msg.NewGanttChangeSelectedActivitySubView(GanttSubView.All[idx]))).Invoke("GanttSubViewIndex"),
+                Binding.cmdParamIf<MD, Msg>(Fn((object id, MD x) => id is int activity
+                    ? FSharpValueOption<Msg>.NewValueSome(Msg.NewSelectActivity(FSharpValueOption<int>.NewValueSome(activity)))
+                    : FSharpValueOption<Msg>.ValueNone)).Invoke("SelectActivity"),
                 // Network view
                 Binding.twoWay<MD, int, Msg>(Fn((MD x) => Array.IndexOf(colorModes, x.Item2.networkView.colorsMode)), SetColorsModeFunc.Instance).Invoke("ColorsModeIndex"),
                 Binding.oneWay<MD, bool, Msg>(IsWbsColorsFunc.Instance).Invoke("IsWbsColors"),
@@ -205,6 +248,8 @@ namespace Da
                 modelCmd(Msg.GanttFindNext).Invoke("GanttFindNext"),
                 modelCmd(Msg.GanttFindPrevious).Invoke("GanttFindPrevious"),
                 modelCmd(Msg.GanttCycleNextSubView).Invoke("GanttCycleNextSubView"),
+                Binding.subModelSeq<Model, GanttColumn[], GanttColumn, string, Msg>(
+                    Fn((Model m) => m.GanttColumns.Columns), Fn((GanttColumn c) => c.Name), Fn((Unit _) => ganttColumnBindings())).Invoke("GanttColumns"),
                 modelCmd(Msg.ExpandAll).Invoke("ExpandAll"),
                 modelCmd(Msg.CollapseAll).Invoke("CollapseAll"),
                 modelCmd(Msg.ClearFind).Invoke("ClearFind"),
