@@ -168,6 +168,56 @@ namespace Da.Tests.Da
         }
 
         [Fact]
+        public void GanttGroupsByWbsNodeBeforeItsSort()
+        {
+            Model wbs = install("wbs", 2);
+            Model descending = Program.handleSetGanttSortFieldIsAscending(appCtx, Program.handleSetGanttSortField(appCtx, wbs, ActivitySortField.ActivityId).Item1, false).Item1;
+            Assert.Equal(new[] { "A1010", "A1000" }, ganttCodes(descending));
+            // Kick-off is in Design phase, Design in Build: the WBS order wins over the sort.
+            Assert.Equal(new[] { "A1000", "A1010" }, ganttCodes(Program.handleSetGanttIsGroupedByWbs(appCtx, descending, true).Item1));
+            Assert.True(Program.createGanttViewState(appCtx, dataset(wbs).loadedDataset, dataset(wbs).cache, true, Simulation.defaultParameters).isGroupedByWbs);
+        }
+
+        [Fact]
+        public void GanttFiltersMatchAnyOrAll()
+        {
+            Model enabled = Program.handleSetGanttIsFilteringEnabled(appCtx, model, true).Item1;
+            Model both = Program.handleSetGanttFilterIsActive(appCtx, Program.handleSetGanttFilterIsActive(appCtx, enabled, true, GanttFilter.Critical).Item1, true, GanttFilter.Milestones).Item1;
+            // Start is a done milestone, Build is critical, Finish is both.
+            Assert.Equal(new[] { "A1000", "A1020", "A1030" }, ganttCodes(both));
+            Assert.Equal(new[] { "A1030" }, ganttCodes(Program.handleSetGanttMustAllFiltersMatch(appCtx, both, true).Item1));
+            Assert.True(Program.createGanttViewState(appCtx, dataset(model).loadedDataset, dataset(model).cache, true, Simulation.defaultParameters).mustAllFiltersMatch);
+        }
+
+        [Fact]
+        public void TheGanttsControlsOfTheWindowSendTheirMessages()
+        {
+            var sent = new List<Msg>();
+            dynamic window = new Elmish.WPF.ViewModel<Model, Msg>(model, FuncConvert.FromAction<Msg>(sent.Add), Program.bindings());
+            dynamic gantt = window.DatasetAnalysis;
+            Assert.Equal(2, (int)gantt.GanttSortFieldIndex);
+            gantt.GanttSortFieldIndex = 1;
+            Assert.Same(ActivitySortField.TopoOrdinal, ((Msg.SetGanttSortField)sent.Last()).item);
+            gantt.GanttSubViewIndex = 3;
+            Assert.Same(GanttSubView.Successors, ((Msg.GanttChangeSelectedActivitySubView)sent.Last()).item);
+            ((System.Windows.Input.ICommand)gantt.SelectActivity).Execute(idOf(model, "A1020"));
+            Assert.Equal(idOf(model, "A1020"), ((Msg.SelectActivity)sent.Last()).item.Value);
+            window.GanttColumns[2].Width = "150";
+            Assert.Equal(new[] { 90.0, 220.0, 150.0, 110.0, 70.0 }, ((Msg.UpdateGanttColumns)sent.Last()).item.Columns.Select(c => c.Width));
+
+            // Picking an other filter enables Add, which makes the picked one active.
+            gantt.SelectedGanttNoneActiveFilter = GanttFilter.Completed;
+            Assert.Same(Msg.GanttNoneActiveFilterSelected, sent.Last());
+            window.UpdateModel(Program.handleGanttNoneActiveFilterSelected(model).Item1);
+            Assert.True((bool)gantt.IsGanttNoneActiveFilterSelected);
+            ((System.Windows.Input.ICommand)gantt.AddGanttFilter).Execute(GanttFilter.Completed);
+            var add = (Msg.SetGanttFilterIsActive)sent.Last();
+            Assert.True(add.item2 && add.item1.IsCompleted);
+            gantt.SelectedGanttActiveFilter = null;
+            Assert.Same(Msg.GanttActiveFilterUnselected, sent.Last());
+        }
+
+        [Fact]
         public void DisplayOptionsFollowTheScreenShownAndExpansionTheWbsTree()
         {
             Model gantt = Program.handleSetShowDelayAnnotations(appCtx, model.With(screen: Screen.Gantt), false).Item1;
