@@ -164,6 +164,9 @@ namespace Da
 
         private static readonly EnumerationOptions xerFilesOnly = new EnumerationOptions { MatchCasing = MatchCasing.CaseInsensitive };
 
+        /// <summary>The XER files of the folder, not of the folders below it.</summary>
+        internal static IEnumerable<string> xerFilesIn(string folder) => Directory.EnumerateFiles(folder, "*.xer", xerFilesOnly);
+
         /// <summary>
         /// Reads XER files into nodes of the tree in one code page. A node read again keeps its
         /// id, and so do the snapshots of its projects; what cannot be read is kept with an error.
@@ -248,7 +251,7 @@ namespace Da
                 var children = new List<IOpenedDatasetNode>();
                 try
                 {
-                    foreach (string file in Directory.EnumerateFiles(path, "*.xer", xerFilesOnly))
+                    foreach (string file in xerFilesIn(path))
                     {
                         children.Add(getFile(file, Path.GetFileName(file)));
                     }

@@ -33,7 +33,7 @@ namespace Da
         {
             string[] files = paths
                 .SelectMany(p => Directory.Exists(p)
-                    ? Directory.EnumerateFiles(p, "*", SearchOption.AllDirectories).Where(f => string.Equals(Path.GetExtension(f), ".xer", StringComparison.OrdinalIgnoreCase))
+                    ? Directory.EnumerateDirectories(p, "*", SearchOption.AllDirectories).Prepend(p).SelectMany(DatasetManagement.xerFilesIn)
                     : new[] { p })
                 .Select(Path.GetFullPath)
                 .Distinct(StringComparer.Ordinal)
