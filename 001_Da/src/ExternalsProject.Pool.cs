@@ -622,42 +622,23 @@ namespace Da
         private static List<ReadProject> readFile(string path, Encoding encoding, StringsBuilder strings)
         {
             XerFile file = XerReader.readTables(path, encoding, poolTables);
+            XerProject[] projectRows = XerSchedules.readProjects(file);
+            Dictionary<string, string> rootNames = XerSchedules.rootWbsNames(file);
             XerTable projectTable = file.TryGetTable("PROJECT");
-            if (projectTable == null)
-            {
-                throw new XerFormatException(path, "no PROJECT table");
-            }
-            var rootNames = new Dictionary<string, string>(StringComparer.Ordinal);
-            XerTable wbs = file.TryGetTable("PROJWBS");
-            if (wbs != null)
-            {
-                int wbsProject = field(file, wbs, "proj_id"), wbsName = field(file, wbs, "wbs_name"), wbsRoot = field(file, wbs, "proj_node_flag");
-                foreach (string[] row in wbs.Rows.Where(r => r[wbsRoot] == "Y"))
-                {
-                    rootNames[row[wbsProject]] = row[wbsName];
-                }
-            }
             var headers = new Dictionary<string, ProjectHeader>(StringComparer.Ordinal);
             var exported = new Dictionary<string, ReadProject>(StringComparer.Ordinal);
             var result = new List<ReadProject>();
-            int projId = field(file, projectTable, "proj_id"), shortName = field(file, projectTable, "proj_short_name");
-            foreach (string[] row in projectTable.Rows)
+            for (int i = 0; i < projectRows.Length; i++)
             {
-                XerDate planStart = XerDate.parse(text(projectTable, row, "plan_start_date"));
-                XerDate dataDate = XerDate.parse(text(projectTable, row, "last_recalc_date"));
-                DateTime date = dataDate.HasValidDateTime ? dataDate.DateTime : planStart.DateTime;
-                var header = new ProjectHeader(path, row[shortName],
-                    rootNames.TryGetValue(row[projId], out string name) ? FSharpValueOption<string>.Some(name) : FSharpValueOption<string>.None,
-                    planStart, dataDate, date.Date);
-                headers[row[projId]] = header;
-                if (XerSchedules.isExported(projectTable, row))
+                XerProject row = projectRows[i];
+                var header = new ProjectHeader(path, row.ProjectCode,
+                    rootNames.TryGetValue(row.ProjectId, out string name) ? FSharpValueOption<string>.Some(name) : FSharpValueOption<string>.None,
+                    new XerDate(row.PlanStart, false), new XerDate(FSharpValueOption<DateTime>.Some(row.DataDate), false), row.DataDate.Date);
+                headers[row.ProjectId] = header;
+                if (XerSchedules.isExported(projectTable, projectTable.Rows[i]))
                 {
-                    if (!dataDate.HasValidDateTime && !planStart.HasValidDateTime)
-                    {
-                        throw new XerFormatException(path, $"table PROJECT, project {row[shortName]}: no data date");
-                    }
-                    var project = new ReadProject { Header = header, DataDate = date };
-                    exported[row[projId]] = project;
+                    var project = new ReadProject { Header = header, DataDate = row.DataDate };
+                    exported[row.ProjectId] = project;
                     result.Add(project);
                 }
             }
@@ -667,17 +648,19 @@ namespace Da
             XerTable taskTable = file.TryGetTable("TASK");
             if (taskTable != null)
             {
-                int taskId = field(file, taskTable, "task_id"), taskProject = field(file, taskTable, "proj_id");
-                int code = field(file, taskTable, "task_code"), taskName = field(file, taskTable, "task_name");
-                foreach (string[] row in taskTable.Rows)
+                var taskReader = new XerSchedules.RowReader(path, taskTable);
+                int taskId = taskReader.Field("task_id"), taskProject = taskReader.Field("proj_id");
+                int code = taskReader.Field("task_code"), taskName = taskReader.Field("task_name");
+                for (taskReader.Row = 0; taskReader.Row < taskTable.Rows.Count; taskReader.Row++)
                 {
+                    string[] row = taskTable.Rows[taskReader.Row];
                     var task = new TaskRow
                     {
                         ProjId = row[taskProject],
                         ActivityId = strings.activity(headerOf(row[taskProject]).ProjectId, row[code]),
                         NameIdx = strings.name(row[taskName]),
-                        Start = firstDate(taskTable, row, "act_start_date", "restart_date", "early_start_date"),
-                        Finish = firstDate(taskTable, row, "act_end_date", "reend_date", "early_end_date"),
+                        Start = firstDate(taskReader, "act_start_date", "restart_date", "early_start_date"),
+                        Finish = firstDate(taskReader, "act_end_date", "reend_date", "early_end_date"),
                     };
                     tasks[row[taskId]] = task;
                     if (exported.TryGetValue(task.ProjId, out ReadProject owner))
@@ -691,22 +674,24 @@ namespace Da
             {
                 return result;
             }
-            int succField = field(file, preds, "task_id"), predField = field(file, preds, "pred_task_id"), typeField = field(file, preds, "pred_type");
-            foreach (string[] row in preds.Rows)
+            var predReader = new XerSchedules.RowReader(path, preds);
+            int succField = predReader.Field("task_id"), predField = predReader.Field("pred_task_id"), typeField = predReader.Field("pred_type");
+            for (predReader.Row = 0; predReader.Row < preds.Rows.Count; predReader.Row++)
             {
+                string[] row = preds.Rows[predReader.Row];
                 tasks.TryGetValue(row[predField], out TaskRow pred);
                 tasks.TryGetValue(row[succField], out TaskRow succ);
-                string predProject = pred?.ProjId ?? text(preds, row, "pred_proj_id");
-                string succProject = succ?.ProjId ?? text(preds, row, "proj_id");
+                string predProject = pred?.ProjId ?? predReader.Text(predReader.OptionalField("pred_proj_id"));
+                string succProject = succ?.ProjId ?? predReader.Text(predReader.OptionalField("proj_id"));
                 if (predProject == succProject)
                 {
                     continue;
                 }
-                RelationshipType type = relationshipType(path, row[typeField]);
+                RelationshipType type = XerSchedules.relationshipType(predReader, typeField);
                 int predActivity = pred?.ActivityId ?? strings.activity(headerOf(predProject).ProjectId, "#" + row[predField]);
                 int succActivity = succ?.ActivityId ?? strings.activity(headerOf(succProject).ProjectId, "#" + row[succField]);
-                FSharpValueOption<DateTime> relStart = XerDate.parse(text(preds, row, "aref")).toOption();
-                FSharpValueOption<DateTime> relFinish = XerDate.parse(text(preds, row, "arls")).toOption();
+                FSharpValueOption<DateTime> relStart = XerDate.parse(predReader.Text(predReader.OptionalField("aref"))).toOption();
+                FSharpValueOption<DateTime> relFinish = XerDate.parse(predReader.Text(predReader.OptionalField("arls"))).toOption();
                 // The relationship is external to each of its two projects that the file exports.
                 foreach (bool externalIsPred in new[] { true, false })
                 {
@@ -746,46 +731,17 @@ namespace Da
             return date != null && date.HasValidDateTime ? (int)Math.Round((date.DateTime - baseDate).TotalMinutes) : int.MinValue;
         }
 
-        private static XerDate firstDate(XerTable table, string[] row, params string[] fields)
+        private static XerDate firstDate(XerSchedules.RowReader r, params string[] fields)
         {
             foreach (string name in fields)
             {
-                XerDate date = XerDate.parse(text(table, row, name));
+                XerDate date = XerDate.parse(r.Text(r.OptionalField(name)));
                 if (date.HasValidDateTime)
                 {
                     return date;
                 }
             }
             return XerDate.parse("");
-        }
-
-        private static int field(XerFile file, XerTable table, string name)
-        {
-            int index = table.IndexOf(name);
-            if (index < 0)
-            {
-                throw new XerFormatException(file.Path, $"table {table.Name}: no field {name}");
-            }
-            return index;
-        }
-
-        /// <summary>The value of an optional field, "" when the table lacks it.</summary>
-        private static string text(XerTable table, string[] row, string name)
-        {
-            int index = table.IndexOf(name);
-            return index < 0 ? "" : row[index];
-        }
-
-        private static RelationshipType relationshipType(string path, string text)
-        {
-            switch (text)
-            {
-                case "PR_FS": return RelationshipType.FinishToStart;
-                case "PR_SS": return RelationshipType.StartStart;
-                case "PR_FF": return RelationshipType.FinishFinish;
-                case "PR_SF": return RelationshipType.StartFinish;
-                default: throw new XerFormatException(path, $"table TASKPRED: unknown relationship type '{text}'");
-            }
         }
     }
 }

@@ -240,22 +240,7 @@ namespace Drarotro.Xer
             {
                 throw new XerFormatException(file.Path, "no PROJECT table");
             }
-            var names = new Dictionary<string, string>(StringComparer.Ordinal);
-            XerTable wbs = file.TryGetTable("PROJWBS");
-            if (wbs != null)
-            {
-                var wbsReader = new RowReader(file.Path, wbs);
-                int wbsProject = wbsReader.Field("proj_id");
-                int wbsName = wbsReader.Field("wbs_name");
-                int wbsRoot = wbsReader.Field("proj_node_flag");
-                foreach (string[] row in wbs.Rows)
-                {
-                    if (row[wbsRoot] == "Y")
-                    {
-                        names[row[wbsProject]] = row[wbsName];
-                    }
-                }
-            }
+            Dictionary<string, string> names = rootWbsNames(file);
             var r = new RowReader(file.Path, table);
             int projectId = r.Field("proj_id");
             int shortName = r.Field("proj_short_name");
@@ -296,6 +281,28 @@ namespace Drarotro.Xer
                     r.Text(lagFromEarlyStart) == "Y" ? StartToStartLagMode.EarlyStart : StartToStartLagMode.ActualStart);
             }
             return result;
+        }
+
+        /// <summary>The names of the projects' root WBS nodes, by proj_id.</summary>
+        public static Dictionary<string, string> rootWbsNames(XerFile file)
+        {
+            var names = new Dictionary<string, string>(StringComparer.Ordinal);
+            XerTable wbs = file.TryGetTable("PROJWBS");
+            if (wbs != null)
+            {
+                var wbsReader = new RowReader(file.Path, wbs);
+                int wbsProject = wbsReader.Field("proj_id");
+                int wbsName = wbsReader.Field("wbs_name");
+                int wbsRoot = wbsReader.Field("proj_node_flag");
+                foreach (string[] row in wbs.Rows)
+                {
+                    if (row[wbsRoot] == "Y")
+                    {
+                        names[row[wbsProject]] = row[wbsName];
+                    }
+                }
+            }
+            return names;
         }
 
         /// <summary>Every project of the file with its activities, relationships and calendars.</summary>
@@ -574,7 +581,7 @@ namespace Drarotro.Xer
             }
         }
 
-        private static RelationshipType relationshipType(RowReader r, int field)
+        public static RelationshipType relationshipType(RowReader r, int field)
         {
             switch (r.Text(field))
             {
@@ -612,7 +619,7 @@ namespace Drarotro.Xer
         }
 
         /// <summary>Reads the values of one table, row by row, naming the file, table and row in its errors.</summary>
-        private sealed class RowReader
+        public sealed class RowReader
         {
             public RowReader(string path, XerTable table)
             {
