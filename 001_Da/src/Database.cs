@@ -8,7 +8,7 @@ using Microsoft.FSharp.Core;
 /// <summary>
 /// The program's store: one SQLite file, whose path the Configuration holds. The schema is made
 /// on the first open: global settings, the stored analysis sets with their files and snapshot
-/// choices, customizations and the schedule cache.
+/// choices and the schedule cache.
 /// </summary>
 public static class Database
 {
@@ -36,11 +36,6 @@ CREATE TABLE IF NOT EXISTS analysis_set_snapshots (
     is_active INTEGER NOT NULL,
     rda_conversion_time TEXT,
     PRIMARY KEY (set_id, path, project_id));
-CREATE TABLE IF NOT EXISTS customizations (
-    set_id INTEGER NOT NULL REFERENCES analysis_sets(id) ON DELETE CASCADE,
-    key TEXT NOT NULL,
-    value TEXT NOT NULL,
-    PRIMARY KEY (set_id, key));
 CREATE TABLE IF NOT EXISTS schedule_cache (
     path TEXT NOT NULL,
     code_page INTEGER NOT NULL,
@@ -207,7 +202,7 @@ CREATE TABLE IF NOT EXISTS schedule_cache (
         }
     }
 
-    /// <summary>Removes an analysis set with its files, snapshot choices and customizations.</summary>
+    /// <summary>Removes an analysis set with its files and snapshot choices.</summary>
     public static void removeAnalysisSet(Types.Configuration configuration, int id)
     {
         using (SqliteConnection connection = open(configuration))

@@ -390,7 +390,7 @@ namespace Drarotro.Scheduling
         [DebuggerNonUserCode]
         public static int EstimateSize(int numActivities, int numRelationships)
         {
-            return 460 + numActivities * 88 + numRelationships * 24;
+            return 440 + numActivities * 88 + numRelationships * 24;
         }
 
         /// <summary>

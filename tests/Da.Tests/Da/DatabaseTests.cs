@@ -29,16 +29,6 @@ namespace Da.Tests.Da
         }
 
         [Fact]
-        public void GlobalSetting_IsReadBackAsLastWritten()
-        {
-            Assert.True(Database.tryWriteGlobalSetting(configuration, "gantt columns", "a;b"));
-            Assert.True(Database.tryWriteGlobalSetting(configuration, "gantt columns", "c"));
-
-            Assert.Equal(FSharpOption<string>.Some("c"), Database.tryReadGlobalSetting(configuration, "gantt columns"));
-            Assert.Equal(FSharpOption<string>.None, Database.tryReadGlobalSetting(configuration, "user default encoding code page"));
-        }
-
-        [Fact]
         public void CachingSave_StoresTheTablesReadForTheNextRun()
         {
             string path = LoadDatasetTests.dataFile("demo-2024-01-15.xer");

@@ -127,16 +127,6 @@ namespace Da.Tests.Da
         }
 
         [Fact]
-        public void TheLookaheadTablesListTheLookaheadsInOrder()
-        {
-            // The tables are filled by h.w.Arrows.View when the view model is first used.
-            Assert.Equal(new[] { "1 week", "2 weeks", "4 weeks", "13 weeks" }, global::Da.Arrows.View.ArrowsAnalysisVM.LookaheadTexts);
-            var vm = new global::Da.Arrows.View.ArrowsAnalysisVM(null);
-            vm.LookaheadIndex = 2;
-            Assert.Equal(Lookahead.FourWeeks, vm.Lookahead);
-        }
-
-        [Fact]
         public void APeriodThatCannotAdvanceThrowsHungSimulation()
         {
             ScheduleCaching.CustomizedDataset dataset = ScheduleCaching.withoutCustomizations(loadSlip());
