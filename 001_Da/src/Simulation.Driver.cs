@@ -103,9 +103,11 @@ namespace Da
             var actIsBeingPushed = newArray<bool>(activityCount);
             for (int a = 0; a < activityCount; a++)
             {
-                // In progress, with logic holding its remaining work after the data date.
+                // In progress, with logic holding its remaining work after the data date (after the
+                // first working minute from it, where the data date is not working time).
                 ActivityInputs act = activities[a];
-                actIsBeingPushed.rawArrayUnsafe[a] = exists(act) && act.actualStartR != int.MaxValue && act.actualFinishR == int.MaxValue && forwardPassOutput.actRemEarlyStarts.rawArrayUnsafe[a] > periodStart;
+                ProcessedCalendar calendar = inputs.calendars.rawArrayUnsafe[act.calendarId];
+                actIsBeingPushed.rawArrayUnsafe[a] = exists(act) && act.actualStartR != int.MaxValue && act.actualFinishR == int.MaxValue && forwardPassOutput.actRemEarlyStarts.rawArrayUnsafe[a] > calendar.ToRealTimeStart(calendar.ToWorkingTime(periodStart));
             }
 
             var events = new List<SimulationEvent>();

@@ -139,7 +139,8 @@ namespace Drarotro.Scheduling
 
         /// <summary>
         /// The forward pass at the instant the impulse picks. It also finds which activities shift
-        /// (an EarlyStart pass keeps that in buffers.actIsShifting) and fills impulseData, using the
+        /// (an EarlyStart pass keeps that in buffers.actIsShifting, and gives an activity held at the
+        /// data date that date as its remaining early start) and fills impulseData, using the
         /// previous late finishes to see when a shifting activity's float runs out.
         /// </summary>
         public static void forwardPassWithImpulse<T>(Impulse impulse, ImpulseData impulseData, ScheduleInputs<T> inputs, ScheduleCalculationBuffers buffers, ForwardPassOutput output, TypedIndexArray<InstantWithStability> prevLateFinishes)
@@ -396,6 +397,11 @@ namespace Drarotro.Scheduling
                 if (trackShifting)
                 {
                     findShifting(impulse, inputs, b, a, act, status, floor, finishDriven);
+                }
+                if (impulse.IsEarlyStart && !finishDriven && es.CompareTo(floor) == 0)
+                {
+                    // Held at the data date: it starts there, in non-working time too.
+                    o.actRemEarlyStarts.rawArrayUnsafe[a] = dataDate;
                 }
             }
             b.projectFinish = projectFinish.t == int.MinValue ? new Moment(dataDate, 0) : projectFinish;

@@ -36,10 +36,12 @@ namespace Da.Tests.Da
 
         private static int at(int day, int hour) => (day - 8) * 1440 + hour * 60;
 
-        private ScheduleCaching.LoadedDataset loadSlip()
+        private ScheduleCaching.LoadedDataset loadSlip() => load("slip-2024-01-08.xer", "slip-2024-01-15.xer", "slip-2024-01-22.xer");
+
+        private ScheduleCaching.LoadedDataset load(params string[] files)
         {
             Encoding encoding = Types.encodings.First(e => e.Encoding.CodePage == 1252).Encoding;
-            var snapshots = new[] { "slip-2024-01-08.xer", "slip-2024-01-15.xer", "slip-2024-01-22.xer" }
+            var snapshots = files
                 .Select((f, i) => new ScheduleCaching.SnapshotToLoad(i, LoadDatasetTests.dataFile(f), "101", encoding)).ToArray();
             FSharpResult<ScheduleCaching.LoadedDataset, ScheduleCaching.LoadFailureInfo> result = DelayCalculation.loadDataset(appCtx, CancellationToken.None, snapshots);
             Assert.True(result.IsOk);
@@ -58,15 +60,21 @@ namespace Da.Tests.Da
             }
         }
 
+        /// <summary>The periods as the program calculates them (Services.calculate), which must complete.</summary>
+        private static Simulation.DiffSimulation[] simulate(ScheduleCaching.LoadedDataset dataset, RecordedProgress progress)
+        {
+            Types.Cancellable<Tuple<PartitionedDataset, ScheduleCaching.ScheduleInputsOutputsCache, global::Da.Arrows.View.ArrowsAnalysisResults>> result =
+                Microsoft.FSharp.Control.FSharpAsync.RunSynchronously(Services.create().calculate(new Types.CancellableSession(), PartitionScheme.EverySnapshot, Simulation.defaultParameters, dataset, progress), FSharpOption<int>.None, FSharpOption<CancellationToken>.None);
+
+            Assert.True(result.IsCompleted);
+            return ((Types.Cancellable<Tuple<PartitionedDataset, ScheduleCaching.ScheduleInputsOutputsCache, global::Da.Arrows.View.ArrowsAnalysisResults>>.Completed)result).item.Item1.simulatedDataset.fsk.rawArrayUnsafe;
+        }
+
         [Fact]
         public void SlippingProgressMovesTheTargetFinishByTheHandCalculatedAmounts()
         {
             var progress = new RecordedProgress();
-            Types.Cancellable<Tuple<PartitionedDataset, ScheduleCaching.ScheduleInputsOutputsCache, global::Da.Arrows.View.ArrowsAnalysisResults>> result =
-                Microsoft.FSharp.Control.FSharpAsync.RunSynchronously(Services.create().calculate(new Types.CancellableSession(), PartitionScheme.EverySnapshot, Simulation.defaultParameters, loadSlip(), progress), FSharpOption<int>.None, FSharpOption<CancellationToken>.None);
-
-            Assert.True(result.IsCompleted);
-            Simulation.DiffSimulation[] periods = ((Types.Cancellable<Tuple<PartitionedDataset, ScheduleCaching.ScheduleInputsOutputsCache, global::Da.Arrows.View.ArrowsAnalysisResults>>.Completed)result).item.Item1.simulatedDataset.fsk.rawArrayUnsafe;
+            Simulation.DiffSimulation[] periods = simulate(loadSlip(), progress);
             // Period 1: Fri 19 Jan 17:00 as scheduled on 8 Jan; Design stalls from Wed 10 Jan 17:00
             // with 16 h left, two working days that end up as Tue 23 Jan 17:00.
             Assert.Equal(at(19, 17), periods[0].initialTargetFinish);
@@ -76,13 +84,35 @@ namespace Da.Tests.Da
             // The first four hours of stalling (Thu 08:00-12:00) move Build's finish from Fri 19 Jan
             // 17:00 to Mon 22 Jan 12:00.
             Simulation.SimulationEvent firstStall = periods[0].events.First(e => e.targetFinishDelta != 0);
-            Assert.Equal((at(11, 8), at(22, 12) - at(19, 17)), (firstStall.start, firstStall.targetFinishDelta));
+            Assert.Equal(at(22, 12) - at(19, 17), periods[0].events.Where(e => e.finish <= at(11, 12)).Sum(e => e.targetFinishDelta));
             Assert.Contains(new Simulation.ActivityInterval(1, Simulation.IntervalStatus.Stalling, Simulation.Criticality.Critical), ((Simulation.SimulationEventDetail.Interval)firstStall.detail).item);
             // Period 2: Build does 16 h of the 24 it could from Wed 17 Jan: one day later.
             Assert.Equal(at(24, 17) - at(23, 17), periods[1].events.Sum(e => e.targetFinishDelta));
             Assert.Equal(at(24, 17), periods[1].finalTargetFinish);
             DelayCalculation.CalculationProgress last = progress.reports.Last();
             Assert.Equal((2, 2, "Simulate", 100), (last.Stage, last.NumStages, last.StageName, last.Percent));
+        }
+
+        /// <summary>
+        /// stall-*.xer: the slip network on a 07:00-11:00, 12:00-16:00 calendar, with data dates at
+        /// midnight. Design starts Mon 8 Jan 07:00 and stalls on Fri 12 Jan with 8 h left; on 15 Jan
+        /// it is in progress, finishes that day, and Build, started 16 Jan 07:00, stalls on Fri 19 Jan.
+        /// The stalled activity holds the finish in every interval that moves it, those that begin
+        /// at the 11:00 break or at night too, and nothing runs out of sequence (nor at night).
+        /// </summary>
+        [Fact]
+        public void EachIntervalsDelayGoesToTheStalledActivityThatHoldsTheFinish()
+        {
+            Simulation.DiffSimulation[] periods = simulate(load("stall-2024-01-08.xer", "stall-2024-01-15.xer", "stall-2024-01-22.xer"), new RecordedProgress());
+
+            // Period 1: 8 h stalled move Build's finish from Fri 19 to Mon 22 Jan; period 2: 8 h more.
+            foreach ((int period, int stalled, int delay) in new[] { (0, 1, 3 * 1440), (1, 2, 1440) })
+            {
+                var intervals = periods[period].events.Where(e => e.detail.IsInterval).Select(e => (e.targetFinishDelta, activities: ((Simulation.SimulationEventDetail.Interval)e.detail).item)).ToArray();
+                Assert.Equal(delay, intervals.Sum(i => i.targetFinishDelta));
+                Assert.All(intervals.Where(i => i.targetFinishDelta != 0), i => Assert.Equal(new[] { new Simulation.ActivityInterval(stalled, Simulation.IntervalStatus.Stalling, Simulation.Criticality.Critical) }, i.activities));
+                Assert.DoesNotContain(intervals.SelectMany(i => i.activities), a => a.status == Simulation.IntervalStatus.ExecutingOutOfSequence);
+            }
         }
 
         [Fact]
