@@ -68,11 +68,11 @@ namespace Da
         }
 
         /// <summary>Analyses the dataset again with another near-critical threshold (8-hour days); the edit ends.</summary>
-        public static Tuple<Model, MsgCmd> handleEditNearCritical(Model model, double nearCriticalDays)
+        public static Tuple<Model, MsgCmd> handleEditNearCritical(Services services, Model model, double nearCriticalDays)
         {
             DatasetModelG dataset = datasetOf(model);
             AnalysisState analysis = dataset.analysis.With(editingNearCritical: false, nearCritical: nearCriticalDays, parameters: analysisParameters(dataset, dataset.analysis.targetActivityView, nearCriticalDays));
-            return reanalyzeWith(model, Services.create(), analysis, Msg.NewReanalysisCompletedAfterNearCriticalEdit);
+            return reanalyzeWith(model, services, analysis, Msg.NewReanalysisCompletedAfterNearCriticalEdit);
         }
 
         /// <summary>Starts (true) or ends (false) the edit of the near-critical threshold.</summary>
@@ -97,24 +97,24 @@ namespace Da
         }
 
         /// <summary>Applies the settings dialog: analyses the dataset again with its target and threshold.</summary>
-        public static Tuple<Model, MsgCmd> handleUpdateAnalysisSettings(Model model)
+        public static Tuple<Model, MsgCmd> handleUpdateAnalysisSettings(Services services, Model model)
         {
             DatasetModelG dataset = datasetOf(model);
             SimulationSettingsVM settings = dataset.analysis.simulationSettings;
             AnalysisState analysis = dataset.analysis.With(targetActivityView: settings.LateDatesTarget, nearCritical: settings.NearCriticalDays,
                 parameters: analysisParameters(dataset, settings.LateDatesTarget, settings.NearCriticalDays));
-            return reanalyzeWith(model, Services.create(), analysis, Msg.NewReanalysisCompletedAfterAnalysisSettingsUpdated);
+            return reanalyzeWith(model, services, analysis, Msg.NewReanalysisCompletedAfterAnalysisSettingsUpdated);
         }
 
         /// <summary>Calculates the dataset again over another partition scheme.</summary>
-        public static Tuple<Model, MsgCmd> handleSetPartitionScheme(Model model, PartitionScheme scheme)
+        public static Tuple<Model, MsgCmd> handleSetPartitionScheme(Services services, Model model, PartitionScheme scheme)
         {
             DatasetModelG dataset = datasetOf(model);
             if (dataset.partitionedDataset.scheme.Equals(scheme))
             {
                 return noCmd(model);
             }
-            return reanalyze(model, Services.create(), scheme, dataset.analysis.parameters, result => Msg.NewFinishedReanalyzingSchedule(scheme, result));
+            return reanalyze(model, services, scheme, dataset.analysis.parameters, result => Msg.NewFinishedReanalyzingSchedule(scheme, result));
         }
 
         /// <summary>Installs a re-analysis's results: the dataset's views are built again over them.</summary>

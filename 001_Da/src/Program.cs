@@ -465,7 +465,7 @@ public static partial class Program
 
                 var partitionScheme = m.item;
                 return ifDatasetExists<Msg>(
-                    () => handleSetPartitionScheme(model, partitionScheme), model);
+                    () => handleSetPartitionScheme(services, model, partitionScheme), model);
             case Msg.SetShowDelayAnnotations m:
 
                 var showDelayAnnotations = m.item;
@@ -514,7 +514,7 @@ public static partial class Program
 
                 var nearCriticalThreshold = m.item;
                 return ifDatasetExists<Msg>(
-                    () => handleEditNearCritical(model, nearCriticalThreshold), model);
+                    () => handleEditNearCritical(services, model, nearCriticalThreshold), model);
             case Msg _ when msg.IsStartNearCriticalEdit:
                 return ifDatasetExists<Msg>(
                     () => handleSetNearCriticalEditing(model, true), model);
@@ -531,7 +531,7 @@ public static partial class Program
                     () => handleOpenAnalysisSettings(model), model);
             case Msg _ when msg.IsUpdateAnalysisSettings:
                 return ifDatasetExists<Msg>(
-                    () => handleUpdateAnalysisSettings(model), model);
+                    () => handleUpdateAnalysisSettings(services, model), model);
             case Msg _ when msg.IsCloseAnalysisSettings:
                 return Tuple.Create(model.With(modalDisplay: ModalDisplay.NoModal), FSharpList<FSharpFunc<FSharpFunc<Msg, Unit>, Unit>>.Empty);
             case Msg _ when msg.IsClearReportLookAhead:

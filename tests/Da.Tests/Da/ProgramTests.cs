@@ -215,7 +215,7 @@ namespace Da.Tests.Da
         [Fact]
         public void NearCriticalTargetAndSchemeChangesAnalyseAgain()
         {
-            Tuple<Model, MsgCmd> edit = Program.handleEditNearCritical(model, 2.0);
+            Tuple<Model, MsgCmd> edit = Program.handleEditNearCritical(Services.create(), model, 2.0);
             Assert.True(edit.Item1.ModalDisplay.IsCalculationProgress);
             var done = (Msg.ReanalysisCompletedAfterNearCriticalEdit)run(edit.Item2).Single();
             Model edited = Program.handleReanalysisCompletedAfterNearCriticalEdit(appCtx, edit.Item1, done.item1, done.item2).Item1;
@@ -234,7 +234,7 @@ namespace Da.Tests.Da
             Assert.Equal(new[] { 4 * 1440, 0 }, deltas(retargeted));
             Assert.Equal(new[] { 4 * 1440, 1440 }, deltas(dataset(model).partitionedDataset));
 
-            Tuple<Model, MsgCmd> scheme = Program.handleSetPartitionScheme(model, PartitionScheme.Monthly);
+            Tuple<Model, MsgCmd> scheme = Program.handleSetPartitionScheme(Services.create(), model, PartitionScheme.Monthly);
             Model monthly = Program.finishedReAnalyzingSchedule(appCtx, run(scheme.Item2).Single(), scheme.Item1, null).Item1;
             Assert.Same(PartitionScheme.Monthly, monthly.PartitionScheme);
             Assert.Same(PartitionScheme.Monthly, dataset(monthly).partitionedDataset.scheme);
