@@ -1,4 +1,11 @@
+using System;
+using System.Globalization;
+using System.Linq;
 using System.Windows;
+using System.Windows.Data;
+using Annotations;
+using Da.Shared;
+using Microsoft.FSharp.Core;
 
 namespace Da
 {
@@ -9,5 +16,29 @@ namespace Da
         {
             InitializeComponent();
         }
+    }
+
+    /// <summary>
+    /// The command parameter of a network node from its activity id: a Select click for
+    /// NetworkNodeClicked, or with ConverterParameter "Gantt" the activity (ValueSome) for
+    /// GanttActivityRequested.
+    /// </summary>
+    public sealed class NetworkNodeParameter : IValueConverter
+    {
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture) =>
+            !(value is int id) ? null
+            : "Gantt".Equals(parameter) ? FSharpValueOption<int>.NewValueSome(id)
+            : (object)new NodeClickParameters(NodeClickType.Select, id);
+
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) => throw new NotSupportedException();
+    }
+
+    /// <summary>The choices of the analysis target: the project finish, then each activity as the pickers show it.</summary>
+    public sealed class TargetChoices : IValueConverter
+    {
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture) =>
+            value is ActivityViews activities ? new[] { ElementHandle.ProjectFinish }.Concat(activities.views.Select(Program.handleOf)).ToArray() : null;
+
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) => throw new NotSupportedException();
     }
 }

@@ -7,6 +7,7 @@ using Elmish.WPF;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Core;
 using WbsTrees;
+using static Da.Arrows.Core;
 using DatasetModelG = Da.Program.DatasetModel<Da.Gantt.GanttViewState>;
 using MD = System.Tuple<Da.Program.Model, Da.Program.DatasetModel<Da.Gantt.GanttViewState>>;
 
@@ -94,8 +95,13 @@ namespace Da
                 Binding.oneWay<MD, bool, Msg>(IsCalendarColorsFunc.Instance).Invoke("IsCalendarColors"),
                 Binding.oneWay<MD, bool, Msg>(IsConstraintColorsFunc.Instance).Invoke("IsConstraintColors"),
                 Binding.oneWay<MD, bool, Msg>(IsDateColorsFunc.Instance).Invoke("IsDateColors"),
+                Binding.twoWay<MD, int, Msg>(
+                    Fn((MD x) => Array.IndexOf(LabelsMode.All, x.Item2.networkView.labelsMode)),
+                    Fn((int idx, MD x) => idx < 0 ? Msg.NoOp : Msg.NewSetLabelsMode(LabelsMode.All[idx]))).Invoke("LabelsModeIndex"),
+                Binding.twoWay<MD, bool, Msg>(Fn((MD x) => x.Item2.networkView.isLegendPaneExpanded), Fn((bool expanded, MD x) => Msg.NewSetIsLegendPaneExpanded(expanded))).Invoke("IsLegendPaneExpanded"),
                 Binding.cmdParamIf<MD, Msg>(NetworkNodeClickedFunc.Instance).Invoke("NetworkNodeClicked"),
                 Binding.cmdParamIf<MD, Msg>(GanttActivityRequestedFunc.Instance).Invoke("GanttActivityRequested"),
+                Binding.cmdParam<MD, Msg>(Fn((object id, MD x) => id is int activityId ? Msg.NewGoToNetworkActivity(activityId) : Msg.NoOp)).Invoke("GoToNetworkActivity"),
                 Binding.twoWay<MD, bool, Msg>(ShowDelayAnnotationsFunc.Instance, SetShowDelayAnnotationsFunc.Instance).Invoke("ShowDelayAnnotations"),
                 datasetCmd(ToggleDelayAnnotationsFunc.Instance).Invoke("ToggleDelayAnnotations"),
                 Binding.twoWayOpt<MD, AnnotationPage[], Msg>(GetAnnotationPagesFunc.Instance, SetAnnotationPagesFunc.Instance).Invoke("AnnotationPages"),
@@ -123,6 +129,9 @@ namespace Da
                 datasetCmd(OpenAnalysisSettingsFunc.Instance).Invoke("OpenAnalysisSettings"),
                 datasetCmd(UpdateAnalysisSettingsFunc.Instance).Invoke("UpdateAnalysisSettings"),
                 datasetCmd(CloseAnalysisSettingsMsg.Instance).Invoke("CloseAnalysisSettings"),
+                Binding.twoWay<MD, bool, Msg>(
+                    Fn((MD x) => x.Item2.partitionedDataset.scheme.IsMonthly),
+                    Fn((bool monthly, MD x) => Msg.NewSetPartitionScheme(monthly ? PartitionScheme.Monthly : PartitionScheme.EverySnapshot))).Invoke("IsMonthlyPartitionScheme"),
                 // Reference lists
                 Binding.subModelSeq<MD, WbsNodeView[], WbsNodeView, int, Msg>(WbsRootNodes.Instance, WbsNodeId.Instance, WbsNodeBindingsFactory.Instance).Invoke("WbsRootNodes"),
                 Binding.oneWay<MD, ActivityConstraintView[], Msg>(ActivityConstraintsSelector.Instance).Invoke("ActivityConstraints"),

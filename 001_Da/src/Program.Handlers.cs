@@ -322,7 +322,7 @@ namespace Da
         }
 
         /// <summary>The handle of an activity, as the pickers show it.</summary>
-        private static ElementHandle handleOf(ActivityView view) => new ElementHandle(view.id, view.code + " - " + view.name);
+        internal static ElementHandle handleOf(ActivityView view) => new ElementHandle(view.id, view.code + " - " + view.name);
 
         /// <summary>
         /// Finds the activity the text names: the one whose ID is the text, else the first (by ID)

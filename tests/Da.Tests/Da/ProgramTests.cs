@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using System.Windows.Input;
 using Da.Shared;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Core;
@@ -81,6 +82,10 @@ namespace Da.Tests.Da
         private static string[] ganttCodes(Model m) => dataset(m).ganttView.rows.Select(i => dataset(m).ganttView.activities[i].code).ToArray();
 
         private static int idOf(Model m, string code) => dataset(m).ganttView.activities.First(a => a.code == code).id;
+
+        /// <summary>The window's view model of the loaded dataset, as MainWindow.xaml binds it; what it sends goes to sent.</summary>
+        private static dynamic datasetPane(Model m, List<Msg> sent) =>
+            ((dynamic)new Elmish.WPF.ViewModel<Model, Msg>(m, FuncConvert.FromAction<Msg>(sent.Add), Program.bindings())).DatasetAnalysis;
 
         [Fact]
         public void InitReadsTheSavedLayoutAndSendsAppLoaded()
@@ -248,6 +253,84 @@ namespace Da.Tests.Da
             dynamic window = new Elmish.WPF.ViewModel<Model, Msg>(model, FuncConvert.FromAction<Msg>(sent.Add), Program.bindings());
             window.DatasetAnalysis.NearCritical = "2.5";
             Assert.Equal(2.5, ((Msg.EditNearCritical)sent.Single()).item);
+        }
+
+        [Fact]
+        public void TheAnalysisSettingsDialogAnalysesAgainWithItsTargetAndThreshold()
+        {
+            int calls = 0;
+            var services = new Services((session, scheme, parameters, loaded, progress) => { calls++; return Services.create().calculate(session, scheme, parameters, loaded, progress); });
+            Model opened = Program.handleOpenAnalysisSettings(model).Item1;
+            SimulationSettingsVM settings = dataset(opened).analysis.simulationSettings;
+            // As the dialog's choice over the activities and its threshold box set them.
+            settings.LateDatesTarget = Program.handleOf(dataset(model).Views.Activities.views[idOf(model, "A1010")]);
+            settings.NearCriticalDays = 2.0;
+            Tuple<Model, MsgCmd> apply = Program.handleUpdateAnalysisSettings(services, opened);
+            var done = (Msg.ReanalysisCompletedAfterAnalysisSettingsUpdated)run(apply.Item2).Single();
+            Model applied = Program.handleReanalysisCompletedAfterAnalysisSettingsUpdated(appCtx, apply.Item1, done.item1, done.item2).Item1;
+            Assert.Equal(1, calls);
+            Assert.True(applied.ModalDisplay.IsNoModal);
+            Assert.Equal("A1010 - Design", applied.TargetActivityView.Text);
+            Assert.Equal(960, dataset(applied).analysis.parameters.gpd);
+            // Design slips 4 days in the first week and holds in the second.
+            Assert.Equal(new[] { 4 * 1440, 0 }, dataset(applied).partitionedDataset.simulatedDataset.fsk.rawArrayUnsafe.Select(p => p.events.Sum(e => e.targetFinishDelta)));
+        }
+
+        [Fact]
+        public void TheNetworkNodesSelectTheirActivityAndShowItInTheGantt()
+        {
+            var sent = new List<Msg>();
+            Model network = model.With(screen: Screen.Network);
+            dynamic pane = datasetPane(network, sent);
+            int build = idOf(model, "A1020");
+            ((ICommand)pane.NetworkNodeClicked).Execute(new NodeClickParameters(NodeClickType.Select, build));
+            ((ICommand)pane.GanttActivityRequested).Execute(FSharpValueOption<int>.NewValueSome(build));
+            ((ICommand)pane.ToggleDelayAnnotations).Execute(null);
+            var click = (Msg.SelectNetworkNode)sent[0];
+            Model selected = Program.handleSelectNetworkNode(network, click.item2, click.item1).Item1;
+            Assert.True(selected.Screen.IsNetwork);
+            Assert.Equal(build, dataset(selected).networkView.selectedNode.Value);
+            var request = (Msg.GoToGanttActivity)sent[1];
+            Model gantt = Program.handleGoToGanttActivity(Program.handleSetGanttLock(selected, true).Item1, request._focusBehvaior, request.item1).Item1;
+            Assert.True(gantt.Screen.IsGantt);
+            Assert.False(dataset(gantt).ganttView.isLocked);
+            Assert.Equal(2, dataset(gantt).ganttView.selectedRow.Value);
+            Model hidden = Program.handleSetShowDelayAnnotations(appCtx, network, ((Msg.SetShowDelayAnnotations)sent[2]).item).Item1;
+            Assert.False(dataset(hidden).networkView.annotations.showDelayAnnotations);
+        }
+
+        [Fact]
+        public void TheNetworkKeepsItsLabelsAndLegendAndTheFindBarGoesToTheNetwork()
+        {
+            var sent = new List<Msg>();
+            dynamic pane = datasetPane(model.With(screen: Screen.Gantt), sent);
+            pane.LabelsModeIndex = 1;
+            pane.IsLegendPaneExpanded = true;
+            ((ICommand)pane.GoToNetworkActivity).Execute(idOf(model, "A1010"));
+            Model labels = Program.handleSetLabelsMode(model, ((Msg.SetLabelsMode)sent[0]).item).Item1;
+            Assert.Same(LabelsMode.ActivityNames, dataset(labels).networkView.labelsMode);
+            Model legend = Program.handleSetIsLegendPaneExpanded(labels, ((Msg.SetIsLegendPaneExpanded)sent[1]).item).Item1;
+            Assert.True(dataset(legend).networkView.isLegendPaneExpanded);
+            Model network = Program.handleGoToNetworkActivity(legend.With(screen: Screen.Gantt), ((Msg.GoToNetworkActivity)sent[2]).item).Item1;
+            Assert.True(network.Screen.IsNetwork);
+            Assert.Equal(idOf(model, "A1010"), dataset(network).networkView.selectedNode.Value);
+        }
+
+        [Fact]
+        public void ClosingOrClearingFindForgetsTheActivityFound()
+        {
+            var sent = new List<Msg>();
+            Model found = Program.handleFindActivity(Program.handleSetIsFindActive(model, false, true).Item1, "build").Item1;
+            dynamic pane = datasetPane(found, sent);
+            Assert.True(pane.HasActivityToFind);
+            ((ICommand)pane.ToggleFind).Execute(null);
+            var toggle = (Msg.SetIsFindActive)sent.Single();
+            Model closed = Program.handleSetIsFindActive(found, toggle._openSearchAutomatically, toggle._isActive).Item1;
+            Assert.False(dataset(closed).Find.IsActive);
+            Assert.True(closed.ActivityToFind.IsNone);
+            Model cleared = Program.handleClearFind(found).Item1;
+            Assert.True(dataset(cleared).Find.ActivityToFind.IsNone);
+            Assert.Equal("", dataset(cleared).Find.Text);
         }
 
         [Fact]
