@@ -72,8 +72,5 @@ namespace Elmish.WPF
             startElmishLoop(config, window, program);
             return (Application.Current ?? new Application()).Run(window);
         }
-
-        public static int runWindow<TModel, TMsg>(Window window, Program<Unit, TModel, TMsg, FSharpList<Binding<TModel, TMsg>>> program) =>
-            runWindowWithConfig(ElmConfig.Default, window, program);
     }
 }

@@ -43,9 +43,10 @@ namespace Da.Tests.Da
         private Model install(string prefix, int count = 3)
         {
             ScheduleCaching.LoadedDataset loaded = load(prefix, count);
-            Calculated calculated = DelayCalculation.calculate(CancellationToken.None, PartitionScheme.EverySnapshot, Simulation.defaultParameters, loaded, new Progress<DelayCalculation.CalculationProgress>());
+            Types.Cancellable<Calculated> calculated = Microsoft.FSharp.Control.FSharpAsync.RunSynchronously(
+                Services.create().calculate(new Types.CancellableSession(), PartitionScheme.EverySnapshot, Simulation.defaultParameters, loaded, new Progress<DelayCalculation.CalculationProgress>()), null, null);
             var stored = new DatasetManagement.StoredDataset(Guid.NewGuid(), 1, "", 0, prefix, DateTime.Now, DateTime.Now, Tuple.Create(3, 3, 0), Tuple.Create(3, 3, 0));
-            Msg finished = Msg.NewFinishedCalculatingSchedule(stored, loaded, prefix, Types.Cancellable<Calculated>.NewCompleted(calculated));
+            Msg finished = Msg.NewFinishedCalculatingSchedule(stored, loaded, prefix, calculated);
             return Program.finishedCalculatingSchedule(appCtx, finished, Program.init(appCtx).Item1.With(modalDisplay: Program.ModalDisplay.CalculationProgress), null).Item1;
         }
 
