@@ -85,11 +85,20 @@ public static partial class Types
             return allowed;
         }
 
-        /// <summary>Hands the logs to the log upload: 1 when they went, 0 when they could not be compressed.</summary>
+        /// <summary>
+        /// Hands the logs to the log upload when the user allowed it (the stored telemetry answer)
+        /// and there are any: 0 when they could not be compressed, else 1 (nothing to send is no
+        /// failure).
+        /// </summary>
         public FSharpAsync<int> SendLogs()
         {
             return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(FuncConvert.FromFunc<Unit, FSharpAsync<int>>(_ =>
-                ExtraTopLevelOperators.DefaultAsyncBuilder.Return(logUpload.Upload(LogFolder) == null ? 0 : 1)));
+            {
+                FSharpOption<string> answer = Database.tryReadGlobalSetting(configuration, "telemetry permission");
+                bool allowed = answer != null && Serialization.Flag.deserialize(answer.Value).Equals(FSharpValueOption<bool>.NewValueSome(true));
+                bool hasLogs = Directory.Exists(LogFolder) && Directory.GetFiles(LogFolder).Length > 0;
+                return ExtraTopLevelOperators.DefaultAsyncBuilder.Return(allowed && hasLogs && logUpload.Upload(LogFolder) == null ? 0 : 1);
+            }));
         }
 
         /// <summary>The newer version's text, if the version service knows one.</summary>

@@ -6,6 +6,7 @@ using System.Text;
 using System.Threading;
 using Da.Shared;
 using Microsoft.FSharp.Collections;
+using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Core;
 using OfficeOpenXml;
 using Xunit;
@@ -306,6 +307,29 @@ namespace Da.Tests.Da
                 Assert.Equal((periods[0].label, periods[0].cfe[0].label, periods[0].cfe[0].cfe[0].label),
                     (sheet.Cells[2, 1].GetValue<string>(), sheet.Cells[2, 2].GetValue<string>(), sheet.Cells[2, 3].GetValue<string>()));
             }
+        }
+
+        [Fact]
+        public void SaveAndCloseWithNoLogsGoesOnToTheSave()
+        {
+            // Allowed to send, but nothing wrote the log folder: 1, which SendLogsAndSave follows with ShutDown (the save).
+            appCtx.SetUp.ShowTelemetryPrompt(appCtx.Dialogs);
+            Assert.Equal(1, FSharpAsync.RunSynchronously(appCtx.SetUp.SendLogs(), null, null));
+        }
+
+        [Fact]
+        public void TheTelemetryAnswerDecidesWhetherTheLogsAreUploaded()
+        {
+            Directory.CreateDirectory(appCtx.SetUp.LogFolder);
+            File.WriteAllText(Path.Combine(appCtx.SetUp.LogFolder, "run.log"), "started");
+            string outbox = Path.Combine(folder, "outbox");
+            Types.ApplicationContext refusing = LoadDatasetTests.context(folder);
+            refusing.SetUp.ShowTelemetryPrompt(refusing.Dialogs);
+            Assert.Equal(1, FSharpAsync.RunSynchronously(refusing.SetUp.SendLogs(), null, null));
+            Assert.False(Directory.Exists(outbox));
+            appCtx.SetUp.ShowTelemetryPrompt(appCtx.Dialogs);
+            Assert.Equal(1, FSharpAsync.RunSynchronously(appCtx.SetUp.SendLogs(), null, null));
+            Assert.Single(Directory.GetFiles(outbox));
         }
 
         [Fact]
