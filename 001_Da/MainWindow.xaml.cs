@@ -1,6 +1,10 @@
+using System;
 using System.ComponentModel;
+using System.Globalization;
 using System.Windows;
+using System.Windows.Data;
 using System.Windows.Input;
+using Da.Shared;
 
 namespace Da
 {
@@ -29,5 +33,18 @@ namespace Da
             }
             base.OnClosing(e);
         }
+    }
+
+    /// <summary>
+    /// A pane's state as the size of its grid row or column: its size while open, nothing while
+    /// closed; a pane dragged to nothing is closed.
+    /// </summary>
+    public sealed class PaneSizeConverter : IValueConverter
+    {
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture) =>
+            value is ScreenPaneState state && state.IsExpanded ? new GridLength(state.Size) : new GridLength(0);
+
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) =>
+            new ScreenPaneState(((GridLength)value).Value > 0, ((GridLength)value).Value);
     }
 }

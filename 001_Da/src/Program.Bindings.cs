@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using Annotations;
 using Controls;
+using Da.Arrows.View;
 using Da.Shared;
 using Da.Views;
 using Elmish.WPF;
@@ -9,6 +12,7 @@ using Microsoft.FSharp.Core;
 using WbsTrees;
 using DatasetModelG = Da.Program.DatasetModel<Da.Gantt.GanttViewState>;
 using MD = System.Tuple<Da.Program.Model, Da.Program.DatasetModel<Da.Gantt.GanttViewState>>;
+using RevisionSortPlace = System.Tuple<Da.Shared.RevisionEventKind, int>;
 
 namespace Da
 {
@@ -73,6 +77,25 @@ namespace Da
                     Fn((Unit _) => wbsNodeBindings<Tuple<T, WbsNodeView>>())).Invoke("Children"),
             });
 
+        /// <summary>Each sort key of the revision history: its event kind and key number (0 primary, 1 secondary).</summary>
+        private static readonly RevisionSortPlace[] revisionSortPlaces =
+            RevisionEventKind.All.SelectMany(kind => Enumerable.Range(0, RevisionHistory.KeysPerKind).Select(number => Tuple.Create(kind, number))).ToArray();
+
+        private static RevisionSortSlot revisionSortSlot(Tuple<MD, RevisionSortPlace> x) => x.Item1.Item1.RevisionHistory.Slot(x.Item2.Item1, x.Item2.Item2);
+
+        /// <summary>The bindings of one sort key of the revision history: its key and direction, each picked by its index in All.</summary>
+        private static FSharpList<Binding<Tuple<MD, RevisionSortPlace>, Msg>> revisionSortBindings() =>
+            ListModule.OfArray(new[]
+            {
+                Binding.oneWay<Tuple<MD, RevisionSortPlace>, string, Msg>(Fn((Tuple<MD, RevisionSortPlace> x) => $"{x.Item2.Item1} key {x.Item2.Item2 + 1}")).Invoke("Label"),
+                Binding.twoWay<Tuple<MD, RevisionSortPlace>, int, Msg>(
+                    Fn((Tuple<MD, RevisionSortPlace> x) => Array.IndexOf(RevisionSortKey.All, revisionSortSlot(x).Key)),
+                    Fn((int idx, Tuple<MD, RevisionSortPlace> x) => idx < 0 ? Msg.NoOp : Msg.NewChangeRevisionSortKey(x.Item2.Item1, x.Item2.Item2, RevisionSortKey.All[idx]))).Invoke("KeyIndex"),
+                Binding.twoWay<Tuple<MD, RevisionSortPlace>, int, Msg>(
+                    Fn((Tuple<MD, RevisionSortPlace> x) => Array.IndexOf(SortDirection.All, revisionSortSlot(x).Direction)),
+                    Fn((int idx, Tuple<MD, RevisionSortPlace> x) => idx < 0 ? Msg.NoOp : Msg.NewChangeRevisionSortKeyDirection(x.Item2.Item1, x.Item2.Item2, SortDirection.All[idx]))).Invoke("DirectionIndex"),
+            });
+
         private static FSharpFunc<string, Binding<MD, Msg>> datasetCmd(FSharpFunc<MD, Msg> exec) => Binding.cmd<MD, Msg>(exec);
 
         /// <summary>The bindings of the loaded dataset, over (model, dataset).</summary>
@@ -108,6 +131,13 @@ namespace Da
                 datasetCmd(ToggleAllArrowsFunc.Instance).Invoke("ToggleAllArrows"),
                 datasetCmd(ToggleRightArrowsFunc.Instance).Invoke("ToggleRightArrows"),
                 datasetCmd(NewScenarioArrowsFunc.Instance).Invoke("NewScenarioArrows"),
+                Binding.oneWay<MD, IReadOnlyList<string>, Msg>(Fn((MD x) => ArrowsAnalysisVM.LookaheadTexts)).Invoke("ArrowsLookaheads"),
+                Binding.twoWay<MD, int, Msg>(Fn((MD x) => x.Item2.arrows.LookaheadIndex),
+                    Fn((int idx, MD x) => idx < 0 ? Msg.NoOp : Msg.NewForwardArrowsAnalysisAsyncMessage(ArrowsAnalysisVM.indexToLookahead[idx]))).Invoke("ArrowsLookaheadIndex"),
+                Binding.oneWay<MD, string[], Msg>(Fn((MD x) => x.Item2.arrows.PeriodTexts(x.Item2.loadedDataset.baseDate))).Invoke("ArrowsPeriods"),
+                Binding.twoWay<MD, int, Msg>(Fn((MD x) => x.Item2.arrows.PeriodIdx),
+                    Fn((int idx, MD x) => idx < 0 ? Msg.NoOp : Msg.NewForwardArrowsAnalysisMessage(ExternalMessage.NewSelectPeriod(idx)))).Invoke("ArrowsPeriodIdx"),
+                Binding.oneWay<MD, string[], Msg>(Fn((MD x) => x.Item2.arrows.ListedArrows(x.Item2.Views.Activities.views))).Invoke("Arrows"),
                 Binding.oneWay<MD, Da.Report.ActivityHistograms.CumAccelPeriodTotals, Msg>(CumAccelPeriodTotalsSelector.Instance).Invoke("CumAccelPeriodTotals"),
                 Binding.oneWay<MD, int, Msg>(PeriodCountSelector.Instance).Invoke("PeriodCount"),
                 datasetCmd(SetMastersFinishReasonsFunc.Instance).Invoke("SetMastersFinishReasons"),
@@ -140,10 +170,15 @@ namespace Da
                 // Links and clipboard
                 Binding.cmdParam<MD, Msg>(CopyToClipboardMsg.Instance).Invoke("CopyToClipboard"),
                 Binding.cmdParam<MD, Msg>(GoToUrlMsg.Instance).Invoke("GoToUrl"),
+                Binding.oneWay<MD, string[], Msg>(Fn((MD x) => x.Item2.loadedDataset.ftm.rawArrayUnsafe.Select(snapshot => snapshot.filePath).ToArray())).Invoke("SnapshotFiles"),
                 // Timeline
                 Binding.oneWay<MD, TimelineNode[], Msg>(Fn((MD x) => x.Item2.timeline.nodes)).Invoke("TimelineNodes"),
                 Binding.cmdParam<MD, Msg>(Fn((object node, MD x) => Msg.NewSelectTimelineNode(node is TimelineNode n ? FSharpValueOption<TimelineNode>.NewValueSome(n) : FSharpValueOption<TimelineNode>.ValueNone))).Invoke("SelectTimelineNode"),
                 Binding.oneWay<MD, object, Msg>(Fn((MD x) => x.Item2.timeline.details.IsSome ? (object)x.Item2.timeline.details.Value : null)).Invoke("TimelineNodeDetails"),
+                Binding.subModelSeq<MD, RevisionSortPlace[], RevisionSortPlace, int, Msg>(
+                    Fn((MD x) => revisionSortPlaces),
+                    Fn((RevisionSortPlace place) => place.Item1.Tag * RevisionHistory.KeysPerKind + place.Item2),
+                    Fn((Unit _) => revisionSortBindings())).Invoke("RevisionSortKeys"),
             });
 
         private static FSharpFunc<string, Binding<Model, Msg>> modelCmd(Msg msg) => Binding.cmd<Model, Msg>(Fn((Model _) => msg));

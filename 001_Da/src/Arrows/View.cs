@@ -1,12 +1,17 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using Annotations;
 using Microsoft.FSharp.Core;
 using UtilFs.Collections;
 using static Da.Arrows.Core;
 
 namespace Da.Arrows.View
 {
-    /// <summary>What the program hands to the forward-arrows analysis (a union of cases without fields).</summary>
+    /// <summary>
+    /// What the program hands to the forward-arrows analysis (a union: SelectPeriod carries the
+    /// index of the period to show, the other cases have no fields).
+    /// </summary>
     [Serializable]
     public sealed class ExternalMessage : IEquatable<ExternalMessage>
     {
@@ -15,14 +20,19 @@ namespace Da.Arrows.View
             public const int ToggleAllArrows = 0;
             public const int ToggleRightArrows = 1;
             public const int NewScenario = 2;
+            public const int SelectPeriod = 3;
         }
 
-        private ExternalMessage(int tag)
+        private ExternalMessage(int tag, int periodIdx = 0)
         {
             Tag = tag;
+            this.periodIdx = periodIdx;
         }
 
         public int Tag { get; }
+        public int periodIdx { get; }
+
+        public static ExternalMessage NewSelectPeriod(int periodIdx) => new ExternalMessage(Tags.SelectPeriod, periodIdx);
 
         public static ExternalMessage ToggleAllArrows { get; } = new ExternalMessage(Tags.ToggleAllArrows);
         public static ExternalMessage ToggleRightArrows { get; } = new ExternalMessage(Tags.ToggleRightArrows);
@@ -31,12 +41,13 @@ namespace Da.Arrows.View
         public bool IsToggleAllArrows => Tag == Tags.ToggleAllArrows;
         public bool IsToggleRightArrows => Tag == Tags.ToggleRightArrows;
         public bool IsNewScenario => Tag == Tags.NewScenario;
+        public bool IsSelectPeriod => Tag == Tags.SelectPeriod;
 
-        public bool Equals(ExternalMessage obj) => obj != null && Tag == obj.Tag;
+        public bool Equals(ExternalMessage obj) => obj != null && Tag == obj.Tag && periodIdx == obj.periodIdx;
 
         public override bool Equals(object obj) => obj is ExternalMessage other && Equals(other);
 
-        public override int GetHashCode() => Tag;
+        public override int GetHashCode() => HashCode.Combine(Tag, periodIdx);
     }
 
     /// <summary>
@@ -152,6 +163,45 @@ namespace Da.Arrows.View
             PeriodIdx = periodIdx;
         }
 
+        /// <summary>The data date of each snapshot of the analysis (the periods' starts, then the last), as the period picker lists them.</summary>
+        public string[] PeriodTexts(DateTime baseDate) =>
+            Results.snapshots.rawArrayUnsafe.Select(snapshot => Helpers.getNiceDateTimeString(baseDate.AddMinutes(snapshot.dataDate))).ToArray();
+
+        /// <summary>What the virtual activities of kinds 2, 3 and 4 stand for (kind 0 is an activity, 1 a lag).</summary>
+        private static readonly string[] datedKinds = { "constraint", "external early start", "resume date" };
+
+        /// <summary>
+        /// The arrows listed for the period shown, as "predecessor → successor (type)": the driving
+        /// relationships of its snapshot whose successor is forecast to start within the look-ahead
+        /// from the data date; with ShowRightArrows also those that leave it to the right (the
+        /// predecessor starts within it, the successor after it); with ShowAllArrows also the
+        /// arrows of constraints, external early starts and resume dates, not only those of the
+        /// schedule's relationships. activities: the views of the dataset's activities by id.
+        /// </summary>
+        public string[] ListedArrows(ActivityView[] activities)
+        {
+            VirtualScheduleInputsOutputs snapshot = Results.snapshots.rawArrayUnsafe[PeriodIdx];
+            int[] starts = snapshot.forwardPassOutputs.actRemEarlyStarts.rawArrayUnsafe;
+            int end = snapshot.dataDate + Lookahead.minutes;
+            bool within(int virtualActivity) => starts[virtualActivity] >= snapshot.dataDate && starts[virtualActivity] < end;
+            string name(int virtualActivity)
+            {
+                int kind = snapshot.network.hat.rawArrayUnsafe[virtualActivity].hal >> 24;
+                int index = snapshot.network.hat.rawArrayUnsafe[virtualActivity].hal & 16777215;
+                return kind == 0 ? activities[index].code : kind == 1 ? "lag" : $"{datedKinds[kind - 2]} of {activities[index].code}";
+            }
+            var listed = new List<string>();
+            foreach (int v in Results.drivingVirtualRelationships.rawArrayUnsafe[PeriodIdx])
+            {
+                Types.VirtualRelationship arrow = snapshot.network.haw.rawArrayUnsafe[v];
+                if ((arrow.han >= 0 || ShowAllArrows) && (within(arrow.hap) || ShowRightArrows && within(arrow.hao) && starts[arrow.hap] >= end))
+                {
+                    listed.Add($"{name(arrow.hao)} → {name(arrow.hap)} ({arrow.haq})");
+                }
+            }
+            return listed.ToArray();
+        }
+
         public void HandleExternalMessage(ExternalMessage msg)
         {
             switch (msg.Tag)
@@ -161,6 +211,9 @@ namespace Da.Arrows.View
                     break;
                 case ExternalMessage.Tags.ToggleRightArrows:
                     ShowRightArrows = !ShowRightArrows;
+                    break;
+                case ExternalMessage.Tags.SelectPeriod:
+                    SelectPeriod(msg.periodIdx);
                     break;
                 default:
                     Scenario++;

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using System.Windows.Input;
 using Da.Shared;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Control;
@@ -307,6 +308,72 @@ namespace Da.Tests.Da
                 Assert.Equal((periods[0].label, periods[0].cfe[0].label, periods[0].cfe[0].cfe[0].label),
                     (sheet.Cells[2, 1].GetValue<string>(), sheet.Cells[2, 2].GetValue<string>(), sheet.Cells[2, 3].GetValue<string>()));
             }
+        }
+
+        [Fact]
+        public void ThePanesSetInTheWindowAreTheLayoutReadAtStart()
+        {
+            var sent = new List<Msg>();
+            dynamic window = new Elmish.WPF.ViewModel<Model, Msg>(model, FuncConvert.FromAction<Msg>(sent.Add), Program.bindings());
+            window.ArrowsBottomPane = new ScreenPaneState(false, 1);
+            window.GanttPane = new ScreenPaneState(true, 2);
+            window.TimelinePane = new ScreenPaneState(true, 3);
+            window.TimelineDetailsPane = new ScreenPaneState(false, 4);
+            window.BottomPane = new ScreenPaneState(true, 5);
+            // Each UpdatePanes is kept as update keeps it: its pane's state under its setting.
+            foreach (Msg.UpdatePanes panes in sent)
+            {
+                Database.tryWriteGlobalSetting(appCtx.Configuration, panes._setting, Serialization.ScreenPaneState.serialize(panes._state));
+            }
+            PaneStates read = Program.init(appCtx).Item1.PaneStates;
+            Assert.Equal(new[] { 1.0, 2, 3, 4, 5 }, new[] { read.ArrowsBottomPane, read.GanttPane, read.TimelinePane, read.TimelineDetailsPane, read.BottomPane }.Select(p => p.Size));
+            Assert.False(read.ArrowsBottomPane.IsExpanded || read.TimelineDetailsPane.IsExpanded);
+        }
+
+        [Fact]
+        public void TheRevisionSortKeysOfTheTimelineDetailsChangeTheirOwnSlot()
+        {
+            var sent = new List<Msg>();
+            var window = new Elmish.WPF.ViewModel<Model, Msg>(model, FuncConvert.FromAction<Msg>(sent.Add), Program.bindings());
+            dynamic calendarSecond = ((IEnumerable<object>)((dynamic)window).DatasetAnalysis.RevisionSortKeys).ElementAt(5);
+            Assert.Equal("CalendarRevisions key 2", (string)calendarSecond.Label);
+            calendarSecond.KeyIndex = 1;
+            calendarSecond.DirectionIndex = 0;
+            var key = (Msg.ChangeRevisionSortKey)sent[0];
+            var direction = (Msg.ChangeRevisionSortKeyDirection)sent[1];
+            Model keyed = Program.handleChangeRevisionSortKey(model, key.item1, key._keyNumber, key.item3).Item1;
+            Model sorted = Program.handleChangeRevisionSortKeyDirection(keyed, direction.item1, direction._keyNumber, direction.item3).Item1;
+            window.UpdateModel(sorted);
+            Assert.Equal((1, 0), ((int)calendarSecond.KeyIndex, (int)calendarSecond.DirectionIndex));
+            Assert.Same(RevisionSortKey.Impact, sorted.RevisionHistory.Slot(RevisionEventKind.ActivityRevisions, 1).Key);
+        }
+
+        [Fact]
+        public void TheArrowsPaneListsTheDrivingArrowsOfThePeriodWithinTheLookAhead()
+        {
+            Model report = Program.handleGoToReportSection(install("demo"), ReportSection.ForwardArrows).Item1;
+            var sent = new List<Msg>();
+            var window = new Elmish.WPF.ViewModel<Model, Msg>(report, FuncConvert.FromAction<Msg>(sent.Add), Program.bindings());
+            dynamic pane = ((dynamic)window).DatasetAnalysis;
+            string[] after(Action act)
+            {
+                act();
+                if (sent.Last() is Msg.ForwardArrowsAnalysisAsyncMessage ahead)
+                    Program.handleForwardArrowsAsyncMessage(report, ahead.item);
+                else
+                    Program.handleForwardArrowsAnalysisMessage(report, ((Msg.ForwardArrowsAnalysisMessage)sent.Last()).item);
+                window.UpdateModel(report);
+                return (string[])pane.Arrows;
+            }
+            Assert.Equal(new[] { "Mon 8-Jan-24 08:00", "Mon 15-Jan-24 08:00", "Mon 22-Jan-24 08:00" }, (string[])pane.ArrowsPeriods);
+            string design = "A1000 → A1010 (FinishToStart)", build = "A1010 → A1020 (FinishToStart)", constraint = "constraint of A1030 → A1030 (FinishFinish)";
+            // Two weeks from 8 Jan: the Finish milestone (held to 9 Feb by its constraint) is after them, its arrow leaves to the right.
+            Assert.Equal(new[] { design, build, constraint }, (string[])pane.Arrows);
+            Assert.Equal(new[] { design, build }, after(() => ((ICommand)pane.ToggleRightArrows).Execute(null)));
+            Assert.Equal(new[] { design, build, constraint }, after(() => pane.ArrowsLookaheadIndex = 3));
+            Assert.Equal(new[] { design, build }, after(() => ((ICommand)pane.ToggleAllArrows).Execute(null)));
+            Assert.Empty(after(() => pane.ArrowsPeriodIdx = 2));
+            Assert.Equal(new[] { constraint }, after(() => ((ICommand)pane.NewScenarioArrows).Execute(null)));
         }
 
         [Fact]
