@@ -362,6 +362,17 @@ namespace Da
             return handle.IsSome && focusOnActivity ? handleSelectActivity(updated, FSharpValueOption<int>.NewValueSome(handle.Value.Id)) : noCmd(updated);
         }
 
+        /// <summary>UpdatePanes: the window's layout after a pane changed.</summary>
+        public static Tuple<Model, MsgCmd> handleUpdatePanes(Types.ApplicationContext appCtx, Model model, string paneSetting, ScreenPaneState paneState, PaneStates paneStates)
+        {
+            // The pane state is persisted before the model is updated. The stored value is the
+            // single changed pane's serialized state, while the model takes the full
+            // PaneStates from the message.
+            Database.tryWriteGlobalSetting(appCtx.Configuration, paneSetting, Serialization.ScreenPaneState.serialize(paneState));
+            return Tuple.Create(new Model(
+                        model.Caption, paneStates, model.GanttColumns, model.ModalDisplay, model.TimelineOpenNodes, model.PartitionScheme, model.IsLegendPaneExpanded, model.ShowDelayAnnotations, model.SelectedActivity, model.ColorsMode, model.LabelsMode, model.NetworkOpenNodes, model.TargetActivityView, model.IsFindActive, model.ActivityToFind, model.ProjectFinishChartSeriesMode, model.ProjectFinishChartXAxisMode, model.AnnotationPages, model.Screen, model.ReferenceDatasetAnalysis, model.DatasetManagement, model.IsShuttingDown, model.CurrentCalculation, model.RevisionHistory, model.NewVersion), FSharpList<FSharpFunc<FSharpFunc<Msg, Unit>, Unit>>.Empty);
+        }
+
         public static Tuple<Model, MsgCmd> handleClearFind(Model model)
         {
             DatasetModelG dataset = datasetOf(model);

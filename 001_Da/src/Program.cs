@@ -572,12 +572,7 @@ public static partial class Program
                 var paneSetting = m._setting;
                 var paneState = m._state;
                 var paneStates = m.item1;
-                // The pane state is persisted before the model is updated. The stored value is the
-                // single changed pane's serialized state, while the model takes the full
-                // PaneStates from the message.
-                Database.tryWriteGlobalSetting(appCtx.Configuration, paneSetting, Serialization.ScreenPaneState.serialize(paneState));
-                return Tuple.Create(new Model(
-                            model.Caption, paneStates, model.GanttColumns, model.ModalDisplay, model.TimelineOpenNodes, model.PartitionScheme, model.IsLegendPaneExpanded, model.ShowDelayAnnotations, model.SelectedActivity, model.ColorsMode, model.LabelsMode, model.NetworkOpenNodes, model.TargetActivityView, model.IsFindActive, model.ActivityToFind, model.ProjectFinishChartSeriesMode, model.ProjectFinishChartXAxisMode, model.AnnotationPages, model.Screen, model.ReferenceDatasetAnalysis, model.DatasetManagement, model.IsShuttingDown, model.CurrentCalculation, model.RevisionHistory, model.NewVersion), FSharpList<FSharpFunc<FSharpFunc<Msg, Unit>, Unit>>.Empty);
+                return handleUpdatePanes(appCtx, model, paneSetting, paneState, paneStates);
             case Msg.UpdateGanttColumns m:
 
                 var ganttColumns = m.item;

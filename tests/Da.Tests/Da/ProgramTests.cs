@@ -453,10 +453,9 @@ namespace Da.Tests.Da
             window.TimelinePane = new ScreenPaneState(true, 3);
             window.TimelineDetailsPane = new ScreenPaneState(false, 4);
             window.BottomPane = new ScreenPaneState(true, 5);
-            // Each UpdatePanes is kept as update keeps it: its pane's state under its setting.
             foreach (Msg.UpdatePanes panes in sent)
             {
-                Database.tryWriteGlobalSetting(appCtx.Configuration, panes._setting, Serialization.ScreenPaneState.serialize(panes._state));
+                Program.handleUpdatePanes(appCtx, model, panes._setting, panes._state, panes.item1);
             }
             PaneStates read = Program.init(appCtx).Item1.PaneStates;
             Assert.Equal(new[] { 1.0, 2, 3, 4, 5 }, new[] { read.ArrowsBottomPane, read.GanttPane, read.TimelinePane, read.TimelineDetailsPane, read.BottomPane }.Select(p => p.Size));
