@@ -478,9 +478,10 @@ namespace Da
             return noCmd(withReport(model, report => report.With(lookAheadDays: FSharpValueOption<int>.NewValueSome(days))));
         }
 
-        /// <summary>The timeline report's options back to their defaults: no look-ahead, current texts.</summary>
-        public static Tuple<Model, MsgCmd> handleClearTimelineReportOptions(Model model)
+        /// <summary>The timeline report's options back to their defaults: no look-ahead, current texts (kept as the choice).</summary>
+        public static Tuple<Model, MsgCmd> handleClearTimelineReportOptions(Types.ApplicationContext appCtx, Model model)
         {
+            writeFlag(appCtx, "report cumulative text", false);
             return noCmd(withReport(model, report => report.With(lookAheadDays: FSharpValueOption<int>.ValueNone, isCumulativeText: false)));
         }
 

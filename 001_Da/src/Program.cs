@@ -545,7 +545,7 @@ public static partial class Program
             case Msg _ when msg.IsClearTimelineReportOptions:
 
                 return ifDatasetExists<Msg>(
-                    () => handleClearTimelineReportOptions(model), model);
+                    () => handleClearTimelineReportOptions(appCtx, model), model);
 
             // (Dialog + popup menu):
             case Msg _ when msg.IsExportTimelineExceptions:

@@ -260,9 +260,10 @@ namespace Da.Tests.Da
             Assert.Same(ahead, Program.handleEditLookAheadPeriod(appCtx, Services.create(), ahead).Item1);
             Model cumulative = Program.handleClickCurCumText(appCtx, Services.create(), ahead).Item1;
             Assert.True(dataset(cumulative).reportView.isCumulativeText);
-            Model cleared = Program.handleClearTimelineReportOptions(cumulative).Item1;
+            Model cleared = Program.handleClearTimelineReportOptions(appCtx, cumulative).Item1;
             Assert.True(dataset(cleared).reportView.lookAheadDays.IsNone);
             Assert.False(dataset(cleared).reportView.isCumulativeText);
+            Assert.Equal("false", Database.tryReadGlobalSetting(appCtx.Configuration, "report cumulative text").Value);
 
             Model sorted = Program.handleChangeRevisionSortKey(model, RevisionEventKind.CalendarRevisions, 1, RevisionSortKey.ActivityName).Item1;
             RevisionSortSlot slot = sorted.RevisionHistory.Slot(RevisionEventKind.CalendarRevisions, 1);
