@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
 using Annotations;
 using Controls;
 using Da.Shared;
@@ -7,6 +10,7 @@ using Elmish.WPF;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Core;
 using WbsTrees;
+using static Da.Arrows.Core;
 using DatasetModelG = Da.Program.DatasetModel<Da.Gantt.GanttViewState>;
 using MD = System.Tuple<Da.Program.Model, Da.Program.DatasetModel<Da.Gantt.GanttViewState>>;
 
@@ -75,6 +79,34 @@ namespace Da
 
         private static FSharpFunc<string, Binding<MD, Msg>> datasetCmd(FSharpFunc<MD, Msg> exec) => Binding.cmd<MD, Msg>(exec);
 
+        /// <summary>
+        /// An index of the report's state, two-way: the view's -1 (nothing selected, as a list
+        /// gives while its items change) sends nothing.
+        /// </summary>
+        private static FSharpFunc<string, Binding<MD, Msg>> reportIndex(Func<ReportViewState, int> get, Func<int, Msg> set) =>
+            Binding.twoWay<MD, int, Msg>(Fn((MD x) => get(x.Item2.reportView)), Fn((int idx, MD x) => idx < 0 ? Msg.NoOp : set(idx)));
+
+        /// <summary>A chart mode of the report as its index among all the modes.</summary>
+        private static FSharpFunc<string, Binding<MD, Msg>> reportMode<T>(T[] all, Func<ReportViewState, T> get, Func<T, Msg> set) =>
+            reportIndex(report => Array.IndexOf(all, get(report)), idx => set(all[idx]));
+
+        /// <summary>A command on the series its parameter names (the series or its name).</summary>
+        private static FSharpFunc<string, Binding<MD, Msg>> seriesCmd(Func<ActivityTimeSeries, MD, Msg> send) =>
+            Binding.cmdParam<MD, Msg>(Fn((object series, MD x) => Enum.TryParse(series?.ToString(), out ActivityTimeSeries s) ? send(s, x) : Msg.NoOp));
+
+        /// <summary>Moving a shown series up one place: the series above it moves down.</summary>
+        private static Msg moveSeriesUp(ActivityTimeSeries series, MD x)
+        {
+            int idx = x.Item2.Histograms.activeTimeSeries.IndexOf(series);
+            return idx > 0 ? Msg.NewActivityTimeSeriesReordered(new ActivityTimeSeriesReorderedEventArgs(idx, idx - 1)) : Msg.NoOp;
+        }
+
+        /// <summary>The dataset's periods: each index with its number and dates, as the report labels a period.</summary>
+        private static KeyValuePair<int, string>[] reportPeriods(PartitionedDataset dataset) =>
+            ArrayModule.MapIndexed(new Report.ActivityHistograms.PeriodLabelFunc(dataset.scheduleData.baseDate), dataset.snapshotData.diffedSnapshotsArray.rawArrayUnsafe)
+                .Select((label, idx) => new KeyValuePair<int, string>(idx, "Period " + (idx + 1) + ": " + string.Concat(label.Select(fragment => fragment.text))))
+                .ToArray();
+
         /// <summary>The bindings of the loaded dataset, over (model, dataset).</summary>
         public static FSharpList<Binding<MD, Msg>> datasetBindings() =>
             ListModule.OfArray(new[]
@@ -111,6 +143,25 @@ namespace Da
                 Binding.oneWay<MD, Da.Report.ActivityHistograms.CumAccelPeriodTotals, Msg>(CumAccelPeriodTotalsSelector.Instance).Invoke("CumAccelPeriodTotals"),
                 Binding.oneWay<MD, int, Msg>(PeriodCountSelector.Instance).Invoke("PeriodCount"),
                 datasetCmd(SetMastersFinishReasonsFunc.Instance).Invoke("SetMastersFinishReasons"),
+                reportIndex(report => Array.IndexOf(ReportSection.All, report.section), Msg.NewGoToReportSectionIdx).Invoke("ReportSectionIndex"),
+                Binding.cmdParam<MD, Msg>(Fn((object name, MD x) =>
+                    Array.Find(ReportSection.All, s => s.ToString() == name as string) is ReportSection s ? Msg.NewGoToReportSection(s) : Msg.NoOp)).Invoke("GoToReportSection"),
+                Binding.oneWay<MD, KeyValuePair<int, string>[], Msg>(Fn((MD x) => reportPeriods(x.Item2.partitionedDataset))).Invoke("ReportPeriods"),
+                reportIndex(report => report.detailPeriodIdx, Msg.NewGoToPeriodDetail).Invoke("DetailPeriodIndex"),
+                reportIndex(report => report.overviewPeriodIdx, Msg.NewGoToPeriodOverview).Invoke("OverviewPeriodIndex"),
+                Binding.cmdParam<MD, Msg>(Fn((object idx, MD x) => idx is int i ? Msg.NewGoToPeriodCumAccel(i) : Msg.NoOp)).Invoke("GoToPeriodCumAccel"),
+                reportMode(ChartSeriesMode.All, report => report.projectFinishSeriesMode, Msg.NewSetProjectFinishChartSeriesMode).Invoke("ProjectFinishChartSeriesModeIndex"),
+                reportMode(ChartXAxisMode.All, report => report.projectFinishXAxisMode, Msg.NewSetProjectFinishChartXAxisMode).Invoke("ProjectFinishChartXAxisModeIndex"),
+                reportMode(ChartSeriesMode.All, report => report.cumAccelSeriesMode, Msg.NewSetCumAccelChartSeriesMode).Invoke("CumAccelChartSeriesModeIndex"),
+                reportMode(ChartXAxisMode.All, report => report.cumAccelXAxisMode, Msg.NewSetCumAccelChartXAxisMode).Invoke("CumAccelChartXAxisModeIndex"),
+                reportMode(ChartSeriesMode.All, report => report.remDurSeriesMode, Msg.NewSetProjectRemDurChartSeriesMode).Invoke("ProjectRemDurChartSeriesModeIndex"),
+                reportMode(ChartXAxisMode.All, report => report.remDurXAxisMode, Msg.NewSetProjectRemDurChartXAxisMode).Invoke("ProjectRemDurChartXAxisModeIndex"),
+                Binding.oneWay<MD, ObservableCollection<ActivityTimeSeries>, Msg>(Fn((MD x) => x.Item2.Histograms.activeTimeSeries)).Invoke("ActiveTimeSeries"),
+                seriesCmd((series, x) => Msg.NewAddActivityTimeSeries(series)).Invoke("AddActivityTimeSeries"),
+                seriesCmd((series, x) => Msg.NewRemoveActivityTimeSeries(series)).Invoke("RemoveActivityTimeSeries"),
+                seriesCmd(moveSeriesUp).Invoke("ActivityTimeSeriesReordered"),
+                Binding.oneWay<MD, string, Msg>(Fn((MD x) => x.Item2.reportView.lookAheadDays.IsSome ? x.Item2.reportView.lookAheadDays.Value + " days look-ahead" : "No look-ahead")).Invoke("ReportLookAhead"),
+                Binding.oneWay<MD, string, Msg>(Fn((MD x) => x.Item2.reportView.isCumulativeText ? "Cumulative" : "Current")).Invoke("ReportTextMode"),
                 // Analysis
                 Binding.twoWay<MD, ElementHandle, Msg>(GetTargetActivityViewFunc.Instance, SetTargetActivityViewFunc.Instance).Invoke("TargetActivityView"),
                 Binding.oneWay<MD, bool, Msg>(GetNearCriticalEditingFunc.Instance).Invoke("IsEditingNearCritical"),

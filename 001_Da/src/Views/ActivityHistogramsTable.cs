@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
+using System.Linq;
 using Drarotro.Scheduling;
 
 namespace Da.Views
@@ -78,11 +80,39 @@ namespace Da.Views
         void OnRowsHidden(IReadOnlyCollection<int> actIds);
     }
 
+    /// <summary>A row of the table as a list view shows it: its cells are read when it comes into view.</summary>
+    public sealed class ActivityHistogramsTableRowView
+    {
+        private readonly ActivityHistogramsTableController table;
+        private readonly int index;
+
+        public ActivityHistogramsTableRowView(ActivityHistogramsTableController table, int index)
+        {
+            this.table = table;
+            this.index = index;
+        }
+
+        /// <summary>
+        /// The row's cells at every column. What was loaded for the row is let go once they are
+        /// read: a chart cell's series is then the repository's to reuse.
+        /// </summary>
+        public ActivityHistogramsTableCell[] Cells
+        {
+            get
+            {
+                ActivityHistogramsTableCell[] cells = this.table.GetCells(this.index, 1).ToArray();
+                this.table.HideRows(this.index, 1);
+                return cells;
+            }
+        }
+    }
+
     /// <summary>
     /// The controller of the activity-histograms table: its columns, and one row per series of each
-    /// activity, read from the repository. The table bound to it redraws on Changed.
+    /// activity, read from the repository. The table bound to it redraws on Changed; list views
+    /// bound to Columns and Rows read them again on PropertyChanged.
     /// </summary>
-    public sealed class ActivityHistogramsTableController
+    public sealed class ActivityHistogramsTableController : INotifyPropertyChanged
     {
         private readonly List<ActivityHistogramsTableColumnInfo> columns = new List<ActivityHistogramsTableColumnInfo>();
         private readonly List<int> actIds = new List<int>();
@@ -93,7 +123,18 @@ namespace Da.Views
 
         public event Action Changed;
 
-        public IReadOnlyList<ActivityHistogramsTableColumnInfo> Columns => this.columns;
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        public ActivityHistogramsTableController()
+        {
+            this.Changed += () => this.PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(null));
+        }
+
+        /// <summary>Every row of the table, in order.</summary>
+        public ActivityHistogramsTableRowView[] Rows => Enumerable.Range(0, this.RowCount).Select(i => new ActivityHistogramsTableRowView(this, i)).ToArray();
+
+        /// <summary>The columns as they are now (a new list each time, so a view bound to it sees the change).</summary>
+        public IReadOnlyList<ActivityHistogramsTableColumnInfo> Columns => this.columns.ToArray();
 
         /// <summary>How many rows the table has: each activity once per series.</summary>
         public int RowCount => this.actIds.Count * this.seriesCount;

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using Da.Shared;
+using Da.Views;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Core;
 using OfficeOpenXml;
@@ -136,6 +137,41 @@ namespace Da.Tests.Da
             Assert.Same(ChartSeriesMode.PerPeriod, dataset(mode).reportView.cumAccelSeriesMode);
             Assert.Equal("PerPeriod", Database.tryReadGlobalSetting(appCtx.Configuration, "cum accel chart series mode").Value);
             Assert.Equal(1, dataset(Program.handleGoToPeriodOverview(mode, 1).Item1).reportView.overviewPeriodIdx);
+        }
+
+        /// <summary>The dataset's bindings of the window over the model, sending into sent.</summary>
+        private static dynamic report(Model m, List<Msg> sent) =>
+            ((dynamic)new Elmish.WPF.ViewModel<Model, Msg>(m, FuncConvert.FromAction<Msg>(sent.Add), Program.bindings())).DatasetAnalysis;
+
+        [Fact]
+        public void TheReportsChartModesAndPeriodsAreSetFromTheWindow()
+        {
+            var sent = new List<Msg>();
+            report(model, sent).ProjectRemDurChartXAxisModeIndex = 1;
+            report(model, sent).DetailPeriodIndex = -1;
+            Assert.Same(ChartXAxisMode.PeriodNumbers, ((Msg.SetProjectRemDurChartXAxisMode)sent[0]).item);
+            Assert.Same(Msg.NoOp, sent[1]);
+            Model mode = Program.handleSetProjectRemDurChartXAxisMode(appCtx, model, ChartXAxisMode.PeriodNumbers).Item1;
+            Assert.Equal(1, (int)report(mode, sent).ProjectRemDurChartXAxisModeIndex);
+            Assert.Equal("PeriodNumbers", Database.tryReadGlobalSetting(appCtx.Configuration, "project rem dur chart x axis mode").Value);
+            Assert.Equal("Period 2: 15 Jan '24 to 22 Jan '24", (string)report(model, sent).ReportPeriods[1].Value);
+        }
+
+        [Fact]
+        public void TheActivityHistogramsSeriesAreMovedRemovedAndAddedFromTheWindow()
+        {
+            var sent = new List<Msg>();
+            ((System.Windows.Input.ICommand)report(model, sent).ActivityTimeSeriesReordered).Execute(ActivityTimeSeries.PendingAccel);
+            Program.handleActivityTimeSeriesReordered(model, ((Msg.ActivityTimeSeriesReordered)sent.Last()).item);
+            ((System.Windows.Input.ICommand)report(model, sent).RemoveActivityTimeSeries).Execute(ActivityTimeSeries.NewAccel);
+            Program.handleRemoveActivityTimeSeries(model, ((Msg.RemoveActivityTimeSeries)sent.Last()).item);
+            ((System.Windows.Input.ICommand)report(model, sent).AddActivityTimeSeries).Execute("NewAccel");
+            Program.handleAddActivityTimeSeries(model, ((Msg.AddActivityTimeSeries)sent.Last()).item);
+
+            // Each of the four activities has its five series, Pending first.
+            ActivityHistogramsTableRowView[] rows = Program.controllers.ActivityHistogramsTable.Rows;
+            Assert.Equal(20, rows.Length);
+            Assert.Equal(new[] { "Pending Accel.", "ACD", "Realized Accel.", "Failed Accel.", "New Accel." }, rows.Take(5).Select(r => r.Cells[2].Text));
         }
 
         [Fact]
