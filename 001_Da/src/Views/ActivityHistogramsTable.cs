@@ -94,13 +94,13 @@ namespace Da.Views
 
         /// <summary>
         /// The row's cells at every column. What was loaded for the row is let go once they are
-        /// read: a chart cell's series is then the repository's to reuse.
+        /// read, so a chart cell keeps a copy of its series.
         /// </summary>
         public ActivityHistogramsTableCell[] Cells
         {
             get
             {
-                ActivityHistogramsTableCell[] cells = this.table.GetCells(this.index, 1).ToArray();
+                ActivityHistogramsTableCell[] cells = this.table.GetCells(this.index, 1).Select(c => c.ChartValues == null ? c : c with { ChartValues = c.ChartValues.ToArray() }).ToArray();
                 this.table.HideRows(this.index, 1);
                 return cells;
             }

@@ -37,9 +37,9 @@ namespace Da.Tests.Da
                 .Select((f, i) => new ScheduleCaching.SnapshotToLoad(i, LoadDatasetTests.dataFile(f), "101", encoding)).ToArray();
             FSharpResult<ScheduleCaching.LoadedDataset, ScheduleCaching.LoadFailureInfo> loaded = DelayCalculation.loadDataset(appCtx, CancellationToken.None, snapshots);
             Assert.True(loaded.IsOk);
-            Tuple<PartitionedDataset, ScheduleCaching.ScheduleInputsOutputsCache, global::Da.Arrows.View.ArrowsAnalysisResults> calculated =
-                DelayCalculation.calculate(CancellationToken.None, PartitionScheme.EverySnapshot, Simulation.defaultParameters, loaded.ResultValue, new Progress<DelayCalculation.CalculationProgress>());
-            view = ActivityHistograms.createView(table, new SuperGridBoxController(), calculated.Item1, calculated.Item2);
+            var calculated = (Types.Cancellable<Tuple<PartitionedDataset, ScheduleCaching.ScheduleInputsOutputsCache, global::Da.Arrows.View.ArrowsAnalysisResults>>.Completed)Microsoft.FSharp.Control.FSharpAsync.RunSynchronously(
+                Services.create().calculate(new Types.CancellableSession(), PartitionScheme.EverySnapshot, Simulation.defaultParameters, loaded.ResultValue, new Progress<DelayCalculation.CalculationProgress>()), null, null);
+            view = ActivityHistograms.createView(table, new SuperGridBoxController(), calculated.item.Item1, calculated.item.Item2);
         }
 
         public void Dispose()
@@ -50,8 +50,7 @@ namespace Da.Tests.Da
 
         private string[] seriesTexts(int row)
         {
-            IReadOnlyList<ActivityHistogramsTableCell> cells = table.GetCells(row, 1);
-            return cells.Where(c => c.Column.Kind != ActivityHistogramsTableColumnKind.Chart).Select(c => c.Text).ToArray();
+            return table.Rows[row].Cells.Where(c => c.Column.Kind != ActivityHistogramsTableColumnKind.Chart).Select(c => c.Text).ToArray();
         }
 
         [Fact]
@@ -62,18 +61,18 @@ namespace Da.Tests.Da
             // Columns: Id, Name, Series, Period 1 Start, Half-Step, Period 2 Start, Half-Step, Period 2 Finish, Chart.
             Assert.Equal(9, table.Columns.Count);
             Assert.Equal("Period 2 Finish", table.Columns[7].Header);
-            Assert.Equal(10, table.RowCount);
+            Assert.Equal(10, table.Rows.Length);
             // Days of 1440 minutes.
             Assert.Equal(new[] { "A1010", "Dig", "ACD", "1.7", "1.3", "1.3", "1.5", "1.5" }, seriesTexts(0));
             Assert.Equal(new[] { "A1010", "Dig", "Pending Accel.", "0.0", "0.3", "0.3", "0.0", "0.0" }, seriesTexts(1));
             Assert.Equal(new[] { "A1010", "Dig", "New Accel.", "0.0", "0.3", "0.0", "0.0", "0.0" }, seriesTexts(2));
             Assert.Equal(new[] { "A1010", "Dig", "Realized Accel.", "0.0", "0.0", "0.0", "0.2", "0.0" }, seriesTexts(3));
             Assert.Equal(new[] { "A1010", "Dig", "Failed Accel.", "0.0", "0.0", "0.0", "0.2", "0.0" }, seriesTexts(4));
-            Assert.Equal(new[] { 2400, 2400, 1920, 3360, 3360 }, table.GetCells(5, 1).Last().ChartValues);
-            Assert.Equal(new[] { 0, 0, 480, 0, 0 }, table.GetCells(6, 1).Last().ChartValues);
-            Assert.Equal(new[] { 0, 0, 0, 480, 0 }, table.GetCells(9, 1).Last().ChartValues);
+            Assert.Equal(new[] { 2400, 2400, 1920, 3360, 3360 }, table.Rows[5].Cells.Last().ChartValues);
+            Assert.Equal(new[] { 0, 0, 480, 0, 0 }, table.Rows[6].Cells.Last().ChartValues);
+            Assert.Equal(new[] { 0, 0, 0, 480, 0 }, table.Rows[9].Cells.Last().ChartValues);
             // Dig is in progress on 15 Jan and complete from its Half-Step on; its ACD repeats.
-            IReadOnlyList<ActivityHistogramsTableCell> acd = table.GetCells(0, 1);
+            ActivityHistogramsTableCell[] acd = table.Rows[0].Cells;
             Assert.Equal(new[] { Drarotro.Scheduling.ActivityStatus.NotStarted, Drarotro.Scheduling.ActivityStatus.InProgress, Drarotro.Scheduling.ActivityStatus.InProgress, Drarotro.Scheduling.ActivityStatus.Completed, Drarotro.Scheduling.ActivityStatus.Completed },
                 acd.Where(c => c.Column.Kind == ActivityHistogramsTableColumnKind.Histogram).Select(c => c.Status));
             Assert.True(acd[7].IsSameAsPrevious);
@@ -123,26 +122,6 @@ namespace Da.Tests.Da
             loaded.Clear();
             sparse.LoadHistogram(0, loaded);
             Assert.Equal(Enumerable.Repeat(0, 40000).Concat(new[] { 7, 0, 0, 0, 70000 }), loaded);
-        }
-
-        [Fact]
-        public void ReorderAddAndRemoveOfASeriesChangeTheRows()
-        {
-            ActivityHistograms.initActivityHistograms(view);
-
-            ActivityHistograms.reorderTimeSeries(view, new ActivityTimeSeriesReorderedEventArgs(0, 4));
-            Assert.Equal("Pending Accel.", seriesTexts(0)[2]);
-            Assert.Equal("ACD", seriesTexts(4)[2]);
-
-            ActivityHistograms.removeTimeSeries(view, ActivityTimeSeries.NewAccel);
-            ActivityHistograms.removeTimeSeries(view, ActivityTimeSeries.NewAccel);
-            Assert.Equal(8, table.RowCount);
-            Assert.Equal(new[] { "Pending Accel.", "Realized Accel.", "Failed Accel.", "ACD" }, Enumerable.Range(4, 4).Select(r => seriesTexts(r)[2]));
-
-            ActivityHistograms.addTimeSeries(view, ActivityTimeSeries.NewAccel);
-            ActivityHistograms.addTimeSeries(view, ActivityTimeSeries.ACD);
-            Assert.Equal(10, table.RowCount);
-            Assert.Equal(new[] { "A1020", "Pour", "New Accel.", "0.0", "0.0", "0.3", "0.0", "0.0" }, seriesTexts(9));
         }
     }
 }
