@@ -547,53 +547,7 @@ namespace Da
             public static Msg NewObfuscateDatasetFailed(Exception item) => new ObfuscateDatasetFailed(item);
 
             public bool IsLoadDialog => _tag == Tags.LoadDialog;
-            public bool IsLoadDialogCompletedOrCanceled => _tag == Tags.LoadDialogCompletedOrCanceled;
-            public bool IsCancelDialog => _tag == Tags.CancelDialog;
-            public bool IsBrowseForFiles => _tag == Tags.BrowseForFiles;
-            public bool IsBrowseForFolder => _tag == Tags.BrowseForFolder;
-            public bool IsBrowseForFilesCompleted => _tag == Tags.BrowseForFilesCompleted;
-            public bool IsBrowseForFolderCompleted => _tag == Tags.BrowseForFolderCompleted;
-            public bool IsDropFiles => _tag == Tags.DropFiles;
-            public bool IsRemoveNode => _tag == Tags.RemoveNode;
-            public bool IsSetNodeIsActive => _tag == Tags.SetNodeIsActive;
-            public bool IsSetSnapshotIsActive => _tag == Tags.SetSnapshotIsActive;
-            public bool IsSetAllSnapshotsAreActive => _tag == Tags.SetAllSnapshotsAreActive;
-            public bool IsNewDataset => _tag == Tags.NewDataset;
-            public bool IsOpenStoredDataset => _tag == Tags.OpenStoredDataset;
-            public bool IsBeginFirstBatch => _tag == Tags.BeginFirstBatch;
-            public bool IsRemoveStoredDataset => _tag == Tags.RemoveStoredDataset;
-            public bool IsRemoveStoredDatasetCompleted => _tag == Tags.RemoveStoredDatasetCompleted;
-            public bool IsUpdateAnalysisSetName => _tag == Tags.UpdateAnalysisSetName;
-            public bool IsUpdateAnalysisSetEncodingIdx => _tag == Tags.UpdateAnalysisSetEncodingIdx;
-            public bool IsCheckDataset => _tag == Tags.CheckDataset;
             public bool IsLoadDataset => _tag == Tags.LoadDataset;
-            public bool IsLoadDatasetSucceeded => _tag == Tags.LoadDatasetSucceeded;
-            public bool IsLoadDatasetFailed => _tag == Tags.LoadDatasetFailed;
-            public bool IsShowUnalignedActivitiesDialog => _tag == Tags.ShowUnalignedActivitiesDialog;
-            public bool IsSetShouldAlignActivities => _tag == Tags.SetShouldAlignActivities;
-            public bool IsConfirmUnalignedActivities => _tag == Tags.ConfirmUnalignedActivities;
-            public bool IsCancelUnalignedActivities => _tag == Tags.CancelUnalignedActivities;
-            public bool IsShowRdaConversionDialog => _tag == Tags.ShowRdaConversionDialog;
-            public bool IsConvertRda => _tag == Tags.ConvertRda;
-            public bool IsConvertRdaCancelled => _tag == Tags.ConvertRdaCancelled;
-            public bool IsConvertRdaCompleted => _tag == Tags.ConvertRdaCompleted;
-            public bool IsOpenSetUpXerCatalogExportDialog => _tag == Tags.OpenSetUpXerCatalogExportDialog;
-            public bool IsCloseSetUpXerCatalogExportDialog => _tag == Tags.CloseSetUpXerCatalogExportDialog;
-            public bool IsOpenScheduleMergeDialog => _tag == Tags.OpenScheduleMergeDialog;
-            public bool IsCloseScheduleMergeDialog => _tag == Tags.CloseScheduleMergeDialog;
-            public bool IsObfuscateDatasetCompleted => _tag == Tags.ObfuscateDatasetCompleted;
-            public bool IsOperationCompleted => _tag == Tags.OperationCompleted;
-            public bool IsOperationCompletedOrCanceled => _tag == Tags.OperationCompletedOrCanceled;
-            public bool IsExternal => _tag == Tags.External;
-            public bool IsLoadDatasetFrozenDataSucceeded => _tag == Tags.LoadDatasetFrozenDataSucceeded;
-            public bool IsLoadDatasetFrozenDataFailed => _tag == Tags.LoadDatasetFrozenDataFailed;
-            public bool IsConvertRdaProgress => _tag == Tags.ConvertRdaProgress;
-            public bool IsRefreshFiles => _tag == Tags.RefreshFiles;
-            public bool IsFileChanged => _tag == Tags.FileChanged;
-            public bool IsOperationFailed => _tag == Tags.OperationFailed;
-            public bool IsNotice => _tag == Tags.Notice;
-            public bool IsObfuscateDataset => _tag == Tags.ObfuscateDataset;
-            public bool IsObfuscateDatasetFailed => _tag == Tags.ObfuscateDatasetFailed;
         }
     }
 }

@@ -1247,8 +1247,6 @@ namespace Da
                 public override string ToString() => "CompoundMsg";
             }
 
-            public static Msg NewCompoundMsg(FSharpList<Msg> item) => new CompoundMsg(item);
-
             [Serializable]
             public sealed class GoToVersionsWebpage : Msg
             {
@@ -1266,7 +1264,6 @@ namespace Da
 
             public static Msg NewGoToVersionsWebpage(bool item) => new GoToVersionsWebpage(item);
 
-            public bool IsNoOp => Tag == Tags.NoOp;
             public bool IsAppLoaded => Tag == Tags.AppLoaded;
             public bool IsClickContinue => Tag == Tags.ClickContinue;
             public bool IsAskTelemetryPermission => Tag == Tags.AskTelemetryPermission;
@@ -1310,67 +1307,7 @@ namespace Da
             public bool IsOpenAnalysisSettings => Tag == Tags.OpenAnalysisSettings;
             public bool IsUpdateAnalysisSettings => Tag == Tags.UpdateAnalysisSettings;
             public bool IsCloseAnalysisSettings => Tag == Tags.CloseAnalysisSettings;
-            public bool IsNewVersionDetected => Tag == Tags.NewVersionDetected;
-            public bool IsGoToUrl => Tag == Tags.GoToUrl;
-            public bool IsDatasetManagement => Tag == Tags.DatasetManagement;
-            public bool IsFinishedCalculatingSchedule => Tag == Tags.FinishedCalculatingSchedule;
-            public bool IsFinishedReanalyzingSchedule => Tag == Tags.FinishedReanalyzingSchedule;
-            public bool IsSelectTimelineNode => Tag == Tags.SelectTimelineNode;
-            public bool IsSelectActivity => Tag == Tags.SelectActivity;
-            public bool IsFindActivity => Tag == Tags.FindActivity;
-            public bool IsSelectScreen => Tag == Tags.SelectScreen;
-            public bool IsGoToReportSectionIdx => Tag == Tags.GoToReportSectionIdx;
-            public bool IsGoToReportSection => Tag == Tags.GoToReportSection;
-            public bool IsGoToPeriodDetail => Tag == Tags.GoToPeriodDetail;
-            public bool IsGoToPeriodOverview => Tag == Tags.GoToPeriodOverview;
-            public bool IsGoToPeriodCumAccel => Tag == Tags.GoToPeriodCumAccel;
-            public bool IsSetProjectFinishChartSeriesMode => Tag == Tags.SetProjectFinishChartSeriesMode;
-            public bool IsSetProjectFinishChartXAxisMode => Tag == Tags.SetProjectFinishChartXAxisMode;
-            public bool IsSetCumAccelChartSeriesMode => Tag == Tags.SetCumAccelChartSeriesMode;
-            public bool IsSetCumAccelChartXAxisMode => Tag == Tags.SetCumAccelChartXAxisMode;
-            public bool IsSetProjectRemDurChartSeriesMode => Tag == Tags.SetProjectRemDurChartSeriesMode;
-            public bool IsSetProjectRemDurChartXAxisMode => Tag == Tags.SetProjectRemDurChartXAxisMode;
-            public bool IsActivityTimeSeriesReordered => Tag == Tags.ActivityTimeSeriesReordered;
-            public bool IsAddActivityTimeSeries => Tag == Tags.AddActivityTimeSeries;
-            public bool IsRemoveActivityTimeSeries => Tag == Tags.RemoveActivityTimeSeries;
-            public bool IsForwardArrowsAnalysisMessage => Tag == Tags.ForwardArrowsAnalysisMessage;
-            public bool IsForwardArrowsAnalysisAsyncMessage => Tag == Tags.ForwardArrowsAnalysisAsyncMessage;
-            public bool IsOnReportExportComplete => Tag == Tags.OnReportExportComplete;
-            public bool IsOnGanttExportComplete => Tag == Tags.OnGanttExportComplete;
-            public bool IsGanttSelectRow => Tag == Tags.GanttSelectRow;
-            public bool IsGanttChangeSelectedActivitySubView => Tag == Tags.GanttChangeSelectedActivitySubView;
-            public bool IsSetGanttLock => Tag == Tags.SetGanttLock;
-            public bool IsSetGanttSortField => Tag == Tags.SetGanttSortField;
-            public bool IsSetGanttSortFieldIsAscending => Tag == Tags.SetGanttSortFieldIsAscending;
-            public bool IsSetGanttIsGroupedByWbs => Tag == Tags.SetGanttIsGroupedByWbs;
-            public bool IsSetGanttIsFilteringEnabled => Tag == Tags.SetGanttIsFilteringEnabled;
-            public bool IsSetGanttMustAllFiltersMatch => Tag == Tags.SetGanttMustAllFiltersMatch;
-            public bool IsSetGanttFilterIsActive => Tag == Tags.SetGanttFilterIsActive;
-            public bool IsSetGanttShowExceptionLines => Tag == Tags.SetGanttShowExceptionLines;
-            public bool IsSetLabelsMode => Tag == Tags.SetLabelsMode;
-            public bool IsSetIsLegendPaneExpanded => Tag == Tags.SetIsLegendPaneExpanded;
-            public bool IsSetColorsMode => Tag == Tags.SetColorsMode;
-            public bool IsSetPartitionScheme => Tag == Tags.SetPartitionScheme;
-            public bool IsSetShowDelayAnnotations => Tag == Tags.SetShowDelayAnnotations;
-            public bool IsSetNodeExpansion => Tag == Tags.SetNodeExpansion;
-            public bool IsSetIsFindActive => Tag == Tags.SetIsFindActive;
-            public bool IsSetActivityToFind => Tag == Tags.SetActivityToFind;
-            public bool IsSetTargetActivityView => Tag == Tags.SetTargetActivityView;
-            public bool IsEditNearCritical => Tag == Tags.EditNearCritical;
-            public bool IsUpdatePanes => Tag == Tags.UpdatePanes;
-            public bool IsUpdateGanttColumns => Tag == Tags.UpdateGanttColumns;
-            public bool IsReanalysisCompletedAfterTargetChanged => Tag == Tags.ReanalysisCompletedAfterTargetChanged;
-            public bool IsReanalysisCompletedAfterNearCriticalEdit => Tag == Tags.ReanalysisCompletedAfterNearCriticalEdit;
-            public bool IsReanalysisCompletedAfterAnalysisSettingsUpdated => Tag == Tags.ReanalysisCompletedAfterAnalysisSettingsUpdated;
-            public bool IsSelectNetworkNode => Tag == Tags.SelectNetworkNode;
-            public bool IsSetAnnotationPages => Tag == Tags.SetAnnotationPages;
-            public bool IsGoToNetworkActivity => Tag == Tags.GoToNetworkActivity;
-            public bool IsGoToGanttActivity => Tag == Tags.GoToGanttActivity;
-            public bool IsChangeRevisionSortKey => Tag == Tags.ChangeRevisionSortKey;
-            public bool IsChangeRevisionSortKeyDirection => Tag == Tags.ChangeRevisionSortKeyDirection;
             public bool IsErrorOccurred => Tag == Tags.ErrorOccurred;
-            public bool IsCompoundMsg => Tag == Tags.CompoundMsg;
-            public bool IsGoToVersionsWebpage => Tag == Tags.GoToVersionsWebpage;
         }
     }
 }
