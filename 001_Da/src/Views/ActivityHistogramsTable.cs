@@ -109,8 +109,8 @@ namespace Da.Views
 
     /// <summary>
     /// The controller of the activity-histograms table: its columns, and one row per series of each
-    /// activity, read from the repository. The table bound to it redraws on Changed; list views
-    /// bound to Columns and Rows read them again on PropertyChanged.
+    /// activity, read from the repository. List views bound to Columns and Rows read them again on
+    /// PropertyChanged.
     /// </summary>
     public sealed class ActivityHistogramsTableController : INotifyPropertyChanged
     {
@@ -121,14 +121,7 @@ namespace Da.Views
         private IActivityHistogramsDataRepository repository;
         private int seriesCount;
 
-        public event Action Changed;
-
         public event PropertyChangedEventHandler PropertyChanged;
-
-        public ActivityHistogramsTableController()
-        {
-            this.Changed += () => this.PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(null));
-        }
 
         /// <summary>Every row of the table, in order.</summary>
         public ActivityHistogramsTableRowView[] Rows => Enumerable.Range(0, this.RowCount).Select(i => new ActivityHistogramsTableRowView(this, i)).ToArray();
@@ -146,14 +139,14 @@ namespace Da.Views
             this.columns.Clear();
             this.actIds.Clear();
             this.seriesCount = 0;
-            this.Changed?.Invoke();
+            this.PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(null));
         }
 
         public void AddColumns(List<ActivityHistogramsTableColumnInfo> columns, int seriesCount)
         {
             this.columns.AddRange(columns);
             this.seriesCount = seriesCount;
-            this.Changed?.Invoke();
+            this.PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(null));
         }
 
         /// <summary>Adds the activities, each with a row for every one of seriesCount series.</summary>
@@ -161,14 +154,14 @@ namespace Da.Views
         {
             this.actIds.AddRange(actIds);
             this.seriesCount = seriesCount;
-            this.Changed?.Invoke();
+            this.PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(null));
         }
 
         /// <summary>Re-reads the series from the repository (their number and order) and redraws.</summary>
         public void Refresh()
         {
             this.seriesCount = this.repository.TimeSeriesCount;
-            this.Changed?.Invoke();
+            this.PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(null));
         }
 
         /// <summary>The row at a position of the table: activities in order, their series below each other.</summary>

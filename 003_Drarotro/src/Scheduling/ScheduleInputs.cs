@@ -384,8 +384,8 @@ namespace Drarotro.Scheduling
 
         /// <summary>
         /// Gives a rough memory estimate in bytes that grows linearly with activities and
-        /// relationships. For example, 1000 activities and 3000 relationships give 460 + 88000 +
-        /// 72000 = 160460.
+        /// relationships. For example, 1000 activities and 3000 relationships give 440 + 88000 +
+        /// 72000 = 160440.
         /// </summary>
         [DebuggerNonUserCode]
         public static int EstimateSize(int numActivities, int numRelationships)

@@ -546,6 +546,18 @@ namespace Da.Tests.Da
         }
 
         [Fact]
+        public void TheLicenceCheckRefusesAtStartAndAfterContinueAndSaysSo()
+        {
+            // AppLoaded and ClickContinue ask this check; through the licence stand-in it refuses, so update sends Exit.
+            var shown = new List<string>();
+            Types.ApplicationContext ctx = LoadDatasetTests.context(folder, new Types.Dialogs(shown.Add, _ => true,
+                (title, path) => FSharpValueOption<string>.ValueNone, (prompt, text) => FSharpValueOption<string>.ValueNone));
+            Assert.False(ctx.SetUp.CheckLicense(ctx.Dialogs, false, true));
+            Assert.False(ctx.SetUp.CheckLicense(ctx.Dialogs, true, false));
+            Assert.Equal(new[] { "No licence was found for this computer. The program will close.", "The licence is still missing. The program will close." }, shown);
+        }
+
+        [Fact]
         public void SaveAndCloseWithNoLogsGoesOnToTheSave()
         {
             // Allowed to send, but nothing wrote the log folder: 1, which SendLogsAndSave follows with ShutDown (the save).
