@@ -140,43 +140,6 @@ namespace Da.Tests.Da
             Assert.Equal(new[] { broken }, all.InactiveIds);
         }
 
-        /// <summary>Runs a tool's button command and waits for the tool to end.</summary>
-        private static void click(XerToolVM vm, System.Windows.Input.ICommand command)
-        {
-            Assert.True(command.CanExecute(null));
-            command.Execute(null);
-            Assert.True(System.Threading.SpinWait.SpinUntil(() => !vm.IsBusy, TimeSpan.FromSeconds(30)));
-        }
-
-        [Fact]
-        public void TheCatalogsExportButton_WritesTheWorkbookAndSaysWhatItRead()
-        {
-            string output = Path.Combine(folder, "catalog.xlsx");
-            var vm = new XerCatalog.ExportXerCatalogVM(emptyOpenProjectModel(appCtx.Configuration).XerCatalogEncodingIdx) { InputPaths = new[] { set } };
-            Assert.False(vm.ExportCommand.CanExecute(null));
-            vm.OutputPath = output;
-
-            click(vm, vm.ExportCommand);
-
-            Assert.True(File.Exists(output));
-            Assert.StartsWith($"3 schedule(s) in 1 lineage(s) written to {output}.\nCould not read {Path.Combine(set, "sub", "demo-broken-task.xer")}: ", vm.StatusMessage);
-        }
-
-        [Fact]
-        public void TheMergesButton_WritesTheMergedXerAndSaysSo()
-        {
-            var vm = new ScheduleMergeVM(emptyOpenProjectModel(appCtx.Configuration).ScheduleMergeEncodingIdx)
-            {
-                InputPaths = new[] { Path.Combine(set, "demo-2024-01-15.xer"), LoadDatasetTests.dataFile("other-2024-01-15.xer") },
-                OutputFolder = folder,
-            };
-
-            click(vm, vm.MergeCommand);
-
-            Assert.StartsWith("1 .xer file(s) and the summary ", vm.StatusMessage);
-            Assert.Single(Directory.GetFiles(folder, "*.xer"));
-        }
-
         [Fact]
         public void AddingAFileOfTheSetAgain_KeepsTheTreeAndItsIds()
         {

@@ -60,21 +60,27 @@ namespace Da.Tests.Da
             }
         }
 
-        /// <summary>The periods as the program calculates them (Services.calculate), which must complete.</summary>
-        private static Simulation.DiffSimulation[] simulate(ScheduleCaching.LoadedDataset dataset, RecordedProgress progress)
+        /// <summary>The calculation as the program runs it (Services.calculate), which must complete.</summary>
+        private static Tuple<PartitionedDataset, ScheduleCaching.ScheduleInputsOutputsCache, global::Da.Arrows.View.ArrowsAnalysisResults> calculate(ScheduleCaching.LoadedDataset dataset, Simulation.SimulationParameters parameters, RecordedProgress progress)
         {
             Types.Cancellable<Tuple<PartitionedDataset, ScheduleCaching.ScheduleInputsOutputsCache, global::Da.Arrows.View.ArrowsAnalysisResults>> result =
-                Microsoft.FSharp.Control.FSharpAsync.RunSynchronously(Services.create().calculate(new Types.CancellableSession(), PartitionScheme.EverySnapshot, Simulation.defaultParameters, dataset, progress), FSharpOption<int>.None, FSharpOption<CancellationToken>.None);
+                Microsoft.FSharp.Control.FSharpAsync.RunSynchronously(Services.create().calculate(new Types.CancellableSession(), PartitionScheme.EverySnapshot, parameters, dataset, progress), FSharpOption<int>.None, FSharpOption<CancellationToken>.None);
 
             Assert.True(result.IsCompleted);
-            return ((Types.Cancellable<Tuple<PartitionedDataset, ScheduleCaching.ScheduleInputsOutputsCache, global::Da.Arrows.View.ArrowsAnalysisResults>>.Completed)result).item.Item1.simulatedDataset.fsk.rawArrayUnsafe;
+            return ((Types.Cancellable<Tuple<PartitionedDataset, ScheduleCaching.ScheduleInputsOutputsCache, global::Da.Arrows.View.ArrowsAnalysisResults>>.Completed)result).item;
         }
+
+        /// <summary>The periods as the program calculates them, with the default parameters.</summary>
+        private static Simulation.DiffSimulation[] simulate(ScheduleCaching.LoadedDataset dataset, RecordedProgress progress) =>
+            calculate(dataset, Simulation.defaultParameters, progress).Item1.simulatedDataset.fsk.rawArrayUnsafe;
 
         [Fact]
         public void SlippingProgressMovesTheTargetFinishByTheHandCalculatedAmounts()
         {
             var progress = new RecordedProgress();
-            Simulation.DiffSimulation[] periods = simulate(loadSlip(), progress);
+            ScheduleCaching.LoadedDataset dataset = loadSlip();
+            Tuple<PartitionedDataset, ScheduleCaching.ScheduleInputsOutputsCache, global::Da.Arrows.View.ArrowsAnalysisResults> result = calculate(dataset, Simulation.defaultParameters, progress);
+            Simulation.DiffSimulation[] periods = result.Item1.simulatedDataset.fsk.rawArrayUnsafe;
             // Period 1: Fri 19 Jan 17:00 as scheduled on 8 Jan; Design stalls from Wed 10 Jan 17:00
             // with 16 h left, two working days that end up as Tue 23 Jan 17:00.
             Assert.Equal(at(19, 17), periods[0].initialTargetFinish);
@@ -91,6 +97,15 @@ namespace Da.Tests.Da
             Assert.Equal(at(24, 17), periods[1].finalTargetFinish);
             DelayCalculation.CalculationProgress last = progress.reports.Last();
             Assert.Equal((2, 2, "Simulate", 100), (last.Stage, last.NumStages, last.StageName, last.Percent));
+
+            // The driving paths and driving virtual relationships name the chain. Activities by
+            // unified id: Start 0, Design 1, Build 2, Finish 3.
+            Assert.Equal(new[] { 1, 2, 3 }, periods[0].drivingPaths[periods[0].drivingPathsSequence[0].pathsId]);
+            Types.VirtualNetworkSnapshot network = dataset.unifiedSchedule.hbn;
+            var drivingLinks = result.Item3.drivingVirtualRelationships.rawArrayUnsafe[0].Select(v => (network.haw.rawArrayUnsafe[v].hao, network.haw.rawArrayUnsafe[v].hap));
+            Assert.Equal(new[] { (0, 1), (1, 2), (2, 3) }, drivingLinks);
+            // On 22 Jan Start and Design are done: only Build still drives Finish.
+            Assert.Equal(new[] { (2, 3) }, result.Item3.drivingVirtualRelationships.rawArrayUnsafe[2].Select(v => (network.haw.rawArrayUnsafe[v].hao, network.haw.rawArrayUnsafe[v].hap)));
         }
 
         /// <summary>
@@ -116,28 +131,11 @@ namespace Da.Tests.Da
         }
 
         [Fact]
-        public void DrivingPathsAndDrivingVirtualRelationshipsNameTheDrivingChain()
-        {
-            ScheduleCaching.LoadedDataset dataset = loadSlip();
-            Tuple<PartitionedDataset, ScheduleCaching.ScheduleInputsOutputsCache, global::Da.Arrows.View.ArrowsAnalysisResults> result = DelayCalculation.calculate(CancellationToken.None, PartitionScheme.EverySnapshot, Simulation.defaultParameters, dataset, new RecordedProgress());
-
-            // Activities by unified id: Start 0, Design 1, Build 2, Finish 3.
-            Simulation.DiffSimulation period = result.Item1.simulatedDataset.fsk.rawArrayUnsafe[0];
-            Assert.Equal(new[] { 1, 2, 3 }, period.drivingPaths[period.drivingPathsSequence[0].pathsId]);
-            Types.VirtualNetworkSnapshot network = dataset.unifiedSchedule.hbn;
-            var drivingLinks = result.Item3.drivingVirtualRelationships.rawArrayUnsafe[0].Select(v => (network.haw.rawArrayUnsafe[v].hao, network.haw.rawArrayUnsafe[v].hap));
-            Assert.Equal(new[] { (0, 1), (1, 2), (2, 3) }, drivingLinks);
-            // On 22 Jan Start and Design are done: only Build still drives Finish.
-            Assert.Equal(new[] { (2, 3) }, result.Item3.drivingVirtualRelationships.rawArrayUnsafe[2].Select(v => (network.haw.rawArrayUnsafe[v].hao, network.haw.rawArrayUnsafe[v].hap)));
-        }
-
-        [Fact]
         public void NegativeFloatIsCritical()
         {
-            ScheduleCaching.LoadedDataset dataset = loadSlip();
             // Late dates a day before the project finish: the chain has -1 day of float.
             var parameters = new Simulation.SimulationParameters(FSharpValueOption<int>.NewValueSome(at(18, 17)), 5 * 8 * 60, FSharpValueOption<int>.ValueNone);
-            Tuple<PartitionedDataset, ScheduleCaching.ScheduleInputsOutputsCache, global::Da.Arrows.View.ArrowsAnalysisResults> result = DelayCalculation.calculate(CancellationToken.None, PartitionScheme.EverySnapshot, parameters, dataset, new RecordedProgress());
+            Tuple<PartitionedDataset, ScheduleCaching.ScheduleInputsOutputsCache, global::Da.Arrows.View.ArrowsAnalysisResults> result = calculate(loadSlip(), parameters, new RecordedProgress());
 
             var intervals = result.Item1.simulatedDataset.fsk.rawArrayUnsafe[0].events.Select(e => e.detail).OfType<Simulation.SimulationEventDetail.Interval>().SelectMany(i => i.item).Where(i => i.act == 1);
             Assert.All(intervals.Where(i => i.status != Simulation.IntervalStatus.ExecutingOutOfSequence), i => Assert.Equal(Simulation.Criticality.Critical, i.criticality));

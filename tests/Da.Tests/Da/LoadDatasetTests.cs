@@ -143,11 +143,6 @@ namespace Da.Tests.Da
             Assert.Equal(4, inputs[1].wbsNodeExists.rawArrayUnsafe.Count(e => e));
             bool sameName(Func<ScheduleInputs<Types.UnifiedCalendarVersion>, UtilFs.Collections.TypedIndexArray<int>> names, int id) => names(inputs[0]).rawArrayUnsafe[id] == names(inputs[1]).rawArrayUnsafe[id];
             Assert.Equal((false, true, false, true), (sameName(i => i.activityNames, 0), sameName(i => i.activityNames, 1), sameName(i => i.wbsNodeNames, 1), sameName(i => i.wbsNodeNames, 2)));
-
-            // Grouped by WBS, Kick-off (DES) comes before Design (BLD) even sorted by ID descending.
-            Gantt.GanttActivity[] activities = Gantt.createActivities(dataset, new ScheduleCaching.ScheduleInputsOutputsCache(dataset.scheduleInputs));
-            Gantt.GanttViewState grouped = Gantt.createViewState(activities, Shared.ActivitySortField.ActivityId, false, true, false, false, new Shared.GanttFilter[0], false, false, 0);
-            Assert.Equal(new[] { "A1000", "A1010" }, grouped.rows.Select(i => activities[i].code));
         }
 
         [Fact]

@@ -46,7 +46,9 @@ namespace Da.Tests.Da
             Encoding encoding = Types.encodings.First(e => e.Encoding.CodePage == 1252).Encoding;
             var snapshots = files.Select((f, i) => new ScheduleCaching.SnapshotToLoad(i, LoadDatasetTests.dataFile(f), "101", encoding)).ToArray();
             ScheduleCaching.LoadedDataset loaded = DelayCalculation.loadDataset(appCtx, CancellationToken.None, snapshots).ResultValue;
-            PartitionedDataset partitioned = DelayCalculation.calculate(CancellationToken.None, PartitionScheme.EverySnapshot, Simulation.defaultParameters, loaded, new Progress<DelayCalculation.CalculationProgress>()).Item1;
+            var calculated = (Types.Cancellable<Tuple<PartitionedDataset, ScheduleCaching.ScheduleInputsOutputsCache, global::Da.Arrows.View.ArrowsAnalysisResults>>.Completed)Microsoft.FSharp.Control.FSharpAsync.RunSynchronously(
+                Services.create().calculate(new Types.CancellableSession(), PartitionScheme.EverySnapshot, Simulation.defaultParameters, loaded, new Progress<DelayCalculation.CalculationProgress>()), null, null);
+            PartitionedDataset partitioned = calculated.item.Item1;
             Annotations.ScheduleElementViews views = Annotations.ScheduleElementViewsModule.create(loaded);
             // Activity i is drawn as a bar at (100, 20 * i), 50 wide and 10 high.
             var geometry = Enumerable.Range(0, 4).ToDictionary(i => i, i => new Trees.ActivityGeometry(new Trees.BarGeometry(100, 20 * i, 50, 10)));

@@ -10,7 +10,7 @@ using Xunit;
 namespace Da.Tests.Da
 {
     /// <summary>
-    /// The XER tools of the dataset screen, run from their view models on the demo snapshots and
+    /// The XER tools of the dataset screen, run from their dialogs' buttons on the demo snapshots and
     /// other-2024-01-15.xer: project OTHER, whose Handover follows DEMO's Finish (held in the file
     /// as a project it does not export) and whose Survey follows an activity of GONE, a project
     /// no file exports.
@@ -32,19 +32,34 @@ namespace Da.Tests.Da
 
         private static string data(string name) => LoadDatasetTests.dataFile(name);
 
-        private ExcelPackage exportCatalog(params string[] files)
+        /// <summary>Runs a tool's button command and waits for the tool to end.</summary>
+        private static void click(XerToolVM vm, System.Windows.Input.ICommand command)
+        {
+            Assert.True(command.CanExecute(null));
+            command.Execute(null);
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => !vm.IsBusy, TimeSpan.FromSeconds(30)));
+        }
+
+        private ExcelPackage exportCatalog(params string[] files) => exportCatalog(out _, files);
+
+        /// <summary>The catalog of the files, written by its Export button; status is what the dialog then says.</summary>
+        private ExcelPackage exportCatalog(out string status, params string[] files)
         {
             string output = Path.Combine(folder, "catalog.xlsx");
-            var vm = new XerCatalog.ExportXerCatalogVM(encodingIdx) { InputPaths = files, OutputPath = output };
-            vm.Export();
+            var vm = new XerCatalog.ExportXerCatalogVM(encodingIdx) { InputPaths = files };
+            Assert.False(vm.ExportCommand.CanExecute(null));
+            vm.OutputPath = output;
+            click(vm, vm.ExportCommand);
+            status = vm.StatusMessage;
             return new ExcelPackage(new FileInfo(output));
         }
 
         [Fact]
         public void CatalogWritesLineagesMatchesAndMissingExternals()
         {
-            using ExcelPackage package = exportCatalog(
-                data("other-2024-01-15.xer"), data("demo-2024-01-08.xer"), data("demo-2024-01-22.xer"), data("demo-2024-01-15.xer"));
+            using ExcelPackage package = exportCatalog(out string status,
+                data("other-2024-01-15.xer"), data("demo-2024-01-08.xer"), data("demo-2024-01-22.xer"), data("demo-2024-01-15.xer"), data("demo-broken-task.xer"));
+            Assert.StartsWith($"4 schedule(s) in 2 lineage(s) written to {Path.Combine(folder, "catalog.xlsx")}.\nCould not read {Path.GetFullPath(data("demo-broken-task.xer"))}: ", status);
             ExcelWorksheet lineages = package.Workbook.Worksheets[XerCatalog.LineagesSheet];
             // DEMO's three snapshots in one lineage, each with its closest match; OTHER alone, with
             // two externals of which one (GONE) is unresolved.
@@ -102,12 +117,14 @@ namespace Da.Tests.Da
                 MergedProjectName = "Big Programme",
                 IsXerPerDataDate = true,
             };
-            ScheduleMerge.MergeExcelReport report = vm.Merge();
+            click(vm, vm.MergeCommand);
 
-            Assert.Equal(2, report.OutputXers.Length);
-            foreach (var (output, dataDate) in report.OutputXers.Zip(new[] { new DateTime(2024, 1, 15, 8, 0, 0), new DateTime(2024, 1, 22, 8, 0, 0) }))
+            string[] xers = Directory.GetFiles(folder, "*.xer").OrderBy(f => f).ToArray();
+            string reportPath = Assert.Single(Directory.GetFiles(folder, "*.xlsx"));
+            Assert.Equal($"2 .xer file(s) and the summary {reportPath} written.", vm.StatusMessage);
+            foreach (var (xer, dataDate) in xers.Zip(new[] { new DateTime(2024, 1, 15, 8, 0, 0), new DateTime(2024, 1, 22, 8, 0, 0) }))
             {
-                XerSchedule schedule = Assert.Single(XerSchedules.readSchedules(XerReader.read(output.XerPath, Types.encodings[encodingIdx].Encoding)));
+                XerSchedule schedule = Assert.Single(XerSchedules.readSchedules(XerReader.read(xer, Types.encodings[encodingIdx].Encoding)));
                 Assert.Equal(("BIG", "Big Programme", dataDate), (schedule.Project.ProjectCode, schedule.Project.ProjectName, schedule.Project.DataDate));
                 Assert.Equal(new[] { "A1000", "A1010", "A1015", "A1020", "A1030", "B100", "B110" }, schedule.Activities.Select(a => a.Activity.Code).OrderBy(c => c));
                 // DEMO's Finish → OTHER's Handover is now a relationship within the project; GONE's stays outside it.
@@ -116,13 +133,13 @@ namespace Da.Tests.Da
                 Assert.Equal(7, schedule.Relationships.Length);
             }
 
-            using SpreadsheetDocument document = SpreadsheetDocument.Open(report.ReportPath, false);
+            using SpreadsheetDocument document = SpreadsheetDocument.Open(reportPath, false);
             WorkbookPart workbook = document.WorkbookPart;
             Worksheet sheet = workbook.WorksheetParts.Single().Worksheet;
             string cell(string reference) => sheet.Descendants<Cell>().SingleOrDefault(c => c.CellReference == reference)?.InnerText;
             Assert.Equal("Merge Results", cell("B2"));
             Assert.StartsWith("There were 2 distinct data dates among the 3 input sub-project snapshots.", cell("B4"));
-            Assert.Equal(new[] { report.OutputXers[0].XerPath, "BIG", "DEMO", "OTHER", report.OutputXers[1].XerPath, "BIG", "DEMO", "OTHER" },
+            Assert.Equal(new[] { xers[0], "BIG", "DEMO", "OTHER", xers[1], "BIG", "DEMO", "OTHER" },
                 new[] { "B7", "C8", "F9", "F10", "B11", "C12", "F13", "F14" }.Select(cell));
             Assert.Equal(data("other-2024-01-15.xer"), cell("H14"));
             // The blank row 5 is sized as the layout says, and the rows stay in order.

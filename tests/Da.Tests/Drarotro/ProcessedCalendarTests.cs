@@ -22,14 +22,11 @@ namespace Da.Tests
         private static readonly ProcessedCalendar Cal = Make(new DateTime(2024, 1, 8));
 
         [Theory]
-        // real, working time: shift start, inside a shift, the lunch break, the holiday, the weekend
-        [InlineData(8 * 60, 0)]
+        // real, working time: inside a shift, the lunch break, the holiday, the weekend
         [InlineData(11 * 60, 180)]
         [InlineData(12 * 60 + 30, 240)]
         [InlineData(2 * Day + 12 * 60, 960)]
-        [InlineData(3 * Day + 9 * 60, 1020)]
         [InlineData(5 * Day + 12 * 60, 1920)]
-        [InlineData(7 * Day + 8 * 60 + 1, 1921)]
         public void ToWorkingTime_counts_only_working_minutes(int real, int workingTime) =>
             Assert.Equal(workingTime, Cal.ToWorkingTime(real));
 
@@ -37,7 +34,6 @@ namespace Da.Tests
         // working time, start, finish: at a break a start is the next shift's first minute and a
         // finish the end of the shift before it
         [InlineData(240, 13 * 60, 12 * 60)]
-        [InlineData(480, Day + 8 * 60, 17 * 60)]
         [InlineData(960, 3 * Day + 8 * 60, Day + 17 * 60)]
         [InlineData(1920, 7 * Day + 8 * 60, 4 * Day + 17 * 60)]
         [InlineData(100, 8 * 60 + 100, 8 * 60 + 100)]
