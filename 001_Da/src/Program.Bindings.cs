@@ -41,8 +41,6 @@ namespace Da
             {
                 return Msg.NoOp;
             }
-
-            internal static readonly SetMastersFinishReasonsFunc Instance = new SetMastersFinishReasonsFunc();
         }
 
         internal sealed partial class SuperGridBoxSelector
@@ -52,8 +50,6 @@ namespace Da
             {
                 return m.GridBox;
             }
-
-            internal static readonly SuperGridBoxSelector Instance = new SuperGridBoxSelector();
         }
 
         private static FSharpFunc<T, TResult> Fn<T, TResult>(Func<T, TResult> f) => FuncConvert.FromFunc(f);
@@ -146,8 +142,6 @@ namespace Da
         public static FSharpList<Binding<MD, Msg>> datasetBindings() =>
             ListModule.OfArray(new[]
             {
-                Binding.oneWay<MD, DatasetModelG, Msg>(SelectDatasetFunc.Instance).Invoke("Dataset"),
-                Binding.oneWay<MD, Screen, Msg>(ScreenSelector.Instance).Invoke("Screen"),
                 Binding.oneWay<MD, string, Msg>(Fn((MD x) => x.Item1.Screen.ToString())).Invoke("ScreenName"),
                 // Gantt
                 Binding.twoWay<MD, int, Msg>(
@@ -218,7 +212,6 @@ namespace Da
                 Binding.oneWay<MD, string[], Msg>(Fn((MD x) => x.Item2.arrows.ListedArrows(x.Item2.Views.Activities.views))).Invoke("Arrows"),
                 Binding.oneWay<MD, Da.Report.ActivityHistograms.CumAccelPeriodTotals, Msg>(CumAccelPeriodTotalsSelector.Instance).Invoke("CumAccelPeriodTotals"),
                 Binding.oneWay<MD, int, Msg>(PeriodCountSelector.Instance).Invoke("PeriodCount"),
-                datasetCmd(SetMastersFinishReasonsFunc.Instance).Invoke("SetMastersFinishReasons"),
                 reportIndex(report => Array.IndexOf(ReportSection.All, report.section), Msg.NewGoToReportSectionIdx).Invoke("ReportSectionIndex"),
                 Binding.cmdParam<MD, Msg>(Fn((object name, MD x) =>
                     Array.Find(ReportSection.All, s => s.ToString() == name as string) is ReportSection s ? Msg.NewGoToReportSection(s) : Msg.NoOp)).Invoke("GoToReportSection"),
@@ -311,13 +304,10 @@ namespace Da
                 Binding.twoWay<Model, ScreenPaneState, Msg>(BottomPaneSelector.Instance, SetBottomPaneMsg.Instance).Invoke("BottomPane"),
                 Binding.twoWay<Model, ScreenPaneState, Msg>(GanttPaneSelector.Instance, SetGanttPaneMsg.Instance).Invoke("GanttPane"),
                 // Controllers
-                Binding.oneWay<Model, SuperGridBoxController, Msg>(GridBoxSelector.Instance).Invoke("GridBox"),
                 Binding.oneWay<Model, ActivityHistogramsTableController, Msg>(ActivityHistogramsTableSelector.Instance).Invoke("ActivityHistogramsTable"),
                 Binding.oneWay<Model, SuperGridBoxController, Msg>(HistogramsGridBoxSelector.Instance).Invoke("HistogramsGridBox"),
                 Binding.oneWay<Model, GanttController, Msg>(GanttSelector.Instance).Invoke("Gantt"),
                 Binding.oneWay<Model, SelectedActivityDetailsController, Msg>(SelectedActivityDetailsSelector.Instance).Invoke("SelectedActivityDetails"),
-                Binding.oneWay<Model, SelectedWbsNodeDetailsController, Msg>(SelectedWbsNodeDetailsSelector.Instance).Invoke("SelectedWbsNodeDetails"),
-                Binding.oneWay<Model, SuperGridBoxController, Msg>(SuperGridBoxSelector.Instance).Invoke("SuperGridBox"),
                 Binding.oneWay<Model, ScheduleDetailsController, Msg>(Fn((Model _) => controllers.ScheduleDetails)).Invoke("ScheduleDetails"),
                 // Dialogs
                 Binding.oneWay<Model, bool, Msg>(Fn((Model m) => m.ModalDisplay.IsCalculationProgress)).Invoke("IsCalculating"),
