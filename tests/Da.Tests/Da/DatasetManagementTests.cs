@@ -165,16 +165,22 @@ namespace Da.Tests.Da
         [Fact]
         public void TheMergesButton_WritesTheMergedXerAndSaysSo()
         {
+            // The id, name and output kind as the dialog's boxes set them: both data dates in one file.
             var vm = new ScheduleMergeVM(emptyOpenProjectModel(appCtx.Configuration).ScheduleMergeEncodingIdx)
             {
-                InputPaths = new[] { Path.Combine(set, "demo-2024-01-15.xer"), LoadDatasetTests.dataFile("other-2024-01-15.xer") },
+                InputPaths = new[] { Path.Combine(set, "demo-2024-01-08.xer"), Path.Combine(set, "demo-2024-01-15.xer"), LoadDatasetTests.dataFile("other-2024-01-15.xer") },
                 OutputFolder = folder,
+                MergedProjectId = "BRIDGE",
+                MergedProjectName = "Bridge and approach",
+                IsXerPerDataDate = false,
             };
 
             click(vm, vm.MergeCommand);
 
             Assert.StartsWith("1 .xer file(s) and the summary ", vm.StatusMessage);
-            Assert.Single(Directory.GetFiles(folder, "*.xer"));
+            string merged = Assert.Single(Directory.GetFiles(folder, "*.xer"));
+            Assert.Equal(new[] { ("BRIDGE", "Bridge and approach", 8), ("BRIDGE", "Bridge and approach", 15) },
+                Drarotro.Xer.XerSchedules.readProjects(Drarotro.Xer.XerReader.read(merged, Types.encodings[vm.EncodingIdx].Encoding)).Select(p => (p.ProjectCode, p.ProjectName, p.DataDate.Day)));
         }
 
         [Fact]
