@@ -148,6 +148,27 @@ namespace Da.Tests.Da
         }
 
         [Fact]
+        public void MergeWritesOneXerOfEveryDataDateUnderTheChosenIdAndName()
+        {
+            // The id, name and output kind as the dialog's boxes set them: both data dates in one file.
+            var vm = new DatasetManagement.ScheduleMergeVM(encodingIdx)
+            {
+                InputPaths = new[] { data("demo-2024-01-08.xer"), data("demo-2024-01-15.xer"), data("other-2024-01-15.xer") },
+                OutputFolder = folder,
+                MergedProjectId = "BRIDGE",
+                MergedProjectName = "Bridge and approach",
+                IsXerPerDataDate = false,
+            };
+
+            click(vm, vm.MergeCommand);
+
+            Assert.StartsWith("1 .xer file(s) and the summary ", vm.StatusMessage);
+            string merged = Assert.Single(Directory.GetFiles(folder, "*.xer"));
+            Assert.Equal(new[] { ("BRIDGE", "Bridge and approach", 8), ("BRIDGE", "Bridge and approach", 15) },
+                XerSchedules.readProjects(XerReader.read(merged, Types.encodings[encodingIdx].Encoding)).Select(p => (p.ProjectCode, p.ProjectName, p.DataDate.Day)));
+        }
+
+        [Fact]
         public void MergeTakesTheDataDatesOfOneDayAsOne()
         {
             // OTHER's data date is an hour later than DEMO's, on the same day.
