@@ -69,6 +69,7 @@ namespace Da
             {
                 Binding.oneWay<Tuple<T, WbsNodeView>, int, Msg>(Fn((Tuple<T, WbsNodeView> x) => x.Item2.Id)).Invoke("Id"),
                 Binding.oneWay<Tuple<T, WbsNodeView>, string, Msg>(Fn((Tuple<T, WbsNodeView> x) => x.Item2.Name)).Invoke("Name"),
+                Binding.oneWay<Tuple<T, WbsNodeView>, string, Msg>(Fn((Tuple<T, WbsNodeView> x) => LegendColors.Of(x.Item2.Id))).Invoke("Color"),
                 Binding.oneWay<Tuple<T, WbsNodeView>, int, Msg>(Fn((Tuple<T, WbsNodeView> x) => x.Item2.ActivityIds.Length)).Invoke("ActivityCount"),
                 Binding.twoWay<Tuple<T, WbsNodeView>, bool, Msg>(
                     Fn((Tuple<T, WbsNodeView> x) => x.Item2.IsExpanded),
@@ -142,6 +143,50 @@ namespace Da
                 .Select((label, idx) => new KeyValuePair<int, string>(idx, "Period " + (idx + 1) + ": " + string.Concat(label.Select(fragment => fragment.text))))
                 .ToArray();
 
+        /// <summary>
+        /// The network's nodes, one for each activity as the Gantt has it (from the last snapshot
+        /// that holds it): its text as the labels mode asks, and its colour as the colours mode
+        /// asks, that of the entry of the mode's legend list that holds it: its WBS node, its
+        /// calendar, its constraint, or the year its start or finish falls in (none, no colour).
+        /// </summary>
+        private static NetworkNodeView[] networkNodes(DatasetModelG dataset)
+        {
+            NetworkViewState view = dataset.networkView;
+            DatasetViews views = dataset.Views;
+            ScheduleCaching.LoadedDataset loaded = dataset.loadedDataset;
+            var calendars = new Dictionary<int, int>();
+            for (int s = loaded.schedules.rawArrayUnsafe.Length - 1; s >= 0; s--)
+            {
+                foreach (int id in loaded.schedules.rawArrayUnsafe[s].ActivityIds.rawArrayUnsafe)
+                {
+                    calendars.TryAdd(id, loaded.scheduleInputs.rawArrayUnsafe[s].activities.rawArrayUnsafe[id].calendarId);
+                }
+            }
+            string yearColor(int minutes)
+            {
+                DateTime date = loaded.baseDate.AddMinutes(minutes);
+                return Array.Find(views.Timeline.yearViews, year => year.start <= date && date < year.finish)?.color ?? LegendColors.None;
+            }
+            string color(Gantt.GanttActivity activity)
+            {
+                switch (view.colorsMode.Tag)
+                {
+                    case ColorsMode.Tags.WbsColors:
+                        return LegendColors.Of(activity.wbsNode);
+                    case ColorsMode.Tags.CalendarColors:
+                        return views.Calendars[calendars[activity.id]].color;
+                    case ColorsMode.Tags.ConstraintColors:
+                        return Array.Find(views.ActivityConstraints, constraint => constraint.activityId == activity.id)?.color ?? LegendColors.None;
+                    case ColorsMode.Tags.StartDateColors:
+                        return yearColor(activity.remainingEarlyStart);
+                    default:
+                        return yearColor(activity.remainingEarlyFinish);
+                }
+            }
+            return dataset.ganttView.activities.Select(activity => new NetworkNodeView(activity.id, activity.name,
+                view.labelsMode.IsActivityIds ? activity.code : view.labelsMode.IsActivityNames ? activity.name : "", color(activity))).ToArray();
+        }
+
         /// <summary>The bindings of the loaded dataset, over (model, dataset).</summary>
         public static FSharpList<Binding<MD, Msg>> datasetBindings() =>
             ListModule.OfArray(new[]
@@ -193,6 +238,7 @@ namespace Da
                 Binding.twoWay<MD, int, Msg>(
                     Fn((MD x) => Array.IndexOf(LabelsMode.All, x.Item2.networkView.labelsMode)),
                     Fn((int idx, MD x) => idx < 0 ? Msg.NoOp : Msg.NewSetLabelsMode(LabelsMode.All[idx]))).Invoke("LabelsModeIndex"),
+                Binding.oneWay<MD, NetworkNodeView[], Msg>(Fn((MD x) => networkNodes(x.Item2))).Invoke("NetworkNodes"),
                 Binding.twoWay<MD, bool, Msg>(Fn((MD x) => x.Item2.networkView.isLegendPaneExpanded), Fn((bool expanded, MD x) => Msg.NewSetIsLegendPaneExpanded(expanded))).Invoke("IsLegendPaneExpanded"),
                 Binding.cmdParamIf<MD, Msg>(NetworkNodeClickedFunc.Instance).Invoke("NetworkNodeClicked"),
                 Binding.cmdParamIf<MD, Msg>(GanttActivityRequestedFunc.Instance).Invoke("GanttActivityRequested"),
