@@ -224,7 +224,8 @@ namespace Da
             var find = new FindState(true, model.IsFindActive, FSharpValueOption<ActivityToFind>.ValueNone, "");
             ActivityHistograms.ActivityHistogramsView histograms = ActivityHistograms.createView(controllers.ActivityHistogramsTable, controllers.HistogramsGridBox, partitioned, cache);
             ActivityHistograms.initActivityHistograms(histograms);
-            var timeline = new TimelineState(TimelineTree.create(partitioned, new ScheduleElementViews(views.Activities)), model.TimelineOpenNodes, FSharpValueOption<TimelineNode>.ValueNone, FSharpValueOption<ITimelineNodeDetails>.ValueNone);
+            var elementViews = new ScheduleElementViews(views.Activities);
+            var timeline = new TimelineState(TimelineTree.sort(TimelineTree.create(partitioned, elementViews), model.RevisionHistory, partitioned, elementViews), model.TimelineOpenNodes, FSharpValueOption<TimelineNode>.ValueNone, FSharpValueOption<ITimelineNodeDetails>.ValueNone);
             controllers.Gantt.Show(gantt);
             new Gantt.ScheduleDetailsManager(cache, controllers.ScheduleDetails).Update(partitioned, FSharpValueOption<Simulation.SimulationPtr>.ValueNone);
             return new DatasetModelG(storedDataset, loadedDataset, partitioned, cache, arrowsResults, new ArrowsAnalysisVM(arrowsResults), views, network, gantt, report, analysis, find, histograms, timeline);
@@ -631,13 +632,22 @@ namespace Da
         public static Tuple<Model, MsgCmd> handleChangeRevisionSortKey(Model model, RevisionEventKind kind, int keyNumber, RevisionSortKey key)
         {
             RevisionSortSlot slot = model.RevisionHistory.Slot(kind, keyNumber);
-            return noCmd(model.With(revisionHistory: model.RevisionHistory.With(kind, keyNumber, new RevisionSortSlot(key, slot.Direction))));
+            return withRevisionHistory(model, model.RevisionHistory.With(kind, keyNumber, new RevisionSortSlot(key, slot.Direction)));
         }
 
         public static Tuple<Model, MsgCmd> handleChangeRevisionSortKeyDirection(Model model, RevisionEventKind kind, int keyNumber, SortDirection direction)
         {
             RevisionSortSlot slot = model.RevisionHistory.Slot(kind, keyNumber);
-            return noCmd(model.With(revisionHistory: model.RevisionHistory.With(kind, keyNumber, new RevisionSortSlot(slot.Key, direction))));
+            return withRevisionHistory(model, model.RevisionHistory.With(kind, keyNumber, new RevisionSortSlot(slot.Key, direction)));
+        }
+
+        /// <summary>The revision history's new sort keys, and the timeline's revisions in their order.</summary>
+        private static Tuple<Model, MsgCmd> withRevisionHistory(Model model, RevisionHistory history)
+        {
+            DatasetModelG dataset = datasetOf(model);
+            TimelineState timeline = dataset.timeline;
+            TimelineNode[] nodes = TimelineTree.sort(timeline.nodes, history, dataset.partitionedDataset, new ScheduleElementViews(dataset.Views.Activities));
+            return noCmd(withDataset(model, dataset.With(timeline: new TimelineState(nodes, timeline.openNodes, timeline.selectedNode, timeline.details))).With(revisionHistory: history));
         }
     }
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using Annotations;
 using Customization;
+using Da.Shared;
 using Drarotro.Scheduling;
 using Drarotro.Xer;
 using Microsoft.FSharp.Core;
@@ -241,6 +242,63 @@ namespace Da
             DateTime baseDate = partitioned.scheduleData.baseDate;
             string periodLabel = $"Period {periodIdx + 1}: {baseDate.AddMinutes(diff.grj.dataDate).ToString("d-MMM-yy", CultureInfo.CurrentCulture)} → {baseDate.AddMinutes(diff.grk.dataDate).ToString("d-MMM-yy", CultureInfo.CurrentCulture)}";
             return new TimelineNode(TimelineNodeType.NewPeriod(period), periodIdx, periodLabel, groups.ToArray());
+        }
+
+        /// <summary>
+        /// The timeline with the revisions under each group in the order of the sort keys of their
+        /// kind: activity revisions, relationship revisions (by predecessor, then successor) and
+        /// calendar revisions (by calendar name, for both activity keys). The revisions of a group
+        /// share their period and its impact, so those keys tie; ties keep the order of the
+        /// targets. Revisions of WBS nodes, options and the structure keep their order.
+        /// </summary>
+        public static TimelineNode[] sort(TimelineNode[] periods, RevisionHistory history, PartitionedDataset partitioned, ScheduleElementViews views)
+        {
+            var calendarName = new TimelineDetails.CalendarNameLookup<ProcessedCalendar>(partitioned.scheduleData.unifiedSchedule);
+            Types.UnifiedRelationship[] unifiedRels = partitioned.scheduleData.unifiedSchedule.hbm.hbc.rawArrayUnsafe;
+            ActivityView activity(int act) => views.egj.GetActivityView(FSharpValueOption<int>.NewValueSome(act));
+            // A revision's event kind, its texts for the activity ID and name keys, and its target's index.
+            (RevisionEventKind, string, string, int) keysOf(TimelineNode revision)
+            {
+                switch (((TimelineNodeType.ScheduleRevision)revision.cfb).item.cez)
+                {
+                    case RevisionTargetProps.Activity a:
+                        return (RevisionEventKind.ActivityRevisions, activity(a.item).code, activity(a.item).name, a.item);
+                    case RevisionTargetProps.Relationship r:
+                        ActivityView predecessor = activity(unifiedRels[r.item].predecessor);
+                        ActivityView successor = activity(unifiedRels[r.item].haj);
+                        return (RevisionEventKind.RelationshipRevisions, predecessor.code + "\t" + successor.code, predecessor.name + "\t" + successor.name, r.item);
+                    case RevisionTargetProps.Calendar c:
+                        return (RevisionEventKind.CalendarRevisions, calendarName.Invoke(c.item), calendarName.Invoke(c.item), c.item);
+                    default:
+                        return (null, "", "", 0);
+                }
+            }
+            int compare((RevisionEventKind, string, string, int) x, (RevisionEventKind, string, string, int) y)
+            {
+                for (int k = 0; k < RevisionHistory.KeysPerKind; k++)
+                {
+                    RevisionSortSlot slot = history.Slot(x.Item1, k);
+                    int order = slot.Key.IsActivityId ? string.Compare(x.Item2, y.Item2, StringComparison.CurrentCulture)
+                        : slot.Key.IsActivityName ? string.Compare(x.Item3, y.Item3, StringComparison.CurrentCulture)
+                        : 0;
+                    if (order != 0)
+                    {
+                        return slot.Direction.IsDescending ? -order : order;
+                    }
+                }
+                return x.Item4.CompareTo(y.Item4);
+            }
+            TimelineNode sortGroup(TimelineNode group)
+            {
+                var keyed = Array.ConvertAll(group.cfe, revision => (keysOf(revision), revision));
+                if (keyed.Length == 0 || keyed[0].Item1.Item1 == null)
+                {
+                    return group;
+                }
+                Array.Sort(keyed, (x, y) => compare(x.Item1, y.Item1));
+                return new TimelineNode(group.cfb, group.periodIdx, group.label, Array.ConvertAll(keyed, x => x.revision));
+            }
+            return Array.ConvertAll(periods, period => new TimelineNode(period.cfb, period.periodIdx, period.label, Array.ConvertAll(period.cfe, sortGroup)));
         }
 
         /// <summary>Each unified activity's index in the schedule's activities (-1: not in it).</summary>

@@ -5,11 +5,15 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using System.Windows.Input;
 using Controls;
 using Da.Shared;
+using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Core;
 using Xunit;
 using static Da.Arrows.Core;
+using Model = Da.Program.Model;
+using Msg = Da.Program.Msg;
 
 namespace Da.Tests.Da
 {
@@ -21,6 +25,7 @@ namespace Da.Tests.Da
     /// early start from 22 to 24 Jan) and Finish. The 5-day calendar's Friday loses its afternoon,
     /// Saturday gets a morning, the 19 Jan holiday goes, 12 Jan becomes a half day and 26 Jan a holiday.
     /// </summary>
+    [Collection(nameof(TimelineTests))]
     public sealed class TimelineTests : IDisposable
     {
         private readonly string folder = Path.Combine(Path.GetTempPath(), "da-tests-" + Guid.NewGuid().ToString("N"));
@@ -41,11 +46,36 @@ namespace Da.Tests.Da
             Directory.Delete(folder, true);
         }
 
-        private (TimelineNode[], TimelineDetailsInputs) calculate(params string[] files)
+        private ScheduleCaching.LoadedDataset load(string[] files)
         {
             Encoding encoding = Types.encodings.First(e => e.Encoding.CodePage == 1252).Encoding;
             var snapshots = files.Select((f, i) => new ScheduleCaching.SnapshotToLoad(i, LoadDatasetTests.dataFile(f), "101", encoding)).ToArray();
-            ScheduleCaching.LoadedDataset loaded = DelayCalculation.loadDataset(appCtx, CancellationToken.None, snapshots).ResultValue;
+            return DelayCalculation.loadDataset(appCtx, CancellationToken.None, snapshots).ResultValue;
+        }
+
+        /// <summary>
+        /// The model once the dataset is calculated and installed as finishedCalculatingSchedule
+        /// installs it (into Program.controllers, which ProgramTests read: see the collection below).
+        /// </summary>
+        private Model install(params string[] files)
+        {
+            ScheduleCaching.LoadedDataset loaded = load(files);
+            var calculated = FSharpAsync.RunSynchronously(Services.create().calculate(new Types.CancellableSession(), PartitionScheme.EverySnapshot, Simulation.defaultParameters, loaded, new Progress<DelayCalculation.CalculationProgress>()), null, null);
+            var stored = new DatasetManagement.StoredDataset(Guid.NewGuid(), 1, "", 0, "timeline", DateTime.Now, DateTime.Now, Tuple.Create(2, 2, 0), Tuple.Create(2, 2, 0));
+            Msg finished = Msg.NewFinishedCalculatingSchedule(stored, loaded, "timeline", calculated);
+            return Program.finishedCalculatingSchedule(appCtx, finished, Program.init(appCtx).Item1.With(modalDisplay: Program.ModalDisplay.CalculationProgress), null).Item1;
+        }
+
+        /// <summary>The window's view model of the installed dataset, as MainWindow.xaml binds it; what it sends goes to sent.</summary>
+        private static (Elmish.WPF.ViewModel<Model, Msg>, dynamic) window(Model model, List<Msg> sent)
+        {
+            var window = new Elmish.WPF.ViewModel<Model, Msg>(model, FuncConvert.FromAction<Msg>(sent.Add), Program.bindings());
+            return (window, ((dynamic)window).DatasetAnalysis);
+        }
+
+        private (TimelineNode[], TimelineDetailsInputs) calculate(params string[] files)
+        {
+            ScheduleCaching.LoadedDataset loaded = load(files);
             PartitionedDataset partitioned = DelayCalculation.calculate(CancellationToken.None, PartitionScheme.EverySnapshot, Simulation.defaultParameters, loaded, new Progress<DelayCalculation.CalculationProgress>()).Item1;
             Annotations.ScheduleElementViews views = Annotations.ScheduleElementViewsModule.create(loaded);
             // Activity i is drawn as a bar at (100, 20 * i), 50 wide and 10 high.
@@ -167,5 +197,49 @@ namespace Da.Tests.Da
             var contributors = ees.contributorItems.Select(i => (i.TemplateId, ((ExternalEarlyStartContributorDataContext)i.DataContext).activity.view.code, ((ExternalEarlyStartContributorDataContext)i.DataContext).afterText));
             Assert.Equal(new[] { (0, "A1020", "Wed 24-Jan-24 08:00"), (1, "A1010", "Tue 9-Jan-24 08:00") }, contributors);
         }
+
+        [Fact]
+        public void TheWindowsTimelineIsATreeWhoseRevisionsShowTheirDetails()
+        {
+            Model rev = install("rev-2024-01-08.xer", "rev-2024-01-15.xer");
+            var sent = new List<Msg>();
+            (Elmish.WPF.ViewModel<Model, Msg> main, dynamic pane) = window(rev, sent);
+            // The tree's items and their children (cfe): the period, its groups, their revisions.
+            TimelineNode period = ((TimelineNode[])pane.TimelineNodes).Single();
+            Assert.Equal("Remaining duration revised (1)", period.cfe[3].label);
+            ((ICommand)pane.SelectTimelineNode).Execute(period.cfe[3].cfe[0]);
+            Model selected = Program.handleSelectTimelineNode(rev, ((Msg.SelectTimelineNode)sent.Single()).item).Item1;
+            main.UpdateModel(selected);
+            Assert.Equal("A1010: Design", ((RemainingDurationRevisedDetails)pane.TimelineNodeDetails).activity.edu);
+        }
+
+        [Fact]
+        public void ARevisionSortKeyOfTheWindowReordersTheRevisionsUnderEachGroup()
+        {
+            // accel-*.xer: the remaining durations of A1010 Dig and A1020 Pour are revised in period 1.
+            Model accel = install("accel-2024-01-08.xer", "accel-2024-01-15.xer");
+            var sent = new List<Msg>();
+            (Elmish.WPF.ViewModel<Model, Msg> main, dynamic pane) = window(accel, sent);
+            string[] revisions() => ((TimelineNode[])pane.TimelineNodes).Single().cfe.Single().cfe.Select(r => r.label).ToArray();
+            Assert.Equal(new[] { "A1010 Dig", "A1020 Pour" }, revisions());
+            // The activity revisions' first key: activity ID, descending.
+            dynamic activityFirst = ((IEnumerable<object>)pane.RevisionSortKeys).First();
+            activityFirst.KeyIndex = 0;
+            activityFirst.DirectionIndex = 1;
+            var key = (Msg.ChangeRevisionSortKey)sent[0];
+            var direction = (Msg.ChangeRevisionSortKeyDirection)sent[1];
+            Model keyed = Program.handleChangeRevisionSortKey(accel, key.item1, key._keyNumber, key.item3).Item1;
+            main.UpdateModel(Program.handleChangeRevisionSortKeyDirection(keyed, direction.item1, direction._keyNumber, direction.item3).Item1);
+            Assert.Equal(new[] { "A1020 Pour", "A1010 Dig" }, revisions());
+            // The relationship revisions' keys leave them as they are.
+            main.UpdateModel(Program.handleChangeRevisionSortKey(accel, RevisionEventKind.RelationshipRevisions, 0, RevisionSortKey.ActivityName).Item1);
+            Assert.Equal(new[] { "A1010 Dig", "A1020 Pour" }, revisions());
+        }
+    }
+
+    /// <summary>TimelineTests install datasets into Program.controllers, which other tests read: they run alone.</summary>
+    [CollectionDefinition(nameof(TimelineTests), DisableParallelization = true)]
+    public sealed class TimelineTestsCollection
+    {
     }
 }
