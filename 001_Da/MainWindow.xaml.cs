@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Globalization;
 using System.Linq;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
 using Annotations;
@@ -47,6 +48,16 @@ namespace Da
             }
             base.OnClosing(e);
         }
+
+        /// <summary>A table's selected row (the Gantt's, selected there or in another view) scrolls into view, and with it its bar.</summary>
+        private void ScrollToSelectedRow(object sender, SelectionChangedEventArgs e)
+        {
+            var grid = (DataGrid)sender;
+            if (grid.SelectedItem != null)
+            {
+                grid.ScrollIntoView(grid.SelectedItem);
+            }
+        }
     }
 
     /// <summary>
@@ -84,5 +95,14 @@ namespace Da
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) =>
             new ScreenPaneState(((GridLength)value).Value > 0, ((GridLength)value).Value);
+    }
+
+    /// <summary>A width of GanttColumns (pixels) as its table column's width, and back when the column is resized.</summary>
+    public sealed class ColumnWidthConverter : IValueConverter
+    {
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture) =>
+            value is double width ? new DataGridLength(width) : DataGridLength.Auto;
+
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) => ((DataGridLength)value).Value;
     }
 }

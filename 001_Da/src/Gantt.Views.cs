@@ -101,10 +101,46 @@ namespace Da.Views
         public DateTime finish { get; }
     }
 
+    /// <summary>
+    /// A row of the Gantt table: its activity, its remaining early start and finish, its total
+    /// float in 8-hour days, and its bar (its left and width in the chart's pixels).
+    /// </summary>
+    public sealed class GanttRow
+    {
+        public GanttRow(Gantt.GanttActivity activity, DateTime start, DateTime finish, double barLeft, double barWidth)
+        {
+            this.activity = activity;
+            this.start = start;
+            this.finish = finish;
+            this.barLeft = barLeft;
+            this.barWidth = barWidth;
+        }
+
+        public Gantt.GanttActivity activity { get; }
+        public DateTime start { get; }
+        public DateTime finish { get; }
+        public double totalFloatDays => activity.totalFloat / 480.0;
+        public double barLeft { get; }
+        public double barWidth { get; }
+
+        /// <summary>Rows of one activity are equal, so the table keeps its selected row when the rows are shown again.</summary>
+        public override bool Equals(object obj) => obj is GanttRow other && other.activity.id == activity.id;
+
+        public override int GetHashCode() => activity.id;
+    }
+
     /// <summary>The Gantt table: the rows shown, the selected one and the options the control draws with.</summary>
     public sealed class GanttController : ViewController
     {
-        public IReadOnlyList<Gantt.GanttActivity> Rows { get; private set; } = new Gantt.GanttActivity[0];
+        /// <summary>The width of the bars' column (MainWindow.xaml draws its canvas this wide).</summary>
+        public const double ChartWidth = 600.0;
+        /// <summary>The width of a milestone's bar; the chart's span ends this short of its right edge, so a bar there shows.</summary>
+        public const double MinBarWidth = 2.0;
+
+        public IReadOnlyList<GanttRow> Rows { get; private set; } = new GanttRow[0];
+        /// <summary>The dates at the chart's left and right edges.</summary>
+        public DateTime ChartStart { get; private set; }
+        public DateTime ChartFinish { get; private set; }
         public int SelectedIndex { get; private set; } = -1;
         public bool ShowExceptionLines { get; private set; }
         public bool IsLocked { get; private set; }
@@ -112,9 +148,15 @@ namespace Da.Views
         public int FocusedIndex { get; private set; } = -1;
         public ActivityFocusBehavior FocusBehavior { get; private set; } = ActivityFocusBehavior.ScrollToRow;
 
-        public void Show(Gantt.GanttViewState state)
+        /// <summary>Shows the rows, each with its bar over the chart's span (Gantt.chartSpan).</summary>
+        public void Show(Gantt.GanttViewState state, DateTime baseDate)
         {
-            Rows = state.rows.Select(i => state.activities[i]).ToArray();
+            Tuple<int, int> span = Gantt.chartSpan(state);
+            double scale = (ChartWidth - MinBarWidth) / (span.Item2 - span.Item1);
+            Rows = state.rows.Select(i => state.activities[i]).Select(a => new GanttRow(a, baseDate.AddMinutes(a.remainingEarlyStart), baseDate.AddMinutes(a.remainingEarlyFinish),
+                (a.remainingEarlyStart - span.Item1) * scale, Math.Max(MinBarWidth, (a.remainingEarlyFinish - a.remainingEarlyStart) * scale))).ToArray();
+            ChartStart = baseDate.AddMinutes(span.Item1);
+            ChartFinish = baseDate.AddMinutes(span.Item2);
             SelectedIndex = state.selectedRow.IsSome ? state.selectedRow.Value : -1;
             ShowExceptionLines = state.showExceptionLines;
             IsLocked = state.isLocked;
@@ -164,6 +206,25 @@ namespace Da
     public static partial class Gantt
     {
         private static DateTime dateOf(DateTime baseDate, int minutes) => baseDate.AddMinutes(minutes);
+
+        /// <summary>
+        /// The span the Gantt's bars are drawn over (minutes from the base date): the dataset's,
+        /// from its first start to its last finish (at least a day), the same whichever rows are
+        /// shown; while the activity the Gantt was sent to with ZoomToBar is the selected one, that
+        /// activity's bar with half its length (at least half a day) either side.
+        /// </summary>
+        public static Tuple<int, int> chartSpan(GanttViewState state)
+        {
+            FSharpValueOption<GanttActivity> selected = state.selectedActivity;
+            if (state.focusBehavior.IsZoomToBar && selected.IsSome && state.focusedActivity.IsSome && selected.Value.id == state.focusedActivity.Value)
+            {
+                int margin = Math.Max(1440, selected.Value.remainingEarlyFinish - selected.Value.remainingEarlyStart) / 2;
+                return Tuple.Create(selected.Value.remainingEarlyStart - margin, selected.Value.remainingEarlyFinish + margin);
+            }
+            int start = state.activities.Length == 0 ? 0 : state.activities.Min(a => a.remainingEarlyStart);
+            int finish = state.activities.Length == 0 ? 0 : state.activities.Max(a => a.remainingEarlyFinish);
+            return Tuple.Create(start, Math.Max(finish, start + 1440));
+        }
 
         public partial class ScheduleDetailsManager
         {

@@ -14,7 +14,7 @@ namespace Da
         /// <summary>The model with the Gantt's new state, which the Gantt's controller shows.</summary>
         private static Model withGantt(Model model, Gantt.GanttViewState gantt)
         {
-            controllers.Gantt.Show(gantt);
+            controllers.Gantt.Show(gantt, datasetOf(model).partitionedDataset.scheduleData.baseDate);
             return withDataset(model, datasetOf(model).With(ganttView: FSharpValueOption<Gantt.GanttViewState>.NewValueSome(gantt)));
         }
 

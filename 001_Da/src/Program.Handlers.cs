@@ -225,7 +225,7 @@ namespace Da
             ActivityHistograms.ActivityHistogramsView histograms = ActivityHistograms.createView(controllers.ActivityHistogramsTable, controllers.HistogramsGridBox, partitioned, cache);
             ActivityHistograms.initActivityHistograms(histograms);
             var timeline = new TimelineState(TimelineTree.create(partitioned, new ScheduleElementViews(views.Activities)), model.TimelineOpenNodes, FSharpValueOption<TimelineNode>.ValueNone, FSharpValueOption<ITimelineNodeDetails>.ValueNone);
-            controllers.Gantt.Show(gantt);
+            controllers.Gantt.Show(gantt, partitioned.scheduleData.baseDate);
             new Gantt.ScheduleDetailsManager(cache, controllers.ScheduleDetails).Update(partitioned, FSharpValueOption<Simulation.SimulationPtr>.ValueNone);
             return new DatasetModelG(storedDataset, loadedDataset, partitioned, cache, arrowsResults, new ArrowsAnalysisVM(arrowsResults), views, network, gantt, report, analysis, find, histograms, timeline);
         }
@@ -300,7 +300,8 @@ namespace Da
 
         /// <summary>
         /// Selects an activity (unified id) in every view: the network's node, the Gantt's row
-        /// (unless the Gantt is locked, or the activity is not shown) and the activity's details.
+        /// (unless the Gantt is locked, or the activity is not shown) and the activity's details
+        /// (unless the Gantt is locked: they stay with its row).
         /// </summary>
         public static Tuple<Model, MsgCmd> handleSelectActivity(Model model, FSharpValueOption<int> activity)
         {
@@ -310,10 +311,10 @@ namespace Da
             {
                 int row = activity.IsSome ? Array.FindIndex(gantt.rows, i => gantt.activities[i].id == activity.Value) : -1;
                 gantt = gantt.With(selectedRow: row >= 0 ? FSharpValueOption<int>.NewValueSome(row) : FSharpValueOption<int>.ValueNone);
-                controllers.Gantt.Show(gantt);
+                controllers.Gantt.Show(gantt, dataset.partitionedDataset.scheduleData.baseDate);
             }
             Gantt.GanttActivity selected = activity.IsSome ? gantt.activities.FirstOrDefault(a => a.id == activity.Value) : null;
-            if (selected != null)
+            if (selected != null && !gantt.isLocked)
             {
                 new Gantt.SelectedActivityDetailsManager(dataset.cache, controllers.SelectedActivityDetails).Update(dataset.partitionedDataset, FSharpValueOption<Simulation.SimulationPtr>.ValueNone, selected, gantt.subView);
             }

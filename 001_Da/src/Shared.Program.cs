@@ -318,8 +318,6 @@ namespace Da.Shared
         {
             public const int Details = 0;
             public const int Trends = 1;
-            public const int Predecessors = 2;
-            public const int Successors = 3;
         }
 
         private GanttSubView(int tag)
@@ -331,16 +329,12 @@ namespace Da.Shared
 
         public static GanttSubView Details { get; } = new GanttSubView(Tags.Details);
         public static GanttSubView Trends { get; } = new GanttSubView(Tags.Trends);
-        public static GanttSubView Predecessors { get; } = new GanttSubView(Tags.Predecessors);
-        public static GanttSubView Successors { get; } = new GanttSubView(Tags.Successors);
 
         public bool IsDetails => Tag == Tags.Details;
         public bool IsTrends => Tag == Tags.Trends;
-        public bool IsPredecessors => Tag == Tags.Predecessors;
-        public bool IsSuccessors => Tag == Tags.Successors;
 
         /// <summary>Every case, in tag order.</summary>
-        public static GanttSubView[] All { get; } = new[] { Details, Trends, Predecessors, Successors };
+        public static GanttSubView[] All { get; } = new[] { Details, Trends };
 
         public bool Equals(GanttSubView obj) => obj != null && Tag == obj.Tag;
 
@@ -348,7 +342,7 @@ namespace Da.Shared
 
         public override int GetHashCode() => Tag;
 
-        public override string ToString() => new[] { "Details", "Trends", "Predecessors", "Successors" }[Tag];
+        public override string ToString() => new[] { "Details", "Trends" }[Tag];
     }
 
     /// <summary>The Gantt's row filters.</summary>

@@ -28,9 +28,9 @@ namespace Da.Tests.Da
     public sealed class ProgramTests : IDisposable
     {
         private readonly string folder = Path.Combine(Path.GetTempPath(), "da-program-" + Guid.NewGuid().ToString("N"));
-        private readonly Types.ApplicationContext appCtx;
+        internal readonly Types.ApplicationContext appCtx;
         private string answer = "";
-        private readonly Model model;
+        internal readonly Model model;
 
         public ProgramTests()
         {
@@ -42,7 +42,7 @@ namespace Da.Tests.Da
         }
 
         /// <summary>The model once the dataset of the first count snapshots of prefix-2024-01-08/15/22.xer is calculated.</summary>
-        private Model install(string prefix, int count = 3)
+        internal Model install(string prefix, int count = 3)
         {
             ScheduleCaching.LoadedDataset loaded = load(prefix, count);
             Types.Cancellable<Calculated> calculated = Microsoft.FSharp.Control.FSharpAsync.RunSynchronously(
@@ -105,7 +105,7 @@ namespace Da.Tests.Da
         {
             Assert.True(model.ModalDisplay.IsNoModal);
             Assert.Equal(new[] { "A1000", "A1010", "A1020", "A1030" }, ganttCodes(model));
-            Assert.Equal(ganttCodes(model), Program.controllers.Gantt.Rows.Select(a => a.code));
+            Assert.Equal(ganttCodes(model), Program.controllers.Gantt.Rows.Select(r => r.activity.code));
             // Period 1 moved the target finish 4 calendar days (19 to 23 Jan).
             Assert.StartsWith("Period 1: +4.0 days", model.AnnotationPages[0].title);
             Assert.Equal(2, dataset(model).Histograms.numPeriods);
@@ -241,8 +241,8 @@ namespace Da.Tests.Da
             Assert.Equal(2, (int)gantt.GanttSortFieldIndex);
             gantt.GanttSortFieldIndex = 1;
             Assert.Same(ActivitySortField.TopoOrdinal, ((Msg.SetGanttSortField)sent.Last()).item);
-            gantt.GanttSubViewIndex = 3;
-            Assert.Same(GanttSubView.Successors, ((Msg.GanttChangeSelectedActivitySubView)sent.Last()).item);
+            gantt.GanttSubViewIndex = 1;
+            Assert.Same(GanttSubView.Trends, ((Msg.GanttChangeSelectedActivitySubView)sent.Last()).item);
             ((System.Windows.Input.ICommand)gantt.SelectActivity).Execute(idOf(model, "A1020"));
             Assert.Equal(idOf(model, "A1020"), ((Msg.SelectActivity)sent.Last()).item.Value);
             window.GanttColumns[2].Width = "150";
