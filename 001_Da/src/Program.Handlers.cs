@@ -220,7 +220,7 @@ namespace Da
                 readCase(appCtx, "cum accel chart x axis mode", ChartXAxisMode.All, ChartXAxisMode.DataDates),
                 readCase(appCtx, "project rem dur chart series mode", ChartSeriesMode.All, ChartSeriesMode.Cumulative),
                 readCase(appCtx, "project rem dur chart x axis mode", ChartXAxisMode.All, ChartXAxisMode.DataDates),
-                false, FSharpValueOption<int>.ValueNone, readFlag(appCtx, "report cumulative text", false));
+                true, FSharpValueOption<int>.ValueNone, readFlag(appCtx, "report cumulative text", false));
             var find = new FindState(true, model.IsFindActive, FSharpValueOption<ActivityToFind>.ValueNone, "");
             ActivityHistograms.ActivityHistogramsView histograms = ActivityHistograms.createView(controllers.ActivityHistogramsTable, controllers.HistogramsGridBox, partitioned, cache);
             ActivityHistograms.initActivityHistograms(histograms);
@@ -392,14 +392,16 @@ namespace Da
             return noCmd(withReport(model, report => report.With(section: section)).With(screen: Screen.Report));
         }
 
+        /// <summary>The charts show the periods from the overview period to this one.</summary>
         public static Tuple<Model, MsgCmd> handleGoToPeriodDetail(Model model, int periodIdx)
         {
-            return noCmd(withReport(model, report => report.With(detailPeriodIdx: periodIdx)));
+            return noCmd(withReport(model, report => report.With(detailPeriodIdx: periodIdx, xAxisFitsExtremes: false)));
         }
 
+        /// <summary>The charts show the periods from this one to the detail period.</summary>
         public static Tuple<Model, MsgCmd> handleGoToPeriodOverview(Model model, int periodIdx)
         {
-            return noCmd(withReport(model, report => report.With(overviewPeriodIdx: periodIdx)));
+            return noCmd(withReport(model, report => report.With(overviewPeriodIdx: periodIdx, xAxisFitsExtremes: false)));
         }
 
         /// <summary>Shows the cumulative-acceleration details of a period.</summary>
@@ -425,7 +427,7 @@ namespace Da
         public static Tuple<Model, MsgCmd> handleSetProjectFinishChartXAxisMode(Types.ApplicationContext appCtx, Model model, ChartXAxisMode mode)
         {
             writeCase(appCtx, "project finish chart x axis mode", mode);
-            return noCmd(withReport(model, report => report.With(projectFinishXAxisMode: mode, xAxisFitsExtremes: false)).With(projectFinishChartXAxisMode: mode));
+            return noCmd(withReport(model, report => report.With(projectFinishXAxisMode: mode)).With(projectFinishChartXAxisMode: mode));
         }
 
         public static Tuple<Model, MsgCmd> handleSetCumAccelChartSeriesMode(Types.ApplicationContext appCtx, Model model, ChartSeriesMode mode)
@@ -437,7 +439,7 @@ namespace Da
         public static Tuple<Model, MsgCmd> handleSetCumAccelChartXAxisMode(Types.ApplicationContext appCtx, Model model, ChartXAxisMode mode)
         {
             writeCase(appCtx, "cum accel chart x axis mode", mode);
-            return noCmd(withReport(model, report => report.With(cumAccelXAxisMode: mode, xAxisFitsExtremes: false)));
+            return noCmd(withReport(model, report => report.With(cumAccelXAxisMode: mode)));
         }
 
         public static Tuple<Model, MsgCmd> handleSetProjectRemDurChartSeriesMode(Types.ApplicationContext appCtx, Model model, ChartSeriesMode mode)
@@ -449,7 +451,7 @@ namespace Da
         public static Tuple<Model, MsgCmd> handleSetProjectRemDurChartXAxisMode(Types.ApplicationContext appCtx, Model model, ChartXAxisMode mode)
         {
             writeCase(appCtx, "project rem dur chart x axis mode", mode);
-            return noCmd(withReport(model, report => report.With(remDurXAxisMode: mode, xAxisFitsExtremes: false)));
+            return noCmd(withReport(model, report => report.With(remDurXAxisMode: mode)));
         }
 
         public static Tuple<Model, MsgCmd> handleActivityTimeSeriesReordered(Model model, ActivityTimeSeriesReorderedEventArgs args)

@@ -62,7 +62,11 @@ namespace Da.Views
     /// the cell before it (IsSameAsPrevious) or is zero, and the activity's status at the column.
     /// A Chart cell carries the whole series in ChartValues (minutes), the others null.
     /// </summary>
-    public readonly record struct ActivityHistogramsTableCell(ActivityHistogramsTableRow Row, ActivityHistogramsTableColumn Column, bool IsSameAsPrevious, bool IsZero, ActivityStatus Status, string Text, IReadOnlyList<int> ChartValues);
+    public readonly record struct ActivityHistogramsTableCell(ActivityHistogramsTableRow Row, ActivityHistogramsTableColumn Column, bool IsSameAsPrevious, bool IsZero, ActivityStatus Status, string Text, IReadOnlyList<int> ChartValues)
+    {
+        /// <summary>A Chart cell's series in days (one decimal each, as the histogram cells); null for the others.</summary>
+        public string ChartText => ChartValues == null ? null : string.Join(" ", ChartValues.Select(v => new Da.Report.ActivityHistograms.PeriodTotalsValue(v, false).DisplayValue));
+    }
 
     /// <summary>What the activity-histograms table reads its cells from.</summary>
     public interface IActivityHistogramsDataRepository

@@ -25,6 +25,7 @@ namespace Da.Tests.Da
     /// A1000 Start (done), A1010 Design, A1020 Build, A1030 Finish, FS each; calculated and
     /// installed as finishedCalculatingSchedule installs it.
     /// </summary>
+    [Collection("Program.controllers")]
     public sealed class ProgramTests : IDisposable
     {
         private readonly string folder = Path.Combine(Path.GetTempPath(), "da-program-" + Guid.NewGuid().ToString("N"));
