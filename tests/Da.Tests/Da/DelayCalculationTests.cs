@@ -60,11 +60,11 @@ namespace Da.Tests.Da
             }
         }
 
-        /// <summary>The periods as the program calculates them (Services.calculate), which must complete.</summary>
-        private static Simulation.DiffSimulation[] simulate(ScheduleCaching.LoadedDataset dataset, RecordedProgress progress)
+        /// <summary>The periods as the program calculates them (Services.calculate), which must complete; the default parameters unless given.</summary>
+        private static Simulation.DiffSimulation[] simulate(ScheduleCaching.LoadedDataset dataset, RecordedProgress progress, Simulation.SimulationParameters parameters = null)
         {
             Types.Cancellable<Tuple<PartitionedDataset, ScheduleCaching.ScheduleInputsOutputsCache, global::Da.Arrows.View.ArrowsAnalysisResults>> result =
-                Microsoft.FSharp.Control.FSharpAsync.RunSynchronously(Services.create().calculate(new Types.CancellableSession(), PartitionScheme.EverySnapshot, Simulation.defaultParameters, dataset, progress), FSharpOption<int>.None, FSharpOption<CancellationToken>.None);
+                Microsoft.FSharp.Control.FSharpAsync.RunSynchronously(Services.create().calculate(new Types.CancellableSession(), PartitionScheme.EverySnapshot, parameters ?? Simulation.defaultParameters, dataset, progress), FSharpOption<int>.None, FSharpOption<CancellationToken>.None);
 
             Assert.True(result.IsCompleted);
             return ((Types.Cancellable<Tuple<PartitionedDataset, ScheduleCaching.ScheduleInputsOutputsCache, global::Da.Arrows.View.ArrowsAnalysisResults>>.Completed)result).item.Item1.simulatedDataset.fsk.rawArrayUnsafe;
@@ -113,6 +113,25 @@ namespace Da.Tests.Da
                 Assert.All(intervals.Where(i => i.targetFinishDelta != 0), i => Assert.Equal(new[] { new Simulation.ActivityInterval(stalled, Simulation.IntervalStatus.Stalling, Simulation.Criticality.Critical) }, i.activities));
                 Assert.DoesNotContain(intervals.SelectMany(i => i.activities), a => a.status == Simulation.IntervalStatus.ExecutingOutOfSequence);
             }
+        }
+
+        /// <summary>
+        /// accel-*.xer (see ActivityHistogramsTests): Dig (id 0) and Pour, unrelated, on an 08:00-12:00,
+        /// 13:00-17:00 calendar. Dig is the target and the late dates end at its finish in the last
+        /// snapshot (its actual finish, Tue 16 Jan 12:00), as the analysis settings set them, so what
+        /// drives it has float and no activity counts as critical when its finish jumps: over the
+        /// weekend as it postpones from Mon 8 Jan 08:00, over the night as it runs out of work on Mon
+        /// 15 Jan at 17:00. The events still carry those moves and add up to the target's.
+        /// </summary>
+        [Fact]
+        public void WithTheLateDatesAtTheTargetActivityThePeriodsEventsAddUpToItsMove()
+        {
+            var parameters = new Simulation.SimulationParameters(FSharpValueOption<int>.NewValueSome(at(16, 12)), 2 * 480, FSharpValueOption<int>.NewValueSome(0));
+            Simulation.DiffSimulation[] periods = simulate(load("accel-2024-01-08.xer", "accel-2024-01-15.xer", "accel-2024-01-22.xer"), new RecordedProgress(), parameters);
+
+            Assert.Equal((at(12, 17), at(16, 17)), (periods[0].initialTargetFinish, periods[0].finalTargetFinish));
+            Assert.Equal((at(15, 17), at(16, 12)), (periods[1].initialTargetFinish, periods[1].finalTargetFinish));
+            Assert.All(periods, p => Assert.Equal(p.finalTargetFinish - p.initialTargetFinish, p.events.Sum(e => e.targetFinishDelta)));
         }
 
         [Fact]
