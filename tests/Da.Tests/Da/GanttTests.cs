@@ -15,6 +15,7 @@ namespace Da.Tests.Da
     /// snapshot (data date 22 Jan 08:00) Start (done) remains at 8 Jan 08:00, Design (done) at
     /// 16 Jan 17:00, Build from 22 Jan 08:00 to 24 Jan 17:00, and the Finish milestone at 24 Jan 17:00.
     /// </summary>
+    [Collection("Program.controllers")]
     public sealed class GanttTests : IDisposable
     {
         private readonly ProgramTests program = new ProgramTests();

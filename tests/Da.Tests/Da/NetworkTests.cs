@@ -21,6 +21,7 @@ namespace Da.Tests.Da
     /// Dec to 2 Jan, in the first snapshot only) under Design phase; A1020 Build (6 Day) and A1030
     /// Finish (constrained) under Build phase. Loaded, calculated and installed as the program does.
     /// </summary>
+    [Collection("Program.controllers")]
     public sealed class NetworkTests : IDisposable
     {
         private readonly string folder = Path.Combine(Path.GetTempPath(), "da-network-" + Guid.NewGuid().ToString("N"));

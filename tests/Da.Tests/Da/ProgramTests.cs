@@ -23,7 +23,8 @@ namespace Da.Tests.Da
     /// <summary>
     /// The handlers of the main window on the slip-*.xer dataset (see DelayCalculationTests):
     /// A1000 Start (done), A1010 Design, A1020 Build, A1030 Finish, FS each; calculated and
-    /// installed as finishedCalculatingSchedule installs it.
+    /// installed as finishedCalculatingSchedule installs it. The test classes that install a
+    /// dataset into Program.controllers share one collection, so they run one after another.
     /// </summary>
     [Collection("Program.controllers")]
     public sealed class ProgramTests : IDisposable

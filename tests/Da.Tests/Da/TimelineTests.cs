@@ -25,7 +25,7 @@ namespace Da.Tests.Da
     /// early start from 22 to 24 Jan) and Finish. The 5-day calendar's Friday loses its afternoon,
     /// Saturday gets a morning, the 19 Jan holiday goes, 12 Jan becomes a half day and 26 Jan a holiday.
     /// </summary>
-    [Collection(nameof(TimelineTests))]
+    [Collection("Program.controllers")]
     public sealed class TimelineTests : IDisposable
     {
         private readonly string folder = Path.Combine(Path.GetTempPath(), "da-tests-" + Guid.NewGuid().ToString("N"));
@@ -239,11 +239,5 @@ namespace Da.Tests.Da
             main.UpdateModel(Program.handleChangeRevisionSortKey(accel, RevisionEventKind.RelationshipRevisions, 0, RevisionSortKey.ActivityName).Item1);
             Assert.Equal(new[] { "A1010 Dig", "A1020 Pour" }, revisions());
         }
-    }
-
-    /// <summary>TimelineTests install datasets into Program.controllers, which other tests read: they run alone.</summary>
-    [CollectionDefinition(nameof(TimelineTests), DisableParallelization = true)]
-    public sealed class TimelineTestsCollection
-    {
     }
 }
