@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using System.Windows.Input;
 using Da.Shared;
 using Da.Views;
@@ -11,7 +10,6 @@ using Xunit;
 using static Da.Arrows.Core;
 using Msg = Da.Program.Msg;
 using Model = Da.Program.Model;
-using Calculated = System.Tuple<Da.Arrows.Core.PartitionedDataset, ScheduleCaching.ScheduleInputsOutputsCache, Da.Arrows.View.ArrowsAnalysisResults>;
 
 namespace Da.Tests.Da
 {
@@ -32,14 +30,7 @@ namespace Da.Tests.Da
         {
             Directory.CreateDirectory(folder);
             appCtx = LoadDatasetTests.context(folder);
-            var snapshots = new[] { "legend-2023-12-27.xer", "legend-2024-01-03.xer" }.Select((file, i) => new ScheduleCaching.SnapshotToLoad(
-                i, LoadDatasetTests.dataFile(file), "101", Types.encodings.First(e => e.Encoding.CodePage == 1252).Encoding)).ToArray();
-            ScheduleCaching.LoadedDataset loaded = DelayCalculation.loadDataset(appCtx, CancellationToken.None, snapshots).ResultValue;
-            Types.Cancellable<Calculated> calculated = Microsoft.FSharp.Control.FSharpAsync.RunSynchronously(
-                Services.create().calculate(new Types.CancellableSession(), PartitionScheme.EverySnapshot, Simulation.defaultParameters, loaded, new Progress<DelayCalculation.CalculationProgress>()), null, null);
-            var stored = new DatasetManagement.StoredDataset(Guid.NewGuid(), 1, "", 0, "legend", DateTime.Now, DateTime.Now, Tuple.Create(2, 2, 0), Tuple.Create(2, 2, 0));
-            Msg finished = Msg.NewFinishedCalculatingSchedule(stored, loaded, "legend", calculated);
-            model = Program.finishedCalculatingSchedule(appCtx, finished, Program.init(appCtx).Item1.With(modalDisplay: Program.ModalDisplay.CalculationProgress), null).Item1
+            model = ProgramTests.install(appCtx, "legend-2023-12-27.xer", "legend-2024-01-03.xer")
                 .With(screen: Screen.Network);
         }
 

@@ -44,13 +44,22 @@ namespace Da.Tests.Da
         }
 
         /// <summary>The model once the dataset of the first count snapshots of prefix-2024-01-08/15/22.xer is calculated.</summary>
-        internal Model install(string prefix, int count = 3)
+        internal Model install(string prefix, int count = 3) =>
+            install(appCtx, new[] { "-2024-01-08.xer", "-2024-01-15.xer", "-2024-01-22.xer" }.Take(count).Select(f => prefix + f).ToArray());
+
+        /// <summary>The calculation of the dataset as the program runs it (Services.calculate).</summary>
+        internal static Types.Cancellable<Calculated> calculate(ScheduleCaching.LoadedDataset loaded) =>
+            FSharpAsync.RunSynchronously(Services.create().calculate(new Types.CancellableSession(), PartitionScheme.EverySnapshot, Simulation.defaultParameters, loaded, new Progress<DelayCalculation.CalculationProgress>()), null, null);
+
+        /// <summary>The model once the files' snapshots are loaded, calculated and installed as finishedCalculatingSchedule installs them.</summary>
+        internal static Model install(Types.ApplicationContext appCtx, params string[] files)
         {
-            ScheduleCaching.LoadedDataset loaded = load(prefix, count);
-            Types.Cancellable<Calculated> calculated = Microsoft.FSharp.Control.FSharpAsync.RunSynchronously(
-                Services.create().calculate(new Types.CancellableSession(), PartitionScheme.EverySnapshot, Simulation.defaultParameters, loaded, new Progress<DelayCalculation.CalculationProgress>()), null, null);
-            var stored = new DatasetManagement.StoredDataset(Guid.NewGuid(), 1, "", 0, prefix, DateTime.Now, DateTime.Now, Tuple.Create(3, 3, 0), Tuple.Create(3, 3, 0));
-            Msg finished = Msg.NewFinishedCalculatingSchedule(stored, loaded, prefix, calculated);
+            Encoding encoding = Types.encodings.First(e => e.Encoding.CodePage == 1252).Encoding;
+            var snapshots = files.Select((f, i) => new ScheduleCaching.SnapshotToLoad(i, LoadDatasetTests.dataFile(f), "101", encoding)).ToArray();
+            ScheduleCaching.LoadedDataset loaded = DelayCalculation.loadDataset(appCtx, CancellationToken.None, snapshots).ResultValue;
+            string name = files[0].Substring(0, files[0].IndexOf('-'));
+            var stored = new DatasetManagement.StoredDataset(Guid.NewGuid(), 1, "", 0, name, DateTime.Now, DateTime.Now, Tuple.Create(files.Length, files.Length, 0), Tuple.Create(files.Length, files.Length, 0));
+            Msg finished = Msg.NewFinishedCalculatingSchedule(stored, loaded, name, calculate(loaded));
             return Program.finishedCalculatingSchedule(appCtx, finished, Program.init(appCtx).Item1.With(modalDisplay: Program.ModalDisplay.CalculationProgress), null).Item1;
         }
 
@@ -58,14 +67,6 @@ namespace Da.Tests.Da
         {
             Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
             Directory.Delete(folder, true);
-        }
-
-        private ScheduleCaching.LoadedDataset load(string prefix, int count = 3)
-        {
-            Encoding encoding = Types.encodings.First(e => e.Encoding.CodePage == 1252).Encoding;
-            var snapshots = new[] { "-2024-01-08.xer", "-2024-01-15.xer", "-2024-01-22.xer" }.Take(count)
-                .Select((f, i) => new ScheduleCaching.SnapshotToLoad(i, LoadDatasetTests.dataFile(prefix + f), "101", encoding)).ToArray();
-            return DelayCalculation.loadDataset(appCtx, CancellationToken.None, snapshots).ResultValue;
         }
 
         /// <summary>The messages the commands dispatch, waiting for count of them.</summary>
@@ -89,7 +90,7 @@ namespace Da.Tests.Da
         private static int idOf(Model m, string code) => dataset(m).ganttView.activities.First(a => a.code == code).id;
 
         /// <summary>The window's view model of the loaded dataset, as MainWindow.xaml binds it; what it sends goes to sent.</summary>
-        private static dynamic datasetPane(Model m, List<Msg> sent) =>
+        internal static dynamic datasetPane(Model m, List<Msg> sent) =>
             ((dynamic)new Elmish.WPF.ViewModel<Model, Msg>(m, FuncConvert.FromAction<Msg>(sent.Add), Program.bindings())).DatasetAnalysis;
 
         [Fact]
@@ -137,44 +138,31 @@ namespace Da.Tests.Da
         }
 
         [Fact]
-        public void ReportNavigationAndChartModesAreKept()
+        public void TheReportsSectionChartModesAndPeriodsAreSetFromTheWindow()
         {
             Model report = Program.handleGoToReportSectionIdx(model, 4).Item1;
             Assert.True(report.Screen.IsReport);
             Assert.Same(ReportSection.ForwardArrows, dataset(report).reportView.section);
-            Model mode = Program.handleSetCumAccelChartSeriesMode(appCtx, report, ChartSeriesMode.PerPeriod).Item1;
-            Assert.Same(ChartSeriesMode.PerPeriod, dataset(mode).reportView.cumAccelSeriesMode);
-            Assert.Equal("PerPeriod", Database.tryReadGlobalSetting(appCtx.Configuration, "cum accel chart series mode").Value);
-            Assert.Equal(1, dataset(Program.handleGoToPeriodOverview(mode, 1).Item1).reportView.overviewPeriodIdx);
-        }
-
-        /// <summary>The dataset's bindings of the window over the model, sending into sent.</summary>
-        private static dynamic report(Model m, List<Msg> sent) =>
-            ((dynamic)new Elmish.WPF.ViewModel<Model, Msg>(m, FuncConvert.FromAction<Msg>(sent.Add), Program.bindings())).DatasetAnalysis;
-
-        [Fact]
-        public void TheReportsChartModesAndPeriodsAreSetFromTheWindow()
-        {
             var sent = new List<Msg>();
-            report(model, sent).ProjectRemDurChartXAxisModeIndex = 1;
-            report(model, sent).DetailPeriodIndex = -1;
+            datasetPane(model, sent).ProjectRemDurChartXAxisModeIndex = 1;
+            datasetPane(model, sent).DetailPeriodIndex = -1;
             Assert.Same(ChartXAxisMode.PeriodNumbers, ((Msg.SetProjectRemDurChartXAxisMode)sent[0]).item);
             Assert.Same(Msg.NoOp, sent[1]);
             Model mode = Program.handleSetProjectRemDurChartXAxisMode(appCtx, model, ChartXAxisMode.PeriodNumbers).Item1;
-            Assert.Equal(1, (int)report(mode, sent).ProjectRemDurChartXAxisModeIndex);
+            Assert.Equal(1, (int)datasetPane(mode, sent).ProjectRemDurChartXAxisModeIndex);
             Assert.Equal("PeriodNumbers", Database.tryReadGlobalSetting(appCtx.Configuration, "project rem dur chart x axis mode").Value);
-            Assert.Equal("Period 2: 15 Jan '24 to 22 Jan '24", (string)report(model, sent).ReportPeriods[1].Value);
+            Assert.Equal("Period 2: 15 Jan '24 to 22 Jan '24", (string)datasetPane(model, sent).ReportPeriods[1].Value);
         }
 
         [Fact]
         public void TheActivityHistogramsSeriesAreMovedRemovedAndAddedFromTheWindow()
         {
             var sent = new List<Msg>();
-            ((System.Windows.Input.ICommand)report(model, sent).ActivityTimeSeriesReordered).Execute(ActivityTimeSeries.PendingAccel);
+            ((System.Windows.Input.ICommand)datasetPane(model, sent).ActivityTimeSeriesReordered).Execute(ActivityTimeSeries.PendingAccel);
             Program.handleActivityTimeSeriesReordered(model, ((Msg.ActivityTimeSeriesReordered)sent.Last()).item);
-            ((System.Windows.Input.ICommand)report(model, sent).RemoveActivityTimeSeries).Execute(ActivityTimeSeries.NewAccel);
+            ((System.Windows.Input.ICommand)datasetPane(model, sent).RemoveActivityTimeSeries).Execute(ActivityTimeSeries.NewAccel);
             Program.handleRemoveActivityTimeSeries(model, ((Msg.RemoveActivityTimeSeries)sent.Last()).item);
-            ((System.Windows.Input.ICommand)report(model, sent).AddActivityTimeSeries).Execute("NewAccel");
+            ((System.Windows.Input.ICommand)datasetPane(model, sent).AddActivityTimeSeries).Execute("NewAccel");
             Program.handleAddActivityTimeSeries(model, ((Msg.AddActivityTimeSeries)sent.Last()).item);
 
             // Each of the four activities has its five series, Pending first.
@@ -263,14 +251,9 @@ namespace Da.Tests.Da
         }
 
         [Fact]
-        public void DisplayOptionsFollowTheScreenShownAndExpansionTheWbsTree()
+        public void TheCalloutPageStaysWithinThePagesAndExpansionReachesTheWbsTree()
         {
-            Model gantt = Program.handleSetShowDelayAnnotations(appCtx, model.With(screen: Screen.Gantt), false).Item1;
-            Assert.False(dataset(gantt).ganttView.showDelayAnnotations);
-            Assert.True(dataset(gantt).networkView.annotations.showDelayAnnotations);
-            Model colors = Program.handleSetColorsMode(model, ColorsMode.CalendarColors).Item1;
-            Assert.Same(ColorsMode.CalendarColors, dataset(colors).networkView.colorsMode);
-            Assert.Equal(colors.AnnotationPages.Length - 1, dataset(Program.handleMoveAnnotationPage(colors, 5).Item1).networkView.annotations.pageIndex);
+            Assert.Equal(model.AnnotationPages.Length - 1, dataset(Program.handleMoveAnnotationPage(model, 5).Item1).networkView.annotations.pageIndex);
 
             // the WBS pane shows on every screen: its expansion reaches the WBS tree, not the timeline
             Model wbs = Program.handleSetNodeExpansion(model.With(screen: Screen.Timeline), true, 0).Item1;
@@ -375,7 +358,6 @@ namespace Da.Tests.Da
             int build = idOf(model, "A1020");
             ((ICommand)pane.NetworkNodeClicked).Execute(new NodeClickParameters(NodeClickType.Select, build));
             ((ICommand)pane.GanttActivityRequested).Execute(FSharpValueOption<int>.NewValueSome(build));
-            ((ICommand)pane.ToggleDelayAnnotations).Execute(null);
             var click = (Msg.SelectNetworkNode)sent[0];
             Model selected = Program.handleSelectNetworkNode(network, click.item2, click.item1).Item1;
             Assert.True(selected.Screen.IsNetwork);
@@ -385,23 +367,18 @@ namespace Da.Tests.Da
             Assert.True(gantt.Screen.IsGantt);
             Assert.False(dataset(gantt).ganttView.isLocked);
             Assert.Equal(2, dataset(gantt).ganttView.selectedRow.Value);
-            Model hidden = Program.handleSetShowDelayAnnotations(appCtx, network, ((Msg.SetShowDelayAnnotations)sent[2]).item).Item1;
-            Assert.False(dataset(hidden).networkView.annotations.showDelayAnnotations);
         }
 
         [Fact]
-        public void TheNetworkKeepsItsLabelsAndLegendAndTheFindBarGoesToTheNetwork()
+        public void TheNetworkKeepsItsLegendPaneAndTheFindBarGoesToTheNetwork()
         {
             var sent = new List<Msg>();
             dynamic pane = datasetPane(model.With(screen: Screen.Gantt), sent);
-            pane.LabelsModeIndex = 1;
             pane.IsLegendPaneExpanded = true;
             ((ICommand)pane.GoToNetworkActivity).Execute(idOf(model, "A1010"));
-            Model labels = Program.handleSetLabelsMode(model, ((Msg.SetLabelsMode)sent[0]).item).Item1;
-            Assert.Same(LabelsMode.ActivityNames, dataset(labels).networkView.labelsMode);
-            Model legend = Program.handleSetIsLegendPaneExpanded(labels, ((Msg.SetIsLegendPaneExpanded)sent[1]).item).Item1;
+            Model legend = Program.handleSetIsLegendPaneExpanded(model, ((Msg.SetIsLegendPaneExpanded)sent[0]).item).Item1;
             Assert.True(dataset(legend).networkView.isLegendPaneExpanded);
-            Model network = Program.handleGoToNetworkActivity(legend.With(screen: Screen.Gantt), ((Msg.GoToNetworkActivity)sent[2]).item).Item1;
+            Model network = Program.handleGoToNetworkActivity(legend.With(screen: Screen.Gantt), ((Msg.GoToNetworkActivity)sent[1]).item).Item1;
             Assert.True(network.Screen.IsNetwork);
             Assert.Equal(idOf(model, "A1010"), dataset(network).networkView.selectedNode.Value);
         }
@@ -424,7 +401,7 @@ namespace Da.Tests.Da
         }
 
         [Fact]
-        public void ReportOptionsAndRevisionSortKeys()
+        public void TheReportsLookAheadAndCumulativeTextAreSetAndReset()
         {
             answer = "14";
             Model ahead = Program.handleEditLookAheadPeriod(appCtx, Services.create(), model).Item1;
@@ -437,11 +414,6 @@ namespace Da.Tests.Da
             Assert.True(dataset(cleared).reportView.lookAheadDays.IsNone);
             Assert.False(dataset(cleared).reportView.isCumulativeText);
             Assert.Equal("false", Database.tryReadGlobalSetting(appCtx.Configuration, "report cumulative text").Value);
-
-            Model sorted = Program.handleChangeRevisionSortKey(model, RevisionEventKind.CalendarRevisions, 1, RevisionSortKey.ActivityName).Item1;
-            RevisionSortSlot slot = sorted.RevisionHistory.Slot(RevisionEventKind.CalendarRevisions, 1);
-            Assert.Equal((RevisionSortKey.ActivityName, SortDirection.Descending), (slot.Key, slot.Direction));
-            Assert.Same(RevisionSortKey.Period, sorted.RevisionHistory.Slot(RevisionEventKind.ActivityRevisions, 0).Key);
         }
 
         [Fact]

@@ -1,8 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text;
-using System.Threading;
 using Controls;
 using Da.Report;
 using Da.Shared;
@@ -12,7 +11,6 @@ using Xunit;
 using static Da.Arrows.Core;
 using Msg = Da.Program.Msg;
 using Model = Da.Program.Model;
-using Calculated = System.Tuple<Da.Arrows.Core.PartitionedDataset, ScheduleCaching.ScheduleInputsOutputsCache, Da.Arrows.View.ArrowsAnalysisResults>;
 
 namespace Da.Tests.Da
 {
@@ -41,22 +39,10 @@ namespace Da.Tests.Da
         }
 
         /// <summary>The model once prefix-2024-01-08/15/22.xer are loaded, calculated and installed as the program does.</summary>
-        private Model install(string prefix)
-        {
-            Encoding encoding = Types.encodings.First(e => e.Encoding.CodePage == 1252).Encoding;
-            ScheduleCaching.SnapshotToLoad[] snapshots = new[] { "-2024-01-08.xer", "-2024-01-15.xer", "-2024-01-22.xer" }
-                .Select((f, i) => new ScheduleCaching.SnapshotToLoad(i, LoadDatasetTests.dataFile(prefix + f), "101", encoding)).ToArray();
-            ScheduleCaching.LoadedDataset loaded = DelayCalculation.loadDataset(appCtx, CancellationToken.None, snapshots).ResultValue;
-            Types.Cancellable<Calculated> calculated = Microsoft.FSharp.Control.FSharpAsync.RunSynchronously(
-                Services.create().calculate(new Types.CancellableSession(), PartitionScheme.EverySnapshot, Simulation.defaultParameters, loaded, new Progress<DelayCalculation.CalculationProgress>()), null, null);
-            var stored = new DatasetManagement.StoredDataset(Guid.NewGuid(), 1, "", 0, prefix, DateTime.Now, DateTime.Now, Tuple.Create(3, 3, 0), Tuple.Create(3, 3, 0));
-            Msg finished = Msg.NewFinishedCalculatingSchedule(stored, loaded, prefix, calculated);
-            return Program.finishedCalculatingSchedule(appCtx, finished, Program.init(appCtx).Item1.With(modalDisplay: Program.ModalDisplay.CalculationProgress), null).Item1;
-        }
+        private Model install(string prefix) => ProgramTests.install(appCtx, prefix + "-2024-01-08.xer", prefix + "-2024-01-15.xer", prefix + "-2024-01-22.xer");
 
         /// <summary>The dataset's bindings of the window over the model.</summary>
-        private static dynamic report(Model m) =>
-            ((dynamic)new Elmish.WPF.ViewModel<Model, Msg>(m, FuncConvert.FromAction<Msg>(_ => { }), Program.bindings())).DatasetAnalysis;
+        private static dynamic report(Model m) => ProgramTests.datasetPane(m, new List<Msg>());
 
         private static string[] column(string[][] chart, int index) => chart.Skip(1).Select(r => r[index]).ToArray();
 

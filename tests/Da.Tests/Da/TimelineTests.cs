@@ -53,23 +53,6 @@ namespace Da.Tests.Da
             return DelayCalculation.loadDataset(appCtx, CancellationToken.None, snapshots).ResultValue;
         }
 
-        /// <summary>The calculation as the program runs it (Services.calculate).</summary>
-        private static Types.Cancellable<Tuple<PartitionedDataset, ScheduleCaching.ScheduleInputsOutputsCache, global::Da.Arrows.View.ArrowsAnalysisResults>> calculateAsTheProgramDoes(ScheduleCaching.LoadedDataset loaded) =>
-            FSharpAsync.RunSynchronously(Services.create().calculate(new Types.CancellableSession(), PartitionScheme.EverySnapshot, Simulation.defaultParameters, loaded, new Progress<DelayCalculation.CalculationProgress>()), null, null);
-
-        /// <summary>
-        /// The model once the dataset is calculated and installed as finishedCalculatingSchedule
-        /// installs it (into Program.controllers, which ProgramTests read: see the collection below).
-        /// </summary>
-        private Model install(params string[] files)
-        {
-            ScheduleCaching.LoadedDataset loaded = load(files);
-            var calculated = calculateAsTheProgramDoes(loaded);
-            var stored = new DatasetManagement.StoredDataset(Guid.NewGuid(), 1, "", 0, "timeline", DateTime.Now, DateTime.Now, Tuple.Create(2, 2, 0), Tuple.Create(2, 2, 0));
-            Msg finished = Msg.NewFinishedCalculatingSchedule(stored, loaded, "timeline", calculated);
-            return Program.finishedCalculatingSchedule(appCtx, finished, Program.init(appCtx).Item1.With(modalDisplay: Program.ModalDisplay.CalculationProgress), null).Item1;
-        }
-
         /// <summary>The window's view model of the installed dataset, as MainWindow.xaml binds it; what it sends goes to sent.</summary>
         private static (Elmish.WPF.ViewModel<Model, Msg>, dynamic) window(Model model, List<Msg> sent)
         {
@@ -80,7 +63,7 @@ namespace Da.Tests.Da
         private (TimelineNode[], TimelineDetailsInputs) calculate(params string[] files)
         {
             ScheduleCaching.LoadedDataset loaded = load(files);
-            PartitionedDataset partitioned = ((Types.Cancellable<Tuple<PartitionedDataset, ScheduleCaching.ScheduleInputsOutputsCache, global::Da.Arrows.View.ArrowsAnalysisResults>>.Completed)calculateAsTheProgramDoes(loaded)).item.Item1;
+            PartitionedDataset partitioned = ((Types.Cancellable<Tuple<PartitionedDataset, ScheduleCaching.ScheduleInputsOutputsCache, global::Da.Arrows.View.ArrowsAnalysisResults>>.Completed)ProgramTests.calculate(loaded)).item.Item1;
             Annotations.ScheduleElementViews views = Annotations.ScheduleElementViewsModule.create(loaded);
             // Activity i is drawn as a bar at (100, 20 * i), 50 wide and 10 high.
             var geometry = Enumerable.Range(0, 4).ToDictionary(i => i, i => new Trees.ActivityGeometry(new Trees.BarGeometry(100, 20 * i, 50, 10)));
@@ -205,7 +188,7 @@ namespace Da.Tests.Da
         [Fact]
         public void TheWindowsTimelineIsATreeWhoseRevisionsShowTheirDetails()
         {
-            Model rev = install("rev-2024-01-08.xer", "rev-2024-01-15.xer");
+            Model rev = ProgramTests.install(appCtx, "rev-2024-01-08.xer", "rev-2024-01-15.xer");
             var sent = new List<Msg>();
             (Elmish.WPF.ViewModel<Model, Msg> main, dynamic pane) = window(rev, sent);
             // The tree's items and their children (cfe): the period, its groups, their revisions.
@@ -221,7 +204,7 @@ namespace Da.Tests.Da
         public void ARevisionSortKeyOfTheWindowReordersTheRevisionsUnderEachGroup()
         {
             // accel-*.xer: the remaining durations of A1010 Dig and A1020 Pour are revised in period 1.
-            Model accel = install("accel-2024-01-08.xer", "accel-2024-01-15.xer");
+            Model accel = ProgramTests.install(appCtx, "accel-2024-01-08.xer", "accel-2024-01-15.xer");
             var sent = new List<Msg>();
             (Elmish.WPF.ViewModel<Model, Msg> main, dynamic pane) = window(accel, sent);
             string[] revisions() => ((TimelineNode[])pane.TimelineNodes).Single().cfe.Single().cfe.Select(r => r.label).ToArray();
