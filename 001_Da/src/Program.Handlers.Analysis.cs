@@ -17,14 +17,14 @@ namespace Da
     {
         /// <summary>
         /// The simulation parameters of a target and threshold: the simulation follows the target's
-        /// finish and the late dates end at it (in the dataset's last snapshot; the project finish
-        /// for none), near-critical up to the threshold's 8-hour days.
+        /// finish and the late dates end at it (the project finish for none), near-critical up to
+        /// the threshold's 8-hour days.
         /// </summary>
         public static Simulation.SimulationParameters analysisParameters(DatasetModelG dataset, ElementHandle target, double nearCriticalDays)
         {
             Gantt.GanttActivity activity = target.IsProjectFinish ? null : dataset.ganttView.activities.FirstOrDefault(a => a.id == target.Id);
-            FSharpValueOption<int> lateDatesEnd = activity == null ? FSharpValueOption<int>.ValueNone : FSharpValueOption<int>.NewValueSome(activity.remainingEarlyFinish);
-            return new Simulation.SimulationParameters(lateDatesEnd, (int)Math.Round(nearCriticalDays * 480.0), activity == null ? FSharpValueOption<int>.ValueNone : FSharpValueOption<int>.NewValueSome(activity.id));
+            FSharpValueOption<int> targetActivity = activity == null ? FSharpValueOption<int>.ValueNone : FSharpValueOption<int>.NewValueSome(activity.id);
+            return new Simulation.SimulationParameters(targetActivity, (int)Math.Round(nearCriticalDays * 480.0), targetActivity);
         }
 
         /// <summary>

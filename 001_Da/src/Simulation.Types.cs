@@ -12,7 +12,8 @@ namespace Da
     public static partial class Simulation
     {
         /// <summary>
-        /// gpc: the date the late dates end at (ValueNone: the project finish); gpd: the total float
+        /// gpc: the activity at whose early finish the late dates end (ValueNone: the project finish,
+        /// where the other activities' late dates end in any case); gpd: the total float
         /// (working minutes) up to which an activity counts as near-critical; targetActivity: the
         /// activity whose finish the simulation follows as target finish (ValueNone: the project finish).
         /// </summary>

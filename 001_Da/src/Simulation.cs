@@ -141,11 +141,12 @@ namespace Da
                         }
                     }
 
-                    // The event's length is the gain in target finish. For example, with a
-                    // target going from 1000 to 1060, the event's value is 60. It is recorded
-                    // when no activity counts as critical too (late dates ending after the
-                    // target's finish leave float on what drives it), so no gain goes missing.
-                    events.Add(new SimulationEvent(events.Count, intervalStart, intervalStart, targetFinish - currTargetFinish.contents, SimulationEventDetail.NewFinishJumps(finishJumps.ToArray())));
+                    if (finishJumps.Count > 0)
+                    {
+                        // The event's length is the gain in target finish. For example, with a
+                        // target going from 1000 to 1060, the event's value is 60.
+                        events.Add(new SimulationEvent(events.Count, intervalStart, intervalStart, targetFinish - currTargetFinish.contents, SimulationEventDetail.NewFinishJumps(finishJumps.ToArray())));
+                    }
                 }
                 else if (drivingPathsChanged)
                 {
@@ -653,9 +654,11 @@ namespace Da
                             }
                         }
 
-                        // Start jumps are stamped at the interval end as an instant event,
-                        // recorded with no critical activity too (as the finish jumps are).
-                        events.Add(new SimulationEvent(events.Count, proposedIntervalEnd, proposedIntervalEnd, finishJumpSimulationTargetFinish - currTargetFinish.contents, SimulationEventDetail.NewStartJumps(startJumps.ToArray())));
+                        if (startJumps.Count > 0)
+                        {
+                            // Start jumps are stamped at the interval end as an instant event.
+                            events.Add(new SimulationEvent(events.Count, proposedIntervalEnd, proposedIntervalEnd, finishJumpSimulationTargetFinish - currTargetFinish.contents, SimulationEventDetail.NewStartJumps(startJumps.ToArray())));
+                        }
                     }
                     else if (drivingPathsChangedAfterFinishJump)
                     {

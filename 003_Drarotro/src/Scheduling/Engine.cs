@@ -151,32 +151,33 @@ namespace Drarotro.Scheduling
         }
 
         /// <summary>forwardPassWithImpulse, then backwardPass.</summary>
-        public static void scheduleWithImpulse<T>(Impulse impulse, ImpulseData impulseData, FSharpValueOption<int> mustFinishBy, ScheduleInputs<T> inputs, ScheduleCalculationBuffers buffers, ForwardPassOutput forwardOutput, BackwardPassOutput backwardOutput, TypedIndexArray<InstantWithStability> prevLateFinishes)
+        public static void scheduleWithImpulse<T>(Impulse impulse, ImpulseData impulseData, FSharpValueOption<int> lateDatesTarget, ScheduleInputs<T> inputs, ScheduleCalculationBuffers buffers, ForwardPassOutput forwardOutput, BackwardPassOutput backwardOutput, TypedIndexArray<InstantWithStability> prevLateFinishes)
         {
             forwardPassWithImpulse(impulse, impulseData, inputs, buffers, forwardOutput, prevLateFinishes);
-            backwardPass(mustFinishBy, inputs, buffers, impulse, impulseData, forwardOutput, backwardOutput);
+            backwardPass(lateDatesTarget, inputs, buffers, impulse, impulseData, forwardOutput, backwardOutput);
         }
 
         /// <summary>
         /// Late dates, floats, weak criticality and driving relationships for the forward pass just
-        /// run on these buffers. Late dates end at mustFinishBy when given, else at the project finish.
+        /// run on these buffers. Late dates end at the project finish, and those of the activity
+        /// lateDatesTarget, when given, at its own early finish, so that what drives it is critical.
         /// After an impulse pass it also lowers impulseData.minUntilNextPotentialIsShiftingChange to
         /// when a shifting activity's float runs out.
         /// </summary>
-        public static void backwardPass<T>(FSharpValueOption<int> mustFinishBy, ScheduleInputs<T> inputs, ScheduleCalculationBuffers buffers, Impulse impulse, ImpulseData impulseData, ForwardPassOutput forwardOutput, BackwardPassOutput output)
+        public static void backwardPass<T>(FSharpValueOption<int> lateDatesTarget, ScheduleInputs<T> inputs, ScheduleCalculationBuffers buffers, Impulse impulse, ImpulseData impulseData, ForwardPassOutput forwardOutput, BackwardPassOutput output)
         {
             ActivityInputs[] acts = inputs.activities.rawArrayUnsafe;
             RelationshipInputs[] rels = inputs.predecessorRelationships.rawArrayUnsafe;
             ProcessedCalendar[] cals = inputs.calendars.rawArrayUnsafe;
             int[] topo = inputs.topoSortedActivityIds;
-            Moment anchor = mustFinishBy.IsSome ? new Moment(mustFinishBy.Item, 0) : buffers.projectFinish;
 
             for (int a = 0; a < acts.Length; a++)
             {
                 ActivityInputs act = acts[a];
                 if (exists(act))
                 {
-                    buffers.lateFinishes[a] = statusOf(act) == ActivityStatus.Completed ? buffers.earlyFinishes[a] : toWorking(cals[act.calendarId], anchor);
+                    bool endsAtOwnFinish = statusOf(act) == ActivityStatus.Completed || (lateDatesTarget.IsSome && lateDatesTarget.Item == a);
+                    buffers.lateFinishes[a] = endsAtOwnFinish ? buffers.earlyFinishes[a] : toWorking(cals[act.calendarId], buffers.projectFinish);
                 }
                 output.actRemLateStarts.rawArrayUnsafe[a] = int.MaxValue;
                 output.actRemLateFinishes.rawArrayUnsafe[a] = new InstantWithStability(int.MaxValue, true);
@@ -495,11 +496,11 @@ namespace Drarotro.Scheduling
                 ProcessedCalendar cal = cals[act.calendarId];
                 if (b.startShifting[a])
                 {
-                    untilStartJump = minPositive(untilStartJump, cal.GetRealTimeDistanceToNextNonworkingPeriodUnsafe(b.earlyStartsReal[a].t));
+                    untilStartJump = minPositive(untilStartJump, untilBreak(cal, inputs.dataDate, b.earlyStartsReal[a].t));
                 }
                 if (b.finishShifting[a])
                 {
-                    untilFinishJump = minPositive(untilFinishJump, cal.GetRealTimeDistanceToNextNonworkingPeriodUnsafe(b.earlyFinishesReal[a].t));
+                    untilFinishJump = minPositive(untilFinishJump, untilBreak(cal, inputs.dataDate, b.earlyFinishesReal[a].t));
                     int previousLateFinish = prevLateFinishes.rawArrayUnsafe[a].instant;
                     if (previousLateFinish != int.MaxValue)
                     {
@@ -721,6 +722,16 @@ namespace Drarotro.Scheduling
         /// <summary>A finish: the end of the last working minute, or the next one's beginning for an instant after it.</summary>
         private static Moment finishToReal(ProcessedCalendar cal, Moment working) =>
             working.e > 0 ? new Moment(cal.ToRealTimeStartForPotentialNegative(working.t), 1) : new Moment(cal.ToRealTimeFinishForPotentialNegative(working.t), working.e);
+
+        /// <summary>
+        /// Real minutes from the data date until a date that moves along with it reaches a break of
+        /// its calendar (0: it is at one): it moves only once the data date is in working time.
+        /// </summary>
+        private static int untilBreak(ProcessedCalendar cal, int dataDate, int date)
+        {
+            int distance = cal.GetRealTimeDistanceToNextNonworkingPeriodUnsafe(date);
+            return distance > 0 ? cal.ToRealTimeStart(cal.ToWorkingTime(dataDate)) - dataDate + distance : 0;
+        }
 
         private static int minPositive(int current, int candidate) => candidate > 0 && candidate < current ? candidate : current;
 

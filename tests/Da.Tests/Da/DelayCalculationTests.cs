@@ -95,6 +95,9 @@ namespace Da.Tests.Da
             // Period 2: Build does 16 h of the 24 it could from Wed 17 Jan: one day later.
             Assert.Equal(at(24, 17) - at(23, 17), periods[1].events.Sum(e => e.targetFinishDelta));
             Assert.Equal(at(24, 17), periods[1].finalTargetFinish);
+            // The data date moves the stalled finish only in working time: no moving interval starts
+            // at night (as one did at 05:00, stepped from 17:00 by the start's distance to its break).
+            Assert.All(periods.SelectMany(p => p.events).Where(e => e.targetFinishDelta != 0), e => Assert.True(e.start / 1440 % 7 < 5 && (e.start % 1440 is >= 8 * 60 and <= 12 * 60 or >= 13 * 60 and <= 17 * 60), e.start.ToString()));
             DelayCalculation.CalculationProgress last = progress.reports.Last();
             Assert.Equal((2, 2, "Simulate", 100), (last.Stage, last.NumStages, last.StageName, last.Percent));
 
@@ -113,7 +116,7 @@ namespace Da.Tests.Da
         /// midnight. Design starts Mon 8 Jan 07:00 and stalls on Fri 12 Jan with 8 h left; on 15 Jan
         /// it is in progress, finishes that day, and Build, started 16 Jan 07:00, stalls on Fri 19 Jan.
         /// The stalled activity holds the finish in every interval that moves it, those that begin
-        /// at the 11:00 break or at night too, and nothing runs out of sequence (nor at night).
+        /// at the 11:00 break or at the day's end too, and nothing runs out of sequence (nor at night).
         /// </summary>
         [Fact]
         public void EachIntervalsDelayGoesToTheStalledActivityThatHoldsTheFinish()
@@ -132,29 +135,40 @@ namespace Da.Tests.Da
 
         /// <summary>
         /// accel-*.xer (see ActivityHistogramsTests): Dig (id 0) and Pour, unrelated, on an 08:00-12:00,
-        /// 13:00-17:00 calendar. Dig is the target and the late dates end at its finish in the last
-        /// snapshot (its actual finish, Tue 16 Jan 12:00), as the analysis settings set them, so what
-        /// drives it has float and no activity counts as critical when its finish jumps: over the
+        /// 13:00-17:00 calendar. Dig is the target and the late dates end at its finish, as the
+        /// analysis settings set them, so what drives it is critical when its finish jumps: over the
         /// weekend as it postpones from Mon 8 Jan 08:00, over the night as it runs out of work on Mon
-        /// 15 Jan at 17:00. The events still carry those moves and add up to the target's.
+        /// 15 Jan at 17:00. Each moving event names what moved it, and they add up to the target's move.
         /// </summary>
         [Fact]
-        public void WithTheLateDatesAtTheTargetActivityThePeriodsEventsAddUpToItsMove()
+        public void WithTheLateDatesAtTheTargetActivityEachOfItsMovesNamesWhatMovedIt()
         {
-            var parameters = new Simulation.SimulationParameters(FSharpValueOption<int>.NewValueSome(at(16, 12)), 2 * 480, FSharpValueOption<int>.NewValueSome(0));
+            var parameters = new Simulation.SimulationParameters(FSharpValueOption<int>.NewValueSome(0), 2 * 480, FSharpValueOption<int>.NewValueSome(0));
             Simulation.DiffSimulation[] periods = simulate(load("accel-2024-01-08.xer", "accel-2024-01-15.xer", "accel-2024-01-22.xer"), new RecordedProgress(), parameters);
 
             Assert.Equal((at(12, 17), at(16, 17)), (periods[0].initialTargetFinish, periods[0].finalTargetFinish));
             Assert.Equal((at(15, 17), at(16, 12)), (periods[1].initialTargetFinish, periods[1].finalTargetFinish));
             Assert.All(periods, p => Assert.Equal(p.finalTargetFinish - p.initialTargetFinish, p.events.Sum(e => e.targetFinishDelta)));
+            Assert.All(periods.SelectMany(p => p.events).Where(e => e.targetFinishDelta != 0), e => Assert.Contains(0, e.detail switch
+            {
+                Simulation.SimulationEventDetail.FinishJumps f => f.item.Select(j => j.act),
+                Simulation.SimulationEventDetail.StartJumps j => j.item.Select(j => j.act),
+                Simulation.SimulationEventDetail.Interval i => i.item.Select(a => a.act),
+                _ => Enumerable.Empty<int>()
+            }));
         }
 
         [Fact]
         public void NegativeFloatIsCritical()
         {
-            // Late dates a day before the project finish: the chain has -1 day of float.
-            var parameters = new Simulation.SimulationParameters(FSharpValueOption<int>.NewValueSome(at(18, 17)), 5 * 8 * 60, FSharpValueOption<int>.ValueNone);
-            Tuple<PartitionedDataset, ScheduleCaching.ScheduleInputsOutputsCache, global::Da.Arrows.View.ArrowsAnalysisResults> result = calculate(loadSlip(), parameters, new RecordedProgress());
+            // Finish has to finish on Thu 18 Jan 17:00, a day before the chain reaches it: the chain has -1 day of float.
+            string[] files = new[] { "slip-2024-01-08.xer", "slip-2024-01-15.xer" }.Select(f =>
+            {
+                string path = Path.Combine(folder, f);
+                File.WriteAllText(path, File.ReadAllText(LoadDatasetTests.dataFile(f)).Replace("A1030\tFinish\t0\t0\t\t\t\t", "A1030\tFinish\t0\t0\t\t\tCS_MANDFIN\t2024-01-18 17:00"));
+                return path;
+            }).ToArray();
+            Tuple<PartitionedDataset, ScheduleCaching.ScheduleInputsOutputsCache, global::Da.Arrows.View.ArrowsAnalysisResults> result = calculate(load(files), Simulation.defaultParameters, new RecordedProgress());
 
             var intervals = result.Item1.simulatedDataset.fsk.rawArrayUnsafe[0].events.Select(e => e.detail).OfType<Simulation.SimulationEventDetail.Interval>().SelectMany(i => i.item).Where(i => i.act == 1);
             Assert.All(intervals.Where(i => i.status != Simulation.IntervalStatus.ExecutingOutOfSequence), i => Assert.Equal(Simulation.Criticality.Critical, i.criticality));

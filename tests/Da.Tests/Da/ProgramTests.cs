@@ -305,7 +305,7 @@ namespace Da.Tests.Da
             // 17:00 in the first week and holds in the second, when the project slips a day more.
             int design = idOf(model, "A1010");
             Tuple<Model, MsgCmd> target = Program.handleSetTargetActivityView(appCtx, Services.create(), edited, new ElementHandle(design, "Design"));
-            Assert.Equal(dataset(model).ganttView.activities.First(a => a.id == design).remainingEarlyFinish, dataset(target.Item1).analysis.parameters.gpc.Value);
+            Assert.Equal(design, dataset(target.Item1).analysis.parameters.gpc.Value);
             PartitionedDataset retargeted = ((Msg.ReanalysisCompletedAfterTargetChanged)run(target.Item2).Single()).item1;
             Func<PartitionedDataset, int[]> deltas = d => d.simulatedDataset.fsk.rawArrayUnsafe.Select(p => p.events.Sum(e => e.targetFinishDelta)).ToArray();
             Assert.Equal(4 * 1440 + 17 * 60, retargeted.simulatedDataset.fsk.rawArrayUnsafe[0].initialTargetFinish);
