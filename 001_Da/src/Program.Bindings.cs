@@ -232,7 +232,11 @@ namespace Da
                 Binding.twoWay<MD, int, Msg>(
                     Fn((MD x) => Array.IndexOf(LabelsMode.All, x.Item2.networkView.labelsMode)),
                     Fn((int idx, MD x) => idx < 0 ? Msg.NoOp : Msg.NewSetLabelsMode(LabelsMode.All[idx]))).Invoke("LabelsModeIndex"),
-                Binding.oneWay<MD, NetworkNodeView[], Msg>(Fn((MD x) => networkNodes(x.Item2))).Invoke("NetworkNodes"),
+                // Built again only when what the nodes show may change: the activities (another
+                // analysis), the labels mode or the colours mode.
+                Binding.oneWayLazy<MD, DatasetModelG, NetworkNodeView[], Msg>(Fn((MD x) => x.Item2),
+                    Fn((DatasetModelG a, DatasetModelG b) => a.ganttView.activities == b.ganttView.activities && a.networkView.labelsMode == b.networkView.labelsMode && a.networkView.colorsMode == b.networkView.colorsMode),
+                    Fn<DatasetModelG, NetworkNodeView[]>(networkNodes)).Invoke("NetworkNodes"),
                 Binding.twoWay<MD, bool, Msg>(Fn((MD x) => x.Item2.networkView.isLegendPaneExpanded), Fn((bool expanded, MD x) => Msg.NewSetIsLegendPaneExpanded(expanded))).Invoke("IsLegendPaneExpanded"),
                 Binding.cmdParamIf<MD, Msg>(NetworkNodeClickedFunc.Instance).Invoke("NetworkNodeClicked"),
                 Binding.cmdParamIf<MD, Msg>(GanttActivityRequestedFunc.Instance).Invoke("GanttActivityRequested"),

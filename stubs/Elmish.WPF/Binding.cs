@@ -43,6 +43,13 @@ namespace Elmish.WPF
         public static FSharpFunc<string, Binding<TModel, TMsg>> oneWay<TModel, TA, TMsg>(FSharpFunc<TModel, TA> get) =>
             Named<TModel, TMsg>((vm, m) => new ValueSlot<TModel>(x => get.Invoke(x), null, m));
 
+        /// <summary>
+        /// As oneWay over map(get(model)), but map runs again (and the value changes) only when get
+        /// gives a value that equals does not hold equal to the one it was last run on.
+        /// </summary>
+        public static FSharpFunc<string, Binding<TModel, TMsg>> oneWayLazy<TModel, TA, TB, TMsg>(FSharpFunc<TModel, TA> get, FSharpFunc<TA, FSharpFunc<TA, bool>> equals, FSharpFunc<TA, TB> map) =>
+            Named<TModel, TMsg>((vm, m) => new LazySlot<TModel, TA>(x => get.Invoke(x), (a, b) => FSharpFunc<TA, TA>.InvokeFast(equals, a, b), a => map.Invoke(a), m));
+
         /// <summary>None reaches the view as null.</summary>
         public static FSharpFunc<string, Binding<TModel, TMsg>> oneWayOpt<TModel, TA, TMsg>(FSharpFunc<TModel, FSharpOption<TA>> get) =>
             Named<TModel, TMsg>((vm, m) => new ValueSlot<TModel>(x => get.Invoke(x) is { } some ? (object)some.Value : null, null, m));
@@ -230,6 +237,32 @@ namespace Elmish.WPF
             var value = get(model);
             if (LanguagePrimitives.GenericEquality(value, Value)) return false;
             Value = value;
+            return true;
+        }
+    }
+
+    internal sealed class LazySlot<TModel, TA> : Slot<TModel>
+    {
+        private readonly Func<TModel, TA> get;
+        private readonly Func<TA, TA, bool> equals;
+        private readonly Func<TA, object> map;
+        private TA source;
+
+        public LazySlot(Func<TModel, TA> get, Func<TA, TA, bool> equals, Func<TA, object> map, TModel model)
+        {
+            this.get = get;
+            this.equals = equals;
+            this.map = map;
+            source = get(model);
+            Value = map(source);
+        }
+
+        public override bool Update(TModel model)
+        {
+            var next = get(model);
+            if (equals(next, source)) return false;
+            source = next;
+            Value = map(next);
             return true;
         }
     }

@@ -49,12 +49,18 @@ namespace Da.Tests.Da
         public void EachNodesTextFollowsTheLabelsPicker()
         {
             var sent = new List<Msg>();
-            Assert.Equal(new[] { "A1000", "A1005", "A1020", "A1030" }, nodes(model).Select(n => n.label));
-            dynamic pane = window(model, sent).DatasetAnalysis;
+            var shown = new Elmish.WPF.ViewModel<Model, Msg>(model, FuncConvert.FromAction<Msg>(sent.Add), Program.bindings());
+            dynamic pane = ((dynamic)shown).DatasetAnalysis;
+            NetworkNodeView[] ids = pane.NetworkNodes;
+            Assert.Equal(new[] { "A1000", "A1005", "A1020", "A1030" }, ids.Select(n => n.label));
             pane.LabelsModeIndex = 1;
             pane.LabelsModeIndex = 2;
+            // A message that changes nothing the nodes show leaves the list as it is (its scroll and selection too).
+            shown.UpdateModel(Program.handleSelectNetworkNode(model, 1, NodeClickType.Select).Item1);
+            Assert.Same(ids, pane.NetworkNodes);
             Model names = Program.handleSetLabelsMode(model, ((Msg.SetLabelsMode)sent[0]).item).Item1;
-            Assert.Equal(new[] { "Start", "Survey", "Build", "Finish" }, nodes(names).Select(n => n.label));
+            shown.UpdateModel(names);
+            Assert.Equal(new[] { "Start", "Survey", "Build", "Finish" }, ((NetworkNodeView[])pane.NetworkNodes).Select(n => n.label));
             Model none = Program.handleSetLabelsMode(model, ((Msg.SetLabelsMode)sent[1]).item).Item1;
             Assert.All(nodes(none), n => Assert.Equal("", n.label));
         }

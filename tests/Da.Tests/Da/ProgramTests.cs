@@ -401,18 +401,19 @@ namespace Da.Tests.Da
         }
 
         [Fact]
-        public void TheReportsLookAheadAndCumulativeTextAreSetAndReset()
+        public void TheLookAheadAndCumulativeTextsAreSetAndReset()
         {
             answer = "14";
             Model ahead = Program.handleEditLookAheadPeriod(appCtx, Services.create(), model).Item1;
-            Assert.Equal(14, dataset(ahead).reportView.lookAheadDays.Value);
+            Assert.Equal("14 days look-ahead", datasetPane(ahead, new List<Msg>()).ReportLookAhead);
             answer = "two";
             Assert.Same(ahead, Program.handleEditLookAheadPeriod(appCtx, Services.create(), ahead).Item1);
             Model cumulative = Program.handleClickCurCumText(appCtx, Services.create(), ahead).Item1;
             Assert.True(dataset(cumulative).reportView.isCumulativeText);
             Model cleared = Program.handleClearTimelineReportOptions(appCtx, cumulative).Item1;
-            Assert.True(dataset(cleared).reportView.lookAheadDays.IsNone);
-            Assert.False(dataset(cleared).reportView.isCumulativeText);
+            dynamic clearedPane = datasetPane(cleared, new List<Msg>());
+            Assert.Equal("No look-ahead", clearedPane.ReportLookAhead);
+            Assert.Equal("Current", clearedPane.ReportTextMode);
             Assert.Equal("false", Database.tryReadGlobalSetting(appCtx.Configuration, "report cumulative text").Value);
         }
 
