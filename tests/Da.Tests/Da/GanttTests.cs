@@ -57,8 +57,10 @@ namespace Da.Tests.Da
         public void ALockedGanttsDetailsStayWithItsRow()
         {
             Model locked = Program.handleSetGanttLock(Program.handleGanttSelectRow(model, FSharpValueOption<int>.NewValueSome(2)).Item1, true).Item1;
-            Program.handleSelectActivity(locked, FSharpValueOption<int>.NewValueSome(idOf("A1010")));
+            Model other = Program.handleSelectActivity(locked, FSharpValueOption<int>.NewValueSome(idOf("A1010"))).Item1;
             Assert.Equal("Build", Program.controllers.SelectedActivityDetails.Info.name);
+            // The other views select the activity, the locked Gantt keeps its row.
+            Assert.Equal(("A1020", idOf("A1010")), (other.ReferenceDatasetAnalysis.Value.ganttView.selectedActivity.Value.code, other.SelectedActivity.Value));
             Program.handleSelectActivity(Program.handleSetGanttLock(locked, false).Item1, FSharpValueOption<int>.NewValueSome(idOf("A1010")));
             Assert.Equal("Design", Program.controllers.SelectedActivityDetails.Info.name);
         }

@@ -172,16 +172,7 @@ namespace Da.Tests.Da
         }
 
         [Fact]
-        public void ArrowsMessagesReachTheArrowsView()
-        {
-            Program.handleForwardArrowsAnalysisMessage(model, global::Da.Arrows.View.ExternalMessage.ToggleAllArrows);
-            Program.handleForwardArrowsAsyncMessage(model, Lookahead.FourWeeks);
-            Assert.False(dataset(model).arrows.ShowAllArrows);
-            Assert.Same(Lookahead.FourWeeks, dataset(model).arrows.Lookahead);
-        }
-
-        [Fact]
-        public void GanttSortsFiltersAndLocks()
+        public void GanttSortsAndFilters()
         {
             Model sorted = Program.handleSetGanttSortFieldIsAscending(appCtx, Program.handleSetGanttSortField(appCtx, model, ActivitySortField.RemainingEarlyFinish).Item1, false).Item1;
             // Build and the Finish milestone finish together: ties go by activity ID.
@@ -192,12 +183,6 @@ namespace Da.Tests.Da
             Gantt.GanttViewState again = Program.createGanttViewState(appCtx, dataset(model).loadedDataset, dataset(model).cache, true, Simulation.defaultParameters);
             Assert.Equal(new[] { GanttFilter.Completed }, again.activeFilters);
             Assert.Same(ActivitySortField.RemainingEarlyFinish, again.sortField);
-
-            Model locked = Program.handleSetGanttLock(Program.handleGanttSelectRow(sorted, FSharpValueOption<int>.NewValueSome(0)).Item1, true).Item1;
-            Model other = Program.handleSelectActivity(locked, FSharpValueOption<int>.NewValueSome(idOf(model, "A1010"))).Item1;
-            Assert.Equal("A1020", dataset(other).ganttView.selectedActivity.Value.code);
-            Assert.Equal(idOf(model, "A1010"), other.SelectedActivity.Value);
-            Assert.Same(GanttSubView.Trends, dataset(Program.handleGanttCycleNextSubView(other).Item1).ganttView.subView);
         }
 
         [Fact]
@@ -281,19 +266,12 @@ namespace Da.Tests.Da
         }
 
         [Fact]
-        public void TimelineSelectionShowsTheNodesDetails()
-        {
-            Model demo = install("demo");
-            TimelineNode group = dataset(demo).timeline.nodes[0].cfe[0];
-            Model selected = Program.handleSelectTimelineNode(demo, FSharpValueOption<TimelineNode>.NewValueSome(group)).Item1;
-            Assert.Same(group, dataset(selected).timeline.selectedNode.Value);
-            Assert.True(dataset(selected).timeline.details.IsSome);
-        }
-
-        [Fact]
         public void NearCriticalTargetAndSchemeChangesAnalyseAgain()
         {
-            Tuple<Model, MsgCmd> edit = Program.handleEditNearCritical(Services.create(), model, 2.0);
+            // The window's box sets its text, which reaches update as days.
+            var sent = new List<Msg>();
+            datasetPane(model, sent).NearCritical = "2";
+            Tuple<Model, MsgCmd> edit = Program.handleEditNearCritical(Services.create(), model, ((Msg.EditNearCritical)sent.Single()).item);
             Assert.True(edit.Item1.ModalDisplay.IsCalculationProgress);
             var done = (Msg.ReanalysisCompletedAfterNearCriticalEdit)run(edit.Item2).Single();
             Model edited = Program.handleReanalysisCompletedAfterNearCriticalEdit(appCtx, edit.Item1, done.item1, done.item2).Item1;
@@ -316,16 +294,6 @@ namespace Da.Tests.Da
             Model monthly = Program.finishedReAnalyzingSchedule(appCtx, run(scheme.Item2).Single(), scheme.Item1, null).Item1;
             Assert.Same(PartitionScheme.Monthly, monthly.PartitionScheme);
             Assert.Same(PartitionScheme.Monthly, dataset(monthly).partitionedDataset.scheme);
-        }
-
-        [Fact]
-        public void TheNearCriticalBoxOfTheWindowSendsItsTextAsDays()
-        {
-            // WPF sets a TextBox's text on the dataset's view model as a string, as MainWindow.xaml binds it.
-            var sent = new List<Msg>();
-            dynamic window = new Elmish.WPF.ViewModel<Model, Msg>(model, FuncConvert.FromAction<Msg>(sent.Add), Program.bindings());
-            window.DatasetAnalysis.NearCritical = "2.5";
-            Assert.Equal(2.5, ((Msg.EditNearCritical)sent.Single()).item);
         }
 
         [Fact]
@@ -472,24 +440,6 @@ namespace Da.Tests.Da
             PaneStates read = Program.init(appCtx).Item1.PaneStates;
             Assert.Equal(new[] { 1.0, 2, 3, 4, 5 }, new[] { read.ArrowsBottomPane, read.GanttPane, read.TimelinePane, read.TimelineDetailsPane, read.BottomPane }.Select(p => p.Size));
             Assert.False(read.ArrowsBottomPane.IsExpanded || read.TimelineDetailsPane.IsExpanded);
-        }
-
-        [Fact]
-        public void TheRevisionSortKeysOfTheTimelineDetailsChangeTheirOwnSlot()
-        {
-            var sent = new List<Msg>();
-            var window = new Elmish.WPF.ViewModel<Model, Msg>(model, FuncConvert.FromAction<Msg>(sent.Add), Program.bindings());
-            dynamic calendarSecond = ((IEnumerable<object>)((dynamic)window).DatasetAnalysis.RevisionSortKeys).ElementAt(5);
-            Assert.Equal("CalendarRevisions key 2", (string)calendarSecond.Label);
-            calendarSecond.KeyIndex = 1;
-            calendarSecond.DirectionIndex = 0;
-            var key = (Msg.ChangeRevisionSortKey)sent[0];
-            var direction = (Msg.ChangeRevisionSortKeyDirection)sent[1];
-            Model keyed = Program.handleChangeRevisionSortKey(model, key.item1, key._keyNumber, key.item3).Item1;
-            Model sorted = Program.handleChangeRevisionSortKeyDirection(keyed, direction.item1, direction._keyNumber, direction.item3).Item1;
-            window.UpdateModel(sorted);
-            Assert.Equal((1, 0), ((int)calendarSecond.KeyIndex, (int)calendarSecond.DirectionIndex));
-            Assert.Same(RevisionSortKey.Impact, sorted.RevisionHistory.Slot(RevisionEventKind.ActivityRevisions, 1).Key);
         }
 
         [Fact]

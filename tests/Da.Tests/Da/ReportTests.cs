@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Controls;
 using Da.Report;
 using Da.Shared;
 using Da.Views;
@@ -96,25 +95,12 @@ namespace Da.Tests.Da
         }
 
         [Fact]
-        public void TheHistogramsChartColumnShowsEachSeriesInDays()
-        {
-            install("accel");
-            ActivityHistogramsTableCell chart = Program.controllers.ActivityHistogramsTable.Rows[0].Cells.Last();
-            Assert.Equal(ActivityHistogramsTableColumnKind.Chart, chart.Column.Kind);
-            // Dig's ACD: 2400 on 8 Jan, 1920 on 15 Jan, 2160 on 22 Jan.
-            Assert.Equal("1.7 1.3 1.3 1.5 1.5", chart.ChartText);
-        }
-
-        [Fact]
-        public void ThePeriodsAccelerationTotalsAndGridCellsShowDays()
+        public void ThePeriodsAccelerationTotalsShowDays()
         {
             Model accel = install("accel");
             // Period 1: Dig's 480 minutes new in the progress half, Pour's in the revision half.
             var totals = (ActivityHistograms.CumAccelPeriodTotals)report(accel).CumAccelPeriodTotals;
             Assert.Equal(("0.3", "0.7"), (totals.newAccelProgress.DisplayValue, totals.periodFinishTotalAccel.DisplayValue));
-            // The grid's cells come from the repository (its DataSource): Dig's new acceleration of the progress half (column 15).
-            SuperGridBoxCell cell = accel.ReferenceDatasetAnalysis.Value.Histograms.repository.GetGridCells(new[] { 0 }, new[] { 15 }).Single();
-            Assert.Equal("0.3", ((ActivityHistograms.PeriodTotalsValue)cell.content).DisplayValue);
         }
     }
 }

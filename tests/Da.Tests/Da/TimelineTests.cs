@@ -196,6 +196,7 @@ namespace Da.Tests.Da
             Assert.Equal("Remaining duration revised (1)", period.cfe[3].label);
             ((ICommand)pane.SelectTimelineNode).Execute(period.cfe[3].cfe[0]);
             Model selected = Program.handleSelectTimelineNode(rev, ((Msg.SelectTimelineNode)sent.Single()).item).Item1;
+            Assert.Same(period.cfe[3].cfe[0], selected.ReferenceDatasetAnalysis.Value.timeline.selectedNode.Value);
             main.UpdateModel(selected);
             Assert.Equal("A1010: Design", ((RemainingDurationRevisedDetails)pane.TimelineNodeDetails).activity.edu);
         }
@@ -211,12 +212,14 @@ namespace Da.Tests.Da
             Assert.Equal(new[] { "A1010 Dig", "A1020 Pour" }, revisions());
             // The activity revisions' first key: activity ID, descending.
             dynamic activityFirst = ((IEnumerable<object>)pane.RevisionSortKeys).First();
+            Assert.Equal("ActivityRevisions key 1", (string)activityFirst.Label);
             activityFirst.KeyIndex = 0;
             activityFirst.DirectionIndex = 1;
             var key = (Msg.ChangeRevisionSortKey)sent[0];
             var direction = (Msg.ChangeRevisionSortKeyDirection)sent[1];
             Model keyed = Program.handleChangeRevisionSortKey(accel, key.item1, key._keyNumber, key.item3).Item1;
             main.UpdateModel(Program.handleChangeRevisionSortKeyDirection(keyed, direction.item1, direction._keyNumber, direction.item3).Item1);
+            Assert.Equal((0, 1), ((int)activityFirst.KeyIndex, (int)activityFirst.DirectionIndex));
             Assert.Equal(new[] { "A1020 Pour", "A1010 Dig" }, revisions());
             // The relationship revisions' keys leave them as they are.
             main.UpdateModel(Program.handleChangeRevisionSortKey(accel, RevisionEventKind.RelationshipRevisions, 0, RevisionSortKey.ActivityName).Item1);
