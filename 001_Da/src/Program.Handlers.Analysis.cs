@@ -17,8 +17,8 @@ namespace Da
     {
         /// <summary>
         /// The simulation parameters of a target and threshold: the simulation follows the target's
-        /// finish and the late dates end at it (the project finish for none), near-critical up to
-        /// the threshold's 8-hour days.
+        /// finish (the project finish for none), whose own late dates end at its early finish, the
+        /// others' at the project finish; near-critical up to the threshold's 8-hour days.
         /// </summary>
         public static Simulation.SimulationParameters analysisParameters(DatasetModelG dataset, ElementHandle target, double nearCriticalDays)
         {

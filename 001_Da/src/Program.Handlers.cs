@@ -168,7 +168,7 @@ namespace Da
 
         /// <summary>
         /// The callout pages of the network view: one for each period that moved the target
-        /// finish, listing the events that moved it (in 8-hour days).
+        /// finish, listing the events that moved it (in days of 1440 minutes).
         /// </summary>
         public static AnnotationPage[] createAnnotationPages(PartitionedDataset dataset)
         {

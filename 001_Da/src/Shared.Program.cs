@@ -765,9 +765,9 @@ namespace Da.Shared
     }
 
     /// <summary>
-    /// The analysis settings dialog: the near-critical float in 8-hour days and the activity the
-    /// late dates end at (ProjectFinish: the project finish). The dialog edits it in place;
-    /// UpdateAnalysisSettings applies it.
+    /// The analysis settings dialog: the near-critical float in 8-hour days and the target activity
+    /// (ProjectFinish: the project finish), whose own late dates end at its early finish. The
+    /// dialog edits it in place; UpdateAnalysisSettings applies it.
     /// </summary>
     public sealed class SimulationSettingsVM : INotifyPropertyChanged
     {

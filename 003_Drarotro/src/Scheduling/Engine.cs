@@ -725,12 +725,13 @@ namespace Drarotro.Scheduling
 
         /// <summary>
         /// Real minutes from the data date until a date that moves along with it reaches a break of
-        /// its calendar (0: it is at one): it moves only once the data date is in working time.
+        /// its calendar (0: it is at one); while the data date is not in working time, until work resumes.
         /// </summary>
         private static int untilBreak(ProcessedCalendar cal, int dataDate, int date)
         {
             int distance = cal.GetRealTimeDistanceToNextNonworkingPeriodUnsafe(date);
-            return distance > 0 ? cal.ToRealTimeStart(cal.ToWorkingTime(dataDate)) - dataDate + distance : 0;
+            int wait = cal.ToRealTimeStart(cal.ToWorkingTime(dataDate)) - dataDate;
+            return distance > 0 && wait > 0 ? wait : distance;
         }
 
         private static int minPositive(int current, int candidate) => candidate > 0 && candidate < current ? candidate : current;

@@ -96,8 +96,8 @@ namespace Da.Tests.Da
             Assert.Equal(at(24, 17) - at(23, 17), periods[1].events.Sum(e => e.targetFinishDelta));
             Assert.Equal(at(24, 17), periods[1].finalTargetFinish);
             // The data date moves the stalled finish only in working time: no moving interval starts
-            // at night (as one did at 05:00, stepped from 17:00 by the start's distance to its break).
-            Assert.All(periods.SelectMany(p => p.events).Where(e => e.targetFinishDelta != 0), e => Assert.True(e.start / 1440 % 7 < 5 && (e.start % 1440 is >= 8 * 60 and <= 12 * 60 or >= 13 * 60 and <= 17 * 60), e.start.ToString()));
+            // at night or at a block's end (as one did at 17:00, running on over the night).
+            Assert.All(periods.SelectMany(p => p.events).Where(e => e.targetFinishDelta != 0), e => Assert.True(e.start / 1440 % 7 < 5 && (e.start % 1440 is >= 8 * 60 and < 12 * 60 or >= 13 * 60 and < 17 * 60), e.start.ToString()));
             DelayCalculation.CalculationProgress last = progress.reports.Last();
             Assert.Equal((2, 2, "Simulate", 100), (last.Stage, last.NumStages, last.StageName, last.Percent));
 
@@ -116,7 +116,7 @@ namespace Da.Tests.Da
         /// midnight. Design starts Mon 8 Jan 07:00 and stalls on Fri 12 Jan with 8 h left; on 15 Jan
         /// it is in progress, finishes that day, and Build, started 16 Jan 07:00, stalls on Fri 19 Jan.
         /// The stalled activity holds the finish in every interval that moves it, those that begin
-        /// at the 11:00 break or at the day's end too, and nothing runs out of sequence (nor at night).
+        /// as work resumes after the 11:00 break too, and nothing runs out of sequence (nor at night).
         /// </summary>
         [Fact]
         public void EachIntervalsDelayGoesToTheStalledActivityThatHoldsTheFinish()
