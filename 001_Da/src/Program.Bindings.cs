@@ -232,8 +232,10 @@ namespace Da
                 Binding.twoWay<MD, int, Msg>(
                     Fn((MD x) => Array.IndexOf(LabelsMode.All, x.Item2.networkView.labelsMode)),
                     Fn((int idx, MD x) => idx < 0 ? Msg.NoOp : Msg.NewSetLabelsMode(LabelsMode.All[idx]))).Invoke("LabelsModeIndex"),
-                // Built again only when what the nodes show may change: the activities (another
-                // analysis), the labels mode or the colours mode.
+                // Built again only when what the nodes show may change: the activities, the labels
+                // mode or the colours mode. The calendars, constraints and years of the views and the
+                // loaded dataset that a node's colour also reads are replaced only together with the
+                // activities (createDatasetModel; a WBS expansion keeps them).
                 Binding.oneWayLazy<MD, DatasetModelG, NetworkNodeView[], Msg>(Fn((MD x) => x.Item2),
                     Fn((DatasetModelG a, DatasetModelG b) => a.ganttView.activities == b.ganttView.activities && a.networkView.labelsMode == b.networkView.labelsMode && a.networkView.colorsMode == b.networkView.colorsMode),
                     Fn<DatasetModelG, NetworkNodeView[]>(networkNodes)).Invoke("NetworkNodes"),
@@ -253,7 +255,7 @@ namespace Da
                 datasetCmd(ToggleAllArrowsFunc.Instance).Invoke("ToggleAllArrows"),
                 datasetCmd(ToggleRightArrowsFunc.Instance).Invoke("ToggleRightArrows"),
                 datasetCmd(NewScenarioArrowsFunc.Instance).Invoke("NewScenarioArrows"),
-                Binding.oneWay<MD, IReadOnlyList<string>, Msg>(Fn((MD x) => ArrowsAnalysisVM.LookaheadTexts)).Invoke("ArrowsLookaheads"),
+                Binding.oneWay<MD, string[], Msg>(Fn((MD x) => ArrowsAnalysisVM.LookaheadTexts.ToArray())).Invoke("ArrowsLookaheads"),
                 Binding.twoWay<MD, int, Msg>(Fn((MD x) => x.Item2.arrows.LookaheadIndex),
                     Fn((int idx, MD x) => idx < 0 ? Msg.NoOp : Msg.NewForwardArrowsAnalysisAsyncMessage(ArrowsAnalysisVM.indexToLookahead[idx]))).Invoke("ArrowsLookaheadIndex"),
                 Binding.oneWay<MD, string[], Msg>(Fn((MD x) => x.Item2.arrows.PeriodTexts(x.Item2.loadedDataset.baseDate))).Invoke("ArrowsPeriods"),

@@ -464,8 +464,11 @@ namespace Da.Tests.Da
             // Two weeks from 8 Jan: the Finish milestone (held to 9 Feb by its constraint) is after them, its arrow leaves to the right.
             Assert.Equal(new[] { design, build, constraint }, (string[])pane.Arrows);
             Assert.Equal(new[] { design, build }, after(() => ((ICommand)pane.ToggleRightArrows).Execute(null)));
+            object lookaheads = pane.ArrowsLookaheads;
             Assert.Equal(new[] { design, build, constraint }, after(() => pane.ArrowsLookaheadIndex = 3));
             Assert.Equal(new[] { design, build }, after(() => ((ICommand)pane.ToggleAllArrows).Execute(null)));
+            // The picker's texts stay the same list, so it keeps its pick.
+            Assert.Same(lookaheads, pane.ArrowsLookaheads);
             Assert.Empty(after(() => pane.ArrowsPeriodIdx = 2));
             Assert.Equal(new[] { constraint }, after(() => ((ICommand)pane.NewScenarioArrows).Execute(null)));
         }
