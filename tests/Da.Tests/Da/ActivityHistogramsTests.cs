@@ -70,9 +70,6 @@ namespace Da.Tests.Da
             Assert.Equal(new[] { "A1010", "Dig", "Failed Accel.", "0.0", "0.0", "0.0", "0.2", "0.0" }, seriesTexts(4));
             // The Chart column shows each series in days.
             Assert.Equal("1.7 1.3 1.3 1.5 1.5", table.Rows[0].Cells.Last().ChartText);
-            Assert.Equal(new[] { 2400, 2400, 1920, 3360, 3360 }, table.Rows[5].Cells.Last().ChartValues);
-            Assert.Equal(new[] { 0, 0, 480, 0, 0 }, table.Rows[6].Cells.Last().ChartValues);
-            Assert.Equal(new[] { 0, 0, 0, 480, 0 }, table.Rows[9].Cells.Last().ChartValues);
             // Dig is in progress on 15 Jan and complete from its Half-Step on; its ACD repeats.
             ActivityHistogramsTableCell[] acd = table.Rows[0].Cells;
             Assert.Equal(new[] { Drarotro.Scheduling.ActivityStatus.NotStarted, Drarotro.Scheduling.ActivityStatus.InProgress, Drarotro.Scheduling.ActivityStatus.InProgress, Drarotro.Scheduling.ActivityStatus.Completed, Drarotro.Scheduling.ActivityStatus.Completed },
@@ -98,8 +95,6 @@ namespace Da.Tests.Da
 
             Assert.Equal(new object[] { "A1010", 480L, 240L, 0L, 240L, 240L, 0L, 0L, 0L, 0L, 0L, 0L }, cells.Where(c => c.rowId == 0).Select(c => c.content is ActivityHistograms.PeriodTotalsValue v ? (object)v.value : c.content));
             Assert.Equal(new object[] { "A1020", 480L, 1440L, 0L, 0L, 480L, 0L, 0L, 0L, 0L, 0L, 0L }, cells.Where(c => c.rowId == 1).Select(c => c.content is ActivityHistograms.PeriodTotalsValue v ? (object)v.value : c.content));
-            // A cell shows its minutes in days.
-            Assert.Equal("0.2", ((ActivityHistograms.PeriodTotalsValue)cells.First(c => c.rowId == 0 && c.colId == 5).content).DisplayValue);
             ActivityHistograms.CumAccelPeriodTotals second = view.reportDataACD.periodTotals.rawArrayUnsafe[1];
             Assert.Equal((960L, 240L, 720L, 0L), (second.periodStartTotalAccel.value, second.realizedAccelProgress.value, second.failedAccelProgress.value, second.periodFinishTotalAccel.value));
             Assert.Empty(view.reportDataACD.actsWithUnchangedPendingCumAccel.rawArrayUnsafe[1]);

@@ -69,6 +69,7 @@ namespace Da.Tests.Da
         public void TheSubViewsCycleThroughDetailsAndTrends()
         {
             Model trends = Program.handleGanttCycleNextSubView(model).Item1;
+            Assert.Same(GanttSubView.Trends, trends.ReferenceDatasetAnalysis.Value.ganttView.subView);
             Assert.Same(GanttSubView.Details, Program.handleGanttCycleNextSubView(trends).Item1.ReferenceDatasetAnalysis.Value.ganttView.subView);
         }
 

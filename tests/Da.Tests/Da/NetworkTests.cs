@@ -68,13 +68,18 @@ namespace Da.Tests.Da
         [Fact]
         public void EachNodesColourIsThatOfItsEntryInTheLegendListTheColoursPickerShows()
         {
+            // One view model through the modes, as the window goes.
             var sent = new List<Msg>();
-            dynamic pane = window(model, sent).DatasetAnalysis;
-            for (int idx = 0; idx < 5; idx++)
+            var shown = new Elmish.WPF.ViewModel<Model, Msg>(model, FuncConvert.FromAction<Msg>(sent.Add), Program.bindings());
+            dynamic pane = ((dynamic)shown).DatasetAnalysis;
+            Model current = model;
+            Func<int, string[]> colours = idx =>
             {
                 pane.ColorsModeIndex = idx;
-            }
-            Func<int, string[]> colours = idx => nodes(Program.handleSetColorsMode(model, ((Msg.SetColorsMode)sent[idx]).item).Item1).Select(n => n.color).ToArray();
+                current = Program.handleSetColorsMode(current, ((Msg.SetColorsMode)sent.Last()).item).Item1;
+                shown.UpdateModel(current);
+                return ((NetworkNodeView[])pane.NetworkNodes).Select(n => n.color).ToArray();
+            };
             Program.DatasetModel<Gantt.GanttViewState> dataset = model.ReferenceDatasetAnalysis.Value;
 
             WbsTrees.WbsNodeView[] phases = dataset.Views.WbsRoot.Children;
