@@ -1345,7 +1345,7 @@ namespace Da {
                     case Msg.Tags.ObfuscateDataset: {
                         var obfuscateDataset_files = getActiveFilePaths(model);
                         if (obfuscateDataset_files.Length > 0) {
-                            return obfuscateDataset(model, obfuscateDataset_files, null);
+                            return obfuscateDataset(appCtx, model, obfuscateDataset_files, null);
                         }
                         return Tuple.Create(model, ListModule.Empty<FSharpFunc<FSharpFunc<Msg, Unit>, Unit>>());
                     }

@@ -240,7 +240,7 @@ namespace Da {
       return System.Threading.Tasks.Task.Run(() => Da.DatasetObfuscation.obfuscate(files, outputDir));
     }
 
-    internal static Tuple<Da.DatasetManagement.OpenProjectModel, Microsoft.FSharp.Collections.FSharpList<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpFunc<Da.DatasetManagement.Msg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>> obfuscateDataset(Da.DatasetManagement.OpenProjectModel model, string[] files, Microsoft.FSharp.Core.Unit unitVar){
+    internal static Tuple<Da.DatasetManagement.OpenProjectModel, Microsoft.FSharp.Collections.FSharpList<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpFunc<Da.DatasetManagement.Msg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>> obfuscateDataset(Types.ApplicationContext appCtx, Da.DatasetManagement.OpenProjectModel model, string[] files, Microsoft.FSharp.Core.Unit unitVar){
   Tuple<Da.DatasetManagement.OpenProjectModel, Microsoft.FSharp.Collections.FSharpList<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpFunc<Da.DatasetManagement.Msg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>> result;
   try
     {
@@ -292,7 +292,7 @@ namespace Da {
     {
       // On failure the model is returned unchanged with no command, so no progress message is
       // shown.
-      var messageBoxResult = System.Windows.MessageBox.Show("Could not access or create the obfuscation output folder in the parent folder of .xer file \"" + files[0] + "\".");
+      appCtx.Dialogs.showMessage("Could not access or create the obfuscation output folder in the parent folder of .xer file \"" + files[0] + "\".");
       result = new Tuple<DatasetManagement.OpenProjectModel, Microsoft.FSharp.Collections.FSharpList<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpFunc<DatasetManagement.Msg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>>(model, Microsoft.FSharp.Collections.FSharpList<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpFunc<DatasetManagement.Msg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>.Empty);
     }
 

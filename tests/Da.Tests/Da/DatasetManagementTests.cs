@@ -324,5 +324,53 @@ namespace Da.Tests.Da
             Assert.Equal(2, removed.ValidationResults.dsn);
             Assert.Empty(removed.InactiveIds);
         }
+
+        [Fact]
+        public void TheCodePageChosen_ReadsTheNamesOfTheTreeAndOfTheLoadedSnapshots()
+        {
+            // The 8 Jan snapshot with Cyrillic names, written in Windows-1251.
+            int cyrillic = Array.FindIndex(Types.encodings, e => e.Encoding.CodePage == 1251);
+            string path = Path.Combine(folder, "most.xer");
+            string text = File.ReadAllText(LoadDatasetTests.dataFile("demo-2024-01-08.xer"), Types.encodings.First(e => e.Encoding.CodePage == 1252).Encoding);
+            File.WriteAllText(path, text.Replace("Demo Bridge", "Мост").Replace("\tDesign\t", "\tПроект\t"), Types.encodings[cyrillic].Encoding);
+            OpenProjectModel model = run(addPaths(emptyOpenProjectModel(appCtx.Configuration), new[] { (path, PathType.File) }));
+
+            // The picker's UpdateAnalysisSetEncodingIdx: the code page becomes LastEncodingIdx and the files are read again.
+            model = run(refreshAllFiles(new OpenProjectModel(model.DatabaseMetadata, model.RootNodes, model.InactiveIds, model.RdaConversionTimes, model.ShouldAlignActivities,
+                model.StorageErrors, model.DataErrors, model.IsNameEdited, model.AnalysisSetName, model.IsBusy, model.IsLoadPending, model.BusyMessage,
+                model.ValidationResults, model.StoredDatasets, model.SelectedStoredDatasetIdx, model.RecentDatasetsView, model.StoredDatasetsView,
+                model.LoadedDataset, model.SnapshotItems, model.ConversionItems, model.XerCatalogVMOpt, model.XerCatalogEncodingIdx,
+                model.ScheduleMergeVMOpt, model.ScheduleMergeEncodingIdx, cyrillic, model.DefaultEncodingIdx)));
+
+            Assert.Equal("Мост", Assert.Single(Assert.IsType<OpenedXerFile>(Assert.Single(model.RootNodes)).dsh).dsb.projectName);
+            FSharpResult<ScheduleCaching.LoadedDataset, ScheduleCaching.LoadFailureInfo> loaded = ScheduleCaching.loadDataset(appCtx, getSnapshotsToLoad(model)).Result;
+            Assert.Equal("Проект", loaded.ResultValue.schedules.rawArrayUnsafe[0].Activities.rawArrayUnsafe[1].Name);
+        }
+
+        [Fact]
+        public void TheObfuscateButton_WritesTheIncludedFilesWithOtherNamesBesideTheFirst_AndLogsTheOneItCannotRead()
+        {
+            OpenProjectModel model = addSet();
+            model = setNodeIsActive(file(((OpenedFolder)model.RootNodes[0]).dsl, "demo-2024-01-08.xer").dse, false, model);
+            var answer = new System.Threading.Tasks.TaskCompletionSource<Msg>();
+            foreach (FSharpFunc<FSharpFunc<Msg, Unit>, Unit> sub in obfuscateDataset(appCtx, model, getActiveFilePaths(model), null).Item2)
+            {
+                sub.Invoke(FuncConvert.FromAction<Msg>(m => answer.TrySetResult(m)));
+            }
+            Assert.True(answer.Task.Wait(TimeSpan.FromMinutes(1)));
+
+            var done = Assert.IsType<Msg.ObfuscateDatasetCompleted>(answer.Task.Result);
+            string output = Path.Combine(set, "SDA Obfuscated Files");
+            Assert.Equal((output, 1), (done._outputDir, done._filesWithError));
+            Assert.Equal(new[] { "demo-2024-01-15.xer", "demo-2024-01-22.xer", DatasetObfuscation.LogFileName }, Directory.GetFiles(output).Select(Path.GetFileName).OrderBy(f => f, StringComparer.Ordinal));
+            string text = File.ReadAllText(Path.Combine(output, "demo-2024-01-15.xer"));
+            foreach (string original in new[] { "DEMO", "Demo Bridge", "Standard 5 Day", "6 Day", "A1010", "Design", "Review", "Build", "Finish" })
+            {
+                Assert.DoesNotContain(original, text);
+            }
+            var schedule = Assert.Single(Drarotro.Xer.XerSchedules.readSchedules(Drarotro.Xer.XerReader.read(Path.Combine(output, "demo-2024-01-15.xer"), Types.encodings[model.LastEncodingIdx].Encoding)));
+            Assert.Equal(5, schedule.Relationships.Length);
+            Assert.Contains("demo-broken-task.xer", File.ReadAllText(Path.Combine(output, DatasetObfuscation.LogFileName)));
+        }
     }
 }

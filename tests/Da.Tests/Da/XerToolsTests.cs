@@ -206,25 +206,6 @@ namespace Da.Tests.Da
         }
 
         [Fact]
-        public void ObfuscationReplacesNamesAndLogsUnreadableFiles()
-        {
-            string output = Path.Combine(folder, "out");
-            Directory.CreateDirectory(output);
-            var result = DatasetObfuscation.obfuscate(new[] { data("demo-2024-01-15.xer"), data("demo-broken-task.xer") }, output);
-
-            Assert.Equal(System.Tuple.Create(output, 1), result);
-            string text = File.ReadAllText(Path.Combine(output, "demo-2024-01-15.xer"));
-            foreach (string original in new[] { "DEMO", "Demo Bridge", "Standard 5 Day", "6 Day", "A1010", "Design", "Review", "Build", "Finish" })
-            {
-                Assert.DoesNotContain(original, text);
-            }
-            XerSchedule schedule = Assert.Single(XerSchedules.readSchedules(XerReader.read(Path.Combine(output, "demo-2024-01-15.xer"), Types.encodings[encodingIdx].Encoding)));
-            Assert.Equal(5, schedule.Relationships.Length);
-            Assert.False(File.Exists(Path.Combine(output, "demo-broken-task.xer")));
-            Assert.Contains("demo-broken-task.xer", File.ReadAllText(Path.Combine(output, DatasetObfuscation.LogFileName)));
-        }
-
-        [Fact]
         public void ObfuscationKeepsEachOfTwoFilesOfTheSameName()
         {
             // Weekly exports often share a name in dated folders.
