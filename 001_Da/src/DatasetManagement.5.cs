@@ -26,9 +26,10 @@ public static partial class DatasetManagement
                 else
                 {
                     // Nulls from dropped children are filtered out, so a folder whose children
-                    // were all dropped ends up with zero and is removed as well.
+                    // were all dropped ends up with zero and is removed as well. A folder that was
+                    // empty before stays.
                     var dsl = f.dsl.Select(Go).OfType<IOpenedDatasetNode>().ToArray();
-                    if (dsl.Length == 0)
+                    if (dsl.Length == 0 && f.dsl.Length > 0)
                     {
                         removedIds.Add(f.dsi); // remove the folder itself if there are no leafs left
                         return null;

@@ -547,7 +547,7 @@ namespace Da
                     int brokenChildren = SeqModule.Length<bool>(SeqModule.Filter<bool>(onlyActiveElements, SeqModule.Map<IOpenedDatasetNode, bool>(findBrokenNodes.Invoke(false), children)));
                     // Root folders and empty folders are always removable. A folder with more than
                     // one child is removable only when every child counts as broken, and a folder
-                    // with exactly one child never is.
+                    // with exactly one child when that child does.
                     if (isRoot || openedFolder.dsl.Length == 0)
                     {
                         removable = true;
@@ -558,7 +558,7 @@ namespace Da
                     }
                     else
                     {
-                        removable = false;
+                        removable = (brokenChildren == 1);
                     }
                 }
             }

@@ -295,12 +295,11 @@ namespace Da
             HashSet<int> customized = diff.gru;
             var beforeCaps = diff.grj.hct;
             var afterCaps = diff.grk.hct;
-            // int.MaxValue marks an activity with no cap. A customized activity is judged by its
-            // before cap, any other by its after cap.
+            // int.MaxValue marks an activity with no cap. Only a customized activity is judged by
+            // its before cap; any other was not affected by customization.
             bool wasAffectedByCustomization =
                 customized.Contains(activityId)
-                    ? beforeCaps.rawArrayUnsafe[activityId] < int.MaxValue
-                    : afterCaps.rawArrayUnsafe[activityId] < int.MaxValue;
+                    && beforeCaps.rawArrayUnsafe[activityId] < int.MaxValue;
             // True only when the after cap is set and the before/after test above did not already
             // attribute the cap to customization.
             bool totalFloatWasCapped = !wasAffectedByCustomization && afterCaps.rawArrayUnsafe[activityId] < int.MaxValue;

@@ -101,6 +101,13 @@ namespace Da.Tests.Da
             Assert.False(dry(model));
             // Without the file that cannot be read the set can be loaded.
             Assert.True(dry(setNodeIsActive(broken.dse, false, model)));
+
+            // A folder below the root that holds only that file can be removed with it.
+            Directory.CreateDirectory(Path.Combine(folder, "lone", "only"));
+            File.Copy(LoadDatasetTests.dataFile("demo-broken-task.xer"), Path.Combine(folder, "lone", "only", "demo-broken-task.xer"));
+            model = run(addPaths(emptyOpenProjectModel(appCtx.Configuration), new[] { (Path.Combine(folder, "lone"), PathType.Unknown) }));
+            var only = (OpenedFolder)((OpenedFolder)Assert.Single(model.RootNodes)).dsl.Single();
+            Assert.Contains(only.dsi, model.ValidationResults.dsq);
         }
 
         [Fact]
