@@ -671,6 +671,21 @@ namespace Controls
 				{
 					throw new InvalidOperationException($"error when adding item {item.Id}: an item with id {item.Id} is already present");
 				}
+				// The parent is checked before anything is added, so a row refused here leaves the
+				// per-row lists in step.
+				var parentIdx = -1;
+				if (item.ParentId.HasValue && !indexById.TryGetValue(item.ParentId.Value, out parentIdx))
+				{
+					throw new InvalidOperationException($"error when adding item {item.Id}: invalid ParentId - there is no item with id {item.ParentId} present");
+				}
+				while (scratchIntStack.Count > 0 && scratchIntStack.Peek() != parentIdx)
+				{
+					scratchIntStack.Pop();
+				}
+				if (scratchIntStack.Count == 0)
+				{
+					throw new InvalidOperationException($"error when adding item {item.Id}: invalid ParentId - the item with id {item.Id} is already closed to new children at this point in the item ordering");
+				}
 				var index = ids.Count;
 				indexById.Add(item.Id, index);
 				ids.Add(item.Id);
@@ -696,19 +711,6 @@ namespace Controls
 				}
 				templateIds.Add(item.TemplateId);
 				heights.Add(height);
-				var parentIdx = -1;
-				if (item.ParentId.HasValue && !indexById.TryGetValue(item.ParentId.Value, out parentIdx))
-				{
-					throw new InvalidOperationException($"error when adding item {item.Id}: invalid ParentId - there is no item with id {item.ParentId} present");
-				}
-				while (scratchIntStack.Count > 0 && scratchIntStack.Peek() != parentIdx)
-				{
-					scratchIntStack.Pop();
-				}
-				if (scratchIntStack.Count == 0)
-				{
-					throw new InvalidOperationException($"error when adding item {item.Id}: invalid ParentId - the item with id {item.Id} is already closed to new children at this point in the item ordering");
-				}
 				scratchIntStack.Push(index);
 
 				parentIndices.Add(parentIdx);
@@ -1025,6 +1027,20 @@ namespace Controls
 			isFilteredOut.RemoveRange(newIdx, numRemoved);
 			isSelectable.RemoveRange(newIdx, numRemoved);
 			isHighlightable.RemoveRange(newIdx, numRemoved);
+
+			// The selection and the highlights are kept by index, so the kept rows take their new
+			// index there too. A removed selected row is cleared by the caller.
+			if (selectedIndex.HasValue && scratchIntDict.TryGetValue(selectedIndex.Value, out var newSelectedIndex))
+			{
+				selectedIndex = newSelectedIndex;
+			}
+			if (lowestVisibleAncestorOfSelectedItemIndex.HasValue && scratchIntDict.TryGetValue(lowestVisibleAncestorOfSelectedItemIndex.Value, out var newAncestorIndex))
+			{
+				lowestVisibleAncestorOfSelectedItemIndex = newAncestorIndex;
+			}
+			var keptHighlights = highlightedIndicesSet.Select(i => scratchIntDict.TryGetValue(i, out var n) ? n : i).ToArray();
+			highlightedIndicesSet.Clear();
+			highlightedIndicesSet.UnionWith(keptHighlights);
 
 			return (newIdx, numRemoved);
 		}
@@ -1919,9 +1935,13 @@ namespace Controls
 					var desiredIndex = lowestVisibleAncestorOfSelectedItemIndex ?? selectedIndex.Value;
 					var desiredVisibleIndex = indexToVisibilityTableIndex[desiredIndex];
 					// Example: row top 200 and height 20 with viewport height 100 put the centre
-					// at 210 and the scroll value at 160.
-					var centerY = visibilityTableTopYs[desiredVisibleIndex] + .5 * heights[desiredIndex];
-					scrollBar.Value = centerY - .5 * currentViewport.Height;
+					// at 210 and the scroll value at 160. A row filtered out with no visible
+					// ancestor has nothing to centre on.
+					if (desiredVisibleIndex >= 0)
+					{
+						var centerY = visibilityTableTopYs[desiredVisibleIndex] + .5 * heights[desiredIndex];
+						scrollBar.Value = centerY - .5 * currentViewport.Height;
+					}
 				}
 				break;
 			case SuperListBoxSelectionOffsetMode.TrackCenterSubtree:
@@ -1936,7 +1956,7 @@ namespace Controls
 						var centerY = visibilityTableTopYs[ancestorVisibleIndex] + .5 * heights[lowestVisibleAncestorOfSelectedItemIndex.Value];
 						scrollBar.Value = centerY - .5 * currentViewport.Height;
 					}
-					else
+					else if (indexToVisibilityTableIndex[selectedIndex.Value] >= 0)
 					{
 						// Center everything, if there's more space than the viewport, then show just the first item.
 						var firstChildOIdx = indexToOrderIndex[selectedIndex.Value];
