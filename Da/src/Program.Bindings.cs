@@ -195,8 +195,8 @@ namespace Da
                 Binding.twoWay<MD, bool, Msg>(Fn((MD x) => x.Item2.ganttView.isLocked), Fn((bool locked, MD x) => Msg.NewSetGanttLock(locked))).Invoke("IsGanttLocked"),
                 Binding.twoWay<MD, bool, Msg>(Fn((MD x) => x.Item2.ganttView.showExceptionLines), Fn((bool show, MD x) => Msg.NewSetGanttShowExceptionLines(show))).Invoke("ShowExceptionLines"),
                 Binding.twoWay<MD, int, Msg>(
-                    Fn((MD x) => Array.IndexOf(h.w.Gantt.ActivitySortFieldTable, x.Item2.ganttView.sortField)),
-                    Fn((int idx, MD x) => idx < 0 ? Msg.NoOp : Msg.NewSetGanttSortField(h.w.Gantt.ActivitySortFieldTable[idx]))).Invoke("GanttSortFieldIndex"),
+                    Fn((MD x) => Array.IndexOf(Startup.Gantt.ActivitySortFieldTable, x.Item2.ganttView.sortField)),
+                    Fn((int idx, MD x) => idx < 0 ? Msg.NoOp : Msg.NewSetGanttSortField(Startup.Gantt.ActivitySortFieldTable[idx]))).Invoke("GanttSortFieldIndex"),
                 Binding.twoWay<MD, bool, Msg>(Fn((MD x) => x.Item2.ganttView.sortIsAscending), Fn((bool ascending, MD x) => Msg.NewSetGanttSortFieldIsAscending(ascending))).Invoke("GanttSortIsAscending"),
                 Binding.twoWay<MD, bool, Msg>(Fn((MD x) => x.Item2.ganttView.isGroupedByWbs), Fn((bool grouped, MD x) => Msg.NewSetGanttIsGroupedByWbs(grouped))).Invoke("IsGanttGroupedByWbs"),
                 Binding.twoWay<MD, bool, Msg>(Fn((MD x) => x.Item2.ganttView.isFilteringEnabled), Fn((bool enabled, MD x) => Msg.NewSetGanttIsFilteringEnabled(enabled))).Invoke("IsGanttFilteringEnabled"),

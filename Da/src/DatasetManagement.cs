@@ -230,21 +230,21 @@ namespace Da
         {
             get
             {
-                return h.w.DatasetManagement.ebg;
+                return Startup.DatasetManagement.ebg;
             }
         }
         internal static System.Windows.Data.ListCollectionView hfb
         {
             get
             {
-                return h.w.DatasetManagement.ebh;
+                return Startup.DatasetManagement.ebh;
             }
         }
         public static int appDefaultEncodingIdx
         {
             get
             {
-                return h.w.DatasetManagement.ebi;
+                return Startup.DatasetManagement.ebi;
             }
         }
         /// <summary>
@@ -263,7 +263,7 @@ namespace Da
         {
             get
             {
-                return h.w.DatasetManagement.ebj;
+                return Startup.DatasetManagement.ebj;
             }
         }
         /// <summary>
@@ -284,11 +284,11 @@ namespace Da
         {
             get
             {
-                return h.w.DatasetManagement.ebk;
+                return Startup.DatasetManagement.ebk;
             }
             set
             {
-                h.w.DatasetManagement.ebk = value;
+                Startup.DatasetManagement.ebk = value;
             }
         }
         internal static a[] insertIntoOrderedArray<a>(FSharpFunc<a, FSharpFunc<a, int>> comparer, a element, a[] array)

@@ -105,7 +105,7 @@ namespace Da.Arrows.View
 
     /// <summary>
     /// The forward-arrows view's state over an analysis: the look-ahead chosen, the period shown
-    /// and which arrows show. The look-ahead tables (filled once by h.w.Arrows.View) give each
+    /// and which arrows show. The look-ahead tables (filled once by Startup.Arrows.View) give each
     /// look-ahead's text and position in the picker.
     /// </summary>
     public sealed class ArrowsAnalysisVM
@@ -118,9 +118,9 @@ namespace Da.Arrows.View
 
         static ArrowsAnalysisVM()
         {
-            // The tables are built by h.w.Arrows.View's static constructor, which reading its
+            // The tables are built by Startup.Arrows.View's static constructor, which reading its
             // field runs (once).
-            _ = h.w.Arrows.View.init;
+            _ = Startup.Arrows.View.init;
         }
 
         public ArrowsAnalysisVM(ArrowsAnalysisResults results)

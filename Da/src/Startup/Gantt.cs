@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Da.Shared;
 
-namespace h.w {
+namespace Da.Startup {
 
     static class Gantt {
         /// <summary>

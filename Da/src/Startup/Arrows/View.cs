@@ -1,4 +1,4 @@
-namespace h.w.Arrows;
+namespace Da.Startup.Arrows;
 
 /// <summary>
 /// Builds the look-ahead lookup tables once, in the static constructor, and publishes them on

@@ -2,7 +2,7 @@ using System;
 using System.Windows.Data;
 using Microsoft.FSharp.Collections;
 
-namespace h.w {
+namespace Da.Startup {
 
     /// <summary>The state behind the module properties of Da.DatasetManagement.</summary>
     static class DatasetManagement {

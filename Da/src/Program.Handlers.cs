@@ -194,7 +194,7 @@ namespace Da
         {
             return Gantt.createViewState(
                 Gantt.createActivities(dataset, cache),
-                readCase(appCtx, "gantt sort field", h.w.Gantt.ActivitySortFieldTable, ActivitySortField.RemainingEarlyStart),
+                readCase(appCtx, "gantt sort field", Startup.Gantt.ActivitySortFieldTable, ActivitySortField.RemainingEarlyStart),
                 readFlag(appCtx, "gantt sort ascending", true),
                 readFlag(appCtx, "gantt grouped by wbs", false),
                 readFlag(appCtx, "gantt filtering enabled", false),
