@@ -87,7 +87,7 @@ namespace Annotations
         public TEvent @event { get; }
     }
 
-    /// <summary>The definition of unified calendar bxd changed from version bxe to version bxg (indexes into hbo.gzr).</summary>
+    /// <summary>The definition of unified calendar bxd changed from version bxe to version bxg (indexes into calendars.versions).</summary>
     [Serializable]
     public sealed class CalendarEdited
     {

@@ -7,56 +7,56 @@ namespace Customization
 {
     /// <summary>
     /// One snapshot as the delay calculation sees it, after the analysis set's customizations:
-    /// scheduleInputs are its engine inputs (ids of the unified schedule), hck the calendar version
-    /// of each unified calendar, hcr each activity's remaining duration (minutes), hct each
-    /// activity's remaining-duration cap set by a customization (int.MaxValue: none) and hdg its
+    /// scheduleInputs are its engine inputs (ids of the unified schedule), calendarVersions the calendar version
+    /// of each unified calendar, remainingDurations each activity's remaining duration (minutes), remainingDurationCaps each
+    /// activity's remaining-duration cap set by a customization (int.MaxValue: none) and externalEarlyStarts its
     /// external early starts.
     /// </summary>
     [Serializable]
     public sealed class CustomizedSnapshot
     {
-        public CustomizedSnapshot(int snapshotIdx, ScheduleInputs<Types.UnifiedCalendarVersion> scheduleInputs, TypedIndexArray<Types.UnifiedCalendarVersion> hck, TypedIndexArray<int> hcr, TypedIndexArray<int> hct, Dictionary<int, ExternalEarlyStartDate> hdg)
+        public CustomizedSnapshot(int snapshotIdx, ScheduleInputs<Types.UnifiedCalendarVersion> scheduleInputs, TypedIndexArray<Types.UnifiedCalendarVersion> calendarVersions, TypedIndexArray<int> remainingDurations, TypedIndexArray<int> remainingDurationCaps, Dictionary<int, ExternalEarlyStartDate> externalEarlyStarts)
         {
             this.snapshotIdx = snapshotIdx;
             this.scheduleInputs = scheduleInputs;
-            this.hck = hck;
-            this.hcr = hcr;
-            this.hct = hct;
-            this.hdg = hdg;
+            this.calendarVersions = calendarVersions;
+            this.remainingDurations = remainingDurations;
+            this.remainingDurationCaps = remainingDurationCaps;
+            this.externalEarlyStarts = externalEarlyStarts;
         }
 
         /// <summary>The snapshot's index in the loaded dataset.</summary>
         public int snapshotIdx { get; }
         public ScheduleInputs<Types.UnifiedCalendarVersion> scheduleInputs { get; }
-        public TypedIndexArray<Types.UnifiedCalendarVersion> hck { get; }
-        public TypedIndexArray<int> hcr { get; }
-        public TypedIndexArray<int> hct { get; }
-        public Dictionary<int, ExternalEarlyStartDate> hdg { get; }
+        public TypedIndexArray<Types.UnifiedCalendarVersion> calendarVersions { get; }
+        public TypedIndexArray<int> remainingDurations { get; }
+        public TypedIndexArray<int> remainingDurationCaps { get; }
+        public Dictionary<int, ExternalEarlyStartDate> externalEarlyStarts { get; }
 
         /// <summary>The data date (minutes from the base date).</summary>
         public int dataDate => scheduleInputs.dataDate;
     }
 
     /// <summary>
-    /// What changed between two consecutive snapshots of a partition: grj the one before, grk the
-    /// one after, gru the activities whose values a customization set. The activity lists name
+    /// What changed between two consecutive snapshots of a partition: before the one before, after the
+    /// one after, customizedActivities the activities whose values a customization set. The activity lists name
     /// unified activity ids: added exist only after, removed only before.
     /// </summary>
     [Serializable]
     public sealed class CustomizedDiff
     {
-        public CustomizedDiff(CustomizedSnapshot grj, CustomizedSnapshot grk, HashSet<int> gru, int[] addedActivities, int[] removedActivities)
+        public CustomizedDiff(CustomizedSnapshot before, CustomizedSnapshot after, HashSet<int> customizedActivities, int[] addedActivities, int[] removedActivities)
         {
-            this.grj = grj;
-            this.grk = grk;
-            this.gru = gru;
+            this.before = before;
+            this.after = after;
+            this.customizedActivities = customizedActivities;
             this.addedActivities = addedActivities;
             this.removedActivities = removedActivities;
         }
 
-        public CustomizedSnapshot grj { get; }
-        public CustomizedSnapshot grk { get; }
-        public HashSet<int> gru { get; }
+        public CustomizedSnapshot before { get; }
+        public CustomizedSnapshot after { get; }
+        public HashSet<int> customizedActivities { get; }
         public int[] addedActivities { get; }
         public int[] removedActivities { get; }
     }

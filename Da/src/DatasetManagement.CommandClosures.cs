@@ -182,10 +182,10 @@ namespace Da
 
             public override FSharpAsync<OpenProjectModel> Invoke(Unit x)
             {
-                // Only ftl from the failure info is merged into the model; the merged model is
+                // Only errorsBySnapshotId from the failure info is merged into the model; the merged model is
                 // then completed through OperationCompletedToMsg.
                 return ExtraTopLevelOperators.DefaultAsyncBuilder.Return(
-                    DatasetManagement.mergeDataErrors(loadFailureInfo.ftl, model));
+                    DatasetManagement.mergeDataErrors(loadFailureInfo.errorsBySnapshotId, model));
             }
 
             public OpenProjectModel model;
@@ -228,11 +228,11 @@ namespace Da
             public override int Invoke(ValueTuple<int, int> indexPair)
             {
                 int item = indexPair.Item1;
-                TypedIndexArray<ScheduleCaching.SnapshotToLoad> ftm = loadedDataset.ftm;
+                TypedIndexArray<ScheduleCaching.SnapshotToLoad> ftm = loadedDataset.snapshotsToLoad;
                 // Only the first index of the pair is used. It indexes the raw array of snapshots
-                // that were asked to load, so it must lie inside ftm or this throws; the second
+                // that were asked to load, so it must lie inside snapshotsToLoad or this throws; the second
                 // index has no effect on the result.
-                return ftm.rawArrayUnsafe[item].fti;
+                return ftm.rawArrayUnsafe[item].snapshotId;
             }
 
             public ScheduleCaching.LoadedDataset loadedDataset;

@@ -1066,7 +1066,7 @@ namespace Da {
                         if (loadedDatasetOpt.IsSome) {
                             var loaded = loadedDatasetOpt.Item;
                             var loadedDataset = loaded.Item3;
-                            var convertedSnapshotIds = new HashSet<int>(loadedDataset.SnapshotPairs.Select(pair => getConvertedSnapshotId(loadedDataset, pair)));
+                            var convertedSnapshotIds = new HashSet<int>(loadedDataset.DedicatedLoeActivities.Select(pair => getConvertedSnapshotId(loadedDataset, pair)));
                             return Tuple.Create(
                                 setRdaConversionTimes(convertedSnapshotIds, FSharpValueOption<DateTime>.NewValueSome(DateTime.UtcNow), model),
                                 Elmish.Cmd.OfFunc.result(Msg.NewExternal(ExternalMsg.NewDatasetLoaded(loaded.Item1, loaded.Item2, loaded.Item3)))

@@ -587,7 +587,7 @@ namespace Da
                         bool snapshotInactive = SetModule.Contains<int>(openedSnapshot.dsa, inactiveIds);
                         if (!snapshotInactive)
                         {
-                            snapshotNames.Add(openedSnapshot.dsb.gyr);
+                            snapshotNames.Add(openedSnapshot.dsb.snapshotName);
                             // MultiValueDictionary keeps several ids under one key, so all
                             // snapshots that share a date are kept.
                             activeIdsByDataDate.Add(openedSnapshot.dsb.gyt, openedSnapshot.dsa);

@@ -44,10 +44,10 @@ namespace Da
             {
                 token.ThrowIfCancellationRequested();
                 Customization.CustomizedDiff diff = periods[p].diff;
-                simulated[p] = diff.grk.dataDate > diff.grj.dataDate;
+                simulated[p] = diff.after.dataDate > diff.before.dataDate;
                 simulations[p] = simulated[p]
                     ? Simulation.simulatePeriod(token, new PeriodProgress(simulate, p, periods.Length), parameters, diff, baseDateDayOffset)
-                    : Simulation.notSimulated(diff, Simulation.targetFinishOf(parameters).Invoke(cache.getOutputs(diff.grj.snapshotIdx).forwardPass));
+                    : Simulation.notSimulated(diff, Simulation.targetFinishOf(parameters).Invoke(cache.getOutputs(diff.before.snapshotIdx).forwardPass));
                 periodVirtualInputsOutputs[p] = new PeriodVirtualScheduleInputsOutputs(p, virtualInputsOutputs[p]);
                 simulate.Invoke((p + 1) * 100 / periods.Length);
             }
@@ -58,7 +58,7 @@ namespace Da
                 scheme,
                 parameters,
                 unifiedSchedule,
-                unifiedSchedule.hbn,
+                unifiedSchedule.virtualNetwork,
                 new TypedIndexArray<Simulation.DiffSimulation>(simulations),
                 new TypedIndexArray<PeriodVirtualScheduleInputsOutputs>(periodVirtualInputsOutputs),
                 virtualInputsOutputs[virtualInputsOutputs.Length - 1],

@@ -55,13 +55,13 @@ namespace Da
                 }
                 if (file.IsError)
                 {
-                    failures = failures.Add(snapshot.fti, ScheduleCaching.fileFailure(snapshot, file.ErrorValue.Detail));
+                    failures = failures.Add(snapshot.snapshotId, ScheduleCaching.fileFailure(snapshot, file.ErrorValue.Detail));
                     continue;
                 }
                 XerSchedule schedule = Array.Find(file.ResultValue, s => s.Project.ProjectId == snapshot.projectId);
                 if (schedule == null)
                 {
-                    failures = failures.Add(snapshot.fti, ScheduleCaching.fileFailure(snapshot, $"no project {snapshot.projectId}"));
+                    failures = failures.Add(snapshot.snapshotId, ScheduleCaching.fileFailure(snapshot, $"no project {snapshot.projectId}"));
                     continue;
                 }
                 loaded.Add(Tuple.Create(snapshot, schedule));

@@ -318,7 +318,7 @@ namespace Da
                 // Links and clipboard
                 Binding.cmdParam<MD, Msg>(CopyToClipboardMsg.Instance).Invoke("CopyToClipboard"),
                 Binding.cmdParam<MD, Msg>(GoToUrlMsg.Instance).Invoke("GoToUrl"),
-                Binding.oneWay<MD, string[], Msg>(Fn((MD x) => x.Item2.loadedDataset.ftm.rawArrayUnsafe.Select(snapshot => snapshot.filePath).ToArray())).Invoke("SnapshotFiles"),
+                Binding.oneWay<MD, string[], Msg>(Fn((MD x) => x.Item2.loadedDataset.snapshotsToLoad.rawArrayUnsafe.Select(snapshot => snapshot.filePath).ToArray())).Invoke("SnapshotFiles"),
                 // Timeline
                 Binding.oneWay<MD, TimelineNode[], Msg>(Fn((MD x) => x.Item2.timeline.nodes)).Invoke("TimelineNodes"),
                 Binding.cmdParam<MD, Msg>(Fn((object node, MD x) => Msg.NewSelectTimelineNode(node is TimelineNode n ? FSharpValueOption<TimelineNode>.NewValueSome(n) : FSharpValueOption<TimelineNode>.ValueNone))).Invoke("SelectTimelineNode"),

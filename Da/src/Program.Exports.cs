@@ -49,7 +49,7 @@ namespace Da
                 for (int s = 0; s < snapshots.Length; s++)
                 {
                     token.ThrowIfCancellationRequested();
-                    finishes.Cells[s + 2, 1].Value = dataset.loadedDataset.projectInfos.rawArrayUnsafe[snapshots[s].snapshotIdx].gyr;
+                    finishes.Cells[s + 2, 1].Value = dataset.loadedDataset.projectInfos.rawArrayUnsafe[snapshots[s].snapshotIdx].snapshotName;
                     date(finishes, s + 2, 2, baseDate.AddMinutes(snapshots[s].scheduleInputs.dataDate));
                     date(finishes, s + 2, 3, baseDate.AddMinutes(dataset.cache.getOutputs(snapshots[s].snapshotIdx).forwardPass.projectFinish));
                 }

@@ -155,11 +155,11 @@ namespace Da
                     constraints.Add(new ActivityConstraintView(id, activities.views[id].code, constraint.type, dataset.baseDate.AddMinutes(constraint.date)));
                 }
             }
-            Types.UnifiedCalendar[] calendars = dataset.unifiedSchedule.hbo.gzq.rawArrayUnsafe;
+            Types.UnifiedCalendar[] calendars = dataset.unifiedSchedule.calendars.unifiedCalendars.rawArrayUnsafe;
             var calendarViews = new CalendarView[calendars.Length];
             for (int c = 0; c < calendars.Length; c++)
             {
-                calendarViews[c] = new CalendarView(c, calendars[c].gzm);
+                calendarViews[c] = new CalendarView(c, calendars[c].name);
             }
             var years = new SortedSet<int>(dataset.projectInfos.rawArrayUnsafe.Select(p => p.gyt.Year));
             TimeRangeView[] yearViews = years.Select(y => new TimeRangeView(y.ToString(CultureInfo.InvariantCulture), new DateTime(y, 1, 1), new DateTime(y + 1, 1, 1))).ToArray();

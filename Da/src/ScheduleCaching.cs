@@ -21,44 +21,44 @@ using static Drarotro.Scheduling.Calendars;
 /// </summary>
 public static partial class ScheduleCaching
 {
-    /// <summary>A snapshot chosen on the dataset screen: fti is its id there.</summary>
+    /// <summary>A snapshot chosen on the dataset screen: snapshotId is its id there.</summary>
     [Serializable]
     public sealed class SnapshotToLoad
     {
-        public SnapshotToLoad(int fti, string filePath, string projectId, Encoding encoding)
+        public SnapshotToLoad(int snapshotId, string filePath, string projectId, Encoding encoding)
         {
-            this.fti = fti;
+            this.snapshotId = snapshotId;
             this.filePath = filePath;
             this.projectId = projectId;
             this.encoding = encoding;
         }
 
-        public int fti { get; }
+        public int snapshotId { get; }
         public string filePath { get; }
         /// <summary>The proj_id of the project in the file.</summary>
         public string projectId { get; }
         public Encoding encoding { get; }
     }
 
-    /// <summary>Why a load failed: ftl holds (error, detail) by snapshot id.</summary>
+    /// <summary>Why a load failed: errorsBySnapshotId holds (error, detail) by snapshot id.</summary>
     [Serializable]
     public sealed class LoadFailureInfo
     {
-        public LoadFailureInfo(FSharpMap<int, Tuple<string, string>> ftl)
+        public LoadFailureInfo(FSharpMap<int, Tuple<string, string>> errorsBySnapshotId)
         {
-            this.ftl = ftl;
+            this.errorsBySnapshotId = errorsBySnapshotId;
         }
 
-        public FSharpMap<int, Tuple<string, string>> ftl { get; }
+        public FSharpMap<int, Tuple<string, string>> errorsBySnapshotId { get; }
 
         public bool Equals(LoadFailureInfo obj, IEqualityComparer comp)
         {
-            return obj != null && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic(comp, ftl, obj.ftl);
+            return obj != null && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic(comp, errorsBySnapshotId, obj.errorsBySnapshotId);
         }
 
         public int GetHashCode(IEqualityComparer comp)
         {
-            return LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic(comp, ftl);
+            return LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic(comp, errorsBySnapshotId);
         }
     }
 
@@ -99,7 +99,7 @@ public static partial class ScheduleCaching
     }
 
     /// <summary>
-    /// The loaded snapshots, in the order of their data dates: ftm the snapshots as asked for,
+    /// The loaded snapshots, in the order of their data dates: snapshotsToLoad the snapshots as asked for,
     /// projectInfos and schedules what their files hold, scheduleInputs the engine's inputs of each
     /// (indexed by the ids of unifiedSchedule, dates in minutes from baseDate), and
     /// dedicatedLoeCounts (snapshot index, count) for the snapshots with project-dedicated LOE
@@ -108,9 +108,9 @@ public static partial class ScheduleCaching
     [Serializable]
     public sealed class LoadedDataset
     {
-        public LoadedDataset(TypedIndexArray<SnapshotToLoad> ftm, TypedIndexArray<Types.ProjectInfoSDA> projectInfos, TypedIndexArray<Schedule> schedules, DateTime baseDate, Types.UnifiedSchedule<ProcessedCalendar> unifiedSchedule, TypedIndexArray<ScheduleInputs<Types.UnifiedCalendarVersion>> scheduleInputs, Tuple<int, int>[] dedicatedLoeCounts)
+        public LoadedDataset(TypedIndexArray<SnapshotToLoad> snapshotsToLoad, TypedIndexArray<Types.ProjectInfoSDA> projectInfos, TypedIndexArray<Schedule> schedules, DateTime baseDate, Types.UnifiedSchedule<ProcessedCalendar> unifiedSchedule, TypedIndexArray<ScheduleInputs<Types.UnifiedCalendarVersion>> scheduleInputs, Tuple<int, int>[] dedicatedLoeCounts)
         {
-            this.ftm = ftm;
+            this.snapshotsToLoad = snapshotsToLoad;
             this.projectInfos = projectInfos;
             this.schedules = schedules;
             this.baseDate = baseDate;
@@ -119,7 +119,7 @@ public static partial class ScheduleCaching
             this.dedicatedLoeCounts = dedicatedLoeCounts;
         }
 
-        public TypedIndexArray<SnapshotToLoad> ftm { get; }
+        public TypedIndexArray<SnapshotToLoad> snapshotsToLoad { get; }
         public TypedIndexArray<Types.ProjectInfoSDA> projectInfos { get; }
         public TypedIndexArray<Schedule> schedules { get; }
         public DateTime baseDate { get; }
@@ -128,7 +128,7 @@ public static partial class ScheduleCaching
         public Tuple<int, int>[] dedicatedLoeCounts { get; }
 
         /// <summary>(snapshot index, activity index) of each project-dedicated LOE activity.</summary>
-        public IEnumerable<ValueTuple<int, int>> SnapshotPairs
+        public IEnumerable<ValueTuple<int, int>> DedicatedLoeActivities
         {
             get
             {
@@ -149,7 +149,7 @@ public static partial class ScheduleCaching
         public bool Equals(LoadedDataset obj, IEqualityComparer comp)
         {
             return obj != null
-                && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic(comp, ftm, obj.ftm)
+                && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic(comp, snapshotsToLoad, obj.snapshotsToLoad)
                 && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic(comp, projectInfos, obj.projectInfos)
                 && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic(comp, schedules, obj.schedules)
                 && baseDate == obj.baseDate
@@ -161,7 +161,7 @@ public static partial class ScheduleCaching
         public int GetHashCode(IEqualityComparer comp)
         {
             return HashCode.Combine(
-                LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic(comp, ftm),
+                LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic(comp, snapshotsToLoad),
                 baseDate,
                 unifiedSchedule.GetHashCode(comp),
                 LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic(comp, dedicatedLoeCounts));
@@ -291,7 +291,7 @@ public static partial class ScheduleCaching
                 int id = idOf(activityIds, xer[s].Project.ProjectCode + "\t" + activities[a].Activity.Code);
                 if (!seen.Add(id))
                 {
-                    failures = failures.Add(snapshots[s].fti, fileFailure(snapshots[s], $"activity code {activities[a].Activity.Code} appears twice"));
+                    failures = failures.Add(snapshots[s].snapshotId, fileFailure(snapshots[s], $"activity code {activities[a].Activity.Code} appears twice"));
                 }
                 ids[a] = id;
                 activityCalendars[a] = calendarIndexes[activities[a].CalendarId];
@@ -339,7 +339,7 @@ public static partial class ScheduleCaching
                 var key = new ValueTuple<int, int, int>(snapshotActivityIds[s][successor], snapshotActivityIds[s][predecessor], (int)relationship.RelationshipType);
                 if (!seen.Add(key))
                 {
-                    failures = failures.Add(snapshots[s].fti, fileFailure(snapshots[s], $"relationship {xer[s].Activities[predecessor].Activity.Code} - {xer[s].Activities[successor].Activity.Code} appears twice"));
+                    failures = failures.Add(snapshots[s].snapshotId, fileFailure(snapshots[s], $"relationship {xer[s].Activities[predecessor].Activity.Code} - {xer[s].Activities[successor].Activity.Code} appears twice"));
                 }
                 relationshipKeys.Add(key);
             }
@@ -361,13 +361,13 @@ public static partial class ScheduleCaching
             unifiedRelationships[r] = new Types.UnifiedRelationship(key.Item2, key.Item1, (RelationshipType)key.Item3);
         }
         int[] relationshipsByPredecessor = Enumerable.Range(0, relationshipCount)
-            .OrderBy(r => unifiedRelationships[r].predecessor).ThenBy(r => unifiedRelationships[r].haj).ThenBy(r => (int)unifiedRelationships[r].relationshipType)
+            .OrderBy(r => unifiedRelationships[r].predecessor).ThenBy(r => unifiedRelationships[r].successor).ThenBy(r => (int)unifiedRelationships[r].relationshipType)
             .ToArray();
         var predsOffsets = new int[activityCount + 1];
         var succsOffsets = new int[activityCount + 1];
         foreach (Types.UnifiedRelationship relationship in unifiedRelationships)
         {
-            predsOffsets[relationship.haj + 1]++;
+            predsOffsets[relationship.successor + 1]++;
             succsOffsets[relationship.predecessor + 1]++;
         }
         for (int u = 0; u < activityCount; u++)
@@ -480,13 +480,13 @@ public static partial class ScheduleCaching
             for (int k = 0; k < relationshipCount; k++)
             {
                 int r = relationshipsByPredecessor[k];
-                successorRelationships[k] = new RelationshipInputs(unifiedRelationships[r].haj, packed[r]);
+                successorRelationships[k] = new RelationshipInputs(unifiedRelationships[r].successor, packed[r]);
             }
 
             int[] order = topologicalOrder(exists, unifiedRelationships, relationshipExists, predsOffsets, relationshipsByPredecessor, succsOffsets);
             if (order == null)
             {
-                failures = failures.Add(snapshots[s].fti, fileFailure(snapshots[s], $"the relationships of project {schedule.Project.ProjectCode} form a loop"));
+                failures = failures.Add(snapshots[s].snapshotId, fileFailure(snapshots[s], $"the relationships of project {schedule.Project.ProjectCode} form a loop"));
                 continue;
             }
             var alapOrder = new List<int>();
@@ -696,9 +696,9 @@ public static partial class ScheduleCaching
             for (int k = succsOffsets[u]; k < succsOffsets[u + 1]; k++)
             {
                 int r = relationshipsByPredecessor[k];
-                if (relationshipExists[r] && --remaining[relationships[r].haj] == 0)
+                if (relationshipExists[r] && --remaining[relationships[r].successor] == 0)
                 {
-                    ready.Add(relationships[r].haj);
+                    ready.Add(relationships[r].successor);
                 }
             }
         }

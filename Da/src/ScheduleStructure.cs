@@ -3,27 +3,27 @@ using System.Collections.Generic;
 
 namespace ScheduleStructure
 {
-    /// <summary>The laid-out activities of a drawing: gwb the geometry of each drawn activity, by unified id.</summary>
+    /// <summary>The laid-out activities of a drawing: activityGeometries the geometry of each drawn activity, by unified id.</summary>
     [Serializable]
     public sealed class ActivityLayout
     {
-        public ActivityLayout(Dictionary<int, Trees.ActivityGeometry> gwb)
+        public ActivityLayout(Dictionary<int, Trees.ActivityGeometry> activityGeometries)
         {
-            this.gwb = gwb;
+            this.activityGeometries = activityGeometries;
         }
 
-        public Dictionary<int, Trees.ActivityGeometry> gwb { get; }
+        public Dictionary<int, Trees.ActivityGeometry> activityGeometries { get; }
     }
 
-    /// <summary>A drawn schedule structure: gty its activity layout.</summary>
+    /// <summary>A drawn schedule structure: activityLayout its activity layout.</summary>
     [Serializable]
     public sealed class VisualStructure
     {
-        public VisualStructure(ActivityLayout gty)
+        public VisualStructure(ActivityLayout activityLayout)
         {
-            this.gty = gty;
+            this.activityLayout = activityLayout;
         }
 
-        public ActivityLayout gty { get; }
+        public ActivityLayout activityLayout { get; }
     }
 }

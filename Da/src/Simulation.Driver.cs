@@ -11,8 +11,8 @@ namespace Da
     public static partial class Simulation
     {
         /// <summary>
-        /// Simulates the period of a diff: the schedule before (grj) is advanced from its data date
-        /// to the data date after (grk). An activity in progress does the work the snapshot after
+        /// Simulates the period of a diff: the schedule before (before) is advanced from its data date
+        /// to the data date after (after). An activity in progress does the work the snapshot after
         /// shows it did (its remaining duration before less after) and then stalls; one that the
         /// snapshot after shows finished may do all its remaining work; one that has not started by
         /// then does none. The actual starts and finishes of the snapshot after are applied at their
@@ -25,8 +25,8 @@ namespace Da
         public static DiffSimulation simulatePeriod(CancellationToken token, FSharpFunc<double, Unit> reportFraction, SimulationParameters parameters, Customization.CustomizedDiff diff, int baseDateDayOffset)
         {
             token.ThrowIfCancellationRequested();
-            ScheduleInputs<Types.UnifiedCalendarVersion> before = diff.grj.scheduleInputs;
-            ScheduleInputs<Types.UnifiedCalendarVersion> after = diff.grk.scheduleInputs;
+            ScheduleInputs<Types.UnifiedCalendarVersion> before = diff.before.scheduleInputs;
+            ScheduleInputs<Types.UnifiedCalendarVersion> after = diff.after.scheduleInputs;
             ScheduleInputs<Types.UnifiedCalendarVersion> inputs = cloneInputs(before);
             int periodStart = before.dataDate;
             int periodFinish = after.dataDate;
@@ -154,7 +154,7 @@ namespace Da
         /// <summary>A period without a simulation (its data date does not move on): no events.</summary>
         public static DiffSimulation notSimulated(Customization.CustomizedDiff diff, int targetFinish)
         {
-            return new DiffSimulation(diff.grj.dataDate, diff.grk.dataDate, targetFinish, targetFinish, Array.Empty<SimulationEvent>(), Array.Empty<int[]>(), Array.Empty<DrivingPathsInterval>(), Array.Empty<DurationConsumptionInterval>(), Array.Empty<EarlyActual>(), Array.Empty<OutOfBandActivityProgress>(), Array.Empty<OutOfBandDurationConsumptionInstant>(), Array.Empty<ActivityStartedEvent>(), Array.Empty<ActivityFinishedEvent>(), diff.grj.scheduleInputs);
+            return new DiffSimulation(diff.before.dataDate, diff.after.dataDate, targetFinish, targetFinish, Array.Empty<SimulationEvent>(), Array.Empty<int[]>(), Array.Empty<DrivingPathsInterval>(), Array.Empty<DurationConsumptionInterval>(), Array.Empty<EarlyActual>(), Array.Empty<OutOfBandActivityProgress>(), Array.Empty<OutOfBandDurationConsumptionInstant>(), Array.Empty<ActivityStartedEvent>(), Array.Empty<ActivityFinishedEvent>(), diff.before.scheduleInputs);
         }
 
         /// <summary>A copy of the inputs that the simulation can change without touching the snapshot's.</summary>

@@ -272,10 +272,10 @@ namespace Da
             {
                 // The calendar list is read from the schedule on every call, not captured when the
                 // lookup is built.
-                UtilFs.Collections.TypedIndexArray<Types.UnifiedCalendar> array = unifiedSchedule.hbo.gzq;
+                UtilFs.Collections.TypedIndexArray<Types.UnifiedCalendar> array = unifiedSchedule.calendars.unifiedCalendars;
                 // calId is used directly as a position, with no check here. It must already be a
                 // valid index into the schedule's calendar list, and other values are not handled.
-                return array.rawArrayUnsafe[calId].gzm;
+                return array.rawArrayUnsafe[calId].name;
             }
         }
 
@@ -312,7 +312,7 @@ namespace Da
             {
                 // Returns the visual's own dictionary rather than a copy. Changes made by callers
                 // therefore show up in the visual structure.
-                return visual.gty.gwb;
+                return visual.activityLayout.activityGeometries;
             }
 
             /// <summary>

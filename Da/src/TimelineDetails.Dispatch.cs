@@ -82,8 +82,8 @@ namespace Da
         {
             PartitionedDataset partitioned = inputs.partitioned;
             DateTime baseDate = partitioned.scheduleData.baseDate;
-            DateTime beforeDate = baseDate.AddMinutes(diff.grj.dataDate);
-            DateTime afterDate = baseDate.AddMinutes(diff.grk.dataDate);
+            DateTime beforeDate = baseDate.AddMinutes(diff.before.dataDate);
+            DateTime afterDate = baseDate.AddMinutes(diff.after.dataDate);
             FSharpValueOption<Dictionary<int, Trees.ActivityGeometry>> geometry = inputs.visualStructure.IsSome
                 ? FSharpValueOption<Dictionary<int, Trees.ActivityGeometry>>.NewValueSome(GeometryOfVisual.Instance.Invoke(inputs.visualStructure.Value))
                 : FSharpValueOption<Dictionary<int, Trees.ActivityGeometry>>.ValueNone;
@@ -91,7 +91,7 @@ namespace Da
             switch (matchValue.Tag)
             {
                 case AnnotatedSyntheticEvent.Tags.AnnotatedCalendarEdited:
-                    details = createCalendarEditedDetails(inputs.views, partitioned, diff.grk.scheduleInputs, matchValue, null);
+                    details = createCalendarEditedDetails(inputs.views, partitioned, diff.after.scheduleInputs, matchValue, null);
                     break;
                 case AnnotatedSyntheticEvent.Tags.AnnotatedCalendarReassigned:
                     details = edf(inputs.views, partitioned, inputs.annotationSetId, inputs.rendering, diff, inputs.calloutBarScalar, geometry, inputs.calloutId, matchValue, null);
@@ -100,7 +100,7 @@ namespace Da
                     details = edh(inputs.views, inputs.annotationSetId, inputs.rendering, baseDate, beforeDate, afterDate, inputs.calloutBarScalar, geometry, inputs.calloutId, matchValue, null);
                     break;
                 case AnnotatedSyntheticEvent.Tags.AnnotatedForecastDurationChanged:
-                    details = edi(inputs.views, inputs.annotationSetId, inputs.rendering, diff.grk.scheduleInputs, periodNum, diff, beforeDate, afterDate, inputs.calloutBarScalar, geometry, inputs.calloutId, matchValue, null);
+                    details = edi(inputs.views, inputs.annotationSetId, inputs.rendering, diff.after.scheduleInputs, periodNum, diff, beforeDate, afterDate, inputs.calloutBarScalar, geometry, inputs.calloutId, matchValue, null);
                     break;
                 case AnnotatedSyntheticEvent.Tags.AnnotatedExternalEarlyStartChanged:
                     details = createExternalEarlyStartDetails(inputs.views, inputs.annotationSetId, inputs.rendering, diff, baseDate, inputs.calloutBarScalar, geometry, inputs.calloutId, matchValue, null);
@@ -131,10 +131,10 @@ namespace Da
             var beforeTextOf = new ExternalEarlyStartStringClosure1(baseDate);
             var afterTextOf = new ExternalEarlyStartStringClosure2(baseDate);
             var entries = new List<ValueTuple<int, ExternalEarlyStartContributorDataContext>>();
-            foreach (int act in diff.grj.hdg.Keys.Union(diff.grk.hdg.Keys).OrderBy(act => act))
+            foreach (int act in diff.before.externalEarlyStarts.Keys.Union(diff.after.externalEarlyStarts.Keys).OrderBy(act => act))
             {
-                bool hasBefore = diff.grj.hdg.TryGetValue(act, out Drarotro.Scheduling.ExternalEarlyStartDate beforeEes);
-                bool hasAfter = diff.grk.hdg.TryGetValue(act, out Drarotro.Scheduling.ExternalEarlyStartDate afterEes);
+                bool hasBefore = diff.before.externalEarlyStarts.TryGetValue(act, out Drarotro.Scheduling.ExternalEarlyStartDate beforeEes);
+                bool hasAfter = diff.after.externalEarlyStarts.TryGetValue(act, out Drarotro.Scheduling.ExternalEarlyStartDate afterEes);
                 var context = new ExternalEarlyStartContributorDataContext(
                     new NetworkRevisionDetailActivityDataContext(views.egj.GetActivityView(FSharpValueOption<int>.NewValueSome(act)), IconMode.SolidBackground, RelationshipType.FinishToStart),
                     hasBefore ? beforeDateOf.Invoke(beforeEes) : (DateTime?)null,
@@ -154,7 +154,7 @@ namespace Da
             string text = string.Concat("Ext. Early Start: ", ev.before.IsSome ? niceDate.Invoke(ev.before.Value) : "N/A", " → ", ev.after.IsSome ? niceDate.Invoke(ev.after.Value) : "N/A");
             GeometryCalloutData callout =
                 activityGeometryLookup.IsSome
-                    ? getSimpleActivityCalloutData(rendering, annotationSetId, calloutId, activityGeometryLookup.Item[ev.activity].gvv, calloutBarScalar, activity.edu, text)
+                    ? getSimpleActivityCalloutData(rendering, annotationSetId, calloutId, activityGeometryLookup.Item[ev.activity].bar, calloutBarScalar, activity.edu, text)
                     : GeometryCalloutDataModule.empty;
             return new ExternalEarlyStartRevisedDetails(activity, before, after, items, callout);
         }

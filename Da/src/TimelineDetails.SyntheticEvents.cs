@@ -21,11 +21,11 @@ namespace Da
         internal static ITimelineNodeDetails edf(ScheduleElementViews views, PartitionedDataset partitioned, Guid annotationSetId, NetworkRenderInputs rendering, CustomizedDiff diff, double calloutBarScalar, FSharpValueOption<Dictionary<int, ActivityGeometry>> activityGeometryLookup, int calloutId, AnnotatedSyntheticEvent matchValue, Unit unitVar)
         {
             var ev = ((AnnotatedSyntheticEvent.AnnotatedCalendarReassigned)matchValue).item.@event;
-            Types.UnifiedCalendarVersion calVersion = diff.grj.hck.rawArrayUnsafe[ev.bxj];
-            Types.UnifiedCalendarVersion newCalVersion = diff.grk.hck.rawArrayUnsafe[ev.bxk];
+            Types.UnifiedCalendarVersion calVersion = diff.before.calendarVersions.rawArrayUnsafe[ev.bxj];
+            Types.UnifiedCalendarVersion newCalVersion = diff.after.calendarVersions.rawArrayUnsafe[ev.bxk];
 
-            Drarotro.Calendar cal = partitioned.scheduleData.unifiedSchedule.hbo.gzs.rawArrayUnsafe[calVersion.calendarIdx].SourceCalendar;
-            Drarotro.Calendar newCal = partitioned.scheduleData.unifiedSchedule.hbo.gzs.rawArrayUnsafe[newCalVersion.calendarIdx].SourceCalendar;
+            Drarotro.Calendar cal = partitioned.scheduleData.unifiedSchedule.calendars.processedCalendars.rawArrayUnsafe[calVersion.calendarIdx].SourceCalendar;
+            Drarotro.Calendar newCal = partitioned.scheduleData.unifiedSchedule.calendars.processedCalendars.rawArrayUnsafe[newCalVersion.calendarIdx].SourceCalendar;
 
             var here = new List<SuperListBoxItem>();
             int wdExceptionsAddedCount = 0;
@@ -33,7 +33,7 @@ namespace Da
             int wdExceptionsRevisedCount = 0;
 
             var rootActivity = new NetworkRevisionDetailActivityDataContext(views.egj.GetActivityView(FSharpValueOption<int>.NewValueSome(ev.bxi)), IconMode.DefaultIcons, Drarotro.RelationshipType.FinishToStart);
-            var data = new CalendarAssigmentRevisedRootNodeDataContext(rootActivity, calVersion.gzg, newCalVersion.gzg);
+            var data = new CalendarAssigmentRevisedRootNodeDataContext(rootActivity, calVersion.calendarName, newCalVersion.calendarName);
             // Each item's level is its own index in the list, so parents refer to children by
             // position; read here.Count before every Add.
             int rootLevel = here.Count; // i.e. == n for index zero, etc
@@ -231,7 +231,7 @@ namespace Da
             // returned.
             GeometryCalloutData callout =
                 activityGeometryLookup.IsSome
-                    ? getSimpleActivityCalloutData(rendering, annotationSetId, calloutId, activityGeometryLookup.Item[ev.bxi].gvv, calloutBarScalar, rootActivity.edu, callId)
+                    ? getSimpleActivityCalloutData(rendering, annotationSetId, calloutId, activityGeometryLookup.Item[ev.bxi].bar, calloutBarScalar, rootActivity.edu, callId)
                     : GeometryCalloutDataModule.empty;
 
             return new CalendarAssignmentRevisedDetails(data.eeh, data.eei, data.eej, wdExceptionsAddedCount, wdExceptionsRemovedCount, wdExceptionsRevisedCount, addedExceptionIdxs.Count, removedExceptionIdxs.Count, updatedCount, here, callout);
@@ -258,7 +258,7 @@ namespace Da
 
             GeometryCalloutData callout =
                 activityGeometryLookup.IsSome
-                    ? getSimpleActivityCalloutData(rendering, annotationSetId, calloutId, activityGeometryLookup.Item[ev.bxy].gvv, calloutBarScalar, activityData.edu, callId)
+                    ? getSimpleActivityCalloutData(rendering, annotationSetId, calloutId, activityGeometryLookup.Item[ev.bxy].bar, calloutBarScalar, activityData.edu, callId)
                     : GeometryCalloutDataModule.empty;
 
             return new ActualFinishRevisedDetails(activityData, description.beforeDate, description.afterDate, description, callout);
@@ -278,7 +278,7 @@ namespace Da
             // hours per day gives 480 minutes, so 1200 minutes reads "2.5 wd (20 h)".
             double minutesPerDay = conversionf.HoursPerDay * 60d;
 
-            int baseCap = diff.grj.hcr.rawArrayUnsafe[activityId];
+            int baseCap = diff.before.remainingDurations.rawArrayUnsafe[activityId];
             // The revised value is the base value less the event's old duration. Example: base
             // 2400 and old 960 give 1440 minutes, 3 wd at 8 hours per day.
             int revisedValue = baseCap - ev.byd;
@@ -292,9 +292,9 @@ namespace Da
 
             string callId = $"Rem. Duration: {oldDays.ToString("0.#")} wd ({oldHours.ToString("0.#")} h) → {newDays.ToString("0.#")} wd ({newHours.ToString("0.#")} h)";
 
-            HashSet<int> customized = diff.gru;
-            var beforeCaps = diff.grj.hct;
-            var afterCaps = diff.grk.hct;
+            HashSet<int> customized = diff.customizedActivities;
+            var beforeCaps = diff.before.remainingDurationCaps;
+            var afterCaps = diff.after.remainingDurationCaps;
             // int.MaxValue marks an activity with no cap. Only a customized activity is judged by
             // its before cap; any other was not affected by customization.
             bool wasAffectedByCustomization =
@@ -306,7 +306,7 @@ namespace Da
 
             GeometryCalloutData callout =
                 activityGeometryLookup.IsSome
-                    ? getSimpleActivityCalloutData(rendering, annotationSetId, calloutId, activityGeometryLookup.Item[activityId].gvv, calloutBarScalar, model.edu, callId)
+                    ? getSimpleActivityCalloutData(rendering, annotationSetId, calloutId, activityGeometryLookup.Item[activityId].bar, calloutBarScalar, model.edu, callId)
                     : GeometryCalloutDataModule.empty;
 
             return new RemainingDurationRevisedDetails(wasAffectedByCustomization, totalFloatWasCapped, periodNum,

@@ -96,7 +96,7 @@ namespace Da
                 case 12:
                 {
                     // Only this case also passes a value taken from the customized diff.
-                    return new ExternalEarlyStartRevisedGroupDetails(props.cew, diff.grk.hdg);
+                    return new ExternalEarlyStartRevisedGroupDetails(props.cew, diff.after.externalEarlyStarts);
                 }
 
                 case 13:
@@ -159,19 +159,19 @@ namespace Da
 
                 activityItems = buf;
             }
-            UnifiedCalendar unifiedCalendar = partitioned.scheduleData.unifiedSchedule.hbo.gzq.rawArrayUnsafe[pi];
+            UnifiedCalendar unifiedCalendar = partitioned.scheduleData.unifiedSchedule.calendars.unifiedCalendars.rawArrayUnsafe[pi];
             // bxe and bxg select the old and new calendar versions. Each version's gzf then
             // selects the calendar that holds the shifts.
-            UnifiedCalendarVersion oldVersion = partitioned.scheduleData.unifiedSchedule.hbo.gzr.rawArrayUnsafe[calendarEdit.@event.bxe];
-            UnifiedCalendarVersion newVersion = partitioned.scheduleData.unifiedSchedule.hbo.gzr.rawArrayUnsafe[calendarEdit.@event.bxg];
-            Drarotro.Calendar oldCalendar = partitioned.scheduleData.unifiedSchedule.hbo.gzs.rawArrayUnsafe[oldVersion.calendarIdx].SourceCalendar;
-            Drarotro.Calendar newCalendar = partitioned.scheduleData.unifiedSchedule.hbo.gzs.rawArrayUnsafe[newVersion.calendarIdx].SourceCalendar;
+            UnifiedCalendarVersion oldVersion = partitioned.scheduleData.unifiedSchedule.calendars.versions.rawArrayUnsafe[calendarEdit.@event.bxe];
+            UnifiedCalendarVersion newVersion = partitioned.scheduleData.unifiedSchedule.calendars.versions.rawArrayUnsafe[calendarEdit.@event.bxg];
+            Drarotro.Calendar oldCalendar = partitioned.scheduleData.unifiedSchedule.calendars.processedCalendars.rawArrayUnsafe[oldVersion.calendarIdx].SourceCalendar;
+            Drarotro.Calendar newCalendar = partitioned.scheduleData.unifiedSchedule.calendars.processedCalendars.rawArrayUnsafe[newVersion.calendarIdx].SourceCalendar;
             var calendarItems = new List<SuperListBoxItem>();
             int workWeekAddedCount = 0;
             int workWeekRemovedCount = 0;
             int workWeekModifiedCount = 0;
             int calendarNameItemIdx = calendarItems.Count;
-            calendarItems.Add(new SuperListBoxItem(calendarNameItemIdx, unifiedCalendar.gzm, null, 0, false, false, false, false, false));
+            calendarItems.Add(new SuperListBoxItem(calendarNameItemIdx, unifiedCalendar.name, null, 0, false, false, false, false, false));
             int standardWeekItemIdx = calendarItems.Count;
             // This placeholder reserves the header's index so the weekday rows can name it as
             // their parent. It is replaced once the edited-day count is known.
@@ -397,8 +397,8 @@ namespace Da
             // The exceptions header is written last because its label needs the removed, added and
             // updated totals.
             calendarItems[standardExceptionHeaderItemIdx] = updatedLabelItem;
-            UnifiedCalendar calendar = partitioned.scheduleData.unifiedSchedule.hbo.gzq.rawArrayUnsafe[pi];
-            return new CalendarDefinitionRevisedDetails(calendar.gzm, workWeekAddedCount, workWeekRemovedCount, workWeekModifiedCount, addedExceptionIdxs.Count, removedExceptionIdxs.Count, calendarExceptionModifiedCount, calendarItems, activityItems.Count, activityItems);
+            UnifiedCalendar calendar = partitioned.scheduleData.unifiedSchedule.calendars.unifiedCalendars.rawArrayUnsafe[pi];
+            return new CalendarDefinitionRevisedDetails(calendar.name, workWeekAddedCount, workWeekRemovedCount, workWeekModifiedCount, addedExceptionIdxs.Count, removedExceptionIdxs.Count, calendarExceptionModifiedCount, calendarItems, activityItems.Count, activityItems);
         }
     }
 }

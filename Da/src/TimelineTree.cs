@@ -51,14 +51,14 @@ namespace Da
             }
             FSharpValueOption<int> actual(int minutes) => minutes == int.MaxValue ? FSharpValueOption<int>.ValueNone : FSharpValueOption<int>.NewValueSome(minutes);
 
-            ScheduleInputs<Types.UnifiedCalendarVersion> before = diff.grj.scheduleInputs;
-            ScheduleInputs<Types.UnifiedCalendarVersion> after = diff.grk.scheduleInputs;
+            ScheduleInputs<Types.UnifiedCalendarVersion> before = diff.before.scheduleInputs;
+            ScheduleInputs<Types.UnifiedCalendarVersion> after = diff.after.scheduleInputs;
 
             // The structure: activities and relationships that exist on one side only. A
             // relationship added against the direction of a removed one inverts it.
             RelationshipInputs[] relsBefore = before.predecessorRelationships.rawArrayUnsafe;
             RelationshipInputs[] relsAfter = after.predecessorRelationships.rawArrayUnsafe;
-            Types.UnifiedRelationship[] unifiedRels = unifiedSchedule.hbm.hbc.rawArrayUnsafe;
+            Types.UnifiedRelationship[] unifiedRels = unifiedSchedule.network.relationships.rawArrayUnsafe;
             var removedLinks = new HashSet<(int, int)>();
             var addedLinks = new List<(int, int)>();
             int numAddedRels = 0;
@@ -70,17 +70,17 @@ namespace Da
                 if (existsBefore && !existsAfter)
                 {
                     numRemovedRels++;
-                    removedLinks.Add((unifiedRels[r].predecessor, unifiedRels[r].haj));
+                    removedLinks.Add((unifiedRels[r].predecessor, unifiedRels[r].successor));
                 }
                 else if (existsAfter && !existsBefore)
                 {
                     numAddedRels++;
-                    addedLinks.Add((unifiedRels[r].predecessor, unifiedRels[r].haj));
+                    addedLinks.Add((unifiedRels[r].predecessor, unifiedRels[r].successor));
                 }
                 else if (existsBefore && before.lags.rawArrayUnsafe[r] != after.lags.rawArrayUnsafe[r])
                 {
                     add(ScheduleRevisionKind.LagRevised, RevisionTargetProps.NewRelationship(r), FSharpValueOption<AnnotatedSyntheticEvent>.ValueNone,
-                        activityLabel(unifiedRels[r].predecessor) + " → " + activityLabel(unifiedRels[r].haj));
+                        activityLabel(unifiedRels[r].predecessor) + " → " + activityLabel(unifiedRels[r].successor));
                 }
             }
             int numAddedActs = diff.addedActivities.Length;
@@ -93,15 +93,15 @@ namespace Da
                     $"+{numAddedActs} / -{numRemovedActs} activities, +{numAddedRels} / -{numRemovedRels} relationships");
             }
 
-            // Calendar definitions: a unified calendar whose version differs. Id gzp is the
+            // Calendar definitions: a unified calendar whose version differs. Id calendar24HourId is the
             // 24-hour calendar, which never changes.
-            Types.UnifiedCalendarVersion[] versions = unifiedSchedule.hbo.gzr.rawArrayUnsafe;
+            Types.UnifiedCalendarVersion[] versions = unifiedSchedule.calendars.versions.rawArrayUnsafe;
             int versionIdx(Types.UnifiedCalendarVersion version) => Array.FindIndex(versions, v => v.calendarIdx == version.calendarIdx);
-            for (int c = 0; c < diff.grj.hck.rawArrayUnsafe.Length; c++)
+            for (int c = 0; c < diff.before.calendarVersions.rawArrayUnsafe.Length; c++)
             {
-                Types.UnifiedCalendarVersion oldVersion = diff.grj.hck.rawArrayUnsafe[c];
-                Types.UnifiedCalendarVersion newVersion = diff.grk.hck.rawArrayUnsafe[c];
-                if (c != unifiedSchedule.hbo.gzp && oldVersion.calendarIdx != newVersion.calendarIdx)
+                Types.UnifiedCalendarVersion oldVersion = diff.before.calendarVersions.rawArrayUnsafe[c];
+                Types.UnifiedCalendarVersion newVersion = diff.after.calendarVersions.rawArrayUnsafe[c];
+                if (c != unifiedSchedule.calendars.calendar24HourId && oldVersion.calendarIdx != newVersion.calendarIdx)
                 {
                     var ev = AnnotatedSyntheticEvent.NewAnnotatedCalendarEdited(new AnnotatedEvent<CalendarEdited>(periodIdx, new CalendarEdited(c, versionIdx(oldVersion), versionIdx(newVersion))));
                     add(ScheduleRevisionKind.CalendarDefinitionRevised, RevisionTargetProps.NewCalendar(c), FSharpValueOption<AnnotatedSyntheticEvent>.NewValueSome(ev), calendarName.Invoke(c));
@@ -110,8 +110,8 @@ namespace Da
 
             // The schedules as loaded: WBS nodes (matched by code), external predecessors and the
             // project's scheduling options.
-            ScheduleCaching.Schedule scheduleBefore = partitioned.simulatedDataset.fsf.dataset.schedules.rawArrayUnsafe[diff.grj.snapshotIdx];
-            ScheduleCaching.Schedule scheduleAfter = partitioned.simulatedDataset.fsf.dataset.schedules.rawArrayUnsafe[diff.grk.snapshotIdx];
+            ScheduleCaching.Schedule scheduleBefore = partitioned.simulatedDataset.fsf.dataset.schedules.rawArrayUnsafe[diff.before.snapshotIdx];
+            ScheduleCaching.Schedule scheduleAfter = partitioned.simulatedDataset.fsf.dataset.schedules.rawArrayUnsafe[diff.after.snapshotIdx];
             string[] wbsCodesBefore = wbsCodes(scheduleBefore.WbsNodes.rawArrayUnsafe);
             string[] wbsCodesAfter = wbsCodes(scheduleAfter.WbsNodes.rawArrayUnsafe);
             Dictionary<string, string> wbsNamesBefore = wbsNames(scheduleBefore, wbsCodesBefore);
@@ -208,10 +208,10 @@ namespace Da
                 // The remaining duration of an unfinished activity is revised when it differs from
                 // what the period's simulation left it at (the snapshot before, when the data date
                 // did not move).
-                if (@new.actualFinishR == int.MaxValue && simulated[a].remainingDuration != diff.grk.hcr.rawArrayUnsafe[a])
+                if (@new.actualFinishR == int.MaxValue && simulated[a].remainingDuration != diff.after.remainingDurations.rawArrayUnsafe[a])
                 {
                     int expected = simulated[a].remainingDuration;
-                    int reported = diff.grk.hcr.rawArrayUnsafe[a];
+                    int reported = diff.after.remainingDurations.rawArrayUnsafe[a];
                     var ev = AnnotatedSyntheticEvent.NewAnnotatedForecastDurationChanged(new AnnotatedEvent<ForecastDurationChanged>(periodIdx, new ForecastDurationChanged(a, reported - expected, expected, reported)));
                     add(ScheduleRevisionKind.RemainingDurationRevised, target, FSharpValueOption<AnnotatedSyntheticEvent>.NewValueSome(ev), label);
                 }
@@ -221,8 +221,8 @@ namespace Da
                 {
                     add(ScheduleRevisionKind.SuspendResumeRevised, target, FSharpValueOption<AnnotatedSyntheticEvent>.ValueNone, label);
                 }
-                FSharpValueOption<int> oldEes = diff.grj.hdg.TryGetValue(a, out ExternalEarlyStartDate oldDate) ? FSharpValueOption<int>.NewValueSome(oldDate.Date) : FSharpValueOption<int>.ValueNone;
-                FSharpValueOption<int> newEes = diff.grk.hdg.TryGetValue(a, out ExternalEarlyStartDate newDate) ? FSharpValueOption<int>.NewValueSome(newDate.Date) : FSharpValueOption<int>.ValueNone;
+                FSharpValueOption<int> oldEes = diff.before.externalEarlyStarts.TryGetValue(a, out ExternalEarlyStartDate oldDate) ? FSharpValueOption<int>.NewValueSome(oldDate.Date) : FSharpValueOption<int>.ValueNone;
+                FSharpValueOption<int> newEes = diff.after.externalEarlyStarts.TryGetValue(a, out ExternalEarlyStartDate newDate) ? FSharpValueOption<int>.NewValueSome(newDate.Date) : FSharpValueOption<int>.ValueNone;
                 if (!oldEes.Equals(newEes))
                 {
                     var ev = AnnotatedSyntheticEvent.NewAnnotatedExternalEarlyStartChanged(new AnnotatedEvent<ExternalEarlyStartChanged>(periodIdx, new ExternalEarlyStartChanged(a, oldEes, newEes)));
@@ -240,7 +240,7 @@ namespace Da
                 }
             }
             DateTime baseDate = partitioned.scheduleData.baseDate;
-            string periodLabel = $"Period {periodIdx + 1}: {baseDate.AddMinutes(diff.grj.dataDate).ToString("d-MMM-yy", CultureInfo.CurrentCulture)} → {baseDate.AddMinutes(diff.grk.dataDate).ToString("d-MMM-yy", CultureInfo.CurrentCulture)}";
+            string periodLabel = $"Period {periodIdx + 1}: {baseDate.AddMinutes(diff.before.dataDate).ToString("d-MMM-yy", CultureInfo.CurrentCulture)} → {baseDate.AddMinutes(diff.after.dataDate).ToString("d-MMM-yy", CultureInfo.CurrentCulture)}";
             return new TimelineNode(TimelineNodeType.NewPeriod(period), periodIdx, periodLabel, groups.ToArray());
         }
 
@@ -254,7 +254,7 @@ namespace Da
         public static TimelineNode[] sort(TimelineNode[] periods, RevisionHistory history, PartitionedDataset partitioned, ScheduleElementViews views)
         {
             var calendarName = new TimelineDetails.CalendarNameLookup<ProcessedCalendar>(partitioned.scheduleData.unifiedSchedule);
-            Types.UnifiedRelationship[] unifiedRels = partitioned.scheduleData.unifiedSchedule.hbm.hbc.rawArrayUnsafe;
+            Types.UnifiedRelationship[] unifiedRels = partitioned.scheduleData.unifiedSchedule.network.relationships.rawArrayUnsafe;
             ActivityView activity(int act) => views.egj.GetActivityView(FSharpValueOption<int>.NewValueSome(act));
             // A revision's event kind, its texts for the activity ID and name keys, and its target's index.
             (RevisionEventKind, string, string, int) keysOf(TimelineNode revision)
@@ -265,7 +265,7 @@ namespace Da
                         return (RevisionEventKind.ActivityRevisions, activity(a.item).code, activity(a.item).name, a.item);
                     case RevisionTargetProps.Relationship r:
                         ActivityView predecessor = activity(unifiedRels[r.item].predecessor);
-                        ActivityView successor = activity(unifiedRels[r.item].haj);
+                        ActivityView successor = activity(unifiedRels[r.item].successor);
                         return (RevisionEventKind.RelationshipRevisions, predecessor.code + "\t" + successor.code, predecessor.name + "\t" + successor.name, r.item);
                     case RevisionTargetProps.Calendar c:
                         return (RevisionEventKind.CalendarRevisions, calendarName.Invoke(c.item), calendarName.Invoke(c.item), c.item);

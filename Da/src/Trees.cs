@@ -20,15 +20,15 @@ namespace Trees
         public double height { get; }
     }
 
-    /// <summary>The drawn geometry of an activity: gvv its bar.</summary>
+    /// <summary>The drawn geometry of an activity: bar its bar.</summary>
     [Serializable]
     public sealed class ActivityGeometry
     {
-        public ActivityGeometry(BarGeometry gvv)
+        public ActivityGeometry(BarGeometry bar)
         {
-            this.gvv = gvv;
+            this.bar = bar;
         }
 
-        public BarGeometry gvv { get; }
+        public BarGeometry bar { get; }
     }
 }

@@ -10,87 +10,87 @@ using UtilFs.Collections;
 public static partial class Types
 {
     /// <summary>
-    /// One activity of the virtual network: hal is its kind in bits 24 and up (0 an activity, 1 the
+    /// One activity of the virtual network: kindAndSource is its kind in bits 24 and up (0 an activity, 1 the
     /// lag of a relationship, 2 the constraint of an activity, 3 its external early start, 4 its
     /// resume date) and the index of its source (activity or relationship) in the low 24 bits.
     /// </summary>
     [Serializable]
     public readonly struct VirtualActivity : IEquatable<VirtualActivity>
     {
-        public VirtualActivity(int hal)
+        public VirtualActivity(int kindAndSource)
         {
-            this.hal = hal;
+            this.kindAndSource = kindAndSource;
         }
 
-        public int hal { get; }
+        public int kindAndSource { get; }
 
-        public bool Equals(VirtualActivity other) => hal == other.hal;
+        public bool Equals(VirtualActivity other) => kindAndSource == other.kindAndSource;
 
         public override bool Equals(object obj) => obj is VirtualActivity other && Equals(other);
 
-        public override int GetHashCode() => hal;
+        public override int GetHashCode() => kindAndSource;
     }
 
     /// <summary>
-    /// One relationship of the virtual network, from the virtual activity hao to the virtual
-    /// activity hap. han is the relationship of the schedule it stands for (both halves of a
+    /// One relationship of the virtual network, from the virtual activity predecessor to the virtual
+    /// activity successor. sourceRelationship is the relationship of the schedule it stands for (both halves of a
     /// relationship with a lag stand for it), or -1 when it links a constraint, external early
-    /// start or resume date (hao) to its activity (hap). haq is its type: FS and SS bind the start
-    /// of hap, FF and SF its finish.
+    /// start or resume date (predecessor) to its activity (successor). relationshipType is its type: FS and SS bind the start
+    /// of successor, FF and SF its finish.
     /// </summary>
     [Serializable]
     public readonly struct VirtualRelationship : IEquatable<VirtualRelationship>
     {
-        public VirtualRelationship(int han, int hao, int hap, Drarotro.RelationshipType haq)
+        public VirtualRelationship(int sourceRelationship, int predecessor, int successor, Drarotro.RelationshipType relationshipType)
         {
-            this.han = han;
-            this.hao = hao;
-            this.hap = hap;
-            this.haq = haq;
+            this.sourceRelationship = sourceRelationship;
+            this.predecessor = predecessor;
+            this.successor = successor;
+            this.relationshipType = relationshipType;
         }
 
-        public int han { get; }
-        public int hao { get; }
-        public int hap { get; }
-        public Drarotro.RelationshipType haq { get; }
+        public int sourceRelationship { get; }
+        public int predecessor { get; }
+        public int successor { get; }
+        public Drarotro.RelationshipType relationshipType { get; }
 
-        public bool Equals(VirtualRelationship other) => han == other.han && hao == other.hao && hap == other.hap && haq == other.haq;
+        public bool Equals(VirtualRelationship other) => sourceRelationship == other.sourceRelationship && predecessor == other.predecessor && successor == other.successor && relationshipType == other.relationshipType;
 
         public override bool Equals(object obj) => obj is VirtualRelationship other && Equals(other);
 
-        public override int GetHashCode() => HashCode.Combine(han, hao, hap, haq);
+        public override int GetHashCode() => HashCode.Combine(sourceRelationship, predecessor, successor, relationshipType);
     }
 
     /// <summary>
     /// The network of the arrows analysis: the activities of the schedule first (virtual activity
     /// i is activity i), then one virtual activity for each relationship with a lag, and one for
     /// each constraint, external early start and resume date that any snapshot has, so that one
-    /// network serves every snapshot of a dataset. har counts the activities (hat), has the
-    /// relationships (haw).
+    /// network serves every snapshot of a dataset. activityCount counts the activities (activities), has the
+    /// relationships (relationships).
     /// </summary>
     [Serializable]
     public sealed class VirtualNetworkSnapshot : IEquatable<VirtualNetworkSnapshot>
     {
-        public VirtualNetworkSnapshot(int har, int has, TypedIndexArray<VirtualActivity> hat, TypedIndexArray<VirtualRelationship> haw)
+        public VirtualNetworkSnapshot(int activityCount, int relationshipCount, TypedIndexArray<VirtualActivity> activities, TypedIndexArray<VirtualRelationship> relationships)
         {
-            this.har = har;
-            this.has = has;
-            this.hat = hat;
-            this.haw = haw;
+            this.activityCount = activityCount;
+            this.relationshipCount = relationshipCount;
+            this.activities = activities;
+            this.relationships = relationships;
         }
 
-        public int har { get; }
-        public int has { get; }
-        public TypedIndexArray<VirtualActivity> hat { get; }
-        public TypedIndexArray<VirtualRelationship> haw { get; }
+        public int activityCount { get; }
+        public int relationshipCount { get; }
+        public TypedIndexArray<VirtualActivity> activities { get; }
+        public TypedIndexArray<VirtualRelationship> relationships { get; }
 
         public bool Equals(VirtualNetworkSnapshot obj, IEqualityComparer comp)
         {
             return obj != null
-                && har == obj.har
-                && has == obj.has
-                && hat.Equals(obj.hat, comp)
-                && haw.Equals(obj.haw, comp);
+                && activityCount == obj.activityCount
+                && relationshipCount == obj.relationshipCount
+                && activities.Equals(obj.activities, comp)
+                && relationships.Equals(obj.relationships, comp);
         }
 
         public bool Equals(VirtualNetworkSnapshot obj)
@@ -105,7 +105,7 @@ public static partial class Types
 
         public int GetHashCode(IEqualityComparer comp)
         {
-            return HashCode.Combine(har, has, hat.GetHashCode(comp), haw.GetHashCode(comp));
+            return HashCode.Combine(activityCount, relationshipCount, activities.GetHashCode(comp), relationships.GetHashCode(comp));
         }
 
         public override int GetHashCode()

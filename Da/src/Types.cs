@@ -169,25 +169,25 @@ public static partial class Types
     }
 
     /// <summary>
-    /// One project of an XER file, as the dataset screen lists it: projectId is proj_id, gyr the
+    /// One project of an XER file, as the dataset screen lists it: projectId is proj_id, snapshotName the
     /// snapshot's name (the file's name) and gyt its data date.
     /// </summary>
     [Serializable]
     public sealed class ProjectInfoSDA
     {
-        public ProjectInfoSDA(string projectId, string projectCode, string projectName, string gyr, DateTime gyt)
+        public ProjectInfoSDA(string projectId, string projectCode, string projectName, string snapshotName, DateTime gyt)
         {
             this.projectId = projectId;
             this.projectCode = projectCode;
             this.projectName = projectName;
-            this.gyr = gyr;
+            this.snapshotName = snapshotName;
             this.gyt = gyt;
         }
 
         public string projectId { get; }
         public string projectCode { get; }
         public string projectName { get; }
-        public string gyr { get; }
+        public string snapshotName { get; }
         public DateTime gyt { get; }
     }
 
@@ -228,37 +228,37 @@ public static partial class Types
         return choices.ToArray();
     }
 
-    /// <summary>A calendar as it is known across the snapshots of a dataset; gzm is its name.</summary>
+    /// <summary>A calendar as it is known across the snapshots of a dataset; name is its name.</summary>
     [Serializable]
     public sealed class UnifiedCalendar
     {
-        public UnifiedCalendar(string gzm)
+        public UnifiedCalendar(string name)
         {
-            this.gzm = gzm;
+            this.name = name;
         }
 
-        public string gzm { get; }
+        public string name { get; }
     }
 
     /// <summary>
     /// One definition of a unified calendar: calendarIdx is its processed calendar (in
-    /// UnifiedCalendars.gzs) and gzg the name the calendar had.
+    /// UnifiedCalendars.processedCalendars) and calendarName the name the calendar had.
     /// </summary>
     [Serializable]
     public sealed class UnifiedCalendarVersion : IEquatable<UnifiedCalendarVersion>
     {
-        public UnifiedCalendarVersion(int calendarIdx, string gzg)
+        public UnifiedCalendarVersion(int calendarIdx, string calendarName)
         {
             this.calendarIdx = calendarIdx;
-            this.gzg = gzg;
+            this.calendarName = calendarName;
         }
 
         public int calendarIdx { get; }
-        public string gzg { get; }
+        public string calendarName { get; }
 
         public bool Equals(UnifiedCalendarVersion obj)
         {
-            return obj != null && calendarIdx == obj.calendarIdx && string.Equals(gzg, obj.gzg);
+            return obj != null && calendarIdx == obj.calendarIdx && string.Equals(calendarName, obj.calendarName);
         }
 
         public override bool Equals(object obj)
@@ -268,57 +268,57 @@ public static partial class Types
 
         public override int GetHashCode()
         {
-            return HashCode.Combine(calendarIdx, gzg);
+            return HashCode.Combine(calendarIdx, calendarName);
         }
     }
 
     /// <summary>
-    /// The calendars of a dataset: gzp is the id of the 24-hour calendar, gzq the calendars by
-    /// unified calendar id, gzr every version, and gzs the processed calendar of each version.
+    /// The calendars of a dataset: calendar24HourId is the id of the 24-hour calendar, unifiedCalendars the calendars by
+    /// unified calendar id, versions every version, and processedCalendars the processed calendar of each version.
     /// </summary>
     [Serializable]
     public sealed class UnifiedCalendars<TCal>
     {
-        public UnifiedCalendars(int gzp, TypedIndexArray<UnifiedCalendar> gzq, TypedIndexArray<UnifiedCalendarVersion> gzr, TypedIndexArray<TCal> gzs)
+        public UnifiedCalendars(int calendar24HourId, TypedIndexArray<UnifiedCalendar> unifiedCalendars, TypedIndexArray<UnifiedCalendarVersion> versions, TypedIndexArray<TCal> processedCalendars)
         {
-            this.gzp = gzp;
-            this.gzq = gzq;
-            this.gzr = gzr;
-            this.gzs = gzs;
+            this.calendar24HourId = calendar24HourId;
+            this.unifiedCalendars = unifiedCalendars;
+            this.versions = versions;
+            this.processedCalendars = processedCalendars;
         }
 
-        public int gzp { get; }
-        public TypedIndexArray<UnifiedCalendar> gzq { get; }
-        public TypedIndexArray<UnifiedCalendarVersion> gzr { get; }
-        public TypedIndexArray<TCal> gzs { get; }
+        public int calendar24HourId { get; }
+        public TypedIndexArray<UnifiedCalendar> unifiedCalendars { get; }
+        public TypedIndexArray<UnifiedCalendarVersion> versions { get; }
+        public TypedIndexArray<TCal> processedCalendars { get; }
     }
 
-    /// <summary>A relationship of the unified network: from the unified activity predecessor to haj.</summary>
+    /// <summary>A relationship of the unified network: from the unified activity predecessor to successor.</summary>
     [Serializable]
     public readonly struct UnifiedRelationship
     {
-        public UnifiedRelationship(int predecessor, int haj, Drarotro.RelationshipType relationshipType)
+        public UnifiedRelationship(int predecessor, int successor, Drarotro.RelationshipType relationshipType)
         {
             this.predecessor = predecessor;
-            this.haj = haj;
+            this.successor = successor;
             this.relationshipType = relationshipType;
         }
 
         public int predecessor { get; }
-        public int haj { get; }
+        public int successor { get; }
         public Drarotro.RelationshipType relationshipType { get; }
     }
 
-    /// <summary>The relationships of the unified network, by relationship id (hbc).</summary>
+    /// <summary>The relationships of the unified network, by relationship id (relationships).</summary>
     [Serializable]
     public sealed class UnifiedNetwork
     {
-        public UnifiedNetwork(TypedIndexArray<UnifiedRelationship> hbc)
+        public UnifiedNetwork(TypedIndexArray<UnifiedRelationship> relationships)
         {
-            this.hbc = hbc;
+            this.relationships = relationships;
         }
 
-        public TypedIndexArray<UnifiedRelationship> hbc { get; }
+        public TypedIndexArray<UnifiedRelationship> relationships { get; }
     }
 
     [Serializable]
@@ -342,27 +342,27 @@ public static partial class Types
     [Serializable]
     public sealed class UnifiedSchedule<TCal> : IEquatable<UnifiedSchedule<TCal>>
     {
-        public UnifiedSchedule(UnifiedCounts counts, UnifiedNetwork hbm, VirtualNetworkSnapshot hbn, UnifiedCalendars<TCal> hbo)
+        public UnifiedSchedule(UnifiedCounts counts, UnifiedNetwork network, VirtualNetworkSnapshot virtualNetwork, UnifiedCalendars<TCal> calendars)
         {
             this.counts = counts;
-            this.hbm = hbm;
-            this.hbn = hbn;
-            this.hbo = hbo;
+            this.network = network;
+            this.virtualNetwork = virtualNetwork;
+            this.calendars = calendars;
         }
 
         public UnifiedCounts counts { get; }
-        public UnifiedNetwork hbm { get; }
+        public UnifiedNetwork network { get; }
         /// <summary>The virtual network of the arrows analysis, over every snapshot.</summary>
-        public VirtualNetworkSnapshot hbn { get; }
-        public UnifiedCalendars<TCal> hbo { get; }
+        public VirtualNetworkSnapshot virtualNetwork { get; }
+        public UnifiedCalendars<TCal> calendars { get; }
 
         public bool Equals(UnifiedSchedule<TCal> obj, IEqualityComparer comp)
         {
             return obj != null
                 && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic(comp, counts, obj.counts)
-                && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic(comp, hbm, obj.hbm)
-                && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic(comp, hbn, obj.hbn)
-                && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic(comp, hbo, obj.hbo);
+                && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic(comp, network, obj.network)
+                && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic(comp, virtualNetwork, obj.virtualNetwork)
+                && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic(comp, calendars, obj.calendars);
         }
 
         public bool Equals(UnifiedSchedule<TCal> obj)
@@ -379,9 +379,9 @@ public static partial class Types
         {
             return HashCode.Combine(
                 LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic(comp, counts),
-                LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic(comp, hbm),
-                LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic(comp, hbn),
-                LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic(comp, hbo));
+                LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic(comp, network),
+                LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic(comp, virtualNetwork),
+                LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic(comp, calendars));
         }
 
         public override int GetHashCode()

@@ -91,7 +91,7 @@ namespace Da.Arrows
                 token.ThrowIfCancellationRequested();
                 ScheduleInputs<Types.UnifiedCalendarVersion> inputs = snapshots[k].scheduleInputs;
                 ScheduleCalculationOutputs outputs = cache.getOutputs(snapshots[k].snapshotIdx);
-                result[k] = createVirtualInputsAndOutputs<ProcessedCalendar, Types.UnifiedCalendarVersion, Types.UnifiedCalendarVersion>(unifiedSchedule, unifiedSchedule.hbn, inputs, outputs, prev);
+                result[k] = createVirtualInputsAndOutputs<ProcessedCalendar, Types.UnifiedCalendarVersion, Types.UnifiedCalendarVersion>(unifiedSchedule, unifiedSchedule.virtualNetwork, inputs, outputs, prev);
                 prev = FSharpValueOption<Tuple<int, ScheduleInputs<Types.UnifiedCalendarVersion>, VirtualScheduleInputsOutputs>>.NewValueSome(Tuple.Create(inputs.dataDate, inputs, result[k]));
                 reportPercent.Invoke((k + 1) * 100 / snapshots.Length);
             }

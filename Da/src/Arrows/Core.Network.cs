@@ -70,11 +70,11 @@ namespace Da.Arrows
                     int lagActivity = activities.Count;
                     activities.Add(new Types.VirtualActivity((1 << 24) | r));
                     links.Add(new Types.VirtualRelationship(r, relationship.predecessor, lagActivity, relationship.relationshipType));
-                    links.Add(new Types.VirtualRelationship(r, lagActivity, relationship.haj, relationship.relationshipType));
+                    links.Add(new Types.VirtualRelationship(r, lagActivity, relationship.successor, relationship.relationshipType));
                 }
                 else
                 {
-                    links.Add(new Types.VirtualRelationship(r, relationship.predecessor, relationship.haj, relationship.relationshipType));
+                    links.Add(new Types.VirtualRelationship(r, relationship.predecessor, relationship.successor, relationship.relationshipType));
                 }
             }
             void addDated(int kind, bool[] has)

@@ -27,11 +27,11 @@ public static partial class Core
     , FSharpValueOption<Tuple<int, ScheduleInputs<TInputsExt2>, VirtualScheduleInputsOutputs>> prev
     )
     {
-        var ns = unifiedSchedule.hbn;
-        var virtActs = new ActivityInputs[ns.har];
-        var virtActIssues = new TypedIndexArray<int>(new int[ns.har]);
-        var virtActI0s = new TypedIndexArray<int>(new int[ns.har]);
-        var virtActI1s = new TypedIndexArray<int>(new int[ns.har]);
+        var ns = unifiedSchedule.virtualNetwork;
+        var virtActs = new ActivityInputs[ns.activityCount];
+        var virtActIssues = new TypedIndexArray<int>(new int[ns.activityCount]);
+        var virtActI0s = new TypedIndexArray<int>(new int[ns.activityCount]);
+        var virtActI1s = new TypedIndexArray<int>(new int[ns.activityCount]);
         // Placeholder for entries that produce no real virtual activity: id -1, zero remaining
         // duration and int.MaxValue actual start and finish, which the code below reads as "no
         // actual".
@@ -43,21 +43,21 @@ public static partial class Core
         var logEStarts = outputs.forwardPass.actLogicalEarlyStarts;
         var remEStarts = outputs.forwardPass.actRemEarlyStarts;
         var remEFinishes = outputs.forwardPass.actRemEarlyFinishes;
-        var valuearray = ns.hat;
+        var valuearray = ns.activities;
 
         for (var i_0 = 0; i_0 <= (valuearray.rawArrayUnsafe.Length) - (1); i_0++)
         {
             var virtActIndex = valuearray.rawArrayUnsafe[(i_0) * (1)];
             Tuple<ActivityInputs, int, int, int> result1;
 
-            // The top byte of hal selects the kind of virtual activity: 0 real activity, 1
+            // The top byte of kindAndSource selects the kind of virtual activity: 0 real activity, 1
             // relationship lag, 2 activity constraint, 3 external early start, 4 resume date. The
             // low 24 bits hold the index into the matching source array.
-            switch (virtActIndex.hal >> 24)
+            switch (virtActIndex.kindAndSource >> 24)
             {
                 case 0:
                 {
-                    var activityIndex = (virtActIndex.hal & 16777215) * (1);
+                    var activityIndex = (virtActIndex.kindAndSource & 16777215) * (1);
                     var actInp = actInps.rawArrayUnsafe[activityIndex];
 
                     // A real activity is copied field by field and keeps its own logical early
@@ -68,7 +68,7 @@ public static partial class Core
                 }
                 case 1:
                 {
-                    var relIndex = (virtActIndex.hal & 16777215) * (1);
+                    var relIndex = (virtActIndex.kindAndSource & 16777215) * (1);
                     var pred = inputs.predecessorRelationships.rawArrayUnsafe[relIndex];
                     var relatedAct = inputs.activities.rawArrayUnsafe[pred.relatedId];
                     var lag = inputs.lags.rawArrayUnsafe[relIndex];
@@ -141,12 +141,12 @@ public static partial class Core
                                 lagCalendarInfo = new Tuple<int, ProcessedCalendar>(relatedAct.calendarId, inputs.calendars.rawArrayUnsafe[relatedAct.calendarId]);
                                 break;
                             case LagCalendarMode.SuccessorCalendar:
-                                var successorIndex = unifiedSchedule.hbm.hbc.rawArrayUnsafe[relIndex].haj;
+                                var successorIndex = unifiedSchedule.network.relationships.rawArrayUnsafe[relIndex].successor;
                                 var successorCalendarId = inputs.activities.rawArrayUnsafe[successorIndex].calendarId;
                                 lagCalendarInfo = new Tuple<int, ProcessedCalendar>(successorCalendarId, inputs.calendars.rawArrayUnsafe[successorCalendarId]);
                                 break;
                             case LagCalendarMode.Calendar24Hour:
-                                lagCalendarInfo = new Tuple<int, ProcessedCalendar>(unifiedSchedule.hbo.gzp, inputs.calendar24hr);
+                                lagCalendarInfo = new Tuple<int, ProcessedCalendar>(unifiedSchedule.calendars.calendar24HourId, inputs.calendar24hr);
                                 break;
                             case LagCalendarMode.ProjectDefaultCalendar:
                                 var projectCalendarId = inputs.__n01bb3ed62643b4c29c97791f.Value;
@@ -468,7 +468,7 @@ public static partial class Core
                 }
                 case 2:
                 {
-                    var activityIndex = (virtActIndex.hal & 16777215) * (1);
+                    var activityIndex = (virtActIndex.kindAndSource & 16777215) * (1);
                     var activity = inputs.activities.rawArrayUnsafe[activityIndex];
                     var msg = PrintfModule.PrintFormatToStringThen<string>(new PrintfFormat<string, Unit, string, string, int>("vAct for constraint on act %P()", new object[] { activityIndex }, null));
                     // The low 3 bits hold the constraint kind plus one, and the bits above them,
@@ -492,7 +492,7 @@ public static partial class Core
                 }
                 case 3:
                 {
-                    var activityIndex = (virtActIndex.hal & 16777215) * (1);
+                    var activityIndex = (virtActIndex.kindAndSource & 16777215) * (1);
                     var option = UtilFs.General.tryFindValue<int, ExternalEarlyStartDate>(inputs.activityExternalEarlyStarts, activityIndex);
                     int date;
 
@@ -511,7 +511,7 @@ public static partial class Core
                 }
                 case 4:
                 {
-                    var activityIndex = (virtActIndex.hal & 16777215) * (1);
+                    var activityIndex = (virtActIndex.kindAndSource & 16777215) * (1);
                     var option = UtilFs.General.tryFindValue<int, ValueTuple<int, int>>(inputs.activitySuspendResumeDates, activityIndex);
                     int date;
 
@@ -542,43 +542,43 @@ public static partial class Core
         }
 
         var virtualForwardPass = new VirtualForwardPassOutputs(outputs.forwardPass.projectFinish, virtActIssues, virtActI0s, virtActI1s);
-        var driving = new TypedIndexArray<bool>(new bool[ns.has]);
-        var rels = ns.haw;
+        var driving = new TypedIndexArray<bool>(new bool[ns.relationshipCount]);
+        var rels = ns.relationships;
 
         for (var i_1 = 0; i_1 < rels.rawArrayUnsafe.Length; i_1++)
         {
             var rel = rels.rawArrayUnsafe[i_1];
 
-            // A non-negative han maps the virtual relationship onto a real one, and its driving
+            // A non-negative sourceRelationship maps the virtual relationship onto a real one, and its driving
             // flag comes from the backward pass. Otherwise the source is a constraint, external
             // start or resume virtual activity, and the flag is worked out here.
-            if (rel.han >= 0)
+            if (rel.sourceRelationship >= 0)
             {
-                driving.rawArrayUnsafe[i_1] = outputs.backwardPass.relIsDriving.rawArrayUnsafe[rel.han];
+                driving.rawArrayUnsafe[i_1] = outputs.backwardPass.relIsDriving.rawArrayUnsafe[rel.sourceRelationship];
             }
             else
             {
-                var sourceDesc = ns.hat.rawArrayUnsafe[rel.hap];
-                var sourceIndex = (sourceDesc.hal & 16777215) * (1);
+                var sourceDesc = ns.activities.rawArrayUnsafe[rel.successor];
+                var sourceIndex = (sourceDesc.kindAndSource & 16777215) * (1);
                 var activity = inputs.activities.rawArrayUnsafe[sourceIndex];
                 var processedCalendar = inputs.calendars.rawArrayUnsafe[activity.calendarId];
-                var targetDesc = ns.hat.rawArrayUnsafe[rel.hao];
+                var targetDesc = ns.activities.rawArrayUnsafe[rel.predecessor];
                 bool isDriving;
 
                 // The target's kind tag minus 2 gives 0 for a constraint, 1 for an external early
                 // start and 2 for a resume date. The dates are recomputed exactly as in the first
                 // loop.
-                switch ((targetDesc.hal >> 24) - 2)
+                switch ((targetDesc.kindAndSource >> 24) - 2)
                 {
                     case 0:
                     {
                         var constraintDate = (activity.exists_activityConstraint & int.MaxValue) >> 3;
 
-                        // haq values below 2 are checked against the activity's start, and others
+                        // relationshipType values below 2 are checked against the activity's start, and others
                         // against its finish. The relationship drives when the date leaves no
                         // working minutes before that start or finish, actual if present, else the
                         // early date.
-                        if ((int)rel.haq < 2)
+                        if ((int)rel.relationshipType < 2)
                         {
                             if (activity.actualStartR < int.MaxValue)
                             {

@@ -163,7 +163,7 @@ namespace Da.Arrows
         constraintDateVirt = 2147483647;
       }
 
-      int num7 = -1, gzp = unifiedSchedule.hbo.gzp;
+      int num7 = -1, gzp = unifiedSchedule.calendars.calendar24HourId;
       int num8 = 0, num9 = 0, flags = 0;
       int num10;
       if (constraintDate <= inputs.dataDate)

@@ -186,17 +186,17 @@ namespace Da.Arrows.View
             bool within(int virtualActivity) => starts[virtualActivity] >= snapshot.dataDate && starts[virtualActivity] < end;
             string name(int virtualActivity)
             {
-                int kind = snapshot.network.hat.rawArrayUnsafe[virtualActivity].hal >> 24;
-                int index = snapshot.network.hat.rawArrayUnsafe[virtualActivity].hal & 16777215;
+                int kind = snapshot.network.activities.rawArrayUnsafe[virtualActivity].kindAndSource >> 24;
+                int index = snapshot.network.activities.rawArrayUnsafe[virtualActivity].kindAndSource & 16777215;
                 return kind == 0 ? activities[index].code : kind == 1 ? "lag" : $"{datedKinds[kind - 2]} of {activities[index].code}";
             }
             var listed = new List<string>();
             foreach (int v in Results.drivingVirtualRelationships.rawArrayUnsafe[PeriodIdx])
             {
-                Types.VirtualRelationship arrow = snapshot.network.haw.rawArrayUnsafe[v];
-                if ((arrow.han >= 0 || ShowAllArrows) && (within(arrow.hap) || ShowRightArrows && within(arrow.hao) && starts[arrow.hap] >= end))
+                Types.VirtualRelationship arrow = snapshot.network.relationships.rawArrayUnsafe[v];
+                if ((arrow.sourceRelationship >= 0 || ShowAllArrows) && (within(arrow.successor) || ShowRightArrows && within(arrow.predecessor) && starts[arrow.successor] >= end))
                 {
-                    listed.Add($"{name(arrow.hao)} → {name(arrow.hap)} ({arrow.haq})");
+                    listed.Add($"{name(arrow.predecessor)} → {name(arrow.successor)} ({arrow.relationshipType})");
                 }
             }
             return listed.ToArray();

@@ -334,7 +334,7 @@ namespace Da.Report
                     act.predsOffset_activityType,
                     act.succsOffset,
                     act.exists_activityConstraint,
-                    progressed ? finish.hcr.rawArrayUnsafe[a] : start.hcr.rawArrayUnsafe[a],
+                    progressed ? finish.remainingDurations.rawArrayUnsafe[a] : start.remainingDurations.rawArrayUnsafe[a],
                     progressed ? after[a].actualStartR : act.actualStartR,
                     progressed ? after[a].actualFinishR : act.actualFinishR,
                     act.hasSuspension_hasExternalEarlyStart_isConstrained_wasStartedInFuture_wasFinishedInFuture_stableOnFinishMinutes_isDissolved_isExempt);
@@ -383,7 +383,7 @@ namespace Da.Report
         internal static int[][] columnACDs(Da.Arrows.Core.PartitionedDataset dataset)
         {
             Customization.CustomizedSnapshot[] snapshots = dataset.scheduleData.snapshots.rawArrayUnsafe;
-            TypedIndexArray<ProcessedCalendar> calendars = dataset.scheduleData.unifiedSchedule.hbo.gzs;
+            TypedIndexArray<ProcessedCalendar> calendars = dataset.scheduleData.unifiedSchedule.calendars.processedCalendars;
             int numPeriods = dataset.snapshotData.diffedSnapshotsArray.rawArrayUnsafe.Length;
             int numActs = dataset.scheduleData.unifiedSchedule.counts.activitiesCount;
             var result = new int[2 * numPeriods + 1][];
@@ -403,7 +403,7 @@ namespace Da.Report
                 var acds = new int[numActs];
                 for (int a = 0; a < numActs; a++)
                 {
-                    acds[a] = computeAtCompleteDurationSnapshot(snapshot.dataDate, a, new TypedIndexArray<int>(actualStarts), new TypedIndexArray<int>(actualFinishes), snapshot.hcr, new TypedIndexArray<int>(calIds), snapshot.hck, calendars);
+                    acds[a] = computeAtCompleteDurationSnapshot(snapshot.dataDate, a, new TypedIndexArray<int>(actualStarts), new TypedIndexArray<int>(actualFinishes), snapshot.remainingDurations, new TypedIndexArray<int>(calIds), snapshot.calendarVersions, calendars);
                 }
                 result[2 * k] = acds;
                 if (k < numPeriods)

@@ -104,11 +104,11 @@ namespace Da.Tests.Da
             // The driving paths and driving virtual relationships name the chain. Activities by
             // unified id: Start 0, Design 1, Build 2, Finish 3.
             Assert.Equal(new[] { 1, 2, 3 }, periods[0].drivingPaths[periods[0].drivingPathsSequence[0].pathsId]);
-            Types.VirtualNetworkSnapshot network = dataset.unifiedSchedule.hbn;
-            var drivingLinks = result.Item3.drivingVirtualRelationships.rawArrayUnsafe[0].Select(v => (network.haw.rawArrayUnsafe[v].hao, network.haw.rawArrayUnsafe[v].hap));
+            Types.VirtualNetworkSnapshot network = dataset.unifiedSchedule.virtualNetwork;
+            var drivingLinks = result.Item3.drivingVirtualRelationships.rawArrayUnsafe[0].Select(v => (network.relationships.rawArrayUnsafe[v].predecessor, network.relationships.rawArrayUnsafe[v].successor));
             Assert.Equal(new[] { (0, 1), (1, 2), (2, 3) }, drivingLinks);
             // On 22 Jan Start and Design are done: only Build still drives Finish.
-            Assert.Equal(new[] { (2, 3) }, result.Item3.drivingVirtualRelationships.rawArrayUnsafe[2].Select(v => (network.haw.rawArrayUnsafe[v].hao, network.haw.rawArrayUnsafe[v].hap)));
+            Assert.Equal(new[] { (2, 3) }, result.Item3.drivingVirtualRelationships.rawArrayUnsafe[2].Select(v => (network.relationships.rawArrayUnsafe[v].predecessor, network.relationships.rawArrayUnsafe[v].successor)));
         }
 
         /// <summary>

@@ -73,9 +73,9 @@ namespace Da.Tests.Da
         {
             ScheduleCaching.LoadedDataset dataset = loadDemo();
 
-            Assert.Equal(new[] { 1, 2, 3 }, dataset.ftm.rawArrayUnsafe.Select(s => s.fti));
+            Assert.Equal(new[] { 1, 2, 3 }, dataset.snapshotsToLoad.rawArrayUnsafe.Select(s => s.snapshotId));
             Types.ProjectInfoSDA info = dataset.projectInfos.rawArrayUnsafe[1];
-            Assert.Equal(("DEMO", "Demo Bridge", "demo-2024-01-15", new DateTime(2024, 1, 15, 8, 0, 0)), (info.projectCode, info.projectName, info.gyr, info.gyt));
+            Assert.Equal(("DEMO", "Demo Bridge", "demo-2024-01-15", new DateTime(2024, 1, 15, 8, 0, 0)), (info.projectCode, info.projectName, info.snapshotName, info.gyt));
 
             ScheduleCaching.Schedule second = dataset.schedules.rawArrayUnsafe[1];
             Activity[] activities = second.Activities.rawArrayUnsafe;
@@ -123,11 +123,11 @@ namespace Da.Tests.Da
             Assert.Single(inputs[0].predecessorRelationships.rawArrayUnsafe.Skip(first).Take(2), r => r.exists_ignored_hasLag_unused_isFinal_relType_id < 0);
 
             // The 5-day calendar changed in the third snapshot: a second version of the same calendar.
-            Assert.Equal(new[] { "24 Hour", "Standard 5 Day", "6 Day" }, unified.hbo.gzq.rawArrayUnsafe.Select(c => c.gzm));
-            Assert.Equal(4, unified.hbo.gzr.rawArrayUnsafe.Length);
+            Assert.Equal(new[] { "24 Hour", "Standard 5 Day", "6 Day" }, unified.calendars.unifiedCalendars.rawArrayUnsafe.Select(c => c.name));
+            Assert.Equal(4, unified.calendars.versions.rawArrayUnsafe.Length);
             int standard = inputs[0].activities.rawArrayUnsafe[0].calendarId;
             Assert.NotEqual(inputs[1].calendarVersions.rawArrayUnsafe[standard], inputs[2].calendarVersions.rawArrayUnsafe[standard]);
-            Assert.Same(unified.hbo.gzs.rawArrayUnsafe[inputs[2].calendarVersions.rawArrayUnsafe[standard].calendarIdx], inputs[2].calendars.rawArrayUnsafe[standard]);
+            Assert.Same(unified.calendars.processedCalendars.rawArrayUnsafe[inputs[2].calendarVersions.rawArrayUnsafe[standard].calendarIdx], inputs[2].calendars.rawArrayUnsafe[standard]);
         }
 
         [Fact]
@@ -197,8 +197,8 @@ namespace Da.Tests.Da
             var result = load(snapshot(1, dataFile("demo-2024-01-08.xer")), snapshot(2, broken));
 
             Assert.True(result.IsError);
-            Tuple<string, string> failure = Assert.Single(result.ErrorValue.ftl).Value;
-            Assert.Equal(2, result.ErrorValue.ftl.Keys.Single());
+            Tuple<string, string> failure = Assert.Single(result.ErrorValue.errorsBySnapshotId).Value;
+            Assert.Equal(2, result.ErrorValue.errorsBySnapshotId.Keys.Single());
             Assert.Equal("Cannot load demo-broken-task.xer", failure.Item1);
             Assert.StartsWith(broken + ": table TASK, line ", failure.Item2);
         }
@@ -214,8 +214,8 @@ namespace Da.Tests.Da
             var loop = load(snapshot(1, looped), snapshot(2, dataFile("demo-2024-01-15.xer")));
             var missing = load(new ScheduleCaching.SnapshotToLoad(3, dataFile("demo-2024-01-15.xer"), "999", encoding));
 
-            Assert.Equal(looped + ": the relationships of project DEMO form a loop", Assert.Single(loop.ErrorValue.ftl).Value.Item2);
-            Assert.EndsWith("demo-2024-01-15.xer: no project 999", missing.ErrorValue.ftl[3].Item2);
+            Assert.Equal(looped + ": the relationships of project DEMO form a loop", Assert.Single(loop.ErrorValue.errorsBySnapshotId).Value.Item2);
+            Assert.EndsWith("demo-2024-01-15.xer: no project 999", missing.ErrorValue.errorsBySnapshotId[3].Item2);
         }
     }
 }
