@@ -33,9 +33,9 @@ namespace Da
                 Binding.cmdParamIf<Tuple<A, OpenProjectModel>, Msg>(RemoveNodeMsg<A>.Instance).Invoke("RemoveNode"),
                 Binding.oneWay<Tuple<A, OpenProjectModel>, bool, Msg>(ModelDry<A>.Instance).Invoke("CanLoad"),
                 Binding.oneWayOpt<Tuple<A, OpenProjectModel>, string, Msg>(ModelOptionalText<A>.Instance).Invoke("BusyMessage"),
-                Binding.oneWay<Tuple<A, OpenProjectModel>, int, Msg>(Fn((Tuple<A, OpenProjectModel> m) => m.Item2.ValidationResults.dsn)).Invoke("IncludedSnapshotCount"),
-                Binding.oneWay<Tuple<A, OpenProjectModel>, int, Msg>(Fn((Tuple<A, OpenProjectModel> m) => m.Item2.ValidationResults.dso)).Invoke("ErrorCount"),
-                Binding.oneWay<Tuple<A, OpenProjectModel>, string, Msg>(Fn((Tuple<A, OpenProjectModel> m) => m.Item2.ValidationResults.dsr)).Invoke("SuggestedName"),
+                Binding.oneWay<Tuple<A, OpenProjectModel>, int, Msg>(Fn((Tuple<A, OpenProjectModel> m) => m.Item2.ValidationResults.includedSnapshotCount)).Invoke("IncludedSnapshotCount"),
+                Binding.oneWay<Tuple<A, OpenProjectModel>, int, Msg>(Fn((Tuple<A, OpenProjectModel> m) => m.Item2.ValidationResults.errorCount)).Invoke("ErrorCount"),
+                Binding.oneWay<Tuple<A, OpenProjectModel>, string, Msg>(Fn((Tuple<A, OpenProjectModel> m) => m.Item2.ValidationResults.suggestedName)).Invoke("SuggestedName"),
                 Binding.oneWay<Tuple<A, OpenProjectModel>, object, Msg>(Fn((Tuple<A, OpenProjectModel> m) => (object)m.Item2.RecentDatasetsView.Items)).Invoke("RecentDatasets"),
                 Binding.oneWay<Tuple<A, OpenProjectModel>, object, Msg>(Fn((Tuple<A, OpenProjectModel> m) => (object)m.Item2.StoredDatasetsView.Items)).Invoke("StoredDatasets"),
                 Binding.oneWayOpt<Tuple<A, OpenProjectModel>, StoredDataset, Msg>(Fn((Tuple<A, OpenProjectModel> m) =>

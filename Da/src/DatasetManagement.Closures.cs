@@ -24,10 +24,10 @@ namespace Da
                 switch (node)
                 {
                     case OpenedXerFile file:
-                        OpenedSnapshot snapshot = Array.Find(file.dsh, s => s.dsa == id);
+                        OpenedSnapshot snapshot = Array.Find(file.snapshots, s => s.id == id);
                         return snapshot == null ? FSharpValueOption<OpenedSnapshot>.ValueNone : FSharpValueOption<OpenedSnapshot>.NewValueSome(snapshot);
                     case OpenedFolder folder:
-                        foreach (IOpenedDatasetNode child in folder.dsl)
+                        foreach (IOpenedDatasetNode child in folder.children)
                         {
                             FSharpValueOption<OpenedSnapshot> found = Invoke(child);
                             if (found.IsSome)

@@ -57,7 +57,7 @@ namespace Da
         {
             public override int Invoke(OpenedSnapshot snapshot)
             {
-                return snapshot.dsa;
+                return snapshot.id;
             }
 
             internal static readonly SnapshotIdOf Instance = new SnapshotIdOf();
@@ -347,7 +347,7 @@ namespace Da
         {
             public override int Invoke(Tuple<Tuple<T, OpenProjectModel>, OpenedSnapshot> tupledArg)
             {
-                return tupledArg.Item2.dsa;
+                return tupledArg.Item2.id;
             }
 
             internal static readonly SnapshotRowId<T> Instance = new SnapshotRowId<T>();
@@ -358,8 +358,8 @@ namespace Da
         {
             public override bool Invoke(Tuple<Tuple<T, OpenProjectModel>, OpenedSnapshot> tupledArg)
             {
-                // A row counts as listed when its snapshot id appears in dsq of the model's ValidationResults.
-                return tupledArg.Item1.Item2.ValidationResults.dsq.Contains(tupledArg.Item2.dsa);
+                // A row counts as listed when its snapshot id appears in removableIds of the model's ValidationResults.
+                return tupledArg.Item1.Item2.ValidationResults.removableIds.Contains(tupledArg.Item2.id);
             }
 
             internal static readonly SnapshotRowIsListed<T> Instance = new SnapshotRowIsListed<T>();
@@ -372,7 +372,7 @@ namespace Da
             {
                 // A row is not selected when its id is absent from InactiveIds. An empty InactiveIds therefore
                 // makes every row count as not selected.
-                return !tupledArg.Item1.Item2.InactiveIds.Contains(tupledArg.Item2.dsa);
+                return !tupledArg.Item1.Item2.InactiveIds.Contains(tupledArg.Item2.id);
             }
 
             internal static readonly SnapshotRowIsNotSelected<T> Instance = new SnapshotRowIsNotSelected<T>();
@@ -386,7 +386,7 @@ namespace Da
             {
                 // The bool is the included state sent for this snapshot id; the row model itself
                 // is left unchanged here.
-                return Msg.NewSetSnapshotIsActive(tupledArg.Item2.dsa, isIncluded);
+                return Msg.NewSetSnapshotIsActive(tupledArg.Item2.id, isIncluded);
             }
 
             internal static readonly SnapshotRowToActiveMsg<T> Instance = new SnapshotRowToActiveMsg<T>();
@@ -400,8 +400,8 @@ namespace Da
                 var tuple = tupledArg.Item1;
                 var openedSnapshot = tupledArg.Item2;
 
-                // A row counts as marked when its snapshot id appears in dsp of the model's ValidationResults.
-                return tuple.Item2.ValidationResults.dsp.Contains(openedSnapshot.dsa);
+                // A row counts as marked when its snapshot id appears in duplicateDataDateIds of the model's ValidationResults.
+                return tuple.Item2.ValidationResults.duplicateDataDateIds.Contains(openedSnapshot.id);
             }
 
             internal static readonly SnapshotRowIsMarked<T> Instance = new SnapshotRowIsMarked<T>();
@@ -412,7 +412,7 @@ namespace Da
         {
             public override Types.ProjectInfoSDA Invoke(Tuple<Tuple<T, OpenProjectModel>, OpenedSnapshot> tupledArg)
             {
-                return tupledArg.Item2.dsb;
+                return tupledArg.Item2.projectInfo;
             }
 
             internal static readonly SnapshotRowProjectInfo<T> Instance = new SnapshotRowProjectInfo<T>();
@@ -431,8 +431,8 @@ namespace Da
                 // The entry from StorageErrors is preferred (orElse keeps its second argument when that
                 // is Some) and the one from DataErrors is the fallback, as dpv also ranks them; with
                 // neither present the row has no label and None (null) is returned.
-                FSharpOption<Tuple<string, string>> option = item.StorageErrors.TryFind(openedSnapshot.dsa);
-                fsharpOption = UtilFs.Option.orElse(item.DataErrors.TryFind(openedSnapshot.dsa), option);
+                FSharpOption<Tuple<string, string>> option = item.StorageErrors.TryFind(openedSnapshot.id);
+                fsharpOption = UtilFs.Option.orElse(item.DataErrors.TryFind(openedSnapshot.id), option);
                 if (fsharpOption != null)
                 {
                     option = fsharpOption;
@@ -458,8 +458,8 @@ namespace Da
                 // Same lookup order as the first label: StorageErrors first, then DataErrors. Only the second
                 // string of the pair is returned, so the two label columns always come from the
                 // same entry.
-                FSharpOption<Tuple<string, string>> option = item.StorageErrors.TryFind(openedSnapshot.dsa);
-                fsharpOption = UtilFs.Option.orElse(item.DataErrors.TryFind(openedSnapshot.dsa), option);
+                FSharpOption<Tuple<string, string>> option = item.StorageErrors.TryFind(openedSnapshot.id);
+                fsharpOption = UtilFs.Option.orElse(item.DataErrors.TryFind(openedSnapshot.id), option);
                 if (fsharpOption != null)
                 {
                     option = fsharpOption;
@@ -500,9 +500,9 @@ namespace Da
         {
             public override bool Invoke(Tuple<Tuple<T, OpenProjectModel>, IOpenedDatasetNode> tupledArg)
             {
-                // Folders and snapshots are checked against the same dsq set by Id, so their ids
+                // Folders and snapshots are checked against the same removableIds set by Id, so their ids
                 // must not collide for this test to mean one node.
-                return tupledArg.Item1.Item2.ValidationResults.dsq.Contains(tupledArg.Item2.Id);
+                return tupledArg.Item1.Item2.ValidationResults.removableIds.Contains(tupledArg.Item2.Id);
             }
 
             internal static readonly NodeRowIsListed<T> Instance = new NodeRowIsListed<T>();

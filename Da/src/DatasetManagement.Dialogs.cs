@@ -18,52 +18,52 @@ namespace Da {
       var datasetName = dialogMsg._datasetName;
       var items = new List<SuperListBoxItem>();
       foreach (KeyValuePair<int, int[]> kvp in unalignedActivities) {
-        var num = kvp.Value.Length;
+        var unalignedCount = kvp.Value.Length;
 
         // A project with an empty index array gets no header row, so every header has at least one
         // activity row under it.
-        if (num == 0) continue;
+        if (unalignedCount == 0) continue;
 
-        var projH = default(Types.ProjectInfoSDA);
-        { var array = dataset.projectInfos; projH = array.rawArrayUnsafe[kvp.Key]; }
+        var projectInfo = default(Types.ProjectInfoSDA);
+        { var projectInfos = dataset.projectInfos; projectInfo = projectInfos.rawArrayUnsafe[kvp.Key]; }
         // The third-from-last-nine argument is the row kind: 0 is the project header, 1 an
         // activity row, 2 the "more not shown" count; the other rows in this file follow the same
         // scheme.
-        items.Add(new SuperListBoxItem(items.Count, new {L=num,P=projH.projectCode,N=projH.projectName}, null, 0, false, false, false, false, false));
+        items.Add(new SuperListBoxItem(items.Count, new {L=unalignedCount,P=projectInfo.projectCode,N=projectInfo.projectName}, null, 0, false, false, false, false, false));
 
-        var proj = dataset.schedules.rawArrayUnsafe[kvp.Key];
-        var item = default(Drarotro.Activity);
+        var schedule = dataset.schedules.rawArrayUnsafe[kvp.Key];
+        var activity = default(Drarotro.Activity);
         var i = 0;
-        var num2 = 0;
+        var activitiesShown = 0;
         var stringBuilder = new System.Text.StringBuilder();
         // At most 10 activities are listed per project. For a project with 25 unaligned
         // activities, 10 rows are shown and a type-2 row carries the remaining 15.
-        while (i < kvp.Value.Length && num2 < 10) {
+        while (i < kvp.Value.Length && activitiesShown < 10) {
           var index = kvp.Value[i];
-          item = proj.Activities.rawArrayUnsafe[index];
+          activity = schedule.Activities.rawArrayUnsafe[index];
           // The builder is cleared for each activity, and each ", " separator is added only when
           // earlier text exists, so a row never begins with a comma.
           var actStrAppend = stringBuilder.Clear();
-          {var matchValue = item.ActualStart;
-           if (matchValue.IsSome) {
-            var startDateTime = matchValue.Value;
-            {var matchValue_1 = startDateTime.Minute;
+          {var actualStart = activity.ActualStart;
+           if (actualStart.IsSome) {
+            var startDateTime = actualStart.Value;
+            {var startMinute = startDateTime.Minute;
              // A date counts as off the hour only when its minute is nonzero; seconds are not
              // checked, so a time like 08:00:30 is treated as aligned.
-             if (matchValue_1 != 0) {
-              var _startDateTime = item.ActualStart.Value;
+             if (startMinute != 0) {
+              var _startDateTime = activity.ActualStart.Value;
               actStrAppend = stringBuilder.Append("act. start = ").Append(_startDateTime.ToString());
              }
             }
            }
           }
 
-          {var matchValue_2 = item.ActualFinish;
-           if (matchValue_2.IsSome) {
-            var finishDateTime = matchValue_2.Value;
-            {var matchValue_3 = finishDateTime.Minute;
-             if (matchValue_3 != 0) {
-              var _finishDateTime = item.ActualFinish.Value;
+          {var actualFinish = activity.ActualFinish;
+           if (actualFinish.IsSome) {
+            var finishDateTime = actualFinish.Value;
+            {var finishMinute = finishDateTime.Minute;
+             if (finishMinute != 0) {
+              var _finishDateTime = activity.ActualFinish.Value;
               if (stringBuilder.Length > 0) actStrAppend = stringBuilder.Append(", ");
               actStrAppend = stringBuilder.Append("act. finish = ").Append(_finishDateTime.ToString());
              }
@@ -73,19 +73,19 @@ namespace Da {
 
           // RemainingDuration is treated as minutes: 90 is not a multiple of 60, so it is shown as
           // "1.50 hrs", while 120 is not listed.
-          if (item.RemainingDuration % 60 != 0) {
+          if (activity.RemainingDuration % 60 != 0) {
             if (stringBuilder.Length > 0) actStrAppend = stringBuilder.Append(", ");
-            actStrAppend = stringBuilder.Append("rem. dur. = ").Append((item.RemainingDuration / 60.0).ToString("N2")).Append(" hrs");
+            actStrAppend = stringBuilder.Append("rem. dur. = ").Append((activity.RemainingDuration / 60.0).ToString("N2")).Append(" hrs");
           }
 
-          items.Add(new SuperListBoxItem(items.Count, new {C=item.Code,N=item.Name,AD=stringBuilder.ToString()}, null, 1, false, false, false, false, false));
+          items.Add(new SuperListBoxItem(items.Count, new {C=activity.Code,N=activity.Name,AD=stringBuilder.ToString()}, null, 1, false, false, false, false, false));
 
           i = i + 1;
-          num2 = num2 + 1;
+          activitiesShown = activitiesShown + 1;
         } // while
 
-        if (num2 < num) {
-          items.Add(new SuperListBoxItem(items.Count, num - num2, null, 2, false, false, false, false, false));
+        if (activitiesShown < unalignedCount) {
+          items.Add(new SuperListBoxItem(items.Count, unalignedCount - activitiesShown, null, 2, false, false, false, false, false));
         }
       } // for each unaligned activity collection
 
@@ -123,14 +123,14 @@ namespace Da {
     }
 
     // DatasetManagement: ShowUnalignedActivitiesDialog.
-    internal static Tuple<DatasetManagement.OpenProjectModel, FSharpList<FSharpFunc<FSharpFunc<DatasetManagement.Msg, Unit>, Unit>>> confirmUnalignedActivities(DatasetManagement.OpenProjectModel model, FSharpValueOption<Tuple<DatasetManagement.StoredDataset, string, ScheduleCaching.LoadedDataset>> matchValue, Unit unitVar) {
+    internal static Tuple<DatasetManagement.OpenProjectModel, FSharpList<FSharpFunc<FSharpFunc<DatasetManagement.Msg, Unit>, Unit>>> confirmUnalignedActivities(DatasetManagement.OpenProjectModel model, FSharpValueOption<Tuple<DatasetManagement.StoredDataset, string, ScheduleCaching.LoadedDataset>> loadedDataset, Unit unitVar) {
       // The caller must pass a ValueSome; reading Value on ValueNone throws.
-      var storedDataset = matchValue.Value.Item1;
-      var dataset = matchValue.Value.Item3;
+      var storedDataset = loadedDataset.Value.Item1;
+      var dataset = loadedDataset.Value.Item3;
       // Projects with dedicated level-of-effort activities go to the conversion dialog first;
       // otherwise the dataset is reported as loaded straight away. The dataset and name are taken
       // from the pending tuple.
-      var msg = (dataset.dedicatedLoeCounts.Length > 0) ? DatasetManagement.Msg.NewShowRdaConversionDialog(storedDataset, matchValue.Value.Item2, dataset) : DatasetManagement.Msg.NewExternal(DatasetManagement.ExternalMsg.NewDatasetLoaded(storedDataset, matchValue.Value.Item2, dataset));
+      var msg = (dataset.dedicatedLoeCounts.Length > 0) ? DatasetManagement.Msg.NewShowRdaConversionDialog(storedDataset, loadedDataset.Value.Item2, dataset) : DatasetManagement.Msg.NewExternal(DatasetManagement.ExternalMsg.NewDatasetLoaded(storedDataset, loadedDataset.Value.Item2, dataset));
       return new Tuple<DatasetManagement.OpenProjectModel, FSharpList<FSharpFunc<FSharpFunc<DatasetManagement.Msg, Unit>, Unit>>>(
           new DatasetManagement.OpenProjectModel(
               model.DatabaseMetadata,
@@ -169,24 +169,24 @@ namespace Da {
       var dataset = dialogMsg.item3;
       var datasetName = dialogMsg._datasetName;
       var items = new List<SuperListBoxItem>();
-      foreach (var item in dataset.dedicatedLoeCounts) {
-        var projId = item.Item1;
-        var affectedCount = item.Item2;
-        var projH = default(Types.ProjectInfoSDA);
-        { var array = dataset.projectInfos; projH = array.rawArrayUnsafe[projId]; }
-        items.Add(new SuperListBoxItem(items.Count, new {L=affectedCount,P=projH.projectCode,N=projH.projectName}, null, 0, false, false, false, false, false));
+      foreach (var dedicatedLoeCount in dataset.dedicatedLoeCounts) {
+        var projId = dedicatedLoeCount.Item1;
+        var affectedCount = dedicatedLoeCount.Item2;
+        var projectInfo = default(Types.ProjectInfoSDA);
+        { var projectInfos = dataset.projectInfos; projectInfo = projectInfos.rawArrayUnsafe[projId]; }
+        items.Add(new SuperListBoxItem(items.Count, new {L=affectedCount,P=projectInfo.projectCode,N=projectInfo.projectName}, null, 0, false, false, false, false, false));
 
-        var proj = dataset.schedules.rawArrayUnsafe[projId];
+        var schedule = dataset.schedules.rawArrayUnsafe[projId];
         var i = 0;
         var activitiesShown = 0;
         // All activities are scanned in array order, and the loop stops once 10 dedicated
         // level-of-effort activities have been found, so only the first 10 in that order are
         // shown.
-        while (i < proj.Activities.rawArrayUnsafe.Length && activitiesShown < 10) {
-          var item_1 = proj.Activities.rawArrayUnsafe[i];
-          var it = item_1.ActivityType;
-          if (it == Drarotro.ActivityType.ProjectDedicatedLoe) {
-            items.Add(new SuperListBoxItem(items.Count, new {C=item_1.Code,N=item_1.Name}, null, 1, false, false, false, false, false));
+        while (i < schedule.Activities.rawArrayUnsafe.Length && activitiesShown < 10) {
+          var activity = schedule.Activities.rawArrayUnsafe[i];
+          var activityType = activity.ActivityType;
+          if (activityType == Drarotro.ActivityType.ProjectDedicatedLoe) {
+            items.Add(new SuperListBoxItem(items.Count, new {C=activity.Code,N=activity.Name}, null, 1, false, false, false, false, false));
             activitiesShown = activitiesShown + 1;
           }
 
@@ -252,10 +252,10 @@ namespace Da {
       // CreateDirectory does nothing if the folder already exists, and it throws if the path
       // cannot be created; any exception in this block is handled by the catch below.
       System.IO.DirectoryInfo directory = System.IO.Directory.CreateDirectory(outputDir);
-      var task = Elmish.Cmd.OfAsync.either<Unit, Tuple<string, int>, DatasetManagement.Msg>(
+      var obfuscateCmd = Elmish.Cmd.OfAsync.either<Unit, Tuple<string, int>, DatasetManagement.Msg>(
         FSharpFunc<Unit, FSharpAsync<Tuple<string, int>>>.FromConverter(_ => FSharpAsync.AwaitTask(DatasetManagement.runObfuscation(files, outputDir, null))),
         null,
-        FSharpFunc<Tuple<string, int>, DatasetManagement.Msg>.FromConverter(r => DatasetManagement.Msg.NewObfuscateDatasetCompleted(r.Item1, r.Item2)),
+        FSharpFunc<Tuple<string, int>, DatasetManagement.Msg>.FromConverter(obfuscationResult => DatasetManagement.Msg.NewObfuscateDatasetCompleted(obfuscationResult.Item1, obfuscationResult.Item2)),
         FSharpFunc<Exception, DatasetManagement.Msg>.FromConverter(ex => DatasetManagement.Msg.NewObfuscateDatasetFailed(ex)));
       var obfuscatingMsg = $"Obfuscating {files.Length} file(s) to folder \"{outputDir}\"...";
       result = new Tuple<DatasetManagement.OpenProjectModel, Microsoft.FSharp.Collections.FSharpList<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpFunc<DatasetManagement.Msg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>>(
@@ -286,7 +286,7 @@ namespace Da {
               model.ScheduleMergeEncodingIdx,
               model.LastEncodingIdx,
               model.DefaultEncodingIdx),
-          task);
+          obfuscateCmd);
     }
   catch (Exception)
     {
@@ -357,8 +357,8 @@ namespace Da {
 
     // DatasetManagement.
     internal static Tuple<DatasetManagement.OpenProjectModel, Microsoft.FSharp.Collections.FSharpList<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpFunc<DatasetManagement.Msg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>> operationCompletedOrCanceled(DatasetManagement.Msg msg, DatasetManagement.OpenProjectModel model, Microsoft.FSharp.Core.Unit unitVar){
-      var openProjectQuery = ((DatasetManagement.Msg.OperationCompletedOrCanceled)msg).item;
-      switch (openProjectQuery) {
+      var openProjectModelOpt = ((DatasetManagement.Msg.OperationCompletedOrCanceled)msg).item;
+      switch (openProjectModelOpt) {
         case Microsoft.FSharp.Core.FSharpOption<DatasetManagement.OpenProjectModel> openProjectModelSome:
           var openProjectModel = openProjectModelSome.Value;
           // A missing progress message means no operation was shown as running, so the model

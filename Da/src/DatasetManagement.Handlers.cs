@@ -88,13 +88,13 @@ namespace Da
             {
                 return Tuple.Create(model, OfFunc.result(Msg.LoadDataset));
             }
-            if (stats.dsn == 0)
+            if (stats.includedSnapshotCount == 0)
             {
                 return withNotice(model, "Include at least one snapshot.", NoticeType.Warning);
             }
-            if (stats.dso > 0)
+            if (stats.errorCount > 0)
             {
-                return withNotice(model, $"{stats.dso} of the included files and snapshots cannot be read or loaded: exclude or remove them.", NoticeType.Warning);
+                return withNotice(model, $"{stats.errorCount} of the included files and snapshots cannot be read or loaded: exclude or remove them.", NoticeType.Warning);
             }
             return withNotice(model, "Some included snapshots share a data date: include one snapshot per data date.", NoticeType.Warning);
         }
@@ -243,11 +243,11 @@ namespace Da
             ScheduleCaching.Schedule schedule = loadedDataset.schedules.rawArrayUnsafe[snapshotIdx];
             ActivityInputs[] inputs = loadedDataset.scheduleInputs.rawArrayUnsafe[snapshotIdx].activities.rawArrayUnsafe;
             Activity[] activities = schedule.Activities.rawArrayUnsafe;
-            for (int a = 0; a < activities.Length; a++)
+            for (int activityIdx = 0; activityIdx < activities.Length; activityIdx++)
             {
-                if (activities[a].ActivityType == ActivityType.ProjectDedicatedLoe)
+                if (activities[activityIdx].ActivityType == ActivityType.ProjectDedicatedLoe)
                 {
-                    ActivityInputs input = inputs[schedule.ActivityIds.rawArrayUnsafe[a]];
+                    ActivityInputs input = inputs[schedule.ActivityIds.rawArrayUnsafe[activityIdx]];
                     input.predsOffset_activityType = (input.predsOffset_activityType & ~7) | (int)ActivityType.ResourceDependent;
                 }
             }
@@ -283,7 +283,7 @@ namespace Da
                 OfAsync.either(
                     FuncConvert.FromFunc<Unit, FSharpAsync<OpenProjectModel>>(_ => FSharpAsync.AwaitTask(Task.Run(() => refreshFilesNow(model, filePaths)))),
                     null,
-                    FuncConvert.FromFunc<OpenProjectModel, Msg>(m => Msg.NewOperationCompleted(m, false)),
+                    FuncConvert.FromFunc<OpenProjectModel, Msg>(refreshedModel => Msg.NewOperationCompleted(refreshedModel, false)),
                     FuncConvert.FromFunc<Exception, Msg>(Msg.NewOperationFailed)));
         }
 
@@ -300,7 +300,7 @@ namespace Da
                 OfAsync.either(
                     FuncConvert.FromFunc<Unit, FSharpAsync<OpenProjectModel>>(_ => FSharpAsync.AwaitTask(Task.Run(() => refreshFilesNow(model, new[] { path })))),
                     null,
-                    FuncConvert.FromFunc<OpenProjectModel, Msg>(m => Msg.NewOperationCompletedOrCanceled(FSharpOption<OpenProjectModel>.Some(m))),
+                    FuncConvert.FromFunc<OpenProjectModel, Msg>(refreshedModel => Msg.NewOperationCompletedOrCanceled(FSharpOption<OpenProjectModel>.Some(refreshedModel))),
                     FuncConvert.FromFunc<Exception, Msg>(Msg.NewOperationFailed)));
         }
 

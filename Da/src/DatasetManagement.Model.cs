@@ -12,28 +12,28 @@ namespace Da
     public static partial class DatasetManagement
     {
         /// <summary>
-        /// What the tree holds, as the screen shows it: dsn the included snapshots, dso the included
-        /// nodes and snapshots with an error, dsp the included snapshots that share their data date
-        /// with another, dsq the nodes and snapshots that can be removed, and dsr the name
+        /// What the tree holds, as the screen shows it: includedSnapshotCount the included snapshots, errorCount the included
+        /// nodes and snapshots with an error, duplicateDataDateIds the included snapshots that share their data date
+        /// with another, removableIds the nodes and snapshots that can be removed, and suggestedName the name
         /// suggested for the analysis set (what the included snapshots' names begin with).
         /// </summary>
         [Serializable]
         public sealed class NodeStats : IComparable<NodeStats>, IComparable, IStructuralComparable
         {
-            public NodeStats(int dsn, int dso, FSharpSet<int> dsp, FSharpSet<int> dsq, string dsr)
+            public NodeStats(int includedSnapshotCount, int errorCount, FSharpSet<int> duplicateDataDateIds, FSharpSet<int> removableIds, string suggestedName)
             {
-                this.dsn = dsn;
-                this.dso = dso;
-                this.dsp = dsp;
-                this.dsq = dsq;
-                this.dsr = dsr;
+                this.includedSnapshotCount = includedSnapshotCount;
+                this.errorCount = errorCount;
+                this.duplicateDataDateIds = duplicateDataDateIds;
+                this.removableIds = removableIds;
+                this.suggestedName = suggestedName;
             }
 
-            public int dsn { get; }
-            public int dso { get; }
-            public FSharpSet<int> dsp { get; }
-            public FSharpSet<int> dsq { get; }
-            public string dsr { get; }
+            public int includedSnapshotCount { get; }
+            public int errorCount { get; }
+            public FSharpSet<int> duplicateDataDateIds { get; }
+            public FSharpSet<int> removableIds { get; }
+            public string suggestedName { get; }
 
             public int CompareTo(NodeStats obj) => dpj(this, obj, null);
 
@@ -90,7 +90,7 @@ namespace Da
         }
 
         /// <summary>Remaining field compares of StoredDataset, after those of dpm and dpo.</summary>
-        internal static int dpl(StoredDataset @this, StoredDataset obj, Unit unitVar)
+        internal static int compareRemainingStoredDatasetFields(StoredDataset @this, StoredDataset obj, Unit unitVar)
         {
             int order = @this.Key.CompareTo(obj.Key);
             if (order != 0) return order;
@@ -103,61 +103,61 @@ namespace Da
             return LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic(LanguagePrimitives.GenericComparer, @this.Files, obj.Files);
         }
 
-        /// <summary>One project of an XER file: dsa is its id in the tree, dsb what the file says of it.</summary>
+        /// <summary>One project of an XER file: id is its id in the tree, projectInfo what the file says of it.</summary>
         [Serializable]
         public sealed class OpenedSnapshot
         {
-            public OpenedSnapshot(int dsa, Types.ProjectInfoSDA dsb)
+            public OpenedSnapshot(int id, Types.ProjectInfoSDA projectInfo)
             {
-                this.dsa = dsa;
-                this.dsb = dsb;
+                this.id = id;
+                this.projectInfo = projectInfo;
             }
 
-            public int dsa { get; }
-            public Types.ProjectInfoSDA dsb { get; }
+            public int id { get; }
+            public Types.ProjectInfoSDA projectInfo { get; }
         }
 
-        /// <summary>An XER file: dse its id, dsf its full path, dsg the name shown, dsh its projects.</summary>
+        /// <summary>An XER file: id its id, path its full path, label the name shown, snapshots its projects.</summary>
         [Serializable]
         public sealed class OpenedXerFile : IOpenedDatasetNode
         {
-            public OpenedXerFile(int dse, string dsf, string dsg, OpenedSnapshot[] dsh)
+            public OpenedXerFile(int id, string path, string label, OpenedSnapshot[] snapshots)
             {
-                this.dse = dse;
-                this.dsf = dsf;
-                this.dsg = dsg;
-                this.dsh = dsh;
+                this.id = id;
+                this.path = path;
+                this.label = label;
+                this.snapshots = snapshots;
             }
 
-            public int dse { get; }
-            public string dsf { get; }
-            public string dsg { get; }
-            public OpenedSnapshot[] dsh { get; }
+            public int id { get; }
+            public string path { get; }
+            public string label { get; }
+            public OpenedSnapshot[] snapshots { get; }
 
-            int IOpenedDatasetNode.Id => dse;
+            int IOpenedDatasetNode.Id => id;
         }
 
         /// <summary>
-        /// A folder: dsi its id, dsj its full path, dsk the name shown (the full path for a folder
-        /// at the root of the tree), dsl its XER files and the folders below it that hold any.
+        /// A folder: id its id, path its full path, label the name shown (the full path for a folder
+        /// at the root of the tree), children its XER files and the folders below it that hold any.
         /// </summary>
         [Serializable]
         public sealed class OpenedFolder : IOpenedDatasetNode
         {
-            public OpenedFolder(int dsi, string dsj, string dsk, IOpenedDatasetNode[] dsl)
+            public OpenedFolder(int id, string path, string label, IOpenedDatasetNode[] children)
             {
-                this.dsi = dsi;
-                this.dsj = dsj;
-                this.dsk = dsk;
-                this.dsl = dsl;
+                this.id = id;
+                this.path = path;
+                this.label = label;
+                this.children = children;
             }
 
-            public int dsi { get; }
-            public string dsj { get; }
-            public string dsk { get; }
-            public IOpenedDatasetNode[] dsl { get; }
+            public int id { get; }
+            public string path { get; }
+            public string label { get; }
+            public IOpenedDatasetNode[] children { get; }
 
-            int IOpenedDatasetNode.Id => dsi;
+            int IOpenedDatasetNode.Id => id;
         }
 
         /// <summary>The analysis sets loaded last, most recent first, as the screen lists them.</summary>

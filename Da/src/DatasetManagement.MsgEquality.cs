@@ -25,7 +25,7 @@ public static partial class DatasetManagement
             // A null message hashes to 0.
             if (this != null)
             {
-                int a = 0;
+                int hash = 0;
                 // Any field that Equals compares for a kind must also be mixed in here, or equal
                 // messages could hash apart. Changing the order in which fields are mixed changes
                 // the hash values but not which messages are equal.
@@ -34,232 +34,232 @@ public static partial class DatasetManagement
                     case 1:
                     {
                         DatasetManagement.Msg.LoadDialogCompletedOrCanceled loadDialogCompletedOrCanceled = (DatasetManagement.Msg.LoadDialogCompletedOrCanceled) this;
-                        a = 1;
+                        hash = 1;
                         // The option is hashed through comp, so the comparer passed in decides how
                         // the wrapped model is hashed. This agrees with the equality test for the
                         // same kind.
-                        a = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<FSharpOption<OpenProjectModel>>(comp, loadDialogCompletedOrCanceled.item) + ((a << 6) + (a >> 2)));
-                        return a;
+                        hash = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<FSharpOption<OpenProjectModel>>(comp, loadDialogCompletedOrCanceled.item) + ((hash << 6) + (hash >> 2)));
+                        return hash;
                     }
                     case 5:
                     {
                         DatasetManagement.Msg.BrowseForFilesCompleted browseForFilesCompleted = (DatasetManagement.Msg.BrowseForFilesCompleted) this;
-                        a = 5;
-                        a = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<FSharpOption<string[]>>(comp, browseForFilesCompleted.item) + ((a << 6) + (a >> 2)));
-                        return a;
+                        hash = 5;
+                        hash = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<FSharpOption<string[]>>(comp, browseForFilesCompleted.item) + ((hash << 6) + (hash >> 2)));
+                        return hash;
                     }
                     case 6:
                     {
                         DatasetManagement.Msg.BrowseForFolderCompleted browseForFolderCompleted = (DatasetManagement.Msg.BrowseForFolderCompleted) this;
-                        a = 6;
-                        a = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<FSharpOption<string>>(comp, browseForFolderCompleted.item) + ((a << 6) + (a >> 2)));
-                        return a;
+                        hash = 6;
+                        hash = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<FSharpOption<string>>(comp, browseForFolderCompleted.item) + ((hash << 6) + (hash >> 2)));
+                        return hash;
                     }
                     case 7:
                     {
                         DatasetManagement.Msg.DropFiles dropFiles = (DatasetManagement.Msg.DropFiles) this;
-                        a = 7;
+                        hash = 7;
                         // F# generic hashing treats the array by its elements rather than by
                         // reference, matching the element-wise equality test for DropFiles.
-                        a = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<string[]>(comp, dropFiles.item) + ((a << 6) + (a >> 2)));
-                        return a;
+                        hash = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<string[]>(comp, dropFiles.item) + ((hash << 6) + (hash >> 2)));
+                        return hash;
                     }
                     case 8:
                     {
                         DatasetManagement.Msg.RemoveNode removeNode = (DatasetManagement.Msg.RemoveNode) this;
-                        a = 8;
+                        hash = 8;
                         // An int field is added in as its own value, with no further hashing.
-                        a = -1640531527 + (removeNode.item + ((a << 6) + (a >> 2)));
-                        return a;
+                        hash = -1640531527 + (removeNode.item + ((hash << 6) + (hash >> 2)));
+                        return hash;
                     }
                     case 9:
                     {
                         DatasetManagement.Msg.SetNodeIsActive setNodeIsActive = (DatasetManagement.Msg.SetNodeIsActive) this;
-                        a = 9;
+                        hash = 9;
                         // Booleans count as 1 or 0. The second field is mixed before the first,
                         // and Equals compares them in the other order; only the hash value depends
                         // on this order.
-                        a = -1640531527 + ((setNodeIsActive.item2 ? 1 : 0) + ((a << 6) + (a >> 2)));
-                        a = -1640531527 + (setNodeIsActive.item1 + ((a << 6) + (a >> 2)));
-                        return a;
+                        hash = -1640531527 + ((setNodeIsActive.item2 ? 1 : 0) + ((hash << 6) + (hash >> 2)));
+                        hash = -1640531527 + (setNodeIsActive.item1 + ((hash << 6) + (hash >> 2)));
+                        return hash;
                     }
                     case 10:
                     {
                         DatasetManagement.Msg.SetSnapshotIsActive setSnapshotIsActive = (DatasetManagement.Msg.SetSnapshotIsActive) this;
-                        a = 10;
+                        hash = 10;
                         // Same field order as SetNodeIsActive: the flag first, then item1.
-                        a = -1640531527 + ((setSnapshotIsActive.item2 ? 1 : 0) + ((a << 6) + (a >> 2)));
-                        a = -1640531527 + (setSnapshotIsActive.item1 + ((a << 6) + (a >> 2)));
-                        return a;
+                        hash = -1640531527 + ((setSnapshotIsActive.item2 ? 1 : 0) + ((hash << 6) + (hash >> 2)));
+                        hash = -1640531527 + (setSnapshotIsActive.item1 + ((hash << 6) + (hash >> 2)));
+                        return hash;
                     }
                     case 11:
                     {
                         DatasetManagement.Msg.SetAllSnapshotsAreActive allSnapshotsAreActive = (DatasetManagement.Msg.SetAllSnapshotsAreActive) this;
-                        a = 11;
-                        a = -1640531527 + ((allSnapshotsAreActive.item ? 1 : 0) + ((a << 6) + (a >> 2)));
-                        return a;
+                        hash = 11;
+                        hash = -1640531527 + ((allSnapshotsAreActive.item ? 1 : 0) + ((hash << 6) + (hash >> 2)));
+                        return hash;
                     }
                     case 13:
                     {
                         DatasetManagement.Msg.OpenStoredDataset openStoredDataset = (DatasetManagement.Msg.OpenStoredDataset) this;
-                        a = 13;
+                        hash = 13;
                         // Only _id takes part, matching the equality test for OpenStoredDataset.
-                        a = -1640531527 + (openStoredDataset._id + ((a << 6) + (a >> 2)));
-                        return a;
+                        hash = -1640531527 + (openStoredDataset._id + ((hash << 6) + (hash >> 2)));
+                        return hash;
                     }
                     case 15:
                     {
                         DatasetManagement.Msg.RemoveStoredDataset removeStoredDataset = (DatasetManagement.Msg.RemoveStoredDataset) this;
-                        a = 15;
-                        a = -1640531527 + (removeStoredDataset.item + ((a << 6) + (a >> 2)));
-                        return a;
+                        hash = 15;
+                        hash = -1640531527 + (removeStoredDataset.item + ((hash << 6) + (hash >> 2)));
+                        return hash;
                     }
                     case 16:
                     {
-                        DatasetManagement.Msg.RemoveStoredDatasetCompleted storedDatasetCompleted = (DatasetManagement.Msg.RemoveStoredDatasetCompleted) this;
-                        a = 16;
-                        a = -1640531527 + (storedDatasetCompleted.item + ((a << 6) + (a >> 2)));
-                        return a;
+                        DatasetManagement.Msg.RemoveStoredDatasetCompleted removeStoredDatasetCompleted = (DatasetManagement.Msg.RemoveStoredDatasetCompleted) this;
+                        hash = 16;
+                        hash = -1640531527 + (removeStoredDatasetCompleted.item + ((hash << 6) + (hash >> 2)));
+                        return hash;
                     }
                     case 17:
                     {
-                        DatasetManagement.Msg.UpdateAnalysisSetName analysisSetName = (DatasetManagement.Msg.UpdateAnalysisSetName) this;
-                        a = 17;
-                        string item = analysisSetName.item;
+                        DatasetManagement.Msg.UpdateAnalysisSetName updateAnalysisSetName = (DatasetManagement.Msg.UpdateAnalysisSetName) this;
+                        hash = 17;
+                        string name = updateAnalysisSetName.item;
                         // A null name hashes to 0, matching string.Equals, which treats two nulls
                         // as equal. String hashes in .NET 6 differ from one process to the next,
                         // so these values must never be stored or compared across runs.
-                        int num = -1640531527 + ((item == null ? 0 : item.GetHashCode()) + ((a << 6) + (a >> 2)));
-                        a = num;
-                        return a;
+                        int num = -1640531527 + ((name == null ? 0 : name.GetHashCode()) + ((hash << 6) + (hash >> 2)));
+                        hash = num;
+                        return hash;
                     }
                     case 18:
                     {
                         DatasetManagement.Msg.UpdateAnalysisSetEncodingIdx setEncodingIdx = (DatasetManagement.Msg.UpdateAnalysisSetEncodingIdx) this;
-                        a = 18;
-                        a = -1640531527 + (setEncodingIdx.item + ((a << 6) + (a >> 2)));
-                        return a;
+                        hash = 18;
+                        hash = -1640531527 + (setEncodingIdx.item + ((hash << 6) + (hash >> 2)));
+                        return hash;
                     }
                     case 21:
                     {
                         DatasetManagement.Msg.LoadDatasetSucceeded datasetSucceeded = (DatasetManagement.Msg.LoadDatasetSucceeded) this;
-                        a = 21;
+                        hash = 21;
                         // The loaded dataset is dereferenced without a null test, so this field
                         // must never be null here.
-                        a = -1640531527 + (datasetSucceeded.item.GetHashCode(comp) + ((a << 6) + (a >> 2)));
-                        return a;
+                        hash = -1640531527 + (datasetSucceeded.item.GetHashCode(comp) + ((hash << 6) + (hash >> 2)));
+                        return hash;
                     }
                     case 22:
                     {
                         DatasetManagement.Msg.LoadDatasetFailed datasetFailed = (DatasetManagement.Msg.LoadDatasetFailed) this;
-                        a = 22;
+                        hash = 22;
                         // The failure info is dereferenced without a null test, so it must never
                         // be null.
-                        a = -1640531527 + (datasetFailed.item.GetHashCode(comp) + ((a << 6) + (a >> 2)));
-                        return a;
+                        hash = -1640531527 + (datasetFailed.item.GetHashCode(comp) + ((hash << 6) + (hash >> 2)));
+                        return hash;
                     }
                     case 23:
                     {
-                        DatasetManagement.Msg.ShowUnalignedActivitiesDialog alignedActivitiesDialog = (DatasetManagement.Msg.ShowUnalignedActivitiesDialog) this;
-                        a = 23;
+                        DatasetManagement.Msg.ShowUnalignedActivitiesDialog unalignedActivitiesDialog = (DatasetManagement.Msg.ShowUnalignedActivitiesDialog) this;
+                        hash = 23;
                         // All four fields are mixed, in the reverse of the order Equals checks
                         // them. _dataset and _storedDataset are dereferenced directly and must be
                         // non-null; only the name has a null branch.
-                        a = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<Dictionary<int, int[]>>(comp, alignedActivitiesDialog._unalignedActivities) + ((a << 6) + (a >> 2)));
-                        a = -1640531527 + (alignedActivitiesDialog._dataset.GetHashCode(comp) + ((a << 6) + (a >> 2)));
+                        hash = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<Dictionary<int, int[]>>(comp, unalignedActivitiesDialog._unalignedActivities) + ((hash << 6) + (hash >> 2)));
+                        hash = -1640531527 + (unalignedActivitiesDialog._dataset.GetHashCode(comp) + ((hash << 6) + (hash >> 2)));
                         // The name gets the same null-to-0 rule as the other string fields.
                         int num1 = -1640531527;
-                        string str1 = alignedActivitiesDialog._datasetName;
-                        int hashCode1;
-                        if (str1 == null)
+                        string datasetName = unalignedActivitiesDialog._datasetName;
+                        int datasetNameHash;
+                        if (datasetName == null)
                         {
-                            hashCode1 = 0;
+                            datasetNameHash = 0;
                         }
                         else
                         {
-                            hashCode1 = str1.GetHashCode();
+                            datasetNameHash = datasetName.GetHashCode();
                         }
-                        a = num1 + (hashCode1 + ((a << 6) + (a >> 2)));
-                        a = -1640531527 + (alignedActivitiesDialog._storedDataset.GetHashCode(comp) + ((a << 6) + (a >> 2)));
-                        return a;
+                        hash = num1 + (datasetNameHash + ((hash << 6) + (hash >> 2)));
+                        hash = -1640531527 + (unalignedActivitiesDialog._storedDataset.GetHashCode(comp) + ((hash << 6) + (hash >> 2)));
+                        return hash;
                     }
                     case 24:
                     {
                         DatasetManagement.Msg.SetShouldAlignActivities shouldAlignActivities = (DatasetManagement.Msg.SetShouldAlignActivities) this;
-                        a = 24;
-                        a = -1640531527 + ((shouldAlignActivities._shouldAlign ? 1 : 0) + ((a << 6) + (a >> 2)));
-                        return a;
+                        hash = 24;
+                        hash = -1640531527 + ((shouldAlignActivities._shouldAlign ? 1 : 0) + ((hash << 6) + (hash >> 2)));
+                        return hash;
                     }
                     case 27:
                     {
                         DatasetManagement.Msg.ShowRdaConversionDialog conversionDialog = (DatasetManagement.Msg.ShowRdaConversionDialog) this;
-                        a = 27;
+                        hash = 27;
                         // Mixes item3, then the name, then the stored dataset; the two datasets
                         // must be non-null.
-                        a = -1640531527 + (conversionDialog.item3.GetHashCode(comp) + ((a << 6) + (a >> 2)));
+                        hash = -1640531527 + (conversionDialog.item3.GetHashCode(comp) + ((hash << 6) + (hash >> 2)));
                         int num2 = -1640531527;
-                        string str2 = conversionDialog._datasetName;
-                        int hashCode2;
-                        if (str2 == null)
+                        string datasetName = conversionDialog._datasetName;
+                        int datasetNameHash;
+                        if (datasetName == null)
                         {
-                            hashCode2 = 0;
+                            datasetNameHash = 0;
                         }
                         else
                         {
-                            hashCode2 = str2.GetHashCode();
+                            datasetNameHash = datasetName.GetHashCode();
                         }
-                        a = num2 + (hashCode2 + ((a << 6) + (a >> 2)));
-                        a = -1640531527 + (conversionDialog._storedDataset.GetHashCode(comp) + ((a << 6) + (a >> 2)));
-                        return a;
+                        hash = num2 + (datasetNameHash + ((hash << 6) + (hash >> 2)));
+                        hash = -1640531527 + (conversionDialog._storedDataset.GetHashCode(comp) + ((hash << 6) + (hash >> 2)));
+                        return hash;
                     }
                     case 35:
                     {
                         DatasetManagement.Msg.ObfuscateDatasetCompleted datasetCompleted = (DatasetManagement.Msg.ObfuscateDatasetCompleted) this;
-                        a = 35;
+                        hash = 35;
                         // The error count goes in first and the output folder second. A null
                         // folder counts as 0.
-                        a = -1640531527 + (datasetCompleted._filesWithError + ((a << 6) + (a >> 2)));
+                        hash = -1640531527 + (datasetCompleted._filesWithError + ((hash << 6) + (hash >> 2)));
                         int num3 = -1640531527;
-                        string str3 = datasetCompleted._outputDir;
-                        int hashCode3;
-                        if (str3 == null)
+                        string outputDir = datasetCompleted._outputDir;
+                        int outputDirHash;
+                        if (outputDir == null)
                         {
-                            hashCode3 = 0;
+                            outputDirHash = 0;
                         }
                         else
                         {
-                            hashCode3 = str3.GetHashCode();
+                            outputDirHash = outputDir.GetHashCode();
                         }
-                        a = num3 + (hashCode3 + ((a << 6) + (a >> 2)));
-                        return a;
+                        hash = num3 + (outputDirHash + ((hash << 6) + (hash >> 2)));
+                        return hash;
                     }
                     case 36:
                     {
                         DatasetManagement.Msg.OperationCompleted operationCompleted = (DatasetManagement.Msg.OperationCompleted) this;
-                        a = 36;
+                        hash = 36;
                         // The save flag is mixed before the project model, and the model must be
                         // non-null.
-                        a = -1640531527 + ((operationCompleted._saveDatasetFiles ? 1 : 0) + ((a << 6) + (a >> 2)));
-                        a = -1640531527 + (operationCompleted.item1.GetHashCode(comp) + ((a << 6) + (a >> 2)));
-                        return a;
+                        hash = -1640531527 + ((operationCompleted._saveDatasetFiles ? 1 : 0) + ((hash << 6) + (hash >> 2)));
+                        hash = -1640531527 + (operationCompleted.item1.GetHashCode(comp) + ((hash << 6) + (hash >> 2)));
+                        return hash;
                     }
                     case 37:
                     {
                         DatasetManagement.Msg.OperationCompletedOrCanceled operationCompletedOrCanceled = (DatasetManagement.Msg.OperationCompletedOrCanceled) this;
-                        a = 37;
+                        hash = 37;
                         // Same option hashing as case 1; the two kinds still hash apart because
                         // the tags differ.
-                        a = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<FSharpOption<OpenProjectModel>>(comp, operationCompletedOrCanceled.item) + ((a << 6) + (a >> 2)));
-                        return a;
+                        hash = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<FSharpOption<OpenProjectModel>>(comp, operationCompletedOrCanceled.item) + ((hash << 6) + (hash >> 2)));
+                        return hash;
                     }
                     case 38:
                     {
                         DatasetManagement.Msg.External external = (DatasetManagement.Msg.External) this;
-                        a = 38;
+                        hash = 38;
                         // The wrapped external message is hashed with the same comparer and must
                         // be non-null.
-                        a = -1640531527 + (external.item.GetHashCode(comp) + ((a << 6) + (a >> 2)));
-                        return a;
+                        hash = -1640531527 + (external.item.GetHashCode(comp) + ((hash << 6) + (hash >> 2)));
+                        return hash;
                     }
                 }
                 // Kinds without a case above hash to their tag alone. If one of them gains a
@@ -334,23 +334,23 @@ public static partial class DatasetManagement
                                 DatasetManagement.Msg.SetAllSnapshotsAreActive snapshotsAreActive2 = (DatasetManagement.Msg.SetAllSnapshotsAreActive) obj;
                                 return snapshotsAreActive1.item == snapshotsAreActive2.item;
                             case 13:
-                                DatasetManagement.Msg.OpenStoredDataset storedDataset1 = (DatasetManagement.Msg.OpenStoredDataset) this;
-                                DatasetManagement.Msg.OpenStoredDataset openStoredDataset = (DatasetManagement.Msg.OpenStoredDataset) obj;
-                                return storedDataset1._id == openStoredDataset._id;
+                                DatasetManagement.Msg.OpenStoredDataset openStoredDataset1 = (DatasetManagement.Msg.OpenStoredDataset) this;
+                                DatasetManagement.Msg.OpenStoredDataset openStoredDataset2 = (DatasetManagement.Msg.OpenStoredDataset) obj;
+                                return openStoredDataset1._id == openStoredDataset2._id;
                             case 15:
                                 DatasetManagement.Msg.RemoveStoredDataset removeStoredDataset1 = (DatasetManagement.Msg.RemoveStoredDataset) this;
                                 DatasetManagement.Msg.RemoveStoredDataset removeStoredDataset2 = (DatasetManagement.Msg.RemoveStoredDataset) obj;
                                 return removeStoredDataset1.item == removeStoredDataset2.item;
                             case 16:
-                                DatasetManagement.Msg.RemoveStoredDatasetCompleted completed1 = (DatasetManagement.Msg.RemoveStoredDatasetCompleted) this;
-                                DatasetManagement.Msg.RemoveStoredDatasetCompleted completed2 = (DatasetManagement.Msg.RemoveStoredDatasetCompleted) obj;
-                                return completed1.item == completed2.item;
+                                DatasetManagement.Msg.RemoveStoredDatasetCompleted removeStoredDatasetCompleted1 = (DatasetManagement.Msg.RemoveStoredDatasetCompleted) this;
+                                DatasetManagement.Msg.RemoveStoredDatasetCompleted removeStoredDatasetCompleted2 = (DatasetManagement.Msg.RemoveStoredDatasetCompleted) obj;
+                                return removeStoredDatasetCompleted1.item == removeStoredDatasetCompleted2.item;
                             case 17:
-                                DatasetManagement.Msg.UpdateAnalysisSetName analysisSetName1 = (DatasetManagement.Msg.UpdateAnalysisSetName) this;
-                                DatasetManagement.Msg.UpdateAnalysisSetName analysisSetName2 = (DatasetManagement.Msg.UpdateAnalysisSetName) obj;
+                                DatasetManagement.Msg.UpdateAnalysisSetName updateAnalysisSetName1 = (DatasetManagement.Msg.UpdateAnalysisSetName) this;
+                                DatasetManagement.Msg.UpdateAnalysisSetName updateAnalysisSetName2 = (DatasetManagement.Msg.UpdateAnalysisSetName) obj;
                                 // This is the static string.Equals. It is ordinal and
                                 // case-sensitive, and it accepts nulls on either side.
-                                return string.Equals(analysisSetName1.item, analysisSetName2.item);
+                                return string.Equals(updateAnalysisSetName1.item, updateAnalysisSetName2.item);
                             case 18:
                                 DatasetManagement.Msg.UpdateAnalysisSetEncodingIdx encodingIdx1 = (DatasetManagement.Msg.UpdateAnalysisSetEncodingIdx) this;
                                 DatasetManagement.Msg.UpdateAnalysisSetEncodingIdx encodingIdx2 = (DatasetManagement.Msg.UpdateAnalysisSetEncodingIdx) obj;
@@ -370,21 +370,21 @@ public static partial class DatasetManagement
                                 ScheduleCaching.LoadFailureInfo loadFailureInfo2 = datasetFailed2.item;
                                 return loadFailureInfo1.Equals(loadFailureInfo2, comp);
                             case 23:
-                                DatasetManagement.Msg.ShowUnalignedActivitiesDialog alignedActivitiesDialog1 = (DatasetManagement.Msg.ShowUnalignedActivitiesDialog) this;
-                                DatasetManagement.Msg.ShowUnalignedActivitiesDialog alignedActivitiesDialog2 = (DatasetManagement.Msg.ShowUnalignedActivitiesDialog) obj;
-                                DatasetManagement.StoredDataset storedDataset2 = alignedActivitiesDialog1._storedDataset;
-                                DatasetManagement.StoredDataset storedDataset3 = alignedActivitiesDialog2._storedDataset;
+                                DatasetManagement.Msg.ShowUnalignedActivitiesDialog unalignedActivitiesDialog1 = (DatasetManagement.Msg.ShowUnalignedActivitiesDialog) this;
+                                DatasetManagement.Msg.ShowUnalignedActivitiesDialog unalignedActivitiesDialog2 = (DatasetManagement.Msg.ShowUnalignedActivitiesDialog) obj;
+                                DatasetManagement.StoredDataset storedDataset2 = unalignedActivitiesDialog1._storedDataset;
+                                DatasetManagement.StoredDataset storedDataset3 = unalignedActivitiesDialog2._storedDataset;
                                 // The stored dataset, name, loaded dataset and
                                 // unaligned-activities map must all match. The test stops at the
                                 // first field that differs.
                                 if (storedDataset2.Equals(storedDataset3, comp))
                                 {
-                                    if (string.Equals(alignedActivitiesDialog1._datasetName, alignedActivitiesDialog2._datasetName))
+                                    if (string.Equals(unalignedActivitiesDialog1._datasetName, unalignedActivitiesDialog2._datasetName))
                                     {
-                                        ScheduleCaching.LoadedDataset loadedDataset3 = alignedActivitiesDialog1._dataset;
-                                        ScheduleCaching.LoadedDataset loadedDataset4 = alignedActivitiesDialog2._dataset;
+                                        ScheduleCaching.LoadedDataset loadedDataset3 = unalignedActivitiesDialog1._dataset;
+                                        ScheduleCaching.LoadedDataset loadedDataset4 = unalignedActivitiesDialog2._dataset;
                                         if (loadedDataset3.Equals(loadedDataset4, comp))
-                                            return LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<Dictionary<int, int[]>>(comp, alignedActivitiesDialog1._unalignedActivities, alignedActivitiesDialog2._unalignedActivities);
+                                            return LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<Dictionary<int, int[]>>(comp, unalignedActivitiesDialog1._unalignedActivities, unalignedActivitiesDialog2._unalignedActivities);
                                         else
                                             return false;
                                     }
@@ -434,18 +434,18 @@ public static partial class DatasetManagement
                             case 36:
                                 DatasetManagement.Msg.OperationCompleted operationCompleted1 = (DatasetManagement.Msg.OperationCompleted) this;
                                 DatasetManagement.Msg.OperationCompleted operationCompleted2 = (DatasetManagement.Msg.OperationCompleted) obj;
-                                DatasetManagement.OpenProjectModel item1_1 = operationCompleted1.item1;
-                                DatasetManagement.OpenProjectModel item1_2 = operationCompleted2.item1;
+                                DatasetManagement.OpenProjectModel model1 = operationCompleted1.item1;
+                                DatasetManagement.OpenProjectModel model2 = operationCompleted2.item1;
                                 // The project model must be equal under comp and the save flag
                                 // must match.
-                                if (item1_1.Equals(item1_2, comp))
+                                if (model1.Equals(model2, comp))
                                     return operationCompleted1._saveDatasetFiles == operationCompleted2._saveDatasetFiles;
                                 else
                                     return false;
                             case 37:
-                                DatasetManagement.Msg.OperationCompletedOrCanceled canceled1 = (DatasetManagement.Msg.OperationCompletedOrCanceled) this;
-                                DatasetManagement.Msg.OperationCompletedOrCanceled canceled2 = (DatasetManagement.Msg.OperationCompletedOrCanceled) obj;
-                                return LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<FSharpOption<OpenProjectModel>>(comp, canceled1.item, canceled2.item);
+                                DatasetManagement.Msg.OperationCompletedOrCanceled operationCompletedOrCanceled1 = (DatasetManagement.Msg.OperationCompletedOrCanceled) this;
+                                DatasetManagement.Msg.OperationCompletedOrCanceled operationCompletedOrCanceled2 = (DatasetManagement.Msg.OperationCompletedOrCanceled) obj;
+                                return LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<FSharpOption<OpenProjectModel>>(comp, operationCompletedOrCanceled1.item, operationCompletedOrCanceled2.item);
                             case 38:
                                 DatasetManagement.Msg.External external1 = (DatasetManagement.Msg.External) this;
                                 DatasetManagement.Msg.External external2 = (DatasetManagement.Msg.External) obj;

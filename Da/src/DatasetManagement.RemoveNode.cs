@@ -18,7 +18,7 @@ public static partial class DatasetManagement
         {
             if (node is OpenedFolder f)
             {
-                if (f.dsi == id)
+                if (f.id == id)
                 {
                     dqp(removedIds, node);
                     return null;
@@ -28,31 +28,31 @@ public static partial class DatasetManagement
                     // Nulls from dropped children are filtered out, so a folder whose children
                     // were all dropped ends up with zero and is removed as well. A folder that was
                     // empty before stays.
-                    var dsl = f.dsl.Select(Go).OfType<IOpenedDatasetNode>().ToArray();
-                    if (dsl.Length == 0 && f.dsl.Length > 0)
+                    var dsl = f.children.Select(Go).OfType<IOpenedDatasetNode>().ToArray();
+                    if (dsl.Length == 0 && f.children.Length > 0)
                     {
-                        removedIds.Add(f.dsi); // remove the folder itself if there are no leafs left
+                        removedIds.Add(f.id); // remove the folder itself if there are no leafs left
                         return null;
                     }
                     else
-                        return new OpenedFolder(f.dsi, f.dsj, f.dsk, dsl);
+                        return new OpenedFolder(f.id, f.path, f.label, dsl);
                 }
             }
             else if (node is OpenedXerFile x)
             {
-                if (x.dse == id)
+                if (x.id == id)
                 {
                     dqp(removedIds, node);
                     return null;
                 }
                 else
                 {
-                    // Only the first snapshot matching id is cut out of the file's dsh array.
-                    var i = Array.FindIndex(x.dsh, y => y.dsa == id);
+                    // Only the first snapshot matching id is cut out of the file's snapshots array.
+                    var i = Array.FindIndex(x.snapshots, y => y.id == id);
                     if (i >= 0)
                     {
                         removedIds.Add(id);
-                        return new OpenedXerFile(x.dse, x.dsf, x.dsg, removeAt(i, x.dsh));
+                        return new OpenedXerFile(x.id, x.path, x.label, removeAt(i, x.snapshots));
                     }
                     else
                         return node;

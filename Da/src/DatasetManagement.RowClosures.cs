@@ -115,8 +115,8 @@ namespace Da
             /// Only folders and XER files have names, and any other node shows an empty string.
             /// </summary>
             public override string Invoke(Tuple<Tuple<A, OpenProjectModel>, IOpenedDatasetNode> node) =>
-                node.Item2 is OpenedFolder folder ? folder.dsk :
-                node.Item2 is OpenedXerFile xerFile ? xerFile.dsg :
+                node.Item2 is OpenedFolder folder ? folder.label :
+                node.Item2 is OpenedXerFile xerFile ? xerFile.label :
                 "";
 
             internal static readonly NodeName<A> Instance = new NodeName<A>();
@@ -132,17 +132,17 @@ namespace Da
             public override bool Invoke(Tuple<Tuple<A, OpenProjectModel>, IOpenedDatasetNode> node)
             {
                 var model = node.Item1.Item2;
-                // Folders are keyed in StorageErrors by dsi, and XER files by dse. Any other node type never
+                // Folders are keyed in StorageErrors by id, and XER files by id. Any other node type never
                 // counts as empty and unlisted.
                 switch (node.Item2)
                 {
                     case OpenedFolder folder:
                         // The folder must have no children and no StorageErrors entry. A folder with
                         // children is never treated as empty, even if it has no entry.
-                        return folder.dsl.Length == 0 && !model.StorageErrors.ContainsKey(folder.dsi);
+                        return folder.children.Length == 0 && !model.StorageErrors.ContainsKey(folder.id);
                     case OpenedXerFile xerFile:
                         // An XER file qualifies only when it has no snapshots and no StorageErrors entry.
-                        return xerFile.dsh.Length == 0 && !model.StorageErrors.ContainsKey(xerFile.dse);
+                        return xerFile.snapshots.Length == 0 && !model.StorageErrors.ContainsKey(xerFile.id);
                     default:
                         return false;
                 }
@@ -163,7 +163,7 @@ namespace Da
             /// is always present.
             /// </summary>
             public override IOpenedDatasetNode[] Invoke(Tuple<Tuple<A, OpenProjectModel>, IOpenedDatasetNode> node) =>
-                node.Item2 is OpenedFolder folder ? folder.dsl : Array.Empty<IOpenedDatasetNode>();
+                node.Item2 is OpenedFolder folder ? folder.children : Array.Empty<IOpenedDatasetNode>();
 
             internal static readonly FolderChildren<A> Instance = new FolderChildren<A>();
         }
@@ -245,7 +245,7 @@ namespace Da
             /// Nodes other than XER files have no snapshots and get an empty array.
             /// </summary>
             public override OpenedSnapshot[] Invoke(Tuple<Tuple<A, OpenProjectModel>, IOpenedDatasetNode> node) =>
-                node.Item2 is OpenedXerFile xerFile ? xerFile.dsh : Array.Empty<OpenedSnapshot>();
+                node.Item2 is OpenedXerFile xerFile ? xerFile.snapshots : Array.Empty<OpenedSnapshot>();
 
             internal static readonly XerFileSnapshots<A> Instance = new XerFileSnapshots<A>();
         }
@@ -275,9 +275,9 @@ namespace Da
             }
 
             /// <summary>
-            /// Snapshots are identified by dsa across updates, not by their position in dsh.
+            /// Snapshots are identified by id across updates, not by their position in snapshots.
             /// </summary>
-            public override int Invoke(Tuple<Tuple<A, OpenProjectModel>, OpenedSnapshot> snapshot) => snapshot.Item2.dsa;
+            public override int Invoke(Tuple<Tuple<A, OpenProjectModel>, OpenedSnapshot> snapshot) => snapshot.Item2.id;
 
             internal static readonly SnapshotKey<A> Instance = new SnapshotKey<A>();
         }

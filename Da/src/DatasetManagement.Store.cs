@@ -274,9 +274,9 @@ namespace Da
                 nodeIds[nodePath(node)] = node.Id;
                 if (node is OpenedXerFile xerFile)
                 {
-                    foreach (OpenedSnapshot snapshot in xerFile.dsh)
+                    foreach (OpenedSnapshot snapshot in xerFile.snapshots)
                     {
-                        snapshotIds[Tuple.Create(xerFile.dsf, snapshot.dsb.projectId)] = snapshot.dsa;
+                        snapshotIds[Tuple.Create(xerFile.path, snapshot.projectInfo.projectId)] = snapshot.id;
                     }
                 }
             });
@@ -338,10 +338,10 @@ namespace Da
                 files.Add(new Database.AnalysisSetFile(nodePath(node), !model.InactiveIds.Contains(node.Id)));
                 if (node is OpenedXerFile xerFile)
                 {
-                    foreach (OpenedSnapshot snapshot in xerFile.dsh)
+                    foreach (OpenedSnapshot snapshot in xerFile.snapshots)
                     {
-                        FSharpOption<DateTime> converted = model.RdaConversionTimes.TryFind(snapshot.dsa);
-                        snapshots.Add(new Database.AnalysisSetSnapshot(xerFile.dsf, snapshot.dsb.projectId, !model.InactiveIds.Contains(snapshot.dsa),
+                        FSharpOption<DateTime> converted = model.RdaConversionTimes.TryFind(snapshot.id);
+                        snapshots.Add(new Database.AnalysisSetSnapshot(xerFile.path, snapshot.projectInfo.projectId, !model.InactiveIds.Contains(snapshot.id),
                             converted == null ? FSharpValueOption<DateTime>.ValueNone : FSharpValueOption<DateTime>.NewValueSome(converted.Value)));
                     }
                 }
@@ -376,7 +376,7 @@ namespace Da
             return FSharpAsync.AwaitTask(Task.Run(() =>
             {
                 Types.Configuration configuration = appCtx.Configuration;
-                string name = model.AnalysisSetName != "" ? model.AnalysisSetName : model.ValidationResults.dsr != "" ? model.ValidationResults.dsr : "Analysis set";
+                string name = model.AnalysisSetName != "" ? model.AnalysisSetName : model.ValidationResults.suggestedName != "" ? model.ValidationResults.suggestedName : "Analysis set";
                 DateTime now = DateTime.Now;
                 StoredDataset open = model.SelectedStoredDatasetIdx == null ? null : model.StoredDatasets[model.SelectedStoredDatasetIdx.Value];
                 Guid key = open == null ? Guid.NewGuid() : open.Key;

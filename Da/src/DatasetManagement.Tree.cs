@@ -30,9 +30,9 @@ namespace Da
                 ids.Add(below.Id);
                 if (below is OpenedXerFile file)
                 {
-                    foreach (OpenedSnapshot snapshot in file.dsh)
+                    foreach (OpenedSnapshot snapshot in file.snapshots)
                     {
-                        ids.Add(snapshot.dsa);
+                        ids.Add(snapshot.id);
                     }
                 }
             });
@@ -53,7 +53,7 @@ namespace Da
                 action(node);
                 if (node is OpenedFolder folder)
                 {
-                    forEachNode(folder.dsl, skippedIds, action);
+                    forEachNode(folder.children, skippedIds, action);
                 }
             }
         }
@@ -72,7 +72,7 @@ namespace Da
             {
                 if (node is OpenedXerFile file)
                 {
-                    paths.Add(file.dsf);
+                    paths.Add(file.path);
                 }
             });
             return paths;
@@ -197,11 +197,11 @@ namespace Da
             internal OpenedXerFile readFile(string path, string label)
             {
                 var before = existing.TryGetValue(path, out IOpenedDatasetNode node) ? node as OpenedXerFile : null;
-                int id = before == null ? newNodeId() : before.dse;
-                OpenedSnapshot[] snapshotsBefore = before == null ? new OpenedSnapshot[0] : before.dsh;
+                int id = before == null ? newNodeId() : before.id;
+                OpenedSnapshot[] snapshotsBefore = before == null ? new OpenedSnapshot[0] : before.snapshots;
                 foreach (OpenedSnapshot snapshot in snapshotsBefore)
                 {
-                    dataErrors = dataErrors.Remove(snapshot.dsa);
+                    dataErrors = dataErrors.Remove(snapshot.id);
                 }
                 XerProject[] projects;
                 try
@@ -220,20 +220,20 @@ namespace Da
                 string name = Path.GetFileNameWithoutExtension(path);
                 foreach (XerProject project in projects)
                 {
-                    OpenedSnapshot same = Array.Find(snapshotsBefore, s => s.dsb.projectId == project.ProjectId);
+                    OpenedSnapshot same = Array.Find(snapshotsBefore, s => s.projectInfo.projectId == project.ProjectId);
                     var info = new Types.ProjectInfoSDA(project.ProjectId, project.ProjectCode, project.ProjectName, name, project.DataDate);
-                    snapshots.Add(new OpenedSnapshot(same == null ? newNodeId() : same.dsa, info));
+                    snapshots.Add(new OpenedSnapshot(same == null ? newNodeId() : same.id, info));
                     if (same != null)
                     {
-                        storageErrors = storageErrors.Remove(same.dsa);
+                        storageErrors = storageErrors.Remove(same.id);
                     }
                 }
                 // A project that the file no longer holds stays, with an error, until it is removed.
                 foreach (OpenedSnapshot snapshot in snapshotsBefore)
                 {
-                    if (!Array.Exists(projects, p => p.ProjectId == snapshot.dsb.projectId))
+                    if (!Array.Exists(projects, p => p.ProjectId == snapshot.projectInfo.projectId))
                     {
-                        storageErrors = storageErrors.Add(snapshot.dsa, Tuple.Create($"Project {snapshot.dsb.projectCode} is no longer in {Path.GetFileName(path)}", path));
+                        storageErrors = storageErrors.Add(snapshot.id, Tuple.Create($"Project {snapshot.projectInfo.projectCode} is no longer in {Path.GetFileName(path)}", path));
                         snapshots.Add(snapshot);
                     }
                 }
@@ -247,7 +247,7 @@ namespace Da
             internal OpenedFolder readFolder(string path, string label, bool isRoot)
             {
                 var before = existing.TryGetValue(path, out IOpenedDatasetNode node) ? node as OpenedFolder : null;
-                int id = before == null ? newNodeId() : before.dsi;
+                int id = before == null ? newNodeId() : before.id;
                 var children = new List<IOpenedDatasetNode>();
                 try
                 {
@@ -267,7 +267,7 @@ namespace Da
                 catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
                 {
                     storageErrors = storageErrors.Add(id, Tuple.Create($"Cannot read folder {Path.GetFileName(path)}", e.Message));
-                    return new OpenedFolder(id, path, label, before == null ? new IOpenedDatasetNode[0] : before.dsl);
+                    return new OpenedFolder(id, path, label, before == null ? new IOpenedDatasetNode[0] : before.children);
                 }
                 storageErrors = storageErrors.Remove(id);
                 if (children.Count == 0 && !isRoot)
@@ -296,7 +296,7 @@ namespace Da
 
         private static string nodePath(IOpenedDatasetNode node)
         {
-            return node is OpenedFolder folder ? folder.dsj : ((OpenedXerFile)node).dsf;
+            return node is OpenedFolder folder ? folder.path : ((OpenedXerFile)node).path;
         }
 
         private static readonly FSharpFunc<IOpenedDatasetNode, FSharpFunc<IOpenedDatasetNode, int>> nodeOrder =
@@ -315,11 +315,11 @@ namespace Da
             {
                 string full = fullPath(path);
                 bool isFolder = pathType == PathType.Folder || (pathType == PathType.Unknown && Directory.Exists(full));
-                int rootIdx = Array.FindIndex(rootNodes, n => n is OpenedFolder f && isUnder(full, f.dsj));
+                int rootIdx = Array.FindIndex(rootNodes, n => n is OpenedFolder f && isUnder(full, f.path));
                 if (rootIdx >= 0)
                 {
                     var root = (OpenedFolder)rootNodes[rootIdx];
-                    rootNodes = replaceArrayElement(rootIdx, reader.readFolder(root.dsj, root.dsk, true), rootNodes);
+                    rootNodes = replaceArrayElement(rootIdx, reader.readFolder(root.path, root.label, true), rootNodes);
                 }
                 else if (isFolder)
                 {
@@ -344,7 +344,7 @@ namespace Da
         private static IOpenedDatasetNode[] mapFiles(IOpenedDatasetNode[] nodes, Func<OpenedXerFile, OpenedXerFile> mapping)
         {
             return Array.ConvertAll(nodes, node => node is OpenedFolder folder
-                ? new OpenedFolder(folder.dsi, folder.dsj, folder.dsk, mapFiles(folder.dsl, mapping))
+                ? new OpenedFolder(folder.id, folder.path, folder.label, mapFiles(folder.children, mapping))
                 : (IOpenedDatasetNode)mapping((OpenedXerFile)node));
         }
 
@@ -353,7 +353,7 @@ namespace Da
         {
             var reader = new TreeReader(Types.encodings[model.LastEncodingIdx].Encoding, model.RootNodes, model.StorageErrors, model.DataErrors);
             var paths = new HashSet<string>(filePaths, StringComparer.Ordinal);
-            IOpenedDatasetNode[] rootNodes = mapFiles(model.RootNodes, file => paths.Contains(file.dsf) ? reader.readFile(file.dsf, file.dsg) : file);
+            IOpenedDatasetNode[] rootNodes = mapFiles(model.RootNodes, file => paths.Contains(file.path) ? reader.readFile(file.path, file.label) : file);
             return updateTree(model, rootNodes, model.InactiveIds, model.RdaConversionTimes, reader.storageErrors, reader.dataErrors);
         }
 
@@ -392,9 +392,9 @@ namespace Da
             {
                 if (node is OpenedXerFile file)
                 {
-                    foreach (OpenedSnapshot snapshot in file.dsh)
+                    foreach (OpenedSnapshot snapshot in file.snapshots)
                     {
-                        inactiveIds = isActive ? inactiveIds.Remove(snapshot.dsa) : inactiveIds.Add(snapshot.dsa);
+                        inactiveIds = isActive ? inactiveIds.Remove(snapshot.id) : inactiveIds.Add(snapshot.id);
                     }
                 }
             });
@@ -457,15 +457,15 @@ namespace Da
             var snapshots = new List<ScheduleCaching.SnapshotToLoad>();
             forEachNode(model.RootNodes, model.InactiveIds, node =>
             {
-                if (!(node is OpenedXerFile file) || model.StorageErrors.ContainsKey(file.dse))
+                if (!(node is OpenedXerFile file) || model.StorageErrors.ContainsKey(file.id))
                 {
                     return;
                 }
-                foreach (OpenedSnapshot snapshot in file.dsh)
+                foreach (OpenedSnapshot snapshot in file.snapshots)
                 {
-                    if (!model.InactiveIds.Contains(snapshot.dsa) && !model.StorageErrors.ContainsKey(snapshot.dsa))
+                    if (!model.InactiveIds.Contains(snapshot.id) && !model.StorageErrors.ContainsKey(snapshot.id))
                     {
-                        snapshots.Add(new ScheduleCaching.SnapshotToLoad(snapshot.dsa, file.dsf, snapshot.dsb.projectId, encoding));
+                        snapshots.Add(new ScheduleCaching.SnapshotToLoad(snapshot.id, file.path, snapshot.projectInfo.projectId, encoding));
                     }
                 }
             });
@@ -479,7 +479,7 @@ namespace Da
         internal static bool dry(OpenProjectModel model)
         {
             NodeStats stats = model.ValidationResults;
-            return stats.dsn > 0 && stats.dso == 0 && stats.dsp.IsEmpty;
+            return stats.includedSnapshotCount > 0 && stats.errorCount == 0 && stats.duplicateDataDateIds.IsEmpty;
         }
     }
 }

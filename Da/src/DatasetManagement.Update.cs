@@ -197,10 +197,10 @@ namespace Da {
                     case Msg.Tags.BrowseForFolderCompleted: {
                         var retPath = ((Msg.BrowseForFolderCompleted)msg).item;
                         if (retPath != null) {
-                            var item = retPath.Value;
+                            var folderPath = retPath.Value;
                             // The folder goes through the same addPaths path as dropped items, as
                             // one entry tagged Unknown.
-                            var fromBrowseForFolderCompleted = new (string, PathType)[] { (item, PathType.Unknown) };
+                            var paths = new (string, PathType)[] { (folderPath, PathType.Unknown) };
                             // The busy message is shown without setting IsBusy. addPaths works on
                             // the model from before the message, and its result is saved through
                             // OperationCompleted.
@@ -233,9 +233,9 @@ namespace Da {
                                 model.DefaultEncodingIdx
                             ),
                             Elmish.Cmd.OfAsync.either(
-                                FuncConvert.FromFunc<Unit, FSharpAsync<OpenProjectModel>>(_ => addPaths(model, fromBrowseForFolderCompleted)),
+                                FuncConvert.FromFunc<Unit, FSharpAsync<OpenProjectModel>>(_ => addPaths(model, paths)),
                                 null,
-                                FuncConvert.FromFunc<OpenProjectModel, Msg>(a => Msg.NewOperationCompleted(a, true)),
+                                FuncConvert.FromFunc<OpenProjectModel, Msg>(newModel => Msg.NewOperationCompleted(newModel, true)),
                                 FuncConvert.FromFunc<Exception, Msg>(e => Msg.NewNotice(new Notice(e, NoticeType.Error)))
                             ));
                         }
@@ -258,13 +258,13 @@ namespace Da {
                         }
                         // The command is built against the model from before the busy message.
                         // Exceptions become error notices.
-                        var fromDropFiles = Elmish.Cmd.OfAsync.either(
+                        var addPathsCmd = Elmish.Cmd.OfAsync.either(
                             FuncConvert.FromFunc<Unit, FSharpAsync<OpenProjectModel>>(_ => addPaths(model, paths)),
                             null,
-                            FuncConvert.FromFunc<OpenProjectModel, Msg>(a => Msg.NewOperationCompleted(a, true)),
+                            FuncConvert.FromFunc<OpenProjectModel, Msg>(newModel => Msg.NewOperationCompleted(newModel, true)),
                             FuncConvert.FromFunc<Exception, Msg>(e => Msg.NewNotice(new Notice(e, NoticeType.Error)))
                         );
-                        var fromDropFiles_ = $"Processing {paths.Length} file(s)/folder(s)...";
+                        var busyMessage = $"Processing {paths.Length} file(s)/folder(s)...";
                         return Tuple.Create(new OpenProjectModel(
                             model.DatabaseMetadata,
                             model.RootNodes,
@@ -277,7 +277,7 @@ namespace Da {
                             model.AnalysisSetName,
                             model.IsBusy,
                             model.IsLoadPending,
-                            FSharpOption<string>.Some(fromDropFiles_),
+                            FSharpOption<string>.Some(busyMessage),
                             model.ValidationResults,
                             model.StoredDatasets,
                             model.SelectedStoredDatasetIdx,
@@ -293,7 +293,7 @@ namespace Da {
                             model.LastEncodingIdx,
                             model.DefaultEncodingIdx
                         ),
-                        fromDropFiles
+                        addPathsCmd
                         );
                     }
 
@@ -311,11 +311,11 @@ namespace Da {
                     case Msg.Tags.SetNodeIsActive: {
                         var setNodeIsActive_tup = (Msg.SetNodeIsActive)msg;
                         var setNodeIsActive_isActive = setNodeIsActive_tup.item2;
-                        var setNodeIsActive_path = setNodeIsActive_tup.item1;
-                        var setNodeIsActive_root = setNodeIsActive(setNodeIsActive_path, setNodeIsActive_isActive, model);
-                        saveDatasetIfNeeded(setNodeIsActive_root);
+                        var setNodeIsActive_id = setNodeIsActive_tup.item1;
+                        var setNodeIsActive_model = setNodeIsActive(setNodeIsActive_id, setNodeIsActive_isActive, model);
+                        saveDatasetIfNeeded(setNodeIsActive_model);
                         return Tuple.Create(
-                            setNodeIsActive_root,
+                            setNodeIsActive_model,
                             ListModule.Empty<FSharpFunc<FSharpFunc<Msg, Unit>, Unit>>()
                         );
                     }
@@ -379,14 +379,14 @@ namespace Da {
                     case Msg.Tags.OpenStoredDataset: {
                         var id = ((Msg.OpenStoredDataset)msg)._id;
                         var index = ArrayModule.FindIndex(FuncConvert.FromFunc<StoredDataset, bool>(sd => sd.Id == id), model.StoredDatasets);
-                        var fromOpenStoredDataset = Elmish.Cmd.OfAsync.either(
+                        var openCmd = Elmish.Cmd.OfAsync.either(
                             FuncConvert.FromFunc<Unit, FSharpAsync<FSharpOption<OpenProjectModel>>>(_ => tryOpenStoredDataset(model, index)),
                             null,
                             FuncConvert.FromFunc<FSharpOption<OpenProjectModel>, Msg>(Msg.NewLoadDialogCompletedOrCanceled),
                             FuncConvert.FromFunc<Exception, Msg>(e => Msg.NewLoadDialogCompletedOrCanceled(FSharpOption<OpenProjectModel>.None))
                         );
-                        var fromOpenStoredDataset_ = FSharpOption<string>.Some("Opening dataset...");
-                        var fromOpenStoredDataset_Index = FSharpOption<int>.Some(index);
+                        var busyMessage = FSharpOption<string>.Some("Opening dataset...");
+                        var selectedStoredDatasetIdx = FSharpOption<int>.Some(index);
                         var model_ = new OpenProjectModel(
                             model.DatabaseMetadata,
                             model.RootNodes,
@@ -399,10 +399,10 @@ namespace Da {
                             model.StoredDatasets[index].Name,
                             model.IsBusy,
                             false,
-                            fromOpenStoredDataset_,
+                            busyMessage,
                             model.ValidationResults,
                             model.StoredDatasets,
-                            fromOpenStoredDataset_Index,
+                            selectedStoredDatasetIdx,
                             model.RecentDatasetsView,
                             model.StoredDatasetsView,
                             model.LoadedDataset,
@@ -417,7 +417,7 @@ namespace Da {
                         );
                         return Tuple.Create(
                             model_,
-                            fromOpenStoredDataset
+                            openCmd
                         );
                     }
                     // This acts only when a stored set is selected. If a busy message is showing,
@@ -826,7 +826,7 @@ namespace Da {
                                 Elmish.Cmd.OfAsync.either(
                                     FuncConvert.FromFunc<Unit, FSharpAsync<OpenProjectModel>>(_ => refreshAllFiles(refreshingModel)),
                                     null,
-                                    FuncConvert.FromFunc<OpenProjectModel, Msg>(a => Msg.NewOperationCompleted(a, false)),
+                                    FuncConvert.FromFunc<OpenProjectModel, Msg>(newModel => Msg.NewOperationCompleted(newModel, false)),
                                     FuncConvert.FromFunc<Exception, Msg>(e => Msg.NewNotice(new Notice(e, NoticeType.Error)))
                                 )
                             );
@@ -843,13 +843,13 @@ namespace Da {
                         var snapshotsToLoad = getSnapshotsToLoad(model);
                         // Success, a reported load failure and a thrown exception each map to a
                         // different message. The exception becomes an error notice.
-                        var forSubBatchStart = Helpers.Cmd.OfTaskResult(
+                        var loadCmd = Helpers.Cmd.OfTaskResult(
                             FuncConvert.FromFunc<Unit, Task<FSharpResult<ScheduleCaching.LoadedDataset, ScheduleCaching.LoadFailureInfo>>>(_ => ScheduleCaching.loadDataset(appCtx, snapshotsToLoad)),
                             FuncConvert.FromFunc<ScheduleCaching.LoadedDataset, Msg>(Msg.NewLoadDatasetSucceeded),
                             FuncConvert.FromFunc<ScheduleCaching.LoadFailureInfo, Msg>(Msg.NewLoadDatasetFailed),
                             FuncConvert.FromFunc<Exception, Msg>(e => Msg.NewNotice(new Notice(e, NoticeType.Error)))
                         );
-                        var snapshotsToLoadLength_ = $"Loading {snapshotsToLoad.Length} snapshot(s)...";
+                        var busyMessage = $"Loading {snapshotsToLoad.Length} snapshot(s)...";
                         return Tuple.Create(new OpenProjectModel(
                             model.DatabaseMetadata,
                             model.RootNodes,
@@ -862,7 +862,7 @@ namespace Da {
                             model.AnalysisSetName,
                             true,
                             model.IsLoadPending,
-                            FSharpOption<string>.Some(snapshotsToLoadLength_),
+                            FSharpOption<string>.Some(busyMessage),
                             model.ValidationResults,
                             model.StoredDatasets,
                             model.SelectedStoredDatasetIdx,
@@ -878,7 +878,7 @@ namespace Da {
                             model.LastEncodingIdx,
                             model.DefaultEncodingIdx
                         ),
-                        forSubBatchStart
+                        loadCmd
                         );
                     }
 
@@ -887,13 +887,13 @@ namespace Da {
                     // details.
                     case Msg.Tags.LoadDatasetSucceeded: {
                         var loadedDataset = ((Msg.LoadDatasetSucceeded)msg).item;
-                        var loadFrozenData = FuncConvert.FromFunc<Tuple<StoredDataset, string, ScheduleCaching.LoadedDataset, Dictionary<int, int[]>>, Msg>(Msg.NewLoadDatasetFrozenDataSucceeded);
+                        var frozenDataSucceededToMsg = FuncConvert.FromFunc<Tuple<StoredDataset, string, ScheduleCaching.LoadedDataset, Dictionary<int, int[]>>, Msg>(Msg.NewLoadDatasetFrozenDataSucceeded);
                         return Tuple.Create(
                             model,
                             Elmish.Cmd.OfAsync.either(
                                 FuncConvert.FromFunc<Unit, FSharpAsync<Tuple<StoredDataset, string, ScheduleCaching.LoadedDataset, Dictionary<int, int[]>>>>(_ => loadDatasetFrozenData(appCtx, model, loadedDataset)),
                                 null,
-                                loadFrozenData,
+                                frozenDataSucceededToMsg,
                                 FuncConvert.FromFunc<Exception, Msg>(e => Msg.LoadDatasetFrozenDataFailed)
                             )
                         );
@@ -935,7 +935,7 @@ namespace Da {
                         var loadDatasetFailed_cmd = Elmish.Cmd.OfAsync.either(
                             FuncConvert.FromFunc<Unit, FSharpAsync<OpenProjectModel>>(_ => handleLoadDatasetFailure(model, info)),
                             null,
-                            FuncConvert.FromFunc<OpenProjectModel, Msg>(a => Msg.NewOperationCompleted(a, false)),
+                            FuncConvert.FromFunc<OpenProjectModel, Msg>(newModel => Msg.NewOperationCompleted(newModel, false)),
                             FuncConvert.FromFunc<Exception, Msg>(e => Msg.NewNotice(new Notice("Unable to load saved dataset.", NoticeType.Error)))
                         );
                         return Tuple.Create(loadDatasetFailed_model, loadDatasetFailed_cmd);

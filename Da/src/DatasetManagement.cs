@@ -16,48 +16,48 @@ namespace Da
         /// </summary>
         internal static int dpj(DatasetManagement.NodeStats @this, DatasetManagement.NodeStats obj, Unit unitVar)
         {
-            int left = @this.dsn;
-            int right = obj.dsn;
+            int left = @this.includedSnapshotCount;
+            int right = obj.includedSnapshotCount;
             int order = (left > right) ? 1 : ((left < right) ? (-1) : 0);
             if (order < 0) return order;
             if (order > 0) return order;
-            left = @this.dso;
-            right = obj.dso;
+            left = @this.errorCount;
+            right = obj.errorCount;
             order = (left > right) ? 1 : ((left < right) ? (-1) : 0);
             if (order < 0) return order;
             if (order > 0) return order;
             // The sets are compared with the default generic comparer. dpk uses the comparer
             // passed in, and otherwise the two orders match field for field.
-            order = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<FSharpSet<int>>(LanguagePrimitives.GenericComparer, @this.dsp, obj.dsp);
+            order = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<FSharpSet<int>>(LanguagePrimitives.GenericComparer, @this.duplicateDataDateIds, obj.duplicateDataDateIds);
             if (order < 0) return order;
             if (order > 0) return order;
-            order = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<FSharpSet<int>>(LanguagePrimitives.GenericComparer, @this.dsq, obj.dsq);
+            order = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<FSharpSet<int>>(LanguagePrimitives.GenericComparer, @this.removableIds, obj.removableIds);
             if (order < 0) return order;
             if (order > 0) return order;
             // This comparison is ordinal, so the order ignores culture and is case-sensitive.
-            return string.CompareOrdinal(@this.dsr, obj.dsr);
+            return string.CompareOrdinal(@this.suggestedName, obj.suggestedName);
         }
 
 
         internal static int dpk(IComparer comp, DatasetManagement.NodeStats @this, DatasetManagement.NodeStats objTemp, Unit unitVar)
         {
-            int left = @this.dsn;
-            int right = objTemp.dsn;
+            int left = @this.includedSnapshotCount;
+            int right = objTemp.includedSnapshotCount;
             int order = (left > right) ? 1 : ((left < right) ? (-1) : 0);
             if (order < 0) return order;
             if (order > 0) return order;
-            left = @this.dso;
-            right = objTemp.dso;
+            left = @this.errorCount;
+            right = objTemp.errorCount;
             order = (left > right) ? 1 : ((left < right) ? (-1) : 0);
             if (order < 0) return order;
             if (order > 0) return order;
-            order = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<FSharpSet<int>>(comp, @this.dsp, objTemp.dsp);
+            order = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<FSharpSet<int>>(comp, @this.duplicateDataDateIds, objTemp.duplicateDataDateIds);
             if (order < 0) return order;
             if (order > 0) return order;
-            order = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<FSharpSet<int>>(comp, @this.dsq, objTemp.dsq);
+            order = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<FSharpSet<int>>(comp, @this.removableIds, objTemp.removableIds);
             if (order < 0) return order;
             if (order > 0) return order;
-            return string.CompareOrdinal(@this.dsr, objTemp.dsr);
+            return string.CompareOrdinal(@this.suggestedName, objTemp.suggestedName);
         }
 
         /// <summary>
@@ -83,8 +83,8 @@ namespace Da
             if (order < 0) return order;
             if (order > 0) return order;
 
-            // Records that tie on all four fields above are ordered by dpl.
-            return dpl(@this, obj, null);
+            // Records that tie on all four fields above are ordered by compareRemainingStoredDatasetFields.
+            return compareRemainingStoredDatasetFields(@this, obj, null);
         }
 
         internal static int dpo(DatasetManagement.StoredDataset @this, DatasetManagement.StoredDataset objTemp, int n, Unit unitVar)
@@ -108,7 +108,7 @@ namespace Da
             order = DateTime.Compare(@this.LastLoad, objTemp.LastLoad);
             if (order < 0) return order;
             if (order > 0) return order;
-            return dpl(@this, objTemp, null);
+            return compareRemainingStoredDatasetFields(@this, objTemp, null);
         }
 
 
@@ -331,7 +331,7 @@ namespace Da
                 if (node is DatasetManagement.OpenedFolder)
                 {
                     DatasetManagement.OpenedFolder openedFolder = (DatasetManagement.OpenedFolder)node;
-                    if (MemoryExtensions.Equals(MemoryExtensions.AsSpan(openedFolder.dsk), displayPath, StringComparison.Ordinal))
+                    if (MemoryExtensions.Equals(MemoryExtensions.AsSpan(openedFolder.label), displayPath, StringComparison.Ordinal))
                     {
                         foundIndex = i;
                     }
@@ -362,7 +362,7 @@ namespace Da
                 if (node is DatasetManagement.OpenedFolder)
                 {
                     DatasetManagement.OpenedFolder openedFolder = (DatasetManagement.OpenedFolder)node;
-                    if (MemoryExtensions.Equals(MemoryExtensions.AsSpan(openedFolder.dsk), displayPath, StringComparison.Ordinal))
+                    if (MemoryExtensions.Equals(MemoryExtensions.AsSpan(openedFolder.label), displayPath, StringComparison.Ordinal))
                     {
                         found = FSharpOption<DatasetManagement.OpenedFolder>.Some(openedFolder);
                     }
@@ -383,7 +383,7 @@ namespace Da
                 if (node is DatasetManagement.OpenedXerFile)
                 {
                     DatasetManagement.OpenedXerFile openedXerFile = (DatasetManagement.OpenedXerFile)node;
-                    if (MemoryExtensions.Equals(MemoryExtensions.AsSpan(openedXerFile.dsg), displayPath, StringComparison.Ordinal))
+                    if (MemoryExtensions.Equals(MemoryExtensions.AsSpan(openedXerFile.label), displayPath, StringComparison.Ordinal))
                     {
                         found = FSharpOption<DatasetManagement.OpenedXerFile>.Some(openedXerFile);
                     }
@@ -405,7 +405,7 @@ namespace Da
                 {
                     DatasetManagement.OpenedFolder otherFolder = (DatasetManagement.OpenedFolder)node2;
                     DatasetManagement.OpenedFolder folder = (DatasetManagement.OpenedFolder)node1;
-                    return folder.dsk.CompareTo(otherFolder.dsk);
+                    return folder.label.CompareTo(otherFolder.label);
                 }
                 if (node2 is DatasetManagement.OpenedXerFile)
                 {
@@ -418,7 +418,7 @@ namespace Da
                 {
                     DatasetManagement.OpenedXerFile otherXerFile = (DatasetManagement.OpenedXerFile)node2;
                     DatasetManagement.OpenedXerFile xerFile = (DatasetManagement.OpenedXerFile)node1;
-                    return xerFile.dsg.CompareTo(otherXerFile.dsg);
+                    return xerFile.label.CompareTo(otherXerFile.label);
                 }
                 if (node2 is DatasetManagement.OpenedFolder)
                 {
@@ -525,13 +525,13 @@ namespace Da
             if (node is DatasetManagement.OpenedFolder)
             {
                 DatasetManagement.OpenedFolder openedFolder = (DatasetManagement.OpenedFolder)node;
-                bool isInactive = SetModule.Contains<int>(openedFolder.dsi, inactiveIds);
+                bool isInactive = SetModule.Contains<int>(openedFolder.id, inactiveIds);
                 if (isInactive)
                 {
                     // An inactive node is removable only at the root level.
                     removable = isRoot;
                 }
-                else if (storageErrors.ContainsKey(openedFolder.dsi))
+                else if (storageErrors.ContainsKey(openedFolder.id))
                 {
                     // A storage error makes an active node removable at any depth.
                     numActiveNodesWithStorageErrors.contents++;
@@ -540,7 +540,7 @@ namespace Da
                 else
                 {
                     DatasetManagement.ajq onlyActiveElements = DatasetManagement.ajq.dui;
-                    IOpenedDatasetNode[] children = openedFolder.dsl;
+                    IOpenedDatasetNode[] children = openedFolder.children;
                     // Children are evaluated with isRoot false. SeqModule.Length enumerates the
                     // whole lazy Map, so the closure runs for every child and updates the shared
                     // lists and counters each time.
@@ -548,13 +548,13 @@ namespace Da
                     // Root folders and empty folders are always removable. A folder with more than
                     // one child is removable only when every child counts as broken, and a folder
                     // with exactly one child when that child does.
-                    if (isRoot || openedFolder.dsl.Length == 0)
+                    if (isRoot || openedFolder.children.Length == 0)
                     {
                         removable = true;
                     }
-                    else if (openedFolder.dsl.Length > 1)
+                    else if (openedFolder.children.Length > 1)
                     {
-                        removable = (brokenChildren == openedFolder.dsl.Length);
+                        removable = (brokenChildren == openedFolder.children.Length);
                     }
                     else
                     {
@@ -565,42 +565,42 @@ namespace Da
             else if (node is DatasetManagement.OpenedXerFile)
             {
                 DatasetManagement.OpenedXerFile openedXerFile = (DatasetManagement.OpenedXerFile)node;
-                bool isInactive = SetModule.Contains<int>(openedXerFile.dse, inactiveIds);
+                bool isInactive = SetModule.Contains<int>(openedXerFile.id, inactiveIds);
                 if (isInactive)
                 {
                     removable = isRoot;
                 }
-                else if (storageErrors.ContainsKey(openedXerFile.dse))
+                else if (storageErrors.ContainsKey(openedXerFile.id))
                 {
                     numActiveNodesWithStorageErrors.contents++;
                     removable = true;
                 }
                 else
                 {
-                    DatasetManagement.OpenedSnapshot[] snapshots = openedXerFile.dsh;
+                    DatasetManagement.OpenedSnapshot[] snapshots = openedXerFile.snapshots;
                     int i = 0;
                     while (i < snapshots.Length)
                     {
                         DatasetManagement.OpenedSnapshot openedSnapshot = snapshots[i];
                         // Inactive snapshots are skipped entirely: they are not named, not indexed
                         // by date and not counted.
-                        bool snapshotInactive = SetModule.Contains<int>(openedSnapshot.dsa, inactiveIds);
+                        bool snapshotInactive = SetModule.Contains<int>(openedSnapshot.id, inactiveIds);
                         if (!snapshotInactive)
                         {
-                            snapshotNames.Add(openedSnapshot.dsb.snapshotName);
+                            snapshotNames.Add(openedSnapshot.projectInfo.snapshotName);
                             // MultiValueDictionary keeps several ids under one key, so all
                             // snapshots that share a date are kept.
-                            activeIdsByDataDate.Add(openedSnapshot.dsb.gyt, openedSnapshot.dsa);
+                            activeIdsByDataDate.Add(openedSnapshot.projectInfo.gyt, openedSnapshot.id);
                             numActiveSnapshots.contents++;
                             // Storage errors are checked first, so a snapshot with both kinds of
                             // error counts only toward storage errors. Snapshots with data errors
                             // are counted but not made removable.
-                            if (storageErrors.ContainsKey(openedSnapshot.dsa))
+                            if (storageErrors.ContainsKey(openedSnapshot.id))
                             {
-                                removableNodes.Add(openedSnapshot.dsa);
+                                removableNodes.Add(openedSnapshot.id);
                                 numActiveNodesWithStorageErrors.contents++;
                             }
-                            else if (dataErrors.ContainsKey(openedSnapshot.dsa))
+                            else if (dataErrors.ContainsKey(openedSnapshot.id))
                             {
                                 numActiveSnapshotsWithDataErrors.contents++;
                             }

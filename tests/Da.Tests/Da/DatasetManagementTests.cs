@@ -64,7 +64,7 @@ namespace Da.Tests.Da
         }
 
         private static OpenedXerFile file(IOpenedDatasetNode[] nodes, string label) =>
-            nodes.OfType<OpenedXerFile>().Single(f => f.dsg == label);
+            nodes.OfType<OpenedXerFile>().Single(f => f.label == label);
 
         /// <summary>Loads the included snapshots and stores the set, as LoadDataset and its answers do.</summary>
         private Tuple<OpenProjectModel, Msg> loadAndStore(OpenProjectModel model)
@@ -82,32 +82,32 @@ namespace Da.Tests.Da
             OpenProjectModel model = addSet();
 
             var root = Assert.IsType<OpenedFolder>(Assert.Single(model.RootNodes));
-            Assert.Equal(set, root.dsk);
+            Assert.Equal(set, root.label);
             // Files before folders; the text file is left out.
             Assert.Equal(new[] { "demo-2024-01-08.xer", "demo-2024-01-15.xer", "sub" },
-                root.dsl.Select(n => n is OpenedFolder f ? f.dsk : ((OpenedXerFile)n).dsg));
-            var sub = (OpenedFolder)root.dsl[2];
-            OpenedSnapshot first = Assert.Single(file(root.dsl, "demo-2024-01-08.xer").dsh);
+                root.children.Select(n => n is OpenedFolder f ? f.label : ((OpenedXerFile)n).label));
+            var sub = (OpenedFolder)root.children[2];
+            OpenedSnapshot first = Assert.Single(file(root.children, "demo-2024-01-08.xer").snapshots);
             Assert.Equal(("101", "DEMO", "Demo Bridge", new DateTime(2024, 1, 8, 8, 0, 0)),
-                (first.dsb.projectId, first.dsb.projectCode, first.dsb.projectName, first.dsb.gyt));
-            OpenedXerFile broken = file(sub.dsl, "demo-broken-task.xer");
-            Assert.Empty(broken.dsh);
-            Assert.Equal("Cannot read demo-broken-task.xer", model.StorageErrors[broken.dse].Item1);
+                (first.projectInfo.projectId, first.projectInfo.projectCode, first.projectInfo.projectName, first.projectInfo.gyt));
+            OpenedXerFile broken = file(sub.children, "demo-broken-task.xer");
+            Assert.Empty(broken.snapshots);
+            Assert.Equal("Cannot read demo-broken-task.xer", model.StorageErrors[broken.id].Item1);
 
             NodeStats stats = model.ValidationResults;
-            Assert.Equal((3, 1, "demo-2024-01"), (stats.dsn, stats.dso, stats.dsr));
-            Assert.Empty(stats.dsp);
-            Assert.Equal(new[] { root.dsi, broken.dse }.OrderBy(id => id), stats.dsq);
+            Assert.Equal((3, 1, "demo-2024-01"), (stats.includedSnapshotCount, stats.errorCount, stats.suggestedName));
+            Assert.Empty(stats.duplicateDataDateIds);
+            Assert.Equal(new[] { root.id, broken.id }.OrderBy(id => id), stats.removableIds);
             Assert.False(dry(model));
             // Without the file that cannot be read the set can be loaded.
-            Assert.True(dry(setNodeIsActive(broken.dse, false, model)));
+            Assert.True(dry(setNodeIsActive(broken.id, false, model)));
 
             // A folder below the root that holds only that file can be removed with it.
             Directory.CreateDirectory(Path.Combine(folder, "lone", "only"));
             File.Copy(LoadDatasetTests.dataFile("demo-broken-task.xer"), Path.Combine(folder, "lone", "only", "demo-broken-task.xer"));
             model = run(addPaths(emptyOpenProjectModel(appCtx.Configuration), new[] { (Path.Combine(folder, "lone"), PathType.Unknown) }));
-            var only = (OpenedFolder)((OpenedFolder)Assert.Single(model.RootNodes)).dsl.Single();
-            Assert.Contains(only.dsi, model.ValidationResults.dsq);
+            var only = (OpenedFolder)((OpenedFolder)Assert.Single(model.RootNodes)).children.Single();
+            Assert.Contains(only.id, model.ValidationResults.removableIds);
         }
 
         [Fact]
@@ -116,7 +116,7 @@ namespace Da.Tests.Da
             // other-2024-01-15.xer holds DEMO and GONE only for its external relationships.
             OpenProjectModel model = run(addPaths(emptyOpenProjectModel(appCtx.Configuration), new[] { (LoadDatasetTests.dataFile("other-2024-01-15.xer"), PathType.File) }));
 
-            Assert.Equal("OTHER", Assert.Single(Assert.IsType<OpenedXerFile>(Assert.Single(model.RootNodes)).dsh).dsb.projectCode);
+            Assert.Equal("OTHER", Assert.Single(Assert.IsType<OpenedXerFile>(Assert.Single(model.RootNodes)).snapshots).projectInfo.projectCode);
         }
 
         [Fact]
@@ -125,8 +125,8 @@ namespace Da.Tests.Da
             OpenProjectModel model = addSet();
             Assert.IsType<Msg.Notice>(Assert.Single(dispatched(handleCheckDataset(model, null).Item2)));
 
-            var sub = (OpenedFolder)((OpenedFolder)model.RootNodes[0]).dsl[2];
-            model = setNodeIsActive(file(sub.dsl, "demo-broken-task.xer").dse, false, model);
+            var sub = (OpenedFolder)((OpenedFolder)model.RootNodes[0]).children[2];
+            model = setNodeIsActive(file(sub.children, "demo-broken-task.xer").id, false, model);
             Assert.True(Assert.Single(dispatched(handleCheckDataset(model, null).Item2)).IsLoadDataset);
 
             var loaded = Assert.IsType<ExternalMsg.DatasetLoaded>(Assert.IsType<Msg.External>(loadAndStore(model).Item2).item);
@@ -138,12 +138,12 @@ namespace Da.Tests.Da
         {
             OpenProjectModel model = addSet();
             var root = (OpenedFolder)model.RootNodes[0];
-            int broken = file(((OpenedFolder)root.dsl[2]).dsl, "demo-broken-task.xer").dse;
-            model = setSnapshotIsActive(file(root.dsl, "demo-2024-01-08.xer").dsh[0].dsa, false, setNodeIsActive(broken, false, model));
+            int broken = file(((OpenedFolder)root.children[2]).children, "demo-broken-task.xer").id;
+            model = setSnapshotIsActive(file(root.children, "demo-2024-01-08.xer").snapshots[0].id, false, setNodeIsActive(broken, false, model));
 
             OpenProjectModel all = setAllSnapshotsAreActive(true, model);
 
-            Assert.Equal((2, 3), (model.ValidationResults.dsn, all.ValidationResults.dsn));
+            Assert.Equal((2, 3), (model.ValidationResults.includedSnapshotCount, all.ValidationResults.includedSnapshotCount));
             Assert.Equal(new[] { broken }, all.InactiveIds);
         }
 
@@ -167,12 +167,12 @@ namespace Da.Tests.Da
             File.Copy(Path.Combine(set, "demo-2024-01-15.xer"), Path.Combine(set, "sub", "copy-2024-01-15.xer"));
             OpenProjectModel model = addSet();
             var root = (OpenedFolder)model.RootNodes[0];
-            var sub = (OpenedFolder)root.dsl[2];
+            var sub = (OpenedFolder)root.children[2];
 
-            int original = file(root.dsl, "demo-2024-01-15.xer").dsh[0].dsa;
-            int copied = file(sub.dsl, "copy-2024-01-15.xer").dsh[0].dsa;
-            Assert.Equal(new[] { original, copied }.OrderBy(id => id), model.ValidationResults.dsp);
-            Assert.Empty(setSnapshotIsActive(copied, false, model).ValidationResults.dsp);
+            int original = file(root.children, "demo-2024-01-15.xer").snapshots[0].id;
+            int copied = file(sub.children, "copy-2024-01-15.xer").snapshots[0].id;
+            Assert.Equal(new[] { original, copied }.OrderBy(id => id), model.ValidationResults.duplicateDataDateIds);
+            Assert.Empty(setSnapshotIsActive(copied, false, model).ValidationResults.duplicateDataDateIds);
         }
 
         [Fact]
@@ -180,17 +180,17 @@ namespace Da.Tests.Da
         {
             OpenProjectModel model = addSet();
             var root = (OpenedFolder)model.RootNodes[0];
-            model = setNodeIsActive(file(((OpenedFolder)root.dsl[2]).dsl, "demo-broken-task.xer").dse, false, model);
+            model = setNodeIsActive(file(((OpenedFolder)root.children[2]).children, "demo-broken-task.xer").id, false, model);
             model = loadAndStore(model).Item1;
             int id = model.StoredDatasets[model.SelectedStoredDatasetIdx.Value].Id;
-            int snapshot = file(root.dsl, "demo-2024-01-15.xer").dsh[0].dsa;
+            int snapshot = file(root.children, "demo-2024-01-15.xer").snapshots[0].id;
 
             OpenProjectModel excluded = setSnapshotIsActive(snapshot, false, model);
             saveDatasetIfNeeded(excluded);
             saveDatasetDebouncer.Processing.Wait();
 
-            Assert.Equal((3, 2), (model.ValidationResults.dsn, excluded.ValidationResults.dsn));
-            Assert.Equal("demo-2024-01", excluded.ValidationResults.dsr);
+            Assert.Equal((3, 2), (model.ValidationResults.includedSnapshotCount, excluded.ValidationResults.includedSnapshotCount));
+            Assert.Equal("demo-2024-01", excluded.ValidationResults.suggestedName);
             Assert.False(Database.readAnalysisSetSnapshots(appCtx.Configuration, id)
                 .Single(s => s.Path == Path.Combine(set, "demo-2024-01-15.xer")).IsActive);
         }
@@ -199,8 +199,8 @@ namespace Da.Tests.Da
         public void AnAnalysisSet_IsSavedRenamedReopenedAndRemoved()
         {
             OpenProjectModel model = addSet();
-            var sub = (OpenedFolder)((OpenedFolder)model.RootNodes[0]).dsl[2];
-            model = setNodeIsActive(file(sub.dsl, "demo-broken-task.xer").dse, false, model);
+            var sub = (OpenedFolder)((OpenedFolder)model.RootNodes[0]).children[2];
+            model = setNodeIsActive(file(sub.children, "demo-broken-task.xer").id, false, model);
             model = loadAndStore(model).Item1;
             StoredDataset saved = Assert.Single(model.StoredDatasets);
             Assert.Equal("demo-2024-01", saved.Name);
@@ -214,9 +214,9 @@ namespace Da.Tests.Da
             OpenProjectModel reopened = run(tryOpenStoredDataset(listed, 0)).Value;
             Assert.Equal(("Bridge", 0), (reopened.AnalysisSetName, reopened.SelectedStoredDatasetIdx.Value));
             var root = Assert.IsType<OpenedFolder>(Assert.Single(reopened.RootNodes));
-            Assert.Equal(set, root.dsj);
+            Assert.Equal(set, root.path);
             // The file left out stays left out, so the set can be loaded as it was.
-            Assert.Contains(file(((OpenedFolder)root.dsl[2]).dsl, "demo-broken-task.xer").dse, reopened.InactiveIds);
+            Assert.Contains(file(((OpenedFolder)root.children[2]).children, "demo-broken-task.xer").id, reopened.InactiveIds);
             Assert.Equal(getSnapshotsToLoad(model).Select(s => s.filePath), getSnapshotsToLoad(reopened).Select(s => s.filePath));
 
             Assert.Equal(0, run(removeStoredDataset(appCtx, reopened, 0)));
@@ -251,7 +251,7 @@ namespace Da.Tests.Da
         {
             OpenProjectModel model = addSet();
             string path = Path.Combine(set, "demo-2024-01-15.xer");
-            OpenedSnapshot before = file(((OpenedFolder)model.RootNodes[0]).dsl, "demo-2024-01-15.xer").dsh[0];
+            OpenedSnapshot before = file(((OpenedFolder)model.RootNodes[0]).children, "demo-2024-01-15.xer").snapshots[0];
             File.WriteAllText(path, File.ReadAllText(path).Replace("2024-01-08 08:00\t2024-01-15 08:00", "2024-01-08 08:00\t2024-01-16 08:00"));
 
             var arrived = new System.Collections.Concurrent.BlockingCollection<Msg>();
@@ -262,8 +262,8 @@ namespace Da.Tests.Da
             Assert.True(arrived.TryTake(out Msg msg, TimeSpan.FromSeconds(10)));
 
             OpenProjectModel refreshed = Assert.IsType<Msg.OperationCompletedOrCanceled>(msg).item.Value;
-            OpenedSnapshot after = file(((OpenedFolder)refreshed.RootNodes[0]).dsl, "demo-2024-01-15.xer").dsh[0];
-            Assert.Equal((before.dsa, new DateTime(2024, 1, 16, 8, 0, 0)), (after.dsa, after.dsb.gyt));
+            OpenedSnapshot after = file(((OpenedFolder)refreshed.RootNodes[0]).children, "demo-2024-01-15.xer").snapshots[0];
+            Assert.Equal((before.id, new DateTime(2024, 1, 16, 8, 0, 0)), (after.id, after.projectInfo.gyt));
         }
 
         [Fact]
@@ -281,7 +281,7 @@ namespace Da.Tests.Da
                 Assert.True(arrived.TryTake(out Msg msg, TimeSpan.FromSeconds(10)));
                 Assert.Equal(dropped, Assert.IsType<Msg.FileChanged>(msg).item);
 
-                IOpenedDatasetNode sub = ((OpenedFolder)model.RootNodes[0]).dsl.OfType<OpenedFolder>().Single();
+                IOpenedDatasetNode sub = ((OpenedFolder)model.RootNodes[0]).children.OfType<OpenedFolder>().Single();
                 watch.follow(FSharpValueOption<OpenProjectModel>.NewValueSome(removeNode(sub.Id, model)));
                 while (arrived.TryTake(out msg, TimeSpan.FromSeconds(1)))
                 {
@@ -323,12 +323,12 @@ namespace Da.Tests.Da
         {
             OpenProjectModel model = addSet();
             var root = (OpenedFolder)model.RootNodes[0];
-            int snapshot = file(root.dsl, "demo-2024-01-08.xer").dsh[0].dsa;
+            int snapshot = file(root.children, "demo-2024-01-08.xer").snapshots[0].id;
 
             OpenProjectModel removed = removeNode(snapshot, setSnapshotIsActive(snapshot, false, model));
 
-            Assert.Empty(file(((OpenedFolder)removed.RootNodes[0]).dsl, "demo-2024-01-08.xer").dsh);
-            Assert.Equal(2, removed.ValidationResults.dsn);
+            Assert.Empty(file(((OpenedFolder)removed.RootNodes[0]).children, "demo-2024-01-08.xer").snapshots);
+            Assert.Equal(2, removed.ValidationResults.includedSnapshotCount);
             Assert.Empty(removed.InactiveIds);
         }
 
@@ -349,7 +349,7 @@ namespace Da.Tests.Da
                 model.LoadedDataset, model.SnapshotItems, model.ConversionItems, model.XerCatalogVMOpt, model.XerCatalogEncodingIdx,
                 model.ScheduleMergeVMOpt, model.ScheduleMergeEncodingIdx, cyrillic, model.DefaultEncodingIdx)));
 
-            Assert.Equal("Мост", Assert.Single(Assert.IsType<OpenedXerFile>(Assert.Single(model.RootNodes)).dsh).dsb.projectName);
+            Assert.Equal("Мост", Assert.Single(Assert.IsType<OpenedXerFile>(Assert.Single(model.RootNodes)).snapshots).projectInfo.projectName);
             FSharpResult<ScheduleCaching.LoadedDataset, ScheduleCaching.LoadFailureInfo> loaded = ScheduleCaching.loadDataset(appCtx, getSnapshotsToLoad(model)).Result;
             Assert.Equal("Проект", loaded.ResultValue.schedules.rawArrayUnsafe[0].Activities.rawArrayUnsafe[1].Name);
         }
@@ -358,7 +358,7 @@ namespace Da.Tests.Da
         public void TheObfuscateButton_WritesTheIncludedFilesWithOtherNamesBesideTheFirst_AndLogsTheOneItCannotRead()
         {
             OpenProjectModel model = addSet();
-            model = setNodeIsActive(file(((OpenedFolder)model.RootNodes[0]).dsl, "demo-2024-01-08.xer").dse, false, model);
+            model = setNodeIsActive(file(((OpenedFolder)model.RootNodes[0]).children, "demo-2024-01-08.xer").id, false, model);
             var answer = new System.Threading.Tasks.TaskCompletionSource<Msg>();
             foreach (FSharpFunc<FSharpFunc<Msg, Unit>, Unit> sub in obfuscateDataset(appCtx, model, getActiveFilePaths(model), null).Item2)
             {
