@@ -312,9 +312,9 @@ CREATE TABLE IF NOT EXISTS schedule_cache (
 
     private static void execute(SqliteConnection connection, string sql, params (string, object)[] parameters)
     {
-        using (SqliteCommand c = createCommand(connection, sql, parameters))
+        using (SqliteCommand command = createCommand(connection, sql, parameters))
         {
-            c.ExecuteNonQuery();
+            command.ExecuteNonQuery();
         }
     }
 

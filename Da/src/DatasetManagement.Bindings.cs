@@ -21,18 +21,18 @@ namespace Da
         public static FSharpList<Binding<Tuple<A, OpenProjectModel>, Msg>> bindings<A>() =>
             ListModule.OfArray(new[]
             {
-                Binding.oneWay<Tuple<A, OpenProjectModel>, bool, Msg>(DtoIsSet<A>.Instance).Invoke("HasBusyMessage"),
-                Binding.oneWay<Tuple<A, OpenProjectModel>, bool, Msg>(ModelDtm<A>.Instance).Invoke("IsBusy"),
-                Binding.oneWay<Tuple<A, OpenProjectModel>, bool, Msg>(DtoIsNoneFirst<A>.Instance).Invoke("CanAddPaths"),
-                Binding.oneWay<Tuple<A, OpenProjectModel>, bool, Msg>(DtoIsNoneSecond<A>.Instance).Invoke("CanEditTree"),
-                Binding.oneWay<Tuple<A, OpenProjectModel>, bool, Msg>(DtoIsNoneThird<A>.Instance).Invoke("CanOpenTools"),
+                Binding.oneWay<Tuple<A, OpenProjectModel>, bool, Msg>(ModelHasBusyMessage<A>.Instance).Invoke("HasBusyMessage"),
+                Binding.oneWay<Tuple<A, OpenProjectModel>, bool, Msg>(ModelIsBusy<A>.Instance).Invoke("IsBusy"),
+                Binding.oneWay<Tuple<A, OpenProjectModel>, bool, Msg>(ModelCanAddPaths<A>.Instance).Invoke("CanAddPaths"),
+                Binding.oneWay<Tuple<A, OpenProjectModel>, bool, Msg>(ModelCanEditTree<A>.Instance).Invoke("CanEditTree"),
+                Binding.oneWay<Tuple<A, OpenProjectModel>, bool, Msg>(ModelCanOpenTools<A>.Instance).Invoke("CanOpenTools"),
                 Binding.cmdParamIf<Tuple<A, OpenProjectModel>, Msg>(DropFilesMsg<A>.Instance).Invoke("DropFiles"),
                 Binding.subModelSeq<Tuple<A, OpenProjectModel>, IOpenedDatasetNode[], IOpenedDatasetNode, int, Msg>(
                     TopLevelNodes<A>.Instance, DatasetNodeId.Instance, TreeNodeBindingsFactory<A>.Instance).Invoke("RootNodes"),
                 Binding.oneWay<Tuple<A, OpenProjectModel>, bool, Msg>(HasNodes<A>.Instance).Invoke("HasNodes"),
                 Binding.cmdParamIf<Tuple<A, OpenProjectModel>, Msg>(RemoveNodeMsg<A>.Instance).Invoke("RemoveNode"),
-                Binding.oneWay<Tuple<A, OpenProjectModel>, bool, Msg>(ModelDry<A>.Instance).Invoke("CanLoad"),
-                Binding.oneWayOpt<Tuple<A, OpenProjectModel>, string, Msg>(ModelOptionalText<A>.Instance).Invoke("BusyMessage"),
+                Binding.oneWay<Tuple<A, OpenProjectModel>, bool, Msg>(ModelCanLoad<A>.Instance).Invoke("CanLoad"),
+                Binding.oneWayOpt<Tuple<A, OpenProjectModel>, string, Msg>(ModelBusyMessage<A>.Instance).Invoke("BusyMessage"),
                 Binding.oneWay<Tuple<A, OpenProjectModel>, int, Msg>(Fn((Tuple<A, OpenProjectModel> m) => m.Item2.ValidationResults.includedSnapshotCount)).Invoke("IncludedSnapshotCount"),
                 Binding.oneWay<Tuple<A, OpenProjectModel>, int, Msg>(Fn((Tuple<A, OpenProjectModel> m) => m.Item2.ValidationResults.errorCount)).Invoke("ErrorCount"),
                 Binding.oneWay<Tuple<A, OpenProjectModel>, string, Msg>(Fn((Tuple<A, OpenProjectModel> m) => m.Item2.ValidationResults.suggestedName)).Invoke("SuggestedName"),
@@ -41,10 +41,10 @@ namespace Da
                 Binding.oneWayOpt<Tuple<A, OpenProjectModel>, StoredDataset, Msg>(Fn((Tuple<A, OpenProjectModel> m) =>
                     m.Item2.SelectedStoredDatasetIdx == null ? null : FSharpOption<StoredDataset>.Some(m.Item2.StoredDatasets[m.Item2.SelectedStoredDatasetIdx.Value]))).Invoke("SelectedStoredDataset"),
                 Binding.cmdParamIf<Tuple<A, OpenProjectModel>, Msg>(Fn((object p, Tuple<A, OpenProjectModel> m) =>
-                    p is StoredDataset sd && m.Item2.BusyMessage == null ? FSharpValueOption<Msg>.NewValueSome(Msg.NewOpenStoredDataset(sd.Id)) : FSharpValueOption<Msg>.ValueNone)).Invoke("OpenStoredDataset"),
+                    p is StoredDataset storedDataset && m.Item2.BusyMessage == null ? FSharpValueOption<Msg>.NewValueSome(Msg.NewOpenStoredDataset(storedDataset.Id)) : FSharpValueOption<Msg>.ValueNone)).Invoke("OpenStoredDataset"),
                 Binding.cmdParamIf<Tuple<A, OpenProjectModel>, Msg>(Fn((object p, Tuple<A, OpenProjectModel> m) =>
                 {
-                    int index = p is StoredDataset sd ? Array.FindIndex(m.Item2.StoredDatasets, other => other.Key == sd.Key) : -1;
+                    int index = p is StoredDataset storedDataset ? Array.FindIndex(m.Item2.StoredDatasets, other => other.Key == storedDataset.Key) : -1;
                     return index >= 0 && m.Item2.BusyMessage == null ? FSharpValueOption<Msg>.NewValueSome(Msg.NewRemoveStoredDataset(index)) : FSharpValueOption<Msg>.ValueNone;
                 })).Invoke("RemoveStoredDataset"),
                 Binding.twoWay<Tuple<A, OpenProjectModel>, string, Msg>(

@@ -12,9 +12,9 @@ namespace Da
     {
         /// <summary>The snapshot with the id in the node or below it.</summary>
         [Serializable]
-        internal sealed class ajn : FSharpFunc<IOpenedDatasetNode, FSharpValueOption<OpenedSnapshot>>
+        internal sealed class FindSnapshot : FSharpFunc<IOpenedDatasetNode, FSharpValueOption<OpenedSnapshot>>
         {
-            internal ajn(int id)
+            internal FindSnapshot(int id)
             {
                 this.id = id;
             }
@@ -45,19 +45,19 @@ namespace Da
         }
 
         [Serializable]
-        internal sealed class ajo : FSharpFunc<FSharpValueOption<OpenedSnapshot>, FSharpValueOption<OpenedSnapshot>>
+        internal sealed class SnapshotOptionIdentity : FSharpFunc<FSharpValueOption<OpenedSnapshot>, FSharpValueOption<OpenedSnapshot>>
         {
             public override FSharpValueOption<OpenedSnapshot> Invoke(FSharpValueOption<OpenedSnapshot> found) => found;
 
-            internal static readonly ajo duh = new ajo();
+            internal static readonly SnapshotOptionIdentity Instance = new SnapshotOptionIdentity();
         }
 
-        /// <summary>dpv with its lists and counters, curried: (isRoot)(node).</summary>
+        /// <summary>classifyNode with its lists and counters, curried: (isRoot)(node).</summary>
         [Serializable]
-        internal sealed class ajp<a, b> : OptimizedClosures.FSharpFunc<bool, IOpenedDatasetNode, bool>
+        internal sealed class NodeClassifier<a, b> : OptimizedClosures.FSharpFunc<bool, IOpenedDatasetNode, bool>
         {
             [DebuggerNonUserCode]
-            internal ajp(FSharpSet<int> inactiveIds, FSharpMap<int, a> storageErrors, FSharpMap<int, b> dataErrors, MultiValueDictionary<DateTime, int> activeIdsByDataDate, List<string> snapshotNames, List<int> removableNodes, FSharpRef<int> numActiveSnapshots, FSharpRef<int> numActiveNodesWithStorageErrors, FSharpRef<int> numActiveSnapshotsWithDataErrors)
+            internal NodeClassifier(FSharpSet<int> inactiveIds, FSharpMap<int, a> storageErrors, FSharpMap<int, b> dataErrors, MultiValueDictionary<DateTime, int> activeIdsByDataDate, List<string> snapshotNames, List<int> removableNodes, FSharpRef<int> numActiveSnapshots, FSharpRef<int> numActiveNodesWithStorageErrors, FSharpRef<int> numActiveSnapshotsWithDataErrors)
             {
                 this.inactiveIds = inactiveIds;
                 this.storageErrors = storageErrors;
@@ -71,7 +71,7 @@ namespace Da
             }
 
             public override bool Invoke(bool isRoot, IOpenedDatasetNode node) =>
-                dpv(inactiveIds, storageErrors, dataErrors, activeIdsByDataDate, snapshotNames, removableNodes, numActiveSnapshots, numActiveNodesWithStorageErrors, numActiveSnapshotsWithDataErrors, isRoot, node);
+                classifyNode(inactiveIds, storageErrors, dataErrors, activeIdsByDataDate, snapshotNames, removableNodes, numActiveSnapshots, numActiveNodesWithStorageErrors, numActiveSnapshotsWithDataErrors, isRoot, node);
 
             public FSharpSet<int> inactiveIds;
             public FSharpMap<int, a> storageErrors;
@@ -85,11 +85,11 @@ namespace Da
         }
 
         [Serializable]
-        internal sealed class ajq : FSharpFunc<bool, bool>
+        internal sealed class IsTrue : FSharpFunc<bool, bool>
         {
             public override bool Invoke(bool isBroken) => isBroken;
 
-            internal static readonly ajq dui = new ajq();
+            internal static readonly IsTrue Instance = new IsTrue();
         }
 
         internal sealed partial class LoadDatasetClosure
@@ -105,21 +105,21 @@ namespace Da
             public ScheduleCaching.SnapshotToLoad[] snapshotsToLoad;
         }
 
-        internal sealed partial class NodeRowIsNotSelected<T>
+        internal sealed partial class NodeRowIsIncluded<T>
         {
             /// <summary>A node is included while its id is absent from InactiveIds.</summary>
             public override bool Invoke(Tuple<Tuple<T, OpenProjectModel>, IOpenedDatasetNode> tupledArg) =>
                 !tupledArg.Item1.Item2.InactiveIds.Contains(tupledArg.Item2.Id);
 
-            internal static readonly NodeRowIsNotSelected<T> Instance = new NodeRowIsNotSelected<T>();
+            internal static readonly NodeRowIsIncluded<T> Instance = new NodeRowIsIncluded<T>();
         }
 
-        internal sealed partial class ModelOptionalText<A>
+        internal sealed partial class ModelBusyMessage<A>
         {
             /// <summary>The text of the operation that runs, if any.</summary>
             public override FSharpOption<string> Invoke(Tuple<A, OpenProjectModel> model) => model.Item2.BusyMessage;
 
-            internal static readonly ModelOptionalText<A> Instance = new ModelOptionalText<A>();
+            internal static readonly ModelBusyMessage<A> Instance = new ModelBusyMessage<A>();
         }
     }
 }

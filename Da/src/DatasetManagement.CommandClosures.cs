@@ -64,16 +64,16 @@ namespace Da
         }
 
         [Serializable]
-        internal sealed class HasParents : FSharpFunc<KeyValuePair<int, int[]>, bool>
+        internal sealed class HasUnalignedActivities : FSharpFunc<KeyValuePair<int, int[]>, bool>
         {
-            public override bool Invoke(KeyValuePair<int, int[]> kvp)
+            public override bool Invoke(KeyValuePair<int, int[]> snapshotActivities)
             {
                 // A snapshot whose parent array is empty does not count; only a non-empty array
                 // sends the load to the unaligned activities dialog.
-                return kvp.Value.Length > 0;
+                return snapshotActivities.Value.Length > 0;
             }
 
-            internal static readonly HasParents Instance = new HasParents();
+            internal static readonly HasUnalignedActivities Instance = new HasUnalignedActivities();
         }
 
         [Serializable]
@@ -117,19 +117,19 @@ namespace Da
             public override Msg Invoke(Tuple<StoredDataset, string, ScheduleCaching.LoadedDataset, Dictionary<int, int[]>> tupledArg)
             {
                 StoredDataset storedDataset = tupledArg.Item1;
-                string item = tupledArg.Item2;
+                string datasetName = tupledArg.Item2;
                 ScheduleCaching.LoadedDataset loadedDataset = tupledArg.Item3;
-                Dictionary<int, int[]> alignedSnapshotToParents = tupledArg.Item4;
+                Dictionary<int, int[]> unalignedActivities = tupledArg.Item4;
 
                 // Unaligned activities are checked first: if any aligned snapshot has parents,
                 // that dialog wins even when the dataset also has entries in ftr. The conversion
                 // dialog is offered only when nothing needs aligning, and the dataset is reported
                 // as loaded only when both checks come back empty.
-                return SeqModule.Exists(HasParents.Instance, alignedSnapshotToParents)
-                    ? Msg.NewShowUnalignedActivitiesDialog(storedDataset, item, loadedDataset, alignedSnapshotToParents)
+                return SeqModule.Exists(HasUnalignedActivities.Instance, unalignedActivities)
+                    ? Msg.NewShowUnalignedActivitiesDialog(storedDataset, datasetName, loadedDataset, unalignedActivities)
                     : loadedDataset.dedicatedLoeCounts.Length > 0
-                        ? Msg.NewShowRdaConversionDialog(storedDataset, item, loadedDataset)
-                        : Msg.NewExternal(ExternalMsg.NewDatasetLoaded(storedDataset, item, loadedDataset));
+                        ? Msg.NewShowRdaConversionDialog(storedDataset, datasetName, loadedDataset)
+                        : Msg.NewExternal(ExternalMsg.NewDatasetLoaded(storedDataset, datasetName, loadedDataset));
             }
 
             internal static readonly StoreResultToMsg Instance = new StoreResultToMsg();
@@ -196,10 +196,10 @@ namespace Da
         [Serializable]
         internal sealed class OperationCompletedToMsg : FSharpFunc<OpenProjectModel, Msg>
         {
-            public override Msg Invoke(OpenProjectModel m)
+            public override Msg Invoke(OpenProjectModel model)
             {
                 // True is passed with every completed merge.
-                return Msg.NewOperationCompleted(m, true);
+                return Msg.NewOperationCompleted(model, true);
             }
 
             internal static readonly OperationCompletedToMsg Instance = new OperationCompletedToMsg();
@@ -217,22 +217,22 @@ namespace Da
         }
 
         [Serializable]
-        internal sealed class SnapshotSourceIndexOf : FSharpFunc<ValueTuple<int, int>, int>
+        internal sealed class SnapshotIdOfPair : FSharpFunc<ValueTuple<int, int>, int>
         {
             [DebuggerNonUserCode]
-            internal SnapshotSourceIndexOf(ScheduleCaching.LoadedDataset loadedDataset)
+            internal SnapshotIdOfPair(ScheduleCaching.LoadedDataset loadedDataset)
             {
                 this.loadedDataset = loadedDataset;
             }
 
             public override int Invoke(ValueTuple<int, int> indexPair)
             {
-                int item = indexPair.Item1;
-                TypedIndexArray<ScheduleCaching.SnapshotToLoad> ftm = loadedDataset.snapshotsToLoad;
+                int snapshotIdx = indexPair.Item1;
+                TypedIndexArray<ScheduleCaching.SnapshotToLoad> snapshotsToLoad = loadedDataset.snapshotsToLoad;
                 // Only the first index of the pair is used. It indexes the raw array of snapshots
                 // that were asked to load, so it must lie inside snapshotsToLoad or this throws; the second
                 // index has no effect on the result.
-                return ftm.rawArrayUnsafe[item].snapshotId;
+                return snapshotsToLoad.rawArrayUnsafe[snapshotIdx].snapshotId;
             }
 
             public ScheduleCaching.LoadedDataset loadedDataset;
@@ -251,8 +251,8 @@ namespace Da
                 FSharpFunc<Msg, Unit> dispatch = this.dispatch;
                 // False closes only the export catalog dialog; true cancels the whole dialog
                 // stack.
-                Msg tag = !closeEntireDialog ? Msg.CloseSetUpXerCatalogExportDialog : Msg.CancelDialog;
-                dispatch.Invoke(tag);
+                Msg msg = !closeEntireDialog ? Msg.CloseSetUpXerCatalogExportDialog : Msg.CancelDialog;
+                dispatch.Invoke(msg);
             }
 
             public FSharpFunc<Msg, Unit> dispatch;
@@ -271,8 +271,8 @@ namespace Da
                 FSharpFunc<Msg, Unit> dispatch = this.dispatch;
                 // False closes only the schedule merge dialog; true cancels the whole dialog
                 // stack.
-                Msg tag = !closeEntireDialog ? Msg.CloseScheduleMergeDialog : Msg.CancelDialog;
-                dispatch.Invoke(tag);
+                Msg msg = !closeEntireDialog ? Msg.CloseScheduleMergeDialog : Msg.CancelDialog;
+                dispatch.Invoke(msg);
             }
 
             public FSharpFunc<Msg, Unit> dispatch;
@@ -354,7 +354,7 @@ namespace Da
         }
 
         [Serializable]
-        internal sealed class SnapshotRowIsListed<T> : FSharpFunc<Tuple<Tuple<T, OpenProjectModel>, OpenedSnapshot>, bool>
+        internal sealed class SnapshotRowIsRemovable<T> : FSharpFunc<Tuple<Tuple<T, OpenProjectModel>, OpenedSnapshot>, bool>
         {
             public override bool Invoke(Tuple<Tuple<T, OpenProjectModel>, OpenedSnapshot> tupledArg)
             {
@@ -362,11 +362,11 @@ namespace Da
                 return tupledArg.Item1.Item2.ValidationResults.removableIds.Contains(tupledArg.Item2.id);
             }
 
-            internal static readonly SnapshotRowIsListed<T> Instance = new SnapshotRowIsListed<T>();
+            internal static readonly SnapshotRowIsRemovable<T> Instance = new SnapshotRowIsRemovable<T>();
         }
 
         [Serializable]
-        internal sealed class SnapshotRowIsNotSelected<T> : FSharpFunc<Tuple<Tuple<T, OpenProjectModel>, OpenedSnapshot>, bool>
+        internal sealed class SnapshotRowIsIncluded<T> : FSharpFunc<Tuple<Tuple<T, OpenProjectModel>, OpenedSnapshot>, bool>
         {
             public override bool Invoke(Tuple<Tuple<T, OpenProjectModel>, OpenedSnapshot> tupledArg)
             {
@@ -375,7 +375,7 @@ namespace Da
                 return !tupledArg.Item1.Item2.InactiveIds.Contains(tupledArg.Item2.id);
             }
 
-            internal static readonly SnapshotRowIsNotSelected<T> Instance = new SnapshotRowIsNotSelected<T>();
+            internal static readonly SnapshotRowIsIncluded<T> Instance = new SnapshotRowIsIncluded<T>();
         }
 
         [Serializable]
@@ -393,7 +393,7 @@ namespace Da
         }
 
         [Serializable]
-        internal sealed class SnapshotRowIsMarked<T> : FSharpFunc<Tuple<Tuple<T, OpenProjectModel>, OpenedSnapshot>, bool>
+        internal sealed class SnapshotRowIsDuplicate<T> : FSharpFunc<Tuple<Tuple<T, OpenProjectModel>, OpenedSnapshot>, bool>
         {
             public override bool Invoke(Tuple<Tuple<T, OpenProjectModel>, OpenedSnapshot> tupledArg)
             {
@@ -404,7 +404,7 @@ namespace Da
                 return tuple.Item2.ValidationResults.duplicateDataDateIds.Contains(openedSnapshot.id);
             }
 
-            internal static readonly SnapshotRowIsMarked<T> Instance = new SnapshotRowIsMarked<T>();
+            internal static readonly SnapshotRowIsDuplicate<T> Instance = new SnapshotRowIsDuplicate<T>();
         }
 
         [Serializable]
@@ -419,57 +419,57 @@ namespace Da
         }
 
         [Serializable]
-        internal sealed class SnapshotRowFirstLabel<T> :
+        internal sealed class SnapshotRowError<T> :
             FSharpFunc<Tuple<Tuple<T, OpenProjectModel>, OpenedSnapshot>, FSharpOption<string>>
         {
             public override FSharpOption<string> Invoke(Tuple<Tuple<T, OpenProjectModel>, OpenedSnapshot> tupledArg)
             {
                 Tuple<T, OpenProjectModel> tuple = tupledArg.Item1;
                 OpenedSnapshot openedSnapshot = tupledArg.Item2;
-                OpenProjectModel item = tuple.Item2;
-                FSharpOption<Tuple<string, string>> fsharpOption;
+                OpenProjectModel model = tuple.Item2;
+                FSharpOption<Tuple<string, string>> found;
                 // The entry from StorageErrors is preferred (orElse keeps its second argument when that
-                // is Some) and the one from DataErrors is the fallback, as dpv also ranks them; with
+                // is Some) and the one from DataErrors is the fallback, as classifyNode also ranks them; with
                 // neither present the row has no label and None (null) is returned.
-                FSharpOption<Tuple<string, string>> option = item.StorageErrors.TryFind(openedSnapshot.id);
-                fsharpOption = UtilFs.Option.orElse(item.DataErrors.TryFind(openedSnapshot.id), option);
-                if (fsharpOption != null)
+                FSharpOption<Tuple<string, string>> error = model.StorageErrors.TryFind(openedSnapshot.id);
+                found = UtilFs.Option.orElse(model.DataErrors.TryFind(openedSnapshot.id), error);
+                if (found != null)
                 {
-                    option = fsharpOption;
-                    Tuple<string, string> value = option.Value;
+                    error = found;
+                    Tuple<string, string> value = error.Value;
                     return FSharpOption<string>.Some(value.Item1);
                 }
                 return null;
             }
 
-            internal static readonly SnapshotRowFirstLabel<T> Instance = new SnapshotRowFirstLabel<T>();
+            internal static readonly SnapshotRowError<T> Instance = new SnapshotRowError<T>();
         }
 
         [Serializable]
-        internal sealed class SnapshotRowSecondLabel<T> :
+        internal sealed class SnapshotRowErrorDetail<T> :
             FSharpFunc<Tuple<Tuple<T, OpenProjectModel>, OpenedSnapshot>, FSharpOption<string>>
         {
             public override FSharpOption<string> Invoke(Tuple<Tuple<T, OpenProjectModel>, OpenedSnapshot> tupledArg)
             {
                 Tuple<T, OpenProjectModel> tuple = tupledArg.Item1;
                 OpenedSnapshot openedSnapshot = tupledArg.Item2;
-                OpenProjectModel item = tuple.Item2;
-                FSharpOption<Tuple<string, string>> fsharpOption;
+                OpenProjectModel model = tuple.Item2;
+                FSharpOption<Tuple<string, string>> found;
                 // Same lookup order as the first label: StorageErrors first, then DataErrors. Only the second
                 // string of the pair is returned, so the two label columns always come from the
                 // same entry.
-                FSharpOption<Tuple<string, string>> option = item.StorageErrors.TryFind(openedSnapshot.id);
-                fsharpOption = UtilFs.Option.orElse(item.DataErrors.TryFind(openedSnapshot.id), option);
-                if (fsharpOption != null)
+                FSharpOption<Tuple<string, string>> error = model.StorageErrors.TryFind(openedSnapshot.id);
+                found = UtilFs.Option.orElse(model.DataErrors.TryFind(openedSnapshot.id), error);
+                if (found != null)
                 {
-                    option = fsharpOption;
-                    var value = option.Value;
+                    error = found;
+                    var value = error.Value;
                     return FSharpOption<string>.Some(value.Item2);
                 }
                 return null;
             }
 
-            internal static readonly SnapshotRowSecondLabel<T> Instance = new SnapshotRowSecondLabel<T>();
+            internal static readonly SnapshotRowErrorDetail<T> Instance = new SnapshotRowErrorDetail<T>();
         }
 
         [Serializable]
@@ -496,7 +496,7 @@ namespace Da
         }
 
         [Serializable]
-        internal sealed class NodeRowIsListed<T> : FSharpFunc<Tuple<Tuple<T, OpenProjectModel>, IOpenedDatasetNode>, bool>
+        internal sealed class NodeRowIsRemovable<T> : FSharpFunc<Tuple<Tuple<T, OpenProjectModel>, IOpenedDatasetNode>, bool>
         {
             public override bool Invoke(Tuple<Tuple<T, OpenProjectModel>, IOpenedDatasetNode> tupledArg)
             {
@@ -505,14 +505,14 @@ namespace Da
                 return tupledArg.Item1.Item2.ValidationResults.removableIds.Contains(tupledArg.Item2.Id);
             }
 
-            internal static readonly NodeRowIsListed<T> Instance = new NodeRowIsListed<T>();
+            internal static readonly NodeRowIsRemovable<T> Instance = new NodeRowIsRemovable<T>();
         }
 
         [Serializable]
-        internal sealed partial class NodeRowIsNotSelected<T> : FSharpFunc<Tuple<Tuple<T, OpenProjectModel>, IOpenedDatasetNode>, bool>
+        internal sealed partial class NodeRowIsIncluded<T> : FSharpFunc<Tuple<Tuple<T, OpenProjectModel>, IOpenedDatasetNode>, bool>
         {
             [DebuggerNonUserCode]
-            internal NodeRowIsNotSelected()
+            internal NodeRowIsIncluded()
             {
             }
         }

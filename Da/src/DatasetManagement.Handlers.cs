@@ -84,7 +84,7 @@ namespace Da
         internal static Tuple<OpenProjectModel, FSharpList<FSharpFunc<FSharpFunc<Msg, Unit>, Unit>>> handleCheckDataset(OpenProjectModel model, Unit unitVar)
         {
             NodeStats stats = model.ValidationResults;
-            if (dry(model))
+            if (canLoad(model))
             {
                 return Tuple.Create(model, OfFunc.result(Msg.LoadDataset));
             }
@@ -259,7 +259,7 @@ namespace Da
         /// <summary>The id on the screen of the snapshot of a (snapshot index, activity index) pair.</summary>
         internal static int getConvertedSnapshotId(ScheduleCaching.LoadedDataset loadedDataset, ValueTuple<int, int> pair)
         {
-            return new SnapshotSourceIndexOf(loadedDataset).Invoke(pair);
+            return new SnapshotIdOfPair(loadedDataset).Invoke(pair);
         }
 
         /// <summary>Stamps (ValueNone: clears) the conversion time of the snapshots, and saves it with the open set.</summary>

@@ -35,11 +35,11 @@ namespace Da
             public FSharpSet<int> removableIds { get; }
             public string suggestedName { get; }
 
-            public int CompareTo(NodeStats obj) => dpj(this, obj, null);
+            public int CompareTo(NodeStats obj) => compareNodeStats(this, obj, null);
 
-            public int CompareTo(object obj) => dpj(this, (NodeStats)obj, null);
+            public int CompareTo(object obj) => compareNodeStats(this, (NodeStats)obj, null);
 
-            public int CompareTo(object obj, IComparer comp) => dpk(comp, this, (NodeStats)obj, null);
+            public int CompareTo(object obj, IComparer comp) => compareNodeStatsWithComparer(comp, this, (NodeStats)obj, null);
         }
 
         /// <summary>
@@ -74,22 +74,22 @@ namespace Da
             public Tuple<int, int, int> Snapshots { get; }
             public Tuple<int, int, int> Files { get; }
 
-            public override bool Equals(object obj) => obj is StoredDataset other && dpr(this, other, null);
+            public override bool Equals(object obj) => obj is StoredDataset other && equalsStoredDataset(this, other, null);
 
             public bool Equals(object obj, IEqualityComparer comp) => Equals(obj);
 
-            public override int GetHashCode() => dpp(LanguagePrimitives.GenericEqualityComparer, this, null);
+            public override int GetHashCode() => hashStoredDataset(LanguagePrimitives.GenericEqualityComparer, this, null);
 
-            public int GetHashCode(IEqualityComparer comp) => dpp(comp, this, null);
+            public int GetHashCode(IEqualityComparer comp) => hashStoredDataset(comp, this, null);
 
-            public int CompareTo(StoredDataset obj) => dpm(this, obj, null);
+            public int CompareTo(StoredDataset obj) => compareStoredDataset(this, obj, null);
 
-            public int CompareTo(object obj) => dpm(this, (StoredDataset)obj, null);
+            public int CompareTo(object obj) => compareStoredDataset(this, (StoredDataset)obj, null);
 
-            public int CompareTo(object obj, IComparer comp) => dpo(this, (StoredDataset)obj, 0, null);
+            public int CompareTo(object obj, IComparer comp) => compareStoredDatasetStructurally(this, (StoredDataset)obj, 0, null);
         }
 
-        /// <summary>Remaining field compares of StoredDataset, after those of dpm and dpo.</summary>
+        /// <summary>Remaining field compares of StoredDataset, after those of compareStoredDataset and compareStoredDatasetStructurally.</summary>
         internal static int compareRemainingStoredDatasetFields(StoredDataset @this, StoredDataset obj, Unit unitVar)
         {
             int order = @this.Key.CompareTo(obj.Key);
@@ -355,7 +355,7 @@ namespace Da
             public int LastEncodingIdx { get; }
             public int DefaultEncodingIdx { get; }
 
-            /// <summary>Fields compared with comp, the last eight by dps.</summary>
+            /// <summary>Fields compared with comp, the last eight by equalsOpenProjectModelLastFields.</summary>
             public bool Equals(object obj, IEqualityComparer comp)
             {
                 return obj is OpenProjectModel other
@@ -377,7 +377,7 @@ namespace Da
                     && RecentDatasetsView == other.RecentDatasetsView
                     && StoredDatasetsView == other.StoredDatasetsView
                     && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic(comp, LoadedDataset, other.LoadedDataset)
-                    && dps(this, other, comp, null);
+                    && equalsOpenProjectModelLastFields(this, other, comp, null);
             }
 
             public override bool Equals(object obj) => Equals(obj, LanguagePrimitives.GenericEqualityComparer);

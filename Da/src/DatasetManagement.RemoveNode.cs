@@ -14,13 +14,13 @@ public static partial class DatasetManagement
     /// </summary>
     static Func<IOpenedDatasetNode, IOpenedDatasetNode?> removeOpenedDataset(int id, HashSet<int> removedIds)
     {
-        IOpenedDatasetNode? Go(IOpenedDatasetNode node)
+        IOpenedDatasetNode? prune(IOpenedDatasetNode node)
         {
-            if (node is OpenedFolder f)
+            if (node is OpenedFolder folder)
             {
-                if (f.id == id)
+                if (folder.id == id)
                 {
-                    dqp(removedIds, node);
+                    addNodeIds(removedIds, node);
                     return null;
                 }
                 else
@@ -28,31 +28,31 @@ public static partial class DatasetManagement
                     // Nulls from dropped children are filtered out, so a folder whose children
                     // were all dropped ends up with zero and is removed as well. A folder that was
                     // empty before stays.
-                    var dsl = f.children.Select(Go).OfType<IOpenedDatasetNode>().ToArray();
-                    if (dsl.Length == 0 && f.children.Length > 0)
+                    var children = folder.children.Select(prune).OfType<IOpenedDatasetNode>().ToArray();
+                    if (children.Length == 0 && folder.children.Length > 0)
                     {
-                        removedIds.Add(f.id); // remove the folder itself if there are no leafs left
+                        removedIds.Add(folder.id); // remove the folder itself if there are no leafs left
                         return null;
                     }
                     else
-                        return new OpenedFolder(f.id, f.path, f.label, dsl);
+                        return new OpenedFolder(folder.id, folder.path, folder.label, children);
                 }
             }
-            else if (node is OpenedXerFile x)
+            else if (node is OpenedXerFile xerFile)
             {
-                if (x.id == id)
+                if (xerFile.id == id)
                 {
-                    dqp(removedIds, node);
+                    addNodeIds(removedIds, node);
                     return null;
                 }
                 else
                 {
                     // Only the first snapshot matching id is cut out of the file's snapshots array.
-                    var i = Array.FindIndex(x.snapshots, y => y.id == id);
-                    if (i >= 0)
+                    var snapshotIdx = Array.FindIndex(xerFile.snapshots, snapshot => snapshot.id == id);
+                    if (snapshotIdx >= 0)
                     {
                         removedIds.Add(id);
-                        return new OpenedXerFile(x.id, x.path, x.label, removeAt(i, x.snapshots));
+                        return new OpenedXerFile(xerFile.id, xerFile.path, xerFile.label, removeAt(snapshotIdx, xerFile.snapshots));
                     }
                     else
                         return node;
@@ -63,6 +63,6 @@ public static partial class DatasetManagement
             throw new Exception("impossible");
         }
 
-        return Go;
+        return prune;
     }
 }

@@ -34,24 +34,24 @@ namespace Da
                     SnapshotRowId<TParent>.Instance).Invoke("Id"),
             FSharpList<Binding<Tuple<Tuple<TParent, OpenProjectModel>, OpenedSnapshot>, Msg>>.Cons(
                 Binding.oneWay<Tuple<Tuple<TParent, OpenProjectModel>, OpenedSnapshot>, bool, Msg>(
-                    SnapshotRowIsListed<TParent>.Instance).Invoke("IsRemovable"),
+                    SnapshotRowIsRemovable<TParent>.Instance).Invoke("IsRemovable"),
             FSharpList<Binding<Tuple<Tuple<TParent, OpenProjectModel>, OpenedSnapshot>, Msg>>.Cons(
                 Binding.twoWay<Tuple<Tuple<TParent, OpenProjectModel>, OpenedSnapshot>, bool, Msg>(
-                    SnapshotRowIsNotSelected<TParent>.Instance,
+                    SnapshotRowIsIncluded<TParent>.Instance,
                     SnapshotRowToActiveMsg<TParent>.Instance,
                     FSharpOption<FSharpFunc<FSharpFunc<Msg, Unit>, FSharpFunc<Msg, Unit>>>.None).Invoke("IsIncluded"),
             FSharpList<Binding<Tuple<Tuple<TParent, OpenProjectModel>, OpenedSnapshot>, Msg>>.Cons(
                 Binding.oneWay<Tuple<Tuple<TParent, OpenProjectModel>, OpenedSnapshot>, bool, Msg>(
-                    SnapshotRowIsMarked<TParent>.Instance).Invoke("IsDuplicate"),
+                    SnapshotRowIsDuplicate<TParent>.Instance).Invoke("IsDuplicate"),
             FSharpList<Binding<Tuple<Tuple<TParent, OpenProjectModel>, OpenedSnapshot>, Msg>>.Cons(
                 Binding.oneWay<Tuple<Tuple<TParent, OpenProjectModel>, OpenedSnapshot>, global::Types.ProjectInfoSDA, Msg>(
                     SnapshotRowProjectInfo<TParent>.Instance).Invoke("ProjectInfo"),
             FSharpList<Binding<Tuple<Tuple<TParent, OpenProjectModel>, OpenedSnapshot>, Msg>>.Cons(
                 Binding.oneWayOpt<Tuple<Tuple<TParent, OpenProjectModel>, OpenedSnapshot>, string, Msg>(
-                    SnapshotRowFirstLabel<TParent>.Instance).Invoke("Error"),
+                    SnapshotRowError<TParent>.Instance).Invoke("Error"),
             FSharpList<Binding<Tuple<Tuple<TParent, OpenProjectModel>, OpenedSnapshot>, Msg>>.Cons(
                 Binding.oneWayOpt<Tuple<Tuple<TParent, OpenProjectModel>, OpenedSnapshot>, string, Msg>(
-                    SnapshotRowSecondLabel<TParent>.Instance).Invoke("ErrorDetail"),
+                    SnapshotRowErrorDetail<TParent>.Instance).Invoke("ErrorDetail"),
             FSharpList<Binding<Tuple<Tuple<TParent, OpenProjectModel>, OpenedSnapshot>, Msg>>.Empty)))))));
 
         /// <summary>
@@ -73,24 +73,24 @@ namespace Da
                     NodeRowIsFolder<TParent>.Instance).Invoke("IsFolder"),
             FSharpList<Binding<Tuple<Tuple<TParent, OpenProjectModel>, IOpenedDatasetNode>, Msg>>.Cons(
                 Binding.oneWay<Tuple<Tuple<TParent, OpenProjectModel>, IOpenedDatasetNode>, bool, Msg>(
-                    NodeRowIsListed<TParent>.Instance).Invoke("IsRemovable"),
+                    NodeRowIsRemovable<TParent>.Instance).Invoke("IsRemovable"),
             FSharpList<Binding<Tuple<Tuple<TParent, OpenProjectModel>, IOpenedDatasetNode>, Msg>>.Cons(
                 Binding.oneWay<Tuple<Tuple<TParent, OpenProjectModel>, IOpenedDatasetNode>, bool, Msg>(
                     NodeIsTopLevel<TParent>.Instance).Invoke("IsRoot"),
             FSharpList<Binding<Tuple<Tuple<TParent, OpenProjectModel>, IOpenedDatasetNode>, Msg>>.Cons(
                 Binding.oneWayOpt<Tuple<Tuple<TParent, OpenProjectModel>, IOpenedDatasetNode>, string, Msg>(
-                    NodeEntryFirst<TParent>.Instance).Invoke("Error"),
+                    NodeError<TParent>.Instance).Invoke("Error"),
             FSharpList<Binding<Tuple<Tuple<TParent, OpenProjectModel>, IOpenedDatasetNode>, Msg>>.Cons(
                 Binding.oneWayOpt<Tuple<Tuple<TParent, OpenProjectModel>, IOpenedDatasetNode>, string, Msg>(
-                    NodeEntrySecond<TParent>.Instance).Invoke("ErrorDetail"),
+                    NodeErrorDetail<TParent>.Instance).Invoke("ErrorDetail"),
             FSharpList<Binding<Tuple<Tuple<TParent, OpenProjectModel>, IOpenedDatasetNode>, Msg>>.Cons(
                 Binding.twoWay<Tuple<Tuple<TParent, OpenProjectModel>, IOpenedDatasetNode>, bool, Msg>(
-                    NodeRowIsNotSelected<TParent>.Instance,
+                    NodeRowIsIncluded<TParent>.Instance,
                     SetNodeIsActiveMsg<TParent>.Instance,
                     FSharpOption<FSharpFunc<FSharpFunc<Msg, Unit>, FSharpFunc<Msg, Unit>>>.None).Invoke("IsIncluded"),
             FSharpList<Binding<Tuple<Tuple<TParent, OpenProjectModel>, IOpenedDatasetNode>, Msg>>.Cons(
                 Binding.oneWay<Tuple<Tuple<TParent, OpenProjectModel>, IOpenedDatasetNode>, bool, Msg>(
-                    NodeCanBe<TParent>.Instance).Invoke("IsExpanded"),
+                    NodeIsExpanded<TParent>.Instance).Invoke("IsExpanded"),
             FSharpList<Binding<Tuple<Tuple<TParent, OpenProjectModel>, IOpenedDatasetNode>, Msg>>.Cons(
                 Binding.oneWay<Tuple<Tuple<TParent, OpenProjectModel>, IOpenedDatasetNode>, string, Msg>(
                     NodeName<TParent>.Instance).Invoke("Label"),

@@ -31,50 +31,50 @@ namespace Da
         /// child models keep the same outer shape.
         /// </summary>
         [Serializable]
-        internal sealed class NodeEntryFirst<A> : FSharpFunc<Tuple<Tuple<A, OpenProjectModel>, IOpenedDatasetNode>, FSharpOption<string>>
+        internal sealed class NodeError<A> : FSharpFunc<Tuple<Tuple<A, OpenProjectModel>, IOpenedDatasetNode>, FSharpOption<string>>
         {
-            internal NodeEntryFirst()
+            internal NodeError()
             {
             }
 
             public override FSharpOption<string> Invoke(Tuple<Tuple<A, OpenProjectModel>, IOpenedDatasetNode> node)
             {
                 var model = node.Item1.Item2;
-                var fromDti = model.StorageErrors.TryFind(node.Item2.Id);
+                var storageError = model.StorageErrors.TryFind(node.Item2.Id);
                 // The StorageErrors entry for this id supplies the pair, else the DataErrors one. The result
                 // is None only when neither map has one, and F# represents None as null, so the
                 // null check is that case.
-                var entry = UtilFs.Option.orElse<Tuple<string, string>>(model.DataErrors.TryFind(node.Item2.Id), fromDti);
+                var entry = UtilFs.Option.orElse<Tuple<string, string>>(model.DataErrors.TryFind(node.Item2.Id), storageError);
                 return entry == null ? null : FSharpOption<string>.Some(entry.Value.Item1);
             }
 
-            internal static readonly NodeEntryFirst<A> Instance = new NodeEntryFirst<A>();
+            internal static readonly NodeError<A> Instance = new NodeError<A>();
         }
 
         [Serializable]
-        internal sealed class NodeEntrySecond<A> : FSharpFunc<Tuple<Tuple<A, OpenProjectModel>, IOpenedDatasetNode>, FSharpOption<string>>
+        internal sealed class NodeErrorDetail<A> : FSharpFunc<Tuple<Tuple<A, OpenProjectModel>, IOpenedDatasetNode>, FSharpOption<string>>
         {
-            internal NodeEntrySecond()
+            internal NodeErrorDetail()
             {
             }
 
             public override FSharpOption<string> Invoke(Tuple<Tuple<A, OpenProjectModel>, IOpenedDatasetNode> node)
             {
                 var model = node.Item1.Item2;
-                var fromDti = model.StorageErrors.TryFind(node.Item2.Id);
-                // Same lookup as NodeEntryFirst, but this returns the second string of the pair.
+                var storageError = model.StorageErrors.TryFind(node.Item2.Id);
+                // Same lookup as NodeError, but this returns the second string of the pair.
                 // Any change to the lookup order should be made in both places.
-                var entry = UtilFs.Option.orElse<Tuple<string, string>>(model.DataErrors.TryFind(node.Item2.Id), fromDti);
+                var entry = UtilFs.Option.orElse<Tuple<string, string>>(model.DataErrors.TryFind(node.Item2.Id), storageError);
                 return entry == null ? null : FSharpOption<string>.Some(entry.Value.Item2);
             }
 
-            internal static readonly NodeEntrySecond<A> Instance = new NodeEntrySecond<A>();
+            internal static readonly NodeErrorDetail<A> Instance = new NodeErrorDetail<A>();
         }
 
         [Serializable]
-        internal sealed class NodeCanBe<A> : FSharpFunc<Tuple<Tuple<A, OpenProjectModel>, IOpenedDatasetNode>, bool>
+        internal sealed class NodeIsExpanded<A> : FSharpFunc<Tuple<Tuple<A, OpenProjectModel>, IOpenedDatasetNode>, bool>
         {
-            internal NodeCanBe()
+            internal NodeIsExpanded()
             {
             }
 
@@ -84,7 +84,7 @@ namespace Da
             public override bool Invoke(Tuple<Tuple<A, OpenProjectModel>, IOpenedDatasetNode> node) =>
                 !node.Item1.Item2.InactiveIds.Contains(node.Item2.Id);
 
-            internal static readonly NodeCanBe<A> Instance = new NodeCanBe<A>();
+            internal static readonly NodeIsExpanded<A> Instance = new NodeIsExpanded<A>();
         }
 
         [Serializable]
@@ -335,9 +335,9 @@ namespace Da
         }
 
         [Serializable]
-        internal sealed class DtoIsSet<A> : FSharpFunc<Tuple<A, OpenProjectModel>, bool>
+        internal sealed class ModelHasBusyMessage<A> : FSharpFunc<Tuple<A, OpenProjectModel>, bool>
         {
-            internal DtoIsSet()
+            internal ModelHasBusyMessage()
             {
             }
 
@@ -346,59 +346,59 @@ namespace Da
             /// </summary>
             public override bool Invoke(Tuple<A, OpenProjectModel> model) => model.Item2.BusyMessage != null;
 
-            internal static readonly DtoIsSet<A> Instance = new DtoIsSet<A>();
+            internal static readonly ModelHasBusyMessage<A> Instance = new ModelHasBusyMessage<A>();
         }
 
         [Serializable]
-        internal sealed class ModelDtm<A> : FSharpFunc<Tuple<A, OpenProjectModel>, bool>
+        internal sealed class ModelIsBusy<A> : FSharpFunc<Tuple<A, OpenProjectModel>, bool>
         {
-            internal ModelDtm()
+            internal ModelIsBusy()
             {
             }
 
             public override bool Invoke(Tuple<A, OpenProjectModel> model) => model.Item2.IsBusy;
 
-            internal static readonly ModelDtm<A> Instance = new ModelDtm<A>();
+            internal static readonly ModelIsBusy<A> Instance = new ModelIsBusy<A>();
         }
 
         [Serializable]
-        internal sealed class DtoIsNoneFirst<A> : FSharpFunc<Tuple<A, OpenProjectModel>, bool>
+        internal sealed class ModelCanAddPaths<A> : FSharpFunc<Tuple<A, OpenProjectModel>, bool>
         {
-            internal DtoIsNoneFirst()
+            internal ModelCanAddPaths()
             {
             }
 
             /// <summary>
-            /// DtoIsNoneFirst, DtoIsNoneSecond and DtoIsNoneThird apply the same test, so each can
+            /// ModelCanAddPaths, ModelCanEditTree and ModelCanOpenTools apply the same test, so each can
             /// be bound to its own property.
             /// </summary>
             public override bool Invoke(Tuple<A, OpenProjectModel> model) => model.Item2.BusyMessage == null;
 
-            internal static readonly DtoIsNoneFirst<A> Instance = new DtoIsNoneFirst<A>();
+            internal static readonly ModelCanAddPaths<A> Instance = new ModelCanAddPaths<A>();
         }
 
         [Serializable]
-        internal sealed class DtoIsNoneSecond<A> : FSharpFunc<Tuple<A, OpenProjectModel>, bool>
+        internal sealed class ModelCanEditTree<A> : FSharpFunc<Tuple<A, OpenProjectModel>, bool>
         {
-            internal DtoIsNoneSecond()
+            internal ModelCanEditTree()
             {
             }
 
             public override bool Invoke(Tuple<A, OpenProjectModel> model) => model.Item2.BusyMessage == null;
 
-            internal static readonly DtoIsNoneSecond<A> Instance = new DtoIsNoneSecond<A>();
+            internal static readonly ModelCanEditTree<A> Instance = new ModelCanEditTree<A>();
         }
 
         [Serializable]
-        internal sealed class DtoIsNoneThird<A> : FSharpFunc<Tuple<A, OpenProjectModel>, bool>
+        internal sealed class ModelCanOpenTools<A> : FSharpFunc<Tuple<A, OpenProjectModel>, bool>
         {
-            internal DtoIsNoneThird()
+            internal ModelCanOpenTools()
             {
             }
 
             public override bool Invoke(Tuple<A, OpenProjectModel> model) => model.Item2.BusyMessage == null;
 
-            internal static readonly DtoIsNoneThird<A> Instance = new DtoIsNoneThird<A>();
+            internal static readonly ModelCanOpenTools<A> Instance = new ModelCanOpenTools<A>();
         }
 
         [Serializable]
@@ -496,21 +496,21 @@ namespace Da
         }
 
         [Serializable]
-        internal sealed class ModelDry<A> : FSharpFunc<Tuple<A, OpenProjectModel>, bool>
+        internal sealed class ModelCanLoad<A> : FSharpFunc<Tuple<A, OpenProjectModel>, bool>
         {
-            internal ModelDry()
+            internal ModelCanLoad()
             {
             }
 
-            public override bool Invoke(Tuple<A, OpenProjectModel> model) => dry(model.Item2);
+            public override bool Invoke(Tuple<A, OpenProjectModel> model) => canLoad(model.Item2);
 
-            internal static readonly ModelDry<A> Instance = new ModelDry<A>();
+            internal static readonly ModelCanLoad<A> Instance = new ModelCanLoad<A>();
         }
 
         [Serializable]
-        internal sealed partial class ModelOptionalText<A> : FSharpFunc<Tuple<A, OpenProjectModel>, FSharpOption<string>>
+        internal sealed partial class ModelBusyMessage<A> : FSharpFunc<Tuple<A, OpenProjectModel>, FSharpOption<string>>
         {
-            internal ModelOptionalText()
+            internal ModelBusyMessage()
             {
             }
         }

@@ -53,7 +53,7 @@ namespace Da
                 false,
                 false,
                 null,
-                emptySnapshotInfo,
+                emptyValidationResults,
                 new StoredDataset[0],
                 null,
                 new RecentDatasetsView(),

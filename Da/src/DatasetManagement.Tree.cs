@@ -23,7 +23,7 @@ namespace Da
         }
 
         /// <summary>Adds the ids of the node, of the nodes below it and of their snapshots.</summary>
-        internal static void dqp(HashSet<int> ids, IOpenedDatasetNode node)
+        internal static void addNodeIds(HashSet<int> ids, IOpenedDatasetNode node)
         {
             forEachNode(new[] { node }, below =>
             {
@@ -80,13 +80,13 @@ namespace Da
 
         private static int newNodeId()
         {
-            int id = nextDatasetId;
-            nextDatasetId = id + 1;
+            int id = nextNodeId;
+            nextNodeId = id + 1;
             return id;
         }
 
         /// <summary>
-        /// The statistics of the tree: dpv classifies each root node and what is below it, and the
+        /// The statistics of the tree: classifyNode classifies each root node and what is below it, and the
         /// included snapshots' data dates and names give the duplicates and the suggested name.
         /// </summary>
         internal static NodeStats getValidationResults(IOpenedDatasetNode[] rootNodes, FSharpSet<int> inactiveIds, FSharpMap<int, Tuple<string, string>> storageErrors, FSharpMap<int, Tuple<string, string>> dataErrors)
@@ -99,7 +99,7 @@ namespace Da
             var numActiveSnapshotsWithDataErrors = new FSharpRef<int>(0);
             foreach (IOpenedDatasetNode node in rootNodes)
             {
-                dpv(inactiveIds, storageErrors, dataErrors, activeIdsByDataDate, snapshotNames, removableNodes, numActiveSnapshots, numActiveNodesWithStorageErrors, numActiveSnapshotsWithDataErrors, true, node);
+                classifyNode(inactiveIds, storageErrors, dataErrors, activeIdsByDataDate, snapshotNames, removableNodes, numActiveSnapshots, numActiveNodesWithStorageErrors, numActiveSnapshotsWithDataErrors, true, node);
             }
             var duplicates = new List<int>();
             foreach (KeyValuePair<DateTime, IReadOnlyCollection<int>> sameDate in activeIdsByDataDate)
@@ -109,7 +109,7 @@ namespace Da
                     duplicates.AddRange(sameDate.Value);
                 }
             }
-            string name = snapshotNames.Count == 0 ? "" : dpu(snapshotNames, null).TrimEnd(' ', '-', '_', '.');
+            string name = snapshotNames.Count == 0 ? "" : longestCommonPrefix(snapshotNames, null).TrimEnd(' ', '-', '_', '.');
             return new NodeStats(
                 numActiveSnapshots.contents,
                 numActiveNodesWithStorageErrors.contents + numActiveSnapshotsWithDataErrors.contents,
@@ -127,7 +127,7 @@ namespace Da
             var ids = new HashSet<int>();
             foreach (IOpenedDatasetNode node in rootNodes)
             {
-                dqp(ids, node);
+                addNodeIds(ids, node);
             }
             inactiveIds = SetModule.Filter(FuncConvert.FromFunc<int, bool>(ids.Contains), inactiveIds);
             rdaConversionTimes = MapModule.Filter(FuncConvert.FromFunc<int, DateTime, bool>((id, _) => ids.Contains(id)), rdaConversionTimes);
@@ -417,7 +417,7 @@ namespace Da
                 model.IsBusy,
                 model.IsLoadPending,
                 model.BusyMessage,
-                emptySnapshotInfo,
+                emptyValidationResults,
                 model.StoredDatasets,
                 null,
                 model.RecentDatasetsView,
@@ -476,7 +476,7 @@ namespace Da
         /// Whether the tree can be loaded: some snapshot is included, none of what is included has
         /// an error, and no two included snapshots share a data date.
         /// </summary>
-        internal static bool dry(OpenProjectModel model)
+        internal static bool canLoad(OpenProjectModel model)
         {
             NodeStats stats = model.ValidationResults;
             return stats.includedSnapshotCount > 0 && stats.errorCount == 0 && stats.duplicateDataDateIds.IsEmpty;

@@ -26,7 +26,7 @@ namespace Da {
             else if (msg.IsLoadDialog) {
                 // The id counter and both save debouncers are reset synchronously, before the load
                 // command is even issued.
-                nextDatasetId = 0;
+                nextNodeId = 0;
                 saveStoredDatasetDebouncer.ClearIdle();
                 saveDatasetDebouncer.ClearIdle();
 

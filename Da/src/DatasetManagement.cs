@@ -14,7 +14,7 @@ namespace Da
         /// <summary>
         /// Comparison function over NodeStats type
         /// </summary>
-        internal static int dpj(DatasetManagement.NodeStats @this, DatasetManagement.NodeStats obj, Unit unitVar)
+        internal static int compareNodeStats(DatasetManagement.NodeStats @this, DatasetManagement.NodeStats obj, Unit unitVar)
         {
             int left = @this.includedSnapshotCount;
             int right = obj.includedSnapshotCount;
@@ -26,7 +26,7 @@ namespace Da
             order = (left > right) ? 1 : ((left < right) ? (-1) : 0);
             if (order < 0) return order;
             if (order > 0) return order;
-            // The sets are compared with the default generic comparer. dpk uses the comparer
+            // The sets are compared with the default generic comparer. compareNodeStatsWithComparer uses the comparer
             // passed in, and otherwise the two orders match field for field.
             order = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<FSharpSet<int>>(LanguagePrimitives.GenericComparer, @this.duplicateDataDateIds, obj.duplicateDataDateIds);
             if (order < 0) return order;
@@ -39,31 +39,31 @@ namespace Da
         }
 
 
-        internal static int dpk(IComparer comp, DatasetManagement.NodeStats @this, DatasetManagement.NodeStats objTemp, Unit unitVar)
+        internal static int compareNodeStatsWithComparer(IComparer comp, DatasetManagement.NodeStats @this, DatasetManagement.NodeStats obj, Unit unitVar)
         {
             int left = @this.includedSnapshotCount;
-            int right = objTemp.includedSnapshotCount;
+            int right = obj.includedSnapshotCount;
             int order = (left > right) ? 1 : ((left < right) ? (-1) : 0);
             if (order < 0) return order;
             if (order > 0) return order;
             left = @this.errorCount;
-            right = objTemp.errorCount;
+            right = obj.errorCount;
             order = (left > right) ? 1 : ((left < right) ? (-1) : 0);
             if (order < 0) return order;
             if (order > 0) return order;
-            order = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<FSharpSet<int>>(comp, @this.duplicateDataDateIds, objTemp.duplicateDataDateIds);
+            order = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<FSharpSet<int>>(comp, @this.duplicateDataDateIds, obj.duplicateDataDateIds);
             if (order < 0) return order;
             if (order > 0) return order;
-            order = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<FSharpSet<int>>(comp, @this.removableIds, objTemp.removableIds);
+            order = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<FSharpSet<int>>(comp, @this.removableIds, obj.removableIds);
             if (order < 0) return order;
             if (order > 0) return order;
-            return string.CompareOrdinal(@this.suggestedName, objTemp.suggestedName);
+            return string.CompareOrdinal(@this.suggestedName, obj.suggestedName);
         }
 
         /// <summary>
         /// Comparison function over StoredDataset type
         /// </summary>
-        internal static int dpm(DatasetManagement.StoredDataset @this, DatasetManagement.StoredDataset obj, Unit unitVar)
+        internal static int compareStoredDataset(DatasetManagement.StoredDataset @this, DatasetManagement.StoredDataset obj, Unit unitVar)
         {
             int left = @this.EncodingIdx;
             int right = obj.EncodingIdx;
@@ -87,34 +87,34 @@ namespace Da
             return compareRemainingStoredDatasetFields(@this, obj, null);
         }
 
-        internal static int dpo(DatasetManagement.StoredDataset @this, DatasetManagement.StoredDataset objTemp, int n, Unit unitVar)
+        internal static int compareStoredDatasetStructurally(DatasetManagement.StoredDataset @this, DatasetManagement.StoredDataset obj, int priorOrder, Unit unitVar)
         {
             // A positive n is returned as is. Zero or a negative n does not stop the
             // field-by-field comparison below.
-            if (n > 0) return n;
+            if (priorOrder > 0) return priorOrder;
             int left = @this.EncodingIdx;
-            int right = objTemp.EncodingIdx;
+            int right = obj.EncodingIdx;
             int order = (left > right) ? 1 : ((left < right) ? (-1) : 0);
             if (order < 0) return order;
             if (order > 0) return order;
 
-            order = string.CompareOrdinal(@this.Name, objTemp.Name);
+            order = string.CompareOrdinal(@this.Name, obj.Name);
             if (order < 0) return order;
             if (order > 0) return order;
 
-            order = DateTime.Compare(@this.Created, objTemp.Created);
+            order = DateTime.Compare(@this.Created, obj.Created);
             if (order < 0) return order;
             if (order > 0) return order;
-            order = DateTime.Compare(@this.LastLoad, objTemp.LastLoad);
+            order = DateTime.Compare(@this.LastLoad, obj.LastLoad);
             if (order < 0) return order;
             if (order > 0) return order;
-            return compareRemainingStoredDatasetFields(@this, objTemp, null);
+            return compareRemainingStoredDatasetFields(@this, obj, null);
         }
 
 
-        internal static int dpp(IEqualityComparer comp, DatasetManagement.StoredDataset @this, Unit unitVar)
+        internal static int hashStoredDataset(IEqualityComparer comp, DatasetManagement.StoredDataset @this, Unit unitVar)
         {
-            // Hashes exactly the fields dpr compares, from Files back to Key, so records dpr calls
+            // Hashes exactly the fields equalsStoredDataset compares, from Files back to Key, so records equalsStoredDataset calls
             // equal get equal hashes. A field added to one method must be added to the other. The
             // arithmetic must wrap on overflow, because in a checked context these lines would
             // throw.
@@ -138,7 +138,7 @@ namespace Da
             hash = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<Guid>(comp, @this.Key) + ((hash << 6) + (hash >> 2)));
             return hash;
         }
-        internal static bool dpr(DatasetManagement.StoredDataset @this, DatasetManagement.StoredDataset obj, Unit unitVar)
+        internal static bool equalsStoredDataset(DatasetManagement.StoredDataset @this, DatasetManagement.StoredDataset obj, Unit unitVar)
         {
             // A null other record is never equal. The strings below use ordinal equality, and two
             // null strings count as equal.
@@ -181,7 +181,7 @@ namespace Da
             return false;
         }
 
-        internal static bool dps(DatasetManagement.OpenProjectModel @this, DatasetManagement.OpenProjectModel obj, IEqualityComparer comp, Unit unitVar)
+        internal static bool equalsOpenProjectModelLastFields(DatasetManagement.OpenProjectModel @this, DatasetManagement.OpenProjectModel obj, IEqualityComparer comp, Unit unitVar)
         {
             FSharpValueOption<SuperListBoxItem[]> thisItems = @this.SnapshotItems;
             FSharpValueOption<SuperListBoxItem[]> otherItems = obj.SnapshotItems;
@@ -230,21 +230,21 @@ namespace Da
         {
             get
             {
-                return Startup.DatasetManagement.ebg;
+                return Startup.DatasetManagement.encodingsWithGrouping;
             }
         }
-        internal static System.Windows.Data.ListCollectionView hfb
+        internal static System.Windows.Data.ListCollectionView encodingsWithoutGrouping
         {
             get
             {
-                return Startup.DatasetManagement.ebh;
+                return Startup.DatasetManagement.encodingsWithoutGrouping;
             }
         }
         public static int appDefaultEncodingIdx
         {
             get
             {
-                return Startup.DatasetManagement.ebi;
+                return Startup.DatasetManagement.appDefaultEncodingIdx;
             }
         }
         /// <summary>
@@ -259,11 +259,11 @@ namespace Da
             result[result.Length - 1] = element;
             return result;
         }
-        public static DatasetManagement.NodeStats emptySnapshotInfo
+        public static DatasetManagement.NodeStats emptyValidationResults
         {
             get
             {
-                return Startup.DatasetManagement.ebj;
+                return Startup.DatasetManagement.emptyValidationResults;
             }
         }
         /// <summary>
@@ -280,15 +280,15 @@ namespace Da
             Array.Copy(array, idx, result, idx + 1, array.Length - idx);
             return result;
         }
-        public static int nextDatasetId
+        public static int nextNodeId
         {
             get
             {
-                return Startup.DatasetManagement.ebk;
+                return Startup.DatasetManagement.nextNodeId;
             }
             set
             {
-                Startup.DatasetManagement.ebk = value;
+                Startup.DatasetManagement.nextNodeId = value;
             }
         }
         internal static a[] insertIntoOrderedArray<a>(FSharpFunc<a, FSharpFunc<a, int>> comparer, a element, a[] array)
@@ -429,15 +429,15 @@ namespace Da
         }
         internal static FSharpValueOption<DatasetManagement.OpenedSnapshot> tryGetSnapshot(int id, IOpenedDatasetNode[] rootNodes)
         {
-            FSharpFunc<IOpenedDatasetNode, FSharpValueOption<DatasetManagement.OpenedSnapshot>> findSnapshot = new DatasetManagement.ajn(id);
-            return UtilFs.Collections.Seq.tryPickv<FSharpValueOption<DatasetManagement.OpenedSnapshot>, DatasetManagement.OpenedSnapshot>(DatasetManagement.ajo.duh, SeqModule.Map<IOpenedDatasetNode, FSharpValueOption<DatasetManagement.OpenedSnapshot>>(findSnapshot, rootNodes));
+            FSharpFunc<IOpenedDatasetNode, FSharpValueOption<DatasetManagement.OpenedSnapshot>> findSnapshot = new DatasetManagement.FindSnapshot(id);
+            return UtilFs.Collections.Seq.tryPickv<FSharpValueOption<DatasetManagement.OpenedSnapshot>, DatasetManagement.OpenedSnapshot>(DatasetManagement.SnapshotOptionIdentity.Instance, SeqModule.Map<IOpenedDatasetNode, FSharpValueOption<DatasetManagement.OpenedSnapshot>>(findSnapshot, rootNodes));
         }
 
         /// <summary>
         /// strs must hold at least one string, or strs[0] throws. The first loop finds the shortest
         /// length, which keeps the indexing below in range.
         /// </summary>
-        internal static string dpu(IReadOnlyList<string> strs, Unit unitVar)
+        internal static string longestCommonPrefix(IReadOnlyList<string> strs, Unit unitVar)
         {
             int minLength = strs[0].Length;
             int index = 1;
@@ -518,9 +518,9 @@ namespace Da
         /// itself was added to removableNodes. Inactive nodes and nodes with storage errors are not
         /// looked into, so their snapshots are never counted.
         /// </summary>
-        internal static bool dpv<a, b>(FSharpSet<int> inactiveIds, FSharpMap<int, a> storageErrors, FSharpMap<int, b> dataErrors, MultiValueDictionary<DateTime, int> activeIdsByDataDate, List<string> snapshotNames, List<int> removableNodes, FSharpRef<int> numActiveSnapshots, FSharpRef<int> numActiveNodesWithStorageErrors, FSharpRef<int> numActiveSnapshotsWithDataErrors, bool isRoot, IOpenedDatasetNode node)
+        internal static bool classifyNode<a, b>(FSharpSet<int> inactiveIds, FSharpMap<int, a> storageErrors, FSharpMap<int, b> dataErrors, MultiValueDictionary<DateTime, int> activeIdsByDataDate, List<string> snapshotNames, List<int> removableNodes, FSharpRef<int> numActiveSnapshots, FSharpRef<int> numActiveNodesWithStorageErrors, FSharpRef<int> numActiveSnapshotsWithDataErrors, bool isRoot, IOpenedDatasetNode node)
         {
-            FSharpFunc<bool, FSharpFunc<IOpenedDatasetNode, bool>> findBrokenNodes = new DatasetManagement.ajp<a, b>(inactiveIds, storageErrors, dataErrors, activeIdsByDataDate, snapshotNames, removableNodes, numActiveSnapshots, numActiveNodesWithStorageErrors, numActiveSnapshotsWithDataErrors);
+            FSharpFunc<bool, FSharpFunc<IOpenedDatasetNode, bool>> classifier = new DatasetManagement.NodeClassifier<a, b>(inactiveIds, storageErrors, dataErrors, activeIdsByDataDate, snapshotNames, removableNodes, numActiveSnapshots, numActiveNodesWithStorageErrors, numActiveSnapshotsWithDataErrors);
             bool removable;
             if (node is DatasetManagement.OpenedFolder)
             {
@@ -539,12 +539,12 @@ namespace Da
                 }
                 else
                 {
-                    DatasetManagement.ajq onlyActiveElements = DatasetManagement.ajq.dui;
+                    DatasetManagement.IsTrue removableOnly = DatasetManagement.IsTrue.Instance;
                     IOpenedDatasetNode[] children = openedFolder.children;
                     // Children are evaluated with isRoot false. SeqModule.Length enumerates the
                     // whole lazy Map, so the closure runs for every child and updates the shared
                     // lists and counters each time.
-                    int brokenChildren = SeqModule.Length<bool>(SeqModule.Filter<bool>(onlyActiveElements, SeqModule.Map<IOpenedDatasetNode, bool>(findBrokenNodes.Invoke(false), children)));
+                    int brokenChildren = SeqModule.Length<bool>(SeqModule.Filter<bool>(removableOnly, SeqModule.Map<IOpenedDatasetNode, bool>(classifier.Invoke(false), children)));
                     // Root folders and empty folders are always removable. A folder with more than
                     // one child is removable only when every child counts as broken, and a folder
                     // with exactly one child when that child does.

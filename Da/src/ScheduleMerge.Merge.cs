@@ -360,20 +360,20 @@ public static partial class ScheduleMerge
         var maps = new Dictionary<(string File, string Key), Dictionary<string, string>>();
         Dictionary<string, string> map(string file, string key)
         {
-            if (!maps.TryGetValue((file, key), out Dictionary<string, string> m))
+            if (!maps.TryGetValue((file, key), out Dictionary<string, string> newIds))
             {
-                m = new Dictionary<string, string>(StringComparer.Ordinal);
-                maps.Add((file, key), m);
+                newIds = new Dictionary<string, string>(StringComparer.Ordinal);
+                maps.Add((file, key), newIds);
             }
-            return m;
+            return newIds;
         }
         // The file whose map resolves a row's ids of the project in projField: that of the constituent
         // of that project, one in the row's own file first; the row's own file if no constituent is.
-        string fileOf(XerTable table, string[] row, string projField, SubProjectSnapshot s)
+        string fileOf(XerTable table, string[] row, string projField, SubProjectSnapshot constituent)
         {
             int index = table.IndexOf(projField);
             string projId = index >= 0 ? row[index] : null;
-            return constituents.Any(c => c.XerPath == s.XerPath && c.ProjId == projId) ? s.XerPath : (constituents.FirstOrDefault(c => c.ProjId == projId) ?? s).XerPath;
+            return constituents.Any(c => c.XerPath == constituent.XerPath && c.ProjId == projId) ? constituent.XerPath : (constituents.FirstOrDefault(c => c.ProjId == projId) ?? constituent).XerPath;
         }
         bool owned(XerTable table, string[] row, SubProjectSnapshot owner)
         {
@@ -383,15 +383,15 @@ public static partial class ScheduleMerge
             return row[projField] == owner.ProjId || (predProjField >= 0 && row[predProjField] == owner.ProjId)
                 || (table.Name == "CALENDAR" && row[projField].Length == 0);
         }
-        foreach (SubProjectSnapshot s in constituents)
+        foreach (SubProjectSnapshot constituent in constituents)
         {
-            map(s.XerPath, "proj_id")[s.ProjId] = mergedProjId;
-            foreach (XerTable table in files[s.XerPath].Tables.Values.Where(t => keyedProjectTables.Contains(t.Name) && t.IndexOf("proj_id") >= 0))
+            map(constituent.XerPath, "proj_id")[constituent.ProjId] = mergedProjId;
+            foreach (XerTable table in files[constituent.XerPath].Tables.Values.Where(t => keyedProjectTables.Contains(t.Name) && t.IndexOf("proj_id") >= 0))
             {
-                foreach (string[] row in table.Rows.Where(r => owned(table, r, s)))
+                foreach (string[] row in table.Rows.Where(r => owned(table, r, constituent)))
                 {
                     // A relationship that two files hold keeps one key: its successor's constituent's.
-                    Dictionary<string, string> keys = map(fileOf(table, row, "proj_id", s), canonicalKey(table.Fields[0]));
+                    Dictionary<string, string> keys = map(fileOf(table, row, "proj_id", constituent), canonicalKey(table.Fields[0]));
                     if (!keys.ContainsKey(row[0]))
                     {
                         keys.Add(row[0], numbering.next(canonicalKey(table.Fields[0])));
@@ -400,14 +400,14 @@ public static partial class ScheduleMerge
             }
         }
         // A predecessor's ids resolve through its constituent's map, the row's other ids through the row's project's.
-        string[] renumbered(XerTable table, string[] row, SubProjectSnapshot s)
+        string[] renumbered(XerTable table, string[] row, SubProjectSnapshot constituent)
         {
-            string file = fileOf(table, row, "proj_id", s), predFile = fileOf(table, row, "pred_proj_id", s);
+            string file = fileOf(table, row, "proj_id", constituent), predFile = fileOf(table, row, "pred_proj_id", constituent);
             var values = (string[])row.Clone();
             for (int i = 0; i < values.Length; i++)
             {
                 string field = table.Fields[i];
-                if (maps.TryGetValue((field.StartsWith("pred_", StringComparison.Ordinal) ? predFile : file, canonicalKey(field)), out Dictionary<string, string> m) && m.TryGetValue(values[i], out string id))
+                if (maps.TryGetValue((field.StartsWith("pred_", StringComparison.Ordinal) ? predFile : file, canonicalKey(field)), out Dictionary<string, string> newIds) && newIds.TryGetValue(values[i], out string id))
                 {
                     values[i] = id;
                 }
@@ -423,16 +423,16 @@ public static partial class ScheduleMerge
             }
         }
         SubProjectSnapshot first = constituents[0];
-        foreach (SubProjectSnapshot s in constituents)
+        foreach (SubProjectSnapshot constituent in constituents)
         {
-            foreach (XerTable table in files[s.XerPath].Tables.Values)
+            foreach (XerTable table in files[constituent.XerPath].Tables.Values)
             {
                 MergedTable merged = target.table(table.Name);
                 if (table.Name == "PROJECT")
                 {
-                    if (s == first)
+                    if (constituent == first)
                     {
-                        string[] values = renumbered(table, table.Rows.First(r => r[table.IndexOf("proj_id")] == s.ProjId), s);
+                        string[] values = renumbered(table, table.Rows.First(r => r[table.IndexOf("proj_id")] == constituent.ProjId), constituent);
                         set(table, values, "proj_short_name", mergedProjectId);
                         set(table, values, "last_recalc_date", dataDate.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture));
                         set(table, values, "export_flag", "Y");
@@ -443,15 +443,15 @@ public static partial class ScheduleMerge
                 int projField = table.IndexOf("proj_id");
                 foreach (string[] row in table.Rows)
                 {
-                    if (projField >= 0 && row[projField].Length > 0 && !owned(table, row, s))
+                    if (projField >= 0 && row[projField].Length > 0 && !owned(table, row, constituent))
                     {
                         continue;
                     }
-                    string[] values = renumbered(table, row, s);
+                    string[] values = renumbered(table, row, constituent);
                     int rootFlag = table.IndexOf("proj_node_flag");
                     if (table.Name == "PROJWBS" && rootFlag >= 0 && row[rootFlag] == "Y")
                     {
-                        if (s == first)
+                        if (constituent == first)
                         {
                             var root = (string[])values.Clone();
                             set(table, root, "wbs_id", rootWbsId);
@@ -563,15 +563,15 @@ public static partial class ScheduleMerge
     }
 
     /// <summary>Sets a row's height; a row not written yet (a blank one) is inserted in row order.</summary>
-    internal static void setRowHeight(SheetData sheetData, int row, double height)
+    internal static void setRowHeight(SheetData sheetData, int rowIndex, double height)
     {
-        Row r = sheetData.Elements<Row>().FirstOrDefault(x => x.RowIndex.Value == (uint)row);
-        if (r == null)
+        Row row = sheetData.Elements<Row>().FirstOrDefault(x => x.RowIndex.Value == (uint)rowIndex);
+        if (row == null)
         {
-            r = new Row { RowIndex = (uint)row };
-            sheetData.InsertBefore(r, sheetData.Elements<Row>().FirstOrDefault(x => x.RowIndex.Value > (uint)row));
+            row = new Row { RowIndex = (uint)rowIndex };
+            sheetData.InsertBefore(row, sheetData.Elements<Row>().FirstOrDefault(x => x.RowIndex.Value > (uint)rowIndex));
         }
-        r.Height = height;
-        r.CustomHeight = true;
+        row.Height = height;
+        row.CustomHeight = true;
     }
 }

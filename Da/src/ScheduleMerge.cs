@@ -16,13 +16,13 @@ public static void createMergeSheet(Encoding encoding, WorksheetPart wsPart, Mer
 {
 var sheetData = new SheetData();
 
-int i = 2;
-int c = 2;
+int row = 2;
+int col = 2;
 
 sheetData.AppendChild(
-mkRow(i, strCell(getCellRef(i,c),1, "Merge Results")));
+mkRow(row, strCell(getCellRef(row,col),1, "Merge Results")));
 
-i += 2;
+row += 2;
 
 var inputSnapshotCount =
 report.SubProjects.Sum(x => x.Snapshots.Length);
@@ -53,97 +53,97 @@ $"snapshots were combined to create one merged project snapshot. The resulting "
 $"{dataDateCountStr} project snapshots were packaged into {packagedTailStr}"
 );
 
-var msgRow = i;
+var msgRow = row;
 
 sheetData.AppendChild(
-mkRow(i,
-strCell(getCellRef(i,c), 2, msg)));
+mkRow(row,
+strCell(getCellRef(row,col), 2, msg)));
 
-i += 2;
+row += 2;
 
 sheetData.AppendChild(
-mkRow(i,
-strCell(getCellRef(i,c++),3, "Merged XER Path"),
-strCell(getCellRef(i,c++),3,"Merged Project ID"),
-strCell(getCellRef(i,c++),3,"Merged Project Name"),
-strCell(getCellRef(i,c++),4,"Data Date"),
-strCell(getCellRef(i,c++),3,"Project ID"),
-strCell(getCellRef(i,c++),3,"Project Name"),
-strCell(getCellRef(i,c),3,"XER path")
+mkRow(row,
+strCell(getCellRef(row,col++),3, "Merged XER Path"),
+strCell(getCellRef(row,col++),3,"Merged Project ID"),
+strCell(getCellRef(row,col++),3,"Merged Project Name"),
+strCell(getCellRef(row,col++),4,"Data Date"),
+strCell(getCellRef(row,col++),3,"Project ID"),
+strCell(getCellRef(row,col++),3,"Project Name"),
+strCell(getCellRef(row,col),3,"XER path")
 ));
 
-c = 2;
+col = 2;
 
-i += 1;
+row += 1;
 
-var rc = c;
+var fileCol = col;
 
 // Rows step diagonally: file path in B, merged snapshot in C–E on the next row, constituents in
 // F–H below it, each on its own row.
 foreach (var file in report.OutputXers)
 {
-c = rc;
+col = fileCol;
 sheetData.AppendChild(
-mkRow(i, strCell(getCellRef(i,c++), 6, file.XerPath)));
+mkRow(row, strCell(getCellRef(row,col++), 6, file.XerPath)));
 
-i += 1;
+row += 1;
 
-var rc2 = c;
+var mergedCol = col;
 
 foreach (var snap in file.MergedProjects)
 {
-c = rc2;
+col = mergedCol;
 sheetData.AppendChild(
-mkRow(i,
-strCell(getCellRef(i,c++), 6, snap.ProjectId),
-strCell(getCellRef(i,c++), 6, snap.ProjectName),
-dateCell(getCellRef(i++, c++), 8, snap.DataDate)));
+mkRow(row,
+strCell(getCellRef(row,col++), 6, snap.ProjectId),
+strCell(getCellRef(row,col++), 6, snap.ProjectName),
+dateCell(getCellRef(row++, col++), 8, snap.DataDate)));
 
-var rc3 = c;
+var constituentCol = col;
 
 foreach (var proj in snap.Constituents)
 {
-c = rc3;
+col = constituentCol;
 sheetData.AppendChild(
-mkRow(i,
-strCell(getCellRef(i,c++), 0, proj.ProjectId),
-strCell(getCellRef(i,c++), 0, proj.ProjectName),
-strCell(getCellRef(i++, c++), 0, proj.XerPath)));
+mkRow(row,
+strCell(getCellRef(row,col++), 0, proj.ProjectId),
+strCell(getCellRef(row,col++), 0, proj.ProjectName),
+strCell(getCellRef(row++, col++), 0, proj.XerPath)));
 }
 }
 }
 
 var cols = new Columns();
-c = 2;
+col = 2;
 
-cols.AppendChild(mkCol(c,c,19.43));
-c +=1;
-cols.AppendChild(mkCol(c,c,38.43));
-c +=1;
-cols.AppendChild(mkCol(c,c,36.71));
-c +=1;
-cols.AppendChild(mkCol(c,c,23.43));
-c +=1;
-cols.AppendChild(mkCol(c,c,15.71));
-c +=1;
-cols.AppendChild(mkCol(c,c,44.0));
-c +=1;
-cols.AppendChild(mkCol(c,c,51.0));
+cols.AppendChild(mkCol(col,col,19.43));
+col +=1;
+cols.AppendChild(mkCol(col,col,38.43));
+col +=1;
+cols.AppendChild(mkCol(col,col,36.71));
+col +=1;
+cols.AppendChild(mkCol(col,col,23.43));
+col +=1;
+cols.AppendChild(mkCol(col,col,15.71));
+col +=1;
+cols.AppendChild(mkCol(col,col,44.0));
+col +=1;
+cols.AppendChild(mkCol(col,col,51.0));
 
 var sheetView =
 new SheetView() { ShowGridLines = false,WorkbookViewId = 0U };
 
-var SheetViews =
+var sheetViews =
 new SheetViews();
-SheetViews.AppendChild(sheetView);
+sheetViews.AppendChild(sheetView);
 
-var ws =
+var worksheet =
 new Worksheet();
 // Child order must be SheetViews, Columns, SheetData, then MergeCells, as the spreadsheet schema
 // requires this sequence.
-ws.AppendChild(SheetViews);
-ws.AppendChild(cols);
-ws.AppendChild(sheetData);
+worksheet.AppendChild(sheetViews);
+worksheet.AppendChild(cols);
+worksheet.AppendChild(sheetData);
 
 // Merges B:E of the message row so the long summary text spans four columns.
 var headerCell = string.Concat("B",msgRow.ToString(),":E",msgRow.ToString());
@@ -155,7 +155,7 @@ var mergeCells =
 new MergeCells();
 mergeCells.AppendChild(mergedCell);
 
-ws.AppendChild(mergeCells);
+worksheet.AppendChild(mergeCells);
 
 setRowHeight(sheetData, 2, 23.25);
 setRowHeight(sheetData, msgRow, 34.5);
@@ -163,6 +163,6 @@ setRowHeight(sheetData, msgRow, 34.5);
 setRowHeight(sheetData, 5, 15.75);
 setRowHeight(sheetData, 6, 34.5);
 
-wsPart.Worksheet = ws;
+wsPart.Worksheet = worksheet;
 }
 }

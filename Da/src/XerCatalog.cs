@@ -83,9 +83,9 @@ namespace Da
                 var detailSheets = new List<ExcelWorksheet>();
                 for (int idx = 0; idx < pool.Lineages.Count; idx++)
                 {
-                    ExcelWorksheet ws = package.Workbook.Worksheets.Add(lineageSheet(idx));
-                    detailSheets.Add(ws);
-                    ExternalsProject.exportLineageDetail(useAutoFit, showRelTables, encoding, detailCells, pool.Strings, pool.Projects, idx, pool.Lineages[idx], ws);
+                    ExcelWorksheet detailSheet = package.Workbook.Worksheets.Add(lineageSheet(idx));
+                    detailSheets.Add(detailSheet);
+                    ExternalsProject.exportLineageDetail(useAutoFit, showRelTables, encoding, detailCells, pool.Strings, pool.Projects, idx, pool.Lineages[idx], detailSheet);
                 }
                 ExternalsProject.exportMissingExternals(useAutoFit, pool.MissingExternals, package.Workbook.Worksheets.Add(MissingExternalsSheet));
                 foreach (var kv in detailCells)

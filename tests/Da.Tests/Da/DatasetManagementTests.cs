@@ -98,9 +98,9 @@ namespace Da.Tests.Da
             Assert.Equal((3, 1, "demo-2024-01"), (stats.includedSnapshotCount, stats.errorCount, stats.suggestedName));
             Assert.Empty(stats.duplicateDataDateIds);
             Assert.Equal(new[] { root.id, broken.id }.OrderBy(id => id), stats.removableIds);
-            Assert.False(dry(model));
+            Assert.False(canLoad(model));
             // Without the file that cannot be read the set can be loaded.
-            Assert.True(dry(setNodeIsActive(broken.id, false, model)));
+            Assert.True(canLoad(setNodeIsActive(broken.id, false, model)));
 
             // A folder below the root that holds only that file can be removed with it.
             Directory.CreateDirectory(Path.Combine(folder, "lone", "only"));
@@ -152,12 +152,12 @@ namespace Da.Tests.Da
         {
             OpenProjectModel model = addSet();
             var ids = new HashSet<int>();
-            dqp(ids, model.RootNodes[0]);
+            addNodeIds(ids, model.RootNodes[0]);
 
             OpenProjectModel again = run(addPaths(model, new[] { (Path.Combine(set, "demo-2024-01-15.xer"), PathType.Unknown) }));
 
             var idsAgain = new HashSet<int>();
-            dqp(idsAgain, Assert.Single(again.RootNodes));
+            addNodeIds(idsAgain, Assert.Single(again.RootNodes));
             Assert.Equal(ids, idsAgain);
         }
 
