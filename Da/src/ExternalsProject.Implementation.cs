@@ -70,41 +70,41 @@ namespace Da
         {
           if (obj != null)
           {
-            int a;
-            IComparer b = LanguagePrimitives.GenericComparer;
+            int pathOrder;
+            IComparer comparer = LanguagePrimitives.GenericComparer;
             // Ordinal comparison keeps ordering culture-independent and consistent with the
             // ordinal string.Equals used for equality; only the sign of the result matters to
             // callers.
-            a = string.CompareOrdinal(_path, obj._path);
-            if (a < 0)
+            pathOrder = string.CompareOrdinal(_path, obj._path);
+            if (pathOrder < 0)
             {
-              return a;
+              return pathOrder;
             }
-            if (a > 0)
+            if (pathOrder > 0)
             {
-              return a;
+              return pathOrder;
             }
-            b = LanguagePrimitives.GenericComparer;
-            int c;
-            long d = _size;
-            long e = obj._size;
+            comparer = LanguagePrimitives.GenericComparer;
+            int sizeOrder;
+            long thisSize = _size;
+            long otherSize = obj._size;
             // Yields -1, 0 or 1 without subtracting, so sizes at opposite ends of the long range
             // cannot overflow the result.
-            c = (d > e ? 1 : 0) - (d < e ? 1 : 0);
-            if (c < 0)
+            sizeOrder = (thisSize > otherSize ? 1 : 0) - (thisSize < otherSize ? 1 : 0);
+            if (sizeOrder < 0)
             {
-              return c;
+              return sizeOrder;
             }
-            if (c > 0)
+            if (sizeOrder > 0)
             {
-              return c;
+              return sizeOrder;
             }
-            b = LanguagePrimitives.GenericComparer;
-            FSharpValueOption<ulong> f = _hash;
-            FSharpValueOption<ulong> g = obj._hash;
+            comparer = LanguagePrimitives.GenericComparer;
+            FSharpValueOption<ulong> thisHash = _hash;
+            FSharpValueOption<ulong> otherHash = obj._hash;
             // Reached only when path and size tie, so the hash breaks ties last; how an absent
             // hash orders against a present one is left to FSharpValueOption's comparison.
-            return f.CompareTo(g, b);
+            return thisHash.CompareTo(otherHash, comparer);
           }
           return 1;
         }
@@ -121,35 +121,35 @@ namespace Da
       }
       public int CompareTo(object obj, IComparer comp)
       {
-        FileBytesInfo a = (FileBytesInfo)obj;
+        FileBytesInfo other = (FileBytesInfo)obj;
         if (this != null)
         {
           if ((FileBytesInfo)obj != null)
           {
-            int b = string.CompareOrdinal(_path, a._path);
-            if (b < 0)
+            int pathOrder = string.CompareOrdinal(_path, other._path);
+            if (pathOrder < 0)
             {
-              return b;
+              return pathOrder;
             }
-            if (b > 0)
+            if (pathOrder > 0)
             {
-              return b;
+              return pathOrder;
             }
-            int c;
-            long d = _size;
-            long e = a._size;
-            c = (d > e ? 1 : 0) - (d < e ? 1 : 0);
-            if (c < 0)
+            int sizeOrder;
+            long thisSize = _size;
+            long otherSize = other._size;
+            sizeOrder = (thisSize > otherSize ? 1 : 0) - (thisSize < otherSize ? 1 : 0);
+            if (sizeOrder < 0)
             {
-              return c;
+              return sizeOrder;
             }
-            if (c > 0)
+            if (sizeOrder > 0)
             {
-              return c;
+              return sizeOrder;
             }
-            FSharpValueOption<ulong> f = _hash;
-            FSharpValueOption<ulong> g = a._hash;
-            return f.CompareTo(g, comp);
+            FSharpValueOption<ulong> thisHash = _hash;
+            FSharpValueOption<ulong> otherHash = other._hash;
+            return thisHash.CompareTo(otherHash, comp);
           }
           return 1;
         }
@@ -163,33 +163,33 @@ namespace Da
       {
         if (this != null)
         {
-          int a = 0;
+          int hashCode = 0;
           // Each field is folded in with a fixed constant plus shifted copies of the running
           // value, in the order hash, size, path; the order is part of the result, so changing it
           // changes every hash code.
-          int e = -1640531527;
-          FSharpValueOption<ulong> b = _hash;
-          a = e + (b.GetHashCode(comp) + (a << 6) + (a >> 2));
-          int f = -1640531527;
-          long c = _size;
+          int hashConstant = -1640531527;
+          FSharpValueOption<ulong> thisHash = _hash;
+          hashCode = hashConstant + (thisHash.GetHashCode(comp) + (hashCode << 6) + (hashCode >> 2));
+          int sizeConstant = -1640531527;
+          long thisSize = _size;
           // Folds the 64-bit size into 32 bits by XORing its high and low halves, e.g. size
           // 0x1_0000_0001 gives 1 ^ 1 = 0.
-          a = f + (((int)c ^ (int)(c >> 32)) + (a << 6) + (a >> 2));
-          int g = -1640531527;
-          string d = _path;
-          int i;
-          if (d == null)
+          hashCode = sizeConstant + (((int)thisSize ^ (int)(thisSize >> 32)) + (hashCode << 6) + (hashCode >> 2));
+          int pathConstant = -1640531527;
+          string thisPath = _path;
+          int pathHashCode;
+          if (thisPath == null)
           {
-            i = 0;
+            pathHashCode = 0;
           }
           else
           {
             // String.GetHashCode is randomized per process on .NET 6, so these hash codes must not
             // be persisted or compared across runs.
-            i = d.GetHashCode();
+            pathHashCode = thisPath.GetHashCode();
           }
-          a = g + (i + (a << 6) + (a >> 2));
-          return a;
+          hashCode = pathConstant + (pathHashCode + (hashCode << 6) + (hashCode >> 2));
+          return hashCode;
         }
         return 0;
       }
@@ -207,9 +207,9 @@ namespace Da
             {
               if (_size == obj._size)
               {
-                FSharpValueOption<ulong> a = _hash;
-                FSharpValueOption<ulong> b = obj._hash;
-                return a.Equals(b, comp);
+                FSharpValueOption<ulong> thisHash = _hash;
+                FSharpValueOption<ulong> otherHash = obj._hash;
+                return thisHash.Equals(otherHash, comp);
               }
               return false;
             }
@@ -223,12 +223,12 @@ namespace Da
       }
       public bool Equals(object obj, IEqualityComparer comp)
       {
-        FileBytesInfo a = obj as FileBytesInfo;
+        FileBytesInfo other = obj as FileBytesInfo;
         // Any other type, or null, compares unequal rather than throwing, unlike
         // CompareTo(object).
-        if (a != null)
+        if (other != null)
         {
-          return Equals(a, comp);
+          return Equals(other, comp);
         }
         return false;
       }
@@ -256,10 +256,10 @@ namespace Da
       }
       public sealed override bool Equals(object obj)
       {
-        FileBytesInfo a = obj as FileBytesInfo;
-        if (a != null)
+        FileBytesInfo other = obj as FileBytesInfo;
+        if (other != null)
         {
-          return Equals(a);
+          return Equals(other);
         }
         return false;
       }

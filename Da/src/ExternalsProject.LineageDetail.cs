@@ -16,7 +16,7 @@ namespace Da
         /// Writes one lineage to its worksheet: a title card, then for each snapshot a header row,
         /// its relationship blocks and, when showRelTables is set, per-relationship pred and succ
         /// rows. It also fills linkTrackingInfo with the cell where each pool project's id was
-        /// written (destination) and every cell that refers to it (dho), so links can be resolved
+        /// written (destination) and every cell that refers to it (references), so links can be resolved
         /// after all sheets are written.
         /// </summary>
         public static void exportLineageDetail(bool useAutoFit, bool showRelTables, Encoding encoding, Dictionary<int, LinkedPoolProjectTrackingInfo> linkTrackingInfo, ActivityStringLookup actStrings, TypedIndexArray<PoolProject> poolLookup, 
@@ -46,11 +46,11 @@ namespace Da
             foreach (var pp in lineage)
             {
                 // BackgroundColor depending on Snapshot and Base.
-                var backgroundColor = pp.dik ? bgColorTrivialSnapShot : bgColorTrivial;
-                var backgroundColorPred = pp.dik ? bgColorPredSnapShot : bgColorPred;
-                var backgroundColorSucc = pp.dik ? bgColorSuccSnapShot : bgColorSucc;
-                var backgroundColorMiss = pp.dik ? bgColorMissSnapShot : bgColorMiss;
-                var fgColorDef = pp.dik ? fgColorSnapShot : fgColorProj;
+                var backgroundColor = pp.isAccountedFor ? bgColorTrivialSnapShot : bgColorTrivial;
+                var backgroundColorPred = pp.isAccountedFor ? bgColorPredSnapShot : bgColorPred;
+                var backgroundColorSucc = pp.isAccountedFor ? bgColorSuccSnapShot : bgColorSucc;
+                var backgroundColorMiss = pp.isAccountedFor ? bgColorMissSnapShot : bgColorMiss;
+                var fgColorDef = pp.isAccountedFor ? fgColorSnapShot : fgColorProj;
 
                 // mergeEnd is the column where the pred/succ detail rows start, four columns right
                 // of the snapshot block.
@@ -65,7 +65,7 @@ namespace Da
                 mergeRange.Style.Font.Color.SetColor(fgColorDef);
                 mergeRange.Merge = true;
                 j += 3;
-                if (pp.dik)
+                if (pp.isAccountedFor)
                 {
                     // Snapshots get grey text across the 16 columns to the right so they stand out
                     // from base projects. This repeats on every row kind.
@@ -74,12 +74,12 @@ namespace Da
 
                 int linkColCached = j++;
                 var linkCell = ws.Cells[i, linkColCached];
-                linkCell.Value = pp.dia;
+                linkCell.Value = pp.poolIdx;
                 linkCell.Style.Font.UnderLine = true;
 
                 // A project may already have an entry because an earlier row linked to it. In that
                 // case only the destination is filled in and the collected references are kept.
-                if (linkTrackingInfo.TryGetValue(pp.dia, out var trackingInfo))
+                if (linkTrackingInfo.TryGetValue(pp.poolIdx, out var trackingInfo))
                 {
                     trackingInfo.destination = FSharpValueOption<LineageWorksheetRef>.Some(
                         new LineageWorksheetRef(lineageIdx, i, linkColCached)
@@ -87,7 +87,7 @@ namespace Da
                 }
                 else
                 {
-                    linkTrackingInfo[pp.dia] = new LinkedPoolProjectTrackingInfo(
+                    linkTrackingInfo[pp.poolIdx] = new LinkedPoolProjectTrackingInfo(
                         FSharpValueOption<LineageWorksheetRef>.Some(
                             new LineageWorksheetRef(lineageIdx, i, linkColCached)
                         ),
@@ -96,29 +96,29 @@ namespace Da
                 }
 
                 var dataDateCell = ws.Cells[i, j++];
-                dataDateCell.Value = pp.dic;
+                dataDateCell.Value = pp.dataDate;
                 dataDateCell.Style.Numberformat.Format = "d-mmm-yy";
 
-                ws.Cells[i, j++].Value = pp.dib.ProjectId;
-                ws.Cells[i, j++].Value = UtilFs.ValueOption.getOrElse("", pp.dib.ProjectName);
+                ws.Cells[i, j++].Value = pp.header.ProjectId;
+                ws.Cells[i, j++].Value = UtilFs.ValueOption.getOrElse("", pp.header.ProjectName);
 
                 i += 1;
-                if (pp.dig.Length > 0)
+                if (pp.externals.Length > 0)
                 {
                     var pStart = i;
-                    foreach (var relState in pp.dig)
+                    foreach (var relState in pp.externals)
                     {
                         i += 1;
                         j = mergeStart + 2;
                         AddExcelStringCell("stub", fgColorDef, backgroundColorPred);
                         j += 1;
-                        if (pp.dik)
+                        if (pp.isAccountedFor)
                         {
                             ws.Cells[i, j, i, j + 15].Style.Font.Color.SetColor(fgColorDef);
                         }
 
                         var relDataDateCell = ws.Cells[i, j++];
-                        var relDataDate = relState.dhx.DataDate;
+                        var relDataDate = relState.header.DataDate;
                         // A data date can be valid, an error, or absent. Each case is written
                         // differently: a formatted date, a red "error", or an empty cell.
                         if (relDataDate.HasValidDateTime)
@@ -136,65 +136,65 @@ namespace Da
                             relDataDateCell.Value = "";
                         }
 
-                        ws.Cells[i, j++].Value = relState.dhx.ProjectId;
-                        ws.Cells[i, j++].Value = UtilFs.ValueOption.getOrElse("[missing]", relState.dhx.ProjectName);
+                        ws.Cells[i, j++].Value = relState.header.ProjectId;
+                        ws.Cells[i, j++].Value = UtilFs.ValueOption.getOrElse("[missing]", relState.header.ProjectName);
 
                         i += 1;
                         j = mergeStart + 2;
 
-                        // An explicit match in dhy is preferred. Otherwise the first candidate in
-                        // dhz is used. If there is neither, the relationship is reported as "no
+                        // An explicit match in match is preferred. Otherwise the first candidate in
+                        // candidates is used. If there is neither, the relationship is reported as "no
                         // match".
-                        FSharpValueOption<int> matchedDia;
-                        if (relState.dhy.IsSome)
+                        FSharpValueOption<int> matchedPoolIdx;
+                        if (relState.match.IsSome)
                         {
-                            matchedDia = relState.dhy;
+                            matchedPoolIdx = relState.match;
                         }
-                        else if (relState.dhz.Count == 0)
+                        else if (relState.candidates.Count == 0)
                         {
-                            matchedDia = FSharpValueOption<int>.None;
+                            matchedPoolIdx = FSharpValueOption<int>.None;
                         }
                         else
                         {
-                            matchedDia = FSharpValueOption<int>.Some(relState.dhz[0].Item1);
+                            matchedPoolIdx = FSharpValueOption<int>.Some(relState.candidates[0].Item1);
                         }
 
-                        if (matchedDia.IsSome)
+                        if (matchedPoolIdx.IsSome)
                         {
-                            // The index goes straight into the raw array, so matchedDia must be a
+                            // The index goes straight into the raw array, so matchedPoolIdx must be a
                             // valid pool index.
-                            PoolProject pp1 = poolLookup.rawArrayUnsafe[matchedDia.Value];
+                            PoolProject matchedProject = poolLookup.rawArrayUnsafe[matchedPoolIdx.Value];
 
                             AddExcelStringCell("match", fgColorDef, backgroundColorSucc);
-                            if (pp.dik)
+                            if (pp.isAccountedFor)
                             {
                                 ws.Cells[i, j, i, j + 15].Style.Font.Color.SetColor(fgColorDef);
                             }
                             //WS出力
                             var linkedPoolProjectCell = ws.Cells[i, j++];
-                            linkedPoolProjectCell.Value = pp1.dia;
-                            if (linkTrackingInfo.TryGetValue(pp1.dia, out var linkedInfo))
+                            linkedPoolProjectCell.Value = matchedProject.poolIdx;
+                            if (linkTrackingInfo.TryGetValue(matchedProject.poolIdx, out var linkedInfo))
                             {
-                                linkedInfo.dho.Add(new LineageWorksheetRef(lineageIdx, i, j - 1));
+                                linkedInfo.references.Add(new LineageWorksheetRef(lineageIdx, i, j - 1));
                             }
                             else
                             {
-                                linkTrackingInfo[pp1.dia] = new LinkedPoolProjectTrackingInfo(
+                                linkTrackingInfo[matchedProject.poolIdx] = new LinkedPoolProjectTrackingInfo(
                                     FSharpValueOption<LineageWorksheetRef>.None,
                                     new List<LineageWorksheetRef> { new LineageWorksheetRef(lineageIdx, i, j - 1) }
                                 );
                             }
 
                             var matchDataDateCell = ws.Cells[i, j++];
-                            matchDataDateCell.Value = pp1.dic;
+                            matchDataDateCell.Value = matchedProject.dataDate;
                             matchDataDateCell.Style.Numberformat.Format = "d-mmm-yy";
 
-                            ws.Cells[i, j++].Value = pp1.dib.ProjectId;
+                            ws.Cells[i, j++].Value = matchedProject.header.ProjectId;
                             var projectNameCell = ws.Cells[i, j++];
-                            projectNameCell.Value = UtilFs.ValueOption.getOrElse("[missing]", pp1.dib.ProjectName);
+                            projectNameCell.Value = UtilFs.ValueOption.getOrElse("[missing]", matchedProject.header.ProjectName);
                             // Raw ValueOption equality, so a missing name on only one side also
                             // counts as a mismatch.
-                            if (!relState.dhx.ProjectName.Equals(pp1.dib.ProjectName))
+                            if (!relState.header.ProjectName.Equals(matchedProject.header.ProjectName))
                             {
                                 projectNameCell.Style.Font.Color.SetColor(fgColorMismatch);
                             }
@@ -203,73 +203,73 @@ namespace Da
 
                             if (showRelTables)
                             {
-                                bool mispred = false;
-                                bool missSucc = false;
+                                bool hasPredRows = false;
+                                bool hasSuccRows = false;
 
                                 //Pred
-                                foreach (var relData in relState.dhv)
+                                foreach (var relData in relState.relationships)
                                 {
                                     var relKey = relData.Key;
                                     var relValue = relData.Value;
 
-                                    // dhj selects the predecessor-side relationships. The others
+                                    // externalIsPred selects the predecessor-side relationships. The others
                                     // are written in the second pass, so all pred rows come before
                                     // all succ rows.
-                                    if (relKey.dhj)
+                                    if (relKey.externalIsPred)
                                     {
-                                        mispred = true;
+                                        hasPredRows = true;
 
                                         i += 1;
                                         j = mergeEnd;
                                         AddExcelStringCell("pred stub", fgColorDef, backgroundColorPred);
-                                        if (pp.dik)
+                                        if (pp.isAccountedFor)
                                         {
                                             ws.Cells[i, j, i, j + 15].Style.Font.Color.SetColor(fgColorDef);
                                         }
 
-                                        var predCode = encoding.GetString(actStrings.dhd.dha[actStrings.dhe[relKey.dhg]]);
-                                        var predName = encoding.GetString(actStrings.dhd.dhb[actStrings.dhf[relValue.dhp]]);
+                                        var predCode = encoding.GetString(actStrings.strings.codes[actStrings.activityCodes[relKey.predActivityId]]);
+                                        var predName = encoding.GetString(actStrings.strings.names[actStrings.nameIndexes[relValue.predNameIdx]]);
                                         ws.Cells[i, j++].Value = predCode;
                                         ws.Cells[i, j++].Value = predName;
 
                                         // Each lag column is compared with the date its own
                                         // activity had earlier, as in the succ pass below.
-                                        var predTracked = trackActDates(pp, relKey.dhg, isPredFinishDriven(relKey.dhi), relValue.dhr);
-                                        var succTracked = trackActDates(pp, relKey.dhh, isSuccFinishDriven(relKey.dhi), relValue.dhs);
+                                        var predTracked = trackActDates(pp, relKey.predActivityId, isPredFinishDriven(relKey.relType), relValue.predDateMinutes);
+                                        var succTracked = trackActDates(pp, relKey.succActivityId, isSuccFinishDriven(relKey.relType), relValue.succDateMinutes);
                                         var (trackedRelStart, trackedRelFinish) = trackRelDates(pp, relKey, relValue);
 
                                         // Order of the cells: pred lag date, rel start, type, rel
                                         // finish, succ lag date. Each date takes three cells,
                                         // which matches the 3.3/11/3.3 column widths below.
-                                        writeComparedDate(lagDate(pp, relValue.dhr), predTracked);
-                                        writeComparedDate(relValue.dht, trackedRelStart);
-                                        ws.Cells[i, j++].Value = Helpers.printRelTypeAbbrev(relKey.dhi);
-                                        writeComparedDate(relValue.dhu, trackedRelFinish);
-                                        writeComparedDate(lagDate(pp, relValue.dhs), succTracked);
+                                        writeComparedDate(lagDate(pp, relValue.predDateMinutes), predTracked);
+                                        writeComparedDate(relValue.relStart, trackedRelStart);
+                                        ws.Cells[i, j++].Value = Helpers.printRelTypeAbbrev(relKey.relType);
+                                        writeComparedDate(relValue.relFinish, trackedRelFinish);
+                                        writeComparedDate(lagDate(pp, relValue.succDateMinutes), succTracked);
 
                                         ws.Cells[i, j++].Value =
                                             encoding.GetString(
-                                                actStrings.dhd.dha[
-                                                    actStrings.dhe[
-                                                        relKey.dhh]]);
+                                                actStrings.strings.codes[
+                                                    actStrings.activityCodes[
+                                                        relKey.succActivityId]]);
                                         ws.Cells[i, j++].Value =
                                             encoding.GetString(
-                                                actStrings.dhd.dhb[
-                                                    actStrings.dhf[
-                                                        relValue.dhq]]);
+                                                actStrings.strings.names[
+                                                    actStrings.nameIndexes[
+                                                        relValue.succNameIdx]]);
 
                                         i += 1;
                                         j = mergeEnd;
                                         AddExcelStringCell("pred match", fgColorDef, backgroundColorSucc);
-                                        if (pp.dik)
+                                        if (pp.isAccountedFor)
                                         {
                                             ws.Cells[i, j, i, j + 15].Style.Font.Color.SetColor(fgColorDef);
                                         }
 
                                         // The name is looked up through the matched project's
-                                        // activity table by the same activity id, so dif must
-                                        // contain relKey.dhg.
-                                        var matchedPredName = encoding.GetString(actStrings.dhd.dhb[actStrings.dhf[pp1.dif[relKey.dhg].nameIdx]]);
+                                        // activity table by the same activity id, so activities must
+                                        // contain relKey.predActivityId.
+                                        var matchedPredName = encoding.GetString(actStrings.strings.names[actStrings.nameIndexes[matchedProject.activities[relKey.predActivityId].nameIdx]]);
                                         ws.Cells[i, j++].Value = predCode;
                                         var relPredNameCell = ws.Cells[i, j++];
                                         relPredNameCell.Value = matchedPredName;
@@ -278,23 +278,23 @@ namespace Da
                                             relPredNameCell.Style.Font.Color.SetColor(fgColorMismatch);
                                         }
                                     }
-                                    else { missSucc = true; }
+                                    else { hasSuccRows = true; }
                                 }
 
                                 // A blank row separates the pred and succ groups, but only when
                                 // both of them exist.
-                                if (mispred && missSucc)
+                                if (hasPredRows && hasSuccRows)
                                 {
                                     i += 1;
                                 }
 
                                 //Succ
-                                foreach (var relData in relState.dhv)
+                                foreach (var relData in relState.relationships)
                                 {
                                     var relKey = relData.Key;
                                     var relValue = relData.Value;
 
-                                    if (relKey.dhj)
+                                    if (relKey.externalIsPred)
                                     {
                                         continue;
                                     }
@@ -302,48 +302,48 @@ namespace Da
                                     i += 1;
                                     j = mergeEnd;
                                     AddExcelStringCell("succ stub", fgColorDef, backgroundColorPred);
-                                    if (pp.dik)
+                                    if (pp.isAccountedFor)
                                     {
                                         ws.Cells[i, j, i, j + 15].Style.Font.Color.SetColor(fgColorDef);
                                     }
 
                                     ws.Cells[i, j++].Value =
                                         encoding.GetString(
-                                            actStrings.dhd.dha[
-                                                actStrings.dhe[
-                                                    relKey.dhg]]);
+                                            actStrings.strings.codes[
+                                                actStrings.activityCodes[
+                                                    relKey.predActivityId]]);
                                     ws.Cells[i, j++].Value =
                                         encoding.GetString(
-                                            actStrings.dhd.dhb[
-                                                actStrings.dhf[
-                                                    relValue.dhp]]);
+                                            actStrings.strings.names[
+                                                actStrings.nameIndexes[
+                                                    relValue.predNameIdx]]);
 
                                     // The pred-side tracked date is compared against the pred
                                     // lag column.
-                                    var predTracked = trackActDates(pp, relKey.dhg, isPredFinishDriven(relKey.dhi), relValue.dhr);
-                                    var succTracked = trackActDates(pp, relKey.dhh, isSuccFinishDriven(relKey.dhi), relValue.dhs);
+                                    var predTracked = trackActDates(pp, relKey.predActivityId, isPredFinishDriven(relKey.relType), relValue.predDateMinutes);
+                                    var succTracked = trackActDates(pp, relKey.succActivityId, isSuccFinishDriven(relKey.relType), relValue.succDateMinutes);
                                     var (trackedRelStart, trackedRelFinish) = trackRelDates(pp, relKey, relValue);
 
-                                    writeComparedDate(lagDate(pp, relValue.dhr), predTracked);
-                                    writeComparedDate(relValue.dht, trackedRelStart);
-                                    ws.Cells[i, j++].Value = Helpers.printRelTypeAbbrev(relKey.dhi);
-                                    writeComparedDate(relValue.dhu, trackedRelFinish);
-                                    writeComparedDate(lagDate(pp, relValue.dhs), succTracked);
+                                    writeComparedDate(lagDate(pp, relValue.predDateMinutes), predTracked);
+                                    writeComparedDate(relValue.relStart, trackedRelStart);
+                                    ws.Cells[i, j++].Value = Helpers.printRelTypeAbbrev(relKey.relType);
+                                    writeComparedDate(relValue.relFinish, trackedRelFinish);
+                                    writeComparedDate(lagDate(pp, relValue.succDateMinutes), succTracked);
 
-                                    var succCode = encoding.GetString(actStrings.dhd.dha[actStrings.dhe[relKey.dhh]]);
-                                    var succName = encoding.GetString(actStrings.dhd.dhb[actStrings.dhf[relValue.dhq]]);
+                                    var succCode = encoding.GetString(actStrings.strings.codes[actStrings.activityCodes[relKey.succActivityId]]);
+                                    var succName = encoding.GetString(actStrings.strings.names[actStrings.nameIndexes[relValue.succNameIdx]]);
                                     ws.Cells[i, j++].Value = succCode;
                                     ws.Cells[i, j++].Value = succName;
 
                                     i += 1;
                                     j = mergeEnd;
                                     AddExcelStringCell("succ match", fgColorDef, backgroundColorSucc);
-                                    if (pp.dik)
+                                    if (pp.isAccountedFor)
                                     {
                                         ws.Cells[i, j, i, j + 15].Style.Font.Color.SetColor(fgColorDef);
                                     }
 
-                                    var matchedSuccName = encoding.GetString(actStrings.dhd.dhb[actStrings.dhf[pp1.dif[relKey.dhh].nameIdx]]);
+                                    var matchedSuccName = encoding.GetString(actStrings.strings.names[actStrings.nameIndexes[matchedProject.activities[relKey.succActivityId].nameIdx]]);
                                     // Skips the five three-cell date groups and the type cell so
                                     // the matched succ code sits under the succ code column.
                                     j += 15; //Sucを右に寄せる
@@ -453,7 +453,7 @@ namespace Da
             FSharpValueOption<DateTime> lagDate(PoolProject project, int lag) =>
                 lag == int.MinValue
                     ? FSharpValueOption<DateTime>.None
-                    : FSharpValueOption<DateTime>.Some(project.dib.BaseDate.AddMinutes(lag));
+                    : FSharpValueOption<DateTime>.Some(project.header.BaseDate.AddMinutes(lag));
 
             // Only Start-Start and Start-Finish read the predecessor's start, so every other type
             // is treated as driven by the predecessor's finish.
@@ -474,7 +474,7 @@ namespace Da
                 if (miscActTracking.TryGetValue(actId, out var tracked))
                 {
                     var previous = finishSide ? tracked.remFinish : tracked.remStart;
-                    if (!project.dik)
+                    if (!project.isAccountedFor)
                     {
                         var date = lagDate(project, lag);
                         if (date.IsSome)
@@ -485,7 +485,7 @@ namespace Da
                     return previous;
                 }
 
-                if (!project.dik && lag != int.MinValue)
+                if (!project.isAccountedFor && lag != int.MinValue)
                 {
                     miscActTracking.Add(actId,
                         finishSide
@@ -503,17 +503,17 @@ namespace Da
                 if (miscRelTracking.TryGetValue(relKey, out var relDates))
                 {
                     var previous = (relDates.relStart, relDates.relFinish);
-                    if (!project.dik)
+                    if (!project.isAccountedFor)
                     {
-                        if (relValue.dht.IsSome) { relDates.relStart = relValue.dht; }
-                        if (relValue.dhu.IsSome) { relDates.relFinish = relValue.dhu; }
+                        if (relValue.relStart.IsSome) { relDates.relStart = relValue.relStart; }
+                        if (relValue.relFinish.IsSome) { relDates.relFinish = relValue.relFinish; }
                     }
                     return previous;
                 }
 
-                if (!project.dik && (relValue.dht.IsSome || relValue.dhu.IsSome))
+                if (!project.isAccountedFor && (relValue.relStart.IsSome || relValue.relFinish.IsSome))
                 {
-                    miscRelTracking.Add(relKey, new RelXerDates(relValue.dht, relValue.dhu));
+                    miscRelTracking.Add(relKey, new RelXerDates(relValue.relStart, relValue.relFinish));
                 }
                 return (FSharpValueOption<DateTime>.None, FSharpValueOption<DateTime>.None);
             }
@@ -528,7 +528,7 @@ namespace Da
                     var value = date.Value;
                     if (tracked.IsSome && DateTime.Compare(value, tracked.Value) < 0)
                     {
-                        dgh(true, ws.Cells[i, j++]);
+                        writeMoveMarker(true, ws.Cells[i, j++]);
                     }
                     else { j++; }
 
@@ -538,7 +538,7 @@ namespace Da
 
                     if (tracked.IsSome && DateTime.Compare(value, tracked.Value) > 0)
                     {
-                        dgh(false, ws.Cells[i, j++]);
+                        writeMoveMarker(false, ws.Cells[i, j++]);
                     }
                     else { j++; }
                 }

@@ -124,7 +124,7 @@ public static partial class ExternalsProject{
     if (count1 != count2) { return false; }
 
     var enumerator = rows1.GetEnumerator();
-    var res = true;
+    var same = true;
 
     try  {
 
@@ -143,12 +143,12 @@ public static partial class ExternalsProject{
             continue;
           }
         }
-        res = false;
+        same = false;
       }      
     }
     finally { enumerator.Dispose(); }
 
-    return res;
+    return same;
   }
 
 
@@ -158,18 +158,18 @@ public static partial class ExternalsProject{
   /// cell while row stays the same, so repeated calls fill one row left to right.
   /// </summary>
   internal static void writeLabelCell<TLabel>(ExcelWorksheet ws, FSharpRef<int> row, FSharpRef<int> col, TLabel label, System.Drawing.Color labelColor, System.Drawing.Color fillColor)    {
-    var range = ws.Cells[row.contents, col.contents];
+    var cell = ws.Cells[row.contents, col.contents];
     col.contents = (col.contents + 1);
-    range.Value = label;
-    range.Style.Fill.PatternType = ExcelFillStyle.Solid;
-    range.Style.Fill.BackgroundColor.SetColor(fillColor);
-    range.Style.HorizontalAlignment = ExcelHorizontalAlignment.Center;
-    range.Style.VerticalAlignment = ExcelVerticalAlignment.Center;
-    range.Style.Font.Size = 10.0f;
-    range.Style.Font.Color.SetColor(labelColor);
-    range.Style.Border.Top.Style = ExcelBorderStyle.Thin;
-    range.Style.Border.Top.Color.SetColor(System.Drawing.Color.White);
-    range.Style.Border.Bottom.Style = ExcelBorderStyle.Thin;
-    range.Style.Border.Bottom.Color.SetColor(System.Drawing.Color.White);
+    cell.Value = label;
+    cell.Style.Fill.PatternType = ExcelFillStyle.Solid;
+    cell.Style.Fill.BackgroundColor.SetColor(fillColor);
+    cell.Style.HorizontalAlignment = ExcelHorizontalAlignment.Center;
+    cell.Style.VerticalAlignment = ExcelVerticalAlignment.Center;
+    cell.Style.Font.Size = 10.0f;
+    cell.Style.Font.Color.SetColor(labelColor);
+    cell.Style.Border.Top.Style = ExcelBorderStyle.Thin;
+    cell.Style.Border.Top.Color.SetColor(System.Drawing.Color.White);
+    cell.Style.Border.Bottom.Style = ExcelBorderStyle.Thin;
+    cell.Style.Border.Bottom.Color.SetColor(System.Drawing.Color.White);
   }
 }

@@ -97,78 +97,78 @@ namespace Da
         }
 
         /// <summary>
-        /// A project of the pool: dia its index, dib its header, dic its data date, dif its
-        /// activities by activity id, dig the external projects it relates to, dii its closest
-        /// match and dik whether it is accounted for by an earlier copy of itself (same data date,
+        /// A project of the pool: poolIdx its index, header its header, dataDate its data date, activities its
+        /// activities by activity id, externals the external projects it relates to, closestMatch its closest
+        /// match and isAccountedFor whether it is accounted for by an earlier copy of itself (same data date,
         /// strongly similar).
         /// </summary>
         public sealed class PoolProject
         {
-            public PoolProject(int dia, ProjectHeader dib, DateTime dic, Dictionary<int, ActivityRec> dif, ExternalProjectRelationships[] dig, FSharpValueOption<ClosestMatch> dii, bool dik)
+            public PoolProject(int poolIdx, ProjectHeader header, DateTime dataDate, Dictionary<int, ActivityRec> activities, ExternalProjectRelationships[] externals, FSharpValueOption<ClosestMatch> closestMatch, bool isAccountedFor)
             {
-                this.dia = dia;
-                this.dib = dib;
-                this.dic = dic;
-                this.dif = dif;
-                this.dig = dig;
-                this.dii = dii;
-                this.dik = dik;
+                this.poolIdx = poolIdx;
+                this.header = header;
+                this.dataDate = dataDate;
+                this.activities = activities;
+                this.externals = externals;
+                this.closestMatch = closestMatch;
+                this.isAccountedFor = isAccountedFor;
             }
 
-            public int dia { get; }
-            public ProjectHeader dib { get; }
-            public DateTime dic { get; }
-            public Dictionary<int, ActivityRec> dif { get; }
-            public ExternalProjectRelationships[] dig { get; }
+            public int poolIdx { get; }
+            public ProjectHeader header { get; }
+            public DateTime dataDate { get; }
+            public Dictionary<int, ActivityRec> activities { get; }
+            public ExternalProjectRelationships[] externals { get; }
             /// <summary>Set once the whole pool is read, as it refers to other pool projects.</summary>
-            public FSharpValueOption<ClosestMatch> dii { get; internal set; }
-            public bool dik { get; }
+            public FSharpValueOption<ClosestMatch> closestMatch { get; internal set; }
+            public bool isAccountedFor { get; }
         }
 
         /// <summary>
-        /// One external project that a pool project relates to: dhv its relationships, dhx its
-        /// header as the referencing file records it, dhy the pool project of the same project and
-        /// data date, dhz the other snapshots of that project in the pool (pool index, closeness),
+        /// One external project that a pool project relates to: relationships its relationships, header its
+        /// header as the referencing file records it, match the pool project of the same project and
+        /// data date, candidates the other snapshots of that project in the pool (pool index, closeness),
         /// nearest first. Each of them holds every activity that the relationships reach.
         /// </summary>
         public sealed class ExternalProjectRelationships
         {
-            public ExternalProjectRelationships(Dictionary<RelationshipIdentity, ExternalRelationshipInfo> dhv, ProjectHeader dhx, FSharpValueOption<int> dhy, List<ValueTuple<int, double>> dhz)
+            public ExternalProjectRelationships(Dictionary<RelationshipIdentity, ExternalRelationshipInfo> relationships, ProjectHeader header, FSharpValueOption<int> match, List<ValueTuple<int, double>> candidates)
             {
-                this.dhv = dhv;
-                this.dhx = dhx;
-                this.dhy = dhy;
-                this.dhz = dhz;
+                this.relationships = relationships;
+                this.header = header;
+                this.match = match;
+                this.candidates = candidates;
             }
 
-            public Dictionary<RelationshipIdentity, ExternalRelationshipInfo> dhv { get; }
-            public ProjectHeader dhx { get; }
-            public FSharpValueOption<int> dhy { get; }
-            public List<ValueTuple<int, double>> dhz { get; }
+            public Dictionary<RelationshipIdentity, ExternalRelationshipInfo> relationships { get; }
+            public ProjectHeader header { get; }
+            public FSharpValueOption<int> match { get; }
+            public List<ValueTuple<int, double>> candidates { get; }
         }
 
         /// <summary>
-        /// An external relationship: dhg and dhh the activity ids of predecessor and successor,
-        /// dhi its type, dhj whether the external project holds the predecessor.
+        /// An external relationship: predActivityId and succActivityId the activity ids of predecessor and successor,
+        /// relType its type, externalIsPred whether the external project holds the predecessor.
         /// </summary>
         public sealed class RelationshipIdentity : IEquatable<RelationshipIdentity>
         {
-            public RelationshipIdentity(int dhg, int dhh, RelationshipType dhi, bool dhj)
+            public RelationshipIdentity(int predActivityId, int succActivityId, RelationshipType relType, bool externalIsPred)
             {
-                this.dhg = dhg;
-                this.dhh = dhh;
-                this.dhi = dhi;
-                this.dhj = dhj;
+                this.predActivityId = predActivityId;
+                this.succActivityId = succActivityId;
+                this.relType = relType;
+                this.externalIsPred = externalIsPred;
             }
 
-            public int dhg { get; }
-            public int dhh { get; }
-            public RelationshipType dhi { get; }
-            public bool dhj { get; }
+            public int predActivityId { get; }
+            public int succActivityId { get; }
+            public RelationshipType relType { get; }
+            public bool externalIsPred { get; }
 
             public bool Equals(RelationshipIdentity obj)
             {
-                return obj != null && dhg == obj.dhg && dhh == obj.dhh && dhi == obj.dhi && dhj == obj.dhj;
+                return obj != null && predActivityId == obj.predActivityId && succActivityId == obj.succActivityId && relType == obj.relType && externalIsPred == obj.externalIsPred;
             }
 
             public override bool Equals(object obj)
@@ -179,66 +179,66 @@ namespace Da
             public override int GetHashCode()
             {
                 int hash = 0;
-                hash = -1640531527 + ((dhj ? 1 : 0) + ((hash << 6) + (hash >> 2)));
-                hash = -1640531527 + ((int)dhi + ((hash << 6) + (hash >> 2)));
-                hash = -1640531527 + (dhh + ((hash << 6) + (hash >> 2)));
-                hash = -1640531527 + (dhg + ((hash << 6) + (hash >> 2)));
+                hash = -1640531527 + ((externalIsPred ? 1 : 0) + ((hash << 6) + (hash >> 2)));
+                hash = -1640531527 + ((int)relType + ((hash << 6) + (hash >> 2)));
+                hash = -1640531527 + (succActivityId + ((hash << 6) + (hash >> 2)));
+                hash = -1640531527 + (predActivityId + ((hash << 6) + (hash >> 2)));
                 return hash;
             }
         }
 
         /// <summary>
-        /// What the referencing file records of an external relationship: dhp and dhq the names of
-        /// predecessor and successor, dhr the predecessor's driving date and dhs the successor's
+        /// What the referencing file records of an external relationship: predNameIdx and succNameIdx the names of
+        /// predecessor and successor, predDateMinutes the predecessor's driving date and succDateMinutes the successor's
         /// driven date (minutes from the referencing project's BaseDate, int.MinValue when
-        /// unknown), dht and dhu the relationship's dates (TASKPRED aref and arls).
+        /// unknown), relStart and relFinish the relationship's dates (TASKPRED aref and arls).
         /// </summary>
         public sealed class ExternalRelationshipInfo
         {
-            public ExternalRelationshipInfo(int dhp, int dhq, int dhr, int dhs, FSharpValueOption<DateTime> dht, FSharpValueOption<DateTime> dhu)
+            public ExternalRelationshipInfo(int predNameIdx, int succNameIdx, int predDateMinutes, int succDateMinutes, FSharpValueOption<DateTime> relStart, FSharpValueOption<DateTime> relFinish)
             {
-                this.dhp = dhp;
-                this.dhq = dhq;
-                this.dhr = dhr;
-                this.dhs = dhs;
-                this.dht = dht;
-                this.dhu = dhu;
+                this.predNameIdx = predNameIdx;
+                this.succNameIdx = succNameIdx;
+                this.predDateMinutes = predDateMinutes;
+                this.succDateMinutes = succDateMinutes;
+                this.relStart = relStart;
+                this.relFinish = relFinish;
             }
 
-            public int dhp { get; }
-            public int dhq { get; }
-            public int dhr { get; }
-            public int dhs { get; }
-            public FSharpValueOption<DateTime> dht { get; }
-            public FSharpValueOption<DateTime> dhu { get; }
+            public int predNameIdx { get; }
+            public int succNameIdx { get; }
+            public int predDateMinutes { get; }
+            public int succDateMinutes { get; }
+            public FSharpValueOption<DateTime> relStart { get; }
+            public FSharpValueOption<DateTime> relFinish { get; }
         }
 
-        /// <summary>The distinct activity codes (dha) and names (dhb) of the pool, in the files' encoding.</summary>
+        /// <summary>The distinct activity codes (codes) and names (names) of the pool, in the files' encoding.</summary>
         public sealed class ActivityStrings
         {
-            public ActivityStrings(byte[][] dha, byte[][] dhb)
+            public ActivityStrings(byte[][] codes, byte[][] names)
             {
-                this.dha = dha;
-                this.dhb = dhb;
+                this.codes = codes;
+                this.names = names;
             }
 
-            public byte[][] dha { get; }
-            public byte[][] dhb { get; }
+            public byte[][] codes { get; }
+            public byte[][] names { get; }
         }
 
-        /// <summary>dhe gives an activity id's code in dhd.dha, dhf a name index's name in dhd.dhb.</summary>
+        /// <summary>activityCodes gives an activity id's code in strings.codes, nameIndexes a name index's name in strings.names.</summary>
         public sealed class ActivityStringLookup
         {
-            public ActivityStringLookup(ActivityStrings dhd, int[] dhe, int[] dhf)
+            public ActivityStringLookup(ActivityStrings strings, int[] activityCodes, int[] nameIndexes)
             {
-                this.dhd = dhd;
-                this.dhe = dhe;
-                this.dhf = dhf;
+                this.strings = strings;
+                this.activityCodes = activityCodes;
+                this.nameIndexes = nameIndexes;
             }
 
-            public ActivityStrings dhd { get; }
-            public int[] dhe { get; }
-            public int[] dhf { get; }
+            public ActivityStrings strings { get; }
+            public int[] activityCodes { get; }
+            public int[] nameIndexes { get; }
         }
 
         /// <summary>A cell of the sheet of one lineage.</summary>
@@ -256,17 +256,17 @@ namespace Da
             public int col { get; }
         }
 
-        /// <summary>Where a pool project's id is written in the lineage sheets (destination) and the cells that refer to it (dho).</summary>
+        /// <summary>Where a pool project's id is written in the lineage sheets (destination) and the cells that refer to it (references).</summary>
         public sealed class LinkedPoolProjectTrackingInfo
         {
-            public LinkedPoolProjectTrackingInfo(FSharpValueOption<LineageWorksheetRef> destination, List<LineageWorksheetRef> dho)
+            public LinkedPoolProjectTrackingInfo(FSharpValueOption<LineageWorksheetRef> destination, List<LineageWorksheetRef> references)
             {
                 this.destination = destination;
-                this.dho = dho;
+                this.references = references;
             }
 
             public FSharpValueOption<LineageWorksheetRef> destination { get; set; }
-            public List<LineageWorksheetRef> dho { get; }
+            public List<LineageWorksheetRef> references { get; }
         }
 
         /// <summary>The remaining start and finish an activity had in an earlier project of a lineage.</summary>
@@ -314,27 +314,27 @@ namespace Da
 
 #pragma warning disable CS8981 // the given code names these closures in lower case
         /// <summary>Whether a pool project relates to external projects.</summary>
-        internal static class afl
+        internal static class HasExternals
         {
-            internal static readonly FSharpFunc<PoolProject, bool> dio = FSharpFunc<PoolProject, bool>.FromConverter(pp => pp.dig.Length > 0);
+            internal static readonly FSharpFunc<PoolProject, bool> Instance = FSharpFunc<PoolProject, bool>.FromConverter(pp => pp.externals.Length > 0);
         }
 
         /// <summary>Whether a pool project relates to an external project that the pool cannot resolve.</summary>
-        internal static class afm
+        internal static class HasUnresolvedExternals
         {
-            internal static readonly FSharpFunc<PoolProject, bool> dip = FSharpFunc<PoolProject, bool>.FromConverter(pp => pp.dig.Any(afo.dis.Invoke));
+            internal static readonly FSharpFunc<PoolProject, bool> Instance = FSharpFunc<PoolProject, bool>.FromConverter(pp => pp.externals.Any(IsUnresolved.Instance.Invoke));
         }
 
         /// <summary>Whether a pool project relates to external projects (the #Ext and #Unr columns).</summary>
-        internal static class afn
+        internal static class NeedsExternalsColumns
         {
-            internal static readonly FSharpFunc<PoolProject, bool> diq = FSharpFunc<PoolProject, bool>.FromConverter(pp => pp.dig.Length > 0);
+            internal static readonly FSharpFunc<PoolProject, bool> Instance = FSharpFunc<PoolProject, bool>.FromConverter(pp => pp.externals.Length > 0);
         }
 
         /// <summary>Whether an external project is unresolved: no pool project of its data date and no other snapshot.</summary>
-        internal static class afo
+        internal static class IsUnresolved
         {
-            internal static readonly FSharpFunc<ExternalProjectRelationships, bool> dis = FSharpFunc<ExternalProjectRelationships, bool>.FromConverter(e => e.dhy.IsNone && e.dhz.Count == 0);
+            internal static readonly FSharpFunc<ExternalProjectRelationships, bool> Instance = FSharpFunc<ExternalProjectRelationships, bool>.FromConverter(e => e.match.IsNone && e.candidates.Count == 0);
         }
 
 #pragma warning restore CS8981
@@ -375,7 +375,7 @@ namespace Da
         }
 
         /// <summary>Marks a date that moved: ◄ left of it when earlier, ► right of it when later.</summary>
-        internal static void dgh(bool isEarlier, ExcelRange cell)
+        internal static void writeMoveMarker(bool isEarlier, ExcelRange cell)
         {
             cell.Value = isEarlier ? "◄" : "►";
             cell.Style.Font.Color.SetColor(isEarlier ? System.Drawing.Color.FromArgb(0, 112, 192) : System.Drawing.Color.FromArgb(192, 0, 0));
@@ -432,7 +432,7 @@ namespace Da
             }
             ActivityStringLookup lookup = strings.build();
             int n = read.Count;
-            int[][] codes = read.Select(p => p.Activities.Keys.Select(a => lookup.dhe[a]).Distinct().OrderBy(c => c).ToArray()).ToArray();
+            int[][] codes = read.Select(p => p.Activities.Keys.Select(a => lookup.activityCodes[a]).Distinct().OrderBy(c => c).ToArray()).ToArray();
             var similarity = new double[n, n];
             for (int i = 0; i < n; i++)
             {
@@ -473,24 +473,24 @@ namespace Da
                 }
                 if (best >= 0)
                 {
-                    projects[i].dii = FSharpValueOption<ClosestMatch>.Some(new ClosestMatch(projects[best], similarity[i, best]));
+                    projects[i].closestMatch = FSharpValueOption<ClosestMatch>.Some(new ClosestMatch(projects[best], similarity[i, best]));
                 }
             }
             // Lineages in the order of their first project, each from its earliest data date.
             List<List<PoolProject>> lineages = Enumerable.Range(0, n)
                 .GroupBy(root)
-                .Select(g => g.Select(i => projects[i]).OrderBy(p => p.dic).ThenBy(p => p.dia).ToList())
+                .Select(g => g.Select(i => projects[i]).OrderBy(p => p.dataDate).ThenBy(p => p.poolIdx).ToList())
                 .ToList();
             MissingExternal<DateTime, int, string, string>[] missing = projects
-                .SelectMany(p => p.dig)
-                .Where(afo.dis.Invoke)
-                .GroupBy(e => e.dhx.ProjectId, StringComparer.Ordinal)
+                .SelectMany(p => p.externals)
+                .Where(IsUnresolved.Instance.Invoke)
+                .GroupBy(e => e.header.ProjectId, StringComparer.Ordinal)
                 .OrderBy(g => g.Key, StringComparer.Ordinal)
                 .Select(g => new MissingExternal<DateTime, int, string, string>(
-                    g.Where(e => e.dhx.DataDate.HasValidDateTime).Select(e => e.dhx.DataDate.DateTime).DefaultIfEmpty().Max(),
+                    g.Where(e => e.header.DataDate.HasValidDateTime).Select(e => e.header.DataDate.DateTime).DefaultIfEmpty().Max(),
                     g.Count(),
                     g.Key,
-                    g.Select(e => ValueOption.DefaultValue("", e.dhx.ProjectName)).FirstOrDefault(name => name.Length > 0) ?? ""))
+                    g.Select(e => ValueOption.DefaultValue("", e.header.ProjectName)).FirstOrDefault(name => name.Length > 0) ?? ""))
                 .ToArray();
             return new Pool(new TypedIndexArray<PoolProject>(projects), lookup, lineages, missing, failures.ToArray());
         }
@@ -731,11 +731,11 @@ namespace Da
             return date != null && date.HasValidDateTime ? (int)Math.Round((date.DateTime - baseDate).TotalMinutes) : int.MinValue;
         }
 
-        private static XerDate firstDate(XerSchedules.RowReader r, params string[] fields)
+        private static XerDate firstDate(XerSchedules.RowReader reader, params string[] fields)
         {
             foreach (string name in fields)
             {
-                XerDate date = XerDate.parse(r.Text(r.OptionalField(name)));
+                XerDate date = XerDate.parse(reader.Text(reader.OptionalField(name)));
                 if (date.HasValidDateTime)
                 {
                     return date;

@@ -301,13 +301,13 @@ namespace Da
             public BrowseExportPathCommand(ExportVM vm)
             {
                 this.vm = vm;
-                this.ev = new FSharpEvent<EventHandler, EventArgs>();
+                this.canExecuteChangedEvent = new FSharpEvent<EventHandler, EventArgs>();
             }
 
             public event EventHandler CanExecuteChanged
             {
-                add => ev.Publish.AddHandler(value);
-                remove => ev.Publish.RemoveHandler(value);
+                add => canExecuteChangedEvent.Publish.AddHandler(value);
+                remove => canExecuteChangedEvent.Publish.RemoveHandler(value);
             }
 
             public bool CanExecute(object parameter) => true;

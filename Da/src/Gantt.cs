@@ -19,7 +19,7 @@ namespace Da {
             /// Set by the owning code; the command reads the browse target from this view model.
             /// </summary>
             internal ExportVM vm;
-            internal FSharpEvent<EventHandler, EventArgs> ev;
+            internal FSharpEvent<EventHandler, EventArgs> canExecuteChangedEvent;
         }
 
         #endregion BrowseExportPathCommand

@@ -101,7 +101,7 @@ namespace Da
                         link(overview.Cells[overviewCell.Item1, overviewCell.Item2], lineageSheet(destination.lineageIdx), destinationCell.Address);
                         link(destinationCell, LineagesSheet, overview.Cells[overviewCell.Item1, overviewCell.Item2].Address);
                     }
-                    foreach (ExternalsProject.LineageWorksheetRef reference in kv.Value.dho)
+                    foreach (ExternalsProject.LineageWorksheetRef reference in kv.Value.references)
                     {
                         link(detailSheets[reference.lineageIdx].Cells[reference.row, reference.col], lineageSheet(destination.lineageIdx), destinationCell.Address);
                     }
