@@ -14,7 +14,7 @@ namespace Da
             {
             }
 
-            public override Msg Invoke(int idx, Tuple<Model, DatasetModel<Gantt.GanttViewState>> _arg29)
+            public override Msg Invoke(int idx, Tuple<Model, DatasetModel<Gantt.GanttViewState>> modelAndDataset)
             {
                 // An index of -1 means nothing is selected, so no message is sent; any other index
                 // is used on colorModes without a range check, so it must be below its length.
@@ -31,10 +31,10 @@ namespace Da
             {
             }
 
-            public override DatasetModel<Gantt.GanttViewState> Invoke(Tuple<Model, DatasetModel<Gantt.GanttViewState>> tupledArg)
+            public override DatasetModel<Gantt.GanttViewState> Invoke(Tuple<Model, DatasetModel<Gantt.GanttViewState>> modelAndDataset)
             {
-                Model model = tupledArg.Item1;
-                DatasetModel<Gantt.GanttViewState> state = tupledArg.Item2;
+                Model model = modelAndDataset.Item1;
+                DatasetModel<Gantt.GanttViewState> state = modelAndDataset.Item2;
                 // The dataset part of the pair is returned as it is; the model is not used.
                 return state;
             }
@@ -49,10 +49,10 @@ namespace Da
             {
             }
 
-            public override FSharpValueOption<Msg> Invoke(object param, Tuple<Model, DatasetModel<Gantt.GanttViewState>> tupledArg)
+            public override FSharpValueOption<Msg> Invoke(object param, Tuple<Model, DatasetModel<Gantt.GanttViewState>> modelAndDataset)
             {
-                Model model = tupledArg.Item1;
-                DatasetModel<Gantt.GanttViewState> state = tupledArg.Item2;
+                Model model = modelAndDataset.Item1;
+                DatasetModel<Gantt.GanttViewState> state = modelAndDataset.Item2;
                 // A click is turned into a selection only when no modal is showing; otherwise
                 // ValueNone is returned and the click is dropped.
                 if (param is NodeClickParameters nodeClickParameters && model.ModalDisplay.Equals(ModalDisplay.NoModal))
@@ -88,19 +88,19 @@ namespace Da
             {
             }
 
-            public override FSharpOption<Msg> Invoke(object param, Tuple<Model, DatasetModel<Gantt.GanttViewState>> tupledArg)
+            public override FSharpOption<Msg> Invoke(object param, Tuple<Model, DatasetModel<Gantt.GanttViewState>> modelAndDataset)
             {
-                Model model = tupledArg.Item1;
-                DatasetModel<Gantt.GanttViewState> state = tupledArg.Item2;
+                Model model = modelAndDataset.Item1;
+                DatasetModel<Gantt.GanttViewState> state = modelAndDataset.Item2;
 
                 // The parameter must be a boxed FSharpValueOption<int>; any other type, or an open
                 // modal, gives a null result, which is the F# None.
                 if (param is FSharpValueOption<int> && model.ModalDisplay.Equals(ModalDisplay.NoModal))
                 {
-                    var action = (FSharpValueOption<int>)param;
+                    var activityId = (FSharpValueOption<int>)param;
                     // The activity id goes through MapActivityIdFunc, which returns it unchanged
                     // (for example 42 stays 42); ValueNone passes through as ValueNone.
-                    return FSharpOption<Msg>.Some(Msg.NewGoToGanttActivity(ValueOption.Map<int, int>(MapActivityIdFunc.Instance, action), ActivityFocusBehavior.ZoomToBar));
+                    return FSharpOption<Msg>.Some(Msg.NewGoToGanttActivity(ValueOption.Map<int, int>(MapActivityIdFunc.Instance, activityId), ActivityFocusBehavior.ZoomToBar));
                 }
                 return null;
             }
@@ -115,10 +115,10 @@ namespace Da
             {
             }
 
-            public override bool Invoke(Tuple<Model, DatasetModel<Gantt.GanttViewState>> tupledArg)
+            public override bool Invoke(Tuple<Model, DatasetModel<Gantt.GanttViewState>> modelAndDataset)
             {
-                Model model = tupledArg.Item1;
-                DatasetModel<Gantt.GanttViewState> state = tupledArg.Item2;
+                Model model = modelAndDataset.Item1;
+                DatasetModel<Gantt.GanttViewState> state = modelAndDataset.Item2;
                 return state.networkView.colorsMode.Equals(ColorsMode.WbsColors);
             }
 
@@ -132,10 +132,10 @@ namespace Da
             {
             }
 
-            public override bool Invoke(Tuple<Model, DatasetModel<Gantt.GanttViewState>> tupledArg)
+            public override bool Invoke(Tuple<Model, DatasetModel<Gantt.GanttViewState>> modelAndDataset)
             {
-                Model model = tupledArg.Item1;
-                DatasetModel<Gantt.GanttViewState> state = tupledArg.Item2;
+                Model model = modelAndDataset.Item1;
+                DatasetModel<Gantt.GanttViewState> state = modelAndDataset.Item2;
                 return state.networkView.colorsMode.Equals(ColorsMode.CalendarColors);
             }
 
@@ -149,10 +149,10 @@ namespace Da
             {
             }
 
-            public override bool Invoke(Tuple<Model, DatasetModel<Gantt.GanttViewState>> tupledArg)
+            public override bool Invoke(Tuple<Model, DatasetModel<Gantt.GanttViewState>> modelAndDataset)
             {
-                Model model = tupledArg.Item1;
-                DatasetModel<Gantt.GanttViewState> state = tupledArg.Item2;
+                Model model = modelAndDataset.Item1;
+                DatasetModel<Gantt.GanttViewState> state = modelAndDataset.Item2;
                 return state.networkView.colorsMode.Equals(ColorsMode.ConstraintColors);
             }
 
@@ -166,10 +166,10 @@ namespace Da
             {
             }
 
-            public override bool Invoke(Tuple<Model, DatasetModel<Gantt.GanttViewState>> tupledArg)
+            public override bool Invoke(Tuple<Model, DatasetModel<Gantt.GanttViewState>> modelAndDataset)
             {
-                Model model = tupledArg.Item1;
-                DatasetModel<Gantt.GanttViewState> state = tupledArg.Item2;
+                Model model = modelAndDataset.Item1;
+                DatasetModel<Gantt.GanttViewState> state = modelAndDataset.Item2;
                 // Start-date and finish-date colouring both count as date colours, so either mode
                 // returns true.
                 if (state.networkView.colorsMode.Equals(ColorsMode.StartDateColors))
@@ -190,10 +190,10 @@ namespace Da
             {
             }
 
-            public override bool Invoke(Tuple<Model, DatasetModel<Gantt.GanttViewState>> tupledArg)
+            public override bool Invoke(Tuple<Model, DatasetModel<Gantt.GanttViewState>> modelAndDataset)
             {
-                Model model = tupledArg.Item1;
-                DatasetModel<Gantt.GanttViewState> state = tupledArg.Item2;
+                Model model = modelAndDataset.Item1;
+                DatasetModel<Gantt.GanttViewState> state = modelAndDataset.Item2;
                 // Network and Gantt screens keep separate delay-note flags: Network reads the flag
                 // inside its annotation state and Gantt reads its own view flag.
                 if (model.Screen.Equals(Da.Shared.Screen.Network))
@@ -218,10 +218,10 @@ namespace Da
             {
             }
 
-            public override Msg Invoke(bool show, Tuple<Model, DatasetModel<Gantt.GanttViewState>> tupledArg)
+            public override Msg Invoke(bool show, Tuple<Model, DatasetModel<Gantt.GanttViewState>> modelAndDataset)
             {
-                Model model = tupledArg.Item1;
-                DatasetModel<Gantt.GanttViewState> state = tupledArg.Item2;
+                Model model = modelAndDataset.Item1;
+                DatasetModel<Gantt.GanttViewState> state = modelAndDataset.Item2;
                 // Outside the Network and Gantt screens the request becomes NoOp, so no other
                 // screen gets a flag changed.
                 if (!model.Screen.Equals(Da.Shared.Screen.Network) && !model.Screen.Equals(Da.Shared.Screen.Gantt))
@@ -242,10 +242,10 @@ namespace Da
             {
             }
 
-            public override Msg Invoke(Tuple<Model, DatasetModel<Gantt.GanttViewState>> tupledArg)
+            public override Msg Invoke(Tuple<Model, DatasetModel<Gantt.GanttViewState>> modelAndDataset)
             {
-                Model model = tupledArg.Item1;
-                DatasetModel<Gantt.GanttViewState> state = tupledArg.Item2;
+                Model model = modelAndDataset.Item1;
+                DatasetModel<Gantt.GanttViewState> state = modelAndDataset.Item2;
                 // Tags 2 and 3 are taken to match the Network and Gantt screens read in
                 // ShowDelayAnnotationsFunc; each branch sends the opposite of that screen's
                 // current flag.
@@ -281,10 +281,10 @@ namespace Da
             {
             }
 
-            public override Msg Invoke(Tuple<Model, DatasetModel<Gantt.GanttViewState>> tupledArg)
+            public override Msg Invoke(Tuple<Model, DatasetModel<Gantt.GanttViewState>> modelAndDataset)
             {
-                Model model = tupledArg.Item1;
-                DatasetModel<Gantt.GanttViewState> state = tupledArg.Item2;
+                Model model = modelAndDataset.Item1;
+                DatasetModel<Gantt.GanttViewState> state = modelAndDataset.Item2;
                 // Arrow toggles are passed on only when the screen tag is 1 and the report is on
                 // its ForwardArrows section; everywhere else they become NoOp.
                 if (model.Screen.Tag == 1 && state.reportView.section == ReportSection.ForwardArrows)
@@ -305,10 +305,10 @@ namespace Da
             {
             }
 
-            public override Msg Invoke(Tuple<Model, DatasetModel<Gantt.GanttViewState>> tupledArg)
+            public override Msg Invoke(Tuple<Model, DatasetModel<Gantt.GanttViewState>> modelAndDataset)
             {
-                Model model = tupledArg.Item1;
-                DatasetModel<Gantt.GanttViewState> state = tupledArg.Item2;
+                Model model = modelAndDataset.Item1;
+                DatasetModel<Gantt.GanttViewState> state = modelAndDataset.Item2;
                 // This uses the same screen and section check as the toggle for all arrows.
                 if (model.Screen.Tag == 1 && state.reportView.section == ReportSection.ForwardArrows)
                 {
@@ -328,10 +328,10 @@ namespace Da
             {
             }
 
-            public override Msg Invoke(Tuple<Model, DatasetModel<Gantt.GanttViewState>> tupledArg)
+            public override Msg Invoke(Tuple<Model, DatasetModel<Gantt.GanttViewState>> modelAndDataset)
             {
-                Model model = tupledArg.Item1;
-                DatasetModel<Gantt.GanttViewState> state = tupledArg.Item2;
+                Model model = modelAndDataset.Item1;
+                DatasetModel<Gantt.GanttViewState> state = modelAndDataset.Item2;
                 // A new scenario is started only from the ForwardArrows report section, using the
                 // same check as the arrow toggles.
                 if (model.Screen.Tag == 1 && state.reportView.section == ReportSection.ForwardArrows)
@@ -352,10 +352,10 @@ namespace Da
             {
             }
 
-            public override FSharpValueOption<AnnotationPage[]> Invoke(Tuple<Model, DatasetModel<Gantt.GanttViewState>> tupledArg)
+            public override FSharpValueOption<AnnotationPage[]> Invoke(Tuple<Model, DatasetModel<Gantt.GanttViewState>> modelAndDataset)
             {
-                Model model = tupledArg.Item1;
-                DatasetModel<Gantt.GanttViewState> state = tupledArg.Item2;
+                Model model = modelAndDataset.Item1;
+                DatasetModel<Gantt.GanttViewState> state = modelAndDataset.Item2;
                 // The pages are always wrapped in ValueSome, so a binding that reads them never
                 // gets ValueNone from here.
                 return FSharpValueOption<AnnotationPage[]>.NewValueSome(state.networkView.annotations.pages);
@@ -371,16 +371,16 @@ namespace Da
             {
             }
 
-            public override Msg Invoke(FSharpValueOption<AnnotationPage[]> pages, Tuple<Model, DatasetModel<Gantt.GanttViewState>> _arg31)
+            public override Msg Invoke(FSharpValueOption<AnnotationPage[]> pages, Tuple<Model, DatasetModel<Gantt.GanttViewState>> modelAndDataset)
             {
                 // Tag 1 is the ValueSome case; ValueNone becomes NoOp, so existing pages are not
                 // cleared by an empty value.
                 if (pages is
                     {
                         Tag: 1
-                    } fSharpValueOption)
+                    } somePages)
                 {
-                    return Msg.NewSetAnnotationPages(fSharpValueOption.Item);
+                    return Msg.NewSetAnnotationPages(somePages.Item);
                 }
 
                 return Msg.NoOp;
@@ -396,10 +396,10 @@ namespace Da
             {
             }
 
-            public override int Invoke(Tuple<Model, DatasetModel<Gantt.GanttViewState>> tupledArg)
+            public override int Invoke(Tuple<Model, DatasetModel<Gantt.GanttViewState>> modelAndDataset)
             {
-                Model model = tupledArg.Item1;
-                DatasetModel<Gantt.GanttViewState> state = tupledArg.Item2;
+                Model model = modelAndDataset.Item1;
+                DatasetModel<Gantt.GanttViewState> state = modelAndDataset.Item2;
                 return state.networkView.annotations.pageIndex;
             }
 
@@ -413,10 +413,10 @@ namespace Da
             {
             }
 
-            public override int Invoke(Tuple<Model, DatasetModel<Gantt.GanttViewState>> tupledArg)
+            public override int Invoke(Tuple<Model, DatasetModel<Gantt.GanttViewState>> modelAndDataset)
             {
-                Model model = tupledArg.Item1;
-                DatasetModel<Gantt.GanttViewState> state = tupledArg.Item2;
+                Model model = modelAndDataset.Item1;
+                DatasetModel<Gantt.GanttViewState> state = modelAndDataset.Item2;
                 // The number shown is one-based, so pageIndex 0 is shown as page 1 and pageIndex 2
                 // as page 3.
                 return state.networkView.annotations.pageIndex + 1;
@@ -432,10 +432,10 @@ namespace Da
             {
             }
 
-            public override AnnotationPage Invoke(Tuple<Model, DatasetModel<Gantt.GanttViewState>> tupledArg)
+            public override AnnotationPage Invoke(Tuple<Model, DatasetModel<Gantt.GanttViewState>> modelAndDataset)
             {
-                Model model = tupledArg.Item1;
-                DatasetModel<Gantt.GanttViewState> state = tupledArg.Item2;
+                Model model = modelAndDataset.Item1;
+                DatasetModel<Gantt.GanttViewState> state = modelAndDataset.Item2;
                 AnnotationState annotations = state.networkView.annotations;
 
                 int index = annotations.pageIndex;
@@ -461,7 +461,7 @@ namespace Da
             {
             }
 
-            public override Msg Invoke(Tuple<Model, DatasetModel<Gantt.GanttViewState>> _arg32)
+            public override Msg Invoke(Tuple<Model, DatasetModel<Gantt.GanttViewState>> modelAndDataset)
             {
                 // This message is sent without a check here; it is not read from the state.
                 return Msg.PrevAnnotationPage;
@@ -477,7 +477,7 @@ namespace Da
             {
             }
 
-            public override Msg Invoke(Tuple<Model, DatasetModel<Gantt.GanttViewState>> _arg33)
+            public override Msg Invoke(Tuple<Model, DatasetModel<Gantt.GanttViewState>> modelAndDataset)
             {
                 // Like the previous-page command, this sends its message without a check.
                 return Msg.NextAnnotationPage;
@@ -493,10 +493,10 @@ namespace Da
             {
             }
 
-            public override ElementHandle Invoke(Tuple<Model, DatasetModel<Gantt.GanttViewState>> tupledArg)
+            public override ElementHandle Invoke(Tuple<Model, DatasetModel<Gantt.GanttViewState>> modelAndDataset)
             {
-                Model model = tupledArg.Item1;
-                DatasetModel<Gantt.GanttViewState> state = tupledArg.Item2;
+                Model model = modelAndDataset.Item1;
+                DatasetModel<Gantt.GanttViewState> state = modelAndDataset.Item2;
                 return state.analysis.targetActivityView;
             }
 
@@ -510,7 +510,7 @@ namespace Da
             {
             }
 
-            public override Msg Invoke(ElementHandle handle, Tuple<Model, DatasetModel<Gantt.GanttViewState>> _arg34)
+            public override Msg Invoke(ElementHandle handle, Tuple<Model, DatasetModel<Gantt.GanttViewState>> modelAndDataset)
             {
                 // The handle is passed on as it was given, with no check on the current state.
                 return Msg.NewSetTargetActivityView(handle);
@@ -526,10 +526,10 @@ namespace Da
             {
             }
 
-            public override bool Invoke(Tuple<Model, DatasetModel<Gantt.GanttViewState>> tupledArg)
+            public override bool Invoke(Tuple<Model, DatasetModel<Gantt.GanttViewState>> modelAndDataset)
             {
-                Model model = tupledArg.Item1;
-                DatasetModel<Gantt.GanttViewState> state = tupledArg.Item2;
+                Model model = modelAndDataset.Item1;
+                DatasetModel<Gantt.GanttViewState> state = modelAndDataset.Item2;
                 // This is true while the near-critical value is being edited.
                 return state.analysis.editingNearCritical;
             }
@@ -544,10 +544,10 @@ namespace Da
             {
             }
 
-            public override double Invoke(Tuple<Model, DatasetModel<Gantt.GanttViewState>> tupledArg)
+            public override double Invoke(Tuple<Model, DatasetModel<Gantt.GanttViewState>> modelAndDataset)
             {
-                Model model = tupledArg.Item1;
-                DatasetModel<Gantt.GanttViewState> state = tupledArg.Item2;
+                Model model = modelAndDataset.Item1;
+                DatasetModel<Gantt.GanttViewState> state = modelAndDataset.Item2;
                 return state.analysis.nearCritical;
             }
 
@@ -561,12 +561,12 @@ namespace Da
             {
             }
 
-            public override Msg Invoke(double num, Tuple<Model, DatasetModel<Gantt.GanttViewState>> tupledArg)
+            public override Msg Invoke(double nearCriticalDays, Tuple<Model, DatasetModel<Gantt.GanttViewState>> modelAndDataset)
             {
-                Model model = tupledArg.Item1;
-                DatasetModel<Gantt.GanttViewState> state = tupledArg.Item2;
+                Model model = modelAndDataset.Item1;
+                DatasetModel<Gantt.GanttViewState> state = modelAndDataset.Item2;
                 // The value is passed on as typed; no range or finite check is done here.
-                return Msg.NewEditNearCritical(num);
+                return Msg.NewEditNearCritical(nearCriticalDays);
             }
 
             internal static readonly EditNearCriticalFunc Instance = new EditNearCriticalFunc();
@@ -579,7 +579,7 @@ namespace Da
             {
             }
 
-            public override Msg Invoke(Tuple<Model, DatasetModel<Gantt.GanttViewState>> _arg36)
+            public override Msg Invoke(Tuple<Model, DatasetModel<Gantt.GanttViewState>> modelAndDataset)
             {
                 // The messages that start, cancel, submit and clear a near-critical edit are sent
                 // without a check; it is not made here.
@@ -596,7 +596,7 @@ namespace Da
             {
             }
 
-            public override Msg Invoke(Tuple<Model, DatasetModel<Gantt.GanttViewState>> _arg37)
+            public override Msg Invoke(Tuple<Model, DatasetModel<Gantt.GanttViewState>> modelAndDataset)
             {
                 return Msg.CancelNearCriticalEdit;
             }
@@ -611,7 +611,7 @@ namespace Da
             {
             }
 
-            public override Msg Invoke(Tuple<Model, DatasetModel<Gantt.GanttViewState>> _arg38)
+            public override Msg Invoke(Tuple<Model, DatasetModel<Gantt.GanttViewState>> modelAndDataset)
             {
                 return Msg.SubmitNearCriticalEdit;
             }
@@ -626,7 +626,7 @@ namespace Da
             {
             }
 
-            public override Msg Invoke(Tuple<Model, DatasetModel<Gantt.GanttViewState>> _arg39)
+            public override Msg Invoke(Tuple<Model, DatasetModel<Gantt.GanttViewState>> modelAndDataset)
             {
                 return Msg.ClearNearCritical;
             }
@@ -641,10 +641,10 @@ namespace Da
             {
             }
 
-            public override SimulationSettingsVM Invoke(Tuple<Model, DatasetModel<Gantt.GanttViewState>> tupledArg)
+            public override SimulationSettingsVM Invoke(Tuple<Model, DatasetModel<Gantt.GanttViewState>> modelAndDataset)
             {
-                Model model = tupledArg.Item1;
-                DatasetModel<Gantt.GanttViewState> state = tupledArg.Item2;
+                Model model = modelAndDataset.Item1;
+                DatasetModel<Gantt.GanttViewState> state = modelAndDataset.Item2;
                 return state.analysis.simulationSettings;
             }
 
@@ -658,10 +658,10 @@ namespace Da
             {
             }
 
-            public override Msg Invoke(Tuple<Model, DatasetModel<Gantt.GanttViewState>> tupledArg)
+            public override Msg Invoke(Tuple<Model, DatasetModel<Gantt.GanttViewState>> modelAndDataset)
             {
-                Model model = tupledArg.Item1;
-                DatasetModel<Gantt.GanttViewState> state = tupledArg.Item2;
+                Model model = modelAndDataset.Item1;
+                DatasetModel<Gantt.GanttViewState> state = modelAndDataset.Item2;
                 // This is sent whatever the screen or state.
                 return Msg.OpenAnalysisSettings;
             }
@@ -676,10 +676,10 @@ namespace Da
             {
             }
 
-            public override Msg Invoke(Tuple<Model, DatasetModel<Gantt.GanttViewState>> tupledArg)
+            public override Msg Invoke(Tuple<Model, DatasetModel<Gantt.GanttViewState>> modelAndDataset)
             {
-                Model model = tupledArg.Item1;
-                DatasetModel<Gantt.GanttViewState> state = tupledArg.Item2;
+                Model model = modelAndDataset.Item1;
+                DatasetModel<Gantt.GanttViewState> state = modelAndDataset.Item2;
                 // This is sent without a check here, like the command that opens the settings.
                 return Msg.UpdateAnalysisSettings;
             }

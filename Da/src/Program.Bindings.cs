@@ -37,7 +37,7 @@ namespace Da
             /// No message of this version sets the masters' finish reasons, so the command sends
             /// NoOp.
             /// </summary>
-            public override Msg Invoke(Tuple<Model, DatasetModel<Gantt.GanttViewState>> tupledArg)
+            public override Msg Invoke(Tuple<Model, DatasetModel<Gantt.GanttViewState>> modelAndDataset)
             {
                 return Msg.NoOp;
             }
@@ -151,11 +151,11 @@ namespace Da
             DatasetViews views = dataset.Views;
             ScheduleCaching.LoadedDataset loaded = dataset.loadedDataset;
             var calendars = new Dictionary<int, int>();
-            for (int s = loaded.schedules.rawArrayUnsafe.Length - 1; s >= 0; s--)
+            for (int scheduleIdx = loaded.schedules.rawArrayUnsafe.Length - 1; scheduleIdx >= 0; scheduleIdx--)
             {
-                foreach (int id in loaded.schedules.rawArrayUnsafe[s].ActivityIds.rawArrayUnsafe)
+                foreach (int id in loaded.schedules.rawArrayUnsafe[scheduleIdx].ActivityIds.rawArrayUnsafe)
                 {
-                    calendars.TryAdd(id, loaded.scheduleInputs.rawArrayUnsafe[s].activities.rawArrayUnsafe[id].calendarId);
+                    calendars.TryAdd(id, loaded.scheduleInputs.rawArrayUnsafe[scheduleIdx].activities.rawArrayUnsafe[id].calendarId);
                 }
             }
             string yearColor(int minutes)

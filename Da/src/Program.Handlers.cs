@@ -30,7 +30,7 @@ namespace Da
         /// The dispatch that the dataset screen's update is given (its dialogs send their close
         /// messages through it): each message goes back into the loop as Msg.DatasetManagement.
         /// </summary>
-        internal static FSharpFunc<DatasetManagement.Msg, Unit> tryLoadDataset { get; } =
+        internal static FSharpFunc<DatasetManagement.Msg, Unit> datasetManagementDispatch { get; } =
             FuncConvert.FromAction<DatasetManagement.Msg>(msg => programDispatch?.Invoke(Msg.NewDatasetManagement(msg)));
 
         private static Tuple<Model, MsgCmd> noCmd(Model model) => Tuple.Create(model, MsgCmd.Empty);
@@ -582,30 +582,30 @@ namespace Da
         }
 
         /// <summary>A click on a network node: Select selects its activity, Open also shows it in the Gantt.</summary>
-        public static Tuple<Model, MsgCmd> handleSelectNetworkNode(Model model, int nodeIdx, NodeClickType clickType)
+        public static Tuple<Model, MsgCmd> handleSelectNetworkNode(Model model, int nodeId, NodeClickType clickType)
         {
-            Tuple<Model, MsgCmd> selected = handleSelectActivity(model, FSharpValueOption<int>.NewValueSome(nodeIdx));
+            Tuple<Model, MsgCmd> selected = handleSelectActivity(model, FSharpValueOption<int>.NewValueSome(nodeId));
             return clickType.IsOpen
-                ? handleGoToGanttActivity(selected.Item1, ActivityFocusBehavior.ZoomToBar, FSharpValueOption<int>.NewValueSome(nodeIdx))
+                ? handleGoToGanttActivity(selected.Item1, ActivityFocusBehavior.ZoomToBar, FSharpValueOption<int>.NewValueSome(nodeId))
                 : selected;
         }
 
         /// <summary>Shows the network screen with the activity selected.</summary>
-        public static Tuple<Model, MsgCmd> handleGoToNetworkActivity(Model model, int activityIdx)
+        public static Tuple<Model, MsgCmd> handleGoToNetworkActivity(Model model, int activityId)
         {
-            return handleSelectActivity(model.With(screen: Screen.Network), FSharpValueOption<int>.NewValueSome(activityIdx));
+            return handleSelectActivity(model.With(screen: Screen.Network), FSharpValueOption<int>.NewValueSome(activityId));
         }
 
         /// <summary>
         /// Shows the Gantt screen at the activity (selected, and focused as asked); the request
         /// unlocks the Gantt, which would otherwise keep its selection.
         /// </summary>
-        public static Tuple<Model, MsgCmd> handleGoToGanttActivity(Model model, ActivityFocusBehavior focusBehavior, FSharpValueOption<int> activityIdx)
+        public static Tuple<Model, MsgCmd> handleGoToGanttActivity(Model model, ActivityFocusBehavior focusBehavior, FSharpValueOption<int> activityId)
         {
             DatasetModelG dataset = datasetOf(model);
-            Gantt.GanttViewState gantt = dataset.ganttView.With(focusedActivity: activityIdx, focusBehavior: focusBehavior, isLocked: false);
+            Gantt.GanttViewState gantt = dataset.ganttView.With(focusedActivity: activityId, focusBehavior: focusBehavior, isLocked: false);
             Model focused = withDataset(model, dataset.With(ganttView: FSharpValueOption<Gantt.GanttViewState>.NewValueSome(gantt))).With(screen: Screen.Gantt);
-            return handleSelectActivity(focused, activityIdx);
+            return handleSelectActivity(focused, activityId);
         }
 
         /// <summary>

@@ -79,7 +79,7 @@ namespace Da
             var application = new System.Windows.Application { ShutdownMode = System.Windows.ShutdownMode.OnMainWindowClose };
             var window = new MainWindow();
             // The files of the dataset screen's tree are watched after each update; their changes come back as FileChanged.
-            var fileWatch = new DatasetManagement.FileWatch(tryLoadDataset, TimeSpan.FromMilliseconds(500));
+            var fileWatch = new DatasetManagement.FileWatch(datasetManagementDispatch, TimeSpan.FromMilliseconds(500));
             var program = global::Elmish.WPF.Program.mkProgramWpf(
                 FuncConvert.FromFunc<Unit, Tuple<Model, MsgCmd>>(_ => init(appCtx)),
                 FuncConvert.FromFunc<Msg, Model, Tuple<Model, MsgCmd>>((msg, model) =>
@@ -89,7 +89,7 @@ namespace Da
                     return next;
                 }),
                 FuncConvert.FromFunc<Unit, FSharpList<global::Elmish.WPF.Binding<Model, Msg>>>(_ => bindings()));
-            // The loop's dispatch, for the dataset screen's dialogs and file watch (tryLoadDataset).
+            // The loop's dispatch, for the dataset screen's dialogs and file watch (datasetManagementDispatch).
             var withDispatch = ProgramModule.withSubscription(
                 FuncConvert.FromFunc<Model, MsgCmd>(_ => Cmd.ofSub(FuncConvert.FromAction<FSharpFunc<Msg, Unit>>(dispatch => programDispatch = dispatch))),
                 program);

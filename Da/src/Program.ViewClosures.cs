@@ -23,10 +23,10 @@ namespace Da
             /// Turns any binding call into the message that closes the analysis settings; the model
             /// and dataset are not read.
             /// </summary>
-            public override Msg Invoke(Tuple<Model, DatasetModel<GanttViewState>> tupledArg)
+            public override Msg Invoke(Tuple<Model, DatasetModel<GanttViewState>> modelAndDataset)
             {
-                Model model = tupledArg.Item1;
-                DatasetModel<GanttViewState> dataset = tupledArg.Item2;
+                Model model = modelAndDataset.Item1;
+                DatasetModel<GanttViewState> dataset = modelAndDataset.Item2;
                 return Program.Msg.CloseAnalysisSettings;
             }
 
@@ -49,10 +49,10 @@ namespace Da
             /// The tree binding expects a collection of roots, so the single WBS root is wrapped in
             /// a one-element array.
             /// </summary>
-            public override WbsNodeView[] Invoke(Tuple<Model, DatasetModel<GanttViewState>> tupledArg)
+            public override WbsNodeView[] Invoke(Tuple<Model, DatasetModel<GanttViewState>> modelAndDataset)
             {
-                Model model = tupledArg.Item1;
-                DatasetModel<GanttViewState> dataset = tupledArg.Item2;
+                Model model = modelAndDataset.Item1;
+                DatasetModel<GanttViewState> dataset = modelAndDataset.Item2;
                 return new WbsNodeView[]
                 {
                   dataset.Views.WbsRoot
@@ -114,10 +114,10 @@ namespace Da
             /// Read-only selectors for the main screen take the model and dataset pair and return
             /// one dataset view; the model part is ignored.
             /// </summary>
-            public override ActivityConstraintView[] Invoke(Tuple<Model, DatasetModel<GanttViewState>> tupledArg)
+            public override ActivityConstraintView[] Invoke(Tuple<Model, DatasetModel<GanttViewState>> modelAndDataset)
             {
-                Model model = tupledArg.Item1;
-                DatasetModel<GanttViewState> dataset = tupledArg.Item2;
+                Model model = modelAndDataset.Item1;
+                DatasetModel<GanttViewState> dataset = modelAndDataset.Item2;
                 return dataset.Views.ActivityConstraints;
             }
 
@@ -132,10 +132,10 @@ namespace Da
             {
             }
 
-            public override CalendarView[] Invoke(Tuple<Model, DatasetModel<GanttViewState>> tupledArg)
+            public override CalendarView[] Invoke(Tuple<Model, DatasetModel<GanttViewState>> modelAndDataset)
             {
-                Model model = tupledArg.Item1;
-                DatasetModel<GanttViewState> dataset = tupledArg.Item2;
+                Model model = modelAndDataset.Item1;
+                DatasetModel<GanttViewState> dataset = modelAndDataset.Item2;
                 return dataset.Views.Calendars;
             }
 
@@ -150,10 +150,10 @@ namespace Da
             {
             }
 
-            public override TimeRangeView[] Invoke(Tuple<Model, DatasetModel<GanttViewState>> tupledArg)
+            public override TimeRangeView[] Invoke(Tuple<Model, DatasetModel<GanttViewState>> modelAndDataset)
             {
-                Model model = tupledArg.Item1;
-                DatasetModel<GanttViewState> dataset = tupledArg.Item2;
+                Model model = modelAndDataset.Item1;
+                DatasetModel<GanttViewState> dataset = modelAndDataset.Item2;
                 // Only the year ranges of the timeline are bound here.
                 return dataset.Views.Timeline.yearViews;
             }
@@ -169,10 +169,10 @@ namespace Da
             {
             }
 
-            public override ActivityViews Invoke(Tuple<Model, DatasetModel<GanttViewState>> tupledArg)
+            public override ActivityViews Invoke(Tuple<Model, DatasetModel<GanttViewState>> modelAndDataset)
             {
-                Model model = tupledArg.Item1;
-                DatasetModel<GanttViewState> dataset = tupledArg.Item2;
+                Model model = modelAndDataset.Item1;
+                DatasetModel<GanttViewState> dataset = modelAndDataset.Item2;
                 return dataset.Views.Activities;
             }
 
@@ -187,10 +187,10 @@ namespace Da
             {
             }
 
-            public override bool Invoke(Tuple<Model, DatasetModel<GanttViewState>> tupledArg)
+            public override bool Invoke(Tuple<Model, DatasetModel<GanttViewState>> modelAndDataset)
             {
-                Model model = tupledArg.Item1;
-                DatasetModel<GanttViewState> dataset = tupledArg.Item2;
+                Model model = modelAndDataset.Item1;
+                DatasetModel<GanttViewState> dataset = modelAndDataset.Item2;
                 // Whether find can be used at all, as opposed to whether it is currently open.
                 return dataset.Find.IsEnabled;
             }
@@ -206,10 +206,10 @@ namespace Da
             {
             }
 
-            public override bool Invoke(Tuple<Model, DatasetModel<GanttViewState>> tupledArg)
+            public override bool Invoke(Tuple<Model, DatasetModel<GanttViewState>> modelAndDataset)
             {
-                Model model = tupledArg.Item1;
-                DatasetModel<GanttViewState> dataset = tupledArg.Item2;
+                Model model = modelAndDataset.Item1;
+                DatasetModel<GanttViewState> dataset = modelAndDataset.Item2;
                 return dataset.Find.IsActive;
             }
 
@@ -224,7 +224,7 @@ namespace Da
             {
             }
 
-            public override Msg Invoke(bool isActive, Tuple<Model, DatasetModel<GanttViewState>> state)
+            public override Msg Invoke(bool isActive, Tuple<Model, DatasetModel<GanttViewState>> modelAndDataset)
             {
                 // The two-way binding echoes the value the view sets, and passes false as the
                 // second argument, unlike the keyboard toggle which passes true.
@@ -242,10 +242,10 @@ namespace Da
             {
             }
 
-            public override bool Invoke(Tuple<Model, DatasetModel<GanttViewState>> tupledArg)
+            public override bool Invoke(Tuple<Model, DatasetModel<GanttViewState>> modelAndDataset)
             {
-                Model model = tupledArg.Item1;
-                DatasetModel<GanttViewState> dataset = tupledArg.Item2;
+                Model model = modelAndDataset.Item1;
+                DatasetModel<GanttViewState> dataset = modelAndDataset.Item2;
                 // Only while find is active can an activity count as found; an inactive find
                 // reports false even when ActivityToFind still holds a value.
                 if (dataset.Find.IsActive) {
@@ -270,10 +270,10 @@ namespace Da
             {
             }
 
-            public override Msg Invoke(Tuple<Model, DatasetModel<GanttViewState>> tupledArg)
+            public override Msg Invoke(Tuple<Model, DatasetModel<GanttViewState>> modelAndDataset)
             {
-                Model model = tupledArg.Item1;
-                DatasetModel<GanttViewState> dataset = tupledArg.Item2;
+                Model model = modelAndDataset.Item1;
+                DatasetModel<GanttViewState> dataset = modelAndDataset.Item2;
                 // Find is toggled only when no modal is showing, so the shortcut cannot change the
                 // find state behind an open dialog.
                 ModalDisplay modal = model.ModalDisplay;
@@ -302,9 +302,9 @@ namespace Da
             {
             }
 
-            public override ElementHandle Invoke(ActivityToFind a)
+            public override ElementHandle Invoke(ActivityToFind activityToFind)
             {
-                return a.Handle;
+                return activityToFind.Handle;
             }
 
             internal static readonly ActivityToFindHandle Instance = new ActivityToFindHandle();
@@ -318,10 +318,10 @@ namespace Da
             {
             }
 
-            public override FSharpValueOption<ElementHandle> Invoke(Tuple<Model, DatasetModel<GanttViewState>> tupledArg)
+            public override FSharpValueOption<ElementHandle> Invoke(Tuple<Model, DatasetModel<GanttViewState>> modelAndDataset)
             {
-                Model model = tupledArg.Item1;
-                DatasetModel<GanttViewState> dataset = tupledArg.Item2;
+                Model model = modelAndDataset.Item1;
+                DatasetModel<GanttViewState> dataset = modelAndDataset.Item2;
                 // ValueNone passes through unchanged, so the view gets ValueNone when there is
                 // nothing to find rather than a default handle.
                 return ValueOption.Map<ActivityToFind, ElementHandle>(ActivityToFindHandle.Instance, dataset.Find.ActivityToFind);
@@ -338,7 +338,7 @@ namespace Da
             {
             }
 
-            public override Msg Invoke(FSharpValueOption<ElementHandle> handle, Tuple<Model, DatasetModel<GanttViewState>> state)
+            public override Msg Invoke(FSharpValueOption<ElementHandle> handle, Tuple<Model, DatasetModel<GanttViewState>> modelAndDataset)
             {
                 // The handle from the view is passed on as is, ValueNone included, which clears
                 // the target.
@@ -356,10 +356,10 @@ namespace Da
             {
             }
 
-            public override Msg Invoke(Tuple<Model, DatasetModel<GanttViewState>> tupledArg)
+            public override Msg Invoke(Tuple<Model, DatasetModel<GanttViewState>> modelAndDataset)
             {
-                Model model = tupledArg.Item1;
-                DatasetModel<GanttViewState> dataset = tupledArg.Item2;
+                Model model = modelAndDataset.Item1;
+                DatasetModel<GanttViewState> dataset = modelAndDataset.Item2;
                 // Going to the found activity needs both a value to find and no open modal; either
                 // missing gives NoOp, so the message never carries ValueNone.
                 FSharpValueOption<ActivityToFind> activityToFind = dataset.Find.ActivityToFind;
@@ -367,10 +367,10 @@ namespace Da
                     ModalDisplay modal = model.ModalDisplay;
                     ModalDisplay noModal = Program.ModalDisplay.NoModal;
                     if (modal.Equals(noModal, LanguagePrimitives.GenericEqualityComparer)) {
-                        ActivityToFind v = activityToFind.Item;
+                        ActivityToFind found = activityToFind.Item;
                         // The stored activity's handle is re-sent as the target, so the view
                         // scrolls to the same element again.
-                        return Msg.NewSetActivityToFind(FSharpValueOption<ElementHandle>.NewValueSome(v.Handle), true);
+                        return Msg.NewSetActivityToFind(FSharpValueOption<ElementHandle>.NewValueSome(found.Handle), true);
                     }
 
                     else {
@@ -394,10 +394,10 @@ namespace Da
             {
             }
 
-            public override Screen Invoke(Tuple<Model, DatasetModel<GanttViewState>> tupledArg)
+            public override Screen Invoke(Tuple<Model, DatasetModel<GanttViewState>> modelAndDataset)
             {
-                Model m = tupledArg.Item1;
-                DatasetModel<GanttViewState> dataset = tupledArg.Item2;
+                Model m = modelAndDataset.Item1;
+                DatasetModel<GanttViewState> dataset = modelAndDataset.Item2;
                 // Unlike the other selectors in this group, this one reads the model, not the
                 // dataset.
                 return m.Screen;
@@ -414,16 +414,16 @@ namespace Da
             {
             }
 
-            public override Msg Invoke(object text, Tuple<Model, DatasetModel<GanttViewState>> tupledArg)
+            public override Msg Invoke(object text, Tuple<Model, DatasetModel<GanttViewState>> modelAndDataset)
             {
-                Model model = tupledArg.Item1;
-                DatasetModel<GanttViewState> dataset = tupledArg.Item2;
+                Model model = modelAndDataset.Item1;
+                DatasetModel<GanttViewState> dataset = modelAndDataset.Item2;
                 // The view passes an untyped object; anything that is not a string, null included,
                 // is dropped and nothing is copied.
-                if (text is string text2) {
+                if (text is string textToCopy) {
                     // Clipboard.SetText runs straight away inside the message function, not
                     // through an update command, so the copy happens when the binding fires.
-                    System.Windows.Clipboard.SetText(text2);
+                    System.Windows.Clipboard.SetText(textToCopy);
                 }
 
                 // The copy has already been done, so the update loop gets NoOp.
@@ -441,12 +441,12 @@ namespace Da
             {
             }
 
-            public override Msg Invoke(object url, Tuple<Model, DatasetModel<GanttViewState>> state)
+            public override Msg Invoke(object url, Tuple<Model, DatasetModel<GanttViewState>> modelAndDataset)
             {
                 // A non-string or null parameter gives NoOp instead of a GoToUrl message with an
                 // invalid value.
-                if (url is string url2) {
-                    return Msg.NewGoToUrl(url2);
+                if (url is string urlText) {
+                    return Msg.NewGoToUrl(urlText);
                 }
 
                 else {
@@ -465,10 +465,10 @@ namespace Da
             {
             }
 
-            public override Da.Report.ActivityHistograms.CumAccelPeriodTotals Invoke(Tuple<Model, DatasetModel<GanttViewState>> tupledArg)
+            public override Da.Report.ActivityHistograms.CumAccelPeriodTotals Invoke(Tuple<Model, DatasetModel<GanttViewState>> modelAndDataset)
             {
-                Model model = tupledArg.Item1;
-                DatasetModel<GanttViewState> dataset = tupledArg.Item2;
+                Model model = modelAndDataset.Item1;
+                DatasetModel<GanttViewState> dataset = modelAndDataset.Item2;
                 // Cumulative accelerated totals per period, taken as already computed on the
                 // dataset.
                 return dataset.Histograms.cumAccelDetailPeriodTotals;
@@ -485,10 +485,10 @@ namespace Da
             {
             }
 
-            public override int Invoke(Tuple<Model, DatasetModel<GanttViewState>> tupledArg)
+            public override int Invoke(Tuple<Model, DatasetModel<GanttViewState>> modelAndDataset)
             {
-                Model model = tupledArg.Item1;
-                DatasetModel<GanttViewState> dataset = tupledArg.Item2;
+                Model model = modelAndDataset.Item1;
+                DatasetModel<GanttViewState> dataset = modelAndDataset.Item2;
                 // Number of histogram periods, as stored on the dataset.
                 return dataset.Histograms.numPeriods;
             }
@@ -524,8 +524,8 @@ namespace Da
             public override Msg Invoke(object url, Model model)
             {
                 // Same rule as the main screen: only a string parameter becomes a GoToUrl message.
-                if (url is string url2) {
-                    return Msg.NewGoToUrl(url2);
+                if (url is string urlText) {
+                    return Msg.NewGoToUrl(urlText);
                 }
 
                 else {
@@ -626,8 +626,8 @@ namespace Da
             public override Msg Invoke(object text, Model model)
             {
                 // As on the main screen, only a string is copied and the result is always NoOp.
-                if (text is string text2) {
-                    System.Windows.Clipboard.SetText(text2);
+                if (text is string textToCopy) {
+                    System.Windows.Clipboard.SetText(textToCopy);
                 }
 
                 return Msg.NoOp;

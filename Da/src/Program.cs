@@ -51,12 +51,12 @@ public static partial class Program
                 return Tuple.Create(model, FSharpList<FSharpFunc<FSharpFunc<Msg, Unit>, Unit>>.Empty);
 
             // (New version is available):
-            case Msg.NewVersionDetected m2:
+            case Msg.NewVersionDetected detected:
 
                 // Only NewVersion changes; it holds the detected version string.
                 return Tuple.Create(new Model(
                             model.Caption, model.PaneStates, model.GanttColumns, model.ModalDisplay, model.TimelineOpenNodes, model.PartitionScheme, model.IsLegendPaneExpanded, model.ShowDelayAnnotations, model.SelectedActivity, model.ColorsMode, model.LabelsMode, model.NetworkOpenNodes, model.TargetActivityView, model.IsFindActive, model.ActivityToFind, model.ProjectFinishChartSeriesMode, model.ProjectFinishChartXAxisMode, model.AnnotationPages, model.Screen, model.ReferenceDatasetAnalysis, model.DatasetManagement, model.IsShuttingDown, model.CurrentCalculation, model.RevisionHistory, FSharpValueOption<string>.NewValueSome(
-                                m2.item)), FSharpList<FSharpFunc<FSharpFunc<Msg, Unit>, Unit>>.Empty);
+                                detected.item)), FSharpList<FSharpFunc<FSharpFunc<Msg, Unit>, Unit>>.Empty);
             case Msg _ when msg.IsAcceptNewVersionUpdate:
                 try
                 {
@@ -65,10 +65,10 @@ public static partial class Program
                     // throws. Any failure is swallowed and the model is unchanged.
                     var psi = new ProcessStartInfo("https://updates.example/release_notes.php?prod=sda");
                     psi.UseShellExecute = true;
-                    Process p = Process.Start(psi);
+                    Process process = Process.Start(psi);
                     // Process.Start can return null when no new process is started, for example
                     // when the shell hands the URL to an existing process.
-                    if (p is not null) p.Dispose();
+                    if (process is not null) process.Dispose();
                 }
                 catch (Exception ex) // just don't do it then...
                 {
@@ -90,8 +90,8 @@ public static partial class Program
                     // message.
                     var psi = new ProcessStartInfo(url);
                     psi.UseShellExecute = true;
-                    Process p = Process.Start(psi);
-                    if (p is not null) p.Dispose();
+                    Process process = Process.Start(psi);
+                    if (process is not null) process.Dispose();
                 }
                 catch (Exception ex) // just don't do it then...
                 {
@@ -185,12 +185,12 @@ public static partial class Program
                 }
                 else
                 {
-                    // Non-external messages go through the child update with tryLoadDataset
+                    // Non-external messages go through the child update with datasetManagementDispatch
                     // supplied. The child's commands are wrapped by NewDatasetManagement, so their
                     // messages come back through this case.
-                    var update_res = DatasetManagement.update(appCtx, tryLoadDataset, dMgmtMsg, dMgmtModel);
-                    var newDMgmtModel = update_res.Item1;
-                    var dMgmtCmd = update_res.Item2;
+                    var updateResult = DatasetManagement.update(appCtx, datasetManagementDispatch, dMgmtMsg, dMgmtModel);
+                    var newDMgmtModel = updateResult.Item1;
+                    var dMgmtCmd = updateResult.Item2;
                     return Tuple.Create(new Model(
                                 model.Caption, model.PaneStates, model.GanttColumns, model.ModalDisplay, model.TimelineOpenNodes, model.PartitionScheme, model.IsLegendPaneExpanded, model.ShowDelayAnnotations, model.SelectedActivity, model.ColorsMode, model.LabelsMode, model.NetworkOpenNodes, model.TargetActivityView, model.IsFindActive, model.ActivityToFind, model.ProjectFinishChartSeriesMode, model.ProjectFinishChartXAxisMode, model.AnnotationPages, model.Screen, model.ReferenceDatasetAnalysis, FSharpValueOption<DatasetManagement.OpenProjectModel>.NewValueSome(
                                     newDMgmtModel), model.IsShuttingDown, model.CurrentCalculation, model.RevisionHistory, model.NewVersion), Cmd.map<DatasetManagement.Msg, Msg>(
@@ -221,16 +221,16 @@ public static partial class Program
             // (New activity selection):
             case Msg.SelectActivity m:
 
-                var selectActivityArgs = m.item;
+                var activityToSelect = m.item;
 
                 return ifDatasetExists<Msg>(
-                    () => handleSelectActivity(model, selectActivityArgs), model);
+                    () => handleSelectActivity(model, activityToSelect), model);
             case Msg.FindActivity m:
 
-                var findActivityArgs = m.item;
+                var findText = m.item;
 
                 return ifDatasetExists<Msg>(
-                    () => handleFindActivity(model, findActivityArgs), model);
+                    () => handleFindActivity(model, findText), model);
 
             // (Manage application screens):
             case Msg.SelectScreen m:
@@ -344,9 +344,9 @@ public static partial class Program
                     () => handleExportReport(appCtx, model), model);
             case Msg.OnReportExportComplete m:
 
-                var cxResult = m.item;
+                var reportExportResult = m.item;
                 return ifDatasetExists<Msg>(
-                    () => handleOnReportExportComplete(model, cxResult), model);
+                    () => handleOnReportExportComplete(model, reportExportResult), model);
             case Msg _ when msg.IsCancelReportExport:
                 (model.CurrentCalculation).TryCancelCurrentSession();
                 return Tuple.Create(model, FSharpList<FSharpFunc<FSharpFunc<Msg, Unit>, Unit>>.Empty);
@@ -611,10 +611,10 @@ public static partial class Program
                     () => handleMoveAnnotationPage(model, 1), model);
             case Msg.SelectNetworkNode m:
 
-                var networkNodeIdx = m.item2;
+                var networkNodeId = m.item2;
                 var nodeClickType = m.item1;
                 return ifDatasetExists<Msg>(
-                    () => handleSelectNetworkNode(model, networkNodeIdx, nodeClickType), model);
+                    () => handleSelectNetworkNode(model, networkNodeId, nodeClickType), model);
             case Msg.SetAnnotationPages m:
 
                 var annotationPages = m.item;
@@ -622,15 +622,15 @@ public static partial class Program
                     () => handleSetAnnotationPages(model, annotationPages), model);
             case Msg.GoToNetworkActivity m:
 
-                var networkActivityIdx = m.item;
+                var networkActivityId = m.item;
                 return ifDatasetExists<Msg>(
-                    () => handleGoToNetworkActivity(model, networkActivityIdx), model);
+                    () => handleGoToNetworkActivity(model, networkActivityId), model);
             case Msg.GoToGanttActivity m:
 
                 var focusBehavior = m._focusBehvaior;
-                var ganttActivityIdx = m.item1;
+                var ganttActivityId = m.item1;
                 return ifDatasetExists<Msg>(
-                    () => handleGoToGanttActivity(model, focusBehavior, ganttActivityIdx), model);
+                    () => handleGoToGanttActivity(model, focusBehavior, ganttActivityId), model);
 
             // (Revision history):
             case Msg.ChangeRevisionSortKey m:
