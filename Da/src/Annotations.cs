@@ -39,16 +39,16 @@ namespace Annotations
         }
     }
 
-    /// <summary>The views of the elements of a dataset's schedules: egj its activities.</summary>
+    /// <summary>The views of the elements of a dataset's schedules: activities its activities.</summary>
     [Serializable]
     public sealed class ScheduleElementViews
     {
-        public ScheduleElementViews(ActivityViews egj)
+        public ScheduleElementViews(ActivityViews activities)
         {
-            this.egj = egj;
+            this.activities = activities;
         }
 
-        public ActivityViews egj { get; }
+        public ActivityViews activities { get; }
     }
 
     public static class ScheduleElementViewsModule
@@ -87,36 +87,36 @@ namespace Annotations
         public TEvent @event { get; }
     }
 
-    /// <summary>The definition of unified calendar bxd changed from version bxe to version bxg (indexes into calendars.versions).</summary>
+    /// <summary>The definition of unified calendar calendar changed from version oldVersion to version newVersion (indexes into calendars.versions).</summary>
     [Serializable]
     public sealed class CalendarEdited
     {
-        public CalendarEdited(int bxd, int bxe, int bxg)
+        public CalendarEdited(int calendar, int oldVersion, int newVersion)
         {
-            this.bxd = bxd;
-            this.bxe = bxe;
-            this.bxg = bxg;
+            this.calendar = calendar;
+            this.oldVersion = oldVersion;
+            this.newVersion = newVersion;
         }
 
-        public int bxd { get; }
-        public int bxe { get; }
-        public int bxg { get; }
+        public int calendar { get; }
+        public int oldVersion { get; }
+        public int newVersion { get; }
     }
 
-    /// <summary>Activity bxi moved from unified calendar bxj to bxk.</summary>
+    /// <summary>Activity activity moved from unified calendar oldCalendar to newCalendar.</summary>
     [Serializable]
     public sealed class CalendarReassigned
     {
-        public CalendarReassigned(int bxi, int bxj, int bxk)
+        public CalendarReassigned(int activity, int oldCalendar, int newCalendar)
         {
-            this.bxi = bxi;
-            this.bxj = bxj;
-            this.bxk = bxk;
+            this.activity = activity;
+            this.oldCalendar = oldCalendar;
+            this.newCalendar = newCalendar;
         }
 
-        public int bxi { get; }
-        public int bxj { get; }
-        public int bxk { get; }
+        public int activity { get; }
+        public int oldCalendar { get; }
+        public int newCalendar { get; }
     }
 
     /// <summary>The reported actual start of an activity changed: before and after in minutes from the base date.</summary>
@@ -135,42 +135,42 @@ namespace Annotations
         public FSharpValueOption<int> after { get; }
     }
 
-    /// <summary>The reported actual finish of activity bxy changed from bxz to bya (minutes from the base date).</summary>
+    /// <summary>The reported actual finish of activity activity changed from before to after (minutes from the base date).</summary>
     [Serializable]
     public sealed class ActualFinishImproperlyChanged
     {
-        public ActualFinishImproperlyChanged(int bxy, FSharpValueOption<int> bxz, FSharpValueOption<int> bya)
+        public ActualFinishImproperlyChanged(int activity, FSharpValueOption<int> before, FSharpValueOption<int> after)
         {
-            this.bxy = bxy;
-            this.bxz = bxz;
-            this.bya = bya;
+            this.activity = activity;
+            this.before = before;
+            this.after = after;
         }
 
-        public int bxy { get; }
-        public FSharpValueOption<int> bxz { get; }
-        public FSharpValueOption<int> bya { get; }
+        public int activity { get; }
+        public FSharpValueOption<int> before { get; }
+        public FSharpValueOption<int> after { get; }
     }
 
     /// <summary>
-    /// The remaining duration of activity byb was revised: byd is what the period's simulation left
-    /// it at the period's finish, bye what the after snapshot reports and byc the revision (bye -
-    /// byd), all in working minutes.
+    /// The remaining duration of activity activity was revised: expected is what the period's simulation left
+    /// it at the period's finish, reported what the after snapshot reports and revision the revision (reported -
+    /// expected), all in working minutes.
     /// </summary>
     [Serializable]
     public sealed class ForecastDurationChanged
     {
-        public ForecastDurationChanged(int byb, int byc, int byd, int bye)
+        public ForecastDurationChanged(int activity, int revision, int expected, int reported)
         {
-            this.byb = byb;
-            this.byc = byc;
-            this.byd = byd;
-            this.bye = bye;
+            this.activity = activity;
+            this.revision = revision;
+            this.expected = expected;
+            this.reported = reported;
         }
 
-        public int byb { get; }
-        public int byc { get; }
-        public int byd { get; }
-        public int bye { get; }
+        public int activity { get; }
+        public int revision { get; }
+        public int expected { get; }
+        public int reported { get; }
     }
 
     /// <summary>The external early start of an activity changed (minutes from the base date).</summary>

@@ -123,7 +123,7 @@ namespace Da
         /// </summary>
         public static DatasetViews createDatasetViews(ScheduleCaching.LoadedDataset dataset, FSharpSet<int> openNodes)
         {
-            ActivityViews activities = ScheduleElementViewsModule.create(dataset).egj;
+            ActivityViews activities = ScheduleElementViewsModule.create(dataset).activities;
             int last = dataset.schedules.rawArrayUnsafe.Length - 1;
             ScheduleCaching.Schedule lastSchedule = dataset.schedules.rawArrayUnsafe[last];
             ScheduleInputs<Types.UnifiedCalendarVersion> inputs = dataset.scheduleInputs.rawArrayUnsafe[last];

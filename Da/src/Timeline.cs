@@ -96,9 +96,9 @@ namespace Da
     /// alphabetical order of its fields).
     /// </summary>
     [Serializable]
-    public sealed class btj<TNumAddedActs, TNumAddedRels, TNumRemovedActs, TNumRemovedRels>
+    public sealed class StructureChangeCounts<TNumAddedActs, TNumAddedRels, TNumRemovedActs, TNumRemovedRels>
     {
-        public btj(TNumAddedActs numAddedActs, TNumAddedRels numAddedRels, TNumRemovedActs numRemovedActs, TNumRemovedRels numRemovedRels)
+        public StructureChangeCounts(TNumAddedActs numAddedActs, TNumAddedRels numAddedRels, TNumRemovedActs numRemovedActs, TNumRemovedRels numRemovedRels)
         {
             this.numAddedActs = numAddedActs;
             this.numAddedRels = numAddedRels;
@@ -143,7 +143,7 @@ namespace Da
         public bool IsWbsNode => Tag == Tags.WbsNode;
         public bool IsSchedulingOption => Tag == Tags.SchedulingOption;
 
-        public static RevisionTargetProps NewStructureChange(btj<int, int, int, int> item) => new StructureChange(item);
+        public static RevisionTargetProps NewStructureChange(StructureChangeCounts<int, int, int, int> item) => new StructureChange(item);
         public static RevisionTargetProps NewActivity(int item) => new Activity(item);
         public static RevisionTargetProps NewRelationship(int item) => new Relationship(item);
         public static RevisionTargetProps NewCalendar(int item) => new Calendar(item);
@@ -153,8 +153,8 @@ namespace Da
         [Serializable]
         public sealed class StructureChange : RevisionTargetProps
         {
-            internal StructureChange(btj<int, int, int, int> item) { this.item = item; }
-            public btj<int, int, int, int> item { get; }
+            internal StructureChange(StructureChangeCounts<int, int, int, int> item) { this.item = item; }
+            public StructureChangeCounts<int, int, int, int> item { get; }
             public override int Tag => Tags.StructureChange;
         }
 
@@ -282,33 +282,33 @@ namespace Da
         }
     }
 
-    /// <summary>A group of the revisions of one kind in a period: cev the kind, cew how many revisions it holds.</summary>
+    /// <summary>A group of the revisions of one kind in a period: kind the kind, numRevisions how many revisions it holds.</summary>
     [Serializable]
     public sealed class ScheduleRevisionGroupProps
     {
-        public ScheduleRevisionGroupProps(ScheduleRevisionKind cev, int cew)
+        public ScheduleRevisionGroupProps(ScheduleRevisionKind kind, int numRevisions)
         {
-            this.cev = cev;
-            this.cew = cew;
+            this.kind = kind;
+            this.numRevisions = numRevisions;
         }
 
-        public ScheduleRevisionKind cev { get; }
-        public int cew { get; }
+        public ScheduleRevisionKind kind { get; }
+        public int numRevisions { get; }
     }
 
-    /// <summary>One schedule revision: its kind, what it changed (cez) and the event its details show, if any.</summary>
+    /// <summary>One schedule revision: its kind, what it changed (target) and the event its details show, if any.</summary>
     [Serializable]
     public sealed class ScheduleRevisionProps
     {
-        public ScheduleRevisionProps(ScheduleRevisionKind kind, RevisionTargetProps cez, FSharpValueOption<AnnotatedSyntheticEvent> syntheticEvent)
+        public ScheduleRevisionProps(ScheduleRevisionKind kind, RevisionTargetProps target, FSharpValueOption<AnnotatedSyntheticEvent> syntheticEvent)
         {
             this.kind = kind;
-            this.cez = cez;
+            this.target = target;
             this.syntheticEvent = syntheticEvent;
         }
 
         public ScheduleRevisionKind kind { get; }
-        public RevisionTargetProps cez { get; }
+        public RevisionTargetProps target { get; }
         public FSharpValueOption<AnnotatedSyntheticEvent> syntheticEvent { get; }
     }
 
@@ -363,19 +363,19 @@ namespace Da
         }
     }
 
-    /// <summary>A node of the timeline tree: cfb what it is, the period (index) it belongs to, its label and cfe its children.</summary>
+    /// <summary>A node of the timeline tree: nodeType what it is, the period (index) it belongs to, its label and cfe its children.</summary>
     [Serializable]
     public sealed class TimelineNode
     {
-        public TimelineNode(TimelineNodeType cfb, int periodIdx, string label, TimelineNode[] cfe)
+        public TimelineNode(TimelineNodeType nodeType, int periodIdx, string label, TimelineNode[] cfe)
         {
-            this.cfb = cfb;
+            this.nodeType = nodeType;
             this.periodIdx = periodIdx;
             this.label = label;
             this.cfe = cfe;
         }
 
-        public TimelineNodeType cfb { get; }
+        public TimelineNodeType nodeType { get; }
         public int periodIdx { get; }
         public string label { get; }
         public TimelineNode[] cfe { get; }

@@ -6,19 +6,19 @@ using static Da.Arrows.Core;
 namespace TimelineAggregation
 {
     /// <summary>
-    /// What a period did to the project: gca the minutes its simulation moved the target finish
+    /// What a period did to the project: targetFinishDelay the minutes its simulation moved the target finish
     /// by, numRevisions the revisions its snapshots differ by.
     /// </summary>
     [Serializable]
     public sealed class Impacts
     {
-        public Impacts(int gca, int numRevisions)
+        public Impacts(int targetFinishDelay, int numRevisions)
         {
-            this.gca = gca;
+            this.targetFinishDelay = targetFinishDelay;
             this.numRevisions = numRevisions;
         }
 
-        public int gca { get; }
+        public int targetFinishDelay { get; }
         public int numRevisions { get; }
     }
 
@@ -43,7 +43,7 @@ namespace TimelineAggregation
                 impacts.Add((period.periodIdx, new Impacts(simulation.finalTargetFinish - simulation.initialTargetFinish, numRevisions)));
             }
             var sorted = impacts.ToArray();
-            // Largest first: the comparer orders by gca ascending, so compare y with x. Array.Sort is
+            // Largest first: the comparer orders by targetFinishDelay ascending, so compare y with x. Array.Sort is
             // not stable, so the period index breaks ties.
             Array.Sort(sorted, (x, y) =>
             {

@@ -77,15 +77,15 @@ namespace Da
 
             public int CompareTo(DiffType obj)
             {
-                int _tag = this._tag;
-                int _tag2 = obj._tag;
-                if (_tag == _tag2)
+                int tag = this._tag;
+                int otherTag = obj._tag;
+                if (tag == otherTag)
                 {
                     return 0;
                 }
                 // Only the sign of the result carries meaning. A smaller tag sorts first, so
                 // Removal (tag 1) comes after a tag of 0 and before any higher tag.
-                return _tag - _tag2;
+                return tag - otherTag;
             }
 
             public int CompareTo(object obj)
@@ -100,13 +100,13 @@ namespace Da
                 // Same cast rule as CompareTo(object). The comparer argument is never consulted,
                 // so ordering is by tag alone.
                 DiffType diffType = (DiffType)obj;
-                int _tag = this._tag;
-                int _tag2 = diffType._tag;
-                if (_tag == _tag2)
+                int tag = this._tag;
+                int otherTag = diffType._tag;
+                if (tag == otherTag)
                 {
                     return 0;
                 }
-                return _tag - _tag2;
+                return tag - otherTag;
             }
 
             public int GetHashCode(IEqualityComparer comp)
@@ -124,10 +124,10 @@ namespace Da
 
             internal bool Equals(DiffType obj, IEqualityComparer comp)
             {
-                int _tag = this._tag;
-                int _tag2 = obj._tag;
+                int tag = this._tag;
+                int otherTag = obj._tag;
                 // The comparer is not used, so two values are equal exactly when their tags are.
-                return _tag == _tag2;
+                return tag == otherTag;
             }
 
             public bool Equals(object obj, IEqualityComparer comp)
@@ -142,9 +142,9 @@ namespace Da
 
             public bool Equals(DiffType obj)
             {
-                int _tag = this._tag;
-                int _tag2 = obj._tag;
-                return _tag == _tag2;
+                int tag = this._tag;
+                int otherTag = obj._tag;
+                return tag == otherTag;
             }
 
             public override bool Equals(object obj)
@@ -330,13 +330,13 @@ namespace Da
         [CompilationMapping(SourceConstructFlags.Closure)]
         internal static class ImpactsComparer
         {
-            internal static int Invoke((int, TimelineAggregation.Impacts) _arg3, (int, TimelineAggregation.Impacts) _arg2)
+            internal static int Invoke((int, TimelineAggregation.Impacts) x, (int, TimelineAggregation.Impacts) y)
             {
-                TimelineAggregation.Impacts item = _arg3.Item2;
-                TimelineAggregation.Impacts item2 = _arg2.Item2;
+                TimelineAggregation.Impacts xImpacts = x.Item2;
+                TimelineAggregation.Impacts yImpacts = y.Item2;
                 // Only the impacts half of each pair is compared and the int key is ignored. Pairs
                 // with equal impacts compare as 0, so their relative order is up to the sort used.
-                return item.gca.CompareTo(item2.gca);
+                return xImpacts.targetFinishDelay.CompareTo(yImpacts.targetFinishDelay);
             }
         }
 
@@ -351,20 +351,20 @@ namespace Da
             {
             }
 
-            public override ValueTuple<int, int, int, int> Invoke(ValueTuple<int, int, int, int> _arg2, ValueTuple<int, int, int, int> _arg1)
+            public override ValueTuple<int, int, int, int> Invoke(ValueTuple<int, int, int, int> left, ValueTuple<int, int, int, int> right)
             {
-                int num = _arg2.Item4;
-                int num2 = _arg2.Item3;
-                int num3 = _arg2.Item2;
-                int num4 = _arg2.Item1;
-                int num5 = _arg1.Item4;
-                int num6 = _arg1.Item3;
-                int num7 = _arg1.Item2;
-                int num8 = _arg1.Item1;
+                int leftRemovedRels = left.Item4;
+                int leftAddedRels = left.Item3;
+                int leftRemovedActs = left.Item2;
+                int leftAddedActs = left.Item1;
+                int rightRemovedRels = right.Item4;
+                int rightAddedRels = right.Item3;
+                int rightRemovedActs = right.Item2;
+                int rightAddedActs = right.Item1;
                 // Adds the two totals position by position, e.g. (2, 1, 3, 0) and (1, 0, 0, 4)
                 // give (3, 1, 3, 4). (0, 0, 0, 0) leaves a total unchanged, so it works as a start
                 // value.
-                return new ValueTuple<int, int, int, int>(num4 + num8, num3 + num7, num2 + num6, num + num5);
+                return new ValueTuple<int, int, int, int>(leftAddedActs + rightAddedActs, leftRemovedActs + rightRemovedActs, leftAddedRels + rightAddedRels, leftRemovedRels + rightRemovedRels);
             }
 
             internal static readonly StructureCountsSum1 Instance = new StructureCountsSum1();
@@ -383,16 +383,16 @@ namespace Da
 
             public override ValueTuple<int, int, int, int> Invoke(TimelineNode child)
             {
-                TimelineNodeType cfb = child.cfb;
-                if (cfb is TimelineNodeType.ScheduleRevision scheduleRevision)
+                TimelineNodeType nodeType = child.nodeType;
+                if (nodeType is TimelineNodeType.ScheduleRevision scheduleRevision)
                 {
-                    if (scheduleRevision.item.cez is RevisionTargetProps.StructureChange structureChange)
+                    if (scheduleRevision.item.target is RevisionTargetProps.StructureChange structureChange)
                     {
-                        btj<int, int, int, int> item = structureChange.item;
+                        StructureChangeCounts<int, int, int, int> counts = structureChange.item;
                         // The tuple order is added activities, removed activities, added
                         // relations, removed relations. The sum closures add position by position,
                         // so this order must match theirs.
-                        return new ValueTuple<int, int, int, int>(item.numAddedActs, item.numRemovedActs, item.numAddedRels, item.numRemovedRels);
+                        return new ValueTuple<int, int, int, int>(counts.numAddedActs, counts.numRemovedActs, counts.numAddedRels, counts.numRemovedRels);
                     }
                 }
                 // Only revision nodes that carry a structure change have counts. Any other child
@@ -414,19 +414,19 @@ namespace Da
             {
             }
 
-            public override ValueTuple<int, int, int, int> Invoke(ValueTuple<int, int, int, int> _arg2, ValueTuple<int, int, int, int> _arg1)
+            public override ValueTuple<int, int, int, int> Invoke(ValueTuple<int, int, int, int> left, ValueTuple<int, int, int, int> right)
             {
-                int num = _arg2.Item4;
-                int num2 = _arg2.Item3;
-                int num3 = _arg2.Item2;
-                int num4 = _arg2.Item1;
-                int num5 = _arg1.Item4;
-                int num6 = _arg1.Item3;
-                int num7 = _arg1.Item2;
-                int num8 = _arg1.Item1;
+                int leftRemovedRels = left.Item4;
+                int leftAddedRels = left.Item3;
+                int leftRemovedActs = left.Item2;
+                int leftAddedActs = left.Item1;
+                int rightRemovedRels = right.Item4;
+                int rightAddedRels = right.Item3;
+                int rightRemovedActs = right.Item2;
+                int rightAddedActs = right.Item1;
                 // Same position-by-position sum as the first counter. Keep both in step with the
                 // tuple order the node counters produce.
-                return new ValueTuple<int, int, int, int>(num4 + num8, num3 + num7, num2 + num6, num + num5);
+                return new ValueTuple<int, int, int, int>(leftAddedActs + rightAddedActs, leftRemovedActs + rightRemovedActs, leftAddedRels + rightAddedRels, leftRemovedRels + rightRemovedRels);
             }
 
             internal static readonly StructureCountsSum2 Instance = new StructureCountsSum2();
@@ -442,13 +442,13 @@ namespace Da
 
             public override ValueTuple<int, int, int, int> Invoke(TimelineNode child)
             {
-                TimelineNodeType cfb = child.cfb;
-                if (cfb is TimelineNodeType.ScheduleRevision scheduleRevision)
+                TimelineNodeType nodeType = child.nodeType;
+                if (nodeType is TimelineNodeType.ScheduleRevision scheduleRevision)
                 {
-                    if (scheduleRevision.item.cez is RevisionTargetProps.StructureChange structureChange)
+                    if (scheduleRevision.item.target is RevisionTargetProps.StructureChange structureChange)
                     {
-                        btj<int, int, int, int> item = structureChange.item;
-                        return new ValueTuple<int, int, int, int>(item.numAddedActs, item.numRemovedActs, item.numAddedRels, item.numRemovedRels);
+                        StructureChangeCounts<int, int, int, int> counts = structureChange.item;
+                        return new ValueTuple<int, int, int, int>(counts.numAddedActs, counts.numRemovedActs, counts.numAddedRels, counts.numRemovedRels);
                     }
                 }
                 // Same rule as the first node counter: any child that is not a structure-change
@@ -571,18 +571,18 @@ namespace Da
         internal sealed class StringFormatClosure1 : FSharpFunc<string, string>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public FSharpFunc<string, string> clo2;
+            public FSharpFunc<string, string> partlyApplied;
 
             [DebuggerNonUserCode]
-            internal StringFormatClosure1(FSharpFunc<string, string> clo2)
+            internal StringFormatClosure1(FSharpFunc<string, string> partlyApplied)
             {
-                this.clo2 = clo2;
+                this.partlyApplied = partlyApplied;
             }
 
-            public override string Invoke(string arg20)
+            public override string Invoke(string second)
             {
                 // Hands the second string straight to the partly applied formatter.
-                return clo2.Invoke(arg20);
+                return partlyApplied.Invoke(second);
             }
         }
 
@@ -594,20 +594,20 @@ namespace Da
         internal sealed class CurriedStringFormatClosure1 : FSharpFunc<string, FSharpFunc<string, string>>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public FSharpFunc<string, FSharpFunc<string, string>> clo1;
+            public FSharpFunc<string, FSharpFunc<string, string>> format;
 
             [DebuggerNonUserCode]
-            internal CurriedStringFormatClosure1(FSharpFunc<string, FSharpFunc<string, string>> clo1)
+            internal CurriedStringFormatClosure1(FSharpFunc<string, FSharpFunc<string, string>> format)
             {
-                this.clo1 = clo1;
+                this.format = format;
             }
 
-            public override FSharpFunc<string, string> Invoke(string arg10)
+            public override FSharpFunc<string, string> Invoke(string first)
             {
-                // clo1 runs once per first argument. The returned wrapper reuses that partly
+                // format runs once per first argument. The returned wrapper reuses that partly
                 // applied function for every second argument.
-                FSharpFunc<string, string> clo = clo1.Invoke(arg10);
-                return new StringFormatClosure1(clo);
+                FSharpFunc<string, string> partlyApplied = format.Invoke(first);
+                return new StringFormatClosure1(partlyApplied);
             }
         }
 
@@ -649,17 +649,17 @@ namespace Da
         internal sealed class StringFormatClosure2 : FSharpFunc<string, string>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public FSharpFunc<string, string> clo2;
+            public FSharpFunc<string, string> partlyApplied;
 
             [DebuggerNonUserCode]
-            internal StringFormatClosure2(FSharpFunc<string, string> clo2)
+            internal StringFormatClosure2(FSharpFunc<string, string> partlyApplied)
             {
-                this.clo2 = clo2;
+                this.partlyApplied = partlyApplied;
             }
 
-            public override string Invoke(string arg20)
+            public override string Invoke(string second)
             {
-                return clo2.Invoke(arg20);
+                return partlyApplied.Invoke(second);
             }
         }
 
@@ -667,18 +667,18 @@ namespace Da
         internal sealed class CurriedStringFormatClosure2 : FSharpFunc<string, FSharpFunc<string, string>>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public FSharpFunc<string, FSharpFunc<string, string>> clo1;
+            public FSharpFunc<string, FSharpFunc<string, string>> format;
 
             [DebuggerNonUserCode]
-            internal CurriedStringFormatClosure2(FSharpFunc<string, FSharpFunc<string, string>> clo1)
+            internal CurriedStringFormatClosure2(FSharpFunc<string, FSharpFunc<string, string>> format)
             {
-                this.clo1 = clo1;
+                this.format = format;
             }
 
-            public override FSharpFunc<string, string> Invoke(string arg10)
+            public override FSharpFunc<string, string> Invoke(string first)
             {
-                FSharpFunc<string, string> clo = clo1.Invoke(arg10);
-                return new StringFormatClosure2(clo);
+                FSharpFunc<string, string> partlyApplied = format.Invoke(first);
+                return new StringFormatClosure2(partlyApplied);
             }
         }
 

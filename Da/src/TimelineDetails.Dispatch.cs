@@ -66,11 +66,11 @@ namespace Da
             PartitionedDataset partitioned = inputs.partitioned;
             CustomizedDiff diff = partitioned.snapshotData.diffedSnapshotsArray.rawArrayUnsafe[node.periodIdx].diff;
             int periodNum = node.periodIdx + 1;
-            TimelineNodeType matchValue = node.cfb;
-            switch (matchValue)
+            TimelineNodeType nodeType = node.nodeType;
+            switch (nodeType)
             {
                 case TimelineNodeType.ScheduleRevisionGroup _:
-                    return FSharpValueOption<ITimelineNodeDetails>.NewValueSome(createScheduleRevisionGroupDetails(node, periodNum, diff, matchValue, null));
+                    return FSharpValueOption<ITimelineNodeDetails>.NewValueSome(createScheduleRevisionGroupDetails(node, periodNum, diff, nodeType, null));
                 case TimelineNodeType.ScheduleRevision revision when revision.item.syntheticEvent.IsSome:
                     return createEventDetails(inputs, periodNum, diff, revision.item.syntheticEvent.Value);
                 default:
@@ -94,13 +94,13 @@ namespace Da
                     details = createCalendarEditedDetails(inputs.views, partitioned, diff.after.scheduleInputs, matchValue, null);
                     break;
                 case AnnotatedSyntheticEvent.Tags.AnnotatedCalendarReassigned:
-                    details = edf(inputs.views, partitioned, inputs.annotationSetId, inputs.rendering, diff, inputs.calloutBarScalar, geometry, inputs.calloutId, matchValue, null);
+                    details = createCalendarReassignedDetails(inputs.views, partitioned, inputs.annotationSetId, inputs.rendering, diff, inputs.calloutBarScalar, geometry, inputs.calloutId, matchValue, null);
                     break;
                 case AnnotatedSyntheticEvent.Tags.AnnotatedActualFinishImproperlyChanged:
-                    details = edh(inputs.views, inputs.annotationSetId, inputs.rendering, baseDate, beforeDate, afterDate, inputs.calloutBarScalar, geometry, inputs.calloutId, matchValue, null);
+                    details = createActualFinishChangedDetails(inputs.views, inputs.annotationSetId, inputs.rendering, baseDate, beforeDate, afterDate, inputs.calloutBarScalar, geometry, inputs.calloutId, matchValue, null);
                     break;
                 case AnnotatedSyntheticEvent.Tags.AnnotatedForecastDurationChanged:
-                    details = edi(inputs.views, inputs.annotationSetId, inputs.rendering, diff.after.scheduleInputs, periodNum, diff, beforeDate, afterDate, inputs.calloutBarScalar, geometry, inputs.calloutId, matchValue, null);
+                    details = createForecastDurationChangedDetails(inputs.views, inputs.annotationSetId, inputs.rendering, diff.after.scheduleInputs, periodNum, diff, beforeDate, afterDate, inputs.calloutBarScalar, geometry, inputs.calloutId, matchValue, null);
                     break;
                 case AnnotatedSyntheticEvent.Tags.AnnotatedExternalEarlyStartChanged:
                     details = createExternalEarlyStartDetails(inputs.views, inputs.annotationSetId, inputs.rendering, diff, baseDate, inputs.calloutBarScalar, geometry, inputs.calloutId, matchValue, null);
@@ -124,7 +124,7 @@ namespace Da
             FSharpFunc<int, DateTime> toDate = realTimeToDate(baseDate);
             DateTime? before = ev.before.IsSome ? toDate.Invoke(ev.before.Value) : (DateTime?)null;
             DateTime? after = ev.after.IsSome ? toDate.Invoke(ev.after.Value) : (DateTime?)null;
-            var activity = new NetworkRevisionDetailActivityDataContext(views.egj.GetActivityView(FSharpValueOption<int>.NewValueSome(ev.activity)), IconMode.DefaultIcons, RelationshipType.FinishToStart);
+            var activity = new NetworkRevisionDetailActivityDataContext(views.activities.GetActivityView(FSharpValueOption<int>.NewValueSome(ev.activity)), IconMode.DefaultIcons, RelationshipType.FinishToStart);
 
             var beforeDateOf = new ExternalEarlyStartClosure1(baseDate);
             var afterDateOf = new ExternalEarlyStartClosure2(baseDate);
@@ -136,7 +136,7 @@ namespace Da
                 bool hasBefore = diff.before.externalEarlyStarts.TryGetValue(act, out Drarotro.Scheduling.ExternalEarlyStartDate beforeEes);
                 bool hasAfter = diff.after.externalEarlyStarts.TryGetValue(act, out Drarotro.Scheduling.ExternalEarlyStartDate afterEes);
                 var context = new ExternalEarlyStartContributorDataContext(
-                    new NetworkRevisionDetailActivityDataContext(views.egj.GetActivityView(FSharpValueOption<int>.NewValueSome(act)), IconMode.SolidBackground, RelationshipType.FinishToStart),
+                    new NetworkRevisionDetailActivityDataContext(views.activities.GetActivityView(FSharpValueOption<int>.NewValueSome(act)), IconMode.SolidBackground, RelationshipType.FinishToStart),
                     hasBefore ? beforeDateOf.Invoke(beforeEes) : (DateTime?)null,
                     hasAfter ? afterDateOf.Invoke(afterEes) : (DateTime?)null,
                     hasBefore ? beforeTextOf.Invoke(beforeEes) : "N/A",

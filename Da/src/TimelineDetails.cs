@@ -16,14 +16,14 @@ namespace Da
     {
         /// <summary>
         /// Builds the summary for a group of schedule revisions, picking the details type by
-        /// props.cev.Tag. matchValue must be a ScheduleRevisionGroup, or the cast throws.
+        /// props.kind.Tag. matchValue must be a ScheduleRevisionGroup, or the cast throws.
         /// </summary>
         internal static ITimelineNodeDetails createScheduleRevisionGroupDetails(TimelineNode node, int periodNum, Customization.CustomizedDiff diff, TimelineNodeType matchValue, Unit unitVar)
         {
             ScheduleRevisionGroupProps props = ((TimelineNodeType.ScheduleRevisionGroup)matchValue).item;
             // Tag 0 shares its branch with default, so any tag not listed here also yields
             // network-revised details.
-            switch (props.cev.Tag)
+            switch (props.kind.Tag)
             {
                 case 0:
                 default:
@@ -31,97 +31,97 @@ namespace Da
                     // Seq.reduce throws on an empty sequence, so node.cfe must hold at least one
                     // child. The children's four counts are summed element by element into one
                     // group total.
-                    var ret = Microsoft.FSharp.Collections.SeqModule.Reduce(FuncConvert.FromFunc<(int, int, int, int), (int, int, int, int), (int, int, int, int)>((left, right) => sumNetworkRevisedCounts(left, right)), Microsoft.FSharp.Collections.SeqModule.Map(FSharpFunc<TimelineNode, (int, int, int, int)>.FromConverter((child) => networkRevisedCounts(child)), node.cfe));
-                    return new NetworkRevisedGroupDetails(periodNum, ret.Item1, ret.Item2, ret.Item3, ret.Item4, props.cew);
+                    var counts = Microsoft.FSharp.Collections.SeqModule.Reduce(FuncConvert.FromFunc<(int, int, int, int), (int, int, int, int), (int, int, int, int)>((left, right) => sumNetworkRevisedCounts(left, right)), Microsoft.FSharp.Collections.SeqModule.Map(FSharpFunc<TimelineNode, (int, int, int, int)>.FromConverter((child) => networkRevisedCounts(child)), node.cfe));
+                    return new NetworkRevisedGroupDetails(periodNum, counts.Item1, counts.Item2, counts.Item3, counts.Item4, props.numRevisions);
                 }
 
                 case 1:
                 {
                     // This is the same reduction with inversion counts, so it also needs at least
                     // one child.
-                    var ret = Microsoft.FSharp.Collections.SeqModule.Reduce(FuncConvert.FromFunc<(int, int, int, int), (int, int, int, int), (int, int, int, int)>((left, right) => sumNetworkRevisedWithInversionCounts(left, right)), Microsoft.FSharp.Collections.SeqModule.Map(FSharpFunc<TimelineNode, (int, int, int, int)>.FromConverter((child) => networkRevisedWithInversionCounts(child)), node.cfe));
-                    return new NetworkRevisedWithInversionGroupDetails(periodNum, ret.Item1, ret.Item2, ret.Item3, ret.Item4);
+                    var counts = Microsoft.FSharp.Collections.SeqModule.Reduce(FuncConvert.FromFunc<(int, int, int, int), (int, int, int, int), (int, int, int, int)>((left, right) => sumNetworkRevisedWithInversionCounts(left, right)), Microsoft.FSharp.Collections.SeqModule.Map(FSharpFunc<TimelineNode, (int, int, int, int)>.FromConverter((child) => networkRevisedWithInversionCounts(child)), node.cfe));
+                    return new NetworkRevisedWithInversionGroupDetails(periodNum, counts.Item1, counts.Item2, counts.Item3, counts.Item4);
                 }
 
                 case 2:
                 {
-                    return new CalendarDefinitionRevisedGroupDetails(props.cew);
+                    return new CalendarDefinitionRevisedGroupDetails(props.numRevisions);
                 }
 
                 case 3:
                 {
-                    return new CalendarAssignmentRevisedGroupDetails(props.cew);
+                    return new CalendarAssignmentRevisedGroupDetails(props.numRevisions);
                 }
 
                 case 4:
                 {
-                    return new ActivityTypeRevisedGroupDetails(props.cew);
+                    return new ActivityTypeRevisedGroupDetails(props.numRevisions);
                 }
 
                 case 5:
                 {
-                    return new ConstraintRevisedGroupDetails(props.cew);
+                    return new ConstraintRevisedGroupDetails(props.numRevisions);
                 }
 
                 case 6:
                 {
-                    return new ActualStartRevisedGroupDetails(props.cew);
+                    return new ActualStartRevisedGroupDetails(props.numRevisions);
                 }
 
                 case 7:
                 {
-                    return new ActualFinishRevisedGroupDetails(props.cew);
+                    return new ActualFinishRevisedGroupDetails(props.numRevisions);
                 }
 
                 case 8:
                 {
-                    return new RemainingDurationRevisedGroupDetails(props.cew);
+                    return new RemainingDurationRevisedGroupDetails(props.numRevisions);
                 }
 
                 case 9:
                 {
-                    return new SuspendResumeRevisedGroupDetails(props.cew);
+                    return new SuspendResumeRevisedGroupDetails(props.numRevisions);
                 }
 
                 case 10:
                 {
-                    return new WbsAssignmentRevisedGroupDetails(props.cew);
+                    return new WbsAssignmentRevisedGroupDetails(props.numRevisions);
                 }
 
                 case 11:
                 {
-                    return new ActivityNameRevisedGroupDetails(props.cew);
+                    return new ActivityNameRevisedGroupDetails(props.numRevisions);
                 }
 
                 case 12:
                 {
                     // Only this case also passes a value taken from the customized diff.
-                    return new ExternalEarlyStartRevisedGroupDetails(props.cew, diff.after.externalEarlyStarts);
+                    return new ExternalEarlyStartRevisedGroupDetails(props.numRevisions, diff.after.externalEarlyStarts);
                 }
 
                 case 13:
                 {
-                    return new ExternalPredecessorModifiedGroupDetails(props.cew);
+                    return new ExternalPredecessorModifiedGroupDetails(props.numRevisions);
                 }
 
                 case 14:
                 {
-                    return new LagRevisedGroupDetails(props.cew);
+                    return new LagRevisedGroupDetails(props.numRevisions);
                 }
 
                 case 15:
                 {
-                    return new WbsNodeAddedOrRemovedGroupDetails(props.cew);
+                    return new WbsNodeAddedOrRemovedGroupDetails(props.numRevisions);
                 }
 
                 case 16:
                 {
-                    return new WbsNodeNameRevisedGroupDetails(props.cew);
+                    return new WbsNodeNameRevisedGroupDetails(props.numRevisions);
                 }
 
                 case 17:
                 {
-                    return new SchedulingOptionChangedGroupDetails(props.cew);
+                    return new SchedulingOptionChangedGroupDetails(props.numRevisions);
                 }
             }
         }
@@ -137,7 +137,7 @@ namespace Da
             var calendarEdit = ((AnnotatedSyntheticEvent.AnnotatedCalendarEdited)matchValue).item;
             // pi is the edited calendar's index. It is matched against each activity's calendarId
             // and used to index the calendar array.
-            int pi = calendarEdit.@event.bxd;
+            int calendarIdx = calendarEdit.@event.calendar;
             List<SuperListBoxItem> activityItems;
             var buf = new List<SuperListBoxItem>();
             {
@@ -149,9 +149,9 @@ namespace Da
                     // Only activities on the edited calendar are listed, and only when the top bit
                     // (int.MinValue) of exists_activityConstraint is set. The item id is the
                     // activity's index in the input array.
-                    if ((activity.exists_activityConstraint & int.MinValue) != 0 && activity.calendarId == pi)
+                    if ((activity.exists_activityConstraint & int.MinValue) != 0 && activity.calendarId == calendarIdx)
                     {
-                        var activityDataContext = new NetworkRevisionDetailActivityDataContext(views.egj.GetActivityView(FSharpValueOption<int>.NewValueSome(i)), IconMode.SolidBackground, RelationshipType.FinishToStart);
+                        var activityDataContext = new NetworkRevisionDetailActivityDataContext(views.activities.GetActivityView(FSharpValueOption<int>.NewValueSome(i)), IconMode.SolidBackground, RelationshipType.FinishToStart);
                         var item = new SuperListBoxItem(i, activityDataContext, null, 0, false, false, false, false, false);
                         buf.Add(item);
                     }
@@ -159,11 +159,11 @@ namespace Da
 
                 activityItems = buf;
             }
-            UnifiedCalendar unifiedCalendar = partitioned.scheduleData.unifiedSchedule.calendars.unifiedCalendars.rawArrayUnsafe[pi];
-            // bxe and bxg select the old and new calendar versions. Each version's gzf then
+            UnifiedCalendar unifiedCalendar = partitioned.scheduleData.unifiedSchedule.calendars.unifiedCalendars.rawArrayUnsafe[calendarIdx];
+            // oldVersion and newVersion select the old and new calendar versions. Each version's gzf then
             // selects the calendar that holds the shifts.
-            UnifiedCalendarVersion oldVersion = partitioned.scheduleData.unifiedSchedule.calendars.versions.rawArrayUnsafe[calendarEdit.@event.bxe];
-            UnifiedCalendarVersion newVersion = partitioned.scheduleData.unifiedSchedule.calendars.versions.rawArrayUnsafe[calendarEdit.@event.bxg];
+            UnifiedCalendarVersion oldVersion = partitioned.scheduleData.unifiedSchedule.calendars.versions.rawArrayUnsafe[calendarEdit.@event.oldVersion];
+            UnifiedCalendarVersion newVersion = partitioned.scheduleData.unifiedSchedule.calendars.versions.rawArrayUnsafe[calendarEdit.@event.newVersion];
             Drarotro.Calendar oldCalendar = partitioned.scheduleData.unifiedSchedule.calendars.processedCalendars.rawArrayUnsafe[oldVersion.calendarIdx].SourceCalendar;
             Drarotro.Calendar newCalendar = partitioned.scheduleData.unifiedSchedule.calendars.processedCalendars.rawArrayUnsafe[newVersion.calendarIdx].SourceCalendar;
             var calendarItems = new List<SuperListBoxItem>();
@@ -284,12 +284,12 @@ namespace Da
             calendarItems.Add(new SuperListBoxItem(removedExceptionHeaderItemIdx, removedExceptionsLabel, new int?(standardExceptionHeaderItemIdx), 3, false, false, false, removedExceptionIdxs.Count == 0, false));
             foreach (int oldExceptionIdx in removedExceptionIdxs)
             {
-                CalendarException exception = oldExceptions[oldExceptionIdx];
-                string dateText = exception.Date.ToString("ddd, d-MMM-yy");
-                WorkShift[] standardShifts = newCalendar.StandardShifts[(int)(exception.Date.DayOfWeek)];
+                CalendarException removedException = oldExceptions[oldExceptionIdx];
+                string dateText = removedException.Date.ToString("ddd, d-MMM-yy");
+                WorkShift[] standardShifts = newCalendar.StandardShifts[(int)(removedException.Date.DayOfWeek)];
                 // A removed exception is shown against the new calendar's standard shifts for that
                 // weekday, marked "(std.)", because the day falls back to the standard week.
-                createItemsForCalendarDay(true, exception.Shifts, FSharpValueOption<string>.ValueNone, standardShifts, FSharpValueOption<string>.NewValueSome("(std.)"), dateText, 88, removedExceptionHeaderItemIdx, 60, calendarItems);
+                createItemsForCalendarDay(true, removedException.Shifts, FSharpValueOption<string>.ValueNone, standardShifts, FSharpValueOption<string>.NewValueSome("(std.)"), dateText, 88, removedExceptionHeaderItemIdx, 60, calendarItems);
             }
             string addedLabel;
             if (addedExceptionIdxs.Count == 0)
@@ -305,12 +305,12 @@ namespace Da
             calendarItems.Add(new SuperListBoxItem(addedExceptionHeaderItemIdx, addedExceptionsLabel, new int?(standardExceptionHeaderItemIdx), 3, false, false, false, addedExceptionIdxs.Count == 0, false));
             foreach (int addedExceptionIdx in addedExceptionIdxs)
             {
-                CalendarException exception2 = newExceptions[addedExceptionIdx];
-                string dateText = exception2.Date.ToString("ddd, d-MMM-yy");
-                WorkShift[] standardShifts = oldCalendar.StandardShifts[(int)(exception2.Date.DayOfWeek)];
+                CalendarException addedException = newExceptions[addedExceptionIdx];
+                string dateText = addedException.Date.ToString("ddd, d-MMM-yy");
+                WorkShift[] standardShifts = oldCalendar.StandardShifts[(int)(addedException.Date.DayOfWeek)];
                 // An added exception is shown against the old calendar's standard shifts for that
                 // weekday, marked "(std.)", because the day followed the standard week before.
-                createItemsForCalendarDay(true, standardShifts, FSharpValueOption<string>.NewValueSome("(std.)"), exception2.Shifts, FSharpValueOption<string>.ValueNone, dateText, 88, addedExceptionHeaderItemIdx, 60, calendarItems);
+                createItemsForCalendarDay(true, standardShifts, FSharpValueOption<string>.NewValueSome("(std.)"), addedException.Shifts, FSharpValueOption<string>.ValueNone, dateText, 88, addedExceptionHeaderItemIdx, 60, calendarItems);
             }
             int calendarExceptionModifiedCount = 0;
             int calendarExceptionUnchangedCount = 0;
@@ -397,7 +397,7 @@ namespace Da
             // The exceptions header is written last because its label needs the removed, added and
             // updated totals.
             calendarItems[standardExceptionHeaderItemIdx] = updatedLabelItem;
-            UnifiedCalendar calendar = partitioned.scheduleData.unifiedSchedule.calendars.unifiedCalendars.rawArrayUnsafe[pi];
+            UnifiedCalendar calendar = partitioned.scheduleData.unifiedSchedule.calendars.unifiedCalendars.rawArrayUnsafe[calendarIdx];
             return new CalendarDefinitionRevisedDetails(calendar.name, workWeekAddedCount, workWeekRemovedCount, workWeekModifiedCount, addedExceptionIdxs.Count, removedExceptionIdxs.Count, calendarExceptionModifiedCount, calendarItems, activityItems.Count, activityItems);
         }
     }

@@ -46,7 +46,7 @@ namespace Da
             }
             string activityLabel(int act)
             {
-                ActivityView view = views.egj.GetActivityView(FSharpValueOption<int>.NewValueSome(act));
+                ActivityView view = views.activities.GetActivityView(FSharpValueOption<int>.NewValueSome(act));
                 return view.code + " " + view.name;
             }
             FSharpValueOption<int> actual(int minutes) => minutes == int.MaxValue ? FSharpValueOption<int>.ValueNone : FSharpValueOption<int>.NewValueSome(minutes);
@@ -88,7 +88,7 @@ namespace Da
             if (numAddedActs + numRemovedActs + numAddedRels + numRemovedRels > 0)
             {
                 bool inverts = addedLinks.Exists(link => removedLinks.Contains((link.Item2, link.Item1)));
-                var counts = new btj<int, int, int, int>(numAddedActs, numAddedRels, numRemovedActs, numRemovedRels);
+                var counts = new StructureChangeCounts<int, int, int, int>(numAddedActs, numAddedRels, numRemovedActs, numRemovedRels);
                 add(inverts ? ScheduleRevisionKind.NetworkRevisedWithInversion : ScheduleRevisionKind.NetworkRevised, RevisionTargetProps.NewStructureChange(counts), FSharpValueOption<AnnotatedSyntheticEvent>.ValueNone,
                     $"+{numAddedActs} / -{numRemovedActs} activities, +{numAddedRels} / -{numRemovedRels} relationships");
             }
@@ -166,8 +166,8 @@ namespace Da
                 }
                 RevisionTargetProps target = RevisionTargetProps.NewActivity(a);
                 string label = activityLabel(a);
-                int ib = indexesBefore[a];
-                int ia = indexesAfter[a];
+                int indexBefore = indexesBefore[a];
+                int indexAfter = indexesAfter[a];
                 // The loader gives WBS nodes (by code) and names unified ids in the engine's inputs.
                 if (before.activityWbsNodes.rawArrayUnsafe[a] != after.activityWbsNodes.rawArrayUnsafe[a])
                 {
@@ -177,7 +177,7 @@ namespace Da
                 {
                     add(ScheduleRevisionKind.ActivityNameRevised, target, FSharpValueOption<AnnotatedSyntheticEvent>.ValueNone, label);
                 }
-                if (externalPredecessors(scheduleBefore, ib) != externalPredecessors(scheduleAfter, ia))
+                if (externalPredecessors(scheduleBefore, indexBefore) != externalPredecessors(scheduleAfter, indexAfter))
                 {
                     add(ScheduleRevisionKind.ExternalPredecessorModified, target, FSharpValueOption<AnnotatedSyntheticEvent>.ValueNone, label);
                 }
@@ -235,7 +235,7 @@ namespace Da
             {
                 if (revisions[tag].Count > 0)
                 {
-                    ScheduleRevisionKind kind = ((TimelineNodeType.ScheduleRevision)revisions[tag][0].cfb).item.kind;
+                    ScheduleRevisionKind kind = ((TimelineNodeType.ScheduleRevision)revisions[tag][0].nodeType).item.kind;
                     groups.Add(new TimelineNode(TimelineNodeType.NewScheduleRevisionGroup(new ScheduleRevisionGroupProps(kind, revisions[tag].Count)), periodIdx, $"{kind.label} ({revisions[tag].Count})", revisions[tag].ToArray()));
                 }
             }
@@ -255,11 +255,11 @@ namespace Da
         {
             var calendarName = new TimelineDetails.CalendarNameLookup<ProcessedCalendar>(partitioned.scheduleData.unifiedSchedule);
             Types.UnifiedRelationship[] unifiedRels = partitioned.scheduleData.unifiedSchedule.network.relationships.rawArrayUnsafe;
-            ActivityView activity(int act) => views.egj.GetActivityView(FSharpValueOption<int>.NewValueSome(act));
+            ActivityView activity(int act) => views.activities.GetActivityView(FSharpValueOption<int>.NewValueSome(act));
             // A revision's event kind, its texts for the activity ID and name keys, and its target's index.
             (RevisionEventKind, string, string, int) keysOf(TimelineNode revision)
             {
-                switch (((TimelineNodeType.ScheduleRevision)revision.cfb).item.cez)
+                switch (((TimelineNodeType.ScheduleRevision)revision.nodeType).item.target)
                 {
                     case RevisionTargetProps.Activity a:
                         return (RevisionEventKind.ActivityRevisions, activity(a.item).code, activity(a.item).name, a.item);
@@ -296,9 +296,9 @@ namespace Da
                     return group;
                 }
                 Array.Sort(keyed, (x, y) => compare(x.Item1, y.Item1));
-                return new TimelineNode(group.cfb, group.periodIdx, group.label, Array.ConvertAll(keyed, x => x.revision));
+                return new TimelineNode(group.nodeType, group.periodIdx, group.label, Array.ConvertAll(keyed, x => x.revision));
             }
-            return Array.ConvertAll(periods, period => new TimelineNode(period.cfb, period.periodIdx, period.label, Array.ConvertAll(period.cfe, sortGroup)));
+            return Array.ConvertAll(periods, period => new TimelineNode(period.nodeType, period.periodIdx, period.label, Array.ConvertAll(period.cfe, sortGroup)));
         }
 
         /// <summary>Each unified activity's index in the schedule's activities (-1: not in it).</summary>

@@ -2299,7 +2299,7 @@ namespace Da.Report
             observableCollection.Add(ActivityTimeSeries.RealizedAccel);
             observableCollection.Add(ActivityTimeSeries.FailedAccel);
             ActivityHistograms.DataRepository activityHistogramsDataRepo = new ActivityHistograms.DataRepository(dataset.scheduleData.unifiedSchedule, reportDataACD, compressedHistograms, observableCollection);
-            activityHistogramsDataRepo.activityViews = Annotations.ScheduleElementViewsModule.create(dataset.simulatedDataset.fsf.dataset).egj;
+            activityHistogramsDataRepo.activityViews = Annotations.ScheduleElementViewsModule.create(dataset.simulatedDataset.fsf.dataset).activities;
             ActivityHistograms.ReportDataACD reportDataACD2 = reportDataACD;
             ActivityHistograms.DataRepository repository = activityHistogramsDataRepo;
             Da.Views.ActivityHistogramsTableController activityHistogramsController2 = activityHistogramsController;

@@ -82,7 +82,7 @@ namespace Da.Tests.Da
 
         private static TimelineNode revision(TimelineNode period, int kindTag)
         {
-            return period.cfe.Single(g => ((TimelineNodeType.ScheduleRevisionGroup)g.cfb).item.cev.Tag == kindTag).cfe.Single();
+            return period.cfe.Single(g => ((TimelineNodeType.ScheduleRevisionGroup)g.nodeType).item.kind.Tag == kindTag).cfe.Single();
         }
 
         private static string row(SuperListBoxItem item)
@@ -102,9 +102,9 @@ namespace Da.Tests.Da
             (TimelineNode[] slip, TimelineDetailsInputs slipInputs) = calculate("slip-2024-01-08.xer", "slip-2024-01-15.xer", "slip-2024-01-22.xer");
             Assert.All(slip, period => Assert.Empty(period.cfe));
             // The slip periods move the finish by 4 days and by 1 (real time), the larger first.
-            Assert.Equal(new[] { (0, 4 * 1440, 0), (1, 1440, 0) }, TimelineAggregation.TimelineAggregationModule.periodImpacts(slipInputs.partitioned, slip).Select(p => (p.Item1, p.Item2.gca, p.Item2.numRevisions)));
+            Assert.Equal(new[] { (0, 4 * 1440, 0), (1, 1440, 0) }, TimelineAggregation.TimelineAggregationModule.periodImpacts(slipInputs.partitioned, slip).Select(p => (p.Item1, p.Item2.targetFinishDelay, p.Item2.numRevisions)));
             TimelineNode[] demo = calculate("demo-2024-01-08.xer", "demo-2024-01-15.xer", "demo-2024-01-22.xer").Item1;
-            Assert.Equal(new[] { new[] { 0 }, new[] { 2 } }, demo.Select(p => p.cfe.Select(g => ((TimelineNodeType.ScheduleRevisionGroup)g.cfb).item.cev.Tag).ToArray()));
+            Assert.Equal(new[] { new[] { 0 }, new[] { 2 } }, demo.Select(p => p.cfe.Select(g => ((TimelineNodeType.ScheduleRevisionGroup)g.nodeType).item.kind.Tag).ToArray()));
         }
 
         [Fact]
