@@ -55,7 +55,7 @@ namespace Da
                 }
                 ExcelWorksheet periods = package.Workbook.Worksheets.Add("Periods");
                 header(periods, "Period", "Start", "Finish", "Target Finish Before", "Target Finish After", "Delay (days)");
-                Simulation.DiffSimulation[] simulations = partitioned.simulatedDataset.fsk.rawArrayUnsafe;
+                Simulation.DiffSimulation[] simulations = partitioned.simulatedDataset.simulations.rawArrayUnsafe;
                 for (int p = 0; p < simulations.Length; p++)
                 {
                     token.ThrowIfCancellationRequested();

@@ -115,7 +115,7 @@ namespace Da
         // The calculated dataset
 
         /// <summary>The near-critical threshold (8-hour days) of simulation parameters.</summary>
-        private static double nearCriticalDays(Simulation.SimulationParameters parameters) => parameters.gpd / 480.0;
+        private static double nearCriticalDays(Simulation.SimulationParameters parameters) => parameters.nearCriticalFloat / 480.0;
 
         /// <summary>
         /// The reference views: the WBS tree, the constraints and calendars of the last snapshot,
@@ -173,7 +173,7 @@ namespace Da
         public static AnnotationPage[] createAnnotationPages(PartitionedDataset dataset)
         {
             var pages = new List<AnnotationPage>();
-            Simulation.DiffSimulation[] periods = dataset.simulatedDataset.fsk.rawArrayUnsafe;
+            Simulation.DiffSimulation[] periods = dataset.simulatedDataset.simulations.rawArrayUnsafe;
             DateTime baseDate = dataset.scheduleData.baseDate;
             for (int p = 0; p < periods.Length; p++)
             {
@@ -202,7 +202,7 @@ namespace Da
                 readSetting(appCtx, "gantt active filters", Serialization.Filters.deserialize, new GanttFilter[0]),
                 readFlag(appCtx, "gantt exception lines", false),
                 showDelayAnnotations,
-                parameters.gpd);
+                parameters.nearCriticalFloat);
         }
 
         /// <summary>

@@ -83,15 +83,15 @@ namespace Da
                 }
             }
             // List.Sort is not stable: ties keep activity order through the id.
-            actualStarts.Sort((x, y) => x.minute != y.minute ? x.minute.CompareTo(y.minute) : x.bwl.CompareTo(y.bwl));
-            actualFinishes.Sort((x, y) => x.minute != y.minute ? x.minute.CompareTo(y.minute) : x.bwn.CompareTo(y.bwn));
+            actualStarts.Sort((x, y) => x.minute != y.minute ? x.minute.CompareTo(y.minute) : x.act.CompareTo(y.act));
+            actualFinishes.Sort((x, y) => x.minute != y.minute ? x.minute.CompareTo(y.minute) : x.act.CompareTo(y.act));
             var upcomingActualStarts = new Queue<ActivityStartedEvent>(actualStarts);
             var upcomingActualFinishes = new Queue<ActivityFinishedEvent>(actualFinishes);
 
             // The schedule at the period's start.
             markInProgressShifting(activities, actMinRemainingBeforeStall, engineBuffers.actIsShifting);
             Engine.forwardPass<Types.UnifiedCalendarVersion>(inputs, engineBuffers, forwardPassOutput, false);
-            Engine.backwardPass<Types.UnifiedCalendarVersion>(parameters.gpc, inputs, engineBuffers, Engine.Impulse.NotImpulse, Engine.ImpulseDataModule.empty, forwardPassOutput, backwardPassOutputA.contents);
+            Engine.backwardPass<Types.UnifiedCalendarVersion>(parameters.lateDatesTarget, inputs, engineBuffers, Engine.Impulse.NotImpulse, Engine.ImpulseDataModule.empty, forwardPassOutput, backwardPassOutputA.contents);
             int initialTargetFinish = getTargetFinish.Invoke(forwardPassOutput);
             var maxProjectFinish = new FSharpRef<int>(forwardPassOutput.projectFinish);
             var currTargetFinish = new FSharpRef<int>(initialTargetFinish);
@@ -130,19 +130,19 @@ namespace Da
             // Actual dates at the period's start (reported late) are applied before it runs.
             while (upcomingActualStarts.Count > 0 && upcomingActualStarts.Peek().minute == periodStart)
             {
-                startingActivities.Add(upcomingActualStarts.Dequeue().bwl);
+                startingActivities.Add(upcomingActualStarts.Dequeue().act);
             }
             while (upcomingActualFinishes.Count > 0 && upcomingActualFinishes.Peek().minute == periodStart)
             {
-                finishingActivities.Add(upcomingActualFinishes.Dequeue().bwn);
+                finishingActivities.Add(upcomingActualFinishes.Dequeue().act);
             }
-            gmm(parameters, diff, events, periodFinish, inputs, engineBuffers, forwardPassOutput, normalFinishesByAct, actMinRemainingBeforeStall, lastFinishMinInPeriodByCalId, actProgressInfos, actDailyTotalWorkingMin, actDailyOutOfSequenceProgress, getTargetFinish, startingActivities, finishingActivities, startingEarlyActivities, finishingEarlyActivities, earlyActuals, outOfBandProgresses, outOfBandProgressInstants, drivingPaths, drivingPathsSequence, recoveryBuffer, backwardPassOutputA, backwardPassOutputB, maxProjectFinish, currTargetFinish, currDrivingPaths, currDrivingPathsFirstEvtIdx, periodStart, false);
+            applyActuals(parameters, diff, events, periodFinish, inputs, engineBuffers, forwardPassOutput, normalFinishesByAct, actMinRemainingBeforeStall, lastFinishMinInPeriodByCalId, actProgressInfos, actDailyTotalWorkingMin, actDailyOutOfSequenceProgress, getTargetFinish, startingActivities, finishingActivities, startingEarlyActivities, finishingEarlyActivities, earlyActuals, outOfBandProgresses, outOfBandProgressInstants, drivingPaths, drivingPathsSequence, recoveryBuffer, backwardPassOutputA, backwardPassOutputB, maxProjectFinish, currTargetFinish, currDrivingPaths, currDrivingPathsFirstEvtIdx, periodStart, false);
             startingActivities.Clear();
             finishingActivities.Clear();
 
             int periodLength = periodFinish - periodStart;
             int reportingUnit = Math.Max(1, periodLength / 100);
-            gmn(token, reportFraction, parameters, diff, events, periodStart, periodFinish, periodLength > 0 ? 1.0 / periodLength : 0.0, baseDateDayOffset, reportingUnit, inputs, engineBuffers, forwardPassOutput, activitiesToRemove.ToArray(), syntheticActualStarts, syntheticActualFinishes, upcomingActualStarts, upcomingActualFinishes, normalFinishesByAct, actMinRemainingBeforeStall, newArray<int>(calendarCount), lastFinishMinInPeriodByCalId, actProgressInfos, actDailyTotalWorkingMin, actDailyOutOfSequenceProgress, actWasEligibleForFinishImpulse, actIsBeingPushed, engineBuffers.actIsShifting, new HashSet<int>(inputs.topoSortedAlapActivityIds), new Engine.ImpulseData(int.MaxValue, int.MaxValue, int.MaxValue), getTargetFinish, new int[activityCount],
+            simulateIntervals(token, reportFraction, parameters, diff, events, periodStart, periodFinish, periodLength > 0 ? 1.0 / periodLength : 0.0, baseDateDayOffset, reportingUnit, inputs, engineBuffers, forwardPassOutput, activitiesToRemove.ToArray(), syntheticActualStarts, syntheticActualFinishes, upcomingActualStarts, upcomingActualFinishes, normalFinishesByAct, actMinRemainingBeforeStall, newArray<int>(calendarCount), lastFinishMinInPeriodByCalId, actProgressInfos, actDailyTotalWorkingMin, actDailyOutOfSequenceProgress, actWasEligibleForFinishImpulse, actIsBeingPushed, engineBuffers.actIsShifting, new HashSet<int>(inputs.topoSortedAlapActivityIds), new Engine.ImpulseData(int.MaxValue, int.MaxValue, int.MaxValue), getTargetFinish, new int[activityCount],
                 new List<int>(), new List<int>(), new List<int>(), new List<int>(), new HashSet<int>(), startingActivities, finishingActivities, startingEarlyActivities, finishingEarlyActivities, new List<int>(), new HashSet<int>(),
                 new List<StartJump>(), new List<FinishJump>(), new List<ActivityInterval>(), earlyActuals, outOfBandProgresses, consumptionIntervals, outOfBandProgressInstants, drivingPaths, drivingPathsSequence, recoveryBuffer,
                 backwardPassOutputA, backwardPassOutputB, maxProjectFinish, currTargetFinish, new FSharpRef<int>(int.MaxValue), new FSharpRef<bool>(false), currDrivingPaths, currDrivingPathsFirstEvtIdx, new FSharpRef<int>(0), new FSharpRef<int>(periodStart + reportingUnit), periodStart);

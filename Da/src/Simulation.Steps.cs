@@ -9,13 +9,13 @@ using UtilFs.Collections;
 namespace Da
 {
     /// <summary>
-    /// The simulation of a period: the driver that sets up gmn's state from the two snapshots of a
-    /// diff, and the steps gmn calls.
+    /// The simulation of a period: the driver that sets up simulateIntervals's state from the two snapshots of a
+    /// diff, and the steps simulateIntervals calls.
     /// </summary>
     public static partial class Simulation
     {
         /// <summary>Keeps the running maximum of the project finish.</summary>
-        internal static void gmj(FSharpRef<int> maxProjectFinish, ForwardPassOutput forwardPassOutput)
+        internal static void updateMaxProjectFinish(FSharpRef<int> maxProjectFinish, ForwardPassOutput forwardPassOutput)
         {
             if (forwardPassOutput.projectFinish > maxProjectFinish.contents)
             {
@@ -90,7 +90,7 @@ namespace Da
         /// that comes before the schedule had it is an early actual; an activity that finishes with
         /// remaining duration left is out-of-band progress.
         /// </summary>
-        internal static void gmm(SimulationParameters parameters, Customization.CustomizedDiff diff, List<SimulationEvent> events, int periodFinish, ScheduleInputs<Types.UnifiedCalendarVersion> scheduleInputs, ScheduleCalculationBuffers engineBuffers, ForwardPassOutput forwardPassOutput, Dictionary<int, int> normalFinishesByAct, Dictionary<int, int> actMinRemainingBeforeStall, TypedIndexArray<int> lastFinishMinInPeriodByCalId, Dictionary<int, ActProgressInfo> actProgressInfos, Dictionary<int, int> actDailyTotalWorkingMin, Dictionary<int, int> actDailyOutOfSequenceProgress, FSharpFunc<ForwardPassOutput, int> getTargetFinish, List<int> startingActivities, List<int> finishingActivities, HashSet<ValueTuple<int, int>> startingEarlyActivities, HashSet<ValueTuple<int, int>> finishingEarlyActivities, List<EarlyActual> earlyActuals, List<OutOfBandActivityProgress> outOfBandProgresses, List<OutOfBandDurationConsumptionInstant> outOfBandProgressInstants, List<int[]> drivingPaths, List<DrivingPathsInterval> drivingPathsSequence, List<ValueTuple<int, int, bool>> actOutOfBandProgressRecoveryBuffer, FSharpRef<BackwardPassOutput> backwardPassOutputA, FSharpRef<BackwardPassOutput> backwardPassOutputB, FSharpRef<int> maxProjectFinish, FSharpRef<int> currTargetFinish, FSharpRef<int> currDrivingPaths, FSharpRef<int> currDrivingPathsFirstEvtIdx, int intervalEnd, bool isReportingBoundary)
+        internal static void applyActuals(SimulationParameters parameters, Customization.CustomizedDiff diff, List<SimulationEvent> events, int periodFinish, ScheduleInputs<Types.UnifiedCalendarVersion> scheduleInputs, ScheduleCalculationBuffers engineBuffers, ForwardPassOutput forwardPassOutput, Dictionary<int, int> normalFinishesByAct, Dictionary<int, int> actMinRemainingBeforeStall, TypedIndexArray<int> lastFinishMinInPeriodByCalId, Dictionary<int, ActProgressInfo> actProgressInfos, Dictionary<int, int> actDailyTotalWorkingMin, Dictionary<int, int> actDailyOutOfSequenceProgress, FSharpFunc<ForwardPassOutput, int> getTargetFinish, List<int> startingActivities, List<int> finishingActivities, HashSet<ValueTuple<int, int>> startingEarlyActivities, HashSet<ValueTuple<int, int>> finishingEarlyActivities, List<EarlyActual> earlyActuals, List<OutOfBandActivityProgress> outOfBandProgresses, List<OutOfBandDurationConsumptionInstant> outOfBandProgressInstants, List<int[]> drivingPaths, List<DrivingPathsInterval> drivingPathsSequence, List<ValueTuple<int, int, bool>> actOutOfBandProgressRecoveryBuffer, FSharpRef<BackwardPassOutput> backwardPassOutputA, FSharpRef<BackwardPassOutput> backwardPassOutputB, FSharpRef<int> maxProjectFinish, FSharpRef<int> currTargetFinish, FSharpRef<int> currDrivingPaths, FSharpRef<int> currDrivingPathsFirstEvtIdx, int intervalEnd, bool isReportingBoundary)
         {
             ActivityInputs[] activities = scheduleInputs.activities.rawArrayUnsafe;
             var started = new List<int>();
@@ -164,8 +164,8 @@ namespace Da
             }
 
             Engine.forwardPass<Types.UnifiedCalendarVersion>(scheduleInputs, engineBuffers, forwardPassOutput, false);
-            Engine.backwardPass<Types.UnifiedCalendarVersion>(parameters.gpc, scheduleInputs, engineBuffers, Engine.Impulse.NotImpulse, Engine.ImpulseDataModule.empty, forwardPassOutput, backwardPassOutputB.contents);
-            gmj(maxProjectFinish, forwardPassOutput);
+            Engine.backwardPass<Types.UnifiedCalendarVersion>(parameters.lateDatesTarget, scheduleInputs, engineBuffers, Engine.Impulse.NotImpulse, Engine.ImpulseDataModule.empty, forwardPassOutput, backwardPassOutputB.contents);
+            updateMaxProjectFinish(maxProjectFinish, forwardPassOutput);
             int targetFinish = getTargetFinish.Invoke(forwardPassOutput);
             if (!areDrivingPathsEquivalent(backwardPassOutputA.contents, backwardPassOutputB.contents, scheduleInputs))
             {

@@ -12,28 +12,28 @@ namespace Da
     public static partial class Simulation
     {
         /// <summary>
-        /// gpc: the activity at whose early finish the late dates end (ValueNone: the project finish,
-        /// where the other activities' late dates end in any case); gpd: the total float
+        /// lateDatesTarget: the activity at whose early finish the late dates end (ValueNone: the project finish,
+        /// where the other activities' late dates end in any case); nearCriticalFloat: the total float
         /// (working minutes) up to which an activity counts as near-critical; targetActivity: the
         /// activity whose finish the simulation follows as target finish (ValueNone: the project finish).
         /// </summary>
         [Serializable]
         public sealed class SimulationParameters
         {
-            public SimulationParameters(FSharpValueOption<int> gpc, int gpd, FSharpValueOption<int> targetActivity)
+            public SimulationParameters(FSharpValueOption<int> lateDatesTarget, int nearCriticalFloat, FSharpValueOption<int> targetActivity)
             {
-                this.gpc = gpc;
-                this.gpd = gpd;
+                this.lateDatesTarget = lateDatesTarget;
+                this.nearCriticalFloat = nearCriticalFloat;
                 this.targetActivity = targetActivity;
             }
 
-            public FSharpValueOption<int> gpc { get; }
-            public int gpd { get; }
+            public FSharpValueOption<int> lateDatesTarget { get; }
+            public int nearCriticalFloat { get; }
             public FSharpValueOption<int> targetActivity { get; }
 
             public int GetHashCode(IEqualityComparer comp)
             {
-                return HashCode.Combine(gpc.IsSome ? gpc.Item : int.MinValue, gpd, targetActivity.IsSome ? targetActivity.Item : int.MinValue);
+                return HashCode.Combine(lateDatesTarget.IsSome ? lateDatesTarget.Item : int.MinValue, nearCriticalFloat, targetActivity.IsSome ? targetActivity.Item : int.MinValue);
             }
         }
 
@@ -199,23 +199,23 @@ namespace Da
         }
 
         /// <summary>
-        /// One event of a period's simulation: gnv is its index in the period's events, start and
+        /// One event of a period's simulation: eventIdx is its index in the period's events, start and
         /// finish its instants, targetFinishDelta how far the target finish moved (later is
         /// positive), in minutes.
         /// </summary>
         [Serializable]
         public sealed class SimulationEvent
         {
-            public SimulationEvent(int gnv, int start, int finish, int targetFinishDelta, SimulationEventDetail detail)
+            public SimulationEvent(int eventIdx, int start, int finish, int targetFinishDelta, SimulationEventDetail detail)
             {
-                this.gnv = gnv;
+                this.eventIdx = eventIdx;
                 this.start = start;
                 this.finish = finish;
                 this.targetFinishDelta = targetFinishDelta;
                 this.detail = detail;
             }
 
-            public int gnv { get; }
+            public int eventIdx { get; }
             public int start { get; }
             public int finish { get; }
             public int targetFinishDelta { get; }
@@ -311,7 +311,7 @@ namespace Da
         }
 
         /// <summary>
-        /// The values of the activity-progress table that gmn and gmm take (actProgressInfos); no
+        /// The values of the activity-progress table that simulateIntervals and applyActuals take (actProgressInfos); no
         /// step reads or writes one.
         /// </summary>
         [Serializable]
@@ -320,7 +320,7 @@ namespace Da
         }
 
         /// <summary>
-        /// An activity's actual start at a minute. The minute is stored in bwm with the flag in its
+        /// An activity's actual start at a minute. The minute is stored in minuteAndFlag with the flag in its
         /// sign bit (readers mask it with int.MaxValue): the flag tells an actual date that lay
         /// outside the period and was brought into it.
         /// </summary>
@@ -329,15 +329,15 @@ namespace Da
         {
             public ActivityStartedEvent(int act, int minute, bool outsidePeriod)
             {
-                bwl = act;
-                bwm = outsidePeriod ? minute | int.MinValue : minute;
+                this.act = act;
+                minuteAndFlag = outsidePeriod ? minute | int.MinValue : minute;
             }
 
-            public readonly int bwl;
-            public readonly int bwm;
+            public readonly int act;
+            public readonly int minuteAndFlag;
 
-            public int minute => bwm & int.MaxValue;
-            public bool outsidePeriod => bwm < 0;
+            public int minute => minuteAndFlag & int.MaxValue;
+            public bool outsidePeriod => minuteAndFlag < 0;
         }
 
         /// <summary>An activity's actual finish at a minute; as ActivityStartedEvent.</summary>
@@ -346,15 +346,15 @@ namespace Da
         {
             public ActivityFinishedEvent(int act, int minute, bool outsidePeriod)
             {
-                bwn = act;
-                bwo = outsidePeriod ? minute | int.MinValue : minute;
+                this.act = act;
+                minuteAndFlag = outsidePeriod ? minute | int.MinValue : minute;
             }
 
-            public readonly int bwn;
-            public readonly int bwo;
+            public readonly int act;
+            public readonly int minuteAndFlag;
 
-            public int minute => bwo & int.MaxValue;
-            public bool outsidePeriod => bwo < 0;
+            public int minute => minuteAndFlag & int.MaxValue;
+            public bool outsidePeriod => minuteAndFlag < 0;
         }
 
         /// <summary>Thrown when an interval of the simulation cannot move forward.</summary>

@@ -16,7 +16,7 @@ namespace Da
         /// the loop clears and refills the scratch lists each pass and appends to the output lists
         /// (events, jumps, paths, intervals) across passes.
         /// </summary>
-        internal static void gmn(CancellationToken token, FSharpFunc<double, Unit> reportFraction, SimulationParameters parameters, Customization.CustomizedDiff diff, List<SimulationEvent> events, int periodStart, int periodFinish, double periodInvLength, int baseDateDayOffset, int periodReportingUnit, ScheduleInputs<Types.UnifiedCalendarVersion> scheduleInputs, ScheduleCalculationBuffers engineBuffers, ForwardPassOutput forwardPassOutput, int[] activitiesToRemove, List<ActivityStartedEvent> syntheticActualStarts, List<ActivityFinishedEvent> syntheticActualFinishes, Queue<ActivityStartedEvent> upcomingActualStarts, Queue<ActivityFinishedEvent> upcomingActualFinishes, Dictionary<int, int> normalFinishesByAct, Dictionary<int, int> actMinRemainingBeforeStall, TypedIndexArray<int> workingMinInIntervalByCalId, TypedIndexArray<int> lastFinishMinInPeriodByCalId, Dictionary<int, ActProgressInfo> actProgressInfos, Dictionary<int, int> actDailyTotalWorkingMin, Dictionary<int, int> actDailyOutOfSequenceProgress, TypedIndexArray<bool> actWasEligibleForFinishImpulse, TypedIndexArray<bool> actIsBeingPushed, TypedIndexArray<Engine.ActShiftingStatus> actIsShifting, HashSet<int> pseudoShiftingALAPActs, Engine.ImpulseData impulseData, FSharpFunc<ForwardPassOutput, int> getTargetFinish, int[] actRemStartsCopy, List<int> normallyExecutingActivities, List<int> outOfSequenceExecutingActivities, List<int> postponingActivities, List<int> stallingActivities, HashSet<int> activeActivities, List<int> startingActivities, List<int> finishingActivities, HashSet<ValueTuple<int, int>> startingEarlyActivities, HashSet<ValueTuple<int, int>> finishingEarlyActivities, List<int> executingActivitiesWithFinishJump, HashSet<int> activitiesIgnoringStartJump, List<StartJump> startJumps, List<FinishJump> finishJumps, List<ActivityInterval> activityIntervals, List<EarlyActual> earlyActuals, List<OutOfBandActivityProgress> outOfBandProgresses, List<DurationConsumptionInterval> consumptionIntervals, List<OutOfBandDurationConsumptionInstant> outOfBandProgressInstants, List<int[]> drivingPaths, List<DrivingPathsInterval> drivingPathsSequence, List<ValueTuple<int, int, bool>> actOutOfBandProgressRecoveryBuffer, FSharpRef<BackwardPassOutput> backwardPassOutputA, FSharpRef<BackwardPassOutput> backwardPassOutputB, FSharpRef<int> maxProjectFinish, FSharpRef<int> currTargetFinish, FSharpRef<int> nextFutureRemStart, FSharpRef<bool> isCriticalShiftingActivity, FSharpRef<int> currDrivingPaths, FSharpRef<int> currDrivingPathsFirstEvtIdx, FSharpRef<int> numSamples, FSharpRef<int> nextReportingMin, int intervalStart)
+        internal static void simulateIntervals(CancellationToken token, FSharpFunc<double, Unit> reportFraction, SimulationParameters parameters, Customization.CustomizedDiff diff, List<SimulationEvent> events, int periodStart, int periodFinish, double periodInvLength, int baseDateDayOffset, int periodReportingUnit, ScheduleInputs<Types.UnifiedCalendarVersion> scheduleInputs, ScheduleCalculationBuffers engineBuffers, ForwardPassOutput forwardPassOutput, int[] activitiesToRemove, List<ActivityStartedEvent> syntheticActualStarts, List<ActivityFinishedEvent> syntheticActualFinishes, Queue<ActivityStartedEvent> upcomingActualStarts, Queue<ActivityFinishedEvent> upcomingActualFinishes, Dictionary<int, int> normalFinishesByAct, Dictionary<int, int> actMinRemainingBeforeStall, TypedIndexArray<int> workingMinInIntervalByCalId, TypedIndexArray<int> lastFinishMinInPeriodByCalId, Dictionary<int, ActProgressInfo> actProgressInfos, Dictionary<int, int> actDailyTotalWorkingMin, Dictionary<int, int> actDailyOutOfSequenceProgress, TypedIndexArray<bool> actWasEligibleForFinishImpulse, TypedIndexArray<bool> actIsBeingPushed, TypedIndexArray<Engine.ActShiftingStatus> actIsShifting, HashSet<int> pseudoShiftingALAPActs, Engine.ImpulseData impulseData, FSharpFunc<ForwardPassOutput, int> getTargetFinish, int[] actRemStartsCopy, List<int> normallyExecutingActivities, List<int> outOfSequenceExecutingActivities, List<int> postponingActivities, List<int> stallingActivities, HashSet<int> activeActivities, List<int> startingActivities, List<int> finishingActivities, HashSet<ValueTuple<int, int>> startingEarlyActivities, HashSet<ValueTuple<int, int>> finishingEarlyActivities, List<int> executingActivitiesWithFinishJump, HashSet<int> activitiesIgnoringStartJump, List<StartJump> startJumps, List<FinishJump> finishJumps, List<ActivityInterval> activityIntervals, List<EarlyActual> earlyActuals, List<OutOfBandActivityProgress> outOfBandProgresses, List<DurationConsumptionInterval> consumptionIntervals, List<OutOfBandDurationConsumptionInstant> outOfBandProgressInstants, List<int[]> drivingPaths, List<DrivingPathsInterval> drivingPathsSequence, List<ValueTuple<int, int, bool>> actOutOfBandProgressRecoveryBuffer, FSharpRef<BackwardPassOutput> backwardPassOutputA, FSharpRef<BackwardPassOutput> backwardPassOutputB, FSharpRef<int> maxProjectFinish, FSharpRef<int> currTargetFinish, FSharpRef<int> nextFutureRemStart, FSharpRef<bool> isCriticalShiftingActivity, FSharpRef<int> currDrivingPaths, FSharpRef<int> currDrivingPathsFirstEvtIdx, FSharpRef<int> numSamples, FSharpRef<int> nextReportingMin, int intervalStart)
         {
             // The loop leaves only through the break at periodFinish, a HungSimulation exception,
             // or a cancellation exception.
@@ -33,8 +33,8 @@ namespace Da
 
                 // Schedules into buffer B, feeding in the late finishes from A. At this point A
                 // holds the schedule as it was before this step, and B becomes the candidate.
-                Engine.scheduleWithImpulse<Types.UnifiedCalendarVersion>(Engine.Impulse.EarlyStart, impulseData, parameters.gpc, scheduleInputs, engineBuffers, forwardPassOutput, backwardPassOutputB.contents, backwardPassOutputA.contents.actRemLateFinishes);
-                gmj(maxProjectFinish, forwardPassOutput);
+                Engine.scheduleWithImpulse<Types.UnifiedCalendarVersion>(Engine.Impulse.EarlyStart, impulseData, parameters.lateDatesTarget, scheduleInputs, engineBuffers, forwardPassOutput, backwardPassOutputB.contents, backwardPassOutputA.contents.actRemLateFinishes);
+                updateMaxProjectFinish(maxProjectFinish, forwardPassOutput);
                 var targetFinish = getTargetFinish.Invoke(forwardPassOutput);
 
                 // Compares the previous paths (A) with the candidate paths (B). A change closes
@@ -90,20 +90,20 @@ namespace Da
                                 {
                                     // The activity is counted as critical now when its start float
                                     // or finish float in A is zero or less.
-                                    bool isCritCurrently1 = backwardPassOutputA.contents.actStartTotalFloats.rawArrayUnsafe[i] <= 0;
-                                    bool isCritCurrently2 = backwardPassOutputA.contents.actFinishTotalFloats.rawArrayUnsafe[i] <= 0;
-                                    if (isCritCurrently1 || isCritCurrently2)
+                                    bool isStartCritical = backwardPassOutputA.contents.actStartTotalFloats.rawArrayUnsafe[i] <= 0;
+                                    bool isFinishCritical = backwardPassOutputA.contents.actFinishTotalFloats.rawArrayUnsafe[i] <= 0;
+                                    if (isStartCritical || isFinishCritical)
                                     {
                                         var weakCrit = backwardPassOutputB.contents.actWeakCriticality.rawArrayUnsafe[i];
                                         bool isCritFuture;
                                         // A start-critical activity with weak-criticality bit 1 in
                                         // B counts as critical in the future. Failing that, a
                                         // finish-critical activity is checked against bit 2.
-                                        if (isCritCurrently1 && (weakCrit.data & 1) == 1)
+                                        if (isStartCritical && (weakCrit.data & 1) == 1)
                                         {
                                             isCritFuture = true;
                                         }
-                                        else if (isCritCurrently2)
+                                        else if (isFinishCritical)
                                         {
                                             isCritFuture = (weakCrit.data & 2) == 2;
                                         }
@@ -243,8 +243,8 @@ namespace Da
 
                 // The sign bit of the stored minute is masked off, so only the minute value is
                 // compared.
-                int nextSyntheticActualStart = (upcomingActualStarts.Count > 0) ? (upcomingActualStarts.Peek().bwm & int.MaxValue) : int.MaxValue;
-                int nextSyntheticActualFinish = (upcomingActualFinishes.Count > 0) ? (upcomingActualFinishes.Peek().bwo & int.MaxValue) : int.MaxValue;
+                int nextSyntheticActualStart = (upcomingActualStarts.Count > 0) ? (upcomingActualStarts.Peek().minuteAndFlag & int.MaxValue) : int.MaxValue;
+                int nextSyntheticActualFinish = (upcomingActualFinishes.Count > 0) ? (upcomingActualFinishes.Peek().minuteAndFlag & int.MaxValue) : int.MaxValue;
 
                 // When the set is empty this gives int.MaxValue, so no stall time is proposed.
                 var minRemainingNormal = normallyExecutingActivities.Select(a => actMinRemainingBeforeStall[a]).DefaultIfEmpty(int.MaxValue).Min();
@@ -283,22 +283,22 @@ namespace Da
                 else
                 {
                     var stallingInterval = int.MaxValue;
-                    foreach (var acti in postponingActivities)
+                    foreach (var actInd in postponingActivities)
                     {
-                        var startFloat = backwardPassOutputA.contents.actStartTotalFloats.rawArrayUnsafe[acti];
-                        var finishFloat = backwardPassOutputA.contents.actFinishTotalFloats.rawArrayUnsafe[acti];
+                        var startFloat = backwardPassOutputA.contents.actStartTotalFloats.rawArrayUnsafe[actInd];
+                        var finishFloat = backwardPassOutputA.contents.actFinishTotalFloats.rawArrayUnsafe[actInd];
                         var floatStall = (startFloat < finishFloat) ? startFloat : finishFloat;
-                        // Float above gpd is reduced by gpd, and float at or below gpd is used as
-                        // it is. For example, with gpd 480, a float of 600 becomes 120 and a float
+                        // Float above nearCriticalFloat is reduced by nearCriticalFloat, and float at or below nearCriticalFloat is used as
+                        // it is. For example, with nearCriticalFloat 480, a float of 600 becomes 120 and a float
                         // of 300 stays 300.
-                        var floatStallFut = (floatStall > parameters.gpd) ? (floatStall - parameters.gpd) : floatStall;
+                        var floatStallFut = (floatStall > parameters.nearCriticalFloat) ? (floatStall - parameters.nearCriticalFloat) : floatStall;
                         stallingInterval = (stallingInterval < floatStallFut) ? stallingInterval : floatStallFut;
                     }
 
-                    foreach (var acti in stallingActivities)
+                    foreach (var actInd in stallingActivities)
                     {
-                        var floatStall = backwardPassOutputA.contents.actFinishTotalFloats.rawArrayUnsafe[acti];
-                        var floatStallFut = (floatStall > parameters.gpd) ? (floatStall - parameters.gpd) : floatStall;
+                        var floatStall = backwardPassOutputA.contents.actFinishTotalFloats.rawArrayUnsafe[actInd];
+                        var floatStallFut = (floatStall > parameters.nearCriticalFloat) ? (floatStall - parameters.nearCriticalFloat) : floatStall;
                         stallingInterval = (stallingInterval < floatStallFut) ? stallingInterval : floatStallFut;
                     }
 
@@ -414,13 +414,13 @@ namespace Da
                 finishingActivities.Clear();
                 // Dequeues every synthetic actual that falls exactly on the new data date. This
                 // relies on the queues being ordered by minute.
-                while (upcomingActualStarts.Count > 0 && (upcomingActualStarts.Peek().bwm & int.MaxValue) == proposedIntervalEnd)
+                while (upcomingActualStarts.Count > 0 && (upcomingActualStarts.Peek().minuteAndFlag & int.MaxValue) == proposedIntervalEnd)
                 {
-                    startingActivities.Add(upcomingActualStarts.Dequeue().bwl);
+                    startingActivities.Add(upcomingActualStarts.Dequeue().act);
                 }
-                while (upcomingActualFinishes.Count > 0 && (upcomingActualFinishes.Peek().bwo & int.MaxValue) == proposedIntervalEnd)
+                while (upcomingActualFinishes.Count > 0 && (upcomingActualFinishes.Peek().minuteAndFlag & int.MaxValue) == proposedIntervalEnd)
                 {
-                    finishingActivities.Add(upcomingActualFinishes.Dequeue().bwn);
+                    finishingActivities.Add(upcomingActualFinishes.Dequeue().act);
                 }
 
                 // A finish-jump pass uses the finish-precedence impulse. Any other pass just
@@ -446,46 +446,46 @@ namespace Da
                             act.hasSuspension_hasExternalEarlyStart_isConstrained_wasStartedInFuture_wasFinishedInFuture_stableOnFinishMinutes_isDissolved_isExempt = (byte)(act.hasSuspension_hasExternalEarlyStart_isConstrained_wasStartedInFuture_wasFinishedInFuture_stableOnFinishMinutes_isDissolved_isExempt | 32);
                         }
                     }
-                    Engine.backwardPass<Types.UnifiedCalendarVersion>(parameters.gpc, scheduleInputs, engineBuffers, Engine.Impulse.FinishPrecedence, impulseData, forwardPassOutput, backwardPassOutputB.contents);
+                    Engine.backwardPass<Types.UnifiedCalendarVersion>(parameters.lateDatesTarget, scheduleInputs, engineBuffers, Engine.Impulse.FinishPrecedence, impulseData, forwardPassOutput, backwardPassOutputB.contents);
                 }
                 else
                 {
                     Engine.forwardPass<Types.UnifiedCalendarVersion>(scheduleInputs, engineBuffers, forwardPassOutput, false);
-                    Engine.backwardPass<Types.UnifiedCalendarVersion>(parameters.gpc, scheduleInputs, engineBuffers, Engine.Impulse.NotImpulse, Engine.ImpulseDataModule.empty, forwardPassOutput, backwardPassOutputB.contents);
+                    Engine.backwardPass<Types.UnifiedCalendarVersion>(parameters.lateDatesTarget, scheduleInputs, engineBuffers, Engine.Impulse.NotImpulse, Engine.ImpulseDataModule.empty, forwardPassOutput, backwardPassOutputB.contents);
                 }
 
-                gmj(maxProjectFinish, forwardPassOutput);
+                updateMaxProjectFinish(maxProjectFinish, forwardPassOutput);
                 var newTargetFinish = getTargetFinish.Invoke(forwardPassOutput);
                 // The interval event's value is the change in target finish across this interval.
-                var intervalDuration = newTargetFinish - currTargetFinish.contents;
+                var targetFinishDelta = newTargetFinish - currTargetFinish.contents;
 
                 activityIntervals.Clear();
                 foreach (var actInd in postponingActivities)
                 {
                     var startFloat = backwardPassOutputA.contents.actStartTotalFloats.rawArrayUnsafe[actInd];
                     var finishFloat = backwardPassOutputA.contents.actFinishTotalFloats.rawArrayUnsafe[actInd];
-                    var forStatus = (startFloat < finishFloat) ? startFloat : finishFloat;
-                    // Zero or negative float is Critical, float up to gpd is NearCritical, and
+                    var minFloat = (startFloat < finishFloat) ? startFloat : finishFloat;
+                    // Zero or negative float is Critical, float up to nearCriticalFloat is NearCritical, and
                     // anything above is NonCritical. These are read from A, the schedule in force
                     // during the interval.
-                    var status = (forStatus <= 0) ? Criticality.Critical : ((forStatus <= parameters.gpd) ? Criticality.NearCritical : Criticality.NonCritical);
-                    activityIntervals.Add(new ActivityInterval(actInd, IntervalStatus.Postponing, status));
+                    var criticality = (minFloat <= 0) ? Criticality.Critical : ((minFloat <= parameters.nearCriticalFloat) ? Criticality.NearCritical : Criticality.NonCritical);
+                    activityIntervals.Add(new ActivityInterval(actInd, IntervalStatus.Postponing, criticality));
                 }
 
                 foreach (var actInd in stallingActivities)
                 {
                     var floatStall = backwardPassOutputA.contents.actFinishTotalFloats.rawArrayUnsafe[actInd];
-                    var status = (floatStall <= 0) ? Criticality.Critical : ((floatStall <= parameters.gpd) ? Criticality.NearCritical : Criticality.NonCritical);
-                    activityIntervals.Add(new ActivityInterval(actInd, IntervalStatus.Stalling, status));
+                    var criticality = (floatStall <= 0) ? Criticality.Critical : ((floatStall <= parameters.nearCriticalFloat) ? Criticality.NearCritical : Criticality.NonCritical);
+                    activityIntervals.Add(new ActivityInterval(actInd, IntervalStatus.Stalling, criticality));
                 }
 
                 foreach (var actInd in normallyExecutingActivities)
                 {
                     var startFloat = backwardPassOutputA.contents.actStartTotalFloats.rawArrayUnsafe[actInd];
                     var finishFloat = backwardPassOutputA.contents.actFinishTotalFloats.rawArrayUnsafe[actInd];
-                    var forStatus = (startFloat < finishFloat) ? startFloat : finishFloat;
-                    var status = (forStatus <= 0) ? Criticality.Critical : ((forStatus <= parameters.gpd) ? Criticality.NearCritical : Criticality.NonCritical);
-                    activityIntervals.Add(new ActivityInterval(actInd, IntervalStatus.Executing, status));
+                    var minFloat = (startFloat < finishFloat) ? startFloat : finishFloat;
+                    var criticality = (minFloat <= 0) ? Criticality.Critical : ((minFloat <= parameters.nearCriticalFloat) ? Criticality.NearCritical : Criticality.NonCritical);
+                    activityIntervals.Add(new ActivityInterval(actInd, IntervalStatus.Executing, criticality));
                 }
 
                 foreach (var actInd in outOfSequenceExecutingActivities)
@@ -493,7 +493,7 @@ namespace Da
                     activityIntervals.Add(new ActivityInterval(actInd, IntervalStatus.ExecutingOutOfSequence, Criticality.NonCritical));
                 }
 
-                var evt = new SimulationEvent(events.Count, intervalStart, proposedIntervalEnd, intervalDuration, SimulationEventDetail.NewInterval(activityIntervals.ToArray()));
+                var evt = new SimulationEvent(events.Count, intervalStart, proposedIntervalEnd, targetFinishDelta, SimulationEventDetail.NewInterval(activityIntervals.ToArray()));
                 events.Add(evt);
                 if (!areDrivingPathsEquivalent(backwardPassOutputA.contents, backwardPassOutputB.contents, scheduleInputs))
                 {
@@ -511,9 +511,9 @@ namespace Da
                     }
 
                     // The new paths take effect from this interval event onward.
-                    drivingPathsSequence.Add(createDrivingPathsInterval(currDrivingPaths.contents, currDrivingPathsFirstEvtIdx.contents, evt.gnv - 1));
+                    drivingPathsSequence.Add(createDrivingPathsInterval(currDrivingPaths.contents, currDrivingPathsFirstEvtIdx.contents, evt.eventIdx - 1));
                     currDrivingPaths.contents = pathsId;
-                    currDrivingPathsFirstEvtIdx.contents = evt.gnv;
+                    currDrivingPathsFirstEvtIdx.contents = evt.eventIdx;
                 }
 
                 // A now holds the rescheduled state for the end of the interval.
@@ -566,9 +566,9 @@ namespace Da
                     }
 
                     Engine.forwardPass<Types.UnifiedCalendarVersion>(scheduleInputs, engineBuffers, forwardPassOutput, false);
-                    Engine.backwardPass<Types.UnifiedCalendarVersion>(parameters.gpc, scheduleInputs, engineBuffers, Engine.Impulse.NotImpulse, Engine.ImpulseDataModule.empty, forwardPassOutput, backwardPassOutputB.contents);
+                    Engine.backwardPass<Types.UnifiedCalendarVersion>(parameters.lateDatesTarget, scheduleInputs, engineBuffers, Engine.Impulse.NotImpulse, Engine.ImpulseDataModule.empty, forwardPassOutput, backwardPassOutputB.contents);
 
-                    gmj(maxProjectFinish, forwardPassOutput);
+                    updateMaxProjectFinish(maxProjectFinish, forwardPassOutput);
                     var finishJumpSimulationTargetFinish = getTargetFinish.Invoke(forwardPassOutput);
                     var drivingPathsChangedAfterFinishJump = !areDrivingPathsEquivalent(backwardPassOutputA.contents, backwardPassOutputB.contents, scheduleInputs);
                     if (drivingPathsChangedAfterFinishJump)
@@ -596,17 +596,17 @@ namespace Da
                         startJumps.Clear();
                         foreach (var actInd in postponingActivities)
                         {
-                            bool isCritCurrently1 = backwardPassOutputA.contents.actStartTotalFloats.rawArrayUnsafe[actInd] <= 0;
-                            bool isCritCurrently2 = backwardPassOutputA.contents.actFinishTotalFloats.rawArrayUnsafe[actInd] <= 0;
-                            if (isCritCurrently1 || isCritCurrently2)
+                            bool isStartCritical = backwardPassOutputA.contents.actStartTotalFloats.rawArrayUnsafe[actInd] <= 0;
+                            bool isFinishCritical = backwardPassOutputA.contents.actFinishTotalFloats.rawArrayUnsafe[actInd] <= 0;
+                            if (isStartCritical || isFinishCritical)
                             {
                                 var weakCrit = backwardPassOutputB.contents.actWeakCriticality.rawArrayUnsafe[actInd];
                                 bool isCritFuture;
-                                if (isCritCurrently1 && (weakCrit.data & 1) == 1)
+                                if (isStartCritical && (weakCrit.data & 1) == 1)
                                 {
                                     isCritFuture = true;
                                 }
-                                else if (isCritCurrently2)
+                                else if (isFinishCritical)
                                 {
                                     isCritFuture = (weakCrit.data & 2) == 2;
                                 }
@@ -625,12 +625,12 @@ namespace Da
                         foreach (var actInd in stallingActivities)
                         {
                             var act = scheduleInputs.activities.rawArrayUnsafe[actInd];
-                            bool isCritCurrently1 = act.actualFinishR >= int.MaxValue && backwardPassOutputA.contents.actFinishTotalFloats.rawArrayUnsafe[actInd] <= 0;
+                            bool isFinishCritical = act.actualFinishR >= int.MaxValue && backwardPassOutputA.contents.actFinishTotalFloats.rawArrayUnsafe[actInd] <= 0;
                             // A finished activity counts as critical when its actual finish is
                             // later than the late finish in A.
-                            bool isCritCurrently2 = act.actualFinishR < int.MaxValue
+                            bool isFinishedLate = act.actualFinishR < int.MaxValue
                                 && LanguagePrimitives.HashCompare.GenericGreaterThanIntrinsic<InstantWithStability>(InstantWithStability.CreateNoMaxValueStable(act.actualFinishR), backwardPassOutputA.contents.actRemLateFinishes.rawArrayUnsafe[actInd]);
-                            if (isCritCurrently1 || isCritCurrently2)
+                            if (isFinishCritical || isFinishedLate)
                             {
                                 var weakCrit = backwardPassOutputB.contents.actWeakCriticality.rawArrayUnsafe[actInd];
                                 if ((weakCrit.data & 2) == 2)
@@ -674,7 +674,7 @@ namespace Da
                 var isReportingBoundary = proposedIntervalEnd == syntheticReportingTime || proposedIntervalEnd == periodFinish;
                 // Progress reporting is passed the boundary flag so it can close day- or
                 // period-end records.
-                gmm(parameters, diff, events, periodFinish, scheduleInputs, engineBuffers, forwardPassOutput, normalFinishesByAct, actMinRemainingBeforeStall, lastFinishMinInPeriodByCalId, actProgressInfos, actDailyTotalWorkingMin, actDailyOutOfSequenceProgress, getTargetFinish, startingActivities, finishingActivities, startingEarlyActivities, finishingEarlyActivities, earlyActuals, outOfBandProgresses, outOfBandProgressInstants, drivingPaths, drivingPathsSequence, actOutOfBandProgressRecoveryBuffer, backwardPassOutputA, backwardPassOutputB, maxProjectFinish, currTargetFinish, currDrivingPaths, currDrivingPathsFirstEvtIdx, proposedIntervalEnd, isReportingBoundary);
+                applyActuals(parameters, diff, events, periodFinish, scheduleInputs, engineBuffers, forwardPassOutput, normalFinishesByAct, actMinRemainingBeforeStall, lastFinishMinInPeriodByCalId, actProgressInfos, actDailyTotalWorkingMin, actDailyOutOfSequenceProgress, getTargetFinish, startingActivities, finishingActivities, startingEarlyActivities, finishingEarlyActivities, earlyActuals, outOfBandProgresses, outOfBandProgressInstants, drivingPaths, drivingPathsSequence, actOutOfBandProgressRecoveryBuffer, backwardPassOutputA, backwardPassOutputB, maxProjectFinish, currTargetFinish, currDrivingPaths, currDrivingPathsFirstEvtIdx, proposedIntervalEnd, isReportingBoundary);
 
                 if (normallyExecutingActivities.Count > 0)
                 {

@@ -30,7 +30,7 @@ namespace TimelineAggregation
         /// </summary>
         public static (int, Impacts)[] periodImpacts(PartitionedDataset partitioned, TimelineNode[] timeline)
         {
-            Simulation.DiffSimulation[] simulations = partitioned.simulatedDataset.fsk.rawArrayUnsafe;
+            Simulation.DiffSimulation[] simulations = partitioned.simulatedDataset.simulations.rawArrayUnsafe;
             var impacts = new List<(int, Impacts)>();
             foreach (TimelineNode period in timeline)
             {

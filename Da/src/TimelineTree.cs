@@ -110,8 +110,8 @@ namespace Da
 
             // The schedules as loaded: WBS nodes (matched by code), external predecessors and the
             // project's scheduling options.
-            ScheduleCaching.Schedule scheduleBefore = partitioned.simulatedDataset.fsf.dataset.schedules.rawArrayUnsafe[diff.before.snapshotIdx];
-            ScheduleCaching.Schedule scheduleAfter = partitioned.simulatedDataset.fsf.dataset.schedules.rawArrayUnsafe[diff.after.snapshotIdx];
+            ScheduleCaching.Schedule scheduleBefore = partitioned.simulatedDataset.customizedDataset.dataset.schedules.rawArrayUnsafe[diff.before.snapshotIdx];
+            ScheduleCaching.Schedule scheduleAfter = partitioned.simulatedDataset.customizedDataset.dataset.schedules.rawArrayUnsafe[diff.after.snapshotIdx];
             string[] wbsCodesBefore = wbsCodes(scheduleBefore.WbsNodes.rawArrayUnsafe);
             string[] wbsCodesAfter = wbsCodes(scheduleAfter.WbsNodes.rawArrayUnsafe);
             Dictionary<string, string> wbsNamesBefore = wbsNames(scheduleBefore, wbsCodesBefore);
@@ -153,8 +153,8 @@ namespace Da
             // The activities on both sides.
             ActivityInputs[] actsBefore = before.activities.rawArrayUnsafe;
             ActivityInputs[] actsAfter = after.activities.rawArrayUnsafe;
-            ActivityInputs[] simulated = partitioned.simulatedDataset.fsn.rawArrayUnsafe[periodIdx]
-                ? partitioned.simulatedDataset.fsk.rawArrayUnsafe[periodIdx].finalInputs.activities.rawArrayUnsafe
+            ActivityInputs[] simulated = partitioned.simulatedDataset.simulated.rawArrayUnsafe[periodIdx]
+                ? partitioned.simulatedDataset.simulations.rawArrayUnsafe[periodIdx].finalInputs.activities.rawArrayUnsafe
                 : actsBefore;
             for (int a = 0; a < actsBefore.Length; a++)
             {

@@ -101,13 +101,13 @@ namespace Da.Arrows
         /// <summary>The forward-arrows analysis: the driving virtual relationships of each snapshot.</summary>
         public static ArrowsAnalysisResults createArrowsAnalysisResults(SimulatedDataset simulatedDataset)
         {
-            PeriodVirtualScheduleInputsOutputs[] periods = simulatedDataset.fsl.rawArrayUnsafe;
+            PeriodVirtualScheduleInputsOutputs[] periods = simulatedDataset.periodVirtualInputsOutputs.rawArrayUnsafe;
             var snapshots = new VirtualScheduleInputsOutputs[periods.Length + 1];
             for (int p = 0; p < periods.Length; p++)
             {
                 snapshots[p] = periods[p].atPeriodStart;
             }
-            snapshots[periods.Length] = simulatedDataset.fsm;
+            snapshots[periods.Length] = simulatedDataset.lastVirtualInputsOutputs;
             var driving = new int[snapshots.Length][];
             for (int k = 0; k < snapshots.Length; k++)
             {

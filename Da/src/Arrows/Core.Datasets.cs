@@ -186,43 +186,43 @@ namespace Da.Arrows
         }
 
         /// <summary>
-        /// The simulated dataset, an F# record: fsf the customized dataset, fsg its partition scheme,
-        /// fsh the simulation's parameters, fsi the unified schedule and fsj its virtual network; fsk
-        /// the simulation of each period, fsl the virtual inputs and outputs at each period's start
-        /// and fsm those at the last snapshot; fsn whether each period was simulated (its data date
-        /// moved on); fso how long the calculation took.
+        /// The simulated dataset, an F# record: customizedDataset the customized dataset, scheme its partition scheme,
+        /// parameters the simulation's parameters, unifiedSchedule the unified schedule and virtualNetwork its virtual network; simulations
+        /// the simulation of each period, periodVirtualInputsOutputs the virtual inputs and outputs at each period's start
+        /// and lastVirtualInputsOutputs those at the last snapshot; simulated whether each period was simulated (its data date
+        /// moved on); calculationTime how long the calculation took.
         /// </summary>
         [Serializable]
         public sealed class SimulatedDataset
         {
-            public SimulatedDataset(ScheduleCaching.CustomizedDataset fsf, PartitionScheme fsg, Simulation.SimulationParameters fsh, Types.UnifiedSchedule<ProcessedCalendar> fsi, Types.VirtualNetworkSnapshot fsj, TypedIndexArray<Simulation.DiffSimulation> fsk, TypedIndexArray<PeriodVirtualScheduleInputsOutputs> fsl, VirtualScheduleInputsOutputs fsm, TypedIndexArray<bool> fsn, TimeSpan fso)
+            public SimulatedDataset(ScheduleCaching.CustomizedDataset customizedDataset, PartitionScheme scheme, Simulation.SimulationParameters parameters, Types.UnifiedSchedule<ProcessedCalendar> unifiedSchedule, Types.VirtualNetworkSnapshot virtualNetwork, TypedIndexArray<Simulation.DiffSimulation> simulations, TypedIndexArray<PeriodVirtualScheduleInputsOutputs> periodVirtualInputsOutputs, VirtualScheduleInputsOutputs lastVirtualInputsOutputs, TypedIndexArray<bool> simulated, TimeSpan calculationTime)
             {
-                this.fsf = fsf;
-                this.fsg = fsg;
-                this.fsh = fsh;
-                this.fsi = fsi;
-                this.fsj = fsj;
-                this.fsk = fsk;
-                this.fsl = fsl;
-                this.fsm = fsm;
-                this.fsn = fsn;
-                this.fso = fso;
+                this.customizedDataset = customizedDataset;
+                this.scheme = scheme;
+                this.parameters = parameters;
+                this.unifiedSchedule = unifiedSchedule;
+                this.virtualNetwork = virtualNetwork;
+                this.simulations = simulations;
+                this.periodVirtualInputsOutputs = periodVirtualInputsOutputs;
+                this.lastVirtualInputsOutputs = lastVirtualInputsOutputs;
+                this.simulated = simulated;
+                this.calculationTime = calculationTime;
             }
 
-            public ScheduleCaching.CustomizedDataset fsf { get; }
-            public PartitionScheme fsg { get; }
-            public Simulation.SimulationParameters fsh { get; }
-            public Types.UnifiedSchedule<ProcessedCalendar> fsi { get; }
-            public Types.VirtualNetworkSnapshot fsj { get; }
-            public TypedIndexArray<Simulation.DiffSimulation> fsk { get; }
-            public TypedIndexArray<PeriodVirtualScheduleInputsOutputs> fsl { get; }
-            public VirtualScheduleInputsOutputs fsm { get; }
-            public TypedIndexArray<bool> fsn { get; }
-            public TimeSpan fso { get; }
+            public ScheduleCaching.CustomizedDataset customizedDataset { get; }
+            public PartitionScheme scheme { get; }
+            public Simulation.SimulationParameters parameters { get; }
+            public Types.UnifiedSchedule<ProcessedCalendar> unifiedSchedule { get; }
+            public Types.VirtualNetworkSnapshot virtualNetwork { get; }
+            public TypedIndexArray<Simulation.DiffSimulation> simulations { get; }
+            public TypedIndexArray<PeriodVirtualScheduleInputsOutputs> periodVirtualInputsOutputs { get; }
+            public VirtualScheduleInputsOutputs lastVirtualInputsOutputs { get; }
+            public TypedIndexArray<bool> simulated { get; }
+            public TimeSpan calculationTime { get; }
 
             public int GetHashCode(IEqualityComparer comp)
             {
-                return fod(comp, this, null);
+                return hashSimulatedDataset(comp, this, null);
             }
 
             public override int GetHashCode()

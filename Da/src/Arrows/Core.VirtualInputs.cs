@@ -16,7 +16,7 @@ public static partial class Core
     /// Builds one virtual activity per entry of the virtual network, plus per-entry issue, i0 and
     /// i1 dates, then flags which virtual relationships drive. When prev holds a value, it carries
     /// the previous run's date, inputs and virtual outputs, and its virtual activity array is
-    /// indexed by the same i_0 as this run's, so both runs must list virtual activities in the same
+    /// indexed by the same virtActIdx as this run's, so both runs must list virtual activities in the same
     /// order.
     /// </summary>
     public static VirtualScheduleInputsOutputs createVirtualInputsAndOutputs<TInputsExt, TOutputsExt, TInputsExt2>(
@@ -27,11 +27,11 @@ public static partial class Core
     , FSharpValueOption<Tuple<int, ScheduleInputs<TInputsExt2>, VirtualScheduleInputsOutputs>> prev
     )
     {
-        var ns = unifiedSchedule.virtualNetwork;
-        var virtActs = new ActivityInputs[ns.activityCount];
-        var virtActIssues = new TypedIndexArray<int>(new int[ns.activityCount]);
-        var virtActI0s = new TypedIndexArray<int>(new int[ns.activityCount]);
-        var virtActI1s = new TypedIndexArray<int>(new int[ns.activityCount]);
+        var virtualNetwork = unifiedSchedule.virtualNetwork;
+        var virtActs = new ActivityInputs[virtualNetwork.activityCount];
+        var virtActIssues = new TypedIndexArray<int>(new int[virtualNetwork.activityCount]);
+        var virtActI0s = new TypedIndexArray<int>(new int[virtualNetwork.activityCount]);
+        var virtActI1s = new TypedIndexArray<int>(new int[virtualNetwork.activityCount]);
         // Placeholder for entries that produce no real virtual activity: id -1, zero remaining
         // duration and int.MaxValue actual start and finish, which the code below reads as "no
         // actual".
@@ -43,37 +43,37 @@ public static partial class Core
         var logEStarts = outputs.forwardPass.actLogicalEarlyStarts;
         var remEStarts = outputs.forwardPass.actRemEarlyStarts;
         var remEFinishes = outputs.forwardPass.actRemEarlyFinishes;
-        var valuearray = ns.activities;
+        var virtualActivities = virtualNetwork.activities;
 
-        for (var i_0 = 0; i_0 <= (valuearray.rawArrayUnsafe.Length) - (1); i_0++)
+        for (var virtActIdx = 0; virtActIdx <= (virtualActivities.rawArrayUnsafe.Length) - (1); virtActIdx++)
         {
-            var virtActIndex = valuearray.rawArrayUnsafe[(i_0) * (1)];
-            Tuple<ActivityInputs, int, int, int> result1;
+            var virtActDesc = virtualActivities.rawArrayUnsafe[(virtActIdx) * (1)];
+            Tuple<ActivityInputs, int, int, int> virtActWithDates;
 
             // The top byte of kindAndSource selects the kind of virtual activity: 0 real activity, 1
             // relationship lag, 2 activity constraint, 3 external early start, 4 resume date. The
             // low 24 bits hold the index into the matching source array.
-            switch (virtActIndex.kindAndSource >> 24)
+            switch (virtActDesc.kindAndSource >> 24)
             {
                 case 0:
                 {
-                    var activityIndex = (virtActIndex.kindAndSource & 16777215) * (1);
+                    var activityIndex = (virtActDesc.kindAndSource & 16777215) * (1);
                     var actInp = actInps.rawArrayUnsafe[activityIndex];
 
                     // A real activity is copied field by field and keeps its own logical early
                     // start, remaining early start and remaining early finish as its issue, i0 and
                     // i1 dates.
-                    result1 = new Tuple<ActivityInputs, int, int, int>(new ActivityInputs(actInp.id, actInp.calendarId, actInp.predsOffset_activityType, actInp.succsOffset, actInp.exists_activityConstraint, actInp.remainingDuration, actInp.actualStartR, actInp.actualFinishR, actInp.hasSuspension_hasExternalEarlyStart_isConstrained_wasStartedInFuture_wasFinishedInFuture_stableOnFinishMinutes_isDissolved_isExempt), logEStarts.rawArrayUnsafe[activityIndex], remEStarts.rawArrayUnsafe[activityIndex], remEFinishes.rawArrayUnsafe[activityIndex]);
+                    virtActWithDates = new Tuple<ActivityInputs, int, int, int>(new ActivityInputs(actInp.id, actInp.calendarId, actInp.predsOffset_activityType, actInp.succsOffset, actInp.exists_activityConstraint, actInp.remainingDuration, actInp.actualStartR, actInp.actualFinishR, actInp.hasSuspension_hasExternalEarlyStart_isConstrained_wasStartedInFuture_wasFinishedInFuture_stableOnFinishMinutes_isDissolved_isExempt), logEStarts.rawArrayUnsafe[activityIndex], remEStarts.rawArrayUnsafe[activityIndex], remEFinishes.rawArrayUnsafe[activityIndex]);
                     break;
                 }
                 case 1:
                 {
-                    var relIndex = (virtActIndex.kindAndSource & 16777215) * (1);
+                    var relIndex = (virtActDesc.kindAndSource & 16777215) * (1);
                     var pred = inputs.predecessorRelationships.rawArrayUnsafe[relIndex];
                     var relatedAct = inputs.activities.rawArrayUnsafe[pred.relatedId];
                     var lag = inputs.lags.rawArrayUnsafe[relIndex];
                     var remLag = inputs.remLags.rawArrayUnsafe[relIndex];
-                    var ard = outputs.forwardPass.relDrivingDates;
+                    var relDrivingDates = outputs.forwardPass.relDrivingDates;
                     int prevLag;
                     int prevRemLag;
                     ActivityInputs prevVirtAct;
@@ -90,7 +90,7 @@ public static partial class Core
                         var prevOutputs = tuple.Item3;
                         var prevDataDate = tuple.Item1;
                         var prevInputs = tuple.Item2;
-                        var activity = prevOutputs.activities.activities[i_0];
+                        var activity = prevOutputs.activities.activities[virtActIdx];
 
                         if ((activity.exists_activityConstraint & int.MinValue) != 0)
                         {
@@ -126,7 +126,7 @@ public static partial class Core
                     // three dates are int.MinValue.
                     if ((pred.exists_ignored_hasLag_unused_isFinal_relType_id & -1073741824) != int.MinValue || lag == 0)
                     {
-                        result1 = new Tuple<ActivityInputs, int, int, int>(defaultActInput, int.MinValue, int.MinValue, int.MinValue);
+                        virtActWithDates = new Tuple<ActivityInputs, int, int, int>(defaultActInput, int.MinValue, int.MinValue, int.MinValue);
                     }
                     else
                     {
@@ -315,7 +315,7 @@ public static partial class Core
                             }
 
                             var projectFinish = outputs.forwardPass.projectFinish;
-                            var relDrivingDate = ard.rawArrayUnsafe[relIndex];
+                            var relDrivingDate = relDrivingDates.rawArrayUnsafe[relIndex];
                             // The driving date is the relationship's driving date capped at the
                             // project finish, then raised to at least calcDate. For example, with
                             // a project finish of 1000, a driving date of 1200 and a calcDate of
@@ -462,13 +462,13 @@ public static partial class Core
                         virtAct.hasSuspension_hasExternalEarlyStart_isConstrained_wasStartedInFuture_wasFinishedInFuture_stableOnFinishMinutes_isDissolved_isExempt = (byte)(isDissolved ? flags | 64 : flags & 191);
                         flags = virtAct.hasSuspension_hasExternalEarlyStart_isConstrained_wasStartedInFuture_wasFinishedInFuture_stableOnFinishMinutes_isDissolved_isExempt;
                         virtAct.hasSuspension_hasExternalEarlyStart_isConstrained_wasStartedInFuture_wasFinishedInFuture_stableOnFinishMinutes_isDissolved_isExempt = (byte)(isExempt ? flags | 128 : flags & 127);
-                        result1 = new Tuple<ActivityInputs, int, int, int>(virtAct, issueDate, i0Date, i1Date);
+                        virtActWithDates = new Tuple<ActivityInputs, int, int, int>(virtAct, issueDate, i0Date, i1Date);
                     }
                     break;
                 }
                 case 2:
                 {
-                    var activityIndex = (virtActIndex.kindAndSource & 16777215) * (1);
+                    var activityIndex = (virtActDesc.kindAndSource & 16777215) * (1);
                     var activity = inputs.activities.rawArrayUnsafe[activityIndex];
                     var msg = PrintfModule.PrintFormatToStringThen<string>(new PrintfFormat<string, Unit, string, string, int>("vAct for constraint on act %P()", new object[] { activityIndex }, null));
                     // The low 3 bits hold the constraint kind plus one, and the bits above them,
@@ -487,12 +487,12 @@ public static partial class Core
                         date = constraintDate;
                     }
 
-                    result1 = foh<TInputsExt, TOutputsExt, TInputsExt2, string>(unifiedSchedule, inputs, prev, defaultActInput, i_0, date, msg);
+                    virtActWithDates = createDatedVirtualActivity<TInputsExt, TOutputsExt, TInputsExt2, string>(unifiedSchedule, inputs, prev, defaultActInput, virtActIdx, date, msg);
                     break;
                 }
                 case 3:
                 {
-                    var activityIndex = (virtActIndex.kindAndSource & 16777215) * (1);
+                    var activityIndex = (virtActDesc.kindAndSource & 16777215) * (1);
                     var option = UtilFs.General.tryFindValue<int, ExternalEarlyStartDate>(inputs.activityExternalEarlyStarts, activityIndex);
                     int date;
 
@@ -506,12 +506,12 @@ public static partial class Core
                         date = option.Item.Date;
                     }
 
-                    result1 = foh<TInputsExt, TOutputsExt, TInputsExt2, string>(unifiedSchedule, inputs, prev, defaultActInput, i_0, date, PrintfModule.PrintFormatToStringThen<string>(new PrintfFormat<string, Unit, string, string, int>("vAct for external early start on act %P()", new object[] { activityIndex }, null)));
+                    virtActWithDates = createDatedVirtualActivity<TInputsExt, TOutputsExt, TInputsExt2, string>(unifiedSchedule, inputs, prev, defaultActInput, virtActIdx, date, PrintfModule.PrintFormatToStringThen<string>(new PrintfFormat<string, Unit, string, string, int>("vAct for external early start on act %P()", new object[] { activityIndex }, null)));
                     break;
                 }
                 case 4:
                 {
-                    var activityIndex = (virtActIndex.kindAndSource & 16777215) * (1);
+                    var activityIndex = (virtActDesc.kindAndSource & 16777215) * (1);
                     var option = UtilFs.General.tryFindValue<int, ValueTuple<int, int>>(inputs.activitySuspendResumeDates, activityIndex);
                     int date;
 
@@ -526,43 +526,43 @@ public static partial class Core
                         date = 0;
                     }
 
-                    result1 = foh<TInputsExt, TOutputsExt, TInputsExt2, string>(unifiedSchedule, inputs, prev, defaultActInput, i_0, date, PrintfModule.PrintFormatToStringThen<string>(new PrintfFormat<string, Unit, string, string, int>("vAct for resume date on act %P()", new object[] { activityIndex }, null)));
+                    virtActWithDates = createDatedVirtualActivity<TInputsExt, TOutputsExt, TInputsExt2, string>(unifiedSchedule, inputs, prev, defaultActInput, virtActIdx, date, PrintfModule.PrintFormatToStringThen<string>(new PrintfFormat<string, Unit, string, string, int>("vAct for resume date on act %P()", new object[] { activityIndex }, null)));
                     break;
                 }
                 default:
                     throw new Exception("impossible");
             }
 
-            // All four parallel arrays are written at i_0, so virtual activity positions line up
+            // All four parallel arrays are written at virtActIdx, so virtual activity positions line up
             // with the issue, i0 and i1 arrays.
-            virtActs[(i_0) * (1)] = result1.Item1;
-            virtActIssues.rawArrayUnsafe[(i_0) * (1)] = result1.Item2;
-            virtActI0s.rawArrayUnsafe[(i_0) * (1)] = result1.Item3;
-            virtActI1s.rawArrayUnsafe[(i_0) * (1)] = result1.Item4;
+            virtActs[(virtActIdx) * (1)] = virtActWithDates.Item1;
+            virtActIssues.rawArrayUnsafe[(virtActIdx) * (1)] = virtActWithDates.Item2;
+            virtActI0s.rawArrayUnsafe[(virtActIdx) * (1)] = virtActWithDates.Item3;
+            virtActI1s.rawArrayUnsafe[(virtActIdx) * (1)] = virtActWithDates.Item4;
         }
 
         var virtualForwardPass = new VirtualForwardPassOutputs(outputs.forwardPass.projectFinish, virtActIssues, virtActI0s, virtActI1s);
-        var driving = new TypedIndexArray<bool>(new bool[ns.relationshipCount]);
-        var rels = ns.relationships;
+        var driving = new TypedIndexArray<bool>(new bool[virtualNetwork.relationshipCount]);
+        var rels = virtualNetwork.relationships;
 
-        for (var i_1 = 0; i_1 < rels.rawArrayUnsafe.Length; i_1++)
+        for (var virtRelIdx = 0; virtRelIdx < rels.rawArrayUnsafe.Length; virtRelIdx++)
         {
-            var rel = rels.rawArrayUnsafe[i_1];
+            var rel = rels.rawArrayUnsafe[virtRelIdx];
 
             // A non-negative sourceRelationship maps the virtual relationship onto a real one, and its driving
             // flag comes from the backward pass. Otherwise the source is a constraint, external
             // start or resume virtual activity, and the flag is worked out here.
             if (rel.sourceRelationship >= 0)
             {
-                driving.rawArrayUnsafe[i_1] = outputs.backwardPass.relIsDriving.rawArrayUnsafe[rel.sourceRelationship];
+                driving.rawArrayUnsafe[virtRelIdx] = outputs.backwardPass.relIsDriving.rawArrayUnsafe[rel.sourceRelationship];
             }
             else
             {
-                var sourceDesc = ns.activities.rawArrayUnsafe[rel.successor];
+                var sourceDesc = virtualNetwork.activities.rawArrayUnsafe[rel.successor];
                 var sourceIndex = (sourceDesc.kindAndSource & 16777215) * (1);
                 var activity = inputs.activities.rawArrayUnsafe[sourceIndex];
                 var processedCalendar = inputs.calendars.rawArrayUnsafe[activity.calendarId];
-                var targetDesc = ns.activities.rawArrayUnsafe[rel.predecessor];
+                var targetDesc = virtualNetwork.activities.rawArrayUnsafe[rel.predecessor];
                 bool isDriving;
 
                 // The target's kind tag minus 2 gives 0 for a constraint, 1 for an external early
@@ -633,7 +633,7 @@ public static partial class Core
                         throw new Exception("impossible");
                 }
 
-                driving.rawArrayUnsafe[i_1] = isDriving;
+                driving.rawArrayUnsafe[virtRelIdx] = isDriving;
             }
         }
 

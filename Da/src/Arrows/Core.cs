@@ -32,47 +32,47 @@ namespace Da.Arrows
       return progressArrowCategory;
     }
 
-    internal static int fod(IEqualityComparer comp, SimulatedDataset @this, Unit unitVar)
+    internal static int hashSimulatedDataset(IEqualityComparer comp, SimulatedDataset @this, Unit unitVar)
 
     {
-      int num = 0;
+      int hash = 0;
       // Each field is mixed into the running value, so reordering these lines changes every hash.
-      num = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<TimeSpan>(comp, @this.fso) + ((num << 6) + (num >> 2)));
-      num = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<UtilFs.Collections.TypedIndexArray<bool>>(comp, @this.fsn) + ((num << 6) + (num >> 2)));
-      num = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<VirtualScheduleInputsOutputs>(comp, @this.fsm) + ((num << 6) + (num >> 2)));
-      num = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<UtilFs.Collections.TypedIndexArray<PeriodVirtualScheduleInputsOutputs>>(comp, @this.fsl) + ((num << 6) + (num >> 2)));
-      num = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<UtilFs.Collections.TypedIndexArray<Simulation.DiffSimulation>>(comp, @this.fsk) + ((num << 6) + (num >> 2)));
-      num = -1640531527 + (@this.fsj.GetHashCode(comp) + ((num << 6) + (num >> 2)));
-      num = -1640531527 + (@this.fsi.GetHashCode(comp) + ((num << 6) + (num >> 2)));
-      num = -1640531527 + (@this.fsh.GetHashCode(comp) + ((num << 6) + (num >> 2)));
-      num = -1640531527 + (@this.fsg.GetHashCode(comp) + ((num << 6) + (num >> 2)));
-      num = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<ScheduleCaching.CustomizedDataset>(comp, @this.fsf) + ((num << 6) + (num >> 2)));
-      return num;
+      hash = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<TimeSpan>(comp, @this.calculationTime) + ((hash << 6) + (hash >> 2)));
+      hash = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<UtilFs.Collections.TypedIndexArray<bool>>(comp, @this.simulated) + ((hash << 6) + (hash >> 2)));
+      hash = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<VirtualScheduleInputsOutputs>(comp, @this.lastVirtualInputsOutputs) + ((hash << 6) + (hash >> 2)));
+      hash = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<UtilFs.Collections.TypedIndexArray<PeriodVirtualScheduleInputsOutputs>>(comp, @this.periodVirtualInputsOutputs) + ((hash << 6) + (hash >> 2)));
+      hash = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<UtilFs.Collections.TypedIndexArray<Simulation.DiffSimulation>>(comp, @this.simulations) + ((hash << 6) + (hash >> 2)));
+      hash = -1640531527 + (@this.virtualNetwork.GetHashCode(comp) + ((hash << 6) + (hash >> 2)));
+      hash = -1640531527 + (@this.unifiedSchedule.GetHashCode(comp) + ((hash << 6) + (hash >> 2)));
+      hash = -1640531527 + (@this.parameters.GetHashCode(comp) + ((hash << 6) + (hash >> 2)));
+      hash = -1640531527 + (@this.scheme.GetHashCode(comp) + ((hash << 6) + (hash >> 2)));
+      hash = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<ScheduleCaching.CustomizedDataset>(comp, @this.customizedDataset) + ((hash << 6) + (hash >> 2)));
+      return hash;
     }
 
-    internal static Tuple<ActivityInputs, int, int, int> foh<a, b, c, d>(Types.UnifiedSchedule<a> unifiedSchedule, ScheduleInputs<b> inputs, FSharpValueOption<Tuple<int, ScheduleInputs<c>, VirtualScheduleInputsOutputs>> prev, ActivityInputs dummy, int actVirtualId, int constraintDate, d virtActCode)
+    internal static Tuple<ActivityInputs, int, int, int> createDatedVirtualActivity<TInputsExt, TOutputsExt, TInputsExt2, TCode>(Types.UnifiedSchedule<TInputsExt> unifiedSchedule, ScheduleInputs<TOutputsExt> inputs, FSharpValueOption<Tuple<int, ScheduleInputs<TInputsExt2>, VirtualScheduleInputsOutputs>> prev, ActivityInputs dummy, int actVirtualId, int constraintDate, TCode virtActCode)
     {
       ActivityInputs activityInputs = null;
-      int num = 0;
+      int refDataDate = 0;
       // Tag 1 is the ValueSome case: reuse the virtual activity at actVirtualId from the earlier
       // version, along with that version's data date.
       if (prev.Tag == 1)
       {
-        Tuple<int, ScheduleInputs<c>, VirtualScheduleInputsOutputs> value = prev.Value;
-        VirtualScheduleInputsOutputs item = value.Item3;
-        ScheduleInputs<c> item2 = value.Item2;
-        VirtualActivities activities = item.activities;
+        Tuple<int, ScheduleInputs<TInputsExt2>, VirtualScheduleInputsOutputs> value = prev.Value;
+        VirtualScheduleInputsOutputs prevOutputs = value.Item3;
+        ScheduleInputs<TInputsExt2> prevInputs = value.Item2;
+        VirtualActivities activities = prevOutputs.activities;
         activityInputs = activities.activities[actVirtualId];
-        num = item2.dataDate;
+        refDataDate = prevInputs.dataDate;
       }
       else
       {
         activityInputs = dummy;
-        num = inputs.dataDate;
+        refDataDate = inputs.dataDate;
       }
 
-      int num2 = 0;
-      int num3 = 0;
+      int virtActualStart = 0;
+      int i0Date = 0;
       int actualStartRVirt;
       // A constraint on or before the data date has already passed, so the virtual start is the
       // earlier of the constraint and the actual start, and both start values match. Example:
@@ -94,24 +94,24 @@ namespace Da.Arrows
           }
 
           int num4 = actualStartVirt;
-          num2 = num4;
-          num3 = num4;
+          virtActualStart = num4;
+          i0Date = num4;
         }
         else
         {
-          int num5;
+          int prevRunStart;
           // The earlier version's data date counts as a start only if it is before the current
           // one. With no earlier version, num equals the data date, so the result is 2147483647.
-          if (num < inputs.dataDate)
+          if (refDataDate < inputs.dataDate)
           {
-            num5 = num;
+            prevRunStart = refDataDate;
           }
           else
           {
-            num5 = 2147483647;
+            prevRunStart = 2147483647;
           }
 
-          actualStartRVirt = num5;
+          actualStartRVirt = prevRunStart;
           int actualStartVirt;
           if (constraintDate < actualStartRVirt)
           {
@@ -123,8 +123,8 @@ namespace Da.Arrows
           }
 
           int num4 = actualStartVirt;
-          num2 = num4;
-          num3 = num4;
+          virtActualStart = num4;
+          i0Date = num4;
         }
       }
       else
@@ -133,23 +133,23 @@ namespace Da.Arrows
         // part starting at the data date.
         if (activityInputs.actualStartR < 2147483647)
         {
-          num2 = activityInputs.actualStartR;
-          num3 = inputs.dataDate;
+          virtActualStart = activityInputs.actualStartR;
+          i0Date = inputs.dataDate;
         }
         else
         {
-          int num6;
-          if (num < inputs.dataDate)
+          int prevRunStart;
+          if (refDataDate < inputs.dataDate)
           {
-            num6 = num;
+            prevRunStart = refDataDate;
           }
           else
           {
-            num6 = 2147483647;
+            prevRunStart = 2147483647;
           }
 
-          num2 = num6;
-          num3 = inputs.dataDate;
+          virtActualStart = prevRunStart;
+          i0Date = inputs.dataDate;
         }
       }
 
@@ -163,23 +163,23 @@ namespace Da.Arrows
         constraintDateVirt = 2147483647;
       }
 
-      int num7 = -1, gzp = unifiedSchedule.calendars.calendar24HourId;
-      int num8 = 0, num9 = 0, flags = 0;
-      int num10;
+      int virtActId = -1, calendar24HourId = unifiedSchedule.calendars.calendar24HourId;
+      int predsOffset = 0, succsOffset = 0, existsActivityConstraint = 0;
+      int remainingDuration;
       if (constraintDate <= inputs.dataDate)
       {
-        num10 = 0;
+        remainingDuration = 0;
       }
       else
       {
         // The remaining span to the constraint, e.g. constraint 150, data date 120 gives 30.
-        num10 = constraintDate - inputs.dataDate;
+        remainingDuration = constraintDate - inputs.dataDate;
       }
 
-      activityInputs = new ActivityInputs(num7, gzp, num8, num9, flags, num10, num2, constraintDateVirt, (byte)0);
+      activityInputs = new ActivityInputs(virtActId, calendar24HourId, predsOffset, succsOffset, existsActivityConstraint, remainingDuration, virtActualStart, constraintDateVirt, (byte)0);
       // Sets the sign bit while keeping the other flag bits.
       activityInputs.exists_activityConstraint |= int.MinValue;
-      return new Tuple<ActivityInputs, int, int, int>(activityInputs, int.MinValue, num3, constraintDate);
+      return new Tuple<ActivityInputs, int, int, int>(activityInputs, int.MinValue, i0Date, constraintDate);
     }
 
   }

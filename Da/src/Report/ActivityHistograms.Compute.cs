@@ -136,9 +136,9 @@ namespace Da.Report
             public IReadOnlyCollection<SuperGridBoxCell> GetGridCells(IReadOnlyList<int> rows, IReadOnlyList<int> cols)
             {
                 this.tableCellBuffer2.Clear();
-                int c0 = 2 * this.PeriodId;
-                int c1 = c0 + 1;
-                int c2 = c0 + 2;
+                int startCol = 2 * this.PeriodId;
+                int halfStepCol = startCol + 1;
+                int finishCol = startCol + 2;
                 foreach (int actId in rows)
                 {
                     (List<int> status, List<int> acd, List<int> pending, List<int> realized, List<int> failed, List<int> newAccel) = this.loadHistograms(actId);
@@ -149,17 +149,17 @@ namespace Da.Report
                         {
                             case 0: content = this.activityViews.views[actId].code; break;
                             case 1: content = this.activityViews.views[actId].name; break;
-                            case 2: content = totalValue(pending[c0]); break;
-                            case 5: content = totalValue(acd[c1] - acd[c0]); break;
-                            case 15: content = totalValue(newAccel[c1]); break;
-                            case 6: content = totalValue(realized[c1]); break;
-                            case 7: content = totalValue(failed[c1]); break;
-                            case 8: content = totalValue(pending[c1]); break;
-                            case 11: content = totalValue(acd[c2] - acd[c1]); break;
-                            case 16: content = totalValue(newAccel[c2]); break;
-                            case 12: content = totalValue(realized[c2]); break;
-                            case 13: content = totalValue(failed[c2]); break;
-                            case 14: content = totalValue(pending[c2]); break;
+                            case 2: content = totalValue(pending[startCol]); break;
+                            case 5: content = totalValue(acd[halfStepCol] - acd[startCol]); break;
+                            case 15: content = totalValue(newAccel[halfStepCol]); break;
+                            case 6: content = totalValue(realized[halfStepCol]); break;
+                            case 7: content = totalValue(failed[halfStepCol]); break;
+                            case 8: content = totalValue(pending[halfStepCol]); break;
+                            case 11: content = totalValue(acd[finishCol] - acd[halfStepCol]); break;
+                            case 16: content = totalValue(newAccel[finishCol]); break;
+                            case 12: content = totalValue(realized[finishCol]); break;
+                            case 13: content = totalValue(failed[finishCol]); break;
+                            case 14: content = totalValue(pending[finishCol]); break;
                             default: continue;
                         }
                         this.tableCellBuffer2.Add(new SuperGridBoxCell(actId, colId, content));
@@ -237,17 +237,17 @@ namespace Da.Report
 
         internal sealed partial class MatchTimeSeries
         {
-            public override bool Invoke(ActivityTimeSeries x)
+            public override bool Invoke(ActivityTimeSeries series)
             {
-                return x == this.timeSeries;
+                return series == this.timeSeries;
             }
         }
 
         internal sealed partial class MatchTimeSeriesOther
         {
-            public override bool Invoke(ActivityTimeSeries x)
+            public override bool Invoke(ActivityTimeSeries series)
             {
-                return x == this.timeSeries;
+                return series == this.timeSeries;
             }
         }
 
@@ -446,7 +446,7 @@ namespace Da.Report
                 var state = new HistogramCreationStateActStatus((int)statuses[0][a], 1, new PooledResizeArray<int>());
                 for (int c = 1; c < statuses.Length; c++)
                 {
-                    p(state.buf, ref numBufWords, ref state._currValue, ref state._currInstances, (int)statuses[c][a]);
+                    addRunLengthValue(state.buf, ref numBufWords, ref state._currValue, ref state._currInstances, (int)statuses[c][a]);
                 }
                 flushRun(state.buf, ref numBufWords, state.currInstances, state.currValue);
                 states[a] = new HistogramCreationState(0, 0, state.buf, 0, 0, null, false, 0, null, 0, null);
@@ -491,7 +491,7 @@ namespace Da.Report
                 unchanged[k] = new List<int>();
             }
             var pending = new int[numCols];
-            var news = new int[numCols];
+            var newAccel = new int[numCols];
             var realized = new int[numCols];
             var failed = new int[numCols];
             for (int a = 0; a < numActs; a++)
@@ -503,13 +503,13 @@ namespace Da.Report
                     int acd = acds[c][a];
                     bool isFinished = statuses[c][a] == ActivityStatus.Completed;
                     Tuple<int, int, int, int> figures = getNextCumAccelFigures(ref state, acd, isFinished);
-                    p(state.bufACD, ref wordsACD, ref state._currACD, ref state._currACDInstances, acd);
-                    p(state.bufCumAccel, ref wordsCumAccel, ref state._currCumAccel, ref state._currCumAccelInstances, figures.Item1);
-                    q(state.bufRealizedAccel, ref wordsRealized, ref state._instancesSinceLastRealizedAccel, figures.Item3);
-                    q(state.bufFailedAccel, ref wordsFailed, ref state._instancesSinceLastFailedAccel, figures.Item4);
+                    addRunLengthValue(state.bufACD, ref wordsACD, ref state._currACD, ref state._currACDInstances, acd);
+                    addRunLengthValue(state.bufCumAccel, ref wordsCumAccel, ref state._currCumAccel, ref state._currCumAccelInstances, figures.Item1);
+                    addSparseValue(state.bufRealizedAccel, ref wordsRealized, ref state._instancesSinceLastRealizedAccel, figures.Item3);
+                    addSparseValue(state.bufFailedAccel, ref wordsFailed, ref state._instancesSinceLastFailedAccel, figures.Item4);
                     state.currIsActivityComplete = isFinished;
                     pending[c] = figures.Item1;
-                    news[c] = figures.Item2;
+                    newAccel[c] = figures.Item2;
                     realized[c] = figures.Item3;
                     failed[c] = figures.Item4;
                 }
@@ -528,22 +528,22 @@ namespace Da.Report
                 for (int c = 0; c < numCols; c++)
                 {
                     pendingTotals[c] += pending[c];
-                    newTotals[c] += news[c];
+                    newTotals[c] += newAccel[c];
                     realizedTotals[c] += realized[c];
                     failedTotals[c] += failed[c];
                 }
                 for (int k = 0; k < numPeriods; k++)
                 {
-                    int c0 = 2 * k;
-                    int c1 = c0 + 1;
-                    int c2 = c0 + 2;
-                    if (pending[c0] != pending[c1] || pending[c1] != pending[c2]
-                        || news[c1] != 0 || realized[c1] != 0 || failed[c1] != 0
-                        || news[c2] != 0 || realized[c2] != 0 || failed[c2] != 0)
+                    int startCol = 2 * k;
+                    int halfStepCol = startCol + 1;
+                    int finishCol = startCol + 2;
+                    if (pending[startCol] != pending[halfStepCol] || pending[halfStepCol] != pending[finishCol]
+                        || newAccel[halfStepCol] != 0 || realized[halfStepCol] != 0 || failed[halfStepCol] != 0
+                        || newAccel[finishCol] != 0 || realized[finishCol] != 0 || failed[finishCol] != 0)
                     {
                         changed[k].Add(a);
                     }
-                    else if (pending[c0] != 0)
+                    else if (pending[startCol] != 0)
                     {
                         unchanged[k].Add(a);
                     }
@@ -553,19 +553,19 @@ namespace Da.Report
             var periodTotals = new CumAccelPeriodTotals[numPeriods];
             for (int k = 0; k < numPeriods; k++)
             {
-                int c0 = 2 * k;
-                int c1 = c0 + 1;
-                int c2 = c0 + 2;
+                int startCol = 2 * k;
+                int halfStepCol = startCol + 1;
+                int finishCol = startCol + 2;
                 periodTotals[k] = new CumAccelPeriodTotals(
-                    totalValue(pendingTotals[c0]),
-                    totalValue(newTotals[c1]),
-                    totalValue(realizedTotals[c1]),
-                    totalValue(failedTotals[c1]),
-                    totalValue(pendingTotals[c1]),
-                    totalValue(newTotals[c2]),
-                    totalValue(realizedTotals[c2]),
-                    totalValue(failedTotals[c2]),
-                    totalValue(pendingTotals[c2]));
+                    totalValue(pendingTotals[startCol]),
+                    totalValue(newTotals[halfStepCol]),
+                    totalValue(realizedTotals[halfStepCol]),
+                    totalValue(failedTotals[halfStepCol]),
+                    totalValue(pendingTotals[halfStepCol]),
+                    totalValue(newTotals[finishCol]),
+                    totalValue(realizedTotals[finishCol]),
+                    totalValue(failedTotals[finishCol]),
+                    totalValue(pendingTotals[finishCol]));
             }
 
             var columnDates = new int[numCols];

@@ -48,18 +48,18 @@ namespace Da.Report
 
             public int CompareTo(CompressedHistogramsHandle obj)
             {
-                int tmp;
+                int byStart;
                 IComparer genericComparer = LanguagePrimitives.GenericComparer;
                 int y = this.start;
                 int y2 = obj.start;
-                tmp = ((y > y2) ? 1 : 0) - ((y < y2) ? 1 : 0);
-                if (tmp < 0)
+                byStart = ((y > y2) ? 1 : 0) - ((y < y2) ? 1 : 0);
+                if (byStart < 0)
                 {
-                    return tmp;
+                    return byStart;
                 }
-                else if (tmp > 0)
+                else if (byStart > 0)
                 {
-                    return tmp;
+                    return byStart;
                 }
                 else
                 {
@@ -92,23 +92,23 @@ namespace Da.Report
 
             public int CompareTo(object obj, IComparer comp)
             {
-                ActivityHistograms.CompressedHistogramsHandle obj2 = (ActivityHistograms.CompressedHistogramsHandle)obj;
-                int tmp;
+                ActivityHistograms.CompressedHistogramsHandle other = (ActivityHistograms.CompressedHistogramsHandle)obj;
+                int byStart;
                 int y = this.start;
-                int y2 = obj2.start;
-                tmp = ((y > y2) ? 1 : 0) - ((y < y2) ? 1 : 0);
-                if (tmp < 0)
+                int y2 = other.start;
+                byStart = ((y > y2) ? 1 : 0) - ((y < y2) ? 1 : 0);
+                if (byStart < 0)
                 {
-                    return tmp;
+                    return byStart;
                 }
-                else if (tmp > 0)
+                else if (byStart > 0)
                 {
-                    return tmp;
+                    return byStart;
                 }
                 else
                 {
                     short val = this.bufferIdx;
-                    short val2 = obj2.bufferIdx;
+                    short val2 = other.bufferIdx;
                     y = ((val > val2 ? 1 : 0) - (val < val2 ? 1 : 0));
                     if (y < 0)
                     {
@@ -121,7 +121,7 @@ namespace Da.Report
                     else
                     {
                         val = this.length;
-                        val2 = obj2.length;
+                        val2 = other.length;
                         return (val > val2 ? 1 : 0) - (val < val2 ? 1 : 0);
                     }
                 }
@@ -156,9 +156,9 @@ namespace Da.Report
 
             public bool Equals(object obj, IEqualityComparer comp)
             {
-                if (obj is ActivityHistograms.CompressedHistogramsHandle revised)
+                if (obj is ActivityHistograms.CompressedHistogramsHandle other)
                 {
-                    return this.Equals(revised, comp);
+                    return this.Equals(other, comp);
                 }
                 return false;
             }
@@ -215,25 +215,25 @@ namespace Da.Report
                 {
                     if (obj != null)
                     {
-                        int tmp;
+                        int byValue;
                         IComparer genericComparer = LanguagePrimitives.GenericComparer;
-                        long y = this.value;
-                        long y2 = obj.value;
-                        tmp = ((y > y2 ? 1 : 0) - (y < y2 ? 1 : 0));
-                        if (tmp < 0)
+                        long thisValue = this.value;
+                        long otherValue = obj.value;
+                        byValue = ((thisValue > otherValue ? 1 : 0) - (thisValue < otherValue ? 1 : 0));
+                        if (byValue < 0)
                         {
-                            return tmp;
+                            return byValue;
                         }
-                        else if (tmp > 0)
+                        else if (byValue > 0)
                         {
-                            return tmp;
+                            return byValue;
                         }
                         else
                         {
                             genericComparer = LanguagePrimitives.GenericComparer;
-                            bool objA = this.isEmphasized;
-                            bool objA2 = obj.isEmphasized;
-                            return (objA ? 1 : 0) - (objA2 ? 1 : 0);
+                            bool thisIsEmphasized = this.isEmphasized;
+                            bool otherIsEmphasized = obj.isEmphasized;
+                            return (thisIsEmphasized ? 1 : 0) - (otherIsEmphasized ? 1 : 0);
                         }
                     }
                     else
@@ -254,28 +254,28 @@ namespace Da.Report
 
             public int CompareTo(object obj, IComparer comp)
             {
-                ActivityHistograms.PeriodTotalsValue obj2 = (ActivityHistograms.PeriodTotalsValue)obj;
+                ActivityHistograms.PeriodTotalsValue other = (ActivityHistograms.PeriodTotalsValue)obj;
                 if (this != null)
                 {
                     if ((ActivityHistograms.PeriodTotalsValue)obj != null)
                     {
-                        int tmp;
-                        long y = this.value;
-                        long y2 = obj2.value;
-                        tmp = ((y > y2 ? 1 : 0) - (y < y2 ? 1 : 0));
-                        if (tmp < 0)
+                        int byValue;
+                        long thisValue = this.value;
+                        long otherValue = other.value;
+                        byValue = ((thisValue > otherValue ? 1 : 0) - (thisValue < otherValue ? 1 : 0));
+                        if (byValue < 0)
                         {
-                            return tmp;
+                            return byValue;
                         }
-                        else if (tmp > 0)
+                        else if (byValue > 0)
                         {
-                            return tmp;
+                            return byValue;
                         }
                         else
                         {
-                            bool objA = this.isEmphasized;
-                            bool objA2 = obj2.isEmphasized;
-                            return (objA ? 1 : 0) - (objA2 ? 1 : 0);
+                            bool thisIsEmphasized = this.isEmphasized;
+                            bool otherIsEmphasized = other.isEmphasized;
+                            return (thisIsEmphasized ? 1 : 0) - (otherIsEmphasized ? 1 : 0);
                         }
                     }
                     else
@@ -338,9 +338,9 @@ namespace Da.Report
             public bool Equals(object obj, IEqualityComparer comp)
             {
                 ActivityHistograms.PeriodTotalsValue val = this;
-                if (obj is ActivityHistograms.PeriodTotalsValue val2)
+                if (obj is ActivityHistograms.PeriodTotalsValue other)
                 {
-                    return val.Equals(val2, comp);
+                    return val.Equals(other, comp);
                 }
                 return false;
             }
@@ -353,9 +353,9 @@ namespace Da.Report
             {
                 get
                 {
-                    long num = this.value;
-                    double num2 = num / (24d * 60d);
-                    return num2.ToString("0.0");
+                    long minutes = this.value;
+                    double days = minutes / (24d * 60d);
+                    return days.ToString("0.0");
                 }
             }
 
@@ -447,123 +447,123 @@ namespace Da.Report
                 {
                     if (obj != null)
                     {
-                        int tmp;
+                        int byPeriodStartTotalAccel;
                         IComparer genericComparer = LanguagePrimitives.GenericComparer;
-                        ActivityHistograms.PeriodTotalsValue y = this.periodStartTotalAccel;
-                        ActivityHistograms.PeriodTotalsValue y2 = obj.periodStartTotalAccel;
-                        tmp = y.CompareTo(y2, genericComparer);
-                        if (tmp < 0)
+                        ActivityHistograms.PeriodTotalsValue thisTotal = this.periodStartTotalAccel;
+                        ActivityHistograms.PeriodTotalsValue otherTotal = obj.periodStartTotalAccel;
+                        byPeriodStartTotalAccel = thisTotal.CompareTo(otherTotal, genericComparer);
+                        if (byPeriodStartTotalAccel < 0)
                         {
-                            return tmp;
+                            return byPeriodStartTotalAccel;
                         }
-                        else if (tmp > 0)
+                        else if (byPeriodStartTotalAccel > 0)
                         {
-                            return tmp;
+                            return byPeriodStartTotalAccel;
                         }
                         else
                         {
                             genericComparer = LanguagePrimitives.GenericComparer;
-                            y = this.newAccelProgress;
-                            y2 = obj.newAccelProgress;
-                            int item = y.CompareTo(y2, genericComparer);
-                            if (item < 0)
+                            thisTotal = this.newAccelProgress;
+                            otherTotal = obj.newAccelProgress;
+                            int byNewAccelProgress = thisTotal.CompareTo(otherTotal, genericComparer);
+                            if (byNewAccelProgress < 0)
                             {
-                                return item;
+                                return byNewAccelProgress;
                             }
-                            else if (item > 0)
+                            else if (byNewAccelProgress > 0)
                             {
-                                return item;
+                                return byNewAccelProgress;
                             }
                             else
                             {
                                 genericComparer = LanguagePrimitives.GenericComparer;
-                                y = this.realizedAccelProgress;
-                                y2 = obj.realizedAccelProgress;
-                                int item2 = y.CompareTo(y2, genericComparer);
-                                if (item2 < 0)
+                                thisTotal = this.realizedAccelProgress;
+                                otherTotal = obj.realizedAccelProgress;
+                                int byRealizedAccelProgress = thisTotal.CompareTo(otherTotal, genericComparer);
+                                if (byRealizedAccelProgress < 0)
                                 {
-                                    return item2;
+                                    return byRealizedAccelProgress;
                                 }
-                                else if (item2 > 0)
+                                else if (byRealizedAccelProgress > 0)
                                 {
-                                    return item2;
+                                    return byRealizedAccelProgress;
                                 }
                                 else
                                 {
                                     genericComparer = LanguagePrimitives.GenericComparer;
-                                    y = this.failedAccelProgress;
-                                    y2 = obj.failedAccelProgress;
-                                    int item3 = y.CompareTo(y2, genericComparer);
-                                    if (item3 < 0)
+                                    thisTotal = this.failedAccelProgress;
+                                    otherTotal = obj.failedAccelProgress;
+                                    int byFailedAccelProgress = thisTotal.CompareTo(otherTotal, genericComparer);
+                                    if (byFailedAccelProgress < 0)
                                     {
-                                        return item3;
+                                        return byFailedAccelProgress;
                                     }
-                                    else if (item3 > 0)
+                                    else if (byFailedAccelProgress > 0)
                                     {
-                                        return item3;
+                                        return byFailedAccelProgress;
                                     }
                                     else
                                     {
                                         genericComparer = LanguagePrimitives.GenericComparer;
-                                        y = this.halfStepTotalAccel;
-                                        y2 = obj.halfStepTotalAccel;
-                                        int item4 = y.CompareTo(y2, genericComparer);
-                                        if (item4 < 0)
+                                        thisTotal = this.halfStepTotalAccel;
+                                        otherTotal = obj.halfStepTotalAccel;
+                                        int byHalfStepTotalAccel = thisTotal.CompareTo(otherTotal, genericComparer);
+                                        if (byHalfStepTotalAccel < 0)
                                         {
-                                            return item4;
+                                            return byHalfStepTotalAccel;
                                         }
-                                        else if (item4 > 0)
+                                        else if (byHalfStepTotalAccel > 0)
                                         {
-                                            return item4;
+                                            return byHalfStepTotalAccel;
                                         }
                                         else
                                         {
                                             genericComparer = LanguagePrimitives.GenericComparer;
-                                            y = this.newAccelRevision;
-                                            y2 = obj.newAccelRevision;
-                                            int item5 = y.CompareTo(y2, genericComparer);
-                                            if (item5 < 0)
+                                            thisTotal = this.newAccelRevision;
+                                            otherTotal = obj.newAccelRevision;
+                                            int byNewAccelRevision = thisTotal.CompareTo(otherTotal, genericComparer);
+                                            if (byNewAccelRevision < 0)
                                             {
-                                                return item5;
+                                                return byNewAccelRevision;
                                             }
-                                            else if (item5 > 0)
+                                            else if (byNewAccelRevision > 0)
                                             {
-                                                return item5;
+                                                return byNewAccelRevision;
                                             }
                                             else
                                             {
                                                 genericComparer = LanguagePrimitives.GenericComparer;
-                                                y = this.realizedAccelRevision;
-                                                y2 = obj.realizedAccelRevision;
-                                                int item6 = y.CompareTo(y2, genericComparer);
-                                                if (item6 < 0)
+                                                thisTotal = this.realizedAccelRevision;
+                                                otherTotal = obj.realizedAccelRevision;
+                                                int byRealizedAccelRevision = thisTotal.CompareTo(otherTotal, genericComparer);
+                                                if (byRealizedAccelRevision < 0)
                                                 {
-                                                    return item6;
+                                                    return byRealizedAccelRevision;
                                                 }
-                                                else if (item6 > 0)
+                                                else if (byRealizedAccelRevision > 0)
                                                 {
-                                                    return item6;
+                                                    return byRealizedAccelRevision;
                                                 }
                                                 else
                                                 {
                                                     genericComparer = LanguagePrimitives.GenericComparer;
-                                                    y = this.failedAccelRevision;
-                                                    y2 = obj.failedAccelRevision;
-                                                    int item7 = y.CompareTo(y2, genericComparer);
-                                                    if (item7 < 0)
+                                                    thisTotal = this.failedAccelRevision;
+                                                    otherTotal = obj.failedAccelRevision;
+                                                    int byFailedAccelRevision = thisTotal.CompareTo(otherTotal, genericComparer);
+                                                    if (byFailedAccelRevision < 0)
                                                     {
-                                                        return item7;
+                                                        return byFailedAccelRevision;
                                                     }
-                                                    else if (item7 > 0)
+                                                    else if (byFailedAccelRevision > 0)
                                                     {
-                                                        return item7;
+                                                        return byFailedAccelRevision;
                                                     }
                                                     else
                                                     {
                                                         genericComparer = LanguagePrimitives.GenericComparer;
-                                                        y = this.periodFinishTotalAccel;
-                                                        y2 = obj.periodFinishTotalAccel;
-                                                        return y.CompareTo(y2, genericComparer);
+                                                        thisTotal = this.periodFinishTotalAccel;
+                                                        otherTotal = obj.periodFinishTotalAccel;
+                                                        return thisTotal.CompareTo(otherTotal, genericComparer);
                                                     }
                                                 }
                                             }
@@ -591,119 +591,119 @@ namespace Da.Report
 
             public int CompareTo(object obj, IComparer comp)
             {
-                ActivityHistograms.CumAccelPeriodTotals obj2 = (ActivityHistograms.CumAccelPeriodTotals)obj;
+                ActivityHistograms.CumAccelPeriodTotals other = (ActivityHistograms.CumAccelPeriodTotals)obj;
                 if (this != null)
                 {
                     if ((ActivityHistograms.CumAccelPeriodTotals)obj != null)
                     {
-                        int tmp;
-                        ActivityHistograms.PeriodTotalsValue y = this.periodStartTotalAccel;
-                        ActivityHistograms.PeriodTotalsValue y2 = obj2.periodStartTotalAccel;
-                        tmp = y.CompareTo(y2, comp);
-                        if (tmp < 0)
+                        int byPeriodStartTotalAccel;
+                        ActivityHistograms.PeriodTotalsValue thisTotal = this.periodStartTotalAccel;
+                        ActivityHistograms.PeriodTotalsValue otherTotal = other.periodStartTotalAccel;
+                        byPeriodStartTotalAccel = thisTotal.CompareTo(otherTotal, comp);
+                        if (byPeriodStartTotalAccel < 0)
                         {
-                            return tmp;
+                            return byPeriodStartTotalAccel;
                         }
-                        else if (tmp > 0)
+                        else if (byPeriodStartTotalAccel > 0)
                         {
-                            return tmp;
+                            return byPeriodStartTotalAccel;
                         }
                         else
                         {
-                            y = this.newAccelProgress;
-                            y2 = obj2.newAccelProgress;
-                            int item = y.CompareTo(y2, comp);
-                            if (item < 0)
+                            thisTotal = this.newAccelProgress;
+                            otherTotal = other.newAccelProgress;
+                            int byNewAccelProgress = thisTotal.CompareTo(otherTotal, comp);
+                            if (byNewAccelProgress < 0)
                             {
-                                return item;
+                                return byNewAccelProgress;
                             }
-                            else if (item > 0)
+                            else if (byNewAccelProgress > 0)
                             {
-                                return item;
+                                return byNewAccelProgress;
                             }
                             else
                             {
-                                y = this.realizedAccelProgress;
-                                y2 = obj2.realizedAccelProgress;
-                                int item2 = y.CompareTo(y2, comp);
-                                if (item2 < 0)
+                                thisTotal = this.realizedAccelProgress;
+                                otherTotal = other.realizedAccelProgress;
+                                int byRealizedAccelProgress = thisTotal.CompareTo(otherTotal, comp);
+                                if (byRealizedAccelProgress < 0)
                                 {
-                                    return item2;
+                                    return byRealizedAccelProgress;
                                 }
-                                else if (item2 > 0)
+                                else if (byRealizedAccelProgress > 0)
                                 {
-                                    return item2;
+                                    return byRealizedAccelProgress;
                                 }
                                 else
                                 {
-                                    y = this.failedAccelProgress;
-                                    y2 = obj2.failedAccelProgress;
-                                    int item3 = y.CompareTo(y2, comp);
-                                    if (item3 < 0)
+                                    thisTotal = this.failedAccelProgress;
+                                    otherTotal = other.failedAccelProgress;
+                                    int byFailedAccelProgress = thisTotal.CompareTo(otherTotal, comp);
+                                    if (byFailedAccelProgress < 0)
                                     {
-                                        return item3;
+                                        return byFailedAccelProgress;
                                     }
-                                    else if (item3 > 0)
+                                    else if (byFailedAccelProgress > 0)
                                     {
-                                        return item3;
+                                        return byFailedAccelProgress;
                                     }
                                     else
                                     {
-                                        y = this.halfStepTotalAccel;
-                                        y2 = obj2.halfStepTotalAccel;
-                                        int item4 = y.CompareTo(y2, comp);
-                                        if (item4 < 0)
+                                        thisTotal = this.halfStepTotalAccel;
+                                        otherTotal = other.halfStepTotalAccel;
+                                        int byHalfStepTotalAccel = thisTotal.CompareTo(otherTotal, comp);
+                                        if (byHalfStepTotalAccel < 0)
                                         {
-                                            return item4;
+                                            return byHalfStepTotalAccel;
                                         }
-                                        else if (item4 > 0)
+                                        else if (byHalfStepTotalAccel > 0)
                                         {
-                                            return item4;
+                                            return byHalfStepTotalAccel;
                                         }
                                         else
                                         {
-                                            y = this.newAccelRevision;
-                                            y2 = obj2.newAccelRevision;
-                                            int item5 = y.CompareTo(y2, comp);
-                                            if (item5 < 0)
+                                            thisTotal = this.newAccelRevision;
+                                            otherTotal = other.newAccelRevision;
+                                            int byNewAccelRevision = thisTotal.CompareTo(otherTotal, comp);
+                                            if (byNewAccelRevision < 0)
                                             {
-                                                return item5;
+                                                return byNewAccelRevision;
                                             }
-                                            else if (item5 > 0)
+                                            else if (byNewAccelRevision > 0)
                                             {
-                                                return item5;
+                                                return byNewAccelRevision;
                                             }
                                             else
                                             {
-                                                y = this.realizedAccelRevision;
-                                                y2 = obj2.realizedAccelRevision;
-                                                int item6 = y.CompareTo(y2, comp);
-                                                if (item6 < 0)
+                                                thisTotal = this.realizedAccelRevision;
+                                                otherTotal = other.realizedAccelRevision;
+                                                int byRealizedAccelRevision = thisTotal.CompareTo(otherTotal, comp);
+                                                if (byRealizedAccelRevision < 0)
                                                 {
-                                                    return item6;
+                                                    return byRealizedAccelRevision;
                                                 }
-                                                else if (item6 > 0)
+                                                else if (byRealizedAccelRevision > 0)
                                                 {
-                                                    return item6;
+                                                    return byRealizedAccelRevision;
                                                 }
                                                 else
                                                 {
-                                                    y = this.failedAccelRevision;
-                                                    y2 = obj2.failedAccelRevision;
-                                                    int item7 = y.CompareTo(y2, comp);
-                                                    if (item7 < 0)
+                                                    thisTotal = this.failedAccelRevision;
+                                                    otherTotal = other.failedAccelRevision;
+                                                    int byFailedAccelRevision = thisTotal.CompareTo(otherTotal, comp);
+                                                    if (byFailedAccelRevision < 0)
                                                     {
-                                                        return item7;
+                                                        return byFailedAccelRevision;
                                                     }
-                                                    else if (item7 > 0)
+                                                    else if (byFailedAccelRevision > 0)
                                                     {
-                                                        return item7;
+                                                        return byFailedAccelRevision;
                                                     }
                                                     else
                                                     {
-                                                        y = this.periodFinishTotalAccel;
-                                                        y2 = obj2.periodFinishTotalAccel;
-                                                        return y.CompareTo(y2, comp);
+                                                        thisTotal = this.periodFinishTotalAccel;
+                                                        otherTotal = other.periodFinishTotalAccel;
+                                                        return thisTotal.CompareTo(otherTotal, comp);
                                                     }
                                                 }
                                             }
@@ -828,9 +828,9 @@ namespace Da.Report
             public bool Equals(object obj, IEqualityComparer comp)
             {
                 ActivityHistograms.CumAccelPeriodTotals val = this;
-                if (obj is ActivityHistograms.CumAccelPeriodTotals val2)
+                if (obj is ActivityHistograms.CumAccelPeriodTotals other)
                 {
-                    return val.Equals(val2, comp);
+                    return val.Equals(other, comp);
                 }
                 return false;
             }
@@ -999,9 +999,9 @@ namespace Da.Report
 
             public bool Equals(object obj, IEqualityComparer comp)
             {
-                if (obj is ActivityHistograms.ReportDataACD revised)
+                if (obj is ActivityHistograms.ReportDataACD other)
                 {
-                    return this.Equals(revised, comp);
+                    return this.Equals(other, comp);
                 }
                 return false;
             }
@@ -1181,9 +1181,9 @@ namespace Da.Report
 
             public bool Equals(object obj, IEqualityComparer comp)
             {
-                if (obj is ActivityHistograms.HistogramCreationState revised)
+                if (obj is ActivityHistograms.HistogramCreationState other)
                 {
-                    return this.Equals(revised, comp);
+                    return this.Equals(other, comp);
                 }
                 return false;
             }
@@ -1240,9 +1240,9 @@ namespace Da.Report
                 this.baseDate = baseDate;
             }
 
-            public override TextFragment[] Invoke(int i, DiffedSnapshots t)
+            public override TextFragment[] Invoke(int periodIdx, DiffedSnapshots diff)
             {
-                return ActivityHistograms.periodRangeTextFragments(this.baseDate, i * 1, t);
+                return ActivityHistograms.periodRangeTextFragments(this.baseDate, periodIdx * 1, diff);
             }
         }
 
@@ -1464,9 +1464,9 @@ namespace Da.Report
 
             public bool Equals(object obj, IEqualityComparer comp)
             {
-                if (obj is ActivityHistograms.HistogramCreationStateActStatus revised)
+                if (obj is ActivityHistograms.HistogramCreationStateActStatus other)
                 {
-                    return this.Equals(revised, comp);
+                    return this.Equals(other, comp);
                 }
                 return false;
             }
@@ -1543,16 +1543,16 @@ namespace Da.Report
             /// </summary>
             internal List<int> getHistogram(ActivityHistograms.CompressedHistograms histograms, Dictionary<int, List<int>> cache, int actId)
             {
-                FSharpValueOption<List<int>> tmp = UtilFs.General.tryFindValue<int, List<int>>(cache, actId);
-                if (tmp.IsSome)
+                FSharpValueOption<List<int>> cached = UtilFs.General.tryFindValue<int, List<int>>(cache, actId);
+                if (cached.IsSome)
                 {
-                    return tmp.Item;
+                    return cached.Item;
                 }
                 List<int> val = ((this.histogramBufferPool.Count > 0) ? this.histogramBufferPool.Pop() : new List<int>());
-                List<int> item = val;
-                histograms.LoadHistogram(actId, item);
-                cache.Add(actId, item);
-                return item;
+                List<int> histogram = val;
+                histograms.LoadHistogram(actId, histogram);
+                cache.Add(actId, histogram);
+                return histogram;
             }
 
             /// <summary>
@@ -1564,43 +1564,43 @@ namespace Da.Report
             /// </summary>
             internal List<int> getNewAccelHistogram(int actId, List<int> histogramActStatus, List<int> histogramACD)
             {
-                FSharpValueOption<List<int>> tmp = UtilFs.General.tryFindValue<int, List<int>>(this.loadedHistogramNewAccelCache, actId);
-                if (tmp.IsSome)
+                FSharpValueOption<List<int>> cached = UtilFs.General.tryFindValue<int, List<int>>(this.loadedHistogramNewAccelCache, actId);
+                if (cached.IsSome)
                 {
-                    return tmp.Item;
+                    return cached.Item;
                 }
                 List<int> val = ((this.histogramBufferPool.Count > 0) ? this.histogramBufferPool.Pop() : new List<int>());
-                List<int> item = val;
+                List<int> newAccel = val;
                 // Clear is needed because a list taken from the pool may still hold values from a
                 // previous activity.
-                item.Clear();
-                item.Add(0);
+                newAccel.Clear();
+                newAccel.Add(0);
                 int iMax;
-                int item2 = 0;
+                int col = 0;
                 iMax = histogramActStatus.Count - 2;
-                if (iMax >= item2)
+                if (iMax >= col)
                 {
                     do
                     {
-                        int j = histogramACD[item2];
-                        int num = histogramACD[item2 + 1];
-                        List<int> obj = item;
+                        int acd = histogramACD[col];
+                        int nextAcd = histogramACD[col + 1];
+                        List<int> obj = newAccel;
                         int value;
-                        if (num < j && histogramActStatus[item2] != 2)
+                        if (nextAcd < acd && histogramActStatus[col] != 2)
                         {
-                            value = j - num;
+                            value = acd - nextAcd;
                         }
                         else
                         {
                             value = 0;
                         }
                         obj.Add(value);
-                        item2++;
+                        col++;
                     }
-                    while (item2 != iMax + 1);
+                    while (col != iMax + 1);
                 }
-                this.loadedHistogramNewAccelCache.Add(actId, item);
-                return item;
+                this.loadedHistogramNewAccelCache.Add(actId, newAccel);
+                return newAccel;
             }
 
             /// <summary>
@@ -1610,12 +1610,12 @@ namespace Da.Report
             /// </summary>
             internal void returnHistogram(Dictionary<int, List<int>> cache, int actId)
             {
-                FSharpValueOption<List<int>> tmp = UtilFs.General.tryFindValue<int, List<int>>(cache, actId);
-                if (tmp.IsSome)
+                FSharpValueOption<List<int>> cached = UtilFs.General.tryFindValue<int, List<int>>(cache, actId);
+                if (cached.IsSome)
                 {
-                    List<int> item = tmp.Item;
-                    item.Clear();
-                    this.histogramBufferPool.Push(item);
+                    List<int> histogram = cached.Item;
+                    histogram.Clear();
+                    this.histogramBufferPool.Push(histogram);
                     cache.Remove(actId);
                 }
             }
@@ -1651,28 +1651,28 @@ namespace Da.Report
                 {
                     return new Tuple<bool, bool, ActivityStatus, string>(true, true, ActivityStatus.Completed, "");
                 }
-                int num = histogram[colIdx];
-                int num2 = actStatusHistogram[colIdx];
-                string item;
-                double num3 = num / (24d * 60d);
-                item = num3.ToString("0.0");
-                bool item2;
+                int value = histogram[colIdx];
+                int status = actStatusHistogram[colIdx];
+                string text;
+                double days = value / (24d * 60d);
+                text = days.ToString("0.0");
+                bool isSameAsPrevious;
                 if (colIdx > 0)
                 {
-                    if (histogram[colIdx - 1] == num)
+                    if (histogram[colIdx - 1] == value)
                     {
-                        item2 = actStatusHistogram[colIdx - 1] == num2;
+                        isSameAsPrevious = actStatusHistogram[colIdx - 1] == status;
                     }
                     else
                     {
-                        item2 = false;
+                        isSameAsPrevious = false;
                     }
                 }
                 else
                 {
-                    item2 = false;
+                    isSameAsPrevious = false;
                 }
-                return new Tuple<bool, bool, ActivityStatus, string>(item2, num == 0, (ActivityStatus)num2, item);
+                return new Tuple<bool, bool, ActivityStatus, string>(isSameAsPrevious, value == 0, (ActivityStatus)status, text);
             }
         }
 
@@ -1825,9 +1825,9 @@ namespace Da.Report
             public bool Equals(object obj, IEqualityComparer comp)
             {
                 ActivityHistograms.ActivityHistogramsView val = this;
-                if (obj is ActivityHistograms.ActivityHistogramsView val2)
+                if (obj is ActivityHistograms.ActivityHistogramsView other)
                 {
-                    return val.Equals(val2, comp);
+                    return val.Equals(other, comp);
                 }
                 return false;
             }
@@ -2002,31 +2002,31 @@ namespace Da.Report
 
         internal static int hashReportDataACD(IEqualityComparer comp, ActivityHistograms.ReportDataACD @this, Unit unitVar)
         {
-            int num = 0;
-            num = -1640531527 + ((int)LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic <TypedIndexArray<ActivityHistograms.CumAccelPeriodTotals>>(comp, @this.periodTotals) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + ((int)LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic <TypedIndexArray<List<int>>>(comp, @this.actsWithUnchangedPendingCumAccel) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + ((int)LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic <TypedIndexArray<List<int>>>(comp, @this.actsWithCumAccelChanges) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + ((int)LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic <CumAccelerationChartData>(comp, @this.cumAccelChartData) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + ((int)LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic <ActivityHistograms.CompressedHistograms>(comp, @this.histogramsFailedAccel) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + ((int)LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic <ActivityHistograms.CompressedHistograms>(comp, @this.histogramsRealizedAccel) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + ((int)LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic <ActivityHistograms.CompressedHistograms>(comp, @this.histogramsCumAccel) + ((num << 6) + (num >> 2)));
-            return num = -1640531527 + ((int)LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic <ActivityHistograms.CompressedHistograms>(comp, @this.histogramsACD) + ((num << 6) + (num >> 2)));
+            int hash = 0;
+            hash = -1640531527 + ((int)LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic <TypedIndexArray<ActivityHistograms.CumAccelPeriodTotals>>(comp, @this.periodTotals) + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + ((int)LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic <TypedIndexArray<List<int>>>(comp, @this.actsWithUnchangedPendingCumAccel) + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + ((int)LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic <TypedIndexArray<List<int>>>(comp, @this.actsWithCumAccelChanges) + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + ((int)LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic <CumAccelerationChartData>(comp, @this.cumAccelChartData) + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + ((int)LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic <ActivityHistograms.CompressedHistograms>(comp, @this.histogramsFailedAccel) + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + ((int)LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic <ActivityHistograms.CompressedHistograms>(comp, @this.histogramsRealizedAccel) + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + ((int)LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic <ActivityHistograms.CompressedHistograms>(comp, @this.histogramsCumAccel) + ((hash << 6) + (hash >> 2)));
+            return hash = -1640531527 + ((int)LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic <ActivityHistograms.CompressedHistograms>(comp, @this.histogramsACD) + ((hash << 6) + (hash >> 2)));
         }
 
         internal static int hashHistogramCreationState(IEqualityComparer comp, ActivityHistograms.HistogramCreationState @this, Unit unit)
         {
-            int num = 0;
-            num = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic <PooledResizeArray<int>>(comp, @this.bufFailedAccel) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + ((int)@this.instancesSinceLastFailedAccel + ((num << 6) + (num >> 2)));
-            num = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic <PooledResizeArray<int>>(comp, @this.bufRealizedAccel) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + ((int)@this.instancesSinceLastRealizedAccel + ((num << 6) + (num >> 2)));
-            num = -1640531527 + ((int)(@this.currIsActivityComplete ? 1 : 0) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic <PooledResizeArray<int>>(comp, @this.bufCumAccel) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + ((int)@this.currCumAccelInstances + ((num << 6) + (num >> 2)));
-            num = -1640531527 + ((int)@this.currCumAccel + ((num << 6) + (num >> 2)));
-            num = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic <PooledResizeArray<int>>(comp, @this.bufACD) + ((num << 6) + (num >> 2)));
-            num = -1640531527 + ((int)@this.currACDInstances + ((num << 6) + (num >> 2)));
-            return num = -1640531527 + ((int)@this.currACD + ((num << 6) + (num >> 2)));
+            int hash = 0;
+            hash = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic <PooledResizeArray<int>>(comp, @this.bufFailedAccel) + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + ((int)@this.instancesSinceLastFailedAccel + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic <PooledResizeArray<int>>(comp, @this.bufRealizedAccel) + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + ((int)@this.instancesSinceLastRealizedAccel + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + ((int)(@this.currIsActivityComplete ? 1 : 0) + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic <PooledResizeArray<int>>(comp, @this.bufCumAccel) + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + ((int)@this.currCumAccelInstances + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + ((int)@this.currCumAccel + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic <PooledResizeArray<int>>(comp, @this.bufACD) + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + ((int)@this.currACDInstances + ((hash << 6) + (hash >> 2)));
+            return hash = -1640531527 + ((int)@this.currACD + ((hash << 6) + (hash >> 2)));
         }
 
         /// <summary>
@@ -2039,7 +2039,7 @@ namespace Da.Report
         /// </summary>
         public static Tuple<int, int, int, int> getNextCumAccelFigures(ref ActivityHistograms.HistogramCreationState actState, int acd, bool isActFinished)
         {
-            int num = actState.currACD - acd;
+            int acdDecrease = actState.currACD - acd;
             if (actState.currIsActivityComplete)
             {
                 return new Tuple<int, int, int, int>(0, 0, 0, 0);
@@ -2048,58 +2048,58 @@ namespace Da.Report
             // currCumAccel 600 and num 0 the result is (0, 0, 600, 0).
             if (isActFinished)
             {
-                if (num == 0)
+                if (acdDecrease == 0)
                 {
                     return new Tuple<int, int, int, int>(0, 0, actState.currCumAccel, 0);
                 }
                 // Finishing with a further speed-up counts the speed-up as new acceleration and
                 // also realizes it straight away, on top of what was pending. For example, with
                 // pending 600 and num 120 the result is (0, 120, 720, 0).
-                if (num > 0)
+                if (acdDecrease > 0)
                 {
-                    return new Tuple<int, int, int, int>(0, num, actState.currCumAccel + num, 0);
+                    return new Tuple<int, int, int, int>(0, acdDecrease, actState.currCumAccel + acdDecrease, 0);
                 }
                 // Finishing later than expected eats into the pending acceleration. Realized is
                 // clamped at 0 and the lost part is reported as failed. For example, with pending
                 // 600 and num -900, realized is 0 and failed is 600. With pending 600 and num
                 // -200, realized is 400 and failed is 200. Failed can never exceed the pending
                 // amount.
-                int num2 = actState.currCumAccel + num;
-                int item;
-                if (0 < num2)
+                int unclampedRealized = actState.currCumAccel + acdDecrease;
+                int realized;
+                if (0 < unclampedRealized)
                 {
-                    item = num2;
+                    realized = unclampedRealized;
                 }
                 else
                 {
-                    item = 0;
+                    realized = 0;
                 }
-                int item2 = item;
+                int item2 = realized;
                 return new Tuple<int, int, int, int>(0, 0, item2, actState.currCumAccel - item2);
             }
-            if (num == 0)
+            if (acdDecrease == 0)
             {
                 return new Tuple<int, int, int, int>(actState.currCumAccel, 0, 0, 0);
             }
             // An unfinished activity that sped up adds the gain to pending and also reports it as
             // new. For example, with pending 600 and num 120 the result is (720, 120, 0, 0).
-            if (num > 0)
+            if (acdDecrease > 0)
             {
-                return new Tuple<int, int, int, int>(actState.currCumAccel + num, num, 0, 0);
+                return new Tuple<int, int, int, int>(actState.currCumAccel + acdDecrease, acdDecrease, 0, 0);
             }
             // An unfinished activity that slowed down loses pending acceleration. Pending never
             // goes below 0, and whatever was lost is reported as failed.
-            int num3 = actState.currCumAccel + num;
-            int item3;
-            if (0 < num3)
+            int unclampedPending = actState.currCumAccel + acdDecrease;
+            int pending;
+            if (0 < unclampedPending)
             {
-                item3 = num3;
+                pending = unclampedPending;
             }
             else
             {
-                item3 = 0;
+                pending = 0;
             }
-            int item4 = item3;
+            int item4 = pending;
             return new Tuple<int, int, int, int>(item4, 0, 0, actState.currCumAccel - item4);
         }
 
@@ -2110,7 +2110,7 @@ namespace Da.Report
         /// words actually written, so it stays equal to the total size that compressHistograms
         /// later allocates for.
         /// </summary>
-        public static void p(PooledResizeArray<int> buf, ref int numBufWords, ref int currValue, ref int currInstances, int newValue)
+        public static void addRunLengthValue(PooledResizeArray<int> buf, ref int numBufWords, ref int currValue, ref int currInstances, int newValue)
         {
             if (newValue == currValue)
             {
@@ -2134,7 +2134,7 @@ namespace Da.Report
         /// number of periods skipped since the previous stored value, and the gap then resets to 0.
         /// For example, the inputs 0, 0, 5 store one record (2, 5).
         /// </summary>
-        public static void q(PooledResizeArray<int> buf, ref int numBufWords, ref int instancesSinceLast, int newValue)
+        public static void addSparseValue(PooledResizeArray<int> buf, ref int numBufWords, ref int instancesSinceLast, int newValue)
         {
             // Negative values are treated the same as zero here, so they are never written.
             if (newValue > 0)
@@ -2178,16 +2178,16 @@ namespace Da.Report
         internal static TextFragment[] periodRangeTextFragments(DateTime baseDate, int idx, DiffedSnapshots diff)
         {
             int minutes = diff.startDate.minutes;
-            DateTime dateTime = baseDate.AddMinutes((double)minutes);
+            DateTime start = baseDate.AddMinutes((double)minutes);
             minutes = diff.finishDate.minutes;
-            DateTime dateTime2 = baseDate.AddMinutes((double)minutes);
+            DateTime finish = baseDate.AddMinutes((double)minutes);
             return new global::Da.Shared.TextFragment[]
             {
-                new TextFragment(dateTime.ToString("d MMM "), TextFragmentEmphasis.Primary),
-                new TextFragment(dateTime.ToString("\\'yy"), TextFragmentEmphasis.Secondary),
+                new TextFragment(start.ToString("d MMM "), TextFragmentEmphasis.Primary),
+                new TextFragment(start.ToString("\\'yy"), TextFragmentEmphasis.Secondary),
                 new TextFragment(" to ", TextFragmentEmphasis.Primary),
-                new TextFragment(dateTime2.ToString("d MMM "), TextFragmentEmphasis.Primary),
-                new TextFragment(dateTime2.ToString("\\'yy"), TextFragmentEmphasis.Secondary)
+                new TextFragment(finish.ToString("d MMM "), TextFragmentEmphasis.Primary),
+                new TextFragment(finish.ToString("\\'yy"), TextFragmentEmphasis.Secondary)
             };
         }
 
@@ -2199,66 +2199,66 @@ namespace Da.Report
         /// the arrays come out too small. An activity's data is never split across two arrays,
         /// which means any single buffer longer than maxBufferLength would not fit.
         /// </summary>
-        internal static ActivityHistograms.CompressedHistograms compressHistograms(Types.UnifiedSchedule<ProcessedCalendar> unifiedSchedule, ActivityHistograms.HistogramCreationState[] actState, bool isCumulative, int maxBufferLength, int numBufWords, FSharpFunc<ActivityHistograms.HistogramCreationState, PooledResizeArray<int>> bufSelector, FSharpFunc<ActivityHistograms.HistogramCreationState, Unit> bufRefClearer)
+        internal static ActivityHistograms.CompressedHistograms compressHistograms(Types.UnifiedSchedule<ProcessedCalendar> unifiedSchedule, ActivityHistograms.HistogramCreationState[] actStates, bool isCumulative, int maxBufferLength, int numBufWords, FSharpFunc<ActivityHistograms.HistogramCreationState, PooledResizeArray<int>> bufSelector, FSharpFunc<ActivityHistograms.HistogramCreationState, Unit> bufRefClearer)
         {
-            List<int[]> list = new List<int[]>();
-            // Sized to the schedule's activity count. actState is expected to be indexed by the
-            // same activity ids, since lookup slot j takes actState[j].
+            List<int[]> arrays = new List<int[]>();
+            // Sized to the schedule's activity count. actStates is expected to be indexed by the
+            // same activity ids, since lookup slot j takes actStates[j].
             TypedIndexArray<ActivityHistograms.CompressedHistogramsHandle> lookup = new TypedIndexArray<ActivityHistograms.CompressedHistogramsHandle>(ArrayModule.ZeroCreate<ActivityHistograms.CompressedHistogramsHandle>(unifiedSchedule.counts.activitiesCount));
-            int num = numBufWords;
-            int num2 = 0;
-            int i = num;
-            int num3;
+            int wordsLeft = numBufWords;
+            int bufferIdx = 0;
+            int i = wordsLeft;
+            int firstArrayLength;
             if (i < maxBufferLength)
             {
-                num3 = i;
+                firstArrayLength = i;
             }
             else
             {
-                num3 = maxBufferLength;
+                firstArrayLength = maxBufferLength;
             }
-            int[] array = ArrayModule.ZeroCreate<int>(num3);
-            int num4 = 0;
-            list.Add(array);
-            for (int j = 0; j < actState.Length; j++)
+            int[] array = ArrayModule.ZeroCreate<int>(firstArrayLength);
+            int offset = 0;
+            arrays.Add(array);
+            for (int j = 0; j < actStates.Length; j++)
             {
-                ActivityHistograms.HistogramCreationState historyCreationState = actState[j];
-                PooledResizeArray<int> pooledResizeArray = bufSelector.Invoke(historyCreationState);
+                ActivityHistograms.HistogramCreationState state = actStates[j];
+                PooledResizeArray<int> buffer = bufSelector.Invoke(state);
                 // When the current array cannot hold this activity's data, a new array is started.
                 // Its size is based on the words still remaining, counting this activity.
-                if (num4 + pooledResizeArray.count > array.Length)
+                if (offset + buffer.count > array.Length)
                 {
-                    num2++;
-                    i = num;
-                    int num5;
+                    bufferIdx++;
+                    i = wordsLeft;
+                    int nextArrayLength;
                     if (i < maxBufferLength)
                     {
-                        num5 = i;
+                        nextArrayLength = i;
                     }
                     else
                     {
-                        num5 = maxBufferLength;
+                        nextArrayLength = maxBufferLength;
                     }
-                    array = ArrayModule.ZeroCreate<int>(num5);
-                    num4 = 0;
-                    list.Add(array);
+                    array = ArrayModule.ZeroCreate<int>(nextArrayLength);
+                    offset = 0;
+                    arrays.Add(array);
                 }
-                ReadOnlySpan<int> readOnlySpan = new ReadOnlySpan<int>(pooledResizeArray.buf, 0, pooledResizeArray.count);
-                readOnlySpan.CopyTo(new Span<int>(array, num4, pooledResizeArray.count));
+                ReadOnlySpan<int> readOnlySpan = new ReadOnlySpan<int>(buffer.buf, 0, buffer.count);
+                readOnlySpan.CopyTo(new Span<int>(array, offset, buffer.count));
                 int ix = j * 1;
                 // Both the buffer index and the length are narrowed to short. This assumes fewer
                 // than 32768 arrays and fewer than 32768 words per activity; larger values would
                 // wrap.
-                lookup.rawArrayUnsafe[ix] = new ActivityHistograms.CompressedHistogramsHandle(num4, (short)num2, (short)pooledResizeArray.count);
-                num4 += pooledResizeArray.count;
+                lookup.rawArrayUnsafe[ix] = new ActivityHistograms.CompressedHistogramsHandle(offset, (short)bufferIdx, (short)buffer.count);
+                offset += buffer.count;
                 // num counts the words not yet copied, and this drives the size of the next array.
-                num -= pooledResizeArray.count;
+                wordsLeft -= buffer.count;
                 // The reference is cleared before Dispose so the state never keeps hold of a
                 // pooled array that has already gone back to the pool.
-                bufRefClearer.Invoke(historyCreationState);
-                ((IDisposable)pooledResizeArray).Dispose();
+                bufRefClearer.Invoke(state);
+                ((IDisposable)buffer).Dispose();
             }
-            return new ActivityHistograms.CompressedHistograms(isCumulative, list.ToArray(), lookup);
+            return new ActivityHistograms.CompressedHistograms(isCumulative, arrays.ToArray(), lookup);
         }
 
         /// <summary>
@@ -2290,7 +2290,7 @@ namespace Da.Report
         /// </summary>
         public static ActivityHistograms.ActivityHistogramsView createView(Da.Views.ActivityHistogramsTableController activityHistogramsController, SuperGridBoxController cumAccelDetailTableController, Da.Arrows.Core.PartitionedDataset dataset, ScheduleCaching.ScheduleInputsOutputsCache scheduleCache)
         {
-            CompressedHistograms compressedHistograms = ActivityHistograms.computeActStatusHistograms(dataset, scheduleCache);
+            CompressedHistograms actStatusHistograms = ActivityHistograms.computeActStatusHistograms(dataset, scheduleCache);
             ReportDataACD reportDataACD = ActivityHistograms.computeReportDataACD(dataset, scheduleCache);
             ObservableCollection<ActivityTimeSeries> observableCollection = new ObservableCollection<ActivityTimeSeries>();
             observableCollection.Add(ActivityTimeSeries.ACD);
@@ -2298,8 +2298,8 @@ namespace Da.Report
             observableCollection.Add(ActivityTimeSeries.NewAccel);
             observableCollection.Add(ActivityTimeSeries.RealizedAccel);
             observableCollection.Add(ActivityTimeSeries.FailedAccel);
-            ActivityHistograms.DataRepository activityHistogramsDataRepo = new ActivityHistograms.DataRepository(dataset.scheduleData.unifiedSchedule, reportDataACD, compressedHistograms, observableCollection);
-            activityHistogramsDataRepo.activityViews = Annotations.ScheduleElementViewsModule.create(dataset.simulatedDataset.fsf.dataset).activities;
+            ActivityHistograms.DataRepository activityHistogramsDataRepo = new ActivityHistograms.DataRepository(dataset.scheduleData.unifiedSchedule, reportDataACD, actStatusHistograms, observableCollection);
+            activityHistogramsDataRepo.activityViews = Annotations.ScheduleElementViewsModule.create(dataset.simulatedDataset.customizedDataset.dataset).activities;
             ActivityHistograms.ReportDataACD reportDataACD2 = reportDataACD;
             ActivityHistograms.DataRepository repository = activityHistogramsDataRepo;
             Da.Views.ActivityHistogramsTableController activityHistogramsController2 = activityHistogramsController;
@@ -2324,10 +2324,10 @@ namespace Da.Report
         {
             Da.Views.ActivityHistogramsTableController activityHistogramsController = view.activityHistogramsController;
             activityHistogramsController.Init(view.repository);
-            List<ActivityHistogramsTableColumnInfo> list = new List<ActivityHistogramsTableColumnInfo>();
-            list.Add(new ActivityHistogramsTableColumnInfo(new ActivityHistogramsTableColumn(ActivityHistogramsTableColumnKind.Id, 0), "Id"));
-            list.Add(new ActivityHistogramsTableColumnInfo(new ActivityHistogramsTableColumn(ActivityHistogramsTableColumnKind.Name, 0), "Name"));
-            list.Add(new ActivityHistogramsTableColumnInfo(new ActivityHistogramsTableColumn(ActivityHistogramsTableColumnKind.Series, 0), "Series"));
+            List<ActivityHistogramsTableColumnInfo> columns = new List<ActivityHistogramsTableColumnInfo>();
+            columns.Add(new ActivityHistogramsTableColumnInfo(new ActivityHistogramsTableColumn(ActivityHistogramsTableColumnKind.Id, 0), "Id"));
+            columns.Add(new ActivityHistogramsTableColumnInfo(new ActivityHistogramsTableColumn(ActivityHistogramsTableColumnKind.Name, 0), "Name"));
+            columns.Add(new ActivityHistogramsTableColumnInfo(new ActivityHistogramsTableColumn(ActivityHistogramsTableColumnKind.Series, 0), "Series"));
             int endInc;
             int item = 0;
             endInc = view.numPeriods - 1;
@@ -2335,11 +2335,11 @@ namespace Da.Report
             {
                 do
                 {
-                    list.Add(new ActivityHistogramsTableColumnInfo(new ActivityHistogramsTableColumn(ActivityHistogramsTableColumnKind.Histogram, 2 * item), PrintfModule.PrintFormatToStringThen<string>(new PrintfFormat<string, Unit, string, string, int>("Period %P() Start", new object[]
+                    columns.Add(new ActivityHistogramsTableColumnInfo(new ActivityHistogramsTableColumn(ActivityHistogramsTableColumnKind.Histogram, 2 * item), PrintfModule.PrintFormatToStringThen<string>(new PrintfFormat<string, Unit, string, string, int>("Period %P() Start", new object[]
                     {
                         item + 1
                     }, null))));
-                    list.Add(new ActivityHistogramsTableColumnInfo(new ActivityHistogramsTableColumn(ActivityHistogramsTableColumnKind.Histogram, 2 * item + 1), PrintfModule.PrintFormatToStringThen<string>(new PrintfFormat<string, Unit, string, string, int>("Period %P() Half-Step", new object[]
+                    columns.Add(new ActivityHistogramsTableColumnInfo(new ActivityHistogramsTableColumn(ActivityHistogramsTableColumnKind.Histogram, 2 * item + 1), PrintfModule.PrintFormatToStringThen<string>(new PrintfFormat<string, Unit, string, string, int>("Period %P() Half-Step", new object[]
                     {
                         item + 1
                     }, null))));
@@ -2347,25 +2347,25 @@ namespace Da.Report
                 }
                 while (item != endInc + 1);
             }
-            list.Add(new ActivityHistogramsTableColumnInfo(new ActivityHistogramsTableColumn(ActivityHistogramsTableColumnKind.Histogram, 2 * view.numPeriods), PrintfModule.PrintFormatToStringThen<string>(new PrintfFormat<string, Unit, string, string, int>("Period %P() Finish", new object[]
+            columns.Add(new ActivityHistogramsTableColumnInfo(new ActivityHistogramsTableColumn(ActivityHistogramsTableColumnKind.Histogram, 2 * view.numPeriods), PrintfModule.PrintFormatToStringThen<string>(new PrintfFormat<string, Unit, string, string, int>("Period %P() Finish", new object[]
             {
                 view.numPeriods
             }, null))));
-            list.Add(new ActivityHistogramsTableColumnInfo(new ActivityHistogramsTableColumn(ActivityHistogramsTableColumnKind.Chart, 0), "Chart"));
-            activityHistogramsController.AddColumns(list, view.activeTimeSeries.Count);
-            List<int> list2 = new List<int>(view.unifiedSchedule.counts.activitiesCount);
+            columns.Add(new ActivityHistogramsTableColumnInfo(new ActivityHistogramsTableColumn(ActivityHistogramsTableColumnKind.Chart, 0), "Chart"));
+            activityHistogramsController.AddColumns(columns, view.activeTimeSeries.Count);
+            List<int> rows = new List<int>(view.unifiedSchedule.counts.activitiesCount);
             item = 0;
             endInc = view.unifiedSchedule.counts.activitiesCount - 1;
             if (endInc >= item)
             {
                 do
                 {
-                    list2.Add(item);
+                    rows.Add(item);
                     item++;
                 }
                 while (item != endInc + 1);
             }
-            activityHistogramsController.AddRows(list2, view.activeTimeSeries.Count);
+            activityHistogramsController.AddRows(rows, view.activeTimeSeries.Count);
         }
 
         /// <summary>
@@ -2381,39 +2381,39 @@ namespace Da.Report
             cumAccelDetailTableController.ClearColumns();
             cumAccelDetailTableController.DataSource = view.repository;
             cumAccelDetailTableController.Rows.DynamicDataContextSource = view.repository;
-            List<SuperGridBoxColumn> list = new List<SuperGridBoxColumn>();
+            List<SuperGridBoxColumn> columns = new List<SuperGridBoxColumn>();
             Nullable<int> viewId = default(Nullable<int>);
-            list.Add(new SuperGridBoxColumn(0, "Id", new Nullable<int>(0), viewId, 0, 130.0));
-            List<SuperGridBoxColumn> list2 = list;
+            columns.Add(new SuperGridBoxColumn(0, "Id", new Nullable<int>(0), viewId, 0, 130.0));
+            List<SuperGridBoxColumn> list2 = columns;
             int num = 1;
             string displayName = "Name";
             Nullable<int> viewId2 = new Nullable<int>(0);
             viewId = default(Nullable<int>);
             list2.Add(new SuperGridBoxColumn(num, displayName, viewId2, viewId, 0, 270.0));
-		    list.Add(new SuperGridBoxColumn(2, "Period Start\nPend. Accel.", new Nullable<int>(1), new Nullable<int>(2), 1, 80.0));
-		    list.Add(new SuperGridBoxColumn(5, "Δ ACD\n(Start 🠚 Half Step)", new Nullable<int>(0), new Nullable<int>(3), 2, 140.0));
-		    list.Add(new SuperGridBoxColumn(15, "New\nAccel.", new Nullable<int>(2), new Nullable<int>(4), 1, 80.0));
-		    list.Add(new SuperGridBoxColumn(6, "Realized\nAccel.", new Nullable<int>(3), new Nullable<int>(5), 1, 80.0));
-		    list.Add(new SuperGridBoxColumn(7, "Failed\nAccel.", new Nullable<int>(4), new Nullable<int>(6), 1, 80.0));
-		    list.Add(new SuperGridBoxColumn(8, "Half Step\nPend. Accel.", new Nullable<int>(1), new Nullable<int>(7), 1, 80.0));
-		    list.Add(new SuperGridBoxColumn(11, "Δ ACD\n(Half Step 🠚 Finish)", new Nullable<int>(0), new Nullable<int>(8), 2, 140.0));
-		    list.Add(new SuperGridBoxColumn(16, "New\nAccel.", new Nullable<int>(5), new Nullable<int>(9), 1, 80.0));
-		    list.Add(new SuperGridBoxColumn(12, "Realized\nAccel.", new Nullable<int>(6), new Nullable<int>(10), 1, 80.0));
-		    list.Add(new SuperGridBoxColumn(13, "Failed\nAccel.", new Nullable<int>(7), new Nullable<int>(11), 1, 80.0));
-		    list.Add(new SuperGridBoxColumn(14, "Period Finish\nPend. Accel.", new Nullable<int>(1), new Nullable<int>(12), 1, 80.0));
-            cumAccelDetailTableController.AddColumns(list);
-            List<int> ints = view.reportDataACD.actsWithCumAccelChanges.rawArrayUnsafe[periodId];
-            List<int> ints2 = view.reportDataACD.actsWithUnchangedPendingCumAccel.rawArrayUnsafe[periodId];
-            List<SuperListBoxItem> list3 = new List<SuperListBoxItem>(ints.Count + ints2.Count);
-            foreach (int num2 in ints)
+		    columns.Add(new SuperGridBoxColumn(2, "Period Start\nPend. Accel.", new Nullable<int>(1), new Nullable<int>(2), 1, 80.0));
+		    columns.Add(new SuperGridBoxColumn(5, "Δ ACD\n(Start 🠚 Half Step)", new Nullable<int>(0), new Nullable<int>(3), 2, 140.0));
+		    columns.Add(new SuperGridBoxColumn(15, "New\nAccel.", new Nullable<int>(2), new Nullable<int>(4), 1, 80.0));
+		    columns.Add(new SuperGridBoxColumn(6, "Realized\nAccel.", new Nullable<int>(3), new Nullable<int>(5), 1, 80.0));
+		    columns.Add(new SuperGridBoxColumn(7, "Failed\nAccel.", new Nullable<int>(4), new Nullable<int>(6), 1, 80.0));
+		    columns.Add(new SuperGridBoxColumn(8, "Half Step\nPend. Accel.", new Nullable<int>(1), new Nullable<int>(7), 1, 80.0));
+		    columns.Add(new SuperGridBoxColumn(11, "Δ ACD\n(Half Step 🠚 Finish)", new Nullable<int>(0), new Nullable<int>(8), 2, 140.0));
+		    columns.Add(new SuperGridBoxColumn(16, "New\nAccel.", new Nullable<int>(5), new Nullable<int>(9), 1, 80.0));
+		    columns.Add(new SuperGridBoxColumn(12, "Realized\nAccel.", new Nullable<int>(6), new Nullable<int>(10), 1, 80.0));
+		    columns.Add(new SuperGridBoxColumn(13, "Failed\nAccel.", new Nullable<int>(7), new Nullable<int>(11), 1, 80.0));
+		    columns.Add(new SuperGridBoxColumn(14, "Period Finish\nPend. Accel.", new Nullable<int>(1), new Nullable<int>(12), 1, 80.0));
+            cumAccelDetailTableController.AddColumns(columns);
+            List<int> changedActs = view.reportDataACD.actsWithCumAccelChanges.rawArrayUnsafe[periodId];
+            List<int> unchangedActs = view.reportDataACD.actsWithUnchangedPendingCumAccel.rawArrayUnsafe[periodId];
+            List<SuperListBoxItem> rows = new List<SuperListBoxItem>(changedActs.Count + unchangedActs.Count);
+            foreach (int actId in changedActs)
             {
-                list3.Add(new SuperListBoxItem(num2, "", default(Nullable<int>), 0, false, false, false, false, false));
+                rows.Add(new SuperListBoxItem(actId, "", default(Nullable<int>), 0, false, false, false, false, false));
             }
-            foreach (int num2 in ints2)
+            foreach (int actId in unchangedActs)
             {
-                list3.Add(new SuperListBoxItem(num2, "", default(Nullable<int>), 0, false, false, false, false, false));
+                rows.Add(new SuperListBoxItem(actId, "", default(Nullable<int>), 0, false, false, false, false, false));
             }
-            cumAccelDetailTableController.Rows.AddRange(list3);
+            cumAccelDetailTableController.Rows.AddRange(rows);
         }
 
         /// <summary>
@@ -2434,9 +2434,9 @@ namespace Da.Report
         public static void reorderTimeSeries(ActivityHistograms.ActivityHistogramsView view, ActivityTimeSeriesReorderedEventArgs args)
         {
             Framework.Log.IncrementCounter("time series re-order");
-            ActivityTimeSeries item = view.activeTimeSeries[args.OldIndex];
+            ActivityTimeSeries series = view.activeTimeSeries[args.OldIndex];
             view.activeTimeSeries.RemoveAt(args.OldIndex);
-            view.activeTimeSeries.Insert(args.NewIndex, item);
+            view.activeTimeSeries.Insert(args.NewIndex, series);
             view.activityHistogramsController.Refresh();
         }
     }

@@ -72,7 +72,7 @@ namespace Da.Tests.Da
 
         /// <summary>The periods as the program calculates them; the default parameters unless given.</summary>
         private static Simulation.DiffSimulation[] simulate(ScheduleCaching.LoadedDataset dataset, RecordedProgress progress, Simulation.SimulationParameters parameters = null) =>
-            calculate(dataset, parameters ?? Simulation.defaultParameters, progress).Item1.simulatedDataset.fsk.rawArrayUnsafe;
+            calculate(dataset, parameters ?? Simulation.defaultParameters, progress).Item1.simulatedDataset.simulations.rawArrayUnsafe;
 
         [Fact]
         public void SlippingProgressMovesTheTargetFinishByTheHandCalculatedAmounts()
@@ -80,7 +80,7 @@ namespace Da.Tests.Da
             var progress = new RecordedProgress();
             ScheduleCaching.LoadedDataset dataset = loadSlip();
             Tuple<PartitionedDataset, ScheduleCaching.ScheduleInputsOutputsCache, global::Da.Arrows.View.ArrowsAnalysisResults> result = calculate(dataset, Simulation.defaultParameters, progress);
-            Simulation.DiffSimulation[] periods = result.Item1.simulatedDataset.fsk.rawArrayUnsafe;
+            Simulation.DiffSimulation[] periods = result.Item1.simulatedDataset.simulations.rawArrayUnsafe;
             // Period 1: Fri 19 Jan 17:00 as scheduled on 8 Jan; Design stalls from Wed 10 Jan 17:00
             // with 16 h left, two working days that end up as Tue 23 Jan 17:00.
             Assert.Equal(at(19, 17), periods[0].initialTargetFinish);
@@ -170,7 +170,7 @@ namespace Da.Tests.Da
             }).ToArray();
             Tuple<PartitionedDataset, ScheduleCaching.ScheduleInputsOutputsCache, global::Da.Arrows.View.ArrowsAnalysisResults> result = calculate(load(files), Simulation.defaultParameters, new RecordedProgress());
 
-            var intervals = result.Item1.simulatedDataset.fsk.rawArrayUnsafe[0].events.Select(e => e.detail).OfType<Simulation.SimulationEventDetail.Interval>().SelectMany(i => i.item).Where(i => i.act == 1);
+            var intervals = result.Item1.simulatedDataset.simulations.rawArrayUnsafe[0].events.Select(e => e.detail).OfType<Simulation.SimulationEventDetail.Interval>().SelectMany(i => i.item).Where(i => i.act == 1);
             Assert.All(intervals.Where(i => i.status != Simulation.IntervalStatus.ExecutingOutOfSequence), i => Assert.Equal(Simulation.Criticality.Critical, i.criticality));
         }
 

@@ -276,17 +276,17 @@ namespace Da.Tests.Da
             var done = (Msg.ReanalysisCompletedAfterNearCriticalEdit)run(edit.Item2).Single();
             Model edited = Program.handleReanalysisCompletedAfterNearCriticalEdit(appCtx, edit.Item1, done.item1, done.item2).Item1;
             Assert.True(edited.ModalDisplay.IsNoModal);
-            Assert.Equal(960, dataset(edited).analysis.parameters.gpd);
+            Assert.Equal(960, dataset(edited).analysis.parameters.nearCriticalFloat);
             Assert.Equal(960, dataset(edited).ganttView.nearCriticalFloat);
 
             // Design as target: its finish (Fri 12 Jan 17:00 as scheduled) slips 4 days to Tue 16 Jan
             // 17:00 in the first week and holds in the second, when the project slips a day more.
             int design = idOf(model, "A1010");
             Tuple<Model, MsgCmd> target = Program.handleSetTargetActivityView(appCtx, Services.create(), edited, new ElementHandle(design, "Design"));
-            Assert.Equal(design, dataset(target.Item1).analysis.parameters.gpc.Value);
+            Assert.Equal(design, dataset(target.Item1).analysis.parameters.lateDatesTarget.Value);
             PartitionedDataset retargeted = ((Msg.ReanalysisCompletedAfterTargetChanged)run(target.Item2).Single()).item1;
-            Func<PartitionedDataset, int[]> deltas = d => d.simulatedDataset.fsk.rawArrayUnsafe.Select(p => p.events.Sum(e => e.targetFinishDelta)).ToArray();
-            Assert.Equal(4 * 1440 + 17 * 60, retargeted.simulatedDataset.fsk.rawArrayUnsafe[0].initialTargetFinish);
+            Func<PartitionedDataset, int[]> deltas = d => d.simulatedDataset.simulations.rawArrayUnsafe.Select(p => p.events.Sum(e => e.targetFinishDelta)).ToArray();
+            Assert.Equal(4 * 1440 + 17 * 60, retargeted.simulatedDataset.simulations.rawArrayUnsafe[0].initialTargetFinish);
             Assert.Equal(new[] { 4 * 1440, 0 }, deltas(retargeted));
             Assert.Equal(new[] { 4 * 1440, 1440 }, deltas(dataset(model).partitionedDataset));
 
@@ -312,9 +312,9 @@ namespace Da.Tests.Da
             Assert.Equal(1, calls);
             Assert.True(applied.ModalDisplay.IsNoModal);
             Assert.Equal("A1010 - Design", applied.TargetActivityView.Text);
-            Assert.Equal(960, dataset(applied).analysis.parameters.gpd);
+            Assert.Equal(960, dataset(applied).analysis.parameters.nearCriticalFloat);
             // Design slips 4 days in the first week and holds in the second.
-            Assert.Equal(new[] { 4 * 1440, 0 }, dataset(applied).partitionedDataset.simulatedDataset.fsk.rawArrayUnsafe.Select(p => p.events.Sum(e => e.targetFinishDelta)));
+            Assert.Equal(new[] { 4 * 1440, 0 }, dataset(applied).partitionedDataset.simulatedDataset.simulations.rawArrayUnsafe.Select(p => p.events.Sum(e => e.targetFinishDelta)));
         }
 
         [Fact]

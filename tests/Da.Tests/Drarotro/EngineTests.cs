@@ -136,7 +136,7 @@ namespace Da.Tests
             Assert.Equal(At(1, 16), fwd.projectFinish);
             var remStartsCopy = (int[])fwd.actRemEarlyStarts.rawArrayUnsafe.Clone();
 
-            // As Simulation.gmn does: the early-start impulse into B, with A's late finishes.
+            // As Simulation.simulateIntervals does: the early-start impulse into B, with A's late finishes.
             var impulseData = new Engine.ImpulseData(int.MaxValue, int.MaxValue, int.MaxValue);
             var b = NewBackward(3, 1);
             Engine.scheduleWithImpulse(Engine.Impulse.EarlyStart, impulseData, FSharpValueOption<int>.None, inputs, buffers, fwd, b, a.actRemLateFinishes);
