@@ -39,7 +39,7 @@ namespace Annotations
         }
     }
 
-    /// <summary>The views of the elements of a dataset's schedules: activities its activities.</summary>
+    /// <summary>The views of the elements of a dataset's schedules: so far the views of its activities.</summary>
     [Serializable]
     public sealed class ScheduleElementViews
     {
@@ -87,7 +87,7 @@ namespace Annotations
         public TEvent @event { get; }
     }
 
-    /// <summary>The definition of unified calendar calendar changed from version oldVersion to version newVersion (indexes into calendars.versions).</summary>
+    /// <summary>The definition of a unified calendar changed: oldVersion and newVersion are its versions before and after (indexes into calendars.versions).</summary>
     [Serializable]
     public sealed class CalendarEdited
     {
@@ -103,7 +103,7 @@ namespace Annotations
         public int newVersion { get; }
     }
 
-    /// <summary>Activity activity moved from unified calendar oldCalendar to newCalendar.</summary>
+    /// <summary>An activity moved from one unified calendar (oldCalendar) to another (newCalendar).</summary>
     [Serializable]
     public sealed class CalendarReassigned
     {
@@ -135,7 +135,7 @@ namespace Annotations
         public FSharpValueOption<int> after { get; }
     }
 
-    /// <summary>The reported actual finish of activity activity changed from before to after (minutes from the base date).</summary>
+    /// <summary>The reported actual finish of an activity changed: before and after in minutes from the base date.</summary>
     [Serializable]
     public sealed class ActualFinishImproperlyChanged
     {
@@ -152,9 +152,9 @@ namespace Annotations
     }
 
     /// <summary>
-    /// The remaining duration of activity activity was revised: expected is what the period's simulation left
-    /// it at the period's finish, reported what the after snapshot reports and revision the revision (reported -
-    /// expected), all in working minutes.
+    /// The remaining duration of an activity was revised: expected is what the period's simulation left it
+    /// at by the period's finish, reported is what the after snapshot reports, and revision is reported less
+    /// expected, all in working minutes.
     /// </summary>
     [Serializable]
     public sealed class ForecastDurationChanged

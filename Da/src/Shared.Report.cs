@@ -25,11 +25,10 @@ namespace Da.Shared
 
     /// <summary>
     /// The cumulative-acceleration chart of the report, one point per histogram column (period k's
-    /// Start is column 2k, its Half-Step 2k+1, the last Finish 2N): columnDates the data date of
-    /// each column (minutes from the base date; a Half-Step has its period's finish date), and in
-    /// working minutes summed over all activities pendingAccel the pending acceleration, and
-    /// newAccel, realizedAccel, failedAccel the running totals of new, realized and failed
-    /// acceleration up to the column.
+    /// Start is column 2k, its Half-Step 2k+1, the last Finish 2N). columnDates holds the data date
+    /// of each column (minutes from the base date; a Half-Step has its period's finish date). The
+    /// other series are in working minutes summed over all activities: the pending acceleration,
+    /// and the running totals of new, realized and failed acceleration up to the column.
     /// </summary>
     [Serializable]
     public sealed class CumAccelerationChartData

@@ -85,7 +85,7 @@ namespace Da.Shared
         public string edu => view.code + ": " + view.name;
     }
 
-    /// <summary>The root row of a calendar reassignment: the activity, its calendar before (eei) and after (eej).</summary>
+    /// <summary>The root row of a calendar reassignment: the activity (eeh) and the names of its calendar before (eei) and after (eej).</summary>
     public sealed class CalendarAssigmentRevisedRootNodeDataContext
     {
         public CalendarAssigmentRevisedRootNodeDataContext(NetworkRevisionDetailActivityDataContext eeh, string eei, string eej)

@@ -282,7 +282,7 @@ namespace Da
         }
     }
 
-    /// <summary>A group of the revisions of one kind in a period: kind the kind, numRevisions how many revisions it holds.</summary>
+    /// <summary>A group of the revisions of one kind in a period, with the number of revisions it holds.</summary>
     [Serializable]
     public sealed class ScheduleRevisionGroupProps
     {
@@ -363,7 +363,7 @@ namespace Da
         }
     }
 
-    /// <summary>A node of the timeline tree: nodeType what it is, the period (index) it belongs to, its label and cfe its children.</summary>
+    /// <summary>A node of the timeline tree: what it stands for, the period (index) it belongs to, its label and its children (cfe).</summary>
     [Serializable]
     public sealed class TimelineNode
     {

@@ -6,8 +6,8 @@ using static Da.Arrows.Core;
 namespace TimelineAggregation
 {
     /// <summary>
-    /// What a period did to the project: targetFinishDelay the minutes its simulation moved the target finish
-    /// by, numRevisions the revisions its snapshots differ by.
+    /// What a period did to the project: how many minutes its simulation moved the target finish by
+    /// (targetFinishDelay), and how many revisions its snapshots differ by (numRevisions).
     /// </summary>
     [Serializable]
     public sealed class Impacts

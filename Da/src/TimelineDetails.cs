@@ -135,7 +135,7 @@ namespace Da
         internal static ITimelineNodeDetails createCalendarEditedDetails(Annotations.ScheduleElementViews views, PartitionedDataset partitioned, ScheduleInputs<UnifiedCalendarVersion> inputs, AnnotatedSyntheticEvent matchValue, Unit unitVar)
         {
             var calendarEdit = ((AnnotatedSyntheticEvent.AnnotatedCalendarEdited)matchValue).item;
-            // pi is the edited calendar's index. It is matched against each activity's calendarId
+            // calendarIdx is the edited calendar's index. It is matched against each activity's calendarId
             // and used to index the calendar array.
             int calendarIdx = calendarEdit.@event.calendar;
             List<SuperListBoxItem> activityItems;
@@ -160,7 +160,7 @@ namespace Da
                 activityItems = buf;
             }
             UnifiedCalendar unifiedCalendar = partitioned.scheduleData.unifiedSchedule.calendars.unifiedCalendars.rawArrayUnsafe[calendarIdx];
-            // oldVersion and newVersion select the old and new calendar versions. Each version's gzf then
+            // oldVersion and newVersion select the old and new calendar versions. Each version's calendarIdx then
             // selects the calendar that holds the shifts.
             UnifiedCalendarVersion oldVersion = partitioned.scheduleData.unifiedSchedule.calendars.versions.rawArrayUnsafe[calendarEdit.@event.oldVersion];
             UnifiedCalendarVersion newVersion = partitioned.scheduleData.unifiedSchedule.calendars.versions.rawArrayUnsafe[calendarEdit.@event.newVersion];

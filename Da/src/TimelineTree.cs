@@ -93,8 +93,8 @@ namespace Da
                     $"+{numAddedActs} / -{numRemovedActs} activities, +{numAddedRels} / -{numRemovedRels} relationships");
             }
 
-            // Calendar definitions: a unified calendar whose version differs. Id calendar24HourId is the
-            // 24-hour calendar, which never changes.
+            // Calendar definitions: a unified calendar whose version differs. The 24-hour calendar
+            // (calendar24HourId) never changes.
             Types.UnifiedCalendarVersion[] versions = unifiedSchedule.calendars.versions.rawArrayUnsafe;
             int versionIdx(Types.UnifiedCalendarVersion version) => Array.FindIndex(versions, v => v.calendarIdx == version.calendarIdx);
             for (int c = 0; c < diff.before.calendarVersions.rawArrayUnsafe.Length; c++)
