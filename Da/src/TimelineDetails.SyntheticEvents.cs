@@ -34,21 +34,21 @@ namespace Da
 
             var rootActivity = new NetworkRevisionDetailActivityDataContext(views.activities.GetActivityView(FSharpValueOption<int>.NewValueSome(ev.activity)), IconMode.DefaultIcons, Drarotro.RelationshipType.FinishToStart);
             var data = new CalendarAssigmentRevisedRootNodeDataContext(rootActivity, oldCalendarVersion.calendarName, newCalendarVersion.calendarName);
-            // Each item's level is its own index in the list, so parents refer to children by
-            // position; read here.Count before every Add.
-            int rootLevel = items.Count; // i.e. == n for index zero, etc
-            items.Add(new SuperListBoxItem(rootLevel, data, null, 0, false, false, false, false, false));
-            int calRootLevel = items.Count;
+            // Each item's id is its own index in the list, so children refer to their parent by
+            // position; read items.Count before every Add.
+            int rootItemIdx = items.Count;
+            items.Add(new SuperListBoxItem(rootItemIdx, data, null, 0, false, false, false, false, false));
+            int standardWeekItemIdx = items.Count;
             // Placeholder so the week-day rows created below point at this index; it is
             // overwritten once the edit count is known.
-            items.Add(new SuperListBoxItem(calRootLevel, null, null, 0, false, false, false, false, false));
+            items.Add(new SuperListBoxItem(standardWeekItemIdx, null, null, 0, false, false, false, false, false));
 
             for (int dayOfWeek = 0; dayOfWeek < 7; dayOfWeek++)
             {
                 Drarotro.WorkShift[] oldShifts = oldCalendar.StandardShifts[dayOfWeek];
                 Drarotro.WorkShift[] newShifts = newCalendar.StandardShifts[dayOfWeek];
                 string dayName = System.Globalization.CultureInfo.CurrentCulture.DateTimeFormat.AbbreviatedDayNames[dayOfWeek];
-                createItemsForCalendarDay(true, oldShifts, FSharpValueOption<string>.ValueNone, newShifts, FSharpValueOption<string>.ValueNone, dayName, 20d, calRootLevel, 40d, items);
+                createItemsForCalendarDay(true, oldShifts, FSharpValueOption<string>.ValueNone, newShifts, FSharpValueOption<string>.ValueNone, dayName, 20d, standardWeekItemIdx, 40d, items);
                 // Relies on createItemsForCalendarDay leaving the shift differences for this day
                 // in calendarDiffBuf; a non-empty buffer marks the week day as edited.
                 if (calendarDiffBuf.Count > 0)
@@ -73,8 +73,8 @@ namespace Da
 
             var standardWeekLabel = new CalendarDiffLabeledShiftsDataContext("Standard Week", false, 89d, wdDiffsCount > 0, SeqModule.Singleton(new CalendarDiffShiftLabel(CalendarDiffShiftLabelType.NoChange, text)), false, 20d, true);
             // Replaces the placeholder in place, keeping its index so the children already linked
-            // to calRootLevel stay attached.
-            items[calRootLevel] = new SuperListBoxItem(calRootLevel, standardWeekLabel, rootLevel, 3, false, false, false, wdDiffsCount == 0, false);
+            // to standardWeekItemIdx stay attached.
+            items[standardWeekItemIdx] = new SuperListBoxItem(standardWeekItemIdx, standardWeekLabel, rootItemIdx, 3, false, false, false, wdDiffsCount == 0, false);
 
             // handle exceptions
 
@@ -116,10 +116,10 @@ namespace Da
                 }
             }
 
-            int exceptionsRootLevel = items.Count;
+            int exceptionsHeaderItemIdx = items.Count;
             // Exceptions container placeholder; its summary needs the removed, added and updated
             // counts, so it is filled in near the end.
-            items.Add(new SuperListBoxItem(exceptionsRootLevel, null, null, 0, false, false, false, false, false));
+            items.Add(new SuperListBoxItem(exceptionsHeaderItemIdx, null, null, 0, false, false, false, false, false));
 
             CalendarDiffShiftLabel removedDayLabel =
                 removedExceptionIdxs.Count == 0
@@ -128,7 +128,7 @@ namespace Da
 
             var removedDatacontext = new CalendarDiffLabeledShiftsDataContext("Removed", false, 62d, removedExceptionIdxs.Count > 0, SeqModule.Singleton(removedDayLabel), false, 40d, removedExceptionIdxs.Count > 0);
             int removedParentIdx = items.Count;
-            items.Add(new SuperListBoxItem(removedParentIdx, removedDatacontext, exceptionsRootLevel, 3, false, false, false, removedExceptionIdxs.Count == 0, false));
+            items.Add(new SuperListBoxItem(removedParentIdx, removedDatacontext, exceptionsHeaderItemIdx, 3, false, false, false, removedExceptionIdxs.Count == 0, false));
 
             foreach (int removedIdx in removedExceptionIdxs)
             {
@@ -146,7 +146,7 @@ namespace Da
 
             var addedDaysDisplayData = new CalendarDiffLabeledShiftsDataContext("Added", false, 62d, addedExceptionIdxs.Count > 0, SeqModule.Singleton(addedDayLabel), false, 40d, addedExceptionIdxs.Count > 0);
             int addedParentIdx = items.Count;
-            items.Add(new SuperListBoxItem(addedParentIdx, addedDaysDisplayData, exceptionsRootLevel, 3, false, false, false, addedExceptionIdxs.Count == 0, false));
+            items.Add(new SuperListBoxItem(addedParentIdx, addedDaysDisplayData, exceptionsHeaderItemIdx, 3, false, false, false, addedExceptionIdxs.Count == 0, false));
 
             foreach (int addedIdx in addedExceptionIdxs)
             {
@@ -193,7 +193,7 @@ namespace Da
                     : new CalendarDiffShiftLabel(CalendarDiffShiftLabelType.NoChange, $"{updatedCount} exceptions updated");
 
             var updatedDatacontext = new CalendarDiffLabeledShiftsDataContext("Updated", false, 62d, updatedCount > 0, SeqModule.Singleton(updatedText), false, 40d, updatedCount > 0);
-            items[retainedExceptionsUpdatedParentIdx] = new SuperListBoxItem(retainedExceptionsUpdatedParentIdx, updatedDatacontext, exceptionsRootLevel, 3, false, false, false, updatedCount == 0, false);
+            items[retainedExceptionsUpdatedParentIdx] = new SuperListBoxItem(retainedExceptionsUpdatedParentIdx, updatedDatacontext, exceptionsHeaderItemIdx, 3, false, false, false, updatedCount == 0, false);
 
             CalendarDiffShiftLabel unchangedText =
                 unchangedCount == 0
@@ -204,7 +204,7 @@ namespace Da
             int unchangedParentIdx = items.Count;
             // The "Unchanged" group is always passed true in the flag where the other groups pass
             // a count == 0 test.
-            items.Add(new SuperListBoxItem(unchangedParentIdx, unchangedDatacontext, exceptionsRootLevel, 3, false, false, false, true, false));
+            items.Add(new SuperListBoxItem(unchangedParentIdx, unchangedDatacontext, exceptionsHeaderItemIdx, 3, false, false, false, true, false));
 
             // Cleared so that shift differences left from the last updated exception do not carry
             // into the unchanged rows.
@@ -223,7 +223,7 @@ namespace Da
                 : editedExceptionCount == 1 ? "one exception edited"
                 : $"{editedExceptionCount} exceptions edited";
             var exceptionsDatacontext = new CalendarDiffLabeledShiftsDataContext("Exceptions", false, 89d, editedExceptionCount > 0, SeqModule.Singleton(new CalendarDiffShiftLabel(CalendarDiffShiftLabelType.NoChange, exceptionsChangedSummary)), false, 20d, editedExceptionCount > 0);
-            items[exceptionsRootLevel] = new SuperListBoxItem(exceptionsRootLevel, exceptionsDatacontext, rootLevel, 3, false, false, false, editedExceptionCount == 0, false);
+            items[exceptionsHeaderItemIdx] = new SuperListBoxItem(exceptionsHeaderItemIdx, exceptionsDatacontext, rootItemIdx, 3, false, false, false, editedExceptionCount == 0, false);
 
             string calloutText = string.Concat("Assigned Calendar: ", data.eei, " → ", data.eej);
 
@@ -279,8 +279,8 @@ namespace Da
             double minutesPerDay = conversionFactors.HoursPerDay * 60d;
 
             int baseRemainingDuration = diff.before.remainingDurations.rawArrayUnsafe[activityId];
-            // The revised value is the base value less the event's old duration. Example: base
-            // 2400 and old 960 give 1440 minutes, 3 wd at 8 hours per day.
+            // doneDuration, the work the simulation credited, is the base value less the expected
+            // (old) one. Example: base 2400 and old 960 give 1440 minutes, 3 wd at 8 hours per day.
             int doneDuration = baseRemainingDuration - ev.expected;
 
             var activityData = new NetworkRevisionDetailActivityDataContext(views.activities.GetActivityView(FSharpValueOption<int>.NewValueSome(activityId)), IconMode.DefaultIcons, Drarotro.RelationshipType.FinishToStart);
