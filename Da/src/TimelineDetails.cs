@@ -21,11 +21,11 @@ namespace Da
         internal static ITimelineNodeDetails createScheduleRevisionGroupDetails(TimelineNode node, int periodNum, Customization.CustomizedDiff diff, TimelineNodeType matchValue, Unit unitVar)
         {
             ScheduleRevisionGroupProps props = ((TimelineNodeType.ScheduleRevisionGroup)matchValue).item;
-            // Tag 0 shares its branch with default, so any tag not listed here also yields
+            // NetworkRevised shares its branch with default, so any tag not listed here also yields
             // network-revised details.
             switch (props.kind.Tag)
             {
-                case 0:
+                case ScheduleRevisionKind.Tags.NetworkRevised:
                 default:
                 {
                     // Seq.reduce throws on an empty sequence, so node.cfe must hold at least one
@@ -35,7 +35,7 @@ namespace Da
                     return new NetworkRevisedGroupDetails(periodNum, counts.Item1, counts.Item2, counts.Item3, counts.Item4, props.numRevisions);
                 }
 
-                case 1:
+                case ScheduleRevisionKind.Tags.NetworkRevisedWithInversion:
                 {
                     // This is the same reduction with inversion counts, so it also needs at least
                     // one child.
@@ -43,83 +43,83 @@ namespace Da
                     return new NetworkRevisedWithInversionGroupDetails(periodNum, counts.Item1, counts.Item2, counts.Item3, counts.Item4);
                 }
 
-                case 2:
+                case ScheduleRevisionKind.Tags.CalendarDefinitionRevised:
                 {
                     return new CalendarDefinitionRevisedGroupDetails(props.numRevisions);
                 }
 
-                case 3:
+                case ScheduleRevisionKind.Tags.CalendarAssignmentRevised:
                 {
                     return new CalendarAssignmentRevisedGroupDetails(props.numRevisions);
                 }
 
-                case 4:
+                case ScheduleRevisionKind.Tags.ActivityTypeRevised:
                 {
                     return new ActivityTypeRevisedGroupDetails(props.numRevisions);
                 }
 
-                case 5:
+                case ScheduleRevisionKind.Tags.ConstraintRevised:
                 {
                     return new ConstraintRevisedGroupDetails(props.numRevisions);
                 }
 
-                case 6:
+                case ScheduleRevisionKind.Tags.ActualStartRevised:
                 {
                     return new ActualStartRevisedGroupDetails(props.numRevisions);
                 }
 
-                case 7:
+                case ScheduleRevisionKind.Tags.ActualFinishRevised:
                 {
                     return new ActualFinishRevisedGroupDetails(props.numRevisions);
                 }
 
-                case 8:
+                case ScheduleRevisionKind.Tags.RemainingDurationRevised:
                 {
                     return new RemainingDurationRevisedGroupDetails(props.numRevisions);
                 }
 
-                case 9:
+                case ScheduleRevisionKind.Tags.SuspendResumeRevised:
                 {
                     return new SuspendResumeRevisedGroupDetails(props.numRevisions);
                 }
 
-                case 10:
+                case ScheduleRevisionKind.Tags.WbsAssignmentRevised:
                 {
                     return new WbsAssignmentRevisedGroupDetails(props.numRevisions);
                 }
 
-                case 11:
+                case ScheduleRevisionKind.Tags.ActivityNameRevised:
                 {
                     return new ActivityNameRevisedGroupDetails(props.numRevisions);
                 }
 
-                case 12:
+                case ScheduleRevisionKind.Tags.ExternalEarlyStartRevised:
                 {
                     // Only this case also passes a value taken from the customized diff.
                     return new ExternalEarlyStartRevisedGroupDetails(props.numRevisions, diff.after.externalEarlyStarts);
                 }
 
-                case 13:
+                case ScheduleRevisionKind.Tags.ExternalPredecessorModified:
                 {
                     return new ExternalPredecessorModifiedGroupDetails(props.numRevisions);
                 }
 
-                case 14:
+                case ScheduleRevisionKind.Tags.LagRevised:
                 {
                     return new LagRevisedGroupDetails(props.numRevisions);
                 }
 
-                case 15:
+                case ScheduleRevisionKind.Tags.WbsNodeAddedOrRemoved:
                 {
                     return new WbsNodeAddedOrRemovedGroupDetails(props.numRevisions);
                 }
 
-                case 16:
+                case ScheduleRevisionKind.Tags.WbsNodeNameRevised:
                 {
                     return new WbsNodeNameRevisedGroupDetails(props.numRevisions);
                 }
 
-                case 17:
+                case ScheduleRevisionKind.Tags.SchedulingOptionChanged:
                 {
                     return new SchedulingOptionChangedGroupDetails(props.numRevisions);
                 }
