@@ -138,26 +138,21 @@ namespace Da
             // calendarIdx is the edited calendar's index. It is matched against each activity's calendarId
             // and used to index the calendar array.
             int calendarIdx = calendarEdit.@event.calendar;
-            List<SuperListBoxItem> activityItems;
-            var buf = new List<SuperListBoxItem>();
+            var activityItems = new List<SuperListBoxItem>();
+            var activities = inputs.activities;
+
+            for (int i = 0; i < activities.rawArrayUnsafe.Length; i = i + 1)
             {
-                var activities = inputs.activities;
-
-                for (int i = 0; i < activities.rawArrayUnsafe.Length; i = i + 1)
+                ActivityInputs activity = activities.rawArrayUnsafe[i];
+                // Only activities on the edited calendar are listed, and only when the top bit
+                // (int.MinValue) of exists_activityConstraint is set. The item id is the
+                // activity's index in the input array.
+                if ((activity.exists_activityConstraint & int.MinValue) != 0 && activity.calendarId == calendarIdx)
                 {
-                    ActivityInputs activity = activities.rawArrayUnsafe[i];
-                    // Only activities on the edited calendar are listed, and only when the top bit
-                    // (int.MinValue) of exists_activityConstraint is set. The item id is the
-                    // activity's index in the input array.
-                    if ((activity.exists_activityConstraint & int.MinValue) != 0 && activity.calendarId == calendarIdx)
-                    {
-                        var activityDataContext = new NetworkRevisionDetailActivityDataContext(views.activities.GetActivityView(FSharpValueOption<int>.NewValueSome(i)), IconMode.SolidBackground, RelationshipType.FinishToStart);
-                        var item = new SuperListBoxItem(i, activityDataContext, null, 0, false, false, false, false, false);
-                        buf.Add(item);
-                    }
+                    var activityDataContext = new NetworkRevisionDetailActivityDataContext(views.activities.GetActivityView(FSharpValueOption<int>.NewValueSome(i)), IconMode.SolidBackground, RelationshipType.FinishToStart);
+                    var item = new SuperListBoxItem(i, activityDataContext, null, 0, false, false, false, false, false);
+                    activityItems.Add(item);
                 }
-
-                activityItems = buf;
             }
             UnifiedCalendar unifiedCalendar = partitioned.scheduleData.unifiedSchedule.calendars.unifiedCalendars.rawArrayUnsafe[calendarIdx];
             // oldVersion and newVersion select the old and new calendar versions. Each version's calendarIdx then
@@ -223,10 +218,9 @@ namespace Da
                 label = $"{editedDayCount} week days edited";
             }
             var standardWeekLabel = new CalendarDiffLabeledShiftsDataContext("Standard Week", false, 89, editedDayCount > 0, Microsoft.FSharp.Collections.SeqModule.Singleton(new CalendarDiffShiftLabel(CalendarDiffShiftLabelType.NoChange, label)), false, 20, true);
-            var updatedStandardWeekItem = new SuperListBoxItem(standardWeekItemIdx, standardWeekLabel, new int?(calendarNameItemIdx), 3, false, false, false, editedDayCount == 0, false);
             // This replaces the placeholder in place, so the header keeps the index its child rows
             // already point to.
-            calendarItems[standardWeekItemIdx] = updatedStandardWeekItem;
+            calendarItems[standardWeekItemIdx] = new SuperListBoxItem(standardWeekItemIdx, standardWeekLabel, new int?(calendarNameItemIdx), 3, false, false, false, editedDayCount == 0, false);
             // These collections are not locals and are reused between calls, so they are emptied
             // before the merge below fills them.
             removedExceptionIdxs.Clear();
@@ -351,8 +345,7 @@ namespace Da
                 modifiedLabel = $"{calendarExceptionModifiedCount} exceptions updated";
             }
             var modifiedExceptionsLabel = new CalendarDiffLabeledShiftsDataContext("Updated", false, 62, calendarExceptionModifiedCount > 0, Microsoft.FSharp.Collections.SeqModule.Singleton(new CalendarDiffShiftLabel(CalendarDiffShiftLabelType.NoChange, modifiedLabel)), false, 40, calendarExceptionModifiedCount > 0);
-            var updatedModifiedExceptionHeaderItem = new SuperListBoxItem(modifiedExceptionHeaderItemIdx, modifiedExceptionsLabel, new int?(standardExceptionHeaderItemIdx), 3, false, false, false, calendarExceptionModifiedCount == 0, false);
-            calendarItems[modifiedExceptionHeaderItemIdx] = updatedModifiedExceptionHeaderItem;
+            calendarItems[modifiedExceptionHeaderItemIdx] = new SuperListBoxItem(modifiedExceptionHeaderItemIdx, modifiedExceptionsLabel, new int?(standardExceptionHeaderItemIdx), 3, false, false, false, calendarExceptionModifiedCount == 0, false);
             string unchangedLabel;
 
             if (calendarExceptionUnchangedCount == 0)
@@ -392,13 +385,11 @@ namespace Da
             {
                 exceptionsLabel = $"{editedExceptionCount} exceptions edited";
             }
-            var updatedLabel = new CalendarDiffLabeledShiftsDataContext("Exceptions", false, 89, editedExceptionCount > 0, Microsoft.FSharp.Collections.SeqModule.Singleton(new CalendarDiffShiftLabel(CalendarDiffShiftLabelType.NoChange, exceptionsLabel)), false, 20, editedExceptionCount>0);
-            var updatedLabelItem = new SuperListBoxItem(standardExceptionHeaderItemIdx, updatedLabel, new int?(calendarNameItemIdx), 3, false, false, false, editedExceptionCount == 0, false);
+            var exceptionsHeaderLabel = new CalendarDiffLabeledShiftsDataContext("Exceptions", false, 89, editedExceptionCount > 0, Microsoft.FSharp.Collections.SeqModule.Singleton(new CalendarDiffShiftLabel(CalendarDiffShiftLabelType.NoChange, exceptionsLabel)), false, 20, editedExceptionCount>0);
             // The exceptions header is written last because its label needs the removed, added and
             // updated totals.
-            calendarItems[standardExceptionHeaderItemIdx] = updatedLabelItem;
-            UnifiedCalendar calendar = partitioned.scheduleData.unifiedSchedule.calendars.unifiedCalendars.rawArrayUnsafe[calendarIdx];
-            return new CalendarDefinitionRevisedDetails(calendar.name, workWeekAddedCount, workWeekRemovedCount, workWeekModifiedCount, addedExceptionIdxs.Count, removedExceptionIdxs.Count, calendarExceptionModifiedCount, calendarItems, activityItems.Count, activityItems);
+            calendarItems[standardExceptionHeaderItemIdx] = new SuperListBoxItem(standardExceptionHeaderItemIdx, exceptionsHeaderLabel, new int?(calendarNameItemIdx), 3, false, false, false, editedExceptionCount == 0, false);
+            return new CalendarDefinitionRevisedDetails(unifiedCalendar.name, workWeekAddedCount, workWeekRemovedCount, workWeekModifiedCount, addedExceptionIdxs.Count, removedExceptionIdxs.Count, calendarExceptionModifiedCount, calendarItems, activityItems.Count, activityItems);
         }
     }
 }
