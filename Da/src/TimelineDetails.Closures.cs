@@ -332,11 +332,9 @@ namespace Da
         {
             internal static int Invoke((int, TimelineAggregation.Impacts) x, (int, TimelineAggregation.Impacts) y)
             {
-                TimelineAggregation.Impacts xImpacts = x.Item2;
-                TimelineAggregation.Impacts yImpacts = y.Item2;
                 // Only the impacts half of each pair is compared and the int key is ignored. Pairs
                 // with equal impacts compare as 0, so their relative order is up to the sort used.
-                return xImpacts.targetFinishDelay.CompareTo(yImpacts.targetFinishDelay);
+                return x.Item2.targetFinishDelay.CompareTo(y.Item2.targetFinishDelay);
             }
         }
 

@@ -12,7 +12,7 @@ namespace Da
         {
             // Example: 90 gives the base date plus 1 h 30 min, and negative minutes land before
             // it. AddMinutes throws if the result leaves the DateTime range.
-            return FuncConvert.FromFunc<int, DateTime>(realTimeMin => baseDate.AddMinutes((double)realTimeMin));
+            return FuncConvert.FromFunc<int, DateTime>(realTimeMin => baseDate.AddMinutes(realTimeMin));
         }
 
         /// Latest after-driving date first
@@ -34,8 +34,7 @@ namespace Da
         {
             int id = entry.Item1;
             ExternalEarlyStartContributorDataContext context = entry.Item2;
-            int? none = null;
-            return new SuperListBoxItem(idx, context, none, id, false, false, false, false, false);
+            return new SuperListBoxItem(idx, context, null, id, false, false, false, false, false);
         }
     }
 }
