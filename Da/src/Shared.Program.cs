@@ -561,7 +561,7 @@ namespace Da.Shared
 
     /// <summary>
     /// An element the views can point at: Id is the activity's unified id (-1: the project
-    /// finish), Text what the pickers show for it.
+    /// finish) and Text is what the pickers show for it.
     /// </summary>
     [Serializable]
     public sealed class ElementHandle : IEquatable<ElementHandle>
@@ -589,7 +589,7 @@ namespace Da.Shared
         public override string ToString() => Text;
     }
 
-    /// <summary>The activity the find bar found; FocusOnActivity: the views go to it.</summary>
+    /// <summary>The activity the find bar found, and whether the views go to it (FocusOnActivity).</summary>
     [Serializable]
     public sealed class ActivityToFind
     {

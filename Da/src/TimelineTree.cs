@@ -168,7 +168,7 @@ namespace Da
                 string label = activityLabel(a);
                 int indexBefore = indexesBefore[a];
                 int indexAfter = indexesAfter[a];
-                // The loader gives WBS nodes (by code) and names unified ids in the engine's inputs.
+                // The loader gives each activity's WBS node (matched by code) and name as unified ids in the engine's inputs.
                 if (before.activityWbsNodes.rawArrayUnsafe[a] != after.activityWbsNodes.rawArrayUnsafe[a])
                 {
                     add(ScheduleRevisionKind.WbsAssignmentRevised, target, FSharpValueOption<AnnotatedSyntheticEvent>.ValueNone, label);
