@@ -186,7 +186,7 @@ namespace Da
                 inputs.currentForwardPassMode,
                 inputs.lagCalendarMode,
                 inputs.calendar24hr,
-                inputs.__n01bb3ed62643b4c29c97791f);
+                inputs.projectDefaultCalendarId);
             inputs.CopyTo(copy);
             return copy;
         }

@@ -149,7 +149,7 @@ public static partial class Core
                                 lagCalendarInfo = new Tuple<int, ProcessedCalendar>(unifiedSchedule.calendars.calendar24HourId, inputs.calendar24hr);
                                 break;
                             case LagCalendarMode.ProjectDefaultCalendar:
-                                var projectCalendarId = inputs.__n01bb3ed62643b4c29c97791f.Value;
+                                var projectCalendarId = inputs.projectDefaultCalendarId.Value;
                                 lagCalendarInfo = new Tuple<int, ProcessedCalendar>(projectCalendarId, inputs.calendars.rawArrayUnsafe[projectCalendarId]);
                                 break;
                             default:

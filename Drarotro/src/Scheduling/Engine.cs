@@ -691,7 +691,7 @@ namespace Drarotro.Scheduling
                 case LagCalendarMode.Calendar24Hour:
                     return inputs.calendar24hr;
                 default:
-                    return inputs.calendars.rawArrayUnsafe[inputs.__n01bb3ed62643b4c29c97791f.Value];
+                    return inputs.calendars.rawArrayUnsafe[inputs.projectDefaultCalendarId.Value];
             }
         }
 

@@ -23,7 +23,7 @@ namespace Drarotro.Scheduling
         /// same collections.
         /// </summary>
         [DebuggerNonUserCode]
-        public ScheduleInputs(int dataDate, TypedIndexArray<ActivityInputs> activities, TypedIndexArray<double> activityPhysicalPercentCompletes, TypedIndexArray<int> activityNames, TypedIndexArray<int> activityWbsNodes, TypedIndexArray<ActivityConstraint> activityConstraints, System.Collections.Generic.Dictionary<int, System.ValueTuple<int, int>> activitySuspendResumeDates, System.Collections.Generic.Dictionary<int, ExternalEarlyStartDate> activityExternalEarlyStarts, TypedIndexArray<ProcessedCalendar> calendars, TypedIndexArray<TCalendarVersion> calendarVersions, TypedIndexArray<RelationshipInputs> predecessorRelationships, RelationshipInputs[] successorRelationships, TypedIndexArray<int> lags, TypedIndexArray<int> remLags, TypedIndexArray<Boolean> wbsNodeExists, TypedIndexArray<int> wbsNodeNames, int periodStartDataDate, Boolean areExternalRelationshipsActive, Boolean useExpectedFinishes, Boolean ignoreRetainedLogicForStartToStart, Boolean useProgressOverride, int structure, int[] topoSortedActivityIds, System.Collections.Generic.List<int> topoSortedAlapActivityIds, int activeActivityOffset, ForwardPassMode currentForwardPassMode, LagCalendarMode lagCalendarMode, ProcessedCalendar calendar24hr, FSharpValueOption<int> __n01bb3ed62643b4c29c97791f) 
+        public ScheduleInputs(int dataDate, TypedIndexArray<ActivityInputs> activities, TypedIndexArray<double> activityPhysicalPercentCompletes, TypedIndexArray<int> activityNames, TypedIndexArray<int> activityWbsNodes, TypedIndexArray<ActivityConstraint> activityConstraints, System.Collections.Generic.Dictionary<int, System.ValueTuple<int, int>> activitySuspendResumeDates, System.Collections.Generic.Dictionary<int, ExternalEarlyStartDate> activityExternalEarlyStarts, TypedIndexArray<ProcessedCalendar> calendars, TypedIndexArray<TCalendarVersion> calendarVersions, TypedIndexArray<RelationshipInputs> predecessorRelationships, RelationshipInputs[] successorRelationships, TypedIndexArray<int> lags, TypedIndexArray<int> remLags, TypedIndexArray<Boolean> wbsNodeExists, TypedIndexArray<int> wbsNodeNames, int periodStartDataDate, Boolean areExternalRelationshipsActive, Boolean useExpectedFinishes, Boolean ignoreRetainedLogicForStartToStart, Boolean useProgressOverride, int structure, int[] topoSortedActivityIds, System.Collections.Generic.List<int> topoSortedAlapActivityIds, int activeActivityOffset, ForwardPassMode currentForwardPassMode, LagCalendarMode lagCalendarMode, ProcessedCalendar calendar24hr, FSharpValueOption<int> projectDefaultCalendarId) 
         {
             this.dataDate = dataDate;
             this.activities = activities;
@@ -53,7 +53,7 @@ namespace Drarotro.Scheduling
             this.currentForwardPassMode = currentForwardPassMode;
             this.lagCalendarMode = lagCalendarMode;
             this.calendar24hr = calendar24hr;
-            this.__n01bb3ed62643b4c29c97791f = __n01bb3ed62643b4c29c97791f;
+            this.projectDefaultCalendarId = projectDefaultCalendarId;
         }
 
         /// <summary>
@@ -163,7 +163,7 @@ namespace Drarotro.Scheduling
         /// The project's default calendar: an index into calendars, if the project names one.
         /// </summary>
         [CompilationMapping(SourceConstructFlags.Field, 28)]
-        public FSharpValueOption<int> __n01bb3ed62643b4c29c97791f { [DebuggerNonUserCode] get; [DebuggerNonUserCode] set; }
+        public FSharpValueOption<int> projectDefaultCalendarId { [DebuggerNonUserCode] get; [DebuggerNonUserCode] set; }
 
         /// <summary>
         /// Formats with F#'s %+A structured printer. On large schedules this walks every collection
@@ -188,38 +188,38 @@ namespace Drarotro.Scheduling
             ScheduleInputs<TCalendarVersion> Instance = this;
             if (Instance != null)
             {
-                Int32 num = 0;
+                Int32 hash = 0;
                 // The default calendar id goes in first and the data date last. The order of these
                 // lines decides the result.
-                num = -1640531527 + (unchecked(LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<FSharpValueOption<int>>(comp, __n01bb3ed62643b4c29c97791f) + ((num << 6) + (num >> 2))));
-                num = -1640531527 + (unchecked(LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<ProcessedCalendar>(comp, calendar24hr) + ((num << 6) + (num >> 2))));
-                num = -1640531527 + (unchecked((int)lagCalendarMode + ((num << 6) + (num >> 2))));
-                num = -1640531527 + (unchecked(currentForwardPassMode.GetHashCode(comp) + ((num << 6) + (num >> 2))));
-                num = -1640531527 + (unchecked(activeActivityOffset + ((num << 6) + (num >> 2))));
-                num = -1640531527 + (unchecked(LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<System.Collections.Generic.List<int>>(comp, topoSortedAlapActivityIds) + ((num << 6) + (num >> 2))));
-                num = -1640531527 + (unchecked(LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<int[]>(comp, topoSortedActivityIds) + ((num << 6) + (num >> 2))));
-                num = -1640531527 + (unchecked(structure + ((num << 6) + (num >> 2))));
-                num = -1640531527 + (unchecked((useProgressOverride ? 1 : 0) + ((num << 6) + (num >> 2))));
-                num = -1640531527 + (unchecked((ignoreRetainedLogicForStartToStart ? 1 : 0) + ((num << 6) + (num >> 2))));
-                num = -1640531527 + (unchecked((useExpectedFinishes ? 1 : 0) + ((num << 6) + (num >> 2))));
-                num = -1640531527 + (unchecked((areExternalRelationshipsActive ? 1 : 0) + ((num << 6) + (num >> 2))));
-                num = -1640531527 + (unchecked(periodStartDataDate + ((num << 6) + (num >> 2))));
-                num = -1640531527 + (unchecked(LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<TypedIndexArray<int>>(comp, wbsNodeNames) + ((num << 6) + (num >> 2))));
-                num = -1640531527 + (unchecked(LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<TypedIndexArray<bool>>(comp, wbsNodeExists) + ((num << 6) + (num >> 2))));
-                num = -1640531527 + (unchecked(LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<TypedIndexArray<int>>(comp, remLags) + ((num << 6) + (num >> 2))));
-                num = -1640531527 + (unchecked(LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<TypedIndexArray<int>>(comp, lags) + ((num << 6) + (num >> 2))));
-                num = -1640531527 + (unchecked(LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<RelationshipInputs[]>(comp, successorRelationships) + ((num << 6) + (num >> 2))));
-                num = -1640531527 + (unchecked(LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<TypedIndexArray<RelationshipInputs>>(comp, predecessorRelationships) + ((num << 6) + (num >> 2))));
-                num = -1640531527 + (unchecked(LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<TypedIndexArray<TCalendarVersion>>(comp, calendarVersions) + ((num << 6) + (num >> 2))));
-                num = -1640531527 + (unchecked(LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<TypedIndexArray<ProcessedCalendar>>(comp, calendars) + ((num << 6) + (num >> 2))));
-                num = -1640531527 + (unchecked(LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<System.Collections.Generic.Dictionary<int, ExternalEarlyStartDate>>(comp, activityExternalEarlyStarts) + ((num << 6) + (num >> 2))));
-                num = -1640531527 + (unchecked(LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<System.Collections.Generic.Dictionary<int, ValueTuple<int, int>>>(comp, activitySuspendResumeDates) + ((num << 6) + (num >> 2))));
-                num = -1640531527 + (unchecked(LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<TypedIndexArray<ActivityConstraint>>(comp, activityConstraints) + ((num << 6) + (num >> 2))));
-                num = -1640531527 + (unchecked(LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<TypedIndexArray<int>>(comp, activityWbsNodes) + ((num << 6) + (num >> 2))));
-                num = -1640531527 + (unchecked(LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<TypedIndexArray<int>>(comp, activityNames) + ((num << 6) + (num >> 2))));
-                num = -1640531527 + (unchecked(LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<TypedIndexArray<double>>(comp, activityPhysicalPercentCompletes) + ((num << 6) + (num >> 2))));
-                num = -1640531527 + (unchecked(LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<TypedIndexArray<ActivityInputs>>(comp, activities) + ((num << 6) + (num >> 2))));
-                return -1640531527 + (unchecked(dataDate + ((num << 6) + (num >> 2))));
+                hash = -1640531527 + (unchecked(LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<FSharpValueOption<int>>(comp, projectDefaultCalendarId) + ((hash << 6) + (hash >> 2))));
+                hash = -1640531527 + (unchecked(LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<ProcessedCalendar>(comp, calendar24hr) + ((hash << 6) + (hash >> 2))));
+                hash = -1640531527 + (unchecked((int)lagCalendarMode + ((hash << 6) + (hash >> 2))));
+                hash = -1640531527 + (unchecked(currentForwardPassMode.GetHashCode(comp) + ((hash << 6) + (hash >> 2))));
+                hash = -1640531527 + (unchecked(activeActivityOffset + ((hash << 6) + (hash >> 2))));
+                hash = -1640531527 + (unchecked(LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<System.Collections.Generic.List<int>>(comp, topoSortedAlapActivityIds) + ((hash << 6) + (hash >> 2))));
+                hash = -1640531527 + (unchecked(LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<int[]>(comp, topoSortedActivityIds) + ((hash << 6) + (hash >> 2))));
+                hash = -1640531527 + (unchecked(structure + ((hash << 6) + (hash >> 2))));
+                hash = -1640531527 + (unchecked((useProgressOverride ? 1 : 0) + ((hash << 6) + (hash >> 2))));
+                hash = -1640531527 + (unchecked((ignoreRetainedLogicForStartToStart ? 1 : 0) + ((hash << 6) + (hash >> 2))));
+                hash = -1640531527 + (unchecked((useExpectedFinishes ? 1 : 0) + ((hash << 6) + (hash >> 2))));
+                hash = -1640531527 + (unchecked((areExternalRelationshipsActive ? 1 : 0) + ((hash << 6) + (hash >> 2))));
+                hash = -1640531527 + (unchecked(periodStartDataDate + ((hash << 6) + (hash >> 2))));
+                hash = -1640531527 + (unchecked(LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<TypedIndexArray<int>>(comp, wbsNodeNames) + ((hash << 6) + (hash >> 2))));
+                hash = -1640531527 + (unchecked(LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<TypedIndexArray<bool>>(comp, wbsNodeExists) + ((hash << 6) + (hash >> 2))));
+                hash = -1640531527 + (unchecked(LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<TypedIndexArray<int>>(comp, remLags) + ((hash << 6) + (hash >> 2))));
+                hash = -1640531527 + (unchecked(LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<TypedIndexArray<int>>(comp, lags) + ((hash << 6) + (hash >> 2))));
+                hash = -1640531527 + (unchecked(LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<RelationshipInputs[]>(comp, successorRelationships) + ((hash << 6) + (hash >> 2))));
+                hash = -1640531527 + (unchecked(LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<TypedIndexArray<RelationshipInputs>>(comp, predecessorRelationships) + ((hash << 6) + (hash >> 2))));
+                hash = -1640531527 + (unchecked(LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<TypedIndexArray<TCalendarVersion>>(comp, calendarVersions) + ((hash << 6) + (hash >> 2))));
+                hash = -1640531527 + (unchecked(LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<TypedIndexArray<ProcessedCalendar>>(comp, calendars) + ((hash << 6) + (hash >> 2))));
+                hash = -1640531527 + (unchecked(LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<System.Collections.Generic.Dictionary<int, ExternalEarlyStartDate>>(comp, activityExternalEarlyStarts) + ((hash << 6) + (hash >> 2))));
+                hash = -1640531527 + (unchecked(LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<System.Collections.Generic.Dictionary<int, ValueTuple<int, int>>>(comp, activitySuspendResumeDates) + ((hash << 6) + (hash >> 2))));
+                hash = -1640531527 + (unchecked(LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<TypedIndexArray<ActivityConstraint>>(comp, activityConstraints) + ((hash << 6) + (hash >> 2))));
+                hash = -1640531527 + (unchecked(LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<TypedIndexArray<int>>(comp, activityWbsNodes) + ((hash << 6) + (hash >> 2))));
+                hash = -1640531527 + (unchecked(LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<TypedIndexArray<int>>(comp, activityNames) + ((hash << 6) + (hash >> 2))));
+                hash = -1640531527 + (unchecked(LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<TypedIndexArray<double>>(comp, activityPhysicalPercentCompletes) + ((hash << 6) + (hash >> 2))));
+                hash = -1640531527 + (unchecked(LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<TypedIndexArray<ActivityInputs>>(comp, activities) + ((hash << 6) + (hash >> 2))));
+                return -1640531527 + (unchecked(dataDate + ((hash << 6) + (hash >> 2))));
             }
             else
             {
@@ -250,19 +250,19 @@ namespace Drarotro.Scheduling
             ScheduleInputs<TCalendarVersion> Instance = this;
             if (Instance != null)
             {
-                ScheduleInputs<TCalendarVersion> Item = obj;
-                if (Item != null)
+                ScheduleInputs<TCalendarVersion> other = obj;
+                if (other != null)
                 {
                     // The cheap integer comparisons and the bulky collections are mixed in field
                     // order. Any field added to the record must be added here, in the hash, and in
                     // the other Equals as well.
-                    if (dataDate == Item.dataDate && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<TypedIndexArray<ActivityInputs>>(comp, activities, Item.activities) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<TypedIndexArray<double>>(comp, activityPhysicalPercentCompletes, Item.activityPhysicalPercentCompletes) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<TypedIndexArray<int>>(comp, activityNames, Item.activityNames) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<TypedIndexArray<int>>(comp, activityWbsNodes, Item.activityWbsNodes) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<TypedIndexArray<ActivityConstraint>>(comp, activityConstraints, Item.activityConstraints) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<System.Collections.Generic.Dictionary<int, ValueTuple<int, int>>>(comp, activitySuspendResumeDates, Item.activitySuspendResumeDates) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<System.Collections.Generic.Dictionary<int, ExternalEarlyStartDate>>(comp, activityExternalEarlyStarts, Item.activityExternalEarlyStarts) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<TypedIndexArray<ProcessedCalendar>>(comp, calendars, Item.calendars) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<TypedIndexArray<TCalendarVersion>>(comp, calendarVersions, Item.calendarVersions) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<TypedIndexArray<RelationshipInputs>>(comp, predecessorRelationships, Item.predecessorRelationships) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<RelationshipInputs[]>(comp, successorRelationships, Item.successorRelationships) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<TypedIndexArray<int>>(comp, lags, Item.lags) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<TypedIndexArray<int>>(comp, remLags, Item.remLags) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<TypedIndexArray<bool>>(comp, wbsNodeExists, Item.wbsNodeExists) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<TypedIndexArray<int>>(comp, wbsNodeNames, Item.wbsNodeNames) && periodStartDataDate == Item.periodStartDataDate && areExternalRelationshipsActive == Item.areExternalRelationshipsActive && useExpectedFinishes == Item.useExpectedFinishes && ignoreRetainedLogicForStartToStart == Item.ignoreRetainedLogicForStartToStart && useProgressOverride == Item.useProgressOverride && structure == Item.structure && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<int[]>(comp, topoSortedActivityIds, Item.topoSortedActivityIds) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<System.Collections.Generic.List<int>>(comp, topoSortedAlapActivityIds, Item.topoSortedAlapActivityIds) && activeActivityOffset == Item.activeActivityOffset)
+                    if (dataDate == other.dataDate && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<TypedIndexArray<ActivityInputs>>(comp, activities, other.activities) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<TypedIndexArray<double>>(comp, activityPhysicalPercentCompletes, other.activityPhysicalPercentCompletes) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<TypedIndexArray<int>>(comp, activityNames, other.activityNames) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<TypedIndexArray<int>>(comp, activityWbsNodes, other.activityWbsNodes) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<TypedIndexArray<ActivityConstraint>>(comp, activityConstraints, other.activityConstraints) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<System.Collections.Generic.Dictionary<int, ValueTuple<int, int>>>(comp, activitySuspendResumeDates, other.activitySuspendResumeDates) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<System.Collections.Generic.Dictionary<int, ExternalEarlyStartDate>>(comp, activityExternalEarlyStarts, other.activityExternalEarlyStarts) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<TypedIndexArray<ProcessedCalendar>>(comp, calendars, other.calendars) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<TypedIndexArray<TCalendarVersion>>(comp, calendarVersions, other.calendarVersions) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<TypedIndexArray<RelationshipInputs>>(comp, predecessorRelationships, other.predecessorRelationships) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<RelationshipInputs[]>(comp, successorRelationships, other.successorRelationships) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<TypedIndexArray<int>>(comp, lags, other.lags) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<TypedIndexArray<int>>(comp, remLags, other.remLags) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<TypedIndexArray<bool>>(comp, wbsNodeExists, other.wbsNodeExists) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<TypedIndexArray<int>>(comp, wbsNodeNames, other.wbsNodeNames) && periodStartDataDate == other.periodStartDataDate && areExternalRelationshipsActive == other.areExternalRelationshipsActive && useExpectedFinishes == other.useExpectedFinishes && ignoreRetainedLogicForStartToStart == other.ignoreRetainedLogicForStartToStart && useProgressOverride == other.useProgressOverride && structure == other.structure && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<int[]>(comp, topoSortedActivityIds, other.topoSortedActivityIds) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<System.Collections.Generic.List<int>>(comp, topoSortedAlapActivityIds, other.topoSortedAlapActivityIds) && activeActivityOffset == other.activeActivityOffset)
                     {
                         ForwardPassMode currentForwardPassMode = this.currentForwardPassMode;
-                        ForwardPassMode obj2 = Item.currentForwardPassMode;
+                        ForwardPassMode obj2 = other.currentForwardPassMode;
                         // The forward pass mode is compared next, using the same comparer, so the
                         // comparison takes any structure inside it into account.
-                        return currentForwardPassMode.Equals(obj2, comp) && lagCalendarMode == Item.lagCalendarMode && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<ProcessedCalendar>(comp, calendar24hr, Item.calendar24hr) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<FSharpValueOption<int>>(comp, __n01bb3ed62643b4c29c97791f, Item.__n01bb3ed62643b4c29c97791f);
+                        return currentForwardPassMode.Equals(obj2, comp) && lagCalendarMode == other.lagCalendarMode && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<ProcessedCalendar>(comp, calendar24hr, other.calendar24hr) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<FSharpValueOption<int>>(comp, projectDefaultCalendarId, other.projectDefaultCalendarId);
                     }
                     else
                     {
@@ -310,24 +310,24 @@ namespace Drarotro.Scheduling
         {
             // The counts come from the raw backing arrays. If they differ, the copy is refused
             // before anything is written, so a failed call leaves the destination untouched.
-            Int32 size1 = activities.rawArrayUnsafe.Length;
-            Int32 size2 = destination.activities.rawArrayUnsafe.Length;
-            if (size1 != size2)
+            Int32 activityCount = activities.rawArrayUnsafe.Length;
+            Int32 destinationActivityCount = destination.activities.rawArrayUnsafe.Length;
+            if (activityCount != destinationActivityCount)
             {
                 throw new Exception("different number of activities");
             }
             // The relationship count comes from the predecessor array. The successor array is not
             // checked here, but the span copy below throws if the destination's successor array is
             // shorter.
-            Int32 size3 = predecessorRelationships.rawArrayUnsafe.Length;
-            Int32 size4 = destination.predecessorRelationships.rawArrayUnsafe.Length;
-            if (size3 != size4)
+            Int32 relationshipCount = predecessorRelationships.rawArrayUnsafe.Length;
+            Int32 destinationRelationshipCount = destination.predecessorRelationships.rawArrayUnsafe.Length;
+            if (relationshipCount != destinationRelationshipCount)
             {
                 throw new Exception("different number of relationships");
             }
-            Int32 size5 = wbsNodeExists.rawArrayUnsafe.Length;
-            Int32 size6 = destination.wbsNodeExists.rawArrayUnsafe.Length;
-            if (size5 != size6)
+            Int32 wbsNodeCount = wbsNodeExists.rawArrayUnsafe.Length;
+            Int32 destinationWbsNodeCount = destination.wbsNodeExists.rawArrayUnsafe.Length;
+            if (wbsNodeCount != destinationWbsNodeCount)
             {
                 throw new Exception("different number of wbs nodes");
             }
@@ -379,7 +379,7 @@ namespace Drarotro.Scheduling
             destination.currentForwardPassMode = currentForwardPassMode;
             destination.lagCalendarMode = lagCalendarMode;
             destination.calendar24hr = calendar24hr;
-            destination.__n01bb3ed62643b4c29c97791f = __n01bb3ed62643b4c29c97791f;
+            destination.projectDefaultCalendarId = projectDefaultCalendarId;
         }
 
         /// <summary>
@@ -404,16 +404,16 @@ namespace Drarotro.Scheduling
             ScheduleInputs<TCalendarVersion> Instance = this;
             if (Instance != null)
             {
-                ScheduleInputs<TCalendarVersion> Item = obj;
-                if (Item != null)
+                ScheduleInputs<TCalendarVersion> other = obj;
+                if (other != null)
                 {
                     // This covers the same fields in the same order as the comparer overload. The
                     // only difference is in how floating-point NaN is treated.
-                    if (dataDate == Item.dataDate && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<TypedIndexArray<ActivityInputs>>(activities, Item.activities) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<TypedIndexArray<double>>(activityPhysicalPercentCompletes, Item.activityPhysicalPercentCompletes) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<TypedIndexArray<int>>(activityNames, Item.activityNames) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<TypedIndexArray<int>>(activityWbsNodes, Item.activityWbsNodes) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<TypedIndexArray<ActivityConstraint>>(activityConstraints, Item.activityConstraints) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<System.Collections.Generic.Dictionary<int, ValueTuple<int, int>>>(activitySuspendResumeDates, Item.activitySuspendResumeDates) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<System.Collections.Generic.Dictionary<int, ExternalEarlyStartDate>>(activityExternalEarlyStarts, Item.activityExternalEarlyStarts) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<TypedIndexArray<ProcessedCalendar>>(calendars, Item.calendars) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<TypedIndexArray<TCalendarVersion>>(calendarVersions, Item.calendarVersions) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<TypedIndexArray<RelationshipInputs>>(predecessorRelationships, Item.predecessorRelationships) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<RelationshipInputs[]>(successorRelationships, Item.successorRelationships) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<TypedIndexArray<int>>(lags, Item.lags) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<TypedIndexArray<int>>(remLags, Item.remLags) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<TypedIndexArray<bool>>(wbsNodeExists, Item.wbsNodeExists) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<TypedIndexArray<int>>(wbsNodeNames, Item.wbsNodeNames) && periodStartDataDate == Item.periodStartDataDate && areExternalRelationshipsActive == Item.areExternalRelationshipsActive && useExpectedFinishes == Item.useExpectedFinishes && ignoreRetainedLogicForStartToStart == Item.ignoreRetainedLogicForStartToStart && useProgressOverride == Item.useProgressOverride && structure == Item.structure && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<int[]>(topoSortedActivityIds, Item.topoSortedActivityIds) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<System.Collections.Generic.List<int>>(topoSortedAlapActivityIds, Item.topoSortedAlapActivityIds) && activeActivityOffset == Item.activeActivityOffset)
+                    if (dataDate == other.dataDate && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<TypedIndexArray<ActivityInputs>>(activities, other.activities) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<TypedIndexArray<double>>(activityPhysicalPercentCompletes, other.activityPhysicalPercentCompletes) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<TypedIndexArray<int>>(activityNames, other.activityNames) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<TypedIndexArray<int>>(activityWbsNodes, other.activityWbsNodes) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<TypedIndexArray<ActivityConstraint>>(activityConstraints, other.activityConstraints) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<System.Collections.Generic.Dictionary<int, ValueTuple<int, int>>>(activitySuspendResumeDates, other.activitySuspendResumeDates) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<System.Collections.Generic.Dictionary<int, ExternalEarlyStartDate>>(activityExternalEarlyStarts, other.activityExternalEarlyStarts) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<TypedIndexArray<ProcessedCalendar>>(calendars, other.calendars) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<TypedIndexArray<TCalendarVersion>>(calendarVersions, other.calendarVersions) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<TypedIndexArray<RelationshipInputs>>(predecessorRelationships, other.predecessorRelationships) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<RelationshipInputs[]>(successorRelationships, other.successorRelationships) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<TypedIndexArray<int>>(lags, other.lags) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<TypedIndexArray<int>>(remLags, other.remLags) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<TypedIndexArray<bool>>(wbsNodeExists, other.wbsNodeExists) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<TypedIndexArray<int>>(wbsNodeNames, other.wbsNodeNames) && periodStartDataDate == other.periodStartDataDate && areExternalRelationshipsActive == other.areExternalRelationshipsActive && useExpectedFinishes == other.useExpectedFinishes && ignoreRetainedLogicForStartToStart == other.ignoreRetainedLogicForStartToStart && useProgressOverride == other.useProgressOverride && structure == other.structure && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<int[]>(topoSortedActivityIds, other.topoSortedActivityIds) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<System.Collections.Generic.List<int>>(topoSortedAlapActivityIds, other.topoSortedAlapActivityIds) && activeActivityOffset == other.activeActivityOffset)
                     {
                         ForwardPassMode currentForwardPassMode = this.currentForwardPassMode;
-                        ForwardPassMode forwardPassMode = Item.currentForwardPassMode;
-                        return currentForwardPassMode.Equals(forwardPassMode) && lagCalendarMode == Item.lagCalendarMode && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<ProcessedCalendar>(calendar24hr, Item.calendar24hr) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<FSharpValueOption<int>>(__n01bb3ed62643b4c29c97791f, Item.__n01bb3ed62643b4c29c97791f);
+                        ForwardPassMode forwardPassMode = other.currentForwardPassMode;
+                        return currentForwardPassMode.Equals(forwardPassMode) && lagCalendarMode == other.lagCalendarMode && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<ProcessedCalendar>(calendar24hr, other.calendar24hr) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<FSharpValueOption<int>>(projectDefaultCalendarId, other.projectDefaultCalendarId);
                     }
                     else
                     {
