@@ -258,11 +258,9 @@ namespace Drarotro.Scheduling
                     // the other Equals as well.
                     if (dataDate == other.dataDate && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<TypedIndexArray<ActivityInputs>>(comp, activities, other.activities) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<TypedIndexArray<double>>(comp, activityPhysicalPercentCompletes, other.activityPhysicalPercentCompletes) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<TypedIndexArray<int>>(comp, activityNames, other.activityNames) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<TypedIndexArray<int>>(comp, activityWbsNodes, other.activityWbsNodes) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<TypedIndexArray<ActivityConstraint>>(comp, activityConstraints, other.activityConstraints) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<System.Collections.Generic.Dictionary<int, ValueTuple<int, int>>>(comp, activitySuspendResumeDates, other.activitySuspendResumeDates) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<System.Collections.Generic.Dictionary<int, ExternalEarlyStartDate>>(comp, activityExternalEarlyStarts, other.activityExternalEarlyStarts) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<TypedIndexArray<ProcessedCalendar>>(comp, calendars, other.calendars) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<TypedIndexArray<TCalendarVersion>>(comp, calendarVersions, other.calendarVersions) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<TypedIndexArray<RelationshipInputs>>(comp, predecessorRelationships, other.predecessorRelationships) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<RelationshipInputs[]>(comp, successorRelationships, other.successorRelationships) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<TypedIndexArray<int>>(comp, lags, other.lags) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<TypedIndexArray<int>>(comp, remLags, other.remLags) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<TypedIndexArray<bool>>(comp, wbsNodeExists, other.wbsNodeExists) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<TypedIndexArray<int>>(comp, wbsNodeNames, other.wbsNodeNames) && periodStartDataDate == other.periodStartDataDate && areExternalRelationshipsActive == other.areExternalRelationshipsActive && useExpectedFinishes == other.useExpectedFinishes && ignoreRetainedLogicForStartToStart == other.ignoreRetainedLogicForStartToStart && useProgressOverride == other.useProgressOverride && structure == other.structure && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<int[]>(comp, topoSortedActivityIds, other.topoSortedActivityIds) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<System.Collections.Generic.List<int>>(comp, topoSortedAlapActivityIds, other.topoSortedAlapActivityIds) && activeActivityOffset == other.activeActivityOffset)
                     {
-                        ForwardPassMode currentForwardPassMode = this.currentForwardPassMode;
-                        ForwardPassMode obj2 = other.currentForwardPassMode;
                         // The forward pass mode is compared next, using the same comparer, so the
                         // comparison takes any structure inside it into account.
-                        return currentForwardPassMode.Equals(obj2, comp) && lagCalendarMode == other.lagCalendarMode && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<ProcessedCalendar>(comp, calendar24hr, other.calendar24hr) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<FSharpValueOption<int>>(comp, projectDefaultCalendarId, other.projectDefaultCalendarId);
+                        return currentForwardPassMode.Equals(other.currentForwardPassMode, comp) && lagCalendarMode == other.lagCalendarMode && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<ProcessedCalendar>(comp, calendar24hr, other.calendar24hr) && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<FSharpValueOption<int>>(comp, projectDefaultCalendarId, other.projectDefaultCalendarId);
                     }
                     else
                     {
@@ -288,10 +286,9 @@ namespace Drarotro.Scheduling
         [DebuggerNonUserCode]
         public Boolean Equals(object obj, System.Collections.IEqualityComparer comp)
         {
-            ScheduleInputs<TCalendarVersion> Instance = this;
             if (obj is ScheduleInputs<TCalendarVersion>)
             {
-                return Instance.Equals((ScheduleInputs<TCalendarVersion>)obj, comp);
+                return Equals((ScheduleInputs<TCalendarVersion>)obj, comp);
             }
             else
             {
@@ -411,9 +408,7 @@ namespace Drarotro.Scheduling
                     // only difference is in how floating-point NaN is treated.
                     if (dataDate == other.dataDate && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<TypedIndexArray<ActivityInputs>>(activities, other.activities) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<TypedIndexArray<double>>(activityPhysicalPercentCompletes, other.activityPhysicalPercentCompletes) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<TypedIndexArray<int>>(activityNames, other.activityNames) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<TypedIndexArray<int>>(activityWbsNodes, other.activityWbsNodes) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<TypedIndexArray<ActivityConstraint>>(activityConstraints, other.activityConstraints) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<System.Collections.Generic.Dictionary<int, ValueTuple<int, int>>>(activitySuspendResumeDates, other.activitySuspendResumeDates) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<System.Collections.Generic.Dictionary<int, ExternalEarlyStartDate>>(activityExternalEarlyStarts, other.activityExternalEarlyStarts) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<TypedIndexArray<ProcessedCalendar>>(calendars, other.calendars) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<TypedIndexArray<TCalendarVersion>>(calendarVersions, other.calendarVersions) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<TypedIndexArray<RelationshipInputs>>(predecessorRelationships, other.predecessorRelationships) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<RelationshipInputs[]>(successorRelationships, other.successorRelationships) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<TypedIndexArray<int>>(lags, other.lags) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<TypedIndexArray<int>>(remLags, other.remLags) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<TypedIndexArray<bool>>(wbsNodeExists, other.wbsNodeExists) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<TypedIndexArray<int>>(wbsNodeNames, other.wbsNodeNames) && periodStartDataDate == other.periodStartDataDate && areExternalRelationshipsActive == other.areExternalRelationshipsActive && useExpectedFinishes == other.useExpectedFinishes && ignoreRetainedLogicForStartToStart == other.ignoreRetainedLogicForStartToStart && useProgressOverride == other.useProgressOverride && structure == other.structure && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<int[]>(topoSortedActivityIds, other.topoSortedActivityIds) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<System.Collections.Generic.List<int>>(topoSortedAlapActivityIds, other.topoSortedAlapActivityIds) && activeActivityOffset == other.activeActivityOffset)
                     {
-                        ForwardPassMode currentForwardPassMode = this.currentForwardPassMode;
-                        ForwardPassMode forwardPassMode = other.currentForwardPassMode;
-                        return currentForwardPassMode.Equals(forwardPassMode) && lagCalendarMode == other.lagCalendarMode && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<ProcessedCalendar>(calendar24hr, other.calendar24hr) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<FSharpValueOption<int>>(projectDefaultCalendarId, other.projectDefaultCalendarId);
+                        return currentForwardPassMode.Equals(other.currentForwardPassMode) && lagCalendarMode == other.lagCalendarMode && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<ProcessedCalendar>(calendar24hr, other.calendar24hr) && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<FSharpValueOption<int>>(projectDefaultCalendarId, other.projectDefaultCalendarId);
                     }
                     else
                     {
@@ -438,10 +433,7 @@ namespace Drarotro.Scheduling
         [DebuggerNonUserCode]
         public sealed override bool Equals(object obj)
         {
-            ScheduleInputs<TCalendarVersion> Instance = this;
-            return obj is ScheduleInputs<TCalendarVersion> && Instance.Equals((ScheduleInputs<TCalendarVersion>)obj);
+            return obj is ScheduleInputs<TCalendarVersion> && Equals((ScheduleInputs<TCalendarVersion>)obj);
         }
     }
-
-
 }
