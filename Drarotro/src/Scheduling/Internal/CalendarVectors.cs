@@ -42,7 +42,6 @@ namespace Drarotro.Scheduling.Internal
                 CalendarVectors.DescendingBuffer[n] = -n;
             }
             CalendarVectors.DescendingIndices = new Vector<int>(CalendarVectors.DescendingBuffer);
-            return;
         }
     }
 }
