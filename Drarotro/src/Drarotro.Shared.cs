@@ -31,7 +31,6 @@ namespace Drarotro
         SuccessorCalendar,
         Calendar24Hour,
         ProjectDefaultCalendar
-        
     }
     [Serializable]
     public enum PercentCompleteType
@@ -77,7 +76,7 @@ namespace Drarotro
 namespace Drarotro.Scheduling
 {
     [Serializable]
-    public enum ActivityConstraintType 
+    public enum ActivityConstraintType
     {
         /// <summary>
         /// ASAP is zero, so an unset constraint means as soon as possible.
