@@ -128,7 +128,7 @@ namespace Controls
                 // For wrapping text, the layout is rebuilt with FormattedText at the control's
                 // actual width and the same font and line height.
                 System.Windows.Media.Typeface typeface = new System.Windows.Media.Typeface(this.FontFamily, this.FontStyle, this.FontWeight, this.FontStretch);
-                var formattext = new System.Windows.Media.FormattedText(
+                var formattedText = new System.Windows.Media.FormattedText(
                             this.Text,
                             Thread.CurrentThread.CurrentCulture,
                             this.FlowDirection,
@@ -137,10 +137,10 @@ namespace Controls
                             this.Foreground,
                            VisualTreeHelper.GetDpi(this).PixelsPerDip)
                 { LineHeight = this.LineHeight };
-                formattext.MaxTextWidth = this.ActualWidth;
+                formattedText.MaxTextWidth = this.ActualWidth;
                 // The text fits only if the wrapped height fits and no single unbreakable run is
                 // wider than the line (MinWidth).
-                if ((formattext.Height <= this.ActualHeight) && formattext.MinWidth <= formattext.MaxTextWidth)
+                if ((formattedText.Height <= this.ActualHeight) && formattedText.MinWidth <= formattedText.MaxTextWidth)
                 {
                     e.Handled = true;
                 }

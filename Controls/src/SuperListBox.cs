@@ -797,9 +797,9 @@ namespace Controls
 			{
 				orderedIndices.Add(-1);
 			}
-			var o = CollectionsMarshal.AsSpan(orderedIndices);
+			var order = CollectionsMarshal.AsSpan(orderedIndices);
 
-			var newIndex = o.Length - 1;
+			var newIndex = order.Length - 1;
 			var remaining = scratchIntDict.Count;
 
 			// top level case
@@ -821,7 +821,7 @@ namespace Controls
 				// standard case
 				while (newIndex >= 0)
 				{
-					var item = o[oldIndex];
+					var item = order[oldIndex];
 					oldIndex--;
 					if (scratchIntDict.TryGetValue(item, out segmentIdx))
 					{
@@ -831,7 +831,7 @@ namespace Controls
 						scratchIntStack.Push(moveBy + 1);
 						// The parent row lands just before its gap. Its existing children were
 						// copied earlier in the backward walk and now sit after the new segment.
-						o[moveBy] = item;
+						order[moveBy] = item;
 						indexToOrderIndex[item] = moveBy;
 						newIndex = moveBy - 1;
 						if (remaining == 0)
@@ -841,7 +841,7 @@ namespace Controls
 					}
 					else
 					{
-						o[newIndex] = item;
+						order[newIndex] = item;
 						indexToOrderIndex[item] = newIndex;
 						newIndex--;
 					}
@@ -930,12 +930,12 @@ namespace Controls
 		{
 			scratchIntList.Clear();
 			scratchSuperListBoxRowDataContextList.Clear();
-			foreach (var (key, presenter) in liveControlsByIndex)
+			foreach (var (index, control) in liveControlsByIndex)
 			{
-				var id = ids[key];
+				var id = ids[index];
 				scratchIntList.Add(id);
-				scratchSuperListBoxRowDataContextList.Add(new SuperListBoxRowDataContext(id, presenter.Presenter.Content));
-				returnItemControl(presenter);
+				scratchSuperListBoxRowDataContextList.Add(new SuperListBoxRowDataContext(id, control.Presenter.Content));
+				returnItemControl(control);
 			}
 			liveControlsByIndex.Clear();
 			if (scratchIntList.Count > 0)
@@ -954,7 +954,7 @@ namespace Controls
 		/// unknown id throws from indexById before anything is compacted, but after the live
 		/// controls are already returned.
 		/// </summary>
-		private int removeDepthFirstLoop(IReadOnlyCollection<int> ids, ref bool highlightsChanged)
+		private int collectIndicesToRemove(IReadOnlyCollection<int> ids, ref bool highlightsChanged)
 		{
 			var minRemovedIndex = this.ids.Count;
 			scratchIntSet.Clear();
@@ -1096,7 +1096,7 @@ namespace Controls
 			removePreamble();
 
 			var highlightsChanged = false;
-			var minRemovedIndex = removeDepthFirstLoop(ids, ref highlightsChanged);
+			var minRemovedIndex = collectIndicesToRemove(ids, ref highlightsChanged);
 
 			// This must be checked now, while scratchIntSet and selectedIndex still use the old
 			// indices.
@@ -1156,7 +1156,7 @@ namespace Controls
 				removePreamble();
 				// Removal runs before insertion, so ParentIds in segmentsToInsert are resolved
 				// against the list after the removal.
-				var minRemovedIndex = removeDepthFirstLoop(idsToRemove, ref highlightsChanged);
+				var minRemovedIndex = collectIndicesToRemove(idsToRemove, ref highlightsChanged);
 				selectionChanged = selectedIndex is not null && scratchIntSet.Contains(selectedIndex.Value);
 				var (compressedIndex, numRemoved) = removeMainLoop(minRemovedIndex);
 				removeOrderedIndicesLoop(minRemovedIndex, compressedIndex, numRemoved);
@@ -1199,12 +1199,12 @@ namespace Controls
 		{
 			scratchIntList.Clear();
 			scratchSuperListBoxRowDataContextList.Clear();
-			foreach (var (key, presenter) in liveControlsByIndex)
+			foreach (var (index, control) in liveControlsByIndex)
 			{
-				var id = ids[key];
+				var id = ids[index];
 				scratchIntList.Add(id);
-				scratchSuperListBoxRowDataContextList.Add(new SuperListBoxRowDataContext(id, presenter.Presenter.Content));
-				returnItemControl(presenter);
+				scratchSuperListBoxRowDataContextList.Add(new SuperListBoxRowDataContext(id, control.Presenter.Content));
+				returnItemControl(control);
 			}
 			liveControlsByIndex.Clear();
 			if (scratchIntList.Count > 0)
@@ -1258,7 +1258,7 @@ namespace Controls
 
 		public void UpdateOrderAndFilter(ReadOnlySpan<int> encoding)
 		{
-			double interval_y = default!;
+			double nextTopY = default!;
 			visibilityTableTopYs.Clear();
 			visibilityTableIndices.Clear();
 			firstSelectableVisibleIndex = null;
@@ -1297,41 +1297,41 @@ namespace Controls
 					{
 						// The low 30 bits select the row's id. The bit above them sets the row's
 						// isFilteredOut entry, which is tested further down.
-						var intId = indexById[id & 0b00111111_11111111_11111111_11111111]; // 30 bits
+						var idx = indexById[id & 0b00111111_11111111_11111111_11111111]; // 30 bits
 						var index = nextOrderIndex++;
 
-						orderedIndices[index] = intId;
-						indexToOrderIndex[intId] = index;
+						orderedIndices[index] = idx;
+						indexToOrderIndex[idx] = index;
 
-						var isNowFilteredIn = (id & 0b01000000_00000000_00000000_00000000) == 0;
-						isFilteredOut[intId] = isNowFilteredIn;
+						var isNowFilteredOut = (id & 0b01000000_00000000_00000000_00000000) == 0;
+						isFilteredOut[idx] = isNowFilteredOut;
 
-						parentIndices[intId] = currentIdx;
-						depths[intId] = currentDepth;
+						parentIndices[idx] = currentIdx;
+						depths[idx] = currentDepth;
 
-						if (anyAncestorCollapsed || isNowFilteredIn)
+						if (anyAncestorCollapsed || isNowFilteredOut)
 						{
-							indexToVisibilityTableIndex[intId] = -1;
+							indexToVisibilityTableIndex[idx] = -1;
 						}
 						else
 						{
-							indexToVisibilityTableIndex[intId] = visibilityTableIndices.Count;
-							visibilityTableTopYs.Add(interval_y);
-							visibilityTableIndices.Add(intId);
-							if (isSelectable[intId])
+							indexToVisibilityTableIndex[idx] = visibilityTableIndices.Count;
+							visibilityTableTopYs.Add(nextTopY);
+							visibilityTableIndices.Add(idx);
+							if (isSelectable[idx])
 							{
-								firstSelectableVisibleIndex ??= intId;
-								lastSelectableVisibleIndex = intId;
+								firstSelectableVisibleIndex ??= idx;
+								lastSelectableVisibleIndex = idx;
 							}
-							interval_y += heights[intId];
+							nextTopY += heights[idx];
 						}
 						depthFirstStack.Push(new DepthFirstStackEntry(currentIdx, currentDepth, 0));
-						currentIdx = intId;
-						currentDepth += isNowFilteredIn ? 0 : 1;
-						if (!anyAncestorCollapsed && isCollapsed[intId])
+						currentIdx = idx;
+						currentDepth += isNowFilteredOut ? 0 : 1;
+						if (!anyAncestorCollapsed && isCollapsed[idx])
 						{
 							anyAncestorCollapsed = true;
-							mostRecentCollapsedAncestorIndex = intId;
+							mostRecentCollapsedAncestorIndex = idx;
 						}
 					}
 				}
@@ -1340,33 +1340,33 @@ namespace Controls
 					// A non-negative entry places a row under the currently open parent and opens
 					// nothing. It uses the same 30-bit id mask and filter bit as the negative
 					// form.
-					var intId = indexById[instruction & 0b00111111_11111111_11111111_11111111]; // 30 bits
+					var idx = indexById[instruction & 0b00111111_11111111_11111111_11111111]; // 30 bits
 					var index = nextOrderIndex++;
 
-					orderedIndices[index] = intId;
-					indexToOrderIndex[intId] = index;
+					orderedIndices[index] = idx;
+					indexToOrderIndex[idx] = index;
 
-					var isNowFilteredIn = (instruction & 0b01000000_00000000_00000000_00000000) == 0;
-					isFilteredOut[intId] = isNowFilteredIn;
+					var isNowFilteredOut = (instruction & 0b01000000_00000000_00000000_00000000) == 0;
+					isFilteredOut[idx] = isNowFilteredOut;
 
-					parentIndices[intId] = currentIdx;
-					depths[intId] = currentDepth;
+					parentIndices[idx] = currentIdx;
+					depths[idx] = currentDepth;
 
-					if (anyAncestorCollapsed || isNowFilteredIn)
+					if (anyAncestorCollapsed || isNowFilteredOut)
 					{
-						indexToVisibilityTableIndex[intId] = -1;
+						indexToVisibilityTableIndex[idx] = -1;
 					}
 					else
 					{
-						indexToVisibilityTableIndex[intId] = visibilityTableIndices.Count;
-						visibilityTableTopYs.Add(interval_y);
-						visibilityTableIndices.Add(intId);
-						if (isSelectable[intId])
+						indexToVisibilityTableIndex[idx] = visibilityTableIndices.Count;
+						visibilityTableTopYs.Add(nextTopY);
+						visibilityTableIndices.Add(idx);
+						if (isSelectable[idx])
 						{
-							firstSelectableVisibleIndex ??= intId;
-							lastSelectableVisibleIndex = intId;
+							firstSelectableVisibleIndex ??= idx;
+							lastSelectableVisibleIndex = idx;
 						}
-						interval_y += heights[intId];
+						nextTopY += heights[idx];
 					}
 				}
 			}
@@ -1383,7 +1383,7 @@ namespace Controls
 			{
 				throw new InvalidOperationException("the encoding is not correct with respect to the tree structure; some parents were not popped");
 			}
-			var newContentInterval = Interval.Create(0, interval_y);
+			var newContentInterval = Interval.Create(0, nextTopY);
 			if (contentInterval.TopY != newContentInterval.TopY || contentInterval.Height != newContentInterval.Height)
 			{
 				// Signal a content height changed to parent controls
@@ -1394,12 +1394,12 @@ namespace Controls
 			// view.
 			scratchIntList.Clear();
 			scratchSuperListBoxRowDataContextList.Clear();
-			foreach (var (key, presenter) in liveControlsByIndex)
+			foreach (var (index, control) in liveControlsByIndex)
 			{
-				var id = ids[key];
+				var id = ids[index];
 				scratchIntList.Add(id);
-				scratchSuperListBoxRowDataContextList.Add(new SuperListBoxRowDataContext(id, presenter.Presenter.Content));
-				returnItemControl(presenter);
+				scratchSuperListBoxRowDataContextList.Add(new SuperListBoxRowDataContext(id, control.Presenter.Content));
+				returnItemControl(control);
 			}
 			liveControlsByIndex.Clear();
 			if (scratchIntList.Count > 0)
@@ -1859,8 +1859,8 @@ namespace Controls
 					{
 						var visibleIndex = indexToVisibilityTableIndex[selectedIndex.Value];
 						var visibleAncestorIndex = lowestVisibleAncestorOfSelectedItemIndex is null ? -1 : indexToVisibilityTableIndex[lowestVisibleAncestorOfSelectedItemIndex.Value];
-						var prevIndex = indexToVisibilityTableIndex[previousIndex.Value];
-						var prevTopY = prevIndex < 0 ? double.MinValue : visibilityTableTopYs[prevIndex];
+						var prevVisibleIndex = indexToVisibilityTableIndex[previousIndex.Value];
+						var prevTopY = prevVisibleIndex < 0 ? double.MinValue : visibilityTableTopYs[prevVisibleIndex];
 						var y = visibleIndex < 0 ? (visibleAncestorIndex < 0 ? (double?)null : visibilityTableTopYs[visibleAncestorIndex]) : visibilityTableTopYs[visibleIndex];
 						var h = visibleIndex < 0 ? (lowestVisibleAncestorOfSelectedItemIndex is null ? (double?)null : heights[lowestVisibleAncestorOfSelectedItemIndex.Value]) : heights[selectedIndex.Value];
 						if (y.HasValue && h.HasValue)
@@ -2088,10 +2088,10 @@ namespace Controls
 				//  `-collapsed-...
 				if (lowestVisibleAncestorOfSelectedItemIndex.HasValue)
 				{
-					if (liveControlsByIndex.TryGetValue(lowestVisibleAncestorOfSelectedItemIndex.Value, out var ppresenter))
+					if (liveControlsByIndex.TryGetValue(lowestVisibleAncestorOfSelectedItemIndex.Value, out var previousControl))
 					{
-						ppresenter.Root.Background = Brushes.Transparent;
-						ppresenter.Presenter.SelectionState = SuperListBoxItemSelectionState.NoSelection;
+						previousControl.Root.Background = Brushes.Transparent;
+						previousControl.Presenter.SelectionState = SuperListBoxItemSelectionState.NoSelection;
 					}
 					lowestVisibleAncestorOfSelectedItemIndex = null;
 				}
@@ -2106,16 +2106,16 @@ namespace Controls
 				//  `-...
 				return;
 			}
-			if (lowestVisibleAncestorOfSelectedItemIndex.HasValue && liveControlsByIndex.TryGetValue(lowestVisibleAncestorOfSelectedItemIndex.Value, out var presenter))
+			if (lowestVisibleAncestorOfSelectedItemIndex.HasValue && liveControlsByIndex.TryGetValue(lowestVisibleAncestorOfSelectedItemIndex.Value, out var control))
 			{
-				presenter.Root.Background = Brushes.Transparent;
-				presenter.Presenter.SelectionState = SuperListBoxItemSelectionState.NoSelection;
+				control.Root.Background = Brushes.Transparent;
+				control.Presenter.SelectionState = SuperListBoxItemSelectionState.NoSelection;
 			}
 			lowestVisibleAncestorOfSelectedItemIndex = newIndex;
-			if (liveControlsByIndex.TryGetValue(newIndex, out presenter))
+			if (liveControlsByIndex.TryGetValue(newIndex, out control))
 			{
-				presenter.Root.Background = IsFocused ? DescendentSelectionBrush : UnfocusedDescendentSelectionBrush;
-				presenter.Presenter.SelectionState = SuperListBoxItemSelectionState.LowestVisibleAncestorOfSelected;
+				control.Root.Background = IsFocused ? DescendentSelectionBrush : UnfocusedDescendentSelectionBrush;
+				control.Presenter.SelectionState = SuperListBoxItemSelectionState.LowestVisibleAncestorOfSelected;
 			}
 		}
 
@@ -2360,24 +2360,24 @@ namespace Controls
 				}
 			}
 			scratchIntSet.Clear();
-			int? changedId = null;
+			int? changedIndex = null;
 			// Only a live control can match, so a presenter that is no longer live changes nothing
 			// and raises no event. key is a row index despite the local name id.
 			foreach (var (key, value) in liveControlsByIndex)
 			{
-				var id = key;
+				var index = key;
 				var control = value;
 				if (control.Presenter == presenter)
 				{
 					// Cascade down some levels at minimum, us, include until max descendent depths
-					changedId = id;
-					var itemDepth = depths[id];
+					changedIndex = index;
+					var itemDepth = depths[index];
 					// For ItemAndSiblings the root is the parent. The parent sits one level above
 					// minDepth, so it is left unchanged.
 					var rootIdx = target switch
 					{
-						SuperListBoxExpandCollapseTargets.ItemOnly => id,
-						SuperListBoxExpandCollapseTargets.ItemAndSiblings => parentIndices[id],
+						SuperListBoxExpandCollapseTargets.ItemOnly => index,
+						SuperListBoxExpandCollapseTargets.ItemAndSiblings => parentIndices[index],
 						SuperListBoxExpandCollapseTargets.ItemLevel => -1,
 						_ => throw new InvalidEnumArgumentException()
 					};
@@ -2390,14 +2390,14 @@ namespace Controls
 			}
 			// - it's important that we do the below check, calculating a new viewport y would be quite costly, so we dont' do that,
 			// because the user may collapse/expand items that are very far away from the viewport (offscreen)
-			double? owningItemOffsetFromTopOfViewport = changedId.HasValue && indexToVisibilityTableIndex[changedId.Value] != -1
-				? (visibilityTableTopYs[indexToVisibilityTableIndex[changedId.Value]] - currentViewport.TopY)
+			double? owningItemOffsetFromTopOfViewport = changedIndex.HasValue && indexToVisibilityTableIndex[changedIndex.Value] != -1
+				? (visibilityTableTopYs[indexToVisibilityTableIndex[changedIndex.Value]] - currentViewport.TopY)
 				: null;
 			foreach (var (key, value) in liveControlsByIndex)
 			{
-				var id = key;
+				var index = key;
 				var control = value;
-				if (scratchIntSet.Contains(id))
+				if (scratchIntSet.Contains(index))
 				{
 					// This goes through the IsCollapsed setter, which suppresses the presenter's
 					// callback, so it does not re-enter this method.
@@ -2408,17 +2408,17 @@ namespace Controls
 			itemPanel.InvalidateArrange();
 			InvalidateMeasure();
 			updateLowestAncestorOfSelectedItem();
-			if (changedId is not null && owningItemOffsetFromTopOfViewport.HasValue)
+			if (changedIndex is not null && owningItemOffsetFromTopOfViewport.HasValue)
 			{
-				scrollBar.Value = visibilityTableTopYs[indexToVisibilityTableIndex[changedId.Value]] - owningItemOffsetFromTopOfViewport.Value;
+				scrollBar.Value = visibilityTableTopYs[indexToVisibilityTableIndex[changedIndex.Value]] - owningItemOffsetFromTopOfViewport.Value;
 			}
-			// the changedId can only be null if the item is going to be pruned from the element tree
-			// and garbage collected, because if it was made visible, a previously null changedId
+			// the changedIndex can only be null if the item is going to be pruned from the element tree
+			// and garbage collected, because if it was made visible, a previously null changedIndex
 			// means that ALL parent nodes are currently collapsed, and would not allow
 			// this function to be accessible to non-collapsed nodes, unless this was a collapse
 			// because the node was about to be removed in a subsequent update.
 			// Consumers of events raised by expand/collapse should, then, expect this event to invalidate the entire list.
-			if (changedId is not null)
+			if (changedIndex is not null)
 			{
 				scratchIntList.Clear();
 				foreach (var index in scratchIntSet)
@@ -2427,7 +2427,7 @@ namespace Controls
 				}
 				// The id list passed here is a shared static buffer that later calls overwrite.
 				// Handlers that keep it must copy it.
-				var args = new SuperListBoxItemExpandedOrCollapsedByUserArgs(ids[changedId.Value], collapse, target, numDescendentLevels, scratchIntList);
+				var args = new SuperListBoxItemExpandedOrCollapsedByUserArgs(ids[changedIndex.Value], collapse, target, numDescendentLevels, scratchIntList);
 				ItemExpandedOrCollapsedByUser?.Invoke(args);
 				Controller?.SignalItemExpandedOrCollapsedByUser(args);
 			}
@@ -2593,9 +2593,9 @@ namespace Controls
 					highlightedIndicesSet.Add(index.Value);
 				}
 				cachedHighlightedIds = null;
-				if (liveControlsByIndex.TryGetValue(index.Value, out var presenter))
+				if (liveControlsByIndex.TryGetValue(index.Value, out var control))
 				{
-					presenter.Presenter.IsHighlighted = highlightedIndicesSet.Contains(index.Value);
+					control.Presenter.IsHighlighted = highlightedIndicesSet.Contains(index.Value);
 				}
 				Controller?.SignalHighlightsChanged(SuperListBoxInteractionSource.User);
 			}
@@ -2610,7 +2610,7 @@ namespace Controls
 			MouseOverRowId = getIndexAtPoint(mousePoint, true) is int idx ? ids[idx] : null;
 			if (prevId != MouseOverRowId)
 			{
-				Controller?.SingalMouseOverChanged();
+				Controller?.SignalMouseOverChanged();
 			}
 		}
 
@@ -2636,7 +2636,7 @@ namespace Controls
 			MouseOverRowId = null;
 			if (prevId != MouseOverRowId)
 			{
-				Controller?.SingalMouseOverChanged();
+				Controller?.SignalMouseOverChanged();
 			}
 		}
 
@@ -2707,7 +2707,7 @@ namespace Controls
 			// Rows hidden by a collapsed ancestor or a filter get -1. Visible rows get consecutive
 			// positions and a running top Y. Example: visible heights 20, 30, 20 give tops 0, 20,
 			// 50 and a content height of 70.
-			double interval_y = 0;
+			double nextTopY = 0;
 			visibilityTableTopYs.Clear();
 			visibilityTableIndices.Clear();
 			firstSelectableVisibleIndex = null;
@@ -2722,9 +2722,9 @@ namespace Controls
 			var anyAncestorCollapsed = false;
 			// Define this because sentinel value -1 stands for root, but it is also a valid index
 			var mostRecentCollapsedAncestorIndex = int.MaxValue;
-			for (var ix = 0; ix < orderedIndices.Count; ix++)
+			for (var orderIdx = 0; orderIdx < orderedIndices.Count; orderIdx++)
 			{
-				var index = orderedIndices[ix];
+				var index = orderedIndices[orderIdx];
 				var parentIndex = parentIndices[index];
 				// orderedIndices is depth-first, so the row's parent is either the current row or
 				// somewhere on the stack. Popping stops there.
@@ -2747,26 +2747,26 @@ namespace Controls
 				// Despite its name, this holds true when the row is filtered out. A filtered-out
 				// row adds no depth for its children, so descendants line up under the nearest
 				// shown ancestor.
-				var isNowFilteredIn = isFilteredOut[index];
-				if (anyAncestorCollapsed || isNowFilteredIn)
+				var isNowFilteredOut = isFilteredOut[index];
+				if (anyAncestorCollapsed || isNowFilteredOut)
 				{
 					indexToVisibilityTableIndex[index] = -1;
 				}
 				else
 				{
 					indexToVisibilityTableIndex[index] = visibilityTableIndices.Count;
-					visibilityTableTopYs.Add(interval_y);
+					visibilityTableTopYs.Add(nextTopY);
 					visibilityTableIndices.Add(index);
 					if (isSelectable[index])
 					{
 						firstSelectableVisibleIndex ??= index;
 						lastSelectableVisibleIndex = index;
 					}
-					interval_y += heights[index];
+					nextTopY += heights[index];
 				}
 				depthFirstStack.Push(new DepthFirstStackEntry(currentIdx, currentDepth, 0));
 				currentIdx = index;
-				currentDepth += isNowFilteredIn ? 0 : 1;
+				currentDepth += isNowFilteredOut ? 0 : 1;
 				// Only the outermost collapsed ancestor is remembered. Collapsed rows nested
 				// inside it change nothing until that ancestor is popped.
 				if (!anyAncestorCollapsed && isCollapsed[index])
@@ -2775,7 +2775,7 @@ namespace Controls
 					mostRecentCollapsedAncestorIndex = index;
 				}
 			}
-			var newContentInterval = Interval.Create(0, interval_y);
+			var newContentInterval = Interval.Create(0, nextTopY);
 			if (contentInterval.TopY != newContentInterval.TopY || contentInterval.Height != newContentInterval.Height)
 			{
 				// Signal a content height changed to parent controls
@@ -2785,9 +2785,9 @@ namespace Controls
 			{
 				foreach (var (key, value) in liveControlsByIndex)
 				{
-					var id = key;
+					var index = key;
 					var control = value;
-					control.Presenter.Depth = depths[id];
+					control.Presenter.Depth = depths[index];
 				}
 			}
 			OnPropertyChanged(nameof(NumVisible));
@@ -2890,10 +2890,10 @@ namespace Controls
 				if (dynamicDataContextSource is not null)
 				{
 					// Collect all inactive dynamic data contexts
-					for (var orderIndex = idx; orderIndex < visibilityTableIndices.Count; orderIndex++)
+					for (var visibleIdx = idx; visibleIdx < visibilityTableIndices.Count; visibleIdx++)
 					{
-						var index = visibilityTableIndices[orderIndex];
-						if (visibilityTableTopYs[orderIndex] >= interval.BottomY)
+						var index = visibilityTableIndices[visibleIdx];
+						if (visibilityTableTopYs[visibleIdx] >= interval.BottomY)
 						{
 							// Exceeded the end of the viewport.
 							break;
@@ -2903,16 +2903,16 @@ namespace Controls
 							scratchIntList.Add(ids[index]);
 						}
 					}
-					foreach (var rdc in dynamicDataContextSource.GetDataContexts(scratchIntList))
+					foreach (var rowDataContext in dynamicDataContextSource.GetDataContexts(scratchIntList))
 					{
-						scratchObjDict[indexById[rdc.rowId]] = rdc.dataContext;
+						scratchObjDict[indexById[rowDataContext.rowId]] = rowDataContext.dataContext;
 					}
 					scratchIntList.Clear();
 				}
-				for (var orderIndex = idx; orderIndex < visibilityTableIndices.Count; orderIndex++)
+				for (var visibleIdx = idx; visibleIdx < visibilityTableIndices.Count; visibleIdx++)
 				{
-					var index = visibilityTableIndices[orderIndex];
-					if (visibilityTableTopYs[orderIndex] >= interval.BottomY)
+					var index = visibilityTableIndices[visibleIdx];
+					if (visibilityTableTopYs[visibleIdx] >= interval.BottomY)
 					{
 						// Exceeded the end of the viewport.
 						break;
@@ -3017,22 +3017,22 @@ namespace Controls
 		{
 			// Each template id gets one pool. The template is looked up once as resource
 			// ItemTemplate{id}, and a missing one gets a red placeholder.
-			if (!controlStorageByTemplateId.TryGetValue(templateId, out var control))
+			if (!controlStorageByTemplateId.TryGetValue(templateId, out var storage))
 			{
 				// If the template does not exist in the dictionary at all, create a new storage entry
 				// and build the template control inside (using the dummy if needed).
 				var resourceKey = $"ItemTemplate{templateId}";
 				var template = TryFindResource(resourceKey) as DataTemplate ?? getDummyTemplate(resourceKey);
-				control = (template, new Queue<ItemControl>());
-				controlStorageByTemplateId.Add(templateId, control);
+				storage = (template, new Queue<ItemControl>());
+				controlStorageByTemplateId.Add(templateId, storage);
 			}
 			// New controls join the item panel hidden and stay its children for good. Returned
 			// ones are only hidden and queued for reuse by the same template.
-			if (control.thrownAway.Count == 0)
+			if (storage.thrownAway.Count == 0)
 			{
 				var presenter = new SuperListBoxItemContentPresenter(this)
 				{
-					ContentTemplate = control.template
+					ContentTemplate = storage.template
 				};
 				var border = new DebugBorder()
 				{
@@ -3043,7 +3043,7 @@ namespace Controls
 				itemPanel.Children.Add(border);
 				return new ItemControl(border, presenter);
 			}
-			return control.thrownAway.Dequeue();
+			return storage.thrownAway.Dequeue();
 		}
 
 		private void returnItemControl(ItemControl control)
@@ -3434,14 +3434,14 @@ namespace Controls
 			/// </summary>
 			protected override Size ArrangeOverride(Size finalSize)
 			{
-				var vti = listBox.indexToVisibilityTableIndex;
-				var vty = listBox.visibilityTableTopYs;
+				var indexToVisibilityTableIndex = listBox.indexToVisibilityTableIndex;
+				var visibilityTableTopYs = listBox.visibilityTableTopYs;
 				var heights = listBox.heights;
 				foreach (var (key, value) in listBox.liveControlsByIndex)
 				{
 					var index = key;
 					var control = value;
-					control.Root.Arrange(new Rect(0, vty[vti[index]], finalSize.Width, heights[index]));
+					control.Root.Arrange(new Rect(0, visibilityTableTopYs[indexToVisibilityTableIndex[index]], finalSize.Width, heights[index]));
 				}
 				return finalSize;
 			}

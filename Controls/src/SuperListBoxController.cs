@@ -97,7 +97,7 @@ namespace Controls
             this.HighlightsChanged?.Invoke(source);
         }
 
-        internal void SingalMouseOverChanged()
+        internal void SignalMouseOverChanged()
         {
             this.MouseOverChanged?.Invoke();
         }
