@@ -2362,11 +2362,9 @@ namespace Controls
 			scratchIntSet.Clear();
 			int? changedIndex = null;
 			// Only a live control can match, so a presenter that is no longer live changes nothing
-			// and raises no event. key is a row index despite the local name id.
-			foreach (var (key, value) in liveControlsByIndex)
+			// and raises no event.
+			foreach (var (index, control) in liveControlsByIndex)
 			{
-				var index = key;
-				var control = value;
 				if (control.Presenter == presenter)
 				{
 					// Cascade down some levels at minimum, us, include until max descendent depths
@@ -2393,10 +2391,8 @@ namespace Controls
 			double? owningItemOffsetFromTopOfViewport = changedIndex.HasValue && indexToVisibilityTableIndex[changedIndex.Value] != -1
 				? (visibilityTableTopYs[indexToVisibilityTableIndex[changedIndex.Value]] - currentViewport.TopY)
 				: null;
-			foreach (var (key, value) in liveControlsByIndex)
+			foreach (var (index, control) in liveControlsByIndex)
 			{
-				var index = key;
-				var control = value;
 				if (scratchIntSet.Contains(index))
 				{
 					// This goes through the IsCollapsed setter, which suppresses the presenter's
@@ -2783,10 +2779,8 @@ namespace Controls
 			}
 			if (updateItemDepths)
 			{
-				foreach (var (key, value) in liveControlsByIndex)
+				foreach (var (index, control) in liveControlsByIndex)
 				{
-					var index = key;
-					var control = value;
 					control.Presenter.Depth = depths[index];
 				}
 			}
@@ -3437,10 +3431,8 @@ namespace Controls
 				var indexToVisibilityTableIndex = listBox.indexToVisibilityTableIndex;
 				var visibilityTableTopYs = listBox.visibilityTableTopYs;
 				var heights = listBox.heights;
-				foreach (var (key, value) in listBox.liveControlsByIndex)
+				foreach (var (index, control) in listBox.liveControlsByIndex)
 				{
-					var index = key;
-					var control = value;
 					control.Root.Arrange(new Rect(0, visibilityTableTopYs[indexToVisibilityTableIndex[index]], finalSize.Width, heights[index]));
 				}
 				return finalSize;
