@@ -2740,9 +2740,8 @@ namespace Controls
 				{
 					depths[index] = currentDepth;
 				}
-				// Despite its name, this holds true when the row is filtered out. A filtered-out
-				// row adds no depth for its children, so descendants line up under the nearest
-				// shown ancestor.
+				// A filtered-out row adds no depth for its children, so descendants line up under
+				// the nearest shown ancestor.
 				var isNowFilteredOut = isFilteredOut[index];
 				if (anyAncestorCollapsed || isNowFilteredOut)
 				{
