@@ -1258,7 +1258,7 @@ namespace Controls
 
 		public void UpdateOrderAndFilter(ReadOnlySpan<int> encoding)
 		{
-			double nextTopY = default!;
+			double nextTopY = 0;
 			visibilityTableTopYs.Clear();
 			visibilityTableIndices.Clear();
 			firstSelectableVisibleIndex = null;
@@ -1826,7 +1826,7 @@ namespace Controls
 		{
 			var currentSelectIndex = getCurrentSelectionIndex();
 			var currentSelectVisibleIndex = currentSelectIndex.HasValue ? indexToVisibilityTableIndex[currentSelectIndex.Value] : (int?)null;
-			storedCurrentSelectionOffset = currentSelectVisibleIndex.HasValue ? (visibilityTableTopYs[currentSelectVisibleIndex!.Value] - currentViewport.TopY) : (double?)null;
+			storedCurrentSelectionOffset = currentSelectVisibleIndex.HasValue ? (visibilityTableTopYs[currentSelectVisibleIndex.Value] - currentViewport.TopY) : null;
 		}
 
 		public void Select(int? id, SuperListBoxSelectionOffsetMode mode, bool requestFocus)
@@ -1894,7 +1894,7 @@ namespace Controls
 							}
 							// If we're moving the item downwards instead (y.Value >= prevTopY) and we'd already see
 							// half or more of the item after scrolling downwards, then we similarly don't need to scroll at all.
-							else if (prevTopY + heights[previousIndex!.Value] > currentViewport.CenterY)
+							else if (prevTopY + heights[previousIndex.Value] > currentViewport.CenterY)
 							{
 								topY = y.Value - (prevTopY - currentViewport.TopY);
 							}
@@ -2919,7 +2919,7 @@ namespace Controls
 						var id = ids[index];
 						numActivated++;
 						scratchIntList.Add(id);
-						internalRowsActivatedBuf.Add((id, presenter: presenter));
+						internalRowsActivatedBuf.Add((id, presenter));
 
 						presenter.Id = id;
 						presenter.Content = scratchObjDict.TryGetValue(index, out var dynamicDataContext) ? dynamicDataContext : dataContexts[index];
@@ -3285,7 +3285,7 @@ namespace Controls
 			public event Action? DepthChanged;
 			public event Action? NumChildrenChanged;
 
-			public int Id { get; internal set; } = default!;
+			public int Id { get; internal set; }
 
 			public void Expand(SuperListBoxExpandCollapseTargets target = SuperListBoxExpandCollapseTargets.ItemOnly, int numDescendentLevels = 0)
 			{
