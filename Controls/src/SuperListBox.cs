@@ -3046,7 +3046,7 @@ namespace Controls
 			control.Root.Visibility = Visibility.Hidden;
 			control.Presenter.SelectionState = SuperListBoxItemSelectionState.NoSelection;
 			control.Presenter.Content = null;
-			// we retrieved the controlData from the enclosing collection when we rented it out to display the control,
+			// we retrieved the storage from the enclosing collection when we rented it out to display the control,
 			// so this should be safe without checking if it exists first
 			controlStorageByTemplateId[(int)control.Root.Tag].thrownAway.Enqueue(control);
 		}
