@@ -38,9 +38,9 @@ namespace Customization
     }
 
     /// <summary>
-    /// What changed between two consecutive snapshots of a partition: before the one before, after the
-    /// one after, customizedActivities the activities whose values a customization set. The activity lists name
-    /// unified activity ids: added exist only after, removed only before.
+    /// What changed between two consecutive snapshots of a partition: before and after are the two
+    /// snapshots, customizedActivities the activities whose values a customization set. The activity
+    /// lists name unified activity ids: added exist only after, removed only before.
     /// </summary>
     [Serializable]
     public sealed class CustomizedDiff

@@ -20,8 +20,8 @@ namespace Da
 {
     /// <summary>
     /// The main window's bindings: the window's own (layout, dialogs, about, controllers), the
-    /// dataset screen's while it is open, and the loaded dataset's (the closures of Program.2.cs
-    /// and Program.3.cs) once there is one. The names are those MainWindow.xaml binds to.
+    /// dataset screen's while it is open, and the loaded dataset's (the closures of
+    /// Program.AnalysisClosures.cs and Program.ViewClosures.cs) once there is one. The names are those MainWindow.xaml binds to.
     /// </summary>
     public static partial class Program
     {

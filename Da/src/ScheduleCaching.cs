@@ -65,9 +65,9 @@ public static partial class ScheduleCaching
     /// <summary>
     /// One snapshot as its file holds it. Relationships join activities by their index in
     /// Activities (lags in minutes); ActivityCalendars gives each activity's index in Calendars and
-    /// ActivityIds its unified id; WbsNodeIds gives each WBS node's unified id and ActivityWbsNodes each
-    /// activity's index in WbsNodes (-1: none)
-    /// and ActivityExternalPredecessors its relationships from activities of other projects.
+    /// ActivityIds its unified id; WbsNodeIds gives each WBS node's unified id, ActivityWbsNodes each
+    /// activity's index in WbsNodes (-1: none) and ActivityExternalPredecessors its relationships
+    /// from activities of other projects.
     /// </summary>
     [Serializable]
     public sealed class Schedule

@@ -15,7 +15,7 @@ namespace ScheduleStructure
         public Dictionary<int, Trees.ActivityGeometry> activityGeometries { get; }
     }
 
-    /// <summary>A drawn schedule structure: activityLayout its activity layout.</summary>
+    /// <summary>A drawn schedule structure: the layout of its activities.</summary>
     [Serializable]
     public sealed class VisualStructure
     {

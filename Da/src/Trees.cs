@@ -20,7 +20,7 @@ namespace Trees
         public double height { get; }
     }
 
-    /// <summary>The drawn geometry of an activity: bar its bar.</summary>
+    /// <summary>The drawn geometry of an activity: where its bar is drawn.</summary>
     [Serializable]
     public sealed class ActivityGeometry
     {

@@ -32,11 +32,11 @@ public static partial class Types
     }
 
     /// <summary>
-    /// One relationship of the virtual network, from the virtual activity predecessor to the virtual
-    /// activity successor. sourceRelationship is the relationship of the schedule it stands for (both halves of a
+    /// One relationship of the virtual network, from predecessor to successor (virtual activity
+    /// ids). sourceRelationship is the relationship of the schedule it stands for (both halves of a
     /// relationship with a lag stand for it), or -1 when it links a constraint, external early
-    /// start or resume date (predecessor) to its activity (successor). relationshipType is its type: FS and SS bind the start
-    /// of successor, FF and SF its finish.
+    /// start or resume date to its activity. relationshipType is its type: FS and SS bind the
+    /// successor's start, FF and SF its finish.
     /// </summary>
     [Serializable]
     public readonly struct VirtualRelationship : IEquatable<VirtualRelationship>
@@ -65,8 +65,8 @@ public static partial class Types
     /// The network of the arrows analysis: the activities of the schedule first (virtual activity
     /// i is activity i), then one virtual activity for each relationship with a lag, and one for
     /// each constraint, external early start and resume date that any snapshot has, so that one
-    /// network serves every snapshot of a dataset. activityCount counts the activities (activities), has the
-    /// relationships (relationships).
+    /// network serves every snapshot of a dataset. activityCount and relationshipCount are the
+    /// numbers of its activities and relationships.
     /// </summary>
     [Serializable]
     public sealed class VirtualNetworkSnapshot : IEquatable<VirtualNetworkSnapshot>

@@ -228,7 +228,7 @@ public static partial class Types
         return choices.ToArray();
     }
 
-    /// <summary>A calendar as it is known across the snapshots of a dataset; name is its name.</summary>
+    /// <summary>A calendar as it is known across the snapshots of a dataset.</summary>
     [Serializable]
     public sealed class UnifiedCalendar
     {
@@ -309,7 +309,7 @@ public static partial class Types
         public Drarotro.RelationshipType relationshipType { get; }
     }
 
-    /// <summary>The relationships of the unified network, by relationship id (relationships).</summary>
+    /// <summary>The relationships of the unified network, by relationship id.</summary>
     [Serializable]
     public sealed class UnifiedNetwork
     {
