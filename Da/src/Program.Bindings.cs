@@ -13,7 +13,7 @@ using Microsoft.FSharp.Core;
 using WbsTrees;
 using static Da.Arrows.Core;
 using DatasetModelG = Da.Program.DatasetModel<Da.Gantt.GanttViewState>;
-using MD = System.Tuple<Da.Program.Model, Da.Program.DatasetModel<Da.Gantt.GanttViewState>>;
+using ModelAndDataset = System.Tuple<Da.Program.Model, Da.Program.DatasetModel<Da.Gantt.GanttViewState>>;
 using RevisionSortPlace = System.Tuple<Da.Shared.RevisionEventKind, int>;
 
 namespace Da
@@ -94,40 +94,40 @@ namespace Da
         private static readonly RevisionSortPlace[] revisionSortPlaces =
             RevisionEventKind.All.SelectMany(kind => Enumerable.Range(0, RevisionHistory.KeysPerKind).Select(number => Tuple.Create(kind, number))).ToArray();
 
-        private static RevisionSortSlot revisionSortSlot(Tuple<MD, RevisionSortPlace> x) => x.Item1.Item1.RevisionHistory.Slot(x.Item2.Item1, x.Item2.Item2);
+        private static RevisionSortSlot revisionSortSlot(Tuple<ModelAndDataset, RevisionSortPlace> x) => x.Item1.Item1.RevisionHistory.Slot(x.Item2.Item1, x.Item2.Item2);
 
         /// <summary>The bindings of one sort key of the revision history: its key and direction, each picked by its index in All.</summary>
-        private static FSharpList<Binding<Tuple<MD, RevisionSortPlace>, Msg>> revisionSortBindings() =>
+        private static FSharpList<Binding<Tuple<ModelAndDataset, RevisionSortPlace>, Msg>> revisionSortBindings() =>
             ListModule.OfArray(new[]
             {
-                Binding.oneWay<Tuple<MD, RevisionSortPlace>, string, Msg>(Fn((Tuple<MD, RevisionSortPlace> x) => $"{x.Item2.Item1} key {x.Item2.Item2 + 1}")).Invoke("Label"),
-                Binding.twoWay<Tuple<MD, RevisionSortPlace>, int, Msg>(
-                    Fn((Tuple<MD, RevisionSortPlace> x) => Array.IndexOf(RevisionSortKey.All, revisionSortSlot(x).Key)),
-                    Fn((int idx, Tuple<MD, RevisionSortPlace> x) => idx < 0 ? Msg.NoOp : Msg.NewChangeRevisionSortKey(x.Item2.Item1, x.Item2.Item2, RevisionSortKey.All[idx]))).Invoke("KeyIndex"),
-                Binding.twoWay<Tuple<MD, RevisionSortPlace>, int, Msg>(
-                    Fn((Tuple<MD, RevisionSortPlace> x) => Array.IndexOf(SortDirection.All, revisionSortSlot(x).Direction)),
-                    Fn((int idx, Tuple<MD, RevisionSortPlace> x) => idx < 0 ? Msg.NoOp : Msg.NewChangeRevisionSortKeyDirection(x.Item2.Item1, x.Item2.Item2, SortDirection.All[idx]))).Invoke("DirectionIndex"),
+                Binding.oneWay<Tuple<ModelAndDataset, RevisionSortPlace>, string, Msg>(Fn((Tuple<ModelAndDataset, RevisionSortPlace> x) => $"{x.Item2.Item1} key {x.Item2.Item2 + 1}")).Invoke("Label"),
+                Binding.twoWay<Tuple<ModelAndDataset, RevisionSortPlace>, int, Msg>(
+                    Fn((Tuple<ModelAndDataset, RevisionSortPlace> x) => Array.IndexOf(RevisionSortKey.All, revisionSortSlot(x).Key)),
+                    Fn((int idx, Tuple<ModelAndDataset, RevisionSortPlace> x) => idx < 0 ? Msg.NoOp : Msg.NewChangeRevisionSortKey(x.Item2.Item1, x.Item2.Item2, RevisionSortKey.All[idx]))).Invoke("KeyIndex"),
+                Binding.twoWay<Tuple<ModelAndDataset, RevisionSortPlace>, int, Msg>(
+                    Fn((Tuple<ModelAndDataset, RevisionSortPlace> x) => Array.IndexOf(SortDirection.All, revisionSortSlot(x).Direction)),
+                    Fn((int idx, Tuple<ModelAndDataset, RevisionSortPlace> x) => idx < 0 ? Msg.NoOp : Msg.NewChangeRevisionSortKeyDirection(x.Item2.Item1, x.Item2.Item2, SortDirection.All[idx]))).Invoke("DirectionIndex"),
             });
 
-        private static FSharpFunc<string, Binding<MD, Msg>> datasetCmd(FSharpFunc<MD, Msg> exec) => Binding.cmd<MD, Msg>(exec);
+        private static FSharpFunc<string, Binding<ModelAndDataset, Msg>> datasetCmd(FSharpFunc<ModelAndDataset, Msg> exec) => Binding.cmd<ModelAndDataset, Msg>(exec);
 
         /// <summary>
         /// An index of the report's state, two-way: the view's -1 (nothing selected, as a list
         /// gives while its items change) sends nothing.
         /// </summary>
-        private static FSharpFunc<string, Binding<MD, Msg>> reportIndex(Func<ReportViewState, int> get, Func<int, Msg> set) =>
-            Binding.twoWay<MD, int, Msg>(Fn((MD x) => get(x.Item2.reportView)), Fn((int idx, MD x) => idx < 0 ? Msg.NoOp : set(idx)));
+        private static FSharpFunc<string, Binding<ModelAndDataset, Msg>> reportIndex(Func<ReportViewState, int> get, Func<int, Msg> set) =>
+            Binding.twoWay<ModelAndDataset, int, Msg>(Fn((ModelAndDataset x) => get(x.Item2.reportView)), Fn((int idx, ModelAndDataset x) => idx < 0 ? Msg.NoOp : set(idx)));
 
         /// <summary>A chart mode of the report as its index among all the modes.</summary>
-        private static FSharpFunc<string, Binding<MD, Msg>> reportMode<T>(T[] all, Func<ReportViewState, T> get, Func<T, Msg> set) =>
+        private static FSharpFunc<string, Binding<ModelAndDataset, Msg>> reportMode<T>(T[] all, Func<ReportViewState, T> get, Func<T, Msg> set) =>
             reportIndex(report => Array.IndexOf(all, get(report)), idx => set(all[idx]));
 
         /// <summary>A command on the series its parameter names (the series or its name).</summary>
-        private static FSharpFunc<string, Binding<MD, Msg>> seriesCmd(Func<ActivityTimeSeries, MD, Msg> send) =>
-            Binding.cmdParam<MD, Msg>(Fn((object series, MD x) => Enum.TryParse(series?.ToString(), out ActivityTimeSeries s) ? send(s, x) : Msg.NoOp));
+        private static FSharpFunc<string, Binding<ModelAndDataset, Msg>> seriesCmd(Func<ActivityTimeSeries, ModelAndDataset, Msg> send) =>
+            Binding.cmdParam<ModelAndDataset, Msg>(Fn((object series, ModelAndDataset x) => Enum.TryParse(series?.ToString(), out ActivityTimeSeries s) ? send(s, x) : Msg.NoOp));
 
         /// <summary>Moving a shown series up one place: the series above it moves down.</summary>
-        private static Msg moveSeriesUp(ActivityTimeSeries series, MD x)
+        private static Msg moveSeriesUp(ActivityTimeSeries series, ModelAndDataset x)
         {
             int idx = x.Item2.Histograms.activeTimeSeries.IndexOf(series);
             return idx > 0 ? Msg.NewActivityTimeSeriesReordered(new ActivityTimeSeriesReorderedEventArgs(idx, idx - 1)) : Msg.NoOp;
@@ -184,147 +184,147 @@ namespace Da
         }
 
         /// <summary>The bindings of the loaded dataset, over (model, dataset).</summary>
-        public static FSharpList<Binding<MD, Msg>> datasetBindings() =>
+        public static FSharpList<Binding<ModelAndDataset, Msg>> datasetBindings() =>
             ListModule.OfArray(new[]
             {
-                Binding.oneWay<MD, string, Msg>(Fn((MD x) => x.Item1.Screen.ToString())).Invoke("ScreenName"),
+                Binding.oneWay<ModelAndDataset, string, Msg>(Fn((ModelAndDataset x) => x.Item1.Screen.ToString())).Invoke("ScreenName"),
                 // Gantt
-                Binding.twoWay<MD, int, Msg>(
-                    Fn((MD x) => x.Item2.ganttView.selectedRow.IsSome ? x.Item2.ganttView.selectedRow.Value : -1),
-                    Fn((int row, MD x) => Msg.NewGanttSelectRow(row < 0 ? FSharpValueOption<int>.ValueNone : FSharpValueOption<int>.NewValueSome(row)))).Invoke("GanttSelectedRow"),
-                Binding.twoWay<MD, bool, Msg>(Fn((MD x) => x.Item2.ganttView.isLocked), Fn((bool locked, MD x) => Msg.NewSetGanttLock(locked))).Invoke("IsGanttLocked"),
-                Binding.twoWay<MD, bool, Msg>(Fn((MD x) => x.Item2.ganttView.showExceptionLines), Fn((bool show, MD x) => Msg.NewSetGanttShowExceptionLines(show))).Invoke("ShowExceptionLines"),
-                Binding.twoWay<MD, int, Msg>(
-                    Fn((MD x) => Array.IndexOf(Startup.Gantt.ActivitySortFieldTable, x.Item2.ganttView.sortField)),
-                    Fn((int idx, MD x) => idx < 0 ? Msg.NoOp : Msg.NewSetGanttSortField(Startup.Gantt.ActivitySortFieldTable[idx]))).Invoke("GanttSortFieldIndex"),
-                Binding.twoWay<MD, bool, Msg>(Fn((MD x) => x.Item2.ganttView.sortIsAscending), Fn((bool ascending, MD x) => Msg.NewSetGanttSortFieldIsAscending(ascending))).Invoke("GanttSortIsAscending"),
-                Binding.twoWay<MD, bool, Msg>(Fn((MD x) => x.Item2.ganttView.isGroupedByWbs), Fn((bool grouped, MD x) => Msg.NewSetGanttIsGroupedByWbs(grouped))).Invoke("IsGanttGroupedByWbs"),
-                Binding.twoWay<MD, bool, Msg>(Fn((MD x) => x.Item2.ganttView.isFilteringEnabled), Fn((bool enabled, MD x) => Msg.NewSetGanttIsFilteringEnabled(enabled))).Invoke("IsGanttFilteringEnabled"),
-                Binding.twoWay<MD, bool, Msg>(Fn((MD x) => x.Item2.ganttView.mustAllFiltersMatch), Fn((bool all, MD x) => Msg.NewSetGanttMustAllFiltersMatch(all))).Invoke("GanttMustAllFiltersMatch"),
+                Binding.twoWay<ModelAndDataset, int, Msg>(
+                    Fn((ModelAndDataset x) => x.Item2.ganttView.selectedRow.IsSome ? x.Item2.ganttView.selectedRow.Value : -1),
+                    Fn((int row, ModelAndDataset x) => Msg.NewGanttSelectRow(row < 0 ? FSharpValueOption<int>.ValueNone : FSharpValueOption<int>.NewValueSome(row)))).Invoke("GanttSelectedRow"),
+                Binding.twoWay<ModelAndDataset, bool, Msg>(Fn((ModelAndDataset x) => x.Item2.ganttView.isLocked), Fn((bool locked, ModelAndDataset x) => Msg.NewSetGanttLock(locked))).Invoke("IsGanttLocked"),
+                Binding.twoWay<ModelAndDataset, bool, Msg>(Fn((ModelAndDataset x) => x.Item2.ganttView.showExceptionLines), Fn((bool show, ModelAndDataset x) => Msg.NewSetGanttShowExceptionLines(show))).Invoke("ShowExceptionLines"),
+                Binding.twoWay<ModelAndDataset, int, Msg>(
+                    Fn((ModelAndDataset x) => Array.IndexOf(Startup.Gantt.ActivitySortFieldTable, x.Item2.ganttView.sortField)),
+                    Fn((int idx, ModelAndDataset x) => idx < 0 ? Msg.NoOp : Msg.NewSetGanttSortField(Startup.Gantt.ActivitySortFieldTable[idx]))).Invoke("GanttSortFieldIndex"),
+                Binding.twoWay<ModelAndDataset, bool, Msg>(Fn((ModelAndDataset x) => x.Item2.ganttView.sortIsAscending), Fn((bool ascending, ModelAndDataset x) => Msg.NewSetGanttSortFieldIsAscending(ascending))).Invoke("GanttSortIsAscending"),
+                Binding.twoWay<ModelAndDataset, bool, Msg>(Fn((ModelAndDataset x) => x.Item2.ganttView.isGroupedByWbs), Fn((bool grouped, ModelAndDataset x) => Msg.NewSetGanttIsGroupedByWbs(grouped))).Invoke("IsGanttGroupedByWbs"),
+                Binding.twoWay<ModelAndDataset, bool, Msg>(Fn((ModelAndDataset x) => x.Item2.ganttView.isFilteringEnabled), Fn((bool enabled, ModelAndDataset x) => Msg.NewSetGanttIsFilteringEnabled(enabled))).Invoke("IsGanttFilteringEnabled"),
+                Binding.twoWay<ModelAndDataset, bool, Msg>(Fn((ModelAndDataset x) => x.Item2.ganttView.mustAllFiltersMatch), Fn((bool all, ModelAndDataset x) => Msg.NewSetGanttMustAllFiltersMatch(all))).Invoke("GanttMustAllFiltersMatch"),
                 // The filter lists: the active filters and the others (none active). Each list keeps
                 // which filter is picked and sets it one-way to source; the model keeps only whether
                 // one is, which enables the list's Remove or Add button.
-                Binding.oneWay<MD, GanttFilter[], Msg>(Fn((MD x) => x.Item2.ganttView.activeFilters)).Invoke("GanttActiveFilters"),
-                Binding.oneWay<MD, GanttFilter[], Msg>(Fn((MD x) => Array.FindAll(GanttFilter.All, f => Array.IndexOf(x.Item2.ganttView.activeFilters, f) < 0))).Invoke("GanttNoneActiveFilters"),
-                Binding.twoWayOpt<MD, GanttFilter, Msg>(
-                    Fn((MD x) => FSharpValueOption<GanttFilter>.ValueNone),
-                    Fn((FSharpValueOption<GanttFilter> picked, MD x) => picked.IsSome ? Msg.GanttActiveFilterSelected : Msg.GanttActiveFilterUnselected)).Invoke("SelectedGanttActiveFilter"),
-                Binding.twoWayOpt<MD, GanttFilter, Msg>(
-                    Fn((MD x) => FSharpValueOption<GanttFilter>.ValueNone),
-                    Fn((FSharpValueOption<GanttFilter> picked, MD x) => picked.IsSome ? Msg.GanttNoneActiveFilterSelected : Msg.GanttNoneActiveFilterUnselected)).Invoke("SelectedGanttNoneActiveFilter"),
-                Binding.oneWay<MD, bool, Msg>(Fn((MD x) => x.Item2.ganttView.isActiveFilterSelected)).Invoke("IsGanttActiveFilterSelected"),
-                Binding.oneWay<MD, bool, Msg>(Fn((MD x) => x.Item2.ganttView.isNoneActiveFilterSelected)).Invoke("IsGanttNoneActiveFilterSelected"),
-                Binding.cmdParam<MD, Msg>(Fn((object filter, MD x) => filter is GanttFilter f ? Msg.NewSetGanttFilterIsActive(f, true) : Msg.NoOp)).Invoke("AddGanttFilter"),
-                Binding.cmdParam<MD, Msg>(Fn((object filter, MD x) => filter is GanttFilter f ? Msg.NewSetGanttFilterIsActive(f, false) : Msg.NoOp)).Invoke("RemoveGanttFilter"),
+                Binding.oneWay<ModelAndDataset, GanttFilter[], Msg>(Fn((ModelAndDataset x) => x.Item2.ganttView.activeFilters)).Invoke("GanttActiveFilters"),
+                Binding.oneWay<ModelAndDataset, GanttFilter[], Msg>(Fn((ModelAndDataset x) => Array.FindAll(GanttFilter.All, f => Array.IndexOf(x.Item2.ganttView.activeFilters, f) < 0))).Invoke("GanttNoneActiveFilters"),
+                Binding.twoWayOpt<ModelAndDataset, GanttFilter, Msg>(
+                    Fn((ModelAndDataset x) => FSharpValueOption<GanttFilter>.ValueNone),
+                    Fn((FSharpValueOption<GanttFilter> picked, ModelAndDataset x) => picked.IsSome ? Msg.GanttActiveFilterSelected : Msg.GanttActiveFilterUnselected)).Invoke("SelectedGanttActiveFilter"),
+                Binding.twoWayOpt<ModelAndDataset, GanttFilter, Msg>(
+                    Fn((ModelAndDataset x) => FSharpValueOption<GanttFilter>.ValueNone),
+                    Fn((FSharpValueOption<GanttFilter> picked, ModelAndDataset x) => picked.IsSome ? Msg.GanttNoneActiveFilterSelected : Msg.GanttNoneActiveFilterUnselected)).Invoke("SelectedGanttNoneActiveFilter"),
+                Binding.oneWay<ModelAndDataset, bool, Msg>(Fn((ModelAndDataset x) => x.Item2.ganttView.isActiveFilterSelected)).Invoke("IsGanttActiveFilterSelected"),
+                Binding.oneWay<ModelAndDataset, bool, Msg>(Fn((ModelAndDataset x) => x.Item2.ganttView.isNoneActiveFilterSelected)).Invoke("IsGanttNoneActiveFilterSelected"),
+                Binding.cmdParam<ModelAndDataset, Msg>(Fn((object filter, ModelAndDataset x) => filter is GanttFilter f ? Msg.NewSetGanttFilterIsActive(f, true) : Msg.NoOp)).Invoke("AddGanttFilter"),
+                Binding.cmdParam<ModelAndDataset, Msg>(Fn((object filter, ModelAndDataset x) => filter is GanttFilter f ? Msg.NewSetGanttFilterIsActive(f, false) : Msg.NoOp)).Invoke("RemoveGanttFilter"),
                 // The selected activity's pane shown, and the selection of a row's activity in every view.
-                Binding.twoWay<MD, int, Msg>(
-                    Fn((MD x) => Array.IndexOf(GanttSubView.All, x.Item2.ganttView.subView)),
-                    Fn((int idx, MD x) => idx < 0 ? Msg.NoOp : Msg.NewGanttChangeSelectedActivitySubView(GanttSubView.All[idx]))).Invoke("GanttSubViewIndex"),
-                Binding.cmdParamIf<MD, Msg>(Fn((object id, MD x) => id is int activity
+                Binding.twoWay<ModelAndDataset, int, Msg>(
+                    Fn((ModelAndDataset x) => Array.IndexOf(GanttSubView.All, x.Item2.ganttView.subView)),
+                    Fn((int idx, ModelAndDataset x) => idx < 0 ? Msg.NoOp : Msg.NewGanttChangeSelectedActivitySubView(GanttSubView.All[idx]))).Invoke("GanttSubViewIndex"),
+                Binding.cmdParamIf<ModelAndDataset, Msg>(Fn((object id, ModelAndDataset x) => id is int activity
                     ? FSharpValueOption<Msg>.NewValueSome(Msg.NewSelectActivity(FSharpValueOption<int>.NewValueSome(activity)))
                     : FSharpValueOption<Msg>.ValueNone)).Invoke("SelectActivity"),
                 // Network view
-                Binding.twoWay<MD, int, Msg>(Fn((MD x) => Array.IndexOf(colorModes, x.Item2.networkView.colorsMode)), SetColorsModeFunc.Instance).Invoke("ColorsModeIndex"),
-                Binding.oneWay<MD, bool, Msg>(IsWbsColorsFunc.Instance).Invoke("IsWbsColors"),
-                Binding.oneWay<MD, bool, Msg>(IsCalendarColorsFunc.Instance).Invoke("IsCalendarColors"),
-                Binding.oneWay<MD, bool, Msg>(IsConstraintColorsFunc.Instance).Invoke("IsConstraintColors"),
-                Binding.oneWay<MD, bool, Msg>(IsDateColorsFunc.Instance).Invoke("IsDateColors"),
-                Binding.twoWay<MD, int, Msg>(
-                    Fn((MD x) => Array.IndexOf(LabelsMode.All, x.Item2.networkView.labelsMode)),
-                    Fn((int idx, MD x) => idx < 0 ? Msg.NoOp : Msg.NewSetLabelsMode(LabelsMode.All[idx]))).Invoke("LabelsModeIndex"),
+                Binding.twoWay<ModelAndDataset, int, Msg>(Fn((ModelAndDataset x) => Array.IndexOf(colorModes, x.Item2.networkView.colorsMode)), SetColorsModeFunc.Instance).Invoke("ColorsModeIndex"),
+                Binding.oneWay<ModelAndDataset, bool, Msg>(IsWbsColorsFunc.Instance).Invoke("IsWbsColors"),
+                Binding.oneWay<ModelAndDataset, bool, Msg>(IsCalendarColorsFunc.Instance).Invoke("IsCalendarColors"),
+                Binding.oneWay<ModelAndDataset, bool, Msg>(IsConstraintColorsFunc.Instance).Invoke("IsConstraintColors"),
+                Binding.oneWay<ModelAndDataset, bool, Msg>(IsDateColorsFunc.Instance).Invoke("IsDateColors"),
+                Binding.twoWay<ModelAndDataset, int, Msg>(
+                    Fn((ModelAndDataset x) => Array.IndexOf(LabelsMode.All, x.Item2.networkView.labelsMode)),
+                    Fn((int idx, ModelAndDataset x) => idx < 0 ? Msg.NoOp : Msg.NewSetLabelsMode(LabelsMode.All[idx]))).Invoke("LabelsModeIndex"),
                 // Built again only when what the nodes show may change: the activities, the labels
                 // mode or the colours mode. The calendars, constraints and years of the views and the
                 // loaded dataset that a node's colour also reads are replaced only together with the
                 // activities (createDatasetModel; a WBS expansion keeps them).
-                Binding.oneWayLazy<MD, DatasetModelG, NetworkNodeView[], Msg>(Fn((MD x) => x.Item2),
+                Binding.oneWayLazy<ModelAndDataset, DatasetModelG, NetworkNodeView[], Msg>(Fn((ModelAndDataset x) => x.Item2),
                     Fn((DatasetModelG a, DatasetModelG b) => a.ganttView.activities == b.ganttView.activities && a.networkView.labelsMode == b.networkView.labelsMode && a.networkView.colorsMode == b.networkView.colorsMode),
                     Fn<DatasetModelG, NetworkNodeView[]>(networkNodes)).Invoke("NetworkNodes"),
-                Binding.twoWay<MD, bool, Msg>(Fn((MD x) => x.Item2.networkView.isLegendPaneExpanded), Fn((bool expanded, MD x) => Msg.NewSetIsLegendPaneExpanded(expanded))).Invoke("IsLegendPaneExpanded"),
-                Binding.cmdParamIf<MD, Msg>(NetworkNodeClickedFunc.Instance).Invoke("NetworkNodeClicked"),
-                Binding.cmdParamIf<MD, Msg>(GanttActivityRequestedFunc.Instance).Invoke("GanttActivityRequested"),
-                Binding.cmdParam<MD, Msg>(Fn((object id, MD x) => id is int activityId ? Msg.NewGoToNetworkActivity(activityId) : Msg.NoOp)).Invoke("GoToNetworkActivity"),
-                Binding.twoWay<MD, bool, Msg>(ShowDelayAnnotationsFunc.Instance, SetShowDelayAnnotationsFunc.Instance).Invoke("ShowDelayAnnotations"),
+                Binding.twoWay<ModelAndDataset, bool, Msg>(Fn((ModelAndDataset x) => x.Item2.networkView.isLegendPaneExpanded), Fn((bool expanded, ModelAndDataset x) => Msg.NewSetIsLegendPaneExpanded(expanded))).Invoke("IsLegendPaneExpanded"),
+                Binding.cmdParamIf<ModelAndDataset, Msg>(NetworkNodeClickedFunc.Instance).Invoke("NetworkNodeClicked"),
+                Binding.cmdParamIf<ModelAndDataset, Msg>(GanttActivityRequestedFunc.Instance).Invoke("GanttActivityRequested"),
+                Binding.cmdParam<ModelAndDataset, Msg>(Fn((object id, ModelAndDataset x) => id is int activityId ? Msg.NewGoToNetworkActivity(activityId) : Msg.NoOp)).Invoke("GoToNetworkActivity"),
+                Binding.twoWay<ModelAndDataset, bool, Msg>(ShowDelayAnnotationsFunc.Instance, SetShowDelayAnnotationsFunc.Instance).Invoke("ShowDelayAnnotations"),
                 datasetCmd(ToggleDelayAnnotationsFunc.Instance).Invoke("ToggleDelayAnnotations"),
-                Binding.twoWayOpt<MD, AnnotationPage[], Msg>(GetAnnotationPagesFunc.Instance, SetAnnotationPagesFunc.Instance).Invoke("AnnotationPages"),
-                Binding.oneWay<MD, int, Msg>(GetAnnotationPageIndexFunc.Instance).Invoke("AnnotationPageIndex"),
-                Binding.oneWay<MD, int, Msg>(GetAnnotationPageNumberFunc.Instance).Invoke("AnnotationPageNumber"),
-                Binding.oneWay<MD, AnnotationPage, Msg>(GetCurrentAnnotationPageFunc.Instance).Invoke("CurrentAnnotationPage"),
+                Binding.twoWayOpt<ModelAndDataset, AnnotationPage[], Msg>(GetAnnotationPagesFunc.Instance, SetAnnotationPagesFunc.Instance).Invoke("AnnotationPages"),
+                Binding.oneWay<ModelAndDataset, int, Msg>(GetAnnotationPageIndexFunc.Instance).Invoke("AnnotationPageIndex"),
+                Binding.oneWay<ModelAndDataset, int, Msg>(GetAnnotationPageNumberFunc.Instance).Invoke("AnnotationPageNumber"),
+                Binding.oneWay<ModelAndDataset, AnnotationPage, Msg>(GetCurrentAnnotationPageFunc.Instance).Invoke("CurrentAnnotationPage"),
                 datasetCmd(PrevAnnotationPageFunc.Instance).Invoke("PrevAnnotationPage"),
                 datasetCmd(NextAnnotationPageFunc.Instance).Invoke("NextAnnotationPage"),
                 // Report and forward arrows
                 datasetCmd(ToggleAllArrowsFunc.Instance).Invoke("ToggleAllArrows"),
                 datasetCmd(ToggleRightArrowsFunc.Instance).Invoke("ToggleRightArrows"),
                 datasetCmd(NewScenarioArrowsFunc.Instance).Invoke("NewScenarioArrows"),
-                Binding.oneWay<MD, string[], Msg>(Fn((MD x) => ArrowsAnalysisVM.LookaheadTexts.ToArray())).Invoke("ArrowsLookaheads"),
-                Binding.twoWay<MD, int, Msg>(Fn((MD x) => x.Item2.arrows.LookaheadIndex),
-                    Fn((int idx, MD x) => idx < 0 ? Msg.NoOp : Msg.NewForwardArrowsAnalysisAsyncMessage(ArrowsAnalysisVM.indexToLookahead[idx]))).Invoke("ArrowsLookaheadIndex"),
-                Binding.oneWay<MD, string[], Msg>(Fn((MD x) => x.Item2.arrows.PeriodTexts(x.Item2.loadedDataset.baseDate))).Invoke("ArrowsPeriods"),
-                Binding.twoWay<MD, int, Msg>(Fn((MD x) => x.Item2.arrows.PeriodIdx),
-                    Fn((int idx, MD x) => idx < 0 ? Msg.NoOp : Msg.NewForwardArrowsAnalysisMessage(ExternalMessage.NewSelectPeriod(idx)))).Invoke("ArrowsPeriodIdx"),
-                Binding.oneWay<MD, string[], Msg>(Fn((MD x) => x.Item2.arrows.ListedArrows(x.Item2.Views.Activities.views))).Invoke("Arrows"),
-                Binding.oneWay<MD, Da.Report.ActivityHistograms.CumAccelPeriodTotals, Msg>(CumAccelPeriodTotalsSelector.Instance).Invoke("CumAccelPeriodTotals"),
-                Binding.oneWay<MD, int, Msg>(PeriodCountSelector.Instance).Invoke("PeriodCount"),
+                Binding.oneWay<ModelAndDataset, string[], Msg>(Fn((ModelAndDataset x) => ArrowsAnalysisVM.LookaheadTexts.ToArray())).Invoke("ArrowsLookaheads"),
+                Binding.twoWay<ModelAndDataset, int, Msg>(Fn((ModelAndDataset x) => x.Item2.arrows.LookaheadIndex),
+                    Fn((int idx, ModelAndDataset x) => idx < 0 ? Msg.NoOp : Msg.NewForwardArrowsAnalysisAsyncMessage(ArrowsAnalysisVM.indexToLookahead[idx]))).Invoke("ArrowsLookaheadIndex"),
+                Binding.oneWay<ModelAndDataset, string[], Msg>(Fn((ModelAndDataset x) => x.Item2.arrows.PeriodTexts(x.Item2.loadedDataset.baseDate))).Invoke("ArrowsPeriods"),
+                Binding.twoWay<ModelAndDataset, int, Msg>(Fn((ModelAndDataset x) => x.Item2.arrows.PeriodIdx),
+                    Fn((int idx, ModelAndDataset x) => idx < 0 ? Msg.NoOp : Msg.NewForwardArrowsAnalysisMessage(ExternalMessage.NewSelectPeriod(idx)))).Invoke("ArrowsPeriodIdx"),
+                Binding.oneWay<ModelAndDataset, string[], Msg>(Fn((ModelAndDataset x) => x.Item2.arrows.ListedArrows(x.Item2.Views.Activities.views))).Invoke("Arrows"),
+                Binding.oneWay<ModelAndDataset, Da.Report.ActivityHistograms.CumAccelPeriodTotals, Msg>(CumAccelPeriodTotalsSelector.Instance).Invoke("CumAccelPeriodTotals"),
+                Binding.oneWay<ModelAndDataset, int, Msg>(PeriodCountSelector.Instance).Invoke("PeriodCount"),
                 reportIndex(report => Array.IndexOf(ReportSection.All, report.section), Msg.NewGoToReportSectionIdx).Invoke("ReportSectionIndex"),
-                Binding.cmdParam<MD, Msg>(Fn((object name, MD x) =>
+                Binding.cmdParam<ModelAndDataset, Msg>(Fn((object name, ModelAndDataset x) =>
                     Array.Find(ReportSection.All, s => s.ToString() == name as string) is ReportSection s ? Msg.NewGoToReportSection(s) : Msg.NoOp)).Invoke("GoToReportSection"),
-                Binding.oneWay<MD, KeyValuePair<int, string>[], Msg>(Fn((MD x) => reportPeriods(x.Item2.partitionedDataset))).Invoke("ReportPeriods"),
+                Binding.oneWay<ModelAndDataset, KeyValuePair<int, string>[], Msg>(Fn((ModelAndDataset x) => reportPeriods(x.Item2.partitionedDataset))).Invoke("ReportPeriods"),
                 reportIndex(report => report.detailPeriodIdx, Msg.NewGoToPeriodDetail).Invoke("DetailPeriodIndex"),
                 reportIndex(report => report.overviewPeriodIdx, Msg.NewGoToPeriodOverview).Invoke("OverviewPeriodIndex"),
-                Binding.cmdParam<MD, Msg>(Fn((object idx, MD x) => idx is int i ? Msg.NewGoToPeriodCumAccel(i) : Msg.NoOp)).Invoke("GoToPeriodCumAccel"),
-                Binding.oneWay<MD, string[][], Msg>(Fn((MD x) => projectFinishChart(x.Item2))).Invoke("ProjectFinishChart"),
-                Binding.oneWay<MD, string[][], Msg>(Fn((MD x) => cumAccelChart(x.Item2))).Invoke("CumAccelChart"),
-                Binding.oneWay<MD, string[][], Msg>(Fn((MD x) => projectRemDurChart(x.Item2))).Invoke("ProjectRemDurChart"),
+                Binding.cmdParam<ModelAndDataset, Msg>(Fn((object idx, ModelAndDataset x) => idx is int i ? Msg.NewGoToPeriodCumAccel(i) : Msg.NoOp)).Invoke("GoToPeriodCumAccel"),
+                Binding.oneWay<ModelAndDataset, string[][], Msg>(Fn((ModelAndDataset x) => projectFinishChart(x.Item2))).Invoke("ProjectFinishChart"),
+                Binding.oneWay<ModelAndDataset, string[][], Msg>(Fn((ModelAndDataset x) => cumAccelChart(x.Item2))).Invoke("CumAccelChart"),
+                Binding.oneWay<ModelAndDataset, string[][], Msg>(Fn((ModelAndDataset x) => projectRemDurChart(x.Item2))).Invoke("ProjectRemDurChart"),
                 reportMode(ChartSeriesMode.All, report => report.projectFinishSeriesMode, Msg.NewSetProjectFinishChartSeriesMode).Invoke("ProjectFinishChartSeriesModeIndex"),
                 reportMode(ChartXAxisMode.All, report => report.projectFinishXAxisMode, Msg.NewSetProjectFinishChartXAxisMode).Invoke("ProjectFinishChartXAxisModeIndex"),
                 reportMode(ChartSeriesMode.All, report => report.cumAccelSeriesMode, Msg.NewSetCumAccelChartSeriesMode).Invoke("CumAccelChartSeriesModeIndex"),
                 reportMode(ChartXAxisMode.All, report => report.cumAccelXAxisMode, Msg.NewSetCumAccelChartXAxisMode).Invoke("CumAccelChartXAxisModeIndex"),
                 reportMode(ChartSeriesMode.All, report => report.remDurSeriesMode, Msg.NewSetProjectRemDurChartSeriesMode).Invoke("ProjectRemDurChartSeriesModeIndex"),
                 reportMode(ChartXAxisMode.All, report => report.remDurXAxisMode, Msg.NewSetProjectRemDurChartXAxisMode).Invoke("ProjectRemDurChartXAxisModeIndex"),
-                Binding.oneWay<MD, ObservableCollection<ActivityTimeSeries>, Msg>(Fn((MD x) => x.Item2.Histograms.activeTimeSeries)).Invoke("ActiveTimeSeries"),
+                Binding.oneWay<ModelAndDataset, ObservableCollection<ActivityTimeSeries>, Msg>(Fn((ModelAndDataset x) => x.Item2.Histograms.activeTimeSeries)).Invoke("ActiveTimeSeries"),
                 seriesCmd((series, x) => Msg.NewAddActivityTimeSeries(series)).Invoke("AddActivityTimeSeries"),
                 seriesCmd((series, x) => Msg.NewRemoveActivityTimeSeries(series)).Invoke("RemoveActivityTimeSeries"),
                 seriesCmd(moveSeriesUp).Invoke("ActivityTimeSeriesReordered"),
-                Binding.oneWay<MD, string, Msg>(Fn((MD x) => x.Item2.reportView.lookAheadDays.IsSome ? x.Item2.reportView.lookAheadDays.Value + " days look-ahead" : "No look-ahead")).Invoke("ReportLookAhead"),
-                Binding.oneWay<MD, string, Msg>(Fn((MD x) => x.Item2.reportView.isCumulativeText ? "Cumulative" : "Current")).Invoke("ReportTextMode"),
+                Binding.oneWay<ModelAndDataset, string, Msg>(Fn((ModelAndDataset x) => x.Item2.reportView.lookAheadDays.IsSome ? x.Item2.reportView.lookAheadDays.Value + " days look-ahead" : "No look-ahead")).Invoke("ReportLookAhead"),
+                Binding.oneWay<ModelAndDataset, string, Msg>(Fn((ModelAndDataset x) => x.Item2.reportView.isCumulativeText ? "Cumulative" : "Current")).Invoke("ReportTextMode"),
                 // Analysis
-                Binding.twoWay<MD, ElementHandle, Msg>(GetTargetActivityViewFunc.Instance, SetTargetActivityViewFunc.Instance).Invoke("TargetActivityView"),
-                Binding.oneWay<MD, bool, Msg>(GetNearCriticalEditingFunc.Instance).Invoke("IsEditingNearCritical"),
-                Binding.twoWay<MD, double, Msg>(GetNearCriticalFunc.Instance, EditNearCriticalFunc.Instance).Invoke("NearCritical"),
+                Binding.twoWay<ModelAndDataset, ElementHandle, Msg>(GetTargetActivityViewFunc.Instance, SetTargetActivityViewFunc.Instance).Invoke("TargetActivityView"),
+                Binding.oneWay<ModelAndDataset, bool, Msg>(GetNearCriticalEditingFunc.Instance).Invoke("IsEditingNearCritical"),
+                Binding.twoWay<ModelAndDataset, double, Msg>(GetNearCriticalFunc.Instance, EditNearCriticalFunc.Instance).Invoke("NearCritical"),
                 datasetCmd(StartNearCriticalEditFunc.Instance).Invoke("StartNearCriticalEdit"),
                 datasetCmd(CancelNearCriticalEditFunc.Instance).Invoke("CancelNearCriticalEdit"),
                 datasetCmd(SubmitNearCriticalEditFunc.Instance).Invoke("SubmitNearCriticalEdit"),
                 datasetCmd(ClearNearCriticalFunc.Instance).Invoke("ClearNearCritical"),
-                Binding.oneWay<MD, SimulationSettingsVM, Msg>(GetSimulationSettingsFunc.Instance).Invoke("SimulationSettings"),
+                Binding.oneWay<ModelAndDataset, SimulationSettingsVM, Msg>(GetSimulationSettingsFunc.Instance).Invoke("SimulationSettings"),
                 datasetCmd(OpenAnalysisSettingsFunc.Instance).Invoke("OpenAnalysisSettings"),
                 datasetCmd(UpdateAnalysisSettingsFunc.Instance).Invoke("UpdateAnalysisSettings"),
                 datasetCmd(CloseAnalysisSettingsMsg.Instance).Invoke("CloseAnalysisSettings"),
-                Binding.twoWay<MD, bool, Msg>(
-                    Fn((MD x) => x.Item2.partitionedDataset.scheme.IsMonthly),
-                    Fn((bool monthly, MD x) => Msg.NewSetPartitionScheme(monthly ? PartitionScheme.Monthly : PartitionScheme.EverySnapshot))).Invoke("IsMonthlyPartitionScheme"),
+                Binding.twoWay<ModelAndDataset, bool, Msg>(
+                    Fn((ModelAndDataset x) => x.Item2.partitionedDataset.scheme.IsMonthly),
+                    Fn((bool monthly, ModelAndDataset x) => Msg.NewSetPartitionScheme(monthly ? PartitionScheme.Monthly : PartitionScheme.EverySnapshot))).Invoke("IsMonthlyPartitionScheme"),
                 // Reference lists
-                Binding.subModelSeq<MD, WbsNodeView[], WbsNodeView, int, Msg>(WbsRootNodes.Instance, WbsNodeId.Instance, WbsNodeBindingsFactory.Instance).Invoke("WbsRootNodes"),
-                Binding.oneWay<MD, ActivityConstraintView[], Msg>(ActivityConstraintsSelector.Instance).Invoke("ActivityConstraints"),
-                Binding.oneWay<MD, CalendarView[], Msg>(CalendarsSelector.Instance).Invoke("Calendars"),
-                Binding.oneWay<MD, TimeRangeView[], Msg>(YearViewsSelector.Instance).Invoke("YearViews"),
-                Binding.oneWay<MD, ActivityViews, Msg>(ActivitiesSelector.Instance).Invoke("Activities"),
+                Binding.subModelSeq<ModelAndDataset, WbsNodeView[], WbsNodeView, int, Msg>(WbsRootNodes.Instance, WbsNodeId.Instance, WbsNodeBindingsFactory.Instance).Invoke("WbsRootNodes"),
+                Binding.oneWay<ModelAndDataset, ActivityConstraintView[], Msg>(ActivityConstraintsSelector.Instance).Invoke("ActivityConstraints"),
+                Binding.oneWay<ModelAndDataset, CalendarView[], Msg>(CalendarsSelector.Instance).Invoke("Calendars"),
+                Binding.oneWay<ModelAndDataset, TimeRangeView[], Msg>(YearViewsSelector.Instance).Invoke("YearViews"),
+                Binding.oneWay<ModelAndDataset, ActivityViews, Msg>(ActivitiesSelector.Instance).Invoke("Activities"),
                 // Find
-                Binding.oneWay<MD, bool, Msg>(IsFindEnabledSelector.Instance).Invoke("IsFindEnabled"),
-                Binding.twoWay<MD, bool, Msg>(IsFindActiveSelector.Instance, SetIsFindActiveMsg.Instance).Invoke("IsFindActive"),
-                Binding.oneWay<MD, bool, Msg>(HasActivityToFindSelector.Instance).Invoke("HasActivityToFind"),
+                Binding.oneWay<ModelAndDataset, bool, Msg>(IsFindEnabledSelector.Instance).Invoke("IsFindEnabled"),
+                Binding.twoWay<ModelAndDataset, bool, Msg>(IsFindActiveSelector.Instance, SetIsFindActiveMsg.Instance).Invoke("IsFindActive"),
+                Binding.oneWay<ModelAndDataset, bool, Msg>(HasActivityToFindSelector.Instance).Invoke("HasActivityToFind"),
                 datasetCmd(ToggleFindMsg.Instance).Invoke("ToggleFind"),
-                Binding.twoWayOpt<MD, ElementHandle, Msg>(ActivityToFindHandleSelector.Instance, SetActivityToFindMsg.Instance).Invoke("ActivityToFind"),
+                Binding.twoWayOpt<ModelAndDataset, ElementHandle, Msg>(ActivityToFindHandleSelector.Instance, SetActivityToFindMsg.Instance).Invoke("ActivityToFind"),
                 datasetCmd(GoToActivityToFindMsg.Instance).Invoke("GoToActivityToFind"),
-                Binding.twoWay<MD, string, Msg>(Fn((MD x) => x.Item2.Find.Text), Fn((string text, MD x) => Msg.NewFindActivity(text ?? ""))).Invoke("FindText"),
+                Binding.twoWay<ModelAndDataset, string, Msg>(Fn((ModelAndDataset x) => x.Item2.Find.Text), Fn((string text, ModelAndDataset x) => Msg.NewFindActivity(text ?? ""))).Invoke("FindText"),
                 // Links and clipboard
-                Binding.cmdParam<MD, Msg>(CopyToClipboardMsg.Instance).Invoke("CopyToClipboard"),
-                Binding.cmdParam<MD, Msg>(GoToUrlMsg.Instance).Invoke("GoToUrl"),
-                Binding.oneWay<MD, string[], Msg>(Fn((MD x) => x.Item2.loadedDataset.snapshotsToLoad.rawArrayUnsafe.Select(snapshot => snapshot.filePath).ToArray())).Invoke("SnapshotFiles"),
+                Binding.cmdParam<ModelAndDataset, Msg>(CopyToClipboardMsg.Instance).Invoke("CopyToClipboard"),
+                Binding.cmdParam<ModelAndDataset, Msg>(GoToUrlMsg.Instance).Invoke("GoToUrl"),
+                Binding.oneWay<ModelAndDataset, string[], Msg>(Fn((ModelAndDataset x) => x.Item2.loadedDataset.snapshotsToLoad.rawArrayUnsafe.Select(snapshot => snapshot.filePath).ToArray())).Invoke("SnapshotFiles"),
                 // Timeline
-                Binding.oneWay<MD, TimelineNode[], Msg>(Fn((MD x) => x.Item2.timeline.nodes)).Invoke("TimelineNodes"),
-                Binding.cmdParam<MD, Msg>(Fn((object node, MD x) => Msg.NewSelectTimelineNode(node is TimelineNode n ? FSharpValueOption<TimelineNode>.NewValueSome(n) : FSharpValueOption<TimelineNode>.ValueNone))).Invoke("SelectTimelineNode"),
-                Binding.oneWay<MD, object, Msg>(Fn((MD x) => x.Item2.timeline.details.IsSome ? (object)x.Item2.timeline.details.Value : null)).Invoke("TimelineNodeDetails"),
-                Binding.subModelSeq<MD, RevisionSortPlace[], RevisionSortPlace, int, Msg>(
-                    Fn((MD x) => revisionSortPlaces),
+                Binding.oneWay<ModelAndDataset, TimelineNode[], Msg>(Fn((ModelAndDataset x) => x.Item2.timeline.nodes)).Invoke("TimelineNodes"),
+                Binding.cmdParam<ModelAndDataset, Msg>(Fn((object node, ModelAndDataset x) => Msg.NewSelectTimelineNode(node is TimelineNode n ? FSharpValueOption<TimelineNode>.NewValueSome(n) : FSharpValueOption<TimelineNode>.ValueNone))).Invoke("SelectTimelineNode"),
+                Binding.oneWay<ModelAndDataset, object, Msg>(Fn((ModelAndDataset x) => x.Item2.timeline.details.IsSome ? (object)x.Item2.timeline.details.Value : null)).Invoke("TimelineNodeDetails"),
+                Binding.subModelSeq<ModelAndDataset, RevisionSortPlace[], RevisionSortPlace, int, Msg>(
+                    Fn((ModelAndDataset x) => revisionSortPlaces),
                     Fn((RevisionSortPlace place) => place.Item1.Tag * RevisionHistory.KeysPerKind + place.Item2),
                     Fn((Unit _) => revisionSortBindings())).Invoke("RevisionSortKeys"),
             });

@@ -17,7 +17,7 @@ namespace Da
     {
         private const string DateFormat = "dd-MMM-yy HH:mm";
 
-        private static void header(ExcelWorksheet sheet, params string[] names)
+        private static void writeHeader(ExcelWorksheet sheet, params string[] names)
         {
             for (int c = 0; c < names.Length; c++)
             {
@@ -26,7 +26,7 @@ namespace Da
             }
         }
 
-        private static void date(ExcelWorksheet sheet, int row, int col, DateTime value)
+        private static void writeDate(ExcelWorksheet sheet, int row, int col, DateTime value)
         {
             sheet.Cells[row, col].Value = value;
             sheet.Cells[row, col].Style.Numberformat.Format = DateFormat;
@@ -44,27 +44,27 @@ namespace Da
             using (var package = new ExcelPackage())
             {
                 ExcelWorksheet finishes = package.Workbook.Worksheets.Add("Project Finish");
-                header(finishes, "Snapshot", "Data Date", "Project Finish");
+                writeHeader(finishes, "Snapshot", "Data Date", "Project Finish");
                 Customization.CustomizedSnapshot[] snapshots = partitioned.scheduleData.snapshots.rawArrayUnsafe;
                 for (int s = 0; s < snapshots.Length; s++)
                 {
                     token.ThrowIfCancellationRequested();
                     finishes.Cells[s + 2, 1].Value = dataset.loadedDataset.projectInfos.rawArrayUnsafe[snapshots[s].snapshotIdx].snapshotName;
-                    date(finishes, s + 2, 2, baseDate.AddMinutes(snapshots[s].scheduleInputs.dataDate));
-                    date(finishes, s + 2, 3, baseDate.AddMinutes(dataset.cache.getOutputs(snapshots[s].snapshotIdx).forwardPass.projectFinish));
+                    writeDate(finishes, s + 2, 2, baseDate.AddMinutes(snapshots[s].scheduleInputs.dataDate));
+                    writeDate(finishes, s + 2, 3, baseDate.AddMinutes(dataset.cache.getOutputs(snapshots[s].snapshotIdx).forwardPass.projectFinish));
                 }
                 ExcelWorksheet periods = package.Workbook.Worksheets.Add("Periods");
-                header(periods, "Period", "Start", "Finish", "Target Finish Before", "Target Finish After", "Delay (days)");
+                writeHeader(periods, "Period", "Start", "Finish", "Target Finish Before", "Target Finish After", "Delay (days)");
                 Simulation.DiffSimulation[] simulations = partitioned.simulatedDataset.simulations.rawArrayUnsafe;
                 for (int p = 0; p < simulations.Length; p++)
                 {
                     token.ThrowIfCancellationRequested();
                     Simulation.DiffSimulation period = simulations[p];
                     periods.Cells[p + 2, 1].Value = p + 1;
-                    date(periods, p + 2, 2, baseDate.AddMinutes(period.periodStart));
-                    date(periods, p + 2, 3, baseDate.AddMinutes(period.periodFinish));
-                    date(periods, p + 2, 4, baseDate.AddMinutes(period.initialTargetFinish));
-                    date(periods, p + 2, 5, baseDate.AddMinutes(period.finalTargetFinish));
+                    writeDate(periods, p + 2, 2, baseDate.AddMinutes(period.periodStart));
+                    writeDate(periods, p + 2, 3, baseDate.AddMinutes(period.periodFinish));
+                    writeDate(periods, p + 2, 4, baseDate.AddMinutes(period.initialTargetFinish));
+                    writeDate(periods, p + 2, 5, baseDate.AddMinutes(period.finalTargetFinish));
                     periods.Cells[p + 2, 6].Value = (period.finalTargetFinish - period.initialTargetFinish) / 1440.0;
                 }
                 package.SaveAs(new FileInfo(path));
@@ -80,15 +80,15 @@ namespace Da
             using (var package = new ExcelPackage())
             {
                 ExcelWorksheet sheet = package.Workbook.Worksheets.Add("Gantt");
-                header(sheet, "Activity ID", "Activity Name", "Start", "Finish", "Total Float (days)", "Status");
+                writeHeader(sheet, "Activity ID", "Activity Name", "Start", "Finish", "Total Float (days)", "Status");
                 for (int r = 0; r < gantt.rows.Length; r++)
                 {
                     token.ThrowIfCancellationRequested();
                     Gantt.GanttActivity activity = gantt.activities[gantt.rows[r]];
                     sheet.Cells[r + 2, 1].Value = activity.code;
                     sheet.Cells[r + 2, 2].Value = activity.name;
-                    date(sheet, r + 2, 3, baseDate.AddMinutes(activity.remainingEarlyStart));
-                    date(sheet, r + 2, 4, baseDate.AddMinutes(activity.remainingEarlyFinish));
+                    writeDate(sheet, r + 2, 3, baseDate.AddMinutes(activity.remainingEarlyStart));
+                    writeDate(sheet, r + 2, 4, baseDate.AddMinutes(activity.remainingEarlyFinish));
                     sheet.Cells[r + 2, 5].Value = activity.totalFloat / 480.0;
                     sheet.Cells[r + 2, 6].Value = activity.status.ToString();
                 }
@@ -105,7 +105,7 @@ namespace Da
             using (var package = new ExcelPackage())
             {
                 ExcelWorksheet sheet = package.Workbook.Worksheets.Add("Timeline Exceptions");
-                header(sheet, "Period", "Group", "Revision");
+                writeHeader(sheet, "Period", "Group", "Revision");
                 int row = 2;
                 foreach (TimelineNode period in periods)
                 {
