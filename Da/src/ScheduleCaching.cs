@@ -409,6 +409,8 @@ public static partial class ScheduleCaching
                 exists[u] = true;
                 int actualStart = minutesOr(activity.Activity.ActualStart, int.MaxValue);
                 int actualFinish = minutesOr(activity.Activity.ActualFinish, int.MaxValue);
+                // The flag byte of ActivityInputs: 1 hasSuspension, 2 hasExternalEarlyStart,
+                // 4 isConstrained, 8 wasStartedInFuture, 16 wasFinishedInFuture.
                 int flags = 0;
                 if (activity.SuspendDate.IsSome)
                 {
@@ -470,6 +472,8 @@ public static partial class ScheduleCaching
             var predecessorRelationships = new RelationshipInputs[relationshipCount];
             for (int r = 0; r < relationshipCount; r++)
             {
+                // The packed word of RelationshipInputs: bit 31 exists, bit 29 hasLag, bits 25-26
+                // the relationship type, the low bits the relationship id.
                 packed[r] = (relationshipExists[r] ? int.MinValue : 0)
                     | (lags[r] != 0 ? 1 << 29 : 0)
                     | ((int)unifiedRelationships[r].relationshipType << 25)
