@@ -70,7 +70,7 @@ public static partial class Program
                     // when the shell hands the URL to an existing process.
                     if (process is not null) process.Dispose();
                 }
-                catch (Exception ex) // just don't do it then...
+                catch (Exception) // just don't do it then...
                 {
                 }
 
@@ -93,7 +93,7 @@ public static partial class Program
                     Process process = Process.Start(psi);
                     if (process is not null) process.Dispose();
                 }
-                catch (Exception ex) // just don't do it then...
+                catch (Exception) // just don't do it then...
                 {
                 }
 
@@ -348,7 +348,7 @@ public static partial class Program
                 return ifDatasetExists<Msg>(
                     () => handleOnReportExportComplete(model, reportExportResult), model);
             case Msg _ when msg.IsCancelReportExport:
-                (model.CurrentCalculation).TryCancelCurrentSession();
+                model.CurrentCalculation.TryCancelCurrentSession();
                 return Tuple.Create(model, FSharpList<FSharpFunc<FSharpFunc<Msg, Unit>, Unit>>.Empty);
 
             // (Gantt View):
