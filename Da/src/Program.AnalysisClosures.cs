@@ -74,8 +74,7 @@ namespace Da
 
             public override int Invoke(int id)
             {
-                // Multiplying by 1 returns the id as it is, so this mapping never changes a value.
-                return id * 1;
+                return id;
             }
 
             internal static readonly MapActivityIdFunc Instance = new MapActivityIdFunc();
@@ -246,12 +245,12 @@ namespace Da
             {
                 Model model = modelAndDataset.Item1;
                 DatasetModel<Gantt.GanttViewState> state = modelAndDataset.Item2;
-                // Tags 2 and 3 are taken to match the Network and Gantt screens read in
+                // The cases are the Network and Gantt screens, whose flags are read in
                 // ShowDelayAnnotationsFunc; each branch sends the opposite of that screen's
                 // current flag.
                 switch (model.Screen.Tag)
                 {
-                    case 2:
+                    case Screen.Tags.Network:
                         // Hidden becomes shown and shown becomes hidden.
                         if (!state.networkView.annotations.showDelayAnnotations)
                         {
@@ -259,7 +258,7 @@ namespace Da
                         }
 
                         return Msg.NewSetShowDelayAnnotations(item: false);
-                    case 3:
+                    case Screen.Tags.Gantt:
                         if (!state.ganttView.showDelayAnnotations)
                         {
                             return Msg.NewSetShowDelayAnnotations(item: true);
@@ -285,9 +284,9 @@ namespace Da
             {
                 Model model = modelAndDataset.Item1;
                 DatasetModel<Gantt.GanttViewState> state = modelAndDataset.Item2;
-                // Arrow toggles are passed on only when the screen tag is 1 and the report is on
+                // Arrow toggles are passed on only when the report screen is shown, on
                 // its ForwardArrows section; everywhere else they become NoOp.
-                if (model.Screen.Tag == 1 && state.reportView.section == ReportSection.ForwardArrows)
+                if (model.Screen.IsReport && state.reportView.section == ReportSection.ForwardArrows)
                 {
                     return Msg.NewForwardArrowsAnalysisMessage(Arrows.View.ExternalMessage.ToggleAllArrows);
                 }
@@ -310,7 +309,7 @@ namespace Da
                 Model model = modelAndDataset.Item1;
                 DatasetModel<Gantt.GanttViewState> state = modelAndDataset.Item2;
                 // This uses the same screen and section check as the toggle for all arrows.
-                if (model.Screen.Tag == 1 && state.reportView.section == ReportSection.ForwardArrows)
+                if (model.Screen.IsReport && state.reportView.section == ReportSection.ForwardArrows)
                 {
                     return Msg.NewForwardArrowsAnalysisMessage(Arrows.View.ExternalMessage.ToggleRightArrows);
                 }
@@ -334,7 +333,7 @@ namespace Da
                 DatasetModel<Gantt.GanttViewState> state = modelAndDataset.Item2;
                 // A new scenario is started only from the ForwardArrows report section, using the
                 // same check as the arrow toggles.
-                if (model.Screen.Tag == 1 && state.reportView.section == ReportSection.ForwardArrows)
+                if (model.Screen.IsReport && state.reportView.section == ReportSection.ForwardArrows)
                 {
                     return Msg.NewForwardArrowsAnalysisMessage(Arrows.View.ExternalMessage.NewScenario);
                 }
@@ -373,14 +372,10 @@ namespace Da
 
             public override Msg Invoke(FSharpValueOption<AnnotationPage[]> pages, Tuple<Model, DatasetModel<Gantt.GanttViewState>> modelAndDataset)
             {
-                // Tag 1 is the ValueSome case; ValueNone becomes NoOp, so existing pages are not
-                // cleared by an empty value.
-                if (pages is
-                    {
-                        Tag: 1
-                    } somePages)
+                // ValueNone becomes NoOp, so existing pages are not cleared by an empty value.
+                if (pages.IsSome)
                 {
-                    return Msg.NewSetAnnotationPages(somePages.Item);
+                    return Msg.NewSetAnnotationPages(pages.Value);
                 }
 
                 return Msg.NoOp;

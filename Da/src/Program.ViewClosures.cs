@@ -250,8 +250,7 @@ namespace Da
                 // reports false even when ActivityToFind still holds a value.
                 if (dataset.Find.IsActive) {
                     FSharpValueOption<ActivityToFind> activityToFind = dataset.Find.ActivityToFind;
-                    // Tag 1 is ValueSome on an F# value option; Tag 0 is ValueNone.
-                    return activityToFind.Tag == 1;
+                    return activityToFind.IsSome;
                 }
 
                 else {
@@ -363,7 +362,7 @@ namespace Da
                 // Going to the found activity needs both a value to find and no open modal; either
                 // missing gives NoOp, so the message never carries ValueNone.
                 FSharpValueOption<ActivityToFind> activityToFind = dataset.Find.ActivityToFind;
-                if (activityToFind.Tag == 1) {
+                if (activityToFind.IsSome) {
                     ModalDisplay modal = model.ModalDisplay;
                     ModalDisplay noModal = Program.ModalDisplay.NoModal;
                     if (modal.Equals(noModal, LanguagePrimitives.GenericEqualityComparer)) {
@@ -566,7 +565,7 @@ namespace Da
             {
                 FSharpValueOption<string> download = m.NewVersion;
                 // True only when a new download URL is present (ValueSome).
-                return download.Tag == 1;
+                return download.IsSome;
             }
 
             internal static readonly HasNewDownloadSelector Instance = new HasNewDownloadSelector();
@@ -585,7 +584,7 @@ namespace Da
                 FSharpValueOption<string> download = m.NewVersion;
                 // With no URL the binding gets an empty string, never null, so the view does not
                 // have to handle null.
-                if (download.Tag == 1) {
+                if (download.IsSome) {
                     string newDownloadUrl = download.Value;
                     return newDownloadUrl;
                 }
