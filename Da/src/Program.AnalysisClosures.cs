@@ -52,7 +52,6 @@ namespace Da
             public override FSharpValueOption<Msg> Invoke(object param, Tuple<Model, DatasetModel<Gantt.GanttViewState>> modelAndDataset)
             {
                 Model model = modelAndDataset.Item1;
-                DatasetModel<Gantt.GanttViewState> state = modelAndDataset.Item2;
                 // A click is turned into a selection only when no modal is showing; otherwise
                 // ValueNone is returned and the click is dropped.
                 if (param is NodeClickParameters nodeClickParameters && model.ModalDisplay.Equals(ModalDisplay.NoModal))
@@ -90,7 +89,6 @@ namespace Da
             public override FSharpOption<Msg> Invoke(object param, Tuple<Model, DatasetModel<Gantt.GanttViewState>> modelAndDataset)
             {
                 Model model = modelAndDataset.Item1;
-                DatasetModel<Gantt.GanttViewState> state = modelAndDataset.Item2;
 
                 // The parameter must be a boxed FSharpValueOption<int>; any other type, or an open
                 // modal, gives a null result, which is the F# None.
@@ -220,7 +218,6 @@ namespace Da
             public override Msg Invoke(bool show, Tuple<Model, DatasetModel<Gantt.GanttViewState>> modelAndDataset)
             {
                 Model model = modelAndDataset.Item1;
-                DatasetModel<Gantt.GanttViewState> state = modelAndDataset.Item2;
                 // Outside the Network and Gantt screens the request becomes NoOp, so no other
                 // screen gets a flag changed.
                 if (!model.Screen.Equals(Da.Shared.Screen.Network) && !model.Screen.Equals(Da.Shared.Screen.Gantt))
@@ -558,8 +555,6 @@ namespace Da
 
             public override Msg Invoke(double nearCriticalDays, Tuple<Model, DatasetModel<Gantt.GanttViewState>> modelAndDataset)
             {
-                Model model = modelAndDataset.Item1;
-                DatasetModel<Gantt.GanttViewState> state = modelAndDataset.Item2;
                 // The value is passed on as typed; no range or finite check is done here.
                 return Msg.NewEditNearCritical(nearCriticalDays);
             }
@@ -655,8 +650,6 @@ namespace Da
 
             public override Msg Invoke(Tuple<Model, DatasetModel<Gantt.GanttViewState>> modelAndDataset)
             {
-                Model model = modelAndDataset.Item1;
-                DatasetModel<Gantt.GanttViewState> state = modelAndDataset.Item2;
                 // This is sent whatever the screen or state.
                 return Msg.OpenAnalysisSettings;
             }
@@ -673,8 +666,6 @@ namespace Da
 
             public override Msg Invoke(Tuple<Model, DatasetModel<Gantt.GanttViewState>> modelAndDataset)
             {
-                Model model = modelAndDataset.Item1;
-                DatasetModel<Gantt.GanttViewState> state = modelAndDataset.Item2;
                 // This is sent without a check here, like the command that opens the settings.
                 return Msg.UpdateAnalysisSettings;
             }

@@ -25,8 +25,6 @@ namespace Da
             /// </summary>
             public override Msg Invoke(Tuple<Model, DatasetModel<GanttViewState>> modelAndDataset)
             {
-                Model model = modelAndDataset.Item1;
-                DatasetModel<GanttViewState> dataset = modelAndDataset.Item2;
                 return Program.Msg.CloseAnalysisSettings;
             }
 
@@ -51,7 +49,6 @@ namespace Da
             /// </summary>
             public override WbsNodeView[] Invoke(Tuple<Model, DatasetModel<GanttViewState>> modelAndDataset)
             {
-                Model model = modelAndDataset.Item1;
                 DatasetModel<GanttViewState> dataset = modelAndDataset.Item2;
                 return new WbsNodeView[]
                 {
@@ -116,7 +113,6 @@ namespace Da
             /// </summary>
             public override ActivityConstraintView[] Invoke(Tuple<Model, DatasetModel<GanttViewState>> modelAndDataset)
             {
-                Model model = modelAndDataset.Item1;
                 DatasetModel<GanttViewState> dataset = modelAndDataset.Item2;
                 return dataset.Views.ActivityConstraints;
             }
@@ -134,7 +130,6 @@ namespace Da
 
             public override CalendarView[] Invoke(Tuple<Model, DatasetModel<GanttViewState>> modelAndDataset)
             {
-                Model model = modelAndDataset.Item1;
                 DatasetModel<GanttViewState> dataset = modelAndDataset.Item2;
                 return dataset.Views.Calendars;
             }
@@ -152,7 +147,6 @@ namespace Da
 
             public override TimeRangeView[] Invoke(Tuple<Model, DatasetModel<GanttViewState>> modelAndDataset)
             {
-                Model model = modelAndDataset.Item1;
                 DatasetModel<GanttViewState> dataset = modelAndDataset.Item2;
                 // Only the year ranges of the timeline are bound here.
                 return dataset.Views.Timeline.yearViews;
@@ -171,7 +165,6 @@ namespace Da
 
             public override ActivityViews Invoke(Tuple<Model, DatasetModel<GanttViewState>> modelAndDataset)
             {
-                Model model = modelAndDataset.Item1;
                 DatasetModel<GanttViewState> dataset = modelAndDataset.Item2;
                 return dataset.Views.Activities;
             }
@@ -189,7 +182,6 @@ namespace Da
 
             public override bool Invoke(Tuple<Model, DatasetModel<GanttViewState>> modelAndDataset)
             {
-                Model model = modelAndDataset.Item1;
                 DatasetModel<GanttViewState> dataset = modelAndDataset.Item2;
                 // Whether find can be used at all, as opposed to whether it is currently open.
                 return dataset.Find.IsEnabled;
@@ -208,7 +200,6 @@ namespace Da
 
             public override bool Invoke(Tuple<Model, DatasetModel<GanttViewState>> modelAndDataset)
             {
-                Model model = modelAndDataset.Item1;
                 DatasetModel<GanttViewState> dataset = modelAndDataset.Item2;
                 return dataset.Find.IsActive;
             }
@@ -244,7 +235,6 @@ namespace Da
 
             public override bool Invoke(Tuple<Model, DatasetModel<GanttViewState>> modelAndDataset)
             {
-                Model model = modelAndDataset.Item1;
                 DatasetModel<GanttViewState> dataset = modelAndDataset.Item2;
                 // Only while find is active can an activity count as found; an inactive find
                 // reports false even when ActivityToFind still holds a value.
@@ -319,7 +309,6 @@ namespace Da
 
             public override FSharpValueOption<ElementHandle> Invoke(Tuple<Model, DatasetModel<GanttViewState>> modelAndDataset)
             {
-                Model model = modelAndDataset.Item1;
                 DatasetModel<GanttViewState> dataset = modelAndDataset.Item2;
                 // ValueNone passes through unchanged, so the view gets ValueNone when there is
                 // nothing to find rather than a default handle.
@@ -396,7 +385,6 @@ namespace Da
             public override Screen Invoke(Tuple<Model, DatasetModel<GanttViewState>> modelAndDataset)
             {
                 Model m = modelAndDataset.Item1;
-                DatasetModel<GanttViewState> dataset = modelAndDataset.Item2;
                 // Unlike the other selectors in this group, this one reads the model, not the
                 // dataset.
                 return m.Screen;
@@ -415,8 +403,6 @@ namespace Da
 
             public override Msg Invoke(object text, Tuple<Model, DatasetModel<GanttViewState>> modelAndDataset)
             {
-                Model model = modelAndDataset.Item1;
-                DatasetModel<GanttViewState> dataset = modelAndDataset.Item2;
                 // The view passes an untyped object; anything that is not a string, null included,
                 // is dropped and nothing is copied.
                 if (text is string textToCopy) {
@@ -466,7 +452,6 @@ namespace Da
 
             public override Da.Report.ActivityHistograms.CumAccelPeriodTotals Invoke(Tuple<Model, DatasetModel<GanttViewState>> modelAndDataset)
             {
-                Model model = modelAndDataset.Item1;
                 DatasetModel<GanttViewState> dataset = modelAndDataset.Item2;
                 // Cumulative accelerated totals per period, taken as already computed on the
                 // dataset.
@@ -486,7 +471,6 @@ namespace Da
 
             public override int Invoke(Tuple<Model, DatasetModel<GanttViewState>> modelAndDataset)
             {
-                Model model = modelAndDataset.Item1;
                 DatasetModel<GanttViewState> dataset = modelAndDataset.Item2;
                 // Number of histogram periods, as stored on the dataset.
                 return dataset.Histograms.numPeriods;
