@@ -97,10 +97,9 @@ namespace Da
         }
 
         /// <summary>
-        /// A project of the pool: poolIdx its index, header its header, dataDate its data date, activities its
-        /// activities by activity id, externals the external projects it relates to, closestMatch its closest
-        /// match and isAccountedFor whether it is accounted for by an earlier copy of itself (same data date,
-        /// strongly similar).
+        /// A project of the pool: its index in the pool, its header, its data date, its activities by
+        /// activity id, the external projects it relates to, its closest match, and whether an earlier
+        /// copy of itself (same data date, strongly similar) accounts for it.
         /// </summary>
         public sealed class PoolProject
         {
@@ -126,10 +125,10 @@ namespace Da
         }
 
         /// <summary>
-        /// One external project that a pool project relates to: relationships its relationships, header its
-        /// header as the referencing file records it, match the pool project of the same project and
-        /// data date, candidates the other snapshots of that project in the pool (pool index, closeness),
-        /// nearest first. Each of them holds every activity that the relationships reach.
+        /// One external project that a pool project relates to: its relationships, its header as the
+        /// referencing file records it, the pool project of the same project and data date (match),
+        /// and the other snapshots of that project in the pool (pool index, closeness), nearest first.
+        /// Each of them holds every activity that the relationships reach.
         /// </summary>
         public sealed class ExternalProjectRelationships
         {
@@ -148,8 +147,8 @@ namespace Da
         }
 
         /// <summary>
-        /// An external relationship: predActivityId and succActivityId the activity ids of predecessor and successor,
-        /// relType its type, externalIsPred whether the external project holds the predecessor.
+        /// An external relationship: the activity ids of its predecessor and successor, its type, and
+        /// whether the external project holds the predecessor.
         /// </summary>
         public sealed class RelationshipIdentity : IEquatable<RelationshipIdentity>
         {
@@ -188,10 +187,10 @@ namespace Da
         }
 
         /// <summary>
-        /// What the referencing file records of an external relationship: predNameIdx and succNameIdx the names of
-        /// predecessor and successor, predDateMinutes the predecessor's driving date and succDateMinutes the successor's
-        /// driven date (minutes from the referencing project's BaseDate, int.MinValue when
-        /// unknown), relStart and relFinish the relationship's dates (TASKPRED aref and arls).
+        /// What the referencing file records of an external relationship: the names of its predecessor
+        /// and successor, the predecessor's driving date and the successor's driven date (minutes from
+        /// the referencing project's BaseDate, int.MinValue when unknown), and the relationship's start
+        /// and finish (TASKPRED aref and arls).
         /// </summary>
         public sealed class ExternalRelationshipInfo
         {
@@ -213,7 +212,7 @@ namespace Da
             public FSharpValueOption<DateTime> relFinish { get; }
         }
 
-        /// <summary>The distinct activity codes (codes) and names (names) of the pool, in the files' encoding.</summary>
+        /// <summary>The distinct activity codes and names of the pool, in the files' encoding.</summary>
         public sealed class ActivityStrings
         {
             public ActivityStrings(byte[][] codes, byte[][] names)
@@ -226,7 +225,7 @@ namespace Da
             public byte[][] names { get; }
         }
 
-        /// <summary>activityCodes gives an activity id's code in strings.codes, nameIndexes a name index's name in strings.names.</summary>
+        /// <summary>The pool's strings, with the index of each activity id's code and of each name index's name in them.</summary>
         public sealed class ActivityStringLookup
         {
             public ActivityStringLookup(ActivityStrings strings, int[] activityCodes, int[] nameIndexes)
@@ -312,7 +311,6 @@ namespace Da
             public TProjName projName { get; }
         }
 
-#pragma warning disable CS8981 // the given code names these closures in lower case
         /// <summary>Whether a pool project relates to external projects.</summary>
         internal static class HasExternals
         {
@@ -336,8 +334,6 @@ namespace Da
         {
             internal static readonly FSharpFunc<ExternalProjectRelationships, bool> Instance = FSharpFunc<ExternalProjectRelationships, bool>.FromConverter(e => e.match.IsNone && e.candidates.Count == 0);
         }
-
-#pragma warning restore CS8981
 
         /// <summary>Writes a date with the date format of the catalog.</summary>
         internal sealed class DateCellWriterClosure : FSharpFunc<ExcelRange, Unit>
