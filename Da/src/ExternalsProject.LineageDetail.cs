@@ -142,9 +142,8 @@ namespace Da
                         i += 1;
                         j = mergeStart + 2;
 
-                        // An explicit match in match is preferred. Otherwise the first candidate in
-                        // candidates is used. If there is neither, the relationship is reported as "no
-                        // match".
+                        // The explicit match is preferred. Otherwise the first candidate is used. If
+                        // there is neither, the relationship is reported as "no match".
                         FSharpValueOption<int> matchedPoolIdx;
                         if (relState.match.IsSome)
                         {
@@ -170,7 +169,6 @@ namespace Da
                             {
                                 ws.Cells[i, j, i, j + 15].Style.Font.Color.SetColor(fgColorDef);
                             }
-                            //WS出力
                             var linkedPoolProjectCell = ws.Cells[i, j++];
                             linkedPoolProjectCell.Value = matchedProject.poolIdx;
                             if (linkTrackingInfo.TryGetValue(matchedProject.poolIdx, out var linkedInfo))
@@ -346,7 +344,7 @@ namespace Da
                                     var matchedSuccName = encoding.GetString(actStrings.strings.names[actStrings.nameIndexes[matchedProject.activities[relKey.succActivityId].nameIdx]]);
                                     // Skips the five three-cell date groups and the type cell so
                                     // the matched succ code sits under the succ code column.
-                                    j += 15; //Sucを右に寄せる
+                                    j += 15;
                                     ws.Cells[i, j++].Value = succCode;
                                     var relSuccNameCell = ws.Cells[i, j++];
                                     relSuccNameCell.Value = matchedSuccName;
@@ -362,7 +360,7 @@ namespace Da
                             AddExcelStringCell("no match", fgColorDef, backgroundColorMiss);
                             // Four marker cells, drawn in the fill colour so the cells look shaded
                             // rather than showing the mark.
-                            for (var _i = 1; _i < 5; _i++)
+                            for (int n = 0; n < 4; n++)
                             {
                                 var missAnnounceCell = ws.Cells[i, j++];
                                 missAnnounceCell.Value = "❌";
