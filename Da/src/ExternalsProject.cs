@@ -18,8 +18,7 @@ namespace Da
     /// </summary>
     public static int getThenInc(ref int count)
     {
-      int value;
-      value = count;
+      int value = count;
       count = value + 1;
       return value;
     }
@@ -108,16 +107,12 @@ namespace Da
       unresolvedLabelCell.Style.Indent = 1;
       ws.Row(row).Height = 18.75;
       ws.Row(row).Style.VerticalAlignment = global::OfficeOpenXml.Style.ExcelVerticalAlignment.Top;
-      global::OfficeOpenXml.ExcelRange cells = ws.Cells;
-      int fromRow = cardRow;
-      int fromCol = cardCol;
-      int toRow = row;
       // The shading must line up with the table below it. With numbersWidth = 1, col is cardCol + 2
       // here. For width 11 that gives cardCol + 9, which is ten columns, and for width 9 it gives
       // cardCol + 7, which is eight columns. These match the header counts with and without the two
       // extra columns.
       int toColumn = width > 7 ? (col + 3) + (width - 7) : col + 3;
-      global::OfficeOpenXml.ExcelRange cardRange = cells[fromRow, fromCol, toRow, toColumn];
+      global::OfficeOpenXml.ExcelRange cardRange = ws.Cells[cardRow, cardCol, row, toColumn];
       cardRange.Style.Fill.PatternType = global::OfficeOpenXml.Style.ExcelFillStyle.Solid;
       cardRange.Style.Fill.BackgroundColor.SetColor(System.Drawing.Color.FromArgb(242, 242, 242));
       row = row + 2;
@@ -267,9 +262,9 @@ namespace Da
               {
                 global::OfficeOpenXml.ExcelRange closestToCell = ws.Cells[row, global::Da.ExternalsProject.getThenInc(ref col)];
                 var closestMatch = pp.closestMatch;
-                // Only when Tag is 1 does this show the matched schedule and its similarity to two
-                // decimals. For example, "12 (0.97)". Any other tag leaves the cell empty.
-                closestToCell.Value = closestMatch.Tag == (1) ? Microsoft.FSharp.Core.PrintfModule.PrintFormatToStringThen<System.String>(new Microsoft.FSharp.Core.PrintfFormat<System.String, Unit, System.String, System.String, System.Tuple<int, double>>("%P() (%.2f%P())", new object[] {closestMatch.Item.project.poolIdx, closestMatch.Item.similarity}, null)) : String.Empty;
+                // Only a closest match shows the matched schedule and its similarity to two
+                // decimals. For example, "12 (0.97)". Without one the cell stays empty.
+                closestToCell.Value = closestMatch.IsSome ? Microsoft.FSharp.Core.PrintfModule.PrintFormatToStringThen<System.String>(new Microsoft.FSharp.Core.PrintfFormat<System.String, Unit, System.String, System.String, System.Tuple<int, double>>("%P() (%.2f%P())", new object[] {closestMatch.Item.project.poolIdx, closestMatch.Item.similarity}, null)) : String.Empty;
               }
 
               if (anyExternalsInLineage)
