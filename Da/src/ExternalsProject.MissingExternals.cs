@@ -18,16 +18,16 @@ public static partial class ExternalsProject{
     int currRow = 1;
     var colDataHeaderOriginal = currCol;
 
-    ws.Cells[currRow, currCol].Value = "Proj ID"; 
+    ws.Cells[currRow, currCol].Value = "Proj ID";
     currCol = currCol + 1;
 
-    ws.Cells[currRow, currCol].Value = "Data Date"; 
+    ws.Cells[currRow, currCol].Value = "Data Date";
     currCol = currCol + 1;
 
-    ws.Cells[currRow, currCol].Value = "Proj Name"; 
+    ws.Cells[currRow, currCol].Value = "Proj Name";
     currCol = currCol + 1;
 
-    ws.Cells[currRow, currCol].Value = "#References"; 
+    ws.Cells[currRow, currCol].Value = "#References";
     currCol = currCol + 1;
 
     var rHeader = ws.Cells[currRow, colDataHeaderOriginal, currRow, currCol - 1];
@@ -50,21 +50,18 @@ public static partial class ExternalsProject{
     currCol = colDataHeaderOriginal;
     var firstDataRow = currRow;
 
-    var red = System.Drawing.Color.FromArgb(192, 0, 0);
-    var darkGray = System.Drawing.Color.FromArgb(136, 136, 136);
-    
     foreach(var item in missingExternals) {
 
-      ws.SetValue(currRow, currCol, item.projId); 
+      ws.SetValue(currRow, currCol, item.projId);
       currCol = currCol + 1;
 
       dateCellWriter(item.dataDate).Invoke(ws.Cells[currRow, currCol]);
       currCol = currCol + 1;
 
-      ws.SetValue(currRow, currCol, item.projName); 
+      ws.SetValue(currRow, currCol, item.projName);
       currCol = currCol + 1;
 
-      ws.SetValue(currRow, currCol, item.numRefs); 
+      ws.SetValue(currRow, currCol, item.numRefs);
       currCol = currCol + 1;
 
       currRow = currRow + 1;
@@ -103,55 +100,36 @@ public static partial class ExternalsProject{
     ws.View.FreezePanes(2, 1);
   }
 
+  internal static FSharpFunc<ExcelRange, Unit> dateCellWriter(DateTime date) => new DateCellWriterClosure(date);
 
-
-  internal static FSharpFunc<ExcelRange, Unit> dateCellWriter(DateTime date) => new ExternalsProject.DateCellWriterClosure(date);
-
-
-
-  internal static FSharpFunc<Dictionary<TRow, int>, Unit> rowCounter<TRow>(TRow row) => new ExternalsProject.RowCounterClosure<TRow>(row);
-
-
+  internal static FSharpFunc<Dictionary<TRow, int>, Unit> rowCounter<TRow>(TRow row) => new RowCounterClosure<TRow>(row);
 
   /// <summary>
   /// Equal counts plus every key of rows1 found in rows2 with an equal value means both tables hold
   /// the same pairs, so the reverse check is not needed.
   /// </summary>
   internal static bool sameDictionaries<TKey, TValue>(Dictionary<TKey, TValue> rows1, Dictionary<TKey, TValue> rows2) {
-    var count1 = rows1.Count;
-    var count2 = rows2.Count;
+    if (rows1.Count != rows2.Count) { return false; }
 
-    if (count1 != count2) { return false; }
-
-    var enumerator = rows1.GetEnumerator();
     var same = true;
+    foreach (var kv in rows1) {
+      var optionalValue = UtilFs.General.tryFindValue<TKey, TValue>(rows2, kv.Key);
 
-    try  {
-
-      while (enumerator.MoveNext()) {
-        var kv = enumerator.Current;
-        var optionalValue = UtilFs.General.tryFindValue<TKey, TValue>(rows2, kv.Key);
-
-        // Tag 1 is the Some case of the F# option. A missing key falls through to the mismatch
-        // below.
-        if (optionalValue.Tag == 1) {
-          var v2 = optionalValue.Item;
-          var v1 = kv.Value;
-          // This uses F# structural equality, so values such as tuples, records and arrays compare
-          // by content.
-          if (LanguagePrimitives.HashCompare.GenericEqualityIntrinsic<TValue>(v2, v1)) {
-            continue;
-          }
+      // A missing key falls through to the mismatch below.
+      if (optionalValue.IsSome) {
+        var v2 = optionalValue.Item;
+        var v1 = kv.Value;
+        // This uses F# structural equality, so values such as tuples, records and arrays compare
+        // by content.
+        if (LanguagePrimitives.HashCompare.GenericEqualityIntrinsic<TValue>(v2, v1)) {
+          continue;
         }
-        same = false;
-      }      
+      }
+      same = false;
     }
-    finally { enumerator.Dispose(); }
 
     return same;
   }
-
-
 
   /// <summary>
   /// The range is taken before col is advanced. This leaves the caller's column on the next free
