@@ -70,12 +70,10 @@ namespace Da
         {
           if (obj != null)
           {
-            int pathOrder;
-            IComparer comparer = LanguagePrimitives.GenericComparer;
             // Ordinal comparison keeps ordering culture-independent and consistent with the
             // ordinal string.Equals used for equality; only the sign of the result matters to
             // callers.
-            pathOrder = string.CompareOrdinal(_path, obj._path);
+            int pathOrder = string.CompareOrdinal(_path, obj._path);
             if (pathOrder < 0)
             {
               return pathOrder;
@@ -84,13 +82,11 @@ namespace Da
             {
               return pathOrder;
             }
-            comparer = LanguagePrimitives.GenericComparer;
-            int sizeOrder;
             long thisSize = _size;
             long otherSize = obj._size;
             // Yields -1, 0 or 1 without subtracting, so sizes at opposite ends of the long range
             // cannot overflow the result.
-            sizeOrder = (thisSize > otherSize ? 1 : 0) - (thisSize < otherSize ? 1 : 0);
+            int sizeOrder = (thisSize > otherSize ? 1 : 0) - (thisSize < otherSize ? 1 : 0);
             if (sizeOrder < 0)
             {
               return sizeOrder;
@@ -99,7 +95,7 @@ namespace Da
             {
               return sizeOrder;
             }
-            comparer = LanguagePrimitives.GenericComparer;
+            IComparer comparer = LanguagePrimitives.GenericComparer;
             FSharpValueOption<ulong> thisHash = _hash;
             FSharpValueOption<ulong> otherHash = obj._hash;
             // Reached only when path and size tie, so the hash breaks ties last; how an absent
@@ -124,7 +120,7 @@ namespace Da
         FileBytesInfo other = (FileBytesInfo)obj;
         if (this != null)
         {
-          if ((FileBytesInfo)obj != null)
+          if (other != null)
           {
             int pathOrder = string.CompareOrdinal(_path, other._path);
             if (pathOrder < 0)
@@ -135,10 +131,9 @@ namespace Da
             {
               return pathOrder;
             }
-            int sizeOrder;
             long thisSize = _size;
             long otherSize = other._size;
-            sizeOrder = (thisSize > otherSize ? 1 : 0) - (thisSize < otherSize ? 1 : 0);
+            int sizeOrder = (thisSize > otherSize ? 1 : 0) - (thisSize < otherSize ? 1 : 0);
             if (sizeOrder < 0)
             {
               return sizeOrder;
@@ -153,7 +148,7 @@ namespace Da
           }
           return 1;
         }
-        if ((FileBytesInfo)obj != null)
+        if (other != null)
         {
           return -1;
         }
