@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Microsoft.FSharp.Core;
 using Microsoft.FSharp.Collections;
 using Unit = Microsoft.FSharp.Core.Unit;
@@ -60,7 +61,7 @@ namespace Da
 
       row = row + 1;
       col = cardCol;
-      int numSchedulesWithExternals = Microsoft.FSharp.Collections.SeqModule.Length<global::Da.ExternalsProject.PoolProject>(Microsoft.FSharp.Collections.SeqModule.Filter<global::Da.ExternalsProject.PoolProject>(global::Da.ExternalsProject.HasExternals.Instance, lineage));
+      int numSchedulesWithExternals = lineage.Count(HasExternals.Instance.Invoke);
       global::OfficeOpenXml.ExcelRange withExternalsCountCell = ws.Cells[row, col];
       withExternalsCountCell.Value = numSchedulesWithExternals;
       withExternalsCountCell.Style.Font.Bold = true;
@@ -78,7 +79,7 @@ namespace Da
 
       row = row + 1;
       col = cardCol;
-      int numSchedulesWithUnresolvedExternals = Microsoft.FSharp.Collections.SeqModule.Length<global::Da.ExternalsProject.PoolProject>(Microsoft.FSharp.Collections.SeqModule.Filter<global::Da.ExternalsProject.PoolProject>(global::Da.ExternalsProject.HasUnresolvedExternals.Instance, lineage));
+      int numSchedulesWithUnresolvedExternals = lineage.Count(HasUnresolvedExternals.Instance.Invoke);
       global::OfficeOpenXml.ExcelRange unresolvedCountCell = ws.Cells[row, col];
       unresolvedCountCell.Value = numSchedulesWithUnresolvedExternals;
       // Red is used only for a nonzero count, so zero stays in the default colour.
@@ -129,7 +130,7 @@ namespace Da
         int blockCol = col;
         int row = 1;
         global::System.Collections.Generic.List<global::Da.ExternalsProject.PoolProject> lineage = lineages[lineageIdx];
-        bool anyExternalsInLineage = Microsoft.FSharp.Collections.SeqModule.Exists<global::Da.ExternalsProject.PoolProject>(global::Da.ExternalsProject.NeedsExternalsColumns.Instance, lineage);
+        bool anyExternalsInLineage = lineage.Any(NeedsExternalsColumns.Instance.Invoke);
         // The width passed in is 11 when the two external-count columns are shown and 9
         // otherwise. This keeps the card's shading as wide as the table.
         global::Da.ExternalsProject.lineageTitleCard(lineageIdx, lineage, ref row, ref col, anyExternalsInLineage ? 11 : 9, 1, ws);
@@ -227,7 +228,7 @@ namespace Da
             // A zero count is written as null so the cell stays blank.
             extCountCell.Value = pp.externals.Length > 0 ? ((object)pp.externals.Length) : null;
 
-            int numUnresolvedExts = Microsoft.FSharp.Collections.SeqModule.Length<global::Da.ExternalsProject.ExternalProjectRelationships>(Microsoft.FSharp.Collections.SeqModule.Filter<global::Da.ExternalsProject.ExternalProjectRelationships>(global::Da.ExternalsProject.IsUnresolved.Instance, pp.externals));
+            int numUnresolvedExts = pp.externals.Count(IsUnresolved.Instance.Invoke);
             global::OfficeOpenXml.ExcelRange unrCountCell = ws.Cells[row, global::Da.ExternalsProject.getThenInc(ref col)];
             unrCountCell.Value = numUnresolvedExts == 0 ? null : ((object)numUnresolvedExts);
           }
