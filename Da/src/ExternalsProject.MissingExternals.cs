@@ -137,7 +137,7 @@ public static partial class ExternalsProject{
   /// </summary>
   internal static void writeLabelCell<TLabel>(ExcelWorksheet ws, FSharpRef<int> row, FSharpRef<int> col, TLabel label, System.Drawing.Color labelColor, System.Drawing.Color fillColor)    {
     var cell = ws.Cells[row.contents, col.contents];
-    col.contents = (col.contents + 1);
+    col.contents = col.contents + 1;
     cell.Value = label;
     cell.Style.Fill.PatternType = ExcelFillStyle.Solid;
     cell.Style.Fill.BackgroundColor.SetColor(fillColor);
