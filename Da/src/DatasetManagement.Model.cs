@@ -12,10 +12,10 @@ namespace Da
     public static partial class DatasetManagement
     {
         /// <summary>
-        /// What the tree holds, as the screen shows it: includedSnapshotCount the included snapshots, errorCount the included
-        /// nodes and snapshots with an error, duplicateDataDateIds the included snapshots that share their data date
-        /// with another, removableIds the nodes and snapshots that can be removed, and suggestedName the name
-        /// suggested for the analysis set (what the included snapshots' names begin with).
+        /// What the tree holds, as the screen shows it: the count of included snapshots, the count of
+        /// included nodes and snapshots with an error, the included snapshots that share their data date
+        /// with another, the nodes and snapshots that can be removed, and the name suggested for the
+        /// analysis set (what the included snapshots' names begin with).
         /// </summary>
         [Serializable]
         public sealed class NodeStats : IComparable<NodeStats>, IComparable, IStructuralComparable
@@ -103,7 +103,7 @@ namespace Da
             return LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic(LanguagePrimitives.GenericComparer, @this.Files, obj.Files);
         }
 
-        /// <summary>One project of an XER file: id is its id in the tree, projectInfo what the file says of it.</summary>
+        /// <summary>One project of an XER file, with its id in the tree and what the file says of it.</summary>
         [Serializable]
         public sealed class OpenedSnapshot
         {
@@ -117,7 +117,7 @@ namespace Da
             public Types.ProjectInfoSDA projectInfo { get; }
         }
 
-        /// <summary>An XER file: id its id, path its full path, label the name shown, snapshots its projects.</summary>
+        /// <summary>An XER file of the tree: its id, full path, the name shown for it and its projects.</summary>
         [Serializable]
         public sealed class OpenedXerFile : IOpenedDatasetNode
         {
@@ -138,8 +138,8 @@ namespace Da
         }
 
         /// <summary>
-        /// A folder: id its id, path its full path, label the name shown (the full path for a folder
-        /// at the root of the tree), children its XER files and the folders below it that hold any.
+        /// A folder of the tree: its id, full path, the name shown for it (the full path for a folder
+        /// at the root of the tree), and its XER files and the folders below it that hold any.
         /// </summary>
         [Serializable]
         public sealed class OpenedFolder : IOpenedDatasetNode

@@ -8,7 +8,7 @@ namespace Da
     {
         /// <summary>
         /// The messages of the dataset screen (an F# union). The tags up to 38 are those that
-        /// DatasetManagement.6.cs compares by; the cases after them compare by tag alone.
+        /// DatasetManagement.MsgEquality.cs compares by; the cases after them compare by tag alone.
         /// </summary>
         [Serializable]
         public abstract partial class Msg

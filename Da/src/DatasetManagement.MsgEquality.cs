@@ -16,8 +16,8 @@ public static partial class DatasetManagement
     {
         /// <summary>
         /// Hashes a message from its kind and its contents so that messages that are Equals also
-        /// hash alike. Each field is mixed in with a = -1640531527 + (fieldHash + ((a &lt;&lt; 6) +
-        /// (a &gt;&gt; 2))), starting from a = tag. For RemoveNode with item 3: a = 8, 8 &lt;&lt; 6
+        /// hash alike. Each field is mixed in with hash = -1640531527 + (fieldHash + ((hash &lt;&lt; 6) +
+        /// (hash &gt;&gt; 2))), starting from hash = tag. For RemoveNode with item 3: hash = 8, 8 &lt;&lt; 6
         /// = 512, 8 &gt;&gt; 2 = 2, 512 + 2 + 3 = 517, and -1640531527 + 517 gives -1640531010.
         /// </summary>
         public int GetHashCode(IEqualityComparer comp)
