@@ -9,7 +9,6 @@ using Controls;
 namespace Da {
   public static partial class DatasetManagement
   {
-    // DatasetManagement: ShowUnalignedActivitiesDialog.
     internal static Tuple<DatasetManagement.OpenProjectModel, FSharpList<FSharpFunc<FSharpFunc<DatasetManagement.Msg, Unit>, Unit>>> showUnalignedActivitiesDialog(DatasetManagement.Msg msg, DatasetManagement.OpenProjectModel model, Unit unitVar) {
       var dialogMsg = (DatasetManagement.Msg.ShowUnalignedActivitiesDialog)msg;
       var unalignedActivities = dialogMsg._unalignedActivities;
@@ -122,7 +121,6 @@ namespace Da {
           FSharpList<FSharpFunc<FSharpFunc<DatasetManagement.Msg, Unit>, Unit>>.Empty);
     }
 
-    // DatasetManagement: ShowUnalignedActivitiesDialog.
     internal static Tuple<DatasetManagement.OpenProjectModel, FSharpList<FSharpFunc<FSharpFunc<DatasetManagement.Msg, Unit>, Unit>>> confirmUnalignedActivities(DatasetManagement.OpenProjectModel model, FSharpValueOption<Tuple<DatasetManagement.StoredDataset, string, ScheduleCaching.LoadedDataset>> loadedDataset, Unit unitVar) {
       // The caller must pass a ValueSome; reading Value on ValueNone throws.
       var storedDataset = loadedDataset.Value.Item1;
@@ -162,7 +160,6 @@ namespace Da {
           Elmish.Cmd.OfFunc.result<DatasetManagement.Msg>(msg));
     }
 
-    // DatasetManagement: ShowRdaConversionDialog.
     internal static Tuple<DatasetManagement.OpenProjectModel, FSharpList<FSharpFunc<FSharpFunc<DatasetManagement.Msg, Unit>, Unit>>> showRdaConversionDialog(DatasetManagement.Msg msg, DatasetManagement.OpenProjectModel model, Unit unitVar){
       var dialogMsg = (DatasetManagement.Msg.ShowRdaConversionDialog)msg;
       var storedDataset = dialogMsg._storedDataset;
@@ -233,14 +230,13 @@ namespace Da {
           FSharpList<FSharpFunc<FSharpFunc<DatasetManagement.Msg, Unit>, Unit>>.Empty);
     }
 
-    // DatasetManagement.
     internal static System.Threading.Tasks.Task<Tuple<string, int>> runObfuscation(string[] files, string outputDir, Unit unitVar0){
       // The work runs on a thread-pool thread so the UI thread stays free; the result is the
       // output folder and the count of files that failed.
       return System.Threading.Tasks.Task.Run(() => Da.DatasetObfuscation.obfuscate(files, outputDir));
     }
 
-    internal static Tuple<Da.DatasetManagement.OpenProjectModel, Microsoft.FSharp.Collections.FSharpList<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpFunc<Da.DatasetManagement.Msg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>> obfuscateDataset(Types.ApplicationContext appCtx, Da.DatasetManagement.OpenProjectModel model, string[] files, Microsoft.FSharp.Core.Unit unitVar){
+    internal static Tuple<DatasetManagement.OpenProjectModel, FSharpList<FSharpFunc<FSharpFunc<DatasetManagement.Msg, Unit>, Unit>>> obfuscateDataset(Types.ApplicationContext appCtx, DatasetManagement.OpenProjectModel model, string[] files, Unit unitVar){
   Tuple<Da.DatasetManagement.OpenProjectModel, Microsoft.FSharp.Collections.FSharpList<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpFunc<Da.DatasetManagement.Msg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>> result;
   try
     {
@@ -251,7 +247,7 @@ namespace Da {
       var outputDir = System.IO.Path.Combine(outputDir_parent, outputDir_name);
       // CreateDirectory does nothing if the folder already exists, and it throws if the path
       // cannot be created; any exception in this block is handled by the catch below.
-      System.IO.DirectoryInfo directory = System.IO.Directory.CreateDirectory(outputDir);
+      System.IO.Directory.CreateDirectory(outputDir);
       var obfuscateCmd = Elmish.Cmd.OfAsync.either<Unit, Tuple<string, int>, DatasetManagement.Msg>(
         FSharpFunc<Unit, FSharpAsync<Tuple<string, int>>>.FromConverter(_ => FSharpAsync.AwaitTask(DatasetManagement.runObfuscation(files, outputDir, null))),
         null,
@@ -299,7 +295,6 @@ namespace Da {
   return result;
 }
 
-    // DatasetManagement.
     internal static Tuple<Da.DatasetManagement.OpenProjectModel, Microsoft.FSharp.Collections.FSharpList<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpFunc<Da.DatasetManagement.Msg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>> obfuscateDatasetCompleted(DatasetManagement.Msg msg, DatasetManagement.OpenProjectModel model, Microsoft.FSharp.Core.Unit unitVar){
   var completedMsg = (DatasetManagement.Msg.ObfuscateDatasetCompleted)msg;
   var outputDir = completedMsg._outputDir;
@@ -308,7 +303,7 @@ namespace Da {
   // A nonzero count is reported, but the folder is still opened and the busy state is still
   // cleared.
   if (filesWithError > 0) {
-    var messageBoxResult = MessageBox.Show($"{filesWithError} of the files could not be obfuscated; see obfuscation-log.txt in the output folder for details");
+    MessageBox.Show($"{filesWithError} of the files could not be obfuscated; see obfuscation-log.txt in the output folder for details");
   }
 
   try
@@ -355,7 +350,6 @@ namespace Da {
       Microsoft.FSharp.Collections.FSharpList<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpFunc<Da.DatasetManagement.Msg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>.Empty);
 }
 
-    // DatasetManagement.
     internal static Tuple<DatasetManagement.OpenProjectModel, Microsoft.FSharp.Collections.FSharpList<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpFunc<DatasetManagement.Msg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>> operationCompletedOrCanceled(DatasetManagement.Msg msg, DatasetManagement.OpenProjectModel model, Microsoft.FSharp.Core.Unit unitVar){
       var openProjectModelOpt = ((DatasetManagement.Msg.OperationCompletedOrCanceled)msg).item;
       switch (openProjectModelOpt) {
@@ -401,14 +395,14 @@ namespace Da {
               return new Tuple<DatasetManagement.OpenProjectModel, Microsoft.FSharp.Collections.FSharpList<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpFunc<DatasetManagement.Msg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>>(modelWithoutProgress, Elmish.Cmd.OfFunc.result<DatasetManagement.Msg>(DatasetManagement.Msg.LoadDataset));
             } else {
               return new Tuple<DatasetManagement.OpenProjectModel, Microsoft.FSharp.Collections.FSharpList<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpFunc<DatasetManagement.Msg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>>(modelWithoutProgress, FSharpList<FSharpFunc<FSharpFunc<DatasetManagement.Msg, Unit>, Unit>>.Empty);
-            };
+            }
           } else {
             return new Tuple<DatasetManagement.OpenProjectModel, Microsoft.FSharp.Collections.FSharpList<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpFunc<DatasetManagement.Msg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>>(openProjectModel, FSharpList<FSharpFunc<FSharpFunc<DatasetManagement.Msg, Unit>, Unit>>.Empty);
-          };
+          }
         // When the message carries no model, the current model is kept and nothing is dispatched.
         default:
           return new Tuple<DatasetManagement.OpenProjectModel, Microsoft.FSharp.Collections.FSharpList<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpFunc<DatasetManagement.Msg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>>(model, FSharpList<FSharpFunc<FSharpFunc<DatasetManagement.Msg, Unit>, Unit>>.Empty);
-      };
+      }
     }
 
   } // class
