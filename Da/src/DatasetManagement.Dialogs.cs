@@ -23,15 +23,13 @@ namespace Da {
         // activity row under it.
         if (unalignedCount == 0) continue;
 
-        var projectInfo = default(Types.ProjectInfoSDA);
-        { var projectInfos = dataset.projectInfos; projectInfo = projectInfos.rawArrayUnsafe[kvp.Key]; }
+        var projectInfo = dataset.projectInfos.rawArrayUnsafe[kvp.Key];
         // The third-from-last-nine argument is the row kind: 0 is the project header, 1 an
         // activity row, 2 the "more not shown" count; the other rows in this file follow the same
         // scheme.
         items.Add(new SuperListBoxItem(items.Count, new {L=unalignedCount,P=projectInfo.projectCode,N=projectInfo.projectName}, null, 0, false, false, false, false, false));
 
         var schedule = dataset.schedules.rawArrayUnsafe[kvp.Key];
-        var activity = default(Drarotro.Activity);
         var i = 0;
         var activitiesShown = 0;
         var stringBuilder = new System.Text.StringBuilder();
@@ -39,42 +37,34 @@ namespace Da {
         // activities, 10 rows are shown and a type-2 row carries the remaining 15.
         while (i < kvp.Value.Length && activitiesShown < 10) {
           var index = kvp.Value[i];
-          activity = schedule.Activities.rawArrayUnsafe[index];
+          var activity = schedule.Activities.rawArrayUnsafe[index];
           // The builder is cleared for each activity, and each ", " separator is added only when
           // earlier text exists, so a row never begins with a comma.
-          var actStrAppend = stringBuilder.Clear();
-          {var actualStart = activity.ActualStart;
-           if (actualStart.IsSome) {
+          stringBuilder.Clear();
+          var actualStart = activity.ActualStart;
+          if (actualStart.IsSome) {
             var startDateTime = actualStart.Value;
-            {var startMinute = startDateTime.Minute;
-             // A date counts as off the hour only when its minute is nonzero; seconds are not
-             // checked, so a time like 08:00:30 is treated as aligned.
-             if (startMinute != 0) {
-              var _startDateTime = activity.ActualStart.Value;
-              actStrAppend = stringBuilder.Append("act. start = ").Append(_startDateTime.ToString());
-             }
+            // A date counts as off the hour only when its minute is nonzero; seconds are not
+            // checked, so a time like 08:00:30 is treated as aligned.
+            if (startDateTime.Minute != 0) {
+              stringBuilder.Append("act. start = ").Append(startDateTime.ToString());
             }
-           }
           }
 
-          {var actualFinish = activity.ActualFinish;
-           if (actualFinish.IsSome) {
+          var actualFinish = activity.ActualFinish;
+          if (actualFinish.IsSome) {
             var finishDateTime = actualFinish.Value;
-            {var finishMinute = finishDateTime.Minute;
-             if (finishMinute != 0) {
-              var _finishDateTime = activity.ActualFinish.Value;
-              if (stringBuilder.Length > 0) actStrAppend = stringBuilder.Append(", ");
-              actStrAppend = stringBuilder.Append("act. finish = ").Append(_finishDateTime.ToString());
-             }
+            if (finishDateTime.Minute != 0) {
+              if (stringBuilder.Length > 0) stringBuilder.Append(", ");
+              stringBuilder.Append("act. finish = ").Append(finishDateTime.ToString());
             }
-           }
           }
 
           // RemainingDuration is treated as minutes: 90 is not a multiple of 60, so it is shown as
           // "1.50 hrs", while 120 is not listed.
           if (activity.RemainingDuration % 60 != 0) {
-            if (stringBuilder.Length > 0) actStrAppend = stringBuilder.Append(", ");
-            actStrAppend = stringBuilder.Append("rem. dur. = ").Append((activity.RemainingDuration / 60.0).ToString("N2")).Append(" hrs");
+            if (stringBuilder.Length > 0) stringBuilder.Append(", ");
+            stringBuilder.Append("rem. dur. = ").Append((activity.RemainingDuration / 60.0).ToString("N2")).Append(" hrs");
           }
 
           items.Add(new SuperListBoxItem(items.Count, new {C=activity.Code,N=activity.Name,AD=stringBuilder.ToString()}, null, 1, false, false, false, false, false));
@@ -169,8 +159,7 @@ namespace Da {
       foreach (var dedicatedLoeCount in dataset.dedicatedLoeCounts) {
         var projId = dedicatedLoeCount.Item1;
         var affectedCount = dedicatedLoeCount.Item2;
-        var projectInfo = default(Types.ProjectInfoSDA);
-        { var projectInfos = dataset.projectInfos; projectInfo = projectInfos.rawArrayUnsafe[projId]; }
+        var projectInfo = dataset.projectInfos.rawArrayUnsafe[projId];
         items.Add(new SuperListBoxItem(items.Count, new {L=affectedCount,P=projectInfo.projectCode,N=projectInfo.projectName}, null, 0, false, false, false, false, false));
 
         var schedule = dataset.schedules.rawArrayUnsafe[projId];
