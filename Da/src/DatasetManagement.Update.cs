@@ -85,17 +85,13 @@ namespace Da {
                     case Msg.Tags.CancelDialog: {
                         var xerCatalogVMOpt = model.XerCatalogVMOpt;
                         var xerCatalogVMOptReady = xerCatalogVMOpt.IsNone ? true : xerCatalogVMOpt.Item.TryClose();
-                        if (xerCatalogVMOptReady) {
-                        }
-                        else {
+                        if (!xerCatalogVMOptReady) {
                             return Tuple.Create(model, ListModule.Empty<FSharpFunc<FSharpFunc<Msg, Unit>, Unit>>());
                         }
 
                         var scheduleMergeVMOpt = model.ScheduleMergeVMOpt;
                         var scheduleMergeVMOptReady = scheduleMergeVMOpt.IsNone ? true : scheduleMergeVMOpt.Item.TryClose();
-                        if (scheduleMergeVMOptReady) {
-                        }
-                        else {
+                        if (!scheduleMergeVMOptReady) {
                             return Tuple.Create(model, ListModule.Empty<FSharpFunc<FSharpFunc<Msg, Unit>, Unit>>());
                         }
 
@@ -310,9 +306,7 @@ namespace Da {
                     }
                     case Msg.Tags.SetNodeIsActive: {
                         var setNodeIsActive_tup = (Msg.SetNodeIsActive)msg;
-                        var setNodeIsActive_isActive = setNodeIsActive_tup.item2;
-                        var setNodeIsActive_id = setNodeIsActive_tup.item1;
-                        var setNodeIsActive_model = setNodeIsActive(setNodeIsActive_id, setNodeIsActive_isActive, model);
+                        var setNodeIsActive_model = setNodeIsActive(setNodeIsActive_tup.item1, setNodeIsActive_tup.item2, model);
                         saveDatasetIfNeeded(setNodeIsActive_model);
                         return Tuple.Create(
                             setNodeIsActive_model,
@@ -887,13 +881,12 @@ namespace Da {
                     // details.
                     case Msg.Tags.LoadDatasetSucceeded: {
                         var loadedDataset = ((Msg.LoadDatasetSucceeded)msg).item;
-                        var frozenDataSucceededToMsg = FuncConvert.FromFunc<Tuple<StoredDataset, string, ScheduleCaching.LoadedDataset, Dictionary<int, int[]>>, Msg>(Msg.NewLoadDatasetFrozenDataSucceeded);
                         return Tuple.Create(
                             model,
                             Elmish.Cmd.OfAsync.either(
                                 FuncConvert.FromFunc<Unit, FSharpAsync<Tuple<StoredDataset, string, ScheduleCaching.LoadedDataset, Dictionary<int, int[]>>>>(_ => loadDatasetFrozenData(appCtx, model, loadedDataset)),
                                 null,
-                                frozenDataSucceededToMsg,
+                                FuncConvert.FromFunc<Tuple<StoredDataset, string, ScheduleCaching.LoadedDataset, Dictionary<int, int[]>>, Msg>(Msg.NewLoadDatasetFrozenDataSucceeded),
                                 FuncConvert.FromFunc<Exception, Msg>(e => Msg.LoadDatasetFrozenDataFailed)
                             )
                         );
