@@ -129,8 +129,7 @@ public static partial class DatasetManagement
                         // A null name hashes to 0, matching string.Equals, which treats two nulls
                         // as equal. String hashes in .NET 6 differ from one process to the next,
                         // so these values must never be stored or compared across runs.
-                        int num = -1640531527 + ((name == null ? 0 : name.GetHashCode()) + ((hash << 6) + (hash >> 2)));
-                        hash = num;
+                        hash = -1640531527 + ((name == null ? 0 : name.GetHashCode()) + ((hash << 6) + (hash >> 2)));
                         return hash;
                     }
                     case 18:
@@ -168,18 +167,8 @@ public static partial class DatasetManagement
                         hash = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<Dictionary<int, int[]>>(comp, unalignedActivitiesDialog._unalignedActivities) + ((hash << 6) + (hash >> 2)));
                         hash = -1640531527 + (unalignedActivitiesDialog._dataset.GetHashCode(comp) + ((hash << 6) + (hash >> 2)));
                         // The name gets the same null-to-0 rule as the other string fields.
-                        int num1 = -1640531527;
                         string datasetName = unalignedActivitiesDialog._datasetName;
-                        int datasetNameHash;
-                        if (datasetName == null)
-                        {
-                            datasetNameHash = 0;
-                        }
-                        else
-                        {
-                            datasetNameHash = datasetName.GetHashCode();
-                        }
-                        hash = num1 + (datasetNameHash + ((hash << 6) + (hash >> 2)));
+                        hash = -1640531527 + ((datasetName == null ? 0 : datasetName.GetHashCode()) + ((hash << 6) + (hash >> 2)));
                         hash = -1640531527 + (unalignedActivitiesDialog._storedDataset.GetHashCode(comp) + ((hash << 6) + (hash >> 2)));
                         return hash;
                     }
@@ -197,18 +186,8 @@ public static partial class DatasetManagement
                         // Mixes item3, then the name, then the stored dataset; the two datasets
                         // must be non-null.
                         hash = -1640531527 + (conversionDialog.item3.GetHashCode(comp) + ((hash << 6) + (hash >> 2)));
-                        int num2 = -1640531527;
                         string datasetName = conversionDialog._datasetName;
-                        int datasetNameHash;
-                        if (datasetName == null)
-                        {
-                            datasetNameHash = 0;
-                        }
-                        else
-                        {
-                            datasetNameHash = datasetName.GetHashCode();
-                        }
-                        hash = num2 + (datasetNameHash + ((hash << 6) + (hash >> 2)));
+                        hash = -1640531527 + ((datasetName == null ? 0 : datasetName.GetHashCode()) + ((hash << 6) + (hash >> 2)));
                         hash = -1640531527 + (conversionDialog._storedDataset.GetHashCode(comp) + ((hash << 6) + (hash >> 2)));
                         return hash;
                     }
@@ -219,18 +198,8 @@ public static partial class DatasetManagement
                         // The error count goes in first and the output folder second. A null
                         // folder counts as 0.
                         hash = -1640531527 + (datasetCompleted._filesWithError + ((hash << 6) + (hash >> 2)));
-                        int num3 = -1640531527;
                         string outputDir = datasetCompleted._outputDir;
-                        int outputDirHash;
-                        if (outputDir == null)
-                        {
-                            outputDirHash = 0;
-                        }
-                        else
-                        {
-                            outputDirHash = outputDir.GetHashCode();
-                        }
-                        hash = num3 + (outputDirHash + ((hash << 6) + (hash >> 2)));
+                        hash = -1640531527 + ((outputDir == null ? 0 : outputDir.GetHashCode()) + ((hash << 6) + (hash >> 2)));
                         return hash;
                     }
                     case 36:
@@ -289,9 +258,7 @@ public static partial class DatasetManagement
                 {
                     // Different kinds are never equal, whatever their fields hold, so fields are
                     // only read after the tags match.
-                    int tag1 = this._tag;
-                    int tag2 = obj._tag;
-                    if (tag1 == tag2)
+                    if (this._tag == obj._tag)
                     {
                         switch (this.Tag)
                         {
