@@ -153,7 +153,7 @@ namespace Da {
     internal static Tuple<DatasetManagement.OpenProjectModel, FSharpList<FSharpFunc<FSharpFunc<DatasetManagement.Msg, Unit>, Unit>>> showRdaConversionDialog(DatasetManagement.Msg msg, DatasetManagement.OpenProjectModel model, Unit unitVar){
       var dialogMsg = (DatasetManagement.Msg.ShowRdaConversionDialog)msg;
       var storedDataset = dialogMsg._storedDataset;
-      var dataset = dialogMsg.item3;
+      var dataset = dialogMsg._dataset;
       var datasetName = dialogMsg._datasetName;
       var items = new List<SuperListBoxItem>();
       foreach (var dedicatedLoeCount in dataset.dedicatedLoeCounts) {

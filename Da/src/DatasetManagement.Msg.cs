@@ -363,20 +363,20 @@ namespace Da
             [Serializable]
             public sealed class ShowRdaConversionDialog : Msg
             {
-                internal ShowRdaConversionDialog(StoredDataset storedDataset, string datasetName, ScheduleCaching.LoadedDataset item3)
+                internal ShowRdaConversionDialog(StoredDataset storedDataset, string datasetName, ScheduleCaching.LoadedDataset dataset)
                     : base(Tags.ShowRdaConversionDialog)
                 {
                     this._storedDataset = storedDataset;
                     this._datasetName = datasetName;
-                    this.item3 = item3;
+                    this._dataset = dataset;
                 }
 
                 public StoredDataset _storedDataset { get; }
                 public string _datasetName { get; }
-                public ScheduleCaching.LoadedDataset item3 { get; }
+                public ScheduleCaching.LoadedDataset _dataset { get; }
             }
 
-            public static Msg NewShowRdaConversionDialog(StoredDataset storedDataset, string datasetName, ScheduleCaching.LoadedDataset item3) => new ShowRdaConversionDialog(storedDataset, datasetName, item3);
+            public static Msg NewShowRdaConversionDialog(StoredDataset storedDataset, string datasetName, ScheduleCaching.LoadedDataset dataset) => new ShowRdaConversionDialog(storedDataset, datasetName, dataset);
 
             public static Msg ConvertRda { get; } = new Fieldless(Tags.ConvertRda);
 
@@ -411,18 +411,18 @@ namespace Da
             [Serializable]
             public sealed class OperationCompleted : Msg
             {
-                internal OperationCompleted(OpenProjectModel item1, bool saveDatasetFiles)
+                internal OperationCompleted(OpenProjectModel model, bool saveDatasetFiles)
                     : base(Tags.OperationCompleted)
                 {
-                    this.item1 = item1;
+                    this._model = model;
                     this._saveDatasetFiles = saveDatasetFiles;
                 }
 
-                public OpenProjectModel item1 { get; }
+                public OpenProjectModel _model { get; }
                 public bool _saveDatasetFiles { get; }
             }
 
-            public static Msg NewOperationCompleted(OpenProjectModel item1, bool saveDatasetFiles) => new OperationCompleted(item1, saveDatasetFiles);
+            public static Msg NewOperationCompleted(OpenProjectModel model, bool saveDatasetFiles) => new OperationCompleted(model, saveDatasetFiles);
 
             [Serializable]
             public sealed class OperationCompletedOrCanceled : Msg

@@ -183,9 +183,9 @@ public static partial class DatasetManagement
                     {
                         DatasetManagement.Msg.ShowRdaConversionDialog conversionDialog = (DatasetManagement.Msg.ShowRdaConversionDialog) this;
                         hash = 27;
-                        // Mixes item3, then the name, then the stored dataset; the two datasets
+                        // Mixes _dataset, then the name, then the stored dataset; the two datasets
                         // must be non-null.
-                        hash = -1640531527 + (conversionDialog.item3.GetHashCode(comp) + ((hash << 6) + (hash >> 2)));
+                        hash = -1640531527 + (conversionDialog._dataset.GetHashCode(comp) + ((hash << 6) + (hash >> 2)));
                         string datasetName = conversionDialog._datasetName;
                         hash = -1640531527 + ((datasetName == null ? 0 : datasetName.GetHashCode()) + ((hash << 6) + (hash >> 2)));
                         hash = -1640531527 + (conversionDialog._storedDataset.GetHashCode(comp) + ((hash << 6) + (hash >> 2)));
@@ -209,7 +209,7 @@ public static partial class DatasetManagement
                         // The save flag is mixed before the project model, and the model must be
                         // non-null.
                         hash = -1640531527 + ((operationCompleted._saveDatasetFiles ? 1 : 0) + ((hash << 6) + (hash >> 2)));
-                        hash = -1640531527 + (operationCompleted.item1.GetHashCode(comp) + ((hash << 6) + (hash >> 2)));
+                        hash = -1640531527 + (operationCompleted._model.GetHashCode(comp) + ((hash << 6) + (hash >> 2)));
                         return hash;
                     }
                     case 37:
@@ -373,14 +373,14 @@ public static partial class DatasetManagement
                                 DatasetManagement.Msg.ShowRdaConversionDialog conversionDialog2 = (DatasetManagement.Msg.ShowRdaConversionDialog) obj;
                                 DatasetManagement.StoredDataset storedDataset4 = conversionDialog1._storedDataset;
                                 DatasetManagement.StoredDataset storedDataset5 = conversionDialog2._storedDataset;
-                                // The stored dataset, name and item3 must all match, checked in
+                                // The stored dataset, name and _dataset must all match, checked in
                                 // that order.
                                 if (storedDataset4.Equals(storedDataset5, comp))
                                 {
                                     if (string.Equals(conversionDialog1._datasetName, conversionDialog2._datasetName))
                                     {
-                                        ScheduleCaching.LoadedDataset loadedDataset5 = conversionDialog1.item3;
-                                        ScheduleCaching.LoadedDataset loadedDataset6 = conversionDialog2.item3;
+                                        ScheduleCaching.LoadedDataset loadedDataset5 = conversionDialog1._dataset;
+                                        ScheduleCaching.LoadedDataset loadedDataset6 = conversionDialog2._dataset;
                                         return loadedDataset5.Equals(loadedDataset6, comp);
                                     }
                                     else
@@ -401,8 +401,8 @@ public static partial class DatasetManagement
                             case 36:
                                 DatasetManagement.Msg.OperationCompleted operationCompleted1 = (DatasetManagement.Msg.OperationCompleted) this;
                                 DatasetManagement.Msg.OperationCompleted operationCompleted2 = (DatasetManagement.Msg.OperationCompleted) obj;
-                                DatasetManagement.OpenProjectModel model1 = operationCompleted1.item1;
-                                DatasetManagement.OpenProjectModel model2 = operationCompleted2.item1;
+                                DatasetManagement.OpenProjectModel model1 = operationCompleted1._model;
+                                DatasetManagement.OpenProjectModel model2 = operationCompleted2._model;
                                 // The project model must be equal under comp and the save flag
                                 // must match.
                                 if (model1.Equals(model2, comp))

@@ -1259,7 +1259,7 @@ namespace Da {
                     // and load-failure handling, and it decides whether a dataset save is queued.
                     case Msg.Tags.OperationCompleted: {
                         var operationCompleted = (Msg.OperationCompleted)msg;
-                        var operationCompleted_model = operationCompleted.item1;
+                        var operationCompleted_model = operationCompleted._model;
                         var operationCompleted_saveDatasetFiles = operationCompleted._saveDatasetFiles;
                         if (operationCompleted_saveDatasetFiles) {
                             saveDatasetIfNeeded(operationCompleted_model);
