@@ -24,7 +24,7 @@ namespace Da {
         if (unalignedCount == 0) continue;
 
         var projectInfo = dataset.projectInfos.rawArrayUnsafe[kvp.Key];
-        // The third-from-last-nine argument is the row kind: 0 is the project header, 1 an
+        // The fourth argument, templateId, is the row kind: 0 is the project header, 1 an
         // activity row, 2 the "more not shown" count; the other rows in this file follow the same
         // scheme.
         items.Add(new SuperListBoxItem(items.Count, new {L=unalignedCount,P=projectInfo.projectCode,N=projectInfo.projectName}, null, 0, false, false, false, false, false));
