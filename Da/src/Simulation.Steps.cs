@@ -9,8 +9,8 @@ using UtilFs.Collections;
 namespace Da
 {
     /// <summary>
-    /// The simulation of a period: the driver that sets up simulateIntervals's state from the two snapshots of a
-    /// diff, and the steps simulateIntervals calls.
+    /// The simulation of a period: the driver that sets up simulateIntervals's state from the two
+    /// snapshots of a diff, and the steps simulateIntervals calls.
     /// </summary>
     public static partial class Simulation
     {

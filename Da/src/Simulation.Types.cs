@@ -12,10 +12,11 @@ namespace Da
     public static partial class Simulation
     {
         /// <summary>
-        /// lateDatesTarget: the activity at whose early finish the late dates end (ValueNone: the project finish,
-        /// where the other activities' late dates end in any case); nearCriticalFloat: the total float
-        /// (working minutes) up to which an activity counts as near-critical; targetActivity: the
-        /// activity whose finish the simulation follows as target finish (ValueNone: the project finish).
+        /// lateDatesTarget: the activity at whose early finish the late dates end (ValueNone: the
+        /// project finish, where the other activities' late dates end in any case);
+        /// nearCriticalFloat: the total float (working minutes) up to which an activity counts as
+        /// near-critical; targetActivity: the activity whose finish the simulation follows as
+        /// target finish (ValueNone: the project finish).
         /// </summary>
         [Serializable]
         public sealed class SimulationParameters
@@ -311,8 +312,8 @@ namespace Da
         }
 
         /// <summary>
-        /// The values of the activity-progress table that simulateIntervals and applyActuals take (actProgressInfos); no
-        /// step reads or writes one.
+        /// The values of the activity-progress table that simulateIntervals and applyActuals take
+        /// (actProgressInfos); no step reads or writes one.
         /// </summary>
         [Serializable]
         public readonly struct ActProgressInfo
@@ -320,9 +321,9 @@ namespace Da
         }
 
         /// <summary>
-        /// An activity's actual start at a minute. The minute is stored in minuteAndFlag with the flag in its
-        /// sign bit (readers mask it with int.MaxValue): the flag tells an actual date that lay
-        /// outside the period and was brought into it.
+        /// An activity's actual start at a minute. The minute is stored in minuteAndFlag with the
+        /// flag in its sign bit (readers mask it with int.MaxValue): the flag tells an actual date
+        /// that lay outside the period and was brought into it.
         /// </summary>
         [Serializable]
         public readonly struct ActivityStartedEvent

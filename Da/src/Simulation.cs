@@ -114,9 +114,7 @@ namespace Da
 
                                         if (isCritFuture)
                                         {
-                                            // This is added only when isCritFuture is true, so the
-                                            // third argument is always false here.
-                                            finishJumps.Add(new FinishJump(i, true, !isCritFuture));
+                                            finishJumps.Add(new FinishJump(i, true, false));
                                         }
                                     }
                                     break;
@@ -132,7 +130,7 @@ namespace Da
                                         bool isCritFuture = (weakCrit.data & 2) == 2;
                                         if (isCritFuture)
                                         {
-                                            finishJumps.Add(new FinishJump(i, false, !isCritFuture));
+                                            finishJumps.Add(new FinishJump(i, false, false));
                                         }
                                     }
                                     break;
@@ -243,8 +241,8 @@ namespace Da
 
                 // The sign bit of the stored minute is masked off, so only the minute value is
                 // compared.
-                int nextSyntheticActualStart = (upcomingActualStarts.Count > 0) ? (upcomingActualStarts.Peek().minuteAndFlag & int.MaxValue) : int.MaxValue;
-                int nextSyntheticActualFinish = (upcomingActualFinishes.Count > 0) ? (upcomingActualFinishes.Peek().minuteAndFlag & int.MaxValue) : int.MaxValue;
+                int nextSyntheticActualStart = (upcomingActualStarts.Count > 0) ? upcomingActualStarts.Peek().minute : int.MaxValue;
+                int nextSyntheticActualFinish = (upcomingActualFinishes.Count > 0) ? upcomingActualFinishes.Peek().minute : int.MaxValue;
 
                 // When the set is empty this gives int.MaxValue, so no stall time is proposed.
                 var minRemainingNormal = normallyExecutingActivities.Select(a => actMinRemainingBeforeStall[a]).DefaultIfEmpty(int.MaxValue).Min();
@@ -288,9 +286,9 @@ namespace Da
                         var startFloat = backwardPassOutputA.contents.actStartTotalFloats.rawArrayUnsafe[actInd];
                         var finishFloat = backwardPassOutputA.contents.actFinishTotalFloats.rawArrayUnsafe[actInd];
                         var floatStall = (startFloat < finishFloat) ? startFloat : finishFloat;
-                        // Float above nearCriticalFloat is reduced by nearCriticalFloat, and float at or below nearCriticalFloat is used as
-                        // it is. For example, with nearCriticalFloat 480, a float of 600 becomes 120 and a float
-                        // of 300 stays 300.
+                        // Float above nearCriticalFloat is reduced by nearCriticalFloat, and float at or
+                        // below nearCriticalFloat is used as it is. For example, with nearCriticalFloat
+                        // 480, a float of 600 becomes 120 and a float of 300 stays 300.
                         var floatStallFut = (floatStall > parameters.nearCriticalFloat) ? (floatStall - parameters.nearCriticalFloat) : floatStall;
                         stallingInterval = (stallingInterval < floatStallFut) ? stallingInterval : floatStallFut;
                     }
@@ -414,11 +412,11 @@ namespace Da
                 finishingActivities.Clear();
                 // Dequeues every synthetic actual that falls exactly on the new data date. This
                 // relies on the queues being ordered by minute.
-                while (upcomingActualStarts.Count > 0 && (upcomingActualStarts.Peek().minuteAndFlag & int.MaxValue) == proposedIntervalEnd)
+                while (upcomingActualStarts.Count > 0 && upcomingActualStarts.Peek().minute == proposedIntervalEnd)
                 {
                     startingActivities.Add(upcomingActualStarts.Dequeue().act);
                 }
-                while (upcomingActualFinishes.Count > 0 && (upcomingActualFinishes.Peek().minuteAndFlag & int.MaxValue) == proposedIntervalEnd)
+                while (upcomingActualFinishes.Count > 0 && upcomingActualFinishes.Peek().minute == proposedIntervalEnd)
                 {
                     finishingActivities.Add(upcomingActualFinishes.Dequeue().act);
                 }
@@ -465,9 +463,9 @@ namespace Da
                     var startFloat = backwardPassOutputA.contents.actStartTotalFloats.rawArrayUnsafe[actInd];
                     var finishFloat = backwardPassOutputA.contents.actFinishTotalFloats.rawArrayUnsafe[actInd];
                     var minFloat = (startFloat < finishFloat) ? startFloat : finishFloat;
-                    // Zero or negative float is Critical, float up to nearCriticalFloat is NearCritical, and
-                    // anything above is NonCritical. These are read from A, the schedule in force
-                    // during the interval.
+                    // Zero or negative float is Critical, float up to nearCriticalFloat is
+                    // NearCritical, and anything above is NonCritical. These are read from A, the
+                    // schedule in force during the interval.
                     var criticality = (minFloat <= 0) ? Criticality.Critical : ((minFloat <= parameters.nearCriticalFloat) ? Criticality.NearCritical : Criticality.NonCritical);
                     activityIntervals.Add(new ActivityInterval(actInd, IntervalStatus.Postponing, criticality));
                 }
@@ -617,7 +615,7 @@ namespace Da
 
                                 if (isCritFuture)
                                 {
-                                    startJumps.Add(new StartJump(actInd, true, !isCritFuture));
+                                    startJumps.Add(new StartJump(actInd, true, false));
                                 }
                             }
                         }
@@ -649,7 +647,7 @@ namespace Da
                                 bool isCritFuture = (weakCrit.data & 2) == 2;
                                 if (isCritFuture)
                                 {
-                                    startJumps.Add(new StartJump(actInd, false, !isCritFuture));
+                                    startJumps.Add(new StartJump(actInd, false, false));
                                 }
                             }
                         }
