@@ -186,11 +186,10 @@ namespace Da.Arrows
         }
 
         /// <summary>
-        /// The simulated dataset, an F# record: customizedDataset the customized dataset, scheme its partition scheme,
-        /// parameters the simulation's parameters, unifiedSchedule the unified schedule and virtualNetwork its virtual network; simulations
-        /// the simulation of each period, periodVirtualInputsOutputs the virtual inputs and outputs at each period's start
-        /// and lastVirtualInputsOutputs those at the last snapshot; simulated whether each period was simulated (its data date
-        /// moved on); calculationTime how long the calculation took.
+        /// The simulated dataset (an F# record): the simulation of each period, the virtual inputs
+        /// and outputs at each period's start and at the last snapshot (lastVirtualInputsOutputs),
+        /// whether each period was simulated (its data date moved on), and how long the
+        /// calculation took.
         /// </summary>
         [Serializable]
         public sealed class SimulatedDataset

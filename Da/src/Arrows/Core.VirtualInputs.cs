@@ -45,9 +45,9 @@ public static partial class Core
         var remEFinishes = outputs.forwardPass.actRemEarlyFinishes;
         var virtualActivities = virtualNetwork.activities;
 
-        for (var virtActIdx = 0; virtActIdx <= (virtualActivities.rawArrayUnsafe.Length) - (1); virtActIdx++)
+        for (var virtActIdx = 0; virtActIdx < virtualActivities.rawArrayUnsafe.Length; virtActIdx++)
         {
-            var virtActDesc = virtualActivities.rawArrayUnsafe[(virtActIdx) * (1)];
+            var virtActDesc = virtualActivities.rawArrayUnsafe[virtActIdx];
             Tuple<ActivityInputs, int, int, int> virtActWithDates;
 
             // The top byte of kindAndSource selects the kind of virtual activity: 0 real activity, 1
@@ -57,7 +57,7 @@ public static partial class Core
             {
                 case 0:
                 {
-                    var activityIndex = (virtActDesc.kindAndSource & 16777215) * (1);
+                    var activityIndex = virtActDesc.kindAndSource & 16777215;
                     var actInp = actInps.rawArrayUnsafe[activityIndex];
 
                     // A real activity is copied field by field and keeps its own logical early
@@ -68,7 +68,7 @@ public static partial class Core
                 }
                 case 1:
                 {
-                    var relIndex = (virtActDesc.kindAndSource & 16777215) * (1);
+                    var relIndex = virtActDesc.kindAndSource & 16777215;
                     var pred = inputs.predecessorRelationships.rawArrayUnsafe[relIndex];
                     var relatedAct = inputs.activities.rawArrayUnsafe[pred.relatedId];
                     var lag = inputs.lags.rawArrayUnsafe[relIndex];
@@ -80,11 +80,11 @@ public static partial class Core
                     int refDataDate;
                     int prevRunDate;
 
-                    // Tag 1 means a previous run exists. Its values are used only when that run's
+                    // With a previous run, its values are used only when that run's
                     // virtual activity at the same position carries the lag marker bit. Without a
                     // previous run, the current lag counts as unchanged and the current data date
                     // becomes the reference.
-                    if (prev.Tag == 1)
+                    if (prev.IsSome)
                     {
                         var tuple = prev.Value;
                         var prevOutputs = tuple.Item3;
@@ -468,7 +468,7 @@ public static partial class Core
                 }
                 case 2:
                 {
-                    var activityIndex = (virtActDesc.kindAndSource & 16777215) * (1);
+                    var activityIndex = virtActDesc.kindAndSource & 16777215;
                     var activity = inputs.activities.rawArrayUnsafe[activityIndex];
                     var msg = PrintfModule.PrintFormatToStringThen<string>(new PrintfFormat<string, Unit, string, string, int>("vAct for constraint on act %P()", new object[] { activityIndex }, null));
                     // The low 3 bits hold the constraint kind plus one, and the bits above them,
@@ -492,12 +492,12 @@ public static partial class Core
                 }
                 case 3:
                 {
-                    var activityIndex = (virtActDesc.kindAndSource & 16777215) * (1);
+                    var activityIndex = virtActDesc.kindAndSource & 16777215;
                     var option = UtilFs.General.tryFindValue<int, ExternalEarlyStartDate>(inputs.activityExternalEarlyStarts, activityIndex);
                     int date;
 
                     // With no external early start recorded, date 0 is used.
-                    if (option.Tag == 0)
+                    if (option.IsNone)
                     {
                         date = 0;
                     }
@@ -511,13 +511,13 @@ public static partial class Core
                 }
                 case 4:
                 {
-                    var activityIndex = (virtActDesc.kindAndSource & 16777215) * (1);
+                    var activityIndex = virtActDesc.kindAndSource & 16777215;
                     var option = UtilFs.General.tryFindValue<int, ValueTuple<int, int>>(inputs.activitySuspendResumeDates, activityIndex);
                     int date;
 
                     // int.MinValue in the resume slot means no resume date, so 0 is used as with a
                     // missing entry.
-                    if (option.Tag == 1 && option.Item.Item2 != int.MinValue)
+                    if (option.IsSome && option.Item.Item2 != int.MinValue)
                     {
                         date = option.Item.Item2;
                     }
@@ -535,10 +535,10 @@ public static partial class Core
 
             // All four parallel arrays are written at virtActIdx, so virtual activity positions line up
             // with the issue, i0 and i1 arrays.
-            virtActs[(virtActIdx) * (1)] = virtActWithDates.Item1;
-            virtActIssues.rawArrayUnsafe[(virtActIdx) * (1)] = virtActWithDates.Item2;
-            virtActI0s.rawArrayUnsafe[(virtActIdx) * (1)] = virtActWithDates.Item3;
-            virtActI1s.rawArrayUnsafe[(virtActIdx) * (1)] = virtActWithDates.Item4;
+            virtActs[virtActIdx] = virtActWithDates.Item1;
+            virtActIssues.rawArrayUnsafe[virtActIdx] = virtActWithDates.Item2;
+            virtActI0s.rawArrayUnsafe[virtActIdx] = virtActWithDates.Item3;
+            virtActI1s.rawArrayUnsafe[virtActIdx] = virtActWithDates.Item4;
         }
 
         var virtualForwardPass = new VirtualForwardPassOutputs(outputs.forwardPass.projectFinish, virtActIssues, virtActI0s, virtActI1s);
@@ -559,7 +559,7 @@ public static partial class Core
             else
             {
                 var sourceDesc = virtualNetwork.activities.rawArrayUnsafe[rel.successor];
-                var sourceIndex = (sourceDesc.kindAndSource & 16777215) * (1);
+                var sourceIndex = sourceDesc.kindAndSource & 16777215;
                 var activity = inputs.activities.rawArrayUnsafe[sourceIndex];
                 var processedCalendar = inputs.calendars.rawArrayUnsafe[activity.calendarId];
                 var targetDesc = virtualNetwork.activities.rawArrayUnsafe[rel.predecessor];
@@ -602,7 +602,7 @@ public static partial class Core
                     case 1:
                     {
                         var option = UtilFs.General.tryFindValue<int, ExternalEarlyStartDate>(inputs.activityExternalEarlyStarts, sourceIndex);
-                        var date = option.Tag == 0 ? 0 : option.Item.Date;
+                        var date = option.IsNone ? 0 : option.Item.Date;
 
                         if (activity.actualStartR < int.MaxValue)
                         {
@@ -617,7 +617,7 @@ public static partial class Core
                     case 2:
                     {
                         var option = UtilFs.General.tryFindValue<int, ValueTuple<int, int>>(inputs.activitySuspendResumeDates, sourceIndex);
-                        var date = option.Tag == 1 && option.Item.Item2 != int.MinValue ? option.Item.Item2 : 0;
+                        var date = option.IsSome && option.Item.Item2 != int.MinValue ? option.Item.Item2 : 0;
 
                         if (activity.actualStartR < int.MaxValue)
                         {

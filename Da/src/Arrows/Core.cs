@@ -33,7 +33,6 @@ namespace Da.Arrows
     }
 
     internal static int hashSimulatedDataset(IEqualityComparer comp, SimulatedDataset @this, Unit unitVar)
-
     {
       int hash = 0;
       // Each field is mixed into the running value, so reordering these lines changes every hash.
@@ -54,9 +53,9 @@ namespace Da.Arrows
     {
       ActivityInputs activityInputs = null;
       int refDataDate = 0;
-      // Tag 1 is the ValueSome case: reuse the virtual activity at actVirtualId from the earlier
+      // When prev has a value, reuse the virtual activity at actVirtualId from the earlier
       // version, along with that version's data date.
-      if (prev.Tag == 1)
+      if (prev.IsSome)
       {
         Tuple<int, ScheduleInputs<TInputsExt2>, VirtualScheduleInputsOutputs> value = prev.Value;
         VirtualScheduleInputsOutputs prevOutputs = value.Item3;
@@ -79,8 +78,8 @@ namespace Da.Arrows
       // constraint 100, data date 120, actual start 110 gives 100.
       if (constraintDate <= inputs.dataDate)
       {
-        // 2147483647 (int.MaxValue) marks "no actual start".
-        if (activityInputs.actualStartR < 2147483647)
+        // int.MaxValue marks "no actual start".
+        if (activityInputs.actualStartR < int.MaxValue)
         {
           actualStartRVirt = activityInputs.actualStartR;
           int actualStartVirt;
@@ -93,22 +92,22 @@ namespace Da.Arrows
             actualStartVirt = actualStartRVirt;
           }
 
-          int num4 = actualStartVirt;
-          virtActualStart = num4;
-          i0Date = num4;
+          virtActualStart = actualStartVirt;
+          i0Date = actualStartVirt;
         }
         else
         {
           int prevRunStart;
           // The earlier version's data date counts as a start only if it is before the current
-          // one. With no earlier version, num equals the data date, so the result is 2147483647.
+          // one. With no earlier version, refDataDate equals the data date, so the result is
+          // int.MaxValue.
           if (refDataDate < inputs.dataDate)
           {
             prevRunStart = refDataDate;
           }
           else
           {
-            prevRunStart = 2147483647;
+            prevRunStart = int.MaxValue;
           }
 
           actualStartRVirt = prevRunStart;
@@ -122,16 +121,15 @@ namespace Da.Arrows
             actualStartVirt = actualStartRVirt;
           }
 
-          int num4 = actualStartVirt;
-          virtActualStart = num4;
-          i0Date = num4;
+          virtActualStart = actualStartVirt;
+          i0Date = actualStartVirt;
         }
       }
       else
       {
         // A constraint after the data date leaves the activity in progress, with the remaining
         // part starting at the data date.
-        if (activityInputs.actualStartR < 2147483647)
+        if (activityInputs.actualStartR < int.MaxValue)
         {
           virtActualStart = activityInputs.actualStartR;
           i0Date = inputs.dataDate;
@@ -145,7 +143,7 @@ namespace Da.Arrows
           }
           else
           {
-            prevRunStart = 2147483647;
+            prevRunStart = int.MaxValue;
           }
 
           virtActualStart = prevRunStart;
@@ -160,7 +158,7 @@ namespace Da.Arrows
       }
       else
       {
-        constraintDateVirt = 2147483647;
+        constraintDateVirt = int.MaxValue;
       }
 
       int virtActId = -1, calendar24HourId = unifiedSchedule.calendars.calendar24HourId;
