@@ -31,8 +31,8 @@ namespace Da.Report
             /// Appends the activity's histogram to output, one value per column, reading the
             /// records encodeTimesAndValue wrote: a word with the sign bit set holds times in bits
             /// 16..30 and the value in bits 0..15, any other word is times and the next word the
-            /// value. A cumulative series (p) repeats the value times times; a sparse one (q) has
-            /// times zeros before the value.
+            /// value. A cumulative series (addRunLengthValue) repeats the value times times; a
+            /// sparse one (addSparseValue) has times zeros before the value.
             /// </summary>
             public void LoadHistogram(int actId, List<int> output)
             {
@@ -421,7 +421,7 @@ namespace Da.Report
             return result;
         }
 
-        /// <summary>Writes the last record of a run (p leaves it open) and counts its words.</summary>
+        /// <summary>Writes the last record of a run (addRunLengthValue leaves it open) and counts its words.</summary>
         private static void flushRun(PooledResizeArray<int> buf, ref int numBufWords, int times, int value)
         {
             int count = buf.Count;
@@ -458,11 +458,11 @@ namespace Da.Report
         /// The ACD and acceleration histograms of every activity over all 2N+1 columns, with the
         /// per-period lists and totals and the chart. Column 0 has no step before it, so no
         /// acceleration; each later column splits the change of ACD from the column before
-        /// (getNextCumAccelFigures). ACD and pending acceleration are cumulative series (p),
-        /// realized and failed sparse ones (q) padded with zeros to the full length. A period's
-        /// changed activities are those whose pending acceleration changed or that had new,
-        /// realized or failed acceleration in it; the unchanged ones keep a pending acceleration
-        /// other than zero.
+        /// (getNextCumAccelFigures). ACD and pending acceleration are cumulative series
+        /// (addRunLengthValue), realized and failed sparse ones (addSparseValue) padded with zeros
+        /// to the full length. A period's changed activities are those whose pending acceleration
+        /// changed or that had new, realized or failed acceleration in it; the unchanged ones keep
+        /// a pending acceleration other than zero.
         /// </summary>
         internal static ReportDataACD computeReportDataACD(Da.Arrows.Core.PartitionedDataset dataset, ScheduleCaching.ScheduleInputsOutputsCache scheduleCache)
         {

@@ -1242,7 +1242,7 @@ namespace Da.Report
 
             public override TextFragment[] Invoke(int periodIdx, DiffedSnapshots diff)
             {
-                return ActivityHistograms.periodRangeTextFragments(this.baseDate, periodIdx * 1, diff);
+                return ActivityHistograms.periodRangeTextFragments(this.baseDate, periodIdx, diff);
             }
         }
 
@@ -1548,8 +1548,7 @@ namespace Da.Report
                 {
                     return cached.Item;
                 }
-                List<int> val = ((this.histogramBufferPool.Count > 0) ? this.histogramBufferPool.Pop() : new List<int>());
-                List<int> histogram = val;
+                List<int> histogram = ((this.histogramBufferPool.Count > 0) ? this.histogramBufferPool.Pop() : new List<int>());
                 histograms.LoadHistogram(actId, histogram);
                 cache.Add(actId, histogram);
                 return histogram;
@@ -1569,8 +1568,7 @@ namespace Da.Report
                 {
                     return cached.Item;
                 }
-                List<int> val = ((this.histogramBufferPool.Count > 0) ? this.histogramBufferPool.Pop() : new List<int>());
-                List<int> newAccel = val;
+                List<int> newAccel = ((this.histogramBufferPool.Count > 0) ? this.histogramBufferPool.Pop() : new List<int>());
                 // Clear is needed because a list taken from the pool may still hold values from a
                 // previous activity.
                 newAccel.Clear();
@@ -1584,7 +1582,6 @@ namespace Da.Report
                     {
                         int acd = histogramACD[col];
                         int nextAcd = histogramACD[col + 1];
-                        List<int> obj = newAccel;
                         int value;
                         if (nextAcd < acd && histogramActStatus[col] != 2)
                         {
@@ -1594,7 +1591,7 @@ namespace Da.Report
                         {
                             value = 0;
                         }
-                        obj.Add(value);
+                        newAccel.Add(value);
                         col++;
                     }
                     while (col != iMax + 1);
@@ -2017,22 +2014,22 @@ namespace Da.Report
         {
             int hash = 0;
             hash = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic <PooledResizeArray<int>>(comp, @this.bufFailedAccel) + ((hash << 6) + (hash >> 2)));
-            hash = -1640531527 + ((int)@this.instancesSinceLastFailedAccel + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + (@this.instancesSinceLastFailedAccel + ((hash << 6) + (hash >> 2)));
             hash = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic <PooledResizeArray<int>>(comp, @this.bufRealizedAccel) + ((hash << 6) + (hash >> 2)));
-            hash = -1640531527 + ((int)@this.instancesSinceLastRealizedAccel + ((hash << 6) + (hash >> 2)));
-            hash = -1640531527 + ((int)(@this.currIsActivityComplete ? 1 : 0) + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + (@this.instancesSinceLastRealizedAccel + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + ((@this.currIsActivityComplete ? 1 : 0) + ((hash << 6) + (hash >> 2)));
             hash = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic <PooledResizeArray<int>>(comp, @this.bufCumAccel) + ((hash << 6) + (hash >> 2)));
-            hash = -1640531527 + ((int)@this.currCumAccelInstances + ((hash << 6) + (hash >> 2)));
-            hash = -1640531527 + ((int)@this.currCumAccel + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + (@this.currCumAccelInstances + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + (@this.currCumAccel + ((hash << 6) + (hash >> 2)));
             hash = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic <PooledResizeArray<int>>(comp, @this.bufACD) + ((hash << 6) + (hash >> 2)));
-            hash = -1640531527 + ((int)@this.currACDInstances + ((hash << 6) + (hash >> 2)));
-            return hash = -1640531527 + ((int)@this.currACD + ((hash << 6) + (hash >> 2)));
+            hash = -1640531527 + (@this.currACDInstances + ((hash << 6) + (hash >> 2)));
+            return hash = -1640531527 + (@this.currACD + ((hash << 6) + (hash >> 2)));
         }
 
         /// <summary>
         /// Splits the change in at-complete duration between two consecutive snapshots into four
         /// figures: pending acceleration, new acceleration, realized acceleration and failed
-        /// acceleration. num is the previous ACD minus the new one, so a positive num means the
+        /// acceleration. acdDecrease is the previous ACD minus the new one, so a positive acdDecrease means the
         /// activity got shorter. A finished activity moves everything pending into realized or
         /// failed, and an unfinished one keeps it pending. Once currIsActivityComplete is set,
         /// every later step reports all zeros.
@@ -2045,7 +2042,7 @@ namespace Da.Report
                 return new Tuple<int, int, int, int>(0, 0, 0, 0);
             }
             // Finishing with no change realizes all pending acceleration. For example, with
-            // currCumAccel 600 and num 0 the result is (0, 0, 600, 0).
+            // currCumAccel 600 and acdDecrease 0 the result is (0, 0, 600, 0).
             if (isActFinished)
             {
                 if (acdDecrease == 0)
@@ -2054,14 +2051,14 @@ namespace Da.Report
                 }
                 // Finishing with a further speed-up counts the speed-up as new acceleration and
                 // also realizes it straight away, on top of what was pending. For example, with
-                // pending 600 and num 120 the result is (0, 120, 720, 0).
+                // pending 600 and acdDecrease 120 the result is (0, 120, 720, 0).
                 if (acdDecrease > 0)
                 {
                     return new Tuple<int, int, int, int>(0, acdDecrease, actState.currCumAccel + acdDecrease, 0);
                 }
                 // Finishing later than expected eats into the pending acceleration. Realized is
                 // clamped at 0 and the lost part is reported as failed. For example, with pending
-                // 600 and num -900, realized is 0 and failed is 600. With pending 600 and num
+                // 600 and acdDecrease -900, realized is 0 and failed is 600. With pending 600 and acdDecrease
                 // -200, realized is 400 and failed is 200. Failed can never exceed the pending
                 // amount.
                 int unclampedRealized = actState.currCumAccel + acdDecrease;
@@ -2074,15 +2071,14 @@ namespace Da.Report
                 {
                     realized = 0;
                 }
-                int item2 = realized;
-                return new Tuple<int, int, int, int>(0, 0, item2, actState.currCumAccel - item2);
+                return new Tuple<int, int, int, int>(0, 0, realized, actState.currCumAccel - realized);
             }
             if (acdDecrease == 0)
             {
                 return new Tuple<int, int, int, int>(actState.currCumAccel, 0, 0, 0);
             }
             // An unfinished activity that sped up adds the gain to pending and also reports it as
-            // new. For example, with pending 600 and num 120 the result is (720, 120, 0, 0).
+            // new. For example, with pending 600 and acdDecrease 120 the result is (720, 120, 0, 0).
             if (acdDecrease > 0)
             {
                 return new Tuple<int, int, int, int>(actState.currCumAccel + acdDecrease, acdDecrease, 0, 0);
@@ -2099,8 +2095,7 @@ namespace Da.Report
             {
                 pending = 0;
             }
-            int item4 = pending;
-            return new Tuple<int, int, int, int>(item4, 0, 0, actState.currCumAccel - item4);
+            return new Tuple<int, int, int, int>(pending, 0, 0, actState.currCumAccel - pending);
         }
 
         /// <summary>
@@ -2207,11 +2202,10 @@ namespace Da.Report
             TypedIndexArray<ActivityHistograms.CompressedHistogramsHandle> lookup = new TypedIndexArray<ActivityHistograms.CompressedHistogramsHandle>(ArrayModule.ZeroCreate<ActivityHistograms.CompressedHistogramsHandle>(unifiedSchedule.counts.activitiesCount));
             int wordsLeft = numBufWords;
             int bufferIdx = 0;
-            int i = wordsLeft;
             int firstArrayLength;
-            if (i < maxBufferLength)
+            if (wordsLeft < maxBufferLength)
             {
-                firstArrayLength = i;
+                firstArrayLength = wordsLeft;
             }
             else
             {
@@ -2229,11 +2223,10 @@ namespace Da.Report
                 if (offset + buffer.count > array.Length)
                 {
                     bufferIdx++;
-                    i = wordsLeft;
                     int nextArrayLength;
-                    if (i < maxBufferLength)
+                    if (wordsLeft < maxBufferLength)
                     {
-                        nextArrayLength = i;
+                        nextArrayLength = wordsLeft;
                     }
                     else
                     {
@@ -2245,13 +2238,12 @@ namespace Da.Report
                 }
                 ReadOnlySpan<int> readOnlySpan = new ReadOnlySpan<int>(buffer.buf, 0, buffer.count);
                 readOnlySpan.CopyTo(new Span<int>(array, offset, buffer.count));
-                int ix = j * 1;
                 // Both the buffer index and the length are narrowed to short. This assumes fewer
                 // than 32768 arrays and fewer than 32768 words per activity; larger values would
                 // wrap.
-                lookup.rawArrayUnsafe[ix] = new ActivityHistograms.CompressedHistogramsHandle(offset, (short)bufferIdx, (short)buffer.count);
+                lookup.rawArrayUnsafe[j] = new ActivityHistograms.CompressedHistogramsHandle(offset, (short)bufferIdx, (short)buffer.count);
                 offset += buffer.count;
-                // num counts the words not yet copied, and this drives the size of the next array.
+                // wordsLeft counts the words not yet copied, and this drives the size of the next array.
                 wordsLeft -= buffer.count;
                 // The reference is cleared before Dispose so the state never keeps hold of a
                 // pooled array that has already gone back to the pool.
@@ -2390,17 +2382,17 @@ namespace Da.Report
             Nullable<int> viewId2 = new Nullable<int>(0);
             viewId = default(Nullable<int>);
             list2.Add(new SuperGridBoxColumn(num, displayName, viewId2, viewId, 0, 270.0));
-		    columns.Add(new SuperGridBoxColumn(2, "Period Start\nPend. Accel.", new Nullable<int>(1), new Nullable<int>(2), 1, 80.0));
-		    columns.Add(new SuperGridBoxColumn(5, "Δ ACD\n(Start 🠚 Half Step)", new Nullable<int>(0), new Nullable<int>(3), 2, 140.0));
-		    columns.Add(new SuperGridBoxColumn(15, "New\nAccel.", new Nullable<int>(2), new Nullable<int>(4), 1, 80.0));
-		    columns.Add(new SuperGridBoxColumn(6, "Realized\nAccel.", new Nullable<int>(3), new Nullable<int>(5), 1, 80.0));
-		    columns.Add(new SuperGridBoxColumn(7, "Failed\nAccel.", new Nullable<int>(4), new Nullable<int>(6), 1, 80.0));
-		    columns.Add(new SuperGridBoxColumn(8, "Half Step\nPend. Accel.", new Nullable<int>(1), new Nullable<int>(7), 1, 80.0));
-		    columns.Add(new SuperGridBoxColumn(11, "Δ ACD\n(Half Step 🠚 Finish)", new Nullable<int>(0), new Nullable<int>(8), 2, 140.0));
-		    columns.Add(new SuperGridBoxColumn(16, "New\nAccel.", new Nullable<int>(5), new Nullable<int>(9), 1, 80.0));
-		    columns.Add(new SuperGridBoxColumn(12, "Realized\nAccel.", new Nullable<int>(6), new Nullable<int>(10), 1, 80.0));
-		    columns.Add(new SuperGridBoxColumn(13, "Failed\nAccel.", new Nullable<int>(7), new Nullable<int>(11), 1, 80.0));
-		    columns.Add(new SuperGridBoxColumn(14, "Period Finish\nPend. Accel.", new Nullable<int>(1), new Nullable<int>(12), 1, 80.0));
+            columns.Add(new SuperGridBoxColumn(2, "Period Start\nPend. Accel.", new Nullable<int>(1), new Nullable<int>(2), 1, 80.0));
+            columns.Add(new SuperGridBoxColumn(5, "Δ ACD\n(Start 🠚 Half Step)", new Nullable<int>(0), new Nullable<int>(3), 2, 140.0));
+            columns.Add(new SuperGridBoxColumn(15, "New\nAccel.", new Nullable<int>(2), new Nullable<int>(4), 1, 80.0));
+            columns.Add(new SuperGridBoxColumn(6, "Realized\nAccel.", new Nullable<int>(3), new Nullable<int>(5), 1, 80.0));
+            columns.Add(new SuperGridBoxColumn(7, "Failed\nAccel.", new Nullable<int>(4), new Nullable<int>(6), 1, 80.0));
+            columns.Add(new SuperGridBoxColumn(8, "Half Step\nPend. Accel.", new Nullable<int>(1), new Nullable<int>(7), 1, 80.0));
+            columns.Add(new SuperGridBoxColumn(11, "Δ ACD\n(Half Step 🠚 Finish)", new Nullable<int>(0), new Nullable<int>(8), 2, 140.0));
+            columns.Add(new SuperGridBoxColumn(16, "New\nAccel.", new Nullable<int>(5), new Nullable<int>(9), 1, 80.0));
+            columns.Add(new SuperGridBoxColumn(12, "Realized\nAccel.", new Nullable<int>(6), new Nullable<int>(10), 1, 80.0));
+            columns.Add(new SuperGridBoxColumn(13, "Failed\nAccel.", new Nullable<int>(7), new Nullable<int>(11), 1, 80.0));
+            columns.Add(new SuperGridBoxColumn(14, "Period Finish\nPend. Accel.", new Nullable<int>(1), new Nullable<int>(12), 1, 80.0));
             cumAccelDetailTableController.AddColumns(columns);
             List<int> changedActs = view.reportDataACD.actsWithCumAccelChanges.rawArrayUnsafe[periodId];
             List<int> unchangedActs = view.reportDataACD.actsWithUnchangedPendingCumAccel.rawArrayUnsafe[periodId];
