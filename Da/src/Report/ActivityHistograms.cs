@@ -49,7 +49,6 @@ namespace Da.Report
             public int CompareTo(CompressedHistogramsHandle obj)
             {
                 int byStart;
-                IComparer genericComparer = LanguagePrimitives.GenericComparer;
                 int y = this.start;
                 int y2 = obj.start;
                 byStart = ((y > y2) ? 1 : 0) - ((y < y2) ? 1 : 0);
@@ -63,7 +62,6 @@ namespace Da.Report
                 }
                 else
                 {
-                    genericComparer = LanguagePrimitives.GenericComparer;
                     short val = this.bufferIdx;
                     short val2 = obj.bufferIdx;
                     y = (val > val2 ? 1 : 0) - (val < val2 ? 1 : 0);
@@ -77,7 +75,6 @@ namespace Da.Report
                     }
                     else
                     {
-                        genericComparer = LanguagePrimitives.GenericComparer;
                         val = this.length;
                         val2 = obj.length;
                         return (val > val2 ? 1 : 0) - (val < val2 ? 1 : 0);
@@ -216,7 +213,6 @@ namespace Da.Report
                     if (obj != null)
                     {
                         int byValue;
-                        IComparer genericComparer = LanguagePrimitives.GenericComparer;
                         long thisValue = this.value;
                         long otherValue = obj.value;
                         byValue = ((thisValue > otherValue ? 1 : 0) - (thisValue < otherValue ? 1 : 0));
@@ -230,7 +226,6 @@ namespace Da.Report
                         }
                         else
                         {
-                            genericComparer = LanguagePrimitives.GenericComparer;
                             bool thisIsEmphasized = this.isEmphasized;
                             bool otherIsEmphasized = obj.isEmphasized;
                             return (thisIsEmphasized ? 1 : 0) - (otherIsEmphasized ? 1 : 0);
@@ -2284,25 +2279,20 @@ namespace Da.Report
         {
             CompressedHistograms actStatusHistograms = ActivityHistograms.computeActStatusHistograms(dataset, scheduleCache);
             ReportDataACD reportDataACD = ActivityHistograms.computeReportDataACD(dataset, scheduleCache);
-            ObservableCollection<ActivityTimeSeries> observableCollection = new ObservableCollection<ActivityTimeSeries>();
-            observableCollection.Add(ActivityTimeSeries.ACD);
-            observableCollection.Add(ActivityTimeSeries.PendingAccel);
-            observableCollection.Add(ActivityTimeSeries.NewAccel);
-            observableCollection.Add(ActivityTimeSeries.RealizedAccel);
-            observableCollection.Add(ActivityTimeSeries.FailedAccel);
-            ActivityHistograms.DataRepository activityHistogramsDataRepo = new ActivityHistograms.DataRepository(dataset.scheduleData.unifiedSchedule, reportDataACD, actStatusHistograms, observableCollection);
-            activityHistogramsDataRepo.activityViews = Annotations.ScheduleElementViewsModule.create(dataset.simulatedDataset.customizedDataset.dataset).activities;
-            ActivityHistograms.ReportDataACD reportDataACD2 = reportDataACD;
-            ActivityHistograms.DataRepository repository = activityHistogramsDataRepo;
-            Da.Views.ActivityHistogramsTableController activityHistogramsController2 = activityHistogramsController;
-            SuperGridBoxController cumAccelDetailTableController2 = cumAccelDetailTableController;
+            ObservableCollection<ActivityTimeSeries> activeTimeSeries = new ObservableCollection<ActivityTimeSeries>();
+            activeTimeSeries.Add(ActivityTimeSeries.ACD);
+            activeTimeSeries.Add(ActivityTimeSeries.PendingAccel);
+            activeTimeSeries.Add(ActivityTimeSeries.NewAccel);
+            activeTimeSeries.Add(ActivityTimeSeries.RealizedAccel);
+            activeTimeSeries.Add(ActivityTimeSeries.FailedAccel);
+            ActivityHistograms.DataRepository repository = new ActivityHistograms.DataRepository(dataset.scheduleData.unifiedSchedule, reportDataACD, actStatusHistograms, activeTimeSeries);
+            repository.activityViews = Annotations.ScheduleElementViewsModule.create(dataset.simulatedDataset.customizedDataset.dataset).activities;
             bool noPeriod = reportDataACD.periodTotals.rawArrayUnsafe.Length == 0;
-            int cumAccelDetailPeriodNumRows = noPeriod ? 0 : reportDataACD.actsWithCumAccelChanges.rawArrayUnsafe[activityHistogramsDataRepo.PeriodId].Count + reportDataACD.actsWithUnchangedPendingCumAccel.rawArrayUnsafe[activityHistogramsDataRepo.PeriodId].Count;
-            ActivityHistograms.CumAccelPeriodTotals periodTotals = noPeriod ? null : reportDataACD.periodTotals.rawArrayUnsafe[activityHistogramsDataRepo.PeriodId];
-            ObservableCollection<ActivityTimeSeries> activeTimeSeries = observableCollection;
+            int cumAccelDetailPeriodNumRows = noPeriod ? 0 : reportDataACD.actsWithCumAccelChanges.rawArrayUnsafe[repository.PeriodId].Count + reportDataACD.actsWithUnchangedPendingCumAccel.rawArrayUnsafe[repository.PeriodId].Count;
+            ActivityHistograms.CumAccelPeriodTotals periodTotals = noPeriod ? null : reportDataACD.periodTotals.rawArrayUnsafe[repository.PeriodId];
             Types.UnifiedSchedule<ProcessedCalendar> unifiedSchedule = dataset.scheduleData.unifiedSchedule;
             int numPeriods = dataset.snapshotData.diffedSnapshotsArray.rawArrayUnsafe.Length;
-            return new ActivityHistograms.ActivityHistogramsView(reportDataACD2, repository, activityHistogramsController2, cumAccelDetailTableController2, cumAccelDetailPeriodNumRows, periodTotals, activeTimeSeries, unifiedSchedule, numPeriods);
+            return new ActivityHistograms.ActivityHistogramsView(reportDataACD, repository, activityHistogramsController, cumAccelDetailTableController, cumAccelDetailPeriodNumRows, periodTotals, activeTimeSeries, unifiedSchedule, numPeriods);
         }
 
         /// <summary>
