@@ -114,7 +114,7 @@ namespace Da
 
                                         if (isCritFuture)
                                         {
-                                            finishJumps.Add(new FinishJump(i, true, false));
+                                            finishJumps.Add(new FinishJump(i, true, !isCritFuture));
                                         }
                                     }
                                     break;
@@ -130,7 +130,7 @@ namespace Da
                                         bool isCritFuture = (weakCrit.data & 2) == 2;
                                         if (isCritFuture)
                                         {
-                                            finishJumps.Add(new FinishJump(i, false, false));
+                                            finishJumps.Add(new FinishJump(i, false, !isCritFuture));
                                         }
                                     }
                                     break;
@@ -615,7 +615,7 @@ namespace Da
 
                                 if (isCritFuture)
                                 {
-                                    startJumps.Add(new StartJump(actInd, true, false));
+                                    startJumps.Add(new StartJump(actInd, true, !isCritFuture));
                                 }
                             }
                         }
@@ -647,7 +647,7 @@ namespace Da
                                 bool isCritFuture = (weakCrit.data & 2) == 2;
                                 if (isCritFuture)
                                 {
-                                    startJumps.Add(new StartJump(actInd, false, false));
+                                    startJumps.Add(new StartJump(actInd, false, !isCritFuture));
                                 }
                             }
                         }
