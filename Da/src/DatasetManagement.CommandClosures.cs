@@ -23,10 +23,9 @@ namespace Da
             }
         }
 
-        /// <summary>
-        /// The closure types below are stateless singletons or carry only their captured fields, so
-        /// one instance can be shared across every dispatch.
-        /// </summary>
+        // The closure types below are stateless singletons or carry only their captured fields, so
+        // one instance can be shared across every dispatch.
+
         [Serializable]
         internal sealed class LoadDatasetTask : FSharpFunc<Unit, Task<FSharpResult<ScheduleCaching.LoadedDataset, ScheduleCaching.LoadFailureInfo>>>
         {
@@ -68,7 +67,7 @@ namespace Da
         {
             public override bool Invoke(KeyValuePair<int, int[]> snapshotActivities)
             {
-                // A snapshot whose parent array is empty does not count; only a non-empty array
+                // A snapshot whose activity array is empty does not count; only a non-empty array
                 // sends the load to the unaligned activities dialog.
                 return snapshotActivities.Value.Length > 0;
             }
@@ -121,8 +120,8 @@ namespace Da
                 ScheduleCaching.LoadedDataset loadedDataset = tupledArg.Item3;
                 Dictionary<int, int[]> unalignedActivities = tupledArg.Item4;
 
-                // Unaligned activities are checked first: if any aligned snapshot has parents,
-                // that dialog wins even when the dataset also has entries in ftr. The conversion
+                // Unaligned activities are checked first: if any snapshot has unaligned activities,
+                // that dialog wins even when the dataset also has entries in dedicatedLoeCounts. The conversion
                 // dialog is offered only when nothing needs aligning, and the dataset is reported
                 // as loaded only when both checks come back empty.
                 return SeqModule.Exists(HasUnalignedActivities.Instance, unalignedActivities)
@@ -358,7 +357,7 @@ namespace Da
         {
             public override bool Invoke(Tuple<Tuple<T, OpenProjectModel>, OpenedSnapshot> tupledArg)
             {
-                // A row counts as listed when its snapshot id appears in removableIds of the model's ValidationResults.
+                // A row counts as removable when its snapshot id appears in removableIds of the model's ValidationResults.
                 return tupledArg.Item1.Item2.ValidationResults.removableIds.Contains(tupledArg.Item2.id);
             }
 
@@ -370,8 +369,8 @@ namespace Da
         {
             public override bool Invoke(Tuple<Tuple<T, OpenProjectModel>, OpenedSnapshot> tupledArg)
             {
-                // A row is not selected when its id is absent from InactiveIds. An empty InactiveIds therefore
-                // makes every row count as not selected.
+                // A row is only included when its id is absent from InactiveIds. An empty InactiveIds therefore
+                // makes every row count as being included.
                 return !tupledArg.Item1.Item2.InactiveIds.Contains(tupledArg.Item2.id);
             }
 
@@ -400,7 +399,7 @@ namespace Da
                 var tuple = tupledArg.Item1;
                 var openedSnapshot = tupledArg.Item2;
 
-                // A row counts as marked when its snapshot id appears in duplicateDataDateIds of the model's ValidationResults.
+                // A row counts as duplicate when its snapshot id appears in duplicateDataDateIds of the model's ValidationResults.
                 return tuple.Item2.ValidationResults.duplicateDataDateIds.Contains(openedSnapshot.id);
             }
 

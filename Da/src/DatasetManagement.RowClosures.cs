@@ -79,7 +79,7 @@ namespace Da
             }
 
             /// <summary>
-            /// A node can be toggled only while its id is absent from InactiveIds.
+            /// A node can be expanded only while its id is absent from InactiveIds.
             /// </summary>
             public override bool Invoke(Tuple<Tuple<A, OpenProjectModel>, IOpenedDatasetNode> node) =>
                 !node.Item1.Item2.InactiveIds.Contains(node.Item2.Id);
@@ -132,7 +132,7 @@ namespace Da
             public override bool Invoke(Tuple<Tuple<A, OpenProjectModel>, IOpenedDatasetNode> node)
             {
                 var model = node.Item1.Item2;
-                // Folders are keyed in StorageErrors by id, and XER files by id. Any other node type never
+                // Folders are keyed in StorageErrors by id, and XER files are too. Any other node type never
                 // counts as empty and unlisted.
                 switch (node.Item2)
                 {
@@ -342,7 +342,7 @@ namespace Da
             }
 
             /// <summary>
-            /// This is the exact negation of the DtoIsNone checks below.
+            /// This is the exact negation of the ModelCanAddPaths checks below.
             /// </summary>
             public override bool Invoke(Tuple<A, OpenProjectModel> model) => model.Item2.BusyMessage != null;
 

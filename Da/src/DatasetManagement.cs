@@ -89,7 +89,7 @@ namespace Da
 
         internal static int compareStoredDatasetStructurally(DatasetManagement.StoredDataset @this, DatasetManagement.StoredDataset obj, int priorOrder, Unit unitVar)
         {
-            // A positive n is returned as is. Zero or a negative n does not stop the
+            // A positive priorOrder is returned as is. Zero or a negative priorOrder does not stop the
             // field-by-field comparison below.
             if (priorOrder > 0) return priorOrder;
             int left = @this.EncodingIdx;
