@@ -39,9 +39,8 @@ var dataDateCountStr = convertNumToStr(dataDateCount);
 var subProjectCount = report.SubProjects.Length;
 var subProjectCountStr = convertNumToStr(subProjectCount);
 
-// Tag 1 means one .xer per data date; otherwise all snapshots go into one file.
 var packagedTailStr =
-report.OutputKind.Tag == 1
+report.OutputKind.IsXerPerDataDate
 ? $"{dataDateCountStr} .xer files."
 : "a single .xer file.";
 
