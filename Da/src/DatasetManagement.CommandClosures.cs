@@ -7,7 +7,6 @@ using Da.Shared;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Core;
-using UtilFs.Collections;
 
 namespace Da
 {
@@ -148,7 +147,7 @@ namespace Da
             public override FSharpAsync<Tuple<StoredDataset, string, ScheduleCaching.LoadedDataset, Dictionary<int, int[]>>> Invoke(Unit x)
             {
                 // The async work is built from the context, model and loaded dataset.
-                return DatasetManagement.loadDatasetFrozenData(appCtx, model, loadedDataset);
+                return loadDatasetFrozenData(appCtx, model, loadedDataset);
             }
 
             public Types.ApplicationContext appCtx;
@@ -226,12 +225,10 @@ namespace Da
 
             public override int Invoke(ValueTuple<int, int> indexPair)
             {
-                int snapshotIdx = indexPair.Item1;
-                TypedIndexArray<ScheduleCaching.SnapshotToLoad> snapshotsToLoad = loadedDataset.snapshotsToLoad;
                 // Only the first index of the pair is used. It indexes the raw array of snapshots
                 // that were asked to load, so it must lie inside snapshotsToLoad or this throws; the second
                 // index has no effect on the result.
-                return snapshotsToLoad.rawArrayUnsafe[snapshotIdx].snapshotId;
+                return loadedDataset.snapshotsToLoad.rawArrayUnsafe[indexPair.Item1].snapshotId;
             }
 
             public ScheduleCaching.LoadedDataset loadedDataset;
@@ -247,7 +244,6 @@ namespace Da
 
             internal void Invoke(bool closeEntireDialog)
             {
-                FSharpFunc<Msg, Unit> dispatch = this.dispatch;
                 // False closes only the export catalog dialog; true cancels the whole dialog
                 // stack.
                 Msg msg = !closeEntireDialog ? Msg.CloseSetUpXerCatalogExportDialog : Msg.CancelDialog;
@@ -267,7 +263,6 @@ namespace Da
 
             internal void Invoke(bool closeEntireDialog)
             {
-                FSharpFunc<Msg, Unit> dispatch = this.dispatch;
                 // False closes only the schedule merge dialog; true cancels the whole dialog
                 // stack.
                 Msg msg = !closeEntireDialog ? Msg.CloseScheduleMergeDialog : Msg.CancelDialog;
@@ -311,7 +306,7 @@ namespace Da
             public override FSharpAsync<Tuple<string, int>> Invoke(Unit x)
             {
                 // The work for these files and this output directory runs on a thread-pool thread.
-                return FSharpAsync.AwaitTask(DatasetManagement.runObfuscation(files, outputDir, x));
+                return FSharpAsync.AwaitTask(runObfuscation(files, outputDir, x));
             }
 
             public string[] files;
@@ -396,11 +391,8 @@ namespace Da
         {
             public override bool Invoke(Tuple<Tuple<T, OpenProjectModel>, OpenedSnapshot> tupledArg)
             {
-                var tuple = tupledArg.Item1;
-                var openedSnapshot = tupledArg.Item2;
-
                 // A row counts as duplicate when its snapshot id appears in duplicateDataDateIds of the model's ValidationResults.
-                return tuple.Item2.ValidationResults.duplicateDataDateIds.Contains(openedSnapshot.id);
+                return tupledArg.Item1.Item2.ValidationResults.duplicateDataDateIds.Contains(tupledArg.Item2.id);
             }
 
             internal static readonly SnapshotRowIsDuplicate<T> Instance = new SnapshotRowIsDuplicate<T>();
@@ -426,17 +418,14 @@ namespace Da
                 Tuple<T, OpenProjectModel> tuple = tupledArg.Item1;
                 OpenedSnapshot openedSnapshot = tupledArg.Item2;
                 OpenProjectModel model = tuple.Item2;
-                FSharpOption<Tuple<string, string>> found;
                 // The entry from StorageErrors is preferred (orElse keeps its second argument when that
                 // is Some) and the one from DataErrors is the fallback, as classifyNode also ranks them; with
                 // neither present the row has no label and None (null) is returned.
-                FSharpOption<Tuple<string, string>> error = model.StorageErrors.TryFind(openedSnapshot.id);
-                found = UtilFs.Option.orElse(model.DataErrors.TryFind(openedSnapshot.id), error);
-                if (found != null)
+                FSharpOption<Tuple<string, string>> storageError = model.StorageErrors.TryFind(openedSnapshot.id);
+                FSharpOption<Tuple<string, string>> error = UtilFs.Option.orElse(model.DataErrors.TryFind(openedSnapshot.id), storageError);
+                if (error != null)
                 {
-                    error = found;
-                    Tuple<string, string> value = error.Value;
-                    return FSharpOption<string>.Some(value.Item1);
+                    return FSharpOption<string>.Some(error.Value.Item1);
                 }
                 return null;
             }
@@ -453,17 +442,14 @@ namespace Da
                 Tuple<T, OpenProjectModel> tuple = tupledArg.Item1;
                 OpenedSnapshot openedSnapshot = tupledArg.Item2;
                 OpenProjectModel model = tuple.Item2;
-                FSharpOption<Tuple<string, string>> found;
                 // Same lookup order as the first label: StorageErrors first, then DataErrors. Only the second
                 // string of the pair is returned, so the two label columns always come from the
                 // same entry.
-                FSharpOption<Tuple<string, string>> error = model.StorageErrors.TryFind(openedSnapshot.id);
-                found = UtilFs.Option.orElse(model.DataErrors.TryFind(openedSnapshot.id), error);
-                if (found != null)
+                FSharpOption<Tuple<string, string>> storageError = model.StorageErrors.TryFind(openedSnapshot.id);
+                FSharpOption<Tuple<string, string>> error = UtilFs.Option.orElse(model.DataErrors.TryFind(openedSnapshot.id), storageError);
+                if (error != null)
                 {
-                    error = found;
-                    var value = error.Value;
-                    return FSharpOption<string>.Some(value.Item2);
+                    return FSharpOption<string>.Some(error.Value.Item2);
                 }
                 return null;
             }
