@@ -54,10 +54,10 @@ namespace Da
 
         /// <summary>classifyNode with its lists and counters, curried: (isRoot)(node).</summary>
         [Serializable]
-        internal sealed class NodeClassifier<a, b> : OptimizedClosures.FSharpFunc<bool, IOpenedDatasetNode, bool>
+        internal sealed class NodeClassifier<TStorageError, TDataError> : OptimizedClosures.FSharpFunc<bool, IOpenedDatasetNode, bool>
         {
             [DebuggerNonUserCode]
-            internal NodeClassifier(FSharpSet<int> inactiveIds, FSharpMap<int, a> storageErrors, FSharpMap<int, b> dataErrors, MultiValueDictionary<DateTime, int> activeIdsByDataDate, List<string> snapshotNames, List<int> removableNodes, FSharpRef<int> numActiveSnapshots, FSharpRef<int> numActiveNodesWithStorageErrors, FSharpRef<int> numActiveSnapshotsWithDataErrors)
+            internal NodeClassifier(FSharpSet<int> inactiveIds, FSharpMap<int, TStorageError> storageErrors, FSharpMap<int, TDataError> dataErrors, MultiValueDictionary<DateTime, int> activeIdsByDataDate, List<string> snapshotNames, List<int> removableNodes, FSharpRef<int> numActiveSnapshots, FSharpRef<int> numActiveNodesWithStorageErrors, FSharpRef<int> numActiveSnapshotsWithDataErrors)
             {
                 this.inactiveIds = inactiveIds;
                 this.storageErrors = storageErrors;
@@ -74,8 +74,8 @@ namespace Da
                 classifyNode(inactiveIds, storageErrors, dataErrors, activeIdsByDataDate, snapshotNames, removableNodes, numActiveSnapshots, numActiveNodesWithStorageErrors, numActiveSnapshotsWithDataErrors, isRoot, node);
 
             public FSharpSet<int> inactiveIds;
-            public FSharpMap<int, a> storageErrors;
-            public FSharpMap<int, b> dataErrors;
+            public FSharpMap<int, TStorageError> storageErrors;
+            public FSharpMap<int, TDataError> dataErrors;
             public MultiValueDictionary<DateTime, int> activeIdsByDataDate;
             public List<string> snapshotNames;
             public List<int> removableNodes;

@@ -250,11 +250,11 @@ namespace Da
         /// <summary>
         /// Appends a value to the end of an array and returns the result.
         /// </summary>
-        internal static a[] appendToArray<a>(a element, a[] array)
+        internal static T[] appendToArray<T>(T element, T[] array)
         {
             // Always returns a new array one element longer, and the input array is left
             // unchanged.
-            a[] result = ArrayModule.ZeroCreate<a>(ArrayModule.Length<a>(array) + 1);
+            T[] result = ArrayModule.ZeroCreate<T>(ArrayModule.Length<T>(array) + 1);
             Array.Copy(array, result, array.Length);
             result[result.Length - 1] = element;
             return result;
@@ -269,12 +269,12 @@ namespace Da
         /// <summary>
         /// Inserts a value into an array at the given index, returning the result. Elements starting at the index are pushed to the right by one slot.
         /// </summary>
-        internal static a[] insertAt<a>(int idx, a element, a[] array)
+        internal static T[] insertAt<T>(int idx, T element, T[] array)
         {
             // idx may range from 0 to array.Length inclusive, and idx equal to the length appends.
             // Outside that range Array.Copy throws. Example: inserting x at 1 into [a, b] gives
             // [a, x, b].
-            a[] result = ArrayModule.ZeroCreate<a>(ArrayModule.Length<a>(array) + 1);
+            T[] result = ArrayModule.ZeroCreate<T>(ArrayModule.Length<T>(array) + 1);
             Array.Copy(array, 0, result, 0, idx);
             result[idx] = element;
             Array.Copy(array, idx, result, idx + 1, array.Length - idx);
@@ -291,15 +291,15 @@ namespace Da
                 Startup.DatasetManagement.nextNodeId = value;
             }
         }
-        internal static a[] insertIntoOrderedArray<a>(FSharpFunc<a, FSharpFunc<a, int>> comparer, a element, a[] array)
+        internal static T[] insertIntoOrderedArray<T>(FSharpFunc<T, FSharpFunc<T, int>> comparer, T element, T[] array)
         {
-            a[] result = ArrayModule.ZeroCreate<a>(ArrayModule.Length<a>(array) + 1);
+            T[] result = ArrayModule.ZeroCreate<T>(ArrayModule.Length<T>(array) + 1);
             int position = 0;
             // The array must already be sorted by comparer. The scan stops at the first element
             // not less than the new one, so the new element goes before any equal elements.
             // Inserting 3 into [1, 3, 5] puts it at index 1, giving [1, 3, 3, 5] with the new 3
             // first.
-            while (position < array.Length && FSharpFunc<a, a>.InvokeFast<int>(comparer, array[position], element) < 0)
+            while (position < array.Length && FSharpFunc<T, T>.InvokeFast<int>(comparer, array[position], element) < 0)
             {
                 result[position] = array[position];
                 position++;
@@ -311,11 +311,11 @@ namespace Da
             }
             return result;
         }
-        internal static a[] replaceArrayElement<a>(int idx, a element, a[] array)
+        internal static T[] replaceArrayElement<T>(int idx, T element, T[] array)
         {
             // The copy leaves the caller's array unchanged. An idx outside the array throws
             // IndexOutOfRangeException.
-            a[] result = ArrayModule.Copy<a>(array);
+            T[] result = ArrayModule.Copy<T>(array);
             result[idx] = element;
             return result;
         }
@@ -518,9 +518,9 @@ namespace Da
         /// itself was added to removableNodes. Inactive nodes and nodes with storage errors are not
         /// looked into, so their snapshots are never counted.
         /// </summary>
-        internal static bool classifyNode<a, b>(FSharpSet<int> inactiveIds, FSharpMap<int, a> storageErrors, FSharpMap<int, b> dataErrors, MultiValueDictionary<DateTime, int> activeIdsByDataDate, List<string> snapshotNames, List<int> removableNodes, FSharpRef<int> numActiveSnapshots, FSharpRef<int> numActiveNodesWithStorageErrors, FSharpRef<int> numActiveSnapshotsWithDataErrors, bool isRoot, IOpenedDatasetNode node)
+        internal static bool classifyNode<TStorageError, TDataError>(FSharpSet<int> inactiveIds, FSharpMap<int, TStorageError> storageErrors, FSharpMap<int, TDataError> dataErrors, MultiValueDictionary<DateTime, int> activeIdsByDataDate, List<string> snapshotNames, List<int> removableNodes, FSharpRef<int> numActiveSnapshots, FSharpRef<int> numActiveNodesWithStorageErrors, FSharpRef<int> numActiveSnapshotsWithDataErrors, bool isRoot, IOpenedDatasetNode node)
         {
-            FSharpFunc<bool, FSharpFunc<IOpenedDatasetNode, bool>> classifier = new DatasetManagement.NodeClassifier<a, b>(inactiveIds, storageErrors, dataErrors, activeIdsByDataDate, snapshotNames, removableNodes, numActiveSnapshots, numActiveNodesWithStorageErrors, numActiveSnapshotsWithDataErrors);
+            FSharpFunc<bool, FSharpFunc<IOpenedDatasetNode, bool>> classifier = new DatasetManagement.NodeClassifier<TStorageError, TDataError>(inactiveIds, storageErrors, dataErrors, activeIdsByDataDate, snapshotNames, removableNodes, numActiveSnapshots, numActiveNodesWithStorageErrors, numActiveSnapshotsWithDataErrors);
             bool removable;
             if (node is DatasetManagement.OpenedFolder)
             {
