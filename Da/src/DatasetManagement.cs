@@ -446,10 +446,7 @@ namespace Da
             {
                 do
                 {
-                    int current = minLength;
-                    int length = strs[index].Length;
-                    int shorter = (current < length) ? current : length;
-                    minLength = shorter;
+                    minLength = Math.Min(minLength, strs[index].Length);
                     index++;
                 }
                 while (index != lastIndex + 1);
@@ -497,20 +494,7 @@ namespace Da
             {
                 return first.Substring(0, position + 1);
             }
-            string text = first;
-            int startIndex = 0;
-
-            int mismatch = position;
-            int prefixLength;
-            if (mismatch < 0)
-            {
-                prefixLength = 0;
-            }
-            else
-            {
-                prefixLength = mismatch;
-            }
-            return text.Substring(startIndex, prefixLength);
+            return first.Substring(0, Math.Max(position, 0));
         }
 
         /// <summary>
